@@ -1,0 +1,16 @@
+using Torlavan.Api.UI;
+
+namespace Torlavan.Engine.UI.Elements;
+
+/// <summary>
+/// Window pane state.
+/// </summary>
+public enum WindowState
+{
+    /// <summary>
+    /// Maximized and Minimized override the pane's normal bounds.
+    /// </summary>
+    Normal,
+    Minimized,
+    Maximized
+}

@@ -1,0 +1,69 @@
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Options;
+using Torlavan.Api;
+using Torlavan.Api.Configuration;
+using Torlavan.Api.Console;
+
+namespace Torlavan.Server.Hubs;
+
+public sealed class ConsoleHub : Hub
+{
+    private readonly IConsoleService _console;
+    private readonly IGameLogger _logger;
+    private readonly IServiceProvider _fallbackServices;
+    private readonly ServerConfig _serverConfig;
+    private readonly IHostApplicationLifetime _hostApplicationLifetime;
+    private CancellationTokenRegistration _shutdownAbortRegistration;
+
+    public ConsoleHub(IConsoleService console, IGameLogger logger, IServiceProvider services, IOptions<ServerConfig> serverConfig,
+        IHostApplicationLifetime hostApplicationLifetime)
+    {
+        _console = console;
+        _logger = logger;
+        _fallbackServices = services;
+        _serverConfig = serverConfig.Value;
+        _hostApplicationLifetime = hostApplicationLifetime;
+    }
+
+    public override async Task OnConnectedAsync()
+    {
+        await base.OnConnectedAsync();
+        _shutdownAbortRegistration = HubShutdownAbort.RegisterAbortOnShutdown(Context, _hostApplicationLifetime);
+    }
+
+    public override async Task OnDisconnectedAsync(Exception? exception)
+    {
+        _shutdownAbortRegistration.Dispose();
+        await base.OnDisconnectedAsync(exception);
+    }
+
+    public Task<IReadOnlyList<string>> GetSuggestions(string prefix)
+    {
+        return Task.FromResult(_console.GetSuggestions(prefix ?? string.Empty));
+    }
+
+    public Task<IReadOnlyList<string>> GetBuffer()
+    {
+        // The buffer is keyed by connection id, so each connection sees its own history.
+        return Task.FromResult(_console.GetBuffer(Context.ConnectionId));
+    }
+
+    public Task<ConsoleExecuteResult> Execute(string commandLine)
+    {
+        // Request-scoped services are used when an HTTP context exists. Otherwise the root
+        // provider is used.
+        var services = Context.GetHttpContext()?.RequestServices ?? _fallbackServices;
+        var playerId = Context.UserIdentifier ?? string.Empty;
+        // A fixed id is substituted only in single-player when the user identifier is blank. Other
+        // modes pass the empty string on.
+        if (string.IsNullOrWhiteSpace(playerId) && _serverConfig.Mode == GameMode.SinglePlayer)
+        {
+            playerId = "00000000000000000000000000000001";
+        }
+
+        var commandContext = new ConsoleCommandContext(Context.ConnectionId, playerId, services, _logger);
+        var result = _console.Execute(commandContext, commandLine);
+        return Task.FromResult(result);
+    }
+}

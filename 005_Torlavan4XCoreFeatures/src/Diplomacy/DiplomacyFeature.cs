@@ -1,0 +1,73 @@
+using Torlavan.Api;
+using Torlavan.Api.UI;
+using Torlavan4X.Core.Features.Diplomacy.Components;
+using Torlavan4X.Core.Features.Diplomacy.Systems;
+using System.Text.Json;
+
+namespace Torlavan4X.Core.Features.Diplomacy;
+
+/// <summary>
+/// Registers the relation component, the three diplomacy systems and the communication command.
+/// </summary>
+[Feature("torlavan4x.core.diplomacy")]
+public sealed class DiplomacyFeature : IFeature
+{
+    public void OnEnable(IFeatureContext context)
+    {
+        context.RegisterComponent<DiplomaticRelation>("diplomacy.diplomatic_relation");
+
+        // One provider is passed to all three systems, so they all read the same config.
+        var configProvider = new DiplomacyConfigProvider();
+
+        context.RegisterSystem(new CommunicationResolutionSystem(context.Events, configProvider));
+        context.RegisterSystem(new DiplomaticPointAccumulationSystem(context.Events, configProvider));
+        context.RegisterSystem(new RelationshipThresholdSystem(context.Events, configProvider));
+
+        context.CommandDispatcher.Register("diplomacy.attemptCommunication", static (ctx, payload) =>
+        {
+            // A null payload becomes an empty string, which the deserializer rejects and the catch
+            // below logs.
+            HandleAttemptCommunication(ctx, (string?)payload ?? "");
+        });
+    }
+
+    public void OnDisable()
+    {
+    }
+
+    /// <summary>
+    /// Parses the request and checks the world is present; only logs the attempt and changes no
+    /// relation.
+    /// </summary>
+    private static void HandleAttemptCommunication(CommandContext ctx, string payload)
+    {
+        // Any parse or lookup exception is logged, not thrown back to the dispatcher.
+        try
+        {
+            var request = JsonSerializer.Deserialize<AttemptCommunicationRequest>(payload);
+            if (request is null)
+            {
+                ctx.Logger.Warn("Diplomacy", "Invalid diplomacy.attemptCommunication request");
+                return;
+            }
+
+            var world = ctx.Services.GetService(typeof(IWorld)) as IWorld;
+            if (world is null)
+            {
+                ctx.Logger.Warn("Diplomacy", "Game world not available for diplomacy command");
+                return;
+            }
+
+            ctx.Logger.Info("Diplomacy", $"Communication attempt initiated with race {request.OtherRaceId}");
+        }
+        catch (Exception ex)
+        {
+            ctx.Logger.LogException("Diplomacy", ex);
+        }
+    }
+}
+
+public class AttemptCommunicationRequest
+{
+    public int OtherRaceId { get; set; }
+}

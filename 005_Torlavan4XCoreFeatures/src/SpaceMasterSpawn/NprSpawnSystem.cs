@@ -1,0 +1,20 @@
+using Torlavan.Api;
+using Torlavan4X.Core.Features.ActiveRace;
+
+namespace Torlavan4X.Core.Features.SpaceMasterSpawn;
+
+/// <summary>
+/// Frame-scheduler system that resolves queued NPR spawns.
+/// </summary>
+public sealed class NprSpawnSystem : ISystem
+{
+    public void Update(IWorld world, GameTime time)
+    {
+        // Only a spawn pass that produced at least one result marks the active-race HUD dirty, so
+        // idle frames cause no resyncs.
+        if (NprSpawner.ProcessPendingSpawns(world).Count > 0)
+        {
+            HudActiveRaceSyncSystem.MarkAllDirty();
+        }
+    }
+}

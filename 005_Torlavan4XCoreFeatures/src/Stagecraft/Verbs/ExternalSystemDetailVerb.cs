@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json;
+using Torlavan.Api;
+using Torlavan.Api.World;
+using Torlavan4X.Core.Features.SystemGeneration;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.SystemGeneration.Components;
+
+namespace Torlavan4X.Core.Features.Stagecraft.Verbs;
+
+public sealed class ExternalSystemDetailVerb : IStageAction
+{
+    public string Verb => "systems.detail";
+
+    public JsonElement ParamSchema { get; } = StageJson.Schema("""
+        {
+          "type": "object",
+          "additionalProperties": true,
+          "properties": {
+            "id": { "type": "integer", "description": "System (star) entity id from systems.query." },
+            "playerId": { "type": "string" },
+            "omniscient": { "type": "boolean" },
+            "requestId": { "type": "string" }
+          },
+          "required": ["id"]
+        }
+        """);
+
+    public StageResult Execute(StageContext ctx, JsonElement args)
+    {
+        // The id must be a JSON number. A numeric string such as "12" is rejected, even though
+        // other verbs accept string ids.
+        if (!args.TryGetProperty("id", out var idEl)
+            || idEl.ValueKind != JsonValueKind.Number)
+            return StageResult.Failure("Missing required 'id' (system entity id from systems.query).");
+        var id = new EntityId(idEl.GetInt64());
+        var sysEntity = ctx.World.GetEntity(id);
+        if (sysEntity is null || !sysEntity.Has<GeneratedSystemComponent>())
+            return StageResult.Failure($"System entity {id.Id} not found.");
+        ref var sys = ref sysEntity.Get<GeneratedSystemComponent>();
+
+        // Bodies are linked to their system by SystemIndex, not by entity id, so every body entity
+        // is scanned once per call.
+        var targetIndex = sys.SystemIndex;
+        var bodies = new List<object>();
+        ctx.World.ForEach<GeneratedBodyComponent>((bid, ref body) =>
+        {
+            if (body.SystemIndex != targetIndex) return;
+            var posEntity = ctx.World.GetEntity(bid);
+            // A body without a PositionComponent reports (0, 0). Callers cannot tell this apart
+            // from a body that really sits at the origin.
+            double x = 0, y = 0;
+            if (posEntity is not null && posEntity.Has<PositionComponent>())
+            {
+                var pos = posEntity.Get<PositionComponent>();
+                x = pos.X;
+                y = pos.Y;
+            }
+            bodies.Add(new
+            {
+                id = bid.Id,
+                bodyIndex = body.BodyIndex,
+                parentBodyIndex = body.ParentBodyIndex,
+                family = body.Family.ToString(),
+                posX = x,
+                posY = y
+            });
+        });
+
+        var starName = sysEntity.Has<CustomNameComponent>()
+            ? sysEntity.Get<CustomNameComponent>().CustomName.ToString()
+            : null;
+
+        return StageResult.Success(data: new
+        {
+            systemId = id.Id,
+            systemIndex = sys.SystemIndex,
+            starClassId = sys.StellarClassId.ToString(),
+            name = starName,
+            bodyCount = bodies.Count,
+            bodies
+        });
+    }
+}

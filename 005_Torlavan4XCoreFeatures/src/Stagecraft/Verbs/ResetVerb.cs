@@ -1,0 +1,64 @@
+using System.Text.Json;
+using Torlavan.Api;
+using Torlavan.Api.Serialization;
+using Torlavan.Api.World;
+
+namespace Torlavan4X.Core.Features.Stagecraft.Verbs;
+
+/// <summary>
+/// Probe verb: restores the world from the persisted scenario-start fixture
+/// stored under the fixed name <c>__scenario_start</c>. Persisted, not
+/// transient, so the capture survives a server restart and every scenario
+/// starts from a known-good World regardless of what the previous scenario
+/// probe left behind.
+/// </summary>
+public sealed class ResetVerb : IStageAction
+{
+    /// <summary>The fixed fixture name restored by this verb.</summary>
+    public const string ScenarioStartFixture = "__scenario_start";
+
+    /// <inheritdoc />
+    public string Verb => "reset";
+
+    /// <inheritdoc />
+    public JsonElement ParamSchema { get; } = StageJson.Schema("""
+        {
+          "type": "object",
+          "additionalProperties": false,
+          "properties": {
+            "requestId": { "type": "string" }
+          }
+        }
+        """);
+
+    /// <inheritdoc />
+    public StageResult Execute(StageContext ctx, JsonElement args)
+    {
+        IFixtureStore? store = ctx.Fixtures;
+        // A fixture store is optional in the context, so a missing one fails the call rather than
+        // throwing.
+        if (store is null)
+        {
+            return StageResult.Failure("No fixture store is configured.");
+        }
+
+        // Loads from persisted storage, unlike restore's transient handles, so this fixture
+        // survives a restart.
+        WorldSnapshot? snapshot = store.Load(ScenarioStartFixture);
+        if (snapshot is null)
+        {
+            // The error tells the caller how to create the missing fixture, since reset cannot
+            // capture one itself.
+            return StageResult.Failure(
+                "No '__scenario_start' fixture captured. Capture one right after game start with " +
+                "save_fixture { name: \"__scenario_start\" }, then reset will restore it.");
+        }
+
+        // This replaces the whole world state, so anything done since the capture is lost.
+        ctx.World.RestoreSnapshot(snapshot);
+        ctx.Logger?.Info("Stagecraft", $"reset: restored '{ScenarioStartFixture}' ({snapshot.EntityCount} entities).");
+
+        // CreatedAt lets a caller see how old the restored state is.
+        return StageResult.Success(data: new { fixture = ScenarioStartFixture, entityCount = snapshot.EntityCount, createdAt = snapshot.CreatedAt });
+    }
+}

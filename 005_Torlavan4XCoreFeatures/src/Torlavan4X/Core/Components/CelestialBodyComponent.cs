@@ -1,0 +1,33 @@
+using Torlavan.Api;
+using Torlavan.Api.Modding;
+using System.Text.Json.Serialization;
+
+namespace Torlavan4X.Core.Components;
+
+/// <summary>
+/// Serialized by member name, so renaming a member changes the stored JSON text.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum CelestialType
+{
+    Star,
+    Planet,
+    DwarfPlanet,
+    Moon,
+    Asteroid,
+    Comet,
+    GasGiant,
+    Superjovian
+}
+
+/// <summary>
+/// The mod key "core.celestial_body" is the stable identity of this component; changing it breaks
+/// lookups by key.
+/// </summary>
+[ModComponent("core.celestial_body")]
+public struct CelestialBodyComponent : IComponent
+{
+    public CelestialType Type;
+    public double Mass;
+    public double Radius;
+}
