@@ -293,3 +293,30 @@ public sealed class AuroraMineralDeposit
 
     public double? OriginalAccessibility { get; set; }
 }
+
+/// <summary>One researched technology of a race (Aurora <c>FCT_RaceTech</c> joined to <c>FCT_TechSystem</c>).</summary>
+public sealed class AuroraRaceTechState
+{
+    public int RaceId { get; set; }
+
+    public int TechId { get; set; }
+
+    public bool Obsolete { get; set; }
+
+    public string? TechName { get; set; }
+}
+
+/// <summary>Whether the runtime tables of the source DB were unsaved when read, and which races show it.</summary>
+public sealed class AuroraStaleness
+{
+    public bool IsStale { get; set; }
+
+    public string? Reason { get; set; }
+
+    public List<AuroraStaleRace> AffectedRaces { get; set; } = [];
+
+    /// <summary>Seconds since the DB file was last written, when it could be read.</summary>
+    public double? DbAgeSeconds { get; set; }
+
+    public string? Advice { get; set; }
+}
