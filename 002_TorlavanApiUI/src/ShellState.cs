@@ -30,4 +30,5 @@ public sealed record SessionShellState(
     SessionShellEntry? ActiveStaticScreen,
     IReadOnlyList<WindowEntry> FloatingWindows,
     IReadOnlyList<SessionShellEntry> Overlays,
-    bool IsSmModeActive = false);
+    bool IsSmModeActive = false,
+    bool IsDockReady = false);

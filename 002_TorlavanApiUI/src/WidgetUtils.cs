@@ -65,7 +65,6 @@ namespace Torlavan.Api.UI
                     }
                     return null;
                     
-                case WindowDefinition wd_only: children = wd_only.Children; break;
                 case StackDefinition sd: children = sd.Children; break;
                 case GridDefinition gd: children = gd.Children; break;
                 case ScrollBoxDefinition sbd: children = sbd.Children; break;

@@ -1,6 +1,4 @@
-using Torlavan.Api.Configuration;
-
-namespace Torlavan.Engine.Configuration;
+namespace Torlavan.Api.Configuration;
 
 public class ServerConfig
 {

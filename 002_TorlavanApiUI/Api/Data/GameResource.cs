@@ -1,7 +1,4 @@
-using System;
-using Torlavan.Api.Data;
-
-namespace Torlavan.Engine.Data;
+namespace Torlavan.Api.Data;
 
 /// <summary>
 /// Represents a resource type in the game (e.g. Money, Livestock, Crops, Food, etc.) as defined by data files.

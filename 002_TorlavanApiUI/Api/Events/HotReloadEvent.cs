@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Torlavan.Engine.Events
+namespace Torlavan.Api.Events
 {
     /// <summary>
     /// A struct so it fits the event bus constraint. Error defaults to null.

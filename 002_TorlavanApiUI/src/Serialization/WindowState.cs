@@ -1,6 +1,4 @@
-using Torlavan.Api.UI;
-
-namespace Torlavan.Engine.UI.Elements;
+namespace Torlavan.Api.UI.Serialization;
 
 /// <summary>
 /// Window pane state.

@@ -1,4 +1,4 @@
-namespace Torlavan.Engine.Events.UI
+namespace Torlavan.Api.Events
 {
     /// <summary>
     /// A struct so it fits the event bus constraint. Payload may be null.

@@ -1,0 +1,34 @@
+namespace Torlavan.Api.UI.Serialization;
+
+/// <summary>
+/// Label and value rows in titled sections.
+/// </summary>
+public class PropertyGridDefinition : WidgetDefinition
+{
+    public List<PropertySection> Sections { get; set; } = new();
+}
+
+public class PropertySection
+{
+    public string? Title { get; set; }
+    public bool IsVisible { get; set; } = true;
+    public List<PropertyField> Fields { get; set; } = new();
+}
+
+/// <summary>
+/// One row: a label and its value as text, or as a check mark when BoolValue is set. MineralId
+/// marks a value that is an amount of that mineral.
+/// </summary>
+public class PropertyField
+{
+    public string? Label { get; set; }
+    public string? Value { get; set; }
+    public bool? BoolValue { get; set; }
+    public string? Hint { get; set; }
+    public string? Tooltip { get; set; }
+    public string? ValueStyle { get; set; }
+    public bool IsIndented { get; set; }
+    public bool IsWrapped { get; set; }
+    public bool IsVisible { get; set; } = true;
+    public string? MineralId { get; set; }
+}
