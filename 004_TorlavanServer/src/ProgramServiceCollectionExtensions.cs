@@ -339,7 +339,7 @@ internal static class ProgramServiceCollectionExtensions
         return services;
     }
 
-    private static string ResolveConfigPath(string contentRootPath)
+    internal static string ResolveConfigPath(string contentRootPath)
     {
         string configPath = Environment.GetEnvironmentVariable("TORLAVAN_CONFIG_PATH") ?? "config.json";
         // Relative paths missing from the working directory are searched for in the content root

@@ -5,7 +5,6 @@ using Torlavan.Api;
 using Torlavan.Api.Assets;
 using Torlavan.Api.Configuration;
 using Torlavan.Api.Data;
-using Torlavan.Api.UI.Data;
 using Torlavan.Engine.ECS;
 
 

@@ -86,8 +86,10 @@ public class GameRegistry : IGameRegistry
         private static readonly PropertyInfo? IdProperty = typeof(T).GetProperty("Id");
 
         /// <summary>
-        /// Yields lookup keys in priority order: the ID as given, then its normalized form, then
-        /// namespace.id, skipping duplicates of earlier keys.
+        /// Yields lookup keys in priority order: the ID as given, its namespace:id form when it is
+        /// dotted, its normalized form, then namespace.id, skipping duplicates of earlier keys. A
+        /// bare ID is read as one in the Core namespace, the DataLoader's default, so "foo" also
+        /// finds "Core:foo".
         /// </summary>
         private static IEnumerable<string> GetCandidateIds(string? id)
         {
@@ -98,8 +100,16 @@ public class GameRegistry : IGameRegistry
 
             yield return id;
 
+            // A dotted id without ':' is the legacy spelling of namespace:id, e.g.
+            // "p4x.sol_system" for "p4x:sol_system".
+            var dot = id.IndexOf('.');
+            if (dot > 0 && id.IndexOf(NamespacedIdentifier.Separator) < 0)
+            {
+                yield return id[..dot] + NamespacedIdentifier.Separator + id[(dot + 1)..];
+            }
+
             NamespacedIdentifier parsed = default;
-            if (!NamespacedIdentifier.TryParse(id, out parsed, null) || !parsed.HasNamespace)
+            if (!NamespacedIdentifier.TryParse(id, out parsed, "Core") || !parsed.HasNamespace)
             {
                 yield break;
             }

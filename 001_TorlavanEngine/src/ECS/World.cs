@@ -188,7 +188,7 @@ public class World : IWorld
 
         using var ms = new MemoryStream(snapshot.SerializedData);
 
-        // preserveIds keeps the entity ids stored in the snapshot.
-        _worldStateSerializer.ReadIntoWorld(this, ms, preserveIds: true);
+        // The current entities are replaced; the entity ids stored in the snapshot are kept.
+        _worldStateSerializer.ReadIntoWorld(this, ms, clearExisting: true);
     }
 }

@@ -470,7 +470,7 @@ public class FeatureManager : IFeatureManager
         await Task.CompletedTask;
     }
 
-    private static string ResolveModulesDirectory()
+    public static string ResolveModulesDirectory()
     {
         foreach (var probeBase in new[] { AppDomain.CurrentDomain.BaseDirectory, Directory.GetCurrentDirectory() })
         {

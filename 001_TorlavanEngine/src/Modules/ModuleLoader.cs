@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.RegularExpressions;
 using Friflo.Engine.ECS;
-using Friflo.Engine.ECS.Systems;
 using Torlavan.Api;
 using Torlavan.Api.Assets;
 using Torlavan.Api.Configuration;
@@ -51,6 +50,17 @@ public class ModuleLoader : IModuleLoader
         ICommandDispatcher commandDispatcher, ConsoleAttributeCommandRegistrar consoleRegistrar, CommandRegistrationService commandRegistrar, IShellStateController shellController, AssemblyLoadContext? loadContext = null)
     {
         _loadContext = loadContext ?? AssemblyLoadContext.Default;
+        _logger = logger;
+        _config = config;
+    }
+
+    /// <summary>
+    /// A loader that only reads module folders and manifests, for callers that order module
+    /// directories without loading features.
+    /// </summary>
+    internal ModuleLoader(IGameLogger logger, IConfiguration config)
+    {
+        _loadContext = AssemblyLoadContext.Default;
         _logger = logger;
         _config = config;
     }
@@ -728,6 +738,13 @@ public class ModuleLoader : IModuleLoader
             }
         }
     }
+
+    /// <summary>
+    /// The module directories below <paramref name="directory"/> in the dependency order in which
+    /// <see cref="ScanModulesDirectory"/> loads them.
+    /// </summary>
+    internal IReadOnlyList<string> GetModuleDirectoriesInLoadOrder(string directory)
+        => SortModulesByDependencies(DiscoverModules(directory), directory).Select(m => m.DirectoryPath).ToList();
 
     private List<ModuleInfo> DiscoverModules(string directory)
     {

@@ -621,7 +621,7 @@ public class SaveGameManager : ISaveGameManager {
         var tickCount = 0L;
         // If several entities carry GameTimeComponent, the last one visited wins. With none, the
         // tick count is 0.
-        world.ForEach<GameTimeComponent>((in EntityId id, ref GameTimeComponent gt) => {
+        world.ForEach<GameTimeComponent>((EntityId id, ref GameTimeComponent gt) => {
             tickCount = gt.Ticks;
         });
 
@@ -679,7 +679,7 @@ public class SaveGameManager : ISaveGameManager {
         }
 
         foreach (var entity in world.Store.Entities) {
-            foreach (var component in entity.Components) {
+            foreach (var component in ComponentBridge.EnumeratePublicComponents(entity)) {
                 var componentType = component.GetType();
                 var semanticKey = _componentRegistry.GetKey(componentType);
 

@@ -158,6 +158,6 @@ internal sealed class WorldStateSerializer
     {
         return type.IsValueType
             && !type.ContainsGenericParameters
-            && typeof(Friflo.Engine.ECS.IComponent).IsAssignableFrom(type);
+            && typeof(Torlavan.Api.IComponent).IsAssignableFrom(type);
     }
 }

@@ -412,7 +412,7 @@ public class ReplicationManager : IReplicationManager
                 var namedType = Type.GetType(typeName, throwOnError: false);
                 if (namedType != null &&
                     namedType.IsValueType &&
-                    typeof(global::Friflo.Engine.ECS.IComponent).IsAssignableFrom(namedType))
+                    typeof(global::Torlavan.Api.IComponent).IsAssignableFrom(namedType))
                 {
                     return namedType;
                 }

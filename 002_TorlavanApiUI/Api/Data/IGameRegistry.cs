@@ -37,6 +37,30 @@ public interface IRegistry<T> where T : IRegistryItem
 
     /// <summary>The insertion position of the item, used as its handle; -1 when absent.</summary>
     int GetIndex(string id);
+
+    /// <summary>
+    /// Like <see cref="TryGet(string, out T)"/>; an id that is not found and names no namespace is
+    /// looked up again in <paramref name="defaultNamespace"/>.
+    /// </summary>
+    bool TryGet(string id, string defaultNamespace, out T item)
+        => TryGet(id, out item)
+           || (NamespacedIdentifier.TryParse(id, out var parsed) && !parsed.HasNamespace
+               && TryGet(NamespacedIdentifier.Parse(id, defaultNamespace).ToString(true), out item));
+
+    /// <summary>
+    /// Like <see cref="GetIndex(string)"/>; an id that is not found and names no namespace is
+    /// looked up again in <paramref name="defaultNamespace"/>.
+    /// </summary>
+    int GetIndex(string id, string defaultNamespace)
+    {
+        var index = GetIndex(id);
+        if (index < 0 && NamespacedIdentifier.TryParse(id, out var parsed) && !parsed.HasNamespace)
+        {
+            index = GetIndex(NamespacedIdentifier.Parse(id, defaultNamespace).ToString(true));
+        }
+
+        return index;
+    }
 }
 
 /// <summary>
@@ -47,25 +71,4 @@ public interface IRegistryItem
     string Id { get; set; }
 
     string[] Aliases { get; set; }
-}
-
-/// <summary>
-/// Lookups written over the <see cref="IRegistry{T}"/> members.
-/// </summary>
-public static class RegistryExtensions
-{
-    /// <summary>
-    /// The handle of <paramref name="id"/>, read with <paramref name="defaultNamespace"/> when the
-    /// id names no namespace; -1 when absent.
-    /// </summary>
-    public static int GetIndex<T>(this IRegistry<T> registry, string id, string defaultNamespace) where T : IRegistryItem
-    {
-        var index = registry.GetIndex(id);
-        if (index >= 0 || !NamespacedIdentifier.TryParse(id, out var parsed, defaultNamespace))
-        {
-            return index;
-        }
-
-        return registry.GetIndex(parsed.ToString(true));
-    }
 }

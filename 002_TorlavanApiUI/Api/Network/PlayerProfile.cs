@@ -18,6 +18,29 @@ public class PlayerProfile
     public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
 
     public DisplayPresetCollection DisplayPresets { get; set; } = new();
+
+    /// <summary>The player's event log preferences; null until first changed.</summary>
+    public PlayerEventLogPreferences? EventLog { get; set; }
+}
+
+/// <summary>
+/// Which event types a player hides in the event log, and the colours chosen per event type.
+/// </summary>
+public class PlayerEventLogPreferences
+{
+    public List<int>? HiddenEventTypeIds { get; set; }
+
+    public Dictionary<int, PlayerEventLogColorPreference>? ColorPreferences { get; set; }
+}
+
+/// <summary>
+/// The colours of one event type's rows in the event log.
+/// </summary>
+public class PlayerEventLogColorPreference
+{
+    public string? BackgroundColor { get; set; }
+
+    public string? TextColor { get; set; }
 }
 
 /// <summary>

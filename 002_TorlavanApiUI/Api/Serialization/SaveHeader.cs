@@ -3,8 +3,12 @@ namespace Torlavan.Api.Serialization;
 /// <summary>
 /// The header of a save file: what wrote it and when.
 /// </summary>
-public class SaveHeader
+public struct SaveHeader
 {
+    public SaveHeader()
+    {
+    }
+
     public int Version { get; set; }
 
     public DateTime Timestamp { get; set; }

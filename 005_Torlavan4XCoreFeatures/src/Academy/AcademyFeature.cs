@@ -1,5 +1,6 @@
 using Torlavan.Api;
 using Torlavan.Api.Modding;
+using Torlavan.Api.Network;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.Academy.Components;
 using Torlavan4X.Core.Features.Academy.Systems;
@@ -7,7 +8,6 @@ using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.ModdingCore;
 
 namespace Torlavan4X.Core.Features.Academy;
 
@@ -62,7 +62,7 @@ public sealed class AcademyFeature : IFeature
         // under generation 0 are still found.
         if (colony is null && selectedColonyId.Generation != 0)
         {
-            selectedColonyId = new EntityId(selectedColonyId.Id, generation: 0);
+            selectedColonyId = new EntityId(selectedColonyId.Id, Generation: 0);
             colony = world.GetEntity(selectedColonyId);
         }
         int academyCount = 0;

@@ -147,9 +147,7 @@ internal sealed class CivilianClassDesignService
             classEntityId,
             homeColonyEntityId,
             shipName,
-            constructedGameTime,
-            defaultSystemId: default(EntityId),
-            commanderCrewId: default(EntityId));
+            constructedGameTime);
 
         IEntityRef? shipEntity = _world.GetEntity(shipEntityId);
         if (shipEntity == null)

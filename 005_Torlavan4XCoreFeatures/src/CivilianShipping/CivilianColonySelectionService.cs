@@ -580,7 +580,7 @@ internal sealed class CivilianColonySelectionService
             return false;
 
         // Source colonies need at least 1.0 million population and a Source or Both marker.
-        return PopulationStatus.GetTotalPopulation(entity.Get<PopulationComponent>()) >= SourcePopulationThresholdMillions;
+        return PopulationStatus.GetTotalPopulation(entity.Get<PopulationComponent>()) / 1_000_000.0 >= SourcePopulationThresholdMillions;
     }
 
     private bool IsColonistDestination(EntityId colonyId)

@@ -113,7 +113,7 @@ internal static class CivilianRevenueService
         double total = 0;
         // Scans every transaction in the world on each call, so cost grows with total recorded
         // deliveries.
-        world.ForEach<ShippingTransaction>((_, ref ShippingTransaction transaction) =>
+        world.ForEach<ShippingTransaction>((EntityId _, ref ShippingTransaction transaction) =>
         {
             if (transaction.ShippingLineEntityId != shippingLineId.Id || transaction.TransactionTick <= minimumTick)
             {

@@ -197,7 +197,7 @@ internal static class SpaceMasterColonyCommandSupport
 
     private static int? ParseInstallationTypeFromPayload(object? payload)
     {
-        var t = UiPayloadParser.TryGetInt32Property(payload, "installationType", false);
+        var t = UiPayloadParser.TryGetInt32Property(payload, "installation_type", false);
         return t is >= 1 and <= 25 ? t : null;
     }
 

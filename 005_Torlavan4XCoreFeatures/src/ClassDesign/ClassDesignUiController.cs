@@ -3,7 +3,6 @@ using System.Text;
 using Torlavan.Api;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
-using Torlavan4X.Core.Features.ClassDesign.Actions;
 using Torlavan4X.Core.Features.ClassDesign.Calculations;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.ClassDesign.Data;
@@ -106,6 +105,7 @@ internal sealed class ClassDesignUiController
         var scope = Torlavan4X.Core.Features.Shared.ActiveRaceResolver.ResolveViewerScope(world, connectionId);
         // Classes with an owner id of zero or less are shown to every viewer.
         return ClassComponentRegistry.GetAllClasses(world)
+            .Select(entry => (ClassId: entry.Id, ShipClass: entry.Class))
             .Where(entry => entry.ShipClass.OwnerRaceId.Id <= 0 || scope.CanSee(entry.ShipClass.OwnerRaceId))
             .Where(entry => showObsolete || !entry.ShipClass.Obsolete || entry.ClassId == selectedId)
             .Where(entry => showCivilian || world.GetEntity(entry.ClassId)?.Has<Torlavan4X.Core.Features.CivilianShipping.Components.ShippingLineOwner>() != true)

@@ -54,15 +54,16 @@ public sealed class ClassDesignUiFeature : IFeature
     {
         Naming = new ClassNamingService();
         Ui = new ClassDesignUiController();
+        context.RegisterSystem(new ClassDesignShipsInClassAutoRefreshSystem(context));
         HullCatalog.EnsureSeeded(context.Data.Registry.Get<HullDescription>());
         HullDescriptionRegistry.InvalidateCaches();
         context.Shell.Register(new ShellEntry(
-            id: "class_design",
-            surface: ShellSurface.Center,
-            label: "Class Design",
-            icon: Icon.Font("⚓"),
-            commandName: "core.toggle_class_design",
-            sortOrder: 200));
+            Id: "class_design",
+            Surface: ShellSurface.Center,
+            Title: "Class Design",
+            Icon: Icon.Font("⚓"),
+            OpenCommandId: "core.toggle_class_design",
+            SortOrder: 200));
         context.Events.Subscribe<HotReloadEvent>(evt => OnHotReload(context, evt));
     }
 
@@ -1029,8 +1030,9 @@ public sealed class ClassDesignUiFeature : IFeature
             ships.Add((shipId, ship));
         });
 
-        foreach (var (shipId, ship) in ships.OrderBy(s => s.Ship.ConstructedGameTime))
+        foreach (var (shipId, original) in ships.OrderBy(s => s.Ship.ConstructedGameTime))
         {
+            var ship = original;
             ship.HullNumber = number;
             number++;
             var entity = context.World.GetEntity(shipId);

@@ -64,7 +64,7 @@ public sealed class ColonyEstablishmentFeature : IFeature
             return "Error: raceEntityId must be a valid entity ID in format 'id,generation'.";
         }
 
-        var result = ColonyEstablishmentCommand.TryEstablishColony(_world, bodyEntityId, raceEntityId);
+        var result = ColonyEstablishmentCommand.TryEstablishColony(_world, bodyEntityId, raceEntityId, requireSurvey: true);
         if (!result.Success)
         {
             ctx.Logger.Log("Colony", LogLevel.Warning, result.Message);
@@ -199,7 +199,7 @@ public sealed class ColonyEstablishmentFeature : IFeature
             return;
         }
 
-        var result = ColonyEstablishmentCommand.TryEstablishColony(_world, bodyEntityId, raceEntityId);
+        var result = ColonyEstablishmentCommand.TryEstablishColony(_world, bodyEntityId, raceEntityId, requireSurvey: true);
         if (!result.Success)
         {
             SendToast(context, ctx, "warning", "Colony", result.Message);

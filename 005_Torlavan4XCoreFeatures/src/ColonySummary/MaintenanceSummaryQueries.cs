@@ -40,7 +40,7 @@ public static class MaintenanceSummaryQueries
     {
         var normalizedColonyId = NormalizeEntityId(colonyId);
         double total = 0.0;
-        world.ForEach((EntityId _, ref Shipyard shipyard) =>
+        world.ForEach((EntityId _, ref Shipyard.Components.Shipyard shipyard) =>
         {
             if (!EntityIdsMatch(shipyard.ColonyId, normalizedColonyId) ||
                 shipyard.Type != ShipyardType.Repair)

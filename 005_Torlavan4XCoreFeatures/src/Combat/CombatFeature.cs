@@ -43,6 +43,7 @@ public sealed class CombatFeature : IFeature
         context.RegisterSystem(new MissileFlightSystem(context.Events));
         context.RegisterSystem(new TargetCleanupSystem());
         context.RegisterSystem(new FleetActiveEngagementsProjectionSystem());
+        context.RegisterSystem(new FleetMissileEngagementsProjectionSystem());
         context.RegisterSystem(
             new EngagementOverviewSyncSystem(context, _engagementOverviewController)
         );
@@ -72,6 +73,9 @@ public sealed class CombatFeature : IFeature
         context.RegisterComponent<MissileSalvo>("torlavan4x.core.missile_salvo");
         context.RegisterComponent<FleetActiveEngagements>(
             "torlavan4x.core.fleet_active_engagements"
+        );
+        context.RegisterComponent<FleetMissileEngagements>(
+            "torlavan4x.core.fleet_missile_engagements"
         );
         context.RegisterComponent<MissileImpactEvent>("torlavan4x.core.missile_impact_event");
         context.RegisterComponent<BeamAttackReport>("torlavan4x.core.beam_attack_report");

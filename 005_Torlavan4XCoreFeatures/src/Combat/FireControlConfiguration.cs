@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Torlavan.Api;
 using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
-using Torlavan4X.Core.Features.Starmap.Orders;
 
 namespace Torlavan4X.Core.Features.Combat;
 

@@ -11,7 +11,6 @@ using Torlavan4X.Core.Features;
 using Torlavan4X.Core.Features.ClassDesign;
 using Torlavan4X.Core.Features.Combat;
 using Torlavan4X.Core.Features.CommandPalette.Data;
-using Torlavan4X.Core.Features.Commands.Services;
 using Torlavan4X.Core.Features.ComponentDesigner;
 using Torlavan4X.Core.Features.EventLog;
 using Torlavan4X.Core.Features.GroundCombat;
@@ -573,7 +572,7 @@ namespace Torlavan4X.Core.Features.CommandPalette
                     break;
 
                 default:
-                    context.Navigation.NavigateTo(ctx.ConnectionId, normalized);
+                    context.Navigation.NavigateTo(ctx.ConnectionId, normalized, ViewType.Screen);
                     break;
             }
         }

@@ -6,10 +6,8 @@ using Torlavan.Api.Modding;
 using Torlavan.Api.Network;
 using Torlavan.Api.Server;
 using Torlavan.Api.UI;
-using Torlavan.Api.UI.Definition;
 using Torlavan4X.Core.Features.Research;
 using Torlavan4X.Core.Features.Research.Data;
-using Torlavan4X.Core.Features.Research.UI;
 using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.ComponentDesigner;
@@ -90,7 +88,7 @@ public sealed class ComponentDesignerUiFeature : IFeature
     public void OnEnable(IFeatureContext context)
     {
         Ui = new ComponentDesignerUiController();
-        context.Shell.Register(new ShellEntry("component_designer", ShellSurface.MasterMenu, "Create Projects", Icon.Font("🔧"), "core.toggle_designer", order: 300));
+        context.Shell.Register(new ShellEntry("component_designer", ShellSurface.MasterMenu, "Create Projects", Icon.Font("🔧"), "core.toggle_designer", SortOrder: 300));
         context.RegisterComponent<ComponentDesign>("torlavan4x.core.component_design");
         context.RegisterComponent<ComponentDesignStatus>("torlavan4x.core.component_design_status");
 
@@ -354,6 +352,120 @@ public sealed class ComponentDesignerUiFeature : IFeature
         var rolled = generator.Generate(companyNameType);
         CompanyNameByConnection[connectionId] = rolled;
         Ui?.PatchDesigner(context, connectionId);
+    }
+
+    [ModCommand("core.designer_create", PlayerRole.Player)]
+    private void CreateDesign(IFeatureContext context, CommandContext ctx, object _)
+    {
+        CreateDesignAndNotify(context, ctx, instant: false);
+    }
+
+    [ModCommand("core.designer_instant", PlayerRole.Player)]
+    private void InstantDesign(IFeatureContext context, CommandContext ctx, object _)
+    {
+        // Instant designs skip research, so only a connection in space master mode may make them.
+        if (!IsSmModeActive(ctx))
+        {
+            Ui?.PatchDesigner(context, ctx.ConnectionId);
+            return;
+        }
+
+        CreateDesignAndNotify(context, ctx, instant: true);
+    }
+
+    private static void CreateDesignAndNotify(IFeatureContext context, CommandContext ctx, bool instant)
+    {
+        var created = TryCreateDesign(context, ctx.ConnectionId, instant, out _, out var message);
+        context.Network.SendToConnection(ctx.ConnectionId, "Toast.Show", new ToastDto
+        {
+            Id = $"designer_create_{Guid.NewGuid():N}",
+            Severity = !created ? "warning" : instant ? "spacemaster" : "success",
+            Title = !created ? "Design Not Created" : instant ? "Design Instantly Researched" : "Design Created",
+            Message = message,
+            Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+        });
+        Ui?.ReloadDesigner(context, ctx.ConnectionId, NavMode.Refresh);
+    }
+
+    /// <summary>
+    /// Computes the connection's draft with the category's calculator and stores it as a component
+    /// design: waiting for its research project, or available at once when
+    /// <paramref name="instant"/> is set. A draft with no category, no selection or a selected
+    /// technology that is not yet researched is refused, as is a category without a calculator;
+    /// <paramref name="message"/> then says why and nothing is created.
+    /// </summary>
+    internal static unsafe bool TryCreateDesign(IFeatureContext context, string connectionId, bool instant, out EntityId designId, out string message)
+    {
+        designId = EntityId.Invalid;
+        var registry = context.Registry;
+        var categoryId = SelectedCategoryByConnection.GetValueOrDefault(connectionId, string.Empty);
+        if (string.IsNullOrWhiteSpace(categoryId))
+        {
+            message = "Select a category to create a design.";
+            return false;
+        }
+
+        if (!ComponentDesignerUiController.CanCreateDesign(context, connectionId))
+        {
+            message = "Prerequisites not met: all selected technologies must be researched.";
+            return false;
+        }
+
+        var categoryHandle = ResearchRegistry.GetCategoryHandle(registry, categoryId);
+        var calculationId = categoryHandle >= 0 ? ResearchRegistry.GetCalculationId(registry, categoryHandle) : string.Empty;
+        if (string.IsNullOrWhiteSpace(calculationId) || !ComponentCalculationRegistry.HasCalculator(calculationId))
+        {
+            message = $"No calculator is available for category '{categoryId}'.";
+            return false;
+        }
+
+        var handles = SelectedTechHandlesByConnection.GetValueOrDefault(connectionId, new[] { -1, -1, -1, -1, -1, -1, -1, -1 });
+        var input = new CalculationInput(
+            categoryId,
+            handles,
+            RadioSelectionByConnection.GetValueOrDefault(connectionId, 0),
+            new[] { ShowNextTechByConnection.GetValueOrDefault(connectionId, false), NoNameUpdateByConnection.GetValueOrDefault(connectionId, false) },
+            SelectedVirtualValuesByConnection.GetValueOrDefault(connectionId, new Dictionary<int, double>()));
+        var stats = ComponentCalculationRegistry.Calculate(calculationId, input, registry);
+        var developmentCost = ComponentCalculationRegistry.CalculateDevelopmentCost(calculationId, input, registry);
+
+        var designation = DesignNameByConnection.GetValueOrDefault(connectionId, string.Empty).Trim();
+        if (string.IsNullOrWhiteSpace(designation))
+            designation = GenerateDesignation(registry, categoryHandle, handles);
+        var name = ComponentNameByConnection.GetValueOrDefault(connectionId, string.Empty).Trim();
+        if (string.IsNullOrWhiteSpace(name))
+            name = string.Join(" ", new[] { CompanyNameByConnection.GetValueOrDefault(connectionId, string.Empty).Trim(), designation }
+                .Where(part => !string.IsNullOrWhiteSpace(part)));
+
+        var design = new ComponentDesign
+        {
+            CategoryId = categoryId,
+            RadioSelection = input.RadioSelection,
+            ComponentName = name,
+            AutoDesignation = designation,
+            DevelopmentCost = developmentCost,
+            ComponentType = ResolveComponentType(registry, categoryHandle, handles),
+            StatsJson = JsonSerializer.Serialize(stats.Values)
+        };
+        for (int i = 0; i < 8; i++)
+            design.SelectedTechHandles[i] = i < handles.Length ? handles[i] : -1;
+        var materials = ExtractMaterialCosts(stats);
+        for (int i = 0; i < materials.Length; i++)
+            design.MaterialCosts[i] = materials[i];
+
+        var entity = context.World.CreateEntity();
+        entity.Set(design);
+        entity.Set(new ComponentDesignStatus
+        {
+            State = instant ? DesignState.Available : DesignState.Researching,
+            CreationTimestampTicks = DateTime.UtcNow.Ticks
+        });
+
+        designId = entity.Id;
+        message = instant
+            ? $"{name} is available."
+            : $"Created {name} — {developmentCost:F0} RP to research.";
+        return true;
     }
 
     /// <summary>

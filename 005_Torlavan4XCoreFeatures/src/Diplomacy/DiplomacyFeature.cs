@@ -25,15 +25,18 @@ public sealed class DiplomacyFeature : IFeature
 
         context.CommandDispatcher.Register("diplomacy.attemptCommunication", static (ctx, payload) =>
         {
-            // A null payload becomes an empty string, which the deserializer rejects and the catch
-            // below logs.
-            HandleAttemptCommunication(ctx, (string?)payload ?? "");
+            // A JSON payload arrives as a JsonElement and is read from its text. A null payload
+            // becomes an empty string, which the deserializer rejects and the catch below logs.
+            HandleAttemptCommunication(ctx, payload is JsonElement json ? json.GetRawText() : payload as string ?? "");
         });
     }
 
     public void OnDisable()
     {
     }
+
+    // Web defaults match the client's camel-case property names.
+    private static readonly JsonSerializerOptions RequestSerializerOptions = new(JsonSerializerDefaults.Web);
 
     /// <summary>
     /// Parses the request and checks the world is present; only logs the attempt and changes no
@@ -44,7 +47,7 @@ public sealed class DiplomacyFeature : IFeature
         // Any parse or lookup exception is logged, not thrown back to the dispatcher.
         try
         {
-            var request = JsonSerializer.Deserialize<AttemptCommunicationRequest>(payload);
+            var request = JsonSerializer.Deserialize<AttemptCommunicationRequest>(payload, RequestSerializerOptions);
             if (request is null)
             {
                 ctx.Logger.Warn("Diplomacy", "Invalid diplomacy.attemptCommunication request");

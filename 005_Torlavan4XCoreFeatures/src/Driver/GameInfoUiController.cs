@@ -375,11 +375,11 @@ internal sealed class GameInfoUiController
         var layout = BuildLayout(context, ctx.ConnectionId);
 
         context.Navigation.NavigateTo(
-            connectionId: ctx.ConnectionId,
-            assetId: AssetId,
-            viewType: ViewType.Default,
-            viewData: layout,
-            navMode: state.IsNewGameMode ? NavMode.Replace : NavMode.Overlay
+            sessionId: ctx.ConnectionId,
+            viewId: AssetId,
+            type: ViewType.Default,
+            parameters: layout,
+            mode: state.IsNewGameMode ? NavMode.Replace : NavMode.Overlay
         );
     }
 
@@ -409,11 +409,11 @@ internal sealed class GameInfoUiController
         var layout = BuildLayout(context, ctx.ConnectionId);
 
         context.Navigation.NavigateTo(
-            connectionId: ctx.ConnectionId,
-            assetId: AssetId,
-            viewType: ViewType.Default,
-            viewData: layout,
-            navMode: state.IsNewGameMode ? NavMode.Replace : NavMode.Overlay
+            sessionId: ctx.ConnectionId,
+            viewId: AssetId,
+            type: ViewType.Default,
+            parameters: layout,
+            mode: state.IsNewGameMode ? NavMode.Replace : NavMode.Overlay
         );
     }
 
@@ -436,11 +436,11 @@ internal sealed class GameInfoUiController
 
             var layout = BuildLayout(context, ctx.ConnectionId);
             context.Navigation.NavigateTo(
-                connectionId: ctx.ConnectionId,
-                assetId: AssetId,
-                viewType: ViewType.Default,
-                viewData: layout,
-                navMode: state.IsNewGameMode ? NavMode.Replace : NavMode.Overlay
+                sessionId: ctx.ConnectionId,
+                viewId: AssetId,
+                type: ViewType.Default,
+                parameters: layout,
+                mode: state.IsNewGameMode ? NavMode.Replace : NavMode.Overlay
             );
         }
     }
@@ -460,11 +460,11 @@ internal sealed class GameInfoUiController
 
             var layout = BuildLayout(context, ctx.ConnectionId);
             context.Navigation.NavigateTo(
-                connectionId: ctx.ConnectionId,
-                assetId: AssetId,
-                viewType: ViewType.Default,
-                viewData: layout,
-                navMode: state.IsNewGameMode ? NavMode.Replace : NavMode.Overlay
+                sessionId: ctx.ConnectionId,
+                viewId: AssetId,
+                type: ViewType.Default,
+                parameters: layout,
+                mode: state.IsNewGameMode ? NavMode.Replace : NavMode.Overlay
             );
         }
     }
@@ -507,11 +507,11 @@ internal sealed class GameInfoUiController
 
         var layout = BuildLayout(context, ctx.ConnectionId);
         context.Navigation.NavigateTo(
-            connectionId: ctx.ConnectionId,
-            assetId: AssetId,
-            viewType: ViewType.Default,
-            viewData: layout,
-            navMode: state.IsNewGameMode ? NavMode.Replace : NavMode.Overlay
+            sessionId: ctx.ConnectionId,
+            viewId: AssetId,
+            type: ViewType.Default,
+            parameters: layout,
+            mode: state.IsNewGameMode ? NavMode.Replace : NavMode.Overlay
         );
 
         // Patch checkbox state immediately so it survives the navigation

@@ -15,6 +15,7 @@ using Torlavan.Api.Network;
 using Torlavan.Api.Server;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.CivilianShipping.Components;
+using Torlavan4X.Core.Features.CivilianShipping.Systems;
 
 [Feature("torlavan4x.core.economy")]
 [Torlavan.Api.FeatureDependency(typeof(MiningFeature))]
@@ -41,6 +42,28 @@ public sealed class EconomyFeature : IFeature
         context.RegisterComponent<WealthTransactionLog>("torlavan4x.core.wealth_transaction_log");
         context.RegisterComponent<WealthHistory>("torlavan4x.core.wealth_history");
         context.RegisterComponent<EmpireResourcesComponent>("torlavan4x.core.empire_resources");
+
+        // Civilian shipping: shipping lines build their own ships from their wealth and run
+        // colonists, installations and trade goods between colonies.
+        context.RegisterSystem(new CivilianColonyRoutingStateSystem());
+        context.RegisterSystem(new CivilianShipBuildSystem(context.Registry));
+        context.RegisterSystem(new CivilianShippingSystem());
+        context.RegisterComponent<ShippingLine>("torlavan4x.core.shipping_line");
+        context.RegisterComponent<ShippingLineOwner>("torlavan4x.core.shipping_line_owner");
+        context.RegisterComponent<CivilianShip>("torlavan4x.core.civilian_ship");
+        context.RegisterComponent<CivilianShipOrder>("torlavan4x.core.civilian_ship_order");
+        context.RegisterComponent<CivilianShipStateComponent>("torlavan4x.core.civilian_ship_state");
+        context.RegisterComponent<CivilianSourceClaim>("torlavan4x.core.civilian_source_claim");
+        context.RegisterComponent<ColonistDestination>("torlavan4x.core.colonist_destination");
+        context.RegisterComponent<ColonizationPressure>("torlavan4x.core.colonization_pressure");
+        context.RegisterComponent<ShippingTransaction>("torlavan4x.core.shipping_transaction");
+        context.RegisterComponent<TradeGoodProductionRate>("torlavan4x.core.trade_good_production_rate");
+        context.RegisterComponent<ColonyInstallationEntry>("torlavan4x.core.colony_installation_entry");
+        context.RegisterComponent<ColonyDemandEntries>("torlavan4x.core.colony_demand_entries");
+        context.RegisterComponent<ColonySupplyEntries>("torlavan4x.core.colony_supply_entries");
+        context.RegisterComponent<MilitaryRestrictedColony>("torlavan4x.core.military_restricted_colony");
+        context.RegisterComponent<ColonyAutoRefuelDestination>("torlavan4x.core.colony_auto_refuel_destination");
+        context.RegisterComponent<ColonyTradeBalance>("torlavan4x.core.colony_trade_balance");
     }
 
     public void OnDisable()

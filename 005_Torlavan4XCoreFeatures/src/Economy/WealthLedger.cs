@@ -2,7 +2,6 @@ using Torlavan.Api;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Economy.Components;
 using Torlavan4X.Core.Features.Industry;
-using Torlavan4X.Core.Timing;
 
 namespace Torlavan4X.Core.Features.Economy;
 

@@ -80,7 +80,7 @@ namespace Torlavan4X.Core.Features.EventLog
                 "Events Log",
                 Icon.Font("📋"),
                 "core.toggle_event_log",
-                OrderIndex: 1000));
+                SortOrder: 1000));
 
             // OnDisable removes exactly these two handlers, so any handler added here needs a
             // matching removal there, or it keeps the disposed runtime alive and callable.
@@ -267,7 +267,18 @@ namespace Torlavan4X.Core.Features.EventLog
             EventTypeDefinitions.TryGetValue(eventTypeId, out var def);
             // Unknown ids or unparseable category names fall back to System.
             var category = ParseCategory(def?.Category ?? "System");
-            System.WriteEvent(eventTypeId, message: message, category: category, gameTime: gameTime);
+            System.WriteEvent(
+                eventTypeId,
+                message,
+                raceId: EntityId.Invalid,
+                systemId: EntityId.Invalid,
+                populationId: EntityId.Invalid,
+                commanderId: EntityId.Invalid,
+                x: 0,
+                y: 0,
+                category: category,
+                isSmOnly: false,
+                gameTime: gameTime);
 
             var definition = def?.Description ?? "Unknown Event";
             return $"Log entry added: [{eventTypeId}] {definition}: {message}";

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.Json;
-using Torlavan.Api.Serialization;
 using Torlavan4X.Core.Features.Shared.UI;
 
 namespace Torlavan4X.Core.Features.EventLog;
@@ -48,7 +47,7 @@ internal static class EventLogPayloadReader
                 return row;
         }
 
-        return TryGetStringProperty(payload, "rowId") ?? JsonUtils.TryParseString(payload);
+        return TryGetStringProperty(payload, "rowId") ?? UiPayloadParser.TryParseString(payload);
     }
 
     /// <summary>
@@ -88,7 +87,7 @@ internal static class EventLogPayloadReader
                    ?? TryGetBool(element, "Value");
         }
 
-        return bool.TryParse(JsonUtils.TryParseString(payload), out var parsed)
+        return bool.TryParse(UiPayloadParser.TryParseString(payload), out var parsed)
             ? parsed
             : null;
     }

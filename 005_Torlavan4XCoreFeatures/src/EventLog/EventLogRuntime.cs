@@ -847,7 +847,7 @@ internal sealed class EventLogScreenWorkflow
         // reopening starts from defaults.
         if (_runtime.IsConnectionOpen(ctx.ConnectionId))
         {
-            _publisher.ClearConnectionState(ctx.ConnectionId, sendClosePayload: false);
+            _publisher.ClearConnectionState(ctx.ConnectionId, sendUiPatch: false);
             _runtime.MarkClosed(ctx.ConnectionId);
             StaticScreenNavigator.NavigateToDefaultWorldView(context, ctx);
             return;

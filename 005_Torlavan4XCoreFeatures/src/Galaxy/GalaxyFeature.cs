@@ -147,12 +147,12 @@ internal static class GalaxyLayerAttributeComputer
                 a => { a.SetFlag(sectorsIdx, true); return a; });
         });
 
-        // Maintenance: ships owned by faction with MaintenanceState != Operational.
+        // Maintenance: ships owned by faction with MaintenanceState != Normal.
         world.ForEach<ShipInstance, ShipFleetRef, ShipMaintenanceState>(
             (EntityId _, ref ShipInstance ship, ref ShipFleetRef fleetRef, ref ShipMaintenanceState maint) =>
             {
                 if (ship.RaceEntityId != factionId || ship.Destroyed) return;
-                if (maint.State == ShipMaintenanceState.Operational) return;
+                if (maint.State == ShipMaintenanceState.Normal) return;
                 Accumulate(bySystem, ResolveSystemId(world, fleetRef.FleetEntityId, systemByEntity),
                     a => { a.SetFlag(maintIdx, true); return a; });
             });
@@ -335,19 +335,19 @@ public static class GalaxyLayerRegistry
     /// </summary>
     private static readonly List<GalaxyLayerEntry> _layers = new()
     {
-        new GalaxyLayerEntry("populated", 0, defaultEnabled: true),
-        new GalaxyLayerEntry("alien_controlled", 1, defaultEnabled: false),
-        new GalaxyLayerEntry("fleet_locations", 2, defaultEnabled: false),
-        new GalaxyLayerEntry("unexplored_jps", 3, defaultEnabled: false),
-        new GalaxyLayerEntry("shipyard_complexes", 4, defaultEnabled: true),
-        new GalaxyLayerEntry("naval_headquarters", 5, defaultEnabled: true),
-        new GalaxyLayerEntry("surveyed_system_bodies", 6, defaultEnabled: false),
-        new GalaxyLayerEntry("military_restricted", 7, defaultEnabled: false),
-        new GalaxyLayerEntry("warship_locations", 8, defaultEnabled: true),
-        new GalaxyLayerEntry("all_fleet_locations", 9, defaultEnabled: false),
-        new GalaxyLayerEntry("sectors", 10, defaultEnabled: false),
-        new GalaxyLayerEntry("maintenance_locations", 11, defaultEnabled: false),
-        new GalaxyLayerEntry("survey_location_points", 12, defaultEnabled: false),
+        new GalaxyLayerEntry("populated", 0, DefaultEnabled: true),
+        new GalaxyLayerEntry("alien_controlled", 1, DefaultEnabled: false),
+        new GalaxyLayerEntry("fleet_locations", 2, DefaultEnabled: false),
+        new GalaxyLayerEntry("unexplored_jps", 3, DefaultEnabled: false),
+        new GalaxyLayerEntry("shipyard_complexes", 4, DefaultEnabled: true),
+        new GalaxyLayerEntry("naval_headquarters", 5, DefaultEnabled: true),
+        new GalaxyLayerEntry("surveyed_system_bodies", 6, DefaultEnabled: false),
+        new GalaxyLayerEntry("military_restricted", 7, DefaultEnabled: false),
+        new GalaxyLayerEntry("warship_locations", 8, DefaultEnabled: true),
+        new GalaxyLayerEntry("all_fleet_locations", 9, DefaultEnabled: false),
+        new GalaxyLayerEntry("sectors", 10, DefaultEnabled: false),
+        new GalaxyLayerEntry("maintenance_locations", 11, DefaultEnabled: false),
+        new GalaxyLayerEntry("survey_location_points", 12, DefaultEnabled: false),
     };
 
     private static readonly Dictionary<string, int> _indexById = BuildIndex(_layers);

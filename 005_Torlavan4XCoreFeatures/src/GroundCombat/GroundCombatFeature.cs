@@ -97,6 +97,7 @@ public sealed class GroundCombatFeature : IFeature
 
         context.RegisterSystem(unitDesignSystem);
         context.RegisterSystem(templateSystem);
+        context.RegisterSystem(seriesSystem);
         context.RegisterSystem(hierarchySystem);
         context.RegisterSystem(transportSystem);
         context.RegisterSystem(detectionSystem);
@@ -114,14 +115,14 @@ public sealed class GroundCombatFeature : IFeature
 
         const string GroundForcesShellId = "ground_forces";
         context.Shell.Register(new ShellEntry(
-            id: GroundForcesShellId,
-            surface: ShellSurface.Gui,
-            label: "Ground Forces",
-            icon: Icon.Font("⚔"),
-            toggleCommandId: "ground.forces.toggle",
-            panelRoles: null,
-            isPrimary: false,
-            defaultSort: 600));
+            Id: GroundForcesShellId,
+            Surface: ShellSurface.Gui,
+            Title: "Ground Forces",
+            Icon: Icon.Font("⚔"),
+            OpenCommandId: "ground.forces.toggle",
+            RequiredRoles: null,
+            IsToggle: false,
+            SortOrder: 600));
 
         context.CommandDispatcher.Register("ground.unit_class.create", (ctx, payload) =>
             GroundUnitDesignCommandSupport.HandleCreateUnitClass(
@@ -497,15 +498,14 @@ public sealed class GroundCombatFeature : IFeature
                 new GroundUnitDesignRequest(
                     RaceEntityId: raceId,
                     Name: "Debug Rifle Squad",
-                    BaseUnitType: GroundUnitBaseType.Infantry,
-                    BasePopulation: 10,
-                    WeaponComponentIds: new[] { 1 },
-                    ArmorComponentIds: Array.Empty<int>(),
-                    IsCivilian: false,
-                    DoNotRecover: false,
-                    NoOfMissiles: 0,
-                    OrdnanceDesignEntityId: EntityId.Invalid,
-                    IsDillusion: false));
+                    BaseType: GroundUnitBaseType.Infantry,
+                    ArmourType: 10,
+                    ComponentIds: new[] { 1 },
+                    CapabilityIds: Array.Empty<int>(),
+                    NonCombat: false,
+                    PointDefence: false,
+                    GuClassType: 0,
+                    StoWeaponDesignEntityId: EntityId.Invalid));
             if (!createResult.IsValid)
                 return;
 

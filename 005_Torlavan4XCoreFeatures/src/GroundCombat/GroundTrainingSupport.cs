@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Torlavan.Api;
-using Torlavan.Api.External;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Validation;

@@ -106,14 +106,13 @@ internal static class FighterProductionResolver
             var shipName = GenerateShipName(world, raceEntityId, normalizedClassId, fallbackName);
             ShipFactory.CreateShip(
                 world,
-                history: null,
+                registry: null,
                 raceEntityId: raceEntityId,
-                shipClassEntityId: normalizedClassId,
-                locationColonyEntityId: colonyId,
+                classEntityId: normalizedClassId,
+                colonyEntityId: colonyId,
                 shipName: shipName,
-                simTimeDays: completionTime,
-                fleetEntityId: destinationFleetEntityId,
-                commanderEntityId: EntityId.Invalid);
+                constructedGameTime: completionTime,
+                fleetEntityId: destinationFleetEntityId);
         }
     }
 
@@ -172,14 +171,13 @@ internal static class FighterProductionResolver
             var shipName = GenerateShipName(world, raceEntityId, shipClassEntityId, string.Empty);
             ShipFactory.CreateShip(
                 world,
-                history: null,
+                registry: null,
                 raceEntityId: raceEntityId,
-                shipClassEntityId: shipClassEntityId,
-                locationColonyEntityId: colonyId,
+                classEntityId: shipClassEntityId,
+                colonyEntityId: colonyId,
                 shipName: shipName,
-                simTimeDays: completionTime,
-                fleetEntityId: destinationFleetEntityId,
-                commanderEntityId: EntityId.Invalid);
+                constructedGameTime: completionTime,
+                fleetEntityId: destinationFleetEntityId);
         }
     }
 

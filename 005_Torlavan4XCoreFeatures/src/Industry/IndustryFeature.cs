@@ -6,7 +6,6 @@ using Torlavan.Api;
 using Torlavan.Api.Events;
 using Torlavan.Api.UI;
 using Torlavan.Api.Network;
-using Torlavan.Api.Serialization;
 using Torlavan.Api.Modding;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features;
@@ -23,7 +22,7 @@ using Torlavan4X.Core.Features.Shared.UI;
 namespace Torlavan4X.Core.Features.Industry;
 
 [Feature("torlavan4x.core.industry")]
-[FeatureDependency(typeof(Torlavan4X.Core.Features.CoreFeature))]
+[FeatureDependency(typeof(Torlavan4X.Core.CoreFeature))]
 public sealed class IndustryFeature : IFeature
 {
     internal static IndustryTemplateProvider? Templates { get; private set; }
@@ -455,10 +454,10 @@ public sealed class IndustryFeature : IFeature
     /// Selecting a template clears any design or ship-class selection, so only one kind of project
     /// is selected at a time.
     /// </summary>
-    [ModCommand("core.industry_select_template", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_select_template", requiredRole: PlayerRole.Owner)]
     private void SelectIndustryTemplate(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var value = JsonUtils.TryParseString(payload);
+        var value = UiPayloadParser.TryParseString(payload);
         if (string.IsNullOrWhiteSpace(value))
         {
             return;
@@ -494,10 +493,10 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_set_tree_filter", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_set_tree_filter", requiredRole: PlayerRole.Owner)]
     private void SetIndustryTreeFilter(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var text = JsonUtils.TryParseInputValue(payload) ?? string.Empty;
+        var text = UiPayloadParser.TryParseInputValue(payload) ?? string.Empty;
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
         var selectedColonyEntity = featureContext.World.GetEntity(selectedColonyId);
         if (selectedColonyEntity == null)
@@ -510,10 +509,10 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_set_add_amount", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_set_add_amount", requiredRole: PlayerRole.Owner)]
     private void SetIndustryAddAmount(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var text = JsonUtils.TryParseInputValue(payload);
+        var text = UiPayloadParser.TryParseInputValue(payload);
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
         var selectedColonyEntity = featureContext.World.GetEntity(selectedColonyId);
         if (selectedColonyEntity == null)
@@ -542,10 +541,10 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_set_add_cap", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_set_add_cap", requiredRole: PlayerRole.Owner)]
     private void SetIndustryAddCap(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var text = JsonUtils.TryParseInputValue(payload);
+        var text = UiPayloadParser.TryParseInputValue(payload);
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
         var selectedColonyEntity = featureContext.World.GetEntity(selectedColonyId);
         if (selectedColonyEntity == null)
@@ -573,7 +572,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_select_ordnance_design", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_select_ordnance_design", requiredRole: PlayerRole.Owner)]
     private void SelectIndustryOrdnanceDesign(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -623,7 +622,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_select_component_design", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_select_component_design", requiredRole: PlayerRole.Owner)]
     private void SelectIndustryComponentDesign(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -660,7 +659,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_select_ship_class", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_select_ship_class", requiredRole: PlayerRole.Owner)]
     private void SelectIndustryShipClass(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -697,7 +696,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_queue_station", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_queue_station", requiredRole: PlayerRole.Owner)]
     private void QueueStationDesign(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -768,7 +767,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_queue_contextual", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_queue_contextual", requiredRole: PlayerRole.Owner)]
     private void QueueContextual(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -841,7 +840,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_add_to_queue", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_add_to_queue", requiredRole: PlayerRole.Owner)]
     private void AddIndustryProjectToQueue(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         if (Templates == null)
@@ -865,7 +864,7 @@ public sealed class IndustryFeature : IFeature
         var colonyId = selectionState.SelectedColonyId;
         // A payload naming an unknown template falls back to the selected template instead of
         // failing.
-        var requestedTemplateId = JsonUtils.TryParseString(payload);
+        var requestedTemplateId = UiPayloadParser.TryParseString(payload);
         if (string.IsNullOrWhiteSpace(requestedTemplateId) || !Templates.TryGet(requestedTemplateId, out _))
         {
             requestedTemplateId = selectionState.SelectedIndustryTemplateId.ToString();
@@ -917,7 +916,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_add_template_default", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_add_template_default", requiredRole: PlayerRole.Owner)]
     private void AddIndustryProjectToQueueDefault(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         // Intended for low-friction single click adds. Uses the current SelectedColonyId + the requested template + defaults.
@@ -926,7 +925,7 @@ public sealed class IndustryFeature : IFeature
             return;
         }
 
-        var requestedTemplateId = JsonUtils.TryParseString(payload);
+        var requestedTemplateId = UiPayloadParser.TryParseString(payload);
         if (string.IsNullOrWhiteSpace(requestedTemplateId))
         {
             return;
@@ -981,7 +980,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_reorder_queue", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_reorder_queue", requiredRole: PlayerRole.Owner)]
     private void ReorderIndustryQueue(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         if (payload is not JsonElement el || el.ValueKind != JsonValueKind.Object)
@@ -1072,7 +1071,7 @@ public sealed class IndustryFeature : IFeature
     }
 
 
-    [ModCommand("core.e2e_industry_force_complete_template", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.e2e_industry_force_complete_template", requiredRole: PlayerRole.Owner)]
     private void E2EForceCompleteTemplate(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         string? templateIdCandidate = null;
@@ -1084,7 +1083,7 @@ public sealed class IndustryFeature : IFeature
         }
         else
         {
-            templateIdCandidate = JsonUtils.TryParseString(payload);
+            templateIdCandidate = UiPayloadParser.TryParseString(payload);
         }
 
         if (string.IsNullOrWhiteSpace(templateIdCandidate))
@@ -1189,11 +1188,11 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_toggle_pause", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_toggle_pause", requiredRole: PlayerRole.Owner)]
     private void ToggleIndustryQueuePause(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         // Acts on any queue item id given, whichever colony it belongs to.
-        var queueItemId = JsonUtils.TryParseEntityId(payload);
+        var queueItemId = UiPayloadParser.TryParseEntityId(payload);
         if (queueItemId == null)
         {
             return;
@@ -1210,10 +1209,10 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_cancel_project", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_cancel_project", requiredRole: PlayerRole.Owner)]
     private void CancelIndustryQueueItem(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var queueItemId = JsonUtils.TryParseEntityId(payload);
+        var queueItemId = UiPayloadParser.TryParseEntityId(payload);
         if (queueItemId == null)
         {
             return;
@@ -1225,10 +1224,10 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_select_category", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_select_category", requiredRole: PlayerRole.Owner)]
     private void SelectIndustryCategory(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var category = JsonUtils.TryParseString(payload);
+        var category = UiPayloadParser.TryParseString(payload);
         if (string.IsNullOrWhiteSpace(category))
         {
             return;
@@ -1256,10 +1255,10 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_select_queue_item", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_select_queue_item", requiredRole: PlayerRole.Owner)]
     private void SelectIndustryQueueItem(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var queueItemId = JsonUtils.TryParseEntityId(payload);
+        var queueItemId = UiPayloadParser.TryParseEntityId(payload);
         if (queueItemId == null)
         {
             return;
@@ -1297,7 +1296,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_select_production_row", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_select_production_row", requiredRole: PlayerRole.Owner)]
     private void SelectIndustryProductionRow(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         // Payload is a JSON object like {Type:"fuel"} or {Type:"msp"}, not a plain string.
@@ -1348,7 +1347,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_toggle_pause_selected", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_toggle_pause_selected", requiredRole: PlayerRole.Owner)]
     private void ToggleIndustryQueuePauseSelected(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1397,7 +1396,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_open_cancel_selected", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_open_cancel_selected", requiredRole: PlayerRole.Owner)]
     private void OpenIndustryCancelSelected(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1419,10 +1418,10 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_open_cancel", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_open_cancel", requiredRole: PlayerRole.Owner)]
     private void OpenIndustryCancel(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var queueItemId = JsonUtils.TryParseEntityId(payload);
+        var queueItemId = UiPayloadParser.TryParseEntityId(payload);
         if (queueItemId == null)
         {
             return;
@@ -1445,7 +1444,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_close_cancel_modal", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_close_cancel_modal", requiredRole: PlayerRole.Owner)]
     private void CloseIndustryCancelModal(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1460,7 +1459,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_confirm_cancel_selected", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_confirm_cancel_selected", requiredRole: PlayerRole.Owner)]
     private void ConfirmIndustryCancelSelected(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1483,7 +1482,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_open_modify", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_open_modify", requiredRole: PlayerRole.Owner)]
     private void OpenIndustryModify(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1495,7 +1494,7 @@ public sealed class IndustryFeature : IFeature
 
         ref var selectionState = ref selectedColonyEntity.Get<ColonyManagementUiStateComponent>();
 
-        var queueItemId = JsonUtils.TryParseEntityId(payload);
+        var queueItemId = UiPayloadParser.TryParseEntityId(payload);
         // A payload id replaces the current selection. Without one, the selected item is edited.
         if (queueItemId != null)
         {
@@ -1523,7 +1522,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_close_modify_modal", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_close_modify_modal", requiredRole: PlayerRole.Owner)]
     private void CloseIndustryModifyModal(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1538,10 +1537,10 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_set_modify_amount", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_set_modify_amount", requiredRole: PlayerRole.Owner)]
     private void SetIndustryModifyAmount(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var text = JsonUtils.TryParseInputValue(payload);
+        var text = UiPayloadParser.TryParseInputValue(payload);
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
         var selectedColonyEntity = featureContext.World.GetEntity(selectedColonyId);
         if (selectedColonyEntity == null)
@@ -1568,10 +1567,10 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_set_modify_cap", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_set_modify_cap", requiredRole: PlayerRole.Owner)]
     private void SetIndustryModifyCap(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var text = JsonUtils.TryParseInputValue(payload);
+        var text = UiPayloadParser.TryParseInputValue(payload);
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
         var selectedColonyEntity = featureContext.World.GetEntity(selectedColonyId);
         if (selectedColonyEntity == null)
@@ -1596,7 +1595,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_apply_modify", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_apply_modify", requiredRole: PlayerRole.Owner)]
     private void ApplyIndustryModify(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1639,7 +1638,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_open_add_modal", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_open_add_modal", requiredRole: PlayerRole.Owner)]
     private void OpenIndustryAddModal(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         if (Templates == null)
@@ -1647,7 +1646,7 @@ public sealed class IndustryFeature : IFeature
             return;
         }
 
-        var requestedTemplateId = JsonUtils.TryParseString(payload);
+        var requestedTemplateId = UiPayloadParser.TryParseString(payload);
         if (string.IsNullOrWhiteSpace(requestedTemplateId))
         {
             return;
@@ -1702,7 +1701,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_set_add_modal_amount", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_set_add_modal_amount", requiredRole: PlayerRole.Owner)]
     private void SetIndustryAddModalAmount(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1719,7 +1718,7 @@ public sealed class IndustryFeature : IFeature
             return;
         }
 
-        var text = JsonUtils.TryParseInputValue(payload);
+        var text = UiPayloadParser.TryParseInputValue(payload);
         if (string.IsNullOrWhiteSpace(text))
         {
             selectionState.IndustryAddModalAmount = 1;
@@ -1738,7 +1737,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_set_add_modal_cap", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_set_add_modal_cap", requiredRole: PlayerRole.Owner)]
     private void SetIndustryAddModalCap(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1754,7 +1753,7 @@ public sealed class IndustryFeature : IFeature
             return;
         }
 
-        var text = JsonUtils.TryParseInputValue(payload);
+        var text = UiPayloadParser.TryParseInputValue(payload);
         if (string.IsNullOrWhiteSpace(text))
         {
             selectionState.IndustryAddModalCapPercent = 100f;
@@ -1773,7 +1772,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_close_add_modal", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_close_add_modal", requiredRole: PlayerRole.Owner)]
     private void CloseIndustryAddModal(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1796,7 +1795,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_apply_add_modal", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_apply_add_modal", requiredRole: PlayerRole.Owner)]
     private void ApplyIndustryAddModal(IFeatureContext featureContext, CommandContext ctx)
     {
         if (Templates == null)
@@ -1880,7 +1879,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_queue_ordnance", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_queue_ordnance", requiredRole: PlayerRole.Owner)]
     private void QueueOrdnanceDesign(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -1952,7 +1951,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_queue_component", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_queue_component", requiredRole: PlayerRole.Owner)]
     private void QueueComponentDesign(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -2021,7 +2020,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_queue_fighter", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_queue_fighter", requiredRole: PlayerRole.Owner)]
     private void QueueFighterDesign(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -2090,7 +2089,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_toggle_fuel_production", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_toggle_fuel_production", requiredRole: PlayerRole.Owner)]
     private void ToggleFuelProduction(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -2127,7 +2126,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_toggle_msp_production", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_toggle_msp_production", requiredRole: PlayerRole.Owner)]
     private void ToggleMspProduction(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -2155,7 +2154,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_refinery_start", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_refinery_start", requiredRole: PlayerRole.Owner)]
     private void RefineryStart(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -2188,7 +2187,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_refinery_stop", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_refinery_stop", requiredRole: PlayerRole.Owner)]
     private void RefineryStop(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -2221,7 +2220,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_maintenance_start", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_maintenance_start", requiredRole: PlayerRole.Owner)]
     private void MaintenanceStart(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -2249,7 +2248,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_maintenance_stop", minimumRole: PlayerRole.Owner)]
+    [ModCommand("core.industry_maintenance_stop", requiredRole: PlayerRole.Owner)]
     private void MaintenanceStop(IFeatureContext featureContext, CommandContext ctx)
     {
         var selectedColonyId = ColonyManagementUiStateAccessor.EnsureEntityId(featureContext.World);
@@ -2277,7 +2276,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_sm_edit_fuel", minimumRole: PlayerRole.Spectator)]
+    [ModCommand("core.industry_sm_edit_fuel", requiredRole: PlayerRole.Spectator)]
     private void SmOpenFuelEditModal(IFeatureContext featureContext, CommandContext ctx)
     {
         // The role minimum is Spectator, so this Space Master check on the connection is what
@@ -2305,7 +2304,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_sm_set_fuel_value", minimumRole: PlayerRole.Spectator)]
+    [ModCommand("core.industry_sm_set_fuel_value", requiredRole: PlayerRole.Spectator)]
     private void SmSetFuelValue(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         ref var sel = ref ColonyManagementUiStateAccessor.EnsureEntity(featureContext.World)
@@ -2316,7 +2315,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_sm_apply_fuel", minimumRole: PlayerRole.Spectator)]
+    [ModCommand("core.industry_sm_apply_fuel", requiredRole: PlayerRole.Spectator)]
     private void SmApplyFuel(IFeatureContext featureContext, CommandContext ctx)
     {
         if (!SpaceMasterModeState.IsSpaceMasterMode(ctx.ConnectionId))
@@ -2354,7 +2353,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_sm_close_fuel_modal", minimumRole: PlayerRole.Spectator)]
+    [ModCommand("core.industry_sm_close_fuel_modal", requiredRole: PlayerRole.Spectator)]
     private void SmCloseFuelModal(IFeatureContext featureContext, CommandContext ctx)
     {
         ref var sel = ref ColonyManagementUiStateAccessor.EnsureEntity(featureContext.World)
@@ -2364,7 +2363,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_sm_edit_msp", minimumRole: PlayerRole.Spectator)]
+    [ModCommand("core.industry_sm_edit_msp", requiredRole: PlayerRole.Spectator)]
     private void SmOpenMspEditModal(IFeatureContext featureContext, CommandContext ctx)
     {
         if (!SpaceMasterModeState.IsSpaceMasterMode(ctx.ConnectionId))
@@ -2394,7 +2393,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_sm_set_msp_value", minimumRole: PlayerRole.Spectator)]
+    [ModCommand("core.industry_sm_set_msp_value", requiredRole: PlayerRole.Spectator)]
     private void SmSetMspValue(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         ref var sel = ref ColonyManagementUiStateAccessor.EnsureEntity(featureContext.World)
@@ -2403,7 +2402,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_sm_apply_msp", minimumRole: PlayerRole.Spectator)]
+    [ModCommand("core.industry_sm_apply_msp", requiredRole: PlayerRole.Spectator)]
     private void SmApplyMsp(IFeatureContext featureContext, CommandContext ctx)
     {
         if (!SpaceMasterModeState.IsSpaceMasterMode(ctx.ConnectionId))
@@ -2434,7 +2433,7 @@ public sealed class IndustryFeature : IFeature
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.industry_sm_close_msp_modal", minimumRole: PlayerRole.Spectator)]
+    [ModCommand("core.industry_sm_close_msp_modal", requiredRole: PlayerRole.Spectator)]
     private void SmCloseMspModal(IFeatureContext featureContext, CommandContext ctx)
     {
         ref var sel = ref ColonyManagementUiStateAccessor.EnsureEntity(featureContext.World)

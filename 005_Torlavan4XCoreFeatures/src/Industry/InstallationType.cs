@@ -38,6 +38,7 @@ public enum InstallationType
     CivilianMiningComplex = 23,
     ExCivilianMiningComplex = 24,
     RefuellingStation = 25,
+    Clarketech = 26,
 }
 
 /// <summary>

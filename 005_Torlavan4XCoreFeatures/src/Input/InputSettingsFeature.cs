@@ -3,7 +3,7 @@ using Torlavan.Api.Configuration;
 using Torlavan.Api.Input;
 using Torlavan.Api.Modding;
 using Torlavan.Api.Network;
-using Torlavan.Api.Serialization;
+using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan.Api.UI;
 using System.Collections.Generic;
 using System.Linq;
@@ -77,7 +77,7 @@ public sealed class InputSettingsFeature : IFeature
     private void SetKeybindFilter(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         // A payload that yields no text clears the filter instead of leaving the old one in place.
-        var text = JsonUtils.TryParseInputValue(payload) ?? "";
+        var text = UiPayloadParser.TryParseInputValue(payload) ?? "";
         FilterTextByConnection[ctx.ConnectionId] = text;
 
         Ui?.ReloadKeybindSettings(featureContext: featureContext, ctx: ctx);

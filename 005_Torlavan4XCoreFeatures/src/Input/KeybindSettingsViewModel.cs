@@ -187,7 +187,7 @@ public sealed class KeybindSettingsViewModel
                 {
                     Id = $"kb_reset_{actionId}",
                     Text = "",
-                    Icon = "↺",
+                    Icon = Torlavan.Api.UI.Icon.Font("↺"),
                     Style = "Icon",
                     IsVisible = hasOverride,
                     IsEnabled = hasOverride,

@@ -37,7 +37,7 @@ internal static class LeadersUiBuilders
                 var lifecycle = entityRef.Get<LeaderLifecycleComponent>();
                 // A leader counts as retired if any lifecycle flag says so, even while
                 // LeaderComponent.IsActive is still true.
-                if (lifecycle.IsDeceased || lifecycle.IsRetired || lifecycle.DeathCause != DeathCause.Alive)
+                if (lifecycle.IsDeceased || lifecycle.IsRetired || lifecycle.DeathCause != LeaderDeathCause.None)
                     retiredLeader = true;
             }
 

@@ -61,14 +61,14 @@ namespace Torlavan4X.Core.Features.Leaders
             Ui = new LeadersUiController();
             // Register shell entry
             context.Shell.Register(new ShellEntry(
-                ViewId: "leaders",
+                Id: "leaders",
                 Surface: ShellSurface.TopBar,
-                Label: "Commanders",
+                Title: "Commanders",
                 Icon: Icon.Asset("UI/Icons/leaders.png"),
-                CommandId: "core.toggle_leaders",
-                Roles: null,
-                RequiresWorld: false,
-                Order: 700));
+                OpenCommandId: "core.toggle_leaders",
+                RequiredRoles: null,
+                IsToggle: false,
+                SortOrder: 700));
             // Subscribe hot reload
             context.Events.Subscribe<HotReloadEvent>(evt => OnHotReload(context, evt));
         }
@@ -324,7 +324,7 @@ namespace Torlavan4X.Core.Features.Leaders
             var leaderId = SelectedLeaderByConnection.GetValueOrDefault(ctx.ConnectionId, EntityId.Invalid);
             var raceId = LeadersUiQueries.ResolveLeaderRaceId(context.World, leaderId);
             LeaderAssignmentSystem.UnassignAllNavalCommanders(context.World, raceId);
-            LeaderAssignmentSystem.RunAutomatedNavalAssignment(context.World, raceId, rankLocked: false);
+            LeaderAssignmentSystem.RunAutomatedNavalAssignment(context.World, raceId, reassignAll: false);
             Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.All);
         }
 

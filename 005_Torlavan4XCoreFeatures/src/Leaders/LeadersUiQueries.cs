@@ -5,7 +5,6 @@ using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.Leaders;
 using Torlavan4X.Core.Features.Naming;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Features.Colonies.Components;
 using Torlavan4X.Core.Features.Research;
 using Torlavan4X.Core.Features.Research.Components;
 using Torlavan4X.Core.Features.Ship;

@@ -25,6 +25,12 @@ namespace Torlavan4X.Core.Features.Lobby
                 context.World,
                 services);
             context.RegisterSystem(connectionSystem);
+            context.RegisterSystem(new LobbyManagerSystem(
+                context.Network,
+                context.Logger,
+                context.Navigation,
+                context.Config,
+                context.World));
         }
 
         public void OnDisable()

@@ -210,7 +210,7 @@ internal static class MiningRateCalculator
                 return EntityId.Invalid;
 
             if (parentEntity.Has<CelestialBodyComponent>()
-                && parentEntity.Get<CelestialBodyComponent>().Type == CelestialBodyType.Star)
+                && parentEntity.Get<CelestialBodyComponent>().Type == CelestialType.Star)
             {
                 return NormalizeEntityId(parentEntity.Id);
             }

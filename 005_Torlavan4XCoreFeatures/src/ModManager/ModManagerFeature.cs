@@ -8,9 +8,7 @@ using Torlavan.Api.Events;
 using Torlavan.Api.Modding;
 using Torlavan.Api.Network;
 using Torlavan.Api.UI;
-using Torlavan.Api.Serialization;
 using Torlavan4X.Core.Features.Shared.UI;
-using Torlavan4X.Core.State;
 
 namespace Torlavan4X.Core.Features.ModManager;
 
@@ -54,10 +52,10 @@ public sealed class ModManagerFeature : IFeature
             new ShellEntry(
                 Id: "mod_manager",
                 Surface: ShellSurface.Sidebar,
-                Label: "Mod Manager",
+                Title: "Mod Manager",
                 Icon: Icon.Font("📦"),
-                CommandId: "core.toggle_mod_manager",
-                Order: 1300));
+                OpenCommandId: "core.toggle_mod_manager",
+                SortOrder: 1300));
 
         // Hot reload subscription
         context.Events.Subscribe<HotReloadEvent>(evt =>
@@ -278,7 +276,7 @@ public sealed class ModManagerFeature : IFeature
     [ModCommand("core.mod_manager.search", PlayerRole.Player)]
     private void SearchMods(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var term = (JsonUtils.TryParseInputValue(payload) ?? "").Trim();
+        var term = (UiPayloadParser.TryParseInputValue(payload) ?? "").Trim();
         SearchTermByConnection[ctx.ConnectionId] = term;
         MessageByConnection.Remove(ctx.ConnectionId);
 

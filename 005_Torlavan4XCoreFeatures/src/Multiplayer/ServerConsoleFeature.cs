@@ -39,16 +39,17 @@ namespace Torlavan4X.Core.Features.Multiplayer
         public void OnEnable(IFeatureContext context)
         {
             _context = context;
+            context.RegisterSystem(new ServerConsoleSystem(context.Network, context.Logger));
 
             // Register shell entry for the server console
             context.Shell.Register(new ShellEntry(
-                id: "server_console",
-                surface: ShellSurface.LeftRail,
-                title: "Admin Console",
-                icon: Icon.Font("⚙️"),
-                commandId: "server.console.open",
-                requiredRoles: RequiredRoles,
-                order: 1500));
+                Id: "server_console",
+                Surface: ShellSurface.LeftRail,
+                Title: "Admin Console",
+                Icon: Icon.Font("⚙️"),
+                OpenCommandId: "server.console.open",
+                RequiredRoles: RequiredRoles,
+                SortOrder: 1500));
 
             // Register commands for server console
             context.CommandDispatcher.Register(

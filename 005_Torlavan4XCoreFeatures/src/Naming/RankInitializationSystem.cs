@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.Ecs;
 using Torlavan.Api.Modding;
 using Torlavan4X.Core.Components;
 

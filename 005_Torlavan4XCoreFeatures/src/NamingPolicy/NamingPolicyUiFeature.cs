@@ -41,12 +41,12 @@ public sealed class NamingPolicyUiFeature : IFeature
         Ui = new NamingPolicyUiController();
 
         context.Shell.Register(new ShellEntry(
-            EntryId: "naming_policy",
+            Id: "naming_policy",
             Surface: ShellSurface.Overlay,
-            DisplayName: "Naming Policy",
+            Title: "Naming Policy",
             Icon: Icon.Font("🏷️"),
-            ToggleCommand: "core.toggle_naming_policy",
-            Order: 1200));
+            OpenCommandId: "core.toggle_naming_policy",
+            SortOrder: 1200));
 
         context.Events.Subscribe<HotReloadEvent>(evt => OnHotReload(context, evt));
     }

@@ -4,7 +4,6 @@ using Torlavan4X.Core.Features.Economy.Components;
 using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Shipyard.Components;
-using Torlavan4X.Core.Features.Shipyard.Data;
 
 namespace Torlavan4X.Core.Features.Npc;
 

@@ -117,7 +117,7 @@ public sealed class DefaultNpcShipDesigner : INpcShipDesigner
 
         // The hull is fixed by the template alone; philosophy and research do not affect it.
         int hullId = ResolveHullForTemplate(template);
-        var classEntityId = ClassComponentRegistry.CreateClass(world, hullId, className, quantity: 1, planDate: 1.0, owner: raceEntity, registry: registry);
+        var classEntityId = ClassComponentRegistry.CreateClass(world, hullId, className, ownerRaceId: raceEntity, registry: registry);
 
         var classRef = world.GetEntity(classEntityId);
         // Failure here returns Invalid, which callers treat as "no class created" and do not

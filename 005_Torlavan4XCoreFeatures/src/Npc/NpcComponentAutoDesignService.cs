@@ -267,7 +267,7 @@ public static partial class NpcComponentAutoDesignService
         return unlocked;
     }
 
-    private static bool DesignWithTechHandlesExists(
+    private static unsafe bool DesignWithTechHandlesExists(
         IWorld world,
         string categoryId,
         int[] techHandles)
@@ -293,7 +293,7 @@ public static partial class NpcComponentAutoDesignService
                 for (int i = 0; i < ResearchRegistry.TechCountCapacity; i++)
                 {
                     int expected = i < techHandles.Length ? techHandles[i] : -1;
-                    if (design.TechHandles[i] != expected)
+                    if (design.SelectedTechHandles[i] != expected)
                     {
                         return;
                     }

@@ -1,7 +1,6 @@
 using Torlavan.Api;
 using Torlavan.Api.Data;
 using Torlavan.Api.Modding;
-using Torlavan.Api.Notifications;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Npc.Data;
 

@@ -3,7 +3,6 @@ using Torlavan.Api.Data;
 using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Npc.Data;
-using Torlavan4X.Core.Features.ShipDesign.Components;
 using System.Collections.Generic;
 
 namespace Torlavan4X.Core.Features.Npc;

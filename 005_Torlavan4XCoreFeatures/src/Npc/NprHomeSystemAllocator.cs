@@ -290,7 +290,7 @@ public static class NprHomeSystemAllocator
                 return EntityId.Invalid;
 
             if (entity.Has<CelestialBodyComponent>() &&
-                entity.Get<CelestialBodyComponent>().Type == BodyType.Star)
+                entity.Get<CelestialBodyComponent>().Type == CelestialType.Star)
                 return current;
 
             if (!entity.Has<OrbitComponent>())
@@ -336,7 +336,7 @@ public static class NprHomeSystemAllocator
             {
                 if (firstStar != EntityId.Invalid)
                     return;
-                if (body.Type == BodyType.Star)
+                if (body.Type == CelestialType.Star)
                     firstStar = id;
             });
 

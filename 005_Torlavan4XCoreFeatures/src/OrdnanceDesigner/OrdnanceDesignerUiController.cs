@@ -1,12 +1,12 @@
 using System.Globalization;
 using System.Text;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.OrdnanceDesigner.Calculations;
 using Torlavan4X.Core.Features.OrdnanceDesigner.Components;
 using Torlavan4X.Core.Features.OrdnanceDesigner.State;
 using Torlavan4X.Core.Features.OrdnanceDesigner.UI;
 using Torlavan4X.Core.Features.Research.Data;
-using Torlavan4X.Core.Features.Research.UI;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan.Api;
 using Torlavan.Api.Configuration;

@@ -10,7 +10,9 @@ using Torlavan.Api.Serialization;
 using Torlavan.Api.Server;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core;
+using Torlavan4X.Core.Features.Shared.UI;
 
 namespace Torlavan4X.Core.Features.OrdnanceDesigner;
 
@@ -52,10 +54,10 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
         context.Shell.Register(new ShellEntry(
             Id: "ordnance_designer",
             Surface: ShellSurface.System,
-            Label: "Missile Design",
+            Title: "Missile Design",
             Icon: Icon.Font("🚀"),
-            CommandId: "core.toggle_ordnance_designer",
-            Order: 500));
+            OpenCommandId: "core.toggle_ordnance_designer",
+            SortOrder: 500));
 
         context.Events.Subscribe<Torlavan.Api.Events.HotReloadEvent>(evt => OnHotReload(context, evt));
     }
@@ -138,7 +140,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
             return;
         }
 
-        var value = ParseDouble(payload.TryParseInputValue());
+        var value = ParseDouble(UiPayloadParser.TryParseInputValue(payload));
         var state = GetOrCreateMspState(ctx.ConnectionId);
         switch (id)
         {
@@ -227,7 +229,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
             return;
         }
 
-        var value = ParseInt(payload.TryParseInputValue());
+        var value = ParseInt(UiPayloadParser.TryParseInputValue(payload));
         var state = GetOrCreateCountState(ctx.ConnectionId);
         switch (id)
         {
@@ -359,7 +361,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
     {
         RememberPlayerContext(ctx);
         var state = GetOrCreateEngineSelection(ctx.ConnectionId);
-        state.PowerModifier = ParseDouble(payload.TryParseInputValue());
+        state.PowerModifier = ParseDouble(UiPayloadParser.TryParseInputValue(payload));
         // Zero, negative or unparsable input falls back to a power modifier of 1.
         if (state.PowerModifier <= 0) state.PowerModifier = 1d;
         EngineSelectionByConnection[ctx.ConnectionId] = state;
@@ -372,7 +374,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
     {
         RememberPlayerContext(ctx);
         var state = GetOrCreateEngineSelection(ctx.ConnectionId);
-        state.EngineSizeMsp = ParseDouble(payload.TryParseInputValue());
+        state.EngineSizeMsp = ParseDouble(UiPayloadParser.TryParseInputValue(payload));
         // Zero, negative or unparsable input falls back to the smallest size of 0.1 MSP.
         if (state.EngineSizeMsp <= 0) state.EngineSizeMsp = 0.1d;
         EngineSelectionByConnection[ctx.ConnectionId] = state;
@@ -389,7 +391,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
     {
         RememberPlayerContext(ctx);
         var state = GetOrCreateSecondStageSelection(ctx.ConnectionId);
-        state.DesignEntityId = ParseLong(payload.TryParseInputValue());
+        state.DesignEntityId = ParseLong(UiPayloadParser.TryParseInputValue(payload));
         SecondStageByConnection[ctx.ConnectionId] = state;
         NormalizeConnectionState(ctx.ConnectionId);
         StatusTextByConnection.Remove(ctx.ConnectionId);
@@ -401,7 +403,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
     {
         RememberPlayerContext(ctx);
         var state = GetOrCreateSecondStageSelection(ctx.ConnectionId);
-        state.Count = ParseInt(payload.TryParseInputValue());
+        state.Count = ParseInt(UiPayloadParser.TryParseInputValue(payload));
         SecondStageByConnection[ctx.ConnectionId] = state;
         NormalizeConnectionState(ctx.ConnectionId);
         StatusTextByConnection.Remove(ctx.ConnectionId);
@@ -413,7 +415,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
     {
         RememberPlayerContext(ctx);
         var state = GetOrCreateSecondStageSelection(ctx.ConnectionId);
-        state.SeparationRange = ParseDouble(payload.TryParseInputValue());
+        state.SeparationRange = ParseDouble(UiPayloadParser.TryParseInputValue(payload));
         SecondStageByConnection[ctx.ConnectionId] = state;
         NormalizeConnectionState(ctx.ConnectionId);
         StatusTextByConnection.Remove(ctx.ConnectionId);
@@ -426,7 +428,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
         RememberPlayerContext(ctx);
         var state = GetOrCreateNameState(ctx.ConnectionId);
         // Names are trimmed. Null input stores an empty name.
-        state.DesignName = (payload.TryParseInputValue() ?? string.Empty).Trim();
+        state.DesignName = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
         NameByConnection[ctx.ConnectionId] = state;
         StatusTextByConnection.Remove(ctx.ConnectionId);
         Ui?.PatchDesigner(context, ctx.ConnectionId);
@@ -437,7 +439,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
     {
         RememberPlayerContext(ctx);
         var state = GetOrCreateNameState(ctx.ConnectionId);
-        state.CompanyName = (payload.TryParseInputValue() ?? string.Empty).Trim();
+        state.CompanyName = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
         NameByConnection[ctx.ConnectionId] = state;
         StatusTextByConnection.Remove(ctx.ConnectionId);
         Ui?.PatchDesigner(context, ctx.ConnectionId);
@@ -565,7 +567,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
     private void SelectRace(IFeatureContext context, CommandContext ctx, object? payload)
     {
         RememberPlayerContext(ctx);
-        var raceName = (payload.TryParseInputValue() ?? string.Empty).Trim();
+        var raceName = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(raceName))
         {
             Ui?.ReloadDesigner(context, ctx.ConnectionId, NavMode.Patch);
@@ -588,7 +590,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
     private void LoadPreviousDesign(IFeatureContext context, CommandContext ctx, object? payload)
     {
         RememberPlayerContext(ctx);
-        var entityId = ParseLong(payload.TryParseInputValue());
+        var entityId = ParseLong(UiPayloadParser.TryParseInputValue(payload));
         if (entityId <= 0)
         {
             Ui?.ReloadDesigner(context, ctx.ConnectionId, NavMode.Patch);
@@ -957,25 +959,25 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
             IsAirToAirPod: flags.AirToAirPod,
             NumDecoys: Math.Max(0, counts.NumDecoys),
             MultipleWarheads: Math.Max(1, counts.MultipleWarheads),
-            Resolution: Math.Max(1, counts.Resolution),
-            MinDetonation: Math.Max(0, counts.MinDetonation),
-            MaxDetonation: Math.Max(0, counts.MaxDetonation),
-            EnginePowerMod: engine.PowerModifier,
+            SensorResolution: Math.Max(1, counts.Resolution),
+            MinDetonationRange: Math.Max(0, counts.MinDetonation),
+            MaxDetonationRange: Math.Max(0, counts.MaxDetonation),
+            PowerModifier: engine.PowerModifier,
             EngineSizeMsp: (noEngine || flags.ShipDecoy) ? 0d : engine.EngineSizeMsp,
             EnginePowerTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 40),
-            EngineSizeTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 130),
+            MaxEngineThrustModifierTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 130),
             FuelEfficiencyTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 65),
-            ActiveSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 12),
-            ThermalSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 41),
-            EmSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 20),
-            ThermalReductionTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 19),
-            EccmTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 125),
-            RetargetingTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 89),
-            ChaffTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 83),
-            AntiMissileWarheadTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 275),
-            EnhancedRadiationTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 163),
-            MagazinesTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 274),
-            CostReductionPerThousandRp: 100d,
+            WarheadTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 12),
+            ReactorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 41),
+            ActiveSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 20),
+            ThermalSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 19),
+            EmSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 125),
+            GeoSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 89),
+            EccmTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 83),
+            AtgTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 275),
+            RadiationTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 163),
+            LaserWarheadTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 274),
+            ResearchRatePercent: 100d,
             SecondStage: secondStageInput,
             SecondStageCount: secondStageInput is null ? 0 : Math.Max(1, secondStage.Count),
             SeparationRange: (int)Math.Round(Math.Max(0d, secondStage.SeparationRange), MidpointRounding.AwayFromZero),
@@ -1253,25 +1255,25 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
             IsAirToAirPod: design.OrdnanceType == Components.OrdnanceType.AirToAirPod,
             NumDecoys: design.NumDecoys,
             MultipleWarheads: Math.Max(1, design.MultipleWarheads),
-            Resolution: Math.Max(1, design.SensorResolution),
-            MinDetonation: design.MinDetonationRange,
-            MaxDetonation: design.MaxDetonationRange,
-            EnginePowerMod: design.PowerModifier > 0 ? design.PowerModifier : 1d,
+            SensorResolution: Math.Max(1, design.SensorResolution),
+            MinDetonationRange: design.MinDetonationRange,
+            MaxDetonationRange: design.MaxDetonationRange,
+            PowerModifier: design.PowerModifier > 0 ? design.PowerModifier : 1d,
             EngineSizeMsp: design.EngineSizeMsp > 0 ? design.EngineSizeMsp : design.EngineMsp,
             EnginePowerTechHandle: design.EnginePowerTechHandle,
-            EngineSizeTechHandle: -1,
+            MaxEngineThrustModifierTechHandle: -1,
             FuelEfficiencyTechHandle: design.FuelEfficiencyTechHandle,
+            WarheadTechHandle: -1,
+            ReactorTechHandle: -1,
             ActiveSensorTechHandle: -1,
             ThermalSensorTechHandle: -1,
             EmSensorTechHandle: -1,
-            ThermalReductionTechHandle: -1,
+            GeoSensorTechHandle: -1,
             EccmTechHandle: -1,
-            RetargetingTechHandle: -1,
-            ChaffTechHandle: -1,
-            AntiMissileWarheadTechHandle: -1,
-            EnhancedRadiationTechHandle: -1,
-            MagazinesTechHandle: -1,
-            CostReductionPerThousandRp: 100d,
+            AtgTechHandle: -1,
+            RadiationTechHandle: -1,
+            LaserWarheadTechHandle: -1,
+            ResearchRatePercent: 100d,
             SecondStage: null,
             SecondStageCount: 0,
             SeparationRange: 0,
@@ -1317,6 +1319,118 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
     /// True when any component size, a second stage or a pod type is set. Engine size counts only
     /// when an engine is allowed.
     /// </summary>
+    /// <summary>
+    /// Computes the connection's draft and stores it as a design of the player's race: waiting for
+    /// research, or available at once when <paramref name="instantResearch"/> is set. On success
+    /// <paramref name="statusText"/> names the design and <paramref name="rpCost"/> is its
+    /// development cost; on failure <paramref name="statusText"/> says why and nothing is created.
+    /// </summary>
+    private static unsafe bool TryCreateDesign(
+        IFeatureContext context,
+        CommandContext ctx,
+        bool instantResearch,
+        out string statusText,
+        out double rpCost)
+    {
+        rpCost = 0d;
+        if (!TryBuildCurrentDesign(context, ctx.ConnectionId, out var input, out var stats, out var error))
+        {
+            statusText = error;
+            return false;
+        }
+
+        if (!HasMeaningfulDesignInput(input) || stats.TotalMsp <= 0d)
+        {
+            statusText = "Allocate MSP to at least one component before creating a design.";
+            return false;
+        }
+
+        var ownerRaceId = ResolveOwnerRaceId(context.World, GetPlayerId(ctx.ConnectionId));
+        if (ownerRaceId == EntityId.Invalid)
+        {
+            statusText = "No race is available to own this design.";
+            return false;
+        }
+
+        var secondStage = GetOrCreateSecondStageSelection(ctx.ConnectionId);
+        var autoDesignation = stats.GetAutoDesignation();
+        var design = new Components.OrdnanceDesign
+        {
+            OwnerRaceId = ownerRaceId,
+            WarheadMsp = input.WarheadMsp,
+            FuelMsp = input.FuelMsp,
+            ActiveSensorMsp = input.ActiveSensorMsp,
+            ThermalSensorMsp = input.ThermalSensorMsp,
+            EmSensorMsp = input.EmSensorMsp,
+            GeoSensorMsp = input.GeoSensorMsp,
+            ReactorMsp = stats.ReactorMsp,
+            EngineMsp = stats.EngineMsp,
+            HasEccm = input.HasEccm,
+            HasAtg = input.HasAtg,
+            HasRetargeting = input.HasRetargeting,
+            HasLaserWarhead = input.HasLaserWarhead,
+            HasEnhancedRadiation = input.HasEnhancedRadiation,
+            IsShipDecoy = input.IsShipDecoy,
+            NoEngine = input.NoEngine,
+            NumDecoys = input.NumDecoys,
+            MultipleWarheads = input.MultipleWarheads,
+            SensorResolution = input.SensorResolution,
+            MinDetonationRange = input.MinDetonationRange,
+            MaxDetonationRange = input.MaxDetonationRange,
+            SecondStageDesignEntityId = input.SecondStage is null ? 0 : secondStage.DesignEntityId,
+            SecondStageCount = input.SecondStageCount,
+            SeparationRange = input.SeparationRange,
+            EnginePowerTechHandle = input.EnginePowerTechHandle,
+            FuelEfficiencyTechHandle = input.FuelEfficiencyTechHandle,
+            EngineSizeMsp = input.EngineSizeMsp,
+            PowerModifier = input.PowerModifier,
+            TotalMsp = stats.TotalMsp,
+            TotalTons = stats.TotalTons,
+            Speed = stats.Speed,
+            Range = stats.Range,
+            TotalRange = stats.TotalRange,
+            FlightTime = stats.FlightTime,
+            TotalFlightTime = stats.TotalFlightTime,
+            WarheadStrength = stats.WarheadStrength,
+            Cost = stats.Cost,
+            DevelopmentCost = stats.DevelopmentCost,
+            RadDamage = stats.RadiationDamage,
+            SensorStrength = stats.TotalSensorStrength,
+            SensorRange = stats.SensorRange,
+            EmSensitivity = stats.EmSensitivity,
+            ActiveSensorStrength = stats.ActiveSensorStrength,
+            ThermalSensorStrength = stats.ThermalSensorStrength,
+            EmSensorStrength = stats.EmSensorStrength,
+            GeoSensorStrength = stats.GeoSensorStrength,
+            LaserWarheadStrength = stats.LaserWarheadStrength,
+            GroundAp = stats.GroundAp,
+            GroundDamage = stats.GroundDamage,
+            GroundShots = stats.GroundShots,
+            DesignName = (input.DesignName ?? string.Empty).Trim(),
+            CompanyName = (input.CompanyName ?? string.Empty).Trim(),
+            AutoDesignation = autoDesignation,
+            StatsJson = stats.ToStatsJson(),
+            OrdnanceType = stats.OrdnanceType
+        };
+        for (int i = 0; i < 11 && i < stats.MaterialCosts.Length; i++)
+            design.MaterialCosts[i] = stats.MaterialCosts[i];
+
+        var entity = context.World.CreateEntity();
+        entity.Set(design);
+        entity.Set(new Components.OrdnanceDesignStatus
+        {
+            State = instantResearch ? DesignState.Available : DesignState.Researching,
+            CreationTimestampTicks = DateTime.UtcNow.Ticks
+        });
+
+        var displayName = new OrdnanceDesignRecord(entity.Id, design, default).DisplayName;
+        statusText = instantResearch
+            ? $"{displayName} is available."
+            : $"Created {displayName}.";
+        rpCost = stats.DevelopmentCost;
+        return true;
+    }
+
     private static bool HasMeaningfulDesignInput(Calculations.MissileDesignInput input)
     {
         return input.WarheadMsp > 0d ||

@@ -49,9 +49,9 @@ public sealed class PlayerCommandsFeature : IFeature
         context.Shell.Register(new ShellEntry(
             Id: "sm_toggle",
             Surface: ShellSurface.Playspace,
-            Label: "SM Mode",
+            Title: "SM Mode",
             Icon: Icon.Font("⚠"), // Warning icon for SM mode
-            CommandId: "sm.toggle",
+            OpenCommandId: "sm.toggle",
             RequiredRoles: RequiredRoles,
             IsToggle: true,
             1610));
@@ -575,7 +575,7 @@ public sealed class PlayerCommandsFeature : IFeature
                 sessionId,
                 snapshot.ViewId,
                 snapshot.Type,
-                layout: null,
+                parameters: null,
                 mode: snapshot.Mode);
 
             refreshed++;

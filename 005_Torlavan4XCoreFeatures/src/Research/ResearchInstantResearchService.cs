@@ -77,8 +77,8 @@ internal static class ResearchInstantResearchService
                 TechnologyUnlockState.RecordCompletedTechnology(
                     world,
                     techId,
-                    colonyRaceId: 0,
-                    sourceRaceId: 0);
+                    raceId: 0,
+                    gameId: 0);
             }
         }
 
@@ -112,12 +112,12 @@ internal static class ResearchInstantResearchService
             {
                 // No next technology in the branch, so the selection is cleared as it is for
                 // designs.
-                ResearchUiStateMutations.SelectAvailableProject(ref s, projectId: null);
+                ResearchUiStateMutations.SelectAvailableProject(ref s, payload: null!);
             }
         }
         else
         {
-            ResearchUiStateMutations.SelectAvailableProject(ref s, projectId: null);
+            ResearchUiStateMutations.SelectAvailableProject(ref s, payload: null!);
         }
 
         // Refresh runs after the state changes so the client sees the new selection.

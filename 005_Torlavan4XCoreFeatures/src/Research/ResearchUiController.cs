@@ -79,7 +79,7 @@ namespace Torlavan4X.Core.Features.Research
         /// </summary>
         public static List<(EntityId EntityId, ResearchProjectAssignment Project)> GetResearchQueueItemsForColony(IWorld world, EntityId colonyId)
         {
-            var items = new List<(EntityId, ResearchProjectAssignment)>();
+            var items = new List<(EntityId EntityId, ResearchProjectAssignment Project)>();
             world.ForEach((EntityId id, ref ResearchProjectAssignment project) =>
             {
                 if (project.IsActive && ColonyIdsMatch(project.ColonyId, colonyId))
@@ -90,7 +90,7 @@ namespace Torlavan4X.Core.Features.Research
 
         public static List<(EntityId EntityId, ResearchProjectAssignment Project)> GetDeferredResearchItemsForColony(IWorld world, EntityId colonyId)
         {
-            var items = new List<(EntityId, ResearchProjectAssignment)>();
+            var items = new List<(EntityId EntityId, ResearchProjectAssignment Project)>();
             world.ForEach((EntityId id, ref ResearchProjectAssignment project) =>
             {
                 if (!project.IsActive && ColonyIdsMatch(project.ColonyId, colonyId))
@@ -147,7 +147,7 @@ namespace Torlavan4X.Core.Features.Research
         /// </summary>
         public static List<(EntityId EntityId, ResearchProjectAssignment Project)> GetDeferredResearchItemsForScientist(IWorld world, EntityId scientistId)
         {
-            var items = new List<(EntityId, ResearchProjectAssignment)>();
+            var items = new List<(EntityId EntityId, ResearchProjectAssignment Project)>();
             world.ForEach((EntityId id, ref ResearchProjectAssignment project) =>
             {
                 if (!project.IsActive && project.AssignedScientist == scientistId)
@@ -165,7 +165,7 @@ namespace Torlavan4X.Core.Features.Research
 
         private void PopulateCategoryDropdown(WidgetDefinition root, IGameRegistry registry, ref ColonyManagementUiStateComponent state)
         {
-            var selectWidget = root.FindById("select_research_category") as SelectDefinition;
+            var selectWidget = WidgetUtils.FindById(root, "select_research_category") as SelectDefinition;
             if (selectWidget == null)
                 return;
 
@@ -194,7 +194,7 @@ namespace Torlavan4X.Core.Features.Research
             WidgetDefinition root,
             ref ColonyManagementUiStateComponent state)
         {
-            var radioGroup = root.FindById("radio_matching_scientists") as RadioGroupDefinition;
+            var radioGroup = WidgetUtils.FindById(root, "radio_matching_scientists") as RadioGroupDefinition;
             if (radioGroup == null)
                 return;
 
@@ -203,7 +203,7 @@ namespace Torlavan4X.Core.Features.Research
 
         private void PopulateFacilitiesAvailableLabel(WidgetDefinition root, IWorld world, IEntityRef colony, ref ColonyManagementUiStateComponent state)
         {
-            var labelWidget = root.FindById("label_facilities_available") as LabelDefinition;
+            var labelWidget = WidgetUtils.FindById(root, "label_facilities_available") as LabelDefinition;
             if (labelWidget == null)
                 return;
 
@@ -280,7 +280,7 @@ namespace Torlavan4X.Core.Features.Research
             IGameRegistry registry,
             ref ColonyManagementUiStateComponent state)
         {
-            var descriptionLabel = root.FindById("label_project_description") as LabelDefinition;
+            var descriptionLabel = WidgetUtils.FindById(root, "label_project_description") as LabelDefinition;
             if (descriptionLabel == null)
                 return;
 
@@ -362,7 +362,7 @@ namespace Torlavan4X.Core.Features.Research
             IEntityRef colony,
             ref ColonyManagementUiStateComponent state)
         {
-            var grid = root.FindById("research_projects_grid") as DataGridDefinition;
+            var grid = WidgetUtils.FindById(root, "research_projects_grid") as DataGridDefinition;
             if (grid == null)
             {
                 // Fall back to separate grids for backwards compatibility.
@@ -660,7 +660,7 @@ namespace Torlavan4X.Core.Features.Research
             IEntityRef colony,
             ref ColonyManagementUiStateComponent state)
         {
-            var grid = root.FindById("research_queued_projects_grid") as DataGridDefinition;
+            var grid = WidgetUtils.FindById(root, "research_queued_projects_grid") as DataGridDefinition;
             if (grid == null)
                 return;
 
@@ -695,7 +695,7 @@ namespace Torlavan4X.Core.Features.Research
             IEntityRef colony,
             ref ColonyManagementUiStateComponent state)
         {
-            var grid = root.FindById("research_deferred_projects_grid") as DataGridDefinition;
+            var grid = WidgetUtils.FindById(root, "research_deferred_projects_grid") as DataGridDefinition;
             if (grid == null)
                 return;
 
@@ -733,7 +733,7 @@ namespace Torlavan4X.Core.Features.Research
             ref ColonyManagementUiStateComponent state,
             IUiAnchorRegistry? anchors = null)
         {
-            var grid = root.FindById("research_available_projects_grid") as DataGridDefinition;
+            var grid = WidgetUtils.FindById(root, "research_available_projects_grid") as DataGridDefinition;
             if (grid == null)
                 return;
 
@@ -754,13 +754,9 @@ namespace Torlavan4X.Core.Features.Research
             var unlockedTechs = GetEffectiveUnlockedTechnologyHandles(world, registry);
             // Only technologies that can be researched manually and are already unlocked are
             // offered.
-            int[] availableTechHandles = TechnologyRegistry.GetAvailableTechnologies(
-                registry,
-                unlockedTechs,
-                minFieldLevel: 0,
-                minCategoryLevel: 0,
-                manualResearchOnly: true,
-                unlockedOnly: true);
+            int[] availableTechHandles = TechnologyRegistry.GetAvailableTechnologies(registry, unlockedTechs)
+                .Where(handle => !TechnologyRegistry.IsAutomaticResearch(registry, handle))
+                .ToArray();
 
             var assignedTechnologyIds = GetAssignedTechnologyIdsForColony(world, state.SelectedColonyId);
 
@@ -793,7 +789,7 @@ namespace Torlavan4X.Core.Features.Research
             var designHandles = new HashSet<int>();
             world.ForEach((EntityId entityId, ref ComponentDesigner.Components.ComponentDesign design, ref ComponentDesigner.Components.ComponentDesignStatus status) =>
             {
-                if (status.State != ComponentDesigner.Components.ComponentDesignStatusState.Valid)
+                if (status.State != ComponentDesigner.Components.DesignState.Researching)
                     return;
 
                 // Skip designs that already have an active research project
@@ -821,7 +817,7 @@ namespace Torlavan4X.Core.Features.Research
             world.ForEach((EntityId entityId, ref OrdnanceDesigner.Components.OrdnanceDesign design,
                 ref OrdnanceDesigner.Components.OrdnanceDesignStatus status) =>
             {
-                if (status.State != OrdnanceDesigner.Components.OrdnanceDesignStatusState.Valid)
+                if (status.State != ComponentDesigner.Components.DesignState.Researching)
                     return;
 
                 if (status.LinkedResearchProjectEntityId > 0)
@@ -848,7 +844,7 @@ namespace Torlavan4X.Core.Features.Research
             world.ForEach((EntityId entityId, ref TurretDesigner.Components.TurretDesign design,
                 ref TurretDesigner.Components.TurretDesignStatus status) =>
             {
-                if (status.State != TurretDesigner.Components.TurretDesignStatusState.Valid)
+                if (status.State != ComponentDesigner.Components.DesignState.Researching)
                     return;
 
                 if (status.LinkedResearchProjectEntityId > 0)
@@ -876,7 +872,7 @@ namespace Torlavan4X.Core.Features.Research
                 ref MetadataComponent meta,
                 ref GroundCombat.Components.GroundUnitClassDesignStatus status) =>
             {
-                if (status.State != GroundCombat.Components.GroundUnitClassDesignStatusState.Valid)
+                if (status.State != ComponentDesigner.Components.DesignState.Researching)
                     return;
 
                 if (status.LinkedResearchProjectEntityId > 0)
@@ -1162,7 +1158,7 @@ namespace Torlavan4X.Core.Features.Research
             IGameRegistry registry,
             ref ColonyManagementUiStateComponent state)
         {
-            var grid = root.FindById("research_available_scientists_grid") as DataGridDefinition;
+            var grid = WidgetUtils.FindById(root, "research_available_scientists_grid") as DataGridDefinition;
             if (grid == null)
                 return;
 
@@ -1229,7 +1225,7 @@ namespace Torlavan4X.Core.Features.Research
             IWorld world,
             ref ColonyManagementUiStateComponent state)
         {
-            var facilitiesInput = root.FindById("input_assign_facilities") as InputDefinition;
+            var facilitiesInput = WidgetUtils.FindById(root, "input_assign_facilities") as InputDefinition;
             if (facilitiesInput == null)
                 return;
 
@@ -1267,15 +1263,15 @@ namespace Torlavan4X.Core.Features.Research
                 state.AvailableScientistSelected,
                 state.AssignResearchFacilities,
                 state.ScientistHasActiveProject);
-            var createButton = root.FindById("btn_create_project") as ButtonDefinition;
+            var createButton = WidgetUtils.FindById(root, "btn_create_project") as ButtonDefinition;
             if (createButton != null)
                 createButton.IsEnabled = canCreateProject;
 
-            var addToQueueButton = root.FindById("btn_add_to_queue") as ButtonDefinition;
+            var addToQueueButton = WidgetUtils.FindById(root, "btn_add_to_queue") as ButtonDefinition;
             if (addToQueueButton != null)
                 addToQueueButton.IsEnabled = state.AvailableProjectSelected && state.AvailableScientistSelected;
 
-            var spaceMasterButton = root.FindById("btn_research_sm_instant") as ButtonDefinition;
+            var spaceMasterButton = WidgetUtils.FindById(root, "btn_research_sm_instant") as ButtonDefinition;
             if (spaceMasterButton != null)
             {
                 // The instant-research button is shown only in that mode for this connection, and

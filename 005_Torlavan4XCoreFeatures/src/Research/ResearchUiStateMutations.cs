@@ -1,6 +1,5 @@
 using Torlavan.Api;
 using Torlavan.Api.Data;
-using Torlavan.Api.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.Research.Data;
@@ -160,7 +159,7 @@ internal static class ResearchUiStateMutations
     /// </summary>
     internal static void SetCategoryFilter(IGameRegistry registry, ref ColonyManagementUiStateComponent state, object payload)
     {
-        var raw = JsonUtils.TryParseInputValue(payload)?.Trim();
+        var raw = UiPayloadParser.TryParseInputValue(payload)?.Trim();
         if (string.IsNullOrWhiteSpace(raw) || string.Equals(raw, "All Fields", StringComparison.OrdinalIgnoreCase))
         {
             state.Research.SelectedCategoryId = default;
@@ -178,7 +177,7 @@ internal static class ResearchUiStateMutations
     /// </summary>
     internal static void SetMatchingScientistsOnly(ref ColonyManagementUiStateComponent state, object payload)
     {
-        var raw = JsonUtils.TryParseInputValue(payload)?.Trim().ToLowerInvariant();
+        var raw = UiPayloadParser.TryParseInputValue(payload)?.Trim().ToLowerInvariant();
         if (raw == "matching")
         {
             state.Research.MatchingScientistsOnly = true;
@@ -200,7 +199,7 @@ internal static class ResearchUiStateMutations
     /// </summary>
     internal static void SetFilterMode(ref ColonyManagementUiStateComponent state, object payload)
     {
-        var mode = JsonUtils.TryParseInputValue(payload)?.Trim().ToLowerInvariant();
+        var mode = UiPayloadParser.TryParseInputValue(payload)?.Trim().ToLowerInvariant();
         if (mode != "available" && mode != "completed")
         {
             mode = "available";
@@ -419,7 +418,7 @@ internal static class ResearchUiStateMutations
 
     internal static void SetViewMode(ref ColonyManagementUiStateComponent state, object payload)
     {
-        var mode = JsonUtils.TryParseInputValue(payload)?.Trim().ToLowerInvariant();
+        var mode = UiPayloadParser.TryParseInputValue(payload)?.Trim().ToLowerInvariant();
         if (mode != "population" && mode != "empire")
         {
             mode = "population";
@@ -430,7 +429,7 @@ internal static class ResearchUiStateMutations
 
     internal static void SetDisplayMode(ref ColonyManagementUiStateComponent state, object payload)
     {
-        var mode = JsonUtils.TryParseInputValue(payload)?.Trim().ToLowerInvariant();
+        var mode = UiPayloadParser.TryParseInputValue(payload)?.Trim().ToLowerInvariant();
         if (mode != "normal" && mode != "projects_only")
         {
             mode = "normal";

@@ -18,7 +18,6 @@ using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Industry.Systems;
 using Torlavan4X.Core.Features.Leaders;
-using Torlavan4X.Core.Features.Leaders.Components;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Mining.Systems;
 using Torlavan4X.Core.Features.Naming;
@@ -497,7 +496,7 @@ public static class ScenarioLoader
                         LabCount = industry.ResearchLabCount,
                         AvailableLabs = industry.ResearchLabCount,
                         TotalResearchOutput = 0,
-                        AllocatedRP = 0d
+                        AllocatedRP = 0
                     });
                 }
             }

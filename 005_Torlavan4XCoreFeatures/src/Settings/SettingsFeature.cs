@@ -24,12 +24,12 @@ public sealed class SettingsFeature : IFeature
         Ui = new SettingsUiController(context);
 
         context.Shell.Register(new ShellEntry(
-            id: "settings",
-            surface: ShellSurface.FloatingPane,
-            title: "Settings",
-            icon: Icon.Font("\uD83D\uDD27"),
-            pane: "core.settings",
-            ordering: 1400));
+            Id: "settings",
+            Surface: ShellSurface.FloatingPane,
+            Title: "Settings",
+            Icon: Icon.Font("\uD83D\uDD27"),
+            OpenCommandId: "core.settings",
+            SortOrder: 1400));
 
         // The lambda captures this enable's context and passes it on with the dispatch context.
         context.CommandDispatcher.Register("core.toggle_autopause", (ctx, payload) =>
@@ -64,7 +64,7 @@ public sealed class SettingsFeature : IFeature
     /// </summary>
     [ModCommand(
         id: "core.settings",
-        minRole: PlayerRole.Player)]
+        requiredRole: PlayerRole.Player)]
     private void ToggleSettings(IFeatureContext featureContext, CommandContext ctx, object _)
     {
         Ui?.ToggleSettings(featureContext, ctx);
@@ -72,37 +72,37 @@ public sealed class SettingsFeature : IFeature
 
     [ModCommand(
         id: "core.settings.close",
-        minRole: PlayerRole.Player)]
+        requiredRole: PlayerRole.Player)]
     private void CloseSettings(IFeatureContext featureContext, CommandContext ctx, object _)
     {
         Ui?.CloseSettings(featureContext, ctx);
     }
 
-    [ModCommand(id: "core.settings.set_audio", minRole: PlayerRole.Player)]
+    [ModCommand(id: "core.settings.set_audio", requiredRole: PlayerRole.Player)]
     private void SetAudioSetting(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         Ui?.HandleAudioCommand(featureContext, ctx, payload);
     }
 
-    [ModCommand(id: "core.settings.set_interface", minRole: PlayerRole.Player)]
+    [ModCommand(id: "core.settings.set_interface", requiredRole: PlayerRole.Player)]
     private void SetInterfaceSetting(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         Ui?.HandleInterfaceCommand(featureContext, ctx, payload);
     }
 
-    [ModCommand(id: "core.settings.set_network", minRole: PlayerRole.Player)]
+    [ModCommand(id: "core.settings.set_network", requiredRole: PlayerRole.Player)]
     private void SetNetworkSetting(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         Ui?.HandleNetworkCommand(featureContext, ctx, payload);
     }
 
-    [ModCommand(id: "core.settings.tab_changed", minRole: PlayerRole.Player)]
+    [ModCommand(id: "core.settings.tab_changed", requiredRole: PlayerRole.Player)]
     private void OnSettingsTabChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         Ui?.HandleTabChanged(featureContext, ctx, payload);
     }
 
-    [ModCommand(id: "core.settings.search", minRole: PlayerRole.Player)]
+    [ModCommand(id: "core.settings.search", requiredRole: PlayerRole.Player)]
     private void SearchSettings(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         Ui?.HandleSearch(featureContext, ctx, payload);
@@ -112,25 +112,25 @@ public sealed class SettingsFeature : IFeature
     /// Reset-all is split into open, cancel and confirm commands; only reset_all itself reaches
     /// HandleResetAll.
     /// </summary>
-    [ModCommand(id: "core.settings.open_reset_all", minRole: PlayerRole.Player)]
+    [ModCommand(id: "core.settings.open_reset_all", requiredRole: PlayerRole.Player)]
     private void OpenResetAll(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         Ui?.HandleOpenResetAll(featureContext, ctx);
     }
 
-    [ModCommand(id: "core.settings.cancel_reset_all", minRole: PlayerRole.Player)]
+    [ModCommand(id: "core.settings.cancel_reset_all", requiredRole: PlayerRole.Player)]
     private void CancelResetAll(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         Ui?.HandleCancelResetAll(featureContext, ctx);
     }
 
-    [ModCommand(id: "core.settings.reset_all", minRole: PlayerRole.Player)]
+    [ModCommand(id: "core.settings.reset_all", requiredRole: PlayerRole.Player)]
     private void ResetAllSettings(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         Ui?.HandleResetAll(featureContext, ctx);
     }
 
-    [ModCommand(id: "core.settings.reset_field", minRole: PlayerRole.Player)]
+    [ModCommand(id: "core.settings.reset_field", requiredRole: PlayerRole.Player)]
     private void ResetOneSetting(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         Ui?.HandleResetField(featureContext, ctx, payload);

@@ -1,6 +1,5 @@
 using Torlavan.Api;
 using Torlavan.Api.Configuration;
-using Torlavan.Api.Serialization;
 using Torlavan.Api.State;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;
@@ -114,7 +113,7 @@ internal sealed class SettingsUiController
     internal void OpenSettings(IFeatureContext featureContext, CommandContext ctx)
     {
         StaticScreenNavigator.ClearState(ctx.ConnectionId);
-        featureContext.Navigation.NavigateTo(ctx.ConnectionId, "settings", ViewType.Static, navMode: NavMode.StaticScreen);
+        featureContext.Navigation.NavigateTo(ctx.ConnectionId, "settings", ViewType.Static, mode: NavMode.StaticScreen);
         OpenByConnection[ctx.ConnectionId] = true;
         ActiveTabByConnection[ctx.ConnectionId] = 0;
         LoadCurrentSettings(featureContext, ctx);
@@ -766,7 +765,7 @@ internal sealed class SettingsUiController
 
     internal void HandleSearch(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var query = (JsonUtils.TryParseInputValue(payload) ?? "").Trim().ToLowerInvariant();
+        var query = (UiPayloadParser.TryParseInputValue(payload) ?? "").Trim().ToLowerInvariant();
         var patches = new List<object>();
 
         // --- Always restore all rows to visible first ---

@@ -93,7 +93,7 @@ public static class FleetFactory
             }
 
             if (parentEntity.Has<CelestialBodyComponent>() &&
-                parentEntity.Get<CelestialBodyComponent>().Type == CelestialBodyType.Star)
+                parentEntity.Get<CelestialBodyComponent>().Type == CelestialType.Star)
             {
                 return NormalizeEntityId(parentEntity.Id);
             }

@@ -19,7 +19,7 @@ public static class ShipFactory
 {
     public static EntityId CreateShip(
         IWorld world,
-        IGameRegistry registry,
+        IGameRegistry? registry,
         EntityId raceEntityId,
         EntityId classEntityId,
         EntityId colonyEntityId,
@@ -65,7 +65,7 @@ public static class ShipFactory
         shipEntity.Set(new ShipFleetRef { FleetEntityId = resolvedFleetEntityId.Id });
         shipEntity.Set(new ShipMaintenanceState
         {
-            State = MaintenanceState.Operational,
+            State = ShipMaintenanceState.Normal,
             ClassMspRate = classMspRate,
             OverhaulFactor = 1.0,
             DamageCost = 0

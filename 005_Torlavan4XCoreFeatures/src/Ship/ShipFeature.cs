@@ -42,6 +42,7 @@ public sealed class ShipFeature : IFeature
         context.RegisterSystem(new ConditionalOrderEvaluatorSystem());
         context.RegisterSystem(new MoveToOrderExecutionSystem());
         context.RegisterSystem(new LogisticsStandingOrderExecutionSystem());
+        context.RegisterSystem(new LandOnMothershipStandingOrderSystem());
         context.RegisterSystem(new FuelWarningSystem(context.Events));
         context.RegisterSystem(new SoriumHarvestExecutionSystem(industryTemplateProvider, context.Events));
         context.RegisterSystem(maintenanceGroupSystem);
@@ -80,6 +81,7 @@ public sealed class ShipFeature : IFeature
         context.RegisterComponent<ShipTractorLink>("torlavan4x.core.ship_tractor_link");
         context.RegisterComponent<MovementOrderTemplate>("torlavan4x.core.movement_order_template");
         context.RegisterComponent<FormationOrdersComponent>("torlavan4x.core.formation_orders");
+        context.RegisterComponent<CycleOrders>("torlavan4x.core.cycle_orders");
     }
 
     public void OnDisable()

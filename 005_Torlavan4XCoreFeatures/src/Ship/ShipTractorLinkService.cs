@@ -42,7 +42,7 @@ public static class ShipTractorLinkService
     public static bool IsBeingTowed(IWorld world, EntityId entityId)
     {
         var found = false;
-        world.ForEach<ShipTractorLink>((_, link) =>
+        world.ForEach<ShipTractorLink>((_, ref link) =>
         {
             if ((link.TargetIsShipyard ? link.TowedShipyardId : link.TowedShipId) == entityId)
                 found = true;
@@ -63,7 +63,7 @@ public static class ShipTractorLinkService
     public static EntityId FindBestTug(IWorld world, long fleetEntityId)
     {
         var candidates = new List<(EntityId shipId, long classEntityId)>();
-        world.ForEach<ShipFleetRef, ShipClassRef>((shipId, fleetRef, classRef) =>
+        world.ForEach<ShipFleetRef, ShipClassRef>((shipId, ref fleetRef, ref classRef) =>
         {
             if (fleetRef.FleetEntityId != fleetEntityId)
                 return;
@@ -73,7 +73,7 @@ public static class ShipTractorLinkService
         // Busy sets are built once up front so the candidate loop avoids a world scan per ship.
         var towingIds = new HashSet<EntityId>();
         var towedIds = new HashSet<EntityId>();
-        world.ForEach<ShipTractorLink>((tugId, link) =>
+        world.ForEach<ShipTractorLink>((tugId, ref link) =>
         {
             towingIds.Add(tugId);
             towedIds.Add(link.TargetIsShipyard ? link.TowedShipyardId : link.TowedShipId);
@@ -196,7 +196,7 @@ public static class ShipTractorLinkService
         // Out parameters cannot be captured by a lambda, so locals alias them.
         var localTowed = towedShipIds;
         var localMass = tugTowedMass;
-        world.ForEach<ShipTractorLink>((tugId, link) =>
+        world.ForEach<ShipTractorLink>((tugId, ref link) =>
         {
             double towedMass = 0;
             if (link.TargetIsShipyard)

@@ -52,7 +52,7 @@ public static class TractorOrderService
         // Takes the first untowed, non-towing fleet ship other than the tug, in ForEach order; an
         // early return skips the rest once a pick is set.
         var pick = EntityId.Invalid;
-        world.ForEach<ShipFleetRef>((shipId, fr) =>
+        world.ForEach<ShipFleetRef>((shipId, ref fr) =>
         {
             if (pick != EntityId.Invalid) return;
             if (fr.FleetEntityId != fleetId) return;
@@ -75,7 +75,7 @@ public static class TractorOrderService
     {
         var toRelease = new List<EntityId>();
         // Only tugs in this fleet are released; ships this fleet tows for others stay linked.
-        world.ForEach<ShipFleetRef, ShipTractorLink>((shipId, fr, link) =>
+        world.ForEach<ShipFleetRef, ShipTractorLink>((shipId, ref fr, ref link) =>
         {
             if (fr.FleetEntityId != fleetId) return;
             toRelease.Add(shipId);
@@ -121,7 +121,7 @@ public static class TractorOrderService
     public static Result TryReleaseShipyards(IWorld world, long fleetId, long releaseBodyId, long fleetRaceId, string fleetName)
     {
         var shipyardTugs = new List<(EntityId tugId, EntityId syId)>();
-        world.ForEach<ShipFleetRef, ShipTractorLink>((shipId, fr, link) =>
+        world.ForEach<ShipFleetRef, ShipTractorLink>((shipId, ref fr, ref link) =>
         {
             if (fr.FleetEntityId != fleetId) return;
             if (!link.TargetIsShipyard) return;
@@ -168,7 +168,7 @@ public static class TractorOrderService
     public static bool IsShipyardInactive(IWorld world, EntityId shipyardId)
     {
         var active = false;
-        world.ForEach<ShipyardTask>((_, task) =>
+        world.ForEach<ShipyardTask>((_, ref task) =>
         {
             if (!active && task.ShipyardId == shipyardId)
             {
@@ -189,7 +189,7 @@ public static class TractorOrderService
         if (bodyId <= 0) return EntityId.Invalid;
         var targetRace = new EntityId(raceId, 0);
         var found = EntityId.Invalid;
-        world.ForEach<ColonyComponent>((colonyId, colony) =>
+        world.ForEach<ColonyComponent>((colonyId, ref colony) =>
         {
             if (found != EntityId.Invalid) return;
             // Only colonies owned by the fleet's race qualify, and the first match in ForEach
@@ -232,7 +232,7 @@ public static class TractorOrderService
     private static bool IsShipInFleet(IWorld world, long shipId, long fleetId)
     {
         var found = false;
-        world.ForEach<ShipFleetRef>((id, fr) =>
+        world.ForEach<ShipFleetRef>((id, ref fr) =>
         {
             if (id.Id == shipId && fr.FleetEntityId == fleetId)
                 found = true;

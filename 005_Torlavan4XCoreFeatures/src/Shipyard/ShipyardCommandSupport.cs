@@ -723,7 +723,7 @@ internal sealed class ShipyardConfirmationService
 
         // TryRemove makes resolution one-shot: a second resolve with the same id, or a concurrent
         // one, finds nothing and is rejected.
-        if (!_pendingConfirmations.TryRemove(confirmationId, out PendingShipyardConfirmation? pending))
+        if (!_pendingConfirmations.TryRemove(confirmationId, out PendingShipyardConfirmation pending))
         {
             return ShipyardConfirmationResolution.Invalid("Confirmation request was not found.");
         }

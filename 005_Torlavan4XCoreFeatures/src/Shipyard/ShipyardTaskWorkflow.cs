@@ -27,7 +27,7 @@ namespace Torlavan4X.Core.Features.Shipyard
                 world,
                 colonyId,
                 shipyardId,
-                requireInShipyardsTab: false);
+                blockShipBased: false);
             if (!validation.IsValid)
             {
                 ShipyardCommandNotifications.SendValidationError(featureContext, connectionId, validation.Error!.Value);

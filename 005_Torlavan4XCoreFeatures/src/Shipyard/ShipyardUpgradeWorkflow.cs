@@ -1,11 +1,9 @@
 using System;
 using Torlavan.Api;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Features.Construction.Calculations;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.Shipyard.Calculations;
 using Torlavan4X.Core.Features.Shipyard.Components;
-using Torlavan4X.Core.Features.Shipyard.Services;
 
 namespace Torlavan4X.Core.Features.Shipyard;
 

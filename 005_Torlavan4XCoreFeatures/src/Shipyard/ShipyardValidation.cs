@@ -310,7 +310,7 @@ namespace Torlavan4X.Core.Features.Shipyard
 
                     // Only construction tasks for the same race reserve a name. Refit, repair and
                     // other tasks are skipped.
-                    if (task.TaskType != ShipyardTaskType.Construct || task.RaceId != raceId)
+                    if (task.TaskType != ShipyardTaskType.Construction || task.RaceId != raceId)
                     {
                         return;
                     }
@@ -395,7 +395,7 @@ namespace Torlavan4X.Core.Features.Shipyard
             return true;
         }
 
-        private static IEntityRef? GetShipyardEntity(IWorld world, EntityId? shipyardId)
+        internal static IEntityRef? GetShipyardEntity(IWorld world, EntityId? shipyardId)
         {
             if (!IsSelected(shipyardId))
             {

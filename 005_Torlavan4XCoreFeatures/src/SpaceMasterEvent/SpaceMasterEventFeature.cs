@@ -6,16 +6,14 @@ using System.Text.Json.Nodes;
 using Torlavan.Api;
 using Torlavan.Api.Console;
 using Torlavan.Api.Modding;
-using Torlavan.Api.External.UI;
-using Torlavan.Api.External.UI.Components;
 using Torlavan.Api.Network;
-using Torlavan.Api.Serialization;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.Driver;
 using Torlavan4X.Core.Features.EventLog;
 using Torlavan4X.Core.Features.EventLog.Components;
 using Torlavan4X.Core.Features.EventLog.Data;
 using Torlavan4X.Core.Features.SpaceMaster;
+using Torlavan4X.Core.Features.Shared.UI;
 
 namespace Torlavan4X.Core.Features.SpaceMasterEvent;
 

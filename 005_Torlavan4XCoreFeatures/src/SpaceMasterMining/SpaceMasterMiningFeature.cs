@@ -4,7 +4,7 @@ using Torlavan.Api.Data;
 using Torlavan.Api.External;
 using Torlavan.Api.Modding;
 using Torlavan.Api.Network;
-using Torlavan.Api.Serialization;
+using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Driver;
@@ -90,84 +90,84 @@ public sealed class SpaceMasterMiningFeature : IFeature
         UiStateByConnection.Clear();
     }
 
-    [ModCommand("core.sm_mining_add_body_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_add_body_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnAddBodyChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.AddBodyEntityId = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.AddBodyEntityId = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.sm_mining_add_mineral_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_add_mineral_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnAddMineralChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.AddMineralId = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.AddMineralId = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.sm_mining_add_amount_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_add_amount_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnAddAmountChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.AddAmount = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.AddAmount = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.sm_mining_add_accessibility_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_add_accessibility_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnAddAccessibilityChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.AddAccessibility = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.AddAccessibility = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.sm_mining_edit_entity_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_edit_entity_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnEditEntityChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.EditEntityId = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.EditEntityId = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.sm_mining_edit_property_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_edit_property_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnEditPropertyChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.EditProperty = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.EditProperty = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.sm_mining_edit_value_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_edit_value_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnEditValueChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.EditValue = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.EditValue = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.sm_mining_remove_entity_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_remove_entity_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnRemoveEntityChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.RemoveEntityId = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.RemoveEntityId = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.sm_mining_visibility_body_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_visibility_body_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnVisibilityBodyChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.VisibilityBodyEntityId = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.VisibilityBodyEntityId = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.sm_mining_visibility_faction_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_visibility_faction_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnVisibilityFactionChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.VisibilityFactionEntityId = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.VisibilityFactionEntityId = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.sm_mining_hw_body_changed", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.sm_mining_hw_body_changed", requiredRole: PlayerRole.SpaceMaster)]
     private void OnHomeworldBodyChanged(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var state = GetOrCreateUiState(ctx.ConnectionId);
-        state.HomeworldBodyEntityId = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.HomeworldBodyEntityId = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
-    [ModCommand("core.add_mineral_deposit", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.add_mineral_deposit", requiredRole: PlayerRole.SpaceMaster)]
     private void AddMineralDepositFromUi(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var args = ResolveAddDepositArgs(ctx.ConnectionId, payload);
@@ -191,7 +191,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         }
     }
 
-    [ModCommand("core.edit_mineral_deposit", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.edit_mineral_deposit", requiredRole: PlayerRole.SpaceMaster)]
     private void EditMineralDepositFromUi(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var args = ResolveEditDepositArgs(ctx.ConnectionId, payload);
@@ -211,7 +211,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         }
     }
 
-    [ModCommand("core.remove_mineral_deposit", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.remove_mineral_deposit", requiredRole: PlayerRole.SpaceMaster)]
     private void RemoveMineralDepositFromUi(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var args = ResolveRemoveDepositArgs(ctx.ConnectionId, payload);
@@ -231,7 +231,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         }
     }
 
-    [ModCommand("core.reveal_minerals", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.reveal_minerals", requiredRole: PlayerRole.SpaceMaster)]
     private void RevealMineralsFromUi(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var args = ResolveVisibilityArgs(ctx.ConnectionId, payload);
@@ -251,7 +251,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         }
     }
 
-    [ModCommand("core.hide_minerals", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.hide_minerals", requiredRole: PlayerRole.SpaceMaster)]
     private void HideMineralsFromUi(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var args = ResolveVisibilityArgs(ctx.ConnectionId, payload);
@@ -271,7 +271,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         }
     }
 
-    [ModCommand("core.add_hw_minerals", MinRole = PlayerRole.SpaceMaster)]
+    [ModCommand("core.add_hw_minerals", requiredRole: PlayerRole.SpaceMaster)]
     private void AddHomeworldMineralsFromUi(IFeatureContext featureContext, CommandContext ctx, object payload)
     {
         var args = ResolveHomeworldArgs(ctx.ConnectionId, payload);
@@ -295,7 +295,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         "core.add_mineral_deposit",
         "Adds a mineral deposit to a celestial body",
         "core.add_mineral_deposit <bodyEntityId> <mineralId> <amount> <accessibility>",
-        MinRole = PlayerRole.SpaceMaster)]
+        requiredRole: PlayerRole.SpaceMaster)]
     public string AddMineralDeposit(ConsoleCommandContext ctx, IReadOnlyList<string> args)
     {
         if (!TryValidateBodyAndRegistry(
@@ -516,8 +516,8 @@ public sealed class SpaceMasterMiningFeature : IFeature
     private static string? ResolveSingleArg(object payload, string propertyName)
     {
         return (TryGetStringProperty(payload, propertyName)
-               ?? JsonUtils.TryParseInputValue(payload)
-               ?? JsonUtils.TryParseString(payload))?.Trim();
+               ?? UiPayloadParser.TryParseInputValue(payload)
+               ?? UiPayloadParser.TryParseString(payload))?.Trim();
     }
 
     private static string? TryGetStringProperty(object payload, string propertyName)
@@ -535,7 +535,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         if (element.TryGetProperty(propertyName, out var value)
             || element.TryGetProperty(char.ToUpperInvariant(propertyName[0]) + propertyName[1..], out value))
         {
-            return JsonUtils.TryParseString(value);
+            return UiPayloadParser.TryParseString(value);
         }
 
         return null;
@@ -545,7 +545,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         "core.edit_mineral_deposit",
         "Edits a mineral deposit property",
         "core.edit_mineral_deposit <entityId> <property> <value>",
-        MinRole = PlayerRole.SpaceMaster)]
+        requiredRole: PlayerRole.SpaceMaster)]
     public string EditMineralDeposit(ConsoleCommandContext ctx, IReadOnlyList<string> args)
     {
         if (!TryValidateDepositEntity(
@@ -632,7 +632,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         "core.remove_mineral_deposit",
         "Removes a mineral deposit entity",
         "core.remove_mineral_deposit <entityId>",
-        MinRole = PlayerRole.SpaceMaster)]
+        requiredRole: PlayerRole.SpaceMaster)]
     public string RemoveMineralDeposit(ConsoleCommandContext ctx, IReadOnlyList<string> args)
     {
         if (!TryValidateDepositEntity(
@@ -672,7 +672,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         "core.reveal_minerals",
         "Reveals a body's minerals for a faction without running a geo survey",
         "core.reveal_minerals <bodyEntityId> <factionEntityId>",
-        MinRole = PlayerRole.SpaceMaster)]
+        requiredRole: PlayerRole.SpaceMaster)]
     public string RevealMinerals(ConsoleCommandContext ctx, IReadOnlyList<string> args)
     {
         if (!TryValidateBodyAndFaction(
@@ -720,7 +720,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         "core.hide_minerals",
         "Hides a body's minerals for a faction",
         "core.hide_minerals <bodyEntityId> <factionEntityId>",
-        MinRole = PlayerRole.SpaceMaster)]
+        requiredRole: PlayerRole.SpaceMaster)]
     public string HideMinerals(ConsoleCommandContext ctx, IReadOnlyList<string> args)
     {
         if (!TryValidateBodyAndFaction(
@@ -768,7 +768,7 @@ public sealed class SpaceMasterMiningFeature : IFeature
         "core.add_hw_minerals",
         "Applies a homeworld-grade mineral preset to a body",
         "core.add_hw_minerals <bodyEntityId>",
-        MinRole = PlayerRole.SpaceMaster)]
+        requiredRole: PlayerRole.SpaceMaster)]
     public string AddHomeworldMinerals(ConsoleCommandContext ctx, IReadOnlyList<string> args)
     {
         if (!TryValidateBodyAndRegistry(

@@ -3,7 +3,7 @@ using Torlavan.Api.Console;
 using Torlavan.Api.Data;
 using Torlavan.Api.Modding;
 using Torlavan.Api.Network;
-using Torlavan.Api.Serialization;
+using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.Driver;
@@ -41,10 +41,10 @@ public sealed class SpaceMasterResearchFeature : IFeature
 
     // ---- UI: track selected project per connection ----
 
-    [ModCommand("core.sm_research_project_changed", minRole: PlayerRole.Host)]
+    [ModCommand("core.sm_research_project_changed", requiredRole: PlayerRole.Host)]
     private void OnResearchProjectChanged(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        string val = JsonUtils.TryParseInputValue(payload) ?? string.Empty;
+        string val = UiPayloadParser.TryParseInputValue(payload) ?? string.Empty;
 
         // A blank or unparsable payload stores an empty id, which clears the selection rather than
         // keeping the previous one.
@@ -53,7 +53,7 @@ public sealed class SpaceMasterResearchFeature : IFeature
 
     // ---- UI: complete research by entity ID from payload ----
 
-    [ModCommand("core.complete_research", minRole: PlayerRole.Host)]
+    [ModCommand("core.complete_research", requiredRole: PlayerRole.Host)]
     private void CompleteResearchFromUi(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         // The payload takes precedence; the stored selection is only used when the payload yields
@@ -76,7 +76,7 @@ public sealed class SpaceMasterResearchFeature : IFeature
         name: "core.complete_research",
         description: "Instantly completes a research project",
         usage: "core.complete_research <projectEntityId>",
-        minRole: PlayerRole.Host)]
+        requiredRole: PlayerRole.Host)]
     public string CompleteResearch(ConsoleCommandContext ctx, IReadOnlyList<string> args)
     {
         if (!SpaceMasterCommandSupport.ValidateSpaceMasterMode(ctx, out string errorResponse))
@@ -182,7 +182,7 @@ public sealed class SpaceMasterResearchFeature : IFeature
         name: "dev.unlock_all_tech",
         description: "Instantly unlocks all technologies",
         usage: "dev.unlock_all_tech",
-        minRole: PlayerRole.Host)]
+        requiredRole: PlayerRole.Host)]
     public string UnlockAllTech(ConsoleCommandContext ctx, IReadOnlyList<string> args)
     {
         if (_world is null)
@@ -228,7 +228,7 @@ public sealed class SpaceMasterResearchFeature : IFeature
         name: "dev.lock_all_tech",
         description: "Resets all technologies to unresearched",
         usage: "dev.lock_all_tech",
-        minRole: PlayerRole.Host)]
+        requiredRole: PlayerRole.Host)]
     public string LockAllTech(ConsoleCommandContext ctx, IReadOnlyList<string> args)
     {
         if (_world is null)
@@ -362,7 +362,7 @@ public sealed class SpaceMasterResearchFeature : IFeature
     {
         if (payload is not null)
         {
-            EntityId? payloadEntityId = JsonUtils.TryParseEntityId(payload);
+            EntityId? payloadEntityId = UiPayloadParser.TryParseEntityId(payload);
             if (payloadEntityId.HasValue && payloadEntityId.Value != EntityId.Invalid)
             {
                 // The parsed id is returned as "id,generation" text because CompleteResearch takes
@@ -370,7 +370,7 @@ public sealed class SpaceMasterResearchFeature : IFeature
                 return $"{payloadEntityId.Value.Id},{payloadEntityId.Value.Generation}";
             }
 
-            string payloadText = JsonUtils.TryParseInputValue(payload) ?? string.Empty;
+            string payloadText = UiPayloadParser.TryParseInputValue(payload) ?? string.Empty;
             if (!string.IsNullOrWhiteSpace(payloadText))
             {
                 return payloadText.Trim();

@@ -1,5 +1,3 @@
-using Torlavan4X.Core.Common;
-
 namespace Torlavan4X.Core.Features.SpaceMasterSpawn;
 
 /// <summary>
@@ -12,8 +10,8 @@ public static class FleetCompositionTemplates
     /// so callers can't share or change one instance through it.
     /// </summary>
     public static ShipClassTemplate MissileBoat => new(
-        ClassName: "Hostile Missile Boat",
-        MaxSpeed: 89,
+        Name: "Hostile Missile Boat",
+        HullDescriptionId: 89,
         Components: new[]
         {
             ("Bridge", 1),
@@ -28,8 +26,8 @@ public static class FleetCompositionTemplates
         });
 
     public static ShipClassTemplate BeamEscort => new(
-        ClassName: "Hostile Beam Escort",
-        MaxSpeed: 1,
+        Name: "Hostile Beam Escort",
+        HullDescriptionId: 1,
         Components: new[]
         {
             ("Bridge", 1),
@@ -44,8 +42,8 @@ public static class FleetCompositionTemplates
         });
 
     public static ShipClassTemplate SensorPicket => new(
-        ClassName: "Hostile Sensor Picket",
-        MaxSpeed: 16,
+        Name: "Hostile Sensor Picket",
+        HullDescriptionId: 16,
         Components: new[]
         {
             ("Bridge", 1),

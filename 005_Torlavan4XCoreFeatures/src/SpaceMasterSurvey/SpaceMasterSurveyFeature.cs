@@ -3,7 +3,7 @@ using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.Console;
 using Torlavan.Api.Modding;
-using Torlavan.Api.Serialization;
+using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Driver;
@@ -52,14 +52,14 @@ public sealed class SpaceMasterSurveyFeature : IFeature
     private void OnSingleFactionChanged(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var state = UiStateByConnection.GetOrAdd(ctx.ConnectionId, static _ => new SurveyUiState());
-        state.SingleFactionEntityId = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.SingleFactionEntityId = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
     [ModCommand("core.sm_survey_single_target_changed", Torlavan.Api.Network.PlayerRole.SpaceMaster)]
     private void OnSingleTargetChanged(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var state = UiStateByConnection.GetOrAdd(ctx.ConnectionId, static _ => new SurveyUiState());
-        state.SingleTargetEntityId = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.SingleTargetEntityId = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
     [ModCommand("core.sm_survey_type_changed", Torlavan.Api.Network.PlayerRole.SpaceMaster)]
@@ -67,7 +67,7 @@ public sealed class SpaceMasterSurveyFeature : IFeature
     {
         var state = UiStateByConnection.GetOrAdd(ctx.ConnectionId, static _ => new SurveyUiState());
         // Any value other than grav is stored as geo.
-        state.SingleSurveyType = NormalizeSurveyType(JsonUtils.TryParseInputValue(payload));
+        state.SingleSurveyType = NormalizeSurveyType(UiPayloadParser.TryParseInputValue(payload));
 
         // The panel is patched right away so that only the matching complete button shows and the
         // target placeholder fits the type.
@@ -81,7 +81,7 @@ public sealed class SpaceMasterSurveyFeature : IFeature
     private void OnBatchFactionChanged(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var state = UiStateByConnection.GetOrAdd(ctx.ConnectionId, static _ => new SurveyUiState());
-        state.BatchFactionEntityId = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.BatchFactionEntityId = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
     }
 
     [ModCommand("core.complete_geo_survey", Torlavan.Api.Network.PlayerRole.SpaceMaster)]
@@ -645,7 +645,7 @@ public sealed class SpaceMasterSurveyFeature : IFeature
     {
         // The type is read from a "surveyType" property first, falling back to the raw input
         // value.
-        var rawValue = (TryGetStringProperty(payload, "surveyType") ?? JsonUtils.TryParseInputValue(payload))?.Trim();
+        var rawValue = (TryGetStringProperty(payload, "surveyType") ?? UiPayloadParser.TryParseInputValue(payload))?.Trim();
         if (string.IsNullOrWhiteSpace(rawValue))
         {
             return null;
@@ -702,7 +702,7 @@ public sealed class SpaceMasterSurveyFeature : IFeature
             return null;
         }
 
-        return JsonUtils.TryParseString(propertyElement);
+        return UiPayloadParser.TryParseString(propertyElement);
     }
 
     private static HashSet<long> CollectSurveyedBodyTargets(IWorld world, long factionId)

@@ -1,10 +1,10 @@
 using Torlavan.Api;
 using Torlavan.Api.Data;
-using Torlavan.Api.Serialization;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Mining.Components;
+using Torlavan4X.Core.Features.Shared.UI;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -49,7 +49,7 @@ internal sealed class GeologicalSurveyReportController
         // box is restored exactly as typed and parsing happens on every refresh.
         GeologicalSurveyReportState next = state with
         {
-            SearchText = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim()
+            SearchText = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim()
         };
         StateByConnection[connectionId] = next;
         // A live edit sends only a patch to the grid, summary and empty label, and does not touch
@@ -63,7 +63,7 @@ internal sealed class GeologicalSurveyReportController
         GeologicalSurveyReportState state = GetState(connectionId);
         GeologicalSurveyReportState next = state with
         {
-            MinimumAmountText = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim()
+            MinimumAmountText = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim()
         };
         StateByConnection[connectionId] = next;
         PatchRows(context, connectionId, next);
@@ -74,7 +74,7 @@ internal sealed class GeologicalSurveyReportController
         GeologicalSurveyReportState state = GetState(connectionId);
         GeologicalSurveyReportState next = state with
         {
-            MinimumAccessibilityText = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim()
+            MinimumAccessibilityText = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim()
         };
         StateByConnection[connectionId] = next;
         PatchRows(context, connectionId, next);
@@ -261,7 +261,7 @@ internal sealed class GeologicalSurveyReportController
             }
 
             if (entity.Has<CelestialBodyComponent>() &&
-                entity.Get<CelestialBodyComponent>().Type == CelestialBodyType.Star)
+                entity.Get<CelestialBodyComponent>().Type == CelestialType.Star)
             {
                 return ResolveEntityName(world, currentId, fallback);
             }

@@ -46,8 +46,8 @@ public sealed class MineralSurveyFeature : IFeature
             ShellSurface.RightSidebar,
             "Mineral Search",
             Icon.Font("⛏"),
-            CommandId: "core.toggle_mineral_survey",
-            Order: 800));
+            OpenCommandId: "core.toggle_mineral_survey",
+            SortOrder: 800));
 
         // The sidebar entry and this command share one id, so clicking the entry toggles the
         // screen through ToggleMineralSurvey.

@@ -1,8 +1,8 @@
 namespace Torlavan4X.Core.Features.Survey;
 
 /// <summary>
-/// A default instance has both texts null; equality compares both strings ordinally.
+/// Equality compares both strings ordinally.
 /// </summary>
-internal readonly record struct MineralThresholdState(
+internal sealed record MineralThresholdState(
     string AmountText,
     string AccessibilityText);

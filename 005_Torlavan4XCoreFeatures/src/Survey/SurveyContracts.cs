@@ -20,7 +20,7 @@ internal readonly record struct SurveyOrderCommandResult(
 internal readonly record struct SurveyOrderValidity(
     string Text,
     string Tooltip,
-    string[] Classes)
+    params string[] Classes)
 {
     /// <summary>
     /// Built anew on every read, so each value gets its own Classes array, and record equality

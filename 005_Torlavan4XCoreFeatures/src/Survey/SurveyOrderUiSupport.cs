@@ -271,7 +271,7 @@ internal static class SurveyOrderUiSupport
             : capability.HasGrav;
         if (!hasMatchingSensors)
         {
-            return new SurveyOrderCommandResult(false, missingSensorMessage, IsError: true);
+            return new SurveyOrderCommandResult(false, missingSensorMessage, WarningToast: true);
         }
 
         // The target must resolve to an order of the requested type, so a gravitational location
@@ -284,7 +284,7 @@ internal static class SurveyOrderUiSupport
                 out var targetY)
             || activeOrder.SurveyType != expectedSurveyType)
         {
-            return new SurveyOrderCommandResult(false, invalidTargetMessage, IsError: true);
+            return new SurveyOrderCommandResult(false, invalidTargetMessage, WarningToast: true);
         }
 
         // An existing active order is kept; the new target is only queued as a waypoint behind it.

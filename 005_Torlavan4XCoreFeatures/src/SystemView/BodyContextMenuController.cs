@@ -36,7 +36,7 @@ internal static class BodyContextMenuController
         var body = bodyRef.Get<CelestialBodyComponent>();
         // Stars never show the entry at all, unlike other non-colonizable bodies, which stay
         // visible with a rejection reason.
-        if (body.Type == CelestialBodyType.Star)
+        if (body.Type == CelestialType.Star)
         {
             return new BodyColonyActionState(
                 IsVisible: false,
@@ -70,7 +70,7 @@ internal static class BodyContextMenuController
 
         // Enablement rests only on this validation; the colonizable, survey and colony flags above
         // are for display and never gate the button by themselves.
-        var result = ColonyValidation.ValidateColonyCreation(world, bodyRef.Id, viewerRaceId, requireSurveyComplete: true);
+        var result = ColonyValidation.ValidateColonyCreation(world, bodyRef.Id, viewerRaceId, requireSurvey: true);
 
         return new BodyColonyActionState(
             IsVisible: true,
@@ -103,7 +103,7 @@ internal static class BodyContextMenuController
         }
 
         var body = bodyRef.Get<CelestialBodyComponent>();
-        if (body.Type == CelestialBodyType.Star)
+        if (body.Type == CelestialType.Star)
         {
             return new BodyColonyActionState(
                 IsVisible: false,
@@ -141,7 +141,7 @@ internal static class BodyContextMenuController
             world,
             bodyRef.Id,
             viewerRaceId,
-            requireSurveyComplete: true,
+            requireSurvey: true,
             surveyedBodies: surveyedBodies);
 
         return new BodyColonyActionState(

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Torlavan4X.Core.Features.Colony;
-using Torlavan4X.Core.Features.Movement;
 using Torlavan.Api;
 using Torlavan4X.Core.Components;
 

@@ -1005,7 +1005,7 @@ internal static class FleetTooltipBuilder
         if (snapshot.MineralCargo.TryGetValue(shipId, out var minerals) &&
             minerals.Count > 0)
         {
-            foreach (var (res, amt) in minerals.OrderByDescending(t => t.Amount))
+            foreach (var (res, amt) in minerals.OrderByDescending(t => t.Tons))
             {
                 string resName = ResolveResourceName(res, snapshot.Registry);
                 cargoRows.Add(TooltipBuilder.FieldRow(resName, $"{amt:N1} tons"));

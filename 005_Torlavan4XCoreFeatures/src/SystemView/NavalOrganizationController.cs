@@ -1,24 +1,15 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Torlavan.Api;
-using Torlavan.Api.Common;
-using Torlavan.Api.Data;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Data;
-using Torlavan4X.Core.Features.Cargo.Data;
 using Torlavan4X.Core.Features.EventLog;
 using Torlavan4X.Core.Features.Shared.UI;
-using Torlavan4X.Core.Features.Shared.UI.Composition;
-using Torlavan4X.Core.Features.Shared.UI.Composition.SpecViews;
-using Torlavan4X.Core.Features.StaticData;
 using Torlavan4X.Core.Features.Ship;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Ship.Commands;
 using Torlavan4X.Core.Features.Ship.Data;
-using Torlavan4X.Core.Features.Shared.UI.Composition.SideMilitaryPanel;
-using Torlavan4X.Core.Features.Shared.UI.Composition.AdminCrewModal;
 using Torlavan4X.Core.Systems;
 
 namespace Torlavan4X.Core.Features.SystemView;
@@ -427,7 +418,7 @@ internal static class NavalOrganizationController
             else
             {
                 // Admin command nodes open the Admin tab; all other nodes reset to the Fleet tab.
-                session.SelectedDetailTabIndex = selection.NodeType == NavalOrganizationNodeType.Admin ? AdminTabIndex : FleetTabIndex;
+                session.SelectedDetailTabIndex = selection.NodeType == NavalOrganizationNodeType.AdminCommand ? AdminTabIndex : FleetTabIndex;
                 session.SelectedFleetSubTabIndex = 0;
             }
             CloseTransientModals(session);
@@ -963,7 +954,7 @@ internal static class NavalOrganizationController
     private static void HandleOpenLandTargetModal(IFeatureContext context, CommandContext ctx)
     {
         var session = GetOrCreateSession(ctx.ConnectionId);
-        if (session.SelectedNode is not ({ NodeType: NavalOrganizationNodeType.Ship or NavalOrganizationNodeType.Fleet or NavalOrganizationNodeType.Subfleet } ))
+        if (session.SelectedNode is not ({ NodeType: NavalOrganizationNodeType.Ship or NavalOrganizationNodeType.Fleet or NavalOrganizationNodeType.SubFleet } ))
         {
             session.StatusMessage = "Select a ship, fleet, or sub-fleet before landing.";
             PublishView(context, ctx.ConnectionId);
@@ -2462,12 +2453,12 @@ internal static class NavalOrganizationController
             message: message,
             raceId: historyContext.RaceId,
             systemId: historyContext.SystemId,
-            subjectEntityId: default,
+            populationId: default,
             commanderId: historyContext.CommanderId,
-            worldX: historyContext.WorldX,
-            worldY: historyContext.WorldY,
+            x: historyContext.WorldX,
+            y: historyContext.WorldY,
             category: Torlavan4X.Core.Features.EventLog.Components.EventCategory.Fleet,
-            requiresResearch: false,
+            isSmOnly: false,
             gameTime: NavalOrganizationService.GetCurrentGameTime(context.World),
             fleetId: historyContext.FleetId);
     }

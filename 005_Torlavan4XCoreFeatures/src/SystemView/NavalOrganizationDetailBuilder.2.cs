@@ -254,7 +254,7 @@ internal static partial class NavalOrganizationDetailBuilder
 
         // Every standing order in the world is scanned and only those whose FleetEntityId matches
         // this fleet are kept.
-        snapshot.World.ForEach<Torlavan4X.Core.Features.Ship.Components.FleetStandingOrder>((ref EntityId id, ref Torlavan4X.Core.Features.Ship.Components.FleetStandingOrder order) =>
+        snapshot.World.ForEach<Torlavan4X.Core.Features.Ship.Components.FleetStandingOrder>((EntityId id, ref Torlavan4X.Core.Features.Ship.Components.FleetStandingOrder order) =>
         {
             if (order.FleetEntityId != fleetId)
                 return;
@@ -263,7 +263,7 @@ internal static partial class NavalOrganizationDetailBuilder
             standingOrders.Add((order.Priority, orderName));
         });
 
-        snapshot.World.ForEach<Torlavan4X.Core.Features.Ship.Components.FleetConditionalOrder>((ref EntityId id, ref Torlavan4X.Core.Features.Ship.Components.FleetConditionalOrder order) =>
+        snapshot.World.ForEach<Torlavan4X.Core.Features.Ship.Components.FleetConditionalOrder>((EntityId id, ref Torlavan4X.Core.Features.Ship.Components.FleetConditionalOrder order) =>
         {
             if (order.FleetEntityId != fleetId)
                 return;
@@ -425,12 +425,12 @@ internal static partial class NavalOrganizationDetailBuilder
             : $"Fleet {fleetId.Id}";
         AppendIndentedLine(
             builder,
-            depth: 1,
-            line: $"{fleetName} ({NavalOrganizationHierarchyProjection.CountShipsInFleet(snapshot, fleetId.Id)} ships)");
+            indent: 1,
+            text: $"{fleetName} ({NavalOrganizationHierarchyProjection.CountShipsInFleet(snapshot, fleetId.Id)} ships)");
 
         // Children start at depth 2, one step below the fleet line, which sits one below the admin
         // line.
-        AppendFleetOobChildren(builder, snapshot, fleetId, depth: 2);
+        AppendFleetOobChildren(builder, snapshot, fleetId, indent: 2);
         // TrimEnd removes the line break left after the last appended line.
         return builder.ToString().TrimEnd();
     }

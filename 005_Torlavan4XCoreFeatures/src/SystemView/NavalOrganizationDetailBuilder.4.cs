@@ -4,8 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Torlavan.Api;
 using Torlavan.Api.Data;
-using Torlavan.Api.Position;
-using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.CivilianShipping.Components;
@@ -14,9 +12,9 @@ using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Industry.Data;
 using Torlavan4X.Core.Features.Mining.Components;
-using Torlavan4X.Core.Features.Movement;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Survey;
 
 namespace Torlavan4X.Core.Features.SystemView;
@@ -35,7 +33,7 @@ internal static partial class NavalOrganizationDetailBuilder
 
         // ---- Minerals: aggregate ShipCargoEntry across all fleet ships ----
         var mineralTotals = new Dictionary<int, double>();
-        world.ForEach<ShipCargoEntry>((_, cargo) =>
+        world.ForEach<ShipCargoEntry>((_, ref cargo) =>
         {
             if (cargo.CargoType != ShipCargoEntry.CargoTypeMineral) return;
             // Each category keeps a running total per ID; the first time an ID is seen its total
@@ -61,7 +59,7 @@ internal static partial class NavalOrganizationDetailBuilder
         var ordnanceTotals = new Dictionary<int, int>();
         double colonistTotal = 0;
 
-        world.ForEach<ShipFleetRef>((eid, shipRef) =>
+        world.ForEach<ShipFleetRef>((eid, ref shipRef) =>
         {
             if (shipRef.FleetEntityId != fleetId.Id) return;
             // Ship IDs are stored as bare numbers, so the entity is rebuilt with generation zero
@@ -161,13 +159,13 @@ internal static partial class NavalOrganizationDetailBuilder
 
         var fleetRaceId = fleet.RaceEntityId;
         var civilianFleetIds = new HashSet<long>();
-        world.ForEach<CivilianShip, ShipFleetRef>((entity, civilian, shipRef) =>
+        world.ForEach<CivilianShip, ShipFleetRef>((entity, ref civilian, ref shipRef) =>
         {
             if (shipRef.FleetEntityId == fleetId.Id)
                 civilianFleetIds.Add(shipRef.FleetEntityId);
         });
 
-        world.ForEach<FleetComponent>((entity, fc) =>
+        world.ForEach<FleetComponent>((entity, ref fc) =>
         {
             if (entity.Id == fleetId.Id)
                 return;
@@ -267,7 +265,7 @@ internal static partial class NavalOrganizationDetailBuilder
         var nodes = new List<TreeNodeDefinition>();
         var fleetSystemId = fleet.SystemEntityId;
 
-        world.ForEach<SensorContact>((entity, contact) =>
+        world.ForEach<SensorContact>((entity, ref contact) =>
         {
             // With the contacts filter on, a contact is kept only when its status has the Active
             // flag set.
@@ -288,7 +286,7 @@ internal static partial class NavalOrganizationDetailBuilder
             });
         });
 
-        world.ForEach<FleetComponent>((entity, fc) =>
+        world.ForEach<FleetComponent>((entity, ref fc) =>
         {
             // The fleet itself is excluded so it can never be picked as its own threat or anchor.
             if (entity.Id == fleetId.Id) return;
@@ -364,7 +362,7 @@ internal static partial class NavalOrganizationDetailBuilder
         var rows = new List<Dictionary<string, object?>>();
         var fleetEntityId = fleetId.Id;
 
-        world.ForEach<ShipFleetRef>((entity, shipRef) =>
+        world.ForEach<ShipFleetRef>((entity, ref shipRef) =>
         {
             if (shipRef.FleetEntityId != fleetEntityId) return;
         });
@@ -422,7 +420,7 @@ internal static partial class NavalOrganizationDetailBuilder
         var rows = new List<Dictionary<string, object?>>();
         var colonyId = destinationId.Id;
 
-        world.ForEach<ColonyStockpileComponent>((entity, stockpile) =>
+        world.ForEach<ColonyStockpileComponent>((entity, ref stockpile) =>
         {
             if (entity.Id != colonyId) return;
 
@@ -457,7 +455,7 @@ internal static partial class NavalOrganizationDetailBuilder
         var rows = new List<Dictionary<string, object?>>();
         var fleetEntityId = fleetId.Id;
 
-        world.ForEach<ShipFleetRef>((entity, shipRef) =>
+        world.ForEach<ShipFleetRef>((entity, ref shipRef) =>
         {
             if (shipRef.FleetEntityId != fleetEntityId) return;
         });
@@ -492,38 +490,38 @@ internal static partial class NavalOrganizationDetailBuilder
         var actionDetailsByWaypoint = new Dictionary<long, List<(int ActionType, string Details, int SourceId, int Quantity)>>();
         var jumpPointDisplay = JumpPointDisplaySupport.Build(world, viewerFactionId);
 
-        world.ForEach<FleetWaypointAction>((_, action) =>
+        world.ForEach<FleetWaypointAction>((_, ref action) =>
         {
-            // Only pending actions are grouped; completed ones never show up in a waypoint's task
-            // or load text.
-            if (action.Completed)
-                return;
-
+            // An action stays pending until its waypoint is removed, so every action is grouped.
             if (!actionDetailsByWaypoint.TryGetValue(action.WaypointEntityId, out var list))
             {
                 list = new List<(int ActionType, string Details, int SourceId, int Quantity)>();
                 actionDetailsByWaypoint[action.WaypointEntityId] = list;
             }
 
+            // The action's source (mineral handle, installation type, ordnance or jump point) is
+            // its numeric item id.
+            var sourceId = int.TryParse(action.GetItemId(), out var parsedSourceId) ? parsedSourceId : 0;
+
             // For action type 1 with a source, the label is resolved through the jump point
             // display built for the viewing faction; otherwise ordnance, then quantity, then "N/A"
             // are tried in order.
             var details = action.ActionType switch
             {
-                1 when action.SourceEntityId != 0 =>
-                    jumpPointDisplay.ResolveLabel(new EntityId(action.SourceEntityId, 0)),
-                _ when action.OrdnanceType != 0 => $"Ordnance #{action.OrdnanceType}",
-                _ when action.QuantityToLoad != 0 => action.QuantityToLoad.ToString("N0"),
+                1 when sourceId != 0 && jumpPointDisplay.TryGetValue(sourceId, out var jumpPoint) =>
+                    jumpPoint.FullLabel,
+                FleetWaypointActionType.LoadOrdnanceFromColony when sourceId != 0 => $"Ordnance #{sourceId}",
+                _ when action.Quantity != 0 => action.Quantity.ToString("N0"),
                 _ => "N/A"
             };
 
-            list.Add((action.ActionType, details, action.SourceEntityId, action.QuantityToLoad));
+            list.Add((action.ActionType, details, sourceId, action.Quantity));
         });
 
         var waypoints = new List<(EntityId Entity, FleetWaypoint Data)>();
-        world.ForEach<FleetWaypoint>((entity, wp) =>
+        world.ForEach<FleetWaypoint>((entity, ref wp) =>
         {
-            if (wp.FleetId == fleetId.Id)
+            if (wp.FleetEntityId == fleetId.Id)
                 waypoints.Add((entity, wp));
         });
 
@@ -532,23 +530,23 @@ internal static partial class NavalOrganizationDetailBuilder
             .ThenBy(entry => entry.Entity.Id)
             .Select(entry =>
             {
-                var dest = world.GetEntity(new EntityId(entry.Data.TargetBodyId, 0));
+                var dest = world.GetEntity(new EntityId(entry.Data.SystemBodyEntityId, 0));
                 var destLabel = dest?.Has<MetadataComponent>() == true
                     ? dest.Get<MetadataComponent>().Name.ToString()
-                    : $"System Body {entry.Data.TargetBodyId}";
+                    : $"System Body {entry.Data.SystemBodyEntityId}";
 
                 // With no fleet ID the distance stays zero and shows as "N/A"; otherwise
                 // kilometres are converted to Gkm, so 1,500,000 km shows as "1.5 Gkm".
-                var distanceKm = fleetId != default ? NavalOrganizationQueries.ComputeWaypointDistance(world, fleetId, entry.Data.TargetBodyId) : 0.0;
+                var distanceKm = fleetId != default ? NavalOrganizationQueries.ComputeWaypointDistance(world, fleetId, entry.Data.SystemBodyEntityId) : 0.0;
                 var distanceGkm = distanceKm / 1_000_000.0;
                 var distanceStr = distanceGkm > 0 ? $"{distanceGkm:0.#} Gkm" : "N/A";
 
                 List<(int ActionType, string Details, int SourceId, int Quantity)>? facilityDetails = null;
                 actionDetailsByWaypoint.TryGetValue(entry.Entity.Id, out facilityDetails);
                 var hasLoadAction = facilityDetails?.Any(d =>
-                    d.ActionType == FleetWaypointActionTypes.LoadMineral ||
-                    d.ActionType == FleetWaypointActionTypes.LoadOrdnance ||
-                    d.ActionType == FleetWaypointActionTypes.LoadInstallation) ?? false;
+                    d.ActionType == FleetWaypointActionType.LoadMineralType ||
+                    d.ActionType == FleetWaypointActionType.LoadOrdnanceFromColony ||
+                    d.ActionType == FleetWaypointActionType.LoadInstallation) ?? false;
 
                 // Waypoints with no load action get the task text "Travel" even if they hold other
                 // pending actions.
@@ -557,17 +555,17 @@ internal static partial class NavalOrganizationDetailBuilder
                     {
                         var shortName = d.ActionType switch
                         {
-                            FleetWaypointActionTypes.LoadMineral => NavalOrganizationQueries.ShortName(
+                            FleetWaypointActionType.LoadMineralType => NavalOrganizationQueries.ShortName(
                                 NavalOrganizationQueries.ResolveResourceByIdGlobal(d.SourceId, world)),
-                            FleetWaypointActionTypes.LoadOrdnance => $"Ordnance #{d.SourceId}",
-                            FleetWaypointActionTypes.LoadInstallation => NavalOrganizationQueries.ResolveInstallationTypeName(d.SourceId),
+                            FleetWaypointActionType.LoadOrdnanceFromColony => $"Ordnance #{d.SourceId}",
+                            FleetWaypointActionType.LoadInstallation => NavalOrganizationQueries.ResolveInstallationTypeName(d.SourceId),
                             _ => string.Empty
                         };
                         var unit = d.ActionType switch
                         {
-                            FleetWaypointActionTypes.LoadMineral => " tonnes",
-                            FleetWaypointActionTypes.LoadOrdnance => " rounds",
-                            FleetWaypointActionTypes.LoadInstallation => " facilities",
+                            FleetWaypointActionType.LoadMineralType => " tonnes",
+                            FleetWaypointActionType.LoadOrdnanceFromColony => " rounds",
+                            FleetWaypointActionType.LoadInstallation => " facilities",
                             _ => string.Empty
                         };
                         return $"{d.Quantity:N0}{unit} {shortName}";
@@ -598,11 +596,11 @@ internal static partial class NavalOrganizationDetailBuilder
                     ["eta"] = "N/A",
                     ["task"] = detailsText,
                     ["load"] = loadSummary,
-                    ["destinationId"] = entry.Data.TargetBodyId,
+                    ["destinationId"] = entry.Data.SystemBodyEntityId,
                     ["actionEntityId"] = facilityDetails?.FirstOrDefault().SourceId ?? 0,
                     ["loadResources"] = manageOrderData,
                     ["hasRefuel"] = hasLoadAction ? 1 : 0,
-                    ["hasJumpTransit"] = facilityDetails?.Any(d => d.ActionType == FleetWaypointActionTypes.JumpTransit) ?? false
+                    ["hasJumpTransit"] = facilityDetails?.Any(d => d.ActionType == FleetWaypointActionType.StandardTransit) ?? false
                 };
             })
             .ToList();
@@ -637,7 +635,7 @@ internal static partial class NavalOrganizationDetailBuilder
         var rows = new List<Dictionary<string, object?>>();
         var fleetEntityId = fleetId.Id;
 
-        world.ForEach<ShipFleetRef>((entity, shipRef) =>
+        world.ForEach<ShipFleetRef>((entity, ref shipRef) =>
         {
             if (shipRef.FleetEntityId != fleetEntityId) return;
         });

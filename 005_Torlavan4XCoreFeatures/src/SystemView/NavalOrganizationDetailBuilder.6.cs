@@ -1,9 +1,6 @@
 using System.Globalization;
 using Torlavan.Api;
 using Torlavan.Api.UI.Serialization;
-using Torlavan.Api.Universe;
-using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Contracts;
 
 namespace Torlavan4X.Core.Features.SystemView;
 
@@ -90,12 +87,11 @@ internal static partial class NavalOrganizationDetailBuilder
 
         var bodies = new List<(EntityId Id, string Name, int JumpIndex, double Distance)>();
 
-        // Only surveyed jump points are offered, ordered by their index. They always come before
-        // the bodies in the final list.
+        // Only surveyed jump points are offered (the display lists no other), ordered by their
+        // index. They always come before the bodies in the final list.
         var jumpPointEntries = Torlavan4X.Core.Features.Survey.JumpPointDisplaySupport
             .Build(world, viewerFactionId)
             .Values
-            .Where(entry => entry.Surveyed)
             .OrderBy(entry => entry.Index)
             .Select(entry => new SelectOptionDefinition
             {

@@ -18,11 +18,11 @@ internal static partial class NavalOrganizationDetailBuilder
     /// Title is always present, so a null title is stored as an empty string; Classes holds the CSS
     /// class names for the cell.
     /// </summary>
-    internal static Dictionary<string, object?> BuildCell(string text, string? title = null, params string[] classes) => new()
+    internal static Dictionary<string, object?> BuildCell(string text, string? title = null, params string[] cssClasses) => new()
     {
         ["Text"] = text,
         ["Title"] = title ?? string.Empty,
-        ["Classes"] = classes
+        ["Classes"] = cssClasses
     };
 
     internal static object BuildDeployCell(NavalOrganizationSnapshot snapshot, long shipId)

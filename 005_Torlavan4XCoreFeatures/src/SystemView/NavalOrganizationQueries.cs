@@ -4,16 +4,16 @@ using System.Globalization;
 using System.Linq;
 using Torlavan.Api;
 using Torlavan.Api.Data;
-using Torlavan.AuroraImporter.Data;
+using Torlavan.AuroraImporter;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Colony;
 using Torlavan4X.Core.Features.Combat.Components;
-using Torlavan4X.Core.Features.Cargo.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.EventLog;
 using Torlavan4X.Core.Features.EventLog.Components;
 using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Components;
+using Torlavan4X.Core.Features.Industry.Data;
 using Torlavan4X.Core.Features.Leaders;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Naming;
@@ -1254,6 +1254,48 @@ internal static class NavalOrganizationQueries
         }
 
         return $"Mineral #{resourceHandle}";
+    }
+
+    /// <summary>
+    /// Minerals carry the same canonical id (1-11) in every game, so their names need no registry.
+    /// </summary>
+    internal static string ResolveResourceByIdGlobal(int mineralId, IWorld world)
+        => AuroraMinerals.Name(mineralId);
+
+    internal static string ResolveInstallationTypeName(int installationType)
+        => InstallationCargoPointRegistry.GetDisplayName((InstallationType)installationType);
+
+    /// <summary>
+    /// Drops a trailing parenthesised note, so "Mine (2)" gives "Mine"; a name without one is
+    /// returned trimmed.
+    /// </summary>
+    internal static string ShortName(string? name)
+    {
+        if (string.IsNullOrWhiteSpace(name))
+            return string.Empty;
+
+        var trimmed = name.Trim();
+        var noteStart = trimmed.LastIndexOf(" (", StringComparison.Ordinal);
+        return noteStart > 0 && trimmed.EndsWith(')') ? trimmed[..noteStart] : trimmed;
+    }
+
+    /// <summary>
+    /// Straight-line kilometres from the fleet to the body. A missing fleet or a body without a
+    /// position gives 0.
+    /// </summary>
+    internal static double ComputeWaypointDistance(IWorld world, EntityId fleetId, long bodyId)
+    {
+        var fleetEntity = ResolveEntity(world, NavalOrganizationService.NormalizeEntityId(fleetId));
+        var bodyEntity = ResolveEntity(world, new EntityId(bodyId, 0));
+        if (fleetEntity is null || !fleetEntity.Has<FleetComponent>()
+            || bodyEntity is null || !bodyEntity.Has<PositionComponent>())
+            return 0.0;
+
+        var fleet = fleetEntity.Get<FleetComponent>();
+        var position = bodyEntity.Get<PositionComponent>();
+        var dx = position.X - fleet.X;
+        var dy = position.Y - fleet.Y;
+        return Math.Sqrt((dx * dx) + (dy * dy));
     }
 
     /// <summary>

@@ -13,9 +13,7 @@ using Torlavan4X.Core.Features.ClassDesign.Data;
 using Torlavan4X.Core.Features.Colony;
 using Torlavan4X.Core.Features.Colony.Components;
 using Torlavan4X.Core.Features.Leaders;
-using Torlavan4X.Core.Features.Leaders.Data;
 using Torlavan4X.Core.Features.Mining.Components;
-using Torlavan4X.Core.Features.Population.Components;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Ship;
 using Torlavan4X.Core.Features.Ship.Components;
@@ -23,7 +21,6 @@ using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Ship.Systems;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.Survey.Systems;
-using Torlavan4X.Core.UI;
 
 namespace Torlavan4X.Core.Features.SystemView;
 
@@ -349,8 +346,8 @@ internal static class NavalOrganizationService
         // FirstOrDefault on a struct option gives a default with a null or empty name when the
         // race is missing, which raceLabel handles below.
         var raceName = NavalOrganizationQueries.GetPlayerRaces(world)
-            .FirstOrDefault(option => option.RaceEntityId == normalizedTargetRaceId)
-            .RaceName;
+            .FirstOrDefault(option => option.RaceId == normalizedTargetRaceId)
+            .Name;
 
         // The fleet fields are written through the ref taken above. Ships are updated separately
         // because each ShipInstance carries its own race id.

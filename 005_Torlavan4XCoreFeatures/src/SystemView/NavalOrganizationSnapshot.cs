@@ -30,7 +30,7 @@ internal sealed class NavalOrganizationSnapshot
 
     public IWorld? World { get; set; }
 
-    public GameTimeComponent? GameTime { get; set; }
+    public GameTimeComponent GameTime { get; set; }
 
     public int CurrentTick { get; set; }
 

@@ -22,12 +22,12 @@ public sealed class NavalOrganizationUiFeature : IFeature
         Ui = new NavalOrganizationUiController();
 
         context.Shell.Register(new ShellEntry(
-            ShellSlot: "naval_organization",
+            Id: "naval_organization",
             Surface: ShellSurface.NavigationMenu,
-            Label: "Naval Organization",
+            Title: "Naval Organization",
             Icon: Icon.Font("⚑"),
-            Command: "core.toggle_naval_organization",
-            Order: 400));
+            OpenCommandId: "core.toggle_naval_organization",
+            SortOrder: 400));
 
         context.CommandDispatcher.Register("core.toggle_naval_organization", (ctx, _) => ToggleNavalOrganization(context, ctx));
         context.CommandDispatcher.Register("core.open_fleet", (ctx, payload) => OpenFleetAt(context, ctx, payload));

@@ -16,7 +16,7 @@ internal static partial class NavalOrganizationUiSupport
     /// </summary>
     internal static void SetWidgetVisibility(WidgetDefinition layout, string id, bool isVisible)
     {
-        WidgetDefinition? widget = layout.FindById(id);
+        WidgetDefinition? widget = WidgetUtils.FindById(layout, id);
         if (widget is null)
         {
             return;
@@ -27,7 +27,7 @@ internal static partial class NavalOrganizationUiSupport
 
     internal static void SetWidgetEnabled(WidgetDefinition layout, string id, bool isEnabled)
     {
-        WidgetDefinition? widget = layout.FindById(id);
+        WidgetDefinition? widget = WidgetUtils.FindById(layout, id);
         if (widget is null)
         {
             return;
@@ -35,6 +35,13 @@ internal static partial class NavalOrganizationUiSupport
 
         widget.IsEnabled = isEnabled;
     }
+
+    /// <summary>
+    /// Null when the id is missing or names a widget of another type.
+    /// </summary>
+    private static T? FindWidget<T>(WidgetDefinition layout, string id)
+        where T : WidgetDefinition
+        => WidgetUtils.FindById(layout, id) as T;
 
     /// <summary>
     /// A null isVisible leaves the label's current visibility untouched; only text is always
@@ -62,7 +69,7 @@ internal static partial class NavalOrganizationUiSupport
     /// </summary>
     internal static void SetChildren(WidgetDefinition layout, string id, List<WidgetDefinition> children)
     {
-        WidgetDefinition? widget = layout.FindById(id);
+        WidgetDefinition? widget = WidgetUtils.FindById(layout, id);
         switch (widget)
         {
             case StackDefinition stack:

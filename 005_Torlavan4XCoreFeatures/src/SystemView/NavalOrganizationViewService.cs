@@ -15,7 +15,7 @@ internal readonly record struct NavalOrganizationSelection(
 internal readonly record struct NavalOrganizationMutationResult(
     bool Success,
     string Message,
-    NavalOrganizationSelection? SelectedNode);
+    NavalOrganizationSelection? SelectedNode = null);
 
 internal readonly record struct NavalOrganizationReportFilters(
     bool ExcludeSupplyShips,

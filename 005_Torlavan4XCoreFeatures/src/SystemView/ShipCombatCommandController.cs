@@ -3,7 +3,6 @@ using Torlavan.Api;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.Combat;
 using Torlavan4X.Core.Features.Combat.Components;
-using Torlavan4X.Core.Features.Navigation.Components;
 using Torlavan4X.Core.Features.Research.Data;
 
 namespace Torlavan4X.Core.Features.SystemView;

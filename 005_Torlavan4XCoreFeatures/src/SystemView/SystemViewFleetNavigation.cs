@@ -2,7 +2,6 @@ using System;
 using Torlavan.Api;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Features.Enviornment;
 using Torlavan4X.Core.Features.Shared.UI;
 
 namespace Torlavan4X.Core.Features.SystemView

@@ -1,8 +1,6 @@
 using Torlavan.Api;
 using Torlavan.Api.Events;
 using Torlavan.Api.UI;
-using Torlavan4X.Core.Features.Core;
-using Torlavan4X.Core.Features.NavalCombat.NavalOrganization.Domains;
 
 namespace Torlavan4X.Core.Features.SystemView;
 

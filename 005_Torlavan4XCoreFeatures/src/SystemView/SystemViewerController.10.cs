@@ -65,8 +65,8 @@ internal sealed partial class SystemViewerController
 
         // User input and the random fallback are both divided by 149.6 before being stored as the
         // orbit distance, so 748 becomes 5.0 and the fallback range 50..4999 becomes about
-        // 0.33..33.4. The stored value is in the same unit the orbit and period helpers receive
-        // with distanceInKm false.
+        // 0.33..33.4. The stored value is in AU, the unit the orbit and period helpers receive for
+        // a planet.
         double orbitDistance = orbitDistanceInAu / 149.6;
 
         ref CelestialBodyComponent parentBody = ref starEntity.Get<CelestialBodyComponent>();
@@ -77,7 +77,7 @@ internal sealed partial class SystemViewerController
         double initialAngle = Random.Shared.NextDouble() * 2.0 * Math.PI;
         double argPeri = Random.Shared.NextDouble() * 2.0 * Math.PI;
 
-        (double posX, double posY) = OrbitalMath.ComputePosition(orbitDistance, eccentricity, argPeri, initialAngle, distanceInKm: false);
+        (double posX, double posY) = OrbitalMath.ComputePosition(orbitDistance, eccentricity, argPeri, initialAngle);
 
         double orbitalPeriodSeconds = CalculateOrbitalPeriodSeconds(orbitDistance, parentBody.Mass);
 
@@ -232,7 +232,7 @@ internal sealed partial class SystemViewerController
             double initialAngle = Random.Shared.NextDouble() * 2.0 * Math.PI;
             double argPeri = Random.Shared.NextDouble() * 2.0 * Math.PI;
 
-            (double posX, double posY) = OrbitalMath.ComputePosition(distance, eccentricity, argPeri, initialAngle, distanceInKm: false);
+            (double posX, double posY) = OrbitalMath.ComputePosition(distance, eccentricity, argPeri, initialAngle);
 
             double orbitalPeriodSeconds = CalculateOrbitalPeriodSeconds(distance, parentStar.Mass);
 
@@ -345,7 +345,7 @@ internal sealed partial class SystemViewerController
         double initialAngle = Random.Shared.NextDouble() * 2.0 * Math.PI;
         double argPeri = Random.Shared.NextDouble() * 2.0 * Math.PI;
 
-        (double posX, double posY) = OrbitalMath.ComputePosition(startDistance, eccentricity, argPeri, initialAngle, distanceInKm: false);
+        (double posX, double posY) = OrbitalMath.ComputePosition(startDistance, eccentricity, argPeri, initialAngle);
 
         double orbitalPeriodSeconds = CalculateOrbitalPeriodSeconds(startDistance, parentStar.Mass);
 

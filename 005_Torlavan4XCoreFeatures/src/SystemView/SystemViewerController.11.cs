@@ -239,7 +239,7 @@ internal sealed partial class SystemViewerController
 
         string parentName = parentBody.Has<MetadataComponent>() ? parentBody.Get<MetadataComponent>().Name.ToString() : "Body";
         int moonCount = 0;
-        world.ForEach<CelestialBodyComponent>((in EntityId id, ref CelestialBodyComponent b) =>
+        world.ForEach<CelestialBodyComponent>((EntityId id, ref CelestialBodyComponent b) =>
         {
             if (b.Type == CelestialType.Moon) moonCount++;
         });
@@ -290,7 +290,7 @@ internal sealed partial class SystemViewerController
 
         // Before destroying the star, destroy bodies that orbit it (planets, asteroids, etc.)
         var doomedIds = new System.Collections.Generic.List<long>();
-        world.ForEach<OrbitComponent>((in EntityId id, ref OrbitComponent orbit) =>
+        world.ForEach<OrbitComponent>((EntityId id, ref OrbitComponent orbit) =>
         {
             if (orbit.Parent.Id == state.SelectedStarId)
                 doomedIds.Add(id.Id);
@@ -330,7 +330,7 @@ internal sealed partial class SystemViewerController
 
         var world = context.World;
         var asteroidIds = new System.Collections.Generic.List<long>();
-        world.ForEach<CelestialBodyComponent, OrbitComponent>((in EntityId id, ref CelestialBodyComponent body, ref OrbitComponent orbit) =>
+        world.ForEach<CelestialBodyComponent, OrbitComponent>((EntityId id, ref CelestialBodyComponent body, ref OrbitComponent orbit) =>
         {
             if (body.Type == CelestialType.Asteroid && orbit.Parent.Id == state.SelectedStarId)
                 asteroidIds.Add(id.Id);

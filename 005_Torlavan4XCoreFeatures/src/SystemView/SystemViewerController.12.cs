@@ -278,14 +278,9 @@ internal sealed partial class SystemViewerController
     private static string BuildJpDisplayName(IWorld world, IEntityRef jpEntity)
     {
         var jp = jpEntity.Get<JumpPointComponent>();
-        var index = 1;
-        world.ForEach<JumpPointComponent>((_, other) =>
-        {
-            if (other == jp) return false;
-            if (other.ParentSystemEntityId == jp.ParentSystemEntityId && other.LinkedSystemEntityId == jp.LinkedSystemEntityId)
-                index++;
-            return false;
-        });
+        var indexScope = new JumpPointIndexScope { jp = jp, index = 1 };
+        world.ForEach<JumpPointComponent>(indexScope.CountJumpPoint);
+        var index = indexScope.index;
 
         var linkedSystemName = "--";
         if (jp.LinkedSystemEntityId > 0)
@@ -302,18 +297,9 @@ internal sealed partial class SystemViewerController
 
     private static IEntityRef? FindBannedBodyRecord(IWorld world, long factionId, long bodyId)
     {
-        IEntityRef? result = null;
-        world.ForEach<BannedBodyRecordComponent>((e, ban) =>
-        {
-            if (ban.FactionEntityId == factionId && ban.BodyEntityId == bodyId)
-            {
-                result = e;
-                return true;
-            }
-
-            return false;
-        });
-        return result;
+        var lookup = new BannedBodyLookupScope { factionId = factionId, bodyId = bodyId, world = world };
+        world.ForEach<BannedBodyRecordComponent>(lookup.MatchBannedBody);
+        return lookup.result;
     }
 
     private static void CreateBanRecord(IWorld world, long factionId, long bodyId)
@@ -324,49 +310,23 @@ internal sealed partial class SystemViewerController
 
     private static bool HasMoons(IWorld world, long bodyId)
     {
-        var found = false;
-        world.ForEach<OrbitComponent>((_, orbit) =>
-        {
-            if (orbit.CenterBodyEntityId == bodyId)
-            {
-                found = true;
-                return true;
-            }
-
-            return false;
-        });
-        return found;
+        var childOrbit = new ChildOrbitScope { bodyId = bodyId };
+        world.ForEach<OrbitComponent>(childOrbit.CheckOrbitParent);
+        return childOrbit.found;
     }
 
     private static List<long> CollectMoons(IWorld world, long bodyId)
     {
         var moons = new List<long>();
-        world.ForEach<OrbitComponent, CelestialBodyComponent>((e, orbit, body) =>
-        {
-            if (orbit.CenterBodyEntityId == bodyId && body.Type != CelestialType.Star)
-            {
-                moons.Add(e.Id.Id);
-            }
-
-            return false;
-        });
+        world.ForEach<OrbitComponent, CelestialBodyComponent>(new MoonCollectionScope { bodyId = bodyId, moons = moons }.CollectMoon);
         return moons;
     }
 
     private static JpSurveyStateRef? FindJpSurveyState(IWorld world, long factionId, long jpEntityId)
     {
-        JpSurveyStateRef? result = null;
-        world.ForEach<JumpPointSurveyState>((e, jpState) =>
-        {
-            if (jpState.FactionEntityId == factionId && jpState.JumpPointEntityId == jpEntityId)
-            {
-                result = new JpSurveyStateRef(e, jpState);
-                return true;
-            }
-
-            return false;
-        });
-        return result;
+        var lookup = new JumpPointSurveyLookupScope { factionId = factionId, jpEntityId = jpEntityId, world = world };
+        world.ForEach<JumpPointSurveyState>(lookup.MatchJumpPointSurvey);
+        return lookup.result;
     }
 
     private static IEntityRef FindOrCreateJpSurveyState(IWorld world, long factionId, long jpEntityId)
@@ -429,15 +389,17 @@ internal sealed partial class SystemViewerController
         var systemId = state.SelectedSystemId;
         var changedIds = new List<EntityId>();
         var jpEntities = new List<EntityId>();
-        world.ForEach<JumpPointComponent>((e, jp) =>
-        {
-            if (jp.ParentSystemEntityId == systemId)
-                jpEntities.Add(e.Id);
-
-            return false;
-        });
-
         var linkedJpEntities = new List<EntityId>();
+        var jpSurveyToRemove = new List<EntityId>();
+        var jpRemoval = new JumpPointSurveyRemovalScope
+        {
+            systemId = systemId,
+            jpEntities = jpEntities,
+            linkedJpEntities = linkedJpEntities,
+            jpSurveyToRemove = jpSurveyToRemove
+        };
+        world.ForEach<JumpPointComponent>(jpRemoval.CollectSystemJumpPoint);
+
         foreach (var jpId in jpEntities)
         {
             var jpEntity = world.GetEntity(jpId);
@@ -458,15 +420,7 @@ internal sealed partial class SystemViewerController
                 world.DestroyEntity(jpEntity.Id);
         }
 
-        var jpSurveyToRemove = new List<EntityId>();
-        world.ForEach<JumpPointSurveyState>((e, jpState) =>
-        {
-            var surveyedJpId = jpState.JumpPointEntityId;
-            if (jpEntities.Exists(id => id.Id == surveyedJpId) || linkedJpEntities.Exists(id => id.Id == surveyedJpId))
-                jpSurveyToRemove.Add(e.Id);
-
-            return false;
-        });
+        world.ForEach<JumpPointSurveyState>(jpRemoval.CollectJumpPointSurvey);
         foreach (var id in jpSurveyToRemove)
         {
             var se = world.GetEntity(id);
@@ -530,12 +484,7 @@ internal sealed partial class SystemViewerController
         var changedIds = new List<EntityId>();
 
         var bodies = new List<EntityId>();
-        world.ForEach<CelestialBodyComponent, OrbitComponent>((e, body, _) =>
-        {
-            if (body.ParentSystemEntityId == systemId)
-                bodies.Add(e.Id);
-            return false;
-        });
+        world.ForEach<CelestialBodyComponent, OrbitComponent>(new SystemBodiesScope { world = world, systemId = systemId, bodies = bodies }.CollectBody);
         foreach (var bodyId in bodies)
         {
             var body = world.GetEntity(bodyId);
@@ -581,30 +530,14 @@ internal sealed partial class SystemViewerController
     private static void DestroySystemEntities(IWorld world, long systemId)
     {
         var toDestroy = new List<EntityId>();
+        var removal = new SystemBodyRemovalScope { systemId = systemId, toDestroy = toDestroy, world = world, depositIds = new List<EntityId>() };
+        world.ForEach<CelestialBodyComponent>(removal.CollectPrimaryStar);
+        world.ForEach<CelestialBodyComponent, OrbitComponent>(removal.CollectOrbitingBody);
 
-        world.ForEach<CelestialBodyComponent>((e, body) =>
-        {
-            if (body.ParentSystemEntityId == systemId)
-                toDestroy.Add(e.Id);
-            return false;
-        });
-
-        world.ForEach<CelestialBodyComponent, OrbitComponent>((e, _, orbit) =>
-        {
-            if (orbit.CenterBodyEntityId == systemId)
-                toDestroy.Add(e.Id);
-            return false;
-        });
-
-        var depositIds = new List<EntityId>();
+        var depositIds = removal.depositIds;
         foreach (var bodyId in toDestroy)
         {
-            world.ForEach<MineralDepositComponent>((e, deposit) =>
-            {
-                if (deposit.ParentBodyEntityId == bodyId.Id)
-                    depositIds.Add(e.Id);
-                return false;
-            });
+            world.ForEach<MineralDepositComponent>(new BodyDepositScope { bodyId = bodyId, removal = removal }.CollectDeposit);
         }
 
         foreach (var id in depositIds)

@@ -3,16 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Torlavan.Api;
-using Torlavan.Api.Text;
-using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Colony;
-using Torlavan4X.Core.Features.Discovery;
 using Torlavan4X.Core.Features.Economy.Components;
-using Torlavan4X.Core.Features.Infrastructure;
 using Torlavan4X.Core.Features.Mining;
-using Torlavan4X.Core.Features.Mineral.Components;
 using Torlavan4X.Core.Features.Sensors.Systems;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.SpaceMaster;
@@ -24,51 +19,6 @@ namespace Torlavan4X.Core.Features.SystemView;
 
 internal sealed partial class SystemViewerController
 {
-    private const string FilterAll = "all";
-    private const string FilterMinerals = "minerals";
-    private const string FilterHide = "hide";
-
-    /// <summary>
-    /// Each GroupKey must match one of the group keys handled in ResolveVisibleGroups and
-    /// ToColumnGroupHeader, or the column can never be shown.
-    /// </summary>
-    private static readonly BodyGridColumnSpec[] AllBodyColumns =
-    {
-        new("Name", "name", 84, "left", "identity"),
-        new("Type", "type", 74, "left", "identity"),
-        new("Fuelnraw", "fuelnraw", 68, "right", "environment"),
-        new("Temp(K)", "temp", 66, "right", "environment"),
-        new("Max CC(K)", "maxCC", 70, "right", "environment"),
-        new("OM", "om", 42, "right", "environment"),
-        new("Pjump", "pjump", 70, "right", "environment"),
-        new("Htemp(K)", "htemp", 74, "right", "environment"),
-        new("Htpot(K)", "htpot", 74, "right", "environment"),
-        new("H2O", "h2o", 46, "right", "environment"),
-        new("Hyd", "hydrosphere", 50, "right", "environment"),
-        new("Atm", "atm", 36, "right", "environment"),
-        new("Clouds", "clouds", 58, "right", "environment"),
-        new("Gas", "gas", 40, "right", "environment"),
-        new("Inert", "inert", 52, "right", "environment"),
-        new("Amb", "ambient", 54, "right", "environment"),
-        new("A.M.", "am", 48, "right", "environment"),
-        new("Press", "press", 56, "right", "environment"),
-        new("Anoxic", "anoxic", 54, "right", "environment"),
-        new("Albedo", "albedo", 54, "right", "environment"),
-        new("Radn", "radn", 50, "right", "environment"),
-        new("Survey", "survey", 50, "right", "environment"),
-        new("Maxpop", "maxpop", 56, "right", "environment"),
-        new("Sys", "sys", 38, "right", "orbital"),
-        new("Orbit", "orbit", 50, "right", "orbital"),
-        new("Inc.", "inclination", 48, "right", "orbital"),
-        new("Eccn.", "eccentricity", 54, "right", "orbital"),
-        new("Peri.", "periapsis", 58, "right", "orbital"),
-        new("Day", "day", 52, "right", "orbital"),
-        new("Earths", "earths", 58, "right", "physical"),
-        new("Grav", "gravity", 42, "right", "physical"),
-        new("Escape v", "escape", 62, "right", "physical"),
-        new("Density", "density", 58, "right", "physical")
-    };
-
     private void HandleSmDeleteSystemExecute(IFeatureContext context, CommandContext ctx)
     {
         if (!GuardSmMode(ctx))
@@ -92,41 +42,30 @@ internal sealed partial class SystemViewerController
 
         var destroyed = new List<EntityId>();
         var toDestroy = new List<EntityId>();
-        var parentToMoons = new Dictionary<long, List<EntityId>>();
-        // Build a parent-to-moons index first, so that collecting a system body can also pull in
-        // every body that orbits it, including bodies whose orbit does not point at the system.
-        world.ForEach<CelestialBodyComponent>((id, body) =>
-        {
-            if (body.OrbitingBodyId != 0L)
-                parentToMoons.GetOrAdd(body.OrbitingBodyId).Add(id);
-        });
-
-        // Only bodies whose orbit centre is the selected system are roots; their moons come in
-        // through the parent index.
-        world.ForEach<CelestialBodyComponent, OrbitComponent>((id, body, orbit) =>
-        {
-            if (orbit.CentralBodyId == systemId)
-                CollectSystemBodyForDelete(parentToMoons, id, toDestroy);
-        });
-
-        // Jump points whose destination is this system are removed too, so no jump point is left
-        // pointing at a deleted system.
         var linkedJps = new List<EntityId>();
-        world.ForEach<JumpPointComponent>((id, jp) =>
+        var surveyProgress = new List<EntityId>();
+        var removal = new SystemRemovalScope
         {
-            if (jp.DestinationSystemId == systemId)
-                linkedJps.Add(id);
-        });
+            systemId = systemId,
+            toDestroy = toDestroy,
+            world = world,
+            linkedJps = linkedJps,
+            surveyProgress = surveyProgress
+        };
+
+        // The primary star and every body of the system are the roots of the deletion.
+        world.ForEach<CelestialBodyComponent>(removal.CollectPrimaryStar);
+        world.ForEach<CelestialBodyComponent, OrbitComponent>(removal.CollectOrbitingBody);
+
+        // The system's jump points are removed together with their far ends, so no jump point is
+        // left pointing at a deleted system.
+        world.ForEach<JumpPointComponent>(removal.CollectJumpPoint);
         toDestroy.AddRange(linkedJps);
 
         // Order matters here: each later pass tests membership in toDestroy, so it only sees the
         // bodies and jump points gathered before it. Survey locations must be added before
         // deposits and records are matched against the list.
-        world.ForEach<SurveyLocationComponent>((id, loc) =>
-        {
-            if (toDestroy.Contains(new EntityId(loc.BodyId)))
-                toDestroy.Add(id);
-        });
+        world.ForEach<SurveyLocationComponent>(removal.CollectSurveyLocation);
 
         // Delete mineral deposits for all matched bodies
         foreach (var bodyId in toDestroy)
@@ -134,52 +73,18 @@ internal sealed partial class SystemViewerController
 
         // Progress entries go into a separate list and are added after both scans, so they never
         // match each other during the scans.
-        var surveyProgress = new List<EntityId>();
-        world.ForEach<GeoSurveyProgressComponent>((id, prog) =>
-        {
-            if (toDestroy.Contains(new EntityId(prog.TargetBodyId)))
-                surveyProgress.Add(id);
-        });
-        world.ForEach<GravSurveyProgressComponent>((id, prog) =>
-        {
-            if (toDestroy.Contains(new EntityId(prog.TargetBodyId)))
-                surveyProgress.Add(id);
-        });
+        world.ForEach<GeoSurveyProgressComponent>(removal.CollectGeoSurveyProgress);
+        world.ForEach<GravSurveyProgressComponent>(removal.CollectGravSurveyProgress);
         toDestroy.AddRange(surveyProgress);
 
-        world.ForEach<SurveyedBodyRecordComponent>((id, rec) =>
-        {
-            if (toDestroy.Contains(new EntityId(rec.BodyId)))
-                toDestroy.Add(id);
-        });
+        world.ForEach<SurveyedBodyRecordComponent>(removal.CollectSurveyedBodyRecord);
+        world.ForEach<SurveyedLocationRecordComponent>(removal.CollectSurveyedLocationRecord);
 
-        world.ForEach<SurveyedLocationRecordComponent>((id, rec) =>
-        {
-            if (toDestroy.Contains(new EntityId(rec.BodyId)))
-                toDestroy.Add(id);
-        });
-
-        // Survey state is keyed by jump point, so this pass depends on linkedJps already being in
-        // toDestroy.
-        world.ForEach<JumpPointSurveyState>((id, js) =>
-        {
-            if (toDestroy.Contains(new EntityId(js.JumpPointId)))
-                toDestroy.Add(id);
-        });
-
-        world.ForEach<ColonyComponent>((id, col) =>
-        {
-            if (toDestroy.Contains(new EntityId(col.BodyEntityId)))
-                toDestroy.Add(id);
-        });
-
-        // A zero BodyId means the ban record is not tied to a body. Such records are never deleted
-        // here.
-        world.ForEach<BannedBodyRecordComponent>((id, rec) =>
-        {
-            if (rec.BodyId != 0L && toDestroy.Contains(new EntityId(rec.BodyId)))
-                toDestroy.Add(id);
-        });
+        // Survey state is keyed by jump point, so this pass depends on the jump points already
+        // being in toDestroy.
+        world.ForEach<JumpPointSurveyState>(removal.CollectJumpPointSurvey);
+        world.ForEach<ColonyComponent>(removal.CollectColony);
+        world.ForEach<BannedBodyRecordComponent>(removal.CollectBannedBody);
 
         // Distinct is needed because a body can be added twice (a moon matched both as a child and
         // by orbit), and entities already gone are skipped rather than treated as failures.
@@ -222,15 +127,12 @@ internal sealed partial class SystemViewerController
         if (viewerRaceId == EntityId.Invalid)
             return;
 
-        // The date is passed as zero and homeworld setup is off. Colonies founded through this
-        // command therefore do not use the current game date.
+        // A Space Master colony needs no prior survey of the body.
         var establishment = ColonyEstablishmentCommand.TryEstablishColony(
             world,
             selectedBody.Id,
             viewerRaceId,
-            preferHomeworldSetup: false,
-            currentDateUnixTicks: 0L,
-            sourceIsSpaceMaster: true);
+            requireSurvey: false);
 
         // A failed establishment still reloads the screen but broadcasts nothing.
         if (establishment.Success)
@@ -272,18 +174,13 @@ internal sealed partial class SystemViewerController
         var catalog = SolBodyNameCatalog.Load();
         var systemId = state.SelectedSystemId;
 
-        // Planets are bodies orbiting the system directly. Every other orbiting body is grouped as
-        // a moon under its orbit centre, even if that centre lies in another system.
+        // Planets are planet-class bodies orbiting the system's star directly; moons are grouped
+        // under such a planet.
         var planets = new List<(EntityId Id, IEntityRef Ref, double SemiMajorAxisAu)>();
         var moonsByParent = new Dictionary<long, List<(EntityId Id, IEntityRef Ref, double SemiMajorAxisAu)>>();
 
-        world.ForEach<OrbitComponent, CelestialBodyComponent, MetadataComponent>((id, orbit, _, _) =>
-        {
-            if (orbit.CentralBodyId == systemId)
-                planets.Add((id, world.GetEntity(id)!, orbit.SemiMajorAxisAu));
-            else
-                moonsByParent.GetOrAdd(orbit.CentralBodyId).Add((id, world.GetEntity(id)!, orbit.SemiMajorAxisAu));
-        });
+        var hierarchy = new PlanetHierarchyScope { systemId = systemId, planets = planets, world = world, moonsByParent = moonsByParent };
+        world.ForEach<OrbitComponent, CelestialBodyComponent, MetadataComponent>(hierarchy.CollectPlanetOrMoon);
 
         // Names are assigned by distance rank. For example, the body with the third smallest
         // semi-major axis becomes planet number 3 in the catalog.
@@ -610,7 +507,7 @@ internal sealed partial class SystemViewerController
         return EntityId.Invalid;
     }
 
-    private static SpeciesComponent? ResolveSelectedSpecies(IWorld world, EntityId selectedRaceId)
+    private static SpeciesComponent ResolveSelectedSpecies(IWorld world, EntityId selectedRaceId)
     {
         if (selectedRaceId != EntityId.Invalid)
         {
@@ -638,6 +535,19 @@ internal sealed partial class SystemViewerController
             .ToList();
     }
 
+    private static List<DataGridColumnGroupDefinition> BuildBodyGridColumnGroups(IReadOnlyCollection<string> visibleGroups)
+    {
+        return ColumnGroupOrder
+            .Where(visibleGroups.Contains)
+            .Select(groupKey => new DataGridColumnGroupDefinition
+            {
+                Key = groupKey,
+                Header = ToColumnGroupHeader(groupKey),
+                Fields = AllBodyColumns.Where(spec => spec.GroupKey == groupKey).Select(spec => spec.Field).ToList()
+            })
+            .ToList();
+    }
+
     private static string ToColumnGroupHeader(string groupKey) => groupKey switch
     {
         "identity" => "Identity",
@@ -658,12 +568,19 @@ internal sealed partial class SystemViewerController
         SurveyVisibilityIndex surveyVisibility)
     {
         var rows = new List<BodyRowModel>();
-        world.ForEach<MetadataComponent, CelestialBodyComponent>((entityId, metadata, body) =>
+        var bodyRows = new BodyRowsScope
         {
-            var row = CreateBodyRow(world, registry, entityId, metadata, body, state, starId, surveyVisibility, viewerRaceId, selectedSpecies, visibleDepositsByBody);
-            if (row is not null)
-                rows.Add(row);
-        });
+            world = world,
+            starId = starId,
+            visibleDepositsByBody = visibleDepositsByBody,
+            viewerRaceId = viewerRaceId,
+            registry = registry,
+            state = state,
+            selectedSpecies = selectedSpecies ?? SpeciesComponent.CreateDefault(),
+            surveyVisibility = surveyVisibility,
+            rows = rows
+        };
+        world.ForEach<MetadataComponent, CelestialBodyComponent>(bodyRows.AddBodyRow);
 
         // Rows are sorted by tier, then by distance, then by name ignoring case, which gives a
         // stable order for ties.

@@ -209,31 +209,8 @@ internal sealed partial class SystemViewerController
         EntityId viewerRaceId)
     {
         var counts = new Dictionary<long, int>();
-        world.ForEach<MineralDepositComponent>((entity, deposit) =>
-        {
-            // Deposits the viewing race cannot see are never counted, so the mineral flag and
-            // minerals filter reflect only that race's knowledge.
-            if (!visibilityIndex.IsDepositVisible(viewerRaceId, entity.Id))
-            {
-                return;
-            }
-
-            var depositStackRef = entity.Get<DepositStackReferenceComponent>();
-            // A deposit counts toward a body only if its stack resolves and the stack's orbit
-            // entity is a celestial body. An invalid or unresolved stack is skipped rather than
-            // counted.
-            if (depositStackRef.StackId.IsInvalid ||
-                !ResolveStack(world, depositStackRef.StackId.Id, out _, out var orbit) ||
-                !orbit.Has<CelestialBodyComponent>())
-            {
-                return;
-            }
-
-            // TryGetValue leaves currentCount at 0 for a body seen for the first time, so the
-            // first deposit stores 1.
-            counts.TryGetValue(orbit.Id, out var currentCount);
-            counts[orbit.Id] = currentCount + 1;
-        });
+        var depositCounts = new VisibleDepositCountScope { world = world, visibilityIndex = visibilityIndex, viewerRaceId = viewerRaceId, counts = counts };
+        world.ForEach<MineralDepositComponent>(depositCounts.CountDeposit);
 
         return counts;
     }
@@ -297,17 +274,9 @@ internal sealed partial class SystemViewerController
         // Both sides are normalized before comparing, so ids that differ only in the parts
         // NormalizeEntityId strips still match.
         var normalizedBodyId = NormalizeEntityId(bodyId);
-        var active = false;
-        world.ForEach<GroundCombatState>((_, gcs) =>
-        {
-            // Once a match is found, the remaining states are skipped cheaply, since ForEach
-            // cannot be broken out of. Resolved combats never count.
-            if (active || gcs.IsResolved)
-                return;
-            if (NormalizeEntityId(gcs.BodyId) == normalizedBodyId)
-                active = true;
-        });
-        return active;
+        var groundCombat = new GroundCombatScope { normalizedBodyId = normalizedBodyId };
+        world.ForEach<GroundCombatState>(groundCombat.CheckGroundCombat);
+        return groundCombat.active;
     }
 
     private static string? ResolveGroundSurveyPotential(IEntityRef entity)
@@ -658,15 +627,7 @@ internal sealed partial class SystemViewerController
 
         var gases = new List<(string name, double percentage)>();
 
-        world.ForEach<GasEntry, AtmosphereBodyLink>((gasEntity, gasEntry, link) =>
-        {
-            // Gas entries live on separate entities linked to a body. Only links whose normalized
-            // body id matches this entity contribute.
-            if (NormalizeEntityId(link.Body) != NormalizeEntityId(entity.Id))
-                return;
-
-            gases.Add((gasEntry.GasType.ToString(), gasEntry.Percentage));
-        });
+        world.ForEach<GasEntry, AtmosphereBodyLink>(new AtmosphereGasScope { entity = entity, gases = gases }.CollectGas);
 
         if (gases.Count == 0)
             return "--";

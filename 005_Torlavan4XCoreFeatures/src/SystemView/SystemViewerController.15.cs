@@ -2,28 +2,13 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using Torlavan.Api;
-using Torlavan.Api.External.UI;
-using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.ECS;
-using Torlavan4X.Core.Features.Colonies.Components;
-using Torlavan4X.Core.Features.Colony.Views;
-using Torlavan4X.Core.Features.Colony.Shared;
-using Torlavan4X.Core.Features.Construction.Components;
 using Torlavan4X.Core.Features.Economy.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
-using Torlavan4X.Core.Features.MilitaryCommand.Components;
 using Torlavan4X.Core.Features.Research.Data;
-using Torlavan4X.Core.Features.Research.State;
-using Torlavan4X.Core.Features.Shared.Messages;
 using Torlavan4X.Core.Features.Shared.UI;
-using Torlavan4X.Core.Features.Ships.Components;
 using Torlavan4X.Core.Features.Survey.Components;
-using Torlavan4X.Core.Features.Survey.Events;
-using Torlavan4X.Core.Migration;
-using Torlavan4X.Core.Services;
-using Torlavan4X.Core.View;
 
 namespace Torlavan4X.Core.Features.SystemView;
 

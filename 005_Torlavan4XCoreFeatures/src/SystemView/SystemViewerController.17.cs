@@ -19,6 +19,7 @@ namespace Torlavan4X.Core.Features.SystemView;
 internal sealed partial class SystemViewerController
 {
     private sealed partial class SystemSurveyResetScope {
+        public IWorld world; public SystemViewerSessionState state; public long factionId; public List<EntityId> affected; public List<EntityId> toDestroy;
         /// <summary>
         /// Only the current faction's geo progress on bodies in the selected system is reset.
         /// Completion and points are cleared rather than the entity being deleted, and the progress
@@ -213,5 +214,5 @@ internal sealed partial class SystemViewerController
             // NearHabitable only. The out value from ResolveColonyCost is discarded.
             IEntityRef? entity = world.GetEntity(bodyId); if (entity is not null) { double cost = ResolveColonyCost(entity, selectedSpecies, out _); if (cost <= 2.0) { counts.Habitable++; } else if (cost <= 4.0) { counts.NearHabitable++; } } result[ownerStarId] = counts; } }
 
-    private sealed partial class MineralSummaryScope { public SystemViewerSessionState state; public System.Collections.Generic.Dictionary<int, string> mineralNames; public System.Collections.Generic.List<(string Label, double CurrentValue, double MaxValue)> lines; }
+    private sealed partial class BodyMineralLineCollector { public SystemViewerSessionState state; public System.Collections.Generic.Dictionary<int, string> mineralNames; public System.Collections.Generic.List<(string Label, double CurrentValue, double MaxValue)> lines; }
 }

@@ -6,16 +6,13 @@ using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
-using Torlavan4X.Core.Features.Exploration;
 using Torlavan4X.Core.Features.Mining.Components;
-using Torlavan4X.Core.Features.Military.Components;
 using Torlavan4X.Core.Features.Survey;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.Terraforming;
 using Torlavan4X.Core.Features.Terraforming.Components;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Game.World.SystemGeneration;
 
 namespace Torlavan4X.Core.Features.SystemView
 {
@@ -96,7 +93,7 @@ namespace Torlavan4X.Core.Features.SystemView
 
             internal void CollectSystemName(EntityId id, ref MetadataComponent meta, ref CelestialBodyComponent body)
             {
-                if (body.Type == CelestialBodyType.System)
+                if (body.Type == CelestialType.System)
                     systemNames[id.Id] = meta.Name.ToString();
             }
 
@@ -258,7 +255,7 @@ namespace Torlavan4X.Core.Features.SystemView
 
             internal void CollectSystem(EntityId id, ref CelestialBodyComponent body, ref MetadataComponent meta)
             {
-                if (body.Type == CelestialBodyType.System)
+                if (body.Type == CelestialType.System)
                     allSystems.Add(id);
             }
         }

@@ -1,18 +1,12 @@
 using System.Globalization;
 using System.Text.Json;
 using Torlavan.Api;
-using Torlavan.Api.Core.Capabilities;
-using Torlavan.Api.Data;
-using Torlavan.Api.External.Player;
 using Torlavan.Api.UI;
-using Torlavan.Api.UI.Data;
-using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Features.Economy.Components;
 using Torlavan4X.Core.Features.SystemGeneration.Components;
 using Torlavan4X.Core.Features.SystemGeneration.Data;
 using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Shared.UI;
-using Torlavan4X.Core.Features.Orders.Requests;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Survey.Components;
@@ -25,7 +19,7 @@ internal sealed partial class SystemViewerController
     private static List<SelectOptionDefinition> BuildRaceOptions(IWorld world, EntityId viewerRaceId)
     {
         var entries = new List<(long EntityId, string RaceName, bool IsViewerRace)>();
-        world.ForEach<RaceComponent, SpeciesComponent>((entityRef, race, _) =>
+        world.ForEach<RaceComponent, SpeciesComponent>((entityRef, ref race, ref _) =>
         {
             string raceName = race.Name.ToString();
             // The viewer race is matched by raw id, and only when a viewer race exists.
@@ -133,29 +127,8 @@ internal sealed partial class SystemViewerController
         var selectedSpecies = ResolveSelectedSpecies(world, selectedRaceId);
         var childCounts = BuildChildCountsByParent(world, selectedSystemId, selectedSpecies);
 
-        world.ForEach<MetadataComponent, CelestialBodyComponent>((entityRef, metadata, body) =>
-        {
-            // Only stars whose parent is the system entity become rows. Stars parented to another
-            // star do not get a row of their own.
-            if (body.Type != "Star" || body.ParentId != selectedSystemId)
-                return;
-
-            rows.Add(new Dictionary<string, object>
-            {
-                ["entityId"] = entityRef.Id.ToString(CultureInfo.InvariantCulture),
-                ["name"] = metadata.Name.ToString(),
-                ["spectralClass"] = ResolveStellarClass(entityRef, registry),
-                ["luminosity"] = (body.StellarLuminosity > 0 ? body.StellarLuminosity : 1d)
-                    .ToString("0.00", CultureInfo.InvariantCulture) + " ☉",
-                ["temperature"] = body.StellarTemperature > 0
-                    ? body.StellarTemperature.ToString("N0", CultureInfo.InvariantCulture) + " K"
-                    : "--",
-                ["age"] = body.StellarAge > 0
-                    ? (body.StellarAge / 1_000_000_000).ToString("0.00", CultureInfo.InvariantCulture) + " Gyr"
-                    : "--",
-                ["radius"] = ResolveRadiusText(entityRef, body)
-            });
-        });
+        var starRows = new StarRowsScope { selectedSystemId = selectedSystemId, world = world, registry = registry, childCounts = childCounts, rows = rows };
+        world.ForEach<MetadataComponent, CelestialBodyComponent>(starRows.AddStarRow);
 
         if (rows.Count == 0)
         {
@@ -298,29 +271,17 @@ internal sealed partial class SystemViewerController
             }
         }
 
-        long fallbackSystemId = 0;
-        // ForEach has no early exit, so the guard keeps the first fleet with a positive system id.
+        // ForEach has no early exit, so the scope keeps the first fleet with a positive system id.
         // Colonies are searched only when no fleet gives one.
-        world.ForEach<FleetComponent>((_, fleet) =>
-        {
-            if (fallbackSystemId > 0)
-                return;
+        var fallback = new FallbackSystemScope { viewerRaceId = viewerRaceId, world = world };
+        world.ForEach<FleetComponent>(fallback.CheckFleet);
 
-            fallbackSystemId = fleet.SystemEntityId;
-        });
+        if (fallback.fallbackSystemId > 0)
+            return fallback.fallbackSystemId;
 
-        if (fallbackSystemId > 0)
-            return fallbackSystemId;
+        world.ForEach<ColonyComponent>(fallback.CheckColony);
 
-        world.ForEach<ColonyComponent>((_, colony) =>
-        {
-            if (fallbackSystemId > 0)
-                return;
-
-            fallbackSystemId = colony.SystemEntityId;
-        });
-
-        return fallbackSystemId;
+        return fallback.fallbackSystemId;
     }
 
     private static bool TryParsePayloadLong(object? payload, out long value)
@@ -400,15 +361,8 @@ internal sealed partial class SystemViewerController
         // The system id itself is placed in the set, so bodies parented directly to the system
         // pass the same Contains test as bodies parented to a star.
         var starIds = new HashSet<long> { primarySystemId };
-        // Every body with type "Star" in the world is collected, not only the stars of this
-        // system. The match ignores case, while BuildStarSummaryRows compares the type exactly.
-        world.ForEach<CelestialBodyComponent>((entityRef, body) =>
-        {
-            if (string.Equals(body.Type, "Star", StringComparison.OrdinalIgnoreCase))
-            {
-                starIds.Add(entityRef.Id);
-            }
-        });
+        var companions = new CompanionStarScope { primarySystemId = primarySystemId, world = world, starIds = starIds };
+        world.ForEach<CelestialBodyComponent>(companions.CollectCompanionStar);
 
         return starIds;
     }
@@ -421,45 +375,14 @@ internal sealed partial class SystemViewerController
         var result = new Dictionary<long, ChildCounts>();
         var systemStarIds = CollectSystemStarIds(world, systemId);
 
-        world.ForEach<MetadataComponent, CelestialBodyComponent>((entityRef, _, body) =>
+        var childCounts = new ChildCountsScope
         {
-            if (body.ParentId <= 0)
-                return;
-
-            // A star's own children qualify, but stars parented to another star are left out. This
-            // keeps companion stars from being counted as child bodies of the star they orbit.
-            bool isPrimarySystemBody = systemStarIds.Contains(body.ParentId) &&
-                !string.Equals(body.Type, "Star", StringComparison.OrdinalIgnoreCase);
-            if (body.ParentId != systemId && !isPrimarySystemBody)
-                return;
-
-            // The first check already restricts parents to the system or to a collected star id.
-            // The second check only repeats that parent rule.
-            if (body.ParentId != systemId && !systemStarIds.Contains(body.ParentId))
-                return;
-
-            if (!result.TryGetValue(body.ParentId, out var counts))
-                counts = new ChildCounts();
-
-            if (selectedSpecies != null && entityRef.TryGet<OrbitalRegionsComponent>(out var regions))
-            {
-                bool isLivable = entityRef.Has<ColonyCompatibilityComponent>() &&
-                    entityRef.Get<ColonyCompatibilityComponent>().GetCompatibility(selectedSpecies) == ColonyCompatibility.Livable;
-
-                if (isLivable)
-                    counts.HabitableBodies++;
-
-                // Each moon or esoteric count is the closest slot index minus one, floored at
-                // zero, so a closest slot of 3 adds 2 and a slot of 0 or 1 adds nothing. These
-                // counts are added only when a species is selected and the body has orbital
-                // regions.
-                counts.RegularMoons += (int)Math.Max(0, regions.ClosestRegularMoonSlot - 1);
-                counts.IrregularMoons += (int)Math.Max(0, regions.ClosestIrregularMoonSlot - 1);
-                counts.EsotericBodies += (int)Math.Max(0, regions.ClosestEsotericObjectSlot - 1);
-            }
-
-            result[body.ParentId] = counts;
-        });
+            world = world,
+            systemStarIds = systemStarIds,
+            result = result,
+            selectedSpecies = selectedSpecies ?? SpeciesComponent.CreateDefault()
+        };
+        world.ForEach<MetadataComponent, CelestialBodyComponent>(childCounts.CountBody);
 
         return result;
     }
@@ -617,23 +540,8 @@ internal sealed partial class SystemViewerController
 
         // Build result lines
         var lines = new List<(string MineralName, double Abundance, double Accessibility)>();
-        world.ForEach<MineralDepositComponent>((entityRef, component) =>
-        {
-            // With no body selected, deposits from every entity in the world go into the report
-            // under the "No body selected" header.
-            if (state.SelectedBodyId != EntityId.Invalid && entityRef.Id != state.SelectedBodyId.Id)
-                return;
-
-            foreach (var entry in component.MineralDeposits)
-            {
-                int mineralId = entry.Key;
-                var (abundance, accessibility) = entry.Value;
-                // Minerals missing from the resource lookup still get a line, labelled by their
-                // numeric id.
-                string name = mineralNames.TryGetValue(mineralId, out var n) ? n : $"Mineral #{mineralId}";
-                lines.Add((name, abundance, accessibility));
-            }
-        });
+        var collector = new BodyMineralLineCollector { state = state, mineralNames = mineralNames, lines = lines };
+        world.ForEach<MineralDepositComponent>(collector.Collect);
 
         // The lines are sorted by abundance, highest first. Ties keep no guaranteed order because
         // List.Sort is not stable.

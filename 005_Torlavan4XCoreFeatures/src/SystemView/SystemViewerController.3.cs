@@ -3,18 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Torlavan.Api;
-using Torlavan.Api.System;
-using Torlavan.Api.UI;
-using Torlavan.Api.UI.Actions;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Shared.UI;
-using Torlavan4X.Core.Features.UI;
-using Torlavan4X.Core.Features.Colonies.Events;
 using Torlavan4X.Core.Features.Sensors.Systems;
-using Torlavan4X.Core.Features.Sensors.ViewModels;
-using Torlavan4X.Core.Features.Sol.Events;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.Terraforming.Components;
 
@@ -301,16 +294,9 @@ internal sealed partial class SystemViewerController
             var viewerRace = ResolveViewerRaceId(world, connectionId);
             if (viewerRace != EntityId.Invalid)
             {
-                var jpId = state.SelectedJumpPointEntityId;
-                bool isRestricted = false;
-                // The loop visits every survey state in the world and keeps the last match for
-                // this jump point and race; with no match the button reads "Restrict JP".
-                world.ForEach<JumpPointSurveyState>((in EntityId eid, in JumpPointSurveyState surveyState) =>
-                {
-                    if (eid.Id != jpId || surveyState.RaceEntityId != viewerRace)
-                        return;
-                    isRestricted = surveyState.IsRestricted;
-                });
+                var restriction = new JumpPointRestrictionCheck { viewerRace = viewerRace, selectedJpId = state.SelectedJumpPointEntityId };
+                world.ForEach<JumpPointSurveyState>(restriction.Check);
+                bool isRestricted = restriction.isRestricted;
                 if (WidgetUtils.FindById(layout, "sv_btn_restrict_jp") is ButtonDefinition restrictBtn)
                     restrictBtn.Text = isRestricted ? "Unrestrict JP" : "Restrict JP";
             }
@@ -325,16 +311,11 @@ internal sealed partial class SystemViewerController
             var viewerRace = ResolveViewerRaceId(world, connectionId);
             if (viewerRace != EntityId.Invalid)
             {
-                var selectedBodyId = state.SelectedBodyId;
-                bool isBanned = false;
                 // Any one matching record for this body and race is enough to mark it banned; the
                 // label falls back to "Ban Body" when none exists.
-                world.ForEach<BannedBodyRecordComponent>((in EntityId _eid, in BannedBodyRecordComponent rec) =>
-                {
-                    if (rec.BannedEntityId != selectedBodyId || rec.RaceEntityId != viewerRace)
-                        return;
-                    isBanned = true;
-                });
+                var banCheck = new BodyBanCheck { state = state, viewerRace = viewerRace };
+                world.ForEach<BannedBodyRecordComponent>(banCheck.Check);
+                bool isBanned = banCheck.isBanned;
                 if (WidgetUtils.FindById(layout, "sv_btn_ban_body") is ButtonDefinition btn)
                     btn.Text = isBanned ? "Unban Body" : "Ban Body";
             }
@@ -423,58 +404,23 @@ internal sealed partial class SystemViewerController
             return;
         }
 
-        var systemNames = new Dictionary<long, string>();
-        // Names are keyed by every entity that carries both metadata and a celestial body
-        // component, so the map holds bodies as well as systems; lookups use the linked system id,
-        // and the last write for an id wins.
-        world.ForEach<MetadataComponent, CelestialBodyComponent>((in EntityId eid, in MetadataComponent meta, in CelestialBodyComponent _body) =>
-        {
-            systemNames[eid.Id] = meta.Name;
-        });
-
-        bool isSmMode = SpaceMasterModeState.IsSpaceMasterMode(connectionId);
+        // System names are read first, then the viewer race's restricted jump points, then the
+        // rows, because each row reads both earlier results.
         var viewerRaceId = ResolveViewerRaceId(world, connectionId);
         var rows = new List<Dictionary<string, object>>();
-        int index = 1;
-        // Only survey states owned by the viewer's race and marked restricted go in this set, so
-        // another race's restriction never shows "Yes" here; with no resolvable viewer race the
-        // set stays empty and every row shows blank.
-        var militaryRestrictedJps = new HashSet<long>();
-        if (viewerRaceId != EntityId.Invalid)
+        var rowBuilder = new JumpPointRowBuilder
         {
-            world.ForEach<JumpPointSurveyState>((in EntityId eid, in JumpPointSurveyState surveyState) =>
-            {
-                if (surveyState.RaceEntityId != viewerRaceId || !surveyState.IsRestricted)
-                    return;
-                militaryRestrictedJps.Add(eid.Id);
-            });
-        }
-
-        // Rows are added in the order the world enumerates jump points, so "index" is only a
-        // running counter from 1 for this refresh and not a stable identifier; the "id" column
-        // carries the entity id that commands act on.
-        world.ForEach<JumpPointComponent>((in EntityId eid, in JumpPointComponent jp) =>
-        {
-            if (jp.SystemEntityId != selectedSystemId)
-                return;
-
-            // A destination name is shown only when the link is positive and the linked id has a
-            // name in systemNames; an unlinked jump point, or one whose target has no
-            // MetadataComponent plus CelestialBodyComponent, shows "Unexplored".
-            string destination = jp.LinkedSystemEntityId > 0
-                && systemNames.TryGetValue(jp.LinkedSystemEntityId, out var linkedName)
-                    ? linkedName
-                    : "Unexplored";
-
-            rows.Add(new Dictionary<string, object>
-            {
-                ["index"] = index++,
-                ["id"] = eid.Id,
-                ["destination"] = destination,
-                ["restricted"] = militaryRestrictedJps.Contains(eid.Id) ? "Yes" : string.Empty,
-                ["contextMenu"] = BuildJumpPointContextMenu(eid.Id, in jp, isSmMode),
-            });
-        });
+            systemNames = new Dictionary<long, string>(),
+            viewerRaceId = viewerRaceId,
+            militaryRestrictedJps = new HashSet<long>(),
+            selectedSystemId = selectedSystemId,
+            index = 1,
+            isSmMode = SpaceMasterModeState.IsSpaceMasterMode(connectionId),
+            rows = rows
+        };
+        world.ForEach<MetadataComponent, CelestialBodyComponent>(rowBuilder.CollectSystemName);
+        world.ForEach<JumpPointSurveyState>(rowBuilder.CollectRestrictedJumpPoint);
+        world.ForEach<JumpPointComponent>(rowBuilder.AddRow);
 
         // The section is hidden when the selected system has no jump points, so an empty grid is
         // never shown; EnsureZoneCVisibleForJumpPoints relies on this flag to decide whether zone
@@ -558,17 +504,7 @@ internal sealed partial class SystemViewerController
 
         var bodyId = entity.Id.Id;
         var rows = new List<Dictionary<string, object>>();
-        world.ForEach<GasEntry, AtmosphereBodyLink>((in EntityId _eid, in GasEntry gas, in AtmosphereBodyLink link) =>
-        {
-            if (link.BodyEntityId != bodyId)
-                return;
-            rows.Add(new Dictionary<string, object>
-            {
-                ["gas"] = gas.GasName,
-                ["pressure"] = $"{gas.PressureAtm:0.0000} atm",
-                ["pressureSort"] = gas.PressureAtm,
-            });
-        });
+        world.ForEach<GasEntry, AtmosphereBodyLink>(new AtmosphereRowBuilder { bodyId = bodyId, rows = rows }.AddGas);
 
         // Rows sort by pressure from highest to lowest, and ties sort by gas name ignoring case,
         // so the order stays fixed between refreshes. "pressureSort" keeps the raw number because

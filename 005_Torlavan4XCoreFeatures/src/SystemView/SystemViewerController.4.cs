@@ -1,6 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.Coordinates;
-using Torlavan.Api.Data;
 using Torlavan.Api.External;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
@@ -8,9 +6,6 @@ using Torlavan.AuroraImporter;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Economy;
 using Torlavan4X.Core.Features.Economy.Components;
-using Torlavan4X.Core.Features.Economy.DTO;
-using Torlavan4X.Core.Features.Ships;
-using Torlavan4X.Core.Features.Ships.Components;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.Survey;
 using System;
@@ -70,50 +65,17 @@ internal sealed partial class SystemViewerController
         SurveyVisibilityIndex surveyVisibility = SurveyVisibilityIndex.Build(context.World);
 
         List<Dictionary<string, object?>> rows = [];
-        // Each deposit becomes one row. Amount and accessibility are hidden according to the
-        // knowledge tier the viewer has reached.
-        context.World.ForEach<Mining.Components.MineralDepositComponent>((mineralEntity, deposit) =>
+        // Each visible deposit on the body becomes one row.
+        var rowBuilder = new MineralRowBuilder
         {
-            // Depleted or empty deposits are left out of the grid entirely.
-            if (deposit.Amount <= 0)
-                return;
-
-            bool viewerIsSpecies = !viewerRaceId.Equals(default) && mineralEntity.Id.Equals(viewerRaceId);
-            byte detection = SurveyEntityVisibility.DetectionPercent(mineralEntity, viewerRaceId, context.World, surveyVisibility);
-            DepositKnowledgeTier tier = DepositKnowledgeTierHelper.ResolveTier(viewerIsSpecies, detection);
-
-            _ = mineralNameByHandle.TryGetValue(deposit.ResourceHandle, out string? mineralName);
-
-            // A deposit of unknown tier still gets a row, but its amount shows as null.
-            // "discovered" and "remaining" hold the same value.
-            double? discovered = tier == DepositKnowledgeTier.Unknown
-                ? null
-                : deposit.Amount;
-
-            // NaN marks accessibility as unknown. The sort key maps NaN to negative infinity so
-            // these rows sort last, after all known values.
-            double accessibility = DepositKnowledgeTierHelper.HasAccessibility(tier)
-                ? deposit.Accessibility
-                : double.NaN;
-
-            int priorityOrder = tier == DepositKnowledgeTier.Unknown
-                ? 0
-                : DepositKnowledgeTierHelper.Priority(deposit, tier);
-
-            rows.Add(new Dictionary<string, object?>
-            {
-                ["mineral"] = mineralName ?? "Unknown",
-                ["tier"] = DepositKnowledgeTierHelper.ToString(tier),
-                ["tierSort"] = (int)tier,
-                ["discovered"] = discovered,
-                ["remaining"] = discovered,
-                ["accessibility"] = DepositKnowledgeTierHelper.HasAccessibility(tier)
-                    ? accessibility
-                    : "--",
-                ["priority"] = priorityOrder,
-                ["accessibilitySort"] = double.IsNaN(accessibility) ? double.NegativeInfinity : accessibility
-            });
-        });
+            bodyId = NormalizeEntityId(bodyId),
+            context = context,
+            surveyVisibility = surveyVisibility,
+            viewerRaceId = viewerRaceId,
+            mineralNameByHandle = mineralNameByHandle,
+            rows = rows
+        };
+        context.World.ForEach<Mining.Components.MineralDepositComponent>(rowBuilder.AddDeposit);
 
         // Rows with the highest known accessibility come first, and ties are broken by mineral
         // name, ignoring case.

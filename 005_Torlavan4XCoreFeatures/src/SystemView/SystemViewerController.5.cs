@@ -12,28 +12,18 @@ using Torlavan.Api.UI.Serialization;
 
 using Torlavan4X.Core;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Data;
 using Torlavan4X.Core.Systems;
 
-using Torlavan4X.Core.Features.Identity.Components;
 using Torlavan4X.Core.Features.Mining.Components;
-using Torlavan4X.Core.Features.Orders.Components;
-using Torlavan4X.Core.Features.Orders.Data;
-using Torlavan4X.Core.Features.Orders.Systems;
 using Torlavan4X.Core.Features.Research.Components;
 using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Shipyard.Components;
-using Torlavan4X.Core.Features.Population.Data;
 using Torlavan4X.Core.Features.SystemGeneration;
 using Torlavan4X.Core.Features.SystemGeneration.Systems;
 using Torlavan4X.Core.Features.Survey.Components;
-using Torlavan4X.Core.Features.Survey.Data;
 using Torlavan4X.Core.Features.Survey.Systems;
-using Torlavan4X.Core.Features.Survey.Systems.Discovery;
-using Torlavan4X.Core.Features.Jumps.Utilities;
 using Torlavan4X.Core.Features.Ruins.Data;
 using Torlavan4X.Core.Features.Ruins.Systems;
-using Torlavan4X.Core.Features.Origins;
 
 namespace Torlavan4X.Core.Features.SystemView
 {

@@ -6,18 +6,12 @@ using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.SystemGeneration;
-using Torlavan4X.Core.Services.Reference;
 using Torlavan4X.Core.Features.Survey.Components;
-using Torlavan4X.Core.Features.Survey.Subscribers;
-using Torlavan4X.Core.Features.Survey.Services;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Mining.Systems;
-using Torlavan4X.Core.Features.SystemGeneration.Constants;
 using Torlavan4X.Core.Features.SystemGeneration.Data;
-using Torlavan4X.Core.Features.SystemGeneration.Domain;
 using Torlavan4X.Core.Features.Terraforming.Components;
 using Torlavan4X.Core.Features.Terraforming;
-using Torlavan4X.Core.Features.Terraforming.Subscribers;
 
 namespace Torlavan4X.Core.Features.SystemView;
 
@@ -138,8 +132,8 @@ internal sealed partial class SystemViewerController
         var widget = context.Assets.Get<WidgetDefinition>(AssetId);
         if (widget == null) return;
         var root = WidgetUtils.CloneWidget(widget);
-        // The camera is not reset here, unlike a fresh page load.
-        PopulateLayout(root, context, ctx.ConnectionId, resetCamera: false);
+        // The camera is not reset here, unlike a fresh page load: no system change is sent.
+        PopulateLayout(root, context, ctx.ConnectionId, sendSystemChanged: false);
         context.Navigation.NavigateTo(ctx.ConnectionId, AssetId, ViewType.Page, root, NavMode.Root);
     }
 
@@ -153,15 +147,23 @@ internal sealed partial class SystemViewerController
         // again.
         double bestScore = double.MaxValue;
 
-        world.ForEach<OrbitComponent, CelestialBodyComponent>((e, oc, cb) =>
+        // The star's luminosity is taken as mass^3.5 in solar masses, floored at 0.1 solar
+        // masses, as for the temperature range of a body.
+        var star = world.GetEntity(primaryStarId);
+        double luminosity = star is not null && star.Has<CelestialBodyComponent>()
+            ? Math.Pow(Math.Max(0.1, star.Get<CelestialBodyComponent>().Mass / 1.989E30), 3.5)
+            : 1.0;
+
+        world.ForEach<OrbitComponent, CelestialBodyComponent>((e, ref oc, ref cb) =>
             {
                 // Only bodies that orbit the primary star directly are scored; moons and bodies
                 // that orbit a companion star are never chosen.
-                if (oc.ParentId != primaryStarId) return;
-                if (!e.IsAlive) return;
+                if (oc.Parent.Id != primaryStarId.Id) return;
+                var entity = world.GetEntity(e);
+                if (entity is null) return;
 
                 double score = HabitableZoneCalculator.EvaluateZone(
-                    cb.Luminosity, oc.SemiMajorAxis, oc.Eccentricity);
+                    luminosity, oc.Distance, oc.Eccentricity);
 
                 // Any body in the habitable zone qualifies; prefer the closest to center
                 if (score >= HabitableZoneCalculator.ZoneOptimalStart &&
@@ -169,7 +171,7 @@ internal sealed partial class SystemViewerController
                     score < bestScore)
                 {
                     bestScore = score;
-                    best = e;
+                    best = entity;
                 }
             });
 
@@ -238,7 +240,7 @@ internal sealed partial class SystemViewerController
             bool found = false;
             // This is a full scan of every deposit for each mineral, so running the command twice
             // on the same body adds no duplicates.
-            world.ForEach<MineralDepositComponent>((entity, deposit) =>
+            world.ForEach<MineralDepositComponent>((entity, ref deposit) =>
             {
                 if (deposit.BodyId == bodyId && deposit.MineralId == handle)
                     found = true;
@@ -291,9 +293,9 @@ internal sealed partial class SystemViewerController
 
         // Collect existing system names to detect duplicates
         var existingNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        world.ForEach<MetadataComponent, CelestialBodyComponent>((e, md, cb) =>
+        world.ForEach<MetadataComponent, CelestialBodyComponent>((e, ref md, ref cb) =>
         {
-            if (cb.BodyType == BodyType.Star) existingNames.Add(md.Name);
+            if (cb.Type == CelestialType.Star) existingNames.Add(md.Name.ToString());
         });
 
         var catalogReg = registry.Get<KnownStarSystemDefinition>();

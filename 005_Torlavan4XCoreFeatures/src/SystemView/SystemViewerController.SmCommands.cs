@@ -1,11 +1,6 @@
 using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.UI;
-using Torlavan4X.Core.Systems.SysMap;
-using Torlavan4X.Core.Systems.SysMap.BodyGen;
-using Torlavan4X.Core.Systems.SysMap.Models;
-using Torlavan4X.Core.Systems.SysMap.Renderer;
-using Torlavan4X.Core.CivData;
 
 namespace Torlavan4X.Core.Features.SystemView;
 

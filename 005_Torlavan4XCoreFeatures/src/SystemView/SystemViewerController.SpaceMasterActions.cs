@@ -167,7 +167,7 @@ internal sealed partial class SystemViewerController
         var world = context.World;
         var sel = world.GetEntity(state.SelectedBodyId);
         if (sel == null || !sel.Has<CelestialBodyComponent>()) return;
-        if (sel.Get<CelestialBodyComponent>().Type == CelestialBodyType.Star) return;
+        if (sel.Get<CelestialBodyComponent>().Type == CelestialType.Star) return;
         // Each body gets at most one L4/L5 pair. A second add is a no-op.
         if (BodyHasLagrangePoint(world, state.SelectedBodyId.Id)) return;
 
@@ -332,18 +332,18 @@ internal sealed partial class SystemViewerController
     }
 
     /// <summary>
-    /// This adds the ids of mineral deposits located on the body and Lagrange points attached to
-    /// it. It takes the ids stored inside the components, not the iterated entity ids.
+    /// This adds the ids of the mineral deposit entities located on the body and of the Lagrange
+    /// point entities attached to it.
     /// </summary>
     private static void CollectSubEntitiesForBody(IWorld world, EntityId bodyId, List<long> collected)
     {
-        world.ForEach<MineralDepositComponent>((_, ref d) =>
+        world.ForEach<MineralDepositComponent>((depositId, ref d) =>
         {
-            if (d.LocationId == bodyId.Id) collected.Add(d.Id);
+            if (d.BodyId.Id == bodyId.Id) collected.Add(depositId.Id);
         });
-        world.ForEach<LagrangePointComponent>((_, ref lp) =>
+        world.ForEach<LagrangePointComponent>((lagrangeId, ref lp) =>
         {
-            if (lp.BodyEntityId == bodyId.Id) collected.Add(lp.Id);
+            if (lp.BodyEntityId == bodyId.Id) collected.Add(lagrangeId.Id);
         });
     }
 
@@ -389,15 +389,14 @@ internal sealed partial class SystemViewerController
         var factionId = raceId.Id;
         var affected = new List<EntityId>();
 
-        // Stars in system with no grav record — create full record, set Surveyed = true
+        // Survey locations in the system with no grav record get a completed record.
         world.ForEach<SurveyLocationComponent>((EntityId locId, ref SurveyLocationComponent loc) =>
         {
             if (loc.SystemEntityId != state.SelectedSystemId) return;
-            if (!loc.LocationType.Equals("star", StringComparison.OrdinalIgnoreCase)) return;
             var existing = FindGravProgressForFaction(world, factionId, locId.Id);
-            // Stars that already have a progress record for this faction are skipped entirely, so
-            // running this twice creates no duplicates.
-            if (existing != null) return; // star with prior record — leave alone in this branch
+            // Locations that already have a progress record for this faction are skipped entirely,
+            // so running this twice creates no duplicates.
+            if (existing != null) return;
 
             // The points required come from the system's GeoSurveyStateComponent when it has one,
             // with a floor of 1. Otherwise 100 is used.
@@ -408,12 +407,8 @@ internal sealed partial class SystemViewerController
             {
                 FactionEntityId      = factionId,
                 LocationEntityId     = locId.Id,
-                SystemEntityId       = state.SelectedSystemId,
                 PointsAccumulated    = pointsRequired,
-                PointsRequired       = pointsRequired,
-                Complete             = true,
-                PointsPerMktYear     = 2,
-                PerpetualAccumulator = 0.0,
+                Completed            = true,
             });
 
             var record = world.CreateEntity();
@@ -421,71 +416,6 @@ internal sealed partial class SystemViewerController
             {
                 FactionEntityId    = factionId,
                 LocationEntityId   = locId.Id,
-                SystemEntityId     = state.SelectedSystemId,
-                LocationType       = "star",
-                Surveyed           = true,
-                Surveyable         = false,
-                UndiscoveredZones  = 0,
-                HiddenBodiesTotal  = 0,
-                HiddenBodiesFound  = 0,
-                LocationMass       = loc.Mass,
-                LocationMinMass    = loc.Mass,
-                LocationMaxMass    = loc.Mass,
-                LocationRadius     = loc.Radius,
-                LocationMinRadius  = loc.Radius,
-                LocationMaxRadius  = loc.Radius,
-                LocationTemperature = 0,
-                LocationLuminosity  = loc.Luminosity,
-                DepositsAssessed   = false,
-            });
-
-            affected.Add(locId);
-        });
-
-        // Bodies: full grav survey
-        world.ForEach<SurveyLocationComponent>((EntityId locId, ref SurveyLocationComponent loc) =>
-        {
-            if (loc.SystemEntityId != state.SelectedSystemId) return;
-            if (loc.LocationType.Equals("star", StringComparison.OrdinalIgnoreCase)) return;
-            var existing = FindGravProgressForFaction(world, factionId, locId.Id);
-            if (existing != null) return;
-
-            double pointsRequired = ResolveGravPointsRequired(world, NormalizeEntityId(state.SelectedSystemId));
-
-            var progress = world.CreateEntity();
-            progress.Set(new GravSurveyProgressComponent
-            {
-                FactionEntityId      = factionId,
-                LocationEntityId     = locId.Id,
-                SystemEntityId       = state.SelectedSystemId,
-                PointsAccumulated    = pointsRequired,
-                PointsRequired       = pointsRequired,
-                Complete             = true,
-                PointsPerMktYear     = 2,
-                PerpetualAccumulator = 0.0,
-            });
-
-            var record = world.CreateEntity();
-            record.Set(new SurveyedLocationRecordComponent
-            {
-                FactionEntityId     = factionId,
-                LocationEntityId    = locId.Id,
-                SystemEntityId      = state.SelectedSystemId,
-                LocationType        = loc.LocationType,
-                Surveyed            = true,
-                Surveyable          = false,
-                UndiscoveredZones   = 1,
-                HiddenBodiesTotal   = 0,
-                HiddenBodiesFound   = 0,
-                LocationMass        = loc.Mass,
-                LocationMinMass     = loc.Mass,
-                LocationMaxMass     = loc.Mass,
-                LocationRadius      = loc.Radius,
-                LocationMinRadius   = loc.Radius,
-                LocationMaxRadius   = loc.Radius,
-                LocationTemperature = loc.Temperature,
-                LocationLuminosity  = 0,
-                DepositsAssessed    = false,
             });
 
             affected.Add(locId);
@@ -518,11 +448,8 @@ internal sealed partial class SystemViewerController
             // Progress entities are reset rather than destroyed, so a later full survey sees an
             // existing record and skips the location. The two commands therefore do not fully undo
             // each other.
-            prog.SystemEntityId    = state.SelectedSystemId;
             prog.PointsAccumulated = 0;
-            prog.Complete          = false;
-            prog.PointsPerMktYear  = 0;
-            prog.PerpetualAccumulator = 0.0;
+            prog.Completed         = false;
             affected.Add(new EntityId(prog.LocationEntityId, 0));
         });
 
@@ -568,7 +495,7 @@ internal sealed partial class SystemViewerController
 
         world.ForEach<CelestialBodyComponent, OrbitComponent>((EntityId bodyId, ref CelestialBodyComponent body, ref OrbitComponent orbit) =>
         {
-            if (body.Type == CelestialBodyType.Star) return;
+            if (body.Type == CelestialType.Star) return;
             // Only bodies whose orbit parent is the system itself are covered. Moons are not
             // covered, and unlike the grav survey there is no check for existing records, so each
             // run adds another progress record and another body record per body.
@@ -578,27 +505,16 @@ internal sealed partial class SystemViewerController
             progress.Set(new GeoSurveyProgressComponent
             {
                 FactionEntityId      = factionId,
-                BodyId               = bodyId,
+                BodyEntityId         = bodyId.Id,
                 PointsAccumulated    = 100.0,
-                PointsRequired       = 100.0,
-                Complete             = true,
-                PointsPerManYear     = 5,
-                PerpetualAccumulator = 0.0,
+                Completed            = true,
             });
 
             var record = world.CreateEntity();
             record.Set(new SurveyedBodyRecordComponent
             {
                 FactionEntityId    = factionId,
-                BodyId             = bodyId,
-                Surveyed           = true,
-                ActuallySurveyed   = true,
-                UndiscoveredZones  = 0,
-                HiddenBodiesTotal  = 0,
-                HiddenBodiesFound  = 0,
-                HasTerrainFeatures = false,
-                HasGeology         = false,
-                HasDeposits        = false,
+                BodyEntityId       = bodyId.Id,
             });
 
             affected.Add(bodyId);
@@ -624,24 +540,10 @@ internal sealed partial class SystemViewerController
         var factionId = raceId.Id;
         var affected   = new List<EntityId>();
 
-        world.ForEach<GeoSurveyProgressComponent>((EntityId pid, ref GeoSurveyProgressComponent prog) =>
-        {
-            if (prog.FactionEntityId != factionId) return;
-            if (!IsBodyInSelectedSystem(world, prog.BodyId, state.SelectedSystemId)) return;
-            prog.PointsAccumulated = 0;
-            prog.Complete          = false;
-            prog.PointsPerManYear  = 0;
-            prog.PerpetualAccumulator = 0.0;
-            affected.Add(prog.BodyId);
-        });
-
         var toDestroy = new List<EntityId>();
-        world.ForEach<SurveyedBodyRecordComponent>((EntityId recId, ref SurveyedBodyRecordComponent rec) =>
-        {
-            if (rec.FactionEntityId != factionId) return;
-            if (!IsBodyInSelectedSystem(world, rec.BodyId, state.SelectedSystemId)) return;
-            toDestroy.Add(recId);
-        });
+        var reset = new SystemSurveyResetScope { world = world, state = state, factionId = factionId, affected = affected, toDestroy = toDestroy };
+        world.ForEach<GeoSurveyProgressComponent>(reset.ResetGeoSurveyProgress);
+        world.ForEach<SurveyedBodyRecordComponent>(reset.CollectSurveyedBodyRecord);
 
         foreach (var bodyId in toDestroy)
         {
@@ -668,6 +570,14 @@ internal sealed partial class SystemViewerController
         if (orbit.Parent.Id == systemId) return true;
         var parent = world.GetEntity(orbit.Parent);
         return parent != null && parent.Has<OrbitComponent>() && parent.Get<OrbitComponent>().Parent.Id == systemId;
+    }
+
+    private static bool IsLocationInSelectedSystem(IWorld world, long locationId, long systemId)
+    {
+        var location = world.GetEntity(NormalizeEntityId(locationId));
+        return location != null
+            && location.Has<SurveyLocationComponent>()
+            && location.Get<SurveyLocationComponent>().SystemEntityId == systemId;
     }
 
     private static double ResolveGravPointsRequired(IWorld world, EntityId systemId)

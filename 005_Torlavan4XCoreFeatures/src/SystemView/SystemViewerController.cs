@@ -8,42 +8,12 @@ using System.Text.Json.Nodes;
 using Torlavan.Api;
 using Torlavan.Api.Assets;
 using Torlavan.Api.Data;
-using Torlavan.Api.EntityState;
-using Torlavan.Api.Geometry;
-using Torlavan.Api.Runtime;
-using Torlavan.Api.UI;
-using Torlavan.Api.UI.Serialization;
-using Torlavan.Api.Utils;
-using Torlavan.AuroraImporter.Importers;
-using Torlavan.AuroraImporter.Models;
-using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Datablobs;
-using Torlavan4X.Core.Data;
 using Torlavan4X.Core.Features.ActiveRace;
-using Torlavan4X.Core.Features.Body.Components;
-using Torlavan4X.Core.Features.Body.Datablobs;
-using Torlavan4X.Core.Features.Body.Systems;
 using Torlavan4X.Core.Features.Colony.Components;
-using Torlavan4X.Core.Features.Fleet.Commands;
-using Torlavan4X.Core.Features.GalaxyGeneration.Components;
-using Torlavan4X.Core.Features.GalaxyGeneration.Datablobs;
-using Torlavan4X.Core.Features.GalaxyGeneration.Systems;
-using Torlavan4X.Core.Features.Comets.Components;
-using Torlavan4X.Core.Features.Orbit.Components;
-using Torlavan4X.Core.Features.Orbit.Datablobs;
-using Torlavan4X.Core.Features.Orbit.Systems;
-using Torlavan4X.Core.Features.Ownership.Components;
-using Torlavan4X.Core.Features.Race.Components;
-using Torlavan4X.Core.Features.Race.Datablobs;
-using Torlavan4X.Core.Features.Season.Components;
-using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Shipyard.Components;
+using Torlavan4X.Core.Features.Sensors.Systems;
 using Torlavan4X.Core.Features.Survey.Components;
-using Torlavan4X.Core.Features.Survey.Services;
 using Torlavan4X.Core.Features.Survey.Systems;
-using Torlavan4X.Core.Features.Weapons.Datablobs;
-using Torlavan4X.Core.Logging.Components;
-using Torlavan4X.Core.SpaceMaster;
 
 namespace Torlavan4X.Core.Features.SystemView;
 
@@ -484,7 +454,7 @@ internal sealed partial class SystemViewerController
         var locationIds = new HashSet<long>();
         world.ForEach<SurveyLocationComponent>((EntityId id, ref SurveyLocationComponent comp) =>
         {
-            if (comp.SystemId == systemId && comp.PointType == PointType.JumpPoint)
+            if (comp.SystemEntityId == systemId)
                 locationIds.Add(id.Id);
         });
 
@@ -492,9 +462,8 @@ internal sealed partial class SystemViewerController
         // Every matching record is counted, so two records for the same location count twice.
         world.ForEach<SurveyedLocationRecordComponent>((EntityId _, ref SurveyedLocationRecordComponent record) =>
         {
-            if (record.RaceId == raceId &&
-                record.RequiredPointType == PointType.JumpPoint &&
-                locationIds.Contains(record.SurveyLocationEntityId))
+            if (record.FactionEntityId == raceId &&
+                locationIds.Contains(record.LocationEntityId))
                 completed++;
         });
 
@@ -509,11 +478,11 @@ internal sealed partial class SystemViewerController
     {
         // Total: bodies in this system that carry survey points.
         var bodyIds = new HashSet<long>();
-        world.ForEach<CelestialBodyComponent>((EntityId id, ref CelestialBodyComponent comp) =>
+        world.ForEach<CelestialBodyComponent, GeoSurveyStateComponent>((EntityId id, ref CelestialBodyComponent comp, ref GeoSurveyStateComponent geo) =>
         {
             // The system entity is skipped, so the primary body never counts toward its own survey
             // total.
-            if (id.Id != systemId && comp.SurveyPointCount > 0 && ResolveSystemIdForEntity(world, id.Id) == systemId)
+            if (id.Id != systemId && geo.PointsRequired > 0 && DetectionSupport.ResolveBodySystemId(world, id) == systemId)
                 bodyIds.Add(id.Id);
         });
 
@@ -521,7 +490,7 @@ internal sealed partial class SystemViewerController
         int completed = 0;
         world.ForEach<SurveyedBodyRecordComponent>((EntityId _, ref SurveyedBodyRecordComponent record) =>
         {
-            if (record.RaceId == raceId && bodyIds.Contains(record.BodyEntityId))
+            if (record.FactionEntityId == raceId && bodyIds.Contains(record.BodyEntityId))
                 completed++;
         });
 
@@ -585,23 +554,9 @@ internal sealed partial class SystemViewerController
         long currentSystemId = ResolveCurrentSystemId(world, connectionId, viewerRaceId);
         AddSystem(entries, world, currentSystemId);
 
-        world.ForEach<FleetComponent>((EntityId _, ref FleetComponent fleet) =>
-        {
-            if (fleet.OwnerRaceId != viewerRaceId)
-                return;
-
-            long systemId = fleet.CurrentSystemEntityId.Id;
-            // Fleets without a positive system id fall back to their star-or-system id.
-            AddSystem(entries, world, systemId > 0 ? systemId : fleet.CurrentStarOrSystemId);
-        });
-
-        world.ForEach<ColonyComponent>((EntityId _, ref ColonyComponent colony) =>
-        {
-            if (colony.OwnerRaceId != viewerRaceId)
-                return;
-
-            AddSystem(entries, world, ResolveSystemIdForEntity(world, colony.OrbitingBodyId));
-        });
+        var knownSystems = new KnownSystemsScope { viewerRaceId = viewerRaceId, entries = entries, world = world };
+        world.ForEach<FleetComponent>(knownSystems.AddFleetSystem);
+        world.ForEach<ColonyComponent>(knownSystems.AddColonySystem);
 
         if (entries.Count == 0)
             return BuildAllSystemOptions(world);
@@ -641,15 +596,8 @@ internal sealed partial class SystemViewerController
     private static List<SelectOptionDefinition> BuildAllSystemOptions(IWorld world)
     {
         var entries = new Dictionary<long, string>();
-        // Only entities with both metadata and a body component, whose category is exactly
-        // "System", are listed.
-        world.ForEach<MetadataComponent, CelestialBodyComponent>((EntityId id, ref MetadataComponent meta, ref CelestialBodyComponent _) =>
-        {
-            if (meta.Category != "System")
-                return;
-
-            entries[id.Id] = meta.Name.ToString();
-        });
+        var starSystems = new StarSystemListScope { world = world, entries = entries };
+        world.ForEach<MetadataComponent, CelestialBodyComponent>(starSystems.AddStarSystem);
 
         return entries
             .OrderBy(pair => pair.Value, StringComparer.OrdinalIgnoreCase)

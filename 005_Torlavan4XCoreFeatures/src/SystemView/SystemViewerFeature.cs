@@ -6,22 +6,14 @@ using Torlavan.Api;
 using Torlavan.Api.Events;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
-using Torlavan.Api.Components;
-using Torlavan4X.Core.Features.Administration.Components;
-using Torlavan4X.Core.Features.Military.Components;
-using Torlavan4X.Core.Features.Survey;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.Terraforming;
 using Torlavan4X.Core.Features.Terraforming.Components;
-using Torlavan4X.Core.Features.Exploration;
-using Torlavan4X.Core.Features.MineObjects;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.Shared;
-using Torlavan4X.Core.Features.Surface;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Settings;
-using Torlavan4X.Core.Game.World.SystemGeneration;
 using static Torlavan.Api.UI.Serialization.DataGridRowHelper;
 using Torlavan.Api.Server;
 using Torlavan.Api.Network;
@@ -220,6 +212,12 @@ namespace Torlavan4X.Core.Features.SystemView
         public string CreateSystemSearch { get; set; } = string.Empty;
         public string CreateSystemSortField { get; set; } = "name";
         public bool CreateSystemSortAsc { get; set; } = true;
+        public bool SelectSystemModalVisible { get; set; }
+        public int SelectSystemTotalRows { get; set; }
+        public List<System.Collections.Generic.Dictionary<string, object?>> SelectSystemGridRows { get; set; } = new();
+        public int SelectSystemCurrentPage { get; set; } = 1;
+        public int SelectSystemPageSize { get; set; } = 50;
+        public int SelectSystemSelectedRow { get; set; } = -1;
         public bool AddStarModalVisible { get; set; }
         public long AddStarOrbitTargetId { get; set; }
         public bool AddStarIsEditMode { get; set; }

@@ -4,23 +4,17 @@ using Torlavan.Api;
 using Torlavan.Api.Configuration;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
-using Torlavan4X.Core.Commands.Economy;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
-using Torlavan4X.Core.Features.ComponentDesigner.Commands;
 using Torlavan4X.Core.Features.ComponentDesigner;
-using Torlavan4X.Core.Features.Designers.Shared.Ui;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Research.Components;
 using Torlavan4X.Core.Features.Research.Data;
-using Torlavan4X.Core.Features.Shared.Components;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.TurretDesigner.Calculations;
 using Torlavan4X.Core.Features.TurretDesigner.State;
 using Torlavan4X.Core.Features.TurretDesigner.UI;
-using Torlavan4X.Core.Features.Production;
-using Torlavan4X.Core.Features.Simulation;
 
 namespace Torlavan4X.Core.Features.TurretDesigner;
 
@@ -148,6 +142,60 @@ internal sealed partial class TurretDesignerUiController
 
         SetStatus(layout, connectionId, result);
         SetActionButtons(layout, connectionId);
+    }
+
+    /// <summary>
+    /// Runs the turret calculator on the selected base weapon's stored stats, the player's
+    /// parameters and the best unlocked rotation gear and armour. With no weapon selected there is
+    /// neither output nor error; a missing weapon or a failing calculation gives an error.
+    /// </summary>
+    internal static unsafe TurretCalcResult TryCalculate(
+        IFeatureContext context,
+        EntityId ownerRaceId,
+        TurretWeaponSelection weapon,
+        TurretParameterState parameters)
+    {
+        if (weapon.BaseWeaponEntityId <= 0)
+            return new TurretCalcResult(null, null, null);
+
+        var entity = context.World.GetEntity(new EntityId(weapon.BaseWeaponEntityId, 0));
+        if (entity == null || !entity.Has<ComponentDesign>())
+            return new TurretCalcResult(null, null, "The selected base weapon no longer exists.");
+
+        var design = entity.Get<ComponentDesign>();
+        var stats = ParseStatsJson(design.StatsJson.ToString());
+        var materials = new double[MineralNames.Length];
+        for (int i = 0; i < materials.Length; i++)
+            materials[i] = design.MaterialCosts[i];
+
+        var input = new TurretDesignInput(
+            BaseWeaponSize: stats.GetValueOrDefault("size_hs"),
+            BaseWeaponCost: stats.GetValueOrDefault("cost"),
+            BaseWeaponCrew: stats.GetValueOrDefault("crew"),
+            BaseWeaponHtk: stats.GetValueOrDefault("htk"),
+            BaseWeaponPower: stats.GetValueOrDefault("power_requirement"),
+            BaseWeaponRecharge: stats.GetValueOrDefault("recharge_rate"),
+            BaseWeaponDamage: stats.GetValueOrDefault("damage"),
+            BaseWeaponRangeModifier: stats.GetValueOrDefault("range_modifier"),
+            BaseWeaponMaterials: materials,
+            WeaponCount: weapon.WeaponCount,
+            DesiredTrackingSpeed: parameters.DesiredTrackingSpeed,
+            TurretArmourStrength: parameters.ArmourStrength,
+            TurretGearSpeed: GetBestTechValue(context, TurretRotationGearTechTypeId),
+            ArmourTypeStrength: GetBestArmourTypeStrength(context),
+            ArmourTypeCost: GetBestArmourTypeCost(context));
+
+        if (input.BaseWeaponSize <= 0)
+            return new TurretCalcResult(input, null, "The selected base weapon has no size.");
+
+        try
+        {
+            return new TurretCalcResult(input, TurretCalculator.Calculate(input), null);
+        }
+        catch (Exception ex)
+        {
+            return new TurretCalcResult(input, null, $"Calculation failed: {ex.GetBaseException().Message}");
+        }
     }
 
     private static double GetBestTechValue(IFeatureContext context, int techTypeId)
@@ -380,14 +428,14 @@ internal sealed partial class TurretDesignerUiController
         {
             grid.Sections = PropertyGridBuilder.Create()
                 .Section("Intermediate Calculations")
-                .Field("Individual Weapon Size", "—", readOnly: true)
-                .Field("Individual Weapon Cost", "—", readOnly: true)
-                .Field("Total Weapon Size", "—", readOnly: true)
-                .Field("Total Weapon Cost", "—", readOnly: true)
-                .Field("Rotation Gear %", "—", readOnly: true)
-                .Field("Gear Size", "—", readOnly: true)
-                .Field("Armour Cost", "—", readOnly: true)
-                .Field("Armour Size", "—", readOnly: true)
+                .Field("Individual Weapon Size", "—")
+                .Field("Individual Weapon Cost", "—")
+                .Field("Total Weapon Size", "—")
+                .Field("Total Weapon Cost", "—")
+                .Field("Rotation Gear %", "—")
+                .Field("Gear Size", "—")
+                .Field("Armour Cost", "—")
+                .Field("Armour Size", "—")
                 .Build();
             return;
         }
@@ -395,14 +443,14 @@ internal sealed partial class TurretDesignerUiController
         var output = result.Output;
         grid.Sections = PropertyGridBuilder.Create()
             .Section("Intermediate Calculations")
-            .Field("Individual Weapon Size", $"{output.IndividualWeaponSize:0.##} HS", readOnly: true)
-            .Field("Individual Weapon Cost", $"{output.IndividualWeaponCost:0.##}", readOnly: true)
-            .Field("Total Weapon Size", $"{output.TotalWeaponSize:0.##} HS", readOnly: true)
-            .Field("Total Weapon Cost", $"{output.TotalWeaponCost:0.##}", readOnly: true)
-            .Field("Rotation Gear %", $"{output.GearRatioPercent:0.##}%", readOnly: true)
-            .Field("Gear Size", $"{output.GearSize:0.##} HS", readOnly: true)
-            .Field("Armour Cost", output.ArmourCost > 0 ? $"{output.ArmourCost:0.##}" : "—", readOnly: true)
-            .Field("Armour Size", output.ArmourSize > 0 ? $"{output.ArmourSize:0.##} HS" : "—", readOnly: true)
+            .Field("Individual Weapon Size", $"{output.IndividualWeaponSize:0.##} HS")
+            .Field("Individual Weapon Cost", $"{output.IndividualWeaponCost:0.##}")
+            .Field("Total Weapon Size", $"{output.TotalWeaponSize:0.##} HS")
+            .Field("Total Weapon Cost", $"{output.TotalWeaponCost:0.##}")
+            .Field("Rotation Gear %", $"{output.GearRatioPercent:0.##}%")
+            .Field("Gear Size", $"{output.GearSize:0.##} HS")
+            .Field("Armour Cost", output.ArmourCost > 0 ? $"{output.ArmourCost:0.##}" : "—")
+            .Field("Armour Size", output.ArmourSize > 0 ? $"{output.ArmourSize:0.##} HS" : "—")
             .Build();
     }
 
@@ -498,7 +546,7 @@ internal sealed partial class TurretDesignerUiController
     /// design. Otherwise it returns the count label, the name and "Turret", for example "&lt;count
     /// label&gt; &lt;name&gt; Turret".
     /// </summary>
-    private static string BuildAutoDesignation(IFeatureContext context, TurretWeaponSelection weapon)
+    internal static string BuildAutoDesignation(IFeatureContext context, TurretWeaponSelection weapon)
     {
         if (weapon.BaseWeaponEntityId <= 0)
             return string.Empty;

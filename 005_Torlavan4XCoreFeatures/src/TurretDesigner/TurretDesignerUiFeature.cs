@@ -2,7 +2,8 @@ using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.Modding;
 using Torlavan.Api.Network;
-using Torlavan.Api.Serialization;
+using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.TurretDesigner.State;
 using Torlavan4X.Core.Features.TurretDesigner.Components;
@@ -37,8 +38,8 @@ public sealed partial class TurretDesignerUiFeature : IFeature
             ShellSurface.Actions,
             "Turret Design",
             Icon: Icon.Font("🎯"),
-            Command: "core.toggle_turret_designer",
-            Priority: 510));
+            OpenCommandId: "core.toggle_turret_designer",
+            SortOrder: 510));
 
         context.Events.Subscribe<Torlavan.Api.Events.HotReloadEvent>(evt => OnHotReload(context, evt));
     }
@@ -102,7 +103,7 @@ public sealed partial class TurretDesignerUiFeature : IFeature
     {
         RememberPlayerContext(ctx);
 
-        var raceName = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        var raceName = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(raceName))
         {
             Ui?.ReloadDesigner(context, ctx.ConnectionId, Torlavan.Api.UI.NavMode.Swap);
@@ -124,7 +125,7 @@ public sealed partial class TurretDesignerUiFeature : IFeature
     {
         RememberPlayerContext(ctx);
 
-        var raw = JsonUtils.TryParseInputValue(payload);
+        var raw = UiPayloadParser.TryParseInputValue(payload);
         var weaponId = ParseLong(raw);
 
         var selection = GetOrCreateWeaponSelection(ctx.ConnectionId);
@@ -140,7 +141,7 @@ public sealed partial class TurretDesignerUiFeature : IFeature
     {
         RememberPlayerContext(ctx);
 
-        var raw = JsonUtils.TryParseInputValue(payload) ?? "1";
+        var raw = UiPayloadParser.TryParseInputValue(payload) ?? "1";
         var count = ParseInt(raw, fallback: 1);
 
         count = Math.Clamp(count, 1, 4);
@@ -201,7 +202,7 @@ public sealed partial class TurretDesignerUiFeature : IFeature
         RememberPlayerContext(ctx);
 
         var state = GetOrCreateNameState(ctx.ConnectionId);
-        state.CompanyName = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.CompanyName = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
         NameByConnection[ctx.ConnectionId] = state;
     }
 
@@ -211,7 +212,7 @@ public sealed partial class TurretDesignerUiFeature : IFeature
         RememberPlayerContext(ctx);
 
         var state = GetOrCreateNameState(ctx.ConnectionId);
-        state.DesignName = (JsonUtils.TryParseInputValue(payload) ?? string.Empty).Trim();
+        state.DesignName = (UiPayloadParser.TryParseInputValue(payload) ?? string.Empty).Trim();
         NameByConnection[ctx.ConnectionId] = state;
     }
 
@@ -258,7 +259,7 @@ public sealed partial class TurretDesignerUiFeature : IFeature
         RememberPlayerContext(ctx);
         EnsureConnectionDefaults(ctx.ConnectionId);
 
-        if (TryCreateDesign(context, ctx, isPrototype: true, isInstant: false, out var statusMessage, out _))
+        if (TryCreateDesign(context, ctx, isPrototype: true, isInstant: false, out var statusMessage, out var _))
         {
             context.Network.SendToConnection(ctx.ConnectionId, "Toast.Show", new ToastDto
             {
@@ -290,7 +291,7 @@ public sealed partial class TurretDesignerUiFeature : IFeature
             return;
         }
 
-        if (TryCreateDesign(context, ctx, isPrototype: false, isInstant: true, out var statusMessage, out _))
+        if (TryCreateDesign(context, ctx, isPrototype: false, isInstant: true, out var statusMessage, out var _))
         {
             context.Network.SendToConnection(ctx.ConnectionId, "Toast.Show", new ToastDto
             {
@@ -401,6 +402,86 @@ public sealed partial class TurretDesignerUiFeature : IFeature
         });
 
         return resolvedRace;
+    }
+
+    /// <summary>
+    /// Computes the connection's turret draft and stores it as a design of the player's race:
+    /// waiting for research, available at once when <paramref name="isInstant"/> is set, or an
+    /// available prototype when <paramref name="isPrototype"/> is set. On success
+    /// <paramref name="statusMessage"/> names the design and <paramref name="rpCost"/> is its
+    /// development cost; on failure <paramref name="statusMessage"/> says why and nothing is
+    /// created.
+    /// </summary>
+    private static unsafe bool TryCreateDesign(
+        IFeatureContext context,
+        Torlavan.Api.UI.CommandContext ctx,
+        bool isPrototype,
+        bool isInstant,
+        out string statusMessage,
+        out double rpCost)
+    {
+        rpCost = 0d;
+        var weapon = GetOrCreateWeaponSelection(ctx.ConnectionId);
+        var parameters = GetOrCreateParameterState(ctx.ConnectionId);
+        var names = GetOrCreateNameState(ctx.ConnectionId);
+        var ownerRaceId = ResolveOwnerRaceId(context.World, GetPlayerId(ctx.ConnectionId));
+        if (ownerRaceId == EntityId.Invalid)
+        {
+            statusMessage = "No race is available to own this design.";
+            return false;
+        }
+
+        var result = TurretDesignerUiController.TryCalculate(context, ownerRaceId, weapon, parameters);
+        if (result.Output is null)
+        {
+            statusMessage = result.Error ?? "Select a base weapon to begin turret design.";
+            return false;
+        }
+
+        var output = result.Output;
+        var autoDesignation = TurretDesignerUiController.BuildAutoDesignation(context, weapon);
+        var designName = string.IsNullOrWhiteSpace(names.DesignName) ? autoDesignation : names.DesignName.Trim();
+        var design = new TurretDesign
+        {
+            OwnerRaceId = ownerRaceId,
+            BaseWeaponEntityId = weapon.BaseWeaponEntityId,
+            WeaponCount = weapon.WeaponCount,
+            TrackingSpeed = output.TrackingSpeed,
+            ArmourStrength = parameters.ArmourStrength,
+            Size = output.TurretSize,
+            Cost = output.Cost,
+            Crew = output.Crew,
+            Htk = output.Htk,
+            DevelopmentCost = output.DevelopmentCost,
+            GearSize = output.GearSize,
+            GearRatioPercent = output.GearRatioPercent,
+            Power = output.Power,
+            Recharge = output.Recharge,
+            FiringInterval = output.FiringInterval,
+            MaxRange = output.MaxRange,
+            Damage = output.Damage,
+            RangeModifier = output.RangeModifier,
+            DesignName = designName,
+            CompanyName = (names.CompanyName ?? string.Empty).Trim(),
+            AutoDesignation = autoDesignation
+        };
+        for (int i = 0; i < 11 && i < output.MaterialCosts.Length; i++)
+            design.MaterialCosts[i] = output.MaterialCosts[i];
+
+        var entity = context.World.CreateEntity();
+        entity.Set(design);
+        entity.Set(new TurretDesignStatus
+        {
+            State = isInstant || isPrototype ? DesignState.Available : DesignState.Researching,
+            IsPrototype = isPrototype,
+            CreationTimestampTicks = DateTime.UtcNow.Ticks
+        });
+
+        statusMessage = isPrototype
+            ? $"Prototype {designName} created."
+            : isInstant ? $"{designName} is available." : $"Created {designName}.";
+        rpCost = output.DevelopmentCost;
+        return true;
     }
 
     private static void RememberPlayerContext(Torlavan.Api.UI.CommandContext ctx)

@@ -1,4 +1,3 @@
-using Torlavan.Api.UI.Serialization.Enums;
 
 namespace Torlavan.Engine.UI.Elements
 {

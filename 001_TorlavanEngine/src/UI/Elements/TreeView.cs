@@ -1,6 +1,5 @@
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
-using Torlavan.Api.UI.Serialization.Enums;
 using Torlavan.Engine.UI.DataBinding;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,5 @@
 using Torlavan.Api.UI;
+using Torlavan.Api.UI.Serialization;
 using System.Collections.Generic;
 
 namespace Torlavan.Engine.UI.Elements

@@ -85,7 +85,7 @@ public sealed class CrewTrainingSystem : ISystem
         // Retries with generation 0, so races stored under generation 0 still receive crew. If the
         // race has no pool, the crew is counted in TotalCrewGenerated but never added to any pool.
         if (race is null && raceId.Generation != 0)
-            race = world.GetEntity(new EntityId(raceId.Id, generation: 0));
+            race = world.GetEntity(new EntityId(raceId.Id, Generation: 0));
         if (race is null || !race.Has<CrewPoolComponent>())
         {
             return;

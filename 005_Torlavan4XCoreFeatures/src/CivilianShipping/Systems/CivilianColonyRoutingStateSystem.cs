@@ -67,7 +67,7 @@ public sealed class CivilianColonyRoutingStateSystem : ISystem
     /// </summary>
     private static ColonistDestinationType ResolveDestinationType(in PopulationComponent population)
     {
-        var totalPopulationMillions = PopulationStatus.GetTotalPopulation(population);
+        var totalPopulationMillions = PopulationStatus.GetTotalPopulation(population) / 1_000_000.0;
         if (totalPopulationMillions < SourceThresholdMillions)
             return ColonistDestinationType.Source;
 

@@ -68,7 +68,7 @@ public sealed class CivilianShipBuildSystem : ISystem
             CivilianShipTemplate? template = SelectTemplate(designService, lineEntity, ref shippingLine, templates, desiredRole, roleCount, totalShips);
             if (template is null) continue;
 
-            EntityId shipEntityId = designService.CreateShip(lineEntity, ref shippingLine, template, raceEntityId, homeColonyId, time.TotalTime, spendWealth: true);
+            EntityId shipEntityId = designService.CreateShip(lineEntity, ref shippingLine, template, raceEntityId, homeColonyId, time.TotalTime, deductWealth: true);
             if (shipEntityId == EntityId.Invalid) continue;
 
             // Retirement is checked only after a new ship of the same role has been created.

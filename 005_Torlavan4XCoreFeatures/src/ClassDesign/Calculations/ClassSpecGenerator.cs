@@ -1046,12 +1046,12 @@ namespace Torlavan4X.Core.Features.ClassDesign.Calculations
 
             return ShipClassCalculator.DetermineMilitaryClassification(
                 plannedDeployment: shipClass.PlannedDeployment,
-                designedMilitary: designedMilitary,
-                hasAdvancedSensors: hasAdvancedSensors,
-                hasMissileLaunchers: hasMissileLaunchers,
-                hasBeamWeapons: hasBeamWeapons,
-                hasAdvancedFireControl: hasAdvancedFireControl,
-                civilianEngineeringHs: civilianEngineeringHs);
+                anyMilitarySystem: designedMilitary,
+                anySensorSizeGreaterThanOne: hasAdvancedSensors,
+                anyMissileLauncherSizeGreaterThanOne: hasMissileLaunchers,
+                hasWeaponSizeGreaterThanOne: hasBeamWeapons,
+                hasDirectFireControlSizeGreaterThanOne: hasAdvancedFireControl,
+                totalEngineeringHS: civilianEngineeringHs);
         }
 
         internal static string DetermineRankName(bool hasBridge, bool hasAuxControl, bool hasMainEngineering,

@@ -43,7 +43,7 @@ public static class ClassComponentRegistry
     /// </summary>
     public static System.Collections.Generic.List<(EntityId Id, ShipClass Class, ClassBuildCost BuildCost)> GetAvailableFighterClassesForIndustry(IWorld world)
     {
-        var results = new System.Collections.Generic.List<(EntityId, ShipClass, ClassBuildCost)>();
+        var results = new System.Collections.Generic.List<(EntityId Id, ShipClass Class, ClassBuildCost BuildCost)>();
         world.ForEach<ShipClass, ClassBuildCost>(
             (EntityId id, ref ShipClass shipClass, ref ClassBuildCost buildCost) =>
             {
@@ -63,7 +63,7 @@ public static class ClassComponentRegistry
     /// </summary>
     public static System.Collections.Generic.List<(EntityId Id, ShipClass Class, ClassBuildCost BuildCost)> GetAvailableStationClassesForIndustry(IWorld world)
     {
-        var results = new System.Collections.Generic.List<(EntityId, ShipClass, ClassBuildCost)>();
+        var results = new System.Collections.Generic.List<(EntityId Id, ShipClass Class, ClassBuildCost BuildCost)>();
         world.ForEach<ShipClass, ClassBuildCost>(
             (EntityId id, ref ShipClass shipClass, ref ClassBuildCost buildCost) =>
             {

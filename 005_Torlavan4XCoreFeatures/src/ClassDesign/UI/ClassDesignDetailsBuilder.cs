@@ -10,7 +10,6 @@ using Torlavan4X.Core.Features.ClassDesign.Calculations;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.ClassDesign.Data;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
-using Torlavan4X.Core.Features.Facilities.Services;
 using Torlavan4X.Core.Features.Naming;
 using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Ship.Components;

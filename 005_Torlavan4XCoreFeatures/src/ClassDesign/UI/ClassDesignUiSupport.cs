@@ -94,6 +94,60 @@ internal static partial class ClassDesignUiSupport
     }
 
     /// <summary>
+    /// Card view of the selected component: the same card as the component's tooltip, without the
+    /// footer hint. A missing selection gives the inspect prompt.
+    /// </summary>
+    internal static List<WidgetDefinition> BuildComponentInfoCard(IWorld world, IGameRegistry registry, EntityId selectedComponentId)
+    {
+        var entity = selectedComponentId == EntityId.Invalid ? null : world.GetEntity(selectedComponentId);
+        if (entity != null && entity.Has<TurretDesign>())
+        {
+            var turretStatus = entity.Has<TurretDesignStatus>() ? entity.Get<TurretDesignStatus>() : default;
+            return ComponentTooltipBuilder.BuildTurretTooltip(entity.Get<TurretDesign>(), turretStatus.State, turretStatus.IsPrototype, false, string.Empty);
+        }
+
+        if (entity == null || !entity.Has<ComponentDesign>())
+        {
+            return new List<WidgetDefinition>
+            {
+                new LabelDefinition { Text = "Select a component to inspect.", Classes = new List<string> { "designer-specs" } }
+            };
+        }
+
+        var design = entity.Get<ComponentDesign>();
+        var status = entity.Has<ComponentDesignStatus>() ? entity.Get<ComponentDesignStatus>() : default;
+        var stats = ShipClassCalculator.ParseStatsJson(design.StatsJson.ToString());
+        return ComponentTooltipBuilder.BuildTooltip(design, status.State, stats, status.CreationTimestampTicks, registry, false, string.Empty);
+    }
+
+    /// <summary>
+    /// Text view of a selected turret design: name, mounted weapons and tracking, then the same
+    /// cost, size, crew and HTK line as a component.
+    /// </summary>
+    private static unsafe string BuildTurretInfoText(TurretDesign turret)
+    {
+        var sb = new StringBuilder();
+        var displayName = turret.DesignName.ToString();
+        if (string.IsNullOrWhiteSpace(displayName))
+            displayName = turret.AutoDesignation.ToString();
+        sb.AppendLine(string.IsNullOrWhiteSpace(displayName) ? "Unnamed Turret" : displayName);
+        sb.AppendLine($"Weapons {turret.WeaponCount}    Tracking Speed {FormatMetric(turret.TrackingSpeed)} km/s    Armour {FormatMetric(turret.ArmourStrength)}");
+        if (turret.Damage > 0.0)
+            sb.AppendLine($"Damage {FormatMetric(turret.Damage)}    Range {FormatMetric(turret.MaxRange)} km    Rate of Fire {FormatMetric(turret.FiringInterval)}");
+        sb.AppendLine($"Cost {FormatMetric(turret.Cost)}   Size {FormatMetric(turret.Size * 50.0)} tons   Crew {FormatMetric(turret.Crew)}   HTK {FormatMetric(turret.Htk)}");
+
+        var keys = new[] { "mat_duranium", "mat_neutronium", "mat_corbomite", "mat_tritanium", "mat_boronide", "mat_mercassium", "mat_vendarite", "mat_sorium", "mat_uridium", "mat_corundium", "mat_gallicite" };
+        var materials = new Dictionary<string, double>();
+        for (int i = 0; i < keys.Length; i++)
+            materials[keys[i]] = turret.MaterialCosts[i];
+        var materialText = FormatMaterialsInline(materials);
+        if (!string.IsNullOrWhiteSpace(materialText))
+            sb.AppendLine($"Materials Required: {materialText}");
+
+        return sb.ToString().TrimEnd();
+    }
+
+    /// <summary>
     /// Builds the bottom-panel chance-to-hit matrix from the current component set.
     /// </summary>
     internal static string BuildRangeBandText(IReadOnlyList<ComponentAggregate> components, double bandValue, double targetSpeed)

@@ -158,13 +158,13 @@ internal static class ClassSpecCardBuilder
         var fields = new List<WidgetDefinition>();
 
         if (stats.Speed > 0) fields.Add(TooltipBuilder.FieldRow("Max Speed", FormatInt(stats.Speed) + " km/s", "ps-tooltip-field-value--accent",
-            tooltip: "Top velocity in km/s. Equals total engine power divided by ship mass — faster ships dictate engagement range and can disengage. A typical warship is 1,000–6,000 km/s."));
+            labelTooltip: "Top velocity in km/s. Equals total engine power divided by ship mass — faster ships dictate engagement range and can disengage. A typical warship is 1,000–6,000 km/s."));
         if (stats.TotalEnginePower > 0) fields.Add(TooltipBuilder.FieldRow("Engine Power", FormatInt(stats.TotalEnginePower), null,
-            tooltip: "Combined power output of all installed engines (EP). With mass, this sets max speed. Military engines are small and fast but hot; commercial engines are larger but efficient."));
+            labelTooltip: "Combined power output of all installed engines (EP). With mass, this sets max speed. Military engines are small and fast but hot; commercial engines are larger but efficient."));
         if (stats.FuelCapacity > 0) fields.Add(TooltipBuilder.FieldRow("Fuel Capacity", FormatInt(stats.FuelCapacity) + " L", null,
-            tooltip: "Liters of fuel stored aboard. Engines consume fuel proportional to their power; military engines burn far more per EP. Determines total operational range."));
+            labelTooltip: "Liters of fuel stored aboard. Engines consume fuel proportional to their power; military engines burn far more per EP. Determines total operational range."));
         if (stats.FuelRange > 0) fields.Add(TooltipBuilder.FieldRow("Fuel Range", FormatDecimal(stats.FuelRange, 1) + " b·km", "ps-tooltip-field-value--accent",
-            tooltip: "Total distance (billion-km) the ship can travel at full power on a full fuel load. Running at reduced speed stretches fuel considerably further."));
+            labelTooltip: "Total distance (billion-km) the ship can travel at full power on a full fuel load. Running at reduced speed stretches fuel considerably further."));
 
         // No performance fields means no section at all, and then the endurance row is skipped
         // too, even when it has text.
@@ -201,14 +201,14 @@ internal static class ClassSpecCardBuilder
         // NoArmour takes precedence over thickness. Armour thickness of zero without NoArmour
         // shows no armour row, and no armour type.
         if (shipClass.NoArmour)
-            fields.Add(TooltipBuilder.FieldRow("Armour", "None", null, tooltip: "Protective outer layer, as thickness–width. Thickness = armour layers per location (more absorbs more damage before internals are hit). Width = coverage breadth."));
+            fields.Add(TooltipBuilder.FieldRow("Armour", "None", null, labelTooltip: "Protective outer layer, as thickness–width. Thickness = armour layers per location (more absorbs more damage before internals are hit). Width = coverage breadth."));
         else if (shipClass.ArmourThickness > 0)
         {
             fields.Add(TooltipBuilder.FieldRow("Armour", FormatInt(shipClass.ArmourThickness) + "-" + FormatInt(shipClass.ArmourWidth), null,
-                tooltip: "Protective outer layer, as thickness–width. Thickness = armour layers per location (more absorbs more damage before internals are hit). Width = coverage breadth."));
+                labelTooltip: "Protective outer layer, as thickness–width. Thickness = armour layers per location (more absorbs more damage before internals are hit). Width = coverage breadth."));
             if (!string.IsNullOrWhiteSpace(armourTypeName))
                 fields.Add(TooltipBuilder.FieldRow("Armour Type", armourTypeName, null,
-                    tooltip: "Material the armour is built from (e.g. Duranium). Sets strength per hull-space — stronger materials give more armour layers per ton, so thicker armour for the same mass."));
+                    labelTooltip: "Material the armour is built from (e.g. Duranium). Sets strength per hull-space — stronger materials give more armour layers per ton, so thicker armour for the same mass."));
         }
 
         if (stats.ShieldStrength > 0)
@@ -216,20 +216,20 @@ internal static class ClassSpecCardBuilder
             // The recharge suffix is added only when a positive recharge is present.
             var shieldExtra = stats.ShieldRecharge > 0 ? " / " + FormatInt(stats.ShieldRecharge) + "s" : string.Empty;
             fields.Add(TooltipBuilder.FieldRow("Shields", FormatInt(stats.ShieldStrength) + shieldExtra, null,
-                tooltip: "Regenerative energy shielding. Strength = damage absorbed before the shield drops; recharge = seconds to fully restore. Unlike armour, shields recover during combat."));
+                labelTooltip: "Regenerative energy shielding. Strength = damage absorbed before the shield drops; recharge = seconds to fully restore. Unlike armour, shields recover during combat."));
         }
 
         if (stats.HTK > 0)
             fields.Add(TooltipBuilder.FieldRow("Hull Toughness", FormatInt(stats.HTK) + " HTK", null,
-                tooltip: "Internal structural hit points (HTK). Once armour is breached at a location, damage is absorbed by HTK; when local HTK is gone, installed components there are destroyed."));
+                labelTooltip: "Internal structural hit points (HTK). Once armour is breached at a location, damage is absorbed by HTK; when local HTK is gone, installed components there are destroyed."));
 
         if (stats.DamageControlRating > 0)
             fields.Add(TooltipBuilder.FieldRow("Damage Control", FormatInt(stats.DamageControlRating) + "-" + FormatInt(stats.DamageControlPct) + "%", null,
-                tooltip: "Crew's ability to repair battle damage. Rating–percent: rating is repair capacity, percent the chance of a successful repair each round. Higher = faster, more reliable repairs."));
+                labelTooltip: "Crew's ability to repair battle damage. Rating–percent: rating is repair capacity, percent the chance of a successful repair each round. Higher = faster, more reliable repairs."));
 
         if (stats.PPV > 0)
             fields.Add(TooltipBuilder.FieldRow("Point Defence Value", FormatDecimal(stats.PPV, 2), "ps-tooltip-field-value--accent",
-                tooltip: "Anti-missile / anti-fighter gunfire (PPV). Shared across the whole task group — a high-PPV ship protects its formation. Coverage thins as the number of defended ships grows."));
+                labelTooltip: "Anti-missile / anti-fighter gunfire (PPV). Shared across the whole task group — a high-PPV ship protects its formation. Coverage thins as the number of defended ships grows."));
 
         if (stats.HasJumpDrive)
         {
@@ -237,7 +237,7 @@ internal static class ClassSpecCardBuilder
             // The commercial marker is appended with no space, giving "JR 3-50000(C)".
             if (stats.CommercialJumpDrive) jumpCell += "(C)";
             fields.Add(TooltipBuilder.FieldRow("Jump Rating", jumpCell, null,
-                tooltip: "Jump-drive capacity as squadron–range (C = commercial). Squadron = max ships jumped at once; range = jump distance in km. A jump-capable ship can open its own transit point."));
+                labelTooltip: "Jump-drive capacity as squadron–range (C = commercial). Squadron = max ships jumped at once; range = jump distance in km. A jump-capable ship can open its own transit point."));
         }
 
         if (fields.Count == 0) yield break;
@@ -261,28 +261,28 @@ internal static class ClassSpecCardBuilder
 
         if (stats.CrossSection > 0)
             fields.Add(TooltipBuilder.FieldRow("Target Cross-Sec", FormatInt(stats.CrossSection), null,
-                tooltip: "How large the ship appears to enemy active sensors. Scales with size — a bigger ship is detected from farther away."));
+                labelTooltip: "How large the ship appears to enemy active sensors. Scales with size — a bigger ship is detected from farther away."));
         if (stats.ThermalSignature > 0)
             fields.Add(TooltipBuilder.FieldRow("Thermal Signature", FormatInt(stats.ThermalSignature), "ps-tooltip-field-value",
-                tooltip: "Heat the ship radiates — the primary passive signature. Engines dominate it. A ship running cold (engines off) is nearly invisible to thermal sensors."));
+                labelTooltip: "Heat the ship radiates — the primary passive signature. Engines dominate it. A ship running cold (engines off) is nearly invisible to thermal sensors."));
         if (stats.EMSignature > 0)
             fields.Add(TooltipBuilder.FieldRow("EM Signature", FormatInt(stats.EMSignature), "ps-tooltip-field-value",
-                tooltip: "Electromagnetic emissions, driven by active sensors, shields, and radiating systems. Detected by EM sensors; the counterpart to thermal signature."));
+                labelTooltip: "Electromagnetic emissions, driven by active sensors, shields, and radiating systems. Detected by EM sensors; the counterpart to thermal signature."));
         if (stats.MaxThermalSensor > 0)
             fields.Add(TooltipBuilder.FieldRow("Thermal Sensor", FormatInt(stats.MaxThermalSensor), null,
-                tooltip: "Best passive thermal (infrared) sensor aboard. Higher sensitivity detects weaker / colder contacts at range. Passive: reveals bearing, not distance."));
+                labelTooltip: "Best passive thermal (infrared) sensor aboard. Higher sensitivity detects weaker / colder contacts at range. Passive: reveals bearing, not distance."));
         if (stats.MaxEMSensor > 0)
             fields.Add(TooltipBuilder.FieldRow("EM Sensor", FormatInt(stats.MaxEMSensor), null,
-                tooltip: "Best passive electromagnetic sensor aboard. Detects active-sensor emissions and shielded targets. Sensitivity rating; passive (bearing only)."));
+                labelTooltip: "Best passive electromagnetic sensor aboard. Detects active-sensor emissions and shielded targets. Sensitivity rating; passive (bearing only)."));
         if (stats.MaxELINTSensor > 0)
             fields.Add(TooltipBuilder.FieldRow("ELINT Rating", FormatInt(stats.MaxELINTSensor), null,
-                tooltip: "Electronic intelligence — detects active-sensor usage at very long range, revealing enemy sensor coverage and activity without exposing yourself."));
+                labelTooltip: "Electronic intelligence — detects active-sensor usage at very long range, revealing enemy sensor coverage and activity without exposing yourself."));
         if (stats.GravSurveyPoints > 0)
             fields.Add(TooltipBuilder.FieldRow("Grav Survey", FormatInt(stats.GravSurveyPoints), null,
-                tooltip: "Gravitational survey capacity (points/hour). Used to discover and map jump points that link star systems."));
+                labelTooltip: "Gravitational survey capacity (points/hour). Used to discover and map jump points that link star systems."));
         if (stats.GeoSurveyPoints > 0)
             fields.Add(TooltipBuilder.FieldRow("Geo Survey", FormatInt(stats.GeoSurveyPoints), null,
-                tooltip: "Geological survey capacity (points/hour). Used to survey planets, moons, and asteroids for mineral deposits."));
+                labelTooltip: "Geological survey capacity (points/hour). Used to survey planets, moons, and asteroids for mineral deposits."));
 
         if (fields.Count == 0) yield break;
 
@@ -314,23 +314,23 @@ internal static class ClassSpecCardBuilder
         {
             var rankName = ClassSpecGenerator.DetermineRankName(hasBridge, hasAuxControl, hasEng, hasCic, hasSci, hasFlag, hasPfc, hasDip, shipClass.SeniorCO);
             fields.Add(TooltipBuilder.FieldRow("Rank Class", rankName, null,
-                tooltip: "Command rank, derived from installed facilities (Bridge, Engineering, CIC, Flag Bridge…). Determines whether the ship can lead a formation and how large a fleet it may command."));
+                labelTooltip: "Command rank, derived from installed facilities (Bridge, Engineering, CIC, Flag Bridge…). Determines whether the ship can lead a formation and how large a fleet it may command."));
             // When the rank row appears only because of a bridge, engineering or CIC, the control
             // rating shows at least 1.
             fields.Add(TooltipBuilder.FieldRow("Control Rating", FormatInt(cmdSum > 0 ? cmdSum : 1), null,
-                tooltip: "Command-and-control rating — how many subordinate ships or task groups this vessel can direct within a formation."));
+                labelTooltip: "Command-and-control rating — how many subordinate ships or task groups this vessel can direct within a formation."));
         }
 
         // Values of one or more are shown as months. A fraction of a month is shown as days using
         // a 30-day month, so 0.5 becomes "15.0 days". Zero or negative shows nothing.
         if (shipClass.PlannedDeployment >= 1)
             fields.Add(TooltipBuilder.FieldRow("Intended Deployment", FormatInt(shipClass.PlannedDeployment) + " months", null,
-                tooltip: "Planned operational duration before the ship must return for overhaul. Longer deployments raise maintenance-failure risk and drive supply requirements."));
+                labelTooltip: "Planned operational duration before the ship must return for overhaul. Longer deployments raise maintenance-failure risk and drive supply requirements."));
         else if (shipClass.PlannedDeployment > 0)
         {
             var days = shipClass.PlannedDeployment * 30.0;
             fields.Add(TooltipBuilder.FieldRow("Intended Deployment", FormatDecimal(days, 1) + " days", null,
-                tooltip: "Planned operational duration before the ship must return for overhaul. Longer deployments raise maintenance-failure risk and drive supply requirements."));
+                labelTooltip: "Planned operational duration before the ship must return for overhaul. Longer deployments raise maintenance-failure risk and drive supply requirements."));
         }
 
         // Only a partial efficiency (strictly between 0 and 1) is a penalty. The percentage is
@@ -339,7 +339,7 @@ internal static class ClassSpecCardBuilder
         {
             var deePct = (int)((1.0 - shipClass.CrewDesignEfficiency) * 100);
             fields.Add(TooltipBuilder.FieldRow("Crew Design Eff.", $"−{deePct}%", "ps-tooltip-field-value",
-                tooltip: "Crew design efficiency penalty — reduces ALL ship performance (speed, sensors, reload…) when the design carries fewer crew than ideal. −25% means everything runs at 75%."));
+                labelTooltip: "Crew design efficiency penalty — reduces ALL ship performance (speed, sensors, reload…) when the design carries fewer crew than ideal. −25% means everything runs at 75%."));
         }
 
         if (fields.Count == 0) yield break;
@@ -398,25 +398,25 @@ internal static class ClassSpecCardBuilder
 
         if (stats.MaintLifeYears > 0 && isMilitary)
             fields.Add(TooltipBuilder.FieldRow("Maint Life", FormatDecimal(stats.MaintLifeYears, 2) + " yrs", "ps-tooltip-field-value--accent",
-                tooltip: "Years of maintenance life before the ship is worn out. Driven by component reliability and deployment length; overstaying it sharply raises failure rates."));
+                labelTooltip: "Years of maintenance life before the ship is worn out. Driven by component reliability and deployment length; overstaying it sharply raises failure rates."));
         if (stats.MSPStored > 0)
             fields.Add(TooltipBuilder.FieldRow("MSP Stored", FormatInt(stats.MSPStored), null,
-                tooltip: "Maintenance Supply Points stored aboard. Consumed for repairs and overhaul — run out and failures can no longer be fixed at sea."));
+                labelTooltip: "Maintenance Supply Points stored aboard. Consumed for repairs and overhaul — run out and failures can no longer be fixed at sea."));
         if (stats.MaxRepair > 0)
             fields.Add(TooltipBuilder.FieldRow("Max Repair", FormatDecimal(stats.MaxRepair, 1) + " MSP", null,
-                tooltip: "Maximum MSP the crew can apply per repair cycle. Limits how fast battle or wear damage can be patched underway."));
+                labelTooltip: "Maximum MSP the crew can apply per repair cycle. Limits how fast battle or wear damage can be patched underway."));
         if (isMilitary && stats.MaintenanceAFR > 0)
             fields.Add(TooltipBuilder.FieldRow("Annual Fail Rate", FormatInt(stats.MaintenanceAFR) + "%", null,
-                tooltip: "Annual Failure Rate (AFR) — percent chance of a component failing per year under normal operation. Higher reliability components lower it."));
+                labelTooltip: "Annual Failure Rate (AFR) — percent chance of a component failing per year under normal operation. Higher reliability components lower it."));
         if (isMilitary && stats.MaintenanceIFR > 0)
             fields.Add(TooltipBuilder.FieldRow("Int. Fail Rate", FormatDecimal(stats.MaintenanceIFR, 1) + "%", null,
-                tooltip: "Incremental Failure Rate (IFR) — the per-cycle contribution to failure chance. Compounds with deployment length into the annual rate."));
+                labelTooltip: "Incremental Failure Rate (IFR) — the per-cycle contribution to failure chance. Compounds with deployment length into the annual rate."));
         if (stats.OneYearCost > 0)
             fields.Add(TooltipBuilder.FieldRow("1-Year Cost", FormatInt(stats.OneYearCost), null,
-                tooltip: "Maintenance Supply Points consumed to keep the ship operational for one year. A running cost on top of the build price."));
+                labelTooltip: "Maintenance Supply Points consumed to keep the ship operational for one year. A running cost on top of the build price."));
         if (stats.FiveYearCost > 0)
             fields.Add(TooltipBuilder.FieldRow("5-Year Cost", FormatInt(stats.FiveYearCost), null,
-                tooltip: "Maintenance Supply Points consumed over five years. Useful for comparing lifetime cost between competing designs."));
+                labelTooltip: "Maintenance Supply Points consumed over five years. Useful for comparing lifetime cost between competing designs."));
 
         AddConditionalCapacity(fields, stats);
 
@@ -439,31 +439,31 @@ internal static class ClassSpecCardBuilder
         // capacities are printed as given.
         if (stats.HangarCapacity > 0)
             fields.Add(TooltipBuilder.FieldRow("Hangar Deck", FormatInt(stats.HangarCapacity * TonsPerHS) + " tons", null,
-                tooltip: "Internal hangar capacity (tons) for carried fighters and small craft."));
+                labelTooltip: "Internal hangar capacity (tons) for carried fighters and small craft."));
         if (stats.TroopCapacity > 0)
             fields.Add(TooltipBuilder.FieldRow("Troop Capacity", FormatInt(stats.TroopCapacity) + " tons", null,
-                tooltip: "Internal space (tons) for embarked ground forces — used for boarding, planetary assault, and garrison duties."));
+                labelTooltip: "Internal space (tons) for embarked ground forces — used for boarding, planetary assault, and garrison duties."));
         if (stats.MagazineCapacity > 0)
             fields.Add(TooltipBuilder.FieldRow("Magazine", FormatDecimal(stats.MagazineCapacity, 2), null,
-                tooltip: "Ordnance storage capacity for missiles and other expendables launched in combat."));
+                labelTooltip: "Ordnance storage capacity for missiles and other expendables launched in combat."));
         if (stats.CargoCapacity > 0)
             fields.Add(TooltipBuilder.FieldRow("Cargo", FormatInt(stats.CargoCapacity), null,
-                tooltip: "General cargo-hold capacity (tons) for resupply, transport, and trade."));
+                labelTooltip: "General cargo-hold capacity (tons) for resupply, transport, and trade."));
         if (stats.ColonistCapacity > 0)
             fields.Add(TooltipBuilder.FieldRow("Colonist Berths", FormatInt(stats.ColonistCapacity), null,
-                tooltip: "Passenger capacity for civilian and colonist transport between worlds."));
+                labelTooltip: "Passenger capacity for civilian and colonist transport between worlds."));
         if (stats.RepairYardCapacity > 0)
             fields.Add(TooltipBuilder.FieldRow("Repair Capacity", FormatInt(stats.RepairYardCapacity) + " tons", null,
-                tooltip: "On-board repair capability (tons) — lets the ship repair itself or others using stored MSP."));
+                labelTooltip: "On-board repair capability (tons) — lets the ship repair itself or others using stored MSP."));
         if (stats.OrbitalMiningRate > 0)
             fields.Add(TooltipBuilder.FieldRow("Orbital Mining", FormatInt(stats.OrbitalMiningRate), null,
-                tooltip: "Orbital mining module output rate — extracts minerals from asteroids or planet surfaces without founding a colony."));
+                labelTooltip: "Orbital mining module output rate — extracts minerals from asteroids or planet surfaces without founding a colony."));
         if (stats.TerraformingRate > 0)
             fields.Add(TooltipBuilder.FieldRow("Terraforming", FormatDecimal(stats.TerraformingRate, 4), null,
-                tooltip: "Terraforming module output — gradually adjusts a planet's atmosphere and temperature toward habitability."));
+                labelTooltip: "Terraforming module output — gradually adjusts a planet's atmosphere and temperature toward habitability."));
         if (stats.SoriumHarvestRate > 0)
             fields.Add(TooltipBuilder.FieldRow("Sorium Harvest", FormatInt(stats.SoriumHarvestRate), null,
-                tooltip: "Fuel-harvesting rate — extracts Sorium from gas giants and refines it into ship fuel."));
+                labelTooltip: "Fuel-harvesting rate — extracts Sorium from gas giants and refines it into ship fuel."));
     }
 
     // ── Installed Components Section ──
@@ -541,10 +541,10 @@ internal static class ClassSpecCardBuilder
 
         if (stats.TotalBuildCost > 0)
             fields.Add(TooltipBuilder.FieldRow("Build Points", FormatInt(stats.TotalBuildCost) + " BP", "ps-tooltip-field-value--accent",
-                tooltip: "Total industrial cost to construct one ship of this class (BP). Built at a shipyard; the yard's annual BP rate sets the build time."));
+                labelTooltip: "Total industrial cost to construct one ship of this class (BP). Built at a shipyard; the yard's annual BP rate sets the build time."));
         if (stats.BuildTime > 0)
             fields.Add(TooltipBuilder.FieldRow("Build Time", FormatDecimal(stats.BuildTime, 1) + " days", null,
-                tooltip: "Days to construct the class at the designing yard's current shipbuilding capacity."));
+                labelTooltip: "Days to construct the class at the designing yard's current shipbuilding capacity."));
 
         var mineralChips = BuildMineralChips(buildCost);
         var hasMinerals = mineralChips.Count > 0;
@@ -663,24 +663,24 @@ internal static class ClassSpecCardBuilder
         if (shipClass.FighterClass)
         {
             fields.Add(TooltipBuilder.FieldRow("Production / Combat", "Fighter", "ps-tooltip-field-value--accent",
-                tooltip: "This is a fighter-class design — built in fighter factories and operated from carriers or fighter bays rather than constructed at a shipyard."));
+                labelTooltip: "This is a fighter-class design — built in fighter factories and operated from carriers or fighter bays rather than constructed at a shipyard."));
         }
         else
         {
             var maintClass = shipClass.Commercial ? "Commercial Vessel" : "Military Vessel";
             fields.Add(TooltipBuilder.FieldRow("Maintenance Class", maintClass, "ps-tooltip-field-value--accent",
-                tooltip: "Military or Commercial. Military vessels need dedicated maintenance supplies and accumulate failures; commercial vessels are cheaper to run and largely exempt from overhead."));
+                labelTooltip: "Military or Commercial. Military vessels need dedicated maintenance supplies and accumulate failures; commercial vessels are cheaper to run and largely exempt from overhead."));
 
             if (shipClass.StationClass)
                 fields.Add(TooltipBuilder.FieldRow("Construction", "Space Station", "ps-tooltip-field-value--accent",
-                    tooltip: "This is a stationary installation — constructed in place rather than built at a shipyard, with no engines or mobility of its own."));
+                    labelTooltip: "This is a stationary installation — constructed in place rather than built at a shipyard, with no engines or mobility of its own."));
 
             // Stations skip the auto-assignment role.
             if (shipClass.MainFunction > 0 && !shipClass.StationClass)
             {
                 var mainDesc = ClassSpecGenerator.GetMainFunctionDescription(shipClass.MainFunction);
                 fields.Add(TooltipBuilder.FieldRow("Auto-Assignment", mainDesc, "ps-tooltip-field-value--accent",
-                    tooltip: "Suggested role for auto-grouping this class into formations (e.g. warship, escort, survey) based on its loadout."));
+                    labelTooltip: "Suggested role for auto-grouping this class into formations (e.g. warship, escort, survey) based on its loadout."));
             }
         }
 

@@ -346,7 +346,7 @@ internal static class ComponentStatSummarizer
 
     private static bool IsBeamWeaponCategory(string catLower)
     {
-        return BeamWeaponTypeResolver.Resolve(catLower) != BeamWeaponType.Unknown;
+        return BeamWeaponTypeResolver.Resolve(catLower) != BeamWeaponType.Unset;
     }
 
     public readonly record struct StatPair(string Label, string Value);

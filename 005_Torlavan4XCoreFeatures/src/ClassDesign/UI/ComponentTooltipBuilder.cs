@@ -4,6 +4,8 @@ using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Features._Shared.UI;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Features.Research.Data;
+using Torlavan4X.Core.Features.TurretDesigner.Components;
 
 namespace Torlavan4X.Core.Features.ClassDesign.UI;
 
@@ -196,6 +198,126 @@ internal static partial class ComponentTooltipBuilder
         }
 
         return TooltipBuilder.Wrap(widgets);
+    }
+
+    /// <summary>
+    /// Tooltip of a turret design, laid out like a component tooltip: title, status, the mounted
+    /// weapons and turret specifications, general information and materials.
+    /// </summary>
+    public static unsafe List<WidgetDefinition> BuildTurretTooltip(
+        in TurretDesign turret,
+        DesignState state,
+        bool isPrototype,
+        bool showFooterHint,
+        string footerHint)
+    {
+        var widgets = new List<WidgetDefinition>();
+        string title = turret.DesignName.ToString();
+        if (string.IsNullOrWhiteSpace(title))
+            title = turret.AutoDesignation.ToString();
+        if (string.IsNullOrWhiteSpace(title))
+            title = "Unnamed Turret";
+
+        widgets.Add(new StackDefinition
+        {
+            Orientation = "Horizontal",
+            Gap = 6f,
+            Children =
+            {
+                new BadgeDefinition
+                {
+                    Text = "TUR",
+                    Variant = "Default",
+                    Size = "Small",
+                    Shape = "Square"
+                },
+                new LabelDefinition
+                {
+                    Text = title,
+                    Classes = ["ps-tooltip-title"]
+                }
+            }
+        });
+
+        widgets.Add(TooltipBuilder.Tags(isPrototype
+            ? ("Prototype", "Accent")
+            : state switch
+            {
+                DesignState.Available => ("Available", "Success"),
+                DesignState.Researching => ("Researching", "Warning"),
+                DesignState.Obsolete => ("Obsolete", "Danger"),
+                _ => ("Unknown", "Default")
+            }));
+
+        widgets.Add(TooltipBuilder.Section());
+        widgets.Add(TooltipBuilder.SectionTitle("Specifications"));
+        widgets.Add(TooltipBuilder.FieldRow("Weapons", FormatNum(turret.WeaponCount)));
+        widgets.Add(TooltipBuilder.FieldRow("Tracking Speed", $"{FormatNum(turret.TrackingSpeed)} km/s", "ps-tooltip-field-value--accent"));
+        if (turret.ArmourStrength > 0)
+            widgets.Add(TooltipBuilder.FieldRow("Armour", FormatNum(turret.ArmourStrength)));
+        if (turret.Damage > 0)
+            widgets.Add(TooltipBuilder.FieldRow("Damage", FormatNum(turret.Damage)));
+        if (turret.MaxRange > 0)
+            widgets.Add(TooltipBuilder.FieldRow("Max Range", $"{FormatNum(turret.MaxRange)} km"));
+        if (turret.FiringInterval > 0)
+            widgets.Add(TooltipBuilder.FieldRow("Rate of Fire", $"{FormatNum(turret.FiringInterval)} s"));
+
+        widgets.Add(TooltipBuilder.Section());
+        widgets.Add(TooltipBuilder.SectionTitle("General Information"));
+        if (turret.Cost > 0)
+            widgets.Add(TooltipBuilder.FieldRow("Cost", $"{FormatNum(turret.Cost)} BP", "ps-tooltip-field-value--accent"));
+        if (turret.Size > 0)
+            widgets.Add(TooltipBuilder.FieldRow("Size", $"{FormatSize(turret.Size)} HS ({FormatNum(turret.Size * 50)} tons)", "ps-tooltip-field-value--accent"));
+        if (turret.Crew > 0)
+            widgets.Add(TooltipBuilder.FieldRow("Crew", FormatNum(turret.Crew)));
+        if (turret.Htk > 0)
+            widgets.Add(TooltipBuilder.FieldRow("HTK", FormatNum(turret.Htk)));
+
+        var copy = turret;
+        var materials = new Dictionary<string, double>();
+        for (int i = 0; i < MineralKeys.Length; i++)
+            materials[MineralKeys[i]] = copy.MaterialCosts[i];
+        var mineralRows = BuildMaterialRows(materials);
+        if (mineralRows.Count > 0)
+        {
+            widgets.Add(TooltipBuilder.Section());
+            widgets.Add(TooltipBuilder.SectionTitle("Materials"));
+            widgets.AddRange(mineralRows);
+        }
+
+        if (showFooterHint && !string.IsNullOrWhiteSpace(footerHint))
+        {
+            widgets.Add(TooltipBuilder.Section());
+            widgets.Add(TooltipBuilder.FooterHint(footerHint));
+        }
+
+        return TooltipBuilder.Wrap(widgets);
+    }
+
+    /// <summary>
+    /// One row per technology the design was built from, labelled with its category's dropdown
+    /// label (e.g. "Engine Technology: Nuclear Thermal Engine"). Empty slots are skipped.
+    /// </summary>
+    private static unsafe List<WidgetDefinition> BuildSpecificationRows(ComponentDesign design, IGameRegistry registry)
+    {
+        var rows = new List<WidgetDefinition>();
+        int categoryHandle = ResearchRegistry.GetCategoryHandle(registry, design.CategoryId.ToString());
+        string[] labels = categoryHandle >= 0 ? ResearchRegistry.GetDropdownLabels(registry, categoryHandle) : [];
+        for (int slot = 0; slot < 8; slot++)
+        {
+            int handle = design.SelectedTechHandles[slot];
+            if (handle < 0)
+                continue;
+
+            string techName = TechnologyRegistry.GetTechName(registry, handle);
+            if (string.IsNullOrWhiteSpace(techName))
+                continue;
+
+            string label = slot < labels.Length && !string.IsNullOrWhiteSpace(labels[slot]) ? labels[slot] : $"Technology {slot + 1}";
+            rows.Add(TooltipBuilder.FieldRow(label, techName));
+        }
+
+        return rows;
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Torlavan4X.Core.Features.ClassDesign;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.ClassDesign.Data;
-using Torlavan4X.Core.Features.ClassDesign.Systems;
 using Torlavan4X.Core.Features.ClassDesign.UI;
 using Torlavan4X.Core.Features.ClassDesign.Workflows;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
@@ -1154,7 +1153,7 @@ internal sealed class ClassDesignClassWorkflow
             var shipEntityId = ShipFactory.CreateShip(
                 world, runtime.FeatureContext.Registry,
                 raceEntityId, classId, colonyEntityId,
-                name, currentGameTime, fleetAssignment: fleetEntityId);
+                name, currentGameTime, fleetEntityId: fleetEntityId);
 
             // Only the first ship's fleet is read. It drives the toast's "Open Fleet" link.
             if (i == 0)

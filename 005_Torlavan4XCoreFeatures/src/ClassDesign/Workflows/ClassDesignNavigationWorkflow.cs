@@ -32,9 +32,7 @@ internal sealed class ClassDesignNavigationWorkflow
 
     public void RefreshTech(ClassDesignCommandRuntime runtime)
     {
-        // Fighters and missiles are included when basic system designs are made, so those designs
-        // also exist.
-        ClassDesignUiController.EnsureBasicSystemDesigns(runtime.FeatureContext, includeFightersAndMissiles: true);
+        ClassDesignUiController.EnsureBasicSystemDesigns(runtime.FeatureContext, includeLargeFuel: true);
         runtime.Reload(NavMode.Enqueue);
     }
 
@@ -50,7 +48,7 @@ internal sealed class ClassDesignNavigationWorkflow
     public void ViewTech(ClassDesignCommandRuntime runtime)
     {
         // A new GUID in the toast id keeps repeated clicks as separate toasts.
-        _ = runtime.FeatureContext.Network.SendToConnection(runtime.ConnectionId, "Toast.Show", new ToastDto
+        runtime.FeatureContext.Network.SendToConnection(runtime.ConnectionId, "Toast.Show", new ToastDto
         {
             Id = $"class_design_viewtech_{Guid.NewGuid():N}",
             Severity = "warning",

@@ -432,7 +432,7 @@ internal static class CombatEngagementReadModel
         var hostilePairs = new HashSet<(long Viewer, long Other)>();
         world.ForEach((EntityId _, ref DiplomaticRelation rel) =>
         {
-            if (rel.DiplomaticStatus == Torlavan4X.Core.Features.Diplomacy.Enums.DiplomaticStatus.War)
+            if (rel.DiplomaticStatus == Torlavan4X.Core.Features.Diplomacy.Components.DiplomaticStatus.War)
             {
                 hostilePairs.Add((rel.ViewerRaceId.Id, rel.OtherRaceId.Id));
             }

@@ -257,15 +257,15 @@ internal sealed class CombatEventStreamService : IDisposable
             TickLabel = FormatTick(evt.Timestamp),
             EventType = "Ground",
             Attacker = evt.FormationName,
-            Target = evt.ShipName
+            Target = evt.ShipName,
+            // The outcome text depends on Captured, and Details repeats the same outcome as a
+            // single word.
+            Summary = evt.Captured
+                ? $"{evt.FormationName} captured {evt.ShipName}"
+                : $"{evt.FormationName} was repelled from {evt.ShipName}",
+            Details =
+                $"Ship: {evt.ShipName}\nFormation: {evt.FormationName}\nOutcome: {(evt.Captured ? "Captured" : "Repelled")}"
         };
-        // The outcome text depends on Captured, and Details repeats the same outcome as a single
-        // word.
-        entry.Summary = evt.Captured
-            ? $"{evt.FormationName} captured {evt.ShipName}"
-            : $"{evt.FormationName} was repelled from {evt.ShipName}";
-        entry.Details =
-            $"Ship: {evt.ShipName}\nFormation: {evt.FormationName}\nOutcome: {(evt.Captured ? "Captured" : "Repelled")}";
         AppendEntry(entry);
     }
 

@@ -10,7 +10,6 @@ using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Sensors.Systems;
 using Torlavan4X.Core.Features.EventLog.Systems;
 using Torlavan4X.Core.Features.Ship.Components;
-using Torlavan4X.Core.Runtime;
 
 namespace Torlavan4X.Core.Features.Combat.Systems;
 

@@ -110,7 +110,7 @@ public sealed class DamageResolutionSystem : ISystem
             breakdown.Shield,
             breakdown.Armour,
             breakdown.Penetrating,
-            importance: 1,
+            scale: 1,
             eventBus: _eventBus);
 
         AttributeBeamHit(world, hit, breakdown);
@@ -176,9 +176,9 @@ public sealed class DamageResolutionSystem : ISystem
             : MissileHitProbability.ResolveHitChance(
                 impact.MissileSpeed,
                 ResolveTargetSpeed(world, impact.TargetEntityId),
-                environmentModifier: 1d,
-                agilityModifier: MissileHitProbability.ResolveAgilityModifier(design),
-                standardModifier: impact.HitModifier);
+                crewGrade: 1d,
+                agilityMod: MissileHitProbability.ResolveAgilityModifier(design),
+                eccmFactor: impact.HitModifier);
         var roll = MissileHitProbability.ResolveImpactRolls(
             impact.MissileCount,
             impact.DecoyCount,
@@ -301,7 +301,7 @@ public sealed class DamageResolutionSystem : ISystem
             breakdown.Shield,
             breakdown.Armour,
             breakdown.Penetrating,
-            importance: 1,
+            scale: 1,
             eventBus: _eventBus);
     }
 

@@ -102,7 +102,7 @@ internal static class EngagementCommandHandlers
     private static bool TryGet(object? payload, string name, out EntityId value)
     {
         value = EntityId.Invalid;
-        var maybeValue = UiPayloadParser.TryGetEntityIdProperty(payload, name, false);
+        var maybeValue = UiPayloadParser.TryGetEntityIdProperty(payload, name);
         if (!maybeValue.HasValue || maybeValue.Value == EntityId.Invalid)
             return false;
 

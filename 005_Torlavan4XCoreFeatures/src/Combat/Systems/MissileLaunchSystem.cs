@@ -1,4 +1,3 @@
-using Torlavan4X.Core.Features.Combat.Calculations;
 using Torlavan.Api;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Combat.Components;

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ClassDesign.Calculations;
-using Torlavan4X.Core.Features.Combat.Calculations;
 using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.OrdnanceDesigner.Components;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan.Api;
-using Torlavan.Api.External;
 
 namespace Torlavan4X.Core.Features.Combat.Systems
 {
@@ -708,7 +706,7 @@ namespace Torlavan4X.Core.Features.Combat.Systems
                 return Math.Clamp(baseChance * accuracy, 0.0, 1.0);
             }
 
-            double beamEccmFactor = ElectronicWarfareResolver.ResolveBeamEccmFactor(0.0, fireControlEccmLevel: eccmLevel);
+            double beamEccmFactor = ElectronicWarfareResolver.ResolveBeamEccmFactor(0.0, eccmLevel: eccmLevel);
             return Math.Clamp(BeamWeaponSystem.ResolveHitChance(rangeKm, fireControlRangeKm, trackingSpeed, missileSpeed, beamEccmFactor, weaponStats), 0.0, 1.0);
         }
 

@@ -1,7 +1,6 @@
 using Torlavan.Api;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
-using Torlavan4X.Core.Features.Shared.Mapper;
 using Torlavan4X.Core.Features.Shared.UI;
 
 namespace Torlavan4X.Core.Features.Combat.UI;

@@ -1,6 +1,5 @@
 using System;
 using Torlavan.Api.Data;
-using Torlavan4X.Core.Features.ComponentDesigner.Domain;
 using Torlavan4X.Core.Features.Research.Data;
 
 namespace Torlavan4X.Core.Features.ComponentDesigner.Calculations;

@@ -21,5 +21,14 @@ public enum DesignState
     /// </summary>
     Researching,
     Available,
-    Obsolete
+    Obsolete,
+
+    // Other names callers use for the same states: a design waiting on its research project is
+    // Researching, a usable design is Available.
+    InDevelopment = Researching,
+    Development = Researching,
+    WaitingForResearch = Researching,
+    BlockedResearch = Researching,
+    Researched = Available,
+    Active = Available
 }

@@ -14,5 +14,9 @@ public enum DiplomaticStatus
     Hostile,
     Neutral,
     Friendly,
-    Allied
+    Allied,
+    /// <summary>
+    /// Another name of Hostile: races at war are hostile.
+    /// </summary>
+    War = Hostile
 }

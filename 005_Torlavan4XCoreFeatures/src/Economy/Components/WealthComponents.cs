@@ -57,5 +57,10 @@ public enum WealthUseCategory
 	CrossEmpireTradeIncome,
 	LootedFromConqueredPopulation,
 	LostDueToConqueredPopulation,
-	RecoveredFromRuins
+	RecoveredFromRuins,
+
+	// Other names callers use: shipyard construction, repair and automatic refits are booked as
+	// shipbuilding, and other industrial work as construction.
+	MilitaryConstructionCost = Shipbuilding,
+	Industry = Construction
 }

@@ -5,7 +5,6 @@ using Torlavan4X.Core.Features._Shared;
 using Torlavan4X.Core.Features.Economy.Components;
 using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Components;
-using Torlavan4X.Core.Features.Military.Components;
 using Torlavan4X.Core.Features.Mining.Components;
 
 namespace Torlavan4X.Core.Features.Economy.Systems;

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.Data;
-using Torlavan.Api.Serialization;
+using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Systems;
@@ -196,7 +196,7 @@ internal static class GroundFormationCommandSupport
     {
         if (json.TryGetProperty(propertyName, out var valueElement))
         {
-            var parsed = JsonUtils.TryParseEntityId(valueElement);
+            var parsed = UiPayloadParser.TryParseEntityId(valueElement);
             entityId = parsed ?? EntityId.Invalid;
             // An id that parses to EntityId.Invalid counts as missing, so callers never receive
             // the Invalid sentinel alongside a true result.

@@ -45,5 +45,8 @@ public enum GroundFieldPosition
     FrontlineDefence,
     FrontlineAttack,
     Support,
-    RearEchelon
+    RearEchelon,
+    // A support formation takes the side of its race's frontline formations on the body.
+    SupportAttack = Support,
+    SupportDefence = Support
 }

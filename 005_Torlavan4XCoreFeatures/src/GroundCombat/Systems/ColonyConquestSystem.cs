@@ -210,7 +210,7 @@ public sealed class ColonyConquestSystem : ISystem
     private static int ResolveBoardingUnitCount(IWorld world, EntityId formationId)
     {
         int totalUnits = 0;
-        world.ForEach<GroundFormationElement>((_, ref element) =>
+        world.ForEach<GroundFormationElement>((elementId, ref element) =>
         {
             if (element.FormationEntityId != formationId || element.UnitCount <= 0)
                 return;

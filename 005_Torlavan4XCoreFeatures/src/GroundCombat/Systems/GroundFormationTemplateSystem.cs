@@ -5,8 +5,6 @@ using Torlavan.Api.Data;
 using Torlavan.Api.Modding;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
-using Torlavan4X.Core.Features.GroundCombat.UI.Models;
-using Torlavan4X.Core.Features.War.Components;
 
 namespace Torlavan4X.Core.Features.GroundCombat.Systems;
 
@@ -386,14 +384,13 @@ public sealed class GroundFormationTemplateSystem : ISystem
 	                RaceEntityId: sourceTemplate.RaceEntityId,
 	                Name: baseName + " (Upgraded)",
 	                BaseType: unitClass.BaseType,
-	                ArmourId: armourId,
+	                ArmourType: armourId,
 	                ComponentIds: components,
 	                CapabilityIds: capabilities,
 	                NonCombat: unitClass.NonCombat,
 	                PointDefence: unitClass.PointDefence,
-	                GUClassType: unitClass.GUClassType,
-	                StoWeaponDesignEntityId: unitClass.StoWeaponDesignEntityId,
-	                CreateShipClass: false));
+	                GuClassType: unitClass.GUClassType,
+	                StoWeaponDesignEntityId: unitClass.StoWeaponDesignEntityId));
 
 	        // If the upgraded class cannot be created, the element falls back to the original
 	        // class instead of aborting the whole copy.

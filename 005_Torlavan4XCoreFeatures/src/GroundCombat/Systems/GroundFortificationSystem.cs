@@ -3,7 +3,6 @@ using Torlavan.Api;
 using Torlavan.Api.Modding;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
-using Torlavan4X.Core.Features.War.Components;
 
 namespace Torlavan4X.Core.Features.GroundCombat.Systems;
 

@@ -215,7 +215,7 @@ public sealed class GroundTrainingSystem : ISystem
         createdFormation.Set(new Torlavan4X.Core.Components.MetadataComponent
         {
             Name = (Torlavan4X.Core.Components.FixedString32)(string.IsNullOrWhiteSpace(completedTask.Task.FormationName.ToString())
-                ? GroundTrainingSupport.BuildFormationName(world, completedTask.Task.FormationTemplateEntityId, formationTemplate.FormationsTrained, isFleetless: false)
+                ? GroundTrainingSupport.BuildFormationName(world, completedTask.Task.FormationTemplateEntityId, formationTemplate.FormationsTrained, useRoman: false)
                 : completedTask.Task.FormationName.ToString())
         });
 

@@ -6,7 +6,6 @@ using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan.Api.Modding;
-using Torlavan4X.Core.Runtime.Plugins;
 
 namespace Torlavan4X.Core.Features.GroundCombat.Systems;
 

@@ -5,7 +5,6 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
-using Torlavan4X.Core.Runtime.Plugins;
 
 namespace Torlavan4X.Core.Features.GroundCombat.Systems;
 

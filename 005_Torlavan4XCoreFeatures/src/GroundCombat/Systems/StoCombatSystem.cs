@@ -25,7 +25,7 @@ public sealed class STOCombatSystem : ISystem
         Dictionary<int, List<EntityId>> salvosByBody = CollectPlanetTargetingSalvos(world);
         List<PendingBeamHit> pendingHits = [];
 
-        world.ForEach<GroundFormationElement>((_, ref GroundFormationElement element) =>
+        world.ForEach<GroundFormationElement>((EntityId _, ref GroundFormationElement element) =>
         {
             // Formations with no units or no supply do nothing, including point defence.
             if (element.UnitCount <= 0 || element.CurrentSupply <= 0)
@@ -151,11 +151,11 @@ public sealed class STOCombatSystem : ISystem
                 double beamEccmFactor = ElectronicWarfareResolver.ResolveBeamEccmFactor(targetJamStrength, eccmLevel);
                 // Distance is 0 because the targets orbit the same body as the formation.
                 double hitChance = BeamWeaponSystem.ResolveHitChance(
-                    distanceKm: 0d,
-                    maxRangeKm: fireControlRange,
-                    maxWeaponTrackingSpeedKm: trackingSpeed,
-                    targetSpeedKilometersPerSecond: targetSpeed,
-                    targetEccmFactor: beamEccmFactor,
+                    rangeKm: 0d,
+                    fireControlRangeKm: fireControlRange,
+                    trackingSpeedKmPerSecond: trackingSpeed,
+                    targetSpeedKmPerSecond: targetSpeed,
+                    eccmFactor: beamEccmFactor,
                     weaponStats: weaponStats);
 
                 int totalShots = shotsPerUnit * groupUnits;
@@ -206,7 +206,7 @@ public sealed class STOCombatSystem : ISystem
     private static Dictionary<int, List<EntityId>> CollectShipsByBody(IWorld world)
     {
         Dictionary<int, List<EntityId>> result = [];
-        world.ForEach<ShipInstance, ShipFleetRef>((shipId, ref ShipInstance ship, ref ShipFleetRef fleetRef) =>
+        world.ForEach<ShipInstance, ShipFleetRef>((EntityId shipId, ref ShipInstance ship, ref ShipFleetRef fleetRef) =>
         {
             if (ship.Destroyed)
             {
@@ -243,7 +243,7 @@ public sealed class STOCombatSystem : ISystem
     private static Dictionary<int, List<EntityId>> CollectPlanetTargetingSalvos(IWorld world)
     {
         Dictionary<int, List<EntityId>> result = [];
-        world.ForEach<MissileSalvo>((salvoId, ref MissileSalvo salvo) =>
+        world.ForEach<MissileSalvo>((EntityId salvoId, ref MissileSalvo salvo) =>
         {
             // The salvo target's id is used as the body key. It has to match the PopulationId
             // lookup in Update for salvos to be found.
@@ -480,11 +480,11 @@ public sealed class STOCombatSystem : ISystem
             ElectronicWarfareResolver.ResolveTargetBeamJammerStrength(world, shipId),
             eccmLevel);
         return BeamWeaponSystem.ResolveHitChance(
-            distanceKm: 0d,
-            maxRangeKm: fireControlRange,
-            maxWeaponTrackingSpeedKm: trackingSpeed,
-            targetSpeedKilometersPerSecond: targetSpeed,
-            targetEccmFactor: beamEccmFactor,
+            rangeKm: 0d,
+            fireControlRangeKm: fireControlRange,
+            trackingSpeedKmPerSecond: trackingSpeed,
+            targetSpeedKmPerSecond: targetSpeed,
+            eccmFactor: beamEccmFactor,
             weaponStats: weaponStats);
     }
 

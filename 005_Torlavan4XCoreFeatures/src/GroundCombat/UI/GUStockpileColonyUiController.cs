@@ -68,7 +68,7 @@ internal static class GUStockpileColonyUiController
 
             // This scans every formation element once per matching formation, so the cost grows
             // with formations times elements.
-            world.ForEach<GroundFormationElement>((_, ref GroundFormationElement element) =>
+            world.ForEach<GroundFormationElement>((EntityId _, ref GroundFormationElement element) =>
             {
                 if (element.FormationEntityId != entityId)
                     return;
@@ -183,25 +183,25 @@ internal static class GUStockpileColonyUiController
 
     private static void SetTreeNodes(WidgetDefinition root, string id, List<TreeNodeDefinition> nodes)
     {
-        if (root.FindById(id) is TreeDefinition tree)
+        if (WidgetUtils.FindById(root, id) is TreeDefinition tree)
             tree.Nodes = nodes;
     }
 
     private static void SetRows(WidgetDefinition root, string id, IReadOnlyList<Dictionary<string, object>> rows)
     {
-        if (root.FindById(id) is DataGridDefinition grid)
+        if (WidgetUtils.FindById(root, id) is DataGridDefinition grid)
             grid.Rows = [.. rows];
     }
 
     private static void SetSelectedKey(WidgetDefinition root, string id, string key)
     {
-        if (root.FindById(id) is DataGridDefinition grid)
+        if (WidgetUtils.FindById(root, id) is DataGridDefinition grid)
             grid.SelectedKey = key;
     }
 
     private static void SetButtonEnabled(WidgetDefinition root, string id, bool enabled)
     {
-        if (root.FindById(id) is ButtonDefinition button)
+        if (WidgetUtils.FindById(root, id) is ButtonDefinition button)
             button.IsEnabled = enabled;
     }
 

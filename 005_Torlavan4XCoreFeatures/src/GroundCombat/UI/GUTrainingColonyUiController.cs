@@ -3,7 +3,6 @@ using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
-using Torlavan4X.Core.Features.GroundCombat.Services;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Shared.UI;
@@ -132,55 +131,55 @@ internal static class GUTrainingColonyUiController
 
     private static void SetRows(WidgetDefinition root, string id, IReadOnlyList<Dictionary<string, object>> rows)
     {
-        if (root.FindById(id) is DataGridDefinition grid)
+        if (WidgetUtils.FindById(root, id) is DataGridDefinition grid)
             grid.Rows = [.. rows];
     }
 
     private static void SetButtonEnabled(WidgetDefinition root, string id, bool enabled)
     {
-        if (root.FindById(id) is ButtonDefinition button)
+        if (WidgetUtils.FindById(root, id) is ButtonDefinition button)
             button.IsEnabled = enabled;
     }
 
     private static void SetSelectedKey(WidgetDefinition root, string id, string key)
     {
-        if (root.FindById(id) is DataGridDefinition grid)
+        if (WidgetUtils.FindById(root, id) is DataGridDefinition grid)
             grid.SelectedKey = key;
     }
 
     private static void SetInputValue(WidgetDefinition root, string id, string value)
     {
-        if (root.FindById(id) is InputDefinition input)
+        if (WidgetUtils.FindById(root, id) is InputDefinition input)
             input.Value = value;
     }
 
     private static void SetModalVisible(WidgetDefinition root, string id, bool visible)
     {
-        if (root.FindById(id) is ModalDefinition modal)
+        if (WidgetUtils.FindById(root, id) is ModalDefinition modal)
             modal.IsVisible = visible;
     }
 
     private static void SetModalTitle(WidgetDefinition root, string id, string title)
     {
-        if (root.FindById(id) is ModalDefinition panel)
+        if (WidgetUtils.FindById(root, id) is ModalDefinition panel)
             panel.Title = title;
     }
 
     private static void SetLabel(WidgetDefinition root, string id, string text)
     {
-        if (root.FindById(id) is LabelDefinition label)
+        if (WidgetUtils.FindById(root, id) is LabelDefinition label)
             label.Text = text;
     }
 
     private static void SetPanelVisible(WidgetDefinition root, string id, bool visible)
     {
-        if (root.FindById(id) is StackDefinition stack)
+        if (WidgetUtils.FindById(root, id) is StackDefinition stack)
             stack.IsVisible = visible;
     }
 
     private static void SetWidgetVisible(WidgetDefinition root, string id, bool visible)
     {
-        if (root.FindById(id) is ButtonDefinition button)
+        if (WidgetUtils.FindById(root, id) is ButtonDefinition button)
             button.IsVisible = visible;
     }
 

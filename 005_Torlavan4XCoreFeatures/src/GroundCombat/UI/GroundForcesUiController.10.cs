@@ -4,22 +4,9 @@ using System.Linq;
 using Torlavan.Api;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
-using Torlavan4X.Core.Data;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
-using Torlavan4X.Core.Features.GroundCombat.Orders;
-using Torlavan4X.Core.Features.GroundCombat.Visuals;
 using Torlavan4X.Core.Features.Shared.UI;
-using Torlavan4X.Core.Features.Shared.Options;
-using Torlavan4X.Core.Features.Shared.Vendor;
-using Torlavan4X.Core.Features.Population.Components;
-using Torlavan4X.Core.Features.Population.Systems;
-using Torlavan4X.Core.Features.Colonies.Components;
-using Torlavan4X.Core.Features.Colonies.Systems;
-using Torlavan4X.Core.Features.NavalCombat.Docking;
-using Torlavan4X.Core.Features.NavalCombat.Components;
-using Torlavan4X.Core.Features.SensorsAndPower.Components;
-using Torlavan4X.Core.Features.Shared.GameMode;
 
 namespace Torlavan4X.Core.Features.GroundCombat.UI;
 
@@ -28,7 +15,7 @@ internal sealed partial class GroundForcesUiController
     private static List<SelectOptionDefinition> BuildUnitClassOptions(IWorld world, EntityId viewerRaceId, EntityId selectedEntityId)
     {
         var options = new List<SelectOptionDefinition>();
-        world.ForEach<GroundUnitClassDef>((id, _) =>
+        world.ForEach<GroundUnitClassDef>((EntityId id, ref GroundUnitClassDef _) =>
         {
             var entity = world.GetEntity(id);
             if (entity is null || !IsPlayerVisibleUnitClass(world, viewerRaceId, entity))
@@ -61,12 +48,25 @@ internal sealed partial class GroundForcesUiController
         return sorted;
     }
 
+    /// <summary>
+    /// A unit class is offered to the viewer when it is one, and it belongs to the viewer's race;
+    /// a class or viewer with no race passes.
+    /// </summary>
+    private static bool IsPlayerVisibleUnitClass(IWorld world, EntityId viewerRaceId, IEntityRef entity)
+    {
+        if (!entity.Has<GroundUnitClassDef>())
+            return false;
+
+        EntityId classRaceId = entity.Get<GroundUnitClassDef>().RaceEntityId;
+        return viewerRaceId == EntityId.Invalid || classRaceId == EntityId.Invalid || classRaceId == viewerRaceId;
+    }
+
     private static List<Dictionary<string, object?>> BuildTemplateRows(IWorld world, EntityId viewerRaceId)
     {
         var rows = new List<Dictionary<string, object?>>();
-        world.ForEach<GroundFormationTemplate>((id, template) =>
+        world.ForEach<GroundFormationTemplate>((id, ref template) =>
         {
-            if (template.OwnerRaceEntityId != viewerRaceId)
+            if (template.RaceEntityId != viewerRaceId)
             {
                 return;
             }
@@ -86,20 +86,57 @@ internal sealed partial class GroundForcesUiController
             .ToList();
     }
 
+    /// <summary>
+    /// All ground unit classes of the race, for the unit class designer's list, by name.
+    /// </summary>
+    private static List<Dictionary<string, object?>> BuildUnitClassRows(IWorld world, EntityId viewerRaceId)
+        => BuildUnitTypeRows(world, viewerRaceId, showObsolete: true);
+
+    /// <summary>
+    /// The race's ground unit classes that templates can use, by name; obsolete classes only when
+    /// asked for.
+    /// </summary>
+    private static List<Dictionary<string, object?>> BuildUnitTypeRows(IWorld world, EntityId viewerRaceId, bool showObsolete)
+    {
+        var rows = new List<Dictionary<string, object?>>();
+        world.ForEach<GroundUnitClassDef>((EntityId id, ref GroundUnitClassDef unitClass) =>
+        {
+            if (unitClass.RaceEntityId != viewerRaceId || (unitClass.Obsolete && !showObsolete))
+                return;
+
+            rows.Add(new Dictionary<string, object?>
+            {
+                ["Id"] = id.Id,
+                ["name"] = ResolveEntityName(world, id),
+                ["type"] = FormatEnum(unitClass.BaseType.ToString()),
+                ["size"] = FormatFloat(unitClass.Size),
+                ["cost"] = FormatFloat(unitClass.Cost),
+                ["hp"] = FormatFloat(unitClass.HitPoints),
+                ["armour"] = FormatFloat(unitClass.ArmourStrengthMod),
+                ["weapon"] = FormatFloat(unitClass.WeaponStrengthMod),
+                ["obsolete"] = unitClass.Obsolete ? "Yes" : string.Empty,
+            });
+        });
+
+        return rows
+            .OrderBy(row => row["name"]?.ToString(), StringComparer.OrdinalIgnoreCase)
+            .ToList();
+    }
+
     private static List<Dictionary<string, object?>> BuildTemplateElementRows(IWorld world, EntityId templateId)
     {
         var rows = new List<Dictionary<string, object?>>();
-        world.ForEach<GroundFormationTemplateElement>((_, el) =>
+        world.ForEach<GroundFormationTemplateElement>((_, ref el) =>
         {
-            if (el.TemplateEntityId != templateId)
+            if (el.FormationTemplateEntityId != templateId)
             {
                 return;
             }
 
             rows.Add(new Dictionary<string, object?>
             {
-                ["unitClass"] = ResolveEntityName(world, el.UnitClassEntityId),
-                ["count"] = el.Count
+                ["unitClass"] = ResolveEntityName(world, el.UnitClassDefEntityId),
+                ["count"] = el.Units
             });
         });
 
@@ -117,30 +154,28 @@ internal sealed partial class GroundForcesUiController
         // rescanning every element per template. Templates with no elements get no entry and show
         // zero formations, personnel and supply.
         var elementsByTemplate = new Dictionary<long, List<(EntityId UnitClassId, int Count)>>();
-        world.ForEach<GroundFormationTemplateElement>((_, el) =>
+        world.ForEach<GroundFormationTemplateElement>((_, ref el) =>
         {
-            var key = el.TemplateEntityId.Id;
+            var key = el.FormationTemplateEntityId.Id;
             if (!elementsByTemplate.TryGetValue(key, out var entries))
             {
                 entries = [];
                 elementsByTemplate[key] = entries;
             }
-            entries.Add((el.UnitClassEntityId, el.Count));
+            entries.Add((el.UnitClassDefEntityId, el.Units));
         });
 
         var rows = new List<Dictionary<string, object?>>();
-        world.ForEach<GroundFormationTemplate>((id, template) =>
+        world.ForEach<GroundFormationTemplate>((id, ref template) =>
         {
-            if (template.OwnerRaceEntityId != viewerRaceId)
+            if (template.RaceEntityId != viewerRaceId)
             {
                 return;
             }
 
             var entries = elementsByTemplate.GetValueOrDefault(id.Id);
             var totalFormations = 0;
-            var totalPopulation = 0L;
             var totalSupply = 0d;
-            var warnings = new List<string>();
             var classNames = new List<string>();
 
             if (entries is not null)
@@ -151,44 +186,16 @@ internal sealed partial class GroundForcesUiController
                     classNames.Add(ResolveEntityName(world, unitClassId));
 
                     // A class id that no longer resolves to a unit class still counts toward
-                    // formations and still appears in the class names, but adds no personnel,
-                    // supply or warnings.
-                    var unitDef = world.GetEntity(unitClassId)?.Get<GroundUnitClassDef>();
-                    if (unitDef is null)
+                    // formations and still appears in the class names, but adds no supply.
+                    IEntityRef? unitEntity = world.GetEntity(unitClassId);
+                    if (unitEntity is null || !unitEntity.Has<GroundUnitClassDef>())
                     {
                         continue;
                     }
 
-                    // The cast to long is done before multiplying by the count, so large templates
-                    // total in 64-bit arithmetic; e.g. 1,200 per unit times 5 units gives 6,000.
-                    totalPopulation += (long)Population.Systems.OfficerPopulationRequirementService
-                        .GetPopulationPerUnit(unitDef.UnitSupplyCost) * count;
-
-                    var componentNames = GroundUnitClassComponentConfigurator
-                        .GetComponentTypeEntityIdsForDisplay(world, unitDef)
-                        .Select(cid => ResolveEntityName(world, cid))
-                        .ToList();
-
-                    var perUnitSupply = Population.Systems.OfficerPopulationRequirementService
-                        .GetSupplyRequiredPerUnit(unitDef.UnitSupplyCost);
-                    // The per-unit supply is added once for each unit rather than multiplied; e.g.
-                    // 2.5 per unit with a count of 4 gives 10.0. A zero or negative count adds
-                    // nothing.
-                    for (var i = 0; i < count; i++)
-                    {
-                        totalSupply += perUnitSupply;
-                    }
-
-                    foreach (var warning in GroundUnitClassComplianceValidator.ValidateAndLog(
-                        ResolveEntityName(world, unitClassId), unitDef, componentNames))
-                    {
-                        // Several classes can raise the same warning; only the first copy is kept
-                        // so the joined text lists each once, in the order first seen.
-                        if (!warnings.Contains(warning))
-                        {
-                            warnings.Add(warning);
-                        }
-                    }
+                    // Each unit uses its class's ground supply cost; e.g. 2.5 per unit with a count
+                    // of 4 gives 10.0. A zero or negative count adds nothing.
+                    totalSupply += unitEntity.Get<GroundUnitClassDef>().UnitSupplyCost * Math.Max(0, count);
                 }
             }
 
@@ -196,9 +203,7 @@ internal sealed partial class GroundForcesUiController
             {
                 ["name"] = ResolveEntityName(world, id),
                 ["formations"] = totalFormations.ToString(),
-                ["personnel"] = totalPopulation.ToString("N0"),
                 ["supply"] = totalSupply.ToString("F1"),
-                ["warnings"] = warnings.Count == 0 ? "None" : string.Join("; ", warnings),
                 // Hidden data toggled by the "Classes" detail mode in
                 // SyncTemplateOverview.
                 ["classes"] = string.Join("<br>", classNames)
@@ -224,12 +229,12 @@ internal sealed partial class GroundForcesUiController
 
                 var builder = PropertyGridBuilder.Create()
                     .Section()
-                        .Field("Base Type", FormatEnum(unitClass.BaseType.ToString()), inherit: true)
-                        .Field("Transport Size", $"{FormatFloat(unitClass.Size)} tons", inherit: true)
-                        .Field("Cost", FormatFloat(unitClass.Cost), inherit: true)
-                        .Field("Armour", FormatFloat(armourClass.Strength), inherit: true)
-                        .Field("Hit Points", FormatFloat(unitClass.HitPoints), inherit: true)
-                        .Field("GSP", FormatFloat(unitClass.UnitSupplyCost), inherit: true);
+                        .Field("Base Type", FormatEnum(unitClass.BaseType.ToString()))
+                        .Field("Transport Size", $"{FormatFloat(unitClass.Size)} tons")
+                        .Field("Cost", FormatFloat(unitClass.Cost))
+                        .Field("Armour", FormatFloat(armourClass.Strength))
+                        .Field("Hit Points", FormatFloat(unitClass.HitPoints))
+                        .Field("GSP", FormatFloat(unitClass.UnitSupplyCost));
 
                 var componentIds = new[] { unitClass.ComponentA, unitClass.ComponentB, unitClass.ComponentC, unitClass.ComponentD };
                 foreach (var componentId in componentIds)
@@ -250,58 +255,58 @@ internal sealed partial class GroundForcesUiController
                     if (componentType.GroundWeapon)
                     {
                         builder.Section()
-                            .Field(header, "", inherit: true)
-                            .Field("Shots", componentType.Shots.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true, inherit: true)
-                            .Field("Penetration", FormatFloat((float)componentType.Pen), null, null, null, true, inherit: true)
-                            .Field("Damage", FormatFloat((float)componentType.Dmg), null, null, null, true, inherit: true);
+                            .Field(header, "")
+                            .Field("Shots", componentType.Shots.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true)
+                            .Field("Penetration", FormatFloat((float)componentType.Pen), null, null, null, true)
+                            .Field("Damage", FormatFloat((float)componentType.Dmg), null, null, null, true);
                     }
                     else if (componentType.ConstructionRate > 0)
                     {
                         builder.Section()
-                            .Field(header, "", inherit: true)
-                            .Field("Construction", FormatFloat(componentType.ConstructionRate), null, null, null, true, inherit: true);
+                            .Field(header, "")
+                            .Field("Construction", FormatFloat(componentType.ConstructionRate), null, null, null, true);
                     }
                     else if (componentType.LogisticsPoints > 0)
                     {
                         builder.Section()
-                            .Field(header, "", inherit: true)
-                            .Field("Supply Points", componentType.LogisticsPoints.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true, inherit: true);
+                            .Field(header, "")
+                            .Field("Supply Points", componentType.LogisticsPoints.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true);
                     }
                     else if (componentType.GeosurveyRate > 0)
                     {
                         builder.Section()
-                            .Field(header, "", inherit: true)
-                            .Field("Geo Survey", FormatFloat(componentType.GeosurveyRate), null, null, null, true, inherit: true);
+                            .Field(header, "")
+                            .Field("Geo Survey", FormatFloat(componentType.GeosurveyRate), null, null, null, true);
                     }
                     else if (componentType.XenoarchaeologyRate > 0)
                     {
                         builder.Section()
-                            .Field(header, "", inherit: true)
-                            .Field("Xenoarchaeology", FormatFloat(componentType.XenoarchaeologyRate), null, null, null, true, inherit: true);
+                            .Field(header, "")
+                            .Field("Xenoarchaeology", FormatFloat(componentType.XenoarchaeologyRate), null, null, null, true);
                     }
                     else if (componentType.DecontaminationRate > 0)
                     {
                         builder.Section()
-                            .Field(header, "", inherit: true)
-                            .Field("Decontamination", FormatFloat(componentType.DecontaminationRate) + "%", null, null, null, true, inherit: true);
+                            .Field(header, "")
+                            .Field("Decontamination", FormatFloat(componentType.DecontaminationRate) + "%", null, null, null, true);
                     }
                     else if (componentType.HQMaxSize > 0)
                     {
                         builder.Section()
-                            .Field(header, "", inherit: true)
-                            .Field("HQ Capacity", componentType.HQMaxSize.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true, inherit: true);
+                            .Field(header, "")
+                            .Field("HQ Capacity", componentType.HQMaxSize.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true);
                     }
                     else if (componentType.IsSto)
                     {
                         builder.Section()
-                            .Field(header, "", inherit: true);
+                            .Field(header, "");
                     }
                     else
                     {
                         // No quantitative properties — header still appears
                         // with an empty subsection underneath.
                         builder.Section()
-                            .Field(header, "", inherit: true);
+                            .Field(header, "");
                     }
                 }
 
@@ -313,7 +318,7 @@ internal sealed partial class GroundForcesUiController
                 if (unitClass.PointDefence) flags.Add("Point Defence");
                 if (flags.Count > 0)
                 {
-                    builder.Section().Field("Status", string.Join(", ", flags), inherit: true);
+                    builder.Section().Field("Status", string.Join(", ", flags));
                 }
 
                 sections = builder.Build();
@@ -346,17 +351,17 @@ internal sealed partial class GroundForcesUiController
             return rows;
         }
 
-        world.ForEach<GroundFormationTemplateElement>((_, el) =>
+        world.ForEach<GroundFormationTemplateElement>((_, ref el) =>
         {
-            if (el.TemplateEntityId != templateId)
+            if (el.FormationTemplateEntityId != templateId)
             {
                 return;
             }
 
             rows.Add(new Dictionary<string, object?>
             {
-                ["name"] = ResolveEntityName(world, el.UnitClassEntityId),
-                ["count"] = el.Count
+                ["name"] = ResolveEntityName(world, el.UnitClassDefEntityId),
+                ["count"] = el.Units
             });
         });
 
@@ -387,9 +392,9 @@ internal sealed partial class GroundForcesUiController
     private static IEnumerable<EntityId> GetTemplateIds(IWorld world, EntityId viewerRaceId)
     {
         var ids = new List<EntityId>();
-        world.ForEach<GroundFormationTemplate>((id, template) =>
+        world.ForEach<GroundFormationTemplate>((id, ref template) =>
         {
-            if (template.OwnerRaceEntityId == viewerRaceId)
+            if (template.RaceEntityId == viewerRaceId)
             {
                 ids.Add(id);
             }
@@ -444,16 +449,16 @@ internal sealed partial class GroundForcesUiController
         GroundForcesSessionState state)
     {
         var rows = new List<(EntityId formationId, GroundFormation formation)>();
-        world.ForEach<GroundFormation>((id, formation) =>
+        world.ForEach<GroundFormation>((id, ref formation) =>
         {
-            if (formation.OwnerRaceEntityId != viewerRaceId)
+            if (formation.RaceEntityId != viewerRaceId)
             {
                 return;
             }
 
-            // Destroyed formations are hidden unless the session asks to show them; ownership is
-            // checked first so other races' formations never appear either way.
-            if (!state.ShowDestroyedFormations && formation.IsCombatDestroyed)
+            // Destroyed formations (no units left) are hidden unless the session asks to show
+            // them; ownership is checked first so other races' formations never appear either way.
+            if (!state.ShowDestroyedFormations && CountUnitsInFormation(world, id) == 0)
             {
                 return;
             }

@@ -6,7 +6,6 @@ using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
-using Torlavan4X.Core.Features.GroundCombat.Definitions;
 using Torlavan4X.Core.Features.Ship;
 using Torlavan4X.Core.Features.Ship.Components;
 
@@ -355,7 +354,7 @@ internal sealed partial class GroundForcesUiController
     {
         // Options follow the order in which the enum values are declared; the value is the raw
         // member name, while the label is the formatted one.
-        return Enum.GetValues<GroundFieldPosition>()
+        return Enum.GetValues<GroundFieldPosition>().Distinct()
             .Select(value => new SelectOptionDefinition
             {
                 Label = FormatEnum(value.ToString()),

@@ -8,10 +8,6 @@ using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.Naming;
-using Torlavan4X.Core.Services.Bodies;
-using Torlavan4X.Core.Services.Ownership;
-using Torlavan4X.Core.Features.UI.Models;
-using Torlavan4X.Core.Features.UI.Rendering;
 
 namespace Torlavan4X.Core.Features.GroundCombat.UI;
 
@@ -63,12 +59,12 @@ internal sealed partial class GroundForcesUiController
     {
         var leaderId = EntityId.Invalid;
         world.ForEach<LeaderAssignmentComponent>(
-            (EntityId entityId, in LeaderAssignmentComponent assignment) =>
+            (EntityId entityId, ref LeaderAssignmentComponent assignment) =>
             {
                 // The first leader found whose command is this formation wins, and every later
                 // match is ignored. Which one that is depends on the world's iteration order.
                 if (leaderId != EntityId.Invalid
-                    || assignment.CommandEntityId != formationId)
+                    || assignment.CurrentAssignment != formationId)
                 {
                     return;
                 }
@@ -89,9 +85,9 @@ internal sealed partial class GroundForcesUiController
     {
         var count = 0;
         world.ForEach<GroundFormationElement>(
-            (EntityId entityId, in GroundFormationElement element) =>
+            (EntityId entityId, ref GroundFormationElement element) =>
             {
-                if (element.ParentFormationEntityId != formationId)
+                if (element.FormationEntityId != formationId)
                 {
                     return;
                 }
@@ -141,11 +137,11 @@ internal sealed partial class GroundForcesUiController
 
         var attachments = new List<(EntityId EntityId, GroundFormation Formation)>();
         world.ForEach<GroundFormation>(
-            (EntityId entityId, in GroundFormation entry) =>
+            (EntityId entityId, ref GroundFormation entry) =>
             {
                 // Only direct children are gathered. Formations attached to an attachment are not
                 // included in this list or in the totals.
-                if (entry.ParentFormationEntityId != formationId)
+                if (entry.ParentFormationId != formationId.Id)
                 {
                     return;
                 }
@@ -212,9 +208,9 @@ internal sealed partial class GroundForcesUiController
 
         var formationsHere = new List<(EntityId, GroundFormation)>();
         world.ForEach<GroundFormation>(
-            (EntityId eid, in GroundFormation f) =>
+            (EntityId eid, ref GroundFormation f) =>
             {
-                if (f.LocationEntityId != colonyId)
+                if (f.PopulationId != colonyId.Id)
                 {
                     return;
                 }
@@ -227,22 +223,22 @@ internal sealed partial class GroundForcesUiController
             return rows;
         }
 
-        // Elements from every formation at the colony are merged by unit class and rank. The row
-        // keeps the id of the first element met under each key and adds up unit counts, so two
-        // elements of one class and rank with 3 and 5 units give one row of 8. That row's id and
-        // selection follow the first element only.
+        // Elements from every formation at the colony are merged by unit class (elements carry no
+        // rank, so the rank part of the key is always 0). The row keeps the id of the first element
+        // met under each key and adds up unit counts, so two elements of one class with 3 and 5
+        // units give one row of 8. That row's id and selection follow the first element only.
         var merged = new Dictionary<(EntityId classId, int rank), (EntityId firstElementId, int count)>();
         foreach (var formationId in formationsHere.Select(f => f.Item1))
         {
             world.ForEach<GroundFormationElement>(
-                (EntityId elementId, in GroundFormationElement element) =>
+                (EntityId elementId, ref GroundFormationElement element) =>
                 {
-                    if (element.ParentFormationEntityId != formationId)
+                    if (element.FormationEntityId != formationId)
                     {
                         return;
                     }
 
-                    var key = (element.UnitClassDefEntityId, element.Rank);
+                    var key = (element.UnitClassDefEntityId, 0);
                     if (merged.TryGetValue(key, out var existing))
                     {
                         merged[key] = (existing.firstElementId, existing.count + element.UnitCount);
@@ -321,7 +317,7 @@ internal sealed partial class GroundForcesUiController
         List<(EntityId EntityId, GroundFormation Formation)> attachments)
     {
         var allFormations = attachments
-            .Prepend((formationId, formation))
+            .Prepend((EntityId: formationId, Formation: formation))
             .ToList();
 
         var totalUnits = allFormations.Sum(f => CountUnitsInFormation(world, f.EntityId));
@@ -381,9 +377,9 @@ internal sealed partial class GroundForcesUiController
         var rows = new List<Dictionary<string, object?>>();
 
         world.ForEach<GroundFormationElement>(
-            (EntityId eid, in GroundFormationElement element) =>
+            (EntityId eid, ref GroundFormationElement element) =>
             {
-                if (element.ParentFormationEntityId != formationId)
+                if (element.FormationEntityId != formationId)
                 {
                     return;
                 }
@@ -470,9 +466,9 @@ internal sealed partial class GroundForcesUiController
         var total = 0;
 
         world.ForEach<GroundFormationElement>(
-            (EntityId _, in GroundFormationElement element) =>
+            (EntityId _, ref GroundFormationElement element) =>
             {
-                if (element.ParentFormationEntityId != formationId)
+                if (element.FormationEntityId != formationId)
                 {
                     return;
                 }
@@ -491,9 +487,9 @@ internal sealed partial class GroundForcesUiController
         var total = 0f;
 
         world.ForEach<GroundFormationElement>(
-            (EntityId _, in GroundFormationElement element) =>
+            (EntityId _, ref GroundFormationElement element) =>
             {
-                if (element.ParentFormationEntityId != formationId)
+                if (element.FormationEntityId != formationId)
                 {
                     return;
                 }

@@ -96,63 +96,18 @@ internal sealed partial class GroundForcesUiController
 
     internal static List<Dictionary<string, object?>> BuildStoRows(IWorld world, EntityId viewerRaceId, EntityId selectedElementId)
     {
-        var rows = new List<Dictionary<string, object?>>();
-        world.ForEach((EntityId entityId, ref GroundFormationElement element) =>
+        var collector = new StoAssignmentRowCollector
         {
-            // Elements not owned by the viewer's race, or not created from a template element, are
-            // skipped.
-            if (element.HostRaceEntityId != viewerRaceId || element.ParentTemplateElementId == EntityId.Invalid)
-            {
-                return;
-            }
-
-            // Only elements whose unit class has Track5Coherency set count as STO rows. A missing
-            // template element or class drops the row.
-            if (!world.GetEntity(element.ParentTemplateElementId).TryGet(out GroundFormationTemplateElement templateElement)
-                || !world.GetEntity(templateElement.UnitTypeEntityId).TryGet(out GroundUnitClassDef unitClass)
-                || !unitClass.Track5Coherency)
-            {
-                return;
-            }
-
-            if (!world.GetEntity(element.FormationEntityId).TryGet(out GroundFormation formation))
-            {
-                return;
-            }
-
-            // A missing template gives a default struct, so the prefix comes from a default
-            // Abbreviation and may be empty, rendering as "-".
-            var template = world.GetEntity(formation.TemplateEntityId).TryGet(out GroundFormationTemplate templateValue)
-                ? templateValue
-                : default;
-            var stoDesignText = ResolveEntityName(world, unitClass.StoWeaponDesignEntityId);
-            var abbreviation = BuildAbbreviation(template.Abbreviation.ToString());
-
-            rows.Add(new Dictionary<string, object?>
-            {
-                ["id"] = entityId.Id,
-                ["name"] = $"{formation.Name}-[{entityId.Instance + 1}]",
-                ["range"] = ResolveStoDisplayRange(world, unitClass),
-                ["design"] = stoDesignText,
-                ["status"] = element.StoMode.ToString(),
-                ["isHeader"] = false,
-                ["expanded"] = true,
-                ["selected"] = entityId == selectedElementId,
-                ["canToggleSelection"] = true,
-                ["actionEditTooltip"] = "Edit STO Element",
-                ["actionMoveTooltip"] = "Move STO Element",
-                ["actionRemoveTooltip"] = "Remove STO Element",
-                ["classEntityId"] = unitClass.Id,
-                ["formationLocation"] = ResolveFormationLocation(world, formation),
-                ["formation"] = formation.Name.ToString(),
-                ["elementClass"] = unitClass.Name.ToString(),
-                ["templatePrefix"] = $"{abbreviation}-",
-            });
-        });
+            world = world,
+            viewerRaceId = viewerRaceId,
+            rows = new List<Dictionary<string, object?>>(),
+            selectedElementId = selectedElementId,
+        };
+        world.ForEach<GroundFormationElement>(collector.Collect);
 
         // Rows are sorted by formation, then class, case-insensitively. The order within the same
         // formation and class follows enumeration order.
-        return rows
+        return collector.rows
             .OrderBy(row => row["formation"]?.ToString(), StringComparer.OrdinalIgnoreCase)
             .ThenBy(row => row["elementClass"]?.ToString(), StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -291,42 +246,16 @@ internal sealed partial class GroundForcesUiController
 
     internal static List<Dictionary<string, object?>> BuildStoWeaponRows(IWorld world, GroundForcesSessionState state)
     {
-        var rows = new List<Dictionary<string, object?>>();
-        world.ForEach((EntityId entityId, ref ComponentDesign design, ref ComponentDesignStatus status) =>
+        var collector = new StoWeaponRowCollector
         {
-            // A design must pass the eligibility check and also be Online. Eligibility depends on
-            // the session state, so this list changes with the draft.
-            if (!IsStoEligibleWeapon(state, design.CategoryId.ToString(), design.TechTypeIds.ToArray(), design.MaterialIds.ToArray())
-                || status.State != ComponentDesignState.Online)
-            {
-                return;
-            }
-
-            // Only the first material id is used for grouping. An empty list shows "Unknown".
-            var materialGroup = design.MaterialIds.Count > 0 ? design.MaterialIds[0].ToString() : "Unknown";
-            var stats = ResolveStoStats(world, entityId);
-            rows.Add(new Dictionary<string, object?>
-            {
-                ["id"] = entityId.Id,
-                ["isHeader"] = false,
-                ["rowClass"] = "sto-design-row",
-                ["name"] = string.IsNullOrWhiteSpace(design.ComponentName.ToString())
-                    ? design.AutoDesignation.ToString()
-                    : design.ComponentName.ToString(),
-                ["materialGroup"] = materialGroup,
-                ["damage"] = FormatStat(stats, "damage"),
-                ["range"] = FormatStat(stats, "range", "max_range"),
-                ["tracking"] = FormatStat(stats, "tracking_speed"),
-                ["recharge"] = FormatStat(stats, "recharge_seconds", "recharge_rate"),
-                ["mass"] = design.MassTons.ToString("0.##", CultureInfo.InvariantCulture),
-                ["selected"] = entityId.Id == state.DraftStoWeaponDesignEntityId,
-                ["actionSelectTooltip"] = "Select STO Weapon",
-            });
-        });
+            rows = new List<Dictionary<string, object?>>(),
+            state = state,
+        };
+        world.ForEach<ComponentDesign, ComponentDesignStatus>(collector.Collect);
 
         // Sorting is ordinal and case-sensitive, unlike the STO element rows.
-        rows.Sort((a, b) => string.CompareOrdinal(a["name"] as string, b["name"] as string));
-        return rows;
+        collector.rows.Sort((a, b) => string.CompareOrdinal(a["name"] as string, b["name"] as string));
+        return collector.rows;
     }
 
     internal static bool IsStoEligibleWeaponCategory(string categoryId) =>
@@ -368,7 +297,7 @@ internal sealed partial class GroundForcesUiController
 
     private static List<SelectOptionDefinition> BuildStoModeOptions()
     {
-        return Enum.GetValues<StoTargetingMode>()
+        return Enum.GetValues<StoTargetingMode>().Distinct()
             .Select(value => new SelectOptionDefinition
             {
                 Label = GroundCombatSupport.GetStoTargetingModeDescription(value),
@@ -413,7 +342,7 @@ internal sealed partial class GroundForcesUiController
         {
             if (element.FormationTemplateEntityId == templateId)
             {
-                ids.Add(element.UnitTypeEntityId);
+                ids.Add(element.UnitClassDefEntityId);
             }
         });
 
@@ -449,7 +378,7 @@ internal sealed partial class GroundForcesUiController
         {
             // ForEach has no early exit, so the flag only stops later writes, and all elements are
             // still visited.
-            if (!found && element.FormationTemplateEntityId == templateId && element.UnitTypeEntityId == unitTypeId)
+            if (!found && element.FormationTemplateEntityId == templateId && element.UnitClassDefEntityId == unitTypeId)
             {
                 found = true;
             }

@@ -11,6 +11,9 @@ internal sealed partial class GroundForcesUiController
 {
     private sealed partial class FormationUnitCounter
     {
+        public EntityId formationId;
+        public int total;
+
         internal void Accumulate(EntityId elementId, ref GroundFormationElement element)
         {
             // Elements of every formation are visited, so only those belonging to formationId add

@@ -4,23 +4,13 @@ using System.Globalization;
 using System.Linq;
 using Torlavan.Api;
 using Torlavan.Api.Events;
-using Torlavan.Api.External;
 using Torlavan.Api.Network;
 using Torlavan.Api.UI;
-using Torlavan.Api.UI.Bindings;
-using Torlavan.Api.UI.Runtime;
 using Torlavan.Api.UI.Serialization;
-using Torlavan4X.Core.Common.Components;
-using Torlavan4X.Core.Features.Installations.UI;
-using Torlavan4X.Core.Features.Ships;
 using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Systems;
-using Torlavan4X.Core.Features.Installations.Components;
-using Torlavan4X.Core.Features.Ships.Components;
-using Torlavan4X.Core.Features.Ships.Systems;
-using Torlavan4X.Core.Features.Ships.UI;
 
 namespace Torlavan4X.Core.Features.GroundCombat.UI;
 

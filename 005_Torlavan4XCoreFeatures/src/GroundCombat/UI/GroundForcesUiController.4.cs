@@ -3,7 +3,6 @@ using Torlavan.Api;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
-using Torlavan4X.Core.Features.GroundCombat.Events;
 using Torlavan4X.Core.Features.GroundCombat.Systems;
 using Torlavan4X.Core.Features.Shared.UI;
 
@@ -129,7 +128,7 @@ internal sealed partial class GroundForcesUiController
     }
 
     private void AddTemplateElement(IFeatureContext context, CommandContext ctx)
-        => ApplyTemplateElementEdit(context, ctx, move: false);
+        => ApplyTemplateElementEdit(context, ctx, editExisting: false);
 
     private void EditTemplateElement(IFeatureContext context, CommandContext ctx)
     {
@@ -143,7 +142,7 @@ internal sealed partial class GroundForcesUiController
         // with no match the count stays 0.
         context.World.ForEach<GroundFormationTemplateElement>((EntityId elementId, ref GroundFormationTemplateElement element) =>
         {
-            if (element.TemplateEntityId == state.SelectedTemplateId && element.UnitDesignEntityId == state.SelectedUnitTypeId)
+            if (element.FormationTemplateEntityId == state.SelectedTemplateId && element.UnitClassDefEntityId == state.SelectedUnitTypeId)
             {
                 currentUnits = element.Units;
             }
@@ -172,7 +171,7 @@ internal sealed partial class GroundForcesUiController
         // Routes the modal's text through the same draft field that adding an element reads, so
         // both paths share one parse and validation in ApplyTemplateElementEdit.
         state.DraftTemplateUnitsText = state.EditElementUnitsText;
-        ApplyTemplateElementEdit(context, ctx, move: true);
+        ApplyTemplateElementEdit(context, ctx, editExisting: true);
     }
 
     private void SetEditElementUnits(IFeatureContext context, CommandContext ctx, object? payload)
@@ -207,7 +206,7 @@ internal sealed partial class GroundForcesUiController
         int units = 0;
         context.World.ForEach<GroundFormationTemplateElement>((EntityId elementId, ref GroundFormationTemplateElement element) =>
         {
-            if (element.TemplateEntityId == state.SelectedTemplateId && element.UnitDesignEntityId == state.SelectedUnitTypeId)
+            if (element.FormationTemplateEntityId == state.SelectedTemplateId && element.UnitClassDefEntityId == state.SelectedUnitTypeId)
             {
                 units = element.Units;
             }
@@ -273,7 +272,7 @@ internal sealed partial class GroundForcesUiController
         var elementIds = new System.Collections.Generic.List<EntityId>();
         context.World.ForEach<GroundFormationTemplateElement>((EntityId elementId, ref GroundFormationTemplateElement element) =>
         {
-            if (element.TemplateEntityId == templateId)
+            if (element.FormationTemplateEntityId == templateId)
                 elementIds.Add(elementId);
         });
         foreach (EntityId elementId in elementIds)
@@ -354,7 +353,7 @@ internal sealed partial class GroundForcesUiController
     private static int ResolveSimulationYear(IWorld world)
     {
         double totalTime = 0;
-        world.ForEach<GameTimeComponent>((EntityId _, ref readonly GameTimeComponent gt) =>
+        world.ForEach<GameTimeComponent>((EntityId _, ref GameTimeComponent gt) =>
         {
             totalTime = gt.TotalTimeSeconds;
         });
@@ -408,30 +407,15 @@ internal sealed partial class GroundForcesUiController
 
         // Totals come from a first pass so the size and cost lines can precede the per-unit lines
         // in the text.
-        float totalSize = 0;
-        float totalCost = 0;
-        context.World.ForEach<GroundFormationTemplateElement>(
-            (EntityId _, ref readonly GroundFormationTemplateElement element) =>
-            {
-                if (element.TemplateEntityId != state.SelectedTemplateId)
-                    return;
-                totalSize += element.RequiredTransportSize;
-                totalCost += element.TotalCost;
-            });
+        var summary = new TemplateSummaryBuilder { state = state, context = context, sb = sb };
+        context.World.ForEach<GroundFormationTemplateElement>(summary.AccumulateTotals);
 
-        sb.AppendLine($"Transport Size: {FormatFloat(totalSize)} tons");
-        sb.AppendLine($"Build Cost: {FormatFloat(totalCost)} BP");
+        sb.AppendLine($"Transport Size: {FormatFloat(summary.totalSize)} tons");
+        sb.AppendLine($"Build Cost: {FormatFloat(summary.totalCost)} BP");
 
         // A second pass lists each element as "<units>x <name>" in world iteration order, after
         // the totals.
-        context.World.ForEach<GroundFormationTemplateElement>(
-            (EntityId _, ref readonly GroundFormationTemplateElement element) =>
-            {
-                if (element.TemplateEntityId != state.SelectedTemplateId)
-                    return;
-                string unitName = ResolveEntityName(context.World, element.UnitDesignEntityId);
-                sb.AppendLine($"{element.Units}x {unitName}");
-            });
+        context.World.ForEach<GroundFormationTemplateElement>(summary.AppendLine);
 
         state.TemplateTextModalOpen = true;
         state.TemplateTextContent = sb.ToString();
@@ -541,15 +525,15 @@ internal sealed partial class GroundForcesUiController
             return;
         }
 
-        // New templates always start with rank 0, no base formation type, a 0% minimum build
-        // strength and no elements.
+        // New templates always start with rank 0, no replacement template, replacement priority 0
+        // and no elements.
         var request = new GroundFormationTemplateRequest(
-            OwnerRaceId: raceId,
+            RaceEntityId: raceId,
             Name: state.DraftTemplateName,
             Abbreviation: state.DraftTemplateAbbreviation,
             RequiredRank: 0,
-            BaseFormationTypeEntityId: EntityId.Invalid,
-            MinimumBuildStrengthPercent: 0,
+            ReplacementTemplateEntityId: EntityId.Invalid,
+            ReplacementPriority: 0,
             Elements: Array.Empty<GroundFormationTemplateElementRequest>());
 
         GroundUnitDesignResult result = _templateSystem.CreateTemplate(context.World, request);

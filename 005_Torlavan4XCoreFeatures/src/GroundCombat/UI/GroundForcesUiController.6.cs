@@ -3,30 +3,17 @@ using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.Data;
 using Torlavan.Api.UI;
-using Torlavan.Api.UI.Schema;
 using Torlavan.Api.UI.Serialization;
-using Torlavan4X.Core.Campaign;
-using Torlavan4X.Core.Features.Commands;
-using Torlavan4X.Core.Features.GalaxyGeneration.Components;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
 using Torlavan4X.Core.Features.GroundCombat.Systems;
 using Torlavan4X.Core.Features.Naming;
-using Torlavan4X.Core.Features.Organizations.Components;
 using Torlavan4X.Core.Features.Research.Data;
 using Torlavan4X.Core.Features.Shared;
-using Torlavan4X.Core.Features.StarTraveller.Systems;
-using Torlavan4X.Core.Features.SpaceCombat.Systems;
-using Torlavan4X.Core.Features.SpaceCombat.Heat;
-using Torlavan4X.Core.Features.SpaceCombat.Planning;
-using Torlavan4X.Core.Features.Repairs.Components;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Features.MiningAndResources.Components;
 using Torlavan4X.Core.Features.Research.Components;
-using Torlavan4X.Core.Features.Trade.Components;
-using Torlavan4X.Core.Features.Spaceship.Systems;
 
 namespace Torlavan4X.Core.Features.GroundCombat.UI;
 
@@ -106,17 +93,16 @@ private void PopulateLayout(WidgetDefinition layout, IFeatureContext context, st
     private static List<SelectOptionDefinition> BuildPlayerRaceOptions(IWorld world)
     {
         var options = new List<SelectOptionDefinition>();
-        world.ForEach<RaceComponent>((_, race) =>
+        world.ForEach<RaceComponent>((raceId, ref race) =>
         {
             options.Add(new SelectOptionDefinition
             {
                 Label = race.Name,
-                Value = race.OwningEmpireId.ToString()
+                Value = raceId.Id.ToString()
             });
         });
         // Races are sorted by name without regard to case so the dropdown order is stable whatever
-        // order the world iterates in. The option value is the owning empire id, not the race
-        // entity.
+        // order the world iterates in. The option value is the race entity id.
         return options.OrderBy(option => option.Label, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
@@ -130,10 +116,10 @@ private void PopulateLayout(WidgetDefinition layout, IFeatureContext context, st
         var themeHandle = -1;
         // If several races match, the last one visited sets the theme. If none matches, the handle
         // stays -1 and the registry is asked with that value.
-        world.ForEach<RaceComponent, FactionRankProfileComponent>((entity, race, rankProfile) =>
+        world.ForEach<RaceComponent, FactionRankProfileComponent>((entity, ref race, ref rankProfile) =>
         {
-            if (race.OwningEmpireId == raceId)
-                themeHandle = rankProfile.ThemeHandle;
+            if (entity == raceId)
+                themeHandle = rankProfile.RankThemeHandle;
         });
 
         foreach (var entry in NamingThemeRegistry.GetRankEntries(registry, themeHandle))
@@ -159,10 +145,10 @@ private void PopulateLayout(WidgetDefinition layout, IFeatureContext context, st
         // theme entry with level 0 would replace it.
         var lookup = new Dictionary<int, string> { [0] = "-" };
         var themeHandle = -1;
-        world.ForEach<RaceComponent, FactionRankProfileComponent>((e, race, rankProfile) =>
+        world.ForEach<RaceComponent, FactionRankProfileComponent>((e, ref race, ref rankProfile) =>
         {
-            if (race.OwningEmpireId == raceId)
-                themeHandle = rankProfile.ThemeHandle;
+            if (e == raceId)
+                themeHandle = rankProfile.RankThemeHandle;
         });
 
         foreach (var entry in NamingThemeRegistry.GetRankEntries(registry, themeHandle))
@@ -256,13 +242,13 @@ private void PopulateLayout(WidgetDefinition layout, IFeatureContext context, st
     {
         // The maximum starts at 0, so negative stat values can never be returned.
         double max = 0;
-        world.ForEach<GroundUnitClassDef>((entityId, unitClass) =>
+        world.ForEach<GroundUnitClassDef>((entityId, ref unitClass) =>
         {
             // Only classes owned by this race count. A class whose stats lack the key is skipped
             // rather than read as zero.
-            if (unitClass.OwningRaceId != raceId)
+            if (unitClass.RaceEntityId != raceId)
                 return;
-            var stoStats = ResolveStoStatsFromJson(unitClass.StoComponentStatsJson);
+            var stoStats = ResolveStoStats(world, unitClass.StoWeaponDesignEntityId);
             if (!stoStats.TryGetValue(statKey, out var value))
                 return;
             max = Math.Max(max, value);
@@ -273,11 +259,11 @@ private void PopulateLayout(WidgetDefinition layout, IFeatureContext context, st
     private static double ResolveMaxStoStatFromDesigns(IWorld world, string statKey)
     {
         double max = 0;
-        world.ForEach<ComponentDesign>((_, design) =>
+        world.ForEach<ComponentDesign>((_, ref design) =>
         {
-            if (design.Domain != ComponentDomain.STO)
+            if (!IsStoEligibleWeaponCategory(design.CategoryId.ToString()))
                 return;
-            var stoStats = ResolveStoStatsFromJson(design.SolveParamsJson);
+            var stoStats = ResolveStoStatsFromJson(design.StatsJson.ToString());
             if (!stoStats.TryGetValue(statKey, out var value))
                 return;
             max = Math.Max(max, value);

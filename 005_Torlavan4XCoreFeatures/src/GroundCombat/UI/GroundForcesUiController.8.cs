@@ -6,7 +6,6 @@ using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Systems;
-using Torlavan4X.Core.Features.Navigation;
 using Torlavan4X.Core.Features.Shared.UI;
 
 namespace Torlavan4X.Core.Features.GroundCombat.UI;
@@ -41,12 +40,12 @@ internal sealed partial class GroundForcesUiController
             var colonies = GroundOrganizationSupport.GetGfccColonies(world, viewerRaceId);
             colonySelect.Options = colonies.Select(c => new SelectOptionDefinition
             {
-                Value = c.ColonyEntityId.Id.ToString(CultureInfo.InvariantCulture),
-                Label = c.Label
+                Value = c.Id.Id.ToString(CultureInfo.InvariantCulture),
+                Label = c.Name
             }).ToList();
             colonySelect.Value = (state.SelectedOrgColonyId != EntityId.Invalid || colonies.Count <= 0
                 ? state.SelectedOrgColonyId
-                : colonies[0].ColonyEntityId).Id.ToString(CultureInfo.InvariantCulture);
+                : colonies[0].Id).Id.ToString(CultureInfo.InvariantCulture);
         }
 
         // C3 — checkbox states
@@ -227,7 +226,7 @@ internal sealed partial class GroundForcesUiController
         var colonyId = state.SelectedOrgColonyId;
         if (colonyId == EntityId.Invalid) { SetStatus(state, "Select a colony with a ground force construction complex."); Reload(context, ctx.ConnectionId, NavMode.Clickable); return; }
         var (taskCount, errMsg) = GroundOrganizationSupport.ConstructOrganization(
-            context.World, state.SelectedOrgNodeId, colonyId, state.OrgEnterNames);
+            context.World, state.SelectedOrgNodeId, colonyId, state.OrgEnterNames, names: null);
         string col = ResolveEntityName(context.World, colonyId);
         SetStatus(state, errMsg ?? $"{taskCount} training task(s) queued at {col}.");
         Reload(context, ctx.ConnectionId, NavMode.Clickable);

@@ -62,7 +62,7 @@ internal sealed partial class GroundForcesUiController
         SyncTemplateDraftFromSelection(context.World, state);
 
         HashSet<EntityId> visibleFormationIds = GetVisibleFormations(context.World, viewerRaceId, state)
-            .Select(static entry => entry.Entity)
+            .Select(static entry => entry.formationId)
             .ToHashSet();
         // When no formation is visible, FirstOrDefault gives the default EntityId, which may not
         // equal EntityId.Invalid.
@@ -355,7 +355,7 @@ internal sealed partial class GroundForcesUiController
 
         // Vendarite/mineral Bill of Materials; STO drafts add the linked STO weapon design's minerals.
         builder.Section(null)
-            .Field("Vendarite", FormatFloat(cost), fieldId: "p4x.vendarite");
+            .Field("Vendarite", FormatFloat(cost), mineralId: "p4x.vendarite");
         if (IsStoDraft(state) && state.DraftStoWeaponDesignEntityId != EntityId.Invalid)
         {
             AppendStoDraftMinerals(builder, world, state.DraftStoWeaponDesignEntityId);
@@ -385,7 +385,7 @@ internal sealed partial class GroundForcesUiController
         for (int i = 0; i < values.Length; i++)
         {
             if (values[i] > 0d)
-                section.Field(names[i], GroundUnitClassReadout.FormatMineralValue(values[i]), fieldId: ids[i]);
+                section.Field(names[i], GroundUnitClassReadout.FormatMineralValue(values[i]), mineralId: ids[i]);
         }
     }
 

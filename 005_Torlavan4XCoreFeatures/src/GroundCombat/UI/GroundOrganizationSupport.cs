@@ -4,7 +4,6 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
 using Torlavan4X.Core.Features.Industry.Components;
-using Torlavan4X.Core.Features.Population.Data;
 using Torlavan4X.Core.Features.Shared.UI;
 using System.Globalization;
 

@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.UI.DataBindings;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Features.ClassDesign.Calculations;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
@@ -42,7 +41,7 @@ internal static class GroundUnitClassReadout
         {
             return PropertyGridBuilder.Create()
                 .Section()
-                    .Field("Class", "Select a unit class to view its details.", allowWrap: true)
+                    .Field("Class", "Select a unit class to view its details.", isWrapped: true)
                 .Build();
         }
 
@@ -99,15 +98,15 @@ internal static class GroundUnitClassReadout
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("HQ Capacity", ct.HQMaxSize.ToString(global::System.Globalization.CultureInfo.InvariantCulture), mono: true);
+                    .Field("HQ Capacity", ct.HQMaxSize.ToString(global::System.Globalization.CultureInfo.InvariantCulture));
             }
             else if (ct.GroundWeapon)
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Shots", (ct.Shots * count).ToString(global::System.Globalization.CultureInfo.InvariantCulture), mono: true)
-                    .Field("Penetration", FormatPen(ct.Pen * unitClass.WeaponStrengthMod), mono: true)
-                    .Field("Damage", FormatPen(ct.Dmg * unitClass.WeaponStrengthMod), mono: true);
+                    .Field("Shots", (ct.Shots * count).ToString(global::System.Globalization.CultureInfo.InvariantCulture))
+                    .Field("Penetration", FormatPen(ct.Pen * unitClass.WeaponStrengthMod))
+                    .Field("Damage", FormatPen(ct.Dmg * unitClass.WeaponStrengthMod));
             }
             else if (ct.IsSto)
             {
@@ -120,31 +119,31 @@ internal static class GroundUnitClassReadout
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Construction", FormatStat(ct.ConstructionRate), mono: true);
+                    .Field("Construction", FormatStat(ct.ConstructionRate));
             }
             else if (ct.LogisticsPoints > 0)
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Supply Points", (ct.LogisticsPoints * count).ToString(global::System.Globalization.CultureInfo.InvariantCulture), mono: true);
+                    .Field("Supply Points", (ct.LogisticsPoints * count).ToString(global::System.Globalization.CultureInfo.InvariantCulture));
             }
             else if (ct.GeosurveyRate > 0)
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Geo Survey", FormatStat(ct.GeosurveyRate), mono: true);
+                    .Field("Geo Survey", FormatStat(ct.GeosurveyRate));
             }
             else if (ct.XenoarchaeologyRate > 0)
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Xenoarchaeology", FormatStat(ct.XenoarchaeologyRate), mono: true);
+                    .Field("Xenoarchaeology", FormatStat(ct.XenoarchaeologyRate));
             }
             else if (ct.DecontaminationRate > 0)
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Decontamination", FormatStat(ct.DecontaminationRate) + "%", mono: true);
+                    .Field("Decontamination", FormatStat(ct.DecontaminationRate) + "%");
             }
             else
             {
@@ -224,31 +223,31 @@ internal static class GroundUnitClassReadout
 
         var mapRoom = builder.Section();
 
-        mapRoom.Field("Range", FormatKm(sto.MaxWeaponRange) + " km", mono: true);
-        mapRoom.Field("Tracking", FormatKm(sto.TrackingSpeed) + " km/s", mono: true);
+        mapRoom.Field("Range", FormatKm(sto.MaxWeaponRange) + " km");
+        mapRoom.Field("Tracking", FormatKm(sto.TrackingSpeed) + " km/s");
         int damageAtMax = ComputeDamageAtRange(weaponStats.Damage, weaponStats.RangeModifier, sto.MaxWeaponRange);
-        mapRoom.Field("Damage", $"{FormatStat(weaponStats.Damage)} / {damageAtMax}", mono: true);
+        mapRoom.Field("Damage", $"{FormatStat(weaponStats.Damage)} / {damageAtMax}");
         // The Shots field shows at least 1, even when the stats omit shots or round them to 0.
-        mapRoom.Field("Shots", Math.Max(1, weaponStats.Shots).ToString(System.Globalization.CultureInfo.InvariantCulture), mono: true);
-        mapRoom.Field("Rate of Fire", FormatStat(weaponStats.RateOfFire), mono: true);
+        mapRoom.Field("Shots", Math.Max(1, weaponStats.Shots).ToString(System.Globalization.CultureInfo.InvariantCulture));
+        mapRoom.Field("Rate of Fire", FormatStat(weaponStats.RateOfFire));
 
         double chanceToHit = ComputeChanceToHitAtMaxRange(sto.MaxWeaponRange, sto.MaxFireControlRange);
-        mapRoom.Field("Max Fire Control Range", FormatKm(sto.MaxFireControlRange) + " km", mono: true);
+        mapRoom.Field("Max Fire Control Range", FormatKm(sto.MaxFireControlRange) + " km");
         mapRoom.Field("Chance to Hit at Max Range",
-            chanceToHit.ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + "%", mono: true);
+            chanceToHit.ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + "%");
 
         // Sensor range is scaled by 0.09, so a 1,000,000 km sensor gives a 90,000 km missile
         // engagement range. The result is rounded half-to-even before the integer km formatting.
         double maxMissileRange = sto.ActiveSensorRange * MissileRangeFactorSquared;
-        mapRoom.Field("Max Sensor Range", FormatKm(sto.ActiveSensorRange) + " km", mono: true);
+        mapRoom.Field("Max Sensor Range", FormatKm(sto.ActiveSensorRange) + " km");
         mapRoom.Field("Max Range vs Missile",
-            FormatKm((int)double.Round(maxMissileRange)) + " km", mono: true);
+            FormatKm((int)double.Round(maxMissileRange)) + " km");
 
         if (sto.Eccm > 0)
-            mapRoom.Field("ECCM", "ECCM-" + sto.Eccm.ToString(System.Globalization.CultureInfo.InvariantCulture), mono: true);
+            mapRoom.Field("ECCM", "ECCM-" + sto.Eccm.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
         if (sto.RechargeTime > 0)
-            mapRoom.Field("Recharge", sto.RechargeTime.ToString(System.Globalization.CultureInfo.InvariantCulture) + " s", mono: true);
+            mapRoom.Field("Recharge", sto.RechargeTime.ToString(System.Globalization.CultureInfo.InvariantCulture) + " s");
     }
 
     private static void AppendMineralsAndDevCost(
@@ -271,7 +270,7 @@ internal static class GroundUnitClassReadout
                 if (weaponMinerals[i] > 0)
                 {
                     section.Field(MineralNames[i], FormatMineralValue(weaponMinerals[i]),
-                        fieldId: MineralIds[i]);
+                        mineralId: MineralIds[i]);
                     anyNonZero = true;
                 }
             }
@@ -282,13 +281,13 @@ internal static class GroundUnitClassReadout
             {
                 // Fall back to Vendarite (index 6)
                 section.Field(MineralNames[6], FormatMineralValue(unitClass.Cost),
-                    fieldId: MineralIds[6]);
+                    mineralId: MineralIds[6]);
             }
         }
         else
         {
             section.Field(MineralNames[6], FormatMineralValue(unitClass.Cost),
-                fieldId: MineralIds[6]);
+                mineralId: MineralIds[6]);
         }
 
         double devCost = GroundUnitDesignSupport.ComputeDevelopmentCost(unitClass.Cost, isSto);
@@ -348,11 +347,11 @@ internal static class GroundUnitClassReadout
         if (designRef is null || !designRef.Has<ComponentDesign>())
             return result;
 
-        ref readonly var design = ref designRef.Get<ComponentDesign>();
+        ref var design = ref designRef.Get<ComponentDesign>();
 
         // This copies 11 doubles out of the fixed-size MaterialCosts buffer. It relies on that
         // buffer holding at least 11 elements, in the same mineral order as MineralDisplayNames.
-        fixed (double* src = &design.MaterialCosts.FixedElementField)
+        fixed (double* src = design.MaterialCosts)
         {
             for (int i = 0; i < 11; i++)
                 result[i] = src[i];

@@ -17,7 +17,7 @@ internal static class PowColonyUiController
     /// </summary>
     internal static void PopulateTab(WidgetDefinition layout, IFeatureContext featureContext, string connectionId)
     {
-        var grid = layout.FindById("datagrid_pows") as DataGridDefinition;
+        var grid = WidgetUtils.FindById(layout, "datagrid_pows") as DataGridDefinition;
         if (grid is null)
             return;
 

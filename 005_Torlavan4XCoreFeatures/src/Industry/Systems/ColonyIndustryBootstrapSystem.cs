@@ -25,9 +25,8 @@ public sealed class ColonyIndustryBootstrapSystem : ISystem
             if (entity.Has<ColonyIndustryCapacityComponent>())
                 return;
 
-            // The component design seed is left out here, so this path only builds the capacity
-            // layout.
-            toAdd.Add((id, ColonyIndustryStartingLayout.CreateCapacity(world, entity, includeComponentDesignSeed: false)));
+            // No seed request is read here, so the layout follows the owner race's starting level.
+            toAdd.Add((id, ColonyIndustryStartingLayout.CreateCapacity(world, entity, hasRequest: false, request: default)));
         });
 
         // Capacities are applied after the iteration ends. An entity that is gone by then is

@@ -708,7 +708,7 @@ public sealed class IndustryProductionSystem : ISystem
         IndustryInstallationCounter.ApplyCompletedUnits(ref cap, template, completed);
         // Installation-type templates are fully handled by the counter above. Only the
         // non-installation kinds below produce deferred deliveries.
-        if (colonyEntity == null || completed <= 0 || template.InstallationType != IndustryInstallationType.Unknown)
+        if (colonyEntity == null || completed <= 0 || template.InstallationType != InstallationType.None)
         {
             return;
         }
@@ -1037,8 +1037,8 @@ public sealed class IndustryProductionSystem : ISystem
         IndustryTemplateDefinition template,
         in IndustryQueueItemComponent item)
     {
-        if (template.ConversionSource == IndustryInstallationType.Unknown ||
-            template.ConversionTarget == IndustryInstallationType.Unknown ||
+        if (template.ConversionSource == InstallationType.None ||
+            template.ConversionTarget == InstallationType.None ||
             template.BpCost <= 0)
         {
             return double.MaxValue;
@@ -1100,7 +1100,7 @@ public sealed class IndustryProductionSystem : ISystem
             return ratesByHandle;
         }
 
-        fixed (double* pMineralCosts = &design.MaterialCosts.FixedElementField)
+        fixed (double* pMineralCosts = design.MaterialCosts)
         {
             // The index here must line up with both the MaterialCosts layout and
             // IndustryMineralResourceIds, or costs are charged to the wrong mineral.
@@ -1140,7 +1140,7 @@ public sealed class IndustryProductionSystem : ISystem
             return ratesByHandle;
         }
 
-        fixed (double* pMineralCosts = &design.MaterialCosts.FixedElementField)
+        fixed (double* pMineralCosts = design.MaterialCosts)
         {
             for (int i = 0; i < IndustryMineralResourceIds.Length; i++)
             {

@@ -274,7 +274,7 @@ internal static partial class GovernorColonyUiController
             }
 
             string displayName = LeaderBonusTypeRegistry.GetDisplayName(category);
-            string displayValue = LeaderBonusLookup.FormatValue(category, value);
+            string displayValue = LeadersUiQueries.FormatBonusValue(category, value);
             fields.Add(Field(displayName, displayValue));
         }
 
@@ -654,6 +654,17 @@ internal static partial class GovernorColonyUiController
         // The grid gets its own copy of the list, so sorting or editing the caller's list later
         // does not change the grid.
         dataGrid.Rows = rows.ToList();
+    }
+
+    private static void SetVisibility<T>(WidgetDefinition root, string id, bool isVisible)
+        where T : WidgetDefinition
+    {
+        if (WidgetUtils.FindById(root, id) is not T widget)
+        {
+            return;
+        }
+
+        widget.IsVisible = isVisible;
     }
 
     private static void SetButtonEnabled(WidgetDefinition root, string id, bool enabled)

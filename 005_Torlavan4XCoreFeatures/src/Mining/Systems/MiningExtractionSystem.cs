@@ -161,8 +161,10 @@ public sealed class MiningExtractionSystem : ISystem
                 : 0.0;
 
             var depositsDepleted = false;
-            foreach (var (depEntityId, deposit) in deposits)
+            foreach (var depositEntry in deposits)
             {
+                // Deconstructed into locals, because the amount taken is written to the copy below.
+                var (depEntityId, deposit) = depositEntry;
                 IEntityRef? depEntity = world.GetEntity(depEntityId);
                 // A hidden deposit is skipped unless the owning race has surveyed the body, so
                 // unsurveyed hidden minerals never reach a stockpile.

@@ -1,14 +1,9 @@
 using Torlavan.Api;
 using Torlavan.Api.Data;
-using Torlavan.Api.Systems;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Features.Core.Components;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Npc.Data;
 using Torlavan4X.Core.Features.Race;
-using Torlavan4X.Core.Features.SpaceMovement;
-using Torlavan4X.Core.Features.SpaceMovement.Calculations;
-using Torlavan4X.Core.Features.Star;
 
 namespace Torlavan4X.Core.Features.Npc.Systems;
 

@@ -1,11 +1,9 @@
 using Torlavan.Api;
-using Torlavan.Api.ExternalApi;
 using Torlavan.Api.Modding;
 using Torlavan4X.Core;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Components;
-using Torlavan4X.Core.Services;
 using System.Collections.Concurrent;
 
 namespace Torlavan4X.Core.Features.Npc.Systems;

@@ -477,7 +477,7 @@ public sealed class NpcColonyExpansionSystem : ISystem
         var waypointId = Ship.Systems.WaypointCreationSupport.CreateWaypoint(
             world, fleetId, 0, jpEntityId.Value.Id, jpX, jpY);
         Ship.Systems.WaypointCreationSupport.AttachAction(
-            world, waypointId, (int)Ship.Components.ActionType.TransitSystem, 0, null);
+            world, waypointId, Ship.Data.FleetWaypointActionType.StandardTransit, 0, null);
     }
 
     private static EntityId FindAndResolveUnlinkedJumpPointInSystem(IWorld world, EntityId systemId)
@@ -517,7 +517,7 @@ public sealed class NpcColonyExpansionSystem : ISystem
         var waypointId = Ship.Systems.WaypointCreationSupport.CreateWaypoint(
             world, fleetId, 0, targetBodyId.Id, wx, wy);
         Ship.Systems.WaypointCreationSupport.AttachAction(
-            world, waypointId, (int)Ship.Components.ActionType.TravelToBody, 0, null);
+            world, waypointId, Ship.Data.FleetWaypointActionType.MoveToSystemBody, 0, null);
     }
 
     private static bool IsFleetAtBody(IWorld world, EntityId fleetId, EntityId bodyId)

@@ -7,6 +7,7 @@ using Torlavan4X.Core.Features.Diplomacy;
 using Torlavan4X.Core.Features.Diplomacy.Components;
 using Torlavan4X.Core.Features.Npc.Data;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Ship.Systems;
 
 namespace Torlavan4X.Core.Features.Npc.Systems;
@@ -254,7 +255,7 @@ public sealed class NpcCombatResponseSystem : ISystem, IDisposable
         ClearFleetWaypoints(world, fleetId.Value);
 
         var waypointId = WaypointCreationSupport.CreateWaypoint(world, fleetId.Value, 0, homeBodyId.Id, targetX, targetY);
-        WaypointCreationSupport.AttachAction(world, waypointId, StarderaActionKind.NpcColonize, 0, null);
+        WaypointCreationSupport.AttachAction(world, waypointId, FleetWaypointActionType.MoveToPopulation, 0, null);
     }
 
     /// <summary>
@@ -325,7 +326,7 @@ public sealed class NpcCombatResponseSystem : ISystem, IDisposable
             ClearFleetWaypoints(world, fleetId);
 
             var waypointId = WaypointCreationSupport.CreateWaypoint(world, fleetId, 0, colonyBodyId.Id, targetX, targetY);
-            WaypointCreationSupport.AttachAction(world, waypointId, StarderaActionKind.NpcColonize, 0, null);
+            WaypointCreationSupport.AttachAction(world, waypointId, FleetWaypointActionType.MoveToPopulation, 0, null);
         });
     }
 

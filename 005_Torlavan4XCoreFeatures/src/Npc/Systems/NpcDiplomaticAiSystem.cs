@@ -334,7 +334,7 @@ public sealed class NpcDiplomaticAiSystem : ISystem
             }
 
             // New-contact: create bare relation, then patch reciprocal + comm status
-            DiplomaticRelationRegistry.CreateRelation(world, nprRaceId, alienRaceId, isFixedRelation: false, gameTime);
+            DiplomaticRelationRegistry.CreateRelation(world, nprRaceId, alienRaceId, isFixed: false, gameTime);
             SetCommStatusForPair(world, nprRaceId, alienRaceId, CommStatus.Attempting);
 
             var hostileStart = false;
@@ -411,7 +411,7 @@ public sealed class NpcDiplomaticAiSystem : ISystem
     {
         // Marked fixed so that ProcessExistingRelations skips this pair on every later tick. The
         // brain can therefore never soften a KoS relation.
-        DiplomaticRelationRegistry.CreateRelation(world, nprRaceId, alienRaceId, isFixedRelation: true, gameTime);
+        DiplomaticRelationRegistry.CreateRelation(world, nprRaceId, alienRaceId, isFixed: true, gameTime);
 
         var displayName = string.IsNullOrEmpty(alienName) ? "Unknown Race" : alienName;
 
@@ -442,7 +442,7 @@ public sealed class NpcDiplomaticAiSystem : ISystem
     private static void CreateSameSpeciesRelation(
         IWorld world, EntityId nprRaceId, EntityId alienRaceId, double gameTime)
     {
-        DiplomaticRelationRegistry.CreateRelation(world, nprRaceId, alienRaceId, isFixedRelation: false, gameTime);
+        DiplomaticRelationRegistry.CreateRelation(world, nprRaceId, alienRaceId, isFixed: false, gameTime);
 
         // Update both directions with same-species state
         SetSameSpeciesFace(world, nprRaceId, alienRaceId);

@@ -2,7 +2,6 @@ using Torlavan.Api;
 using Torlavan.Api.Modding;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Npc.Data;
-using Torlavan4X.Core.Features.Npc.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.Ship.Components;
@@ -486,7 +485,7 @@ public sealed class NpcExplorationSystem : ISystem
             if (entity.Has<GeneratedSystemComponent>())
                 return current;
 
-            if (entity.Has<CelestialBodyComponent>() && entity.Get<CelestialBodyComponent>().Type == CelestialBodyType.System)
+            if (entity.Has<CelestialBodyComponent>() && entity.Get<CelestialBodyComponent>().Type == CelestialType.System)
                 return current;
 
             if (!entity.Has<OrbitComponent>())
@@ -614,7 +613,7 @@ public sealed class NpcExplorationSystem : ISystem
             if (entity.Has<GeneratedSystemComponent>())
                 return current;
 
-            if (entity.Has<CelestialBodyComponent>() && entity.Get<CelestialBodyComponent>().Type == CelestialBodyType.System)
+            if (entity.Has<CelestialBodyComponent>() && entity.Get<CelestialBodyComponent>().Type == CelestialType.System)
                 return current;
 
             if (!entity.Has<OrbitComponent>())

@@ -8,6 +8,7 @@ using Torlavan4X.Core.Features.Diplomacy.Components;
 using Torlavan4X.Core.Features.Npc.Data;
 using Torlavan4X.Core.Features.Ship;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Ship.Systems;
 
 namespace Torlavan4X.Core.Features.Npc.Systems
@@ -75,7 +76,7 @@ namespace Torlavan4X.Core.Features.Npc.Systems
                     if (string.IsNullOrEmpty(groupKey))
                         return;
 
-                    NpcStandingOrders.AssignFromGroup(world, fleetId, groupKey, includeShipClass: false);
+                    NpcStandingOrders.AssignFromGroup(world, fleetId, groupKey, force: false);
                 });
         }
 
@@ -139,7 +140,7 @@ namespace Torlavan4X.Core.Features.Npc.Systems
             {
                 FleetEntityId = newFleetId.Id,
                 OrderIndex = 0,
-                StandingOrderType = FleetStandingOrderType.Idle
+                StandingOrderType = (int)AuroraStandingOrder.NoOrder
             });
             return newFleetId;
         }
@@ -193,7 +194,7 @@ namespace Torlavan4X.Core.Features.Npc.Systems
             var hostileRaceIds = new HashSet<long>();
             foreach (var (_, relation) in DiplomaticRelationRegistry.GetAllRelationsForRace(world, raceId))
             {
-                if (relation.DiplomaticStatus != (byte)DiplomaticStatus.Atwar)
+                if (relation.DiplomaticStatus != DiplomaticStatus.War)
                     continue;
 
                 // An other-race id of 0 is skipped so it never matches fleets whose race field is
@@ -348,11 +349,11 @@ namespace Torlavan4X.Core.Features.Npc.Systems
                 world,
                 interceptorId,
                 orderIndex: 0,
-                destinationSystemEntityId: 0L,
-                destinationX: hostile.X,
-                destinationY: hostile.Y);
+                targetBodyId: 0L,
+                x: hostile.X,
+                y: hostile.Y);
 
-            WaypointCreationSupport.AttachAction(world, waypointId, MovementActionType.AttackFleet, 0);
+            WaypointCreationSupport.AttachAction(world, waypointId, FleetWaypointActionType.InterceptFleet, 0);
 
             var waypointRef = world.GetEntity(waypointId);
             if (waypointRef is not null && waypointRef.Has<FleetWaypoint>())

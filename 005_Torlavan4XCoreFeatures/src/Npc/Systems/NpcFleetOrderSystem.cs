@@ -6,6 +6,7 @@ using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.Combat.Systems;
 using Torlavan4X.Core.Features.Ship;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Ship.Systems;
 using Torlavan4X.Core.Features.Survey.Components;
 
@@ -109,8 +110,8 @@ public sealed class NpcFleetOrderSystem : ISystem
 
         var (bx, by) = GetBodyPosition(world, colonyBodyId);
         var wpId = WaypointCreationSupport.CreateWaypoint(world, fleetId, 0, colonyBodyId.Id, bx, by);
-        // Guarding uses the Siege action at the colony.
-        WaypointCreationSupport.AttachAction(world, wpId, (int)WaypointActionType.Siege);
+        // Guarding holds the fleet at the colony; the waypoint carries no action of its own.
+        WaypointCreationSupport.AttachAction(world, wpId, FleetWaypointActionType.None);
     }
 
     private void GenerateGeoSurveyWaypoints(IWorld world, EntityId fleetId, ref FleetComponent fleet)
@@ -137,7 +138,7 @@ public sealed class NpcFleetOrderSystem : ISystem
         {
             var (bx, by) = GetBodyPosition(world, bodyId);
             var wpId = WaypointCreationSupport.CreateWaypoint(world, fleetId, index, bodyId.Id, bx, by);
-            WaypointCreationSupport.AttachAction(world, wpId, (int)WaypointActionType.GeoSurvey);
+            WaypointCreationSupport.AttachAction(world, wpId, FleetWaypointActionType.GeologicalSurvey);
             index++;
         }
     }
@@ -169,7 +170,7 @@ public sealed class NpcFleetOrderSystem : ISystem
             {
                 var slComp = loc.Get<SurveyLocationComponent>();
                 var wpId = WaypointCreationSupport.CreateWaypoint(world, fleetId, index, locId.Id, slComp.X, slComp.Y);
-                WaypointCreationSupport.AttachAction(world, wpId, (int)WaypointActionType.GravSurvey);
+                WaypointCreationSupport.AttachAction(world, wpId, FleetWaypointActionType.GravitationalSurvey);
                 index++;
             }
         }
@@ -259,7 +260,7 @@ public sealed class NpcFleetOrderSystem : ISystem
         // Only one waypoint is made: the fleet jumps through, and on a later run in the new system
         // it gets its survey waypoints there.
         var wpId = WaypointCreationSupport.CreateWaypoint(world, fleetId, 0, bestJpId.Id, bestX, bestY);
-        WaypointCreationSupport.AttachAction(world, wpId, (int)WaypointActionType.JumpThrough);
+        WaypointCreationSupport.AttachAction(world, wpId, FleetWaypointActionType.StandardTransit);
 
         return true;
     }
@@ -322,7 +323,7 @@ public sealed class NpcFleetOrderSystem : ISystem
         // JumpPointComponent on it.
         var jpComp = jpEnt.Get<JumpPointComponent>();
         var wpId = WaypointCreationSupport.CreateWaypoint(world, fleetId, 0, nearestJpId.Id, jpComp.X, jpComp.Y);
-        WaypointCreationSupport.AttachAction(world, wpId, (int)WaypointActionType.Siege);
+        WaypointCreationSupport.AttachAction(world, wpId, FleetWaypointActionType.None);
     }
 
     private void GenerateSalvageWaypoint(IWorld world, EntityId fleetId, ref FleetComponent fleet)
@@ -337,7 +338,7 @@ public sealed class NpcFleetOrderSystem : ISystem
 
         var (bx, by) = GetBodyPosition(world, wreckId);
         var wpId = WaypointCreationSupport.CreateWaypoint(world, fleetId, 0, wreckId.Id, bx, by);
-        WaypointCreationSupport.AttachAction(world, wpId, (int)WaypointActionType.Siege);
+        WaypointCreationSupport.AttachAction(world, wpId, FleetWaypointActionType.None);
     }
 
     internal static EntityId FindNearestWreck(IWorld world, EntityId systemId, EntityId fleetId)
@@ -489,7 +490,7 @@ public sealed class NpcFleetOrderSystem : ISystem
         world.ForEach((EntityId bodyId, ref OrbitComponent orbit, ref CelestialBodyComponent body) =>
         {
             // Skip stars — only surveyable bodies
-            if (body.Type == BodyType.Star)
+            if (body.Type == CelestialType.Star)
             {
                 return;
             }

@@ -145,7 +145,7 @@ public sealed class NpcResearchDecisionSystem : ISystem
         // Check unlock chain: only techs that the race has been granted can be developed
         var unlocked = TechnologyUnlockState.GetEffectiveUnlockedTechnologies(world, registry, (int)raceId.Id);
         var availableHandles = TechnologyRegistry.GetAvailableTechnologies(
-            registry, unlocked, 0, 0, requireImplemented: true, requireResearchable: true);
+            registry, unlocked, 0, 0);
         if (availableHandles.Length == 0)
             return null;
 
@@ -197,7 +197,7 @@ public sealed class NpcResearchDecisionSystem : ISystem
         {
             var unlocked = TechnologyUnlockState.GetEffectiveUnlockedTechnologies(world, registry, (int)raceId.Id);
             var available = TechnologyRegistry.GetAvailableTechnologies(
-                registry, unlocked, 0, 0, requireImplemented: true, requireResearchable: true);
+                registry, unlocked, 0, 0);
             availableHandles = new HashSet<int>(available);
         }
 
@@ -224,7 +224,7 @@ public sealed class NpcResearchDecisionSystem : ISystem
                     // Re-check after grants
                     var unlocked2 = TechnologyUnlockState.GetEffectiveUnlockedTechnologies(world, registry, (int)raceId.Id);
                     var available2 = TechnologyRegistry.GetAvailableTechnologies(
-                        registry, unlocked2, 0, 0, requireImplemented: true, requireResearchable: true);
+                        registry, unlocked2, 0, 0);
                     var availableHandles2 = new HashSet<int>(available2);
                     if (!availableHandles2.Contains(handle))
                         continue; // Not yet unlocked/prereqs/implemented — skip

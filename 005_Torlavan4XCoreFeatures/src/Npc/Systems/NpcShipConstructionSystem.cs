@@ -152,7 +152,7 @@ public sealed class NpcShipConstructionSystem : ISystem
         {
             if (shipyard.RaceId != raceId)
                 return;
-            if (shipyard.Type != ShipyardType.Standard)
+            if (shipyard.Type != ShipyardType.Naval)
                 return;
             // The colony id is rebuilt from the raw id with a zero second argument to EntityId.
             results.Add((new EntityId(shipyard.ColonyId.Id, 0), shipyardId));
@@ -292,16 +292,14 @@ public sealed class NpcShipConstructionSystem : ISystem
         var taskId = ShipyardEntityFactory.CreateTask(
             world,
             shipyardEntity,
-            ShipyardTaskType.NewConstruction,
-            targetShipId: EntityId.Invalid,
-            classId: classId,
-            oldClassId: EntityId.Invalid,
+            ShipyardTaskType.Construction,
+            shipId: EntityId.Invalid,
+            shipClassId: classId,
+            refitClassId: EntityId.Invalid,
             fleetId: fleetId,
-            adminCommandId: adminCommandId,
-            newConstruction: true,
+            adminId: adminCommandId,
             isCommercial: isCommercialClass,
-            rushedBuild: false,
-            name: shipName);
+            requestedName: shipName);
 
         var task = world.GetEntity(taskId);
         if (task == null)
@@ -403,7 +401,7 @@ public sealed class NpcShipConstructionSystem : ISystem
                 TargetShipCount = targetCount,
             });
 
-            NpcStandingOrders.AssignFromGroup(world, fleetId, operationalGroupId, isNew: true);
+            NpcStandingOrders.AssignFromGroup(world, fleetId, operationalGroupId, force: true);
         }
 
         fleetByGroup[operationalGroupId] = fleetId;
@@ -493,7 +491,7 @@ public sealed class NpcShipConstructionSystem : ISystem
         {
             if (task.RaceId != raceId)
                 return;
-            if (task.TaskType != ShipyardTaskType.NewConstruction)
+            if (task.TaskType != ShipyardTaskType.Construction)
                 return;
             if (task.ClassId == EntityId.Invalid)
                 return;
@@ -601,7 +599,7 @@ public sealed class NpcShipConstructionSystem : ISystem
         {
             if (task.RaceId != raceId)
                 return;
-            if (task.TaskType != ShipyardTaskType.NewConstruction)
+            if (task.TaskType != ShipyardTaskType.Construction)
                 return;
             if (task.FleetId == EntityId.Invalid)
                 return;

@@ -1,6 +1,5 @@
 using Torlavan.Api;
 using Torlavan.Api.Data;
-using Torlavan.Api.Systems;
 using Torlavan4X.Core.Features.Npc.Data;
 using Torlavan4X.Core.Features.Race;
 using Torlavan4X.Core.Features.Research.Components;

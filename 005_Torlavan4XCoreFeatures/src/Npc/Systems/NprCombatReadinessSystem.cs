@@ -17,7 +17,7 @@ namespace Torlavan4X.Core.Features.Npc.Systems;
 [RunOrder(-90)]
 public sealed class NprCombatReadinessSystem : ISystem
 {
-    public void Update(IWorld world, in GameTime time)
+    public void Update(IWorld world, GameTime time)
     {
         // Race ids are collected first so the per-ship checks below are set lookups rather than
         // component queries.

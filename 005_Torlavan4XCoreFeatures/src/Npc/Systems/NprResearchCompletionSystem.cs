@@ -31,7 +31,7 @@ public sealed class NprResearchCompletionSystem : ISystem
         _registry = registry;
     }
 
-    public void Update(IWorld world, in GameTime time)
+    public void Update(IWorld world, GameTime time)
     {
         if (_registry == null)
         {
@@ -190,18 +190,18 @@ public sealed class NprResearchCompletionSystem : ISystem
             : techId;
 
         EventLogFeature.System?.WriteEvent(
-            EventLogMessageType.ResearchDone,
+            (int)Features.EventLog.Components.EventType.ResearchCompleted,
             $"Research completed: {techName}",
             new EntityId((int)raceId.Id, 0),
-            location1: EntityId.Invalid,
-            location2: EntityId.Invalid,
-            location3: project.AssignedScientist,
-            value1: 0,
-            value2: 0,
+            systemId: EntityId.Invalid,
+            populationId: EntityId.Invalid,
+            commanderId: project.AssignedScientist,
+            x: 0,
+            y: 0,
             Features.EventLog.Components.EventCategory.PopResearch,
-            triggersAlert: false,
+            isSmOnly: false,
             time.TotalTime,
-            owningEntityId: default);
+            fleetId: default);
 
         // Component designs linked to the finished project are transitioned before the project is
         // re-targeted or destroyed.

@@ -6,7 +6,6 @@ using Torlavan4X.Core.Features._Shared.UI;
 using Torlavan4X.Core.Features.OrdnanceDesigner.Calculations;
 using Torlavan4X.Core.Features.OrdnanceDesigner.Components;
 using Torlavan.Api.UI;
-using Torlavan.Api.UI.Builders;
 using Torlavan.Api.UI.Serialization;
 
 namespace Torlavan4X.Core.Features.OrdnanceDesigner.UI;
@@ -44,21 +43,21 @@ internal static class OrdnanceSpecCardBuilder
             SpecCardShared.Field("Size", stats.TotalTons > 0
                     ? $"{stats.TotalMsp:0.##} MSP ({stats.TotalTons:0.##} tons)"
                     : $"{stats.TotalMsp:0.##} MSP",
-                highlight: true,
-                tooltip: "Ordnance size in Missile Size Points (MSP; 1 MSP ≈ 2.5 tons). Larger missiles hit harder, are tougher for point defence to destroy, and cost more."),
+                accent: true,
+                labelTooltip: "Ordnance size in Missile Size Points (MSP; 1 MSP ≈ 2.5 tons). Larger missiles hit harder, are tougher for point defence to destroy, and cost more."),
         };
         if (stats.FuelUnits > 0)
             perfFields.Add(SpecCardShared.Field("Fuel", SpecCardShared.FormatInt(stats.FuelUnits),
-                tooltip: "Fuel units carried. Sets how far and how long the missile can thrust before it burns out and coasts."));
+                labelTooltip: "Fuel units carried. Sets how far and how long the missile can thrust before it burns out and coasts."));
         if (stats.Speed > 0)
-            perfFields.Add(SpecCardShared.Field("Speed", $"{SpecCardShared.FormatMetric(stats.Speed)} km/s", highlight: true,
-                tooltip: "Cruise velocity (km/s). Faster missiles are harder for point defence to intercept and close on the target sooner."));
+            perfFields.Add(SpecCardShared.Field("Speed", $"{SpecCardShared.FormatMetric(stats.Speed)} km/s", accent: true,
+                labelTooltip: "Cruise velocity (km/s). Faster missiles are harder for point defence to intercept and close on the target sooner."));
         if (stats.TotalRange > 0)
-            perfFields.Add(SpecCardShared.Field("Range", FormatRange(stats.TotalRange), highlight: true,
-                tooltip: "Total distance the missile can travel under power on its fuel load before burnout."));
+            perfFields.Add(SpecCardShared.Field("Range", FormatRange(stats.TotalRange), accent: true,
+                labelTooltip: "Total distance the missile can travel under power on its fuel load before burnout."));
         if (stats.TotalFlightTime > 0)
             perfFields.Add(SpecCardShared.Field("Flight Time", FormatTime(stats.TotalFlightTime),
-                tooltip: "Maximum flight duration the missile can sustain thrust before fuel exhaustion."));
+                labelTooltip: "Maximum flight duration the missile can sustain thrust before fuel exhaustion."));
         widgets.AddRange(SpecCardShared.BuildSection("Performance", perfFields));
 
         var warheadFields = new List<WidgetDefinition>();
@@ -67,32 +66,32 @@ internal static class OrdnanceSpecCardBuilder
         // and can appear with either.
         if (stats.LaserWarheadStrength > 0)
         {
-            warheadFields.Add(SpecCardShared.Field("Laser Strength", SpecCardShared.FormatMetric(stats.LaserWarheadStrength), highlight: true,
-                tooltip: "Warhead strength for a laser warhead — on detonation it delivers a focused beam impact rather than a conventional blast."));
+            warheadFields.Add(SpecCardShared.Field("Laser Strength", SpecCardShared.FormatMetric(stats.LaserWarheadStrength), accent: true,
+                labelTooltip: "Warhead strength for a laser warhead — on detonation it delivers a focused beam impact rather than a conventional blast."));
             // The min/max impact rows are only considered inside the laser branch, so they never
             // appear without a Laser Strength row.
             if (stats.LaserImpactAtMinRange > 0)
                 warheadFields.Add(SpecCardShared.Field("Impact @ Min", $"{stats.LaserImpactAtMinRange:0.###}",
-                    tooltip: "Beam damage the laser warhead delivers at the missile's minimum engagement range (before falloff)."));
+                    labelTooltip: "Beam damage the laser warhead delivers at the missile's minimum engagement range (before falloff)."));
             if (stats.LaserImpactAtMaxRange > 0)
                 warheadFields.Add(SpecCardShared.Field("Impact @ Max", $"{stats.LaserImpactAtMaxRange:0.###}",
-                    tooltip: "Beam damage the laser warhead delivers at maximum engagement range, after range falloff."));
+                    labelTooltip: "Beam damage the laser warhead delivers at maximum engagement range, after range falloff."));
         }
         else if (stats.WarheadStrength > 0)
         {
-            warheadFields.Add(SpecCardShared.Field("Warhead", SpecCardShared.FormatMetric(stats.WarheadStrength), highlight: true,
-                tooltip: "Conventional warhead strength — the damage dealt on impact or proximity detonation."));
+            warheadFields.Add(SpecCardShared.Field("Warhead", SpecCardShared.FormatMetric(stats.WarheadStrength), accent: true,
+                labelTooltip: "Conventional warhead strength — the damage dealt on impact or proximity detonation."));
         }
 
         if (stats.RadiationDamage > 0)
-            warheadFields.Add(SpecCardShared.Field("Radiation", SpecCardShared.FormatMetric(stats.RadiationDamage), highlight: true,
-                tooltip: "Radiation damage component. Kills a ship's crew over an area without needing to breach the hull — can disable a vessel that survives the blast."));
+            warheadFields.Add(SpecCardShared.Field("Radiation", SpecCardShared.FormatMetric(stats.RadiationDamage), accent: true,
+                labelTooltip: "Radiation damage component. Kills a ship's crew over an area without needing to breach the hull — can disable a vessel that survives the blast."));
         if (stats.GroundDamage > 0)
             warheadFields.Add(SpecCardShared.Field("Ground Damage", SpecCardShared.FormatMetric(stats.GroundDamage),
-                tooltip: "Damage dealt to ground forces when the missile is used for ground attack or bombardment."));
+                labelTooltip: "Damage dealt to ground forces when the missile is used for ground attack or bombardment."));
         if (stats.GroundAp > 0)
             warheadFields.Add(SpecCardShared.Field("Ground AP", SpecCardShared.FormatMetric(stats.GroundAp),
-                tooltip: "Armour penetration against ground targets — defeats fortifications and armoured ground units."));
+                labelTooltip: "Armour penetration against ground targets — defeats fortifications and armoured ground units."));
         // This section list can be empty, for example for a decoy with no damage stats; what an
         // empty list produces is left to BuildSection.
         widgets.AddRange(SpecCardShared.BuildSection("Warhead", warheadFields));
@@ -100,33 +99,33 @@ internal static class OrdnanceSpecCardBuilder
         var sensorFields = new List<WidgetDefinition>();
         if (stats.ActiveSensorStrength > 0)
             sensorFields.Add(SpecCardShared.Field("Active", SpecCardShared.FormatMetric(stats.ActiveSensorStrength),
-                tooltip: "Onboard active sensor strength. Lets the missile detect and home on targets autonomously after launch, but its active emissions can be seen."));
+                labelTooltip: "Onboard active sensor strength. Lets the missile detect and home on targets autonomously after launch, but its active emissions can be seen."));
         if (stats.ThermalSensorStrength > 0)
             sensorFields.Add(SpecCardShared.Field("Thermal", SpecCardShared.FormatMetric(stats.ThermalSensorStrength),
-                tooltip: "Onboard passive thermal-sensor sensitivity for self-guidance — detects engine heat."));
+                labelTooltip: "Onboard passive thermal-sensor sensitivity for self-guidance — detects engine heat."));
         if (stats.EmSensorStrength > 0)
             sensorFields.Add(SpecCardShared.Field("EM", SpecCardShared.FormatMetric(stats.EmSensorStrength),
-                tooltip: "Onboard passive EM-sensor sensitivity — detects enemy active-sensor and shield emissions."));
+                labelTooltip: "Onboard passive EM-sensor sensitivity — detects enemy active-sensor and shield emissions."));
         if (stats.GeoSensorStrength > 0)
             sensorFields.Add(SpecCardShared.Field("Geo", SpecCardShared.FormatMetric(stats.GeoSensorStrength),
-                tooltip: "Onboard geological sensor — lets the missile/buoy perform survey work on arrival."));
+                labelTooltip: "Onboard geological sensor — lets the missile/buoy perform survey work on arrival."));
         if (stats.SensorRange > 0)
             sensorFields.Add(SpecCardShared.Field("Sensor Range", FormatRange(stats.SensorRange),
-                tooltip: "Detection range (km) of the missile's onboard sensor."));
+                labelTooltip: "Detection range (km) of the missile's onboard sensor."));
         // ECCM uses one decimal directly instead of FormatMetric, so it reads as a level instead
         // of a scaled metric.
         if (stats.EccmLevel > 0)
             sensorFields.Add(SpecCardShared.Field("ECCM", $"{stats.EccmLevel:0.#}",
-                tooltip: "Electronic counter-counter-measures level. Resists enemy ECM that would jam the missile's sensors or fire control."));
+                labelTooltip: "Electronic counter-counter-measures level. Resists enemy ECM that would jam the missile's sensors or fire control."));
         widgets.AddRange(SpecCardShared.BuildSection("Sensors", sensorFields));
 
         var costFields = new List<WidgetDefinition>();
         if (stats.Cost > 0)
-            costFields.Add(SpecCardShared.Field("Cost", $"{stats.Cost:0.##} BP", highlight: true,
-                tooltip: "Build cost (BP) to produce one missile of this design."));
+            costFields.Add(SpecCardShared.Field("Cost", $"{stats.Cost:0.##} BP", accent: true,
+                labelTooltip: "Build cost (BP) to produce one missile of this design."));
         if (stats.DevelopmentCost > 0)
             costFields.Add(SpecCardShared.Field("Development", SpecCardShared.FormatLargeNumber(stats.DevelopmentCost) + " RP",
-                tooltip: "Research cost (RP) to develop the missile design before it can be built."));
+                labelTooltip: "Research cost (RP) to develop the missile design before it can be built."));
         widgets.AddRange(SpecCardShared.BuildSection("Build Cost", costFields));
 
         // Minerals come last and take the raw material-cost data; filtering and layout are left to

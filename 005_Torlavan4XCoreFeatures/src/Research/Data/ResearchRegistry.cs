@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Torlavan.Api.Data;
-using Torlavan.Api.Data.Serialization.Research;
 
 namespace Torlavan4X.Core.Features.Research.Data;
 
@@ -13,6 +12,11 @@ namespace Torlavan4X.Core.Features.Research.Data;
 /// </summary>
 public static class ResearchRegistry
 {
+    /// <summary>
+    /// The number of technology slots of a component design (ComponentDesign.SelectedTechHandles).
+    /// </summary>
+    public const int TechCountCapacity = 8;
+
     /// <summary>
     /// Guards the rebuild and the reset. Readers on the fast path never take it, so they can see
     /// the old arrays or the new ones, but each array field is swapped as a whole.

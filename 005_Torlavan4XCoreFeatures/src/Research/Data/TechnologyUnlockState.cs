@@ -110,9 +110,7 @@ public static class TechnologyUnlockState
                          registry,
                          unlocked,
                          raceId,
-                         gameId,
-                         requireResearchMarker: true,
-                         includeReachability: true))
+                         gameId))
             {
                 if (TechnologyRegistry.IsAutomaticResearch(registry, available) && unlocked.Add(available))
                 {

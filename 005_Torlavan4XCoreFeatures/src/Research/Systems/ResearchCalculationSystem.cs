@@ -138,7 +138,7 @@ public sealed class ResearchCalculationSystem : ISystem
             return matchesProjectField ? 4.0 : 1.0;
         }
 
-        float bonus = LeaderBonusLookup.GetBonus(world, scientistId, LeaderBonusType.ResearchRate);
+        float bonus = LeaderBonusLookup.GetBonus(world, scientistId, (int)LeaderBonusTypeId.ResearchRate);
         // A field match stretches the leader bonus around 1.0 by four times; for example a 1.25
         // bonus becomes 1.25 * 4 - 3 = 2.0, and a bonus of 1.0 stays at 1.0.
         return matchesProjectField ? bonus * 4.0 - 3.0 : bonus;

@@ -256,7 +256,7 @@ internal static class DetectionSupport
             }
 
             if (body.Has<CelestialBodyComponent>()
-                && body.Get<CelestialBodyComponent>().Type == CelestialBodyType.StarSystem)
+                && body.Get<CelestialBodyComponent>().Type == CelestialType.StarSystem)
             {
                 return body.Id.Id;
             }

@@ -278,11 +278,11 @@ public sealed class DetectionSystem : ISystem
                     position.Y,
                     position.X,
                     position.Y,
-                    0f,
+                    0,
                     MinimumPopulationSignature,
                     signature.Thermal,
                     signature.EM,
-                    0f,
+                    0,
                     false,
                     false));
             });

@@ -83,7 +83,7 @@ internal static class SensorCapabilitySupport
         var designs = ClassComponentRegistry.GetClassComponentDesigns(world, classEntityId);
         for (int i = 0; i < designs.Count; i++)
         {
-            var design = designs[i].Design;
+            var design = designs[i].ComponentDesign;
             // Stats are parsed again for every component on every call, so callers should cache
             // the result per class.
             var stats = ShipClassCalculator.ParseStatsJson(design.StatsJson.ToString());

@@ -10,40 +10,28 @@ using Torlavan4X.Core.Features.ColonySummary;
 using Torlavan4X.Core.Features.Colony;
 using Torlavan4X.Core.Features.CivilianShipping.UI;
 using Torlavan4X.Core.Features.CivilianShipping;
-using Torlavan4X.Core.Data.CivilianShipping;
-using Torlavan4X.Core.Components.CivilianShipping;
-using Torlavan4X.Core.Features.Economy.UI;
 using Torlavan4X.Core.Features.Economy;
 using Torlavan4X.Core.Features.Economy.Components;
 using Torlavan4X.Core.Features.GroundCombat.UI;
 using Torlavan4X.Core.Features.Industry;
-using Torlavan4X.Core.Features.Industry.UI;
-using Torlavan4X.Core.Features.Industry.Models;
-using Torlavan4X.Core.Features.Industry.Services;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Research;
-using Torlavan4X.Core.Features.Research.UI;
 using Torlavan4X.Core.Features.Research.Components;
 using Torlavan4X.Core.Features.SystemView;
-using Torlavan4X.Core.Features.MilitaryPlanning;
 using Torlavan4X.Core.Features.Shipyard;
 using Torlavan4X.Core.Features.Shipyard.UI;
 using Torlavan4X.Core.Features.Programs;
 
 using Torlavan4X.Core.Features.Mining;
 using Torlavan4X.Core.Features.Mining.Components;
-using Torlavan4X.Core.Features.Mining.Models;
 using Torlavan4X.Core.Features.Mining.UI;
 
-using Torlavan4X.Core.Features.Leaders.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.Ruins.UI;
-using Torlavan4X.Core.Features.Ruins.UI.Models;
 using Torlavan4X.Core.Features.Ruins.Components;
 using Torlavan4X.Core.Features.Shipyard.Components;
 using Torlavan4X.Core.Features.Terraforming;
 using Torlavan4X.Core.Features.Terraforming.Components;
-using Torlavan4X.Core.Features.Terraforming.Services;
 using Torlavan4X.Core.Features.Terraforming.UI;
 
 
@@ -345,15 +333,15 @@ namespace Torlavan4X.Core.Features.Shared.UI
                         }
                     }
 
-                    // surveyPoints is always 0 for colony rows.
+                    // A colony row counts as surveyed and shows no deposit count.
                     var tooltipChildren = BodyTooltipBuilder.BuildTooltip(
                         world,
                         registry,
                         bodyId: colony.colonyId,
-                        ownerRaceId: colony.ownerRaceId,
-                        ownerSpecies: ownerSpecies,
-                        isColonized: true,
-                        surveyPoints: 0);
+                        viewerRaceId: colony.ownerRaceId,
+                        selectedSpecies: ownerSpecies,
+                        isSurveyed: true,
+                        visibleDepositCount: 0);
 
                     systemNode.Children.Add(new TreeNodeDefinition
                     {
@@ -378,7 +366,7 @@ namespace Torlavan4X.Core.Features.Shared.UI
                         },
                         // Tooltip built by the shared celestial-body builder.
                         TooltipChildren = tooltipChildren,
-                        TooltipSeverity = BodyTooltipBuilder.GetSeverity(colonyType, isColonized: true),
+                        TooltipSeverity = BodyTooltipBuilder.GetSeverity(colonyType, isColony: true),
                     });
                 }
 

@@ -744,6 +744,21 @@ internal static partial class ColonyManagementPatchBuilder
         }
     }
 
+    /// <summary>
+    /// The visibility of the widget with this id, when it is of type <typeparamref name="T"/>.
+    /// </summary>
+    private static void AddVisibilityPatch<T>(
+        WidgetDefinition layout,
+        List<PatchEntry> patches,
+        string targetId)
+        where T : WidgetDefinition
+    {
+        if (WidgetUtils.FindById(layout, targetId) is T widget)
+        {
+            patches.Add(new PatchEntry(targetId, "IsVisible", widget.IsVisible));
+        }
+    }
+
     private static void AddProgressBarPatch(
         WidgetDefinition layout,
         List<PatchEntry> patches,

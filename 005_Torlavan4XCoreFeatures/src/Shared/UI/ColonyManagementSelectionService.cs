@@ -33,7 +33,7 @@ internal static class ColonyManagementSelectionService
 
         // The generation is dropped to 0 so the stored id matches what PrepareUiState normalises
         // to.
-        state.SelectedColonyId = new EntityId(topmostColonyId.Id, 0u);
+        state.SelectedColonyId = new EntityId(topmostColonyId.Id, 0);
         // Derived fields are filled before the flags and ApplyDerivedState run, since those rules
         // read the finished state.
         UpdateSelectedColonyDerivedFields(world, ref state);
@@ -198,7 +198,7 @@ internal static class ColonyManagementSelectionService
                 return EntityId.Invalid;
 
             if (parentEntity.Has<CelestialBodyComponent>()
-                && parentEntity.Get<CelestialBodyComponent>().Type == CelestialBodyType.Star)
+                && parentEntity.Get<CelestialBodyComponent>().Type == CelestialType.Star)
             {
                 return parentEntity.Id;
             }

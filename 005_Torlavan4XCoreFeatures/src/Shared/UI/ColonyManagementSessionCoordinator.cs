@@ -148,8 +148,8 @@ internal static class ColonyManagementSessionCoordinator
         ref var uiState = ref uiStateEntity.Get<ColonyManagementUiStateComponent>();
         // Selection ids are stored generation-free so comparisons and layout bindings match
         // regardless of generation.
-        if (uiState.SelectedColonyId != EntityId.Invalid && uiState.SelectedColonyId.Generation != 0u)
-            uiState.SelectedColonyId = new EntityId(uiState.SelectedColonyId.Id, 0u);
+        if (uiState.SelectedColonyId != EntityId.Invalid && uiState.SelectedColonyId.Generation != 0)
+            uiState.SelectedColonyId = new EntityId(uiState.SelectedColonyId.Id, 0);
 
         uiState.HasSelectedColony = uiState.SelectedColonyId != EntityId.Invalid;
         uiState.NoColonySelected = !uiState.HasSelectedColony;

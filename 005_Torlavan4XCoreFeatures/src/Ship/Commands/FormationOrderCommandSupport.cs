@@ -14,7 +14,7 @@ internal static class FormationOrderCommandSupport
     /// <summary>
     /// Set the anchor (leader) fleet for a follower fleet.
     /// </summary>
-    public static (bool ok, string message) SetFormationAnchor(IWorld world, long fleetEntityId, long anchorFleetEntityId)
+    public static (bool Success, string Message) SetFormationAnchor(IWorld world, long fleetEntityId, long anchorFleetEntityId)
     {
         // Zero and negative ids are rejected before any lookup; zero is the value the clear
         // methods store to mean no anchor.
@@ -63,7 +63,7 @@ internal static class FormationOrderCommandSupport
     /// <summary>
     /// Clear the anchor fleet, reverting to independent behavior.
     /// </summary>
-    public static (bool ok, string message) ClearFormationAnchor(IWorld world, long fleetEntityId)
+    public static (bool Success, string Message) ClearFormationAnchor(IWorld world, long fleetEntityId)
     {
         IEntityRef fleetEntity = world.GetEntity(new EntityId(fleetEntityId));
         if (fleetEntity is null || !fleetEntity.Has<FleetComponent>())
@@ -91,7 +91,7 @@ internal static class FormationOrderCommandSupport
     /// <summary>
     /// Set a specific threat entity to prioritize in combat.
     /// </summary>
-    public static (bool ok, string message) SetFormationThreat(IWorld world, long fleetEntityId, long threatEntityId)
+    public static (bool Success, string Message) SetFormationThreat(IWorld world, long fleetEntityId, long threatEntityId)
     {
         if (threatEntityId <= 0)
         {
@@ -127,7 +127,7 @@ internal static class FormationOrderCommandSupport
     /// <summary>
     /// Clear the specific threat entity.
     /// </summary>
-    public static (bool ok, string message) ClearFormationThreat(IWorld world, long fleetEntityId)
+    public static (bool Success, string Message) ClearFormationThreat(IWorld world, long fleetEntityId)
     {
         IEntityRef fleetEntity = world.GetEntity(new EntityId(fleetEntityId));
         if (fleetEntity is null || !fleetEntity.Has<FleetComponent>())
@@ -149,7 +149,7 @@ internal static class FormationOrderCommandSupport
     /// <summary>
     /// Set the formation distance in kilometers.
     /// </summary>
-    public static (bool ok, string message) SetFormationDistance(IWorld world, long fleetEntityId, int distanceKm)
+    public static (bool Success, string Message) SetFormationDistance(IWorld world, long fleetEntityId, int distanceKm)
     {
         // Zero is allowed, and is the same value ClearFormationAnchor writes. There is no upper
         // bound.
@@ -173,7 +173,7 @@ internal static class FormationOrderCommandSupport
     /// <summary>
     /// Set the bearing offset in degrees relative to anchor course.
     /// </summary>
-    public static (bool ok, string message) SetFormationBearing(IWorld world, long fleetEntityId, int bearingDegrees)
+    public static (bool Success, string Message) SetFormationBearing(IWorld world, long fleetEntityId, int bearingDegrees)
     {
         IEntityRef fleetEntity = world.GetEntity(new EntityId(fleetEntityId));
         if (fleetEntity is null || !fleetEntity.Has<FleetComponent>())
@@ -193,7 +193,7 @@ internal static class FormationOrderCommandSupport
     /// <summary>
     /// Toggle guard-nearest-hostile-warship behavior.
     /// </summary>
-    public static (bool ok, string message) ToggleGuardWarship(IWorld world, long fleetEntityId)
+    public static (bool Success, string Message) ToggleGuardWarship(IWorld world, long fleetEntityId)
     {
         IEntityRef fleetEntity = world.GetEntity(new EntityId(fleetEntityId));
         if (fleetEntity is null || !fleetEntity.Has<FleetComponent>())
@@ -213,7 +213,7 @@ internal static class FormationOrderCommandSupport
     /// <summary>
     /// Toggle guard-nearest-hostile-contact behavior.
     /// </summary>
-    public static (bool ok, string message) ToggleGuardContact(IWorld world, long fleetEntityId)
+    public static (bool Success, string Message) ToggleGuardContact(IWorld world, long fleetEntityId)
     {
         IEntityRef fleetEntity = world.GetEntity(new EntityId(fleetEntityId));
         if (fleetEntity is null || !fleetEntity.Has<FleetComponent>())
@@ -231,7 +231,7 @@ internal static class FormationOrderCommandSupport
     /// <summary>
     /// Toggle whether follower fleets use the anchor's destination.
     /// </summary>
-    public static (bool ok, string message) ToggleAnchorDestination(IWorld world, long fleetEntityId)
+    public static (bool Success, string Message) ToggleAnchorDestination(IWorld world, long fleetEntityId)
     {
         IEntityRef fleetEntity = world.GetEntity(new EntityId(fleetEntityId));
         if (fleetEntity is null || !fleetEntity.Has<FleetComponent>())

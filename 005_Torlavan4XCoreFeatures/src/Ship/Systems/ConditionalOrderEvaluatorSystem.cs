@@ -1,27 +1,18 @@
 using Torlavan.Api;
 using Torlavan.Api.Modding;
-using Torlavan.AuroraImporter.Import;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Colony.Data;
 using Torlavan4X.Core.Features.Diplomacy.Components;
 using Torlavan4X.Core.Features.Economy.Components;
-using Torlavan4X.Core.Features.Ground.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Industry.Data;
-using Torlavan4X.Core.Features.Legacy;
 using Torlavan4X.Core.Features.Mining.Components;
-using Torlavan4X.Core.Features.Orbit.Data;
 using Torlavan4X.Core.Features.Race;
 using Torlavan4X.Core.Features.Sensors.Components;
-using Torlavan4X.Core.Features.SpaceMaster.Services;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Ship.Data;
-using Torlavan4X.Core.Features.Ship.Services;
 using Torlavan4X.Core.Features.Ship.Systems;
 using Torlavan4X.Core.Features.SystemView;
-using Torlavan4X.Core.Map;
-using Torlavan4X.Core.Map.Data;
-using Torlavan4X.Core.Name.Components;
 using Torlavan4X.Core.Components;
 
 namespace Torlavan4X.Core.Features.Ship.Systems;

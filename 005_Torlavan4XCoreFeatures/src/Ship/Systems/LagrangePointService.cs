@@ -1,6 +1,7 @@
 using Torlavan.Api;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.Ship.Data;
 
 namespace Torlavan4X.Core.Features.Ship.Systems;
 
@@ -92,7 +93,7 @@ public static class LagrangePointService
         int destinationType)
     {
         // No auto-insert for jump-point destinations (they handle their own transit)
-        if (destinationType == (int)FleetDestinationType.JumpPoint)
+        if (destinationType == (int)DestinationType.JumpPoint)
             return false;
 
         var fleetRef = world.GetEntity(fleetId);

@@ -120,7 +120,7 @@ public sealed class MaintenanceTickSystem : ISystem
         }
 
         ref ShipMaintenanceState maintenance = ref shipEntity.Get<ShipMaintenanceState>();
-        double ratePerYear = maintenance.State == MaintenanceState.Overhaul
+        double ratePerYear = maintenance.State == ShipMaintenanceState.Overhauling
             ? OverhaulMspRate
             : NormalMspRate;
         // Negative class rates count as zero. Example: class rate 4 in overhaul gives 4 per year;
@@ -144,7 +144,7 @@ public sealed class MaintenanceTickSystem : ISystem
         // Fraction of this tick's full need that was met. Group.Ratio scales the request, so a
         // ratio of 0.5 caps this at 0.5 even with plenty of supply.
         double maintained = Math.Clamp(totalConsumedMsp / maintenanceRate, 0.0, 1.0);
-        double clockMultiplier = maintenance.State == MaintenanceState.Overhaul
+        double clockMultiplier = maintenance.State == ShipMaintenanceState.Overhauling
             ? OverhaulClockMultiplier
             : 1.0;
 
@@ -158,11 +158,11 @@ public sealed class MaintenanceTickSystem : ISystem
 
         // Overhaul finishes once the clock has caught up with game time; snapping to TotalTime and
         // then leaving Overhaul keeps the event to a single emission.
-        if (maintenance.State == MaintenanceState.Overhaul
+        if (maintenance.State == ShipMaintenanceState.Overhauling
             && timestamps.LastOverhaulGameTime + CompletionTolerance >= time.TotalTime)
         {
             timestamps.LastOverhaulGameTime = time.TotalTime;
-            maintenance.State = MaintenanceState.Normal;
+            maintenance.State = ShipMaintenanceState.Normal;
             EmitOverhaulCompletedEvent(world, shipEntity, group, time.TotalTime);
         }
     }

@@ -1,10 +1,5 @@
 using Torlavan.Api;
-using Torlavan.Api.Attributes;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Features.Economy.Commands;
-using Torlavan4X.Core.Features.Ship.Messages;
-using Torlavan4X.Core.Features.Ship.Prefabs;
-using Torlavan4X.Core.Features.Ship.Utility;
 
 namespace Torlavan4X.Core.Features.Ship.Systems;
 

@@ -195,7 +195,7 @@ public sealed class TankerRefuelingSystem : ISystem
     private static bool IsEligibleTanker(in ShipFuelProfile tanker)
     {
         return tanker.Tanker
-               && tanker.AutoRefuelMode != AutoRefuelModeKind.Off
+               && tanker.AutoRefuelMode != AutoRefuelModeKind.None
                && tanker.RefuellingRate > 0.0;
     }
 

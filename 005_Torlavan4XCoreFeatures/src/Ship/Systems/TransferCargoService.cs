@@ -49,8 +49,8 @@ internal static class TransferCargoService
             if (transferAmount <= 0.0)
                 continue;
 
-            CargoOperationService.AdjustShipCargoForTransfer(world, sourceShipId, entry.ResourceHandle, transferAmount, adding: false);
-            CargoOperationService.AdjustShipCargoForTransfer(world, targetShipId, entry.ResourceHandle, transferAmount, adding: true);
+            CargoOperationService.AdjustShipCargoForTransfer(world, sourceShipId, entry.ResourceHandle, transferAmount, add: false);
+            CargoOperationService.AdjustShipCargoForTransfer(world, targetShipId, entry.ResourceHandle, transferAmount, add: true);
             transferred += transferAmount;
             tons -= transferAmount;
         }

@@ -14,7 +14,7 @@ public static class ShipyardBuildRate
         // Example: 1000 tons gives a factor of 2, and a naval yard scales that to 0.2. The result
         // is 1 + (f-1)/2, so 0.6 times the colony rate for that naval yard.
         double hsFactor = shipyard.Capacity / 500.0;
-        if (shipyard.Type is Components.ShipyardType.Naval or Components.ShipyardType.SY_NAVAL)
+        if (shipyard.Type is Components.ShipyardType.Naval)
             hsFactor *= 0.1;
 
         return (1.0 + (hsFactor - 1.0) / 2.0) * colonyShipbuildingRate;

@@ -36,7 +36,7 @@ public static class ShipyardClassEligibility
     }
 
     public static bool FitsCapacity(
-        ref Components.Shipyard shipyard,
+        ref readonly Components.Shipyard shipyard,
         double classSizeHS)
     {
         // HS convention: 1 HS unit = 50 tons

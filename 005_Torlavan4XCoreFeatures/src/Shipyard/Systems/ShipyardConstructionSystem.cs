@@ -484,7 +484,7 @@ public sealed class ShipyardConstructionSystem : Sys
 
         ref var maintenance = ref shipEntity.Get<ShipMaintenanceState>();
         maintenance.DamageCost = 0d;
-        maintenance.State = ShipMaintenanceStateCode.Normal;
+        maintenance.State = ShipMaintenanceState.Normal;
     }
 
     private static void CompleteRefit(IWorld world, ShipyardTask task)

@@ -164,7 +164,7 @@ public sealed class ShipyardUiStateSystem : Torlavan.Api.ISystem
             shipyard.Capacity,
             shipyard.Slipways,
             shipyardOps,
-            shipyard.Type == ShipyardType.Commercial || shipyard.Type == ShipyardType.Merchant);
+            shipyard.Type == ShipyardType.Commercial);
     }
 
     /// <summary>
@@ -468,7 +468,7 @@ public sealed class ShipyardUiStateSystem : Torlavan.Api.ISystem
         if (shipyard.Slipways <= 0 || shipyardOps <= 0.0)
             return 0.0;
 
-        bool isCommercial = shipyard.Type == ShipyardType.Commercial || shipyard.Type == ShipyardType.Merchant;
+        bool isCommercial = shipyard.Type == ShipyardType.Commercial;
         double rateDivisor = isCommercial ? 5000.0 : 500.0;
         // Capacity gained per BP rises with the divisor and falls with slipways and operations
         // rate. For example, a naval yard with 2 slipways and ops 1.0 gains 500 / 240 ≈ 2.08

@@ -319,9 +319,9 @@ public sealed class ShipyardUpgradeSystem : ISystem
     private static void DeductWealth(IWorld world, EntityId raceId, double amount, double totalTime)
     {
         // Each BP spent also costs one unit of wealth for the owner race.
-        EntityId wealthId = WealthEntityResolver.EnsureForRace(world, raceId);
+        var wealthEntity = WealthEntityResolver.EnsureForRace(world, raceId);
         WealthLedger.ApplyExpense(
-            wealthId,
+            wealthEntity!,
             Features.Economy.Components.WealthUseCategory.ShipyardModifications,
             amount,
             WealthLedger.ToTimestamp(totalTime));
@@ -332,7 +332,7 @@ public sealed class ShipyardUpgradeSystem : ISystem
         if (shipyard.Slipways <= 0 || shipyardOps <= 0.0)
             return 0.0;
 
-        bool isNavalYard = shipyard.Type is ShipyardType.Naval or ShipyardType.SY_NAVAL;
+        bool isNavalYard = shipyard.Type == ShipyardType.Naval;
         double baseCapacity = isNavalYard ? 5000.0 : 500.0;
         // Example: a naval yard with 2 slipways and an operations rate of 1 gains 5000/240, about
         // 20.8 tons per BP.

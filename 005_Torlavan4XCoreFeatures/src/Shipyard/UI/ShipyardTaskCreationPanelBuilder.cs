@@ -27,7 +27,7 @@ internal sealed class ShipyardTaskCreationPanelBuilder
             ? (ShipyardTaskType?)(ShipyardTaskType)state.SelectedTaskType
             : null;
 
-        if (root.FindById("sy_task_form") is StackDefinition taskForm)
+        if (WidgetUtils.FindById(root, "sy_task_form") is StackDefinition taskForm)
         {
             taskForm.IsVisible = showTaskForm;
         }
@@ -40,12 +40,12 @@ internal sealed class ShipyardTaskCreationPanelBuilder
         SetTaskButtonActiveState(root, "btn_sy_task_scrap", taskType == ShipyardTaskType.Scrap);
         SetTaskButtonActiveState(root, "btn_sy_task_autorefit", taskType == ShipyardTaskType.AutoRefit);
 
-        if (root.FindById("sy_task_form_class") is StackDefinition taskClassForm)
+        if (WidgetUtils.FindById(root, "sy_task_form_class") is StackDefinition taskClassForm)
         {
             taskClassForm.IsVisible = showTaskForm && state.ShowShipyardTaskClassSelect;
         }
 
-        if (root.FindById("sy_task_class_select") is SelectDefinition taskClassSelect)
+        if (WidgetUtils.FindById(root, "sy_task_class_select") is SelectDefinition taskClassSelect)
         {
             // The class options depend on the selected ship, so changing the ship can change which
             // classes are offered.
@@ -57,12 +57,12 @@ internal sealed class ShipyardTaskCreationPanelBuilder
             taskClassSelect.Value = state.SelectedTaskClassId != Torlavan.Api.EntityId.Invalid ? (long?)state.SelectedTaskClassId.Id : null;
         }
 
-        if (root.FindById("sy_task_form_ship") is StackDefinition taskShipForm)
+        if (WidgetUtils.FindById(root, "sy_task_form_ship") is StackDefinition taskShipForm)
         {
             taskShipForm.IsVisible = showTaskForm && state.ShowShipyardTaskShipSelect;
         }
 
-        if (root.FindById("sy_task_ship_select") is SelectDefinition taskShipSelect)
+        if (WidgetUtils.FindById(root, "sy_task_ship_select") is SelectDefinition taskShipSelect)
         {
             taskShipSelect.Options = showTaskForm
                 ? ShipyardUiController.BuildTaskShipOptions(world, state, taskType!.Value)
@@ -70,22 +70,22 @@ internal sealed class ShipyardTaskCreationPanelBuilder
             taskShipSelect.Value = state.SelectedTaskShipId != Torlavan.Api.EntityId.Invalid ? state.SelectedTaskShipId.Id : 0L;
         }
 
-        if (root.FindById("sy_task_form_name") is StackDefinition taskNameForm)
+        if (WidgetUtils.FindById(root, "sy_task_form_name") is StackDefinition taskNameForm)
         {
             taskNameForm.IsVisible = showTaskForm && state.ShowShipyardTaskShipNameInput;
         }
 
-        if (root.FindById("sy_task_name_input") is InputDefinition taskNameInput)
+        if (WidgetUtils.FindById(root, "sy_task_name_input") is InputDefinition taskNameInput)
         {
             taskNameInput.Value = state.TaskShipName.ToString();
         }
 
-        if (root.FindById("sy_task_form_fleet") is StackDefinition taskFleetForm)
+        if (WidgetUtils.FindById(root, "sy_task_form_fleet") is StackDefinition taskFleetForm)
         {
             taskFleetForm.IsVisible = showTaskForm && state.ShowShipyardTaskFleetSelect;
         }
 
-        if (root.FindById("sy_task_fleet_select") is SelectDefinition taskFleetSelect)
+        if (WidgetUtils.FindById(root, "sy_task_fleet_select") is SelectDefinition taskFleetSelect)
         {
             // Fleet options are built even while the form is hidden, because they do not depend on
             // the task type.
@@ -93,7 +93,7 @@ internal sealed class ShipyardTaskCreationPanelBuilder
             taskFleetSelect.Value = state.SelectedTaskFleetId != Torlavan.Api.EntityId.Invalid ? state.SelectedTaskFleetId.Id : (long?)0L;
         }
 
-        if (root.FindById("sy_task_cost_grid") is DataGridDefinition costGrid)
+        if (WidgetUtils.FindById(root, "sy_task_cost_grid") is DataGridDefinition costGrid)
         {
             // Rows are cleared before they are filled, so each pass rebuilds the grid rather than
             // appending to the last one.
@@ -105,7 +105,7 @@ internal sealed class ShipyardTaskCreationPanelBuilder
             }
         }
 
-        var createButton = root.FindById("btn_sy_task_form_create") as ButtonDefinition;
+        var createButton = WidgetUtils.FindById(root, "btn_sy_task_form_create") as ButtonDefinition;
         if (createButton is not null)
         {
             createButton.IsVisible = showTaskForm;
@@ -291,7 +291,7 @@ internal sealed class ShipyardTaskCreationPanelBuilder
 
     private static void SetTaskButtonActiveState(WidgetDefinition root, string buttonId, bool isActive)
     {
-        if (root.FindById(buttonId) is not ButtonDefinition button)
+        if (WidgetUtils.FindById(root, buttonId) is not ButtonDefinition button)
         {
             return;
         }

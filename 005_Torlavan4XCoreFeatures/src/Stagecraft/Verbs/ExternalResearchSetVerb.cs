@@ -88,7 +88,7 @@ public sealed class ExternalResearchSetVerb : IStageAction
 
         var techHandle = TechnologyRegistry.GetTechHandle(ctx.Registry, techId);
         var unlocked = TechnologyUnlockState.GetEffectiveUnlockedTechnologies(
-            ctx.World, ctx.Registry, (int)raceId.Id, raceSystemsTypeId: 0);
+            ctx.World, ctx.Registry, (int)raceId.Id, gameId: 0);
         // A negative handle skips this check, so an id the registry cannot map to a handle still
         // gets a project created.
         if (techHandle >= 0 && unlocked.Contains(techHandle))
@@ -135,10 +135,10 @@ public sealed class ExternalResearchSetVerb : IStageAction
         ctx.Logger?.Info("Stagecraft",
             $"research.set: race {raceId.Id} → '{techName}' (cost {cost}) at colony {colonyId.Id}{(paused ? " [paused]" : "")}.");
 
-        return StageResult.Success(created: new[]
+        return StageResult.Success(createdRefs: new[]
         {
             new StageEntityRef(projectEntity.Id, "research_project")
-        }, changed: new[]
+        }, touchedRefs: new[]
         {
             new StageEntityRef(raceId, "race")
         }, data: new

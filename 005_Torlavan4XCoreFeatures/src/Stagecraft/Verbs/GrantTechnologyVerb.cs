@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using Torlavan.Api;
+using Torlavan.Api.Data;
 using Torlavan.Api.World;
 using Torlavan4X.Core.Features.Research.Data;
 
@@ -55,7 +56,7 @@ public sealed class GrantTechnologyVerb : IStageAction
             var (techId, techName) = ResolveTech(ctx.Registry, input);
             if (techId is null) { unknown.Add(input); continue; }
             // RaceId 0 records the grant universally. Any race argument has no effect here.
-            TechnologyUnlockState.RecordCompletedTechnology(ctx.World, techId, raceId: 0, raceSystemsTypeId: 0);
+            TechnologyUnlockState.RecordCompletedTechnology(ctx.World, techId, raceId: 0, gameId: 0);
             resolved.Add(new { tech = techId, techName });
         }
 

@@ -71,7 +71,7 @@ public sealed class ImportAuroraVerb : IStageAction
             $"(mapped={report.Mapped}, approx={report.Approximated}, unmapped={report.Unmapped}, dropped={report.Dropped}" +
             $"{(report.Stale ? ", STALE" : "")}).");
 
-        return StageResult.Success(created: created, data: report);
+        return StageResult.Success(createdRefs: created, data: report);
     }
 
     /// <summary>

@@ -646,7 +646,7 @@ public sealed class InspectNprVerb : IStageAction
         return $"res{resourceHandle}";
     }
 
-    private static EntityId ResolveRaceId(StageContext ctx, string input)
+    internal static EntityId ResolveRaceId(StageContext ctx, string input)
     {
         // Numeric input is tried first as an entity id with generation 0. If no entity exists with
         // that id, the same text is retried as a race name.

@@ -43,7 +43,7 @@ public sealed class LookupVerb : IStageAction
     public StageResult Execute(StageContext ctx, JsonElement args)
     {
         // Absent limit means 256; a larger request is held to 1024.
-        int limit = StageJson.GetInt(args, "limit", defaultValue: 256, max: 1024);
+        int limit = StageJson.GetInt(args, "limit", fallback: 256, max: 1024);
 
         // Order: direct name hits first (in request order), then query hits.
         var deduped = new List<EntitySummary>();

@@ -118,7 +118,7 @@ public sealed class SetRelationVerb : IStageAction
         // The last GameTimeComponent visited wins; with no clock, the relation is stamped at time
         // 0.
         world.ForEach((EntityId _, ref GameTimeComponent clock) => { now = clock.TotalTime; });
-        DiplomaticRelationRegistry.CreateRelation(world, viewer, other, hasContact: false, currentTime: now);
+        DiplomaticRelationRegistry.CreateRelation(world, viewer, other, isFixed: false, currentGameTime: now);
     }
 
     /// <summary>

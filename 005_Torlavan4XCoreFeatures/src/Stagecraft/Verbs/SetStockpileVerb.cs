@@ -122,7 +122,7 @@ public sealed class SetStockpileVerb : IStageAction
         }
 
         ctx.Logger?.Info("Stagecraft", $"set_stockpile: colony {colonyId.Id} resource handle {handle} → {amount.Value}.");
-        return StageResult.Success(matched: new[] { new StageEntityRef(colonyId, "colony") });
+        return StageResult.Success(touchedRefs: new[] { new StageEntityRef(colonyId, "colony") });
     }
 
     private static EntityId ResolveColony(StageContext ctx, string arg)

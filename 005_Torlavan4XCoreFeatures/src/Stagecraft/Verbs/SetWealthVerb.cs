@@ -95,7 +95,7 @@ public sealed class SetWealthVerb : IStageAction
 
         ctx.Logger?.Info("Stagecraft", $"set_wealth: race {ledger.Id.Id} balance → {balance.Value}.");
         return StageResult.Success(
-            matched: new[] { new StageEntityRef(ledger.Id, "wealth") },
+            touchedRefs: new[] { new StageEntityRef(ledger.Id, "wealth") },
             data: new { balance = balance.Value, raceId = ledger.Id.Id });
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.World;
 
@@ -38,7 +39,7 @@ public sealed class SnapshotVerb : IStageAction
 
         // The handle is what a later load needs. Entity count and creation time are echoed so
         // callers can confirm they captured the world they expected.
-        return StageResult.Success(payload: new
+        return StageResult.Success(data: new
         {
             handle,
             entityCount = snapshot.EntityCount,

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.World;
 using Torlavan4X.Core.Components;
@@ -83,12 +84,12 @@ public sealed class SpawnFleetVerb : IStageAction
             // 999 the number simply grows to four digits.
             var shipName = $"{fleetName}-{i + 1:D3}";
             var shipId = ShipFactory.CreateShip(ctx.World, ctx.Registry, raceId, classId, colonyId,
-                shipName, now, existingFleetId: fleetId, ownerAdminCommandId: adminCommand);
+                shipName, now, fleetEntityId: fleetId, adminCommandEntityId: adminCommand);
             refs.Add(new StageEntityRef(shipId, "ship"));
         }
 
         ctx.Logger?.Info("Stagecraft", $"spawn_fleet: created fleet {fleetId.Id} + {shipCount} ship(s) for race {raceId.Id} at '{atName}'.");
 
-        return StageResult.Success(created: refs);
+        return StageResult.Success(createdRefs: refs);
     }
 }

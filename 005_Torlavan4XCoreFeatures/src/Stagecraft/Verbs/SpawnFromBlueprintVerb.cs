@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.World;
 using Torlavan4X.Core.Components;

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.World;
 using Torlavan4X.Core.Components;
@@ -108,8 +109,8 @@ public sealed class SpawnNprVerb : IStageAction
         // The race is the only created ref; the home colony is not listed among the created
         // entities.
         return StageResult.Success(
-            created: new[] { new StageEntityRef(result.RaceEntityId, "race") },
-            payload: new
+            createdRefs: new[] { new StageEntityRef(result.RaceEntityId, "race") },
+            data: new
             {
                 raceId = result.RaceEntityId.Id,
                 raceName = result.RaceName,

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.World;
 using Torlavan4X.Core.Components;
@@ -44,7 +45,7 @@ public sealed class SpawnShipVerb : IStageAction
 
         EntityId raceId, classId, colonyId;
         // This stays Invalid when no fleet is named, and Invalid is what CreateShip then receives
-        // as existingFleetId.
+        // as fleetEntityId.
         var fleetId = EntityId.Invalid;
         try
         {
@@ -76,7 +77,7 @@ public sealed class SpawnShipVerb : IStageAction
         var name = string.IsNullOrWhiteSpace(shipName) ? $"Ship-{raceId.Id}-{classId.Id}" : shipName;
 
         var shipId = ShipFactory.CreateShip(ctx.World, ctx.Registry, raceId, classId, colonyId, name,
-            ctx.GameTime.TotalTime, existingFleetId: fleetId, ownerAdminCommandId: adminCommand);
+            ctx.GameTime.TotalTime, fleetEntityId: fleetId, adminCommandEntityId: adminCommand);
 
         // The fleet is read back from the ship rather than taken from fleetId, because without
         // 'fleet' the factory decides the assignment.
@@ -88,7 +89,7 @@ public sealed class SpawnShipVerb : IStageAction
 
         ctx.Logger?.Info("Stagecraft", $"spawn_ship: created ship {shipId.Id} (fleet {assignedFleetId.Id}).");
 
-        return StageResult.Success(created: refs);
+        return StageResult.Success(createdRefs: refs);
     }
 
     private static EntityId ResolveShipFleetId(IWorld world, EntityId shipId)

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Globalization;
 using Torlavan.Api;
 using Torlavan.Api.World;
@@ -117,8 +118,8 @@ public sealed class TeleportVerb : IStageAction
         ctx.Logger?.Info("Stagecraft", $"teleport: fleet {fleetId.Id} → ({targetX}, {targetY})" + (hasSystem ? $" system {systemEntityId}." : "."));
 
         return StageResult.Success(
-            affected: new[] { new StageEntityRef(fleetId, "fleet") },
-            payload: new { fleetId = fleetId.Id, x = targetX, y = targetY, systemEntityId = hasSystem ? systemEntityId : (long?)null });
+            touchedRefs: new[] { new StageEntityRef(fleetId, "fleet") },
+            data: new { fleetId = fleetId.Id, x = targetX, y = targetY, systemEntityId = hasSystem ? systemEntityId : (long?)null });
     }
 
     private static EntityId ResolveTarget(StageContext ctx, JsonElement args)

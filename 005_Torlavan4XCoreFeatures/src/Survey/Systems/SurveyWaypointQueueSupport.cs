@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Torlavan.Api;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Survey.Components;
 
 namespace Torlavan4X.Core.Features.Survey.Systems;
@@ -39,7 +40,7 @@ internal static class SurveyWaypointQueueSupport
         world.CreateEntity().Set(new FleetWaypointAction
         {
             WaypointEntityId = waypoint.Id.Id,
-            ActionType = ActionType.Survey,
+            ActionType = FleetWaypointActionType.GeologicalSurvey,
         });
     }
 
@@ -220,7 +221,7 @@ internal static class SurveyWaypointQueueSupport
         var surveyWaypointIds = new HashSet<long>();
         world.ForEach((EntityId _, ref FleetWaypointAction action) =>
         {
-            if (action.ActionType == ActionType.Survey)
+            if (action.ActionType == FleetWaypointActionType.GeologicalSurvey)
                 surveyWaypointIds.Add(action.WaypointEntityId);
         });
         return surveyWaypointIds;

@@ -1,8 +1,4 @@
 using Torlavan.Api;
-using Torlavan4X.Core.Game;
-using Torlavan4X.Core.Features.Pathogen.Data;
-using Torlavan4X.Core.Features.Terraforming.Data;
-using Torlavan4X.Core.World.Planet;
 
 namespace Torlavan4X.Core.Features.Terraforming.Rules;
 

@@ -299,7 +299,7 @@ public sealed class TerraformRateSystem : ISystem
             }
 
             if (parent.Has<CelestialBodyComponent>() &&
-                parent.Get<CelestialBodyComponent>().Type == CelestialBodyType.Star)
+                parent.Get<CelestialBodyComponent>().Type == CelestialType.Star)
             {
                 return NormalizeEntityId(parent.Id);
             }

@@ -81,7 +81,7 @@ public sealed class SummaryBatcher : IDisposable
 
             // Removed even when the send fails, so a failed summary is logged and lost rather than
             // retried.
-            _batches.TryRemove(kvp.Key, out _);
+            _batches.TryRemove(kvp.Key, out var _);
         }
     }
 

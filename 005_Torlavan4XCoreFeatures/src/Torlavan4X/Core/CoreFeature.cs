@@ -37,6 +37,7 @@ public class CoreFeature : IFeature
         // Update Logic (runs after network updates state)
         context.RegisterSystem(new Torlavan4X.Core.Systems.OrbitSystem());
         context.RegisterSystem(new Torlavan4X.Core.Systems.ColonyManagementUiStateSystem());
+        context.RegisterSystem(new Torlavan4X.Core.Systems.ColonyUiLabelSystem());
         context.RegisterSystem(new Torlavan4X.Core.Systems.SystemViewPresentationSystem(context.Registry.Get<Torlavan.Api.Data.GameResource>(), context.Registry));
         context.RegisterSystem(new Torlavan4X.Core.Features.Mining.Systems.MineralGenerationSystem(context.Registry));
 
@@ -58,6 +59,7 @@ public class CoreFeature : IFeature
         context.RegisterSystem(new Torlavan4X.Core.Features.Leaders.LeadersAutoRefreshSystem(context));
         context.RegisterSystem(new Torlavan4X.Core.Features.SystemView.NavalOrganizationAutoRefreshSystem(context));
         context.RegisterSystem(new SocialRosterSystem());
+        context.RegisterSystem(new Torlavan4X.Core.Features.AutoPause.AutoPauseTriggerSystem(context));
         
         // Register Components (needed for replication/serialization)
         context.RegisterComponent<StarComponent>("core.celestial_body");
@@ -105,24 +107,24 @@ public class CoreFeature : IFeature
         context.RegisterComponent<Torlavan4X.Core.Features.Leaders.InitialLeaderSeedRequestComponent>("torlavan4x.core.initial_leader_seed_request");
 
         context.Shell.Register(new ShellEntry(
-            EntryId: "game_info",
+            Id: "game_info",
             Surface: ShellSurface.NavigationBar,
-            DefaultLabel: "Game Info",
-            DefaultIcon: Icon.Font("📋"),
-            UiCommandId: "p4x.game.info",
-            RequiredCapabilities: null,
-            IsStatus: false,
-            Order: 1350));
+            Title: "Game Info",
+            Icon: Icon.Font("📋"),
+            OpenCommandId: "p4x.game.info",
+            RequiredRoles: null,
+            IsToggle: false,
+            SortOrder: 1350));
 
         context.Shell.Register(new ShellEntry(
-            EntryId: "colony_management",
+            Id: "colony_management",
             Surface: ShellSurface.NavigationBar,
-            DefaultLabel: "Colony Summary",
-            DefaultIcon: Icon.Asset("UI/Icons/colony.png"),
-            UiCommandId: "core.toggle_colony",
-            RequiredCapabilities: null,
-            IsStatus: false,
-            Order: 100));
+            Title: "Colony Summary",
+            Icon: Icon.Asset("UI/Icons/colony.png"),
+            OpenCommandId: "core.toggle_colony",
+            RequiredRoles: null,
+            IsToggle: false,
+            SortOrder: 100));
 
         context.CommandDispatcher.Register("p4x.game.quick_start",      (ctx, _) =>
         {
@@ -248,14 +250,14 @@ public class CoreFeature : IFeature
         // handlers below call it.
         _commandPaletteController = new CommandPaletteController(context);
         context.Shell.Register(new ShellEntry(
-            EntryId: "command_palette",
+            Id: "command_palette",
             Surface: ShellSurface.Overlay,
-            DefaultLabel: "Command Palette",
-            DefaultIcon: Icon.Font("🔍"),
-            UiCommandId: "core.command_palette.open",
-            RequiredCapabilities: null,
-            IsStatus: false,
-            Order: 0));
+            Title: "Command Palette",
+            Icon: Icon.Font("🔍"),
+            OpenCommandId: "core.command_palette.open",
+            RequiredRoles: null,
+            IsToggle: false,
+            SortOrder: 0));
         context.CommandDispatcher.Register("core.command_palette.open", (ctx, payload) =>
         {
             _commandPaletteController.HandleToggle(context, ctx, payload);
@@ -285,14 +287,14 @@ public class CoreFeature : IFeature
             _commandPaletteController.HandleResearchAssign(context, ctx, payload);
         });
         context.Shell.Register(new ShellEntry(
-            EntryId: "galaxy_view",
+            Id: "galaxy_view",
             Surface: ShellSurface.NavigationBar,
-            DefaultLabel: "Galaxy",
-            DefaultIcon: Icon.Font("🌌"),
-            UiCommandId: "core.toggle_galaxy_view",
-            RequiredCapabilities: null,
-            IsStatus: true,
-            Order: 100));
+            Title: "Galaxy",
+            Icon: Icon.Font("🌌"),
+            OpenCommandId: "core.toggle_galaxy_view",
+            RequiredRoles: null,
+            IsToggle: true,
+            SortOrder: 100));
         context.CommandDispatcher.Register("core.toggle_galaxy_view", (ctx, _) =>
         {
             HandleToggleGalaxyView(context, ctx);
@@ -312,7 +314,7 @@ public class CoreFeature : IFeature
             featureContext.Logger.Warn("Navigation", "core.navigate_to_screen missing payload.screenId");
             return;
         }
-        featureContext.Navigation.NavigateTo(ctx.ConnectionId, screenId.Trim());
+        featureContext.Navigation.NavigateTo(ctx.ConnectionId, screenId.Trim(), ViewType.Screen);
     }
 
     /// <summary>
@@ -442,7 +444,7 @@ public class CoreFeature : IFeature
 
     private void OpenInGameGameInfo(IFeatureContext featureContext, CommandContext ctx)
     {
-        _gameInfoUi.OpenGameInfo(featureContext, ctx, isCreatePreview: false);
+        _gameInfoUi.OpenGameInfo(featureContext, ctx, isNewGameMode: false);
     }
 
     private void CreateGameFromGameInfo(IFeatureContext featureContext, CommandContext ctx)

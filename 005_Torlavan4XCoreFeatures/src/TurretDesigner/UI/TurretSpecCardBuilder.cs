@@ -29,14 +29,14 @@ internal static class TurretSpecCardBuilder
         {
             SpecCardShared.Field("Size",
                 $"{o.TurretSize:0.##} HS ({o.TurretSizeTons:0} tons)", accent: true,
-                tooltip: "Turret assembly volume in hull spaces (tons). Larger turrets are tougher, cost more, and can repeat the base weapon several times (single / double / triple …)."),
+                labelTooltip: "Turret assembly volume in hull spaces (tons). Larger turrets are tougher, cost more, and can repeat the base weapon several times (single / double / triple …)."),
             SpecCardShared.Field("HTK", o.Htk.ToString("0"),
-                tooltip: "Turret hit points. Incoming damage reduces this; at zero the turret is destroyed. Separate from the mounting ship's armour and hull."),
+                labelTooltip: "Turret hit points. Incoming damage reduces this; at zero the turret is destroyed. Separate from the mounting ship's armour and hull."),
             SpecCardShared.Field("Tracking Speed",
                 $"{SpecCardShared.FormatInt(o.TrackingSpeed)} km/s", accent: true,
-                tooltip: "How fast the turret can track a target (km/s). Targets moving faster than this cannot be engaged — the key stat for hitting fast ships and missiles."),
+                labelTooltip: "How fast the turret can track a target (km/s). Targets moving faster than this cannot be engaged — the key stat for hitting fast ships and missiles."),
             SpecCardShared.Field("Max Range", $"{SpecCardShared.FormatInt(o.MaxRange)} km",
-                tooltip: "Maximum engagement range (km), set by the mounted weapon. The turret adds tracking speed but does not extend the weapon's intrinsic range."),
+                labelTooltip: "Maximum engagement range (km), set by the mounted weapon. The turret adds tracking speed but does not extend the weapon's intrinsic range."),
         };
         // BuildSection output is appended with AddRange, so a section may span several widgets.
         card.AddRange(SpecCardShared.BuildSection("Performance", performance));
@@ -45,15 +45,15 @@ internal static class TurretSpecCardBuilder
         var combat = new List<WidgetDefinition>
         {
             SpecCardShared.Field("Damage", o.Damage.ToString("0.##"), accent: true,
-                tooltip: "Damage dealt per hit at point-blank range, before range falloff is applied."),
+                labelTooltip: "Damage dealt per hit at point-blank range, before range falloff is applied."),
             SpecCardShared.Field("Rate of Fire", $"{o.FiringInterval:0} s",
-                tooltip: "Seconds between shots (firing interval). Lower means more frequent fire and higher sustained damage output."),
+                labelTooltip: "Seconds between shots (firing interval). Lower means more frequent fire and higher sustained damage output."),
             SpecCardShared.Field("Range Modifier", SpecCardShared.FormatInt(o.RangeModifier),
-                tooltip: "The weapon's range-falloff step (km). Damage drops with distance; a higher modifier means the shot retains more of its damage out to longer range."),
+                labelTooltip: "The weapon's range-falloff step (km). Damage drops with distance; a higher modifier means the shot retains more of its damage out to longer range."),
             SpecCardShared.Field("Recharge", o.Recharge.ToString("0.##"),
-                tooltip: "Capacitor recharge time for energy weapons — how long the turret needs between full-power discharges."),
+                labelTooltip: "Capacitor recharge time for energy weapons — how long the turret needs between full-power discharges."),
             SpecCardShared.Field("Power", o.Power.ToString("0.##"),
-                tooltip: "Power drawn per firing. Sets the reactor output the mounting ship must provide to operate the turret in combat."),
+                labelTooltip: "Power drawn per firing. Sets the reactor output the mounting ship must provide to operate the turret in combat."),
         };
         card.AddRange(SpecCardShared.BuildSection("Combat", combat));
 
@@ -61,15 +61,15 @@ internal static class TurretSpecCardBuilder
         var cost = new List<WidgetDefinition>
         {
             SpecCardShared.Field("Cost", $"{o.Cost:0.##} BP", accent: true,
-                tooltip: "Build cost in Build Points (BP) to construct one turret of this design at a factory."),
+                labelTooltip: "Build cost in Build Points (BP) to construct one turret of this design at a factory."),
             SpecCardShared.Field("Crew", SpecCardShared.FormatInt(o.Crew),
-                tooltip: "Crew required to man and operate the turret aboard the mounting ship."),
+                labelTooltip: "Crew required to man and operate the turret aboard the mounting ship."),
         };
         // Development is left off entirely when the cost is zero or negative, rather than shown as
         // "0 RP".
         if (o.DevelopmentCost > 0)
             cost.Add(SpecCardShared.Field("Development", $"{SpecCardShared.FormatLargeNumber(o.DevelopmentCost)} RP",
-                tooltip: "Research cost (RP) to develop the turret design before it can be built."));
+                labelTooltip: "Research cost (RP) to develop the turret design before it can be built."));
         card.AddRange(SpecCardShared.BuildSection("Cost", cost));
 
         // MaterialCosts is passed straight through; the calculator always fills all 11 slots.

@@ -17,7 +17,24 @@ public enum CelestialType
     Asteroid,
     Comet,
     GasGiant,
-    Superjovian
+    Superjovian,
+    IceGiant,
+    AsteroidBelt,
+    GasCloud,
+    Gas,
+    Cloud,
+    DustCloud,
+    Deposit,
+    Ring,
+    Debris,
+    TemporaryDebris,
+    GasGiantAsteroids,
+    None,
+
+    // Other names that callers use for a star; a system is identified by its primary star.
+    Sun = Star,
+    System = Star,
+    StarSystem = Star
 }
 
 /// <summary>

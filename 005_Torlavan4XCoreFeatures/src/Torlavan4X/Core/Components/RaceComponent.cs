@@ -27,7 +27,16 @@ public enum RaceStartingLevel
     ConventionalPlayer,
     ConventionalNPR,
     PreIndustrial,
-    MinorTransNewtonian
+    MinorTransNewtonian,
+    Elevated,
+    Conservative,
+    Nuclear,
+    NanotechEnhanced,
+    Intermediate,
+    Advanced,
+    Expert,
+    /// <summary>The player's conventional start.</summary>
+    Conventional = ConventionalPlayer
 }
 
 /// <summary>

@@ -80,7 +80,7 @@ public sealed class ColonyUiLabelSystem : ISystem
             if (parent == null) return EntityId.Invalid;
 
             if (parent.Has<CelestialBodyComponent>() &&
-                (CelestialBodyType)parent.Get<CelestialBodyComponent>().Type == CelestialBodyType.Star)
+                parent.Get<CelestialBodyComponent>().Type == CelestialType.Star)
             {
                 return parent.Id;
             }

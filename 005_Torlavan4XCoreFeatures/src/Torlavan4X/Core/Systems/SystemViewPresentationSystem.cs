@@ -4,9 +4,6 @@ using Torlavan.Api.Data;
 using Torlavan.Api.Modding;
 using Torlavan4X.Core;
 using Torlavan4X.Core.Components;
-using Torlavan4X.Core.Features.Colony.Industry;
-using Torlavan4X.Core.Features.Colony.Shipyard;
-using Torlavan4X.Core.Features.Colony.Survey;
 using Torlavan4X.Core.Features.Survey;
 using Torlavan4X.Core.Features.SystemView;
 using Torlavan4X.Core.Features.Survey.Components;
@@ -584,7 +581,7 @@ public sealed class SystemViewPresentationSystem : ISystem
             {
                 var active = entity.Get<ActiveSurveyOrderComponent>();
                 var targetName = SystemViewWaypointPresentation.ResolveSurveyTargetName(world, active.TargetEntityId);
-                visuals.FleetDestination = active.SurveyType == (int)SurveyType.Geological
+                visuals.FleetDestination = active.SurveyType == (int)GeoSurveyType.Geological
                     ? new FixedString128($"Geo-surveying {targetName}")
                     : new FixedString128($"Grav-surveying {targetName}");
             }
@@ -645,7 +642,7 @@ public sealed class SystemViewPresentationSystem : ISystem
                     visuals.WaypointPathAu = default;
                     var active = entity.Get<ActiveSurveyOrderComponent>();
                     var targetName = SystemViewWaypointPresentation.ResolveSurveyTargetName(world, active.TargetEntityId);
-                    visuals.FleetDestination = active.SurveyType == (int)SurveyType.Geological
+                    visuals.FleetDestination = active.SurveyType == (int)GeoSurveyType.Geological
                         ? new FixedString128($"Geo-surveying {targetName}")
                         : new FixedString128($"Grav-surveying {targetName}");
                 }
@@ -823,7 +820,7 @@ public sealed class SystemViewPresentationSystem : ISystem
                 return;
             }
 
-            if (!ctx.DisplaySettings.ShowJumpPoints || !ctx.JumpPointDisplay.TryGetValue(id.Id, out JumpPointDisplayEntry? display))
+            if (!ctx.DisplaySettings.ShowJumpPoints || !ctx.JumpPointDisplay.TryGetValue(id.Id, out JumpPointDisplayEntry display))
             {
                 QueueVisualRemoval(entity);
                 return;

@@ -1,0 +1,142 @@
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Torlavan4X.Core.Features.GroundCombat.Data;
+
+/// <summary>
+/// Tuning values of ground combat and orbital bombardment, loaded lazily from
+/// ground_combat_constants.json on first use.
+/// </summary>
+public static class GroundCombatConstants
+{
+    private static readonly object SyncRoot = new();
+    private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web)
+    {
+        ReadCommentHandling = JsonCommentHandling.Skip
+    };
+
+    private static bool _isLoaded;
+    private static GroundCombatConstantsAsset _values = new();
+
+    /// <summary>
+    /// Game seconds that one ground combat round takes.
+    /// </summary>
+    public static double MinGroundCombatPeriod
+    {
+        get
+        {
+            EnsureLoaded();
+            return _values.MinGroundCombatPeriod;
+        }
+    }
+
+    /// <summary>
+    /// Chance that one shot hits before terrain and morale are applied.
+    /// </summary>
+    public static double BaseHitProbability
+    {
+        get
+        {
+            EnsureLoaded();
+            return _values.BaseHitProbability;
+        }
+    }
+
+    /// <summary>
+    /// A side whose strength ratio × casualty rate × morale bonus falls below this breaks.
+    /// </summary>
+    public static double BreakthroughThreshold
+    {
+        get
+        {
+            EnsureLoaded();
+            return _values.BreakthroughThreshold;
+        }
+    }
+
+    /// <summary>
+    /// Exponent applied to the damage of each bombardment hit on a population.
+    /// </summary>
+    public static double PopulationDamageExponent
+    {
+        get
+        {
+            EnsureLoaded();
+            return _values.PopulationDamageExponent;
+        }
+    }
+
+    /// <summary>
+    /// Accumulated bombardment damage per population casualty.
+    /// </summary>
+    public static double PopulationCasualtyDivisor
+    {
+        get
+        {
+            EnsureLoaded();
+            return _values.PopulationCasualtyDivisor;
+        }
+    }
+
+    public static void Initialize() => EnsureLoaded();
+
+    private static void EnsureLoaded()
+    {
+        if (_isLoaded)
+        {
+            return;
+        }
+
+        lock (SyncRoot)
+        {
+            if (_isLoaded)
+            {
+                return;
+            }
+
+            _values = LoadAsset<GroundCombatConstantsAsset>("ground_combat_constants.json");
+            _isLoaded = true;
+        }
+    }
+
+    /// <summary>
+    /// A missing file, bad JSON, or a literal null document all throw here.
+    /// </summary>
+    private static TAsset LoadAsset<TAsset>(string fileName) where TAsset : class
+    {
+        var path = Path.Combine(GetAssetRootPath(), fileName);
+        using var stream = File.OpenRead(path);
+        return JsonSerializer.Deserialize<TAsset>(stream, SerializerOptions)
+            ?? throw new InvalidOperationException($"Failed to deserialize asset '{fileName}'.");
+    }
+
+    private static string GetAssetRootPath()
+    {
+        var assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        if (!string.IsNullOrWhiteSpace(assemblyDirectory))
+        {
+            return Path.Combine(assemblyDirectory, "Assets", "Data");
+        }
+
+        throw new InvalidOperationException("Unable to resolve asset directory.");
+    }
+
+    private sealed class GroundCombatConstantsAsset
+    {
+        [JsonPropertyName("min_ground_combat_period")]
+        public double MinGroundCombatPeriod { get; init; }
+
+        [JsonPropertyName("base_hit_probability")]
+        public double BaseHitProbability { get; init; }
+
+        [JsonPropertyName("breakthrough_threshold")]
+        public double BreakthroughThreshold { get; init; }
+
+        [JsonPropertyName("population_damage_exponent")]
+        public double PopulationDamageExponent { get; init; }
+
+        [JsonPropertyName("population_casualty_divisor")]
+        public double PopulationCasualtyDivisor { get; init; }
+    }
+}

@@ -1,0 +1,118 @@
+using Torlavan.Api.Data;
+using Torlavan.Engine.Assets;
+using Torlavan.Engine.Data;
+using Torlavan.Engine.ECS;
+using Torlavan.Engine.Logging;
+
+namespace Torlavan.Tests.Engine;
+
+public sealed class TestWeapon : IRegistryItem
+{
+    public string Id { get; set; } = string.Empty;
+    public string[] Aliases { get; set; } = Array.Empty<string>();
+    public string Name { get; set; } = string.Empty;
+    public int Damage { get; set; }
+    public double RangeKm { get; set; }
+}
+
+/// <summary>
+/// The DataLoader finds <c>Modules/</c> from the working directory, so these tests run in a
+/// folder of their own, one at a time.
+/// </summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class DataLoaderTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "torlavan-data-" + Guid.NewGuid().ToString("N"));
+    private readonly string _previousDirectory = Directory.GetCurrentDirectory();
+
+    public DataLoaderTests()
+    {
+        Directory.CreateDirectory(_root);
+        Directory.SetCurrentDirectory(_root);
+    }
+
+    public void Dispose()
+    {
+        Directory.SetCurrentDirectory(_previousDirectory);
+        Directory.Delete(_root, recursive: true);
+    }
+
+    private void Write(string relativePath, string json)
+    {
+        var path = Path.Combine(_root, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, json);
+    }
+
+    private static IRegistry<TestWeapon> Load()
+    {
+        var logger = new GameLogger(writeToConsole: false);
+        var registry = new GameRegistry();
+        var loader = new DataLoader(registry, new Catalog(logger), logger, new ComponentRegistry(), new AssetManager(logger));
+        loader.ReloadAll();
+        return registry.Get<TestWeapon>();
+    }
+
+    private void WriteBaseModule()
+    {
+        Write("Modules/Arms/module.json", """{ "id": "Arms", "version": "1.0.0" }""");
+        Write("Modules/Arms/Data/weapons.mapping.json", $$"""
+            { "id": "weapons", "registryType": "{{typeof(TestWeapon).AssemblyQualifiedName}}", "targetPath": "weapons.json" }
+            """);
+        Write("Modules/Arms/Data/weapons.json", """
+            [
+              { "id": "laser", "name": "Laser", "damage": 3, "range_km": 120000 },
+              { "id": "railgun", "name": "Railgun", "damage": 5, "range_km": 60000 }
+            ]
+            """);
+    }
+
+    [Fact]
+    public void ModuleRegistryDataLoadsThroughItsMappingAndAPatchFromALaterModuleChangesIt()
+    {
+        WriteBaseModule();
+        // "Zz" sorts after "Arms" by name too; the dependency alone must not be what orders them.
+        Write("Modules/Balance/module.json", """{ "id": "Balance", "dependencies": [ { "id": "Arms" } ] }""");
+        Write("Modules/Balance/Data/Patcher/weapons.patch.json", """
+            [
+              { "op": "replace", "path": "/0/damage", "value": 4 },
+              { "op": "remove", "path": "/1" }
+            ]
+            """);
+
+        var weapons = Load();
+
+        Assert.True(weapons.TryGet("Arms:laser", out var laser));
+        Assert.Equal(("Laser", 4, 120000.0), (laser.Name, laser.Damage, laser.RangeKm));
+        Assert.Equal("Arms:laser", laser.Id);
+    }
+
+    [Fact]
+    public void WithoutAPatchEveryItemLoadsUnderItsModuleNamespace()
+    {
+        WriteBaseModule();
+
+        var weapons = Load();
+
+        Assert.Equal(new[] { "Arms:laser", "Arms:railgun" }, weapons.GetAllIds().OrderBy(id => id));
+        Assert.Equal(5, weapons.Get("Arms:railgun").Damage);
+    }
+
+    [Fact]
+    public void APatchWithNoBaseFileInAnyEarlierModuleIsSkipped()
+    {
+        WriteBaseModule();
+        Write("Modules/Aa/module.json", """{ "id": "Aa" }""");
+        Write("Modules/Aa/Data/missiles.patch.json", """[ { "op": "replace", "path": "/0/damage", "value": 99 } ]""");
+
+        var weapons = Load();
+
+        Assert.Equal(3, weapons.Get("Arms:laser").Damage);
+    }
+}
+
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class WorkingDirectoryCollection
+{
+    public const string Name = "Working directory";
+}

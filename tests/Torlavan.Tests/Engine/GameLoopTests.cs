@@ -1,0 +1,68 @@
+using Torlavan.Api;
+using Torlavan.Engine.Core;
+using Torlavan.Engine.ECS;
+using Torlavan.Engine.Events;
+using Torlavan.Engine.Logging;
+
+namespace Torlavan.Tests.Engine;
+
+public sealed class GameLoopTests
+{
+    private readonly List<string> _ran = new();
+
+    private abstract class Recorder(List<string> ran) : ISystem
+    {
+        public void Update(IWorld world, GameTime time) => ran.Add(GetType().Name);
+    }
+
+    [RunPhase(SystemRunPhase.InputSystems), RunOrder(2)] private sealed class InputLate(List<string> ran) : Recorder(ran) { }
+    [RunPhase(SystemRunPhase.InputSystems), RunOrder(-1)] private sealed class InputEarly(List<string> ran) : Recorder(ran) { }
+    [RunPhase(SystemRunPhase.SimulationSystems), RunOrder(10)] private sealed class SimLate(List<string> ran) : Recorder(ran) { }
+    [RunOrder(1)] private sealed class SimDefaultPhase(List<string> ran) : Recorder(ran) { }
+    [RunPhase(SystemRunPhase.RenderSystems)] private sealed class Render(List<string> ran) : Recorder(ran) { }
+    [RunPhase(SystemRunPhase.CleanupSystems), RunOrder(5)] private sealed class CleanupLate(List<string> ran) : Recorder(ran) { }
+    [RunPhase(SystemRunPhase.CleanupSystems), RunOrder(0)] private sealed class CleanupEarly(List<string> ran) : Recorder(ran) { }
+
+    [Fact]
+    public void AFrameRunsEachPhaseInRunOrderAndPollsInputAgainAtTheEnd()
+    {
+        var logger = new GameLogger(writeToConsole: false);
+        var registry = new SystemRegistry();
+        // Registered against their run order, so only sorting puts them right.
+        foreach (var system in new ISystem[]
+                 {
+                     new CleanupLate(_ran), new Render(_ran), new SimLate(_ran), new InputLate(_ran),
+                     new CleanupEarly(_ran), new SimDefaultPhase(_ran), new InputEarly(_ran),
+                 })
+            registry.Register(system);
+
+        var loop = new GameLoop(new World(), logger, new EventBus(logger), registry) { TimeScale = 1 };
+        loop.RunSingleFrame(1.0 / 60.0);
+
+        Assert.Equal(
+            new[]
+            {
+                "InputEarly", "InputLate",
+                "SimDefaultPhase", "SimLate",
+                "Render",
+                "CleanupEarly", "CleanupLate",
+                "InputEarly", "InputLate",
+            },
+            _ran);
+    }
+
+    [Fact]
+    public void APausedLoopSkipsSimulationButStillRendersAndTakesInput()
+    {
+        var logger = new GameLogger(writeToConsole: false);
+        var registry = new SystemRegistry();
+        registry.Register(new SimLate(_ran));
+        registry.Register(new Render(_ran));
+        registry.Register(new InputEarly(_ran));
+        var loop = new GameLoop(new World(), logger, new EventBus(logger), registry) { TimeScale = 0 };
+
+        loop.RunSingleFrame(0.1);
+
+        Assert.Equal(new[] { "InputEarly", "Render", "InputEarly" }, _ran);
+    }
+}
