@@ -7,7 +7,7 @@ namespace Torlavan.Api;
 /// </summary>
 public enum SystemRunPhase
 {
-    /// <summary>Input and command handling; runs before, between and after the simulation steps.</summary>
+    /// <summary>Input, command handling and set-up; runs before, between and after the simulation steps, also while paused.</summary>
     InputSystems = 0,
 
     /// <summary>Game simulation; runs once per fixed step with the step length as delta time.</summary>
@@ -23,6 +23,7 @@ public enum SystemRunPhase
     Initialization = InputSystems,
     EventProcessing = InputSystems,
     OnPlayerInput = InputSystems,
+    PostInitialization = InputSystems,
 
     // Simulation
     Default = SimulationSystems,
@@ -39,7 +40,6 @@ public enum SystemRunPhase
     PreSimulation = SimulationSystems,
     PreUpdate = SimulationSystems,
     PreTurnSetup = SimulationSystems,
-    PostInitialization = SimulationSystems,
     BeforeAgents = SimulationSystems,
     Commands = SimulationSystems,
     DomainUpdate = SimulationSystems,

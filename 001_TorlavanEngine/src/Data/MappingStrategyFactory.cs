@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Engine.ECS;
-using Torlavan.Api.Data;
 
 namespace Torlavan.Engine.Data;
 

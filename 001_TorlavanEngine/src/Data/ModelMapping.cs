@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using Torlavan.Api;
 using Torlavan.Engine;
 using Torlavan.Engine.ECS;
-using Torlavan.Api.Data;
 
 namespace Torlavan.Engine.Data;
 

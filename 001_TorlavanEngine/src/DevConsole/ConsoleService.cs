@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Torlavan.Api;
 using Torlavan.Api.Console;
 using Torlavan.Api.Configuration;
 using Torlavan.Api.Network;

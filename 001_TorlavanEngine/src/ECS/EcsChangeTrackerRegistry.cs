@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Friflo.Engine.ECS;
-using Torlavan.Api;
 
 namespace Torlavan.Engine.ECS;
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Options;
 using Torlavan.Api;
-using Torlavan.Api.Configuration;
 
 namespace Torlavan.Engine.Modules;
 

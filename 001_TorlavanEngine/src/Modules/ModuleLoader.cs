@@ -878,6 +878,12 @@ public class ModuleLoader : IModuleLoader
                 }
             }
 
+            // Only an assembly that holds features claims the feature.json files below its folder,
+            // so a dependency loaded first from the module folder (e.g. Microsoft.Data.Sqlite.dll
+            // sorts before the module's own DLL) does not take them from the module.
+            if (!assembly.GetExportedTypes().Any(t => typeof(IFeature).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract))
+                return;
+
             // The search includes subfolders, and sorting fixes which file wins a duplicate id.
             foreach (var file in Directory.GetFiles(dir, FeatureManifestFileName, SearchOption.AllDirectories)
                          .OrderBy(file => file, StringComparer.OrdinalIgnoreCase)

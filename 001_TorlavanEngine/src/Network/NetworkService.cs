@@ -1,6 +1,5 @@
 using Torlavan.Api.Network;
 using System.Collections.Concurrent;
-using Torlavan.Api.Input;
 
 namespace Torlavan.Engine.Network;
 

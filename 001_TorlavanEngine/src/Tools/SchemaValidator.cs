@@ -1,4 +1,3 @@
-using Torlavan.Api.Data;
 using Torlavan.Engine.ECS;
 using System.ComponentModel.DataAnnotations;
 using System.Reflection;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.UI;
 using Torlavan.Api.Events;
-using Torlavan.Api.Network;
 
 namespace Torlavan.Engine.UI;
 

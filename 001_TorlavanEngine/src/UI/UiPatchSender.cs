@@ -19,7 +19,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Resources;
 using System.IO.Compression;
 using System.Threading.Channels;
-using Torlavan.Api;
 using Torlavan.Engine.UI;
 
 namespace Torlavan.Engine.UI

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
-using Torlavan.Api.Network;
 using Torlavan.Server.DTOs;
 using Torlavan.Server.Hubs;
 using Torlavan.Server.Services;

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using Torlavan.Api.Configuration;
-using Torlavan.Api.Input;
 using Torlavan.Api.Network;
 using Torlavan.Api.Server;
 using Torlavan.Api.World;

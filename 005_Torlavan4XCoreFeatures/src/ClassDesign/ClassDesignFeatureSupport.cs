@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.Data;
 using Torlavan.Api.Network;
 using Torlavan.Api.Server;
 using Torlavan.Api.UI;

@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.Modding;
 
 namespace Torlavan4X.Core.Features.Diplomacy;
 

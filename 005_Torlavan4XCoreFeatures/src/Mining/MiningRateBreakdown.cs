@@ -1,5 +1,3 @@
-using Torlavan.Api;
-using Torlavan.Api.Data;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Colony;
 using Torlavan4X.Core.Features.Industry;

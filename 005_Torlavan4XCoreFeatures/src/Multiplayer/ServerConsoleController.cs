@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Torlavan.Api;
-using Torlavan.Api.Modding;
-using Torlavan.Api.Network;
 using Torlavan.Api.Server;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.Shared.UI;

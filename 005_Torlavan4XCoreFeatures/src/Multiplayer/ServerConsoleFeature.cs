@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Torlavan.Api;
-using Torlavan.Api.Modding;
 using Torlavan.Api.Network;
 using Torlavan.Api.Server;
 using Torlavan.Api.UI;

@@ -4,7 +4,6 @@ using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.Events;
 using Torlavan.Api.Modding;
-using Torlavan.Api.Network;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Configuration;
 using Torlavan4X.Core.Features.Shared.UI;

@@ -6,7 +6,6 @@ using Torlavan.Api;
 using Torlavan.Api.Data;
 using Torlavan.Api.Modding;
 using Torlavan.Api.Network;
-using Torlavan.Api.Serialization;
 using Torlavan.Api.Server;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;

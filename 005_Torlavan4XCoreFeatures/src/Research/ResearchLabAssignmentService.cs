@@ -1,6 +1,5 @@
 using Torlavan.Api;
 using Torlavan.Api.Data;
-using Torlavan.Api.Network;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Research.Components;

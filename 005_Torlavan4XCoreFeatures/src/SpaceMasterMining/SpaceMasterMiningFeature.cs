@@ -1,7 +1,6 @@
 using Torlavan.Api;
 using Torlavan.Api.Console;
 using Torlavan.Api.Data;
-using Torlavan.Api.External;
 using Torlavan.Api.Modding;
 using Torlavan.Api.Network;
 using Torlavan4X.Core.Features.Shared.UI;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Torlavan.Api;
-using Torlavan.Api.Events;
 using Torlavan.Api.Modding;
 using Torlavan.Api.UI;
 using Torlavan.Api.Network;

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Torlavan4X.Core.Features.Colony;
 using Torlavan.Api;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Ship.Data;
 
 namespace Torlavan4X.Core.Features.SystemView;
 
@@ -17,8 +18,8 @@ internal static class ColonyWaypointSupport
     /// are not accepted by this check.
     /// </summary>
     public static bool IsColonyAction(int actionType) =>
-        actionType == (int)WaypointActionType.LoadColonists
-            || actionType == (int)WaypointActionType.UnloadColonists;
+        actionType == FleetWaypointActionType.LoadColonists
+            || actionType == FleetWaypointActionType.UnloadColonists;
 
     public static string SerializePayload(in ColonyWaypointActionPayload payload)
     {
@@ -79,7 +80,7 @@ internal static class ColonyWaypointSupport
         EntityId bodyId,
         long? requestedIndividuals = null)
     {
-        var preflight = ValidateFleetCanPerformAction(world, fleetId, (int)WaypointActionType.LoadColonists);
+        var preflight = ValidateFleetCanPerformAction(world, fleetId, FleetWaypointActionType.LoadColonists);
         if (!preflight.Success)
             return preflight;
 
@@ -101,7 +102,7 @@ internal static class ColonyWaypointSupport
         EntityId fleetId,
         EntityId bodyId)
     {
-        var preflight = ValidateFleetCanPerformAction(world, fleetId, (int)WaypointActionType.UnloadColonists);
+        var preflight = ValidateFleetCanPerformAction(world, fleetId, FleetWaypointActionType.UnloadColonists);
         if (!preflight.Success)
             return preflight;
 

@@ -2516,14 +2516,12 @@ internal static class NavalOrganizationController
         ReconcileActiveRace(context, connectionId);
         var viewModel = NavalOrganizationReadModel.BuildViewModel(
             context.World, context.Registry, session.SelectedRaceId,
-            selectedNode: session.SidePanelSelectedNode,
+            requestedSelection: session.SidePanelSelectedNode,
             reportFilters: null,
             logisticsSort: NavalOrganizationLogisticsSortType.FuelAvailable,
-            selectedCatalogOrderType: null,
-            useCompactDesign: true,
-            raceOptions: GetSelectableRaceOptions(context, connectionId),
-            activeColonyRenderMode: "card",
-            viewerRaceId: default);
+            selectedStandingOrderType: null,
+            selectableRaceOptions: GetSelectableRaceOptions(context, connectionId),
+            specDisplay: "card");
         // Copied back because the view model may choose a different race or node, e.g. when the
         // stored node no longer exists. This keeps the session in line with what is shown.
         session.SelectedRaceId = viewModel.SelectedRaceId;

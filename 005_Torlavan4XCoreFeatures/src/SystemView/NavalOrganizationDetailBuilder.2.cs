@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using Torlavan.Api;
+using Torlavan4X.Core.Features.Ship.Data;
 
 namespace Torlavan4X.Core.Features.SystemView;
 
@@ -259,8 +260,8 @@ internal static partial class NavalOrganizationDetailBuilder
             if (order.FleetEntityId != fleetId)
                 return;
 
-            var orderName = string.IsNullOrWhiteSpace(order.OrderName) ? "Standing Order" : order.OrderName;
-            standingOrders.Add((order.Priority, orderName));
+            var orderName = FleetOrderRegistry.GetDisplayName((AuroraStandingOrder)order.StandingOrderType);
+            standingOrders.Add((order.OrderIndex, string.IsNullOrWhiteSpace(orderName) ? "Standing Order" : orderName));
         });
 
         snapshot.World.ForEach<Torlavan4X.Core.Features.Ship.Components.FleetConditionalOrder>((EntityId id, ref Torlavan4X.Core.Features.Ship.Components.FleetConditionalOrder order) =>
@@ -268,14 +269,10 @@ internal static partial class NavalOrganizationDetailBuilder
             if (order.FleetEntityId != fleetId)
                 return;
 
-            var orderText = string.IsNullOrWhiteSpace(order.OrderName) ? "Conditional Order" : order.OrderName;
-            // A nonzero Enemy or TimeElapsed adds a suffix, so a single order can read "Name:
-            // Enemy: Time Elapsed 30".
-            if (order.Enemy != 0)
-                orderText += ": Enemy";
-            if (order.TimeElapsed != 0)
-                orderText += $": Time Elapsed {order.TimeElapsed}";
-            conditionalOrders.Add((order.Priority, orderText));
+            // A conditional order reads "Condition: Order".
+            var orderText = FleetOrderRegistry.GetDisplayName((AuroraFleetCondition)order.ConditionType)
+                + ": " + FleetOrderRegistry.GetDisplayName((AuroraStandingOrder)order.StandingOrderType);
+            conditionalOrders.Add((order.OrderIndex, orderText));
         });
 
         if (standingOrders.Count == 0 && conditionalOrders.Count == 0)

@@ -13,9 +13,11 @@ using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Industry.Data;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Sensors.Components;
+using Torlavan4X.Core.Features.Sensors.Systems;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Survey;
+using Torlavan.Api.UI.Serialization;
 
 namespace Torlavan4X.Core.Features.SystemView;
 
@@ -35,11 +37,11 @@ internal static partial class NavalOrganizationDetailBuilder
         var mineralTotals = new Dictionary<int, double>();
         world.ForEach<ShipCargoEntry>((_, ref cargo) =>
         {
-            if (cargo.CargoType != ShipCargoEntry.CargoTypeMineral) return;
+            if (!world.TryGetComponent<ShipFleetRef>(cargo.ShipEntityId, out var cargoShipRef) || cargoShipRef.FleetEntityId != fleetId.Id) return;
             // Each category keeps a running total per ID; the first time an ID is seen its total
             // starts at zero.
-            if (!mineralTotals.TryGetValue(cargo.ResourceId, out var previous)) previous = 0.0;
-            mineralTotals[cargo.ResourceId] = previous + cargo.StoredAmount;
+            if (!mineralTotals.TryGetValue(cargo.ResourceHandle, out var previous)) previous = 0.0;
+            mineralTotals[cargo.ResourceHandle] = previous + cargo.Amount;
         });
         // Resolve each mineral ID to its name via the game registry.
         foreach (var mineralKvp in mineralTotals.OrderBy(kvp => kvp.Key))
@@ -62,23 +64,33 @@ internal static partial class NavalOrganizationDetailBuilder
         world.ForEach<ShipFleetRef>((eid, ref shipRef) =>
         {
             if (shipRef.FleetEntityId != fleetId.Id) return;
-            // Ship IDs are stored as bare numbers, so the entity is rebuilt with generation zero
-            // before component lookups.
-            var shipId = new EntityId(shipRef.ShipEntityId, 0);
+            // The ship is the entity holding the fleet reference; its id is rebuilt with
+            // generation zero before component lookups.
+            var shipId = new EntityId(eid.Id, 0);
 
             if (world.TryGetComponent<ShipInstallationCargo>(shipId, out var installCargo))
             {
-                if (!installTotals.TryGetValue(installCargo.Type, out var current)) current = 0;
-                installTotals[installCargo.Type] = current + installCargo.Quantity;
+                for (int i = 0; i < installCargo.Count; i++)
+                {
+                    if (!installCargo.TryGetEntry(i, out var installationType, out var installed) || installed <= 0)
+                        continue;
+                    if (!installTotals.TryGetValue((int)installationType, out var current)) current = 0;
+                    installTotals[(int)installationType] = current + installed;
+                }
             }
 
             if (world.TryGetComponent<ShipComponentCargo>(shipId, out var compCargo))
             {
-                if (!componentTotals.TryGetValue(compCargo.DesignId, out var current)) current = 0;
-                componentTotals[compCargo.DesignId] = current + compCargo.Quantity;
+                for (int i = 0; i < compCargo.Count; i++)
+                {
+                    if (!compCargo.TryGetEntry(i, out var designHandle, out var carried) || carried <= 0)
+                        continue;
+                    if (!componentTotals.TryGetValue(designHandle, out var current)) current = 0;
+                    componentTotals[designHandle] = current + carried;
+                }
             }
 
-            if (world.TryGetComponent<ShipOrdnanceInventory>(shipId, out var ordnanceInventory))
+            if (world.TryGetComponent<ShipOrdnanceCargo>(shipId, out var ordnanceInventory))
             {
                 for (int i = 0; i < ordnanceInventory.Count; i++)
                 {
@@ -91,8 +103,8 @@ internal static partial class NavalOrganizationDetailBuilder
                 }
             }
 
-            if (world.TryGetComponent<ColonistCargo>(shipId, out var colonists))
-                colonistTotal += colonists.Quantity;
+            if (world.TryGetComponent<ColonistCargoComponent>(shipId, out var colonists))
+                colonistTotal += colonists.CurrentLoad;
         });
 
         foreach (var kvp in installTotals.OrderBy(kvp => kvp.Key))
@@ -175,12 +187,12 @@ internal static partial class NavalOrganizationDetailBuilder
             var sameFaction = (fleetRaceId == null && fc.RaceEntityId == null) || fc.RaceEntityId == fleetRaceId;
             // A fleet from another faction is listed only when its ID is in the civilian set,
             // which is filled only from ships that belong to the fleet being edited.
-            if (!sameFaction && !civilianFleetIds.Contains(fc.Id))
+            if (!sameFaction && !civilianFleetIds.Contains(entity.Id))
                 return;
 
             nodes.Add(new TreeNodeDefinition
             {
-                Id = fc.Id,
+                Id = entity.Id.ToString(CultureInfo.InvariantCulture),
                 Parent = TreeNodeDefinition.ROOT_ID,
                 Text = fc.Name.ToString()
             });
@@ -264,23 +276,22 @@ internal static partial class NavalOrganizationDetailBuilder
     {
         var nodes = new List<TreeNodeDefinition>();
         var fleetSystemId = fleet.SystemEntityId;
+        var now = NavalOrganizationService.GetCurrentGameTime(world);
 
         world.ForEach<SensorContact>((entity, ref contact) =>
         {
-            // With the contacts filter on, a contact is kept only when its status has the Active
-            // flag set.
-            if (filterCurrentContacts && (contact.Status & TargetStatus.Active) == 0) return;
+            // With the contacts filter on, a contact is kept only when the latest detection pass
+            // refreshed it.
+            if (filterCurrentContacts && contact.LastUpdateTime < now - DetectionSupport.IncrementDurationSeconds) return;
             // Fleets and contacts are matched on system ID directly, so entries without a recorded
             // system are dropped when the system filter is on.
-            if (filterCurrentSystem && contact.SourceSystemEntityId != fleetSystemId) return;
+            if (filterCurrentSystem && contact.SystemId != fleetSystemId) return;
 
-            var label = string.IsNullOrEmpty(contact.DisplayName)
-                ? $"Contact {contact.ContactId}"
-                : $"{contact.DisplayName} (#{contact.ContactId})";
+            var label = $"Contact {contact.ContactId}";
 
             nodes.Add(new TreeNodeDefinition
             {
-                Id = entity.Id,
+                Id = entity.Id.ToString(CultureInfo.InvariantCulture),
                 Parent = TreeNodeDefinition.ROOT_ID,
                 Text = label
             });
@@ -294,7 +305,7 @@ internal static partial class NavalOrganizationDetailBuilder
 
             nodes.Add(new TreeNodeDefinition
             {
-                Id = fc.Id,
+                Id = entity.Id.ToString(CultureInfo.InvariantCulture),
                 Parent = TreeNodeDefinition.ROOT_ID,
                 Text = fc.Name.ToString()
             });
@@ -422,20 +433,18 @@ internal static partial class NavalOrganizationDetailBuilder
 
         world.ForEach<ColonyStockpileComponent>((entity, ref stockpile) =>
         {
-            if (entity.Id != colonyId) return;
+            // Each stockpile entry holds one resource of one colony.
+            if (stockpile.ColonyId.Id != colonyId) return;
 
-            foreach (var kvp in stockpile.AllResources)
+            // Resources with zero or negative stock are left out; quantities are truncated to
+            // whole units and grouped with separators.
+            if (stockpile.Amount <= 0.0) return;
+            rows.Add(new Dictionary<string, object?>
             {
-                // Resources with zero or negative stock are left out; quantities are truncated to
-                // whole units and grouped with separators.
-                if (kvp.Value <= 0.0) continue;
-                rows.Add(new Dictionary<string, object?>
-                {
-                    ["id"] = kvp.Key.Value.ToString(),
-                    ["name"] = NavalOrganizationQueries.ResolveResourceName(kvp.Key.Value, registry),
-                    ["quantity"] = ((long)kvp.Value).ToString("N0")
-                });
-            }
+                ["id"] = stockpile.ResourceHandle.ToString(),
+                ["name"] = NavalOrganizationQueries.ResolveResourceName(stockpile.ResourceHandle, registry),
+                ["quantity"] = ((long)stockpile.Amount).ToString("N0")
+            });
         });
 
         rows.Sort((a, b) => {

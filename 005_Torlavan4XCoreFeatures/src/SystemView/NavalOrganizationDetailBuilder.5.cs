@@ -37,15 +37,15 @@ internal static partial class NavalOrganizationDetailBuilder {
         // every entry is scanned and summed per mineral; several entries for the same mineral
         // become one row.
         Dictionary<int, double> mineralTotals = new();
-        world.ForEach((ref ShipCargoEntry cargo) => {
-            if (!NavalOrganizationService.EntityIdEquals(cargo.ShipId, shipId)) return;
+        world.ForEach((EntityId _, ref ShipCargoEntry cargo) => {
+            if (cargo.ShipEntityId.Id != shipId.Id) return;
 
-            int mineralId = cargo.MineralId;
+            int mineralId = cargo.ResourceHandle;
             if (!mineralTotals.ContainsKey(mineralId)) {
                 mineralTotals[mineralId] = 0d;
             }
 
-            mineralTotals[mineralId] += cargo.Quantity;
+            mineralTotals[mineralId] += cargo.Amount;
         });
 
         // Sorting by key keeps the row order stable between refreshes, since dictionary
@@ -429,43 +429,29 @@ internal static partial class NavalOrganizationDetailBuilder {
     }
 
     /// <summary>
-    /// Lists enabled standing and conditional orders for the fleet together. Rows are sorted by
+    /// Lists the standing and conditional orders of the fleet together. Rows are sorted by
     /// priority ascending and otherwise keep their enumeration order, because every row has the
     /// same FleetId. The Editable value is collected but not emitted.
     /// </summary>
     internal static List<Dictionary<string, object>> BuildStandingOrderRows(
         IWorld world,
         EntityId fleetId) {
-        SurveyOrderUiSupport.FleetCapabilityData capability = SurveyOrderUiSupport.BuildFleetCapability(world, fleetId);
+        FleetSurveyCapability capability = SurveyOrderUiSupport.BuildFleetCapability(world, fleetId);
         List<(int Priority, EntityId FleetId, AuroraStandingOrder OrderType, string Condition, string Overrode, string Active, string Editable)> rows = new();
 
-        world.ForEach((ref FleetStandingOrder order) => {
-            if (!NavalOrganizationService.EntityIdEquals(order.FleetId, fleetId) || !order.IsEnabled) return;
-
-            bool active = NavalOrganizationQueries.IsStandingOrderActive(order.OrderType, order.Condition, capability);
+        // A conditional order shows its condition; no order overrides another.
+        foreach (StandingOrderEntry entry in NavalOrganizationQueries.GetFleetStandingOrderEntries(world, fleetId)) {
+            AuroraStandingOrder orderType = (AuroraStandingOrder)entry.StandingOrderType;
+            bool active = NavalOrganizationQueries.IsStandingOrderActive(orderType, capability);
             rows.Add((
-                order.Priority,
+                entry.OrderIndex,
                 fleetId,
-                order.OrderType,
-                Torlavan4X.Core.Features.OrdnanceDesigner.OrdnanceDisplayService.GetEnumDisplayName(order.Condition),
+                orderType,
+                entry.IsConditional ? FleetOrderRegistry.GetDisplayName((AuroraFleetCondition)entry.ConditionType) : "-",
                 "-",
                 active ? "Yes" : "No",
                 "Yes"));
-        });
-
-        world.ForEach((ref FleetConditionalOrder order) => {
-            if (!NavalOrganizationService.EntityIdEquals(order.FleetId, fleetId) || !order.IsEnabled) return;
-
-            bool active = NavalOrganizationQueries.IsStandingOrderActive(order.OrderType, order.Condition, capability);
-            rows.Add((
-                order.Priority,
-                fleetId,
-                order.OrderType,
-                Torlavan4X.Core.Features.OrdnanceDesigner.OrdnanceDisplayService.GetEnumDisplayName(order.Condition),
-                NavalOrganizationQueries.ResolveStandingOrderType(order.OverridesOrderType)?.ToString() ?? "-",
-                active ? "Yes" : "No",
-                "Yes"));
-        });
+        }
 
         return rows
             .OrderBy(row => row.Priority)

@@ -1,6 +1,8 @@
 using System.Globalization;
 using Torlavan.Api;
 using Torlavan.Api.UI.Serialization;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Sensors.Systems;
 
 namespace Torlavan4X.Core.Features.SystemView;
 
@@ -15,12 +17,12 @@ internal static partial class NavalOrganizationDetailBuilder
     {
         var normalizedRaceId = NavalOrganizationService.NormalizeEntityId(raceId);
         var templates = new List<(EntityId Id, string Name)>();
-        // A template is listed when its AllowedDesigns set is empty, or when that set contains the
-        // normalized race id.
+        // A template is listed when it has no owning race, or when its race is the normalized race
+        // id.
         world.ForEach((EntityId id, ref Torlavan4X.Core.Features.Ship.Components.StandingOrderTemplate template) =>
         {
-            if (template.AllowedDesigns.Count == 0 ||
-                template.AllowedDesigns.Contains(NavalOrganizationService.NormalizeEntityId(normalizedRaceId)))
+            if (template.RaceEntityId == 0 ||
+                template.RaceEntityId == normalizedRaceId.Id)
             {
                 templates.Add((id, template.Name.ToString()));
             }
@@ -100,22 +102,24 @@ internal static partial class NavalOrganizationDetailBuilder
             })
             .ToList();
 
-        world.ForEach((EntityId entityId, ref CelestialBodyComponent body) =>
+        world.ForEach((EntityId entityId, ref MetadataComponent metadata, ref CelestialBodyComponent body) =>
         {
             // This filter never rejects anything here, because normalizedSystemId is always
             // Invalid by this point. Every body in the world is collected.
-            if (normalizedSystemId != EntityId.Invalid && body.StarSystemEntityId != normalizedSystemId)
+            if (normalizedSystemId != EntityId.Invalid && DetectionSupport.ResolveBodySystemId(world, entityId) != normalizedSystemId.Id)
             {
                 return;
             }
 
             // A blank or whitespace name falls back to "Body {id}" so that every option has a
-            // visible label.
+            // visible label. A body has no jump index, so bodies order by distance from their
+            // parent.
+            var name = metadata.Name.ToString();
             bodies.Add((
                 entityId,
-                string.IsNullOrWhiteSpace(body.Name) ? $"Body {entityId.Id}" : body.Name,
-                body.JumpIndex,
-                body.DistanceFromParent));
+                string.IsNullOrWhiteSpace(name) ? $"Body {entityId.Id}" : name,
+                0,
+                world.TryGetComponent<OrbitComponent>(entityId, out var orbit) ? orbit.Distance : 0.0));
         });
 
         // Bodies are ordered by jump index, then by distance from parent, then by name

@@ -251,7 +251,7 @@ internal static class NavalOrganizationHierarchy
         raceId = NavalOrganizationService.NormalizeEntityId(raceId);
         // The snapshot is limited to the given race, so nodes of other races are treated as not
         // found.
-        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, activationDb: null, raceId: raceId);
+        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, registry: null!, raceId: raceId);
 
         return selection.Value.NodeType switch
         {
@@ -306,7 +306,7 @@ internal static class NavalOrganizationHierarchy
         if (!NavalOrganizationQueries.TryResolveSelectionRaceId(world, source, out var raceId))
             return new NavalOrganizationMutationResult(false, "The dragged naval node no longer exists.");
 
-        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, activationDb: null, raceId: raceId);
+        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, registry: null!, raceId: raceId);
         
         // Dropping a ship, fleet or sub-fleet onto a ship is handled as docking on a carrier
         // before type-based routing. That is why the ship-to-ship case never reaches TryMoveShip.
@@ -341,7 +341,7 @@ internal static class NavalOrganizationHierarchy
         if (!NavalOrganizationQueries.TryResolveSelectionRaceId(world, selection.Value, out var selectionRaceId))
             selectionRaceId = NavalOrganizationService.NormalizeEntityId(raceId);
             
-        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, activationDb: null, raceId: selectionRaceId);
+        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, registry: null!, raceId: selectionRaceId);
 
         return selection.Value.NodeType switch
         {
@@ -364,7 +364,7 @@ internal static class NavalOrganizationHierarchy
         if (!NavalOrganizationQueries.TryResolveSelectionRaceId(world, selection.Value, out var selectionRaceId))
             selectionRaceId = NavalOrganizationService.NormalizeEntityId(raceId);
             
-        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, activationDb: null, raceId: selectionRaceId);
+        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, registry: null!, raceId: selectionRaceId);
         return LaunchAllCarrierCraft(world, snapshot, selection.Value);
     }
 
@@ -379,7 +379,7 @@ internal static class NavalOrganizationHierarchy
         if (!NavalOrganizationQueries.TryResolveSelectionRaceId(world, selection.Value, out var selectionRaceId))
             selectionRaceId = NavalOrganizationService.NormalizeEntityId(raceId);
             
-        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, activationDb: null, raceId: selectionRaceId);
+        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, registry: null!, raceId: selectionRaceId);
         return NavalOrganizationService.LandAllOnMothership(world, snapshot, selection.Value);
     }
 
@@ -395,7 +395,7 @@ internal static class NavalOrganizationHierarchy
         if (!NavalOrganizationQueries.TryResolveSelectionRaceId(world, source.Value, out var sourceRaceId))
             sourceRaceId = NavalOrganizationService.NormalizeEntityId(raceId);
             
-        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, activationDb: null, raceId: sourceRaceId);
+        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, registry: null!, raceId: sourceRaceId);
         var carrierTarget = new NavalOrganizationSelection(NavalOrganizationNodeType.Ship, NavalOrganizationService.NormalizeEntityId(carrierShipId));
         return NavalOrganizationService.DockOnCarrier(world, snapshot, source.Value, carrierTarget);
     }
@@ -1423,7 +1423,7 @@ internal static class NavalOrganizationHierarchy
             return;
 
         NavalOrganizationQueries.TryResolveSelectionRaceId(world, selection, out var raceId);
-        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, activationDb: null, raceId: raceId);
+        var snapshot = NavalOrganizationReadModel.BuildSnapshot(world, registry: null!, raceId: raceId);
         if (!snapshot.Fleets.ContainsKey(selection.EntityId.Id))
             return;
 

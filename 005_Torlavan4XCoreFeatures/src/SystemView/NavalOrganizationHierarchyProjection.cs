@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Torlavan.Api;
-using Torlavan.Api.Data;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.ClassDesign.Data;
@@ -12,6 +11,7 @@ using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.Naming;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Sensors.Components;
+using Torlavan4X.Core.Components;
 
 namespace Torlavan4X.Core.Features.SystemView;
 
@@ -1195,7 +1195,7 @@ internal static class NavalOrganizationHierarchyProjection
     {
         return EnumerateShipIdsForFleet(snapshot, fleetId)
             .Any(shipId => snapshot.ShipMaintenance.TryGetValue(shipId.Id, out var maintenance)
-                           && maintenance.State == MaintenanceState.Overdue);
+                           && maintenance.State == ShipMaintenanceState.Overdue);
     }
 
     internal static bool ResolveShipHasCarrierBadge(
@@ -1229,7 +1229,7 @@ internal static class NavalOrganizationHierarchyProjection
                 return "tree-node--damaged";
             }
 
-            if (maintenance.State == MaintenanceState.Overdue)
+            if (maintenance.State == ShipMaintenanceState.Overdue)
             {
                 return "tree-node--armored-hit";
             }

@@ -1,6 +1,7 @@
 using Torlavan.Api;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Ship;
+using Torlavan4X.Core.Features.Ship.Data;
 
 namespace Torlavan4X.Core.Features.SystemView;
 

@@ -341,7 +341,7 @@ internal static class NavalOrganizationQueries
             var normalizedLeaderId = NavalOrganizationService.NormalizeEntityId(leaderId);
             if (normalizedLeaderId == EntityId.Invalid ||
                 !leader.IsActive ||
-                leader.Type != LeaderType.Naval ||
+                leader.Type != LeaderType.NavalCommander ||
                 assignment.CurrentAssignment.Id > 0 ||
                 !LeaderMatchesRace(world, normalizedLeaderId, raceId, playerRaceCount))
             {
@@ -638,7 +638,7 @@ internal static class NavalOrganizationQueries
             var normalizedLeaderId = NavalOrganizationService.NormalizeEntityId(leaderId);
             if (normalizedLeaderId == EntityId.Invalid ||
                 !leader.IsActive ||
-                leader.Type != LeaderType.Naval ||
+                leader.Type != LeaderType.NavalCommander ||
                 assignment.CurrentAssignment.Id > 0 ||
                 !LeaderMatchesRace(world, normalizedLeaderId, raceId, playerRaceCount))
             {
@@ -1254,6 +1254,16 @@ internal static class NavalOrganizationQueries
         }
 
         return $"Mineral #{resourceHandle}";
+    }
+
+    /// <summary>
+    /// An order is active when the fleet can carry it out: a survey order needs the matching survey
+    /// sensors, and no other order is held back.
+    /// </summary>
+    internal static bool IsStandingOrderActive(AuroraStandingOrder orderType, in FleetSurveyCapability capability)
+    {
+        var validity = SurveyOrderUiSupport.GetStandingOrderValidity(orderType, capability);
+        return validity.Text == "Ready" || validity.Text == SurveyOrderValidity.NotApplicable.Text;
     }
 
     /// <summary>

@@ -180,9 +180,9 @@ internal static class NavalOrganizationService
             // Move the ship directly to the target fleet using the core container-transfer helper
             NavalOrganizationHierarchy.MoveShipsToContainer(
                 world, new[] { shipId }, targetFleetId,
-                subFleetId: EntityId.Invalid,
-                squadronId: EntityId.Invalid,
-                recomputeAffectedFleetCounts: true);
+                targetSubFleetId: EntityId.Invalid,
+                targetSquadronId: EntityId.Invalid,
+                preserveExistingSquadronRef: false);
 
             // Clear squadron ref so the ship does not stay attached to its old squadron
             if (shipEntity.Has<ShipSquadronRef>())
@@ -1588,10 +1588,9 @@ internal static class NavalOrganizationService
         // the same one again.
         ClearLeaderAssignmentFromTarget(world, selection.Value.EntityId);
 
-        // includeOccupied false and availableOnly false let this single-command assignment
-        // consider leaders who already hold a post. A false result and zero assignments are both
-        // reported as no match.
-        if (!NavalOrganizationQueries.TryAssignAvailableNavalLeaders(world, NormalizeEntityId(raceId), new[] { selection.Value.EntityId }, includeOccupied: false, availableOnly: false, out var assignedCount, out _) || assignedCount == 0)
+        // The selected command is filled whether or not it is marked for auto-assignment. A false
+        // result and zero assignments are both reported as no match.
+        if (!NavalOrganizationQueries.TryAssignAvailableNavalLeaders(world, NormalizeEntityId(raceId), new[] { selection.Value.EntityId }, vacanciesOnly: false, autoAssignOnly: false, out var assignedCount, out _) || assignedCount == 0)
             return new NavalOrganizationMutationResult(false, "No available naval commander matched the selected admin command.", selection);
 
         return new NavalOrganizationMutationResult(true, "Assigned the best available naval commander.", selection);
@@ -1603,14 +1602,14 @@ internal static class NavalOrganizationService
         if (normalizedRaceId == EntityId.Invalid)
             return new NavalOrganizationMutationResult(false, "Select a player-controlled race first.", selection);
 
-        // Vacancy filling looks at all of the race's admin commands but only takes free leaders.
-        // includeOccupied true is assumed to let already-filled commands count toward the pass.
+        // Vacancy filling looks at all of the race's admin commands but fills only those without a
+        // commander.
         if (!NavalOrganizationQueries.TryAssignAvailableNavalLeaders(
                 world,
                 normalizedRaceId,
                 NavalOrganizationQueries.GetAdminIdsForRace(world, normalizedRaceId),
-                includeOccupied: true,
-                availableOnly: true,
+                vacanciesOnly: true,
+                autoAssignOnly: false,
                 out var assignedCount,
                 out var remainingMismatches))
         {
@@ -1641,7 +1640,7 @@ internal static class NavalOrganizationService
         foreach (var adminId in adminIds)
             ClearLeaderAssignmentFromTarget(world, adminId);
 
-        if (!NavalOrganizationQueries.TryAssignAvailableNavalLeaders(world, normalizedRaceId, adminIds, includeOccupied: false, availableOnly: true, out var assignedCount, out var remainingMismatches) || assignedCount == 0)
+        if (!NavalOrganizationQueries.TryAssignAvailableNavalLeaders(world, normalizedRaceId, adminIds, vacanciesOnly: false, autoAssignOnly: false, out var assignedCount, out var remainingMismatches) || assignedCount == 0)
             return new NavalOrganizationMutationResult(false, "No available naval commanders could be assigned after clearing current admin assignments.", selection);
 
         var detail = remainingMismatches > 0
@@ -2513,9 +2512,9 @@ internal static class NavalOrganizationService
                 world,
                 shipIds,
                 mothershipFleetId,
-                subFleetId: EntityId.Invalid,
-                squadronId: squadronId,
-                recomputeAffectedFleetCounts: false);
+                targetSubFleetId: EntityId.Invalid,
+                targetSquadronId: squadronId,
+                preserveExistingSquadronRef: false);
 
             foreach (var shipId in shipIds)
             {
@@ -2640,9 +2639,9 @@ internal static class NavalOrganizationService
             world,
             parasiteIds,
             targetFleetId,
-            subFleetId: EntityId.Invalid,
-            squadronId: squadronId,
-            recomputeAffectedFleetCounts: false);
+            targetSubFleetId: EntityId.Invalid,
+            targetSquadronId: squadronId,
+            preserveExistingSquadronRef: false);
 
         // Docking sets the mothership ref, while LandAllOnMothership removes it; the two leave
         // different component states.

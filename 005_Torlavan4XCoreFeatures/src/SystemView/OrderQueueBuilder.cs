@@ -52,12 +52,12 @@ internal static class OrderQueueBuilder
             // OrderIndex (for example 0, 2, 5) an activeWaypointIndex of 1 flags the order whose
             // OrderIndex is 2.
             result.Add(new OrderQueueEntry(
-                orderIndex: wp.OrderIndex,
-                waypointEntityId: wpEntityId.Id,
-                destinationName: destinationName,
-                actionName: actionName,
-                parameters: parameters,
-                isActive: i == activeWaypointIndex
+                SequenceIndex: wp.OrderIndex,
+                WaypointId: wpEntityId.Id,
+                DestinationName: destinationName,
+                ActionName: actionName,
+                Parameters: parameters,
+                IsActive: i == activeWaypointIndex
             ));
         }
 

@@ -1,5 +1,3 @@
-using Torlavan.Api;
-
 namespace Torlavan4X.Core.Features.SystemView;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Globalization;
 using Torlavan.Api;
-using Torlavan.Api.External;
 using Torlavan.Api.State;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;

@@ -14,6 +14,7 @@ using Torlavan4X.Core.Features.SpaceMaster;
 using Torlavan4X.Core.Features.Survey;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.Survey.Systems;
+using Torlavan.Api.UI;
 
 namespace Torlavan4X.Core.Features.SystemView;
 

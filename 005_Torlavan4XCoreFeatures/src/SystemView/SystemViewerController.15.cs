@@ -9,6 +9,7 @@ using Torlavan4X.Core.Features.GroundCombat.Data;
 using Torlavan4X.Core.Features.Research.Data;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.Survey.Components;
+using Torlavan.Api.UI;
 
 namespace Torlavan4X.Core.Features.SystemView;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Torlavan4X.Core.Events;
 using Torlavan.Api;
-using Torlavan.Api.External;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Colonization.Components;
 using Torlavan4X.Core.Features.Colonization.Data;

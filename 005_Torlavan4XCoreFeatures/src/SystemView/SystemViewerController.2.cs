@@ -11,6 +11,8 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.Ruins.Data;
+using Torlavan.Api.Data;
+using Torlavan.Api.UI.Serialization;
 
 namespace Torlavan4X.Core.Features.SystemView;
 

@@ -10,6 +10,7 @@ using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.Sensors.Systems;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.Terraforming.Components;
+using Torlavan.Api.UI;
 
 namespace Torlavan4X.Core.Features.SystemView;
 
@@ -263,6 +264,74 @@ internal sealed partial class SystemViewerController
             state.SelectSystemSelectedRow > 0,
             state.SelectSystemSelectedRow >= 0
                 && state.SelectSystemSelectedRow < (state.SelectSystemGridRows.Count - 1));
+    }
+
+    /// <summary>
+    /// Fills a paged system grid inside the given modal and enables its move buttons. Widgets are
+    /// looked up inside the modal, so two modals may use the same child layout.
+    /// </summary>
+    private static void ApplyScopedSystemModalData(
+        WidgetDefinition layout,
+        string modalId,
+        string gridId,
+        string moveUpButtonId,
+        string moveDownButtonId,
+        List<Dictionary<string, object?>> rows,
+        int pageSize,
+        int totalRows,
+        int currentPage,
+        string pageCommand,
+        string sortCommand,
+        string searchCommand,
+        bool hasSelection,
+        bool canMoveUp,
+        bool canMoveDown)
+    {
+        var scope = WidgetUtils.FindById(layout, modalId) ?? layout;
+
+        if (WidgetUtils.FindById(scope, gridId) is DataGridDefinition grid)
+        {
+            grid.Rows = rows;
+            grid.PageSize = pageSize;
+            grid.TotalRows = totalRows;
+            grid.CurrentPage = currentPage;
+            grid.PageChangedCommand = pageCommand;
+            grid.SortChangedCommand = sortCommand;
+            grid.SearchCommand = searchCommand;
+        }
+
+        // Without a selected row neither move button is enabled.
+        if (WidgetUtils.FindById(scope, moveUpButtonId) is ButtonDefinition moveUp)
+            moveUp.IsEnabled = hasSelection && canMoveUp;
+        if (WidgetUtils.FindById(scope, moveDownButtonId) is ButtonDefinition moveDown)
+            moveDown.IsEnabled = hasSelection && canMoveDown;
+    }
+
+    private static void ApplyJpSurveyModalState(WidgetDefinition layout, SystemViewerSessionState state)
+    {
+        if (WidgetUtils.FindById(layout, "sv_jp_survey_modal") is ModalDefinition modal)
+            modal.IsVisible = state.JpSurveyModalVisible;
+    }
+
+    private static void ApplyMessageModalState(WidgetDefinition layout, SystemViewerSessionState state)
+    {
+        if (WidgetUtils.FindById(layout, "sv_message_modal") is ModalDefinition modal)
+            modal.IsVisible = state.MessageModalVisible;
+    }
+
+    private static void ApplyFleetJumpConfirmModalState(WidgetDefinition layout, SystemViewerSessionState state)
+    {
+        if (WidgetUtils.FindById(layout, "sv_fleet_jump_confirm_modal") is ModalDefinition modal)
+            modal.IsVisible = state.FleetJumpConfirmModalVisible;
+    }
+
+    /// <summary>
+    /// The session holds no state for this confirmation, so a refresh always closes it.
+    /// </summary>
+    private static void ApplyMineralSurveyConfirmModalState(WidgetDefinition layout)
+    {
+        if (WidgetUtils.FindById(layout, "sv_mineral_survey_confirm_modal") is ModalDefinition modal)
+            modal.IsVisible = false;
     }
 
     private static void ApplyBottomBarButtonEnablement(

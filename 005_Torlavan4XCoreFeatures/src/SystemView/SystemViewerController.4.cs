@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.External;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
 using Torlavan.AuroraImporter;
@@ -13,6 +12,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
+using Torlavan.Api.Data;
 
 namespace Torlavan4X.Core.Features.SystemView;
 

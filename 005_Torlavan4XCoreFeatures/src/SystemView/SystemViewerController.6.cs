@@ -182,11 +182,11 @@ internal sealed partial class SystemViewerController
         }
         // Existing deposits on this body then overwrite those defaults with their real values,
         // formatted in invariant culture so the confirm step can parse them back.
-        world.ForEach((in MineralDepositComponent deposit) =>
+        world.ForEach((EntityId _, ref MineralDepositComponent deposit) =>
         {
             if (deposit.BodyId != bodyId) return;
-            state.SpecifyMineralEdits[deposit.MineralTypeIndex] = (
-                deposit.Quantity.ToString("F1", CultureInfo.InvariantCulture),
+            state.SpecifyMineralEdits[deposit.MineralId] = (
+                deposit.CurrentAmount.ToString("F1", CultureInfo.InvariantCulture),
                 deposit.Accessibility.ToString("F2", CultureInfo.InvariantCulture));
         });
 
@@ -281,10 +281,10 @@ internal sealed partial class SystemViewerController
                 var toRemove = new System.Collections.Generic.List<EntityId>();
                 // Ids are collected first and destroyed after the scan so entities are not removed
                 // while the world is being iterated.
-                world.ForEach((in MineralDepositComponent deposit) =>
+                world.ForEach((EntityId depositId, ref MineralDepositComponent deposit) =>
                 {
-                    if (deposit.BodyId == bodyId && deposit.MineralTypeIndex == mineralId)
-                        toRemove.Add(deposit.EntityId);
+                    if (deposit.BodyId == bodyId && deposit.MineralId == mineralId)
+                        toRemove.Add(depositId);
                 });
                 foreach (var id in toRemove)
                 {
@@ -415,7 +415,8 @@ internal sealed partial class SystemViewerController
             return;
         }
 
-        var atmosphere = Torlavan4X.Core.Features.Economy.PopulationGrowthRules.GetAtmosphereData(world, body.Id);
+        var atmosphere = Torlavan4X.Core.Features.Economy.PopulationGrowthRules.GetAtmosphereData(
+            world, body.Id, Torlavan4X.Core.Features.Economy.Components.SpeciesComponent.DefaultBreathableGasId);
         if (atmosphere.HasDangerousGas)
         {
             ShowCreateRaceError(state, "This planet has a dangerous gas in its atmosphere and is not suitable as a homeworld.");

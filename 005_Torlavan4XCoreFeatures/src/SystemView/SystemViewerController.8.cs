@@ -11,6 +11,7 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.SystemGeneration.Components;
 using Torlavan4X.Core.Features.SystemGeneration.Data;
 using Torlavan4X.Core.Systems;
+using Torlavan4X.Core.Features.Sensors.Systems;
 using static Torlavan.Api.UI.WidgetUtils;
 
 namespace Torlavan4X.Core.Features.SystemView;
@@ -398,7 +399,7 @@ internal sealed partial class SystemViewerController
                 if (hasAsteroids) return;
                 if (body.Type != CelestialType.Asteroid) return;
                 // An asteroid counts only if its resolved system root is the selected star.
-                var root = ResolveSystemRoot(world, id);
+                var root = DetectionSupport.ResolveBodySystemId(world, id);
                 if (root == state.SelectedStarId)
                     hasAsteroids = true;
             });

@@ -48,9 +48,9 @@ internal sealed partial class SystemViewerController
         // The scan does not stop at the first match. The lambda only sets the captured flag, so
         // the answer is whether any point names this body as its host.
         bool found = false;
-        world.ForEach<LagrangePointComponent>((in LagrangePointComponent lp) =>
+        world.ForEach<LagrangePointComponent>((EntityId _, ref LagrangePointComponent lp) =>
         {
-            if (lp.HostBodyEntityId == bodyEntityId) found = true;
+            if (lp.BodyEntityId == bodyEntityId) found = true;
         });
         return found;
     }
@@ -171,17 +171,17 @@ internal sealed partial class SystemViewerController
         long bodyId = body.Id.Id;
         var rows = new List<Dictionary<string, object?>>();
 
-        // Each gas entry is matched to the selected body by its host id, so every gas entity in
-        // the world is visited.
-        world.ForEach<GasEntry, AtmosphereBodyLink>((in GasEntry _, in AtmosphereBodyLink link) =>
+        // Each gas entry is matched to the selected body by its link, so every gas entity in the
+        // world is visited. A gas's share of the atmosphere is stored as a fraction.
+        world.ForEach<GasEntry, AtmosphereBodyLink>((EntityId _, ref GasEntry gas, ref AtmosphereBodyLink link) =>
         {
-            if (link.HostBodyId != bodyId) return;
+            if (link.BodyEntityId != bodyId) return;
             rows.Add(new Dictionary<string, object?>
             {
-                ["gas"]          = link.Type?.Name                   ?? $"Gas #{link.GasId}",
-                ["percentage"]   = $"{link.PercentageOfTotal:0.00}%",
-                ["pressure"]     = $"{link.PartialPressureAtm:0.0000} atm",
-                ["pressureSort"] = link.PartialPressureAtm
+                ["gas"]          = GasCatalog.GetById(gas.GasId).Name,
+                ["percentage"]   = $"{gas.Percentage * 100.0:0.00}%",
+                ["pressure"]     = $"{gas.PartialPressureAtm:0.0000} atm",
+                ["pressureSort"] = gas.PartialPressureAtm
             });
         });
 

@@ -6,7 +6,6 @@ using System.Runtime;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Torlavan.Api;
-using Torlavan.Api.Assets;
 using Torlavan.Api.Data;
 using Torlavan4X.Core.Features.ActiveRace;
 using Torlavan4X.Core.Features.Colony.Components;
@@ -14,6 +13,10 @@ using Torlavan4X.Core.Features.Shipyard.Components;
 using Torlavan4X.Core.Features.Sensors.Systems;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.Survey.Systems;
+using Torlavan.Api.UI;
+using Torlavan.Api.UI.Serialization;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Shared;
 
 namespace Torlavan4X.Core.Features.SystemView;
 

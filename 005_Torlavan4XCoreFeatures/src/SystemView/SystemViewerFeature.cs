@@ -218,6 +218,9 @@ namespace Torlavan4X.Core.Features.SystemView
         public int SelectSystemCurrentPage { get; set; } = 1;
         public int SelectSystemPageSize { get; set; } = 50;
         public int SelectSystemSelectedRow { get; set; } = -1;
+        public bool JpSurveyModalVisible { get; set; }
+        public bool MessageModalVisible { get; set; }
+        public bool FleetJumpConfirmModalVisible { get; set; }
         public bool AddStarModalVisible { get; set; }
         public long AddStarOrbitTargetId { get; set; }
         public bool AddStarIsEditMode { get; set; }

@@ -71,13 +71,10 @@ public sealed class DataLoaderTests : IDisposable
     public void ModuleRegistryDataLoadsThroughItsMappingAndAPatchFromALaterModuleChangesIt()
     {
         WriteBaseModule();
-        // "Zz" sorts after "Arms" by name too; the dependency alone must not be what orders them.
-        Write("Modules/Balance/module.json", """{ "id": "Balance", "dependencies": [ { "id": "Arms" } ] }""");
-        Write("Modules/Balance/Data/Patcher/weapons.patch.json", """
-            [
-              { "op": "replace", "path": "/0/damage", "value": 4 },
-              { "op": "remove", "path": "/1" }
-            ]
+        // "Aa" sorts before "Arms": only its dependency makes it load, and patch, after Arms.
+        Write("Modules/Aa/module.json", """{ "id": "Aa", "dependencies": [ { "id": "Arms" } ] }""");
+        Write("Modules/Aa/Data/Patcher/weapons.patch.json", """
+            [ { "op": "replace", "path": "/0/damage", "value": 4 } ]
             """);
 
         var weapons = Load();
@@ -102,8 +99,8 @@ public sealed class DataLoaderTests : IDisposable
     public void APatchWithNoBaseFileInAnyEarlierModuleIsSkipped()
     {
         WriteBaseModule();
-        Write("Modules/Aa/module.json", """{ "id": "Aa" }""");
-        Write("Modules/Aa/Data/missiles.patch.json", """[ { "op": "replace", "path": "/0/damage", "value": 99 } ]""");
+        Write("Modules/Zz/module.json", """{ "id": "Zz" }""");
+        Write("Modules/Zz/Data/missiles.patch.json", """[ { "op": "replace", "path": "/0/damage", "value": 99 } ]""");
 
         var weapons = Load();
 

@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.Primitives;
 using Torlavan.Api.UI;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.Modding;
 using Torlavan4X.Core.Features.Academy.Components;
 using Torlavan4X.Core.Features.Leaders;
 using Torlavan4X.Core.Components;

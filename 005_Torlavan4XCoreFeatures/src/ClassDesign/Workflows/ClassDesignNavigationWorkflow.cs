@@ -1,4 +1,3 @@
-using Torlavan.Api;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan.Api.Network;

@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.Modding;
 
 using System.Collections.Generic;
 

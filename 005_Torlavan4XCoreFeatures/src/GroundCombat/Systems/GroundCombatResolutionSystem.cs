@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Torlavan.Api;
-using Torlavan.Api.Events;
 using Torlavan.Api.Modding;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Economy.Components;

@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.Data;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Npc.Data;

@@ -1,4 +1,3 @@
-using Torlavan.Api;
 using Torlavan4X.Core.Features.Npc.Data;
 using Torlavan4X.Core.Features.Race;
 

@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.Data;
 using Torlavan.Api.Modding;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Colony;

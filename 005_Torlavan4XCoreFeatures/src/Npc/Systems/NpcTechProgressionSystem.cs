@@ -1,5 +1,3 @@
-using Torlavan.Api;
-using Torlavan.Api.Data;
 using Torlavan4X.Core.Features.Npc.Data;
 using Torlavan4X.Core.Features.Race;
 using Torlavan4X.Core.Features.Research.Components;

@@ -1,5 +1,4 @@
 using Torlavan.Api;
-using Torlavan.Api.Modding;
 using Torlavan4X.Core.Components;
 
 namespace Torlavan4X.Core.Features.Programs.Components;

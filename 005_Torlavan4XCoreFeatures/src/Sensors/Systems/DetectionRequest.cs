@@ -1,4 +1,3 @@
-using Torlavan.Api;
 using Torlavan4X.Core.Features.Sensors.Enums;
 
 namespace Torlavan4X.Core.Features.Sensors.Systems;

@@ -1,4 +1,3 @@
-using Torlavan.Api;
 
 namespace Torlavan4X.Core.Features.Ship.Components;
 

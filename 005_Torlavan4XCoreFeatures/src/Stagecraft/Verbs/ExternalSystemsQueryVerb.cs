@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using Torlavan.Api;
 using Torlavan.Api.World;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.SystemGeneration;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using Torlavan.Api;
 using Torlavan.Api.Data;
 using Torlavan.Api.World;
 using Torlavan4X.Core.Features.Research.Data;

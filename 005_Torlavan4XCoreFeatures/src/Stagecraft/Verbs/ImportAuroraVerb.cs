@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.World;
-using Torlavan.Api.Serialization;
 using Torlavan4X.Core.Features.AuroraImporter;
 using Torlavan.AuroraImporter;
 

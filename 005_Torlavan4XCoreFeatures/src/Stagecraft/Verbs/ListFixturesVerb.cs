@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Torlavan.Api;
 using Torlavan.Api.World;
 
 namespace Torlavan4X.Core.Features.Stagecraft.Verbs;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Torlavan.Api;
 using Torlavan.Api.Serialization;
 using Torlavan.Api.World;
 

@@ -1,5 +1,3 @@
-using Torlavan.Api;
-using Torlavan.Api.Modding;
 
 namespace Torlavan4X.Core.Configuration;
 

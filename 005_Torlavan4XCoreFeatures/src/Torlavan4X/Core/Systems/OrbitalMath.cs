@@ -1,4 +1,3 @@
-using Torlavan.Api;
 using Torlavan4X.Core.Components;
 
 namespace Torlavan4X.Core.Systems;
