@@ -37,8 +37,10 @@ public class Program
     public static async Task Main(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
-        // The server is reached from this machine only.
-        builder.WebHost.UseUrls("http://127.0.0.1:5000");
+        // The server is reached from this machine only; --urls (or ASPNETCORE_URLS) may pick
+        // another loopback port.
+        if (string.IsNullOrEmpty(builder.Configuration[WebHostDefaults.ServerUrlsKey]))
+            builder.WebHost.UseUrls("http://127.0.0.1:5000");
         // config.json also feeds the options sections (Server, Hub, ExternalApi), so
         // IOptions<ServerConfig> reads the same file as IConfigManager.
         builder.Configuration.AddJsonFile(

@@ -581,7 +581,21 @@ public static class UiElementFactory
     /// Only the exact string "Circle" yields a circle; every other value gives a rectangle.
     /// </summary>
     private static PrimitiveShape ParseShape(string s) => s == "Circle" ? PrimitiveShape.Circle : PrimitiveShape.Rect;
-    private static Color FromHex(string hex) => Color.White;
+    /// <summary>
+    /// Reads "#RRGGBB" or "#RRGGBBAA" (the '#' is optional); anything else gives white.
+    /// </summary>
+    private static Color FromHex(string hex)
+    {
+        var digits = (hex ?? string.Empty).Trim().TrimStart('#');
+        if ((digits.Length != 6 && digits.Length != 8) ||
+            !uint.TryParse(digits, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var value))
+        {
+            return Color.White;
+        }
+
+        if (digits.Length == 6) value = (value << 8) | 0xFF;
+        return new Color((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value);
+    }
 
     private static bool TryResolveEntityId(object dataContext, out Torlavan.Api.EntityId entityId)
     {

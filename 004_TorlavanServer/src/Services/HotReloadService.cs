@@ -4,7 +4,9 @@ using Torlavan.Api.Console;
 using Torlavan.Api.Data;
 using Torlavan.Api.Events;
 using Torlavan.Api.Network;
+using Torlavan.Api.UI;
 using Torlavan.Engine.Modules;
+using Torlavan.Server.Hubs;
 
 namespace Torlavan.Server.Services;
 
@@ -12,29 +14,40 @@ namespace Torlavan.Server.Services;
 /// Reloads the game data and UI definitions when a JSON file below <c>Modules/</c> changes, or on
 /// the console command <c>sys.reload</c> (<c>/reload</c>), and publishes a
 /// <see cref="HotReloadEvent"/> so features refresh what they show. Changes are gathered for half a
-/// second and reloaded once.
+/// second and reloaded once, on the game-loop thread: the reload is queued as the input of the
+/// pseudo connection <see cref="ConnectionId"/>, so it never runs while a frame does.
 /// </summary>
 public sealed class HotReloadService : IHostedService, IDisposable
 {
+    /// <summary>Connection whose queued input runs the reload of changed files.</summary>
+    public const string ConnectionId = "hot-reload";
+
     private const string ReloadCommand = "sys.reload";
+    private const string ReloadFilesCommand = "sys.reload_files";
     private static readonly TimeSpan Debounce = TimeSpan.FromMilliseconds(500);
 
     private readonly IDataLoader _dataLoader;
     private readonly IEventBus _eventBus;
     private readonly IConsoleService _console;
+    private readonly INetworkService _network;
+    private readonly ICommandDispatcher _commands;
     private readonly IGameLogger _logger;
     private readonly object _gate = new();
     private readonly HashSet<string> _pending = new(StringComparer.Ordinal);
     private readonly Timer _timer;
     private FileSystemWatcher? _watcher;
 
-    public HotReloadService(IDataLoader dataLoader, IEventBus eventBus, IConsoleService console, IGameLogger logger)
+    public HotReloadService(IDataLoader dataLoader, IEventBus eventBus, IConsoleService console, INetworkService network,
+        ICommandDispatcher commands, IGameLogger logger)
     {
         _dataLoader = dataLoader;
         _eventBus = eventBus;
         _console = console;
+        _network = network;
+        _commands = commands;
         _logger = logger;
-        _timer = new Timer(_ => ReloadPending(), null, Timeout.Infinite, Timeout.Infinite);
+        _timer = new Timer(_ => _network.EnqueueInput(ConnectionId, new InputBatch { Commands = { new CommandPayload { Type = ReloadFilesCommand } } }),
+            null, Timeout.Infinite, Timeout.Infinite);
     }
 
     public Task StartAsync(CancellationToken cancellationToken)
@@ -54,6 +67,9 @@ public sealed class HotReloadService : IHostedService, IDisposable
             }
         });
 
+        _commands.Register(ReloadFilesCommand, (_, _) => ReloadPending());
+        _network.MapConnection(GameHub.LocalPlayerId, ConnectionId);
+
         var modulesDir = FeatureManager.ResolveModulesDirectory();
         if (Directory.Exists(modulesDir))
         {
@@ -72,6 +88,7 @@ public sealed class HotReloadService : IHostedService, IDisposable
     public Task StopAsync(CancellationToken cancellationToken)
     {
         _console.Unregister(ReloadCommand);
+        _commands.Unregister(ReloadFilesCommand);
         _watcher?.Dispose();
         _watcher = null;
         _timer.Change(Timeout.Infinite, Timeout.Infinite);

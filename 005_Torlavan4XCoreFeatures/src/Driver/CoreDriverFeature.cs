@@ -90,6 +90,9 @@ namespace Torlavan4X.Core.Features.Driver
                 {
                     return viewId.GetString();
                 }
+
+                // A JSON payload without the name has no name; its raw text is not one.
+                return null;
             }
 
             return payload.ToString();
@@ -459,6 +462,9 @@ namespace Torlavan4X.Core.Features.Driver
                 {
                     return saveName.GetString();
                 }
+
+                // A JSON payload without the name has no name; its raw text is not one.
+                return null;
             }
 
             return payload.ToString();

@@ -494,7 +494,7 @@ internal static partial class NavalOrganizationDetailBuilder
         return rows;
     }
 
-    internal static List<Dictionary<string, object?>> BuildMovementOrderRows(IWorld world, EntityId fleetId, EntityId viewerFactionId)
+    internal static List<Dictionary<string, object?>> BuildMovementOrderRows(IWorld world, EntityId fleetId, EntityId viewerFactionId, IGameRegistry registry)
     {
         var actionDetailsByWaypoint = new Dictionary<long, List<(int ActionType, string Details, int SourceId, int Quantity)>>();
         var jumpPointDisplay = JumpPointDisplaySupport.Build(world, viewerFactionId);
@@ -565,7 +565,7 @@ internal static partial class NavalOrganizationDetailBuilder
                         var shortName = d.ActionType switch
                         {
                             FleetWaypointActionType.LoadMineralType => NavalOrganizationQueries.ShortName(
-                                NavalOrganizationQueries.ResolveResourceByIdGlobal(d.SourceId, world)),
+                                NavalOrganizationQueries.ResolveResourceName(d.SourceId, registry)),
                             FleetWaypointActionType.LoadOrdnanceFromColony => $"Ordnance #{d.SourceId}",
                             FleetWaypointActionType.LoadInstallation => NavalOrganizationQueries.ResolveInstallationTypeName(d.SourceId),
                             _ => string.Empty

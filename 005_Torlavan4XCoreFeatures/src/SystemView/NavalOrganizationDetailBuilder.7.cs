@@ -70,7 +70,7 @@ internal static partial class NavalOrganizationDetailBuilder
             fleetId,
             destinationFilters,
             destinationMode);
-        var movementOrderRows = BuildMovementOrderRows(snapshot.World, fleetId, snapshot.RaceId);
+        var movementOrderRows = BuildMovementOrderRows(snapshot.World, fleetId, snapshot.RaceId, snapshot.Registry);
         var standingOrderRows = BuildStandingOrderRows(snapshot.World, fleetId);
 
         var hasSurveyProgress = SurveyOrderUiSupport.TryGetActiveSurveyProgress(snapshot.World, fleetId, out var surveyProgress);

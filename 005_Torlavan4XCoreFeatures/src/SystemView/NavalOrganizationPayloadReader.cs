@@ -36,7 +36,7 @@ internal static class NavalOrganizationPayloadReader
     internal static bool TryParseSelection(object? payload, out NavalOrganizationSelection selection)
     {
         selection = default;
-        if (!TryParseNodeType(payload, "entityType", out var nodeType))
+        if (!TryParseNodeType(payload, "nodeType", out var nodeType))
         {
             return false;
         }

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Torlavan.Api;
 using Torlavan.Api.Data;
-using Torlavan.AuroraImporter;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Colony;
 using Torlavan4X.Core.Features.Combat.Components;
@@ -1265,12 +1264,6 @@ internal static class NavalOrganizationQueries
         var validity = SurveyOrderUiSupport.GetStandingOrderValidity(orderType, capability);
         return validity.Text == "Ready" || validity.Text == SurveyOrderValidity.NotApplicable.Text;
     }
-
-    /// <summary>
-    /// Minerals carry the same canonical id (1-11) in every game, so their names need no registry.
-    /// </summary>
-    internal static string ResolveResourceByIdGlobal(int mineralId, IWorld world)
-        => AuroraMinerals.Name(mineralId);
 
     internal static string ResolveInstallationTypeName(int installationType)
         => InstallationCargoPointRegistry.GetDisplayName((InstallationType)installationType);

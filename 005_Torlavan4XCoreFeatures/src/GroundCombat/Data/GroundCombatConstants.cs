@@ -32,7 +32,8 @@ public static class GroundCombatConstants
     }
 
     /// <summary>
-    /// Chance that one shot hits before terrain and morale are applied.
+    /// Chance that one shot hits before terrain and morale are applied, on the 0 to 10000 scale of
+    /// the hit roll (2000 is 20%).
     /// </summary>
     public static double BaseHitProbability
     {

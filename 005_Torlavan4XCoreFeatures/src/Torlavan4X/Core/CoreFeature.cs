@@ -863,7 +863,9 @@ public class CoreFeature : IFeature
 
     private static void OpenColonyAt(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        var entityId = Torlavan4X.Core.Features.Shared.UI.UiPayloadParser.TryParseEntityId(payload);
+        // Toast actions ("core.open_colony:pop_id:N") send the colony as pop_id.
+        var entityId = Torlavan4X.Core.Features.Shared.UI.UiPayloadParser.TryParseEntityId(payload)
+                       ?? Torlavan4X.Core.Features.Shared.UI.UiPayloadParser.TryGetEntityIdProperty(payload, "pop_id");
         if (entityId == null)
         {
             ctx.Logger.Log("Colony", LogLevel.Warn, "core.open_colony called with invalid payload");
@@ -1189,11 +1191,11 @@ public class CoreFeature : IFeature
         Torlavan4X.Core.Features.Race.RaceCreationRequest? RaceRequest);
 
     /// <summary>
-    /// Runs in PreUpdate at order 1000. Queued session transitions therefore execute on the
-    /// simulation tick, ahead of that frame's update systems, rather than on the thread that
-    /// handled the command.
+    /// Runs in the input phase at order 1000, which also runs while the game is paused (as it is
+    /// at the main menu). Queued session transitions therefore execute on the game loop, ahead of
+    /// that frame's update systems, rather than on the thread that handled the command.
     /// </summary>
-    [RunPhase(SystemRunPhase.PreUpdate)]
+    [RunPhase(SystemRunPhase.InputSystems)]
     [RunOrder(1000)]
     private sealed class PendingSessionTransitionSystem : ISystem
     {

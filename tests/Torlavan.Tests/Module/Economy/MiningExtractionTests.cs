@@ -1,0 +1,67 @@
+using Torlavan.Api;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Industry.Components;
+using Torlavan4X.Core.Features.Mining.Components;
+using Torlavan4X.Core.Features.Mining.Systems;
+
+namespace Torlavan.Tests.Module.Economy;
+
+public sealed class MiningExtractionTests
+{
+    private readonly ModuleSimulation _sim = new();
+
+    public MiningExtractionTests() => _sim.Register(new MiningExtractionSystem());
+
+    private EntityId Deposit(EntityId bodyId, int mineral, double amount, double accessibility)
+    {
+        var deposit = _sim.World.CreateEntity();
+        deposit.Set(new MineralDepositComponent
+        {
+            BodyId = bodyId,
+            MineralId = mineral,
+            OriginalAmount = amount,
+            CurrentAmount = amount,
+            Accessibility = accessibility,
+            OriginalAccessibility = accessibility,
+        });
+        return deposit.Id;
+    }
+
+    private double Left(EntityId depositId) => _sim.Entity(depositId).Get<MineralDepositComponent>().CurrentAmount;
+
+    private double Stock(EntityId colonyId, int mineral)
+    {
+        double amount = 0;
+        _sim.World.ForEach((EntityId _, ref ColonyStockpileComponent stock) =>
+        {
+            if (stock.ColonyId.Id == colonyId.Id && stock.ResourceHandle == mineral)
+                amount += stock.Amount;
+        });
+        return amount;
+    }
+
+    [Fact]
+    public void MinesExtractAtEachDepositsAccessibilityAndStopWhenItIsEmpty()
+    {
+        // The colony sits on its body: 73 manned mines at the default 10 tons a year each.
+        var colony = _sim.World.CreateEntity();
+        colony.Set(new ColonyComponent());
+        colony.Set(new PopulationComponent { Count = 10_000_000 });
+        colony.Set(new ColonyIndustryCapacityComponent { MineCount = 73 });
+        var rich = Deposit(colony.Id, mineral: 1, amount: 100, accessibility: 0.5);
+        var poor = Deposit(colony.Id, mineral: 2, amount: 5, accessibility: 1.0);
+
+        // Ten days (30 eight-hour cycles) of 730 tons a year: 20 tons at full accessibility.
+        _sim.RunDays(10.1);
+        Assert.Equal(90, Left(rich), 6);
+        Assert.Equal(10, Stock(colony.Id, 1), 6);
+        Assert.Equal(0, Left(poor));
+        Assert.Equal(5, Stock(colony.Id, 2), 6);
+
+        _sim.RunDays(10);
+        Assert.Equal(80, Left(rich), 6);
+        Assert.Equal(20, Stock(colony.Id, 1), 6);
+        Assert.Equal(0, Left(poor));
+        Assert.Equal(5, Stock(colony.Id, 2), 6);
+    }
+}

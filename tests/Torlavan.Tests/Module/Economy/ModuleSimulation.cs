@@ -1,0 +1,43 @@
+using Torlavan.Api;
+using Torlavan.Engine.Core;
+using Torlavan.Engine.Data;
+using Torlavan.Engine.ECS;
+using Torlavan.Engine.Events;
+using Torlavan.Engine.Logging;
+
+namespace Torlavan.Tests.Module.Economy;
+
+/// <summary>
+/// The engine's world, game registry and game loop with a feature's systems registered in the
+/// feature's order; each step runs one frame that advances the game clock by whole days.
+/// </summary>
+internal sealed class ModuleSimulation
+{
+    private readonly GameLogger _logger = new(writeToConsole: false);
+    private readonly SystemRegistry _systems = new();
+    private GameLoop? _loop;
+
+    public World World { get; } = new();
+
+    public GameRegistry Registry { get; } = new();
+
+    public EventBus Events => _events ??= new EventBus(_logger);
+    private EventBus? _events;
+
+    public Catalog Catalog => new(_logger);
+
+    public void Register(params ISystem[] systems)
+    {
+        foreach (var system in systems)
+            _systems.Register(system);
+    }
+
+    public void RunDays(double days)
+    {
+        _loop ??= new GameLoop(World, _logger, Events, _systems);
+        _loop.TimeScale = days * 86400.0;
+        _loop.RunSingleFrame(1.0);
+    }
+
+    public IEntityRef Entity(EntityId id) => World.GetEntity(id)!;
+}

@@ -1,0 +1,80 @@
+using System.Text.Json;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Server;
+
+namespace Torlavan.Tests.Module.Session;
+
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class GameSessionTests
+{
+    private static long Id(JsonElement entity) => entity.GetProperty("id").GetProperty("id").GetInt64();
+
+    private static long OwnerId(JsonElement entity) => entity.GetProperty("owner").GetProperty("id").GetInt64();
+
+    [Fact]
+    public async Task QuickStartFromTheMainMenuBuildsSolThePlayersRaceAndItsHomeworld()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+
+        var found = await server.StageAsync("lookup", new { names = new[] { "Humans", "Earth" }, query = new { kind = "body", limit = 1024 } });
+
+        var entities = found.GetProperty("data").EnumerateArray().ToList();
+        Assert.Equal("race", entities[0].GetProperty("kind").GetString());
+        Assert.Equal("colony", entities[1].GetProperty("kind").GetString());
+        Assert.Equal(Id(entities[0]), OwnerId(entities[1]));
+        Assert.Contains(entities, e => e.GetProperty("kind").GetString() == "body" && e.GetProperty("name").GetString() == "Sol");
+        Assert.True(entities.Count(e => e.GetProperty("kind").GetString() == "body") >= 9);
+        // The race is the player's: it may become their active race without Space Master mode.
+        await player.SendCommandAsync("core.set_active_race", new { value = Id(entities[0]).ToString() });
+        Assert.Equal(Id(entities[0]), (await player.WaitForAsync("Player.ActiveRaceChanged")).GetProperty("raceId").GetInt64());
+    }
+
+    [Fact]
+    public async Task NewGameRunsThroughScenarioGameInfoAndTheRaceEditorIntoTheGame()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.JoinAtMainMenuAsync();
+
+        await player.SendAndWaitForViewAsync("p4x.game.new", null, "scenario_select");
+        await player.SendAndWaitForViewAsync("p4x.scenario.select", new { scenarioId = "p4x.sol_system" }, "scenario_select");
+        await player.SendAndWaitForViewAsync("p4x.scenario.confirm", null, "game_info");
+        await player.SendAndWaitForViewAsync("p4x.game.info.create", null, "race_editor");
+        await player.SendAndWaitForViewAsync("core.race_editor.set", new { id = "inp_race_name", value = "Terrans" }, "race_editor");
+        await player.SendAndWaitForViewAsync("core.race_editor.confirm", null, "system_view");
+
+        var found = await server.LookupAsync("Terrans", "Earth");
+        Assert.Equal(["race", "colony"], found.Select(e => e.GetProperty("kind").GetString()));
+        Assert.Equal(Id(found[0]), OwnerId(found[1]));
+    }
+
+    [Fact]
+    public async Task AGameSavedAndLoadedAtTheConsoleComesBackAsItWasSaved()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var earth = (await server.LookupAsync("Earth")).Single();
+
+        Assert.Equal("Saved successfully to 'before'.", await player.ConsoleAsync(server, "save before"));
+        Assert.True(File.Exists(Path.Combine(server.DataDirectory, "Saves", "before.json")));
+        Assert.True((await server.StageAsync("destroy", new { id = Id(earth) })).GetProperty("ok").GetBoolean());
+        Assert.Empty(await server.LookupAsync("Earth"));
+
+        Assert.StartsWith("Loaded 'before' successfully.", await player.ConsoleAsync(server, "load before"));
+        Assert.Equal(Id(earth), Id((await server.LookupAsync("Earth")).Single()));
+        Assert.StartsWith("Error: Load failed", await player.ConsoleAsync(server, "load missing"));
+        Assert.Single(await server.LookupAsync("Earth"));
+    }
+
+    [Fact]
+    public async Task ScreensOpenOverTheGameAndBackReturnsToIt()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+
+        await player.SendAndWaitForViewAsync("core.settings", null, "settings");
+        await player.SendAndWaitForViewAsync("core.navigation.back", null, "system_view");
+        await player.SendAndWaitForViewAsync("core.navigate_to_screen", new { screenId = "event_log" }, "event_log");
+        await player.SendAndWaitForViewAsync("core.navigation.back", null, "system_view");
+    }
+}

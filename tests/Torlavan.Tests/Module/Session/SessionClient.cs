@@ -1,0 +1,71 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api.Console;
+using Torlavan.Tests.Server;
+
+namespace Torlavan.Tests.Module.Session;
+
+/// <summary>
+/// Steps a player takes on the in-process server: join and reach the main menu, quick-start a game,
+/// type a console line through the UI (<c>console.execute</c>, which runs on the game loop) and call
+/// a Stagecraft verb through the HTTP gateway.
+/// </summary>
+internal static class SessionClient
+{
+    public static string? ViewId(JsonElement update) => update.GetProperty("viewId").GetString();
+
+    public static async Task<GameClient> JoinAtMainMenuAsync(this ServerFixture server)
+    {
+        var player = await server.JoinAsync();
+        await player.WaitForAsync("UI.Update", u => ViewId(u) == "main_menu");
+        return player;
+    }
+
+    /// <summary>Joins and starts the Sol scenario from the main menu, as a player does.</summary>
+    public static async Task<GameClient> QuickStartAsync(this ServerFixture server)
+    {
+        var player = await server.JoinAtMainMenuAsync();
+        await player.SendAndWaitForViewAsync("p4x.game.quick_start", null, "system_view");
+        return player;
+    }
+
+    public static async Task<JsonElement> SendAndWaitForViewAsync(this GameClient player, string command, object? payload, string viewId)
+    {
+        var since = player.Count;
+        await player.SendCommandAsync(command, payload);
+        return await player.WaitForAsync("UI.Update", u => ViewId(u) == viewId, since);
+    }
+
+    /// <summary>Runs a console line as the player's console input does and returns what it printed.</summary>
+    public static async Task<string> ConsoleAsync(this GameClient player, ServerFixture server, string line)
+    {
+        var console = server.Services.GetRequiredService<IConsoleService>();
+        var sessionId = player.Connection.ConnectionId!;
+        var before = console.GetBuffer(sessionId).Count;
+        await player.SendCommandAsync("console.execute", new { value = line });
+        for (var waited = 0; waited < 30_000; waited += 50)
+        {
+            var buffer = console.GetBuffer(sessionId);
+            // The buffer holds the echoed line, then the output.
+            if (buffer.Count >= before + 2)
+                return string.Join("\n", buffer.Skip(before + 1));
+            await Task.Delay(50);
+        }
+
+        throw new TimeoutException($"No console output for '{line}'.");
+    }
+
+    /// <summary>POST /api/stage/invoke; the gateway's <c>StageResultPayload</c>.</summary>
+    public static async Task<JsonElement> StageAsync(this ServerFixture server, string verb, object args)
+    {
+        using var http = server.CreateClient();
+        var response = await http.PostAsJsonAsync("api/stage/invoke", new { verb, args, timeoutMs = 20_000 });
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    /// <summary>The entities a <c>lookup</c> of the names resolves, in order; names that resolve nowhere are left out.</summary>
+    public static async Task<List<JsonElement>> LookupAsync(this ServerFixture server, params string[] names)
+        => (await server.StageAsync("lookup", new { names })).GetProperty("data").EnumerateArray().ToList();
+}

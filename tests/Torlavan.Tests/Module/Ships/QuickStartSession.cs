@@ -1,0 +1,87 @@
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
+using Torlavan.Api.Data;
+using Torlavan.Tests.Server;
+using Torlavan4X.Core.Components;
+
+namespace Torlavan.Tests.Module.Ships;
+
+/// <summary>
+/// The server in-process with the local player joined and a quick-start game running, then paused
+/// so that only the player's commands change the world.
+/// </summary>
+internal sealed class QuickStartSession : IAsyncDisposable
+{
+    private readonly ServerFixture _server;
+
+    private QuickStartSession(ServerFixture server, GameClient player)
+    {
+        _server = server;
+        Player = player;
+    }
+
+    public GameClient Player { get; }
+
+    public IWorld World => _server.Services.GetRequiredService<IWorld>();
+
+    public IGameRegistry Registry => _server.Services.GetRequiredService<IGameRegistry>();
+
+    public static async Task<QuickStartSession> StartAsync()
+    {
+        var server = new ServerFixture();
+        var player = await server.JoinAsync();
+        var session = new QuickStartSession(server, player);
+        await player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "main_menu");
+        // The queued session starts on the first simulated frame, so the clock must run.
+        await player.SendCommandAsync("core.speed_normal");
+        await player.SendCommandAsync("p4x.game.quick_start");
+        for (var i = 0; i < 300 && session.Count<ColonyComponent>() == 0; i++)
+            await Task.Delay(100);
+        await player.SendCommandAsync("core.speed_pause");
+        await Task.Delay(500);
+        return session;
+    }
+
+    /// <summary>Sends a command and waits until the server has answered it with a screen or a toast.</summary>
+    public async Task SendAsync(string type, object? payload = null)
+    {
+        var since = Player.Count;
+        await Player.SendCommandAsync(type, payload);
+        await WaitForAnswerAsync(since);
+    }
+
+    private async Task WaitForAnswerAsync(int since)
+    {
+        for (var i = 0; i < 300 && Player.Count == since; i++)
+            await Task.Delay(50);
+        // Several messages may answer one command; let them all arrive.
+        await Task.Delay(300);
+    }
+
+    /// <summary>The entities holding <typeparamref name="T"/>, with their values.</summary>
+    public List<(EntityId Id, T Value)> All<T>() where T : unmanaged, IComponent
+    {
+        var found = new List<(EntityId, T)>();
+        World.ForEach((EntityId id, ref T value) => found.Add((id, value)));
+        return found;
+    }
+
+    private int Count<T>() where T : unmanaged, IComponent
+    {
+        try
+        {
+            return All<T>().Count;
+        }
+        catch (Exception)
+        {
+            // The world is read while the game loop is building it.
+            return 0;
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Player.DisposeAsync();
+        _server.Dispose();
+    }
+}

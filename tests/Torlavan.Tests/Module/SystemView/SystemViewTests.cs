@@ -1,0 +1,250 @@
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Server;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Ship.Components;
+
+namespace Torlavan.Tests.Module.SystemView;
+
+/// <summary>
+/// The system viewer, the map display settings and the naval organisation window, driven over the
+/// game hub as a client drives them, in a Sol game started with quick start.
+/// </summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : IClassFixture<SystemViewTests.QuickStartedGame>
+{
+    [Fact]
+    public async Task TheBodyGridOfASystemListsItsBodiesWithTheColumnsChosen()
+    {
+        await using var player = await game.Server.JoinAsync();
+        var sol = game.FindBody("Sol");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.select_system", new { value = sol.Id.ToString() });
+        var grid = FindWidget(await player.WaitForAsync("UI.Update", IsView("system_viewer"), since), "sv_body_table_grid");
+
+        var expected = game.BodiesOf(sol);
+        Assert.NotEmpty(expected);
+        Assert.Equal(expected.Order(), grid.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("name").GetString()!).Order());
+        var groups = grid.GetProperty("columnGroups").EnumerateArray().ToDictionary(
+            g => g.GetProperty("key").GetString()!,
+            g => g.GetProperty("fields").EnumerateArray().Select(f => f.GetString()!).ToList());
+        Assert.Equal(new[] { "identity", "environment", "orbital", "physical" }, groups.Keys);
+        Assert.Equal(groups.Values.SelectMany(f => f).Order(), Fields(grid).Order());
+
+        since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.toggle_column_group", new { selectedValues = new[] { "identity", "physical" } });
+        grid = FindWidget(await player.WaitForAsync("UI.Update", IsView("system_viewer"), since), "sv_body_table_grid");
+
+        Assert.Equal(groups["identity"].Concat(groups["physical"]), Fields(grid));
+        Assert.Equal(expected.Count, grid.GetProperty("rows").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task ADisplayFlagToggledByNameChangesOnlyThatFlag()
+    {
+        await using var player = await game.Server.JoinAsync();
+
+        // A name that is no display flag changes nothing; the toggle after it is the one applied.
+        await player.SendCommandAsync("core.system_view.toggle_display_setting", new { changedValue = "ShowNothing", isChecked = true });
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_view.toggle_display_setting", new { changedValue = "ShowWaypoints", isChecked = false });
+        await player.WaitForAsync("UI.Patch", p => TryGetPatch(p, "sv_display_fleet_group", "SelectedValues", out _), since);
+
+        var expected = MapDisplaySettingsComponent.Default();
+        expected.ShowWaypoints = false;
+        var human = game.World.GetComponents<PlayerComponent>().Single(p => p.Component.IsHuman).Id;
+        Assert.Equal(expected, game.World.GetEntity(human)!.Get<MapDisplaySettingsComponent>());
+    }
+
+    [Fact]
+    public async Task AMoveOrderSetFromTheSystemViewReachesTheFleetsWaypoints()
+    {
+        await using var player = await game.Server.JoinAsync();
+        var fleet = await SelectFirstFleetAsync(player);
+        var mars = game.FindBody("Mars");
+
+        // Without a destination the order is refused and the fleet gets no waypoint.
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_view.add_naval_movement_order");
+        await player.WaitForAsync("UI.Patch", Status("Select a destination"), since);
+        Assert.DoesNotContain(game.WaypointsOf(fleet), wp => wp.SystemBodyEntityId == mars.Id);
+
+        await player.SendCommandAsync("core.system_view.set_naval_movement_location", new { value = mars.Id.ToString() });
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.add_naval_movement_order");
+        await player.WaitForAsync("UI.Patch", Status("order to Mars"), since);
+
+        Assert.Contains(game.WaypointsOf(fleet), wp => wp.SystemBodyEntityId == mars.Id);
+    }
+
+    [Fact]
+    public async Task AMineralLoadOrderIsListedUnderTheMineralChosen()
+    {
+        await using var player = await game.Server.JoinAsync();
+        await SelectFirstFleetAsync(player);
+        var earth = game.FindBody("Earth");
+
+        await player.SendCommandAsync("core.system_view.set_naval_movement_location", new { value = earth.Id.ToString() });
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_view.set_naval_movement_action", new { value = "92" });
+        var items = await WaitForNavalAsync(player, "naval_loadable_items_grid", "Rows", rows => rows.GetArrayLength() > 0, since);
+        // The minerals are offered by their registry handles; the second one is not the first mineral.
+        var neutronium = items.EnumerateArray().Single(r => r.GetProperty("name").GetString() == "Neutronium");
+
+        await player.SendCommandAsync("core.system_view.set_naval_load_item", new { value = neutronium.GetProperty("id").GetString() });
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.add_naval_movement_order");
+        var patch = await player.WaitForAsync("UI.Patch", Status("neutronium order to Earth"), since);
+
+        Assert.True(TryGetNavalPatch(patch, "naval_movement_grid", "Rows", out var rows));
+        var order = rows.EnumerateArray().Last(r => r.GetProperty("destinationId").GetInt64() == earth.Id);
+        Assert.EndsWith(" Neutronium", order.GetProperty("task").GetString());
+    }
+
+    /// <summary>Opens the naval organisation window and clicks the first fleet of its tree.</summary>
+    private static async Task<EntityId> SelectFirstFleetAsync(GameClient player)
+    {
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_naval_organization");
+        var nodes = await WaitForNavalAsync(player, "naval_tree", "Nodes", n => n.GetArrayLength() > 0, since);
+        var node = Descendants(nodes).First(n => n.GetProperty("commandPayload").GetProperty("nodeType").GetString() == "Fleet");
+
+        since = player.Count;
+        await player.SendCommandAsync(node.GetProperty("command").GetString()!, node.GetProperty("commandPayload"));
+        await WaitForNavalAsync(player, "naval_fleet_tab", "IsVisible", v => v.GetBoolean(), since);
+        return new EntityId(node.GetProperty("commandPayload").GetProperty("entityId").GetInt64());
+    }
+
+    private static IEnumerable<JsonElement> Descendants(JsonElement nodes)
+        => nodes.EnumerateArray().SelectMany(n => new[] { n }.Concat(
+            n.TryGetProperty("children", out var c) && c.ValueKind == JsonValueKind.Array ? Descendants(c) : []));
+
+    private static Func<JsonElement, bool> IsView(string viewId) => u => u.GetProperty("viewId").GetString() == viewId;
+
+    /// <summary>The value of the first naval organisation patch, from <paramref name="since"/> on, that sets the property to a matching value.</summary>
+    private static async Task<JsonElement> WaitForNavalAsync(GameClient player, string elementId, string property, Func<JsonElement, bool> match, int since)
+    {
+        var patch = await player.WaitForAsync("UI.Patch", p => TryGetNavalPatch(p, elementId, property, out var v) && match(v), since);
+        TryGetNavalPatch(patch, elementId, property, out var value);
+        return value;
+    }
+
+    /// <summary>A naval organisation patch whose status line tells of <paramref name="text"/>.</summary>
+    private static Func<JsonElement, bool> Status(string text)
+        => p => TryGetNavalPatch(p, "naval_status", "Text", out var status) && status.GetString()!.Contains(text);
+
+    private static IEnumerable<string> Fields(JsonElement grid)
+        => grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+
+    /// <summary>The naval organisation window's patches name their element <c>elementId</c>.</summary>
+    private static bool TryGetNavalPatch(JsonElement patch, string elementId, string property, out JsonElement value)
+        => TryFindPatch(patch, "elementId", elementId, property, out value);
+
+    private static bool TryGetPatch(JsonElement patch, string id, string property, out JsonElement value)
+        => TryFindPatch(patch, "id", id, property, out value);
+
+    private static bool TryFindPatch(JsonElement patch, string key, string id, string property, out JsonElement value)
+    {
+        value = default;
+        if (!patch.TryGetProperty("patches", out var patches) || patches.ValueKind != JsonValueKind.Array)
+            return false;
+        foreach (var p in patches.EnumerateArray())
+        {
+            if (p.TryGetProperty(key, out var k) && k.GetString() == id && p.GetProperty("property").GetString() == property)
+                value = p.GetProperty("value");
+        }
+        return value.ValueKind != JsonValueKind.Undefined;
+    }
+
+    private static JsonElement FindWidget(JsonElement update, string id)
+    {
+        var stack = new Stack<JsonElement>([update.GetProperty("root")]);
+        while (stack.Count > 0)
+        {
+            var node = stack.Pop();
+            if (node.ValueKind == JsonValueKind.Object)
+            {
+                if (node.TryGetProperty("id", out var nodeId) && nodeId.ValueKind == JsonValueKind.String && nodeId.GetString() == id)
+                    return node;
+                foreach (var property in node.EnumerateObject())
+                    stack.Push(property.Value);
+            }
+            else if (node.ValueKind == JsonValueKind.Array)
+            {
+                foreach (var item in node.EnumerateArray())
+                    stack.Push(item);
+            }
+        }
+        throw new Xunit.Sdk.XunitException($"No widget {id} in view {update.GetProperty("viewId")}.");
+    }
+
+    /// <summary>
+    /// One server for the class, with a Sol game started through quick start and then paused, so
+    /// fleets keep their orders while the tests read them.
+    /// </summary>
+    public sealed class QuickStartedGame : IAsyncLifetime
+    {
+        public ServerFixture Server { get; } = new();
+
+        public IWorld World => Server.Services.GetRequiredService<IWorld>();
+
+        public async Task InitializeAsync()
+        {
+            await using var player = await Server.JoinAsync();
+            await player.WaitForAsync("UI.Update");
+            // The session transition runs on a simulation step, so the clock has to run.
+            await player.SendCommandAsync("core.speed_normal");
+            await player.SendCommandAsync("p4x.game.quick_start");
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (World.GetComponents<FleetComponent>().Count == 0)
+            {
+                Assert.True(DateTime.UtcNow < deadline, "Quick start made no fleet.");
+                await Task.Delay(200);
+            }
+            await player.SendCommandAsync("core.speed_pause");
+            await Task.Delay(500);
+        }
+
+        public EntityId FindBody(string name)
+        {
+            var found = EntityId.Invalid;
+            World.ForEach((EntityId id, ref MetadataComponent m, ref CelestialBodyComponent _) =>
+            {
+                if (m.Name.ToString() == name) found = id;
+            });
+            Assert.NotEqual(EntityId.Invalid, found);
+            return found;
+        }
+
+        /// <summary>The names of the bodies, stars aside, whose nearest star up their orbits is <paramref name="star"/>.</summary>
+        public List<string> BodiesOf(EntityId star)
+        {
+            var names = new List<string>();
+            World.ForEach((EntityId id, ref MetadataComponent m, ref CelestialBodyComponent b) =>
+            {
+                if (b.Type == CelestialType.Star) return;
+                var current = World.GetEntity(id);
+                while (current is not null && current.Has<OrbitComponent>())
+                {
+                    current = World.GetEntity(current.Get<OrbitComponent>().Parent);
+                    if (current is not null && current.Has<CelestialBodyComponent>() && current.Get<CelestialBodyComponent>().Type == CelestialType.Star)
+                        break;
+                }
+                if (current?.Id.Id == star.Id) names.Add(m.Name.ToString());
+            });
+            return names;
+        }
+
+        public IEnumerable<FleetWaypoint> WaypointsOf(EntityId fleet)
+            => World.GetComponents<FleetWaypoint>().Select(c => c.Component).Where(wp => wp.FleetEntityId == fleet.Id).ToList();
+
+        public Task DisposeAsync()
+        {
+            Server.Dispose();
+            return Task.CompletedTask;
+        }
+    }
+}
