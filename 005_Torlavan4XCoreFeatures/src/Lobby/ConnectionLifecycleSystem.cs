@@ -12,9 +12,11 @@ namespace Torlavan4X.Core.Features.Lobby
 {
     /// <summary>
     /// Manages player connection lifecycle states.
-    /// Handles connect/disconnect events and timeout-based state transitions.
+    /// Handles connect/disconnect events and timeout-based state transitions. Connections and
+    /// their wall-clock timeouts go on while the game is paused, so it runs in the input phase.
     /// </summary>
     [ModSystem(SystemGroup.UpdateGroup)]
+    [RunPhase(SystemRunPhase.InputSystems)]
     public class ConnectionLifecycleSystem : ISystem
     {
         private readonly INetworkService _networkService;

@@ -31,11 +31,11 @@ internal sealed class ShipyardUpgradeWorkflow
         }
 
         var retoolClassId = ShipyardCommandPayloads.ResolveEntityIdProperty(payload, "retoolClassId");
-        // Custom capacity reads the amount to add, and every other type reads an absolute target,
-        // so the two property names carry different meanings.
+        // Custom capacity reads the amount to add, and every other type reads the continual
+        // target, so the two property names carry different meanings.
         int? targetCapacity = upgradeType == ShipyardUpgradeType.CustomCapacity
             ? ShipyardCommandPayloads.TryGetIntProperty(payload, "capacityAmount")
-            : ShipyardCommandPayloads.TryGetIntProperty(payload, "targetCapacity");
+            : ShipyardCommandPayloads.TryGetIntProperty(payload, "continualTargetCapacity");
 
         var validation = ShipyardValidation.ValidateUpgrade(world, shipyard, upgradeType, retoolClassId, targetCapacity);
         if (!validation.IsValid)

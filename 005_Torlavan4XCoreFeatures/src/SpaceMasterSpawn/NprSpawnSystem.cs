@@ -4,8 +4,10 @@ using Torlavan4X.Core.Features.ActiveRace;
 namespace Torlavan4X.Core.Features.SpaceMasterSpawn;
 
 /// <summary>
-/// Frame-scheduler system that resolves queued NPR spawns.
+/// Frame-scheduler system that resolves queued NPR spawns. It runs every frame, in the input
+/// phase, so a spawn queued while the game is paused still happens.
 /// </summary>
+[RunPhase(SystemRunPhase.InputSystems)]
 public sealed class NprSpawnSystem : ISystem
 {
     public void Update(IWorld world, GameTime time)

@@ -3,6 +3,7 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Mining.Systems;
+using Torlavan4X.Core.Features.Survey.Components;
 
 namespace Torlavan.Tests.Module.Economy;
 
@@ -40,28 +41,54 @@ public sealed class MiningExtractionTests
         return amount;
     }
 
-    [Fact]
-    public void MinesExtractAtEachDepositsAccessibilityAndStopWhenItIsEmpty()
+    private EntityId MiningColony(EntityId ownerRaceId = default)
     {
         // The colony sits on its body: 73 manned mines at the default 10 tons a year each.
         var colony = _sim.World.CreateEntity();
-        colony.Set(new ColonyComponent());
+        colony.Set(new ColonyComponent { OwnerRaceId = ownerRaceId });
         colony.Set(new PopulationComponent { Count = 10_000_000 });
         colony.Set(new ColonyIndustryCapacityComponent { MineCount = 73 });
-        var rich = Deposit(colony.Id, mineral: 1, amount: 100, accessibility: 0.5);
-        var poor = Deposit(colony.Id, mineral: 2, amount: 5, accessibility: 1.0);
+        return colony.Id;
+    }
+
+    [Fact]
+    public void MinesExtractAtEachDepositsAccessibilityAndStopWhenItIsEmpty()
+    {
+        var colony = MiningColony();
+        var rich = Deposit(colony, mineral: 1, amount: 100, accessibility: 0.5);
+        var poor = Deposit(colony, mineral: 2, amount: 5, accessibility: 1.0);
 
         // Ten days (30 eight-hour cycles) of 730 tons a year: 20 tons at full accessibility.
         _sim.RunDays(10.1);
         Assert.Equal(90, Left(rich), 6);
-        Assert.Equal(10, Stock(colony.Id, 1), 6);
+        Assert.Equal(10, Stock(colony, 1), 6);
         Assert.Equal(0, Left(poor));
-        Assert.Equal(5, Stock(colony.Id, 2), 6);
+        Assert.Equal(5, Stock(colony, 2), 6);
 
         _sim.RunDays(10);
         Assert.Equal(80, Left(rich), 6);
-        Assert.Equal(20, Stock(colony.Id, 1), 6);
+        Assert.Equal(20, Stock(colony, 1), 6);
         Assert.Equal(0, Left(poor));
-        Assert.Equal(5, Stock(colony.Id, 2), 6);
+        Assert.Equal(5, Stock(colony, 2), 6);
+    }
+
+    [Fact]
+    public void AHiddenDepositIsMinedOnlyOnceTheColonysOwnRaceHasSurveyedTheBody()
+    {
+        var race = _sim.World.CreateEntity().Id;
+        var otherRace = _sim.World.CreateEntity().Id;
+        var colony = MiningColony(race);
+        var deposit = Deposit(colony, mineral: 1, amount: 100, accessibility: 1.0);
+        _sim.Entity(deposit).Set(new MineralHiddenComponent());
+        _sim.World.CreateEntity().Set(new SurveyedBodyRecordComponent { FactionEntityId = otherRace.Id, BodyEntityId = colony.Id });
+
+        _sim.RunDays(10.1);
+        Assert.Equal(100, Left(deposit));
+        Assert.Equal(0, Stock(colony, 1));
+
+        _sim.World.CreateEntity().Set(new SurveyedBodyRecordComponent { FactionEntityId = race.Id, BodyEntityId = colony.Id });
+        _sim.RunDays(10);
+        Assert.Equal(80, Left(deposit), 6);
+        Assert.Equal(20, Stock(colony, 1), 6);
     }
 }

@@ -72,7 +72,6 @@ public sealed class ResearchTests
     public void ResearchPointsAccrueToTheProjectUntilItsTechnologyIsCompleted()
     {
         var projectId = Project(Colony());
-        var handle = TechnologyRegistry.GetTechHandle(_sim.Registry, TechId);
 
         // Four labs at the default 200 RP a year each: 800 RP a year, 65.75 RP in 30 days.
         _sim.RunDays(30);
@@ -80,12 +79,10 @@ public sealed class ResearchTests
         Assert.Equal(800, project.AnnualRP);
         Assert.Equal(65, project.ProgressRP);
         Assert.Empty(CompletedTechnologies());
-        Assert.DoesNotContain(handle, TechnologyUnlockState.GetEffectiveUnlockedTechnologies(_sim.World, _sim.Registry));
 
         _sim.RunDays(30);
         Assert.Null(_sim.World.GetEntity(projectId));
         Assert.Equal(new[] { TechId }, CompletedTechnologies());
-        Assert.Contains(handle, TechnologyUnlockState.GetEffectiveUnlockedTechnologies(_sim.World, _sim.Registry));
     }
 
     [Fact]

@@ -7,7 +7,7 @@ using System.Text.Unicode;
 namespace Torlavan4X.Core.Components;
 
 /// <summary>
-/// Text of at most 30 UTF-8 bytes held inline, so a component that carries it stays unmanaged.
+/// Text of at most 32 UTF-8 bytes held inline, so a component that carries it stays unmanaged.
 /// Made from a string by cast and read back with ToString() or a cast to string; longer text is
 /// cut at the last whole character that fits. Saved and mapped as a plain JSON string.
 /// </summary>
@@ -28,7 +28,7 @@ public struct FixedString32
 
     public override readonly string ToString() => FixedStringText.Read(_bytes, _length);
 
-    [InlineArray(30)]
+    [InlineArray(32)]
     private struct Bytes
     {
         private byte _element;
@@ -45,7 +45,7 @@ public struct FixedString32
 }
 
 /// <summary>
-/// Text of at most 126 UTF-8 bytes held inline; see <see cref="FixedString32"/>.
+/// Text of at most 128 UTF-8 bytes held inline; see <see cref="FixedString32"/>.
 /// </summary>
 [JsonConverter(typeof(Converter))]
 public struct FixedString128
@@ -64,7 +64,7 @@ public struct FixedString128
 
     public override readonly string ToString() => FixedStringText.Read(_bytes, _length);
 
-    [InlineArray(126)]
+    [InlineArray(128)]
     private struct Bytes
     {
         private byte _element;
@@ -81,7 +81,7 @@ public struct FixedString128
 }
 
 /// <summary>
-/// Text of at most 510 UTF-8 bytes held inline; see <see cref="FixedString32"/>.
+/// Text of at most 512 UTF-8 bytes held inline; see <see cref="FixedString32"/>.
 /// </summary>
 [JsonConverter(typeof(Converter))]
 public struct FixedString512
@@ -100,7 +100,7 @@ public struct FixedString512
 
     public override readonly string ToString() => FixedStringText.Read(_bytes, _length);
 
-    [InlineArray(510)]
+    [InlineArray(512)]
     private struct Bytes
     {
         private byte _element;
@@ -117,7 +117,7 @@ public struct FixedString512
 }
 
 /// <summary>
-/// Text of at most 4094 UTF-8 bytes held inline; see <see cref="FixedString32"/>.
+/// Text of at most 4096 UTF-8 bytes held inline; see <see cref="FixedString32"/>.
 /// </summary>
 [JsonConverter(typeof(Converter))]
 public struct FixedString4096
@@ -136,7 +136,7 @@ public struct FixedString4096
 
     public override readonly string ToString() => FixedStringText.Read(_bytes, _length);
 
-    [InlineArray(4094)]
+    [InlineArray(4096)]
     private struct Bytes
     {
         private byte _element;

@@ -1,0 +1,89 @@
+using Torlavan.Api;
+using Torlavan.Engine.ECS;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.GroundCombat.Components;
+using Torlavan4X.Core.Features.GroundCombat.Data;
+using Torlavan4X.Core.Features.GroundCombat.Systems;
+
+namespace Torlavan.Tests.Module.Combat;
+
+public sealed class GroundCombatTests
+{
+    /// <summary>The game seconds of one ground combat round.</summary>
+    private static double Period => GroundCombatConstants.MinGroundCombatPeriod;
+
+    private readonly World _world = new();
+
+    [Fact]
+    public void TwoHostileFormationsFightARoundOnceAPeriodHasPassed()
+    {
+        // Infantry with personal weapons (component 1: 3 shots, penetration 1) against armour 1.
+        var unitClass = _world.CreateEntity();
+        unitClass.Set(new GroundUnitClassDef
+        {
+            BaseType = GroundUnitBaseType.Infantry,
+            ComponentA = 1, ComponentB = -1, ComponentC = -1, ComponentD = -1,
+            HitPoints = 1f, ArmourStrengthMod = 1f, WeaponStrengthMod = 1f, ToHitMod = 1f,
+        });
+        // The colony sits on a body the default species finds comfortable, with no oxygen: barren
+        // terrain, no environmental penalty.
+        var colony = _world.CreateEntity();
+        colony.Set(new BodyEnvironmentComponent { SurfaceGravity = 1, SurfaceTemperature = 288.15, AtmosphericPressure = 1 });
+        int colonyId = (int)colony.Id.Id;
+        var attacker = AddFormation(colonyId, _world.CreateEntity().Id, GroundFieldPosition.FrontlineAttack, unitClass.Id);
+        var defender = AddFormation(colonyId, _world.CreateEntity().Id, GroundFieldPosition.FrontlineDefence, unitClass.Id);
+
+        // The systems in the order GroundCombatFeature registers them.
+        var detection = new GroundCombatDetectionSystem();
+        var resolution = new GroundCombatResolutionSystem();
+        void Tick(double dt, double total)
+        {
+            var time = new GameTime(total, dt, 1);
+            detection.Update(_world, time);
+            resolution.Update(_world, time);
+        }
+
+        Tick(Period / 2, Period / 2);
+        Assert.Equal(100, Element(defender).UnitCount);
+        Assert.Equal(100, Element(attacker).UnitCount);
+
+        Tick(Period / 2, Period);
+
+        // 100 units x 3 shots at 20% (base chance at morale 100) give 60 hits, all penetrating;
+        // each deals 100 morale / 100 units / 2 = 0.5, so 30 one-hit-point units fall.
+        var hit = Element(defender);
+        Assert.Equal(70, hit.UnitCount);
+        Assert.Equal(0, hit.Morale);
+        // The defenders' reply at morale 0 does 0.1 damage per hit: no attacker falls.
+        Assert.Equal(100, Element(attacker).UnitCount);
+        Assert.True(Element(attacker).CurrentSupply < 100);
+
+        var states = new List<GroundCombatState>();
+        _world.ForEach((EntityId _, ref GroundCombatState state) => states.Add(state));
+        Assert.Equal(2, states.Count);
+        Assert.All(states, state =>
+        {
+            Assert.Equal(1, state.ConsecutiveCombatRounds);
+            Assert.Equal(0, state.AccumulatedSeconds, 6);
+        });
+    }
+
+    private EntityId AddFormation(int colonyId, EntityId raceId, GroundFieldPosition position, EntityId unitClassId)
+    {
+        var formation = _world.CreateEntity();
+        formation.Set(new GroundFormation { RaceEntityId = raceId, PopulationId = colonyId, FieldPosition = position });
+        var element = _world.CreateEntity();
+        element.Set(new GroundFormationElement
+        {
+            FormationEntityId = formation.Id,
+            UnitClassDefEntityId = unitClassId,
+            UnitCount = 100,
+            Morale = 100,
+            FortificationLevel = 1f,
+            CurrentSupply = 100,
+        });
+        return element.Id;
+    }
+
+    private GroundFormationElement Element(EntityId id) => _world.GetEntity(id)!.Get<GroundFormationElement>();
+}

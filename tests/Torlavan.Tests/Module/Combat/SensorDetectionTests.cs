@@ -1,0 +1,77 @@
+using Torlavan.Api;
+using Torlavan.Engine.ECS;
+using Torlavan.Engine.Events;
+using Torlavan.Engine.Logging;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.ClassDesign.Components;
+using Torlavan4X.Core.Features.Diplomacy;
+using Torlavan4X.Core.Features.Diplomacy.Components;
+using Torlavan4X.Core.Features.Sensors.Components;
+using Torlavan4X.Core.Features.Sensors.Events;
+using Torlavan4X.Core.Features.Sensors.Systems;
+using Torlavan4X.Core.Features.Ship.Components;
+
+namespace Torlavan.Tests.Module.Combat;
+
+public sealed class SensorDetectionTests
+{
+    private readonly World _world = new();
+
+    [Fact]
+    public void ActiveSensorsMakeAContactInsideTheirRangeOnlyAndFlagItHostileWhenTheRelationIs()
+    {
+        // One class for every ship: an active sensor of 1,000,000 km at resolution 1, and a
+        // cross-section of 1, so the full range applies.
+        var shipClass = _world.CreateEntity();
+        shipClass.Set(new ShipClassStats
+        {
+            HasActiveSensors = true, ActiveSensorRangeKm = 1_000_000, ActiveSensorStrength = 10,
+            ActiveSensorResolution = 1, CrossSection = 1,
+        });
+        long systemId = _world.CreateEntity().Id.Id;
+        EntityId us = _world.CreateEntity().Id, them = _world.CreateEntity().Id;
+        EntityId ourShip = AddShip(us, systemId, 0, shipClass.Id);
+        EntityId near = AddShip(them, systemId, 600_000, shipClass.Id);
+        EntityId far = AddShip(them, systemId, 3_000_000, shipClass.Id);
+
+        DiplomaticRelationRegistry.CreateRelation(_world, us, them, isFixed: false, currentGameTime: 0);
+        DiplomaticRelationRegistry.GetRelationEntity(_world, us, them)!.Get<DiplomaticRelation>().DiplomaticStatus =
+            DiplomaticStatus.Hostile;
+
+        var events = new EventBus(new GameLogger(writeToConsole: false));
+        var created = new List<SensorContactCreatedEvent>();
+        events.Subscribe<SensorContactCreatedEvent>(created.Add);
+        // The systems in the order SensorFeature registers them; detection runs on the first
+        // five-second increment.
+        var time = new GameTime(5, 5, 1);
+        new ShipSensorBootstrapSystem().Update(_world, time);
+        new SignatureCalculationSystem().Update(_world, time);
+        new SensorCapabilityAggregationSystem().Update(_world, time);
+        new DetectionSystem(events).Update(_world, time);
+
+        var contacts = new List<SensorContact>();
+        _world.ForEach((EntityId _, ref SensorContact contact) => contacts.Add(contact));
+        var ours = contacts.Where(c => c.DetectingFactionId == us.Id).ToList();
+        var seen = Assert.Single(ours);
+        Assert.Equal(near.Id, seen.TargetEntityId);
+        Assert.Equal(600_000, seen.PositionX, 3);
+        // The near ship sees ours back; the far one sees nothing.
+        Assert.Equal(ourShip.Id, Assert.Single(contacts, c => c.DetectingFactionId == them.Id).TargetEntityId);
+        Assert.DoesNotContain(contacts, c => c.TargetEntityId == far.Id);
+
+        // We hold them hostile; they hold us neutral.
+        Assert.True(created.Single(e => e.Contact.DetectingFactionId == us.Id).IsHostile);
+        Assert.False(created.Single(e => e.Contact.DetectingFactionId == them.Id).IsHostile);
+    }
+
+    private EntityId AddShip(EntityId raceId, long systemId, double x, EntityId classId)
+    {
+        var fleet = _world.CreateEntity();
+        fleet.Set(new FleetComponent { RaceEntityId = raceId.Id, SystemEntityId = systemId, X = x, ShipCount = 1 });
+        var ship = _world.CreateEntity();
+        ship.Set(new ShipInstance { RaceEntityId = raceId.Id });
+        ship.Set(new ShipFleetRef { FleetEntityId = fleet.Id.Id });
+        ship.Set(new ShipClassRef { ClassEntityId = classId.Id });
+        return ship.Id;
+    }
+}
