@@ -24,4 +24,7 @@ public struct GameTimeComponent : IComponent
     public double SpeedFactor;
 
     public readonly double TotalTimeSeconds => TotalTime;
+
+    /// <summary>The calendar date and time of <see cref="Ticks"/>, as the HUD clock shows it.</summary>
+    public readonly string FormattedDate => new DateTime(Ticks).ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -58,7 +58,8 @@ public enum ModMismatchAction
     /// <summary>Load, and list the components of missing mods in a <see cref="PartialLoadManifest"/>.</summary>
     Partial = 2,
 
-    Error = Abort,
+    /// <summary>Load, validating: a mismatch is reported for the caller to treat as an error.</summary>
+    Error = Prompt,
     RemoveMissingData = Partial,
     SafeMode = Partial,
 }

@@ -48,7 +48,8 @@ public sealed class InspectResearchVerb : IStageAction
         var completed = new List<string>();
         world.ForEach((EntityId _, ref CompletedTechnologyComponent tech) =>
         {
-            if (tech.RaceId == raceIdInt)
+            // Race 0 is the wildcard that every race counts as its own (TechnologyUnlockState).
+            if (tech.RaceId == raceIdInt || tech.RaceId == 0)
                 completed.Add(tech.TechnologyId.ToString());
         });
         completed.Sort(StringComparer.Ordinal);

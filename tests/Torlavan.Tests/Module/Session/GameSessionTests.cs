@@ -26,6 +26,7 @@ public sealed class GameSessionTests
         Assert.Contains(entities, e => e.GetProperty("kind").GetString() == "body" && e.GetProperty("name").GetString() == "Sol");
         Assert.True(entities.Count(e => e.GetProperty("kind").GetString() == "body") >= 9);
         // The race is the player's: it may become their active race without Space Master mode.
+        player.Watch("Player.ActiveRaceChanged");
         await player.SendCommandAsync("core.set_active_race", new { value = Id(entities[0]).ToString() });
         Assert.Equal(Id(entities[0]), (await player.WaitForAsync("Player.ActiveRaceChanged")).GetProperty("raceId").GetInt64());
     }

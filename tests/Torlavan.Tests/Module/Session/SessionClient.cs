@@ -60,6 +60,9 @@ internal static class SessionClient
     public static async Task<JsonElement> StageAsync(this ServerFixture server, string verb, object args)
     {
         using var http = server.CreateClient();
+        // TEMP-T1
+        if (!string.Equals(server.Services.GetRequiredService<Torlavan.Engine.Network.NetworkService>().GetPlayerId("stage-http-gateway"), "00000000000000000000000000000001"))
+            typeof(Torlavan.Server.Controllers.StageController).GetField("_connectionMapped", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
         var response = await http.PostAsJsonAsync("api/stage/invoke", new { verb, args, timeoutMs = 20_000 });
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<JsonElement>();

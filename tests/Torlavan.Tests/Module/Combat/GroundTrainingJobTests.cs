@@ -1,0 +1,84 @@
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Server;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.GroundCombat.Components;
+using Torlavan4X.Core.Features.Industry.Components;
+
+namespace Torlavan.Tests.Module.Combat;
+
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class GroundTrainingJobTests
+{
+    [Fact]
+    public async Task TrainingAtAColonyQueuesWhatDoesNotFitAndTurnsOutTheTemplatesFormation()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.JoinAsync();
+        var world = server.Services.GetRequiredService<IWorld>();
+        var loop = server.Services.GetRequiredService<IGameLoop>();
+        List<(EntityId Id, T Value)> All<T>() where T : unmanaged, IComponent
+        {
+            var found = new List<(EntityId, T)>();
+            world.ForEach((EntityId id, ref T value) => found.Add((id, value)));
+            return found;
+        }
+        // Read while the game loop runs, the world may be mid-change.
+        List<(EntityId Id, T Value)> Poll<T>() where T : unmanaged, IComponent
+        {
+            try { return All<T>(); }
+            catch (Exception) { return []; }
+        }
+        async Task Send(string type, object? payload = null)
+        {
+            await player.SendCommandAsync(type, payload);
+            await Task.Delay(300);
+        }
+
+        // A quick-start game, paused once its colonies stand.
+        await player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "main_menu");
+        await Send("core.speed_normal");
+        await Send("p4x.game.quick_start");
+        for (var i = 0; i < 300 && Poll<GroundFormationTemplate>().Count == 0; i++)
+            await Task.Delay(100);
+        await Send("core.speed_pause");
+
+        // The quick start seeds the player's race an infantry template of 12 units.
+        var playerRace = All<RaceComponent>().Single(r => r.Value.OwnerPlayerId != EntityId.Invalid).Id;
+        var (templateId, template) = All<GroundFormationTemplate>().Single(t => t.Value.RaceEntityId == playerRace);
+        var (colonyId, _) = All<ColonyComponent>().First(c => c.Value.OwnerRaceId == template.RaceEntityId
+            && world.GetEntity(c.Id)!.Get<ColonyIndustryCapacityComponent>().GroundForceConstructionComplexCount > 0);
+
+        // As the colony screen's ground training tab sends them: two tasks at 60% each.
+        await Send("core.select_colony", new { entityId = colonyId.Id });
+        await Send("core.colony_ground_training_select_template", new { value = templateId.Id.ToString() });
+        await Send("core.colony_ground_training_set_percentage", new { value = "60" });
+        await Send("core.colony_ground_training_create");
+        await Send("core.colony_ground_training_create");
+
+        var tasks = All<GroundTrainingTask>().Where(t => t.Value.PopulationId == (int)colonyId.Id).ToList();
+        Assert.Equal(2, tasks.Count);
+        Assert.Single(tasks, t => !t.Value.Queued);
+        Assert.Single(tasks, t => t.Value.Queued && t.Value.QueueIndex == 1);
+
+        // Half a game day a second until the first task is done: its formation stands at the
+        // colony and the queued task starts.
+        loop.TimeScale = 43200;
+        List<(EntityId Id, GroundFormation Value)> trained = [];
+        for (var i = 0; i < 1200 && trained.Count == 0; i++)
+        {
+            await Task.Delay(100);
+            trained = Poll<GroundFormation>().Where(f => f.Value.FormationTemplateId == (int)templateId.Id).ToList();
+        }
+        loop.TimeScale = 0;
+        await Task.Delay(300);
+
+        var formation = Assert.Single(trained);
+        Assert.Equal((int)colonyId.Id, formation.Value.PopulationId);
+        Assert.Equal(template.RaceEntityId, formation.Value.RaceEntityId);
+        Assert.Equal(12, All<GroundFormationElement>().Where(e => e.Value.FormationEntityId == formation.Id).Sum(e => e.Value.UnitCount));
+        var left = Assert.Single(All<GroundTrainingTask>(), t => t.Value.PopulationId == (int)colonyId.Id);
+        Assert.False(left.Value.Queued);
+    }
+}

@@ -1,0 +1,194 @@
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Server;
+
+namespace Torlavan.Tests.Module.Session;
+
+/// <summary>
+/// The Stagecraft verbs as a tool calls them: POST /api/stage/invoke, which the game runs as the
+/// stage.&lt;verb&gt; UI command through the verb registry.
+/// </summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class StagecraftTests
+{
+    private static long Id(JsonElement entity) => entity.GetProperty("id").GetProperty("id").GetInt64();
+
+    private static JsonElement Data(JsonElement result)
+    {
+        Assert.True(result.GetProperty("ok").GetBoolean(), result.GetRawText());
+        return result.GetProperty("data");
+    }
+
+    [Fact]
+    public async Task StartGameBuildsTheScenarioWithTheAskedNumberOfNprs()
+    {
+        using var server = new ServerFixture();
+
+        var started = Data(await server.StageAsync("start_game", new { npr_count = 1 }));
+
+        Assert.Equal("p4x.sol_system", started.GetProperty("scenario").GetString());
+        var races = started.GetProperty("races").EnumerateArray().ToList();
+        Assert.Equal(2, races.Count);
+        Assert.Single(races, r => r.GetProperty("isPlayer").GetBoolean() && r.GetProperty("name").GetString() == "Humans");
+        Assert.True(started.GetProperty("colonies").GetInt32() >= 2);
+    }
+
+    [Fact]
+    public async Task ASpawnedNprHasAHomeworldColonyWithIndustry()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+
+        var race = Data(await server.StageAsync("spawn_npr", new { race_name = "Vorlon" })).GetProperty("raceId").GetInt64();
+
+        var npr = Data(await server.StageAsync("inspect_npr", new { race = race.ToString() }));
+        Assert.Equal("Vorlon", npr.GetProperty("race").GetProperty("name").GetString());
+        var home = npr.GetProperty("colonies").EnumerateArray().Single(c => c.GetProperty("isHomeworld").GetBoolean());
+        Assert.True(home.GetProperty("totalIndustry").GetDouble() > 0);
+    }
+
+    [Fact]
+    public async Task AStockpileSetOnAColonyIsWhatTheColonyHolds()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+
+        Data(await server.StageAsync("set_stockpile", new { colony = "Earth", resource = "p4x.duranium", amount = 1234 }));
+
+        var humans = Data(await server.StageAsync("inspect_npr", new { race = "Humans" }));
+        var earth = humans.GetProperty("colonies").EnumerateArray().Single(c => c.GetProperty("name").GetString() == "Earth");
+        Assert.Equal(1234, earth.GetProperty("stockpile").GetProperty("duranium").GetDouble());
+    }
+
+    [Fact]
+    public async Task InspectResearchAnswersForARaceAndRefusesAnIdThatIsNoEntity()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var humans = Id((await server.LookupAsync("Humans")).Single());
+
+        var research = Data(await server.StageAsync("inspect_research", new { race = humans.ToString() }));
+        var unknown = await server.StageAsync("inspect_research", new { race = "999999" });
+
+        Assert.Equal("Humans", research.GetProperty("raceName").GetString());
+        Assert.True(research.GetProperty("labs").GetInt32() > 0);
+        Assert.False(unknown.GetProperty("ok").GetBoolean());
+        Assert.Equal("Could not resolve race '999999'.", unknown.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task AdvanceTimeSetsTheSpeedOfTheGameLoop()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+
+        Assert.Equal(5, Data(await server.StageAsync("advance_time", new { speed = 5 })).GetProperty("timeScale").GetDouble());
+        Assert.Equal(5, server.Services.GetRequiredService<IGameLoop>().TimeScale);
+        Data(await server.StageAsync("advance_time", new { pause = true }));
+        Assert.Equal(0, server.Services.GetRequiredService<IGameLoop>().TimeScale);
+    }
+
+    [Fact]
+    public async Task ALoadedFixtureBringsBackTheWorldItWasSavedFrom()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var name = "t1-" + Guid.NewGuid().ToString("N");
+        var earth = Id((await server.LookupAsync("Earth")).Single());
+
+        Data(await server.StageAsync("save_fixture", new { name }));
+        Data(await server.StageAsync("destroy", new { id = earth }));
+        Assert.Contains(name, Data(await server.StageAsync("list_fixtures", new { })).GetProperty("fixtures").EnumerateArray().Select(f => f.GetString()));
+        Data(await server.StageAsync("load_fixture", new { name }));
+
+        Assert.Equal(earth, Id((await server.LookupAsync("Earth")).Single()));
+        Assert.False((await server.StageAsync("load_fixture", new { name = name + "-missing" })).GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public async Task TheExternalSystemsQueryListsTheGeneratedSystemsAndDetailsEach()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+
+        var systems = Data(await server.StageAsync("systems.query", new { })).EnumerateArray().ToList();
+        var first = systems[0].GetProperty("id").GetInt64();
+        var detail = Data(await server.StageAsync("systems.detail", new { id = first }));
+
+        Assert.True(systems.Count > 1);
+        Assert.Equal(first, detail.GetProperty("systemId").GetInt64());
+        Assert.Equal(detail.GetProperty("bodyCount").GetInt32(), detail.GetProperty("bodies").GetArrayLength());
+        Assert.Equal("System entity 999999 not found.", (await server.StageAsync("systems.detail", new { id = 999999 })).GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task AnAuroraGameIsImportedIntoTheWorldAndExportedAgain()
+    {
+        using var server = new ServerFixture();
+        var db = Path.Combine(server.DataDirectory, "aurora.db");
+        CreateAuroraDb(db);
+
+        var report = Data(await server.StageAsync("import_aurora", new { db_path = db }));
+        var exported = Data(await server.StageAsync("export_aurora_ir", new { })).GetProperty("ir");
+
+        Assert.True(report.GetProperty("mapped").GetInt32() > 0, report.GetRawText());
+        var found = await server.LookupAsync("Earth", "Humans");
+        Assert.Equal(["colony", "race"], found.Select(e => e.GetProperty("kind").GetString()));
+        Assert.Equal(Id(found[1]), found[0].GetProperty("owner").GetProperty("id").GetInt64());
+        Assert.Contains(exported.GetProperty("bodies").EnumerateArray(), b => b.GetProperty("name").GetString() == "Earth");
+        SqliteConnection.ClearAllPools();
+    }
+
+    /// <summary>An Aurora save of one game: Sol with Earth, the human race on it, a tech and a deposit.</summary>
+    private static void CreateAuroraDb(string path)
+    {
+        using var conn = new SqliteConnection($"Data Source={path}");
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = """
+            CREATE TABLE FCT_Game (GameID INTEGER, GameName TEXT, GameTime REAL, StartYear INTEGER, DifficultyModifier REAL,
+                ResearchSpeed INTEGER, NumberOfSystems INTEGER, DefaultRaceID INTEGER);
+            CREATE TABLE GovType (GovTypeID INTEGER, GovName TEXT);
+            CREATE TABLE FCT_System (SystemID INTEGER, GameID INTEGER, SystemNumber INTEGER, Stars INTEGER,
+                AbundanceModifier REAL, SolSystem INTEGER, SystemTypeID INTEGER);
+            CREATE TABLE DIM_KnownSystems (KnownSystemID INTEGER, GameID INTEGER, X REAL, Y REAL);
+            CREATE TABLE FCT_Star (StarID INTEGER, SystemID INTEGER, GameID INTEGER, StarTypeID INTEGER, Name TEXT,
+                Luminosity REAL, Component INTEGER);
+            CREATE TABLE FCT_SystemBody (SystemBodyID INTEGER, SystemID INTEGER, GameID INTEGER, Name TEXT, PlanetNumber INTEGER,
+                OrbitNumber INTEGER, BodyClass INTEGER, BodyTypeID INTEGER, Mass REAL, Radius REAL, OrbitalDistance REAL,
+                Eccentricity REAL, Bearing REAL, EccentricityDirection REAL, Year REAL, ParentBodyID INTEGER,
+                ParentBodyType INTEGER, Xcor REAL, Ycor REAL);
+            CREATE TABLE FCT_JumpPoint (WarpPointID INTEGER, GameID INTEGER, SystemID INTEGER, WPLink INTEGER,
+                JumpGateStrength INTEGER, JumpGateRaceID INTEGER);
+            CREATE TABLE FCT_Race (RaceID INTEGER, GameID INTEGER, NPR INTEGER, SpecialNPRID INTEGER, RaceName TEXT,
+                WealthPoints REAL, StartingWealth REAL, AnnualWealth REAL, StartTechPoints REAL, GovTypeID INTEGER,
+                ConstructionProduction REAL, MineProduction REAL, Research REAL, ShipBuilding REAL, FuelProduction REAL,
+                OrdnanceProduction REAL, FighterProduction REAL, MSPProduction REAL, WealthCreationRate REAL,
+                EconomicProdModifier REAL, TerraformingRate REAL, ColonizationSkill REAL);
+            CREATE TABLE FCT_Population (PopulationID INTEGER, GameID INTEGER, RaceID INTEGER, SystemID INTEGER,
+                SystemBodyID INTEGER, PopName TEXT, Population REAL, Capital INTEGER);
+            CREATE TABLE FCT_TechSystem (TechSystemID INTEGER, Name TEXT);
+            CREATE TABLE FCT_RaceTech (GameID INTEGER, RaceID INTEGER, TechID INTEGER, Obsolete INTEGER);
+            CREATE TABLE FCT_MineralDeposit (SystemBodyID INTEGER, SystemID INTEGER, GameID INTEGER, MaterialID INTEGER,
+                Amount REAL, Accessibility REAL, HalfOriginalAmount REAL, OriginalAcc REAL);
+            CREATE TABLE FCT_Ship (ShipID INTEGER, GameID INTEGER, RaceID INTEGER);
+            CREATE TABLE FCT_ShipClass (ShipClassID INTEGER, GameID INTEGER, RaceID INTEGER);
+
+            INSERT INTO FCT_Game VALUES (7, 'Test Game', 31557600, 2025, 1.0, 100, 1000, 1);
+            INSERT INTO GovType VALUES (3, 'Democracy');
+            INSERT INTO FCT_System VALUES (11, 7, 42, 1, 1.0, 1, 0);
+            INSERT INTO DIM_KnownSystems VALUES (42, 0, 1.5, -2.5);
+            INSERT INTO FCT_Star VALUES (101, 11, 7, 5, 'Sol', 1.0, 1);
+            INSERT INTO FCT_SystemBody VALUES (21, 11, 7, 'Earth', 3, 3, 1, 4, 1.0, 6371, 1.0, 0.0167, 0, 0, 8766, 0, 0, 1.0, 0.0);
+            INSERT INTO FCT_Race VALUES (1, 7, 0, NULL, 'Humans', 100, 1000, 200, 5000, 3, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1);
+            INSERT INTO FCT_Population VALUES (51, 7, 1, 11, 21, 'Earth', 8500.5, 1);
+            INSERT INTO FCT_TechSystem VALUES (61, 'Trans-Newtonian Technology');
+            INSERT INTO FCT_RaceTech VALUES (7, 1, 61, 0);
+            INSERT INTO FCT_MineralDeposit VALUES (21, 11, 7, 1, 150000, 0.8, 100000, 1.0);
+            """;
+        cmd.ExecuteNonQuery();
+    }
+}

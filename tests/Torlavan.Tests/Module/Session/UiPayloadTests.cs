@@ -1,0 +1,86 @@
+using System.Text.Json;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Server;
+
+namespace Torlavan.Tests.Module.Session;
+
+/// <summary>
+/// UI command handlers given their payload in each shape their callers send, and once without the
+/// field they read.
+/// </summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class UiPayloadTests
+{
+    private static long Id(JsonElement entity) => entity.GetProperty("id").GetProperty("id").GetInt64();
+
+    [Fact]
+    public async Task LoadSaveTakesTheSaveAsABrowserRowOrAValueObjectAndLeavesTheWorldAloneWithoutOne()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var earth = Id((await server.LookupAsync("Earth")).Single());
+        await player.ConsoleAsync(server, "save start");
+
+        // The save browser's row sends the save name as its context.
+        await server.StageAsync("destroy", new { id = earth });
+        await player.SendAndWaitForViewAsync("core.load_save", "start", "system_view");
+        Assert.Single(await server.LookupAsync("Earth"));
+
+        await server.StageAsync("destroy", new { id = earth });
+        await player.SendAndWaitForViewAsync("core.load_save", new { saveName = "start", policy = "RemoveMissingData" }, "system_view");
+        Assert.Single(await server.LookupAsync("Earth"));
+
+        await player.SendCommandAsync("core.load_save", new { policy = "RemoveMissingData" });
+        Assert.Single(await server.LookupAsync("Earth"));
+    }
+
+    [Fact]
+    public async Task OpenColonyTakesTheColonyFromTheMapTreeOrAToastActionAndIgnoresAPayloadWithoutIt()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var earth = Id((await server.LookupAsync("Earth")).Single());
+
+        // The system view's body tree sends {Id, Generation}; a toast's "Go to" sends {pop_id}.
+        await player.SendAndWaitForViewAsync("core.open_colony", new { Id = earth, Generation = 0 }, "colony_management");
+        await player.SendAndWaitForViewAsync("core.toggle_colony", null, "system_view");
+        await player.SendAndWaitForViewAsync("core.open_colony", new { pop_id = earth }, "colony_management");
+        await player.SendAndWaitForViewAsync("core.toggle_colony", null, "system_view");
+
+        var updates = player.Received("UI.Update").Count;
+        await player.SendCommandAsync("core.open_colony", new { });
+        await player.SendAndWaitForViewAsync("core.settings", null, "settings");
+        Assert.Equal(["settings"], player.Received("UI.Update").Skip(updates).Select(SessionClient.ViewId));
+    }
+
+    [Fact]
+    public async Task AnEventLogRowIsSelectedByAGridSelectionOrItsIdAndClearedWithoutOne()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "debug.log");
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_event_log");
+        var row = Rows(await player.WaitForAsync("UI.Patch", IsRowsPatch, since)).Single();
+        var rowId = row.GetProperty("id").GetString();
+
+        Assert.True(await SelectedAfterAsync(player, new { selectedKey = rowId, row }));
+        Assert.False(await SelectedAfterAsync(player, new { }));
+        Assert.True(await SelectedAfterAsync(player, rowId));
+    }
+
+    private static bool IsRowsPatch(JsonElement patch) => patch.GetRawText().Contains("\"event_log_grid\"") && patch.GetRawText().Contains("\"Rows\"");
+
+    private static IEnumerable<JsonElement> Rows(JsonElement patch)
+        => patch.GetProperty("patches").EnumerateArray()
+            .Single(p => p.GetProperty("on_id").GetString() == "event_log_grid" && p.GetProperty("setter").GetString() == "Rows")
+            .GetProperty("value").EnumerateArray();
+
+    private static async Task<bool> SelectedAfterAsync(GameClient player, object payload)
+    {
+        var since = player.Count;
+        await player.SendCommandAsync("core.event_log.select_row", payload);
+        var row = Rows(await player.WaitForAsync("UI.Patch", IsRowsPatch, since)).Single();
+        return row.TryGetProperty("IsSelected", out var selected) && selected.GetBoolean();
+    }
+}
