@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
+using Torlavan.Api.Events;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
 using Torlavan4X.Core.Components;
@@ -63,15 +64,21 @@ public sealed class GroundTrainingJobTests
         Assert.Single(tasks, t => t.Value.Queued && t.Value.QueueIndex == 1);
 
         // Half a game day a second until the first task is done: its formation stands at the
-        // colony and the queued task starts.
-        loop.TimeScale = 43200;
+        // colony and the queued task starts. The loop pauses itself at the end of the frame in
+        // which the formation appears, however slowly the machine runs it.
         List<(EntityId Id, GroundFormation Value)> trained = [];
-        for (var i = 0; i < 1200 && trained.Count == 0; i++)
+        var formed = new TaskCompletionSource();
+        EventHandler<TickCompletedEventArgs> pauseOnFormation = (_, _) =>
         {
-            await Task.Delay(100);
-            trained = Poll<GroundFormation>().Where(f => f.Value.FormationTemplateId == (int)templateId.Id).ToList();
-        }
-        loop.TimeScale = 0;
+            trained = All<GroundFormation>().Where(f => f.Value.FormationTemplateId == (int)templateId.Id).ToList();
+            if (trained.Count == 0) return;
+            loop.TimeScale = 0;
+            formed.TrySetResult();
+        };
+        loop.TickCompleted += pauseOnFormation;
+        loop.TimeScale = 43200;
+        await formed.Task.WaitAsync(TimeSpan.FromMinutes(2));
+        loop.TickCompleted -= pauseOnFormation;
         await Task.Delay(300);
 
         var formation = Assert.Single(trained);
