@@ -13,9 +13,9 @@ public sealed class AuroraDbReaderTests : IDisposable
         Directory.Delete(_dir, recursive: true);
     }
 
-    private string CreateGameDb()
+    /// <summary>Writes a game database with the tables and columns the reader queries, holding the given rows.</summary>
+    internal static void CreateDb(string path, string rows)
     {
-        var path = Path.Combine(_dir, "game.db");
         using var conn = new SqliteConnection($"Data Source={path}");
         conn.Open();
         using var cmd = conn.CreateCommand();
@@ -47,7 +47,14 @@ public sealed class AuroraDbReaderTests : IDisposable
                 Amount REAL, Accessibility REAL, HalfOriginalAmount REAL, OriginalAcc REAL);
             CREATE TABLE FCT_Ship (ShipID INTEGER, GameID INTEGER, RaceID INTEGER);
             CREATE TABLE FCT_ShipClass (ShipClassID INTEGER, GameID INTEGER, RaceID INTEGER);
+            """ + rows;
+        cmd.ExecuteNonQuery();
+    }
 
+    private string CreateGameDb()
+    {
+        var path = Path.Combine(_dir, "game.db");
+        CreateDb(path, """
             INSERT INTO FCT_Game VALUES (7, 'Test Game', 31557600, 2025, 1.0, 100, 1000, 1);
             INSERT INTO FCT_Game VALUES (8, 'Empty Game', 0, 2100, 1.0, 100, 10, 2);
             INSERT INTO GovType VALUES (3, 'Democracy');
@@ -63,8 +70,7 @@ public sealed class AuroraDbReaderTests : IDisposable
             INSERT INTO FCT_RaceTech VALUES (7, 1, 61, 0);
             INSERT INTO FCT_MineralDeposit VALUES (21, 11, 7, 1, 150000, 0.8, 100000, 1.0);
             INSERT INTO FCT_Ship VALUES (1, 7, 2);
-            """;
-        cmd.ExecuteNonQuery();
+            """);
         return path;
     }
 

@@ -60,9 +60,11 @@ internal static class SessionClient
     public static async Task<JsonElement> StageAsync(this ServerFixture server, string verb, object args)
     {
         using var http = server.CreateClient();
-        // TEMP-T1
-        if (!string.Equals(server.Services.GetRequiredService<Torlavan.Engine.Network.NetworkService>().GetPlayerId("stage-http-gateway"), "00000000000000000000000000000001"))
-            typeof(Torlavan.Server.Controllers.StageController).GetField("_connectionMapped", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+        // The controller maps its gateway connection once per process; each test server gets
+        // the mapping a first call would have made on it.
+        var network = server.Services.GetRequiredService<Torlavan.Engine.Network.NetworkService>();
+        if (network.GetPlayerId(Torlavan.Server.Controllers.StageController.GatewayConnectionId) is null)
+            network.MapConnection(Torlavan.Server.Hubs.GameHub.LocalPlayerId, Torlavan.Server.Controllers.StageController.GatewayConnectionId);
         var response = await http.PostAsJsonAsync("api/stage/invoke", new { verb, args, timeoutMs = 20_000 });
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<JsonElement>();

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
+using Torlavan.Tests.AuroraImporter;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
 
@@ -143,40 +144,7 @@ public sealed class StagecraftTests
     }
 
     /// <summary>An Aurora save of one game: Sol with Earth, the human race on it, a tech and a deposit.</summary>
-    private static void CreateAuroraDb(string path)
-    {
-        using var conn = new SqliteConnection($"Data Source={path}");
-        conn.Open();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = """
-            CREATE TABLE FCT_Game (GameID INTEGER, GameName TEXT, GameTime REAL, StartYear INTEGER, DifficultyModifier REAL,
-                ResearchSpeed INTEGER, NumberOfSystems INTEGER, DefaultRaceID INTEGER);
-            CREATE TABLE GovType (GovTypeID INTEGER, GovName TEXT);
-            CREATE TABLE FCT_System (SystemID INTEGER, GameID INTEGER, SystemNumber INTEGER, Stars INTEGER,
-                AbundanceModifier REAL, SolSystem INTEGER, SystemTypeID INTEGER);
-            CREATE TABLE DIM_KnownSystems (KnownSystemID INTEGER, GameID INTEGER, X REAL, Y REAL);
-            CREATE TABLE FCT_Star (StarID INTEGER, SystemID INTEGER, GameID INTEGER, StarTypeID INTEGER, Name TEXT,
-                Luminosity REAL, Component INTEGER);
-            CREATE TABLE FCT_SystemBody (SystemBodyID INTEGER, SystemID INTEGER, GameID INTEGER, Name TEXT, PlanetNumber INTEGER,
-                OrbitNumber INTEGER, BodyClass INTEGER, BodyTypeID INTEGER, Mass REAL, Radius REAL, OrbitalDistance REAL,
-                Eccentricity REAL, Bearing REAL, EccentricityDirection REAL, Year REAL, ParentBodyID INTEGER,
-                ParentBodyType INTEGER, Xcor REAL, Ycor REAL);
-            CREATE TABLE FCT_JumpPoint (WarpPointID INTEGER, GameID INTEGER, SystemID INTEGER, WPLink INTEGER,
-                JumpGateStrength INTEGER, JumpGateRaceID INTEGER);
-            CREATE TABLE FCT_Race (RaceID INTEGER, GameID INTEGER, NPR INTEGER, SpecialNPRID INTEGER, RaceName TEXT,
-                WealthPoints REAL, StartingWealth REAL, AnnualWealth REAL, StartTechPoints REAL, GovTypeID INTEGER,
-                ConstructionProduction REAL, MineProduction REAL, Research REAL, ShipBuilding REAL, FuelProduction REAL,
-                OrdnanceProduction REAL, FighterProduction REAL, MSPProduction REAL, WealthCreationRate REAL,
-                EconomicProdModifier REAL, TerraformingRate REAL, ColonizationSkill REAL);
-            CREATE TABLE FCT_Population (PopulationID INTEGER, GameID INTEGER, RaceID INTEGER, SystemID INTEGER,
-                SystemBodyID INTEGER, PopName TEXT, Population REAL, Capital INTEGER);
-            CREATE TABLE FCT_TechSystem (TechSystemID INTEGER, Name TEXT);
-            CREATE TABLE FCT_RaceTech (GameID INTEGER, RaceID INTEGER, TechID INTEGER, Obsolete INTEGER);
-            CREATE TABLE FCT_MineralDeposit (SystemBodyID INTEGER, SystemID INTEGER, GameID INTEGER, MaterialID INTEGER,
-                Amount REAL, Accessibility REAL, HalfOriginalAmount REAL, OriginalAcc REAL);
-            CREATE TABLE FCT_Ship (ShipID INTEGER, GameID INTEGER, RaceID INTEGER);
-            CREATE TABLE FCT_ShipClass (ShipClassID INTEGER, GameID INTEGER, RaceID INTEGER);
-
+    private static void CreateAuroraDb(string path) => AuroraDbReaderTests.CreateDb(path, """
             INSERT INTO FCT_Game VALUES (7, 'Test Game', 31557600, 2025, 1.0, 100, 1000, 1);
             INSERT INTO GovType VALUES (3, 'Democracy');
             INSERT INTO FCT_System VALUES (11, 7, 42, 1, 1.0, 1, 0);
@@ -188,7 +156,5 @@ public sealed class StagecraftTests
             INSERT INTO FCT_TechSystem VALUES (61, 'Trans-Newtonian Technology');
             INSERT INTO FCT_RaceTech VALUES (7, 1, 61, 0);
             INSERT INTO FCT_MineralDeposit VALUES (21, 11, 7, 1, 150000, 0.8, 100000, 1.0);
-            """;
-        cmd.ExecuteNonQuery();
-    }
+            """);
 }

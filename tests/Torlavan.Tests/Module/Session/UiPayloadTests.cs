@@ -64,9 +64,10 @@ public sealed class UiPayloadTests
         var row = Rows(await player.WaitForAsync("UI.Patch", IsRowsPatch, since)).Single();
         var rowId = row.GetProperty("id").GetString();
 
-        Assert.True(await SelectedAfterAsync(player, new { selectedKey = rowId, row }));
-        Assert.False(await SelectedAfterAsync(player, new { }));
-        Assert.True(await SelectedAfterAsync(player, rowId));
+        // Each command is answered by a rows patch showing the selection it asked for.
+        await SelectAsync(player, new { selectedKey = rowId, row }, selected: true);
+        await SelectAsync(player, new { }, selected: false);
+        await SelectAsync(player, rowId, selected: true);
     }
 
     private static bool IsRowsPatch(JsonElement patch) => patch.GetRawText().Contains("\"event_log_grid\"") && patch.GetRawText().Contains("\"Rows\"");
@@ -76,11 +77,13 @@ public sealed class UiPayloadTests
             .Single(p => p.GetProperty("on_id").GetString() == "event_log_grid" && p.GetProperty("setter").GetString() == "Rows")
             .GetProperty("value").EnumerateArray();
 
-    private static async Task<bool> SelectedAfterAsync(GameClient player, object payload)
+    private static async Task SelectAsync(GameClient player, object payload, bool selected)
     {
         var since = player.Count;
         await player.SendCommandAsync("core.event_log.select_row", payload);
-        var row = Rows(await player.WaitForAsync("UI.Patch", IsRowsPatch, since)).Single();
-        return row.TryGetProperty("IsSelected", out var selected) && selected.GetBoolean();
+        // The log also refreshes its rows by itself, so a patch of the other state may come first.
+        await player.WaitForAsync("UI.Patch", p => IsRowsPatch(p) && IsSelected(Rows(p).Single()) == selected, since);
     }
+
+    private static bool IsSelected(JsonElement row) => row.TryGetProperty("IsSelected", out var value) && value.GetBoolean();
 }
