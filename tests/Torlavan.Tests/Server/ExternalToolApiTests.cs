@@ -1,0 +1,37 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
+
+namespace Torlavan.Tests.Server;
+
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class ExternalToolApiTests
+{
+    [Fact]
+    public async Task APairedToolReadsTheGameUntilItsPairingIsRevoked()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        using var http = server.CreateClient();
+
+        var pairing = await http.GetFromJsonAsync<JsonElement>("api/externaltools/pairing");
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", pairing.GetProperty("token").GetString());
+
+        var capabilities = await http.GetFromJsonAsync<JsonElement>("api/external/v1/capabilities");
+        Assert.Contains(capabilities.GetProperty("verbs").EnumerateArray(), v => v.GetString() == "systems.query");
+        var query = await http.PostAsJsonAsync("api/external/v1/query/systems.query", new { });
+        Assert.True(query.IsSuccessStatusCode, await query.Content.ReadAsStringAsync());
+        var systems = (await query.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
+        // The tool sees the same systems as a Stagecraft caller.
+        var staged = (await server.StageAsync("systems.query", new { })).GetProperty("data");
+        Assert.True(systems.GetArrayLength() > 1);
+        Assert.Equal(staged.GetArrayLength(), systems.GetArrayLength());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.PostAsJsonAsync("api/external/v1/query/no.such_verb", new { })).StatusCode);
+
+        await http.DeleteAsync("api/externaltools/pairing");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("api/external/v1/capabilities")).StatusCode);
+    }
+}
