@@ -172,7 +172,7 @@ public sealed class NpcComponentSelector
 
     public SelectionResult SelectCrewQuarters(IWorld world)
     {
-        return SelectBestByComponentType(world, "Core:BasicSystems", "crew_capacity");
+        return SelectBestByComponentType(world, "Core:BasicSystems", "habitation_capacity");
     }
 
     public SelectionResult SelectFuelStorage(IWorld world)
