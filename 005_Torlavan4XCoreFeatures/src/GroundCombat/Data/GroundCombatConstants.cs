@@ -1,5 +1,3 @@
-using System.Reflection;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Torlavan4X.Core.Features.GroundCombat.Data;
@@ -11,11 +9,6 @@ namespace Torlavan4X.Core.Features.GroundCombat.Data;
 public static class GroundCombatConstants
 {
     private static readonly object SyncRoot = new();
-    private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web)
-    {
-        ReadCommentHandling = JsonCommentHandling.Skip
-    };
-
     private static bool _isLoaded;
     private static GroundCombatConstantsAsset _values = new();
 
@@ -96,31 +89,9 @@ public static class GroundCombatConstants
                 return;
             }
 
-            _values = LoadAsset<GroundCombatConstantsAsset>("ground_combat_constants.json");
+            _values = GroundCombatDataAssets.Load<GroundCombatConstantsAsset>("ground_combat_constants.json");
             _isLoaded = true;
         }
-    }
-
-    /// <summary>
-    /// A missing file, bad JSON, or a literal null document all throw here.
-    /// </summary>
-    private static TAsset LoadAsset<TAsset>(string fileName) where TAsset : class
-    {
-        var path = Path.Combine(GetAssetRootPath(), fileName);
-        using var stream = File.OpenRead(path);
-        return JsonSerializer.Deserialize<TAsset>(stream, SerializerOptions)
-            ?? throw new InvalidOperationException($"Failed to deserialize asset '{fileName}'.");
-    }
-
-    private static string GetAssetRootPath()
-    {
-        var assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        if (!string.IsNullOrWhiteSpace(assemblyDirectory))
-        {
-            return Path.Combine(assemblyDirectory, "Assets", "Data");
-        }
-
-        throw new InvalidOperationException("Unable to resolve asset directory.");
     }
 
     private sealed class GroundCombatConstantsAsset

@@ -1,5 +1,3 @@
-using System.Reflection;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 
@@ -13,11 +11,6 @@ namespace Torlavan4X.Core.Features.GroundCombat.Data;
 public static class GroundCombatDataRegistry
 {
     private static readonly object SyncRoot = new();
-    private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web)
-    {
-        ReadCommentHandling = JsonCommentHandling.Skip
-    };
-
     private static readonly GroundComponentTypeDefinition UnknownComponentType = new() { Id = -1 };
     private static readonly GroundTerrainTypeDefinition UnknownTerrainType = new() { Id = -1 };
     private static readonly GroundUnitBaseTypeDefinition UnknownBaseType = new() { Id = -1 };
@@ -138,7 +131,7 @@ public static class GroundCombatDataRegistry
                 return;
             }
 
-            var asset = LoadAsset<GroundCombatDataAsset>("ground_combat_data.json");
+            var asset = GroundCombatDataAssets.Load<GroundCombatDataAsset>("ground_combat_data.json");
             // A duplicate id makes ToDictionary throw, so a bad file fails the load.
             _componentTypesById = asset.ComponentTypes.ToDictionary(d => d.Id);
             _terrainTypesById = asset.TerrainTypes.ToDictionary(d => d.Id);
@@ -153,28 +146,6 @@ public static class GroundCombatDataRegistry
             // Published last so unlocked readers never see the flag before the tables.
             _isLoaded = true;
         }
-    }
-
-    /// <summary>
-    /// A missing file, bad JSON, or a literal null document all throw here.
-    /// </summary>
-    private static TAsset LoadAsset<TAsset>(string fileName) where TAsset : class
-    {
-        var path = Path.Combine(GetAssetRootPath(), fileName);
-        using var stream = File.OpenRead(path);
-        return JsonSerializer.Deserialize<TAsset>(stream, SerializerOptions)
-            ?? throw new InvalidOperationException($"Failed to deserialize asset '{fileName}'.");
-    }
-
-    private static string GetAssetRootPath()
-    {
-        var assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        if (!string.IsNullOrWhiteSpace(assemblyDirectory))
-        {
-            return Path.Combine(assemblyDirectory, "Assets", "Data");
-        }
-
-        throw new InvalidOperationException("Unable to resolve asset directory.");
     }
 
     private sealed class GroundCombatDataAsset

@@ -1,5 +1,3 @@
-using System.Reflection;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Torlavan4X.Core.Features.GroundCombat.Data;
@@ -11,11 +9,6 @@ namespace Torlavan4X.Core.Features.GroundCombat.Data;
 public static class GroundNprDataRegistry
 {
     private static readonly object SyncRoot = new();
-    private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web)
-    {
-        ReadCommentHandling = JsonCommentHandling.Skip
-    };
-
     private static bool _isLoaded;
     private static IReadOnlyList<GroundNprTemplateDefinition> _templates = [];
     private static Dictionary<string, GroundNprTemplateDefinition> _templatesById = new(StringComparer.Ordinal);
@@ -76,7 +69,7 @@ public static class GroundNprDataRegistry
                 return;
             }
 
-            var asset = LoadAsset<GroundNprDataAsset>("ground_npr_data.json");
+            var asset = GroundCombatDataAssets.Load<GroundNprDataAsset>("ground_npr_data.json");
             // A duplicate template id makes ToDictionary throw, so a bad file fails the load.
             _templatesById = asset.Templates.ToDictionary(t => t.Id, StringComparer.Ordinal);
             _elementsByTemplate = asset.Elements
@@ -89,28 +82,6 @@ public static class GroundNprDataRegistry
             // Published last so unlocked readers never see the flag before the tables.
             _isLoaded = true;
         }
-    }
-
-    /// <summary>
-    /// A missing file, bad JSON, or a literal null document all throw here.
-    /// </summary>
-    private static TAsset LoadAsset<TAsset>(string fileName) where TAsset : class
-    {
-        var path = Path.Combine(GetAssetRootPath(), fileName);
-        using var stream = File.OpenRead(path);
-        return JsonSerializer.Deserialize<TAsset>(stream, SerializerOptions)
-            ?? throw new InvalidOperationException($"Failed to deserialize asset '{fileName}'.");
-    }
-
-    private static string GetAssetRootPath()
-    {
-        var assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        if (!string.IsNullOrWhiteSpace(assemblyDirectory))
-        {
-            return Path.Combine(assemblyDirectory, "Assets", "Data");
-        }
-
-        throw new InvalidOperationException("Unable to resolve asset directory.");
     }
 
     private sealed class GroundNprDataAsset
