@@ -3,7 +3,9 @@ namespace Torlavan.Api.UI.Serialization;
 /// <summary>
 /// A table. Each row is a dictionary from column field to cell value; the reserved keys
 /// "ContextMenuItems", "DoubleClickCommand" and "DoubleClickPayload" (see DataGridRowHelper) carry
-/// the row's actions. Footer rows are drawn below the body.
+/// the row's actions. Footer rows are drawn below the body. OnSelectionChanged is the command sent
+/// when the selection changes, with {"selectedKey": the selected row's "id" (an array of ids in
+/// Extended mode), "row": the selected row}.
 /// </summary>
 public class DataGridDefinition : WidgetDefinition
 {
@@ -22,6 +24,7 @@ public class DataGridDefinition : WidgetDefinition
     public string? PageChangedCommand { get; set; }
     public string? SortChangedCommand { get; set; }
     public string? SearchCommand { get; set; }
+    public string? OnSelectionChanged { get; set; }
 }
 
 /// <summary>
