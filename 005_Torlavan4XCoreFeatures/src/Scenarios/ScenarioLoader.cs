@@ -879,6 +879,13 @@ public static class ScenarioLoader
             var body = entity.Get<CelestialBodyComponent>();
             if (body.Type == CelestialType.Star || entity.Has<BodyEnvironmentComponent>())
             {
+                // A body whose blueprint brings its environment keeps it; only the scenario's
+                // gases are given to it.
+                if (body.Type != CelestialType.Star && atmosphereByKey.TryGetValue(key, out var blueprintBodyGases))
+                {
+                    ReplaceScenarioAtmosphere(world, entity, blueprintBodyGases);
+                }
+
                 continue;
             }
 
@@ -898,24 +905,29 @@ public static class ScenarioLoader
 
             if (atmosphereByKey.TryGetValue(key, out var atmosphereList))
             {
-                // An atmosphere list replaces the body's gases completely rather than merging with
-                // them.
-                var entries = atmosphereList
-                    .Select(entry => new GasEntry
-                    {
-                        GasId = entry.GasId,
-                        PartialPressureAtm = entry.PartialPressureAtm,
-                        Percentage = entry.Percentage,
-                        FrozenOut = entry.FrozenOut
-                    })
-                    .ToArray();
-                AtmosphereUtility.ReplaceAtmosphere(world, entity, entries);
+                ReplaceScenarioAtmosphere(world, entity, atmosphereList);
             }
 
             // Terrain is assigned after overrides and atmosphere, so it reflects the final
             // environment.
             BodyEnvironmentGenerator.AssignDominantTerrain(world, entity);
         }
+    }
+
+    private static void ReplaceScenarioAtmosphere(IWorld world, IEntityRef entity, ScenarioAtmosphereGasDefinition[] atmosphereList)
+    {
+        // An atmosphere list replaces the body's gases completely rather than merging with
+        // them.
+        var entries = atmosphereList
+            .Select(entry => new GasEntry
+            {
+                GasId = entry.GasId,
+                PartialPressureAtm = entry.PartialPressureAtm,
+                Percentage = entry.Percentage,
+                FrozenOut = entry.FrozenOut
+            })
+            .ToArray();
+        AtmosphereUtility.ReplaceAtmosphere(world, entity, entries);
     }
 
     private static BodyEnvironmentComponent MergeBodyEnvironment(

@@ -7,7 +7,8 @@ namespace Torlavan4X.Core.Features.Scenarios;
 
 /// <summary>
 /// Creates the component designs a scenario starts with (its StartingDesignNames), so the
-/// scenario's ship classes can be built from them. The designs are read by name from
+/// scenario's ship classes can be built from them; the hostile fleet spawner creates the designs
+/// its class templates name the same way. The designs are read by name from
 /// Assets/Data/starting_component_designs.json next to the module assembly and created as
 /// available designs, once each: a design already present under the same name is kept.
 /// </summary>
@@ -29,8 +30,10 @@ internal static class ScenarioStartingDesignSeeder
     /// logged and skipped. Returns how many designs were created.
     /// </summary>
     internal static int Seed(IScenarioContext context, string[] designNames)
+        => Seed(context.World, designNames, message => context.Logger.Warn("Scenarios", message));
+
+    internal static int Seed(IWorld world, IEnumerable<string> designNames, Action<string>? warn = null)
     {
-        var world = context.World;
         var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         world.ForEach((EntityId _, ref ComponentDesign design) => existing.Add(design.ComponentName.ToString()));
 
@@ -43,7 +46,7 @@ internal static class ScenarioStartingDesignSeeder
 
             if (!definitions.TryGetValue(name, out var definition))
             {
-                context.Logger.Warn("Scenarios", $"Starting design '{name}' is not defined in {DataFilePath}. Skipping.");
+                warn?.Invoke($"Starting design '{name}' is not defined in {DataFilePath}. Skipping.");
                 continue;
             }
 

@@ -96,6 +96,11 @@ namespace Torlavan4X.Core.Features.SpaceMasterSpawn
         private static Dictionary<string, EntityId> CreateShipClasses(IWorld world, IGameRegistry registry, FleetCompositionDef compositionDef)
         {
             Dictionary<string, EntityId> classIds = new(StringComparer.OrdinalIgnoreCase);
+            // The component designs the templates name are the module's data; those not in the
+            // world yet are created first.
+            Scenarios.ScenarioStartingDesignSeeder.Seed(world, compositionDef.Ships
+                .SelectMany(s => FleetCompositionTemplates.GetClassTemplate(s.ClassName).Components)
+                .Select(c => c.ItemId));
             foreach (string shipClassName in compositionDef.Ships.Select(s => s.ClassName).Distinct())
             {
                 ShipClassTemplate template = FleetCompositionTemplates.GetClassTemplate(shipClassName);

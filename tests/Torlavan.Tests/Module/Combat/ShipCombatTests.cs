@@ -1,16 +1,80 @@
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
 using Torlavan.Engine.ECS;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
+using Torlavan.Tests.Server;
+using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Combat.Components;
+using Torlavan4X.Core.Features.Combat.Events;
 using Torlavan4X.Core.Features.Combat.Systems;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Features.Sensors.Components;
+using Torlavan4X.Core.Features.Sensors.Enums;
 using Torlavan4X.Core.Features.Ship.Components;
 
 namespace Torlavan.Tests.Module.Combat;
 
+[Collection(WorkingDirectoryCollection.Name)]
 public sealed class ShipCombatTests
 {
     private readonly World _world = new();
+
+    [Fact]
+    public async Task AHostileFleetAtEarthIsSeenByTheSurveyShipsSensorsAndTradesFireWithAnArmedPlayerShip()
+    {
+        using var server = new ServerFixture();
+        var world = server.Services.GetRequiredService<IWorld>();
+        var shots = new List<(long Attacker, long Target)>();
+        server.Services.GetRequiredService<IEventBus>().Subscribe<CombatBeamAttackEvent>(e =>
+        {
+            lock (shots) shots.Add((e.AttackerId.Id, e.TargetId.Id));
+        });
+        await using var player = await server.QuickStartAsync();
+        Assert.StartsWith("Space Master mode is now ACTIVE.", await player.ConsoleAsync(server, "sm.toggle"));
+        // Balanced: beam escorts, a missile boat and a sensor picket, built from the module's designs.
+        var spawned = await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
+        var hostiles = long.Parse(Regex.Match(spawned, @"Race ID: (\d+)").Groups[1].Value);
+        var races = new Dictionary<long, long>();
+        world.ForEach((EntityId id, ref ShipInstance ship) => races[id.Id] = ship.RaceEntityId);
+        var humans = races.Values.First(r => r != hostiles);
+
+        // The hostiles close on the survey ships at Earth; the survey ships' active sensor holds them.
+        await RunUntilAsync(player, () => { lock (shots) return shots.Any(s => races.GetValueOrDefault(s.Target) == humans); });
+        var contacts = new List<SensorContact>();
+        world.ForEach((EntityId _, ref SensorContact contact) => contacts.Add(contact));
+        Assert.Contains(contacts, c => c.DetectingFactionId == humans && c.ContactFactionId == hostiles && c.ContactMethod == ContactMethod.Active);
+
+        // An armed ship of the player's joins at Earth and is ordered to fire at will.
+        var defender = (await server.StageAsync("spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth" }))
+            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+        foreach (var (command, payload) in new (string, object?)[]
+                 {
+                     ("core.toggle_naval_organization", null),
+                     ("core.system_view.select_naval_node", new { nodeType = "Ship", entityId = defender }),
+                     ("core.naval_org.ship_combat_auto_assign_fc", null),
+                     ("core.naval_org.ship_combat_fire_at_will", null),
+                 })
+        {
+            await player.SendCommandAsync(command, payload);
+            await Task.Delay(300);
+        }
+
+        await RunUntilAsync(player, () => { lock (shots) return shots.Any(s => s.Attacker == defender && races.GetValueOrDefault(s.Target) == hostiles); });
+    }
+
+    /// <summary>Lets the game run at twenty times real time until the condition holds on the beam reports.</summary>
+    private static async Task RunUntilAsync(GameClient player, Func<bool> condition)
+    {
+        await player.SendCommandAsync("core.set_speed", new { factor = 20 });
+        for (var waited = 0; waited < 30_000 && !condition(); waited += 100)
+            await Task.Delay(100);
+        await player.SendCommandAsync("core.speed_pause");
+        await Task.Delay(300);
+        Assert.True(condition());
+    }
 
     [Fact]
     public void ShieldsFromTheClassDesignRegenerateToTheirMaximumAndNoFurther()
