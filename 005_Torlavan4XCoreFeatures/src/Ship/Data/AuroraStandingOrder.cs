@@ -19,13 +19,13 @@ public enum AuroraStandingOrder
     [Description("Survey Nearest Planet")]
     SurveyNearestPlanet = 2,
     [Description("Survey Next Five System Bodies")]
-    SurveyNextFiveSystemBodies = 3,
+    SurveyNextFiveSystemBodies = 13,
     [Description("Survey Nearest Body")]
     SurveyNearestBody = 4,
     [Description("Survey Nearest Survey Location")]
     SurveyNearestSurveyLocation = 5,
     [Description("Survey Next Thirty System Bodies")]
-    SurveyNextThirtySystemBodies = 6,
+    SurveyNextThirtySystemBodies = 49,
     [Description("Survey Next Three System Bodies or Locations")]
     SurveyNextThreeSystemBodiesOrLocations = 7,
     [Description("Survey Deep Space to Gate Can")]
@@ -39,15 +39,15 @@ public enum AuroraStandingOrder
     [Description("Refuel from Tanker")]
     RefuelFromTanker = 12,
     [Description("Survey Nearest Planet or Moon")]
-    SurveyNearestPlanetorMoon = 13,
+    SurveyNearestPlanetorMoon = 3,
     [Description("Survey Next Three System Locations")]
     SurveyNextThreeSystemLocations = 14,
     [Description("Refuel at Colony")]
-    RefuelatColony = 15,
+    RefuelatColony = 38,
     [Description("Resupply at Colony")]
-    ResupplyatColony = 16,
+    ResupplyatColony = 40,
     [Description("Overhaul at Colony")]
-    OverhaulatColony = 17,
+    OverhaulatColony = 39,
     [Description("Transfer Fuel to Colony")]
     TransferFuelToColony = 18,
     [Description("Unload Fuel at Colony and Return")]
@@ -89,11 +89,11 @@ public enum AuroraStandingOrder
     [Description("Deliver Automated Mine to Mining Colony")]
     DeliverAutomatedMineToMiningColony = 37,
     [Description("Load Colonists from Colonist Source")]
-    LoadColonistsFromColonistSource = 38,
+    LoadColonistsFromColonistSource = 15,
     [Description("Unload Colonists")]
-    UnloadColonists = 39,
+    UnloadColonists = 17,
     [Description("Load Colonists at Capital")]
-    LoadColonistsatCapital = 40,
+    LoadColonistsatCapital = 16,
     [Description("Load Components at Colony")]
     LoadComponentsAtColony = 41,
     [Description("Unload Components at Colony")]
@@ -111,7 +111,7 @@ public enum AuroraStandingOrder
     [Description("Unload Ordnance at Colony")]
     UnloadOrdnanceAtColony = 48,
     [Description("Survey Nearest Asteroid")]
-    SurveyNearestAsteroid = 49,
+    SurveyNearestAsteroid = 6,
     [Description("Load Passengers")]
     LoadPassengers = 50,
     [Description("Unload Passengers")]

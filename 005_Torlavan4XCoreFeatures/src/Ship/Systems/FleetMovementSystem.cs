@@ -128,8 +128,9 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                     }
 
                     // This covers stationary fleets that have queued waypoints but no pending
-                    // wait, so they start moving again.
-                    if (fleet.Speed <= 0 && fleet.SystemEntityId > 0)
+                    // wait, so they start moving again. A fleet under an active survey order keeps
+                    // its stopped speed here too, until the survey system sends it on.
+                    if (fleet.Speed <= 0 && fleet.SystemEntityId > 0 && world.GetEntity(fleetId)?.Has<ActiveSurveyOrderComponent>() != true)
                     {
                         RestoreSpeedIfStoppedWithWaypoints(world, fleetId, ref fleet);
                     }

@@ -8,6 +8,7 @@ using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Ship.Systems;
+using Torlavan4X.Core.Features.Survey.Components;
 
 namespace Torlavan.Tests.Module.Ships;
 
@@ -39,6 +40,25 @@ public sealed class FleetOrderTests
         Assert.Equal(
             ["Refuel at Colony: -", "Activate Shields: Fuel Less Than 50%"],
             rows!.Value.EnumerateArray().Select(r => $"{Cell(r, "order")}: {Cell(r, "condition")}"));
+    }
+
+    [Fact]
+    public async Task ASurveyStandingOrderSendsTheSurveyFleetToSurveyTheSystemsBodies()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (fleetId, fleet) = session.All<FleetComponent>()[0];
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await session.SendAsync("core.system_view.select_naval_standing_catalog_order", new { value = ((int)AuroraStandingOrder.SurveyNextFiveSystemBodies).ToString() });
+        await session.SendAsync("core.system_view.add_naval_standing_order");
+
+        // Two months at ten game days a second; only Earth, the homeworld, was surveyed before.
+        await session.Player.SendCommandAsync("core.set_speed", new { factor = 864_000 });
+        await Task.Delay(6000);
+        await session.SendAsync("core.speed_pause");
+
+        var surveyed = session.All<GeoSurveyProgressComponent>().Count(p => p.Value.FactionEntityId == fleet.RaceEntityId && p.Value.Completed);
+        Assert.True(surveyed >= 3, $"{surveyed} bodies surveyed");
     }
 
     [Fact]
