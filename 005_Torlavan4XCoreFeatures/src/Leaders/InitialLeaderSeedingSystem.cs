@@ -122,7 +122,7 @@ public sealed class InitialLeaderSeedingSystem : ISystem
             managerId: default, gameTimeSeconds, homeworldId: homeworldId);
     }
 
-    private static EntityId FindRaceHomeworld(IWorld world, EntityId raceId)
+    internal static EntityId FindRaceHomeworld(IWorld world, EntityId raceId)
     {
         // Stays Invalid when the race owns no homeworld colony, and is passed on to the leaders
         // unchanged in that case.

@@ -73,6 +73,10 @@ public static class LeaderInitializationHelper
             DeathCause = LeaderDeathCause.None,
             CapturedByEmpire = EntityId.Invalid,
         });
+        // A leader given no homeworld (one trained at an academy) comes from its race's homeworld.
+        if (homeworldId == EntityId.Invalid)
+            homeworldId = InitialLeaderSeedingSystem.FindRaceHomeworld(world, ownerRaceId);
+
         leader.Set(new LeaderProfileComponent
         {
             HomeworldId = homeworldId,

@@ -57,8 +57,11 @@ public static class NamingService
     /// <summary>
     /// Makes "First Last" from the leader's <see cref="LeaderNamingProfileComponent"/>: a first
     /// name of the leader's gender from the first-name theme and a last name from the last-name
-    /// theme, taken in theme order when the profile is sequential (its next indices advance) and at
-    /// random otherwise. Empty when the leader has no profile or the themes hold no names.
+    /// theme, taken in theme order when the profile is sequential and at random otherwise. The
+    /// sequence is the race's: its next indices are kept in a naming profile on the race (the
+    /// leader's homeworld owner), so each new leader of the race takes the next names; a leader of
+    /// no known race counts on its own profile. Empty when the leader has no profile or the themes
+    /// hold no names.
     /// </summary>
     public static string GenerateLeaderName(IWorld world, IGameRegistry registry, EntityId leaderId)
     {
@@ -66,18 +69,36 @@ public static class NamingService
         if (entity is null || !entity.Has<LeaderNamingProfileComponent>())
             return string.Empty;
 
-        ref var profile = ref entity.Get<LeaderNamingProfileComponent>();
+        var race = entity.Get<LeaderNamingProfileComponent>().UseSequential ? ResolveLeaderRace(world, entity) : null;
+        if (race is not null && !race.Has<LeaderNamingProfileComponent>())
+            race.Set(new LeaderNamingProfileComponent());
+
+        // Read after the race's profile exists, since adding it may move the stored profiles.
+        var leaderProfile = entity.Get<LeaderNamingProfileComponent>();
+        ref var profile = ref (race ?? entity).Get<LeaderNamingProfileComponent>();
         var gender = entity.Has<LeaderComponent>() ? entity.Get<LeaderComponent>().Gender : LeaderGender.Male;
 
-        var firstNames = GetFirstNames(registry, profile.FirstNameThemeHandle, gender);
-        var lastNames = NamingThemeRegistry.GetThemeNames(registry, profile.LastNameThemeHandle)
+        var firstNames = GetFirstNames(registry, leaderProfile.FirstNameThemeHandle, gender);
+        var lastNames = NamingThemeRegistry.GetThemeNames(registry, leaderProfile.LastNameThemeHandle)
             .Where(n => !string.IsNullOrWhiteSpace(n))
             .Select(n => n.Trim())
             .ToArray();
 
-        var first = PickName(firstNames, profile.UseSequential, ref profile.FirstNextIndex);
-        var last = PickName(lastNames, profile.UseSequential, ref profile.LastNextIndex);
+        var first = PickName(firstNames, leaderProfile.UseSequential, ref profile.FirstNextIndex);
+        var last = PickName(lastNames, leaderProfile.UseSequential, ref profile.LastNextIndex);
         return string.Join(" ", new[] { first, last }.Where(part => part.Length > 0));
+    }
+
+    /// <summary>The race that owns the leader's homeworld colony, if the leader has one.</summary>
+    private static IEntityRef? ResolveLeaderRace(IWorld world, IEntityRef leader)
+    {
+        if (!leader.Has<LeaderProfileComponent>())
+            return null;
+
+        var homeworld = world.GetEntity(leader.Get<LeaderProfileComponent>().HomeworldId);
+        return homeworld is not null && homeworld.Has<ColonyComponent>()
+            ? world.GetEntity(homeworld.Get<ColonyComponent>().OwnerRaceId)
+            : null;
     }
 
     /// <summary>

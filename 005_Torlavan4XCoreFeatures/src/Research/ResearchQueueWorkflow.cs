@@ -127,7 +127,7 @@ internal static class ResearchQueueWorkflow {
             LabCount = activeProject.LabCount,
             AssignedScientist = assignedScientist,
             ColonyId = normalizedColonyId,
-            RaceId = 0,
+            RaceId = ResearchProjectFactory.ResolveColonyRaceId(world, normalizedColonyId),
             GameId = 0,
             IsPaused = false,
             IsActive = false,

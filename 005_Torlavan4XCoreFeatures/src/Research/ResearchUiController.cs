@@ -1164,11 +1164,13 @@ namespace Torlavan4X.Core.Features.Research
 
             (grid.Rows ??= new List<Dictionary<string, object?>>()).Clear();
 
-            // Every entity with a specialization is listed, whichever colony it belongs to.
+            // The scientists of the colony's race are listed, whichever colony they belong to.
+            EntityId raceId = colony.Has<ColonyComponent>() ? colony.Get<ColonyComponent>().OwnerRaceId : EntityId.Invalid;
             var availableScientists = new List<(EntityId, ResearchSpecializationComponent)>();
             world.ForEach((EntityId id, ref ResearchSpecializationComponent spec) =>
             {
-                availableScientists.Add((id, spec));
+                if (Npc.Systems.NpcResearchDecisionSystem.IsScientistOfRace(world, id, raceId))
+                    availableScientists.Add((id, spec));
             });
 
             // Apply matching scientists filter if enabled

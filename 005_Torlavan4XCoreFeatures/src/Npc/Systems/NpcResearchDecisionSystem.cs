@@ -353,7 +353,7 @@ public sealed class NpcResearchDecisionSystem : ISystem
     /// Race is taken from the owner of the scientist's homeworld colony. A scientist with no
     /// profile, homeworld or colony belongs to no race.
     /// </summary>
-    private static bool IsScientistOfRace(IWorld world, EntityId scientistId, EntityId raceId)
+    internal static bool IsScientistOfRace(IWorld world, EntityId scientistId, EntityId raceId)
     {
         var scientistEntity = world.GetEntity(scientistId);
         if (scientistEntity == null)

@@ -1,5 +1,10 @@
+using System.Text.Json;
 using Torlavan.Api;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Ships;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Economy;
+using Torlavan4X.Core.Features.Economy.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Leaders;
 using Torlavan4X.Core.Features.Research.Components;
@@ -8,6 +13,7 @@ using Torlavan4X.Core.Features.Research.Systems;
 
 namespace Torlavan.Tests.Module.Economy;
 
+[Collection(WorkingDirectoryCollection.Name)]
 public sealed class ResearchTests
 {
     private const string TechId = "tech:test_drive";
@@ -83,6 +89,60 @@ public sealed class ResearchTests
         _sim.RunDays(30);
         Assert.Null(_sim.World.GetEntity(projectId));
         Assert.Equal(new[] { TechId }, CompletedTechnologies());
+    }
+
+    [Fact]
+    public async Task AProjectCreatedOnTheResearchTabIsTheColonyRacesWhichPaysForItAndGetsTheTechnology()
+    {
+        const string armour = "tech:aurora_65900_conventional_advanced_composite_armour";
+        await using var session = await QuickStartSession.StartAsync();
+        var (earthId, earth) = session.All<ColonyComponent>().Single(c => session.World.GetEntity(c.Id)!.Get<MetadataComponent>().Name.ToString() == "Earth");
+        var humans = earth.OwnerRaceId;
+        // The races' first leaders are seeded once the clock runs.
+        await session.Player.SendCommandAsync("core.set_speed", new { factor = 3600 });
+        await Task.Delay(2000);
+        await session.SendAsync("core.speed_pause");
+        await session.SendAsync("core.toggle_colony");
+        await session.SendAsync("core.select_colony_tab", new { tabIndex = 5 });
+
+        // The tab offers the scientists of Earth's race only: those from Earth.
+        var offered = ScientistRows(session).Select(r => r.GetProperty("id").GetProperty("id").GetInt64()).ToList();
+        var ours = session.All<ResearchSpecializationComponent>()
+            .Where(s => session.World.GetEntity(s.Id)!.Get<LeaderProfileComponent>().HomeworldId.Id == earthId.Id).Select(s => s.Id.Id).ToList();
+        Assert.NotEmpty(ours);
+        Assert.Equal(ours.Order(), offered.Order());
+
+        await session.SendAsync("core.research.available_selection_changed", new { selectedKey = session.Registry.Get<TechnologyDefinition>().GetIndex(armour) });
+        await session.SendAsync("core.research.assign_facilities_changed", new { value = "5" });
+        await session.SendAsync("core.research.create_project");
+        Assert.Equal(humans.Id, Assert.Single(session.All<ResearchProjectAssignment>(), p => p.Value.TechnologyId.ToString() == armour).Value.RaceId);
+
+        // 250 RP at five labs' 1000 RP a year: done in about three months, at a month a second.
+        await session.Player.SendCommandAsync("core.set_speed", new { factor = 2_592_000 });
+        await Task.Delay(6000);
+        await session.SendAsync("core.speed_pause");
+
+        Assert.Contains(session.All<CompletedTechnologyComponent>(), t => t.Value.TechnologyId.ToString() == armour && t.Value.RaceId == humans.Id);
+        var log = session.World.GetEntity(humans)!.Get<WealthTransactionLog>();
+        Assert.True(WealthTransactionQuery.GetExpenditureByCategory(log, 0, long.MaxValue).GetValueOrDefault(WealthUseCategory.Research) > 0);
+    }
+
+    /// <summary>The rows the last UI patch gave the research tab's scientists grid.</summary>
+    private static List<JsonElement> ScientistRows(QuickStartSession session)
+    {
+        var rows = new List<JsonElement>();
+        foreach (var message in session.Player.Received("UI.Patch"))
+        {
+            if (!message.TryGetProperty("patches", out var patches))
+                continue;
+            foreach (var patch in patches.EnumerateArray())
+            {
+                if (patch.TryGetProperty("targetId", out var id) && id.GetString() == "research_available_scientists_grid"
+                    && patch.GetProperty("property").GetString() == "Rows")
+                    rows = patch.GetProperty("value").EnumerateArray().ToList();
+            }
+        }
+        return rows;
     }
 
     [Fact]
