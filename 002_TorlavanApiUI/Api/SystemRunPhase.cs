@@ -35,7 +35,6 @@ public enum SystemRunPhase
     SimTick = SimulationSystems,
     Tick = SimulationSystems,
     FixedUpdate = SimulationSystems,
-    Pre = SimulationSystems,
     PreSim = SimulationSystems,
     PreSimulation = SimulationSystems,
     PreUpdate = SimulationSystems,
@@ -59,6 +58,11 @@ public enum SystemRunPhase
     TurnProcessing = SimulationSystems,
 
     // After the simulation
+    /// <summary>
+    /// Runs every frame, also while paused, with the frame's game time as delta time (0 while
+    /// paused): what its systems need (fuel and training by game time, the HUD refreshed while paused).
+    /// </summary>
+    Pre = RenderSystems,
     PostSimulation = RenderSystems,
     PostSimulate = RenderSystems,
     AfterSimulation = RenderSystems,

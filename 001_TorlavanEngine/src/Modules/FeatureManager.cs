@@ -206,8 +206,33 @@ public class FeatureManager : IFeatureManager
                 replacedCapabilities: replacedCapabilities);
         }
 
+        RegisterModSystems(plan.Features.Select(a => a.Type.Assembly).Distinct(), replacedCapabilities);
         SyncLoadedFeaturesProjection();
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Registers the systems the started features' assemblies mark with [ModSystem] that no feature
+    /// registered itself, one instance each; a system that needs constructor arguments is left to
+    /// its feature, and one replaced by a capability is skipped as FeatureContext skips it.
+    /// </summary>
+    private void RegisterModSystems(IEnumerable<System.Reflection.Assembly> assemblies, IReadOnlyCollection<string> replacedCapabilities)
+    {
+        var registered = _systemRegistry.GetAll().Select(system => system.GetType()).ToHashSet();
+        foreach (var type in assemblies.SelectMany(assembly => assembly.GetTypes()))
+        {
+            if (type.IsAbstract || !typeof(ISystem).IsAssignableFrom(type) || registered.Contains(type)
+                || !type.IsDefined(typeof(Torlavan.Api.Modding.ModSystemAttribute), inherit: false)
+                || type.GetConstructor(Type.EmptyTypes) is null
+                || type.GetCustomAttributes(typeof(OverridableByCapabilityAttribute), inherit: false)
+                    .OfType<OverridableByCapabilityAttribute>().Any(attr => replacedCapabilities.Contains(attr.Capability)))
+            {
+                continue;
+            }
+
+            _systemRegistry.Register((ISystem)Activator.CreateInstance(type)!);
+            registered.Add(type);
+        }
     }
 
     /// <summary>

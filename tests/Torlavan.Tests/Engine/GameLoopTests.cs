@@ -20,6 +20,7 @@ public sealed class GameLoopTests
     [RunPhase(SystemRunPhase.SimulationSystems), RunOrder(10)] private sealed class SimLate(List<string> ran) : Recorder(ran) { }
     [RunOrder(1)] private sealed class SimDefaultPhase(List<string> ran) : Recorder(ran) { }
     [RunPhase(SystemRunPhase.RenderSystems)] private sealed class Render(List<string> ran) : Recorder(ran) { }
+    [RunPhase(SystemRunPhase.Pre)] private sealed class Pre(List<string> ran) : Recorder(ran) { }
     [RunPhase(SystemRunPhase.CleanupSystems), RunOrder(5)] private sealed class CleanupLate(List<string> ran) : Recorder(ran) { }
     [RunPhase(SystemRunPhase.CleanupSystems), RunOrder(0)] private sealed class CleanupEarly(List<string> ran) : Recorder(ran) { }
 
@@ -59,10 +60,12 @@ public sealed class GameLoopTests
         registry.Register(new SimLate(_ran));
         registry.Register(new Render(_ran));
         registry.Register(new InputEarly(_ran));
+        // Pre-phase systems (the HUD's race selector among them) refresh while paused too.
+        registry.Register(new Pre(_ran));
         var loop = new GameLoop(new World(), logger, new EventBus(logger), registry) { TimeScale = 0 };
 
         loop.RunSingleFrame(0.1);
 
-        Assert.Equal(new[] { "InputEarly", "Render", "InputEarly" }, _ran);
+        Assert.Equal(new[] { "InputEarly", "Render", "Pre", "InputEarly" }, _ran);
     }
 }

@@ -97,4 +97,16 @@ public sealed class GameHubTests
         Assert.Contains("spawn_fleet", verbs);
         Assert.Equal(verbs.Count, body.RootElement.GetProperty("count").GetInt32());
     }
+
+    [Fact]
+    public void TheModulesSystemsMarkedForRegistrationRunOnceEachWhetherAFeatureRegistersThemOrNot()
+    {
+        using var server = new ServerFixture();
+        using var client = server.CreateClient();
+
+        var systems = server.Services.GetRequiredService<Torlavan.Engine.ECS.ISystemRegistry>().GetAll().Select(s => s.GetType().Name).ToList();
+        // [ModSystem] with no feature registering it, and [ModSystem] registered by the sensor feature.
+        Assert.Single(systems, name => name == "ColonyIndustryBootstrapSystem");
+        Assert.Single(systems, name => name == "DetectionSystem");
+    }
 }
