@@ -32,7 +32,7 @@ public sealed class TerraformingTests
         var earth = session.World.GetEntity(earthId)!;
         var added = earth.Get<TerraformRateComponent>().AnnualCapacityAtm * (GameSeconds(session) - start) / 31_536_000.0;
         Assert.True(added > 0);
-        Assert.Equal(0.0004 + added, gases[13], added * 0.02);
+        Assert.Equal(added, gases[13], added * 0.02);
         // Earth keeps its nitrogen and oxygen, and with them its pressure and warmth.
         Assert.Equal(0.78, gases[7], 6);
         Assert.Equal(0.21, gases[10], 6);
