@@ -29,7 +29,8 @@ public class DataGridDefinition : WidgetDefinition
 
 /// <summary>
 /// A column: the row key it shows, its header and width; SortField names the key sorted on when it
-/// differs from Field.
+/// differs from Field. A column with an EditCommand is edited in its cells: the client sends that
+/// command with {"rowKey": the row's "id", "field": Field, "value": the value entered}.
 /// </summary>
 public class DataGridColumnDefinition
 {
@@ -38,6 +39,7 @@ public class DataGridColumnDefinition
     public string? Width { get; set; }
     public string? Align { get; set; }
     public string? SortField { get; set; }
+    public string? EditCommand { get; set; }
 }
 
 /// <summary>

@@ -12,19 +12,28 @@ namespace Torlavan4X.Core.Features.Colony;
 
 internal static class ColonyEstablishmentCommand
 {
+    /// <summary>
+    /// A colony founded by a tool rather than by a player needs no survey of the body when the
+    /// source is the Space Master, and homeworld setup makes it its race's capital and homeworld
+    /// when the race has no capital yet. The date is the founding date in Unix ticks, 0 when not
+    /// known; a colony keeps no founding date.
+    /// </summary>
     public static ColonyEstablishmentResult TryEstablishColony(
         IWorld world,
         EntityId bodyId,
         EntityId raceId,
-        bool requireSurvey,
+        bool requireSurvey = true,
         long initialPopulation = 0L,
-        bool skipGravityCheck = false)
+        bool skipGravityCheck = false,
+        bool preferHomeworldSetup = false,
+        long currentDateUnixTicks = 0L,
+        bool sourceIsSpaceMaster = false)
     {
         ColonyValidationResult validation = ColonyValidation.ValidateColonyCreation(
             world,
             bodyId,
             raceId,
-            requireSurvey,
+            requireSurvey && !sourceIsSpaceMaster,
             null,
             skipGravityCheck);
         if (!validation.Success)
@@ -39,13 +48,20 @@ internal static class ColonyEstablishmentCommand
             return ColonyEstablishmentResult.Fail("Unable to resolve colony establishment entities.");
         }
 
+        bool raceHasCapital = false;
+        world.ForEach((EntityId _, ref ColonyComponent colony) => raceHasCapital |= colony.IsCapital && colony.OwnerRaceId == raceEntity.Id);
+        bool isCapital = preferHomeworldSetup && !raceHasCapital;
         bodyEntity.Set(new ColonyComponent
         {
             OwnerRaceId = raceEntity.Id,
             FighterDestFleetEntityId = EntityId.Invalid,
-            IsCapital = false
+            IsCapital = isCapital
         });
-        ColonyPoliticalDefaults.EnsurePoliticalState(bodyEntity, isCapital: false);
+        ColonyPoliticalDefaults.EnsurePoliticalState(bodyEntity, isCapital);
+        if (isCapital)
+        {
+            bodyEntity.Set(new HomeworldTag());
+        }
         bodyEntity.Set(new ColonyAcademyComponent
         {
             TrainingLevel = CrewTrainingLevel.Level1

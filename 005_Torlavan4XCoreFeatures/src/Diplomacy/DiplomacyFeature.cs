@@ -1,5 +1,7 @@
 using Torlavan.Api;
 using Torlavan.Api.UI;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Diplomacy.Components;
 using Torlavan4X.Core.Features.Diplomacy.Systems;
 using System.Text.Json;
@@ -39,8 +41,9 @@ public sealed class DiplomacyFeature : IFeature
     private static readonly JsonSerializerOptions RequestSerializerOptions = new(JsonSerializerDefaults.Web);
 
     /// <summary>
-    /// Parses the request and checks the world is present; only logs the attempt and changes no
-    /// relation.
+    /// Parses the request and checks the world is present, then sets the player's race's relation
+    /// with the other race to attempting communication, creating the relation when the races have
+    /// none yet. An established communication is left as it is.
     /// </summary>
     private static void HandleAttemptCommunication(CommandContext ctx, string payload)
     {
@@ -59,6 +62,30 @@ public sealed class DiplomacyFeature : IFeature
             {
                 ctx.Logger.Warn("Diplomacy", "Game world not available for diplomacy command");
                 return;
+            }
+
+            var viewerRaceId = ActiveRaceResolver.GetActiveRaceId(world, ctx.ConnectionId);
+            var otherRaceId = new EntityId(request.OtherRaceId, 0);
+            if (viewerRaceId == EntityId.Invalid || viewerRaceId == otherRaceId
+                || world.GetEntity(otherRaceId) is not { } otherRace || !otherRace.Has<RaceComponent>())
+            {
+                ctx.Logger.Warn("Diplomacy", $"No race {request.OtherRaceId} to attempt communication with");
+                return;
+            }
+
+            if (DiplomaticRelationRegistry.GetRelationEntity(world, viewerRaceId, otherRaceId) == null)
+            {
+                double now = 0;
+                world.ForEach((EntityId _, ref GameTimeComponent clock) => { now = clock.TotalTime; });
+                DiplomaticRelationRegistry.CreateRelation(world, viewerRaceId, otherRaceId, isFixed: false, currentGameTime: now);
+            }
+
+            var relationEntity = DiplomaticRelationRegistry.GetRelationEntity(world, viewerRaceId, otherRaceId);
+            var relation = relationEntity.Get<DiplomaticRelation>();
+            if (relation.CommStatus != CommStatus.Established)
+            {
+                relation.CommStatus = CommStatus.Attempting;
+                relationEntity.Set(relation);
             }
 
             ctx.Logger.Info("Diplomacy", $"Communication attempt initiated with race {request.OtherRaceId}");

@@ -79,7 +79,7 @@ internal static class LeadersUiBuilders
                 IsSelected = isSelected,
                 IsDraggable = !retiredLeader && leader.Type is LeaderType.NavalCommander or LeaderType.GroundForceCommander,
                 ContextMenuItems = new List<MenuItemDefinition> {
-                    new() { Text = "Rename…", Command = "core.leaders_rename_open", CommandPayload = null }
+                    new() { Text = "Rename…", Command = "core.leaders_rename_open", CommandPayload = new { id.Id, id.Generation } }
                 }
             };
 

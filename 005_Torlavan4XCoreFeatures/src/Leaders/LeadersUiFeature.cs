@@ -90,6 +90,8 @@ namespace Torlavan4X.Core.Features.Leaders
                 return;
             }
             StaticScreenNavigator.ClearState(connId);
+            // Seed initial leaders once, as the colony screen does, so a new game lists its commanders.
+            CoreFeature.EnsureInitialLeaderSeedingComplete(context.World, ctx.Logger);
             Ui?.ReloadLeaders(context, connId, NavMode.PushStack, ReloadFlags.All);
             OpenByConnection[connId] = true;
         }
@@ -1461,7 +1463,7 @@ namespace Torlavan4X.Core.Features.Leaders
             }
 
             var leaderName = NamingService.EnsureLeaderDisplayName(context.World, context.Registry, candidateId);
-            LeaderAssignmentSystem.TryAssignLeaderWithReason(context.World, candidateId, colonyId, leaderName);
+            AssignGovernor(context, ctx, candidateId, colonyId, leaderName);
             state.SelectedGovernorCandidateId = EntityId.Invalid;
             state.GovernorCandidateSelected = false;
             ColonyManagementSessionCoordinator.Refresh(context, ctx.ConnectionId);
@@ -1512,7 +1514,7 @@ namespace Torlavan4X.Core.Features.Leaders
             }
 
             var leaderName = NamingService.EnsureLeaderDisplayName(context.World, context.Registry, leaderId);
-            LeaderAssignmentSystem.TryAssignLeaderWithReason(context.World, leaderId, colonyId, leaderName);
+            AssignGovernor(context, ctx, leaderId, colonyId, leaderName);
             state.SelectedGovernorCandidateId = EntityId.Invalid;
             state.GovernorCandidateSelected = false;
             ColonyManagementSessionCoordinator.Refresh(context, ctx.ConnectionId);
@@ -1539,6 +1541,31 @@ namespace Torlavan4X.Core.Features.Leaders
             state.SelectedCommandantCandidateId = EntityId.Invalid;
             state.CommandantCandidateSelected = false;
             ColonyManagementSessionCoordinator.Refresh(context, ctx.ConnectionId);
+        }
+
+        /// <summary>
+        /// The colony becomes a governor post on the first turn; before one has run it is made one
+        /// here. A refused assignment tells the player why.
+        /// </summary>
+        private static void AssignGovernor(IFeatureContext context, CommandContext ctx, EntityId leaderId, EntityId colonyId, string leaderName)
+        {
+            if (context.World.GetEntity(colonyId) is { } colony && !colony.Has<LeaderAssignmentTargetComponent>())
+            {
+                new LeaderAssignmentTargetSyncSystem().Update(context.World, default);
+            }
+
+            var (success, reason) = LeaderAssignmentSystem.TryAssignLeaderWithReason(context.World, leaderId, colonyId, leaderName);
+            if (!success)
+            {
+                context.Network.SendToConnection(ctx.ConnectionId, "Toast.Show", new ToastDto
+                {
+                    Id = $"governor_{Guid.NewGuid():N}",
+                    Severity = "warning",
+                    Title = "Governor",
+                    Message = string.IsNullOrEmpty(reason) ? leaderName + " could not be assigned to this colony" : reason,
+                    Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+                });
+            }
         }
 
         /// <summary>

@@ -876,6 +876,11 @@ public sealed class MiningUiController
 			cmcRow.IsVisible = totalCmcCount > 0;
 		}
 
+		if (WidgetUtils.FindById(root, "radio_civilian_mining_mode") is RadioGroupDefinition modeGroup)
+		{
+			modeGroup.SelectedValue = isPurchaseMode ? "purchase" : "tax";
+		}
+
 		if (WidgetUtils.FindById(root, "label_cmc_annual_amount") is LabelDefinition cmcLabel && totalCmcCount > 0)
 		{
 			// The cost is 250 per complex when purchasing and 125 per complex when taxing. For

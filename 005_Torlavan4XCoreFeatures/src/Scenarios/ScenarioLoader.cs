@@ -133,6 +133,8 @@ public static class ScenarioLoader
                 child.Has<OrbitComponent>())
             {
                 child.Get<OrbitComponent>().Parent = parent.Id;
+                if (child.Has<CelestialBodyComponent>())
+                    child.Get<CelestialBodyComponent>().ParentId = parent.Id.Id;
             }
         }
 

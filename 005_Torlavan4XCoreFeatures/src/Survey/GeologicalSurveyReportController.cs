@@ -152,7 +152,8 @@ internal sealed class GeologicalSurveyReportController
         List<GeologicalSurveyReportEntry> entries = LoadEntries(context, connectionId)
             .Where(entry => MatchesSearch(entry, state.SearchText))
             .Where(entry => entry.Amount >= ParseThreshold(state.MinimumAmountText))
-            .Where(entry => entry.AccessibilityPercent >= ParseThreshold(state.MinimumAccessibilityText))
+            // The accessibility threshold is read on the 0-1 scale the column shows.
+            .Where(entry => entry.AccessibilityPercent / 100d >= ParseThreshold(state.MinimumAccessibilityText))
             .OrderBy(entry => entry.SystemName, StringComparer.OrdinalIgnoreCase)
             .ThenBy(entry => entry.BodyName, StringComparer.OrdinalIgnoreCase)
             .ThenBy(entry => entry.MineralName, StringComparer.OrdinalIgnoreCase)

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Api.UI;
+using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Sensors.Enums;
@@ -306,6 +307,10 @@ internal static class SystemViewSensorContactsController
                     isSelected = contact.Contact.ContactId == selectedContactId,
                     command = "core.system_view.select_sensor_contact",
                     commandData = new { contactId = contact.Contact.ContactId },
+                    // A contact of another race offers talking to that race.
+                    contextMenuItems = contact.Contact.ContactFactionId > 0
+                        ? new[] { new MenuItemDefinition { Text = "Attempt Communication", Command = "diplomacy.attemptCommunication", CommandPayload = new { otherRaceId = contact.Contact.ContactFactionId } } }
+                        : Array.Empty<MenuItemDefinition>(),
                     children = Array.Empty<object>()
                 }).ToArray();
 

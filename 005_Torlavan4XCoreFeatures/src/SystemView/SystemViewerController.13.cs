@@ -128,12 +128,15 @@ internal sealed partial class SystemViewerController
         if (viewerRaceId == EntityId.Invalid)
             return;
 
-        // A Space Master colony needs no prior survey of the body.
+        // The date is passed as zero and homeworld setup is off. Colonies founded through this
+        // command therefore do not use the current game date.
         var establishment = ColonyEstablishmentCommand.TryEstablishColony(
             world,
             selectedBody.Id,
             viewerRaceId,
-            requireSurvey: false);
+            preferHomeworldSetup: false,
+            currentDateUnixTicks: 0L,
+            sourceIsSpaceMaster: true);
 
         // A failed establishment still reloads the screen but broadcasts nothing.
         if (establishment.Success)

@@ -160,8 +160,15 @@ internal sealed partial class SystemViewerController
             {
                 Text = "Establish Colony",
                 Command = "core.establish_colony",
-                CommandPayload = new { BodyId = bodyId.Id, PlayerId = viewerRaceId.Id },
+                CommandPayload = new { bodyEntityId = bodyId.Id, raceEntityId = viewerRaceId.Id },
                 IsDisabled = !colonyAction.IsEnabled
+            },
+            new()
+            {
+                // The fleet is the one selected in naval organization.
+                Text = "Geological Survey",
+                Command = "torlavan4x.core.survey.order_geo",
+                CommandPayload = new { bodyEntityId = bodyId.Id }
             },
             MenuItemDefinition.Separator(),
             new()

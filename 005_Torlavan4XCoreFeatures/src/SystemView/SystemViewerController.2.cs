@@ -129,8 +129,31 @@ internal sealed partial class SystemViewerController
         var selectedSpecies = ResolveSelectedSpecies(world, selectedRaceId);
         var childCounts = BuildChildCountsByParent(world, selectedSystemId, selectedSpecies);
 
-        var starRows = new StarRowsScope { selectedSystemId = selectedSystemId, world = world, registry = registry, childCounts = childCounts, rows = rows };
-        world.ForEach<MetadataComponent, CelestialBodyComponent>(starRows.AddStarRow);
+        world.ForEach<MetadataComponent, CelestialBodyComponent>((entityRef, ref metadata, ref body) =>
+        {
+            // Only stars whose parent is the system entity become rows. Stars parented to another
+            // star do not get a row of their own. A system is its primary star, which is the
+            // system entity itself.
+            if (body.Type != CelestialType.Star || (body.ParentId != selectedSystemId && entityRef.Id != selectedSystemId))
+                return;
+
+            rows.Add(new Dictionary<string, object>
+            {
+                ["id"] = entityRef.Id,
+                ["entityId"] = entityRef.Id.ToString(CultureInfo.InvariantCulture),
+                ["name"] = metadata.Name.ToString(),
+                ["spectralClass"] = ResolveStellarClass(world.GetEntity(entityRef)!, registry),
+                ["luminosity"] = (body.StellarLuminosity > 0 ? body.StellarLuminosity : 1d)
+                    .ToString("0.00", CultureInfo.InvariantCulture) + " ☉",
+                ["temperature"] = body.StellarTemperature > 0
+                    ? body.StellarTemperature.ToString("N0", CultureInfo.InvariantCulture) + " K"
+                    : "--",
+                ["age"] = body.StellarAge > 0
+                    ? (body.StellarAge / 1_000_000_000).ToString("0.00", CultureInfo.InvariantCulture) + " Gyr"
+                    : "--",
+                ["radius"] = ResolveRadiusText(world.GetEntity(entityRef)!, body)
+            });
+        });
 
         if (rows.Count == 0)
         {

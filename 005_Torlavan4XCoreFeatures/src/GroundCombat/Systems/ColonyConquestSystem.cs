@@ -570,6 +570,8 @@ public sealed class ColonyConquestSystem : ISystem
     {
         var formationsToDestroy = new List<EntityId>();
         var elementsToDestroy = new List<EntityId>();
+        var raceByFormation = new Dictionary<EntityId, EntityId>();
+        var prisoners = new Dictionary<(EntityId Race, EntityId Species), int>();
 
         world.ForEach<GroundFormation>((formationId, ref formation) =>
         {
@@ -578,6 +580,7 @@ public sealed class ColonyConquestSystem : ISystem
                 formation.RaceEntityId != occupyingRaceId)
             {
                 formationsToDestroy.Add(formationId);
+                raceByFormation[formationId] = formation.RaceEntityId;
             }
         });
 
@@ -586,13 +589,33 @@ public sealed class ColonyConquestSystem : ISystem
             // Contains on a list is a linear scan for every element. Elements are destroyed before
             // their formations, so no element is left pointing at a destroyed formation.
             if (formationsToDestroy.Contains(element.FormationEntityId))
+            {
                 elementsToDestroy.Add(elementId);
+                // The units still standing surrender and are held on the captured colony, one
+                // group per race and species.
+                if (element.UnitCount > 0)
+                {
+                    var key = (raceByFormation[element.FormationEntityId], element.SpeciesEntityId);
+                    prisoners[key] = prisoners.GetValueOrDefault(key) + element.UnitCount;
+                }
+            }
         });
 
         for (int i = 0; i < elementsToDestroy.Count; i++)
             world.DestroyEntity(elementsToDestroy[i]);
         for (int i = 0; i < formationsToDestroy.Count; i++)
             world.DestroyEntity(formationsToDestroy[i]);
+
+        foreach (var ((raceId, speciesId), count) in prisoners)
+        {
+            world.CreateEntity().Set(new PrisonerGroupComponent
+            {
+                HoldingColonyId = bodyId,
+                PrisonerRaceId = raceId,
+                PrisonerSpeciesId = speciesId,
+                NumPrisoners = count
+            });
+        }
     }
 
     private static void TransferShipyards(IWorld world, EntityId bodyId, EntityId occupyingRaceId)

@@ -103,7 +103,7 @@ internal static class GUStockpileColonyUiController
 
                 ordnanceRows.Add(new Dictionary<string, object>
                 {
-                    ["Id"] = $"entity_{designHandle}_0",
+                    ["id"] = $"entity_{designHandle}_0",
                     ["dataId"] = (designHandle, 0),
                     ["name"] = ResolveDesignName(world, designHandle),
                     ["quantity"] = quantity.ToString()
@@ -123,7 +123,7 @@ internal static class GUStockpileColonyUiController
 
                 componentRows.Add(new Dictionary<string, object>
                 {
-                    ["Id"] = $"entity_{designHandle}_0",
+                    ["id"] = $"entity_{designHandle}_0",
                     ["dataId"] = (designHandle, 0),
                     ["name"] = ResolveDesignName(world, designHandle),
                     ["quantity"] = Math.Round(quantity, 1).ToString()

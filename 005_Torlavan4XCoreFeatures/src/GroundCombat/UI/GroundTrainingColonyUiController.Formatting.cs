@@ -89,12 +89,12 @@ internal static partial class GroundTrainingColonyUiController
                         new() { ["text"] = "Delete Task", ["command"] = "core.colony_ground_training_open_delete", ["style"] = "warning" }
                     };
 
-            // "Id" must match the entity_{Id}_{Generation} form that the row commands resolve back
+            // "id" must match the entity_{Id}_{Generation} form that the row commands resolve back
             // to a task.
             rows.Add(new Dictionary<string, object>
             {
                 ["dataId"] = new { taskId.Id, taskId.Generation },
-                ["Id"] = $"entity_{taskId.Id}_{taskId.Generation}",
+                ["id"] = $"entity_{taskId.Id}_{taskId.Generation}",
                 ["Classes"] = task.Queued ? new List<string> { "ps-queue-pending" } : new List<string> { "ps-queue-active" },
                 ["template"] = ResolveTemplateName(world, task.FormationTemplateEntityId),
                 ["name"] = ResolveFormationName(world, task),
@@ -203,7 +203,7 @@ internal static partial class GroundTrainingColonyUiController
             rows.Add(new Dictionary<string, object>
             {
                 ["dataId"] = new { entry.TemplateId.Id, entry.TemplateId.Generation },
-                ["Id"] = $"entity_{entry.TemplateId.Id}_{entry.TemplateId.Generation}",
+                ["id"] = $"entity_{entry.TemplateId.Id}_{entry.TemplateId.Generation}",
                 ["doubleClickCommand"] = "core.colony_ground_training_create",
                 ["ContextMenuItems"] = contextMenu,
                 ["abbr"] = entry.Abbr,

@@ -36,6 +36,8 @@ internal static class PowColonyUiController
         // Any view mode other than "empire" filters rows to the selected colony.
         bool isPopulationView = sharedStateComp.PowViewMode.ToString() != "empire";
         var selectedColonyId = sharedStateComp.SelectedColonyId;
+        if (WidgetUtils.FindById(layout, "radio_pows_view") is RadioGroupDefinition viewGroup)
+            viewGroup.SelectedValue = isPopulationView ? "population" : "empire";
 
         // ── Find player faction ──────────────────────────────────────────
         var playerRaceId = default(EntityId);

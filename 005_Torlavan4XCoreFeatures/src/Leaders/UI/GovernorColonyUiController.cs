@@ -484,7 +484,7 @@ internal static partial class GovernorColonyUiController
                 return;
             }
 
-            string name = NamingService.ResolveName(world, leaderId);
+            string name = NamingService.EnsureLeaderDisplayName(world, registry, leaderId);
             string age = "-";
             if (leaderRef is not null && leaderRef.Has<LeaderLifecycleComponent>())
             {
@@ -494,7 +494,7 @@ internal static partial class GovernorColonyUiController
 
             var row = new Dictionary<string, object?>
             {
-                ["key"] = EntityRowKey(leaderId),
+                ["id"] = EntityRowKey(leaderId),
                 ["name"] = name,
                 ["admin_rating"] = $"A{skills.AdministrationRating}",
                 ["age"] = age
@@ -526,7 +526,7 @@ internal static partial class GovernorColonyUiController
                 }
             }
 
-            DataGridRowHelper.SetDoubleClickCommand(row, "core.colony_governor_double_click", new { entityId = leaderId.Id });
+            DataGridRowHelper.SetDoubleClickCommand(row, "core.colony_governor_double_click", new { leaderId = leaderId.Id });
             row["_row_tooltip_content"] = LeaderTooltipBuilder.BuildTooltip(world, registry, leaderId);
             row["_row_tooltip_severity"] = LeaderTooltipBuilder.GetSeverity(leader.Type);
 
@@ -597,7 +597,7 @@ internal static partial class GovernorColonyUiController
                 return;
             }
 
-            string name = NamingService.ResolveName(world, leaderId);
+            string name = NamingService.EnsureLeaderDisplayName(world, registry, leaderId);
             string category = RankHelper.GetResearchCategoryName(skills.ResearchArea);
             string age = "-";
             if (leaderRef is not null && leaderRef.Has<LeaderLifecycleComponent>())
@@ -608,14 +608,14 @@ internal static partial class GovernorColonyUiController
 
             var row = new Dictionary<string, object?>
             {
-                ["key"] = EntityRowKey(leaderId),
+                ["id"] = EntityRowKey(leaderId),
                 ["name"] = name,
                 ["admin_rating"] = $"A{skills.AdministrationRating}",
                 ["research_field"] = category,
                 ["age"] = age
             };
 
-            DataGridRowHelper.SetDoubleClickCommand(row, "core.colony_commandant_double_click", new { entityId = leaderId.Id });
+            DataGridRowHelper.SetDoubleClickCommand(row, "core.colony_commandant_double_click", new { leaderId = leaderId.Id });
             row["_row_tooltip_content"] = LeaderTooltipBuilder.BuildTooltip(world, registry, leaderId);
             row["_row_tooltip_severity"] = LeaderTooltipBuilder.GetSeverity(leader.Type);
 

@@ -207,10 +207,23 @@ namespace Torlavan4X.Core.Features.Shared.UI
             // Without stored UI state, nothing is selected and abandoned colonies are shown.
             var selectedId = EntityId.Invalid;
             var showAbandonedColonies = true;
+            var filterText = string.Empty;
             if (ColonyManagementUiStateAccessor.TryGetState(world, out var state))
             {
                 selectedId = state.SelectedColonyId;
                 showAbandonedColonies = state.ShowAbandonedColonies;
+                filterText = state.ColonyTreeFilterText.ToString().Trim();
+            }
+
+            // The search box and the checkbox show the stored filter and choice.
+            if (WidgetUtils.FindById(root, "input_colony_tree_search") is InputDefinition searchInput)
+            {
+                searchInput.Value = filterText;
+            }
+
+            if (WidgetUtils.FindById(root, "checkbox_colony_show_abandoned") is CheckboxDefinition showAbandonedCheckbox)
+            {
+                showAbandonedCheckbox.IsChecked = showAbandonedColonies;
             }
 
             // Viewer scope filter: when there's an active connection, only
@@ -232,6 +245,12 @@ namespace Torlavan4X.Core.Features.Shared.UI
                 var entity = world.GetEntity(colonyId);
                 var isAbandoned = entity != null && entity.Has<AbandonedTag>();
                 if (isAbandoned && !showAbandonedColonies)
+                {
+                    return;
+                }
+
+                // The filter keeps colonies whose name holds the text, ignoring case.
+                if (filterText.Length > 0 && !meta.Name.ToString().Contains(filterText, StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }

@@ -81,6 +81,34 @@ namespace Torlavan4X.Core.Features.Shared.UI
             SetModalVisibility(root, "modal_sm_terraform_set_hydro", state.SmTerraformHydroModalVisible);
             SetModalVisibility(root, "modal_sm_scrap_installation_confirm", state.SmCivilianScrapConfirmVisible);
             SetModalVisibility(root, "modal_sm_add_installation", state.SmCivilianAddInstallModalVisible);
+
+            SetModalVisibility(root, "modal_rename_colony", state.RenameColonyModalVisible);
+            SetModalVisibility(root, "modal_abandon_colony_confirm", state.AbandonColonyConfirmVisible);
+            SetModalVisibility(root, "modal_abandon_colony_installations_confirm", state.AbandonColonyInstallationsConfirmVisible);
+            var colonyName = state.SelectedColonyName.ToString();
+            SetLabelText(root, "lbl_rename_colony_prompt", $"New name for {colonyName}:");
+            SetInputValue(root, "input_rename_colony_name", state.PendingRenameColonyName.ToString());
+            SetLabelText(root, "lbl_abandon_colony_confirm_body", $"Abandon {colonyName}? Its queues, projects and leader posts are cleared.");
+            SetLabelText(
+                root,
+                "lbl_abandon_colony_installations_confirm_body",
+                $"{colonyName} still has {state.PendingAbandonmentInstallationCount} installations. Abandon it with them?");
+        }
+
+        private static void SetLabelText(WidgetDefinition root, string targetId, string text)
+        {
+            if (WidgetUtils.FindById(root, targetId) is LabelDefinition labelDef)
+            {
+                labelDef.Text = text;
+            }
+        }
+
+        private static void SetInputValue(WidgetDefinition root, string targetId, string value)
+        {
+            if (WidgetUtils.FindById(root, targetId) is InputDefinition inputDef)
+            {
+                inputDef.Value = value;
+            }
         }
 
         private static void SetTabEnabled(WidgetDefinition root, string targetId, bool isEnabled)

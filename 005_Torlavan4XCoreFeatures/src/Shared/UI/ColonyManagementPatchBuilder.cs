@@ -149,6 +149,8 @@ internal static partial class ColonyManagementPatchBuilder
         AddButtonEnabledPatch(layout, candidates, "btn_sm_msp_apply");
 
         AddRowsPatch(layout, candidates, "mining_grid");
+        AddRadioGroupStatePatch(layout, candidates, "radio_civilian_mining_mode");
+        AddTextPatch(layout, candidates, "label_cmc_annual_amount");
         AddRowsPatch(layout, candidates, "mining_modifiers_grid");
 
         AddRowsPatch(layout, candidates, "mineral_usage_grid");

@@ -242,6 +242,10 @@ public class CoreFeature : IFeature
         {
             TogglePowView(context, ctx, payload);
         });
+        context.CommandDispatcher.Register("core.pows_select_row", (ctx, payload) =>
+        {
+            SelectPowRow(context, ctx, payload);
+        });
         context.CommandDispatcher.Register("core.navigate_to_screen", (ctx, payload) =>
         {
             NavigateToScreen(context, ctx, payload);
@@ -1093,10 +1097,19 @@ public class CoreFeature : IFeature
                 return;
 
             ref var state = ref uiStateEntity.Get<ColonyManagementUiStateComponent>();
-            // Only the exact string "empire" selects the empire view. Anything else, including
-            // null or a JSON payload whose ToString differs, gives the population view.
-            var mode = payload?.ToString();
+            // Only the value "empire" selects the empire view. Anything else, including no value,
+            // gives the population view.
+            var mode = Torlavan4X.Core.Features.Shared.UI.UiPayloadParser.TryParseInputValue(payload);
             state.PowViewMode = (FixedString32)(mode == "empire" ? "empire" : "population");
+            Torlavan4X.Core.Features.Shared.UI.ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
+        }
+
+        // Colony POWs tab: the prisoner group chosen in the grid is the one Release frees.
+        private static void SelectPowRow(IFeatureContext featureContext, CommandContext ctx, object? payload)
+        {
+            ref var state = ref Torlavan4X.Core.Features.Shared.UI.ColonyManagementUiStateAccessor.EnsureState(featureContext.World);
+            state.SelectedPowRowId = Torlavan4X.Core.Features.Shared.UI.UiPayloadParser.TryParseSelectedEntityIdFromDataGridPayload(payload) ?? EntityId.Invalid;
+            state.PowRowSelected = state.SelectedPowRowId != EntityId.Invalid;
             Torlavan4X.Core.Features.Shared.UI.ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
         }
 

@@ -68,6 +68,31 @@ public sealed class GroundCombatTests
         });
     }
 
+    [Fact]
+    public void UnitsOfOtherRacesLeftOnAConqueredColonyAreHeldThereAsPrisoners()
+    {
+        var unitClass = _world.CreateEntity();
+        unitClass.Set(new GroundUnitClassDef { BaseType = GroundUnitBaseType.Infantry, Size = 1f });
+        EntityId owner = _world.CreateEntity().Id, occupant = _world.CreateEntity().Id, third = _world.CreateEntity().Id;
+        var colony = _world.CreateEntity();
+        colony.Set(new ColonyComponent { OwnerRaceId = owner });
+        colony.Set(new PopulationComponent { Count = 1000 });
+        AddFormation((int)colony.Id.Id, occupant, GroundFieldPosition.FrontlineAttack, unitClass.Id);
+        var beaten = _world.GetEntity(AddFormation((int)colony.Id.Id, third, GroundFieldPosition.FrontlineAttack, unitClass.Id))!;
+        var species = _world.CreateEntity().Id;
+        beaten.Get<GroundFormationElement>().UnitCount = 7;
+        beaten.Get<GroundFormationElement>().SpeciesEntityId = species;
+
+        new ColonyConquestSystem().Update(_world, new GameTime(1, 1, 1));
+
+        Assert.Equal(occupant, colony.Get<ColonyComponent>().OwnerRaceId);
+        var prisoners = new List<PrisonerGroupComponent>();
+        _world.ForEach((EntityId _, ref PrisonerGroupComponent group) => prisoners.Add(group));
+        var held = Assert.Single(prisoners);
+        Assert.Equal((colony.Id, third, species, 7), (held.HoldingColonyId, held.PrisonerRaceId, held.PrisonerSpeciesId, held.NumPrisoners));
+        Assert.Null(_world.GetEntity(beaten.Id));
+    }
+
     private EntityId AddFormation(int colonyId, EntityId raceId, GroundFieldPosition position, EntityId unitClassId)
     {
         var formation = _world.CreateEntity();

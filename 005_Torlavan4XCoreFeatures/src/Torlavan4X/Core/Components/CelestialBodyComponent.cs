@@ -47,4 +47,15 @@ public struct CelestialBodyComponent : IComponent
     public CelestialType Type;
     public double Mass;
     public double Radius;
+
+    /// <summary>
+    /// The raw id of the body this one orbits, the star for a planet or companion star; 0 for a
+    /// body that orbits nothing, such as a system's primary star.
+    /// </summary>
+    public long ParentId;
+
+    /// <summary>A star's luminosity in suns, its surface temperature in kelvin and its age in years; 0 when unknown.</summary>
+    public double StellarLuminosity;
+    public double StellarTemperature;
+    public double StellarAge;
 }
