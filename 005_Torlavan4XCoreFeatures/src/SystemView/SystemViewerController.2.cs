@@ -155,6 +155,17 @@ internal sealed partial class SystemViewerController
             });
         });
 
+        // A star's menu sends the fleet selected in naval organization to survey one of the
+        // system's gravitational survey locations.
+        var surveyLocations = new List<MenuItemDefinition>();
+        world.ForEach((EntityId locationId, ref SurveyLocationComponent location) =>
+        {
+            if (location.SystemEntityId == selectedSystemId)
+                surveyLocations.Add(new MenuItemDefinition { Text = $"Survey Location #{location.LocationIndex + 1}", Command = "torlavan4x.core.survey.order_grav", CommandPayload = new { locationEntityId = locationId.Id } });
+        });
+        foreach (var row in rows)
+            DataGridRowHelper.AddContextMenuItems(row!, [new MenuItemDefinition { Text = "Gravitational Survey", Items = surveyLocations }]);
+
         if (rows.Count == 0)
         {
             rows.Add(CreatePlaceholderRow("No star summary available"));
