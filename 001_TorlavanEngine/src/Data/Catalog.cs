@@ -17,6 +17,8 @@ namespace Torlavan.Engine.Data;
         /// </summary>
         private readonly World _catalogWorld;
         private readonly IGameLogger? _logger;
+        /// <summary>The semantic component ids overrides name, as the features registered them.</summary>
+        private readonly ComponentRegistry? _componentRegistry;
         private readonly Dictionary<string, EntityId> _blueprints = new();
         /// <summary>
         /// Holds the ids created through CreateRuntimeBlueprint. Serialize writes mappings only for
@@ -24,10 +26,11 @@ namespace Torlavan.Engine.Data;
         /// </summary>
         private readonly HashSet<string> _runtimeBlueprints = new();
 
-        public Catalog(IGameLogger? logger = null)
+        public Catalog(IGameLogger? logger = null, ComponentRegistry? componentRegistry = null)
         {
             _catalogWorld = new World();
             _logger = logger;
+            _componentRegistry = componentRegistry;
         }
 
         /// <summary>
@@ -127,8 +130,8 @@ namespace Torlavan.Engine.Data;
             {
                 foreach (var (semanticId, jsonValue) in overrideComponents)
                 {
-                    // While this resolver returns null, every override is skipped and the entity
-                    // keeps its blueprint values.
+                    // An id no component is registered under is skipped, and the entity keeps its
+                    // blueprint values.
                     var componentType = ResolveComponentType(semanticId);
                     if (componentType == null)
                         continue;
@@ -153,18 +156,33 @@ namespace Torlavan.Engine.Data;
         }
 
         /// <summary>
-        /// Resolves a semantic component ID to its .NET Type (stub).
+        /// Resolves a semantic component ID (e.g. "core.metadata") to its .NET Type.
         /// </summary>
         private Type? ResolveComponentType(string semanticId)
         {
-            return null;
+            return _componentRegistry?.GetType(semanticId);
         }
 
         /// <summary>
-        /// Applies a JSON override to an entity component (stub).
+        /// Applies a JSON override to an entity component: the fields the override names replace
+        /// those of the component the entity holds (names match without regard to case); the
+        /// others keep their values. An entity without the component gets one from the override.
         /// </summary>
         private void ApplyComponentOverride(IEntityRef entity, Type componentType, System.Text.Json.Nodes.JsonNode jsonNode)
         {
+            var options = new System.Text.Json.JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true };
+            var current = entity.GetAllComponents().FirstOrDefault(c => c.GetType() == componentType);
+            var merged = current is null
+                ? new System.Text.Json.Nodes.JsonObject()
+                : System.Text.Json.JsonSerializer.SerializeToNode(current, componentType, options)!.AsObject();
+            foreach (var (name, value) in jsonNode.AsObject())
+            {
+                var key = merged.Select(p => p.Key).FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase)) ?? name;
+                merged[key] = value?.DeepClone();
+            }
+
+            var component = System.Text.Json.JsonSerializer.Deserialize(merged, componentType, options);
+            typeof(IEntityRef).GetMethod(nameof(IEntityRef.Set))!.MakeGenericMethod(componentType).Invoke(entity, new[] { component });
         }
 
         /// <summary>

@@ -220,9 +220,9 @@ public class SaveGameManager : ISaveGameManager {
                 });
             }
 
-            // Abort returns before any world or catalog data is touched, so the live world is
-            // unchanged.
-            if (policy == ModMismatchAction.Abort) {
+            // Abort refuses a save whose mods differ, before any world or catalog data is
+            // touched, so the live world is unchanged.
+            if (policy == ModMismatchAction.Abort && report.Mods.HasIssues) {
                 OnLoadCompleted(new LoadCompletedEventArgs {
                     SaveName = saveName,
                     Success = false,

@@ -16,6 +16,7 @@ public class GameTimeSyncSystem : Torlavan.Api.ISystem
     private EntityId _singletonId = EntityId.Invalid;
     private bool _prunedDuplicates;
     private long _cachedEpochTicks;
+    private long _lastWrittenTicks;
     private readonly List<Torlavan.Api.EntityId> _duplicateIds = new();
 
     public void Update(IWorld world, Torlavan.Api.GameTime time)
@@ -128,10 +129,11 @@ public class GameTimeSyncSystem : Torlavan.Api.ISystem
             // every such frame.
             _cachedEpochTicks = gt.Ticks;
         }
-        else if (_cachedEpochTicks == 0)
+        else if (_cachedEpochTicks == 0 || gt.Ticks != _lastWrittenTicks)
         {
-            // Recovers the epoch once from a running clock, for example Ticks for 2050-01-01
-            // 00:01:30 with TotalTime 90 gives 2050-01-01 00:00:00.
+            // Recovers the epoch from a running clock, once, and again whenever the clock was
+            // written by something else (a loaded save, an import): for example Ticks for
+            // 2050-01-01 00:01:30 with TotalTime 90 gives 2050-01-01 00:00:00.
             _cachedEpochTicks = gt.Ticks - System.TimeSpan.FromSeconds(gt.TotalTime).Ticks;
         }
 
@@ -150,5 +152,6 @@ public class GameTimeSyncSystem : Torlavan.Api.ISystem
             Ticks = _cachedEpochTicks + System.TimeSpan.FromSeconds(time.TotalTime).Ticks
         };
         entityRef.Set(updated);
+        _lastWrittenTicks = updated.Ticks;
     }
 }

@@ -58,8 +58,8 @@ public enum ModMismatchAction
     /// <summary>Load, and list the components of missing mods in a <see cref="PartialLoadManifest"/>.</summary>
     Partial = 2,
 
-    /// <summary>Load, validating: a mismatch is reported for the caller to treat as an error.</summary>
-    Error = Prompt,
+    /// <summary>Load, validating: a mismatch refuses the load as an error.</summary>
+    Error = Abort,
     RemoveMissingData = Partial,
     SafeMode = Partial,
 }

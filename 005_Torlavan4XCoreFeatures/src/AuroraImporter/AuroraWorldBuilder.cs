@@ -50,7 +50,11 @@ public static class AuroraWorldBuilder
     /// Optional. Warns when the save's runtime tables look stale (never fails
     /// the import) and logs a summary of the import counts.
     /// </param>
-    public static ImportReport Map(IWorld world, AuroraGameModel model, IGameRegistry registry, IGameLogger? logger = null)
+    /// <param name="gameLoop">
+    /// Optional. The running loop, whose simulation clock is set to the imported game time so
+    /// the game goes on from the imported date.
+    /// </param>
+    public static ImportReport Map(IWorld world, AuroraGameModel model, IGameRegistry registry, IGameLogger? logger = null, IGameLoop? gameLoop = null)
     {
         ImportReport report = new ImportReport();
         // Staleness only flags the report and warns; the import still runs in full.
@@ -62,7 +66,7 @@ public static class AuroraWorldBuilder
         }
         // The clock depends on none of the id maps, so it can be set before any entities are
         // mapped.
-        SetGameClock(world, model, report);
+        SetGameClock(world, model, report, gameLoop);
 
         // Keyed by Aurora ids, so later steps resolve references through these maps instead of
         // using raw ids as entities.
@@ -86,7 +90,7 @@ public static class AuroraWorldBuilder
         return report;
     }
 
-    private static void SetGameClock(IWorld world, AuroraGameModel model, ImportReport report)
+    private static void SetGameClock(IWorld world, AuroraGameModel model, ImportReport report, IGameLoop? gameLoop)
     {
         EntityId clockId = EntityId.Invalid;
         // Reuses an existing clock entity rather than adding a second one; if several exist, the
@@ -98,7 +102,11 @@ public static class AuroraWorldBuilder
         {
             TotalTime = model.Meta.GameTimeSeconds,
             SpeedFactor = 0.0, // imported games always start paused
+            // The imported date: the game's start year plus its game time.
+            Ticks = Torlavan4X.Core.Features._Shared.GameTimeHelper.SecondsToDateTime(model.Meta.StartYear, model.Meta.GameTimeSeconds).Ticks,
         });
+        // The loop's clock drives the world's, so it is set to the imported time as well.
+        gameLoop?.RestoreSimulationClock(model.Meta.GameTimeSeconds, 0.0);
         // One Dropped count covers all three settings together, not one count for each setting.
         report.Dropped++; // Meta.StartYear/Difficulty/ResearchSpeed have no Torlavan component to land in.
         report.Notes.Add($"game settings (StartYear={model.Meta.StartYear}, Difficulty={model.Meta.DifficultyModifier}, " +

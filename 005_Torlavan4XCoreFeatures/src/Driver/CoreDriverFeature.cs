@@ -168,9 +168,9 @@ namespace Torlavan4X.Core.Features.Driver
         }
 
         /// <summary>
-        /// Boot loads go straight to the world without a transition gate or clock restore. Any load
-        /// exception is caught, so a bad save name or corrupt file leaves the server running in an
-        /// inactive session instead of failing startup.
+        /// Boot loads go straight to the world without a transition gate. Any load exception is
+        /// caught, so a bad save name or corrupt file leaves the server running in an inactive
+        /// session instead of failing startup.
         /// </summary>
         private void LoadSaveAtBoot(ISaveGameManager saveManager, string saveName)
         {
@@ -182,6 +182,8 @@ namespace Torlavan4X.Core.Features.Driver
                 _context.World.Clear();
                 saveManager.LoadGame(_context.World, saveName, ModMismatchAction.RemoveMissingData);
                 SessionLifecycleAuthority.MarkLoadedSaveActive(_context.World);
+                if ((_context as IFeatureServiceContext)?.Services is { } services)
+                    TryRestoreSimulationClock(services, _context.World);
                 _context.Logger.Info("Driver", $"Successfully loaded save: {saveName}");
             }
             catch (Exception ex)
@@ -237,9 +239,9 @@ namespace Torlavan4X.Core.Features.Driver
         }
 
         /// <summary>
-        /// Resume has two cases. If the main menu was pushed over a running game, popping it
-        /// returns to the game unchanged. If the menu is the root, the player is sent to the
-        /// default view only when a session is active.
+        /// Resume has two cases. If the main menu was opened as an overlay over a running game,
+        /// closing it returns to the screen under it unchanged. If the menu is the root, the player
+        /// is sent to the default view only when a session is active.
         /// </summary>
         private void HandleResume(CommandContext ctx)
         {
@@ -257,10 +259,10 @@ namespace Torlavan4X.Core.Features.Driver
             if (ctx.Services.GetService(typeof(INavigationState)) is INavigationState navState &&
                 navState.GetSnapshots().TryGetValue(ctx.ConnectionId, out var snapshot) &&
                 string.Equals(snapshot.ViewId, "main_menu", StringComparison.OrdinalIgnoreCase) &&
-                snapshot.Mode == NavMode.Push)
+                snapshot.Mode == NavMode.Overlay)
             {
-                // GoBack restores the underlying view as it was; nothing is reloaded here.
-                _context.Navigation.GoBack(ctx.ConnectionId);
+                // Closing the overlay leaves the underlying view as it was; nothing is reloaded here.
+                _context.Navigation.CloseOverlayKind(ctx.ConnectionId, OverlayKind.Static);
                 return;
             }
 
@@ -318,7 +320,7 @@ namespace Torlavan4X.Core.Features.Driver
                     world.Clear();
                     saveManager.LoadGame(world, saveName, ModMismatchAction.RemoveMissingData);
                     SessionLifecycleAuthority.MarkLoadedSaveActive(world);
-                    TryRestoreSimulationClock(ctx, world);
+                    TryRestoreSimulationClock(ctx.Services, world);
                 }
 
                 // A missing event is only logged. Without an explicit failure the load is treated
@@ -380,6 +382,21 @@ namespace Torlavan4X.Core.Features.Driver
                 return;
             }
 
+            // A save that is not there is refused before the running world is cleared.
+            if (saveManager.InspectSaveHeader(saveName) is null)
+            {
+                _context.Logger.Warn("Driver", $"Load requested but save '{saveName}' was not found.");
+                _context.Network.SendToConnection(ctx.ConnectionId, "Toast.Show", new ToastDto
+                {
+                    Id = $"load_save_{Guid.NewGuid():N}",
+                    Severity = "warning",
+                    Title = "Load Game",
+                    Message = $"Save '{saveName}' was not found.",
+                    Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                });
+                return;
+            }
+
             IWorld world = ctx.Services.GetService(typeof(IWorld)) as IWorld ?? _context.World;
             string? defaultViewId = _context.Config.Get<string>("Core", "DefaultViewId");
             if (string.IsNullOrWhiteSpace(defaultViewId))
@@ -392,7 +409,7 @@ namespace Torlavan4X.Core.Features.Driver
                 world.Clear();
                 saveManager.LoadGame(world, saveName, policy);
                 SessionLifecycleAuthority.MarkLoadedSaveActive(world);
-                TryRestoreSimulationClock(ctx, world);
+                TryRestoreSimulationClock(ctx.Services, world);
             }
 
             // Navigation happens after the gate scope has closed, so the view opens on the fully
@@ -405,9 +422,9 @@ namespace Torlavan4X.Core.Features.Driver
         /// Only the first GameTimeComponent found is used, and later ones are skipped via the flag.
         /// If there is no component or no IGameLoop, the clock is left as is.
         /// </summary>
-        private static void TryRestoreSimulationClock(CommandContext ctx, IWorld world)
+        internal static void TryRestoreSimulationClock(IServiceProvider services, IWorld world)
         {
-            if (ctx.Services.GetService(typeof(IGameLoop)) is not IGameLoop gameLoop)
+            if (services.GetService(typeof(IGameLoop)) is not IGameLoop gameLoop)
             {
                 return;
             }
@@ -551,19 +568,21 @@ namespace Torlavan4X.Core.Features.Driver
             // a row sends "core.load_save" with a payload that TryReadStringPayload reads back as
             // the name.
             var saves = saveManager.ListSaves()
-                .Select(s => (
+                .Select(s => new
+                {
                     s.SaveName,
                     s.Timestamp,
                     s.EngineVersion,
                     s.TickCount,
-                    Mods: s.Mods?.Length ?? 0,
-                    Command: "core.load_save",
-                    Context: s.SaveName))
+                    Mods = s.Mods?.Length ?? 0,
+                    Command = "core.load_save",
+                    Context = s.SaveName
+                })
                 .ToArray();
             ns.SendToConnection(ctx.ConnectionId, "OnSaveListReceived", saves);
         }
         /// <summary>
-        /// The save dialog opens only from the in-game menu, meaning main_menu pushed over a game.
+        /// The save dialog opens only from the in-game menu, meaning main_menu opened over a game.
         /// From the root menu, or with no navigation record, the request is silently ignored.
         /// </summary>
         private void HandleShowSaveDialog(CommandContext ctx)
@@ -578,7 +597,7 @@ namespace Torlavan4X.Core.Features.Driver
                 return;
 
             if (!string.Equals(snapshot.ViewId, "main_menu", StringComparison.OrdinalIgnoreCase) ||
-                snapshot.Mode != NavMode.Push)
+                snapshot.Mode != NavMode.Overlay)
                 return;
 
             _context.Navigation.NavigateTo(ctx.ConnectionId, "save_game_dialog", ViewType.Screen, null, NavMode.Push);
@@ -604,14 +623,16 @@ namespace Torlavan4X.Core.Features.Driver
                 return;
             }
             var saves = saveManager.ListSaves()
-                .Select(s => (
+                .Select(s => new
+                {
                     s.SaveName,
                     s.Timestamp,
                     s.EngineVersion,
                     s.TickCount,
-                    Mods: s.Mods?.Length ?? 0,
-                    Command: "core.load_save",
-                    Context: s.SaveName))
+                    Mods = s.Mods?.Length ?? 0,
+                    Command = "core.load_save",
+                    Context = s.SaveName
+                })
                 .ToArray();
             ns.SendToConnection(ctx.ConnectionId, "OnSaveListReceived", saves);
         }

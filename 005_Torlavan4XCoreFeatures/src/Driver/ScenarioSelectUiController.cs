@@ -74,10 +74,11 @@ namespace Torlavan4X.Core.Features.Driver
             // A blank or missing scenarioId leaves the previous selection unchanged, but the
             // screen is still redrawn.
             var scenarioId = UiPayloadParser.TryGetStringProperty(payload, "scenarioId", false);
-            if (!string.IsNullOrWhiteSpace(scenarioId))
+            // Only an id that names one of the cards is stored; an unknown id leaves the previous
+            // selection, so Continue never starts a scenario that does not exist.
+            if (!string.IsNullOrWhiteSpace(scenarioId) &&
+                GetSelectableScenarios(context).Any(s => string.Equals(NormalizeId(s.Id), NormalizeId(scenarioId), StringComparison.OrdinalIgnoreCase)))
             {
-                // The id is stored as the payload gives it, without checking it against the
-                // registry. An unknown id simply highlights no card.
                 StateByConnection[ctx.ConnectionId] = new ScenarioSelectState(scenarioId);
             }
 
@@ -149,7 +150,7 @@ namespace Torlavan4X.Core.Features.Driver
 
             if (WidgetUtils.FindById(clone, ContinueButtonId) is ButtonDefinition continueButton)
             {
-                // Continue is enabled whenever any id is stored, even one that matches no card.
+                // Continue is enabled whenever an id is stored; only ids of cards are stored.
                 continueButton.IsEnabled = !string.IsNullOrWhiteSpace(selectedId);
             }
 

@@ -111,20 +111,21 @@ public sealed class IndustryTemplateProvider
     }
 
     /// <summary>
-    /// Returns -1 when no form of the id matches. The lookup tries the registry's Core default
-    /// first, then the normalised namespaced id, then the dotted legacy form.
+    /// Returns -1 when no form of the id matches. The lookup tries the id in the module's p4x
+    /// namespace, where the minerals are, first, then the normalised namespaced id, then the
+    /// dotted legacy form.
     /// </summary>
     public int GetResourceHandle(string resourceId)
     {
         var resourceRegistry = _registry.Get<GameResource>();
-        var directHandle = resourceRegistry.GetIndex(resourceId, "Core");
+        var directHandle = resourceRegistry.GetIndex(resourceId, "p4x");
         if (directHandle >= 0)
         {
             return directHandle;
         }
 
 
-        var parsed = NamespacedIdentifier.TryParse(resourceId, out var identifier, defaultNamespace: "Core");
+        var parsed = NamespacedIdentifier.TryParse(resourceId, out var identifier, defaultNamespace: "p4x");
         if (parsed)
         {
             var normalized = identifier!.ToString(includeNamespaceWhenPresent: true);

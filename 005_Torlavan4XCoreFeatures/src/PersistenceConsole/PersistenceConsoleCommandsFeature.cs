@@ -180,8 +180,8 @@ public sealed class PersistenceConsoleCommandsFeature : IFeature
                 }
                 
                 // Under the SafeMode policy, components from missing mods are stripped instead of
-                // failing the load. Under Error, a mod mismatch is expected to throw, which the
-                // outer catch reports.
+                // failing the load. Under Error, a mod mismatch refuses the load, which the
+                // completion reports as a failure.
                 saveManager.LoadGame(world, saveName, policy);
             }
             finally
@@ -190,11 +190,20 @@ public sealed class PersistenceConsoleCommandsFeature : IFeature
                 saveManager.LoadCompleted -= handler;
             }
             
+            if (loadArgs is { Success: false })
+            {
+                ctx.Logger.Error("Persistence", $"Console: Load failed: {loadArgs.ErrorMessage}");
+                return $"Error: Load failed - {loadArgs.ErrorMessage}";
+            }
+
+            // The running game continues from the saved date.
+            Torlavan4X.Core.Features.Driver.CoreDriverFeature.TryRestoreSimulationClock(ctx.Services, world);
+
             // The success message is built only after LoadGame returns without throwing.
             var message = $"Loaded '{saveName}' successfully.";
             if (policy == ModMismatchAction.SafeMode)
             {
-                message += " (Safe mode - orphan components from missing mods stripped)";
+                message += " (Safe mode)";
             }
 
             // Display orphan metadata warnings if available

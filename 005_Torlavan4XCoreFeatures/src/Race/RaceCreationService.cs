@@ -32,6 +32,7 @@ public static class RaceCreationService
             GovTypeID = 1,
             ColonizationSkill = 1d,
         });
+        raceEntity.Set(new MetadataComponent { Name = (FixedString32)request.RaceName });
 
         raceEntity.Set(new SpeciesComponent
         {

@@ -263,6 +263,10 @@ public sealed class RaceEditorFeature : IFeature
         else
             return;
 
+        // The errors of the last confirm are checked again, so a field filled in drops its error.
+        if (ErrorsByConnection.ContainsKey(ctx.ConnectionId))
+            ErrorsByConnection[ctx.ConnectionId] = RaceEditorValidator.Validate(state);
+
         ReloadEditor(context, ctx.ConnectionId);
     }
 

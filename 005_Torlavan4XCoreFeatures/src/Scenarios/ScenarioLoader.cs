@@ -95,6 +95,9 @@ public static class ScenarioLoader
 
         var world = context.World;
         var catalog = context.Catalog;
+        // The clock starts on the session's starting year, which the settings seeded before the
+        // scenario runs hold.
+        EnsureGameTimeEntity(world);
         // Keys match without regard to case, so "Earth" and "earth" name the same entity. A later
         // instance with such a key replaces the earlier reference, but the earlier spawned entity
         // stays in the world.
@@ -265,6 +268,7 @@ public static class ScenarioLoader
                 GovTypeID = 1,
                 ColonizationSkill = 1.0
             });
+            raceEntity.Set(new MetadataComponent { Name = scenario.Faction.RaceName });
             var raceProductionRates = RaceProductionRates.CreateDefault();
             // The pattern only matches a non-null value above zero, so null, zero or negative
             // rates keep the default.

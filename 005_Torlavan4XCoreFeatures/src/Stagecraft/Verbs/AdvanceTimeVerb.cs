@@ -34,9 +34,9 @@ public sealed class AdvanceTimeVerb : IStageAction
         double timeScale;
         string description;
 
-        // Pause wins whenever the "pause" field is present at all, so {"pause": false, "speed": 2}
-        // still pauses.
-        if (StageJson.HasField(args, "pause") || StageJson.GetString(args, "pause") == "true")
+        // Pause wins when "pause" is true (or "true"); {"pause": false, "speed": 2} runs at speed 2.
+        if ((StageJson.HasField(args, "pause") && args.GetProperty("pause").ValueKind == JsonValueKind.True)
+            || StageJson.GetString(args, "pause") == "true")
         {
             timeScale = 0.0;
             description = "paused";

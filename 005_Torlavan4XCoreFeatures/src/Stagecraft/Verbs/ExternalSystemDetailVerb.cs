@@ -6,6 +6,7 @@ using Torlavan.Api.World;
 using Torlavan4X.Core.Features.SystemGeneration;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.SystemGeneration.Components;
+using Torlavan4X.Core.Features.SystemGeneration.Systems;
 
 namespace Torlavan4X.Core.Features.Stagecraft.Verbs;
 
@@ -36,14 +37,28 @@ public sealed class ExternalSystemDetailVerb : IStageAction
             return StageResult.Failure("Missing required 'id' (system entity id from systems.query).");
         var id = new EntityId(idEl.GetInt64());
         var sysEntity = ctx.World.GetEntity(id);
-        if (sysEntity is null || !sysEntity.Has<GeneratedSystemComponent>())
+        // A system is a primary star, as systems.query lists them; a scenario's has no generated data.
+        if (sysEntity is null || !sysEntity.Has<CelestialBodyComponent>()
+            || sysEntity.Get<CelestialBodyComponent>().Type != CelestialType.Star
+            || !JumpPointGenerationSystem.IsPrimaryStar(ctx.World, id))
             return StageResult.Failure($"System entity {id.Id} not found.");
-        ref var sys = ref sysEntity.Get<GeneratedSystemComponent>();
+        GeneratedSystemComponent? sys = sysEntity.Has<GeneratedSystemComponent>() ? sysEntity.Get<GeneratedSystemComponent>() : null;
+
+        var bodies = new List<object>();
+        if (sys is null)
+        {
+            // A scenario's bodies are those whose orbits lead to its star.
+            ctx.World.ForEach<CelestialBodyComponent>((bid, ref _) =>
+            {
+                if (bid.Id == id.Id || !OrbitsInto(ctx.World, bid, id)) return;
+                var pos = ctx.World.GetEntity(bid) is { } e && e.Has<PositionComponent>() ? e.Get<PositionComponent>() : default;
+                bodies.Add(new { id = bid.Id, bodyIndex = (int?)null, parentBodyIndex = (int?)null, family = (string?)null, posX = (double)pos.X, posY = (double)pos.Y });
+            });
+        }
 
         // Bodies are linked to their system by SystemIndex, not by entity id, so every body entity
         // is scanned once per call.
-        var targetIndex = sys.SystemIndex;
-        var bodies = new List<object>();
+        var targetIndex = sys?.SystemIndex;
         ctx.World.ForEach<GeneratedBodyComponent>((bid, ref body) =>
         {
             if (body.SystemIndex != targetIndex) return;
@@ -70,16 +85,29 @@ public sealed class ExternalSystemDetailVerb : IStageAction
 
         var starName = sysEntity.Has<CustomNameComponent>()
             ? sysEntity.Get<CustomNameComponent>().CustomName.ToString()
-            : null;
+            : sysEntity.Has<MetadataComponent>() ? sysEntity.Get<MetadataComponent>().Name.ToString() : null;
 
         return StageResult.Success(data: new
         {
             systemId = id.Id,
-            systemIndex = sys.SystemIndex,
-            starClassId = sys.StellarClassId.ToString(),
+            systemIndex = sys?.SystemIndex,
+            starClassId = sys?.StellarClassId.ToString(),
             name = starName,
             bodyCount = bodies.Count,
             bodies
         });
+    }
+
+    /// <summary>Whether the body's orbit-parent chain reaches the star (at most 32 hops).</summary>
+    private static bool OrbitsInto(IWorld world, EntityId bodyId, EntityId starId)
+    {
+        var current = world.GetEntity(bodyId);
+        for (var hops = 0; hops < 32 && current is not null && current.Has<OrbitComponent>(); hops++)
+        {
+            var parent = current.Get<OrbitComponent>().Parent;
+            if (parent.Id == starId.Id) return true;
+            current = world.GetEntity(parent);
+        }
+        return false;
     }
 }

@@ -4,6 +4,7 @@ using Torlavan.Api.World;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.SystemGeneration;
 using Torlavan4X.Core.Features.SystemGeneration.Components;
+using Torlavan4X.Core.Features.SystemGeneration.Systems;
 
 namespace Torlavan4X.Core.Features.Stagecraft.Verbs;
 
@@ -24,15 +25,19 @@ public sealed class ExternalSystemsQueryVerb : IStageAction
         """);
 
     /// <summary>
-    /// No arguments are read. The result lists every generated system regardless of playerId or
-    /// omniscient.
+    /// No arguments are read. The result lists every system, one per primary star, a scenario's
+    /// and the generated ones alike, regardless of playerId or omniscient. Only generated systems
+    /// have a system index and star class.
     /// </summary>
     public StageResult Execute(StageContext ctx, JsonElement args)
     {
         var systems = new List<object>();
-        ctx.World.ForEach<GeneratedSystemComponent>((id, ref sys) =>
+        ctx.World.ForEach<CelestialBodyComponent>((id, ref body) =>
         {
+            if (body.Type != CelestialType.Star || !JumpPointGenerationSystem.IsPrimaryStar(ctx.World, id))
+                return;
             var entity = ctx.World.GetEntity(id);
+            GeneratedSystemComponent? sys = entity?.Has<GeneratedSystemComponent>() == true ? entity.Get<GeneratedSystemComponent>() : null;
             // An entity that cannot be fetched still appears in the list, at (0, 0) with a null
             // name.
             double x = 0, y = 0;
@@ -46,12 +51,14 @@ public sealed class ExternalSystemsQueryVerb : IStageAction
                 y = pos.Y;
                 if (entity.Has<CustomNameComponent>())
                     name = entity.Get<CustomNameComponent>().CustomName.ToString();
+                else if (entity.Has<MetadataComponent>())
+                    name = entity.Get<MetadataComponent>().Name.ToString();
             }
             systems.Add(new
             {
                 id = id.Id,
-                systemIndex = sys.SystemIndex,
-                starClassId = sys.StellarClassId.ToString(),
+                systemIndex = sys?.SystemIndex,
+                starClassId = sys?.StellarClassId.ToString(),
                 posX = x,
                 posY = y,
                 name

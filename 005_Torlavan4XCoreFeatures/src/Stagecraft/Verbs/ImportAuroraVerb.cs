@@ -47,7 +47,7 @@ public sealed class ImportAuroraVerb : IStageAction
 
         // The Aurora data is mapped into the live world before any fixture handling, so the world
         // is changed even when fixture saving is skipped.
-        var report = AuroraWorldBuilder.Map(ctx.World, read.Value!, ctx.Registry, ctx.Logger);
+        var report = AuroraWorldBuilder.Map(ctx.World, read.Value!, ctx.Registry, ctx.Logger, ctx.Services.GetService(typeof(IGameLoop)) as IGameLoop);
 
         var fixtureName = StageJson.GetString(args, "fixture_name");
         if (!string.IsNullOrWhiteSpace(fixtureName) && ctx.Fixtures is { } fx)
@@ -92,8 +92,8 @@ public sealed class ImportAuroraVerb : IStageAction
                 "system" => "body",
                 "body" => "body",
                 "race" => "race",
-                "pop" => "colony",
-                "jump" => "jump_point",
+                "population" => "colony",
+                "jump_point" => "jump_point",
                 "mineral" => "mineral_deposit",
                 _ => "entity"
             };

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Stagecraft;
 using Torlavan.Api;
 using Torlavan.Api.World;
@@ -242,6 +243,16 @@ public sealed class LookupVerb : IStageAction
             else if (entity.Has<CelestialBodyComponent>())
             {
                 kind = "body";
+            }
+            else if (entity.Has<ShipClass>())
+            {
+                ShipClass shipClass = entity.Get<ShipClass>();
+                kind = "ship_class";
+                owner = shipClass.OwnerRaceId;
+                if (displayName.Length == 0)
+                {
+                    displayName = shipClass.ClassName.ToString();
+                }
             }
             else if (entity.Has<RaceComponent>())
             {

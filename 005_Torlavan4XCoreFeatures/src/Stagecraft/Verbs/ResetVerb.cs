@@ -46,10 +46,10 @@ public sealed class ResetVerb : IStageAction
         WorldSnapshot? snapshot = store.Load(ScenarioStartFixture);
         if (snapshot is null)
         {
-            // The error tells the caller how to create the missing fixture, since reset cannot
-            // capture one itself.
+            // A game start captures the fixture; before any start there is none. The error also
+            // tells the caller how to capture one by hand.
             return StageResult.Failure(
-                "No '__scenario_start' fixture captured. Capture one right after game start with " +
+                "No '__scenario_start' fixture captured. Start a game, or capture one with " +
                 "save_fixture { name: \"__scenario_start\" }, then reset will restore it.");
         }
 

@@ -21,7 +21,7 @@ public sealed class SpawnFromBlueprintVerb : IStageAction
   ""additionalProperties"": false,
   ""required"": [""blueprintId""],
   ""properties"": {
-    ""blueprintId"": { ""type"": ""string"", ""description"": ""Catalog blueprint id (e.g. \""body.earth\"")."" },
+    ""blueprintId"": { ""type"": ""string"", ""description"": ""Catalog blueprint id (e.g. \""sol.mars\"")."" },
     ""overrides"": { ""type"": ""object"", ""description"": ""Optional component-id → component-JSON overrides."" },
     ""requestId"": { ""type"": ""string"" }
   }

@@ -15,7 +15,7 @@ namespace Torlavan4X.Core.Features.Stagecraft.Verbs;
 /// the fleet's live position is carried by several components:
 /// </para>
 /// <list type="bullet">
-///   <item><c>FleetComponent.X/Y/SystemEntityId</c> — the fleet's own position and system.</item>
+///   <item><c>FleetComponent.X/Y/SystemEntityId/OrbitBodyId</c> — the fleet's own position, system and the body it orbits.</item>
 ///   <item><c>PositionComponent.X/Y</c> (floats) — if present on the fleet, kept in step with FleetComponent.</item>
 ///   <item><c>OrbitComponent.Parent</c> — defines the system root; walked from the destination body
 ///         to find the system the fleet is placed in.</item>
@@ -62,6 +62,8 @@ public sealed class TeleportVerb : IStageAction
         // This stays false for the 'at' form, so SystemEntityId is left untouched there.
         var hasSystem = false;
         long systemEntityId = 0;
+        // The body the fleet is left orbiting: the destination body, none for literal coordinates.
+        long orbitBodyId = 0;
 
         // 'at' takes precedence over 'body' when both are present.
         if (args.ValueKind == JsonValueKind.Object && args.TryGetProperty("at", out var atEl) && atEl.ValueKind == JsonValueKind.Object)
@@ -88,6 +90,7 @@ public sealed class TeleportVerb : IStageAction
             var bodyPos = bodyEntity.Get<PositionComponent>();
             targetX = bodyPos.X;
             targetY = bodyPos.Y;
+            orbitBodyId = bodyId.Id;
 
             // Walk the orbit-parent chain to find the root (system) entity.
             systemEntityId = FindSystemRoot(ctx.World, bodyId);
@@ -100,6 +103,8 @@ public sealed class TeleportVerb : IStageAction
         // The fleet is written back with Set after editing, together with PositionComponent below.
         fleet.X = targetX;
         fleet.Y = targetY;
+        // Fleet movement keeps an orbiting fleet on its body, so the old body would pull it back.
+        fleet.OrbitBodyId = orbitBodyId;
         if (hasSystem) fleet.SystemEntityId = systemEntityId;
         entity.Set(fleet);
 

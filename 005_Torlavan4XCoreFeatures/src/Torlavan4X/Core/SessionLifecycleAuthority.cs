@@ -55,6 +55,11 @@ internal static class SessionLifecycleAuthority
         GameSettingsComponent? gameSettings = null,
         RaceCreationRequest? raceRequest = null)
     {
+        // An unknown scenario is refused before the running world is touched.
+        var scenarios = featureContext.Registry.Get<ScenarioDefinition>();
+        if (!scenarios.TryGet(scenarioId, out _) && !scenarios.TryGet(scenarioId.Replace(':', '.'), out _))
+            throw new KeyNotFoundException($"Scenario '{scenarioId}' not found in registry.");
+
         // The world is cleared first so that nothing from a previous session survives into the
         // scenario, settings and NPR setup below. A failed clear is only logged.
         TryClearWorld(featureContext);
@@ -92,6 +97,14 @@ internal static class SessionLifecycleAuthority
         NprSpawner.ProcessPendingSpawns(featureContext.World);
 
         SetLifecycle(featureContext.World, hasActiveSession: true, scenarioId);
+
+        // Stagecraft's reset goes back to the world as the session started.
+        if (Torlavan4X.Core.Features.Stagecraft.StagecraftFeature.Registry != null)
+        {
+            Torlavan4X.Core.Features.Stagecraft.StagecraftFeature.Fixtures.Save(
+                Torlavan4X.Core.Features.Stagecraft.Verbs.ResetVerb.ScenarioStartFixture,
+                featureContext.World.CreateSnapshot());
+        }
     }
 
     private static void ApplyRaceOverrides(IFeatureContext featureContext, RaceCreationRequest request)
@@ -136,6 +149,7 @@ internal static class SessionLifecycleAuthority
         raceComp.PluralName = request.ShortName;
         raceComp.StartingLevel = request.StartingLevel;
         raceEntity.Set(raceComp);
+        raceEntity.Set(new MetadataComponent { Name = request.RaceName });
 
         // --- 2. Update SpeciesComponent (if required by Economy feature) ---
         if (raceEntity.Has<SpeciesComponent>())
