@@ -40,13 +40,16 @@ public sealed class GameSessionTests
         await player.SendAndWaitForViewAsync("p4x.game.new", null, "scenario_select");
         await player.SendAndWaitForViewAsync("p4x.scenario.select", new { scenarioId = "p4x.sol_system" }, "scenario_select");
         await player.SendAndWaitForViewAsync("p4x.scenario.confirm", null, "game_info");
+        await player.SendAndWaitForViewAsync("p4x.game.info.setting", new { id = "inp_starting_year", value = "2100" }, "game_info");
         await player.SendAndWaitForViewAsync("p4x.game.info.create", null, "race_editor");
         await player.SendAndWaitForViewAsync("core.race_editor.set", new { id = "inp_race_name", value = "Terrans" }, "race_editor");
-        await player.SendAndWaitForViewAsync("core.race_editor.confirm", null, "system_view");
+        var game = await player.SendAndWaitForViewAsync("core.race_editor.confirm", null, "system_view");
 
         var found = await server.LookupAsync("Terrans", "Earth");
         Assert.Equal(["race", "colony"], found.Select(e => e.GetProperty("kind").GetString()));
         Assert.Equal(Id(found[0]), OwnerId(found[1]));
+        // The HUD clock starts on the year the game was set up with.
+        Assert.StartsWith("2100-01-01", SessionClient.WidgetText(game, "lbl_time"));
     }
 
     [Fact]
@@ -65,6 +68,28 @@ public sealed class GameSessionTests
         Assert.Equal(Id(earth), Id((await server.LookupAsync("Earth")).Single()));
         Assert.StartsWith("Error: Load failed", await player.ConsoleAsync(server, "load missing"));
         Assert.Single(await server.LookupAsync("Earth"));
+    }
+
+    [Fact]
+    public async Task AGameLoadedAtTheConsoleGoesOnFromItsSavedDateAndTheSaveListNamesEachSave()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await server.RunTimeAsync(100_000);
+        await player.ConsoleAsync(server, "save before");
+        await server.RunTimeAsync(100_000);
+
+        Assert.StartsWith("Loaded 'before' successfully.", await player.ConsoleAsync(server, "load before"));
+        await Task.Delay(500);
+        await player.ConsoleAsync(server, "save after");
+        player.Watch("OnSaveListReceived");
+        await player.SendCommandAsync("core.persistence.show_browser");
+
+        // Each row names its save; the game saved after the load is at the date it was loaded at.
+        var saves = (await player.WaitForAsync("OnSaveListReceived")).EnumerateArray()
+            .ToDictionary(s => s.GetProperty("saveName").GetString()!, s => s.GetProperty("tickCount").GetInt64());
+        Assert.Equal(["after", "before"], saves.Keys.Order());
+        Assert.Equal(saves["before"], saves["after"]);
     }
 
     [Fact]

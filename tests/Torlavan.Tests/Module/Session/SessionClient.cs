@@ -70,6 +70,28 @@ internal static class SessionClient
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
+    /// <summary>The text of the widget with that id in a widget tree (a UI.Update), or null.</summary>
+    public static string? WidgetText(JsonElement node, string id)
+    {
+        if (node.ValueKind == JsonValueKind.Object && node.TryGetProperty("id", out var found) && found.ValueKind == JsonValueKind.String && found.GetString() == id)
+            return node.GetProperty("text").GetString();
+        var children = node.ValueKind switch
+        {
+            JsonValueKind.Object => node.EnumerateObject().Select(p => p.Value),
+            JsonValueKind.Array => node.EnumerateArray(),
+            _ => [],
+        };
+        return children.Select(c => WidgetText(c, id)).FirstOrDefault(t => t is not null);
+    }
+
+    /// <summary>Lets the game clock run at <paramref name="speed"/> for a moment, then pauses it.</summary>
+    public static async Task RunTimeAsync(this ServerFixture server, int speed)
+    {
+        await server.StageAsync("advance_time", new { speed });
+        await Task.Delay(1000);
+        await server.StageAsync("advance_time", new { pause = true });
+    }
+
     /// <summary>The entities a <c>lookup</c> of the names resolves, in order; names that resolve nowhere are left out.</summary>
     public static async Task<List<JsonElement>> LookupAsync(this ServerFixture server, params string[] names)
         => (await server.StageAsync("lookup", new { names })).GetProperty("data").EnumerateArray().ToList();

@@ -35,6 +35,37 @@ public sealed class StagecraftTests
         Assert.Equal(2, races.Count);
         Assert.Single(races, r => r.GetProperty("isPlayer").GetBoolean() && r.GetProperty("name").GetString() == "Humans");
         Assert.True(started.GetProperty("colonies").GetInt32() >= 2);
+        // The race and the starting ship class are found under their names and kinds.
+        var found = await server.LookupAsync("Humans", "Columbus");
+        Assert.Equal([("race", "Humans"), ("ship_class", "Columbus")], found.Select(e => (e.GetProperty("kind").GetString(), e.GetProperty("name").GetString())));
+    }
+
+    [Fact]
+    public async Task AFleetTeleportedToABodyStaysThereWhileTimeRuns()
+    {
+        using var server = new ServerFixture();
+        Data(await server.StageAsync("start_game", new { npr_count = 0 }));
+
+        Data(await server.StageAsync("teleport", new { fleet = "Survey Squadron 1", body = "Mars" }));
+        await server.RunTimeAsync(86_400);
+
+        var found = await server.LookupAsync("Survey Squadron 1", "Mars");
+        Assert.Equal(found[1].GetProperty("x").GetDouble(), found[0].GetProperty("x").GetDouble());
+        Assert.Equal(found[1].GetProperty("y").GetDouble(), found[0].GetProperty("y").GetDouble());
+    }
+
+    [Fact]
+    public async Task ABlueprintSpawnsWithItsOverridesAndResetGoesBackToTheStartedGame()
+    {
+        using var server = new ServerFixture();
+        Data(await server.StageAsync("start_game", new { npr_count = 0 }));
+
+        Data(await server.StageAsync("spawn_from_blueprint", new { blueprintId = "sol.mars", overrides = new Dictionary<string, object> { ["core.metadata"] = new { Name = "New Mars" } } }));
+        Assert.Equal("body", (await server.LookupAsync("New Mars")).Single().GetProperty("kind").GetString());
+
+        Data(await server.StageAsync("reset", new { }));
+        Assert.Empty(await server.LookupAsync("New Mars"));
+        Assert.Single(await server.LookupAsync("Earth"));
     }
 
     [Fact]
@@ -57,7 +88,7 @@ public sealed class StagecraftTests
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
 
-        Data(await server.StageAsync("set_stockpile", new { colony = "Earth", resource = "p4x.duranium", amount = 1234 }));
+        Data(await server.StageAsync("set_stockpile", new { colony = "Earth", resource = "duranium", amount = 1234 }));
 
         var humans = Data(await server.StageAsync("inspect_npr", new { race = "Humans" }));
         var earth = humans.GetProperty("colonies").EnumerateArray().Single(c => c.GetProperty("name").GetString() == "Earth");
@@ -90,6 +121,8 @@ public sealed class StagecraftTests
         Assert.Equal(5, server.Services.GetRequiredService<IGameLoop>().TimeScale);
         Data(await server.StageAsync("advance_time", new { pause = true }));
         Assert.Equal(0, server.Services.GetRequiredService<IGameLoop>().TimeScale);
+        Data(await server.StageAsync("advance_time", new { pause = false, speed = 2 }));
+        Assert.Equal(2, server.Services.GetRequiredService<IGameLoop>().TimeScale);
     }
 
     [Fact]
@@ -110,17 +143,21 @@ public sealed class StagecraftTests
     }
 
     [Fact]
-    public async Task TheExternalSystemsQueryListsTheGeneratedSystemsAndDetailsEach()
+    public async Task TheExternalSystemsQueryListsSolAndTheGeneratedSystemsAndDetailsEach()
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
 
         var systems = Data(await server.StageAsync("systems.query", new { })).EnumerateArray().ToList();
-        var first = systems[0].GetProperty("id").GetInt64();
-        var detail = Data(await server.StageAsync("systems.detail", new { id = first }));
+        var sol = systems.Single(s => s.GetProperty("name").GetString() == "Sol").GetProperty("id").GetInt64();
+        var generated = systems.First(s => s.GetProperty("systemIndex").ValueKind == JsonValueKind.Number).GetProperty("id").GetInt64();
+        var solDetail = Data(await server.StageAsync("systems.detail", new { id = sol }));
+        var detail = Data(await server.StageAsync("systems.detail", new { id = generated }));
 
-        Assert.True(systems.Count > 1);
-        Assert.Equal(first, detail.GetProperty("systemId").GetInt64());
+        Assert.All(systems, s => Assert.False(string.IsNullOrEmpty(s.GetProperty("name").GetString())));
+        Assert.Equal("Sol", solDetail.GetProperty("name").GetString());
+        Assert.True(solDetail.GetProperty("bodyCount").GetInt32() >= 9);
+        Assert.Equal(generated, detail.GetProperty("systemId").GetInt64());
         Assert.Equal(detail.GetProperty("bodyCount").GetInt32(), detail.GetProperty("bodies").GetArrayLength());
         Assert.Equal("System entity 999999 not found.", (await server.StageAsync("systems.detail", new { id = 999999 })).GetProperty("error").GetString());
     }
@@ -136,6 +173,11 @@ public sealed class StagecraftTests
         var exported = Data(await server.StageAsync("export_aurora_ir", new { })).GetProperty("ir");
 
         Assert.True(report.GetProperty("mapped").GetInt32() > 0, report.GetRawText());
+        // The game goes on from the imported date: its start year plus its game time.
+        await Task.Delay(500);
+        var ticks = 0L;
+        server.Services.GetRequiredService<IWorld>().ForEach((EntityId _, ref GameTimeComponent clock) => ticks = clock.Ticks);
+        Assert.Equal(new DateTime(2026, 1, 1, 6, 0, 0), new DateTime(ticks));
         var found = await server.LookupAsync("Earth", "Humans");
         Assert.Equal(["colony", "race"], found.Select(e => e.GetProperty("kind").GetString()));
         Assert.Equal(Id(found[1]), found[0].GetProperty("owner").GetProperty("id").GetInt64());

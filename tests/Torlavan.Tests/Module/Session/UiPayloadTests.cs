@@ -14,7 +14,7 @@ public sealed class UiPayloadTests
     private static long Id(JsonElement entity) => entity.GetProperty("id").GetProperty("id").GetInt64();
 
     [Fact]
-    public async Task LoadSaveTakesTheSaveAsABrowserRowOrAValueObjectAndLeavesTheWorldAloneWithoutOne()
+    public async Task LoadSaveTakesTheSaveAsABrowserRowOrAValueObjectAndLeavesTheWorldAloneWithoutOneOrForAMissingOne()
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
@@ -31,6 +31,12 @@ public sealed class UiPayloadTests
         Assert.Single(await server.LookupAsync("Earth"));
 
         await player.SendCommandAsync("core.load_save", new { policy = "RemoveMissingData" });
+        Assert.Single(await server.LookupAsync("Earth"));
+
+        // A save that is not there leaves the running world, and the player is told.
+        var since = player.Count;
+        await player.SendCommandAsync("core.load_save", new { saveName = "missing" });
+        await player.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.Contains("'missing'"), since);
         Assert.Single(await server.LookupAsync("Earth"));
     }
 
