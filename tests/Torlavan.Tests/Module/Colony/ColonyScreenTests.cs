@@ -1,10 +1,10 @@
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
+using Torlavan.Api.UI;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
-using Torlavan4X.Core.Features.Diplomacy;
 using Torlavan4X.Core.Features.Diplomacy.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 
@@ -104,10 +104,15 @@ public sealed class ColonyScreenTests
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
-        var world = server.Services.GetRequiredService<IWorld>();
         var earth = new EntityId(Id((await server.LookupAsync("Earth")).Single()), 0);
-        var group = world.CreateEntity();
-        group.Set(new PrisonerGroupComponent { HoldingColonyId = earth, NumPrisoners = 40 });
+        // Prisoners are taken when a colony is conquered (see GroundCombatTests); here a group is
+        // placed on Earth.
+        var group = await OnGameLoopAsync(server, player, world =>
+        {
+            var entity = world.CreateEntity();
+            entity.Set(new PrisonerGroupComponent { HoldingColonyId = earth, NumPrisoners = 40 });
+            return entity.Id;
+        });
         var view = await OpenColonyTabAsync(player, 12);
 
         var row = Rows(view.Patch, "datagrid_pows").Single();
@@ -120,7 +125,7 @@ public sealed class ColonyScreenTests
         since = player.Count;
         await player.SendCommandAsync(Command(view.Root, "btn_pows_release"));
         await PatchAsync(player, since, "datagrid_pows", "Rows", rows => rows.GetArrayLength() == 0);
-        Assert.Null(world.GetEntity(group.Id));
+        Assert.Null(await OnGameLoopAsync(server, player, world => world.GetEntity(group)));
     }
 
     [Fact]
@@ -169,26 +174,41 @@ public sealed class ColonyScreenTests
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
-        var world = server.Services.GetRequiredService<IWorld>();
         var npr = (await server.StageAsync("spawn_npr", new { })).GetProperty("data");
         var otherRaceId = new EntityId(npr.GetProperty("raceId").GetInt64(), 0);
 
+        // Commands run in order on the game loop, so the relation is read after the attempt.
         await player.SendCommandAsync("diplomacy.attemptCommunication", new { otherRaceId = otherRaceId.Id });
-
-        for (var i = 0; i < 100 && Attempting(world, otherRaceId) is null; i++)
-            await Task.Delay(100);
-        Assert.True(Attempting(world, otherRaceId));
+        var status = await OnGameLoopAsync(server, player, world =>
+        {
+            CommStatus? found = null;
+            world.ForEach((EntityId _, ref DiplomaticRelation relation) =>
+            {
+                if (relation.OtherRaceId == otherRaceId)
+                    found = relation.CommStatus;
+            });
+            return found;
+        });
+        Assert.Equal(CommStatus.Attempting, status);
     }
 
-    private static bool? Attempting(IWorld world, EntityId otherRaceId)
+    /// <summary>Runs <paramref name="action"/> on the game loop, between commands, as a command handler does.</summary>
+    private static async Task<T> OnGameLoopAsync<T>(ServerFixture server, GameClient player, Func<IWorld, T> action)
     {
-        bool? attempting = null;
-        world.ForEach((EntityId _, ref DiplomaticRelation relation) =>
+        var world = server.Services.GetRequiredService<IWorld>();
+        var dispatcher = server.Services.GetRequiredService<ICommandDispatcher>();
+        var result = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var command = $"test.on_game_loop.{Guid.NewGuid():N}";
+        dispatcher.Register(command, (_, _) => result.TrySetResult(action(world)));
+        await player.SendCommandAsync(command);
+        try
         {
-            if (relation.OtherRaceId == otherRaceId)
-                attempting = relation.CommStatus == CommStatus.Attempting;
-        });
-        return attempting;
+            return await result.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            dispatcher.Unregister(command);
+        }
     }
 
     private static long Id(JsonElement entity) => entity.GetProperty("id").GetProperty("id").GetInt64();
