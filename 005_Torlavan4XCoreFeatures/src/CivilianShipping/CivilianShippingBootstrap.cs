@@ -4,6 +4,7 @@ using Torlavan.Api.Data;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.CivilianShipping.Components;
 using Torlavan4X.Core.Features.CivilianShipping.Data;
+using Torlavan4X.Core.Features.Scenarios;
 
 namespace Torlavan4X.Core.Features.CivilianShipping;
 
@@ -25,6 +26,10 @@ public static class CivilianShippingBootstrap
         int initialWealth,
         double taxRate)
     {
+        // The line's classes are built from the component designs CivilianClassDesignService
+        // looks up by name, so the start creates them as it creates the scenario's own designs.
+        ScenarioStartingDesignSeeder.Seed(context, CivilianClassDesignService.ResolveRequiredDesignNames());
+
         string raceName = raceEntity.Has<RaceComponent>() ? raceEntity.Get<RaceComponent>().Name.ToString().Trim() : string.Empty;
         string companyName = string.IsNullOrWhiteSpace(raceName) ? "Civilian Shipping Lines" : $"{raceName} Shipping Lines";
 

@@ -18,6 +18,9 @@ using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Shipyard.Components;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
+using Torlavan4X.Core.Features.CivilianShipping.Components;
+using Torlavan4X.Core.Features.Sensors.Components;
+using Torlavan4X.Core.Features.Sensors.Enums;
 using Torlavan4X.Core.Features.Ship;
 using Torlavan4X.Core.Features.Survey;
 using Torlavan4X.Core.Systems;
@@ -56,7 +59,11 @@ internal static class GalaxyLayerAttributeComputer
         var systemByEntity = new Dictionary<long, long>();
 
         // IndexOf returns -1 for an unknown id. These ids are all in the built-in list, so each
-        // index is fixed, 4 through 12.
+        // index is fixed, 0 through 12.
+        int populatedIdx = GalaxyLayerRegistry.IndexOf("populated");
+        int alienIdx = GalaxyLayerRegistry.IndexOf("alien_controlled");
+        int fleetIdx = GalaxyLayerRegistry.IndexOf("fleet_locations");
+        int unexploredJpIdx = GalaxyLayerRegistry.IndexOf("unexplored_jps");
         int shipyardIdx = GalaxyLayerRegistry.IndexOf("shipyard_complexes");
         int navalHqIdx = GalaxyLayerRegistry.IndexOf("naval_headquarters");
         int surveyedIdx = GalaxyLayerRegistry.IndexOf("surveyed_system_bodies");
@@ -66,6 +73,23 @@ internal static class GalaxyLayerAttributeComputer
         int sectorsIdx = GalaxyLayerRegistry.IndexOf("sectors");
         int maintIdx = GalaxyLayerRegistry.IndexOf("maintenance_locations");
         int surveyLocIdx = GalaxyLayerRegistry.IndexOf("survey_location_points");
+
+        // Populated: the faction's colonies with people on them.
+        world.ForEach<ColonyComponent, PopulationComponent>(
+            (EntityId id, ref ColonyComponent colony, ref PopulationComponent population) =>
+            {
+                if (colony.OwnerRaceId.Id != factionId || population.Count <= 0) return;
+                Accumulate(bySystem, ResolveSystemId(world, id.Id, systemByEntity),
+                    a => { a.SetFlag(populatedIdx, true); return a; });
+            });
+
+        // Alien controlled: populations of other races the faction has detected.
+        world.ForEach<SensorContact>((EntityId _, ref SensorContact contact) =>
+        {
+            if (contact.DetectingFactionId != factionId || contact.ContactFactionId == factionId) return;
+            if (contact.ContactType != ContactType.Population) return;
+            Accumulate(bySystem, contact.SystemId, a => { a.SetFlag(alienIdx, true); return a; });
+        });
 
         // Shipyards: owned by faction.
         world.ForEach<Shipyard.Components.Shipyard>(
@@ -107,6 +131,7 @@ internal static class GalaxyLayerAttributeComputer
                 a =>
                 {
                     if (explored) a.ExploredJpCount++; else a.UnexploredJpCount++;
+                    if (!explored) a.SetFlag(unexploredJpIdx, true);
                     if (militaryRestricted) a.SetFlag(milRestrIdx, true);
                     return a;
                 });
@@ -127,10 +152,18 @@ internal static class GalaxyLayerAttributeComputer
                     a => { a.SetFlag(warshipIdx, true); return a; });
             });
 
+        // Fleets: the faction's own fleets, those of its civilian shipping lines aside.
+        var civilianFleetIds = new HashSet<long>();
+        world.ForEach<CivilianShip, ShipFleetRef>((EntityId _, ref CivilianShip _, ref ShipFleetRef fleetRef) =>
+            civilianFleetIds.Add(fleetRef.FleetEntityId));
+
         // All fleets owned by faction.
         world.ForEach<FleetComponent>((EntityId id, ref FleetComponent fleet) =>
         {
             if (fleet.RaceEntityId != factionId) return;
+            if (!civilianFleetIds.Contains(id.Id))
+                Accumulate(bySystem, ResolveSystemId(world, id.Id, systemByEntity),
+                    a => { a.SetFlag(fleetIdx, true); return a; });
             // The fleet's own id is resolved, which reads FleetComponent.SystemEntityId on the
             // first step.
             Accumulate(bySystem, ResolveSystemId(world, id.Id, systemByEntity),

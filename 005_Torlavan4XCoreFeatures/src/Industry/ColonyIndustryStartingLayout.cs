@@ -166,6 +166,7 @@ internal static class ColonyIndustryStartingLayout
             ResearchLabCount = researchLabs,
             FinancialCentreCount = RoundToInt(factories / 2.0),
             SpaceportCount = 1,
+            NavalHQCount = 1,
             RefuellingStationCount = 1,
             CargoShuttleStationCount = 1,
             OrdnanceTransferStationCount = 1,

@@ -272,6 +272,12 @@ internal static partial class NavalOrganizationDetailBuilder
             // A conditional order reads "Condition: Order".
             var orderText = FleetOrderRegistry.GetDisplayName((AuroraFleetCondition)order.ConditionType)
                 + ": " + FleetOrderRegistry.GetDisplayName((AuroraStandingOrder)order.StandingOrderType);
+            // A nonzero Enemy or TimeElapsed adds a suffix, so a single order can read "Name:
+            // Enemy: Time Elapsed 30".
+            if (order.Enemy != 0)
+                orderText += ": Enemy";
+            if (order.TimeElapsed != 0)
+                orderText += $": Time Elapsed {order.TimeElapsed}";
             conditionalOrders.Add((order.OrderIndex, orderText));
         });
 

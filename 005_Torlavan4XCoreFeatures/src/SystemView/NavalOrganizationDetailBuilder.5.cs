@@ -429,34 +429,53 @@ internal static partial class NavalOrganizationDetailBuilder {
     }
 
     /// <summary>
-    /// Lists the standing and conditional orders of the fleet together. Rows are sorted by
+    /// Lists enabled standing and conditional orders for the fleet together. Rows are sorted by
     /// priority ascending and otherwise keep their enumeration order, because every row has the
-    /// same FleetId. The Editable value is collected but not emitted.
+    /// same FleetId. The Editable value is collected but not emitted. A row's "id" is its order's
+    /// entity id, which the grid's selection sends.
     /// </summary>
     internal static List<Dictionary<string, object>> BuildStandingOrderRows(
         IWorld world,
         EntityId fleetId) {
         FleetSurveyCapability capability = SurveyOrderUiSupport.BuildFleetCapability(world, fleetId);
-        List<(int Priority, EntityId FleetId, AuroraStandingOrder OrderType, string Condition, string Overrode, string Active, string Editable)> rows = new();
+        List<(int Priority, EntityId FleetId, AuroraStandingOrder OrderType, string Condition, string Overrode, string Active, string Editable, EntityId OrderId)> rows = new();
 
-        // A conditional order shows its condition; no order overrides another.
-        foreach (StandingOrderEntry entry in NavalOrganizationQueries.GetFleetStandingOrderEntries(world, fleetId)) {
-            AuroraStandingOrder orderType = (AuroraStandingOrder)entry.StandingOrderType;
-            bool active = NavalOrganizationQueries.IsStandingOrderActive(orderType, capability);
+        world.ForEach((EntityId orderId, ref FleetStandingOrder order) => {
+            if (order.FleetEntityId != fleetId.Id || !order.IsEnabled) return;
+
+            // A standing order has no condition.
+            bool active = NavalOrganizationQueries.IsStandingOrderActive((AuroraStandingOrder)order.StandingOrderType, capability);
             rows.Add((
-                entry.OrderIndex,
+                order.OrderIndex,
                 fleetId,
-                orderType,
-                entry.IsConditional ? FleetOrderRegistry.GetDisplayName((AuroraFleetCondition)entry.ConditionType) : "-",
+                (AuroraStandingOrder)order.StandingOrderType,
+                "-",
                 "-",
                 active ? "Yes" : "No",
-                "Yes"));
-        }
+                "Yes",
+                orderId));
+        });
+
+        world.ForEach((EntityId orderId, ref FleetConditionalOrder order) => {
+            if (order.FleetEntityId != fleetId.Id || !order.IsEnabled) return;
+
+            bool active = NavalOrganizationQueries.IsStandingOrderActive((AuroraStandingOrder)order.StandingOrderType, capability);
+            rows.Add((
+                order.OrderIndex,
+                fleetId,
+                (AuroraStandingOrder)order.StandingOrderType,
+                FleetOrderRegistry.GetDisplayName((AuroraFleetCondition)order.ConditionType),
+                NavalOrganizationQueries.ResolveStandingOrderType(order.OverridesOrderType)?.ToString() ?? "-",
+                active ? "Yes" : "No",
+                "Yes",
+                orderId));
+        });
 
         return rows
             .OrderBy(row => row.Priority)
             .ThenBy(row => row.FleetId.Id)
             .Select(row => new Dictionary<string, object> {
+                ["id"] = row.OrderId.Id.ToString(CultureInfo.InvariantCulture),
                 ["order"] = BuildCell(Torlavan4X.Core.Features.Ship.Data.FleetOrderRegistry.GetDisplayName(row.OrderType), null),
                 ["condition"] = BuildCell(row.Condition, null),
                 ["overrides"] = BuildCell(row.Overrode, null),

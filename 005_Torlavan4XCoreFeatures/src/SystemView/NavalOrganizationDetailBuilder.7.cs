@@ -9,6 +9,9 @@ using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Data;
 using Torlavan4X.Core.Features.Mining.Components;
+using Torlavan4X.Core.Features.Orbital.Components;
+using Torlavan4X.Core.Features.Orbital.Data;
+using Torlavan4X.Core.Features.Orbital.Systems;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Sensors.Enums;
 using Torlavan4X.Core.Features.Ship.Components;
@@ -70,7 +73,7 @@ internal static partial class NavalOrganizationDetailBuilder
             fleetId,
             destinationFilters,
             destinationMode);
-        var movementOrderRows = BuildMovementOrderRows(snapshot.World, fleetId, snapshot.RaceId, snapshot.Registry);
+        var movementOrderRows = BuildMovementOrderRows(snapshot.World, fleetId, snapshot.RaceId);
         var standingOrderRows = BuildStandingOrderRows(snapshot.World, fleetId);
 
         var hasSurveyProgress = SurveyOrderUiSupport.TryGetActiveSurveyProgress(snapshot.World, fleetId, out var surveyProgress);
@@ -298,6 +301,170 @@ internal static partial class NavalOrganizationDetailBuilder
         }
     }
 
+    private static List<TreeNodeDefinition> BuildFormationAnchorTree(IWorld world, EntityId fleetId, FleetComponent fleet)
+    {
+        // This collects fleets that contain any civilian ship, so they can be excluded as
+        // formation anchors. A fleet reference of 0 means the ship has no fleet.
+        var civilianFleetIds = new HashSet<long>();
+        world.ForEach((EntityId _, ref CivilianShip civilian, ref ShipFleetRef civilianFleetRef) =>
+        {
+            if (civilianFleetRef.FleetEntityId != 0)
+                civilianFleetIds.Add(civilianFleetRef.FleetEntityId);
+        });
+
+        var fleetRaceId = fleet.RaceEntityId;
+        var nodes = new List<TreeNodeDefinition>();
+        foreach (var (candidateId, candidate) in world.GetComponents<FleetComponent>())
+        {
+            // Only fleets of the same race are listed, and the fleet itself is never offered as
+            // its own anchor.
+            if (candidate.RaceEntityId != fleetRaceId || candidateId.Id == fleetId.Id)
+                continue;
+            if (civilianFleetIds.Contains(candidateId.Id))
+                continue;
+            nodes.Add(new TreeNodeDefinition
+            {
+                Text = candidate.Name.ToString(),
+                DataId = candidateId.Id.ToString(CultureInfo.InvariantCulture),
+                Command = "core.naval_org.select_formation_anchor",
+                CommandPayload = new { nodeId = candidateId.Id.ToString(CultureInfo.InvariantCulture) }
+            });
+        }
+
+        // Sorting by name, ignoring case, makes the list order independent of how components are
+        // enumerated.
+        nodes.Sort((a, b) => string.Compare(a.Text, b.Text, StringComparison.OrdinalIgnoreCase));
+        return nodes;
+    }
+
+    private static List<TreeNodeDefinition> BuildFormationThreatTree(IWorld world, EntityId fleetId, FleetComponent fleet, bool filterCurrentContacts, bool filterCurrentSystem)
+    {
+        // The effective system is used so that a fleet without a direct system id can still be
+        // filtered.
+        var fleetSystemId = NavalOrganizationQueries.ResolveEffectiveSystemId(world, fleetId, fleet.SystemEntityId);
+        var nodes = new List<TreeNodeDefinition>();
+
+        foreach (var (contactId, contact) in world.GetComponents<SensorContact>())
+        {
+            if (filterCurrentContacts && contact.DetectingFactionId != fleet.RaceEntityId)
+                continue;
+            // If the system id does not resolve to a positive value, the same-system filter is
+            // skipped and contacts from every system are shown.
+            if (filterCurrentSystem && fleetSystemId > 0 && contact.SystemId != fleetSystemId)
+                continue;
+
+            var label = contact.ContactType == ContactType.Ship
+                ? $"Ship Contact {contact.ContactId} (Speed {contact.Speed})"
+                : $"Contact {contact.ContactId}";
+
+            nodes.Add(new TreeNodeDefinition
+            {
+                Text = label,
+                DataId = contactId.Id.ToString(CultureInfo.InvariantCulture),
+                Command = "core.naval_org.select_formation_threat",
+                CommandPayload = new { nodeId = contactId.Id.ToString(CultureInfo.InvariantCulture) }
+            });
+        }
+
+        foreach (var (candidateId, candidate) in world.GetComponents<FleetComponent>())
+        {
+            // Every fleet of another race is offered as a threat, with no check on whether it has
+            // been detected.
+            if (candidate.RaceEntityId == fleet.RaceEntityId)
+                continue;
+            if (filterCurrentSystem && fleetSystemId > 0 && candidate.SystemEntityId != fleetSystemId)
+                continue;
+
+            nodes.Add(new TreeNodeDefinition
+            {
+                Text = $"Fleet: {candidate.Name}",
+                DataId = candidateId.Id.ToString(CultureInfo.InvariantCulture),
+                Command = "core.naval_org.select_formation_threat",
+                CommandPayload = new { nodeId = candidateId.Id.ToString(CultureInfo.InvariantCulture) }
+            });
+        }
+
+        // Contacts and fleets are merged into one list, sorted alphabetically ignoring case.
+        nodes.Sort((a, b) => string.Compare(a.Text, b.Text, StringComparison.OrdinalIgnoreCase));
+        return nodes;
+    }
+
+    private static List<Dictionary<string, object?>> BuildFleetTransportedRows(IWorld world, EntityId fleetId, IGameRegistry registry)
+    {
+        var rows = new List<Dictionary<string, object?>>();
+        var fleetEntityId = NavalOrganizationService.NormalizeLongId(fleetId);
+        // Ordinal comparison is used because the ids are plain numeric strings, so culture rules
+        // must not affect matching.
+        var seen = new HashSet<string>(StringComparer.Ordinal);
+
+        // Installations loaded as ship cargo
+        foreach (var (shipId, fleetRef) in world.GetComponents<ShipFleetRef>())
+        {
+            if (fleetRef.FleetEntityId != fleetEntityId)
+                continue;
+
+            var shipEntity = world.GetEntity(shipId);
+            if (shipEntity is not { } shipRef || !shipRef.Has<ShipInstallationCargo>())
+                continue;
+
+            var installationCargo = shipRef.Get<ShipInstallationCargo>();
+            var transportableTypes = InstallationCargoPointRegistry.GetTransportableTypes();
+            foreach (var installationType in transportableTypes)
+            {
+                var qty = installationCargo.GetQuantity(installationType);
+                if (qty <= 0)
+                    continue;
+
+                var id = ((int)installationType).ToString();
+                // Rows are keyed by installation type, so only the first ship carrying a type adds
+                // a row. The quantity shown is that ship's count, not the fleet total.
+                if (!seen.Add(id))
+                    continue;
+
+                var name = InstallationCargoPointRegistry.GetDisplayName(installationType);
+                // Dividing the installation's cargo points by 25000 shows its size in cargo-hold
+                // units, formatted to at most two decimals. For example, 50000 points shows as "2"
+                // and 37500 shows as "1.5".
+                var points = (InstallationCargoPointRegistry.GetCargoPoints(installationType) / 25000d).ToString("0.##");
+                rows.Add(new Dictionary<string, object?>
+                {
+                    ["id"] = id,
+                    ["name"] = $"{name} ({points})",
+                    ["quantity"] = qty.ToString()
+                });
+            }
+        }
+
+        // Regular cargo
+        foreach (var (shipId, fleetRef) in world.GetComponents<ShipFleetRef>())
+        {
+            if (fleetRef.FleetEntityId != fleetEntityId)
+                continue;
+
+            foreach (var (_, entry) in world.GetComponents<ShipCargoEntry>())
+            {
+                if (entry.ShipEntityId.Id != shipId.Id || entry.Amount <= 0)
+                    continue;
+
+                var id = entry.ResourceHandle.ToString();
+                // Resource handles and installation type numbers share the same "seen" set. This
+                // stops a second ship's cargo of the same resource from adding a duplicate row. As
+                // with installations, the quantity shown comes from the first ship found.
+                if (!seen.Add(id))
+                    continue;
+
+                rows.Add(new Dictionary<string, object?>
+                {
+                    ["id"] = id,
+                    ["name"] = NavalOrganizationQueries.ResolveResourceName(entry.ResourceHandle, registry),
+                    ["quantity"] = ((long)entry.Amount).ToString("N0")
+                });
+            }
+        }
+
+        return rows;
+    }
+
     /// <summary>
     /// Only stockpile entries with a positive amount for the given colony are listed. Amounts are
     /// truncated to whole units and shown with group separators.
@@ -319,5 +486,432 @@ internal static partial class NavalOrganizationDetailBuilder
         }
 
         return rows;
+    }
+
+    private static List<Dictionary<string, object?>> BuildMovementOrderRows(
+        IWorld world,
+        EntityId fleetId,
+        EntityId viewerFactionId)
+    {
+        var exploreActionIndexByWaypoint = BuildExploreActionIndexByWaypoint(world, fleetId);
+        var actionDetailsByWaypoint = BuildActionDetailsByWaypoint(world, fleetId);
+        // Only orbital waypoints for this fleet are listed, ordered by their stored index. Orders
+        // that orbit another fleet are excluded here and in both nearest-waypoint searches, so
+        // action matching only considers the same rows that are shown.
+        var waypoints = world.GetComponents<FleetWaypoint>()
+            .Where(pair => pair.Component.FleetEntityId == fleetId.Id
+                && pair.Component.OrderCategory == MovementOrderCategory.Orbital
+                && pair.Component.OrbitType != (int)OrbitType.Fleet)
+            .OrderBy(pair => pair.Component.OrderIndex)
+            .ToList();
+
+        var jumpPointDisplay = JumpPointDisplaySupport.Build(world, viewerFactionId);
+        var rows = new List<Dictionary<string, object?>>(waypoints.Count);
+        foreach (var (waypointId, waypoint) in waypoints)
+        {
+            var isJumping = ActionWaypointExecutionService.ResolveFleetSecondaryState(
+                world, fleetId.Id) == FleetSecondaryState.Jumping;
+            var targetPosition = OrbitDestinationResolver.ResolveTargetPosition(world, waypoint);
+            // The return value is ignored. etaPosition stays null when resolution fails, and the
+            // ETA choice below tests it for null.
+            OrbitDestinationResolver.TryResolveTargetPositionAt(world, waypoint, 0f, true, out var etaPosition);
+            // The ETA is chosen in priority order. During a jump, the time to the jump position is
+            // measured at dropout speed. Otherwise, if a routed position resolved, it is measured
+            // to that node. Failing both, the planner's general waypoint estimate is used.
+            var secondsToWaypoint = isJumping && OrbitDestinationResolver.TryResolveJumpPosition(world, waypoint, out var jumpPosition)
+                ? FleetMovementPlanner.ResolveSecondsToPositionWithSpeed(world, fleetId.Id, jumpPosition.X, jumpPosition.Y, DropoutSpeedMode.DropoutSpeed)
+                : etaPosition is { } routedPosition
+                    ? FleetMovementPlanner.ResolveSecondsToPosition(world, fleetId.Id, routedPosition.Node.X, routedPosition.Node.Y)
+                    : FleetMovementPlanner.ResolveEstimatedFleetSecondsToWaypoint(world, fleetId, waypoint);
+            var barText = ResolveWaypointBarText(world, waypoint, targetPosition);
+            var orderLocationText = ResolveWaypointDisplayText(world, waypoint);
+
+            var description = string.Empty;
+            if (waypoint.OrderCategory == MovementOrderCategory.Orbital)
+            {
+                description = waypoint.OrbitType switch
+                {
+                    (int)OrbitType.Body => $"Body #{waypoint.TargetEntityId}",
+                    (int)OrbitType.Wreck => $"Wreck #{waypoint.TargetEntityId}",
+                    (int)OrbitType.Nebula => $"Nebula #{waypoint.TargetEntityId}",
+                    (int)OrbitType.PointOfInterest => $"Point {waypoint.TargetEntityId}",
+                    _ => $"Order #{waypoint.TargetEntityId}"
+                };
+            }
+
+            var actionSequence = waypoint.OrderCategory == MovementOrderCategory.Orbital
+                ? ResolveOrbitalActionSequenceLabel(waypoint, exploreActionIndexByWaypoint, world)
+                : $"X{0}";
+
+            rows.Add(new Dictionary<string, object?>
+            {
+                ["id"] = ((long)waypointId.Id).ToString(),
+                ["waypointIndex"] = waypoint.OrderIndex,
+                ["displayIndex"] = string.Empty,
+                ["orderText"] = orderLocationText,
+                ["orderType"] = waypoint.OrderLabel,
+                ["actionSequence"] = actionSequence,
+                ["secondsToWaypoint"] = $"{secondsToWaypoint:0.0}",
+                ["progressPercent"] = FormatPercent(waypoint.GetProgress()),
+                ["barText"] = barText,
+                ["barFillPercent"] = FormatPercent(waypoint.GetProgress()),
+                ["barEmptyPercent"] = FormatPercent(1f - waypoint.GetProgress()),
+                ["orderDescription"] = description,
+                ["actionDetails"] = BuildActionDetailBoxes(actionDetailsByWaypoint, (long)waypointId.Id)
+            });
+        }
+
+        // This runs after the main loop and before renumbering. Any appended row then receives the
+        // next display number instead of keeping its stored waypoint index.
+        EnsureTrailingStationaryMovementOrder(world, fleetId, exploreActionIndexByWaypoint, actionDetailsByWaypoint, waypoints, rows);
+        // The rows have already been sorted by waypoint index. Renumbering replaces stored
+        // indices, which may have gaps, with a dense 0-based index and a 1-based "n." label.
+        RenumberMovementOrderRows(rows);
+        // Each row's menu moves or removes its order, named by the waypoint id.
+        foreach (var row in rows)
+            DataGridRowHelper.AddContextMenuItems(row, BuildMovementOrderMenu(row, rows.Count));
+
+        return rows;
+
+        string ResolveWaypointDisplayText(IWorld world, FleetWaypoint waypoint)
+        {
+            if (waypoint.OrderCategory == MovementOrderCategory.Orbital
+                && waypoint.OrbitType == (int)OrbitType.PointOfInterest)
+            {
+                // If the display map is not the expected dictionary type, an empty map is used, so
+                // the code falls back to the generic location text.
+                var surveyNames = jumpPointDisplay as Dictionary<long, JumpPointDisplayEntry> ?? [];
+                if (surveyNames.TryGetValue(waypoint.TargetEntityId, out var entry))
+                    return entry.FullLabel;
+            }
+
+            return OrbitDestinationResolver.ResolveLocationDisplayText(world, waypoint);
+        }
+    }
+
+    private static void EnsureTrailingStationaryMovementOrder(
+        IWorld world,
+        EntityId fleetId,
+        Dictionary<long, int> exploreActionIndexByWaypoint,
+        Dictionary<long, List<(int actionOrder, string actionType, int load, int unload)>> actionDetailsByWaypoint,
+        List<(EntityId componentId, FleetWaypoint component)> waypoints,
+        List<Dictionary<string, object?>> rows)
+    {
+        var fleetEntity = world.GetEntity(fleetId);
+        // Without a fleet position or any waypoints there is nothing to compare, so no extra row
+        // is added.
+        if (fleetEntity is not { } fleetRef || !fleetRef.Has<PositionComponent>() || waypoints.Count == 0)
+            return;
+
+        var fleetPosition = fleetRef.Get<PositionComponent>();
+        var trailing = FindTrailingStationaryMovement(fleetPosition, waypoints);
+        if (trailing is null)
+            return;
+
+        var (componentId, waypoint) = trailing.Value;
+        // The row is skipped if a row with the same waypoint id already exists, because the main
+        // loop may have listed this waypoint already.
+        if (rows.Any(row => string.Equals(row.GetValueOrDefault("id")?.ToString(), ((long)componentId.Id).ToString(), StringComparison.Ordinal)))
+            return;
+
+        var orderText = ResolveWaypointDisplayText(world, waypoint);
+        var actionSequence = ResolveOrbitalActionSequenceLabel(waypoint, exploreActionIndexByWaypoint, world);
+
+        rows.Add(new Dictionary<string, object?>
+        {
+            ["id"] = ((long)componentId.Id).ToString(),
+            ["waypointIndex"] = waypoint.OrderIndex,
+            ["displayIndex"] = string.Empty,
+            ["orderText"] = orderText,
+            ["orderType"] = waypoint.OrderLabel,
+            ["actionSequence"] = actionSequence,
+            ["secondsToWaypoint"] = "0.0",
+            ["progressPercent"] = FormatPercent(waypoint.GetProgress()),
+            ["barText"] = "Ongoing Actions",
+            ["barFillPercent"] = FormatPercent(waypoint.GetProgress()),
+            ["barEmptyPercent"] = FormatPercent(1f - waypoint.GetProgress()),
+            ["orderDescription"] = $"Order #{waypoint.TargetEntityId}",
+            ["actionDetails"] = BuildActionDetailBoxes(actionDetailsByWaypoint, (long)componentId.Id)
+        });
+    }
+
+    private static (EntityId componentId, FleetWaypoint component)? FindTrailingStationaryMovement(
+        PositionComponent fleetPosition,
+        List<(EntityId componentId, FleetWaypoint component)> waypoints)
+    {
+        // The list is scanned from the last waypoint backwards. The scan stops at the first one
+        // that is not a terminal orbital order, so only the final run of waypoints can qualify.
+        for (var index = waypoints.Count - 1; index >= 0; index--)
+        {
+            var entry = waypoints[index];
+            if (!IsTerminalOrbitalMovementOrder(entry.component, fleetPosition, entry.component))
+                break;
+
+            var (componentId, waypoint) = entry;
+            // The last waypoint has no successor, so null is passed as the next waypoint.
+            FleetWaypoint? nextWaypoint = index < waypoints.Count - 1 ? waypoints[index + 1].component : null;
+            if (!IsTerminalOrbitalMovementOrder(waypoint, fleetPosition, nextWaypoint))
+                break;
+
+            // The first waypoint from the end that passes both checks is returned, which is the
+            // latest one.
+            return (componentId, waypoint);
+        }
+
+        return null;
+    }
+
+    private static void RenumberMovementOrderRows(List<Dictionary<string, object?>> rows)
+    {
+        for (var index = 0; index < rows.Count; index++)
+        {
+            rows[index]["waypointIndex"] = index;
+            rows[index]["displayIndex"] = $"{index + 1}.";
+        }
+    }
+
+    private static string ResolveWaypointBarText(IWorld world, FleetWaypoint waypoint, PositionComponent? destinationPosition)
+    {
+        if (OrbitDestinationResolver.TryResolveBodyAction(world, waypoint, out var actionText)
+            && !string.IsNullOrWhiteSpace(actionText))
+            return actionText;
+
+        // Body actions take priority. Otherwise the bar shows destination coordinates to one
+        // decimal, or the order label and target id when no position is known.
+        return destinationPosition is { } resolved
+            ? $"{resolved.X:0.0},{resolved.Y:0.0}"
+            : $"{waypoint.OrderLabel} {waypoint.TargetEntityId}";
+    }
+
+    internal static Dictionary<string, object?> BuildActionDetailBoxes(
+        Dictionary<long, List<(int actionOrder, string actionType, int load, int unload)>> actionDetailsByWaypoint,
+        long waypointId)
+    {
+        // A waypoint with no matched actions yields an empty dictionary rather than null.
+        if (!actionDetailsByWaypoint.TryGetValue(waypointId, out var details))
+            return [];
+
+        var sorted = new List<Dictionary<string, object?>>(details.Count);
+        var visibleActions = details.OrderBy(item => item.actionOrder).ToList();
+        for (var index = 0; index < visibleActions.Count; index++)
+        {
+            var detail = visibleActions[index];
+            sorted.Add(new Dictionary<string, object?>
+            {
+                ["order"] = detail.actionOrder,
+                ["type"] = detail.actionType,
+                ["load"] = $"Load {detail.load}",
+                ["unload"] = $"Unload {detail.unload}",
+                ["nextLabel"] = index + 1 < visibleActions.Count ? $"{visibleActions[index + 1].actionOrder}:" : string.Empty
+            });
+        }
+
+        var dict = new Dictionary<string, object?>();
+        // All boxes are stored under the single key "0". When there are no boxes, the dictionary
+        // stays empty.
+        if (sorted.Count > 0)
+            dict["0"] = sorted.ToArray();
+        return dict;
+    }
+
+    /// <summary>
+    /// The index is built from the first ship in the fleet that holds movement resources. Only
+    /// explore actions and sequence-type orbit actions count.
+    /// </summary>
+    private static Dictionary<long, int> BuildExploreActionIndexByWaypoint(IWorld world, EntityId fleetId)
+    {
+        var controller = world.GetComponents<ShipFleetRef>()
+            .Where(pair => pair.Component.FleetEntityId == (long)fleetId.Id
+                && pair.Id.Id != 0
+                && pair.Component.FleetEntityId == (long)fleetId.Id)
+            .Select(pair => world.GetEntity(new EntityId(pair.Id.Id)))
+            .FirstOrDefault(entity => entity is { } ref_ && ref_.Has<ShipMovementResources>());
+
+        if (controller is not { } controllerRef || !controllerRef.Has<ShipMovementResources>())
+            return [];
+
+        var actions = controllerRef.Get<ShipMovementResources>().Actions;
+        var indexByWaypoint = new Dictionary<long, int>();
+        for (var i = 0; i < actions.Count; i++)
+        {
+            var action = actions[i];
+            if (action.ActionId != ActionIds.Explore && action.ActionId != ActionIds.Orbit)
+                continue;
+            if (action.ActionId == ActionIds.Orbit && action.OrderType != ActionOrderType.Sequence)
+                continue;
+
+            var nearestId = ResolveNearestActionWaypointId(world, fleetId, action.TargetPosition);
+            // Each explore or orbit action is attached to the waypoint whose target position is
+            // nearest to the action's target. When several actions map to the same waypoint, only
+            // the first one's order index is kept. An id of 0 means no waypoint target resolved,
+            // so the action is skipped.
+            if (nearestId > 0 && !indexByWaypoint.ContainsKey(nearestId))
+                indexByWaypoint[nearestId] = action.OrderIndex;
+        }
+
+        return indexByWaypoint;
+
+        static long ResolveNearestActionWaypointId(IWorld world, EntityId fleetId, PositionComponent actionTarget)
+        {
+            long bestId = 0;
+            // The search starts from float.MaxValue. The hasBest flag makes sure the first
+            // candidate is always accepted, even if its squared distance overflows to infinity.
+            var bestDistanceSquared = float.MaxValue;
+            var hasBest = false;
+
+            foreach (var (waypointId, waypoint) in world.GetComponents<FleetWaypoint>())
+            {
+                if (waypoint.FleetEntityId != (long)fleetId.Id
+                    || waypoint.OrderCategory != MovementOrderCategory.Orbital
+                    || waypoint.OrbitType == (int)OrbitType.Fleet
+                    || !OrbitDestinationResolver.TryResolveTargetPosition(world, waypoint, out var targetPosition))
+                {
+                    continue;
+                }
+
+                var dx = targetPosition.X - actionTarget.X;
+                var dy = targetPosition.Y - actionTarget.Y;
+                var distanceSquared = (dx * dx) + (dy * dy);
+                // A strictly smaller distance is required to replace the current best, so on ties
+                // the first waypoint enumerated wins.
+                if (hasBest && distanceSquared >= bestDistanceSquared)
+                    continue;
+
+                hasBest = true;
+                bestDistanceSquared = distanceSquared;
+                bestId = (long)waypointId.Id;
+            }
+
+            return bestId;
+        }
+    }
+
+    private static Dictionary<long, List<(int actionOrder, string actionType, int load, int unload)>> BuildActionDetailsByWaypoint(
+        IWorld world,
+        EntityId fleetId)
+    {
+        var controller = world.GetComponents<ShipFleetRef>()
+            .Where(pair => pair.Component.FleetEntityId == (long)fleetId.Id
+                && pair.Id.Id != 0
+                && pair.Component.FleetEntityId == (long)fleetId.Id)
+            .Select(pair => world.GetEntity(new EntityId(pair.Id.Id)))
+            .FirstOrDefault(entity => entity is { } ref_ && ref_.Has<ShipMovementResources>());
+
+        if (controller is not { } controllerRef || !controllerRef.Has<ShipMovementResources>())
+            return [];
+
+        var actions = controllerRef.Get<ShipMovementResources>().Actions;
+        // The waypoint list is materialised once and reused for every action, instead of
+        // enumerating the components again for each action.
+        var waypoints = world.GetComponents<FleetWaypoint>().ToList();
+
+        var result = new Dictionary<long, List<(int, string, int, int)>>();
+        for (var i = 0; i < actions.Count; i++)
+        {
+            var action = actions[i];
+            if (action.ActionId != ActionIds.Explore && action.ActionId != ActionIds.Orbit)
+                continue;
+            if (action.ActionId == ActionIds.Orbit && action.OrderType != ActionOrderType.Sequence)
+                continue;
+
+            // This uses the same nearest-waypoint rule as the explore index. Here, though, every
+            // matching action is collected per waypoint, not just the first.
+            var nearestWaypointId = FindNearestWaypointIdForTarget(world, fleetId, waypoints, action.TargetPosition);
+            if (nearestWaypointId <= 0)
+                continue;
+
+            if (!result.TryGetValue(nearestWaypointId, out var details))
+            {
+                details = [];
+                result[nearestWaypointId] = details;
+            }
+
+            details.Add((action.OrderIndex, ActionOrderPresentation.ResolveActionTypeLabel(action), action.LoadOrder, action.UnloadOrder));
+        }
+
+        return result;
+
+        static long FindNearestWaypointIdForTarget(IWorld world, EntityId fleetId, List<(EntityId componentId, FleetWaypoint component)> waypoints, PositionComponent actionTarget)
+        {
+            var bestWaypointId = 0L;
+            var bestDistanceSquared = float.MaxValue;
+            var hasMatch = false;
+
+            foreach (var (waypointComponentId, waypoint) in waypoints)
+            {
+                if (waypoint.FleetEntityId != (long)fleetId.Id
+                    || waypoint.OrderCategory != MovementOrderCategory.Orbital
+                    || waypoint.OrbitType == (int)OrbitType.Fleet)
+                {
+                    continue;
+                }
+
+                if (!OrbitDestinationResolver.TryResolveTargetPosition(
+                    world,
+                    waypoint,
+                    out var targetPosition))
+                {
+                    continue;
+                }
+
+                var dx = targetPosition.X - actionTarget.X;
+                var dy = targetPosition.Y - actionTarget.Y;
+                var distanceSquared = (dx * dx) + (dy * dy);
+                // On equal distances the earlier waypoint in the list is kept.
+                if (hasMatch && distanceSquared >= bestDistanceSquared)
+                    continue;
+
+                hasMatch = true;
+                bestDistanceSquared = distanceSquared;
+                bestWaypointId = (long)waypointComponentId.Id;
+            }
+
+            return bestWaypointId;
+        }
+    }
+
+    /// <summary>
+    /// A fraction as a whole percent, e.g. 0.25 gives "25%".
+    /// </summary>
+    private static string FormatPercent(float fraction)
+        => FormattableString.Invariant($"{Math.Clamp(fraction, 0f, 1f) * 100f:0}%");
+
+    /// <summary>
+    /// "X" and the order index of the first explore or orbit action matched to the order, else
+    /// "X0". The order is found by its fleet and its place in the queue.
+    /// </summary>
+    private static string ResolveOrbitalActionSequenceLabel(FleetWaypoint waypoint, Dictionary<long, int> exploreActionIndexByWaypoint, IWorld world)
+    {
+        foreach (var (waypointId, candidate) in world.GetComponents<FleetWaypoint>())
+        {
+            if (candidate.FleetEntityId == waypoint.FleetEntityId && candidate.OrderIndex == waypoint.OrderIndex
+                && exploreActionIndexByWaypoint.TryGetValue(waypointId.Id, out var orderIndex))
+                return $"X{orderIndex}";
+        }
+
+        return $"X{0}";
+    }
+
+    /// <summary>
+    /// A queued order the fleet already sits at, with no next order leading elsewhere.
+    /// </summary>
+    private static bool IsTerminalOrbitalMovementOrder(FleetWaypoint waypoint, PositionComponent fleetPosition, FleetWaypoint? nextWaypoint)
+        => waypoint.OrderCategory == MovementOrderCategory.Orbital
+            && (float)waypoint.X == fleetPosition.X && (float)waypoint.Y == fleetPosition.Y
+            && (nextWaypoint is not { } next || (next.X == waypoint.X && next.Y == waypoint.Y));
+
+    private static string ResolveWaypointDisplayText(IWorld world, FleetWaypoint waypoint)
+        => OrbitDestinationResolver.ResolveLocationDisplayText(world, waypoint);
+
+    private static List<MenuItemDefinition> BuildMovementOrderMenu(Dictionary<string, object?> row, int rowCount)
+    {
+        var waypointId = row["id"]?.ToString();
+        var index = (int)row["waypointIndex"]!;
+        return
+        [
+            new() { Text = "Move Up", Command = "core.naval_org.reorder_waypoint", CommandPayload = new { waypointId, newIndex = (index - 1).ToString(CultureInfo.InvariantCulture) }, IsDisabled = index == 0 },
+            new() { Text = "Move Down", Command = "core.naval_org.reorder_waypoint", CommandPayload = new { waypointId, newIndex = (index + 1).ToString(CultureInfo.InvariantCulture) }, IsDisabled = index == rowCount - 1 },
+            new() { Text = "Remove", Command = "core.system_view.remove_movement_waypoint", CommandPayload = new { waypointEntityId = waypointId } }
+        ];
     }
 }

@@ -72,6 +72,20 @@ internal static class NavalOrganizationPublication
             selectedShipCombatFcId: session.ShipCombatSelectedFireControlId);
         session.SelectedRaceId = viewModel.SelectedRaceId;
         session.SelectedNode = viewModel.SelectedNode;
+        // The admin editor starts from the stored values of the admin it shows; its setters then
+        // change this draft, which the editor shows and Update applies.
+        if (session.AdminDraftTargetId != viewModel.AdminEditorAdminId)
+        {
+            session.AdminDraftTargetId = viewModel.AdminEditorAdminId;
+            session.AdminTypeValue = viewModel.AdminTypeValue;
+            session.AdminHomeColonyValue = viewModel.AdminHomeColonyValue;
+            session.AdminPriorityValue = viewModel.AdminPriorityValue;
+            session.AdminAutoAssignValue = viewModel.AdminAutoAssignValue;
+            session.AdminRequiredBonusValue = viewModel.AdminRequiredBonusValue;
+            session.AdminSecondaryBonusValue = viewModel.AdminSecondaryBonusValue;
+            session.AdminTertiaryBonusValue = viewModel.AdminTertiaryBonusValue;
+            session.AdminMinimumRankValue = viewModel.AdminMinimumRankValue;
+        }
 
         var bindings = BuildViewBindings(viewModel, session.ExpansionStateToken, MainViewPrefix);
         void Bind(string name, string property, object? value) => bindings.Add(new Binding(MainViewPrefix + name, property, value));
@@ -138,6 +152,15 @@ internal static class NavalOrganizationPublication
         Bind("ship_combat_decoy_threshold_modal", "IsVisible", session.ShipCombatDecoyThresholdModalOpen);
         Bind("ship_combat_decoy_threshold_input", "Value", session.ShipCombatPendingDecoyThreshold);
         Bind("ship_combat_status", "Text", session.ShipCombatStatusMessage);
+
+        Bind("admin_type_select", "Value", session.AdminTypeValue);
+        Bind("admin_home_colony_select", "Value", session.AdminHomeColonyValue);
+        Bind("admin_priority_input", "Value", session.AdminPriorityValue);
+        Bind("admin_auto_assign", "IsChecked", session.AdminAutoAssignValue);
+        Bind("admin_required_bonus_select", "Value", session.AdminRequiredBonusValue);
+        Bind("admin_secondary_bonus_select", "Value", session.AdminSecondaryBonusValue);
+        Bind("admin_tertiary_bonus_select", "Value", session.AdminTertiaryBonusValue);
+        Bind("admin_minimum_rank_select", "Value", session.AdminMinimumRankValue);
         return bindings;
     }
 

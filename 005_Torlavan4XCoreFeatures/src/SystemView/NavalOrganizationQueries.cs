@@ -1265,41 +1265,14 @@ internal static class NavalOrganizationQueries
         return validity.Text == "Ready" || validity.Text == SurveyOrderValidity.NotApplicable.Text;
     }
 
-    internal static string ResolveInstallationTypeName(int installationType)
-        => InstallationCargoPointRegistry.GetDisplayName((InstallationType)installationType);
-
     /// <summary>
-    /// Drops a trailing parenthesised note, so "Mine (2)" gives "Mine"; a name without one is
-    /// returned trimmed.
+    /// The standing order a stored (int)AuroraStandingOrder names; null for NoOrder or a value
+    /// that names none.
     /// </summary>
-    internal static string ShortName(string? name)
-    {
-        if (string.IsNullOrWhiteSpace(name))
-            return string.Empty;
-
-        var trimmed = name.Trim();
-        var noteStart = trimmed.LastIndexOf(" (", StringComparison.Ordinal);
-        return noteStart > 0 && trimmed.EndsWith(')') ? trimmed[..noteStart] : trimmed;
-    }
-
-    /// <summary>
-    /// Straight-line kilometres from the fleet to the body. A missing fleet or a body without a
-    /// position gives 0.
-    /// </summary>
-    internal static double ComputeWaypointDistance(IWorld world, EntityId fleetId, long bodyId)
-    {
-        var fleetEntity = ResolveEntity(world, NavalOrganizationService.NormalizeEntityId(fleetId));
-        var bodyEntity = ResolveEntity(world, new EntityId(bodyId, 0));
-        if (fleetEntity is null || !fleetEntity.Has<FleetComponent>()
-            || bodyEntity is null || !bodyEntity.Has<PositionComponent>())
-            return 0.0;
-
-        var fleet = fleetEntity.Get<FleetComponent>();
-        var position = bodyEntity.Get<PositionComponent>();
-        var dx = position.X - fleet.X;
-        var dy = position.Y - fleet.Y;
-        return Math.Sqrt((dx * dx) + (dy * dy));
-    }
+    internal static AuroraStandingOrder? ResolveStandingOrderType(int orderType)
+        => orderType != (int)AuroraStandingOrder.NoOrder && Enum.IsDefined(typeof(AuroraStandingOrder), orderType)
+            ? (AuroraStandingOrder)orderType
+            : null;
 
     /// <summary>
     /// Builds a full snapshot just to take the first root admin, or a default EntityId when there

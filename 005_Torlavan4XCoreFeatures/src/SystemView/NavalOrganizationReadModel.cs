@@ -1046,35 +1046,4 @@ internal static class NavalOrganizationReadModel
         var label = !string.IsNullOrWhiteSpace(name) ? $"{selection.Value.NodeType} '{name}'" : selection.Value.NodeType.ToString();
         return $"Delete {label}? This action updates the fleet hierarchy immediately.";
     }
-
-    /// <summary>
-    /// Reads back a movement order's task text, entries like "1,500 tonnes Duranium" separated by
-    /// ", ". Each entry gives a row with its amount (group separators removed) and the name after
-    /// the unit; text with no such entry, e.g. "Travel", gives null.
-    /// </summary>
-    public static NavalOrganizationManageOrderData? TryParseManageOrderData(string? text)
-    {
-        if (string.IsNullOrWhiteSpace(text))
-            return null;
-
-        var rows = new List<NavalOrganizationManageOrderRow>();
-        foreach (var entry in text.Split(", ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-        {
-            var parts = entry.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-            var amount = parts.Length > 0 ? parts[0].Replace(",", string.Empty) : string.Empty;
-            if (parts.Length < 2 || !long.TryParse(amount, out _))
-                continue;
-
-            var name = parts.Length == 3 && ManageOrderUnits.Contains(parts[1]) ? parts[2] : string.Join(' ', parts.Skip(1));
-            rows.Add(new NavalOrganizationManageOrderRow(name, amount));
-        }
-
-        return rows.Count > 0 ? new NavalOrganizationManageOrderData(rows) : null;
-    }
-
-    private static readonly HashSet<string> ManageOrderUnits = new(StringComparer.Ordinal) { "tonnes", "rounds", "facilities" };
 }
-
-internal sealed record NavalOrganizationManageOrderRow(string Name, string Amount);
-
-internal sealed record NavalOrganizationManageOrderData(List<NavalOrganizationManageOrderRow> Rows);

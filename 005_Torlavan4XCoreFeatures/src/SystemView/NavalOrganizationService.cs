@@ -1110,9 +1110,11 @@ internal static class NavalOrganizationService
         if (wp.FleetEntityId != fleetId.Id)
             return new NavalOrganizationMutationResult(false, "Waypoint does not belong to the selected fleet.", selection);
 
-        // Get all waypoints in the fleet sorted by current index
+        // Get the fleet's queued orders sorted by current index; free waypoints (negative index)
+        // are no orders and keep their index.
         var orderedEntries = NavalOrganizationWaypoint
             .GetFleetWaypointEntries(world, fleetId)
+            .Where(e => e.Item2.OrderIndex >= 0)
             .OrderBy(e => e.Item2.OrderIndex)
             .ThenBy(e => e.Item1.Id)
             .ToList();
@@ -3091,6 +3093,12 @@ internal static class NavalOrganizationService
     /// </summary>
     internal static EntityId NormalizeLongId(long entityId)
         => entityId > 0 ? new EntityId((int)entityId, 0) : EntityId.Invalid;
+
+    /// <summary>
+    /// The raw id as components store it; 0 for an invalid id.
+    /// </summary>
+    internal static long NormalizeLongId(EntityId entityId)
+        => NormalizeEntityId(entityId).Id;
 
     /// <summary>
     /// Returns an empty string when the entity or the component is missing, so callers never

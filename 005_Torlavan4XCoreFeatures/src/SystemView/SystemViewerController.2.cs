@@ -338,9 +338,10 @@ internal sealed partial class SystemViewerController
         if (payload is JsonElement element && element.ValueKind == JsonValueKind.Object)
         {
             // "id" is read only when "entityId" is missing. A present but unusable "entityId" does
-            // not fall back to "id".
+            // not fall back to "id". A grid's selection sends the row's id as "selectedKey".
             if (element.TryGetProperty("entityId", out var entityIdElement) ||
-                element.TryGetProperty("id", out entityIdElement))
+                element.TryGetProperty("id", out entityIdElement) ||
+                element.TryGetProperty("selectedKey", out entityIdElement))
             {
                 if (entityIdElement.ValueKind == JsonValueKind.String &&
                     long.TryParse(entityIdElement.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedId))

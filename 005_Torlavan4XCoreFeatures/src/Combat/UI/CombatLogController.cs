@@ -213,12 +213,12 @@ internal sealed class CombatLogController
 
     private static string ResolveSelectedRowId(object? payload)
     {
-        // Three payload shapes are accepted, in this order: selectedRowId, id, then
-        // selectedRow.id. Each must be a JSON string; anything else gives an empty string.
+        // Three payload shapes are accepted, in this order: selectedKey (the grid's selection),
+        // id, then selectedRow.id. Each must be a JSON string; anything else gives an empty string.
         if (payload is not System.Text.Json.JsonElement json || json.ValueKind != System.Text.Json.JsonValueKind.Object)
             return string.Empty;
 
-        if (json.TryGetProperty("selectedRowId", out var selectedRowIdElement)
+        if (json.TryGetProperty("selectedKey", out var selectedRowIdElement)
             && selectedRowIdElement.ValueKind == System.Text.Json.JsonValueKind.String)
         {
             return selectedRowIdElement.GetString() ?? string.Empty;

@@ -15,4 +15,25 @@
         public int StandingOrderType;
         public int ConditionType;
         public bool CreateFleetWaypoint;
+        /// <summary>
+        /// Created enabled; a disabled order is not listed, as FleetStandingOrder.IsEnabled.
+        /// </summary>
+        public bool IsEnabled = true;
+        /// <summary>
+        /// (int)AuroraStandingOrder of the standing order this one overrides while it fires;
+        /// NoOrder (0) when it overrides none.
+        /// </summary>
+        public int OverridesOrderType;
+        /// <summary>
+        /// Nonzero when the condition concerns an enemy; the fleet's order list then says so.
+        /// </summary>
+        public int Enemy;
+        /// <summary>
+        /// Time the condition waits for, 0 when it waits for none.
+        /// </summary>
+        public int TimeElapsed;
+
+        public FleetConditionalOrder()
+        {
+        }
     }

@@ -12,4 +12,13 @@ public struct FleetStandingOrder : IComponent
     /// </summary>
     public int OrderIndex;
     public int StandingOrderType; // (int)RestrictedStandingOrder
+    /// <summary>
+    /// A disabled order stays with the fleet but is not listed as one of its orders. Orders are
+    /// created enabled.
+    /// </summary>
+    public bool IsEnabled = true;
+
+    public FleetStandingOrder()
+    {
+    }
 }

@@ -1,5 +1,6 @@
 using Torlavan.Api;
 using Torlavan.Api.Modding;
+using Torlavan4X.Core.Features.Orbital.Data;
 
 namespace Torlavan4X.Core.Features.Ship.Components;
 
@@ -31,4 +32,27 @@ public struct FleetWaypoint : IComponent
     /// before executing.
     /// </summary>
     public int OrderDelayRemaining; // Countdown remaining; 0 = ready to execute
+
+    /// <summary>
+    /// Queued orders (OrderIndex 0 and up) move the fleet in turn; a free waypoint (negative
+    /// OrderIndex) only marks a place, and FleetMovementSystem never steers for it.
+    /// </summary>
+    public readonly MovementOrderCategory OrderCategory => OrderIndex >= 0 ? MovementOrderCategory.Orbital : MovementOrderCategory.Free;
+
+    /// <summary>
+    /// The entity the order heads for: the followed entity, else the body (0 = a point in space).
+    /// </summary>
+    public readonly long TargetEntityId => FollowTargetEntityId != 0 ? FollowTargetEntityId : SystemBodyEntityId;
+
+    /// <summary>
+    /// (int)OrbitType: an order naming an entity heads for it, one naming none for a point.
+    /// </summary>
+    public readonly int OrbitType => TargetEntityId == 0 ? (int)Orbital.Data.OrbitType.PointOfInterest : (int)Orbital.Data.OrbitType.Body;
+
+    public readonly string OrderLabel => FollowTargetEntityId != 0 ? "Follow" : "Move To";
+
+    /// <summary>
+    /// How much of the order delay has passed, 0 to 1; 0 for an order without a delay.
+    /// </summary>
+    public readonly float GetProgress() => OrderDelay > 0 ? 1f - ((float)OrderDelayRemaining / OrderDelay) : 0f;
 }

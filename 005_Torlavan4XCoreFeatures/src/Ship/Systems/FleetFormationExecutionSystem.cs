@@ -4,6 +4,7 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Sensors.Enums;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.SystemView;
 
 namespace Torlavan4X.Core.Features.Ship.Systems;
 
@@ -31,8 +32,8 @@ public sealed class FleetFormationExecutionSystem : ISystem
             if (entity is null || !entity.Has<FleetComponent>()) return;
 
             ref var fleet = ref entity.Get<FleetComponent>();
-            // Fleets that cannot move or are not placed in a system are left untouched.
-            if (fleet.Speed <= 0 || fleet.SystemEntityId <= 0) return;
+            // Fleets that are not placed in a system are left untouched.
+            if (fleet.SystemEntityId <= 0) return;
 
             // Skip if this fleet has real active waypoints
             if (HasActiveWaypoint(world, fleetId)) return;
@@ -99,6 +100,13 @@ public sealed class FleetFormationExecutionSystem : ISystem
             }
 
             if (!hasTarget) return;
+
+            // A fleet at rest has speed 0, as FleetMovementSystem leaves it on arrival; like a
+            // queued waypoint, a formation target gives it its maximum speed. A fleet that cannot
+            // move stays where it is.
+            if (fleet.Speed <= 0)
+                NavalOrganizationService.RestoreFleetSpeedIfStopped(world, entity, fleet);
+            if (fleet.Speed <= 0) return;
 
             // Move fleet toward target
             var speed = (double)fleet.Speed;
@@ -207,9 +215,17 @@ public sealed class FleetFormationExecutionSystem : ISystem
         var dx = targetX - fleet.X;
         var dy = targetY - fleet.Y;
         var dist = Math.Sqrt(dx * dx + dy * dy);
-        // Within this distance the fleet counts as arrived, which also avoids dividing by a zero
-        // distance below.
-        if (dist <= PositionEpsilon) return;
+        // Within this distance the fleet counts as arrived and comes to rest, which also avoids
+        // dividing by a zero distance below.
+        if (dist <= PositionEpsilon)
+        {
+            fleet.Speed = 0;
+            return;
+        }
+
+        // Moving leaves orbit, as any leg of FleetMovementSystem does, so its orbit snap does not
+        // pull the fleet back onto the body.
+        fleet.OrbitBodyId = 0;
 
         var moveDist = speed * deltaTime;
         // Snapping to the target when the step would reach or pass it prevents overshoot and

@@ -200,7 +200,11 @@ internal static class SessionLifecycleAuthority
         var request_nameTheme   = ResolveTheme(featureContext.Registry, request.NameThemeId);
         var request_rankTheme   = ResolveRankTheme(featureContext.Registry, request.RankThemeId);
 
-        var rankThemeForComponent = request_rankTheme;
+        // A blank rank theme keeps the rank profile the scenario gave the race (its fallback is
+        // the first registered theme), so the race still has ranks.
+        var rankThemeForComponent = request_rankTheme < 0 && raceEntity.Has<FactionRankProfileComponent>()
+            ? raceEntity.Get<FactionRankProfileComponent>().RankThemeHandle
+            : request_rankTheme;
         // The naming policy is always replaced as a whole. A -1 handle means no theme, which is
         // what blank ids resolve to, and the ship, colony and leader first-name slots are always
         // left at -1.

@@ -3,6 +3,7 @@ using Torlavan.Api;
 using Torlavan.Engine.ECS;
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.CivilianShipping.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.Ship.Components;
@@ -39,6 +40,81 @@ public sealed class FleetOrderTests
         Assert.Equal(
             ["Refuel at Colony: -", "Activate Shields: Fuel Less Than 50%"],
             rows!.Value.EnumerateArray().Select(r => $"{Cell(r, "order")}: {Cell(r, "condition")}"));
+
+        // The grid sends the row it selects; Up and Delete then act on that order.
+        var conditionalRow = rows.Value.EnumerateArray().Last();
+        await session.SendAsync("core.system_view.select_naval_standing_rows", new { selectedKey = conditionalRow.GetProperty("id").GetString(), row = conditionalRow });
+        await session.SendAsync("core.system_view.move_naval_standing_order_up");
+        await session.SendAsync("core.system_view.delete_naval_standing_order");
+        rows = StandingGridRows(session.Player.Received("UI.Patch").Last(p => StandingGridRows(p) is not null));
+        Assert.Equal(["Refuel at Colony"], rows!.Value.EnumerateArray().Select(r => Cell(r, "order")));
+        Assert.Empty(session.All<FleetConditionalOrder>());
+    }
+
+    [Fact]
+    public async Task AFleetInFormationFollowsItsAnchorAsTimeRuns()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var anchorId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = anchorId.Id });
+        // One ship is picked in the fleet's ship list and detached into a fleet of its own.
+        var shipRow = NavalRows(session, "naval_ship_list_grid").Last();
+        await session.SendAsync("core.system_view.select_naval_ship_list_rows", new { selectedKey = new[] { shipRow.GetProperty("id").GetString() }, row = shipRow });
+        await session.SendAsync("core.system_view.detach_naval_selection");
+        var followerId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() != "Survey Squadron 1" && f.Value.RaceEntityId == session.World.GetEntity(anchorId)!.Get<FleetComponent>().RaceEntityId).Id;
+
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = followerId.Id });
+        var anchorNode = NavalValue(session, "naval_formation_anchor_tree", "Nodes").EnumerateArray().Single();
+        await session.SendAsync(anchorNode.GetProperty("command").GetString()!, anchorNode.GetProperty("commandPayload"));
+        await session.SendAsync("core.system_view.set_formation_anchor");
+        Assert.Equal(anchorId.Id, session.World.GetEntity(followerId)!.Get<FormationOrdersComponent>().AnchorFleetEntityId);
+
+        // The anchor leaves Earth's orbit for Mars; the follower, at rest in orbit, goes with it.
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = anchorId.Id });
+        var mars = Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Mars");
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = (await mars)[0].GetProperty("id").GetProperty("id").GetInt64().ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+        var start = session.World.GetEntity(followerId)!.Get<FleetComponent>();
+        await session.SendAsync("core.speed_normal");
+        await Task.Delay(3000);
+        await session.SendAsync("core.speed_pause");
+
+        var anchor = session.World.GetEntity(anchorId)!.Get<FleetComponent>();
+        var follower = session.World.GetEntity(followerId)!.Get<FleetComponent>();
+        var moved = Math.Sqrt(Math.Pow(follower.X - start.X, 2) + Math.Pow(follower.Y - start.Y, 2));
+        var apart = Math.Sqrt(Math.Pow(follower.X - anchor.X, 2) + Math.Pow(follower.Y - anchor.Y, 2));
+        // The follower sets off a step after its anchor, so it trails it by about one step.
+        Assert.True(moved > 1000 && apart < moved / 2, $"moved {moved:0} km, {apart:0} km from the anchor");
+        Assert.Equal(0, follower.OrbitBodyId);
+    }
+
+    [Fact]
+    public async Task AFreighterOrderedToLoadMineralsAtEarthLoadsThem()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        // The shipping line builds its starter ships as the clock runs.
+        bool IsFreighter((EntityId Id, CivilianShip Ship) s) => s.Ship.Role == CivilianShipRole.Freighter;
+        await session.SendAsync("core.speed_normal");
+        for (var i = 0; i < 100 && !session.All<CivilianShip>().Any(IsFreighter); i++)
+            await Task.Delay(100);
+        await session.SendAsync("core.speed_pause");
+        var shipId = session.All<CivilianShip>().First(IsFreighter).Id;
+        var fleetRef = session.World.GetEntity(shipId)!.Get<ShipFleetRef>();
+        var earth = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Earth"))[0].GetProperty("id").GetProperty("id").GetInt64();
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetRef.FleetEntityId });
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = earth.ToString() });
+        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.LoadAllMinerals.ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+
+        // Loading takes days of game time.
+        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 200000 });
+        for (var i = 0; i < 100 && !session.All<ShipCargoEntry>().Any(c => c.Value.ShipEntityId.Id == shipId.Id && c.Value.Amount > 0); i++)
+            await Task.Delay(100);
+        await session.SendAsync("core.speed_pause");
+
+        Assert.Contains(session.All<ShipCargoEntry>(), c => c.Value.ShipEntityId.Id == shipId.Id && c.Value.Amount > 0);
     }
 
     [Fact]
@@ -115,6 +191,14 @@ public sealed class FleetOrderTests
         });
         return markers;
     }
+
+    /// <summary>The value the last naval organisation patch gives the widget's property.</summary>
+    private static JsonElement NavalValue(QuickStartSession session, string elementId, string property)
+        => session.Player.Received("UI.Patch").SelectMany(p => p.TryGetProperty("patches", out var patches) ? patches.EnumerateArray() : [])
+            .Last(p => p.TryGetProperty("elementId", out var id) && id.GetString() == elementId && p.GetProperty("property").GetString() == property)
+            .GetProperty("value");
+
+    private static List<JsonElement> NavalRows(QuickStartSession session, string gridId) => NavalValue(session, gridId, "Rows").EnumerateArray().ToList();
 
     /// <summary>The last rows a UI patch gives the standing orders grid, if it gives any.</summary>
     private static JsonElement? StandingGridRows(JsonElement message)

@@ -22,6 +22,8 @@ internal sealed class QuickStartSession : IAsyncDisposable
 
     public GameClient Player { get; }
 
+    public ServerFixture Server => _server;
+
     public IWorld World => _server.Services.GetRequiredService<IWorld>();
 
     public IGameRegistry Registry => _server.Services.GetRequiredService<IGameRegistry>();

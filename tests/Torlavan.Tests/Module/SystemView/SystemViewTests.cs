@@ -4,6 +4,7 @@ using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Galaxy;
 using Torlavan4X.Core.Features.Ship.Components;
 
 namespace Torlavan.Tests.Module.SystemView;
@@ -100,8 +101,86 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
         var patch = await player.WaitForAsync("UI.Patch", Status("neutronium order to Earth"), since);
 
         Assert.True(TryGetNavalPatch(patch, "naval_movement_grid", "Rows", out var rows));
-        var order = rows.EnumerateArray().Last(r => r.GetProperty("destinationId").GetInt64() == earth.Id);
-        Assert.EndsWith(" Neutronium", order.GetProperty("task").GetString());
+        var order = rows.EnumerateArray().Last(r => r.GetProperty("orderText").GetString() == "Earth");
+        Assert.EndsWith(" - Neutronium", order.GetProperty("barText").GetString());
+    }
+
+    [Fact]
+    public async Task AMovementOrderRowIsReorderedAndRemovedByItsWaypointIdFromTheGrid()
+    {
+        await using var player = await game.Server.JoinAsync();
+        var fleet = await SelectFirstFleetAsync(player);
+        foreach (var body in new[] { "Venus", "Mercury" })
+        {
+            await player.SendCommandAsync("core.system_view.set_naval_movement_location", new { value = game.FindBody(body).Id.ToString() });
+            await player.SendCommandAsync("core.system_view.add_naval_movement_order");
+        }
+        // A free waypoint marks a place; the fleet never moves to it, so it is no movement order.
+        var since = player.Count;
+        await player.SendCommandAsync("core.naval_org.create_fleet_waypoint");
+        var rows = await WaitForNavalAsync(player, "naval_movement_grid", "Rows", r => r.EnumerateArray().Any(Is("Mercury")), since);
+
+        var waypointIds = game.World.GetComponents<FleetWaypoint>().Where(w => w.Component.FleetEntityId == fleet.Id && w.Component.OrderIndex >= 0).Select(w => w.Id.Id.ToString()).Order().ToList();
+        Assert.Equal(waypointIds, rows.EnumerateArray().Select(r => r.GetProperty("id").GetString()!).Order());
+        var venus = rows.EnumerateArray().Single(Is("Venus"));
+        Assert.True(double.Parse(venus.GetProperty("secondsToWaypoint").GetString()!, System.Globalization.CultureInfo.InvariantCulture) > 0);
+
+        since = player.Count;
+        await SendMenuItemAsync(player, venus, "Move Down");
+        rows = await WaitForNavalAsync(player, "naval_movement_grid", "Rows", r => Names(r).IndexOf("Venus") > Names(r).IndexOf("Mercury"), since);
+        // Remove changes the world only; the window shows it on its next refresh.
+        var removed = rows.EnumerateArray().Where(r => Is("Venus")(r) || Is("Mercury")(r)).ToList();
+        foreach (var row in removed)
+            await SendMenuItemAsync(player, row, "Remove");
+        bool AnyLeft() => removed.Any(r => game.World.GetEntity(new EntityId(long.Parse(r.GetProperty("id").GetString()!))) is not null);
+        for (var i = 0; i < 100 && AnyLeft(); i++)
+            await Task.Delay(50);
+        Assert.False(AnyLeft());
+        Assert.Contains(game.WaypointsOf(fleet), wp => wp.OrderIndex < 0);
+    }
+
+    [Fact]
+    public async Task AnAdminCommandEditedInTheNavalScreenIsUpdatedWithARankFromTheRacesTheme()
+    {
+        await using var player = await game.Server.JoinAsync();
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_naval_organization");
+        var nodes = await WaitForNavalAsync(player, "naval_tree", "Nodes", n => n.GetArrayLength() > 0, since);
+        var node = Descendants(nodes).First(n => n.GetProperty("commandPayload").GetProperty("nodeType").GetString() == "AdminCommand");
+        since = player.Count;
+        await player.SendCommandAsync(node.GetProperty("command").GetString()!, node.GetProperty("commandPayload"));
+        var ranks = await WaitForNavalAsync(player, "naval_admin_minimum_rank_select", "Options", o => o.GetArrayLength() > 0, since);
+        var rank = ranks.EnumerateArray().First().GetProperty("value").GetString();
+
+        await player.SendCommandAsync("core.system_view.set_naval_admin_priority", new { value = "7" });
+        await player.SendCommandAsync("core.system_view.set_naval_admin_minimum_rank", new { value = rank });
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.apply_naval_admin_update");
+        await player.WaitForAsync("UI.Patch", Status("Updated admin command"), since);
+
+        var admin = game.World.GetEntity(new EntityId(node.GetProperty("commandPayload").GetProperty("entityId").GetInt64()))!.Get<NavalAdminCommand>();
+        Assert.Equal((7, int.Parse(rank!)), (admin.CommandPriority, admin.MinimumRankPriority));
+    }
+
+    [Fact]
+    public void TheGalaxyMapMarksSolAsPopulatedAndHoldingTheRacesFleet()
+    {
+        var sol = game.FindBody("Sol");
+        var layers = game.World.GetEntity(sol)!.Get<GalaxyLayerAttributesComponent>();
+        foreach (var layer in new[] { "populated", "fleet_locations" })
+            Assert.NotEqual(0UL, layers.FlagsLow & (1UL << GalaxyLayerRegistry.IndexOf(layer)));
+        Assert.Equal(0UL, layers.FlagsLow & (1UL << GalaxyLayerRegistry.IndexOf("alien_controlled")));
+    }
+
+    private static Func<JsonElement, bool> Is(string orderText) => r => r.GetProperty("orderText").GetString() == orderText;
+
+    private static List<string?> Names(JsonElement rows) => rows.EnumerateArray().Select(r => r.GetProperty("orderText").GetString()).ToList();
+
+    /// <summary>Sends the command of the named item of a grid row's context menu.</summary>
+    private static Task SendMenuItemAsync(GameClient player, JsonElement row, string text)
+    {
+        var item = row.GetProperty("ContextMenuItems").EnumerateArray().Single(i => i.GetProperty("text").GetString() == text);
+        return player.SendCommandAsync(item.GetProperty("command").GetString()!, item.GetProperty("commandPayload"));
     }
 
     /// <summary>Opens the naval organisation window and clicks the first fleet of its tree.</summary>
