@@ -17,7 +17,9 @@ public class PropertySection
 
 /// <summary>
 /// One row: a label and its value as text, or as a check mark when BoolValue is set. MineralId
-/// marks a value that is an amount of that mineral.
+/// marks a value that is an amount of that mineral. IsMono shows the value in a fixed-width font,
+/// IsReadOnly marks a value the player cannot edit, and Inherit lets the row take the text style
+/// of the grid around it instead of its own value style.
 /// </summary>
 public class PropertyField
 {
@@ -31,4 +33,7 @@ public class PropertyField
     public bool IsWrapped { get; set; }
     public bool IsVisible { get; set; } = true;
     public string? MineralId { get; set; }
+    public bool IsMono { get; set; }
+    public bool IsReadOnly { get; set; }
+    public bool Inherit { get; set; }
 }

@@ -877,6 +877,7 @@ internal sealed class ComponentDesignerUiController
         "Core:MissileLaunchers" => true,
         "Core:PlasmaCartridges" => true,
         "Core:ParticleBeams" => true,
+        "Core:Railgun" or "Core:ParticleBeam" or "Core:PlasmaCarronade" => true,
         "Core:FireControl" => true,
         "Core:CIWS" => true,
         _ => false

@@ -14,6 +14,7 @@ using Torlavan4X.Core.Features.ComponentDesigner;
 using Torlavan4X.Core.Features.ComponentDesigner.Calculations;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.ComponentDesigner.Systems;
+using Torlavan4X.Core.Components;
 
 namespace Torlavan4X.Core.Features.ComponentDesigner;
 
@@ -455,6 +456,8 @@ public sealed class ComponentDesignerUiFeature : IFeature
 
         var entity = context.World.CreateEntity();
         entity.Set(design);
+        // Screens that list designs by entity, such as the ground-unit stockpile, read this name.
+        entity.Set(new MetadataComponent { Name = name });
         entity.Set(new ComponentDesignStatus
         {
             State = instant ? DesignState.Available : DesignState.Researching,

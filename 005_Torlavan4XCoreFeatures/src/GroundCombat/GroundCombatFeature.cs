@@ -55,6 +55,7 @@ public sealed class GroundCombatFeature : IFeature
         GroundCombatConstants.Initialize();
         GroundCombatDataRegistry.Initialize();
         GroundNprDataRegistry.Initialize();
+        GroundUnitClassComplianceValidator.Logger = context.Logger;
         var industryTemplateProvider = new IndustryTemplateProvider(context.Registry, context.Catalog);
         var unitDesignSystem = new GroundUnitDesignSystem();
         var templateSystem = new GroundFormationTemplateSystem();
@@ -489,6 +490,8 @@ public sealed class GroundCombatFeature : IFeature
             return;
 
         var raceId = colonyRef.Get<Torlavan4X.Core.Components.ColonyComponent>().OwnerRaceId;
+        // The seeded formation's number of units.
+        const int BasePopulation = 10;
         var unitClassId = FindRaceUnitClass(featureContext.World, raceId);
         if (unitClassId == EntityId.Invalid)
         {
@@ -499,7 +502,8 @@ public sealed class GroundCombatFeature : IFeature
                     RaceEntityId: raceId,
                     Name: "Debug Rifle Squad",
                     BaseType: GroundUnitBaseType.Infantry,
-                    ArmourType: 10,
+                    // No armour component is named, so the squad wears the base type's first armour.
+                    ArmourType: GroundCombatDataRegistry.GetArmourTypesForBaseType(GroundUnitBaseType.Infantry)[0].Id,
                     ComponentIds: new[] { 1 },
                     CapabilityIds: Array.Empty<int>(),
                     NonCombat: false,
@@ -537,7 +541,7 @@ public sealed class GroundCombatFeature : IFeature
         {
             FormationEntityId = formationRef.Id,
             UnitClassDefEntityId = unitClassId,
-            UnitCount = 10,
+            UnitCount = BasePopulation,
             SpeciesEntityId = EntityId.Invalid,
             Morale = 100,
             FortificationLevel = 1.0f,

@@ -43,6 +43,7 @@ public static partial class NpcComponentAutoDesignService
 
         IEntityRef entity = world.CreateEntity();
         entity.Set(design);
+        entity.Set(new MetadataComponent { Name = designName });
         entity.Set(new ComponentDesignStatus
         {
             State = DesignState.Available,

@@ -88,6 +88,7 @@ public sealed partial class NpcOrdnanceDesigner
 
         IEntityRef entity = world.CreateEntity();
         entity.Set(design);
+        entity.Set(new MetadataComponent { Name = name });
         entity.Set(new OrdnanceDesignStatus
         {
             State = DesignState.Available,

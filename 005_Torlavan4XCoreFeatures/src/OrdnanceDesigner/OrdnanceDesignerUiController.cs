@@ -561,7 +561,7 @@ public void PatchDesigner(IFeatureContext context, string connectionId)
                 OrdnanceDesignerUiFeature.OrdnanceDesignRecord row = designs[i];
                 grid.Rows.Add(new Dictionary<string, object?>
                 {
-                    ["Id"] = row.Id.Id,
+                    ["id"] = row.Id.Id,
                     ["entityId"] = row.Id.Id,
                     ["name"] = row.DisplayName,
                     ["type"] = BuildGridType(row),

@@ -963,19 +963,19 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
             MaxDetonationRange: Math.Max(0, counts.MaxDetonation),
             PowerModifier: engine.PowerModifier,
             EngineSizeMsp: (noEngine || flags.ShipDecoy) ? 0d : engine.EngineSizeMsp,
-            EnginePowerTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 40),
-            MaxEngineThrustModifierTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 130),
-            FuelEfficiencyTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 65),
-            WarheadTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 12),
-            ReactorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 41),
-            ActiveSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 20),
-            ThermalSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 19),
-            EmSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 125),
-            GeoSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 89),
-            EccmTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 83),
-            AtgTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 275),
-            RadiationTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 163),
-            LaserWarheadTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, 274),
+            EnginePowerTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.EnginePowerTechTypeId),
+            MaxEngineThrustModifierTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.MaxEngineThrustModifierTechTypeId),
+            FuelEfficiencyTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.FuelEfficiencyTechTypeId),
+            ActiveSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.ActiveSensorTechTypeId),
+            ThermalSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.ThermalSensorTechTypeId),
+            EmSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.EmSensorTechTypeId),
+            ReactorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.ReactorTechTypeId),
+            EccmTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.EccmTechTypeId),
+            GeoSensorTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.GeoSensorTechTypeId),
+            WarheadTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.WarheadTechTypeId),
+            AtgTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.AtgTechTypeId),
+            RadiationTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.RadiationTechTypeId),
+            LaserWarheadTechHandle: GetBestUnlockedTechHandle(context.Registry, unlocked, OrdnanceDesignerUiController.LaserWarheadTechTypeId),
             ResearchRatePercent: 100d,
             SecondStage: secondStageInput,
             SecondStageCount: secondStageInput is null ? 0 : Math.Max(1, secondStage.Count),
@@ -1423,6 +1423,8 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
         });
 
         var displayName = new OrdnanceDesignRecord(entity.Id, design, default).DisplayName;
+        // Screens that list designs by entity, such as the ground-unit stockpile, read this name.
+        entity.Set(new MetadataComponent { Name = displayName });
         statusText = instantResearch
             ? $"{displayName} is available."
             : $"Created {displayName}.";
@@ -1501,8 +1503,8 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
         => Torlavan4X.Core.Features.Shared.UI.UiPayloadParser.TryParseCheckboxIsChecked(payload);
 
     /// <summary>
-    /// The id is looked up in this order: row.entityId, then entityId, then id. The first one
-    /// present and numeric wins, and 0 means none was found.
+    /// The id is looked up in this order: row.entityId, then entityId, then id, then the select's
+    /// value. The first one present and numeric wins, and 0 means none was found.
     /// </summary>
     private static long TryParseSelectedDesignId(object? payload)
     {
@@ -1520,6 +1522,9 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
 
             if (TryReadLongProperty(json, "id", out var directId))
                 return directId;
+
+            if (TryReadLongProperty(json, "value", out var selectValue))
+                return selectValue;
         }
 
         return 0;

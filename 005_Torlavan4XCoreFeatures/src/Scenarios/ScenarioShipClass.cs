@@ -366,6 +366,7 @@ internal static class ScenarioFleetSeeder
             AutoDesignation = "Size 4 ASM",
             StatsJson = "{}",
         });
+        asmDesign.Set(new MetadataComponent { Name = "Harpoon ASM" });
         asmDesign.Set(new OrdnanceDesignStatus
         {
             State = DesignState.Available,

@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Torlavan.Api;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Components;
 
 namespace Torlavan4X.Core.Features.Scenarios;
 
@@ -70,6 +71,7 @@ internal static class ScenarioStartingDesignSeeder
 
         var entity = world.CreateEntity();
         entity.Set(design);
+        entity.Set(new MetadataComponent { Name = definition.Name });
         entity.Set(new ComponentDesignStatus
         {
             State = DesignState.Available,

@@ -375,7 +375,7 @@ internal sealed partial class TurretDesignerUiController
 
     /// <summary>
     /// Matching is exact and case-sensitive on the category string. Both spellings of rail guns are
-    /// accepted.
+    /// accepted, and the singular ids the research data and the NPC designer use.
     /// </summary>
     private static bool IsTurretableCategory(string categoryId)
         => categoryId is "Core:Lasers"
@@ -385,7 +385,8 @@ internal sealed partial class TurretDesignerUiController
             or "Core:RailGuns"
             or "Core:Railguns"
             or "Core:PlasmaCarronades"
-            or "Core:HighPowerMicrowaves";
+            or "Core:HighPowerMicrowaves"
+            or "Core:Railgun" or "Core:ParticleBeam" or "Core:PlasmaCarronade" or "Core:MesonCannon" or "Core:GaussCannon";
 
     private static void PopulateWeaponCount(WidgetDefinition layout, TurretWeaponSelection weapon)
     {
@@ -428,14 +429,14 @@ internal sealed partial class TurretDesignerUiController
         {
             grid.Sections = PropertyGridBuilder.Create()
                 .Section("Intermediate Calculations")
-                .Field("Individual Weapon Size", "—")
-                .Field("Individual Weapon Cost", "—")
-                .Field("Total Weapon Size", "—")
-                .Field("Total Weapon Cost", "—")
-                .Field("Rotation Gear %", "—")
-                .Field("Gear Size", "—")
-                .Field("Armour Cost", "—")
-                .Field("Armour Size", "—")
+                .Field("Individual Weapon Size", "—", readOnly: true)
+                .Field("Individual Weapon Cost", "—", readOnly: true)
+                .Field("Total Weapon Size", "—", readOnly: true)
+                .Field("Total Weapon Cost", "—", readOnly: true)
+                .Field("Rotation Gear %", "—", readOnly: true)
+                .Field("Gear Size", "—", readOnly: true)
+                .Field("Armour Cost", "—", readOnly: true)
+                .Field("Armour Size", "—", readOnly: true)
                 .Build();
             return;
         }
@@ -443,14 +444,14 @@ internal sealed partial class TurretDesignerUiController
         var output = result.Output;
         grid.Sections = PropertyGridBuilder.Create()
             .Section("Intermediate Calculations")
-            .Field("Individual Weapon Size", $"{output.IndividualWeaponSize:0.##} HS")
-            .Field("Individual Weapon Cost", $"{output.IndividualWeaponCost:0.##}")
-            .Field("Total Weapon Size", $"{output.TotalWeaponSize:0.##} HS")
-            .Field("Total Weapon Cost", $"{output.TotalWeaponCost:0.##}")
-            .Field("Rotation Gear %", $"{output.GearRatioPercent:0.##}%")
-            .Field("Gear Size", $"{output.GearSize:0.##} HS")
-            .Field("Armour Cost", output.ArmourCost > 0 ? $"{output.ArmourCost:0.##}" : "—")
-            .Field("Armour Size", output.ArmourSize > 0 ? $"{output.ArmourSize:0.##} HS" : "—")
+            .Field("Individual Weapon Size", $"{output.IndividualWeaponSize:0.##} HS", readOnly: true)
+            .Field("Individual Weapon Cost", $"{output.IndividualWeaponCost:0.##}", readOnly: true)
+            .Field("Total Weapon Size", $"{output.TotalWeaponSize:0.##} HS", readOnly: true)
+            .Field("Total Weapon Cost", $"{output.TotalWeaponCost:0.##}", readOnly: true)
+            .Field("Rotation Gear %", $"{output.GearRatioPercent:0.##}%", readOnly: true)
+            .Field("Gear Size", $"{output.GearSize:0.##} HS", readOnly: true)
+            .Field("Armour Cost", output.ArmourCost > 0 ? $"{output.ArmourCost:0.##}" : "—", readOnly: true)
+            .Field("Armour Size", output.ArmourSize > 0 ? $"{output.ArmourSize:0.##} HS" : "—", readOnly: true)
             .Build();
     }
 

@@ -7,6 +7,7 @@ using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.TurretDesigner.State;
 using Torlavan4X.Core.Features.TurretDesigner.Components;
+using Torlavan4X.Core.Components;
 
 namespace Torlavan4X.Core.Features.TurretDesigner;
 
@@ -470,6 +471,7 @@ public sealed partial class TurretDesignerUiFeature : IFeature
 
         var entity = context.World.CreateEntity();
         entity.Set(design);
+        entity.Set(new MetadataComponent { Name = designName });
         entity.Set(new TurretDesignStatus
         {
             State = isInstant || isPrototype ? DesignState.Available : DesignState.Researching,

@@ -69,6 +69,7 @@ public static class StartingDesignSeeding
 
         var entity = world.CreateEntity();
         entity.Set(design);
+        entity.Set(new MetadataComponent { Name = definition.Name });
         entity.Set(new ComponentDesignStatus
         {
             State = DesignState.Available,

@@ -13,6 +13,11 @@ public struct GroundFormationElement : IComponent
     public EntityId UnitClassDefEntityId;           // ground unit class design
     public int UnitCount;                       // how many of this class in the formation
     public EntityId SpeciesEntityId;
+    /// <summary>
+    /// The rank the element's units hold, 0 for none. The colony unit list merges elements of one
+    /// class only while their ranks match.
+    /// </summary>
+    public int Rank;
 
     // Per-element runtime state.
     public int Morale;                          // 0-100 (SPEC.md 21.17)

@@ -472,6 +472,7 @@ internal sealed class GroundNprUnitFactory
                 raceId = raceId.Id
             })
         });
+        designEntity.Set(new MetadataComponent { Name = designName });
         return designEntity.Id;
     }
 

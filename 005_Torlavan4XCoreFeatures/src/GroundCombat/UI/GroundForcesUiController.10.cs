@@ -7,6 +7,7 @@ using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
 using Torlavan4X.Core.Features.Shared.UI;
+using Torlavan4X.Core.Features.Population.Systems;
 
 namespace Torlavan4X.Core.Features.GroundCombat.UI;
 
@@ -106,7 +107,7 @@ internal sealed partial class GroundForcesUiController
 
             rows.Add(new Dictionary<string, object?>
             {
-                ["Id"] = id.Id,
+                ["id"] = id.Id,
                 ["name"] = ResolveEntityName(world, id),
                 ["type"] = FormatEnum(unitClass.BaseType.ToString()),
                 ["size"] = FormatFloat(unitClass.Size),
@@ -175,7 +176,9 @@ internal sealed partial class GroundForcesUiController
 
             var entries = elementsByTemplate.GetValueOrDefault(id.Id);
             var totalFormations = 0;
+            var totalPopulation = 0L;
             var totalSupply = 0d;
+            var warnings = new List<string>();
             var classNames = new List<string>();
 
             if (entries is not null)
@@ -186,24 +189,57 @@ internal sealed partial class GroundForcesUiController
                     classNames.Add(ResolveEntityName(world, unitClassId));
 
                     // A class id that no longer resolves to a unit class still counts toward
-                    // formations and still appears in the class names, but adds no supply.
+                    // formations and still appears in the class names, but adds no personnel,
+                    // supply or warnings.
                     IEntityRef? unitEntity = world.GetEntity(unitClassId);
                     if (unitEntity is null || !unitEntity.Has<GroundUnitClassDef>())
                     {
                         continue;
                     }
 
-                    // Each unit uses its class's ground supply cost; e.g. 2.5 per unit with a count
-                    // of 4 gives 10.0. A zero or negative count adds nothing.
-                    totalSupply += unitEntity.Get<GroundUnitClassDef>().UnitSupplyCost * Math.Max(0, count);
+                    var unitDef = unitEntity.Get<GroundUnitClassDef>();
+
+                    // The cast to long is done before multiplying by the count, so large templates
+                    // total in 64-bit arithmetic; e.g. 1,200 per unit times 5 units gives 6,000.
+                    totalPopulation += (long)Population.Systems.OfficerPopulationRequirementService
+                        .GetPopulationPerUnit(unitDef.UnitSupplyCost) * count;
+
+                    var componentNames = GroundUnitClassComponentConfigurator
+                        .GetComponentTypeEntityIdsForDisplay(world, unitDef)
+                        .Select(cid => ResolveEntityName(world, cid))
+                        .ToList();
+
+                    var perUnitSupply = Population.Systems.OfficerPopulationRequirementService
+                        .GetSupplyRequiredPerUnit(unitDef.UnitSupplyCost);
+                    // The per-unit supply is added once for each unit rather than multiplied; e.g.
+                    // 2.5 per unit with a count of 4 gives 10.0. A zero or negative count adds
+                    // nothing.
+                    for (var i = 0; i < count; i++)
+                    {
+                        totalSupply += perUnitSupply;
+                    }
+
+                    foreach (var warning in GroundUnitClassComplianceValidator.ValidateAndLog(
+                        ResolveEntityName(world, unitClassId), unitDef, componentNames))
+                    {
+                        // Several classes can raise the same warning; only the first copy is kept
+                        // so the joined text lists each once, in the order first seen.
+                        if (!warnings.Contains(warning))
+                        {
+                            warnings.Add(warning);
+                        }
+                    }
                 }
             }
 
             rows.Add(new Dictionary<string, object?>
             {
+                ["id"] = id.Id,
                 ["name"] = ResolveEntityName(world, id),
                 ["formations"] = totalFormations.ToString(),
+                ["personnel"] = totalPopulation.ToString("N0"),
                 ["supply"] = totalSupply.ToString("F1"),
+                ["warnings"] = warnings.Count == 0 ? "None" : string.Join("; ", warnings),
                 // Hidden data toggled by the "Classes" detail mode in
                 // SyncTemplateOverview.
                 ["classes"] = string.Join("<br>", classNames)
@@ -229,12 +265,12 @@ internal sealed partial class GroundForcesUiController
 
                 var builder = PropertyGridBuilder.Create()
                     .Section()
-                        .Field("Base Type", FormatEnum(unitClass.BaseType.ToString()))
-                        .Field("Transport Size", $"{FormatFloat(unitClass.Size)} tons")
-                        .Field("Cost", FormatFloat(unitClass.Cost))
-                        .Field("Armour", FormatFloat(armourClass.Strength))
-                        .Field("Hit Points", FormatFloat(unitClass.HitPoints))
-                        .Field("GSP", FormatFloat(unitClass.UnitSupplyCost));
+                        .Field("Base Type", FormatEnum(unitClass.BaseType.ToString()), inherit: true)
+                        .Field("Transport Size", $"{FormatFloat(unitClass.Size)} tons", inherit: true)
+                        .Field("Cost", FormatFloat(unitClass.Cost), inherit: true)
+                        .Field("Armour", FormatFloat(armourClass.Strength), inherit: true)
+                        .Field("Hit Points", FormatFloat(unitClass.HitPoints), inherit: true)
+                        .Field("GSP", FormatFloat(unitClass.UnitSupplyCost), inherit: true);
 
                 var componentIds = new[] { unitClass.ComponentA, unitClass.ComponentB, unitClass.ComponentC, unitClass.ComponentD };
                 foreach (var componentId in componentIds)
@@ -255,58 +291,58 @@ internal sealed partial class GroundForcesUiController
                     if (componentType.GroundWeapon)
                     {
                         builder.Section()
-                            .Field(header, "")
-                            .Field("Shots", componentType.Shots.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true)
-                            .Field("Penetration", FormatFloat((float)componentType.Pen), null, null, null, true)
-                            .Field("Damage", FormatFloat((float)componentType.Dmg), null, null, null, true);
+                            .Field(header, "", inherit: true)
+                            .Field("Shots", componentType.Shots.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true, inherit: true)
+                            .Field("Penetration", FormatFloat((float)componentType.Pen), null, null, null, true, inherit: true)
+                            .Field("Damage", FormatFloat((float)componentType.Dmg), null, null, null, true, inherit: true);
                     }
                     else if (componentType.ConstructionRate > 0)
                     {
                         builder.Section()
-                            .Field(header, "")
-                            .Field("Construction", FormatFloat(componentType.ConstructionRate), null, null, null, true);
+                            .Field(header, "", inherit: true)
+                            .Field("Construction", FormatFloat(componentType.ConstructionRate), null, null, null, true, inherit: true);
                     }
                     else if (componentType.LogisticsPoints > 0)
                     {
                         builder.Section()
-                            .Field(header, "")
-                            .Field("Supply Points", componentType.LogisticsPoints.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true);
+                            .Field(header, "", inherit: true)
+                            .Field("Supply Points", componentType.LogisticsPoints.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true, inherit: true);
                     }
                     else if (componentType.GeosurveyRate > 0)
                     {
                         builder.Section()
-                            .Field(header, "")
-                            .Field("Geo Survey", FormatFloat(componentType.GeosurveyRate), null, null, null, true);
+                            .Field(header, "", inherit: true)
+                            .Field("Geo Survey", FormatFloat(componentType.GeosurveyRate), null, null, null, true, inherit: true);
                     }
                     else if (componentType.XenoarchaeologyRate > 0)
                     {
                         builder.Section()
-                            .Field(header, "")
-                            .Field("Xenoarchaeology", FormatFloat(componentType.XenoarchaeologyRate), null, null, null, true);
+                            .Field(header, "", inherit: true)
+                            .Field("Xenoarchaeology", FormatFloat(componentType.XenoarchaeologyRate), null, null, null, true, inherit: true);
                     }
                     else if (componentType.DecontaminationRate > 0)
                     {
                         builder.Section()
-                            .Field(header, "")
-                            .Field("Decontamination", FormatFloat(componentType.DecontaminationRate) + "%", null, null, null, true);
+                            .Field(header, "", inherit: true)
+                            .Field("Decontamination", FormatFloat(componentType.DecontaminationRate) + "%", null, null, null, true, inherit: true);
                     }
                     else if (componentType.HQMaxSize > 0)
                     {
                         builder.Section()
-                            .Field(header, "")
-                            .Field("HQ Capacity", componentType.HQMaxSize.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true);
+                            .Field(header, "", inherit: true)
+                            .Field("HQ Capacity", componentType.HQMaxSize.ToString(System.Globalization.CultureInfo.InvariantCulture), null, null, null, true, inherit: true);
                     }
                     else if (componentType.IsSto)
                     {
                         builder.Section()
-                            .Field(header, "");
+                            .Field(header, "", inherit: true);
                     }
                     else
                     {
                         // No quantitative properties — header still appears
                         // with an empty subsection underneath.
                         builder.Section()
-                            .Field(header, "");
+                            .Field(header, "", inherit: true);
                     }
                 }
 
@@ -318,7 +354,7 @@ internal sealed partial class GroundForcesUiController
                 if (unitClass.PointDefence) flags.Add("Point Defence");
                 if (flags.Count > 0)
                 {
-                    builder.Section().Field("Status", string.Join(", ", flags));
+                    builder.Section().Field("Status", string.Join(", ", flags), inherit: true);
                 }
 
                 sections = builder.Build();
@@ -360,6 +396,7 @@ internal sealed partial class GroundForcesUiController
 
             rows.Add(new Dictionary<string, object?>
             {
+                ["id"] = el.UnitClassDefEntityId.Id,
                 ["name"] = ResolveEntityName(world, el.UnitClassDefEntityId),
                 ["count"] = el.Units
             });

@@ -223,10 +223,10 @@ internal sealed partial class GroundForcesUiController
             return rows;
         }
 
-        // Elements from every formation at the colony are merged by unit class (elements carry no
-        // rank, so the rank part of the key is always 0). The row keeps the id of the first element
-        // met under each key and adds up unit counts, so two elements of one class with 3 and 5
-        // units give one row of 8. That row's id and selection follow the first element only.
+        // Elements from every formation at the colony are merged by unit class and rank. The row
+        // keeps the id of the first element met under each key and adds up unit counts, so two
+        // elements of one class and rank with 3 and 5 units give one row of 8. That row's id and
+        // selection follow the first element only.
         var merged = new Dictionary<(EntityId classId, int rank), (EntityId firstElementId, int count)>();
         foreach (var formationId in formationsHere.Select(f => f.Item1))
         {
@@ -238,7 +238,7 @@ internal sealed partial class GroundForcesUiController
                         return;
                     }
 
-                    var key = (element.UnitClassDefEntityId, 0);
+                    var key = (element.UnitClassDefEntityId, element.Rank);
                     if (merged.TryGetValue(key, out var existing))
                     {
                         merged[key] = (existing.firstElementId, existing.count + element.UnitCount);
@@ -403,7 +403,7 @@ internal sealed partial class GroundForcesUiController
 
         return new Dictionary<string, object?>
         {
-            ["Id"] = elementId.Id,
+            ["id"] = elementId.Id,
             ["dataId"] = elementId,
             ["abbr"] = ResolveClassAbbreviation(world, element.UnitClassDefEntityId),
             ["name"] = ResolveEntityName(world, element.UnitClassDefEntityId),
@@ -434,7 +434,7 @@ internal sealed partial class GroundForcesUiController
 
         return new Dictionary<string, object?>
         {
-            ["Id"] = firstElementId.Id,
+            ["id"] = firstElementId.Id,
             ["dataId"] = firstElementId,
             ["abbr"] = ResolveClassAbbreviation(world, classId),
             ["name"] = ResolveEntityName(world, classId),

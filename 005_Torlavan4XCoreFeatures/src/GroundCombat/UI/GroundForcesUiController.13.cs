@@ -260,7 +260,8 @@ internal sealed partial class GroundForcesUiController
 
     internal static bool IsStoEligibleWeaponCategory(string categoryId) =>
         categoryId is "Core:Lasers" or "Core:MesonCannon" or "Core:GaussCannon" or "Core:MesonCannons" or "Core:GaussCannons"
-            or "Core:ParticleBeams" or "Core:RailGuns" or "Core:Railguns" or "Core:PlasmaCarronades" or "Core:PlasmaCartridges" or "Core:HighPowerMicrowaves";
+            or "Core:ParticleBeams" or "Core:RailGuns" or "Core:Railguns" or "Core:PlasmaCarronades" or "Core:PlasmaCartridges" or "Core:HighPowerMicrowaves"
+            or "Core:ParticleBeam" or "Core:Railgun" or "Core:PlasmaCarronade";
 
     internal static string FormatStat(
         IReadOnlyDictionary<string, double> stats,
@@ -650,12 +651,16 @@ internal sealed partial class GroundForcesUiController
         }
     }
 
-    private static void SetLabel(WidgetDefinition layout, string id, string text, bool isVisible = true)
+    /// <summary>
+    /// With isMarkup the text is rendered as markup, so it may carry formatting tags.
+    /// </summary>
+    private static void SetLabel(WidgetDefinition layout, string id, string text, bool isVisible = true, bool isMarkup = false)
     {
         if (WidgetUtils.FindById(layout, id) is LabelDefinition label)
         {
             label.Text = text;
             label.IsVisible = isVisible;
+            label.AllowHtml = isMarkup;
         }
     }
 

@@ -93,7 +93,7 @@ internal sealed partial class GroundForcesUiController
 
             rows.Add(new Dictionary<string, object?>
             {
-                ["Id"] = elementId.Id,
+                ["id"] = elementId.Id,
                 ["dataId"] = elementId,
                 ["formation"] = ResolveEntityName(world, element.FormationEntityId),
                 ["location"] = ResolveFormationLocation(world, formation),
@@ -137,7 +137,7 @@ internal sealed partial class GroundForcesUiController
             rows.Add(
                 new Dictionary<string, object?>
                 {
-                    ["Id"] = designId.Id,
+                    ["id"] = designId.Id,
                     ["name"] = string.IsNullOrWhiteSpace(designName) ? design.AutoDesignation.ToString() : designName,
                     ["range"] = FormatStat(stats, "max_range", "range"),
                     ["tracking"] = FormatStat(stats, "tracking_speed"),

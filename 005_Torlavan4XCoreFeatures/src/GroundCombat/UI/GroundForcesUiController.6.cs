@@ -287,7 +287,7 @@ private void PopulateUnitClassTab(WidgetDefinition layout, IFeatureContext conte
         .Where(definition => GroundUnitDesignSupport.IsBaseTypeUnlocked(context.World, context.Registry, viewerRaceId, (GroundUnitBaseType)definition.Id))
         .Select(definition => new Dictionary<string, object?>
         {
-            ["Id"] = definition.Id, ["baseType"] = definition.Id, ["name"] = definition.Name,
+            ["id"] = definition.Id, ["baseType"] = definition.Id, ["name"] = definition.Name,
             ["size"] = definition.Size, ["hp"] = definition.HitPoints, ["slots"] = definition.ComponentSlots,
             ["hit_mod"] = FormatFloat(definition.ToHitMod), ["max_fort"] = FormatFloat(definition.MaxFort),
             ["max_sf"] = FormatFloat(definition.MaxSelfFort), ["IsSelected"] = (int)state.DraftBaseType == definition.Id,
@@ -298,7 +298,7 @@ private void PopulateUnitClassTab(WidgetDefinition layout, IFeatureContext conte
     var armourRows = GetAvailableArmour(context, viewerRaceId, state.DraftBaseType)
         .Select(definition => new Dictionary<string, object?>
         {
-            ["Id"] = definition.Id, ["armourType"] = definition.Id, ["name"] = definition.Name,
+            ["id"] = definition.Id, ["armourType"] = definition.Id, ["name"] = definition.Name,
             ["base_ar"] = FormatFloat(definition.Strength), ["racial_ar"] = FormatFloat(definition.Strength),
             ["IsSelected"] = state.DraftArmourType == definition.Id,
         })
@@ -309,7 +309,7 @@ private void PopulateUnitClassTab(WidgetDefinition layout, IFeatureContext conte
         .Where(definition => GroundUnitDesignSupport.IsCapabilityUnlocked(context.World, context.Registry, viewerRaceId, definition.Id))
         .Select(definition => new Dictionary<string, object?>
         {
-            ["Id"] = definition.Id, ["name"] = definition.Name,
+            ["id"] = definition.Id, ["name"] = definition.Name,
             ["cost"] = FormatFloat(definition.CostMultiplier), ["inf_only"] = definition.InfantryOnly ? "Yes" : "",
             ["IsSelected"] = state.DraftCapabilities.Contains(definition.Id),
         })
@@ -326,7 +326,7 @@ private void PopulateUnitClassTab(WidgetDefinition layout, IFeatureContext conte
         .OrderBy(definition => definition.DisplayOrder)
         .Select(definition => new Dictionary<string, object?>
         {
-            ["Id"] = definition.Id, ["name"] = definition.Name, ["abbrev"] = definition.Abbreviation,
+            ["id"] = definition.Id, ["name"] = definition.Name, ["abbrev"] = definition.Abbreviation,
             ["size"] = FormatFloat(definition.Size), ["ap"] = FormatFloat(definition.Pen * weaponStrength),
             ["dmg"] = FormatFloat(definition.Dmg * weaponStrength), ["shots"] = definition.Shots,
             ["gsp"] = FormatFloat(definition.SupplyCost), ["attributes"] = BuildComponentAttributes(definition),

@@ -72,9 +72,9 @@ internal sealed partial class GroundForcesUiController
         if (WidgetUtils.FindById(layout, "gf_edit_element_modal")     is ModalDefinition emod) emod.IsVisible  = state.EditElementModalOpen;
         // The element edit and delete messages are rendered as markup, so their state text may
         // carry formatting tags.
-        SetLabel(layout, "gf_edit_element_message", state.EditElementMessage);
+        SetLabel(layout, "gf_edit_element_message", state.EditElementMessage, isMarkup: true);
         SetInputValue(layout, "gf_edit_element_units", state.EditElementUnitsText);
-        SetLabel(layout,   "gf_delete_element_message", state.DeleteElementModalMessage);
+        SetLabel(layout,   "gf_delete_element_message", state.DeleteElementModalMessage, isMarkup: true);
         SetInputValue(layout, "gf_rename_unit_name",    state.RenameUnitName);
         SetInputValue(layout, "gf_rename_formation_name", state.RenameFormationName);
 
@@ -143,7 +143,7 @@ internal sealed partial class GroundForcesUiController
 
         SetLabel(layout, "gf_oob_summary",
             formations.Count == 0 ? "No formations match the current filters."
-                : $"{formations.Count.ToString(CultureInfo.InvariantCulture)} formations visible.");
+                : $"{formations.Count.ToString(CultureInfo.InvariantCulture)} formations visible.", isMarkup: true);
     }
 
     private void PopulateOobTopRowData(
@@ -157,22 +157,22 @@ internal sealed partial class GroundForcesUiController
         if (state.SelectedOobLocationId != EntityId.Invalid)
         {
             SetLabel(layout, "gf_oob_location_name",
-                ResolveEntityName(world, state.SelectedOobLocationId));
-            SetLabel(layout, "gf_oob_repl_template", "None");
+                ResolveEntityName(world, state.SelectedOobLocationId), isMarkup: true);
+            SetLabel(layout, "gf_oob_repl_template", "None", isMarkup: true);
             SetInputValue(layout, "gf_oob_priority", state.DraftReplacementPriorityText);
             SetCheckboxValue(layout, "gf_oob_use_replacements", state.DraftUseForReplacements);
-            SetLabel(layout, "gf_oob_commander", "No commander assigned");
+            SetLabel(layout, "gf_oob_commander", "No commander assigned", isMarkup: true);
             return;
         }
 
         var formationEntity = world.GetEntity(state.SelectedFormationId);
         if (formationEntity is null || !formationEntity.Has<GroundFormation>())
         {
-            SetLabel(layout, "gf_oob_location_name", string.Empty);
-            SetLabel(layout, "gf_oob_repl_template", "None");
+            SetLabel(layout, "gf_oob_location_name", string.Empty, isMarkup: true);
+            SetLabel(layout, "gf_oob_repl_template", "None", isMarkup: true);
             SetInputValue(layout, "gf_oob_priority", state.DraftReplacementPriorityText);
             SetCheckboxValue(layout, "gf_oob_use_replacements", state.DraftUseForReplacements);
-            SetLabel(layout, "gf_oob_commander", "No commander assigned");
+            SetLabel(layout, "gf_oob_commander", "No commander assigned", isMarkup: true);
             return;
         }
 
@@ -183,17 +183,17 @@ internal sealed partial class GroundForcesUiController
         state.DraftReplacementPriorityText = prod.ReplacementPriority.ToString(CultureInfo.InvariantCulture);
         state.DraftUseForReplacements = prod.UseForReplacements;
 
-        SetLabel(layout, "gf_oob_location_name", ResolveFormationLocationDisplay(world, prod));
+        SetLabel(layout, "gf_oob_location_name", ResolveFormationLocationDisplay(world, prod), isMarkup: true);
         // A template id of zero or less means no replacement template; ids above zero are rebuilt
         // into an entity id with generation 0.
         SetLabel(layout, "gf_oob_repl_template",
             prod.ReplacementTemplateId > 0
                 ? ResolveEntityName(world, new EntityId(prod.ReplacementTemplateId, 0))
-                : "None");
+                : "None", isMarkup: true);
         SetInputValue(layout, "gf_oob_priority", state.DraftReplacementPriorityText);
         SetCheckboxValue(layout, "gf_oob_use_replacements", state.DraftUseForReplacements);
         SetLabel(layout, "gf_oob_commander",
-            ResolveFormationCommanderDisplay(world, registry, state.SelectedFormationId));
+            ResolveFormationCommanderDisplay(world, registry, state.SelectedFormationId), isMarkup: true);
     }
 
     private static string ResolveFormationLocationDisplay(IWorld world, GroundFormation formation)
@@ -422,7 +422,7 @@ internal sealed partial class GroundForcesUiController
         SetInputValue(layout, "gf_sto_distribution", selectedDistribution.ToString(CultureInfo.InvariantCulture));
         SetLabel(layout, "gf_sto_summary",
             rows.Count == 0 ? "No STO-capable formations deployed."
-                : $"{rows.Count.ToString(CultureInfo.InvariantCulture)} STO element{(rows.Count == 1 ? string.Empty : "s")} deployed.");
+                : $"{rows.Count.ToString(CultureInfo.InvariantCulture)} STO element{(rows.Count == 1 ? string.Empty : "s")} deployed.", isMarkup: true);
     }
     private void PopulateUnitSeriesTab(
         WidgetDefinition layout,

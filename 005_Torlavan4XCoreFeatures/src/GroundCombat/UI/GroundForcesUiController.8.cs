@@ -348,14 +348,14 @@ internal sealed partial class GroundForcesUiController
                     Id = ClassNodeId(classId),
                     Text = ResolveEntityName(world, classId),
                     Command = "ground.forces.select_unassigned_class",
-                    CommandPayload = new { entityId = classId.Id },
+                    CommandPayload = new { classId = classId.Id },
                     IsSelected = classId == state.SelectedSeriesReadoutClassId,
                     IsDraggable = true,
                     ContextMenuItems = new List<MenuItemDefinition>
                     {
                         new() { Text = seriesSelected ? "Add to Selected Series" : "Add (select a series first)",
                                 Command = "ground.forces.series_context_add",
-                                CommandPayload = new { entityId = classId.Id },
+                                CommandPayload = new { classId = classId.Id },
                                 IsDisabled = !seriesSelected }
                     }
                 });

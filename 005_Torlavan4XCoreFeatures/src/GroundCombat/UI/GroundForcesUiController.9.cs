@@ -56,10 +56,13 @@ internal sealed partial class GroundForcesUiController
 
         IEnumerable<EntityId> templateIds = GetTemplateIds(context.World, viewerRaceId);
         if (state.SelectedTemplateId != EntityId.Invalid && !templateIds.Contains(state.SelectedTemplateId))
+        {
             state.SelectedTemplateId = EntityId.Invalid;
-        // This runs after a stale template id is cleared, so the template draft follows the
-        // corrected selection rather than an id that no longer exists.
-        SyncTemplateDraftFromSelection(context.World, state);
+            // This runs after a stale template id is cleared, so the template draft follows the
+            // corrected selection rather than an id that no longer exists. A kept selection keeps
+            // the draft being typed; the handlers that change the selection sync it themselves.
+            SyncTemplateDraftFromSelection(context.World, state);
+        }
 
         HashSet<EntityId> visibleFormationIds = GetVisibleFormations(context.World, viewerRaceId, state)
             .Select(static entry => entry.formationId)
@@ -67,9 +70,12 @@ internal sealed partial class GroundForcesUiController
         // When no formation is visible, FirstOrDefault gives the default EntityId, which may not
         // equal EntityId.Invalid.
         if (!visibleFormationIds.Contains(state.SelectedFormationId))
+        {
             state.SelectedFormationId = visibleFormationIds.FirstOrDefault();
-
-        SyncFormationDraftFromSelection(context.World, state);
+            // Only a replaced selection resets the parent, support and position drafts, so a
+            // choice made in the selects survives until Apply.
+            SyncFormationDraftFromSelection(context.World, state);
+        }
 
         // The current STO selection is passed in when the rows are built, and the result is
         // checked against it next. Rows without an EntityId "dataId" are dropped, so they can

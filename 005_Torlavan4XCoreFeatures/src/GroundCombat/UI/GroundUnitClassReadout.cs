@@ -98,15 +98,15 @@ internal static class GroundUnitClassReadout
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("HQ Capacity", ct.HQMaxSize.ToString(global::System.Globalization.CultureInfo.InvariantCulture));
+                    .Field("HQ Capacity", ct.HQMaxSize.ToString(global::System.Globalization.CultureInfo.InvariantCulture), mono: true);
             }
             else if (ct.GroundWeapon)
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Shots", (ct.Shots * count).ToString(global::System.Globalization.CultureInfo.InvariantCulture))
-                    .Field("Penetration", FormatPen(ct.Pen * unitClass.WeaponStrengthMod))
-                    .Field("Damage", FormatPen(ct.Dmg * unitClass.WeaponStrengthMod));
+                    .Field("Shots", (ct.Shots * count).ToString(global::System.Globalization.CultureInfo.InvariantCulture), mono: true)
+                    .Field("Penetration", FormatPen(ct.Pen * unitClass.WeaponStrengthMod), mono: true)
+                    .Field("Damage", FormatPen(ct.Dmg * unitClass.WeaponStrengthMod), mono: true);
             }
             else if (ct.IsSto)
             {
@@ -119,31 +119,31 @@ internal static class GroundUnitClassReadout
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Construction", FormatStat(ct.ConstructionRate));
+                    .Field("Construction", FormatStat(ct.ConstructionRate), mono: true);
             }
             else if (ct.LogisticsPoints > 0)
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Supply Points", (ct.LogisticsPoints * count).ToString(global::System.Globalization.CultureInfo.InvariantCulture));
+                    .Field("Supply Points", (ct.LogisticsPoints * count).ToString(global::System.Globalization.CultureInfo.InvariantCulture), mono: true);
             }
             else if (ct.GeosurveyRate > 0)
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Geo Survey", FormatStat(ct.GeosurveyRate));
+                    .Field("Geo Survey", FormatStat(ct.GeosurveyRate), mono: true);
             }
             else if (ct.XenoarchaeologyRate > 0)
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Xenoarchaeology", FormatStat(ct.XenoarchaeologyRate));
+                    .Field("Xenoarchaeology", FormatStat(ct.XenoarchaeologyRate), mono: true);
             }
             else if (ct.DecontaminationRate > 0)
             {
                 gridBuilder.Section()
                     .Field(label, "")
-                    .Field("Decontamination", FormatStat(ct.DecontaminationRate) + "%");
+                    .Field("Decontamination", FormatStat(ct.DecontaminationRate) + "%", mono: true);
             }
             else
             {
@@ -223,31 +223,31 @@ internal static class GroundUnitClassReadout
 
         var mapRoom = builder.Section();
 
-        mapRoom.Field("Range", FormatKm(sto.MaxWeaponRange) + " km");
-        mapRoom.Field("Tracking", FormatKm(sto.TrackingSpeed) + " km/s");
+        mapRoom.Field("Range", FormatKm(sto.MaxWeaponRange) + " km", mono: true);
+        mapRoom.Field("Tracking", FormatKm(sto.TrackingSpeed) + " km/s", mono: true);
         int damageAtMax = ComputeDamageAtRange(weaponStats.Damage, weaponStats.RangeModifier, sto.MaxWeaponRange);
-        mapRoom.Field("Damage", $"{FormatStat(weaponStats.Damage)} / {damageAtMax}");
+        mapRoom.Field("Damage", $"{FormatStat(weaponStats.Damage)} / {damageAtMax}", mono: true);
         // The Shots field shows at least 1, even when the stats omit shots or round them to 0.
-        mapRoom.Field("Shots", Math.Max(1, weaponStats.Shots).ToString(System.Globalization.CultureInfo.InvariantCulture));
-        mapRoom.Field("Rate of Fire", FormatStat(weaponStats.RateOfFire));
+        mapRoom.Field("Shots", Math.Max(1, weaponStats.Shots).ToString(System.Globalization.CultureInfo.InvariantCulture), mono: true);
+        mapRoom.Field("Rate of Fire", FormatStat(weaponStats.RateOfFire), mono: true);
 
         double chanceToHit = ComputeChanceToHitAtMaxRange(sto.MaxWeaponRange, sto.MaxFireControlRange);
-        mapRoom.Field("Max Fire Control Range", FormatKm(sto.MaxFireControlRange) + " km");
+        mapRoom.Field("Max Fire Control Range", FormatKm(sto.MaxFireControlRange) + " km", mono: true);
         mapRoom.Field("Chance to Hit at Max Range",
-            chanceToHit.ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + "%");
+            chanceToHit.ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + "%", mono: true);
 
         // Sensor range is scaled by 0.09, so a 1,000,000 km sensor gives a 90,000 km missile
         // engagement range. The result is rounded half-to-even before the integer km formatting.
         double maxMissileRange = sto.ActiveSensorRange * MissileRangeFactorSquared;
-        mapRoom.Field("Max Sensor Range", FormatKm(sto.ActiveSensorRange) + " km");
+        mapRoom.Field("Max Sensor Range", FormatKm(sto.ActiveSensorRange) + " km", mono: true);
         mapRoom.Field("Max Range vs Missile",
-            FormatKm((int)double.Round(maxMissileRange)) + " km");
+            FormatKm((int)double.Round(maxMissileRange)) + " km", mono: true);
 
         if (sto.Eccm > 0)
-            mapRoom.Field("ECCM", "ECCM-" + sto.Eccm.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            mapRoom.Field("ECCM", "ECCM-" + sto.Eccm.ToString(System.Globalization.CultureInfo.InvariantCulture), mono: true);
 
         if (sto.RechargeTime > 0)
-            mapRoom.Field("Recharge", sto.RechargeTime.ToString(System.Globalization.CultureInfo.InvariantCulture) + " s");
+            mapRoom.Field("Recharge", sto.RechargeTime.ToString(System.Globalization.CultureInfo.InvariantCulture) + " s", mono: true);
     }
 
     private static void AppendMineralsAndDevCost(

@@ -24,7 +24,7 @@ public sealed class PropertyGridBuilder
         return this;
     }
 
-    public PropertyGridBuilder Field(string label, string value = "", string? valueStyle = null, string? hint = null, bool? boolValue = null, bool isIndented = false, bool isWrapped = false, string? mineralId = null, string? tooltip = null, bool isVisible = true)
+    public PropertyGridBuilder Field(string label, string value = "", string? valueStyle = null, string? hint = null, bool? boolValue = null, bool isIndented = false, bool isWrapped = false, string? mineralId = null, string? tooltip = null, bool isVisible = true, bool inherit = false, bool mono = false, bool readOnly = false)
     {
         // A Field call before any Section call opens an untitled section, so fields are never
         // dropped.
@@ -44,7 +44,10 @@ public sealed class PropertyGridBuilder
             IsWrapped = isWrapped,
             MineralId = mineralId,
             Tooltip = tooltip,
-            IsVisible = isVisible
+            IsVisible = isVisible,
+            Inherit = inherit,
+            IsMono = mono,
+            IsReadOnly = readOnly
         });
         return this;
     }
