@@ -79,6 +79,29 @@ public sealed class GroundUnitDesignTests
     }
 
     [Fact]
+    public void AClassIsWarnedOfEachRuleTheCurrentDataNoLongerLetItPass()
+    {
+        static IReadOnlyList<string> Warnings(GroundUnitBaseType baseType, int armour, bool nonCombat, params int[] components)
+        {
+            var slots = components.Concat(Enumerable.Repeat(-1, 4)).ToArray();
+            return GroundUnitClassComplianceValidator.ValidateAndLog("Test", new GroundUnitClassDef
+            {
+                BaseType = baseType, ArmourType = armour, NonCombat = nonCombat,
+                ComponentA = slots[0], ComponentB = slots[1], ComponentC = slots[2], ComponentD = slots[3],
+            }, []);
+        }
+
+        Assert.Empty(Warnings(GroundUnitBaseType.Infantry, 10, false, 1));
+        // An unarmed supply unit is fine once it is marked non-combat (58: infantry logistics).
+        Assert.Empty(Warnings(GroundUnitBaseType.Infantry, 10, true, 58));
+        Assert.Equal(["Armour not valid for base type", "Xenoarchaeology Equipment not valid for base type", "No weapons"],
+            Warnings(GroundUnitBaseType.Infantry, 35, false, 28));
+        // A static unit has two slots; 99 is no component of the data; 41 is the STO mount.
+        Assert.Equal(["Too many components", "Unknown component 99", "STO mount without weapon"],
+            Warnings(GroundUnitBaseType.Static, 1, false, 41, 99, 2));
+    }
+
+    [Fact]
     public void SeriesMembersKeepGaplessPrioritiesInTheOrderTheyArePlaced()
     {
         var series = new UnitSeriesSystem();

@@ -3,8 +3,13 @@ using Torlavan.Api;
 using Torlavan.Engine.Data;
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Features.ComponentDesigner.Calculations;
+using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Features.Industry.Components;
+using Torlavan4X.Core.Features.OrdnanceDesigner.Components;
 using Torlavan4X.Core.Features.Research.Data;
+using Torlavan4X.Core.Features.TurretDesigner.Components;
+using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
 namespace Torlavan.Tests.Module.Ships;
 
@@ -41,6 +46,85 @@ public sealed class ComponentDesignTests
         Assert.Equal(353, design.DevelopmentCost);
         Assert.Equal("engine", design.ComponentType.ToString());
         Assert.Equal(DesignState.Researching, session.World.GetEntity(designId)!.Get<ComponentDesignStatus>().State);
+    }
+
+    [Fact]
+    public async Task ARailgunDesignedFromTheCategoryListBecomesATwinTurretAndIsStockedUnderItsName()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.SendAsync("console.execute", new { value = "sm.toggle" });
+        await session.OpenAsync("core.toggle_designer", "component_designer");
+        var designer = session.View("component_designer");
+        await session.InputAsync(designer, "designer_category_select", OptionValue(Widget(designer, "designer_category_select"), "Engines"));
+        designer = session.View("component_designer");
+        var powers = Widget(designer, "designer_dropdown_1").GetProperty("options").EnumerateArray().Select(o => o.GetProperty("label").GetString()).ToList();
+        Assert.Equal(["Power x0.5", "Power x0.55"], powers[..2]);
+        Assert.Equal("Normal Power", powers[^1]);
+        // Each widget id stands once, so the client's patches never alternate between two widgets.
+        var ids = new List<string>();
+        void Collect(JsonElement e)
+        {
+            if (e.ValueKind == JsonValueKind.Array) foreach (var i in e.EnumerateArray()) Collect(i);
+            if (e.ValueKind != JsonValueKind.Object) return;
+            if (e.TryGetProperty("type", out _) && e.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String) ids.Add(id.GetString()!);
+            foreach (var p in e.EnumerateObject()) Collect(p.Value);
+        }
+        Collect(designer.GetProperty("root"));
+        Assert.Equal(ids.Count, ids.Distinct().Count());
+
+        await session.InputAsync(designer, "designer_category_select", OptionValue(Widget(designer, "designer_category_select"), "Railguns"));
+        await session.InputAsync(session.View("component_designer"), "designer_design_name_input", "Test Railgun");
+        await session.ClickAsync(session.View("component_designer"), "designer_sm_instant_button");
+        var (railgunId, _) = Assert.Single(session.All<ComponentDesign>(), d => d.Value.ComponentName.ToString() == "Test Railgun");
+
+        await session.OpenAsync("core.toggle_turret_designer", "turret_designer");
+        var turretDesigner = session.View("turret_designer");
+        await session.InputAsync(turretDesigner, "turret_weapon_select", OptionValue(Widget(turretDesigner, "turret_weapon_select"), "Test Railgun"));
+        await session.InputAsync(turretDesigner, "turret_count_group", OptionValue(Widget(turretDesigner, "turret_count_group"), "Twin"));
+        await session.ClickAsync(turretDesigner, "turret_instant_button");
+        var turret = Assert.Single(session.All<TurretDesign>()).Value;
+        Assert.Equal((railgunId.Id, 2), (turret.BaseWeaponEntityId, turret.WeaponCount));
+
+        // Three of the railgun stocked at the home colony, as its ground-unit stockpile lists them.
+        var playerRace = session.All<RaceComponent>().Single(r => r.Value.OwnerPlayerId != EntityId.Invalid).Id;
+        var (colonyId, _) = session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId == playerRace
+            && session.World.GetEntity(c.Id)!.Has<ColonyComponentStockpile>());
+        session.World.GetEntity(colonyId)!.Get<ColonyComponentStockpile>().AddComponent((int)railgunId.Id, 3);
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        await session.SendAsync("core.select_colony", new { entityId = colonyId.Id });
+        await session.SendAsync("core.select_colony_tab", new { tabIndex = 9 });
+        await session.SendAsync("core.toggle_colony");
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        var stock = Widget(session.View("colony_management"), "gu_stockpile_components").GetProperty("rows").EnumerateArray();
+        Assert.Contains(stock, row => row.GetProperty("name").GetString() == "Test Railgun" && row.GetProperty("quantity").GetString() == "3");
+    }
+
+    [Fact]
+    public async Task AMissileDesignChosenAmongThePreviousDesignsIsLoadedIntoTheDesigner()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_ordnance_designer", "ordnance_designer");
+        var designer = session.View("ordnance_designer");
+        await session.InputAsync(designer, "ordnance_msp_warhead", "2");
+        await session.InputAsync(designer, "ordnance_msp_fuel", "1");
+        await session.InputAsync(designer, "ordnance_design_name_input", "Test ASM");
+        await session.ClickAsync(designer, "ordnance_create_button");
+        var (missileId, _) = Assert.Single(session.All<OrdnanceDesign>(), d => d.Value.DesignName.ToString() == "Test ASM");
+        await session.SendAsync("core.toggle_ordnance_designer");
+        await session.OpenAsync("core.toggle_ordnance_designer", "ordnance_designer");
+        designer = session.View("ordnance_designer");
+        var grid = Widget(designer, "ordnance_existing_designs_grid");
+        Assert.Equal("core.ordnance.select_design", grid.GetProperty("onSelectionChanged").GetString());
+        Assert.Contains(grid.GetProperty("rows").EnumerateArray(), row => row.GetProperty("id").GetInt64() == missileId.Id);
+
+        await session.InputAsync(designer, "ordnance_design_name_input", "Draft");
+        var previous = Widget(designer, "ordnance_previous_design_select").GetProperty("options").EnumerateArray()
+            .First(o => o.GetProperty("label").GetString()!.StartsWith("Test ASM")).GetProperty("value").GetString()!;
+        await session.InputAsync(designer, "ordnance_previous_design_select", previous);
+        Assert.True(Widget(session.View("ordnance_designer"), "ordnance_load_confirm_modal").GetProperty("isVisible").GetBoolean());
+        await session.ClickAsync(designer, "ordnance_load_confirm_button");
+
+        Assert.Equal("Test ASM", Widget(session.View("ordnance_designer"), "ordnance_design_name_input").GetProperty("value").GetString());
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
 using Torlavan.Api.Data;
@@ -56,6 +57,58 @@ internal sealed class QuickStartSession : IAsyncDisposable
             await Task.Delay(50);
         // Several messages may answer one command; let them all arrive.
         await Task.Delay(300);
+    }
+
+    /// <summary>Sends a command that opens a screen and waits for that screen.</summary>
+    public async Task OpenAsync(string type, string viewId)
+    {
+        var since = Player.Count;
+        await Player.SendCommandAsync(type);
+        await Player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == viewId, since);
+    }
+
+    /// <summary>The last screen of that view the player was sent.</summary>
+    public JsonElement View(string viewId)
+        => Player.Received("UI.Update").Last(u => u.GetProperty("viewId").GetString() == viewId);
+
+    /// <summary>The widget of that id in a screen.</summary>
+    public static JsonElement Widget(JsonElement view, string id)
+    {
+        var stack = new Stack<JsonElement>([view.GetProperty("root")]);
+        while (stack.Count > 0)
+        {
+            var node = stack.Pop();
+            if (node.ValueKind == JsonValueKind.Array)
+                foreach (var item in node.EnumerateArray()) stack.Push(item);
+            if (node.ValueKind != JsonValueKind.Object) continue;
+            if (node.TryGetProperty("id", out var nodeId) && nodeId.ValueKind == JsonValueKind.String && nodeId.GetString() == id)
+                return node;
+            foreach (var property in node.EnumerateObject()) stack.Push(property.Value);
+        }
+        throw new Xunit.Sdk.XunitException($"No widget {id} in view {view.GetProperty("viewId")}.");
+    }
+
+    /// <summary>The value of the option of a select (or item of a radio group) with that label.</summary>
+    public static string OptionValue(JsonElement widget, string label)
+    {
+        var list = widget.TryGetProperty("options", out var options) ? options : widget.GetProperty("items");
+        return list.EnumerateArray().First(o => o.GetProperty("label").GetString() == label).GetProperty("value").GetString()!;
+    }
+
+    /// <summary>Sends what a widget sends: its command with the value typed or chosen in it.</summary>
+    public Task InputAsync(JsonElement view, string id, string value)
+        => SendAsync(Widget(view, id).GetProperty("command").GetString()!, new { id, value });
+
+    /// <summary>Clicks a button of the screen.</summary>
+    public Task ClickAsync(JsonElement view, string id)
+        => SendAsync(Widget(view, id).GetProperty("command").GetString()!);
+
+    /// <summary>Selects a grid's row as the client does: its selection command with the row's id and the row.</summary>
+    public Task SelectRowAsync(JsonElement view, string gridId, Func<JsonElement, bool> match)
+    {
+        var grid = Widget(view, gridId);
+        var row = grid.GetProperty("rows").EnumerateArray().First(match);
+        return SendAsync(grid.GetProperty("onSelectionChanged").GetString()!, new { selectedKey = row.GetProperty("id"), row });
     }
 
     /// <summary>The entities holding <typeparamref name="T"/>, with their values.</summary>

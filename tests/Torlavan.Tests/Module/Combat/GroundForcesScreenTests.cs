@@ -1,0 +1,80 @@
+using System.Text.Json;
+using Torlavan.Api;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Ships;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.GroundCombat.Components;
+using static Torlavan.Tests.Module.Ships.QuickStartSession;
+
+namespace Torlavan.Tests.Module.Combat;
+
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class GroundForcesScreenTests
+{
+    private static string Name(QuickStartSession session, EntityId id)
+        => session.World.GetEntity(id)!.Get<MetadataComponent>().Name.ToString();
+
+    [Fact]
+    public async Task AUnitClassDesignedOnTheScreenJoinsASeriesAndFillsATemplateOfEightWhoseRowShowsPersonnelAndWarnings()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("ground.forces.toggle", "ground_forces");
+        await session.SelectRowAsync(session.View("ground_forces"), "gf_component_type_grid", r => r.GetProperty("name").GetString() == "Personal Weapons");
+        await session.InputAsync(session.View("ground_forces"), "gf_unit_name", "Riflemen");
+        await session.ClickAsync(session.View("ground_forces"), "gf_create_unit_class_btn");
+        var (classId, _) = Assert.Single(session.All<GroundUnitClassDef>(), c => Name(session, c.Id) == "Riflemen");
+
+        // The unassigned tree's context menu adds the class to the series selected on the left.
+        await session.ClickAsync(session.View("ground_forces"), "gf_open_create_series_btn");
+        await session.InputAsync(session.View("ground_forces"), "gf_new_series_name", "Line");
+        await session.ClickAsync(session.View("ground_forces"), "gf_create_series_confirm");
+        var classNode = Widget(session.View("ground_forces"), $"gfseries:class:{classId.Id}");
+        var add = classNode.GetProperty("contextMenuItems")[0];
+        await session.SendAsync(add.GetProperty("command").GetString()!, add.GetProperty("commandPayload"));
+        Assert.Single(session.All<GroundUnitSeriesClassLink>(), l => l.Value.ClassDefEntityId == classId);
+
+        // The name typed for a new template is kept although another template is selected.
+        await session.SelectRowAsync(session.View("ground_forces"), "gf_template_element_grid", _ => true);
+        await session.ClickAsync(session.View("ground_forces"), "gf_open_create_template_btn");
+        await session.InputAsync(session.View("ground_forces"), "gf_new_template_name", "Line Battalion");
+        await session.ClickAsync(session.View("ground_forces"), "gf_create_template_confirm");
+        await session.SelectRowAsync(session.View("ground_forces"), "gf_template_grid", r => r.GetProperty("id").GetInt64() == classId.Id);
+        await session.InputAsync(session.View("ground_forces"), "gf_template_units", "8");
+        await session.ClickAsync(session.View("ground_forces"), "gf_add_units_btn");
+
+        var (templateId, _) = Assert.Single(session.All<GroundFormationTemplate>(), t => Name(session, t.Id) == "Line Battalion");
+        var element = Assert.Single(session.All<GroundFormationTemplateElement>(), e => e.Value.FormationTemplateEntityId == templateId).Value;
+        Assert.Equal((classId, 8), (element.UnitClassDefEntityId, element.Units));
+        var row = Widget(session.View("ground_forces"), "gf_template_element_grid").GetProperty("rows").EnumerateArray()
+            .Single(r => r.GetProperty("id").GetInt64() == templateId.Id);
+        // Personal weapons draw 0.03 supply a unit, which 72 personnel serve: 576 for 8 units.
+        Assert.Equal("576", row.GetProperty("personnel").GetString());
+        Assert.Equal("0.2", row.GetProperty("supply").GetString());
+        Assert.Equal("None", row.GetProperty("warnings").GetString());
+    }
+
+    [Fact]
+    public async Task AParentChosenInTheSelectIsGivenToTheSelectedFormation()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var playerRace = session.All<RaceComponent>().Single(r => r.Value.OwnerPlayerId != EntityId.Invalid).Id;
+        var (colonyId, _) = session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId == playerRace);
+        var (classId, _) = session.All<GroundUnitClassDef>().First(c => c.Value.RaceEntityId == playerRace);
+        EntityId Formation()
+        {
+            var formation = session.World.CreateEntity();
+            formation.Set(new GroundFormation { RaceEntityId = playerRace, PopulationId = (int)colonyId.Id });
+            session.World.CreateEntity().Set(new GroundFormationElement { FormationEntityId = formation.Id, UnitClassDefEntityId = classId, UnitCount = 1 });
+            return formation.Id;
+        }
+        var (child, parent) = (Formation(), Formation());
+
+        await session.OpenAsync("ground.forces.toggle", "ground_forces");
+        var node = Widget(session.View("ground_forces"), $"gf_formation_{child.Id}");
+        await session.SendAsync(node.GetProperty("command").GetString()!, node.GetProperty("commandPayload"));
+        await session.InputAsync(session.View("ground_forces"), "gf_parent_select", parent.Id.ToString());
+        await session.ClickAsync(session.View("ground_forces"), "gf_apply_parent_btn");
+
+        Assert.Equal((int)parent.Id, session.World.GetEntity(child)!.Get<GroundFormation>().ParentFormationId);
+    }
+}
