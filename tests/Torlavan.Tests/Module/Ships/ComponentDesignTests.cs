@@ -87,9 +87,12 @@ public sealed class ComponentDesignTests
 
         // Three of the railgun stocked at the home colony, as its ground-unit stockpile lists them.
         var playerRace = session.All<RaceComponent>().Single(r => r.Value.OwnerPlayerId != EntityId.Invalid).Id;
-        var (colonyId, _) = session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId == playerRace
-            && session.World.GetEntity(c.Id)!.Has<ColonyComponentStockpile>());
-        session.World.GetEntity(colonyId)!.Get<ColonyComponentStockpile>().AddComponent((int)railgunId.Id, 3);
+        var (colonyId, _) = session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId == playerRace);
+        var colony = session.World.GetEntity(colonyId)!;
+        // A colony gets its stockpile on its first delivery.
+        if (!colony.Has<ColonyComponentStockpile>())
+            colony.Set(ColonyComponentStockpile.CreateDefault());
+        colony.Get<ColonyComponentStockpile>().AddComponent((int)railgunId.Id, 3);
         await session.OpenAsync("core.toggle_colony", "colony_management");
         await session.SendAsync("core.select_colony", new { entityId = colonyId.Id });
         await session.SendAsync("core.select_colony_tab", new { tabIndex = 9 });
