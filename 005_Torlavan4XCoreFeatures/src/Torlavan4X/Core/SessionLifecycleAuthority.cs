@@ -55,6 +55,11 @@ internal static class SessionLifecycleAuthority
         GameSettingsComponent? gameSettings = null,
         RaceCreationRequest? raceRequest = null)
     {
+        // An unknown scenario is refused before the running world is touched.
+        var scenarios = featureContext.Registry.Get<ScenarioDefinition>();
+        if (!scenarios.TryGet(scenarioId, out _) && !scenarios.TryGet(scenarioId.Replace(':', '.'), out _))
+            throw new KeyNotFoundException($"Scenario '{scenarioId}' not found in registry.");
+
         // The world is cleared first so that nothing from a previous session survives into the
         // scenario, settings and NPR setup below. A failed clear is only logged.
         TryClearWorld(featureContext);
@@ -92,6 +97,14 @@ internal static class SessionLifecycleAuthority
         NprSpawner.ProcessPendingSpawns(featureContext.World);
 
         SetLifecycle(featureContext.World, hasActiveSession: true, scenarioId);
+
+        // Stagecraft's reset goes back to the world as the session started.
+        if (Torlavan4X.Core.Features.Stagecraft.StagecraftFeature.Registry != null)
+        {
+            Torlavan4X.Core.Features.Stagecraft.StagecraftFeature.Fixtures.Save(
+                Torlavan4X.Core.Features.Stagecraft.Verbs.ResetVerb.ScenarioStartFixture,
+                featureContext.World.CreateSnapshot());
+        }
     }
 
     private static void ApplyRaceOverrides(IFeatureContext featureContext, RaceCreationRequest request)
@@ -136,6 +149,7 @@ internal static class SessionLifecycleAuthority
         raceComp.PluralName = request.ShortName;
         raceComp.StartingLevel = request.StartingLevel;
         raceEntity.Set(raceComp);
+        raceEntity.Set(new MetadataComponent { Name = request.RaceName });
 
         // --- 2. Update SpeciesComponent (if required by Economy feature) ---
         if (raceEntity.Has<SpeciesComponent>())
@@ -200,7 +214,11 @@ internal static class SessionLifecycleAuthority
         var request_nameTheme   = ResolveTheme(featureContext.Registry, request.NameThemeId);
         var request_rankTheme   = ResolveRankTheme(featureContext.Registry, request.RankThemeId);
 
-        var rankThemeForComponent = request_rankTheme;
+        // A blank rank theme keeps the rank profile the scenario gave the race (its fallback is
+        // the first registered theme), so the race still has ranks.
+        var rankThemeForComponent = request_rankTheme < 0 && raceEntity.Has<FactionRankProfileComponent>()
+            ? raceEntity.Get<FactionRankProfileComponent>().RankThemeHandle
+            : request_rankTheme;
         // The naming policy is always replaced as a whole. A -1 handle means no theme, which is
         // what blank ids resolve to, and the ship, colony and leader first-name slots are always
         // left at -1.
