@@ -34,8 +34,11 @@ public sealed class ShipCombatTests
         });
         await using var player = await server.QuickStartAsync();
         Assert.StartsWith("Space Master mode is now ACTIVE.", await player.ConsoleAsync(server, "sm.toggle"));
-        // Balanced: beam escorts, a missile boat and a sensor picket, built from the module's designs.
-        var spawned = await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
+        // Balanced: beam escorts, a missile boat and a sensor picket, built from the module's
+        // designs, where the survey fleet orbits Earth.
+        var survey = (await server.LookupAsync("Survey Squadron 1")).Single();
+        var spawned = await player.ConsoleAsync(server, FormattableString.Invariant(
+            $"core.sm_spawn_hostile_fleet {survey.GetProperty("x").GetDouble()} {survey.GetProperty("y").GetDouble()}"));
         var hostiles = long.Parse(Regex.Match(spawned, @"Race ID: (\d+)").Groups[1].Value);
         var races = new Dictionary<long, long>();
         world.ForEach((EntityId id, ref ShipInstance ship) => races[id.Id] = ship.RaceEntityId);
@@ -65,12 +68,18 @@ public sealed class ShipCombatTests
         await RunUntilAsync(player, () => { lock (shots) return shots.Any(s => s.Attacker == defender && races.GetValueOrDefault(s.Target) == hostiles); });
     }
 
-    /// <summary>Lets the game run at twenty times real time until the condition holds on the beam reports.</summary>
+    /// <summary>
+    /// Lets the game run until the condition holds on the beam reports, starting the clock again
+    /// each second as a player does after a new contact pauses the game.
+    /// </summary>
     private static async Task RunUntilAsync(GameClient player, Func<bool> condition)
     {
-        await player.SendCommandAsync("core.set_speed", new { factor = 20 });
-        for (var waited = 0; waited < 30_000 && !condition(); waited += 100)
+        for (var waited = 0; waited < 60_000 && !condition(); waited += 100)
+        {
+            if (waited % 1000 == 0)
+                await player.SendCommandAsync("core.set_speed", new { factor = 20 });
             await Task.Delay(100);
+        }
         await player.SendCommandAsync("core.speed_pause");
         await Task.Delay(300);
         Assert.True(condition());

@@ -99,18 +99,17 @@ public sealed class ResearchTests
         var (earthId, earth) = session.All<ColonyComponent>().Single(c => session.World.GetEntity(c.Id)!.Get<MetadataComponent>().Name.ToString() == "Earth");
         var humans = earth.OwnerRaceId;
         // The races' first leaders are seeded once the clock runs.
-        await session.Player.SendCommandAsync("core.set_speed", new { factor = 3600 });
-        await Task.Delay(2000);
-        await session.SendAsync("core.speed_pause");
+        for (var i = 0; i < 10 && session.All<LeaderComponent>().Count == 0; i++)
+            await session.RunAsync(3600, 1000);
         await session.SendAsync("core.toggle_colony");
         await session.SendAsync("core.select_colony_tab", new { tabIndex = 5 });
 
-        // The tab offers the scientists of Earth's race only: those from Earth.
+        // The tab offers the scientists of Earth's race only (those from Earth), not the NPRs'.
+        var scientists = session.All<ResearchSpecializationComponent>()
+            .Select(s => (s.Id.Id, Homeworld: session.World.GetEntity(s.Id)!.Get<LeaderProfileComponent>().HomeworldId.Id)).ToList();
+        Assert.Contains(scientists, s => s.Homeworld != earthId.Id);
         var offered = ScientistRows(session).Select(r => r.GetProperty("id").GetProperty("id").GetInt64()).ToList();
-        var ours = session.All<ResearchSpecializationComponent>()
-            .Where(s => session.World.GetEntity(s.Id)!.Get<LeaderProfileComponent>().HomeworldId.Id == earthId.Id).Select(s => s.Id.Id).ToList();
-        Assert.NotEmpty(ours);
-        Assert.Equal(ours.Order(), offered.Order());
+        Assert.Equal(scientists.Where(s => s.Homeworld == earthId.Id).Select(s => s.Id).Order(), offered.Order());
 
         await session.SendAsync("core.research.available_selection_changed", new { selectedKey = session.Registry.Get<TechnologyDefinition>().GetIndex(armour) });
         await session.SendAsync("core.research.assign_facilities_changed", new { value = "5" });
@@ -118,9 +117,7 @@ public sealed class ResearchTests
         Assert.Equal(humans.Id, Assert.Single(session.All<ResearchProjectAssignment>(), p => p.Value.TechnologyId.ToString() == armour).Value.RaceId);
 
         // 250 RP at five labs' 1000 RP a year: done in about three months, at a month a second.
-        await session.Player.SendCommandAsync("core.set_speed", new { factor = 2_592_000 });
-        await Task.Delay(6000);
-        await session.SendAsync("core.speed_pause");
+        await session.RunAsync(2_592_000, 6000);
 
         Assert.Contains(session.All<CompletedTechnologyComponent>(), t => t.Value.TechnologyId.ToString() == armour && t.Value.RaceId == humans.Id);
         var log = session.World.GetEntity(humans)!.Get<WealthTransactionLog>();

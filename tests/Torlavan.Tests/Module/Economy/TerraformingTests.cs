@@ -15,7 +15,7 @@ public sealed class TerraformingTests
     {
         await using var session = await QuickStartSession.StartAsync();
         var earthId = session.All<ColonyComponent>().Select(c => c.Id).Single(id => session.World.GetEntity(id)!.Get<MetadataComponent>().Name.ToString() == "Earth");
-        session.World.GetEntity(earthId)!.Get<ColonyIndustryCapacityComponent>().TerraformingInstallationCount = 10;
+        await session.OnGameLoopAsync(world => world.GetEntity(earthId)!.Get<ColonyIndustryCapacityComponent>().TerraformingInstallationCount = 10);
         await session.SendAsync("core.toggle_colony");
         await session.SendAsync("core.select_colony_tab", new { tabIndex = 10 });
         await session.SendAsync("core.terraform_toggle_mode", new { isChecked = true });
@@ -23,9 +23,7 @@ public sealed class TerraformingTests
 
         // About three months at a month a second.
         var start = GameSeconds(session);
-        await session.Player.SendCommandAsync("core.set_speed", new { factor = 2_592_000 });
-        await Task.Delay(3000);
-        await session.SendAsync("core.speed_pause");
+        await session.RunAsync(2_592_000, 3000);
 
         var gases = session.All<GasEntry>().Where(g => session.World.GetEntity(g.Id)!.Get<AtmosphereBodyLink>().BodyEntityId == earthId.Id)
             .ToDictionary(g => g.Value.GasId, g => g.Value.PartialPressureAtm);

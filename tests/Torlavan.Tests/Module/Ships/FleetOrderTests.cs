@@ -129,9 +129,7 @@ public sealed class FleetOrderTests
         await session.SendAsync("core.system_view.add_naval_standing_order");
 
         // Two months at ten game days a second; only Earth, the homeworld, was surveyed before.
-        await session.Player.SendCommandAsync("core.set_speed", new { factor = 864_000 });
-        await Task.Delay(6000);
-        await session.SendAsync("core.speed_pause");
+        await session.RunAsync(864_000, 6000);
 
         var surveyed = session.All<GeoSurveyProgressComponent>().Count(p => p.Value.FactionEntityId == fleet.RaceEntityId && p.Value.Completed);
         Assert.True(surveyed >= 3, $"{surveyed} bodies surveyed");

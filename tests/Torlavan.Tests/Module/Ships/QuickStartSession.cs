@@ -113,6 +113,43 @@ internal sealed class QuickStartSession : IAsyncDisposable
         return SendAsync(grid.GetProperty("onSelectionChanged").GetString()!, new { selectedKey = row.GetProperty("id"), row });
     }
 
+    /// <summary>
+    /// Lets the clock run at <paramref name="factor"/> times real time for the given real time,
+    /// starting it again each second as a player does after an event pauses the game; then pauses.
+    /// </summary>
+    public async Task RunAsync(double factor, int milliseconds)
+    {
+        for (var waited = 0; waited < milliseconds; waited += 1000)
+        {
+            await Player.SendCommandAsync("core.set_speed", new { factor });
+            await Task.Delay(Math.Min(1000, milliseconds - waited));
+        }
+
+        await SendAsync("core.speed_pause");
+    }
+
+    /// <summary>Changes the world on the game loop, between commands, as a command handler does.</summary>
+    public async Task OnGameLoopAsync(Action<IWorld> action)
+    {
+        var dispatcher = _server.Services.GetRequiredService<Torlavan.Api.UI.ICommandDispatcher>();
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var command = $"test.on_game_loop.{Guid.NewGuid():N}";
+        dispatcher.Register(command, (_, _) =>
+        {
+            action(World);
+            done.TrySetResult();
+        });
+        await Player.SendCommandAsync(command);
+        try
+        {
+            await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            dispatcher.Unregister(command);
+        }
+    }
+
     /// <summary>The entities holding <typeparamref name="T"/>, with their values.</summary>
     public List<(EntityId Id, T Value)> All<T>() where T : unmanaged, IComponent
     {
