@@ -235,7 +235,8 @@ public sealed class ColonyScreenTests
     private static JsonElement? Value(JsonElement patch, string target, string property)
         => patch.TryGetProperty("patches", out var patches)
             ? patches.EnumerateArray()
-                .Where(p => p.GetProperty("targetId").GetString() == target && p.GetProperty("property").GetString() == property)
+                // The HUD's race selector patches name their widget uiId; they are not the colony screen's.
+                .Where(p => p.TryGetProperty("targetId", out var id) && id.GetString() == target && p.GetProperty("property").GetString() == property)
                 .Select(p => (JsonElement?)p.GetProperty("value"))
                 .LastOrDefault()
             : null;

@@ -25,7 +25,7 @@ public sealed class PlayerServicesTests
         var since = player.Count;
         await player.SendCommandAsync("core.settings");
         var shown = await player.WaitForAsync("UI.Patch", p => p.TryGetProperty("patches", out var patches)
-            && patches.EnumerateArray().Any(x => x.GetProperty("targetId").GetString() == "slider_master_volume"), since);
+            && patches.EnumerateArray().Any(x => x.TryGetProperty("targetId", out var id) && id.GetString() == "slider_master_volume"), since);
         Assert.Equal(35, shown.GetProperty("patches").EnumerateArray()
             .Single(x => x.GetProperty("targetId").GetString() == "slider_master_volume").GetProperty("value").GetDouble());
     }
