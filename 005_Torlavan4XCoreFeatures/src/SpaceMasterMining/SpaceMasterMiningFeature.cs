@@ -564,10 +564,9 @@ public sealed class SpaceMasterMiningFeature : IFeature
         }
 
         var property = NormalizePropertyName(args[1]);
-        // The component is edited by reference, so each successful parse writes straight into the
-        // entity. A failed parse returns an error after the out parameter has already set the
-        // field to 0.
-        ref var deposit = ref depositEntity.Get<MineralDepositComponent>();
+        // The value is parsed into a copy, which is stored only once it has parsed and passed its
+        // range check.
+        var deposit = depositEntity.Get<MineralDepositComponent>();
 
         switch (property)
         {
@@ -608,6 +607,8 @@ public sealed class SpaceMasterMiningFeature : IFeature
             default:
                 return "Error: Unknown property. Supported properties: current_amount, accessibility, original_amount, original_accessibility.";
         }
+
+        depositEntity.Set(deposit);
 
         SpaceMasterCommandSupport.BroadcastMutation(
             _network,

@@ -26,6 +26,8 @@ using Torlavan4X.Core.Features.SystemView;
 using Torlavan4X.Core.Features.Npc;
 using Torlavan4X.Core.Features.Npc.Data;
 using Torlavan4X.Core.Features.SpaceMasterSpawn;
+using Torlavan4X.Core.Features.Shared;
+using Torlavan4X.Core.Features.Ship;
 using Torlavan4X.Core.Systems;
 
 namespace Torlavan4X.Core.Features.SpaceMasterSpawn;
@@ -569,7 +571,8 @@ public sealed class SpaceMasterSpawnFeature : IFeature
         var ownerId = ctx.PlayerId;
         if (args.Count >= 4)
         {
-            // Any text is taken as the owner; only blank text is rejected below.
+            // Any text is taken as the owner's player id. Blank text is rejected below, and an id
+            // that owns no race when the fleet is created.
             ownerId = args[3];
         }
 
@@ -905,6 +908,12 @@ public sealed class SpaceMasterSpawnFeature : IFeature
             return "Error: World not available.";
         }
 
+        var ownerRaceId = ResolveOwnerRaceId(ctx, ownerId);
+        if (ownerRaceId == EntityId.Invalid)
+        {
+            return $"Error: No race found for owner '{ownerId}'.";
+        }
+
         try
         {
             var entity = _world.CreateEntity();
@@ -914,9 +923,9 @@ public sealed class SpaceMasterSpawnFeature : IFeature
             var fleetData = new FleetComponent
             {
                 Name = (FixedString128)fleetName,
-                RaceEntityId = 0,
+                RaceEntityId = ownerRaceId.Id,
                 AdminCommandEntityId = 0,
-                SystemEntityId = 0,
+                SystemEntityId = ResolveSpawnSystemId(ownerRaceId),
                 X = position.X,
                 Y = position.Y,
                 Speed = 1,
@@ -939,6 +948,55 @@ public sealed class SpaceMasterSpawnFeature : IFeature
             ctx.Logger.Error("SpaceMasterSpawn", $"Failed to spawn fleet: {ex.Message}");
             return $"Error: Failed to spawn fleet - {ex.Message}";
         }
+    }
+
+    /// <summary>
+    /// The race a spawned fleet belongs to: for the caller, the race the caller is playing; for
+    /// another player id (a player's name), the first race that player owns. Invalid when none is
+    /// found.
+    /// </summary>
+    private EntityId ResolveOwnerRaceId(ConsoleCommandContext ctx, string ownerId)
+    {
+        if (ownerId == ctx.PlayerId)
+        {
+            return ActiveRaceResolver.GetActiveRaceId(_world!, ctx.SessionId);
+        }
+
+        var playerEntityId = EntityId.Invalid;
+        _world!.ForEach((EntityId id, ref PlayerComponent player) =>
+        {
+            if (playerEntityId == EntityId.Invalid && player.Name.ToString() == ownerId)
+                playerEntityId = id;
+        });
+
+        var raceId = EntityId.Invalid;
+        _world.ForEach((EntityId id, ref RaceComponent race) =>
+        {
+            // A computer-run race is its own player.
+            if (raceId == EntityId.Invalid && playerEntityId != EntityId.Invalid && (race.OwnerPlayerId.Id == playerEntityId.Id || id.Id == playerEntityId.Id))
+                raceId = id;
+        });
+        return raceId;
+    }
+
+    /// <summary>
+    /// The system a spawned fleet stands in: the system being viewed, else the system of the
+    /// owner's first colony.
+    /// </summary>
+    private long ResolveSpawnSystemId(EntityId ownerRaceId)
+    {
+        if (SystemViewContext.CurrentViewedSystemId > 0)
+        {
+            return SystemViewContext.CurrentViewedSystemId;
+        }
+
+        var colonyId = EntityId.Invalid;
+        _world!.ForEach((EntityId id, ref ColonyComponent colony) =>
+        {
+            if (colonyId == EntityId.Invalid && colony.OwnerRaceId.Id == ownerRaceId.Id)
+                colonyId = id;
+        });
+        return FleetFactory.ResolveSystemEntityId(_world, colonyId).Id;
     }
 
     /// <summary>

@@ -496,26 +496,39 @@ internal sealed partial class SystemViewerController
         world.ForEach<CelestialBodyComponent, OrbitComponent>((EntityId bodyId, ref CelestialBodyComponent body, ref OrbitComponent orbit) =>
         {
             if (body.Type == CelestialType.Star) return;
-            // Only bodies whose orbit parent is the system itself are covered. Moons are not
-            // covered, and unlike the grav survey there is no check for existing records, so each
-            // run adds another progress record and another body record per body.
+            // Only bodies whose orbit parent is the system itself are covered; moons are not. A
+            // body's existing progress is completed and an existing record kept, so a re-run adds
+            // nothing.
             if (orbit.Parent.Id != state.SelectedSystemId) return;
 
-            var progress = world.CreateEntity();
-            progress.Set(new GeoSurveyProgressComponent
+            var existing = FindGeoProgressForFaction(world, factionId, bodyId.Id);
+            if (existing != null)
             {
-                FactionEntityId      = factionId,
-                BodyEntityId         = bodyId.Id,
-                PointsAccumulated    = 100.0,
-                Completed            = true,
-            });
+                ref var prog = ref existing.Get<GeoSurveyProgressComponent>();
+                prog.PointsAccumulated = 100.0;
+                prog.Completed         = true;
+            }
+            else
+            {
+                var progress = world.CreateEntity();
+                progress.Set(new GeoSurveyProgressComponent
+                {
+                    FactionEntityId      = factionId,
+                    BodyEntityId         = bodyId.Id,
+                    PointsAccumulated    = 100.0,
+                    Completed            = true,
+                });
+            }
 
-            var record = world.CreateEntity();
-            record.Set(new SurveyedBodyRecordComponent
+            if (!HasSurveyedBodyRecord(world, factionId, bodyId.Id))
             {
-                FactionEntityId    = factionId,
-                BodyEntityId       = bodyId.Id,
-            });
+                var record = world.CreateEntity();
+                record.Set(new SurveyedBodyRecordComponent
+                {
+                    FactionEntityId    = factionId,
+                    BodyEntityId       = bodyId.Id,
+                });
+            }
 
             affected.Add(bodyId);
         });
@@ -604,6 +617,28 @@ internal sealed partial class SystemViewerController
             result = world.GetEntity(id);
         });
         return result;
+    }
+
+    private static IEntityRef? FindGeoProgressForFaction(IWorld world, long factionId, long bodyId)
+    {
+        IEntityRef? result = null;
+        world.ForEach<GeoSurveyProgressComponent>((EntityId id, ref GeoSurveyProgressComponent prog) =>
+        {
+            if (result == null && prog.FactionEntityId == factionId && prog.BodyEntityId == bodyId)
+                result = world.GetEntity(id);
+        });
+        return result;
+    }
+
+    private static bool HasSurveyedBodyRecord(IWorld world, long factionId, long bodyId)
+    {
+        var found = false;
+        world.ForEach<SurveyedBodyRecordComponent>((EntityId _, ref SurveyedBodyRecordComponent rec) =>
+        {
+            if (rec.FactionEntityId == factionId && rec.BodyEntityId == bodyId)
+                found = true;
+        });
+        return found;
     }
 
     private void HandleSmRenameSystemOpen(IFeatureContext context, CommandContext ctx)

@@ -54,11 +54,12 @@ internal sealed class ClassDesignDetailsBuilder
             return;
 
         double buildPoints = 0;
-        // When several entities carry starting resources, the last one visited decides the points
-        // shown.
-        context.World.ForEach<RaceStartingResourcesComponent>((EntityId _, ref RaceStartingResourcesComponent res) =>
+        // The points shown are those of the selected class's owner, the race an instant build
+        // takes them from.
+        ClassDesignFeatureSupport.TryGetSelectedClass(context, connectionId, out _, out var selectedClass);
+        context.World.ForEach<RaceStartingResourcesComponent>((EntityId raceId, ref RaceStartingResourcesComponent res) =>
         {
-            buildPoints = res.ShipBuildPoints;
+            if (raceId.Id == selectedClass.OwnerRaceId.Id) buildPoints = res.ShipBuildPoints;
         });
 
         panel.IsVisible = buildPoints > 0 || isSmMode;

@@ -1048,29 +1048,13 @@ internal sealed class ClassDesignClassWorkflow
             totalCost = stats.TotalBuildCost;
         }
 
-        // Affordability is checked only outside Spacemaster Mode. In that mode the build always
-        // proceeds, and the balance may go below zero.
-        if (!isSmMode)
-        {
-            var bp = GetCurrentBuildPoints(runtime.FeatureContext.World);
-            if (bp < totalCost * shipCount)
-            {
-                runtime.Reload(NavMode.Upsert);
-                return;
-            }
-        }
-
-        EntityId raceEntityId = EntityId.Invalid;
+        // The ships are the class owner's, built at its first colony from its build points. The
+        // colony may stay Invalid and is still passed to the factory.
+        EntityId raceEntityId = cls.OwnerRaceId == EntityId.Invalid ? EntityId.Invalid : new EntityId(cls.OwnerRaceId.Id);
         EntityId colonyEntityId = EntityId.Invalid;
-        // The first entity found in iteration order is used. The colony may stay Invalid and is
-        // still passed to the factory.
-        runtime.FeatureContext.World.ForEach<Torlavan4X.Core.Components.RaceStartingResourcesComponent>((EntityId eid, ref Torlavan4X.Core.Components.RaceStartingResourcesComponent _) =>
+        runtime.FeatureContext.World.ForEach<Torlavan4X.Core.Components.ColonyComponent>((EntityId eid, ref Torlavan4X.Core.Components.ColonyComponent colony) =>
         {
-            if (raceEntityId == EntityId.Invalid) raceEntityId = eid;
-        });
-        runtime.FeatureContext.World.ForEach<Torlavan4X.Core.Components.ColonyComponent>((EntityId eid, ref Torlavan4X.Core.Components.ColonyComponent _) =>
-        {
-            if (colonyEntityId == EntityId.Invalid) colonyEntityId = eid;
+            if (colonyEntityId == EntityId.Invalid && colony.OwnerRaceId.Id == raceEntityId.Id) colonyEntityId = eid;
         });
 
         // Ships cannot be created without an owning race.
@@ -1080,8 +1064,20 @@ internal sealed class ClassDesignClassWorkflow
             return;
         }
 
-        // A fleet id of 0 or less means no fleet was chosen. The toast then reports that each ship
-        // got a new fleet.
+        // Affordability is checked only outside Spacemaster Mode. In that mode the build always
+        // proceeds, and the balance may go below zero.
+        if (!isSmMode)
+        {
+            var bp = GetCurrentBuildPoints(runtime.FeatureContext.World, raceEntityId);
+            if (bp < totalCost * shipCount)
+            {
+                runtime.Reload(NavMode.Upsert);
+                return;
+            }
+        }
+
+        // A fleet id of 0 or less means no fleet was chosen: the first ship gets a new fleet and
+        // the others join it.
         var fleetEntityId = state.SmFleetId > 0 ? new EntityId(state.SmFleetId) : EntityId.Invalid;
 
         string[]? shipNames = null;
@@ -1155,20 +1151,22 @@ internal sealed class ClassDesignClassWorkflow
                 raceEntityId, classId, colonyEntityId,
                 name, currentGameTime, fleetEntityId: fleetEntityId);
 
-            // Only the first ship's fleet is read. It drives the toast's "Open Fleet" link.
+            // Only the first ship's fleet is read. The later ships join it, and it drives the
+            // toast's "Open Fleet" link.
             if (i == 0)
             {
                 var shipEntity = world.GetEntity(shipEntityId);
                 if (shipEntity != null && shipEntity.Has<ShipFleetRef>())
                 {
                     lastFleetId = new EntityId(shipEntity.Get<ShipFleetRef>().FleetEntityId);
+                    fleetEntityId = lastFleetId;
                 }
             }
         }
 
         // The cost is truncated to int after multiplying. For example, 120.6 × 3 = 361.8, so 361
         // is deducted.
-        DeductBuildPoints(runtime, (int)(totalCost * shipCount));
+        DeductBuildPoints(runtime, raceEntityId, (int)(totalCost * shipCount));
 
         SendInstantBuildToast(runtime, createdNames, lastFleetId, world, cls);
 
@@ -1261,16 +1259,18 @@ internal sealed class ClassDesignClassWorkflow
         return inUse;
     }
 
-    private static double GetCurrentBuildPoints(IWorld world)
+    private static double GetCurrentBuildPoints(IWorld world, EntityId raceEntityId)
     {
         var bp = 0.0;
-        // If several resource components exist, the last one visited wins. The result is 0 when
-        // there are none.
-        world.ForEach<Torlavan4X.Core.Components.RaceStartingResourcesComponent>((EntityId _, ref Torlavan4X.Core.Components.RaceStartingResourcesComponent res) => bp = res.ShipBuildPoints);
+        // The race's own resources; 0 when it has none.
+        world.ForEach<Torlavan4X.Core.Components.RaceStartingResourcesComponent>((EntityId eid, ref Torlavan4X.Core.Components.RaceStartingResourcesComponent res) =>
+        {
+            if (eid.Id == raceEntityId.Id) bp = res.ShipBuildPoints;
+        });
         return bp;
     }
 
-    private static void DeductBuildPoints(ClassDesignCommandRuntime runtime, int totalCost)
+    private static void DeductBuildPoints(ClassDesignCommandRuntime runtime, EntityId raceEntityId, int totalCost)
     {
         // Zero or negative totals leave the balance untouched.
         if (totalCost <= 0) return;
@@ -1278,8 +1278,8 @@ internal sealed class ClassDesignClassWorkflow
         var isSmMode = ClassDesignFeatureSupport.IsSpaceMasterModeActive(runtime.CommandContext);
         runtime.FeatureContext.World.ForEach<Torlavan4X.Core.Components.RaceStartingResourcesComponent>((EntityId eid, ref Torlavan4X.Core.Components.RaceStartingResourcesComponent res) =>
         {
-            // This applies to every entity that has the resources component, not only the race
-            // chosen for the build. Outside Spacemaster Mode the balance is clamped at zero.
+            // Only the building race pays. Outside Spacemaster Mode the balance is clamped at zero.
+            if (eid.Id != raceEntityId.Id) return;
             res.ShipBuildPoints -= totalCost;
             if (!isSmMode && res.ShipBuildPoints < 0)
                 res.ShipBuildPoints = 0;
