@@ -183,7 +183,9 @@ public sealed class SpaceMasterToolTests
         Assert.All(world.GetComponents<RaceStartingResourcesComponent>().Where(r => r.Id.Id != humans), r => Assert.Equal(0, r.Component.ShipBuildPoints));
 
         // Outside Space Master mode the build is paid for only when the race can afford it.
+        var since = player.Count;
         Assert.StartsWith("Space Master mode is now INACTIVE.", await player.ConsoleAsync(server, "sm.toggle"));
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "class_design", since);
         Assert.Equal(2, (await BuildAsync()).Count);
         Assert.Empty(await BuildAsync());
         Assert.Equal(10, Points(humans));
