@@ -129,8 +129,42 @@ internal sealed partial class SystemViewerController
         var selectedSpecies = ResolveSelectedSpecies(world, selectedRaceId);
         var childCounts = BuildChildCountsByParent(world, selectedSystemId, selectedSpecies);
 
-        var starRows = new StarRowsScope { selectedSystemId = selectedSystemId, world = world, registry = registry, childCounts = childCounts, rows = rows };
-        world.ForEach<MetadataComponent, CelestialBodyComponent>(starRows.AddStarRow);
+        world.ForEach<MetadataComponent, CelestialBodyComponent>((entityRef, ref metadata, ref body) =>
+        {
+            // Only stars whose parent is the system entity become rows. Stars parented to another
+            // star do not get a row of their own. A system is its primary star, which is the
+            // system entity itself.
+            if (body.Type != CelestialType.Star || (body.ParentId != selectedSystemId && entityRef.Id != selectedSystemId))
+                return;
+
+            rows.Add(new Dictionary<string, object>
+            {
+                ["id"] = entityRef.Id,
+                ["entityId"] = entityRef.Id.ToString(CultureInfo.InvariantCulture),
+                ["name"] = metadata.Name.ToString(),
+                ["spectralClass"] = ResolveStellarClass(world.GetEntity(entityRef)!, registry),
+                ["luminosity"] = (body.StellarLuminosity > 0 ? body.StellarLuminosity : 1d)
+                    .ToString("0.00", CultureInfo.InvariantCulture) + " ☉",
+                ["temperature"] = body.StellarTemperature > 0
+                    ? body.StellarTemperature.ToString("N0", CultureInfo.InvariantCulture) + " K"
+                    : "--",
+                ["age"] = body.StellarAge > 0
+                    ? (body.StellarAge / 1_000_000_000).ToString("0.00", CultureInfo.InvariantCulture) + " Gyr"
+                    : "--",
+                ["radius"] = ResolveRadiusText(world.GetEntity(entityRef)!, body)
+            });
+        });
+
+        // A star's menu sends the fleet selected in naval organization to survey one of the
+        // system's gravitational survey locations.
+        var surveyLocations = new List<MenuItemDefinition>();
+        world.ForEach((EntityId locationId, ref SurveyLocationComponent location) =>
+        {
+            if (location.SystemEntityId == selectedSystemId)
+                surveyLocations.Add(new MenuItemDefinition { Text = $"Survey Location #{location.LocationIndex + 1}", Command = "torlavan4x.core.survey.order_grav", CommandPayload = new { locationEntityId = locationId.Id } });
+        });
+        foreach (var row in rows)
+            DataGridRowHelper.AddContextMenuItems(row!, [new MenuItemDefinition { Text = "Gravitational Survey", Items = surveyLocations }]);
 
         if (rows.Count == 0)
         {
@@ -338,9 +372,10 @@ internal sealed partial class SystemViewerController
         if (payload is JsonElement element && element.ValueKind == JsonValueKind.Object)
         {
             // "id" is read only when "entityId" is missing. A present but unusable "entityId" does
-            // not fall back to "id".
+            // not fall back to "id". A grid's selection sends the row's id as "selectedKey".
             if (element.TryGetProperty("entityId", out var entityIdElement) ||
-                element.TryGetProperty("id", out entityIdElement))
+                element.TryGetProperty("id", out entityIdElement) ||
+                element.TryGetProperty("selectedKey", out entityIdElement))
             {
                 if (entityIdElement.ValueKind == JsonValueKind.String &&
                     long.TryParse(entityIdElement.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedId))
