@@ -97,9 +97,10 @@ public class Program
         services.GetRequiredService<StageInvokeCorrelator>().Start();
 
         var systems = services.GetRequiredService<ISystemRegistry>();
+        // The clock syncs ahead of the input in each pass, so a command (a save) finds the speed the loop runs at.
+        systems.Register(services.GetRequiredService<GameTimeSyncSystem>());
         systems.Register(services.GetRequiredService<InputSystem>());
         systems.Register(services.GetRequiredService<CommandDispatcher>());
-        systems.Register(services.GetRequiredService<GameTimeSyncSystem>());
         systems.Register(services.GetRequiredService<ReactiveBindingSystem>());
         systems.Register(services.GetRequiredService<WindowRegistrySystem>());
         systems.Register(services.GetRequiredService<UiSystem>());
