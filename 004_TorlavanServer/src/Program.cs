@@ -90,7 +90,13 @@ public class Program
         network.OnBroadcastState = data => gameHub.Clients.All.SendAsync("GameState", data);
         network.OnBroadcastEvent = (eventType, payload) => gameHub.Clients.All.SendAsync(eventType, payload);
         network.OnSendToPlayer = (playerId, eventType, payload) => gameHub.Clients.User(playerId).SendAsync(eventType, payload);
-        network.OnSendToConnection = (connectionId, eventType, payload) => gameHub.Clients.Client(connectionId).SendAsync(eventType, payload);
+        network.OnSendToConnection = async (connectionId, eventType, payload) =>
+        {
+            await gameHub.Clients.Client(connectionId).SendAsync(eventType, payload);
+            // A connection told to go (kicked, banned) is ended, as GameHub ends a refused one.
+            if (eventType == "Connection.ForceDisconnect")
+                GameHub.Abort(connectionId);
+        };
 
         // Its constructor registers console.toggle / console.execute and the safe-mode join hook.
         services.GetRequiredService<DeveloperConsoleCoordinator>();

@@ -40,6 +40,7 @@ using Torlavan.Engine.UI.DataBinding;
 using Torlavan.Engine.UI.ModSettings;
 using Torlavan.Engine.UI.Systems;
 using Torlavan.Engine.Validation;
+using Torlavan.Server.Hubs;
 using Torlavan.Server.Services;
 using System.Text.Json;
 
@@ -147,6 +148,9 @@ internal static class ProgramServiceCollectionExtensions
         // The forwarding factory makes NetworkService and INetworkService resolve to one instance;
         // a separate AddSingleton<INetworkService, NetworkService> would create a second one.
         services.AddSingleton<INetworkService>(sp => sp.GetRequiredService<NetworkService>());
+        // Hub connections are named by their player, as NetworkService maps them (Context.UserIdentifier, Clients.User).
+        services.AddSingleton<IUserIdProvider, PlayerUserIdProvider>();
+        services.AddSingleton<GameLoopDispatcher>();
         return services;
     }
 

@@ -248,10 +248,12 @@ public class LifecycleManager
     {
         if (_driver is null) return;
         var session = new PlayerSessionImpl(playerId, sessionId, _serverContext);
-        // The join is handled fire-and-forget, so a leave for the same player can be handled
-        // before this join finishes. An exception is logged, and it skips the lifecycles after the
-        // one that threw.
-        _ = Task.Run(async () =>
+        // The join runs on the thread that raised the connect (the game loop, so the lifecycles
+        // reach the world there) and is not awaited: whatever a lifecycle does after its first
+        // real wait goes on elsewhere, so a leave for the same player can be handled before this
+        // join finishes. An exception is logged, and it skips the lifecycles after the one that
+        // threw.
+        _ = RunHere(async () =>
         {
             try
             {
@@ -284,7 +286,7 @@ public class LifecycleManager
         var session = new PlayerSessionImpl(playerId, sessionId, _serverContext);
         // This mirrors the join path: the driver runs first, then each participant in turn, and
         // the first exception stops the rest.
-        _ = Task.Run(async () =>
+        _ = RunHere(async () =>
         {
             try
             {
@@ -308,6 +310,9 @@ public class LifecycleManager
             }
         });
     }
+
+    /// <summary>Starts the work on this thread; it goes on past its first wait on its own.</summary>
+    private static Task RunHere(Func<Task> work) => work();
 
     private sealed class PlayerSessionImpl : IPlayerSession
     {

@@ -122,6 +122,20 @@ public sealed class PlayersJsonPersistence : IPlayerAuthentication, ISessionToke
         }
     }
 
+    /// <summary>True while the player holds a session token, i.e. has not logged out.</summary>
+    public async Task<bool> HasSessionTokenAsync(string playerId)
+    {
+        await _fileLock.WaitAsync();
+        try
+        {
+            return _tokenToPlayer.ContainsValue(playerId);
+        }
+        finally
+        {
+            _fileLock.Release();
+        }
+    }
+
     public async Task RevokeSessionTokensForPlayerAsync(string playerId)
     {
         await _fileLock.WaitAsync();

@@ -2,7 +2,9 @@ namespace Torlavan.Api.Network;
 
 /// <summary>
 /// The roles a player holds, as flags. The roles are five; every other name is a synonym of one of
-/// them, chosen by what it means. <see cref="Server"/> is allowed everything.
+/// them, chosen by what it means. <see cref="Server"/> is allowed everything. What an observer may do,
+/// or what runs one's own empire (<see cref="PlayerAdmin"/>), a player may do. A value prints under
+/// any of its synonyms, so text shows the name that was asked for.
 /// </summary>
 [Flags]
 public enum PlayerRole
@@ -31,13 +33,11 @@ public enum PlayerRole
     User = Player,
     Empire = Player,
     Owner = Player,
-
-    // Spectator
-    Observer = Spectator,
+    Observer = Player,
+    PlayerAdmin = Player,
 
     // ServerAdmin
     Admin = ServerAdmin,
-    PlayerAdmin = ServerAdmin,
     AppAdmin = ServerAdmin,
     Host = ServerAdmin,
 

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Options;
 using Torlavan.Api;
 using Torlavan.Api.Configuration;
 using Torlavan.Api.Console;
+using Torlavan.Server.Services;
 
 namespace Torlavan.Server.Hubs;
 
@@ -14,16 +15,18 @@ public sealed class ConsoleHub : Hub
     private readonly IServiceProvider _fallbackServices;
     private readonly ServerConfig _serverConfig;
     private readonly IHostApplicationLifetime _hostApplicationLifetime;
+    private readonly GameLoopDispatcher _loop;
     private CancellationTokenRegistration _shutdownAbortRegistration;
 
     public ConsoleHub(IConsoleService console, IGameLogger logger, IServiceProvider services, IOptions<ServerConfig> serverConfig,
-        IHostApplicationLifetime hostApplicationLifetime)
+        IHostApplicationLifetime hostApplicationLifetime, GameLoopDispatcher loop)
     {
         _console = console;
         _logger = logger;
         _fallbackServices = services;
         _serverConfig = serverConfig.Value;
         _hostApplicationLifetime = hostApplicationLifetime;
+        _loop = loop;
     }
 
     public override async Task OnConnectedAsync()
@@ -63,7 +66,7 @@ public sealed class ConsoleHub : Hub
         }
 
         var commandContext = new ConsoleCommandContext(Context.ConnectionId, playerId, services, _logger);
-        var result = _console.Execute(commandContext, commandLine);
-        return Task.FromResult(result);
+        // The line runs on the game-loop thread, as stdin's and the UI's do.
+        return _loop.RunAsync(() => _console.Execute(commandContext, commandLine));
     }
 }

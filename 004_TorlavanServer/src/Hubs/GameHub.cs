@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
@@ -7,31 +8,40 @@ using Torlavan.Api.Network;
 using Torlavan.Api.Server;
 using Torlavan.Engine.Network;
 using Torlavan.Engine.Server;
+using Torlavan.Server.Services;
 
 namespace Torlavan.Server.Hubs;
 
 /// <summary>
 /// The game clients' hub. A connecting player is identified, checked against the server password,
-/// the ban list and the player limit, and then handed to <see cref="NetworkService"/>, whose
-/// <c>PlayerConnected</c> starts the join (the driver sends the first view). Input batches go to
-/// the network input queue; game events come back by name through the delegates Program sets.
+/// the ban list and the player limit (as the running configuration holds them), and then handed to
+/// <see cref="NetworkService"/> on the game-loop thread, whose <c>PlayerConnected</c> starts the
+/// join (the driver sends the first view); a leave reaches it there too. Input batches go to the
+/// network input queue; game events come back by name through the delegates Program sets.
 /// </summary>
 /// <remarks>
 /// In SinglePlayer every connection is the local player. Otherwise the query string carries
-/// <c>access_token</c> (a session token from an earlier join) or <c>name</c> (a new player, who is
-/// sent <c>Auth.Session</c> with the player id and token), and <c>password</c> when the server has
-/// one. A refused connection is sent <c>Connection.ForceDisconnect</c> with the reason and closed.
+/// <c>access_token</c> (a session token from an earlier join) or <c>name</c> (a new player, or one
+/// who holds no session token since logging out, who is sent <c>Auth.Session</c> with the player id
+/// and a token), and <c>password</c> when the server has one. A refused connection is sent
+/// <c>Connection.ForceDisconnect</c> with the reason and closed; so is any connection the server
+/// later sends that message (a kick or a ban), see <see cref="Abort"/>.
 /// </remarks>
 public sealed class GameHub : Hub<IGameClient>
 {
     /// <summary>The player of SinglePlayer mode, as the console and stage gateway name it.</summary>
     public const string LocalPlayerId = "00000000000000000000000000000001";
 
+    /// <summary>The open connections, so the server can end one it tells to go.</summary>
+    private static readonly ConcurrentDictionary<string, HubCallerContext> OpenConnections = new(StringComparer.Ordinal);
+
     private readonly NetworkService _network;
     private readonly PlayersJsonPersistence _players;
     private readonly IPlayerPersistence _profiles;
     private readonly IBanListService _bans;
     private readonly ServerConfig _serverConfig;
+    private readonly Torlavan.Api.Configuration.IConfiguration _config;
+    private readonly GameLoopDispatcher _loop;
     private readonly IGameLogger _logger;
     private readonly IHostApplicationLifetime _lifetime;
 
@@ -41,6 +51,8 @@ public sealed class GameHub : Hub<IGameClient>
         IPlayerPersistence profiles,
         IBanListService bans,
         IOptions<ServerConfig> serverConfig,
+        Torlavan.Api.Configuration.IConfiguration config,
+        GameLoopDispatcher loop,
         IGameLogger logger,
         IHostApplicationLifetime lifetime)
     {
@@ -49,6 +61,8 @@ public sealed class GameHub : Hub<IGameClient>
         _profiles = profiles;
         _bans = bans;
         _serverConfig = serverConfig.Value;
+        _config = config;
+        _loop = loop;
         _logger = logger;
         _lifetime = lifetime;
     }
@@ -57,6 +71,7 @@ public sealed class GameHub : Hub<IGameClient>
     {
         await base.OnConnectedAsync();
         Context.Items[nameof(HubShutdownAbort)] = HubShutdownAbort.RegisterAbortOnShutdown(Context, _lifetime);
+        OpenConnections[Context.ConnectionId] = Context;
 
         var (playerId, refusal) = await IdentifyAsync();
         if (playerId is not null && refusal is null)
@@ -71,17 +86,29 @@ public sealed class GameHub : Hub<IGameClient>
         }
 
         _logger.Info("GameHub", $"Player {playerId} joined on {Context.ConnectionId}");
-        _network.HandleConnect(playerId!, Context.ConnectionId);
+        // Mapped now, so the client's input is queued behind its join.
+        _network.MapConnection(playerId!, Context.ConnectionId);
+        var connectionId = Context.ConnectionId;
+        _loop.Post(() => _network.HandleConnect(playerId!, connectionId));
     }
 
     public override async Task OnDisconnectedAsync(Exception? exception)
     {
         if (Context.Items.TryGetValue(nameof(HubShutdownAbort), out var registration) && registration is CancellationTokenRegistration r)
             r.Dispose();
+        OpenConnections.TryRemove(Context.ConnectionId, out _);
 
         // A refused connection was never mapped, so this raises nothing for it.
-        _network.HandleDisconnect(Context.ConnectionId);
+        var connectionId = Context.ConnectionId;
+        _loop.Post(() => _network.HandleDisconnect(connectionId));
         await base.OnDisconnectedAsync(exception);
+    }
+
+    /// <summary>Ends the connection, if it is open here.</summary>
+    public static void Abort(string connectionId)
+    {
+        if (OpenConnections.TryGetValue(connectionId, out var context))
+            context.Abort();
     }
 
     /// <summary>Queues the client's UI commands for the game loop's input phase.</summary>
@@ -101,8 +128,9 @@ public sealed class GameHub : Hub<IGameClient>
         }
 
         var query = Context.GetHttpContext()?.Request.Query;
-        if (!string.IsNullOrEmpty(_serverConfig.ServerPassword)
-            && !string.Equals(query?["password"].ToString(), _serverConfig.ServerPassword, StringComparison.Ordinal))
+        var password = _config.Get<string>("Server", "ServerPassword") ?? _serverConfig.ServerPassword;
+        if (!string.IsNullOrEmpty(password)
+            && !string.Equals(query?["password"].ToString(), password, StringComparison.Ordinal))
             return (null, "Wrong server password.");
 
         var token = query?["access_token"].ToString();
@@ -115,7 +143,8 @@ public sealed class GameHub : Hub<IGameClient>
         var name = query?["name"].ToString().Trim();
         if (string.IsNullOrEmpty(name))
             return (null, "A player name or session token is required.");
-        if (await _players.GetPlayerAsync(name) is not null)
+        // A name whose player logged out (no session token left) signs in again.
+        if (await _players.GetPlayerAsync(name) is not null && await _players.HasSessionTokenAsync(name))
             return (null, $"The name '{name}' is taken; join with its session token.");
 
         var roles = string.Equals(name, _serverConfig.InitialAdmin, StringComparison.Ordinal)
@@ -127,7 +156,10 @@ public sealed class GameHub : Hub<IGameClient>
         return (name, null);
     }
 
-    /// <summary>Ban list and player limit; null when the player may join.</summary>
+    /// <summary>
+    /// Ban list and player limit (as the running configuration holds it now); null when the player
+    /// may join. Players count by their open game hub connections, not the server's own pseudo ones.
+    /// </summary>
     private async Task<string?> CheckAdmissionAsync(string playerId)
     {
         var ban = await _bans.IsPlayerBannedAsync(playerId);
@@ -136,12 +168,12 @@ public sealed class GameHub : Hub<IGameClient>
 
         if (_serverConfig.Mode != GameMode.SinglePlayer && _network.GetConnections(playerId).Length == 0)
         {
-            var online = _network.GetAllConnections()
+            var online = OpenConnections.Keys
                 .Select(_network.GetPlayerId)
                 .Where(id => !string.IsNullOrEmpty(id))
                 .Distinct(StringComparer.Ordinal)
                 .Count();
-            if (online >= _serverConfig.MaxPlayers)
+            if (online >= (_config.Get<int?>("Server", "MaxPlayers") ?? _serverConfig.MaxPlayers))
                 return "The server is full.";
         }
 

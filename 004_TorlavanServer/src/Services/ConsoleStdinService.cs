@@ -1,11 +1,8 @@
-using System.Collections.Concurrent;
-using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Torlavan.Api;
 using Torlavan.Api.Console;
 using Torlavan.Api.Network;
 using Torlavan.Api.Server;
-using Torlavan.Api.UI;
 
 namespace Torlavan.Server.Services;
 
@@ -13,9 +10,8 @@ namespace Torlavan.Server.Services;
 /// Runs each line typed on the server's standard input as a console command and prints the
 /// answer. The operator is the server itself: player <see cref="PlayerId"/>, whose profile holds
 /// <see cref="PlayerRole.Server"/>, which every permission check grants. A line
-/// runs on the game-loop thread, as UI commands do: it is queued as the input of the pseudo
-/// connection <see cref="SessionId"/> and handled by the <c>console.stdin</c> command, so it never
-/// changes the world while a frame runs. End of input (stdin closed, Ctrl+D) asks
+/// runs on the game-loop thread (<see cref="GameLoopDispatcher"/>), so it never changes the world
+/// while a frame runs. End of input (stdin closed, Ctrl+D) asks
 /// <see cref="ConsoleExitSource"/> to stop the host.
 /// </summary>
 public sealed class ConsoleStdinService : IHostedService
@@ -26,23 +22,22 @@ public sealed class ConsoleStdinService : IHostedService
     /// <summary>The player id stdin commands run as.</summary>
     public const string PlayerId = "server";
 
-    private const string Command = "console.stdin";
-
     private readonly IConsoleService _console;
     private readonly INetworkService _network;
-    private readonly ICommandDispatcher _commands;
+    private readonly GameLoopDispatcher _loop;
+    private readonly IServiceProvider _services;
     private readonly IPlayerPersistence _profiles;
     private readonly IGameLogger _logger;
     private readonly ConsoleExitSource _exit;
-    private readonly ConcurrentDictionary<string, (string Line, TaskCompletionSource<ConsoleExecuteResult> Result)> _pending = new();
     private volatile bool _stopping;
 
-    public ConsoleStdinService(IConsoleService console, INetworkService network, ICommandDispatcher commands, IPlayerPersistence profiles,
-        IGameLogger logger, ConsoleExitSource exit)
+    public ConsoleStdinService(IConsoleService console, INetworkService network, GameLoopDispatcher loop, IServiceProvider services,
+        IPlayerPersistence profiles, IGameLogger logger, ConsoleExitSource exit)
     {
         _console = console;
         _network = network;
-        _commands = commands;
+        _loop = loop;
+        _services = services;
         _profiles = profiles;
         _logger = logger;
         _exit = exit;
@@ -64,7 +59,6 @@ public sealed class ConsoleStdinService : IHostedService
             await _profiles.SaveProfile(PlayerId, profile);
         }
 
-        _commands.Register(Command, RunQueuedLine);
         _network.MapConnection(PlayerId, SessionId);
         new Thread(ReadLoop) { IsBackground = true, Name = "Torlavan.ConsoleStdin" }.Start();
     }
@@ -72,7 +66,6 @@ public sealed class ConsoleStdinService : IHostedService
     public Task StopAsync(CancellationToken cancellationToken)
     {
         _stopping = true;
-        _commands.Unregister(Command);
         return Task.CompletedTask;
     }
 
@@ -91,29 +84,10 @@ public sealed class ConsoleStdinService : IHostedService
 
             if (string.IsNullOrWhiteSpace(line)) continue;
 
-            var id = Guid.NewGuid().ToString("N");
-            var result = new TaskCompletionSource<ConsoleExecuteResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _pending[id] = (line, result);
-            _network.EnqueueInput(SessionId, new InputBatch
-            {
-                Commands = { new CommandPayload { Type = Command, Payload = JsonSerializer.SerializeToElement(new { id }) } }
-            });
-
-            var message = result.Task.GetAwaiter().GetResult().Message;
+            var context = new ConsoleCommandContext(SessionId, PlayerId, _services, _logger);
+            var message = _loop.RunAsync(() => _console.Execute(context, line)).GetAwaiter().GetResult().Message;
             if (!string.IsNullOrEmpty(message))
                 Console.WriteLine(message);
         }
-    }
-
-    /// <summary>Runs on the game-loop thread; an id that is not pending (not from stdin) is ignored.</summary>
-    private void RunQueuedLine(CommandContext ctx, object? payload)
-    {
-        if (payload is not JsonElement { ValueKind: JsonValueKind.Object } element
-            || !element.TryGetProperty("id", out var id)
-            || !_pending.TryRemove(id.GetString() ?? string.Empty, out var pending))
-            return;
-
-        var context = new ConsoleCommandContext(SessionId, ctx.PlayerId, ctx.Services, _logger);
-        pending.Result.SetResult(_console.Execute(context, pending.Line));
     }
 }

@@ -4,18 +4,31 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Torlavan.Api;
+using Torlavan.Api.Configuration;
+using Torlavan.Api.Console;
+using Torlavan.Api.Network;
 using Torlavan.Api.Server;
 using Torlavan.Api.UI;
+using Torlavan.Api.UI.Serialization;
+using Torlavan4X.Core.Features.PlayerManagement;
 using Torlavan4X.Core.Features.Shared.UI;
 
 namespace Torlavan4X.Core.Features.Multiplayer
 {
     /// <summary>
     /// Controller for handling Server Console operations.
-    /// Keeps the current server settings and sends responses to the requesting player.
+    /// Keeps the current server settings and sends responses to the requesting player. Settings go
+    /// to the server configuration as <see cref="ServerAdministrationFeature"/> writes it; kick, ban
+    /// and roles run the commands of <see cref="PlayerManagementFeature"/>.
     /// </summary>
     public sealed class ServerConsoleController
     {
+        private static readonly PlayerManagementFeature PlayerManagement = new();
+
+        /// <summary>The roles the player list shows by name; the last two it offers to grant and revoke.</summary>
+        private static readonly (string Name, PlayerRole Role)[] Roles =
+            [("Player", PlayerRole.Player), ("Spectator", PlayerRole.Spectator), ("ServerAdmin", PlayerRole.ServerAdmin), ("SpaceMaster", PlayerRole.SpaceMaster)];
+
         public IPlayerPersistence Persistence { get; set; } = default!;
 
         // Current server settings - updated from client messages
@@ -37,6 +50,82 @@ namespace Torlavan4X.Core.Features.Multiplayer
         public void UpdateSettings(ServerSettings settings)
         {
             _currentSettings = settings;
+        }
+
+        /// <summary>
+        /// Shows the console on the connection: the settings as the server configuration holds
+        /// them and the online players, whose rows offer kick, ban and role changes.
+        /// </summary>
+        public void ShowConsole(IFeatureContext featureContext, CommandContext ctx, NavMode mode = NavMode.Push)
+        {
+            var template = featureContext.Assets.Get<WidgetDefinition>("server_console");
+            if (template is null)
+            {
+                featureContext.Logger.Warn("ServerConsole", "Missing UI asset: server_console");
+                return;
+            }
+
+            var config = featureContext.Config;
+            UpdateSettings(new ServerSettings
+            {
+                ServerName = config.Get<string>("Server", "ServerName") ?? _currentSettings.ServerName,
+                ServerPassword = config.Get<string>("Server", "ServerPassword") ?? string.Empty,
+                MaxPlayers = config.Get<int?>("Server", "MaxPlayers") ?? _currentSettings.MaxPlayers,
+                AllowSpectators = config.Get<bool?>("Server", "AllowSpectators") ?? _currentSettings.AllowSpectators,
+                ShadowSpectators = _currentSettings.ShadowSpectators
+            });
+
+            var root = WidgetUtils.CloneWidget(template);
+            if (WidgetUtils.FindById(root, "txt_server_name") is InputDefinition name) name.Value = _currentSettings.ServerName;
+            if (WidgetUtils.FindById(root, "slider_max_players") is SliderDefinition slider) slider.Value = _currentSettings.MaxPlayers;
+            if (WidgetUtils.FindById(root, "chk_allow_spectators") is CheckboxDefinition allow) allow.IsChecked = _currentSettings.AllowSpectators;
+            if (WidgetUtils.FindById(root, "chk_shadow_spectators") is CheckboxDefinition shadow) shadow.IsChecked = _currentSettings.ShadowSpectators;
+            if (WidgetUtils.FindById(root, "grid_server_players") is DataGridDefinition grid) grid.Rows = BuildPlayerRows(featureContext, ctx);
+
+            featureContext.Navigation.NavigateTo(ctx.ConnectionId, "server_console", ViewType.Screen, root, mode);
+        }
+
+        /// <summary>One row per player online on the game hub: id, name, roles and the row's actions.</summary>
+        private static List<Dictionary<string, object?>> BuildPlayerRows(IFeatureContext featureContext, CommandContext ctx)
+        {
+            var network = featureContext.Network;
+            var persistence = ctx.Services.GetService(typeof(IPlayerPersistence)) as IPlayerPersistence;
+            var rows = new List<Dictionary<string, object?>>();
+            var playerIds = network.GetAllConnections().Select(network.GetPlayerId).OfType<string>()
+                .Distinct(StringComparer.Ordinal).Where(id => network.GetConnections(id).Length > 0).OrderBy(id => id, StringComparer.Ordinal);
+            foreach (var playerId in playerIds)
+            {
+                var profile = persistence?.GetProfile<PlayerProfile>(playerId).GetAwaiter().GetResult();
+                var roles = profile?.Roles ?? PlayerRole.None;
+                var row = new Dictionary<string, object?>
+                {
+                    ["id"] = playerId,
+                    ["name"] = string.IsNullOrWhiteSpace(profile?.DisplayName) ? playerId : profile!.DisplayName,
+                    ["roles"] = string.Join(", ", Roles.Where(r => roles.HasRole(r.Role)).Select(r => r.Name))
+                };
+                var actions = new List<MenuItemDefinition>
+                {
+                    new() { Text = "Kick", Command = "server.console.kick_player", CommandPayload = new { playerId } },
+                    new() { Text = "Ban", Command = "server.console.ban_player", CommandPayload = new { playerId } }
+                };
+                foreach (var (role, flag) in Roles[2..])
+                {
+                    var held = roles.HasRole(flag);
+                    actions.Add(new() { Text = (held ? "Revoke " : "Grant ") + role, Command = "server.console.toggle_role", CommandPayload = new { playerId, role, enabled = !held } });
+                }
+                DataGridRowHelper.AddContextMenuItems(row, actions);
+                rows.Add(row);
+            }
+
+            return rows;
+        }
+
+        /// <summary>Runs a <see cref="PlayerManagementFeature"/> command as the admin; true unless it answered with an error.</summary>
+        private static bool RunPlayerCommand(IFeatureContext featureContext, CommandContext ctx, Func<ConsoleCommandContext, IReadOnlyList<string>, string> command, params string[] args)
+        {
+            var result = command(ConsoleCommandContext.FromUiCommand(ctx), args);
+            featureContext.Logger.Info("ServerConsole", result);
+            return !result.StartsWith("Error", StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -93,6 +182,22 @@ namespace Torlavan4X.Core.Features.Multiplayer
                 // GetInt32 throws when the number has a fraction or falls outside the Int32 range,
                 // so a value such as 12.5 aborts the whole save.
                 maxPlayers = maxPlayersElement.GetInt32();
+            }
+            // A widget's own change names it as the sender: the slider with its value, a checkbox
+            // with isChecked.
+            var sender = UiPayloadParser.TryGetStringProperty(element, "senderId", required: true);
+            if (string.Equals(sender, "slider_max_players", StringComparison.OrdinalIgnoreCase) &&
+                element.TryGetProperty("value", out var sliderValue) && sliderValue.ValueKind == JsonValueKind.Number)
+            {
+                maxPlayers = (int)sliderValue.GetDouble();
+            }
+            else if (string.Equals(sender, "chk_allow_spectators", StringComparison.OrdinalIgnoreCase))
+            {
+                allowSpectators = UiPayloadParser.TryParseCheckboxIsChecked(element);
+            }
+            else if (string.Equals(sender, "chk_shadow_spectators", StringComparison.OrdinalIgnoreCase))
+            {
+                shadowSpectators = UiPayloadParser.TryParseCheckboxIsChecked(element);
             }
 
             // Parse allow spectators toggle (checkbox - bool directly or object with isChecked)
@@ -173,6 +278,14 @@ namespace Torlavan4X.Core.Features.Multiplayer
                     ShadowSpectators = shadowSpectators.Value
                 };
 
+                // Into the server configuration, as core.update_server_config writes it; Commit
+                // to Disk saves it to config.json. Shadow spectators have no setting there.
+                var config = featureContext.Config as IConfigManager;
+                config?.Set("Server", "ServerName", _currentSettings.ServerName);
+                config?.Set("Server", "ServerPassword", _currentSettings.ServerPassword);
+                config?.Set("Server", "MaxPlayers", _currentSettings.MaxPlayers);
+                config?.Set("Server", "AllowSpectators", _currentSettings.AllowSpectators);
+
                 // Log the save
                 featureContext.Logger.Info("ServerConsole", $"Settings updated: {_currentSettings}");
 
@@ -208,11 +321,12 @@ namespace Torlavan4X.Core.Features.Multiplayer
                 return;
             }
 
-            // Only logs and confirms; the reply always reports success for any non-empty id.
+            // Kicks as core.kick_player does; the reply reports whether the player was online.
             featureContext.Logger.Info("ServerConsole", $"Kicking player: {playerId}");
+            var kicked = RunPlayerCommand(featureContext, ctx, PlayerManagement.KickPlayer, playerId);
 
             // Send kick confirmation
-            SendKickResponse(featureContext, ctx, playerId, true);
+            SendKickResponse(featureContext, ctx, playerId, kicked);
         }
 
         /// <summary>
@@ -243,9 +357,10 @@ namespace Torlavan4X.Core.Features.Multiplayer
             }
 
             featureContext.Logger.Info("ServerConsole", $"Banning player: {playerId}");
+            var banned = RunPlayerCommand(featureContext, ctx, PlayerManagement.BanPlayer, playerId);
 
             // Send ban confirmation
-            SendBanResponse(featureContext, ctx, playerId, true);
+            SendBanResponse(featureContext, ctx, playerId, banned);
         }
 
         /// <summary>
@@ -300,9 +415,14 @@ namespace Torlavan4X.Core.Features.Multiplayer
             }
 
             featureContext.Logger.Info("ServerConsole", $"Toggling role {role} for player {playerId} to {enabled}");
+            // As core.assign_role does; a refused change (unknown player or role, the last role)
+            // is not confirmed.
+            if (!RunPlayerCommand(featureContext, ctx, PlayerManagement.AssignRole, playerId, role, enabled.Value ? "add" : "remove"))
+                return;
 
             // Send role update confirmation
             SendRoleUpdateResponse(featureContext, ctx, playerId, role, enabled.Value);
+            ShowConsole(featureContext, ctx, NavMode.Replace);
         }
 
         // ------------- Response Helpers -------------

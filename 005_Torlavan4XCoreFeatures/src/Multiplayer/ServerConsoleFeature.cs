@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Torlavan.Api;
+using Torlavan.Api.Configuration;
 using Torlavan.Api.Network;
 using Torlavan.Api.Server;
 using Torlavan.Api.UI;
@@ -135,9 +136,23 @@ namespace Torlavan4X.Core.Features.Multiplayer
             var currentSettings = Controller!.GetCurrentSettings();
             featureContext.Logger.Info("ServerConsole", $"Committing settings to disk: {currentSettings}");
 
+            // Saves the server configuration, which the settings were written into, as
+            // core.save_config does.
+            var config = featureContext.Config as IConfigManager;
+            var saved = config is not null;
+            try
+            {
+                config?.Save();
+            }
+            catch (Exception ex)
+            {
+                featureContext.Logger.Error("ServerConsole", $"Failed to commit settings: {ex.Message}");
+                saved = false;
+            }
+
             var response = new Dictionary<string, object>
             {
-                ["success"] = true
+                ["success"] = saved
             };
 
             featureContext.Network.SendToPlayer(ctx.PlayerId, "server.committed", response);
@@ -178,7 +193,7 @@ namespace Torlavan4X.Core.Features.Multiplayer
             // always begins at the top-level server console view.
             StaticScreenNavigator.ClearState(ctx.ConnectionId);
 
-            featureContext.Navigation.NavigateTo(ctx.ConnectionId, "server_console", ViewType.Screen);
+            Controller?.ShowConsole(featureContext, ctx);
             // The open flag is set only after navigation succeeds, so a failed navigation leaves
             // the console marked closed.
             OpenByConnection[ctx.ConnectionId] = true;
@@ -233,7 +248,7 @@ namespace Torlavan4X.Core.Features.Multiplayer
 
             featureContext.Logger.Info("ServerConsole", $"Opening Server Console for admin: {ctx.PlayerId}");
 
-            featureContext.Navigation.NavigateTo(ctx.ConnectionId, "server_console", ViewType.Screen);
+            Controller?.ShowConsole(featureContext, ctx);
             OpenByConnection[ctx.ConnectionId] = true;
         }
 

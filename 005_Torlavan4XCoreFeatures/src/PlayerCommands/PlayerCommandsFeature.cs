@@ -260,6 +260,8 @@ public sealed class PlayerCommandsFeature : IFeature
 
             // Save the updated profile
             playerPersistence.SaveProfile<PlayerProfile>(playerId, profile).GetAwaiter().GetResult();
+            // The player's open sessions follow at once, with their views.
+            RefreshPlayerViews(string.Empty, playerId, ctx.Services, enableSpaceMasterMode);
 
             string status = enableSpaceMasterMode ? "ACTIVE" : "INACTIVE";
             ctx.Logger.Info("PlayerCommands", $"Space Master mode set to {status} for player {playerId} by {ctx.PlayerId}");

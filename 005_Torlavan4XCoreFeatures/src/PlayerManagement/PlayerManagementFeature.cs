@@ -120,11 +120,10 @@ public sealed class PlayerManagementFeature : IFeature
 
         try
         {
-            // Verify player exists
+            // Verify player exists: GetProfile hands back a new profile for anyone, so ask for a stored one
             if (playerPersistence != null)
             {
-                var existingProfile = playerPersistence.GetProfile<PlayerProfile>(playerId).GetAwaiter().GetResult();
-                if (existingProfile == null)
+                if (!playerPersistence.HasProfile(playerId).GetAwaiter().GetResult())
                 {
                     return $"Error: Player {playerId} not found.";
                 }
@@ -317,20 +316,21 @@ public sealed class PlayerManagementFeature : IFeature
                     networkService.SendToPlayer(playerId, "player.role_updated", new
                     {
                         PlayerId = playerId,
-                        PreviousRoles = newRoles.ToString(),
+                        PreviousRoles = GetRoleNames(player.Roles),
                         NewRoles = GetRoleNames(newRoles),
                         AssignedBy = ctx.PlayerId,
                         Action = action,
-                        Role = requestedRole.ToString(),
+                        Role = roleName,
                         UpdatedAt = DateTime.UtcNow
                     });
                 }
             }
 
             var actionText = action == "add" ? "added to" : "removed from";
-            ctx.Logger.Info("PlayerManagement", $"Role {requestedRole} {actionText} player {playerId} by {ctx.PlayerId}");
+            // The role is named as it was asked for: a flag value prints under any of its synonyms.
+            ctx.Logger.Info("PlayerManagement", $"Role {roleName} {actionText} player {playerId} by {ctx.PlayerId}");
 
-            return $"Role {requestedRole} has been {actionText} player {playerId}. Current roles: {GetRoleNames(newRoles)}";
+            return $"Role {roleName} has been {actionText} player {playerId}. Current roles: {GetRoleNames(newRoles)}";
         }
         catch (KeyNotFoundException)
         {

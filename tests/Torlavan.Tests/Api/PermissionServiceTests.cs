@@ -22,6 +22,8 @@ public sealed class PermissionServiceTests : IDisposable
         Assert.True(await permissions.HasPermissionAsync("sm", PlayerRole.SM));
         Assert.True(await permissions.HasPermissionAsync("sm", PlayerRole.Empire));
         Assert.False(await permissions.HasPermissionAsync("sm", PlayerRole.Admin));
+        // What an observer may, or what runs one's own empire (a shipyard), a player may.
+        Assert.True(await permissions.HasPermissionAsync("sm", PlayerRole.Observer | PlayerRole.PlayerAdmin));
         // Every flag of a combined requirement must be held.
         Assert.False(await permissions.HasPermissionAsync("sm", PlayerRole.SpaceMaster | PlayerRole.ServerAdmin));
         // The server role passes every check.

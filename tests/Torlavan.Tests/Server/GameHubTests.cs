@@ -6,6 +6,7 @@ using Torlavan.Api.Server;
 using Torlavan.Engine.Network;
 using Torlavan.Server;
 using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
 
 namespace Torlavan.Tests.Server;
 
@@ -68,6 +69,64 @@ public sealed class GameHubTests
         await using var again = await server.JoinAsync("?access_token=" + token);
         await again.WaitForAsync("UI.Update");
         Assert.Equal("Alice", network.GetPlayerId(again.Connection.ConnectionId!));
+    }
+
+    [Fact]
+    public async Task ASecondPlayersConsoleLinesRunAsThatPlainPlayerWhoMayStillDismissAToast()
+    {
+        using var server = new ServerFixture("Multiplayer", config => config["Server"]!["InitialAdmin"] = "Alice");
+        await using var alice = await server.JoinAsNameAsync("Alice");
+        await using var bob = await server.JoinAsNameAsync("Bob");
+        await using var aliceConsole = await server.OpenConsoleAsync(alice);
+        await using var bobConsole = await server.OpenConsoleAsync(bob);
+
+        Assert.Equal("Your roles: Player, ServerAdmin", await aliceConsole.ExecuteAsync("player.roles"));
+        Assert.Equal("Your roles: Player", await bobConsole.ExecuteAsync("player.roles"));
+        Assert.StartsWith("Permission denied", await bobConsole.ExecuteAsync("core.kick_player Alice"));
+
+        bob.Watch("Toast.Dismissed");
+        await bob.SendCommandAsync("core.toast.dismiss", new { id = "t1" });
+        Assert.Equal("t1", (await bob.WaitForAsync("Toast.Dismissed")).GetProperty("id").GetString());
+    }
+
+    [Fact]
+    public async Task APlayerWhoLoggedOutJoinsAgainWithTheirNameButNotTheRevokedToken()
+    {
+        using var server = new ServerFixture("Multiplayer");
+        var bob = await server.JoinAsNameAsync("Bob");
+        var token = bob.Token();
+        await using (bob)
+        {
+            bob.Watch("Auth.Logout");
+            await bob.SendCommandAsync("core.logout");
+            await bob.WaitForAsync("Auth.Logout");
+        }
+
+        await using var stale = await server.JoinAsync("?access_token=" + token);
+        Assert.Contains("Session expired", (await stale.WaitForAsync("Connection.ForceDisconnect")).GetProperty("reason").GetString());
+
+        await using var again = await server.JoinAsNameAsync("Bob");
+        Assert.NotEqual(token, again.Token());
+        Assert.Equal("Bob", server.Services.GetRequiredService<NetworkService>().GetPlayerId(again.Connection.ConnectionId!));
+    }
+
+    [Fact]
+    public async Task TheServerKeepsServingWhileConsoleLinesChangeTheWorldAndThePlayerReconnects()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await using var console = await server.OpenConsoleAsync();
+        Assert.StartsWith("Space Master mode is now ACTIVE.", await console.ExecuteAsync("sm.toggle"));
+
+        var spawns = Task.WhenAll(Enumerable.Range(1, 100).Select(i => console.ExecuteAsync($"core.sm_spawn_hostile_fleet {i * 1000} 2000")));
+        for (var i = 0; i < 3; i++)
+        {
+            await using var again = await server.JoinAsync();
+            await again.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "system_view");
+        }
+
+        Assert.All(await spawns, reply => Assert.Contains("Fleet ID", reply));
+        Assert.Contains("/help", await console.ExecuteAsync("/help"));
     }
 
     [Fact]

@@ -33,9 +33,11 @@ internal static class SinglePlayerIdentityFixup
         if (humans.Count != 1)
             return false;
 
+        // A connected player has connections of its own; the server's pseudo connections (stdin,
+        // hot reload, the game-loop queue) are only mapped.
         var localPlayerId = featureContext.Network.GetAllConnections()
             .Select(featureContext.Network.GetPlayerId)
-            .FirstOrDefault(id => !string.IsNullOrWhiteSpace(id)) ?? LocalPlayerId;
+            .FirstOrDefault(id => !string.IsNullOrWhiteSpace(id) && featureContext.Network.GetConnections(id).Length > 0) ?? LocalPlayerId;
 
         var entity = featureContext.World.GetEntity(humans[0]);
         if (entity is null)

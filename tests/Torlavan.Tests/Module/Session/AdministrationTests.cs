@@ -1,4 +1,9 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Engine.Network;
+using Torlavan.Tests.Module.SystemView;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
 
@@ -7,38 +12,64 @@ namespace Torlavan.Tests.Module.Session;
 [Collection(WorkingDirectoryCollection.Name)]
 public sealed class AdministrationTests
 {
-    [Fact]
-    public async Task AKickedPlayerIsToldWhyAndABannedOneStaysOnTheBanListUntilUnbanned()
+    private static ServerFixture MultiplayerWithAdmin() => new("Multiplayer", config => config["Server"]!["InitialAdmin"] = "Alice");
+
+    /// <summary>Waits until the server has ended the client's connection and let the player go.</summary>
+    private static async Task WaitUntilGoneAsync(ServerFixture server, GameClient player, string playerId)
     {
-        using var server = new ServerFixture();
-        await using var admin = await server.JoinAtMainMenuAsync();
-        admin.Watch("player.kicked");
-        const string player = "00000000000000000000000000000001";
-
-        Assert.StartsWith("Error: Player nobody is not online", await admin.ConsoleAsync(server, "core.kick_player nobody"));
-        await admin.ConsoleAsync(server, $"core.kick_player {player} spamming chat");
-
-        Assert.Equal("You have been kicked: spamming chat", (await admin.WaitForAsync("Connection.ForceDisconnect")).GetProperty("reason").GetString());
-        Assert.Equal("spamming chat", (await admin.WaitForAsync("player.kicked")).GetProperty("reason").GetString());
-        Assert.Equal($"Player {player} has been banned. Reason: griefing", await admin.ConsoleAsync(server, $"core.ban_player {player} griefing"));
-        Assert.Contains(player, await admin.ConsoleAsync(server, "core.ban_list"));
-        await admin.ConsoleAsync(server, $"core.unban_player {player}");
-        Assert.Equal("No players are currently banned.", await admin.ConsoleAsync(server, "core.ban_list"));
+        var network = server.Services.GetRequiredService<NetworkService>();
+        for (var waited = 0; player.Connection.State != HubConnectionState.Disconnected || network.GetConnections(playerId).Length > 0; waited += 50)
+        {
+            Assert.True(waited < 30_000, $"{playerId} is still connected.");
+            await Task.Delay(50);
+        }
     }
 
     [Fact]
-    public async Task AServerSettingChangedByTheAdminIsAnnouncedAndSavedToConfig()
+    public async Task AKickedPlayerIsToldWhyAndLetGoAndABannedOneStaysOnTheBanListUntilUnbanned()
     {
-        using var server = new ServerFixture();
-        await using var admin = await server.JoinAtMainMenuAsync();
-        admin.Watch("server.config_changed", "server.config_saved");
+        using var server = MultiplayerWithAdmin();
+        await using var alice = await server.JoinAsNameAsync("Alice");
+        await using var bob = await server.JoinAsNameAsync("Bob");
+        await using var console = await server.OpenConsoleAsync(alice);
+        bob.Watch("player.kicked");
 
-        await admin.SendCommandAsync("core.update_server_config", new { serverName = "Test Prime" });
-        Assert.Equal("Test Prime", (await admin.WaitForAsync("server.config_changed")).GetProperty("ServerName").GetString());
-        await admin.SendCommandAsync("core.save_config");
-        Assert.True((await admin.WaitForAsync("server.config_saved")).GetProperty("success").GetBoolean());
+        Assert.Equal("Error: Player nobody not found.", await console.ExecuteAsync("core.ban_player nobody"));
+        // A role is named as asked, not as another name of the same flag.
+        Assert.StartsWith("Role SpaceMaster has been added to player Bob.", await console.ExecuteAsync("core.assign_role Bob SpaceMaster"));
+        await console.ExecuteAsync("core.kick_player Bob spamming chat");
 
-        var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(server.WorkingDirectory, "config.json")))!;
-        Assert.Equal("Test Prime", saved["Server"]!["ServerName"]!.GetValue<string>());
+        Assert.Equal("You have been kicked: spamming chat", (await bob.WaitForAsync("Connection.ForceDisconnect")).GetProperty("reason").GetString());
+        Assert.Equal("spamming chat", (await bob.WaitForAsync("player.kicked")).GetProperty("reason").GetString());
+        await WaitUntilGoneAsync(server, bob, "Bob");
+        Assert.Equal("Error: Player Bob is not online.", await console.ExecuteAsync("core.kick_player Bob"));
+        Assert.Equal("Player Bob has been banned. Reason: griefing", await console.ExecuteAsync("core.ban_player Bob griefing"));
+        Assert.Contains("Bob", await console.ExecuteAsync("core.ban_list"));
+        await console.ExecuteAsync("core.unban_player Bob");
+        Assert.Equal("No players are currently banned.", await console.ExecuteAsync("core.ban_list"));
+    }
+
+    [Fact]
+    public async Task TheAdminScreenSetsMaxPlayersForTheNextJoinAndKicksFromAPlayersRow()
+    {
+        using var server = MultiplayerWithAdmin();
+        await using var alice = await server.JoinAsNameAsync("Alice");
+        await using var bob = await server.JoinAsNameAsync("Bob");
+        alice.Watch("player.kicked", "server.settings_saved");
+
+        var screen = await alice.SendAndWaitForViewAsync("server.console.open", null, "server_console");
+        await alice.SendCommandAsync("server.console.save_settings", new { senderId = "slider_max_players", value = 2 });
+        Assert.Equal(2, (await alice.WaitForAsync("server.settings_saved")).GetProperty("maxPlayers").GetInt32());
+        await using var carol = await server.JoinAsync("?name=Carol");
+        Assert.Equal("The server is full.", (await carol.WaitForAsync("Connection.ForceDisconnect")).GetProperty("reason").GetString());
+
+        // The client sends a row's menu item as its command with its payload.
+        var rows = SystemViewTests.FindWidget(screen, "grid_server_players").GetProperty("rows").EnumerateArray();
+        var kick = rows.Single(r => r.GetProperty("id").GetString() == "Bob").GetProperty("ContextMenuItems").EnumerateArray()
+            .Single(i => i.GetProperty("Text").GetString() == "Kick");
+        await alice.SendCommandAsync(kick.GetProperty("Command").GetString()!, kick.GetProperty("CommandPayload"));
+
+        Assert.True((await alice.WaitForAsync("player.kicked", k => k.GetProperty("playerId").GetString() == "Bob")).GetProperty("success").GetBoolean());
+        await WaitUntilGoneAsync(server, bob, "Bob");
     }
 }

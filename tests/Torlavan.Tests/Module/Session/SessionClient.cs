@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api.Console;
 using Torlavan.Tests.Server;
@@ -55,6 +56,29 @@ internal static class SessionClient
 
         throw new TimeoutException($"No console output for '{line}'.");
     }
+
+    /// <summary>Joins a Multiplayer server by name, as a new player (or one who logged out).</summary>
+    public static async Task<GameClient> JoinAsNameAsync(this ServerFixture server, string name)
+    {
+        var player = await server.JoinAsync("?name=" + name);
+        await player.WaitForAsync("UI.Update");
+        return player;
+    }
+
+    /// <summary>The session token the player was sent on joining.</summary>
+    public static string Token(this GameClient player) => player.Received("Auth.Session")[0].GetProperty("token").GetString()!;
+
+    /// <summary>A started console hub connection, as the player (SinglePlayer: none needed).</summary>
+    public static async Task<HubConnection> OpenConsoleAsync(this ServerFixture server, GameClient? player = null)
+    {
+        var console = server.Connect(Torlavan.Server.Program.ConsoleHubPath, player is null ? "" : "?access_token=" + player.Token());
+        await console.StartAsync();
+        return console;
+    }
+
+    /// <summary>Runs a line on the console hub; what it printed.</summary>
+    public static async Task<string> ExecuteAsync(this HubConnection console, string line)
+        => (await console.InvokeAsync<JsonElement>("Execute", line)).GetProperty("message").GetString()!;
 
     /// <summary>POST /api/stage/invoke; the gateway's <c>StageResultPayload</c>.</summary>
     public static async Task<JsonElement> StageAsync(this ServerFixture server, string verb, object args)

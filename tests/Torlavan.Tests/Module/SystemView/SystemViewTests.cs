@@ -159,7 +159,7 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
         return value.ValueKind != JsonValueKind.Undefined;
     }
 
-    private static JsonElement FindWidget(JsonElement update, string id)
+    internal static JsonElement FindWidget(JsonElement update, string id)
     {
         var stack = new Stack<JsonElement>([update.GetProperty("root")]);
         while (stack.Count > 0)
