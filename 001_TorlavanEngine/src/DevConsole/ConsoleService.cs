@@ -143,7 +143,7 @@ public sealed class ConsoleService : IConsoleService
         var hasPermission = permService.HasPermissionAsync(context.PlayerId, cmd.RequiredRole).GetAwaiter().GetResult();
         if (!hasPermission)
         {
-            var permError = ConsoleExecuteResult.Error($"Permission denied: command requires {cmd.RequiredRole} role.");
+            var permError = ConsoleExecuteResult.Error($"Permission denied: command requires {cmd.RequiredRole.Names()} role.");
             AppendLine(sessionId, permError.Message);
             return permError;
         }

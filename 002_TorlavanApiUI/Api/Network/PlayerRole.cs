@@ -64,4 +64,16 @@ public static class PlayerRoleExtensions
     public static PlayerRole AddRole(this PlayerRole roles, PlayerRole role) => roles | role;
 
     public static PlayerRole RemoveRole(this PlayerRole roles, PlayerRole role) => roles & ~role;
+
+    /// <summary>
+    /// The five roles held, by their own names (a flag value would print under any synonym), e.g.
+    /// "Player, ServerAdmin"; "None" when none is held.
+    /// </summary>
+    public static string Names(this PlayerRole roles)
+    {
+        var names = new[] { (PlayerRole.Player, "Player"), (PlayerRole.Spectator, "Spectator"), (PlayerRole.ServerAdmin, "ServerAdmin"),
+                (PlayerRole.SpaceMaster, "SpaceMaster"), (PlayerRole.Server, "Server") }
+            .Where(role => roles.HasRole(role.Item1)).Select(role => role.Item2).ToList();
+        return names.Count > 0 ? string.Join(", ", names) : "None";
+    }
 }

@@ -25,9 +25,8 @@ namespace Torlavan4X.Core.Features.Multiplayer
     {
         private static readonly PlayerManagementFeature PlayerManagement = new();
 
-        /// <summary>The roles the player list shows by name; the last two it offers to grant and revoke.</summary>
-        private static readonly (string Name, PlayerRole Role)[] Roles =
-            [("Player", PlayerRole.Player), ("Spectator", PlayerRole.Spectator), ("ServerAdmin", PlayerRole.ServerAdmin), ("SpaceMaster", PlayerRole.SpaceMaster)];
+        /// <summary>The roles a player's row offers to grant and revoke.</summary>
+        private static readonly (string Name, PlayerRole Role)[] ToggledRoles = [("ServerAdmin", PlayerRole.ServerAdmin), ("SpaceMaster", PlayerRole.SpaceMaster)];
 
         public IPlayerPersistence Persistence { get; set; } = default!;
 
@@ -101,14 +100,14 @@ namespace Torlavan4X.Core.Features.Multiplayer
                 {
                     ["id"] = playerId,
                     ["name"] = string.IsNullOrWhiteSpace(profile?.DisplayName) ? playerId : profile!.DisplayName,
-                    ["roles"] = string.Join(", ", Roles.Where(r => roles.HasRole(r.Role)).Select(r => r.Name))
+                    ["roles"] = roles.Names()
                 };
                 var actions = new List<MenuItemDefinition>
                 {
                     new() { Text = "Kick", Command = "server.console.kick_player", CommandPayload = new { playerId } },
                     new() { Text = "Ban", Command = "server.console.ban_player", CommandPayload = new { playerId } }
                 };
-                foreach (var (role, flag) in Roles[2..])
+                foreach (var (role, flag) in ToggledRoles)
                 {
                     var held = roles.HasRole(flag);
                     actions.Add(new() { Text = (held ? "Revoke " : "Grant ") + role, Command = "server.console.toggle_role", CommandPayload = new { playerId, role, enabled = !held } });

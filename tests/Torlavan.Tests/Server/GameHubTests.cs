@@ -82,7 +82,7 @@ public sealed class GameHubTests
 
         Assert.Equal("Your roles: Player, ServerAdmin", await aliceConsole.ExecuteAsync("player.roles"));
         Assert.Equal("Your roles: Player", await bobConsole.ExecuteAsync("player.roles"));
-        Assert.StartsWith("Permission denied", await bobConsole.ExecuteAsync("core.kick_player Alice"));
+        Assert.Equal("Permission denied: command requires ServerAdmin role.", await bobConsole.ExecuteAsync("core.kick_player Alice"));
 
         bob.Watch("Toast.Dismissed");
         await bob.SendCommandAsync("core.toast.dismiss", new { id = "t1" });
