@@ -61,8 +61,10 @@ public sealed class FleetOrderTests
         // One ship is picked in the fleet's ship list and detached into a fleet of its own.
         var shipRow = NavalRows(session, "naval_ship_list_grid").Last();
         await session.SendAsync("core.system_view.select_naval_ship_list_rows", new { selectedKey = new[] { shipRow.GetProperty("id").GetString() }, row = shipRow });
+        // The race's civilian lines may have their starter fleets by now; the follower is the new fleet.
+        var before = session.All<FleetComponent>().Select(f => f.Id).ToHashSet();
         await session.SendAsync("core.system_view.detach_naval_selection");
-        var followerId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() != "Survey Squadron 1" && f.Value.RaceEntityId == session.World.GetEntity(anchorId)!.Get<FleetComponent>().RaceEntityId).Id;
+        var followerId = session.All<FleetComponent>().Single(f => !before.Contains(f.Id) && f.Value.RaceEntityId == session.World.GetEntity(anchorId)!.Get<FleetComponent>().RaceEntityId).Id;
 
         await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = followerId.Id });
         var anchorNode = NavalValue(session, "naval_formation_anchor_tree", "Nodes").EnumerateArray().Single();
