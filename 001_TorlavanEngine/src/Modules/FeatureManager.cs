@@ -501,7 +501,16 @@ public class FeatureManager : IFeatureManager
             return false;
         }
 
-        // Disable the mod first if it's still in the active set — leaving stale
+        var deletedDir = await _modHub.UninstallModAsync(modId);
+        // A null or blank directory means nothing was deleted (not found or protected); the mod
+        // stays enabled, manifests are kept and no rescan runs.
+        if (string.IsNullOrWhiteSpace(deletedDir))
+        {
+            _logger.Warn(nameof(FeatureManager), $"Uninstall: module '{modId}' not found or protected — nothing removed.");
+            return false;
+        }
+
+        // Disable the removed mod if it's still in the active set — leaving stale
         // entries pointing at a deleted directory would break the next config validation.
         if (GetActiveIds().Any(id => string.Equals(id, modId, StringComparison.OrdinalIgnoreCase)))
         {
@@ -509,15 +518,6 @@ public class FeatureManager : IFeatureManager
             // failure result rather than throwing, so it is not logged here.
             try { await ToggleFeatureAsync(modId, false); }
             catch (Exception ex) { _logger.Warn(nameof(FeatureManager), $"Uninstall: disable of '{modId}' failed (continuing): {ex.Message}"); }
-        }
-
-        var deletedDir = await _modHub.UninstallModAsync(modId);
-        // A null or blank directory means nothing was deleted; manifests are kept and no rescan
-        // runs.
-        if (string.IsNullOrWhiteSpace(deletedDir))
-        {
-            _logger.Warn(nameof(FeatureManager), $"Uninstall: module '{modId}' not found or protected — nothing removed.");
-            return false;
         }
 
         // Manifests under the deleted directory are dropped before the rescan so they no longer

@@ -95,7 +95,7 @@ public class ModHubService : IModHubService
     {
         if (!_hubConfig.EnableModDownloads) {
             _logger.Warn("ModHub", "Installation blocked: Mod downloads are disabled in config.json.");
-            return;
+            throw new InvalidOperationException("Mod downloads are disabled in config.json.");
         }
         try
         {

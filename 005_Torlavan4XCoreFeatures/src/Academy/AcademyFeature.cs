@@ -20,7 +20,7 @@ public sealed class AcademyFeature : IFeature
     {
         context.RegisterSystem(new AcademyInitializationSystem());
         context.RegisterSystem(new E2EAcademyProbeSystem());
-        context.RegisterSystem(new LeaderTrainingSystem());
+        context.RegisterSystem(new LeaderTrainingSystem(events: context.Events));
         context.RegisterSystem(new CrewTrainingSystem());
 
         // Register components

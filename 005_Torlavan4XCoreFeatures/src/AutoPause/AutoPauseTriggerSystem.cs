@@ -192,9 +192,10 @@ public sealed class AutoPauseTriggerSystem : ISystem
     /// <summary>
     /// Maps a faction entity id to the Name of its owning player, or returns empty when the faction
     /// id is not positive, no race matches, or no player matches. Both scans visit every entity,
-    /// and the last match wins.
+    /// and the last match wins. The systems that publish the auto-pause events name the player
+    /// with it.
     /// </summary>
-    private static string ResolveFactionPlayerId(IWorld world, long factionId)
+    internal static string ResolveFactionPlayerId(IWorld world, long factionId)
     {
         if (factionId <= 0)
         {

@@ -208,6 +208,10 @@ namespace Torlavan4X.Core.Features.EventLog
         private void ClearSearch(IFeatureContext context, CommandContext ctx, object? _) =>
             _runtime?.FilterWorkflow.ClearSearch(ctx);
 
+        [ModCommand("core.event_log.copy_row_clipboard", PlayerRole.Player)]
+        private void CopyRowToClipboard(IFeatureContext context, CommandContext ctx, object? payload) =>
+            _runtime?.FilterWorkflow.CopyRowToClipboard(ctx, payload);
+
         [ModCommand("core.event_log.navigate", PlayerRole.Player)]
         private void Navigate(IFeatureContext context, CommandContext ctx, object? payload) =>
             _runtime?.NavigationWorkflow.Navigate(context, ctx, payload);

@@ -85,6 +85,34 @@ internal sealed class EventLogFilterWorkflow
         _publisher.RefreshConnection(ctx.ConnectionId);
     }
 
+    /// <summary>
+    /// Sends the text of the row the menu item names (else the selected row) to the connection as
+    /// "Clipboard.Copy", for the client to put on the clipboard: time, race, type, system and
+    /// message, tab-separated, as the grid shows them.
+    /// </summary>
+    internal void CopyRowToClipboard(CommandContext ctx, object? payload)
+    {
+        var rowId = (payload is null ? null : EventLogPayloadReader.ResolveSelectedRowId(payload))
+            ?? _runtime.GetSelectedRowId(ctx.ConnectionId);
+        if (string.IsNullOrWhiteSpace(rowId))
+            return;
+
+        // Row ids count from the first published row: the last MaxRowsPerConnection entries.
+        var entries = _runtime.LoadFilteredEntries(ctx.ConnectionId);
+        var rows = entries.Skip(Math.Max(0, entries.Count - EventLogFeature.MaxRowsPerConnection)).ToList();
+        for (var index = 0; index < rows.Count; index++)
+        {
+            var row = _runtime.RowProjector.BuildEventRowDictionary(rows[index], index, null);
+            if (!string.Equals(row["id"] as string, rowId, StringComparison.Ordinal))
+                continue;
+
+            var text = string.Join("\t", row["time"], row["race"], row["type"], row["system"], row["message"]);
+            _runtime.NetworkService.SendToConnection(ctx.ConnectionId, "Clipboard.Copy", new { text });
+            _runtime.SendInfoToast(ctx.ConnectionId, "Event copied to the clipboard.");
+            return;
+        }
+    }
+
     internal void SearchEvents(CommandContext ctx, object? payload)
     {
         if (payload is not System.Text.Json.JsonElement json || json.ValueKind != System.Text.Json.JsonValueKind.Object)

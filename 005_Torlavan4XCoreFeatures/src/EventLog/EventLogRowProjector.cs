@@ -103,6 +103,7 @@ internal sealed class EventLogRowProjector
             {
                 ["Text"]    = "Copy to Clipboard",
                 ["Command"] = "core.event_log.copy_row_clipboard",
+                ["CommandPayload"] = new Dictionary<string, object?> { ["rowId"] = rowId },
             },
         };
 

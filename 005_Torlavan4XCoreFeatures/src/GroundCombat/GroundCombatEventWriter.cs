@@ -2,6 +2,7 @@ using Torlavan.Api;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Combat.Events;
 using Torlavan4X.Core.Features.EventLog.Components;
+using Torlavan4X.Core.Features.AutoPause;
 
 namespace Torlavan4X.Core.Features.GroundCombat;
 
@@ -187,6 +188,14 @@ internal static class GroundCombatEventWriter
             DefaultBgColor = "#2e0f0f",
             DefaultFgColor = "#ff6666"
         });
+        // The commander was the colony's, so the colony's owner lost a leader.
+        var colony = world?.GetEntity(colonyId);
+        if (colony is not null && colony.Has<ColonyComponent>())
+        {
+            events.Publish(new LeaderDiedEvent(
+                AutoPauseTriggerSystem.ResolveFactionPlayerId(world!, colony.Get<ColonyComponent>().OwnerRaceId.Id),
+                (long)(timestamp * 1000.0)));
+        }
     }
 
     /// <summary>

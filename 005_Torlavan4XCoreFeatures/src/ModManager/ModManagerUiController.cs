@@ -396,7 +396,7 @@ internal sealed class ModManagerUiController
                     if (WidgetUtils.FindById(root, "inspector_action") is ButtonDefinition uninstallButton)
                     {
                         uninstallButton.Command = "core.uninstall_mod";
-                        uninstallButton.CommandPayload = new { id = selection.Id };
+                        uninstallButton.CommandPayload = new { modId = selection.Id };
                     }
                 }
                 else
@@ -419,7 +419,7 @@ internal sealed class ModManagerUiController
                     if (WidgetUtils.FindById(root, "inspector_action") is ButtonDefinition uninstallButton)
                     {
                         uninstallButton.Command = "core.uninstall_mod";
-                        uninstallButton.CommandPayload = new { id = selection.Id };
+                        uninstallButton.CommandPayload = new { modId = selection.Id };
                     }
                 }
                 else

@@ -36,9 +36,13 @@ public sealed class ProgramsFeature : IFeature
     /// <summary>
     /// Every plan command, including the mutating ones, is open to the Observer role.
     /// </summary>
+    /// <summary>
+    /// The sender receives the plans as "Programs.List" ({plans: [{planId, type, state, version}]}).
+    /// </summary>
     [ModCommandAttribute("core.programs.list", PlayerRole.Observer)]
     private void OnList(IFeatureContext fc, CommandContext ctx, object payload) =>
-        ProgramsWorkflow.List(fc.World, ctx, ToJson(payload));
+        fc.Network.SendToConnection(ctx.ConnectionId, "Programs.List",
+            new { plans = ProgramsWorkflow.List(fc.World, ctx, ToJson(payload)) });
 
     [ModCommandAttribute("core.programs.get", PlayerRole.Observer)]
     private void OnGet(IFeatureContext fc, CommandContext ctx, object payload)
@@ -49,12 +53,28 @@ public sealed class ProgramsFeature : IFeature
             ctx.Logger.Warn("Programs", $"{CommandPrefix}.get requires planId and type.");
             return;
         }
-        // Get only logs the result at debug level; it returns no data to the sender.
+        // The sender receives the plan with its payload as "Programs.Plan"; a plan not found
+        // answers with found = false.
         if (ProgramsWorkflow.TryGet(fc.World, planId, type, out var def, out var text))
+        {
             ctx.Logger.Debug("Programs",
                 $"plan {def.PlanId} type={def.Type} state={def.State} v{def.Version} payload={text.Length} chars");
+            fc.Network.SendToConnection(ctx.ConnectionId, "Programs.Plan", new
+            {
+                found = true,
+                planId = (string)def.PlanId,
+                type = (string)def.Type,
+                state = def.State.ToString(),
+                version = def.Version,
+                updatedAtSeconds = def.UpdatedAtSeconds,
+                payloadJson = text,
+            });
+        }
         else
+        {
             ctx.Logger.Warn("Programs", $"get target {type}/{planId} not found.");
+            fc.Network.SendToConnection(ctx.ConnectionId, "Programs.Plan", new { found = false, planId, type });
+        }
     }
 
     [ModCommandAttribute("core.programs.create", PlayerRole.Observer)]

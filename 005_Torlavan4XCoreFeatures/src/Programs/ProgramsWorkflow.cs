@@ -10,16 +10,19 @@ namespace Torlavan4X.Core.Features.Programs;
 // Engine-owned persistence workflow for plan records (create/update/activate/archive).
 internal static class ProgramsWorkflow
 {
-    internal static void List(IWorld world, CommandContext ctx, JsonElement payload)
+    internal static IReadOnlyList<PlanSummary> List(IWorld world, CommandContext ctx, JsonElement payload)
     {
-        // Query-only annotation: enumerate and log; never mutate world state.
+        // Query-only annotation: enumerate, log and return the plans; never mutate world state.
         string? typeFilter = ParseOptionalString(payload, "type");
-        foreach (PlanSummary plan in ListPlans(world, typeFilter))
+        IReadOnlyList<PlanSummary> plans = ListPlans(world, typeFilter);
+        foreach (PlanSummary plan in plans)
         {
             ctx.Logger.Debug(
                 "Programs",
                 $"plan {plan.PlanId} type={plan.Type} state={plan.State} v{plan.Version}");
         }
+
+        return plans;
     }
 
     // Reads only; no mutation. Optional Type filter mirrors the core.programs.list command payload.

@@ -39,7 +39,7 @@ public sealed class ResearchFeature : IFeature
         context.RegisterSystem(new ResearchProgressSystem());
         context.RegisterSystem(new LabAllocationSystem());
         context.RegisterSystem(new ColonyStartupResearchSeedingSystem());
-        context.RegisterSystem(new ResearchQueueSystem(context.Registry));
+        context.RegisterSystem(new ResearchQueueSystem(context.Registry, context.Events));
     }
 
     public void OnDisable() => Ui = null;

@@ -4,6 +4,7 @@ using Torlavan.Api;
 using Torlavan.Api.Modding;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Academy.Components;
+using Torlavan4X.Core.Features.AutoPause;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Leaders;
 using Torlavan4X.Core.Features.Research.Components;
@@ -23,9 +24,12 @@ public sealed class LeaderTrainingSystem : ISystem
     private const double DefaultGovernorProbability = 0.04;
     private const double DefaultScientistProbability = 0.04;
 
-    public LeaderTrainingSystem(Random? random = null)
+    private readonly IEventBus? _events;
+
+    public LeaderTrainingSystem(Random? random = null, IEventBus? events = null)
     {
         _random = random ?? new Random();
+        _events = events;
     }
 
     public void Update(IWorld world, GameTime time)
@@ -79,6 +83,10 @@ public sealed class LeaderTrainingSystem : ISystem
             {
                 GenerateLeader(world, request.ownerRaceId, tempAcademy);
             }
+
+            _events?.Publish(new LeaderRecruitedEvent(
+                AutoPauseTriggerSystem.ResolveFactionPlayerId(world, request.ownerRaceId.Id),
+                (long)(time.TotalTime * 1000.0)));
         }
     }
 

@@ -2,6 +2,7 @@ using Torlavan.Api;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.AutoPause;
 
 namespace Torlavan4X.Core.Features.Combat.Systems;
 
@@ -175,6 +176,11 @@ public sealed class CombatDetectionSystem : ISystem
                 Timestamp = timestamp,
                 EventDescription = "Fleet Combat Started"
             });
+            // Each side's player hears of it as one side of the combat.
+            _context.Events.Publish(new FleetCombatStartedEvent(
+                AutoPauseTriggerSystem.ResolveFactionPlayerId(world, raceId),
+                string.Empty,
+                (long)(timestamp * 1000.0)));
         }
     }
 

@@ -12,6 +12,7 @@ using Torlavan4X.Core.Features.TurretDesigner.Components;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Research.Components;
 using Torlavan4X.Core.Features.Research.Data;
+using Torlavan4X.Core.Features.AutoPause;
 
 namespace Torlavan4X.Core.Features.Research.Systems;
 
@@ -25,10 +26,12 @@ namespace Torlavan4X.Core.Features.Research.Systems;
 public sealed class ResearchQueueSystem : ISystem
 {
     private readonly IGameRegistry _registry;
+    private readonly IEventBus? _events;
 
-    public ResearchQueueSystem(IGameRegistry registry)
+    public ResearchQueueSystem(IGameRegistry registry, IEventBus? events = null)
     {
         _registry = registry;
+        _events = events;
     }
 
     public void Update(IWorld world, GameTime time)
@@ -80,6 +83,9 @@ public sealed class ResearchQueueSystem : ISystem
                 EventCategory.PopResearch,
                 false,
                 time.TotalTime);
+            _events?.Publish(new ResearchCompletedEvent(
+                AutoPauseTriggerSystem.ResolveFactionPlayerId(world, project.RaceId),
+                (long)(time.TotalTime * 1000.0)));
 
             // Design unlocks match on the project's Id, so they must run before the entity is
             // destroyed.

@@ -11,6 +11,7 @@ using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Ruins.Components;
 using Torlavan4X.Core.Features.Survey.Components;
+using Torlavan4X.Core.Features.AutoPause;
 
 namespace Torlavan4X.Core.Features.Ship.Systems
 {
@@ -390,6 +391,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                             continue;
                         }
 
+                        PublishFleetArrived(world, in fleet, time.TotalTime);
                         StopFleetInOrbit(world, fleetId, ref fleet, NormalizeEntityId(waypoint.SystemBodyEntityId), time.TotalTime, waypoint.MinDistance);
                         break;
                     }
@@ -460,6 +462,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                             continue;
                         }
 
+                        PublishFleetArrived(world, in fleet, time.TotalTime);
                         StopFleetInOrbit(world, fleetId, ref fleet, NormalizeEntityId(waypoint.SystemBodyEntityId), time.TotalTime, waypoint.MinDistance);
                         break;
                     }
@@ -1253,6 +1256,14 @@ namespace Torlavan4X.Core.Features.Ship.Systems
             });
         }
 
+        /// <summary>
+        /// The fleet has carried out its last order; its owner's player hears of the arrival.
+        /// </summary>
+        private void PublishFleetArrived(IWorld world, in FleetComponent fleet, double totalTime)
+            => _eventBus?.Publish(new FleetArrivedEvent(
+                AutoPauseTriggerSystem.ResolveFactionPlayerId(world, fleet.RaceEntityId),
+                (long)(totalTime * 1000.0)));
+
         private void PublishColonyEvent(
             IWorld world,
             EntityId fleetId,
@@ -1300,6 +1311,12 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 DefaultBgColor = success ? "#163b2b" : "#4a2719",
                 DefaultFgColor = "#f3efe5"
             });
+            if (success)
+            {
+                _eventBus.Publish(new PlanetColonizedEvent(
+                    AutoPauseTriggerSystem.ResolveFactionPlayerId(world, raceId.Id),
+                    (long)(totalTime * 1000.0)));
+            }
         }
 
         /// <summary>

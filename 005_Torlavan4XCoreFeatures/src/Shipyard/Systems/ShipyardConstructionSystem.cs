@@ -18,6 +18,7 @@ using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.ColonySummary;
 using Torlavan4X.Core.Features.Shipyard.Components;
+using Torlavan4X.Core.Features.AutoPause;
 using Sys = Torlavan.Api.ISystem;
 
 namespace Torlavan4X.Core.Features.Shipyard.Systems;
@@ -585,6 +586,12 @@ public sealed class ShipyardConstructionSystem : Sys
             DefaultBgColor = ShipyardTaskBgColor,
             DefaultFgColor = ShipyardTaskFgColor
         });
+        if (task.TaskType == ShipyardTaskType.Construction && colonyEntity.Has<ColonyComponent>())
+        {
+            _eventBus.Publish(new ConstructionCompletedEvent(
+                AutoPauseTriggerSystem.ResolveFactionPlayerId(world, colonyEntity.Get<ColonyComponent>().OwnerRaceId.Id),
+                (long)(timestamp * 1000.0)));
+        }
     }
 
     private static string DescribeCompletionMessage(IWorld world, IEntityRef taskEntity, ShipyardTask task, IEntityRef colonyEntity)
