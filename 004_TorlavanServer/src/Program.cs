@@ -18,6 +18,7 @@ using Torlavan.Engine.Systems;
 using Torlavan.Engine.UI;
 using Torlavan.Engine.UI.DataBinding;
 using Torlavan.Engine.UI.Systems;
+using Torlavan.Engine.Validation;
 using Torlavan.Server.Hubs;
 using Torlavan.Server.Services;
 
@@ -111,6 +112,16 @@ public class Program
         await featureManager.RefreshAvailableFeaturesAsync();
         moduleLoader.ScanForFeatures(typeof(TimeControlFeature).Assembly);
         var plan = moduleLoader.CreateStartupPlan(services.GetRequiredService<Torlavan.Api.Configuration.IConfiguration>());
+        // A configuration the feature manager would refuse (no main menu or no mod manager) cannot be
+        // mended from the game's screens: the server starts in safe mode, where players get the
+        // safe console and /safe-mode reset.
+        var validation = services.GetRequiredService<IConfigurationValidator>()
+            .Validate(plan.Features.Select(f => f.Manifest).OfType<FeatureManifest>());
+        if (!validation.IsValid)
+        {
+            logger.Error("Server", "Starting in safe mode: " + string.Join(", ", validation.Errors));
+            services.GetRequiredService<SafeModeState>().Enable();
+        }
         await featureManager.EnableStartupFeaturesAsync(plan);
 
         // After the features registered their components and registry types.

@@ -417,9 +417,9 @@ public sealed class ConsoleService : IConsoleService
     {
         factoryPath = null;
 
-        // Attempt to locate repo-relative src/Torlavan.Server/config.json from cwd.
+        // Attempt to locate the server's own repo-relative 004_TorlavanServer/config.json from cwd.
         // This keeps the safe-mode reset mechanism simple for mod developers.
-        var found = TryFindRepoFile("src/Torlavan.Server/config.json");
+        var found = TryFindRepoFile("004_TorlavanServer/config.json");
         if (found != null)
         {
             factoryPath = found;

@@ -68,6 +68,7 @@ public sealed class LvtStudioController : ControllerBase
     [HttpPut("ui-files/{*path}")]
     [ProducesResponseType(204)]
     [ProducesResponseType(400)]
+    [ProducesResponseType(404)]
     [ProducesResponseType(500)]
     public async Task<IActionResult> UpdateUiFile(string path, [FromBody] UiFileContent request)
     {
@@ -85,6 +86,12 @@ public sealed class LvtStudioController : ControllerBase
         if (!IsValidJson(request.Content, out var error))
         {
             return BadRequest(new { error = "Invalid JSON: " + error });
+        }
+
+        // Saving only overwrites a file that exists; new files go through POST.
+        if (_fileService.LoadFile(path) == null)
+        {
+            return NotFound(new { error = "File not found", path });
         }
 
         var success = _fileService.SaveFile(path, request.Content);

@@ -564,7 +564,7 @@ public sealed class UiFileDiscoveryService
         var current = new DirectoryInfo(startDir);
         while (current is not null)
         {
-            var candidate = Path.Combine(current.FullName, "src", "Torlavan4X.Core", "Assets", "UI");
+            var candidate = Path.Combine(current.FullName, "005_Torlavan4XCoreFeatures", "Assets", "UI");
             if (Directory.Exists(candidate))
             {
                 return candidate;
