@@ -1,8 +1,12 @@
+using System.IO.Compression;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
+using Torlavan.Stubs.ModHub;
 using Torlavan4X.Core.Features.Programs.Components;
 
 namespace Torlavan.Tests.Module.Session;
@@ -11,23 +15,40 @@ namespace Torlavan.Tests.Module.Session;
 public sealed class PlayerServicesTests
 {
     [Fact]
-    public async Task AnAudioSettingIsKeptForThePlayerAndShownWhenSettingsOpenAgain()
+    public async Task EveryChoiceAndSliderEndTheSettingsViewOffersIsKeptAndShownWhenSettingsOpenAgain()
     {
         using var server = new ServerFixture();
         await using var player = await server.JoinAtMainMenuAsync();
-        player.Watch("Settings.Audio");
-        await player.SendAndWaitForViewAsync("core.settings", null, "settings");
+        var view = await player.SendAndWaitForViewAsync("core.settings", null, "settings");
 
-        await player.SendCommandAsync("core.settings.set_audio", new { id = "slider_master_volume", value = 35 });
+        // Every option of each select, then each slider's end, as the client sends them.
+        var kept = new Dictionary<string, string>();
+        foreach (var widget in Descendants(view.GetProperty("root")))
+        {
+            var command = widget.TryGetProperty("command", out var c) && c.ValueKind == JsonValueKind.String ? c.GetString() : null;
+            if (command is not ("core.settings.set_interface" or "core.settings.set_audio"))
+                continue;
+            var id = widget.GetProperty("id").GetString()!;
+            var values = widget.GetProperty("Type").GetString() switch
+            {
+                "Select" => widget.GetProperty("options").EnumerateArray().Select(o => o.GetProperty("value")).ToList(),
+                "Slider" => [widget.GetProperty("max")],
+                _ => [],
+            };
+            foreach (var value in values)
+            {
+                await player.SendCommandAsync(command, new { id, value });
+                kept[id] = value.ToString();
+            }
+        }
 
-        Assert.Equal(35, (await player.WaitForAsync("Settings.Audio")).GetProperty("masterVolume").GetDouble());
         await player.SendCommandAsync("core.settings.close");
         var since = player.Count;
         await player.SendCommandAsync("core.settings");
-        var shown = await player.WaitForAsync("UI.Patch", p => p.TryGetProperty("patches", out var patches)
-            && patches.EnumerateArray().Any(x => x.GetProperty("targetId").GetString() == "slider_master_volume"), since);
-        Assert.Equal(35, shown.GetProperty("patches").EnumerateArray()
-            .Single(x => x.GetProperty("targetId").GetString() == "slider_master_volume").GetProperty("value").GetDouble());
+        var shown = (await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("\"select_theme\""), since))
+            .GetProperty("patches").EnumerateArray().ToDictionary(p => p.GetProperty("targetId").GetString()!, p => p.GetProperty("value").ToString());
+        Assert.Equal(10, kept.Count);
+        Assert.All(kept, k => Assert.Equal(k.Value, shown[k.Key]));
     }
 
     [Fact]
@@ -43,6 +64,74 @@ public sealed class PlayerServicesTests
         Assert.Equal("torlavan4x.core.programs", changed.GetProperty("featureId").GetString());
         Assert.False(changed.GetProperty("enabled").GetBoolean());
         Assert.DoesNotContain("torlavan4x.core.programs", server.Services.GetRequiredService<IFeatureManager>().GetActiveIds());
+    }
+
+    [Fact]
+    public async Task AModOfTheHubIsInstalledAndUninstalledFromTheModManagerScreen()
+    {
+        var zips = Directory.CreateTempSubdirectory("torlavan-hub-").FullName;
+        WriteModZip(Path.Combine(zips, "SampleMod.zip"));
+        await using var hub = ModHubServer.Build(["--urls", "http://127.0.0.1:0", "--mods", zips]);
+        await hub.StartAsync();
+        using var server = new ServerFixture("SinglePlayer", config =>
+        {
+            config["Hub"]!["Port"] = new Uri(hub.Urls.Single()).Port;
+            config["Hub"]!["EnableModDownloads"] = true;
+        });
+        await using var player = await server.JoinAtMainMenuAsync();
+        var modDir = Path.Combine(server.WorkingDirectory, "Modules", "SampleMod");
+
+        await player.SendCommandAsync("core.toggle_mod_manager");
+        // The hub's mods are listed once the Mod Manager has fetched them.
+        var listed = await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "mod_manager"
+            && Widget(u, "hub_mod_grid").GetProperty("rows") is { ValueKind: JsonValueKind.Array } rows && rows.GetArrayLength() > 0);
+        var row = Widget(listed, "hub_mod_grid").GetProperty("rows")[0];
+        await ClickInspectorActionAsync(player, row, "Install");
+        await player.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Mod installed"));
+        Assert.True(File.Exists(Path.Combine(modDir, "module.json")));
+
+        await ClickInspectorActionAsync(player, row, "Uninstall");
+        await player.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Uninstalled sample.mod"));
+        Assert.False(Directory.Exists(modDir));
+    }
+
+    [Fact]
+    public async Task WithDownloadsOffNothingIsInstalledAndTheCoreModuleIsNeitherUninstalledNorSwitchedOff()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.JoinAtMainMenuAsync();
+        await player.SendAndWaitForViewAsync("core.toggle_mod_manager", null, "mod_manager");
+
+        await player.SendCommandAsync("core.install_mod", new { downloadUrl = "mods/files/SampleMod.zip" });
+        Assert.Equal("Install failed", (await player.WaitForAsync("Toast.Show")).GetProperty("title").GetString());
+        await player.SendCommandAsync("core.uninstall_mod", new { modId = "torlavan4x.core" });
+        await player.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Could not uninstall"));
+
+        Assert.Contains("torlavan4x.core", server.Services.GetRequiredService<IFeatureManager>().GetActiveIds());
+        Assert.Empty(player.Received("OnFeatureStateChanged"));
+    }
+
+    [Fact]
+    public async Task AFleetReachingTheEndOfItsOrdersPausesTheGame()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        player.Watch("AutoPause.Triggered");
+        var fleet = (await server.LookupAsync("Survey Squadron 1")).Single();
+
+        // An order to where the fleet stands is carried out on the next tick.
+        await server.StageAsync("fleet.move", new
+        {
+            id = fleet.GetProperty("id").GetProperty("id").GetInt64(),
+            at = new { x = fleet.GetProperty("x").GetDouble(), y = fleet.GetProperty("y").GetDouble() },
+        });
+        await player.SendCommandAsync("core.speed_normal");
+
+        await player.WaitForAsync("AutoPause.Triggered", t => t.GetProperty("eventId").GetString() == "fleet_arrived");
+        var loop = server.Services.GetRequiredService<IGameLoop>();
+        for (var i = 0; i < 100 && loop.TimeScale != 0; i++)
+            await Task.Delay(50);
+        Assert.Equal(0, loop.TimeScale);
     }
 
     [Fact]
@@ -151,5 +240,58 @@ public sealed class PlayerServicesTests
             .Single(c => c.TryGetProperty("planId", out var id) && id.GetString() == "mine-mars");
         Assert.Equal((int)PlanState.Active, plan.GetProperty("state").GetInt32());
         Assert.Equal("mining", plan.GetProperty("type").GetString());
+    }
+
+    private static IEnumerable<JsonElement> Descendants(JsonElement node)
+    {
+        if (node.ValueKind == JsonValueKind.Object)
+        {
+            yield return node;
+            foreach (var child in node.EnumerateObject().SelectMany(p => Descendants(p.Value)))
+                yield return child;
+        }
+        else if (node.ValueKind == JsonValueKind.Array)
+        {
+            foreach (var child in node.EnumerateArray().SelectMany(Descendants))
+                yield return child;
+        }
+    }
+
+    private static JsonElement Widget(JsonElement update, string id)
+        => Descendants(update.GetProperty("root")).First(w => w.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.String && i.GetString() == id);
+
+    /// <summary>Selects the hub row as its own command does and clicks the inspector's button once it reads <paramref name="text"/>.</summary>
+    private static async Task ClickInspectorActionAsync(GameClient player, JsonElement row, string text)
+    {
+        var since = player.Count;
+        await player.SendCommandAsync(row.GetProperty("command").GetString()!, row.GetProperty("commandPayload"));
+        var action = Widget(await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "mod_manager"
+            && Widget(u, "inspector_action") is var a && a.GetProperty("text").GetString() == text && a.GetProperty("isEnabled").GetBoolean(), since), "inspector_action");
+        await player.SendCommandAsync(action.GetProperty("command").GetString()!, action.GetProperty("commandPayload"));
+    }
+
+    /// <summary>
+    /// A mod zip as a hub serves it: one top folder with module.json, a feature manifest and an
+    /// assembly holding a feature that does nothing.
+    /// </summary>
+    private static void WriteModZip(string path)
+    {
+        var assembly = new PersistedAssemblyBuilder(new AssemblyName("SampleMod"), typeof(object).Assembly);
+        var feature = assembly.DefineDynamicModule("SampleMod").DefineType("SampleMod.SampleFeature", TypeAttributes.Public | TypeAttributes.Sealed, typeof(object), [typeof(IFeature)]);
+        feature.DefineDefaultConstructor(MethodAttributes.Public);
+        foreach (var method in typeof(IFeature).GetMethods())
+        {
+            feature.DefineMethod(method.Name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.NewSlot | MethodAttributes.HideBySig,
+                typeof(void), method.GetParameters().Select(p => p.ParameterType).ToArray()).GetILGenerator().Emit(OpCodes.Ret);
+        }
+        feature.CreateType();
+
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        using (var dll = zip.CreateEntry("SampleMod/SampleMod.dll").Open())
+            assembly.Save(dll);
+        using (var module = new StreamWriter(zip.CreateEntry("SampleMod/module.json").Open()))
+            module.Write("""{"id": "sample.mod", "displayName": "Sample Mod", "version": "1.0.0", "description": "A sample."}""");
+        using (var manifest = new StreamWriter(zip.CreateEntry("SampleMod/Features/Sample/feature.json").Open()))
+            manifest.Write("""{"id": "sample.mod", "displayName": "Sample Mod", "version": "1.0.0"}""");
     }
 }
