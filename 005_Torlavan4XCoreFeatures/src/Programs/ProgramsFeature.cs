@@ -34,10 +34,8 @@ public sealed class ProgramsFeature : IFeature
     public void OnDisable() { }
 
     /// <summary>
-    /// Every plan command, including the mutating ones, is open to the Observer role.
-    /// </summary>
-    /// <summary>
-    /// The sender receives the plans as "Programs.List" ({plans: [{planId, type, state, version}]}).
+    /// Every plan command, including the mutating ones, is open to the Observer role. The sender of
+    /// list receives the plans as "Programs.List" ({plans: [{planId, type, state, version}]}).
     /// </summary>
     [ModCommandAttribute("core.programs.list", PlayerRole.Observer)]
     private void OnList(IFeatureContext fc, CommandContext ctx, object payload) =>

@@ -18,10 +18,13 @@ public sealed class NpcDesignTests
         using var server = new ServerFixture();
         var world = server.Services.GetRequiredService<IWorld>();
         var loop = server.Services.GetRequiredService<IGameLoop>();
+        await using var player = await server.JoinAtMainMenuAsync();
         var started = await server.StageAsync("start_game", new { npr_count = 1 });
         Assert.True(started.GetProperty("ok").GetBoolean(), started.GetRawText());
         var npr = started.GetProperty("data").GetProperty("races").EnumerateArray()
             .Single(r => !r.GetProperty("isPlayer").GetBoolean()).GetProperty("id").GetInt64();
+        // Three game years run unattended: the player turns auto-pause off, as the settings' checkbox does.
+        await player.SendCommandAsync("core.toggle_autopause", new { id = "check_auto_pause", isChecked = false });
 
         // Thirty game days a second. The NPR's first ship construction cycle once it has a naval
         // yard auto-designs components from the unlocked techs and then designs its classes; the
