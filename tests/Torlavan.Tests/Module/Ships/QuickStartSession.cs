@@ -40,6 +40,8 @@ internal sealed class QuickStartSession : IAsyncDisposable
         await player.SendCommandAsync("p4x.game.quick_start");
         for (var i = 0; i < 300 && session.Count<ColonyComponent>() == 0; i++)
             await Task.Delay(100);
+        // Auto-pause off, as the settings' checkbox leaves it: the clock runs only as the test asks.
+        await player.SendCommandAsync("core.toggle_autopause", new { id = "check_auto_pause", isChecked = false });
         await player.SendCommandAsync("core.speed_pause");
         await Task.Delay(500);
         return session;
