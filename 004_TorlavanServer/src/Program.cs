@@ -18,6 +18,7 @@ using Torlavan.Engine.Systems;
 using Torlavan.Engine.UI;
 using Torlavan.Engine.UI.DataBinding;
 using Torlavan.Engine.UI.Systems;
+using Torlavan.Engine.Validation;
 using Torlavan.Server.Hubs;
 using Torlavan.Server.Services;
 
@@ -90,16 +91,23 @@ public class Program
         network.OnBroadcastState = data => gameHub.Clients.All.SendAsync("GameState", data);
         network.OnBroadcastEvent = (eventType, payload) => gameHub.Clients.All.SendAsync(eventType, payload);
         network.OnSendToPlayer = (playerId, eventType, payload) => gameHub.Clients.User(playerId).SendAsync(eventType, payload);
-        network.OnSendToConnection = (connectionId, eventType, payload) => gameHub.Clients.Client(connectionId).SendAsync(eventType, payload);
+        network.OnSendToConnection = async (connectionId, eventType, payload) =>
+        {
+            await gameHub.Clients.Client(connectionId).SendAsync(eventType, payload);
+            // A connection told to go (kicked, banned) is ended, as GameHub ends a refused one.
+            if (eventType == "Connection.ForceDisconnect")
+                GameHub.Abort(connectionId);
+        };
 
         // Its constructor registers console.toggle / console.execute and the safe-mode join hook.
         services.GetRequiredService<DeveloperConsoleCoordinator>();
         services.GetRequiredService<StageInvokeCorrelator>().Start();
 
         var systems = services.GetRequiredService<ISystemRegistry>();
+        // The clock syncs ahead of the input in each pass, so a command (a save) finds the speed the loop runs at.
+        systems.Register(services.GetRequiredService<GameTimeSyncSystem>());
         systems.Register(services.GetRequiredService<InputSystem>());
         systems.Register(services.GetRequiredService<CommandDispatcher>());
-        systems.Register(services.GetRequiredService<GameTimeSyncSystem>());
         systems.Register(services.GetRequiredService<ReactiveBindingSystem>());
         systems.Register(services.GetRequiredService<WindowRegistrySystem>());
         systems.Register(services.GetRequiredService<UiSystem>());
@@ -111,6 +119,16 @@ public class Program
         await featureManager.RefreshAvailableFeaturesAsync();
         moduleLoader.ScanForFeatures(typeof(TimeControlFeature).Assembly);
         var plan = moduleLoader.CreateStartupPlan(services.GetRequiredService<Torlavan.Api.Configuration.IConfiguration>());
+        // A configuration the feature manager would refuse (no main menu or no mod manager) cannot be
+        // mended from the game's screens: the server starts in safe mode, where players get the
+        // safe console and /safe-mode reset.
+        var validation = services.GetRequiredService<IConfigurationValidator>()
+            .Validate(plan.Features.Select(f => f.Manifest).OfType<FeatureManifest>());
+        if (!validation.IsValid)
+        {
+            logger.Error("Server", "Starting in safe mode: " + string.Join(", ", validation.Errors));
+            services.GetRequiredService<SafeModeState>().Enable();
+        }
         await featureManager.EnableStartupFeaturesAsync(plan);
 
         // After the features registered their components and registry types.

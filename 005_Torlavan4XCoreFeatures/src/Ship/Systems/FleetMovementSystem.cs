@@ -11,6 +11,7 @@ using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Ruins.Components;
 using Torlavan4X.Core.Features.Survey.Components;
+using Torlavan4X.Core.Features.AutoPause;
 
 namespace Torlavan4X.Core.Features.Ship.Systems
 {
@@ -391,6 +392,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                             continue;
                         }
 
+                        PublishFleetArrived(world, in fleet, time.TotalTime);
                         StopFleetInOrbit(world, fleetId, ref fleet, NormalizeEntityId(waypoint.SystemBodyEntityId), time.TotalTime, waypoint.MinDistance);
                         break;
                     }
@@ -461,6 +463,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                             continue;
                         }
 
+                        PublishFleetArrived(world, in fleet, time.TotalTime);
                         StopFleetInOrbit(world, fleetId, ref fleet, NormalizeEntityId(waypoint.SystemBodyEntityId), time.TotalTime, waypoint.MinDistance);
                         break;
                     }
@@ -1254,6 +1257,14 @@ namespace Torlavan4X.Core.Features.Ship.Systems
             });
         }
 
+        /// <summary>
+        /// The fleet has carried out its last order; its owner's player hears of the arrival.
+        /// </summary>
+        private void PublishFleetArrived(IWorld world, in FleetComponent fleet, double totalTime)
+            => _eventBus?.Publish(new FleetArrivedEvent(
+                AutoPauseTriggerSystem.ResolveFactionPlayerId(world, fleet.RaceEntityId),
+                (long)(totalTime * 1000.0)));
+
         private void PublishColonyEvent(
             IWorld world,
             EntityId fleetId,
@@ -1301,6 +1312,12 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 DefaultBgColor = success ? "#163b2b" : "#4a2719",
                 DefaultFgColor = "#f3efe5"
             });
+            if (success)
+            {
+                _eventBus.Publish(new PlanetColonizedEvent(
+                    AutoPauseTriggerSystem.ResolveFactionPlayerId(world, raceId.Id),
+                    (long)(totalTime * 1000.0)));
+            }
         }
 
         /// <summary>
