@@ -115,18 +115,11 @@ internal sealed class QuickStartSession : IAsyncDisposable
         return SendAsync(grid.GetProperty("onSelectionChanged").GetString()!, new { selectedKey = row.GetProperty("id"), row });
     }
 
-    /// <summary>
-    /// Lets the clock run at <paramref name="factor"/> times real time for the given real time,
-    /// starting it again each second as a player does after an event pauses the game; then pauses.
-    /// </summary>
+    /// <summary>Lets the clock run at <paramref name="factor"/> times real time for the given real time; then pauses.</summary>
     public async Task RunAsync(double factor, int milliseconds)
     {
-        for (var waited = 0; waited < milliseconds; waited += 1000)
-        {
-            await Player.SendCommandAsync("core.set_speed", new { factor });
-            await Task.Delay(Math.Min(1000, milliseconds - waited));
-        }
-
+        await Player.SendCommandAsync("core.set_speed", new { factor });
+        await Task.Delay(milliseconds);
         await SendAsync("core.speed_pause");
     }
 
