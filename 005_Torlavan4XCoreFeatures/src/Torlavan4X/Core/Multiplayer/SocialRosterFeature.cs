@@ -182,8 +182,10 @@ public sealed class SocialRosterFeature : IFeature
 
     /// <summary>
     /// Drains the pending sets under the lock, then applies them outside it, so world updates never
-    /// block network callbacks.
+    /// block network callbacks. Runs every frame, also while the game is paused, so a player who
+    /// joins a paused game is listed.
     /// </summary>
+    [RunPhase(SystemRunPhase.Pre)]
     private sealed class PendingNetworkSyncSystem(SocialRosterFeature feature) : ISystem
     {
         private readonly SocialRosterFeature _feature = feature;
