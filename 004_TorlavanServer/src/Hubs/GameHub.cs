@@ -133,18 +133,15 @@ public sealed class GameHub : Hub<IGameClient>
             && !string.Equals(query?["password"].ToString(), password, StringComparison.Ordinal))
             return (null, "Wrong server password.");
 
-        var token = query?["access_token"].ToString();
-        if (!string.IsNullOrEmpty(token))
-        {
-            var tokenPlayer = await _players.ValidateSessionTokenAsync(token);
-            return tokenPlayer is null ? (null, "Session expired; join again with a name.") : (tokenPlayer, null);
-        }
+        // PlayerUserIdProvider named the connection by the player of its token, or by a name that
+        // is new or whose player logged out (no session token left); nobody otherwise.
+        if (!string.IsNullOrEmpty(query?["access_token"].ToString()))
+            return Context.UserIdentifier is { } tokenPlayer ? (tokenPlayer, null) : (null, "Session expired; join again with a name.");
 
         var name = query?["name"].ToString().Trim();
         if (string.IsNullOrEmpty(name))
             return (null, "A player name or session token is required.");
-        // A name whose player logged out (no session token left) signs in again.
-        if (await _players.GetPlayerAsync(name) is not null && await _players.HasSessionTokenAsync(name))
+        if (Context.UserIdentifier is null)
             return (null, $"The name '{name}' is taken; join with its session token.");
 
         var roles = string.Equals(name, _serverConfig.InitialAdmin, StringComparison.Ordinal)
