@@ -25,6 +25,8 @@ namespace Torlavan.Engine.Data;
         /// these ids, and Deserialize replaces only these.
         /// </summary>
         private readonly HashSet<string> _runtimeBlueprints = new();
+        /// <summary>How an override's component is read and written: fields too, names in any case.</summary>
+        private static readonly System.Text.Json.JsonSerializerOptions OverrideJsonOptions = new() { IncludeFields = true, PropertyNameCaseInsensitive = true };
 
         public Catalog(IGameLogger? logger = null, ComponentRegistry? componentRegistry = null)
         {
@@ -170,18 +172,17 @@ namespace Torlavan.Engine.Data;
         /// </summary>
         private void ApplyComponentOverride(IEntityRef entity, Type componentType, System.Text.Json.Nodes.JsonNode jsonNode)
         {
-            var options = new System.Text.Json.JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true };
             var current = entity.GetAllComponents().FirstOrDefault(c => c.GetType() == componentType);
             var merged = current is null
                 ? new System.Text.Json.Nodes.JsonObject()
-                : System.Text.Json.JsonSerializer.SerializeToNode(current, componentType, options)!.AsObject();
+                : System.Text.Json.JsonSerializer.SerializeToNode(current, componentType, OverrideJsonOptions)!.AsObject();
             foreach (var (name, value) in jsonNode.AsObject())
             {
                 var key = merged.Select(p => p.Key).FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase)) ?? name;
                 merged[key] = value?.DeepClone();
             }
 
-            var component = System.Text.Json.JsonSerializer.Deserialize(merged, componentType, options);
+            var component = System.Text.Json.JsonSerializer.Deserialize(merged, componentType, OverrideJsonOptions);
             typeof(IEntityRef).GetMethod(nameof(IEntityRef.Set))!.MakeGenericMethod(componentType).Invoke(entity, new[] { component });
         }
 
