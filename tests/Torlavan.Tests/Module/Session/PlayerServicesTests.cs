@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
+using Torlavan.Tests.Module.SystemView;
 using Torlavan.Stubs.ModHub;
 using Torlavan4X.Core.Features.Programs.Components;
 
@@ -84,8 +85,8 @@ public sealed class PlayerServicesTests
         await player.SendCommandAsync("core.toggle_mod_manager");
         // The hub's mods are listed once the Mod Manager has fetched them.
         var listed = await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "mod_manager"
-            && Widget(u, "hub_mod_grid").GetProperty("rows") is { ValueKind: JsonValueKind.Array } rows && rows.GetArrayLength() > 0);
-        var row = Widget(listed, "hub_mod_grid").GetProperty("rows")[0];
+            && SystemViewTests.FindWidget(u, "hub_mod_grid").GetProperty("rows") is { ValueKind: JsonValueKind.Array } rows && rows.GetArrayLength() > 0);
+        var row = SystemViewTests.FindWidget(listed, "hub_mod_grid").GetProperty("rows")[0];
         await ClickInspectorActionAsync(player, row, "Install");
         await player.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Mod installed"));
         Assert.True(File.Exists(Path.Combine(modDir, "module.json")));
@@ -257,16 +258,13 @@ public sealed class PlayerServicesTests
         }
     }
 
-    private static JsonElement Widget(JsonElement update, string id)
-        => Descendants(update.GetProperty("root")).First(w => w.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.String && i.GetString() == id);
-
     /// <summary>Selects the hub row as its own command does and clicks the inspector's button once it reads <paramref name="text"/>.</summary>
     private static async Task ClickInspectorActionAsync(GameClient player, JsonElement row, string text)
     {
         var since = player.Count;
         await player.SendCommandAsync(row.GetProperty("command").GetString()!, row.GetProperty("commandPayload"));
-        var action = Widget(await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "mod_manager"
-            && Widget(u, "inspector_action") is var a && a.GetProperty("text").GetString() == text && a.GetProperty("isEnabled").GetBoolean(), since), "inspector_action");
+        var action = SystemViewTests.FindWidget(await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "mod_manager"
+            && SystemViewTests.FindWidget(u, "inspector_action") is var a && a.GetProperty("text").GetString() == text && a.GetProperty("isEnabled").GetBoolean(), since), "inspector_action");
         await player.SendCommandAsync(action.GetProperty("command").GetString()!, action.GetProperty("commandPayload"));
     }
 
