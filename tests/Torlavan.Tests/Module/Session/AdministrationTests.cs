@@ -50,6 +50,22 @@ public sealed class AdministrationTests
     }
 
     [Fact]
+    public async Task AServerSettingChangedByTheAdminIsAnnouncedAndSavedToConfig()
+    {
+        using var server = new ServerFixture();
+        await using var admin = await server.JoinAtMainMenuAsync();
+        admin.Watch("server.config_changed", "server.config_saved");
+
+        await admin.SendCommandAsync("core.update_server_config", new { serverName = "Test Prime" });
+        Assert.Equal("Test Prime", (await admin.WaitForAsync("server.config_changed")).GetProperty("ServerName").GetString());
+        await admin.SendCommandAsync("core.save_config");
+        Assert.True((await admin.WaitForAsync("server.config_saved")).GetProperty("success").GetBoolean());
+
+        var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(server.WorkingDirectory, "config.json")))!;
+        Assert.Equal("Test Prime", saved["Server"]!["ServerName"]!.GetValue<string>());
+    }
+
+    [Fact]
     public async Task TheAdminScreenSetsMaxPlayersForTheNextJoinAndKicksFromAPlayersRow()
     {
         using var server = MultiplayerWithAdmin();
