@@ -490,8 +490,6 @@ public sealed class GroundCombatFeature : IFeature
             return;
 
         var raceId = colonyRef.Get<Torlavan4X.Core.Components.ColonyComponent>().OwnerRaceId;
-        // The seeded formation's number of units.
-        const int BasePopulation = 10;
         var unitClassId = FindRaceUnitClass(featureContext.World, raceId);
         if (unitClassId == EntityId.Invalid)
         {
@@ -541,7 +539,7 @@ public sealed class GroundCombatFeature : IFeature
         {
             FormationEntityId = formationRef.Id,
             UnitClassDefEntityId = unitClassId,
-            UnitCount = BasePopulation,
+            UnitCount = 10,
             SpeciesEntityId = EntityId.Invalid,
             Morale = 100,
             FortificationLevel = 1.0f,
