@@ -61,7 +61,7 @@ public sealed class LeaderAssignmentTargetSyncSystem : ISystem
         }
     }
 
-    private static void EnsureGovernorTarget(IWorld world, EntityId colonyId)
+    internal static void EnsureGovernorTarget(IWorld world, EntityId colonyId)
     {
         IEntityRef? colony = world.GetEntity(colonyId);
         if (colony == null)

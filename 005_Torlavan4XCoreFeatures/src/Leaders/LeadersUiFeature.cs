@@ -1551,7 +1551,7 @@ namespace Torlavan4X.Core.Features.Leaders
         {
             if (context.World.GetEntity(colonyId) is { } colony && !colony.Has<LeaderAssignmentTargetComponent>())
             {
-                new LeaderAssignmentTargetSyncSystem().Update(context.World, default);
+                LeaderAssignmentTargetSyncSystem.EnsureGovernorTarget(context.World, colonyId);
             }
 
             var (success, reason) = LeaderAssignmentSystem.TryAssignLeaderWithReason(context.World, leaderId, colonyId, leaderName);
