@@ -50,7 +50,7 @@ public sealed class ExternalSystemDetailVerb : IStageAction
             // A scenario's bodies are those whose orbits lead to its star.
             ctx.World.ForEach<CelestialBodyComponent>((bid, ref _) =>
             {
-                if (bid.Id == id.Id || !OrbitsInto(ctx.World, bid, id)) return;
+                if (bid.Id == id.Id || TeleportVerb.FindSystemRoot(ctx.World, bid) != id.Id) return;
                 var pos = ctx.World.GetEntity(bid) is { } e && e.Has<PositionComponent>() ? e.Get<PositionComponent>() : default;
                 bodies.Add(new { id = bid.Id, bodyIndex = (int?)null, parentBodyIndex = (int?)null, family = (string?)null, posX = (double)pos.X, posY = (double)pos.Y });
             });
@@ -96,18 +96,5 @@ public sealed class ExternalSystemDetailVerb : IStageAction
             bodyCount = bodies.Count,
             bodies
         });
-    }
-
-    /// <summary>Whether the body's orbit-parent chain reaches the star (at most 32 hops).</summary>
-    private static bool OrbitsInto(IWorld world, EntityId bodyId, EntityId starId)
-    {
-        var current = world.GetEntity(bodyId);
-        for (var hops = 0; hops < 32 && current is not null && current.Has<OrbitComponent>(); hops++)
-        {
-            var parent = current.Get<OrbitComponent>().Parent;
-            if (parent.Id == starId.Id) return true;
-            current = world.GetEntity(parent);
-        }
-        return false;
     }
 }

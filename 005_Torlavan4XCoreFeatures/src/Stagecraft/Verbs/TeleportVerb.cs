@@ -199,7 +199,7 @@ public sealed class TeleportVerb : IStageAction
     }
 
     /// <summary>Walk the OrbitComponent.Parent chain until the root (no orbit / no parent).</summary>
-    private static long FindSystemRoot(IWorld world, EntityId entityId)
+    internal static long FindSystemRoot(IWorld world, EntityId entityId)
     {
         // 32 hops is comfortably more than any real star-system tree.
         var current = entityId;
