@@ -49,7 +49,7 @@ public sealed class GameSessionTests
         Assert.Equal(["race", "colony"], found.Select(e => e.GetProperty("kind").GetString()));
         Assert.Equal(Id(found[0]), OwnerId(found[1]));
         // The HUD clock starts on the year the game was set up with.
-        Assert.StartsWith("2100-01-01", SessionClient.WidgetText(game, "lbl_time"));
+        Assert.StartsWith("2100-01-01", Ships.QuickStartSession.Widget(game, "lbl_time").GetProperty("text").GetString());
     }
 
     [Fact]

@@ -94,20 +94,6 @@ internal static class SessionClient
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    /// <summary>The text of the widget with that id in a widget tree (a UI.Update), or null.</summary>
-    public static string? WidgetText(JsonElement node, string id)
-    {
-        if (node.ValueKind == JsonValueKind.Object && node.TryGetProperty("id", out var found) && found.ValueKind == JsonValueKind.String && found.GetString() == id)
-            return node.GetProperty("text").GetString();
-        var children = node.ValueKind switch
-        {
-            JsonValueKind.Object => node.EnumerateObject().Select(p => p.Value),
-            JsonValueKind.Array => node.EnumerateArray(),
-            _ => [],
-        };
-        return children.Select(c => WidgetText(c, id)).FirstOrDefault(t => t is not null);
-    }
-
     /// <summary>Lets the game clock run at <paramref name="speed"/> for a moment, then pauses it.</summary>
     public static async Task RunTimeAsync(this ServerFixture server, int speed)
     {
