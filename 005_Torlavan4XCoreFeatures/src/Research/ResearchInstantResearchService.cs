@@ -240,7 +240,7 @@ internal static class ResearchInstantResearchService
         return span.TrimEnd().ToString();
     }
 
-    private static int ResolveColonyRaceId(IWorld world, EntityId colonyId)
+    internal static int ResolveColonyRaceId(IWorld world, EntityId colonyId)
     {
         // If the exact id is not found, the same id with generation 0 is tried next.
         IEntityRef? colonyEntity =

@@ -191,7 +191,7 @@ internal static class ResearchProjectFactory
             LabCount = labCount,
             AssignedScientist = scientistId,
             ColonyId = normalizedColonyId,
-            RaceId = ResolveColonyRaceId(world, normalizedColonyId),
+            RaceId = ResearchInstantResearchService.ResolveColonyRaceId(world, normalizedColonyId),
             GameId = 0,
             IsPaused = false,
             IsActive = true,
@@ -286,7 +286,7 @@ internal static class ResearchProjectFactory
             LabCount = labCount,
             AssignedScientist = scientistId,
             ColonyId = normalizedColonyId,
-            RaceId = ResolveColonyRaceId(world, normalizedColonyId),
+            RaceId = ResearchInstantResearchService.ResolveColonyRaceId(world, normalizedColonyId),
             GameId = 0,
             IsPaused = false,
             IsActive = true,
@@ -372,7 +372,7 @@ internal static class ResearchProjectFactory
             LabCount = labCount,
             AssignedScientist = scientistId,
             ColonyId = normalizedColonyId,
-            RaceId = ResolveColonyRaceId(world, normalizedColonyId),
+            RaceId = ResearchInstantResearchService.ResolveColonyRaceId(world, normalizedColonyId),
             GameId = 0,
             IsPaused = false,
             IsActive = true,
@@ -455,7 +455,7 @@ internal static class ResearchProjectFactory
             LabCount = labCount,
             AssignedScientist = scientistId,
             ColonyId = normalizedColonyId,
-            RaceId = ResolveColonyRaceId(world, normalizedColonyId),
+            RaceId = ResearchInstantResearchService.ResolveColonyRaceId(world, normalizedColonyId),
             GameId = 0,
             IsPaused = false,
             IsActive = true,
@@ -536,7 +536,7 @@ internal static class ResearchProjectFactory
             LabCount = labCount,
             AssignedScientist = scientistId,
             ColonyId = normalizedColonyId,
-            RaceId = ResolveColonyRaceId(world, normalizedColonyId),
+            RaceId = ResearchInstantResearchService.ResolveColonyRaceId(world, normalizedColonyId),
             GameId = 0,
             IsPaused = false,
             IsActive = true,
@@ -555,16 +555,6 @@ internal static class ResearchProjectFactory
         ctx.Logger.Debug(
             "Research",
             $"Created project for ground unit class '{displayName}' labs={labCount} annualRP={assignment.AnnualRP} cost={techCost} colony={normalizedColonyId} scientist={scientistId}");
-    }
-
-    /// <summary>
-    /// A project belongs to the race that owns its colony; 0 when the colony is gone or has no
-    /// owner.
-    /// </summary>
-    internal static int ResolveColonyRaceId(IWorld world, EntityId colonyId)
-    {
-        IEntityRef? colony = world.GetEntity(colonyId);
-        return colony is not null && colony.Has<ColonyComponent>() ? (int)colony.Get<ColonyComponent>().OwnerRaceId.Id : 0;
     }
 
     /// <summary>

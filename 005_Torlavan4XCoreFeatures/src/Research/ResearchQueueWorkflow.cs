@@ -127,7 +127,7 @@ internal static class ResearchQueueWorkflow {
             LabCount = activeProject.LabCount,
             AssignedScientist = assignedScientist,
             ColonyId = normalizedColonyId,
-            RaceId = ResearchProjectFactory.ResolveColonyRaceId(world, normalizedColonyId),
+            RaceId = ResearchInstantResearchService.ResolveColonyRaceId(world, normalizedColonyId),
             GameId = 0,
             IsPaused = false,
             IsActive = false,

@@ -28,6 +28,7 @@ using Torlavan4X.Core.Features.Npc.Data;
 using Torlavan4X.Core.Features.SpaceMasterSpawn;
 using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Ship;
+using Torlavan4X.Core.Features.Ship.Systems;
 using Torlavan4X.Core.Systems;
 
 namespace Torlavan4X.Core.Features.SpaceMasterSpawn;
@@ -990,13 +991,7 @@ public sealed class SpaceMasterSpawnFeature : IFeature
             return SystemViewContext.CurrentViewedSystemId;
         }
 
-        var colonyId = EntityId.Invalid;
-        _world!.ForEach((EntityId id, ref ColonyComponent colony) =>
-        {
-            if (colonyId == EntityId.Invalid && colony.OwnerRaceId.Id == ownerRaceId.Id)
-                colonyId = id;
-        });
-        return FleetFactory.ResolveSystemEntityId(_world, colonyId).Id;
+        return FleetFactory.ResolveSystemEntityId(_world!, AdminCommandSeedingSystem.FindHomeColonyId(_world!, ownerRaceId)).Id;
     }
 
     /// <summary>

@@ -652,7 +652,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
         /// broken by the lower entity id. NormalizeFleetWaypointOrderIndices sorts the same way. A
         /// negative OrderIndex hides a waypoint from both. Returns false when the fleet has none.
         /// </summary>
-        private bool TryFindCurrentWaypoint(IWorld world, EntityId fleetId, out EntityId waypointId, out FleetWaypoint waypoint)
+        internal static bool TryFindCurrentWaypoint(IWorld world, EntityId fleetId, out EntityId waypointId, out FleetWaypoint waypoint)
         {
             bool found = false;
             int bestOrderIndex = int.MaxValue;
