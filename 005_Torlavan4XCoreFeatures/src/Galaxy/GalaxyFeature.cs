@@ -161,13 +161,16 @@ internal static class GalaxyLayerAttributeComputer
         world.ForEach<FleetComponent>((EntityId id, ref FleetComponent fleet) =>
         {
             if (fleet.RaceEntityId != factionId) return;
-            if (!civilianFleetIds.Contains(id.Id))
-                Accumulate(bySystem, ResolveSystemId(world, id.Id, systemByEntity),
-                    a => { a.SetFlag(fleetIdx, true); return a; });
+            bool civilian = civilianFleetIds.Contains(id.Id);
             // The fleet's own id is resolved, which reads FleetComponent.SystemEntityId on the
             // first step.
             Accumulate(bySystem, ResolveSystemId(world, id.Id, systemByEntity),
-                a => { a.SetFlag(allFleetIdx, true); return a; });
+                a =>
+                {
+                    if (!civilian) a.SetFlag(fleetIdx, true);
+                    a.SetFlag(allFleetIdx, true);
+                    return a;
+                });
         });
 
         // Sectors: SectorAssignment owned by faction.
