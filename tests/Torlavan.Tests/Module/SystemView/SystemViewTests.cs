@@ -238,27 +238,7 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
         return value.ValueKind != JsonValueKind.Undefined;
     }
 
-    internal static JsonElement FindWidget(JsonElement update, string id)
-    {
-        var stack = new Stack<JsonElement>([update.GetProperty("root")]);
-        while (stack.Count > 0)
-        {
-            var node = stack.Pop();
-            if (node.ValueKind == JsonValueKind.Object)
-            {
-                if (node.TryGetProperty("id", out var nodeId) && nodeId.ValueKind == JsonValueKind.String && nodeId.GetString() == id)
-                    return node;
-                foreach (var property in node.EnumerateObject())
-                    stack.Push(property.Value);
-            }
-            else if (node.ValueKind == JsonValueKind.Array)
-            {
-                foreach (var item in node.EnumerateArray())
-                    stack.Push(item);
-            }
-        }
-        throw new Xunit.Sdk.XunitException($"No widget {id} in view {update.GetProperty("viewId")}.");
-    }
+    internal static JsonElement FindWidget(JsonElement update, string id) => Ships.QuickStartSession.Widget(update, id);
 
     /// <summary>
     /// One server for the class, with a Sol game started through quick start and then paused, so
