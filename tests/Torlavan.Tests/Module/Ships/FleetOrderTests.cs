@@ -37,18 +37,18 @@ public sealed class FleetOrderTests
         Assert.Equal(AuroraFleetCondition.FuelLessThan50, (AuroraFleetCondition)conditional.ConditionType);
         Assert.True(conditional.OrderIndex > standing.OrderIndex);
         // The orders grid names them as FleetOrderRegistry does.
-        var rows = StandingGridRows(session.Player.Received("UI.Patch").Last(p => StandingGridRows(p) is not null));
+        var rows = NavalRows(session, "naval_standing_grid");
         Assert.Equal(
             ["Refuel at Colony: -", "Activate Shields: Fuel Less Than 50%"],
-            rows!.Value.EnumerateArray().Select(r => $"{Cell(r, "order")}: {Cell(r, "condition")}"));
+            rows.Select(r => $"{Cell(r, "order")}: {Cell(r, "condition")}"));
 
         // The grid sends the row it selects; Up and Delete then act on that order.
-        var conditionalRow = rows.Value.EnumerateArray().Last();
+        var conditionalRow = rows.Last();
         await session.SendAsync("core.system_view.select_naval_standing_rows", new { selectedKey = conditionalRow.GetProperty("id").GetString(), row = conditionalRow });
         await session.SendAsync("core.system_view.move_naval_standing_order_up");
         await session.SendAsync("core.system_view.delete_naval_standing_order");
-        rows = StandingGridRows(session.Player.Received("UI.Patch").Last(p => StandingGridRows(p) is not null));
-        Assert.Equal(["Refuel at Colony"], rows!.Value.EnumerateArray().Select(r => Cell(r, "order")));
+        rows = NavalRows(session, "naval_standing_grid");
+        Assert.Equal(["Refuel at Colony"], rows.Select(r => Cell(r, "order")));
         Assert.Empty(session.All<FleetConditionalOrder>());
     }
 
@@ -219,21 +219,6 @@ public sealed class FleetOrderTests
             .GetProperty("value");
 
     private static List<JsonElement> NavalRows(QuickStartSession session, string gridId) => NavalValue(session, gridId, "Rows").EnumerateArray().ToList();
-
-    /// <summary>The last rows a UI patch gives the standing orders grid, if it gives any.</summary>
-    private static JsonElement? StandingGridRows(JsonElement message)
-    {
-        if (!message.TryGetProperty("patches", out var patches))
-            return null;
-        JsonElement? rows = null;
-        foreach (var patch in patches.EnumerateArray())
-        {
-            if (patch.TryGetProperty("elementId", out var id) && id.GetString() == "naval_standing_grid"
-                && patch.GetProperty("property").GetString() == "Rows")
-                rows = patch.GetProperty("value");
-        }
-        return rows;
-    }
 
     private static string? Cell(JsonElement row, string column) => row.GetProperty(column).GetProperty("Text").GetString();
 }
