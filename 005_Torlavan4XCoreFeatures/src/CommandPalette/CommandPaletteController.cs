@@ -175,11 +175,11 @@ namespace Torlavan4X.Core.Features.CommandPalette
             });
 
             // Pass 5: Index active leaders (commanders/governors).
-            world.ForEach<LeaderComponent, MetadataComponent>((id, ref leader, ref meta) =>
+            world.ForEach<LeaderComponent>((id, ref leader) =>
             {
                 if (!leader.IsActive) return;
 
-                string name = meta.Name.ToString();
+                string name = LeadersUiQueries.ResolveEntityName(world, id, string.Empty);
                 if (string.IsNullOrWhiteSpace(name)) return;
 
                 entries.Add(new CommandPaletteIndexEntry

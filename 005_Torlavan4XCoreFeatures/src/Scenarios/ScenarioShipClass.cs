@@ -449,6 +449,7 @@ internal static class ScenarioFleetSeeder
             IEntityRef? shipyardEntity = world.GetEntity(shipyardEntityId);
             if (shipyardEntity != null && shipyardEntity.Has<Features.Shipyard.Components.Shipyard>())
             {
+                Features.Shipyard.ShipyardCommandSupport.ApplyEntityName(shipyardEntity, Features.Shipyard.ShipyardCommandSupport.GenerateShipyardName(colonyBody, config.Type));
                 // Slipways of 1 is treated as the default and is not applied; zero or negative
                 // values never overwrite the factory value.
                 if (config.Capacity > 0 || config.Slipways != 1)

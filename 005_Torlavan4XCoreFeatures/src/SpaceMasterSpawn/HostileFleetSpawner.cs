@@ -76,6 +76,7 @@ namespace Torlavan4X.Core.Features.SpaceMasterSpawn
                 GovTypeID = 1,
                 ColonizationSkill = 1.0
             });
+            raceEntity.Set(new MetadataComponent { Name = raceName });
             raceEntity.Set(RaceProductionRates.CreateDefault());
             // Commander auto-assignment is turned off for this race.
             raceEntity.Set(new RaceAutoAssignComponent { AutoAssignCommanders = false });

@@ -509,7 +509,8 @@ internal static class SessionLifecycleAuthority
         // Commercial yard here.
         if (!isPreIndustrial)
         {
-            ShipyardEntityFactory.CreateShipyard(world, colonyId, raceEntityId, ShipyardType.Naval);
+            var navalYard = ShipyardEntityFactory.CreateShipyard(world, colonyId, raceEntityId, ShipyardType.Naval);
+            ShipyardCommandSupport.ApplyEntityName(world.GetEntity(navalYard)!, ShipyardCommandSupport.GenerateShipyardName(homeworld, ShipyardType.Naval));
 
             // Commercial yard starts with a capacity of 10,000.
             var commercialYard = ShipyardEntityFactory.CreateShipyard(
@@ -517,6 +518,7 @@ internal static class SessionLifecycleAuthority
             var commercialYardRef = world.GetEntity(commercialYard);
             if (commercialYardRef is not null && commercialYardRef.Has<Torlavan4X.Core.Features.Shipyard.Components.Shipyard>())
             {
+                ShipyardCommandSupport.ApplyEntityName(commercialYardRef, ShipyardCommandSupport.GenerateShipyardName(homeworld, ShipyardType.Commercial));
                 ref var commercialYardState = ref commercialYardRef.Get<Torlavan4X.Core.Features.Shipyard.Components.Shipyard>();
                 // The capacity is applied after the factory returns, overriding whatever default
                 // the factory set.

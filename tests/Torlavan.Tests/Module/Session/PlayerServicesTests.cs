@@ -206,6 +206,26 @@ public sealed class PlayerServicesTests
     }
 
     [Fact]
+    public async Task TheCommandPaletteListsTheLeadersByTheNamesTheCommandersScreenShows()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        // Opening the commanders screen seeds the starting leaders.
+        var view = await player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders");
+        var shown = Descendants(view).Where(n => n.TryGetProperty("id", out var id) && id.GetString()!.StartsWith("leader_"))
+            .Select(n => n.GetProperty("text").GetString()).ToHashSet();
+        player.Watch("CommandPalette.FullIndex");
+        var since = player.Count;
+
+        await player.SendCommandAsync("core.command_palette.open");
+
+        var index = await player.WaitForAsync("CommandPalette.FullIndex", i => i.GetRawText().Contains("\"Leader\""), since);
+        var listed = index.EnumerateArray().Where(e => e.GetProperty("type").GetString() == "Leader").Select(e => e.GetProperty("name").GetString()).ToHashSet();
+        Assert.NotEmpty(shown);
+        Assert.Subset(listed, shown);
+    }
+
+    [Fact]
     public async Task AKeyBoundToAnActionIsInTheDefinitionsAndRefusedForAnother()
     {
         using var server = new ServerFixture();

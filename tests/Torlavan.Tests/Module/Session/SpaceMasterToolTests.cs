@@ -58,6 +58,19 @@ public sealed class SpaceMasterToolTests
     }
 
     [Fact]
+    public async Task AHostileRaceSpawnedWithItsFleetIsLookedUpUnderItsName()
+    {
+        using var server = new ServerFixture();
+        await using var player = await StartAsSpaceMasterAsync(server);
+
+        var reply = await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 1000 2000");
+
+        var race = (await server.LookupAsync("Unknown Hostiles")).Single();
+        Assert.Equal(Regex.Match(reply, @"Race ID: (\d+)").Groups[1].Value, Id(race).ToString());
+        Assert.Equal("Unknown Hostiles", race.GetProperty("name").GetString());
+    }
+
+    [Fact]
     public async Task AnEditedComponentValueIsWhatTheEntityThenHolds()
     {
         using var server = new ServerFixture();
