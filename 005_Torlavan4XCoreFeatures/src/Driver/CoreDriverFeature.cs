@@ -354,6 +354,7 @@ namespace Torlavan4X.Core.Features.Driver
         /// Payload supplies the save name and, optionally, a mod-mismatch policy. Missing services
         /// abort with a warning before the world is touched. Exceptions from LoadGame are not
         /// caught here, and they propagate after the gate scope is disposed.
+        /// A load the policy refuses keeps the world and tells the player why in a toast.
         /// </summary>
         private void HandleLoadSave(CommandContext ctx, object? payload)
         {
@@ -404,12 +405,41 @@ namespace Torlavan4X.Core.Features.Driver
                 defaultViewId = "system_view";
             }
 
+            // LoadGame replaces the world only once the save is accepted, so a load its policy
+            // refuses keeps the running world; the completion says whether it was refused.
+            LoadCompletedEventArgs? completion = null;
+            EventHandler<LoadCompletedEventArgs> handler = (_, e) => completion = e;
+            saveManager.LoadCompleted += handler;
             using (gate.Begin("driver.load_save", ctx.ConnectionId))
             {
-                world.Clear();
-                saveManager.LoadGame(world, saveName, policy);
-                SessionLifecycleAuthority.MarkLoadedSaveActive(world);
-                TryRestoreSimulationClock(ctx.Services, world);
+                try
+                {
+                    saveManager.LoadGame(world, saveName, policy);
+                }
+                finally
+                {
+                    saveManager.LoadCompleted -= handler;
+                }
+
+                if (completion is not { Success: false })
+                {
+                    SessionLifecycleAuthority.MarkLoadedSaveActive(world);
+                    TryRestoreSimulationClock(ctx.Services, world);
+                }
+            }
+
+            if (completion is { Success: false })
+            {
+                _context.Logger.Warn("Driver", $"Load of save '{saveName}' failed: {completion.ErrorMessage}");
+                _context.Network.SendToConnection(ctx.ConnectionId, "Toast.Show", new ToastDto
+                {
+                    Id = $"load_save_{Guid.NewGuid():N}",
+                    Severity = "warning",
+                    Title = "Load Game",
+                    Message = $"Load failed - {completion.ErrorMessage}",
+                    Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                });
+                return;
             }
 
             // Navigation happens after the gate scope has closed, so the view opens on the fully

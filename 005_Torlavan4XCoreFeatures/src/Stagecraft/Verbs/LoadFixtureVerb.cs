@@ -50,6 +50,8 @@ public sealed class LoadFixtureVerb : IStageAction
 
         // Every existing entity is replaced by the fixture's contents.
         ctx.World.RestoreSnapshot(snapshot);
+        // The clock follows the restored world, as a console load does.
+        Torlavan4X.Core.Features.Driver.CoreDriverFeature.TryRestoreSimulationClock(ctx.Services, ctx.World);
         ctx.Logger?.Info("Stagecraft", $"load_fixture: restored '{name}' ({snapshot.EntityCount} entities).");
 
         return StageResult.Success(data: new { name, entityCount = snapshot.EntityCount, createdAt = snapshot.CreatedAt });

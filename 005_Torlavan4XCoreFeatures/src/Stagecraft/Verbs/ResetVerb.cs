@@ -55,6 +55,8 @@ public sealed class ResetVerb : IStageAction
 
         // This replaces the whole world state, so anything done since the capture is lost.
         ctx.World.RestoreSnapshot(snapshot);
+        // The clock follows the restored world, as a console load does.
+        Torlavan4X.Core.Features.Driver.CoreDriverFeature.TryRestoreSimulationClock(ctx.Services, ctx.World);
         ctx.Logger?.Info("Stagecraft", $"reset: restored '{ScenarioStartFixture}' ({snapshot.EntityCount} entities).");
 
         // CreatedAt lets a caller see how old the restored state is.

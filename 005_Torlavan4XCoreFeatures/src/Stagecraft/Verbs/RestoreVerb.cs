@@ -59,6 +59,8 @@ public sealed class RestoreVerb : IStageAction
         // This mutates the live world in place; every existing entity is replaced by the snapshot
         // contents.
         ctx.World.RestoreSnapshot(snapshot);
+        // The clock follows the restored world, as a console load does.
+        Torlavan4X.Core.Features.Driver.CoreDriverFeature.TryRestoreSimulationClock(ctx.Services, ctx.World);
         ctx.Logger?.Info("Stagecraft", $"restore: restored handle '{handle}' ({snapshot.EntityCount} entities).");
 
         // The handle is echoed back and stays usable, so the same snapshot can be restored more

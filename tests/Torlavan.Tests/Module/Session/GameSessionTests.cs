@@ -93,6 +93,41 @@ public sealed class GameSessionTests
     }
 
     [Fact]
+    public async Task AQuickStartAfterTimeHasRunStartsItsClockOnTheStartYear()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await server.RunTimeAsync(100_000);
+
+        await player.SendAndWaitForViewAsync("p4x.game.quick_start", null, "main_menu");
+        await player.SendAndWaitForViewAsync("p4x.game.quick_start.confirm", null, "system_view");
+        await player.SendAndWaitForViewAsync("core.settings", null, "settings");
+        var game = await player.SendAndWaitForViewAsync("core.navigation.back", null, "system_view");
+
+        // The new game's HUD clock reads the default start year's first moment, not the old game's time.
+        Assert.Equal("2050-01-01 00:00", Ships.QuickStartSession.Widget(game, "lbl_time").GetProperty("text").GetString());
+    }
+
+    [Fact]
+    public async Task AUiLoadItsModPolicyRefusesKeepsTheWorldAndSaysWhy()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "save modded");
+        // The save names a mod this server does not have.
+        var path = Path.Combine(server.DataDirectory, "Saves", "modded.json");
+        var save = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path))!;
+        save["header"]!["Mods"]!.AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["Id"] = "missing.mod", ["Version"] = "1.0.0" });
+        File.WriteAllText(path, save.ToJsonString());
+
+        await player.SendCommandAsync("core.load_save", new { saveName = "modded", policy = "Abort" });
+
+        var toast = await player.WaitForAsync("Toast.Show", t => t.GetProperty("title").GetString() == "Load Game");
+        Assert.Contains("Abort", toast.GetProperty("message").GetString());
+        Assert.Single(await server.LookupAsync("Earth"));
+    }
+
+    [Fact]
     public async Task ScreensOpenOverTheGameAndBackReturnsToIt()
     {
         using var server = new ServerFixture();

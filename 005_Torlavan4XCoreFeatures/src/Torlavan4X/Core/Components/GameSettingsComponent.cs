@@ -111,7 +111,7 @@ public struct GameSettingsComponent : IComponent
         NPRGenerationChanceByNPR      = 30,
         MinorTransNewtonianNPRChance  = 10,
         HostilityModifier             = 0,
-        StartingYear                  = 2025,
+        StartingYear                  = 2050,
         NPRBaseExploredTransits       = 0,
         NPRRandomExploredTransits     = 0,
         NPRMaxStartSystems            = 0,
