@@ -67,7 +67,7 @@ internal sealed partial class SystemViewerController
             // If the star being edited no longer exists, the modal stays open and nothing is
             // written.
             if (existing == null) return;
-            existing.Set(new CelestialBodyComponent { Type = CelestialType.Star, Mass = massKg, Radius = diameterKm / 2.0 });
+            existing.Set(new CelestialBodyComponent { Type = CelestialType.Star, Mass = massKg, Radius = diameterKm / 2.0, ParentId = orbitTargetEntityId != existing.Id.Id ? orbitTargetEntityId : 0 });
             existing.Set(new DimensionsComponent { DiameterInKm = diameterKm });
             existing.Set(new PositionComponent { X = targetPos.X + (float)posX, Y = targetPos.Y + (float)posY });
             existing.Set(new GeneratedSystemComponent
@@ -103,7 +103,7 @@ internal sealed partial class SystemViewerController
         }
 
         var entity = world.CreateEntity();
-        entity.Set(new CelestialBodyComponent { Type = CelestialType.Star, Mass = massKg, Radius = diameterKm / 2.0 });
+        entity.Set(new CelestialBodyComponent { Type = CelestialType.Star, Mass = massKg, Radius = diameterKm / 2.0, ParentId = orbitTargetEntityId });
         entity.Set(new DimensionsComponent { DiameterInKm = diameterKm });
         entity.Set(new PositionComponent { X = targetPos.X + (float)posX, Y = targetPos.Y + (float)posY });
         // The suffix letter comes from how many stars the system already lists. For example, two

@@ -11,6 +11,7 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ClassDesign.Data;
 using Torlavan4X.Core.Features.ClassDesign.UI;
 using Torlavan4X.Core.Features.CommandPalette.Data;
+using Torlavan4X.Core.Features.EventLog;
 using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Naming;
 using Torlavan4X.Core.Features.Research.Data;
@@ -66,6 +67,13 @@ public sealed class ModuleDataTests
             .Where(f => f.IsLiteral && f.Name == "AssetId")
             .Select(f => (string)f.GetRawConstantValue()!);
         Assert.All(assetIds.Concat(ViewsLoadedByName), id => Assert.True(assets.Get<WidgetDefinition>(id) is not null, id));
+
+        // The event log names each type the code writes under a named id; an undefined one shows as "#id".
+        var eventTypeIds = typeof(ColonyComponent).Assembly.GetTypes()
+            .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            .Where(f => f.IsLiteral && f.Name.EndsWith("EventTypeId"))
+            .Select(f => (int)f.GetRawConstantValue()!);
+        Assert.All(eventTypeIds, id => Assert.True(EventLogFeature.EventTypeDefinitions.ContainsKey(id), $"event type {id}"));
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
 using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Galaxy;
@@ -41,6 +42,24 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
 
         Assert.Equal(groups["identity"].Concat(groups["physical"]), Fields(grid));
         Assert.Equal(expected.Count, grid.GetProperty("rows").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task AStarAddedInSpaceMasterModeIsListedAmongTheSystemsStars()
+    {
+        await using var player = await game.Server.JoinAsync();
+        var sol = game.FindBody("Sol");
+        Assert.StartsWith("Space Master mode is now ACTIVE.", await player.ConsoleAsync(game.Server, "sm.toggle"));
+
+        await player.SendCommandAsync("core.system_viewer.select_system", new { value = sol.Id.ToString() });
+        await player.SendCommandAsync("core.system_viewer.sm_add_star");
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.sm_add_star_confirm");
+        var update = await player.WaitForAsync("UI.Update", u => IsView("system_viewer")(u) && FindWidget(u, "sv_star_summary_grid").GetProperty("rows").GetArrayLength() > 1, since);
+        await player.ConsoleAsync(game.Server, "sm.toggle");
+
+        var rows = FindWidget(update, "sv_star_summary_grid").GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("name").GetString()).ToList();
+        Assert.Equal(new[] { "Sol", "Sol-B" }, rows.Order());
     }
 
     [Fact]
