@@ -199,6 +199,7 @@ internal static class NavalOrganizationController
         context.CommandDispatcher.Register("core.system_view.side_mil_show_on_map", (ctx, payload) => HandleSideMilShowOnMap(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.side_mil_open_naval_org", (ctx, payload) => HandleSideMilOpenNavalOrg(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.select_side_mil_node", (ctx, payload) => HandleSelectSideMilNode(context, ctx, payload));
+        context.CommandDispatcher.Register("core.system_view.create_side_mil_node", (ctx, payload) => HandleCreateSideMilNode(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.naval_org_show_on_map", (ctx, payload) => HandleNavalOrgShowOnMap(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.open_ship_transfer_modal", (ctx, _) => HandleOpenShipTransferModal(context, ctx));
         context.CommandDispatcher.Register("core.system_view.set_ship_transfer_target", (ctx, payload) => HandleSetShipTransferTarget(context, ctx, payload));
@@ -436,7 +437,8 @@ internal static class NavalOrganizationController
     /// </summary>
     private static void HandleSelectSideMilNode(IFeatureContext context, CommandContext ctx, object payload)
     {
-        if (!NavalOrganizationPayloadReader.TryParseSelection(payload, out var selection))
+        if (!NavalOrganizationPayloadReader.TryParseSelection(payload, out var selection)
+            && !NavalOrganizationPayloadReader.TryParseSelectionFromNodeId(payload, out selection))
             return;
 
         var session = GetOrCreateSession(ctx.ConnectionId);
@@ -445,6 +447,28 @@ internal static class NavalOrganizationController
         PublishSidePanelView(context, ctx.ConnectionId);
         // Uses the stored node rather than the parsed one. Both are the same value at this point.
         TrySendMapFocus(context, ctx.ConnectionId, session.SidePanelSelectedNode, selectOnMap: true);
+    }
+
+    /// <summary>
+    /// The system map holds no name modal, so the side panel's create buttons create the node at
+    /// once, with its suggested name, under the node picked in the side panel.
+    /// </summary>
+    private static void HandleCreateSideMilNode(IFeatureContext context, CommandContext ctx, object payload)
+    {
+        if (!NavalOrganizationPayloadReader.TryParseCreateType(payload, out var createType))
+            return;
+
+        var session = GetOrCreateSession(ctx.ConnectionId);
+        var name = NavalOrganizationService.GetSuggestedCreateName(context.World, session.SelectedRaceId, createType, session.SidePanelSelectedNode);
+        var result = NavalOrganizationHierarchy.CreateNode(context.World, session.SelectedRaceId, createType, session.SidePanelSelectedNode, name);
+        if (result.Success)
+        {
+            session.SidePanelSelectedNode = result.SelectedNode;
+            if (NavalOrganizationService.TryResolveFleetHistoryContext(context.World, result.SelectedNode, out var historyContext))
+                AppendNavalHistoryEntry(context, historyContext, result.Message);
+        }
+
+        PublishSidePanelView(context, ctx.ConnectionId);
     }
 
     /// <summary>

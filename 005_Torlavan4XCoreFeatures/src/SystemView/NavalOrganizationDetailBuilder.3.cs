@@ -60,9 +60,9 @@ internal static partial class NavalOrganizationDetailBuilder
         // entry is added.
         if (rankThemeHandle >= 0)
         {
-            // Options are ordered by level so they read from lowest to highest rank, and the value
-            // is the level written with invariant digits.
-            foreach (var entry in NamingThemeRegistry.GetRankEntries(snapshot.Registry, rankThemeHandle).OrderBy(static entry => entry.Level))
+            // Options are ordered by descending level, the entry rank first, so they read from lowest
+            // to highest rank, and the value is the level written with invariant digits.
+            foreach (var entry in NamingThemeRegistry.GetRankEntries(snapshot.Registry, rankThemeHandle).OrderByDescending(static entry => entry.Level))
                 builder.Add(entry.Naval, entry.Level.ToString(CultureInfo.InvariantCulture));
         }
 

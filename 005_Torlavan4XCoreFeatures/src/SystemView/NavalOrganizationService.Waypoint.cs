@@ -253,11 +253,11 @@ internal static class NavalOrganizationWaypoint
         var ordered = new List<(long Id, int OrderIndex)>();
         foreach (var id in ids)
         {
-            if (snapshot.Waypoints.TryGetValue(id.Id, out var wp))
+            if (snapshot.Waypoints.TryGetValue(id.Id, out var wp) && wp.OrderIndex >= 0)
                 ordered.Add((id.Id, wp.OrderIndex));
         }
-        // Sorting by OrderIndex puts free fleet waypoints (-1) ahead of queued movement waypoints.
-        // Ids missing from the Waypoints map are skipped.
+        // Free fleet waypoints (-1) are no orders and are left out, as are ids missing from the
+        // Waypoints map.
         ordered.Sort((a, b) => a.OrderIndex.CompareTo(b.OrderIndex));
         return ordered.Select(x => x.Id).ToList();
     }
@@ -268,7 +268,7 @@ internal static class NavalOrganizationWaypoint
         var waypoints = new List<FleetWaypoint>();
         foreach (var id in ids)
         {
-            if (snapshot.Waypoints.TryGetValue(id.Id, out var wp))
+            if (snapshot.Waypoints.TryGetValue(id.Id, out var wp) && wp.OrderIndex >= 0)
                 waypoints.Add(wp);
         }
         waypoints.Sort((a, b) => a.OrderIndex.CompareTo(b.OrderIndex));

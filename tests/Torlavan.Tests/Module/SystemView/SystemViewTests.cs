@@ -140,7 +140,7 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
     }
 
     [Fact]
-    public async Task AnAdminCommandEditedInTheNavalScreenIsUpdatedWithARankFromTheRacesTheme()
+    public async Task AnAdminCommandEditedInTheNavalScreenWithARankFromTheRacesThemeGetsACommanderOfThatRank()
     {
         await using var player = await game.Server.JoinAsync();
         var since = player.Count;
@@ -158,8 +158,36 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
         await player.SendCommandAsync("core.system_view.apply_naval_admin_update");
         await player.WaitForAsync("UI.Patch", Status("Updated admin command"), since);
 
-        var admin = game.World.GetEntity(new EntityId(node.GetProperty("commandPayload").GetProperty("entityId").GetInt64()))!.Get<NavalAdminCommand>();
+        var adminEntity = game.World.GetEntity(new EntityId(node.GetProperty("commandPayload").GetProperty("entityId").GetInt64()))!;
+        var admin = adminEntity.Get<NavalAdminCommand>();
         Assert.Equal((7, int.Parse(rank!)), (admin.CommandPriority, admin.MinimumRankPriority));
+
+        // The rank first offered is the one new leaders hold, so a commander meets it.
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.assign_naval_admin_best");
+        await player.WaitForAsync("UI.Patch", Status("Assigned the best available naval commander"), since);
+        var leader = game.World.GetEntity(adminEntity.Get<LeaderAssignmentTargetComponent>().CurrentLeader)!.Get<LeaderComponent>();
+        Assert.True(leader.RankLevel <= admin.MinimumRankPriority);
+    }
+
+    [Fact]
+    public async Task AFleetCreatedFromTheSystemMapsMilitaryPanelGoesUnderTheAdminCommandPickedThere()
+    {
+        await using var player = await game.Server.JoinAsync();
+        var since = player.Count;
+        await player.SendCommandAsync("system_view.switch_side_tab", new { tabId = "military" });
+        var nodes = await WaitForNavalAsync(player, "sv_military_tree", "Nodes", n => n.GetArrayLength() > 0, since);
+        var admin = Descendants(nodes).First(n => n.GetProperty("commandPayload").GetProperty("nodeType").GetString() == "AdminCommand");
+        var adminId = admin.GetProperty("commandPayload").GetProperty("entityId").GetInt64();
+        await player.SendCommandAsync("core.system_view.select_side_mil_node", new { nodeId = admin.GetProperty("id").GetString() });
+
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.create_side_mil_node", new { createType = "Fleet" });
+        nodes = await WaitForNavalAsync(player, "sv_military_tree", "Nodes", n => Descendants(n).Any(IsSelectedFleet), since);
+
+        var fleet = Descendants(nodes).Single(IsSelectedFleet).GetProperty("commandPayload").GetProperty("entityId").GetInt64();
+        Assert.Equal(adminId, game.World.GetEntity(new EntityId(fleet))!.Get<FleetComponent>().AdminCommandEntityId);
+        static bool IsSelectedFleet(JsonElement n) => n.TryGetProperty("isSelected", out var s) && s.GetBoolean() && n.GetProperty("commandPayload").GetProperty("nodeType").GetString() == "Fleet";
     }
 
     [Fact]
