@@ -147,6 +147,9 @@ public sealed class GameHub : Hub<IGameClient>
         var roles = string.Equals(name, _serverConfig.InitialAdmin, StringComparison.Ordinal)
             ? PlayerRole.Player | PlayerRole.ServerAdmin
             : PlayerRole.Player;
+        // Admitted before the account and token are made, so a refused join leaves the name free.
+        if (await CheckAdmissionAsync(name) is { } refusal)
+            return (null, refusal);
         await EnsurePlayerAsync(name, name, roles);
         var newToken = await _players.IssueSessionTokenAsync(name);
         await _network.SendToConnectionAsync(Context.ConnectionId, "Auth.Session", new { playerId = name, token = newToken });

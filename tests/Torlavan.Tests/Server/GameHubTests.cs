@@ -72,6 +72,24 @@ public sealed class GameHubTests
     }
 
     [Fact]
+    public async Task AJoinRefusedBecauseTheServerIsFullLeavesTheNameFreeForWhenASeatFrees()
+    {
+        using var server = new ServerFixture("Multiplayer", config => config["Server"]!["MaxPlayers"] = 1);
+        var alice = await server.JoinAsNameAsync("Alice");
+        await using (alice)
+        {
+            await using var refused = await server.JoinAsync("?name=Dave");
+            Assert.Equal("The server is full.", (await refused.WaitForAsync("Connection.ForceDisconnect")).GetProperty("reason").GetString());
+            Assert.Empty(refused.Received("Auth.Session"));
+        }
+
+        await AdministrationTests.WaitUntilGoneAsync(server, alice, "Alice");
+        await using var dave = await server.JoinAsync("?name=Dave");
+        Assert.Equal("Dave", (await dave.WaitForAsync("Auth.Session")).GetProperty("playerId").GetString());
+        await dave.WaitForAsync("UI.Update");
+    }
+
+    [Fact]
     public async Task ASecondPlayersConsoleLinesRunAsThatPlainPlayerWhoMayStillDismissAToast()
     {
         using var server = new ServerFixture("Multiplayer", config => config["Server"]!["InitialAdmin"] = "Alice");

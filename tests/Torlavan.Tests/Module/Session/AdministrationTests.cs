@@ -15,7 +15,7 @@ public sealed class AdministrationTests
     private static ServerFixture MultiplayerWithAdmin() => new("Multiplayer", config => config["Server"]!["InitialAdmin"] = "Alice");
 
     /// <summary>Waits until the server has ended the client's connection and let the player go.</summary>
-    private static async Task WaitUntilGoneAsync(ServerFixture server, GameClient player, string playerId)
+    internal static async Task WaitUntilGoneAsync(ServerFixture server, GameClient player, string playerId)
     {
         var network = server.Services.GetRequiredService<NetworkService>();
         for (var waited = 0; player.Connection.State != HubConnectionState.Disconnected || network.GetConnections(playerId).Length > 0; waited += 50)
