@@ -7,6 +7,7 @@ using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
 using Torlavan4X.Core.Features.Diplomacy.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
+using Torlavan4X.Core.Features.Leaders;
 
 namespace Torlavan.Tests.Module.Colony;
 
@@ -23,6 +24,18 @@ public sealed class ColonyScreenTests
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
+        // Leaders are seeded with random types, one in 25 an administrator and one in 25 a
+        // scientist, so a game can start with no candidate for either grid. Once the game's own
+        // seeds are in, the game's seeding gives the race ten more from a fixed seed, among them
+        // an administrator and a scientist.
+        var race = new EntityId(Id((await server.LookupAsync("Humans")).Single()), 0);
+        await OnGameLoopAsync(server, player, world =>
+        {
+            new InitialLeaderSeedingSystem().Update(world, default);
+            world.GetEntity(race)!.Set(new InitialLeaderSeedRequestComponent { Count = 10 });
+            new InitialLeaderSeedingSystem(new Random(5)).Update(world, default);
+            return race;
+        });
         var view = await OpenColonyTabAsync(player, 11);
 
         var commandant = Rows(view.Patch, "datagrid_commandant_candidates").First();
