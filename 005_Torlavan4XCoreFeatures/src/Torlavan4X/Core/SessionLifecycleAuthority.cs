@@ -60,9 +60,9 @@ internal static class SessionLifecycleAuthority
         if (!scenarios.TryGet(scenarioId, out _) && !scenarios.TryGet(scenarioId.Replace(':', '.'), out _))
             throw new KeyNotFoundException($"Scenario '{scenarioId}' not found in registry.");
 
-        // Every new session starts its clock at 0, paused, as the race editor's start does, so it
-        // does not inherit the previous game's elapsed time.
-        ((featureContext as IFeatureServiceContext)?.Services?.GetService(typeof(IGameLoop)) as IGameLoop)?.RestoreSimulationClock(0, 0);
+        // Every new session starts its clock at 0, so it does not inherit the previous game's
+        // elapsed time; the speed is left as the caller set it.
+        ((featureContext as IFeatureServiceContext)?.Services?.GetService(typeof(IGameLoop)) as IGameLoop)?.RestoreSimulationClock(0);
 
         // The world is cleared first so that nothing from a previous session survives into the
         // scenario, settings and NPR setup below. A failed clear is only logged.
