@@ -10,8 +10,12 @@ internal sealed class EcsChangeTracker
 {
     private readonly Dictionary<long, HashSet<Type>> _watched = new();
 
+    /// <summary>Counts the calls to ClearAllWatches, so a watcher sees its watches were dropped (e.g. by World.Clear).</summary>
+    public int Generation { get; private set; }
+
     public void ClearAllWatches()
     {
+        Generation++;
         _watched.Clear();
         _changed.Clear();
     }

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Torlavan.Api;
-using Torlavan.Api.Configuration;
 using Torlavan.Api.Console;
 using Torlavan.Api.Network;
 using Torlavan.Api.Serialization;
-using Torlavan.Api.UI;
 
 namespace Torlavan4X.Core.Features.PersistenceConsole;
 
@@ -200,23 +198,6 @@ public sealed class PersistenceConsoleCommandsFeature : IFeature
 
             // The running game continues from the saved date.
             Torlavan4X.Core.Features.Driver.CoreDriverFeature.TryRestoreSimulationClock(ctx.Services, world);
-
-            // Each player's view is opened again on the loaded world, as the UI load does, so the
-            // players who stay connected keep a running clock.
-            if (ctx.Services.GetService(typeof(INavigationService)) is INavigationService navigation &&
-                ctx.Services.GetService(typeof(INavigationState)) is INavigationState navState)
-            {
-                string? defaultViewId = (ctx.Services.GetService(typeof(IConfiguration)) as IConfiguration)?.Get<string>("Core", "DefaultViewId");
-                if (string.IsNullOrWhiteSpace(defaultViewId))
-                {
-                    defaultViewId = "system_view";
-                }
-
-                foreach (var playerId in navState.GetSnapshots().Keys.ToList())
-                {
-                    navigation.NavigateTo(playerId, defaultViewId, ViewType.Scene, null, NavMode.Reset);
-                }
-            }
 
             // The success message is built only after LoadGame returns without throwing.
             var message = $"Loaded '{saveName}' successfully.";

@@ -19,6 +19,7 @@ public sealed class ReactiveBindingSystem : ISystem
     private readonly UiSystem _ui;
     private UiElement? _lastTreeRoot;
     private EcsChangeTracker? _lastTracker;
+    private int _lastTrackerGeneration;
     private EntityId _lastRootEntityId = EntityId.Invalid;
     private readonly Dictionary<Binding, Type[]> _dependencyCache = new();
 
@@ -53,10 +54,13 @@ public sealed class ReactiveBindingSystem : ISystem
         bool treeChanged = !ReferenceEquals(treeRoot, _lastTreeRoot);
         bool trackerChanged = !ReferenceEquals(tracker, _lastTracker);
         bool entityChanged = currentEntityId != _lastRootEntityId;
+        // The world was cleared or restored in place (World.Clear drops the watches).
+        bool watchesDropped = tracker.Generation != _lastTrackerGeneration;
 
-        if (treeChanged || trackerChanged || entityChanged)
+        if (treeChanged || trackerChanged || entityChanged || watchesDropped)
         {
-            // Full rebind: tracker identity changed (e.g. world switched) or tree/entity changed.
+            // Full rebind: tracker identity changed (e.g. world switched), the world was replaced,
+            // or tree/entity changed.
             tracker.ClearAllWatches();
             _dependencyCache.Clear();
 
@@ -70,6 +74,7 @@ public sealed class ReactiveBindingSystem : ISystem
             _lastTreeRoot = treeRoot;
             _lastTracker = tracker;
             _lastRootEntityId = currentEntityId;
+            _lastTrackerGeneration = tracker.Generation;
             // No changes are consumed on a rebind frame.
             return;
         }
@@ -106,6 +111,8 @@ public sealed class ReactiveBindingSystem : ISystem
     /// </summary>
     private void RegisterWatches(UiElement element, IBindingContext? inherited, EcsChangeTracker tracker)
     {
+        // A context inherited from the previous root entity follows the root to its new entity.
+        if (element.EcsDataContext is EcsBindingContext stale && stale.EntityId == _lastRootEntityId) element.EcsDataContext = null;
         var effectiveContext = element.EcsDataContext ?? inherited;
         
         // Propagate for traversal
@@ -145,6 +152,7 @@ public sealed class ReactiveBindingSystem : ISystem
 
     private void RegisterWatches(TreeView.Node node, IBindingContext? inherited, EcsChangeTracker tracker)
     {
+        if (node.EcsDataContext is EcsBindingContext stale && stale.EntityId == _lastRootEntityId) node.EcsDataContext = null;
         var effectiveContext = node.EcsDataContext ?? inherited;
         
         if (effectiveContext != null && node.EcsDataContext == null)

@@ -69,6 +69,22 @@ public sealed class StagecraftTests
     }
 
     [Fact]
+    public async Task AfterAResetTheConnectedPlayersHudDateRunsOnWithTheClock()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        Data(await server.StageAsync("reset", new { }));
+
+        var since = player.Count;
+        await server.RunTimeAsync(3600);
+
+        // The player, still on the game view, is sent a HUD date past the scenario's start.
+        await player.WaitForAsync("UI.Patch", p => p.GetProperty("patches").EnumerateArray().Any(x =>
+            x.TryGetProperty("targetId", out var id) && id.GetString() == "lbl_time"
+            && string.CompareOrdinal(x.GetProperty("value").GetString(), "2050-01-01 00:00") > 0), since);
+    }
+
+    [Fact]
     public async Task ASpawnedNprHasAHomeworldColonyWithIndustry()
     {
         using var server = new ServerFixture();
