@@ -305,9 +305,10 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
             await player.SendCommandAsync("core.speed_normal");
             await player.SendCommandAsync("p4x.game.quick_start");
             var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (World.GetComponents<FleetComponent>().Count == 0)
+            // The starting leaders are seeded on a later simulation step than the fleets.
+            while (World.GetComponents<FleetComponent>().Count == 0 || World.GetComponents<LeaderComponent>().Count == 0)
             {
-                Assert.True(DateTime.UtcNow < deadline, "Quick start made no fleet.");
+                Assert.True(DateTime.UtcNow < deadline, "Quick start made no fleet or leader.");
                 await Task.Delay(200);
             }
             await player.SendCommandAsync("core.speed_pause");
