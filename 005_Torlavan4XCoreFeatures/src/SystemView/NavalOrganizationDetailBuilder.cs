@@ -309,7 +309,7 @@ internal static partial class NavalOrganizationDetailBuilder
     internal static string GameSecondsToDate(double gameTimeSeconds)
     {
         // Game time 0 maps to this fixed epoch; e.g. 86,400 seconds gives the following day.
-        var epoch = new DateTime(2025, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        var epoch = new DateTime(2050, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         return epoch.AddSeconds(gameTimeSeconds).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     }
 
