@@ -386,15 +386,7 @@ namespace Torlavan4X.Core.Features.Driver
             // A save that is not there is refused before the running world is cleared.
             if (saveManager.InspectSaveHeader(saveName) is null)
             {
-                _context.Logger.Warn("Driver", $"Load requested but save '{saveName}' was not found.");
-                _context.Network.SendToConnection(ctx.ConnectionId, "Toast.Show", new ToastDto
-                {
-                    Id = $"load_save_{Guid.NewGuid():N}",
-                    Severity = "warning",
-                    Title = "Load Game",
-                    Message = $"Save '{saveName}' was not found.",
-                    Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                });
+                RefuseLoad($"Load requested but save '{saveName}' was not found.", $"Save '{saveName}' was not found.");
                 return;
             }
 
@@ -430,21 +422,27 @@ namespace Torlavan4X.Core.Features.Driver
 
             if (completion is { Success: false })
             {
-                _context.Logger.Warn("Driver", $"Load of save '{saveName}' failed: {completion.ErrorMessage}");
-                _context.Network.SendToConnection(ctx.ConnectionId, "Toast.Show", new ToastDto
-                {
-                    Id = $"load_save_{Guid.NewGuid():N}",
-                    Severity = "warning",
-                    Title = "Load Game",
-                    Message = $"Load failed - {completion.ErrorMessage}",
-                    Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                });
+                RefuseLoad($"Load of save '{saveName}' failed: {completion.ErrorMessage}", $"Load failed - {completion.ErrorMessage}");
                 return;
             }
 
             // Navigation happens after the gate scope has closed, so the view opens on the fully
             // loaded world.
             _context.Navigation.NavigateTo(ctx.ConnectionId, defaultViewId, ViewType.Scene, null, NavMode.Reset);
+
+            // A refused load is logged and told to the player in a toast; the world stays as it was.
+            void RefuseLoad(string logMessage, string toastMessage)
+            {
+                _context.Logger.Warn("Driver", logMessage);
+                _context.Network.SendToConnection(ctx.ConnectionId, "Toast.Show", new ToastDto
+                {
+                    Id = $"load_save_{Guid.NewGuid():N}",
+                    Severity = "warning",
+                    Title = "Load Game",
+                    Message = toastMessage,
+                    Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                });
+            }
         }
 
         /// <summary>
