@@ -74,8 +74,6 @@ public sealed class GameHub : Hub<IGameClient>
         OpenConnections[Context.ConnectionId] = Context;
 
         var (playerId, refusal) = await IdentifyAsync();
-        if (playerId is not null && refusal is null)
-            refusal = await CheckAdmissionAsync(playerId);
 
         if (refusal is not null)
         {
@@ -118,13 +116,13 @@ public sealed class GameHub : Hub<IGameClient>
         return Task.CompletedTask;
     }
 
-    /// <summary>The player id, or the reason the connection is refused.</summary>
+    /// <summary>The player id, or the reason the connection is refused (admission included).</summary>
     private async Task<(string? PlayerId, string? Refusal)> IdentifyAsync()
     {
         if (_serverConfig.Mode == GameMode.SinglePlayer)
         {
             await EnsurePlayerAsync(LocalPlayerId, "Local Player", PlayerRole.All);
-            return (LocalPlayerId, null);
+            return (LocalPlayerId, await CheckAdmissionAsync(LocalPlayerId));
         }
 
         var query = Context.GetHttpContext()?.Request.Query;
@@ -136,7 +134,7 @@ public sealed class GameHub : Hub<IGameClient>
         // PlayerUserIdProvider named the connection by the player of its token, or by a name that
         // is new or whose player logged out (no session token left); nobody otherwise.
         if (!string.IsNullOrEmpty(query?["access_token"].ToString()))
-            return Context.UserIdentifier is { } tokenPlayer ? (tokenPlayer, null) : (null, "Session expired; join again with a name.");
+            return Context.UserIdentifier is { } tokenPlayer ? (tokenPlayer, await CheckAdmissionAsync(tokenPlayer)) : (null, "Session expired; join again with a name.");
 
         var name = query?["name"].ToString().Trim();
         if (string.IsNullOrEmpty(name))
