@@ -10,6 +10,7 @@ using Torlavan4X.Core.Features.EventLog.Components;
 using Torlavan4X.Core.Features.EventLog.Systems;
 using Torlavan4X.Core.Features.EventLog.Data;
 using Torlavan4X.Core.Features.Shared.UI;
+using Torlavan4X.Core.Features._Shared;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -126,14 +127,13 @@ namespace Torlavan4X.Core.Features.EventLog
         internal static void MarkClosed(string connectionId) => _currentRuntime?.MarkClosed(connectionId);
 
         /// <summary>
-        /// Game time counts seconds from a fixed epoch of 2050-01-01; for example 90061 seconds
-        /// formats as "2050-01-02 01:01". Invariant culture keeps the text the same on every
-        /// machine.
+        /// Game time counts seconds from 1 January of the game's starting year, as the HUD does; for
+        /// example 90061 seconds in a game started in 2050 formats as "2050-01-02 01:01". Invariant
+        /// culture keeps the text the same on every machine.
         /// </summary>
-        public static string FormatGameTime(double timestamp)
+        public static string FormatGameTime(IWorld world, double timestamp)
         {
-            var tempDate = new DateTime(2050, 1, 1);
-            var addedDate = tempDate.AddSeconds(timestamp);
+            var addedDate = GameTimeHelper.SecondsToDateTime(world, timestamp);
             return addedDate.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
         }
 
@@ -144,7 +144,8 @@ namespace Torlavan4X.Core.Features.EventLog
         internal static Dictionary<string, object> BuildEventRowDictionary(
             Torlavan4X.Core.Features.EventLog.Systems.EventLogEntryDto entry,
             int index,
-            HashSet<int> hiddenTypes) => (_currentRuntime?.RowProjector ?? new EventLogRowProjector(EventTypeDefinitions)).BuildEventRowDictionary(entry, index, hiddenTypes);
+            HashSet<int> hiddenTypes,
+            IWorld world) => (_currentRuntime?.RowProjector ?? new EventLogRowProjector(EventTypeDefinitions)).BuildEventRowDictionary(entry, index, hiddenTypes, world);
 
         internal static void SendRowsToConnection(string connectionId, List<Torlavan4X.Core.Features.EventLog.Systems.EventLogEntryDto> entries) =>
             _currentRuntime?.Publisher.SendRowsToConnection(connectionId, entries);

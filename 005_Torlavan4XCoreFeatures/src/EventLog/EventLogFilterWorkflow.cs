@@ -102,7 +102,7 @@ internal sealed class EventLogFilterWorkflow
         var rows = entries.Skip(Math.Max(0, entries.Count - EventLogFeature.MaxRowsPerConnection)).ToList();
         for (var index = 0; index < rows.Count; index++)
         {
-            var row = _runtime.RowProjector.BuildEventRowDictionary(rows[index], index, null);
+            var row = _runtime.RowProjector.BuildEventRowDictionary(rows[index], index, null, _runtime.World);
             if (!string.Equals(row["id"] as string, rowId, StringComparison.Ordinal))
                 continue;
 

@@ -59,7 +59,7 @@ internal sealed class EventLogPublisher
                 ? (EventColorPreference?)null
                 : _runtime.GetColorPreference(playerId, rows[index].EventTypeId);
             var decorated = _rowProjector.ApplyColorPreference(rows[index], preference);
-            var rowDict   = _rowProjector.BuildEventRowDictionary(decorated, index, hiddenTypes);
+            var rowDict   = _rowProjector.BuildEventRowDictionary(decorated, index, hiddenTypes, _runtime.World);
             var rowId     = rowDict["id"] as string ?? string.Empty;
 
             // The selection is matched on the exact row id; because ids include the row index,

@@ -71,7 +71,7 @@ internal sealed class EventLogRowProjector
     }
 
     internal Dictionary<string, object?> BuildEventRowDictionary(
-        EventLogEntryDto entry, int index, HashSet<int>? hiddenTypes)
+        EventLogEntryDto entry, int index, HashSet<int>? hiddenTypes, IWorld world)
     {
         // Built from the position in the sent list, so the id of an entry changes when older rows
         // are trimmed or filtered out.
@@ -113,7 +113,7 @@ internal sealed class EventLogRowProjector
             ["race"]        = entry.RaceName ?? "-",
             ["type"]        = entry.EventDescription ?? $"#{entry.EventTypeId}",
             ["system"]      = entry.SystemName ?? "-",
-            ["time"]        = EventLogFeature.FormatGameTime(entry.Timestamp),
+            ["time"]        = EventLogFeature.FormatGameTime(world, entry.Timestamp),
             ["message"]     = entry.Message,
             ["Classes"]     = classes,
             ["ContextMenuItems"] = contextMenuItems,

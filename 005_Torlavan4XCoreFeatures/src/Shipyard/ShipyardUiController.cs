@@ -937,20 +937,20 @@ public sealed class ShipyardUiController
         return FormatHelper.FormatPercentage(Math.Clamp(shipyardRef.CompletedBP / shipyardRef.RequiredBP, 0.0, 1.0) * 100 / 100.0);
     }
 
-    internal static string FormatUpgradeCompletionDate(double timestamp, bool paused)
+    internal static string FormatUpgradeCompletionDate(IWorld world, double timestamp, bool paused)
     {
         if (paused)
             return "Paused";
-        return FormatEta(timestamp);
+        return FormatEta(world, timestamp);
     }
 
-    internal static string FormatEta(double timestamp)
+    internal static string FormatEta(IWorld world, double timestamp)
     {
         // The negated test also sends NaN to "-".
         if (!(timestamp > 0))
             return "-";
 
-        return EventLogFeature.FormatGameTime(timestamp);
+        return EventLogFeature.FormatGameTime(world, timestamp);
     }
 
     internal static string FormatRate(double rate, bool paused)

@@ -311,7 +311,7 @@ internal static partial class NavalOrganizationDetailBuilder
         };
     }
 
-    internal static List<Dictionary<string, object>> BuildFleetHistoryRows(EntityId fleetId)
+    internal static List<Dictionary<string, object>> BuildFleetHistoryRows(IWorld world, EntityId fleetId)
     {
         var entries = NavalOrganizationQueries.LoadFleetHistoryEntries(fleetId);
 
@@ -335,7 +335,7 @@ internal static partial class NavalOrganizationDetailBuilder
             .Take(50)
             .Select(entry => new Dictionary<string, object>
             {
-                ["time"] = BuildCell(Torlavan4X.Core.Features.EventLog.EventLogFeature.FormatGameTime(entry.Timestamp)),
+                ["time"] = BuildCell(Torlavan4X.Core.Features.EventLog.EventLogFeature.FormatGameTime(world, entry.Timestamp)),
                 ["event"] = BuildCell(entry.Message, entry.Category.ToString())
             })
             .ToList();

@@ -254,7 +254,7 @@ internal static partial class NavalOrganizationDetailBuilder {
         List<Dictionary<string, object>> rows = new();
 
         if (snapshot.Ships.TryGetValue(shipId, out ShipInstance ship) && ship.ConstructedGameTime >= 0d) {
-            string constructDate = GameSecondsToDate(ship.ConstructedGameTime);
+            string constructDate = GameSecondsToDate(snapshot.World, ship.ConstructedGameTime);
             rows.Add(BuildDetailRow("Construction Date", BuildCell(constructDate, null)));
         } else {
             rows.Add(BuildDetailRow("Construction Date", BuildCell("-", null)));

@@ -123,7 +123,7 @@ internal static partial class NavalOrganizationDetailBuilder
             ShipListRows = BuildFleetShipRows(snapshot, fleetId, shipIds),
             ShipListFooterLeft = footerLeft,
             ShipListFooterRight = footerRight,
-            HistoryRows = BuildFleetHistoryRows(fleetId),
+            HistoryRows = BuildFleetHistoryRows(snapshot.World, fleetId),
             HistoryFooterLeft = BuildFleetHistoryFooterText(fleetId),
             OobText = BuildFleetOobText(snapshot, fleetId),
             LogisticsRows = logisticsRows,

@@ -8,6 +8,7 @@ using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Features.Leaders;
 using Torlavan4X.Core.Features.Naming;
+using Torlavan4X.Core.Features._Shared;
 using Torlavan4X.Core.Features.Ship.Components;
 
 namespace Torlavan4X.Core.Features.SystemView;
@@ -306,11 +307,11 @@ internal static partial class NavalOrganizationDetailBuilder
     /// </summary>
     internal static string FormatWholeNumber(double value) => Math.Round(value, MidpointRounding.AwayFromZero).ToString("N0", CultureInfo.InvariantCulture);
 
-    internal static string GameSecondsToDate(double gameTimeSeconds)
+    internal static string GameSecondsToDate(IWorld world, double gameTimeSeconds)
     {
-        // Game time 0 maps to this fixed epoch; e.g. 86,400 seconds gives the following day.
-        var epoch = new DateTime(2050, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        return epoch.AddSeconds(gameTimeSeconds).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        // Game time 0 maps to 1 January of the game's starting year; e.g. 86,400 seconds gives the
+        // following day.
+        return GameTimeHelper.SecondsToDateTime(world, gameTimeSeconds).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     }
 
     internal static string ResolveAdminCommanderText(

@@ -238,7 +238,7 @@ internal sealed class ShipyardDetailPanelBuilder
                 // The completion date is derived from the same live estimate.
                 var dateTimeLabel = WidgetUtils.FindById(root, "sy_activity_datetime") as DateTimeDefinition;
                 if (dateTimeLabel != null)
-                    dateTimeLabel.Value = etaSeconds <= 0 ? null : EventLogFeature.FormatGameTime(etaSeconds);
+                    dateTimeLabel.Value = etaSeconds <= 0 ? null : EventLogFeature.FormatGameTime(world, etaSeconds);
             }
         }
 

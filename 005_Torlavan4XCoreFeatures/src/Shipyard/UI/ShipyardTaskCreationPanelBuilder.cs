@@ -255,7 +255,7 @@ internal sealed class ShipyardTaskCreationPanelBuilder
             // the game advances, while the date text stays fixed.
             var remainingText = ShipyardUiController.FormatRemainingDuration(
                 state.ShipyardTaskCompletionDate - ShipyardUiStateSystem.GetCurrentSimulationTime(world));
-            var dateText = Torlavan4X.Core.Features.EventLog.EventLogFeature.FormatGameTime(state.ShipyardTaskCompletionDate);
+            var dateText = Torlavan4X.Core.Features.EventLog.EventLogFeature.FormatGameTime(world, state.ShipyardTaskCompletionDate);
             grid.Rows!.Add(new Dictionary<string, object?>
             {
                 ["id"] = "eta",

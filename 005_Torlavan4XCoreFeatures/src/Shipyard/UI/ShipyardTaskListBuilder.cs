@@ -55,7 +55,7 @@ internal sealed class ShipyardTaskListBuilder
                         ? new
                         {
                             Text = ShipyardUiController.FormatRemainingDuration(task.Eta - currentTime),
-                            Tooltip = (string?)EventLogFeature.FormatGameTime(task.Eta),
+                            Tooltip = (string?)EventLogFeature.FormatGameTime(world, task.Eta),
                             Kind = "progress"
                         }
                         : new { Text = "N/A", Tooltip = (string?)null, Kind = "progress" },
@@ -246,7 +246,7 @@ internal sealed class ShipyardTaskListBuilder
                         ? new
                         {
                             Text = ShipyardUiController.FormatRemainingDuration(eta - currentTime),
-                            Tooltip = (string?)EventLogFeature.FormatGameTime(eta),
+                            Tooltip = (string?)EventLogFeature.FormatGameTime(world, eta),
                             Kind = "progress"
                         }
                         : new { Text = "N/A", Tooltip = (string?)null, Kind = "progress" },

@@ -50,6 +50,11 @@ public sealed class GameSessionTests
         Assert.Equal(Id(found[0]), OwnerId(found[1]));
         // The HUD clock starts on the year the game was set up with.
         Assert.StartsWith("2100-01-01", Ships.QuickStartSession.Widget(game, "lbl_time").GetProperty("text").GetString());
+        // So does the event log's time column.
+        await player.ConsoleAsync(server, "debug.log");
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_event_log");
+        await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("\"time\":\"2100-01-01 00:00\""), since);
     }
 
     [Fact]
