@@ -184,6 +184,29 @@ public sealed class PlayerServicesTests
     }
 
     [Fact]
+    public async Task TheEventLogsLastDayFilterLeavesOutOlderEvents()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "debug.log first day");
+        var since = player.Count;
+        await server.StageAsync("advance_time", new { speed = 86_400 });
+        // Runs until the HUD date is past the first day.
+        await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("\"value\":\"2050-01-03"), since);
+        await server.StageAsync("advance_time", new { pause = true });
+        await player.ConsoleAsync(server, "debug.log third day");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_event_log", null, "event_log");
+
+        since = player.Count;
+        var filter = Ships.QuickStartSession.Widget(view, "event_log_time_filter");
+        var lastDay = Ships.QuickStartSession.OptionValue(filter, "Last day");
+        await player.SendCommandAsync(filter.GetProperty("command").GetString()!, new { id = "event_log_time_filter", value = lastDay });
+        var rows = (await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains($"\"setter\":\"Value\",\"value\":\"{lastDay}\""), since)).GetRawText();
+        Assert.Contains("\"third day\"", rows);
+        Assert.DoesNotContain("\"first day\"", rows);
+    }
+
+    [Fact]
     public async Task TheCommandPaletteIndexesTheGameAndOffersAFleetItsDestinations()
     {
         using var server = new ServerFixture();
