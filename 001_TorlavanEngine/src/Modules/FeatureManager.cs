@@ -537,12 +537,14 @@ public class FeatureManager : IFeatureManager
 
         // Disable the removed mod if it's still in the active set — leaving stale
         // entries pointing at a deleted directory would break the next config validation.
-        if (GetActiveIds().Any(id => string.Equals(id, modId, StringComparison.OrdinalIgnoreCase)))
+        // The active id found is the one disabled, as ToggleFeatureAsync matches ids case-sensitively.
+        var activeId = GetActiveIds().FirstOrDefault(id => string.Equals(id, modId, StringComparison.OrdinalIgnoreCase));
+        if (activeId != null)
         {
             // A failed disable is logged and uninstall continues. A rejected validation returns a
             // failure result rather than throwing, so it is not logged here.
-            try { await ToggleFeatureAsync(modId, false); }
-            catch (Exception ex) { _logger.Warn(nameof(FeatureManager), $"Uninstall: disable of '{modId}' failed (continuing): {ex.Message}"); }
+            try { await ToggleFeatureAsync(activeId, false); }
+            catch (Exception ex) { _logger.Warn(nameof(FeatureManager), $"Uninstall: disable of '{activeId}' failed (continuing): {ex.Message}"); }
         }
 
         // Manifests under the deleted directory are dropped before the rescan so they no longer

@@ -343,7 +343,7 @@ internal sealed class ModManagerUiController
             if (WidgetUtils.FindById(root, "inspector_action") is ButtonDefinition action)
             {
                 action.Command = "core.toggle_feature";
-                action.CommandPayload = new { id = manifest.Id, enabled = !isActive };
+                action.CommandPayload = new { featureId = manifest.Id, enabled = !isActive };
             }
 
             if (ModManagerFeature.HubDetailsCacheById.TryGetValue(manifest.Id, out HubModDetails? installedHubDetails))
@@ -824,7 +824,8 @@ internal sealed class ModManagerUiController
             CheckCommand = "core.toggle_feature",
             CheckCommandPayload = new
             {
-                id = manifest.Id
+                featureId = manifest.Id,
+                enabled = !manuallyEnabled
             },
             IsCheckDisabled = isEssential && manuallyEnabled,
             Style = isEssential ? "Tree.Critical" : null

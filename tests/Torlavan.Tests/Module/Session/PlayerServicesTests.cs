@@ -68,7 +68,7 @@ public sealed class PlayerServicesTests
     }
 
     [Fact]
-    public async Task AModOfTheHubIsInstalledAndUninstalledFromTheModManagerScreen()
+    public async Task AModOfTheHubIsInstalledEnabledByTheInspectorAndUninstalledWhileRunning()
     {
         var zips = Directory.CreateTempSubdirectory("torlavan-hub-").FullName;
         WriteModZip(Path.Combine(zips, "SampleMod.zip"));
@@ -91,9 +91,17 @@ public sealed class PlayerServicesTests
         await player.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Mod installed"));
         Assert.True(File.Exists(Path.Combine(modDir, "module.json")));
 
+        var installed = await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "mod_manager"
+            && SystemViewTests.FindWidget(u, "installed_grid").GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("id").GetString() == "sample.mod"));
+        await ClickInspectorActionAsync(player, SystemViewTests.FindWidget(installed, "installed_grid").GetProperty("rows").EnumerateArray().First(r => r.GetProperty("id").GetString() == "sample.mod"), "Enable");
+        await player.WaitForAsync("OnFeatureStateChanged", c => c.GetProperty("featureId").GetString() == "sample.mod" && c.GetProperty("enabled").GetBoolean());
+
+        // The module id differs in case from its running feature's id, which the uninstall stops.
         await ClickInspectorActionAsync(player, row, "Uninstall");
-        await player.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Uninstalled sample.mod"));
+        await player.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Uninstalled Sample.Mod"));
+        await player.WaitForAsync("OnFeatureStateChanged", c => c.GetProperty("featureId").GetString() == "sample.mod" && !c.GetProperty("enabled").GetBoolean());
         Assert.False(Directory.Exists(modDir));
+        Assert.DoesNotContain("sample.mod", server.Services.GetRequiredService<IFeatureManager>().GetActiveIds());
     }
 
     [Fact]
@@ -290,13 +298,15 @@ public sealed class PlayerServicesTests
 
     /// <summary>
     /// A mod zip as a hub serves it: one top folder with module.json, a feature manifest and an
-    /// assembly holding a feature that does nothing.
+    /// assembly holding a feature that does nothing; the module's id differs in case from the
+    /// feature's, as the core module's does.
     /// </summary>
     private static void WriteModZip(string path)
     {
         var assembly = new PersistedAssemblyBuilder(new AssemblyName("SampleMod"), typeof(object).Assembly);
         var feature = assembly.DefineDynamicModule("SampleMod").DefineType("SampleMod.SampleFeature", TypeAttributes.Public | TypeAttributes.Sealed, typeof(object), [typeof(IFeature)]);
         feature.DefineDefaultConstructor(MethodAttributes.Public);
+        feature.SetCustomAttribute(new CustomAttributeBuilder(typeof(FeatureAttribute).GetConstructor([typeof(string)])!, ["sample.mod"]));
         foreach (var method in typeof(IFeature).GetMethods())
         {
             feature.DefineMethod(method.Name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.NewSlot | MethodAttributes.HideBySig,
@@ -308,7 +318,7 @@ public sealed class PlayerServicesTests
         using (var dll = zip.CreateEntry("SampleMod/SampleMod.dll").Open())
             assembly.Save(dll);
         using (var module = new StreamWriter(zip.CreateEntry("SampleMod/module.json").Open()))
-            module.Write("""{"id": "sample.mod", "displayName": "Sample Mod", "version": "1.0.0", "description": "A sample."}""");
+            module.Write("""{"id": "Sample.Mod", "displayName": "Sample Mod", "version": "1.0.0", "description": "A sample."}""");
         using (var manifest = new StreamWriter(zip.CreateEntry("SampleMod/Features/Sample/feature.json").Open()))
             manifest.Write("""{"id": "sample.mod", "displayName": "Sample Mod", "version": "1.0.0"}""");
     }
