@@ -369,9 +369,7 @@ internal static partial class NavalOrganizationDetailBuilder
             return "No Fleet Commander";
         }
 
-        var name = snapshot.MetadataNames.TryGetValue(commanderId.Id, out var metadataName)
-            ? metadataName
-            : $"Leader {commanderId.Id}";
+        var name = ResolveLeaderName(snapshot, commanderId);
         var title = string.Empty;
         // Without a registry no rank title is looked up and the bare name is shown.
         if (snapshot.Registry is not null)
@@ -411,14 +409,24 @@ internal static partial class NavalOrganizationDetailBuilder
             : commanderLabel;
     }
 
+    /// <summary>
+    /// The leader's name as the commanders screen gives it, which makes one for a seeded leader
+    /// that has none yet; without a registry only a stored name is read. "Leader {id}" when none.
+    /// </summary>
+    private static string ResolveLeaderName(NavalOrganizationSnapshot snapshot, EntityId leaderId)
+    {
+        var name = snapshot.Registry is not null
+            ? NamingService.EnsureLeaderDisplayName(snapshot.World!, snapshot.Registry, leaderId)
+            : NamingService.ResolveName(snapshot.World!, leaderId);
+        return name.Length > 0 ? name : $"Leader {leaderId.Id}";
+    }
+
     internal static string ResolveLeaderDisplayText(
         NavalOrganizationSnapshot snapshot,
         EntityId leaderId,
         string abilityId)
     {
-        var name = snapshot.MetadataNames.TryGetValue(leaderId.Id, out var metadataName)
-            ? metadataName
-            : $"Leader {leaderId.Id}";
+        var name = ResolveLeaderName(snapshot, leaderId);
 
         var title = string.Empty;
         if (snapshot.Registry is not null)

@@ -1175,8 +1175,8 @@ internal static class NavalOrganizationQueries
     internal static string ResolveLeaderNameForMessage(IWorld world, EntityId leaderId)
     {
         var leader = ResolveEntity(world, leaderId);
-        return leader != null && leader.Has<MetadataComponent>()
-            ? NavalOrganizationHierarchyProjection.BuildNameOrFallback(leader.Get<MetadataComponent>().Name.ToString(), $"Leader {leaderId.Id}")
+        return leader != null
+            ? LeadersUiQueries.ResolveEntityName(leader, $"Leader {leaderId.Id}")
             : $"Leader {leaderId.Id}";
     }
 

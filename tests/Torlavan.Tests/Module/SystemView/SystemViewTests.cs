@@ -190,6 +190,27 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
     }
 
     [Fact]
+    public async Task TheNavalScreenNamesAnAdminCommandsCommanderAsTheCommandersScreenDoes()
+    {
+        await using var player = await game.Server.JoinAsync();
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_naval_organization");
+        var nodes = await WaitForNavalAsync(player, "naval_tree", "Nodes", n => n.GetArrayLength() > 0, since);
+        var node = Descendants(nodes).First(n => n.GetProperty("commandPayload").GetProperty("nodeType").GetString() == "AdminCommand");
+        await player.SendCommandAsync(node.GetProperty("command").GetString()!, node.GetProperty("commandPayload"));
+
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.assign_naval_admin_best");
+        var patch = await player.WaitForAsync("UI.Patch", p => Status("Assigned the best available naval commander")(p) && TryGetNavalPatch(p, "naval_admin_grid", "Rows", out _), since);
+        TryGetNavalPatch(patch, "naval_admin_grid", "Rows", out var rows);
+        var commander = rows.EnumerateArray().Single(r => r.GetProperty("label").GetProperty("Text").GetString() == "Commander").GetProperty("value").GetProperty("Text").GetString();
+
+        var leader = game.World.GetEntity(new EntityId(node.GetProperty("commandPayload").GetProperty("entityId").GetInt64()))!.Get<LeaderAssignmentTargetComponent>().CurrentLeader;
+        var view = await player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders");
+        Assert.Contains(FindWidget(view, $"leader_{leader.Id}v{leader.Generation}").GetProperty("text").GetString()!, commander);
+    }
+
+    [Fact]
     public async Task AFleetCreatedFromTheSystemMapsMilitaryPanelGoesUnderTheAdminCommandPickedThere()
     {
         await using var player = await game.Server.JoinAsync();
