@@ -1259,7 +1259,9 @@ internal static class LeadersUiBuilders
 
     /// <summary>
     /// Empty searchType matches all types. A min or max of 0 or less disables that bound.
-    /// Administrators are filtered by rating, with missing skills counting as 0.
+    /// Administrators are filtered by rating, with missing skills counting as 0. Commanders are
+    /// filtered by seniority: a lower rank level is more senior (leaders enter at 11), so the
+    /// minimum rank admits its level and below, the maximum its level and above.
     /// </summary>
     internal static bool LeaderMatchesSearchFilters( IEntityRef entity, in LeaderComponent leader, string? searchType, int minRank, int maxRank ) {
         if (!string.IsNullOrWhiteSpace( searchType ) && !string.Equals( searchType, leader.Type.ToString(), StringComparison.OrdinalIgnoreCase ))
@@ -1276,10 +1278,10 @@ internal static class LeadersUiBuilders
                 return false;
         }
         else {
-            if (minRank > 0 && leader.RankLevel < minRank)
+            if (minRank > 0 && leader.RankLevel > minRank)
                 return false;
 
-            if (maxRank > 0 && leader.RankLevel > maxRank)
+            if (maxRank > 0 && leader.RankLevel < maxRank)
                 return false;
         }
         return true;

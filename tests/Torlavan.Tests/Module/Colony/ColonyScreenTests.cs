@@ -5,6 +5,7 @@ using Torlavan.Api.UI;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
+using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Diplomacy.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.Leaders;
@@ -160,6 +161,37 @@ public sealed class ColonyScreenTests
         Assert.Equal("Academy Commandant", Find(root, "leaders_assignment_type_select")!.Value.GetProperty("value").GetString());
 
         await player.SendAndWaitForViewAsync(Command(root, "leaders_btn_naming_policy"), null, "naming_policy");
+    }
+
+    [Fact]
+    public async Task TheCommandersSearchSelectsNavalOfficersBySeniorityWhereALowerRankLevelIsMoreSenior()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        // Opening the screen seeds the starting leaders, who enter as Lieutenant Commanders (11);
+        // one is made a Captain (9).
+        var root = (await player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders")).GetProperty("root");
+        var captain = await OnGameLoopAsync(server, player, world =>
+        {
+            var id = world.GetComponents<LeaderComponent>().First(l => l.Component.Type == LeaderType.NavalCommander).Id;
+            world.GetEntity(id)!.Get<LeaderComponent>().RankLevel = 9;
+            return id.Id;
+        });
+        await player.SendCommandAsync(Command(root, "leaders_search_type_select"), new { id = "leaders_search_type_select", value = "NavalCommander" });
+
+        Assert.Equal([captain], await SearchAsync("leaders_search_min_rank_select", "9"));
+        await SearchAsync("leaders_search_min_rank_select", "");
+        var found = await SearchAsync("leaders_search_max_rank_select", "10");
+        Assert.NotEmpty(found);
+        Assert.DoesNotContain(captain, found);
+
+        async Task<List<long>> SearchAsync(string select, string rank)
+        {
+            var since = player.Count;
+            await player.SendCommandAsync(Command(root, select), new { id = select, value = rank });
+            var view = await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "leaders" && Find(u, select)!.Value.GetProperty("value").GetString() == rank, since);
+            return Find(view, "leaders_search_grid")!.Value.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("DataId").GetProperty("Id").GetInt64()).ToList();
+        }
     }
 
     [Fact]
