@@ -12,6 +12,7 @@ using Torlavan4X.Core.Features.Economy.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Shared.UI;
+using Torlavan4X.Core.Features._Shared;
 
 namespace Torlavan4X.Core.Features.Economy;
 
@@ -21,8 +22,6 @@ namespace Torlavan4X.Core.Features.Economy;
 /// </summary>
 public sealed class WealthUiController
 {
-    private static readonly DateTime DefaultSimulationDate = new(2050, 1, 1);
-
     public void PopulateWealthTab(WidgetDefinition root, IFeatureContext context, string connectionId)
     {
         PopulateWealthTab(root, ((IFeatureWorldContext)context).World, connectionId);
@@ -58,7 +57,7 @@ public sealed class WealthUiController
         PopulateTimeRange(root, state);
         PopulateIncomeGrid(root, log, rangeStart, currentTime);
         PopulateExpenditureGrid(root, log, rangeStart, currentTime);
-        PopulateHistoryGrid(root, history);
+        PopulateHistoryGrid(root, history, world);
         PopulateTradeGoodsGrid(root, selectedColony);
         PopulateButtons(root, connectionId, state, wealthEntity != null);
         PopulateModals(root, state);
@@ -233,7 +232,7 @@ public sealed class WealthUiController
         grid.Rows = rows;
     }
 
-    private static void PopulateHistoryGrid(WidgetDefinition root, in WealthHistory history)
+    private static void PopulateHistoryGrid(WidgetDefinition root, in WealthHistory history, IWorld world)
     {
         if (WidgetUtils.FindById(root, "wealth_history_grid") is not DataGridDefinition grid)
             return;
@@ -249,7 +248,7 @@ public sealed class WealthUiController
             if (!history.TryGetSnapshot(index, out var snapshot))
                 continue;
 
-            var date = DefaultSimulationDate.AddSeconds(snapshot.Timestamp);
+            var date = GameTimeHelper.SecondsToDateTime(world, snapshot.Timestamp);
             var lengthName = hasPrevious ? FormatLength(snapshot.Timestamp - previousSnapshot.Timestamp) : "-";
             var change = hasPrevious ? snapshot.Balance - previousSnapshot.Balance : 0d;
             // Change is spread over the elapsed days, with the divisor clamped to at least one

@@ -94,7 +94,7 @@ namespace Torlavan4X.Core.Features.EventLog
             var ingress = (context as IFeatureServiceContext)?.Services?.GetService(typeof(IExternalEventIngress)) as IExternalEventIngress;
             if (ingress != null)
             {
-                _externalBridge = new ExternalEventLogBridge(context.Events, ingress, context.Logger);
+                _externalBridge = new ExternalEventLogBridge(context.Events, ingress, context.Logger, _runtime.World);
                 _externalBridge.Start();
             }
 

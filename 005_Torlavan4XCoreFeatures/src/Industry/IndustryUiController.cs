@@ -14,6 +14,7 @@ using Torlavan4X.Core.Features.OrdnanceDesigner;
 using Torlavan4X.Core.Features.OrdnanceDesigner.Components;
 using Torlavan4X.Core.Features.Shared.UI;
 using Torlavan4X.Core.Features.SpaceMaster;
+using Torlavan4X.Core.Features._Shared;
 using System.Globalization;
 using System.Text.Json;
 
@@ -1241,9 +1242,10 @@ public sealed class IndustryUiController
             else if (item.EstimatedCompletionTotalTime > 0)
             {
                 var etaText = IndustryUiLabels.FormatEtaDuration(item.EstimatedCompletionTotalTime - currentTime);
-                // The ETA subtitle treats the simulation clock as seconds since 1 January 2050;
-                // the countdown text uses the difference from the current time instead.
-                var completionDate = new DateTime(2050, 1, 1).AddSeconds(item.EstimatedCompletionTotalTime);
+                // The ETA subtitle treats the simulation clock as seconds since 1 January of the
+                // game's starting year, as the HUD does; the countdown text uses the difference
+                // from the current time instead.
+                var completionDate = GameTimeHelper.SecondsToDateTime(world, item.EstimatedCompletionTotalTime);
                 etaCell = new { Text = etaText, Subtitle = (string?)completionDate.ToString("yyyy-MM-dd"), State = "progress" };
             }
             else if (item.QueueIndex > 0)

@@ -5,6 +5,7 @@ using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Naming;
 using Torlavan4X.Core.Features.Shared.UI;
+using Torlavan4X.Core.Features._Shared;
 
 namespace Torlavan4X.Core.Features.Leaders;
 
@@ -413,10 +414,9 @@ internal static class LeadersUiBuilders
             ? "Career Start Date" : "Date of Commission";
         string dateStr = "—";
         if (hasProfile && profile.CommissionDateSeconds != 0.0) {
-            // Commission time is stored as seconds from 1 Jan 2050, so 86400 shows as "2 Jan
-            // 2050". A value of exactly 0 means unset and shows "—".
-            DateTime gameDate = new DateTime( 2050, 1, 1 );
-            gameDate = gameDate.AddSeconds( profile.CommissionDateSeconds );
+            // Commission time is stored as seconds from 1 Jan of the game's starting year, so in a
+            // 2050 game 86400 shows as "2 Jan 2050". A value of exactly 0 means unset and shows "—".
+            DateTime gameDate = GameTimeHelper.SecondsToDateTime( world, profile.CommissionDateSeconds );
             dateStr = gameDate.ToString( "d MMM yyyy" );
         }
 

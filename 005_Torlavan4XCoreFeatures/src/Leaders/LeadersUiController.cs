@@ -4,6 +4,7 @@ using Torlavan.Api;
 using Torlavan.Api.Data;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
+using Torlavan4X.Core.Features._Shared;
 
 namespace Torlavan4X.Core.Features.Leaders;
 
@@ -532,14 +533,16 @@ internal sealed class LeadersUiController
         // their stored ids differ in the form NormalizeEntityId covers.
         var normalizedId = LeadersUiEntityIdCodec.NormalizeEntityId(leaderId);
         var entries = new List<(double GameTimeSeconds, string Date, string Event)>();
+        var startDate = GameTimeHelper.GetSimulationStartDate(world);
         world.ForEach<LeaderHistoryEntryComponent>((_, ref entry) =>
         {
             if (LeadersUiEntityIdCodec.NormalizeEntityId(entry.LeaderId) != normalizedId) return;
-            // A game time of 0 shows a dash. Other times are seconds counted from 1 Jan 2050, so
-            // 86400 is shown as "2 Jan 2050". The format uses the current culture's month names.
+            // A game time of 0 shows a dash. Other times are seconds counted from 1 Jan of the
+            // game's starting year, so in a 2050 game 86400 is shown as "2 Jan 2050". The format
+            // uses the current culture's month names.
             var humanDate = entry.GameTimeSeconds == 0d
                 ? "—"
-                : new DateTime(2050, 1, 1).AddSeconds(entry.GameTimeSeconds).ToString("d MMM yyyy");
+                : startDate.AddSeconds(entry.GameTimeSeconds).ToString("d MMM yyyy");
             entries.Add((entry.GameTimeSeconds, humanDate, entry.EventText.ToString()));
         });
         // Newest first. Entries with equal times keep their ForEach order because

@@ -15,6 +15,7 @@ using Torlavan4X.Core.Features.Research.Components;
 using Torlavan4X.Core.Features.Research.Data;
 using Torlavan4X.Core.Features.Research.Systems;
 using Torlavan4X.Core.Features.Leaders;
+using Torlavan4X.Core.Features._Shared;
 using IWorld = Torlavan.Api.IWorld;
 
 namespace Torlavan4X.Core.Features.Research
@@ -1470,8 +1471,8 @@ namespace Torlavan4X.Core.Features.Research
             return ResearchRegistry.GetFieldDisplayName(registry, fieldToken);
         }
 
-        // Uses the GameTimeComponent tick as the current time; falls back to 2050-01-01
-        // when the component is absent (e.g. before world init).
+        // Uses the GameTimeComponent tick as the current time; falls back to 1 January of the
+        // game's starting year when the component is absent (e.g. before world init).
         private static object BuildCompletionEtaCell(IWorld world, ResearchProjectAssignment project, bool isQueueRow, int? queuePosition)
         {
             // The checks run in this order: queued, paused, no completion date, then a time
@@ -1483,7 +1484,7 @@ namespace Torlavan4X.Core.Features.Research
             if (project.CompletionDate == default)
                 return new { Text = "N/A", Tooltip = (string?)null, State = "progress" };
 
-            DateTime currentDate = new DateTime(2050, 1, 1);
+            DateTime currentDate = GameTimeHelper.GetSimulationStartDate(world);
             // If several GameTimeComponents exist, the last one visited sets the current time.
             world.ForEach((EntityId _, ref GameTimeComponent gt) =>
             {

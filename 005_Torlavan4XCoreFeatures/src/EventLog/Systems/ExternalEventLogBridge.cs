@@ -2,6 +2,7 @@ using Torlavan.Api;
 using Torlavan.Api.External;
 using Torlavan.Api.External.V1;
 using Torlavan4X.Core.Features.EventLog.Components;
+using Torlavan4X.Core.Features._Shared;
 
 namespace Torlavan4X.Core.Features.EventLog.Systems;
 
@@ -16,12 +17,14 @@ public sealed class ExternalEventLogBridge : IDisposable
     private readonly IEventBus _eventBus;
     private readonly IExternalEventIngress? _ingress; // null => no external API loaded
     private readonly IGameLogger _logger;
+    private readonly IWorld _world;
 
-    public ExternalEventLogBridge(IEventBus eventBus, IExternalEventIngress? ingress, IGameLogger logger)
+    public ExternalEventLogBridge(IEventBus eventBus, IExternalEventIngress? ingress, IGameLogger logger, IWorld world)
     {
         _eventBus = eventBus;
         _ingress = ingress;
         _logger = logger;
+        _world = world;
     }
 
     public bool Active => _ingress != null;
@@ -44,10 +47,11 @@ public sealed class ExternalEventLogBridge : IDisposable
             return;
         }
 
-        // GameState.CurrentDate starts at DateTime(2050,1,1) and AddSeconds(Timestamp), where
-        // Timestamp is the float32 time.TotalSeconds carried by the event. Reconstructing an
-        // id-DateTime here keeps external matching downstream from coupling to our internals.
-        var ts = GameEpoch.AddSeconds(e.Timestamp);
+        // The game's date starts on 1 January of its starting year, as the HUD does, and adds
+        // Timestamp, the float32 time.TotalSeconds carried by the event. Reconstructing an
+        // id-DateTime here keeps external matching downstream from coupling to our internals. The
+        // year overload leaves the kind unspecified, as the envelope's timestamp always was.
+        var ts = GameTimeHelper.SecondsToDateTime(GameTimeHelper.GetSimulationStartDate(_world).Year, e.Timestamp);
         var envelope = new ExternalEventEnvelope
         {
             Type = $"evt:{e.EventTypeId}",
@@ -89,8 +93,4 @@ public sealed class ExternalEventLogBridge : IDisposable
 
         return null;
     }
-
-    // GameState.CurrentDate's initial value; events carry float32 time.TotalSeconds so the
-    // receiver reconstructs a DateTime by adding those seconds back onto this epoch.
-    private static readonly DateTime GameEpoch = new DateTime(2050, 1, 1);
 }

@@ -5,6 +5,7 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Systems;
 using Torlavan4X.Core.Features.Shared.UI;
+using Torlavan4X.Core.Features._Shared;
 
 namespace Torlavan4X.Core.Features.GroundCombat.UI;
 
@@ -348,7 +349,7 @@ internal sealed partial class GroundForcesUiController
     }
     /// <summary>
     /// Reads the game clock from the last GameTimeComponent seen; with none in the world the total
-    /// stays 0 and the year comes out as 2050.
+    /// stays 0 and the year comes out as the game's starting year.
     /// </summary>
     private static int ResolveSimulationYear(IWorld world)
     {
@@ -358,11 +359,9 @@ internal sealed partial class GroundForcesUiController
             totalTime = gt.TotalTimeSeconds;
         });
 
-        // Simulation time counts from 1 January 2050, so 31,536,000 seconds (365 days) gives
-        // 2051-01-01 and a year of 2051.
-        DateTime start = new DateTime(2050, 1, 1);
-        start = start.AddSeconds(totalTime);
-        return start.Year;
+        // Simulation time counts from 1 January of the game's starting year, as the HUD does, so in
+        // a game started in 2050 31,536,000 seconds (365 days) gives 2051-01-01 and a year of 2051.
+        return GameTimeHelper.SecondsToYear(world, totalTime);
     }
 
     /// <summary>

@@ -6,6 +6,7 @@ using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
+using Torlavan4X.Core.Features._Shared;
 
 namespace Torlavan4X.Core.Features.GroundCombat.UI;
 
@@ -23,8 +24,8 @@ internal static partial class GroundTrainingColonyUiController
     {
         var rows = new List<Dictionary<string, object>>(taskEntries.Count);
         var currentTime = 0d;
-        // If no GameTimeComponent exists the current time stays 0, and target dates count from the
-        // epoch used by FormatGameTimeDate.
+        // If no GameTimeComponent exists the current time stays 0, and target dates count from
+        // 1 January of the game's starting year, as FormatGameTimeDate does.
         world.ForEach<GameTimeComponent>((_, ref gameTime) =>
         {
             currentTime = gameTime.TotalTime;
@@ -70,7 +71,7 @@ internal static partial class GroundTrainingColonyUiController
                 if (remainingSeconds > 0)
                 {
                     var etaText = FormatEtaDuration(remainingSeconds);
-                    var targetDate = FormatGameTimeDate(currentTime + remainingSeconds);
+                    var targetDate = FormatGameTimeDate(world, currentTime + remainingSeconds);
                     completionValue = new { Text = etaText, Tooltip = targetDate, Context = "progress" };
                 }
                 else
@@ -160,11 +161,11 @@ internal static partial class GroundTrainingColonyUiController
     /// <summary>
     /// Formats a raw in-game total seconds count into a formatted calendar date string (e.g. "2050-01-01").
     /// </summary>
-    private static string FormatGameTimeDate(double totalSeconds)
+    private static string FormatGameTimeDate(IWorld world, double totalSeconds)
     {
-        // In-game seconds count from midnight on 2050-01-01. The date string is formatted with the
-        // current culture's calendar.
-        var date = new DateTime(2050, 1, 1).AddSeconds(totalSeconds);
+        // In-game seconds count from midnight on 1 January of the game's starting year, as the HUD
+        // does. The date string is formatted with the current culture's calendar.
+        var date = GameTimeHelper.SecondsToDateTime(world, totalSeconds);
         return date.ToString("yyyy-MM-dd");
     }
 

@@ -11,6 +11,7 @@ using Torlavan4X.Core.Features.Academy.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Naming;
 using Torlavan4X.Core.Features.Shared.UI;
+using Torlavan4X.Core.Features._Shared;
 
 namespace Torlavan4X.Core.Features.Leaders.UI;
 
@@ -104,7 +105,7 @@ internal static partial class GovernorColonyUiController
             if (governorRef is not null && governorRef.Has<LeaderProfileComponent>())
             {
                 var profile = governorRef.Get<LeaderProfileComponent>();
-                governorSection.Fields.Add(Field("Career Start Date", FormatGameDate(profile.CommissionDateSeconds)));
+                governorSection.Fields.Add(Field("Career Start Date", FormatGameDate(world, profile.CommissionDateSeconds)));
             }
 
             var bonusFields = BuildBonusFields(world, currentGovernorId);
@@ -148,7 +149,7 @@ internal static partial class GovernorColonyUiController
                 {
                     var profile = commandantRef.Get<LeaderProfileComponent>();
                     commandantSection.Fields.Add(Field("University", ResolveColonyName(world, profile.EducationColonyId)));
-                    commandantSection.Fields.Add(Field("Career Start Date", FormatGameDate(profile.CommissionDateSeconds)));
+                    commandantSection.Fields.Add(Field("Career Start Date", FormatGameDate(world, profile.CommissionDateSeconds)));
                 }
 
                 if (commandantRef is not null && commandantRef.Has<LeaderLifecycleComponent>())
@@ -308,14 +309,14 @@ internal static partial class GovernorColonyUiController
         return "Unknown";
     }
 
-    private static string FormatGameDate(double seconds)
+    private static string FormatGameDate(IWorld world, double seconds)
     {
         try
         {
-            // Game time is counted in seconds from 1 Jan 2050. A value outside DateTime's range
-            // makes AddSeconds throw, and the catch then shows "-".
-            var epoch = new DateTime(2050, 1, 1);
-            epoch = epoch.AddSeconds(seconds);
+            // Game time is counted in seconds from 1 Jan of the game's starting year, as the HUD
+            // does. A value outside DateTime's range makes AddSeconds throw, and the catch then
+            // shows "-".
+            var epoch = GameTimeHelper.SecondsToDateTime(world, seconds);
             return epoch.ToString("d MMM yyyy");
         }
         catch

@@ -12,6 +12,7 @@ using Torlavan4X.Core.Features.Research.Components;
 using Torlavan4X.Core.Features.Research.Data;
 using Torlavan4X.Core.Features.Ruins;
 using Torlavan4X.Core.Features.Ruins.Components;
+using Torlavan4X.Core.Features._Shared;
 
 namespace Torlavan4X.Core.Features.Research.Systems;
 
@@ -41,6 +42,8 @@ public sealed class ResearchCalculationSystem : ISystem
     /// </summary>
     public void Update(IWorld world, GameTime time)
     {
+        // The game's own date, counted from 1 January of its starting year as the HUD does.
+        var simulationDate = GameTimeHelper.SecondsToDateTime(world, time.TotalTime);
         world.ForEach<ResearchProjectAssignment>((EntityId _, ref ResearchProjectAssignment project) =>
         {
             project.AnnualRP = CalculateAnnualRP(world, _registry, in project);
@@ -55,7 +58,7 @@ public sealed class ResearchCalculationSystem : ISystem
                 // Converts the remaining points into days using a 365.25-day year; for example 500
                 // RP left at 1000 RP a year gives about 182.6 days.
                 double daysRemaining = (double)project.RPRemaining / annualRP * 365.25;
-                double maxDaysUntilMax = (DateTime.MaxValue - time.SimulationDate).TotalDays;
+                double maxDaysUntilMax = (DateTime.MaxValue - simulationDate).TotalDays;
                 // A tiny annual rate can push the estimate past DateTime.MaxValue, so it is capped
                 // to keep AddDays from throwing.
                 if (daysRemaining > maxDaysUntilMax)
@@ -63,7 +66,7 @@ public sealed class ResearchCalculationSystem : ISystem
                     daysRemaining = maxDaysUntilMax;
                 }
 
-                project.CompletionDate = time.SimulationDate.AddDays(daysRemaining);
+                project.CompletionDate = simulationDate.AddDays(daysRemaining);
             }
             else
             {
