@@ -39,8 +39,32 @@ internal static class NavalOrganizationPublication
         context.Network.SendToConnection(connectionId, "UI.Patch", new { patches });
     }
 
+    /// <summary>
+    /// The window's modal openers act on the window's node, so the panel offers none of them: its
+    /// tree's menus and its two node buttons send the panel's own commands with the node picked there.
+    /// </summary>
     internal static object BuildSidePanelPatches(NavalOrganizationViewModel viewModel, string expansionStateToken)
-        => new { patches = BuildViewBindings(viewModel, expansionStateToken, SidePanelPrefix).Select(ToPatch).ToArray() };
+    {
+        SetSidePanelMenus(viewModel.TreeNodes);
+        var bindings = BuildViewBindings(viewModel, expansionStateToken, SidePanelPrefix);
+        var picked = viewModel.SelectedNode is { } node ? NavalOrganizationHierarchyProjection.BuildNodePayload(node.NodeType, node.EntityId.Id) : null;
+        bindings.Add(new Binding(SidePanelPrefix + "btn_open_naval_org", "CommandPayload", picked));
+        bindings.Add(new Binding(SidePanelPrefix + "btn_show_on_map", "CommandPayload", picked));
+        return new { patches = bindings.Select(ToPatch).ToArray() };
+    }
+
+    private static void SetSidePanelMenus(List<TreeNodeDefinition> nodes)
+    {
+        foreach (var node in nodes)
+        {
+            node.ContextMenuItems =
+            [
+                new() { Text = "Open in Naval Organization", Command = "core.system_view.side_mil_open_naval_org", CommandPayload = node.CommandPayload },
+                new() { Text = "Show on Map", Command = "core.system_view.side_mil_show_on_map", CommandPayload = node.CommandPayload }
+            ];
+            SetSidePanelMenus(node.Children);
+        }
+    }
 
     /// <summary>
     /// The view model may settle on another race or node than the session asked for, e.g. when the

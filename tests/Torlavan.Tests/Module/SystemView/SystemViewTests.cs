@@ -210,6 +210,25 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
     }
 
     [Fact]
+    public async Task TheSystemMapsMilitaryPanelOpensTheNavalOrganizationWindowAtTheNodePickedThere()
+    {
+        await using var player = await game.Server.JoinAsync();
+        var since = player.Count;
+        await player.SendCommandAsync("system_view.switch_side_tab", new { tabId = "military" });
+        var nodes = await WaitForNavalAsync(player, "sv_military_tree", "Nodes", n => n.GetArrayLength() > 0, since);
+        var ship = Descendants(nodes).Last(n => n.GetProperty("commandPayload").GetProperty("nodeType").GetString() == "Ship");
+        var shipId = ship.GetProperty("commandPayload").GetProperty("entityId").GetInt64();
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.select_side_mil_node", new { nodeId = ship.GetProperty("id").GetString() });
+        var payload = await WaitForNavalAsync(player, "sv_military_btn_open_naval_org", "CommandPayload", p => p.ValueKind == JsonValueKind.Object && p.GetProperty("entityId").GetInt64() == shipId, since);
+
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.side_mil_open_naval_org", payload);
+        await player.WaitForAsync("UI.Update", u => IsView("naval_organization")(u)
+            && Descendants(FindWidget(u, "naval_tree").GetProperty("nodes")).Any(n => n.GetProperty("isSelected").GetBoolean() && n.GetProperty("id").GetString() == ship.GetProperty("id").GetString()), since);
+    }
+
+    [Fact]
     public void TheGalaxyMapMarksSolAsPopulatedAndHoldingTheRacesFleet()
     {
         var sol = game.FindBody("Sol");
