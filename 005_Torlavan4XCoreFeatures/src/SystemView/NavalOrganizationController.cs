@@ -327,7 +327,8 @@ internal static class NavalOrganizationController
 
     /// <summary>
     /// An Invalid race id still clears the selection and the drafts. It only skips changing the
-    /// connection's active race in the world.
+    /// connection's active race in the world. The window and the system map's military panel both
+    /// send this command and show the same race, so both are republished.
     /// </summary>
     private static void HandleSelectRace(IFeatureContext context, CommandContext ctx, object payload)
     {
@@ -353,6 +354,7 @@ internal static class NavalOrganizationController
         session.SelectedShipOverviewTabIndex = 0;
         session.ExpansionStateToken = Guid.NewGuid().ToString("N");
         PublishView(context, ctx.ConnectionId);
+        PublishSidePanelView(context, ctx.ConnectionId);
     }
 
     private static void HandleSideMilShowOnMap(IFeatureContext context, CommandContext ctx, object payload)
@@ -665,7 +667,8 @@ internal static class NavalOrganizationController
 
     /// <summary>
     /// Collapses the stored admin expansion for the selected race, then issues a new expansion
-    /// token so the client drops its local expand state.
+    /// token so the client drops its local expand state. The window and the system map's military
+    /// panel share the race and the token, and both send this command, so both are republished.
     /// </summary>
     private static void HandleCollapseAll(IFeatureContext context, CommandContext ctx)
     {
@@ -675,6 +678,7 @@ internal static class NavalOrganizationController
         session.StatusMessage = string.Empty;
         session.ExpansionStateToken = Guid.NewGuid().ToString("N");
         PublishView(context, ctx.ConnectionId);
+        PublishSidePanelView(context, ctx.ConnectionId);
     }
 
     /// <summary>

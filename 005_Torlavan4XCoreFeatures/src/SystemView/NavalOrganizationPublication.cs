@@ -40,12 +40,16 @@ internal static class NavalOrganizationPublication
     }
 
     /// <summary>
-    /// The window's modal openers act on the window's node, so the panel offers none of them: its
-    /// tree's menus and its two node buttons send the panel's own commands with the node picked there.
+    /// The window's commands act on the window's node and show their result there, so the panel
+    /// offers none of them: its tree's nodes and menus and its two node buttons send the panel's own
+    /// commands with the node picked there, and its ship list carries no row menu. Its layout holds
+    /// only widgets that act on that node or show it; bindings for the window's other widgets are
+    /// skipped like any the layout lacks.
     /// </summary>
     internal static object BuildSidePanelPatches(NavalOrganizationViewModel viewModel, string expansionStateToken)
     {
         SetSidePanelMenus(viewModel.TreeNodes);
+        viewModel.ShipListRows.ForEach(row => row.Remove("ContextMenuItems"));
         var bindings = BuildViewBindings(viewModel, expansionStateToken, SidePanelPrefix);
         var picked = viewModel.SelectedNode is { } node ? NavalOrganizationHierarchyProjection.BuildNodePayload(node.NodeType, node.EntityId.Id) : null;
         bindings.Add(new Binding(SidePanelPrefix + "btn_open_naval_org", "CommandPayload", picked));
@@ -57,6 +61,7 @@ internal static class NavalOrganizationPublication
     {
         foreach (var node in nodes)
         {
+            node.Command = "core.system_view.select_side_mil_node";
             node.ContextMenuItems =
             [
                 new() { Text = "Open in Naval Organization", Command = "core.system_view.side_mil_open_naval_org", CommandPayload = node.CommandPayload },

@@ -219,7 +219,7 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
         var ship = Descendants(nodes).Last(n => n.GetProperty("commandPayload").GetProperty("nodeType").GetString() == "Ship");
         var shipId = ship.GetProperty("commandPayload").GetProperty("entityId").GetInt64();
         since = player.Count;
-        await player.SendCommandAsync("core.system_view.select_side_mil_node", new { nodeId = ship.GetProperty("id").GetString() });
+        await player.SendCommandAsync(ship.GetProperty("command").GetString()!, ship.GetProperty("commandPayload"));
         var payload = await WaitForNavalAsync(player, "sv_military_btn_open_naval_org", "CommandPayload", p => p.ValueKind == JsonValueKind.Object && p.GetProperty("entityId").GetInt64() == shipId, since);
 
         since = player.Count;
