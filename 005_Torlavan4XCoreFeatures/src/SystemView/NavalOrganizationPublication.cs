@@ -42,14 +42,15 @@ internal static class NavalOrganizationPublication
     /// <summary>
     /// The window's commands act on the window's node and show their result there, so the panel
     /// offers none of them: its tree's nodes and menus and its two node buttons send the panel's own
-    /// commands with the node picked there, and its ship list carries no row menu. Its layout holds
-    /// only widgets that act on that node or show it; bindings for the window's other widgets are
-    /// skipped like any the layout lacks.
+    /// commands with the node picked there, and its ship list and movement orders carry no row menu.
+    /// Its layout holds only widgets that act on that node or show it; bindings for the window's
+    /// other widgets are skipped like any the layout lacks.
     /// </summary>
     internal static object BuildSidePanelPatches(NavalOrganizationViewModel viewModel, string expansionStateToken)
     {
         SetSidePanelMenus(viewModel.TreeNodes);
         viewModel.ShipListRows.ForEach(row => row.Remove("ContextMenuItems"));
+        viewModel.MovementRows.ForEach(row => row.Remove("ContextMenuItems"));
         var bindings = BuildViewBindings(viewModel, expansionStateToken, SidePanelPrefix);
         var picked = viewModel.SelectedNode is { } node ? NavalOrganizationHierarchyProjection.BuildNodePayload(node.NodeType, node.EntityId.Id) : null;
         bindings.Add(new Binding(SidePanelPrefix + "btn_open_naval_org", "CommandPayload", picked));
