@@ -469,6 +469,18 @@ internal static class NavalOrganizationController
             if (NavalOrganizationService.TryResolveFleetHistoryContext(context.World, result.SelectedNode, out var historyContext))
                 AppendNavalHistoryEntry(context, historyContext, result.Message);
         }
+        else
+        {
+            // The panel has no status line, so a refusal is shown as a toast on the map.
+            context.Network.SendToConnection(ctx.ConnectionId, "Toast.Show", new Torlavan.Api.Network.ToastDto
+            {
+                Id = $"naval_side_create_{Guid.NewGuid():N}",
+                Severity = "warning",
+                Title = "Military",
+                Message = result.Message,
+                Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+            });
+        }
 
         PublishSidePanelView(context, ctx.ConnectionId);
     }
