@@ -1245,8 +1245,8 @@ public sealed class IndustryUiController
                 // The ETA subtitle treats the simulation clock as seconds since 1 January of the
                 // game's starting year, as the HUD does; the countdown text uses the difference
                 // from the current time instead.
-                var completionDate = GameTimeHelper.SecondsToDateTime(world, item.EstimatedCompletionTotalTime);
-                etaCell = new { Text = etaText, Subtitle = (string?)completionDate.ToString("yyyy-MM-dd"), State = "progress" };
+                var completionDate = GameTimeHelper.SecondsToDateTimeString(world, item.EstimatedCompletionTotalTime);
+                etaCell = new { Text = etaText, Subtitle = (string?)completionDate, State = "progress" };
             }
             else if (item.QueueIndex > 0)
             {

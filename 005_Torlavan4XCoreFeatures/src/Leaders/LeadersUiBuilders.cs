@@ -416,8 +416,7 @@ internal static class LeadersUiBuilders
         if (hasProfile && profile.CommissionDateSeconds != 0.0) {
             // Commission time is stored as seconds from 1 Jan of the game's starting year, so in a
             // 2050 game 86400 shows as "2 Jan 2050". A value of exactly 0 means unset and shows "—".
-            DateTime gameDate = GameTimeHelper.SecondsToDateTime( world, profile.CommissionDateSeconds );
-            dateStr = gameDate.ToString( "d MMM yyyy" );
+            dateStr = GameTimeHelper.SecondsToDateString( world, profile.CommissionDateSeconds );
         }
 
         // Promotion Score

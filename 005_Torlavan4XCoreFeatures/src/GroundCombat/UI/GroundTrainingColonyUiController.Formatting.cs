@@ -165,8 +165,7 @@ internal static partial class GroundTrainingColonyUiController
     {
         // In-game seconds count from midnight on 1 January of the game's starting year, as the HUD
         // does. The date string is formatted with the current culture's calendar.
-        var date = GameTimeHelper.SecondsToDateTime(world, totalSeconds);
-        return date.ToString("yyyy-MM-dd");
+        return GameTimeHelper.SecondsToDateTimeString(world, totalSeconds);
     }
 
     internal static List<Dictionary<string, object>> BuildTemplateRows(IWorld world, IReadOnlyList<GroundTrainingTemplateRow> templateEntries, string connectionId)

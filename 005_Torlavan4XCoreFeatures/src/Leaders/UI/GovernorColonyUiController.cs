@@ -316,8 +316,7 @@ internal static partial class GovernorColonyUiController
             // Game time is counted in seconds from 1 Jan of the game's starting year, as the HUD
             // does. A value outside DateTime's range makes AddSeconds throw, and the catch then
             // shows "-".
-            var epoch = GameTimeHelper.SecondsToDateTime(world, seconds);
-            return epoch.ToString("d MMM yyyy");
+            return GameTimeHelper.SecondsToDateString(world, seconds);
         }
         catch
         {
