@@ -14,16 +14,23 @@ public sealed class EntityStore
     {
         get
         {
-            var entities = new Entity[_alive.Count];
-            var i = 0;
-            foreach (var id in _alive)
-                entities[i++] = new Entity(this, id);
-            return entities;
+            lock (_alive)
+            {
+                var entities = new Entity[_alive.Count];
+                var i = 0;
+                foreach (var id in _alive)
+                    entities[i++] = new Entity(this, id);
+                return entities;
+            }
         }
     }
 
     /// <summary>Creates an entity with the lowest id above every id handed out so far.</summary>
-    public Entity CreateEntity() => CreateEntity(_nextId);
+    public Entity CreateEntity()
+    {
+        lock (_alive)
+            return CreateEntity(_nextId);
+    }
 
     /// <summary>Creates an entity with the given id.</summary>
     /// <exception cref="ArgumentException">The id is not positive or is in use.</exception>
@@ -31,10 +38,13 @@ public sealed class EntityStore
     {
         if (id <= 0)
             throw new ArgumentException($"Entity id must be greater than 0. id: {id}", nameof(id));
-        if (!_alive.Add(id))
-            throw new ArgumentException($"Entity id already in use. id: {id}", nameof(id));
-        if (id >= _nextId)
-            _nextId = id + 1;
+        lock (_alive)
+        {
+            if (!_alive.Add(id))
+                throw new ArgumentException($"Entity id already in use. id: {id}", nameof(id));
+            if (id >= _nextId)
+                _nextId = id + 1;
+        }
         return new Entity(this, id);
     }
 
@@ -49,7 +59,7 @@ public sealed class EntityStore
 
     public bool TryGetEntityById(int id, out Entity entity)
     {
-        if (id > 0 && _alive.Contains(id))
+        if (id > 0 && Contains(id))
         {
             entity = new Entity(this, id);
             return true;
@@ -59,7 +69,15 @@ public sealed class EntityStore
         return false;
     }
 
-    internal bool Contains(int id) => _alive.Contains(id);
+    internal bool Contains(int id)
+    {
+        lock (_alive)
+            return _alive.Contains(id);
+    }
 
-    internal void Delete(int id) => _alive.Remove(id);
+    internal void Delete(int id)
+    {
+        lock (_alive)
+            _alive.Remove(id);
+    }
 }
