@@ -14,6 +14,7 @@ public static class CombatDiplomacyEscalationService
 {
     public const double HostilityThreshold = -100.0;
     private const int MainFunctionDiplomaticShip = 26;
+    private const int DiplomaticStatusChangeEventTypeId = 1005;
 
     public static void ApplyCombatDamagePenalty(
         IWorld world,
@@ -108,6 +109,7 @@ public static class CombatDiplomacyEscalationService
 
         eventBus.Publish(new GameEventOccurred
         {
+            EventTypeId = DiplomaticStatusChangeEventTypeId,
             Message = "Diplomatic relations have collapsed into hostility following combat.",
             EventDescription = "Combat damage forced a transition to Hostile diplomatic status.",
             RaceId = viewer,

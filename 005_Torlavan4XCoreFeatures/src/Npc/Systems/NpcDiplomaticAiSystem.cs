@@ -29,6 +29,7 @@ public sealed class NpcDiplomaticAiSystem : ISystem
     private const double KosDiplomaticPoints = -1000.0;
     private const double SameSpeciesPoints = 40.0;
     private const double HostileRollPoints = -1000.0;
+    private const int AlienRaceDetectedEventTypeId = 1004;
 
     private readonly INpcDiplomacyBrain _brain;
     private readonly INpcBrainRegistry? _brainRegistry;
@@ -552,6 +553,7 @@ public sealed class NpcDiplomaticAiSystem : ISystem
 
         _eventBus.Publish(new GameEventOccurred
         {
+            EventTypeId = AlienRaceDetectedEventTypeId,
             Message = message,
             EventDescription = message,
             RaceId = nprRaceId,

@@ -1,8 +1,13 @@
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
+using Torlavan.Api.UI;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Module.Ships;
 using Torlavan.Tests.Server;
+using Torlavan4X.Core.Features.Combat.Systems;
+using Torlavan4X.Core.Features.Ship.Components;
 
 namespace Torlavan.Tests.Module.Colony;
 
@@ -39,5 +44,33 @@ public sealed class SweepEmpireTests
             new { id = "radio_matching_scientists", value = QuickStartSession.OptionValue(radio, "Matching scientists") });
         await player.WaitForAsync("UI.Patch", p => Regex.IsMatch(p.GetRawText(),
             """radio_matching_scientists",\s*"property":\s*"SelectedValue",\s*"value":\s*"matching"""), since);
+    }
+
+    [Fact]
+    public async Task RelationsTurnedHostileByCombatAreLoggedUnderTheirOwnEventType()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var humans = (await server.LookupAsync("Humans")).Single().GetProperty("id").GetProperty("id").GetInt64();
+        var zorgons = (await server.StageAsync("spawn_npr", new { race_name = "Zorgons" })).GetProperty("data").GetProperty("raceId").GetInt64();
+        await server.StageAsync("set_relation", new { race_a = "Humans", race_b = "Zorgons", status = "Neutral", points = -95 });
+
+        // A Zorgon ship's hit of 10 shield damage on a ship of the player's takes the relations past -100.
+        var world = server.Services.GetRequiredService<IWorld>();
+        var dispatcher = server.Services.GetRequiredService<ICommandDispatcher>();
+        dispatcher.Register("test.combat_hit", (_, _) =>
+        {
+            var target = EntityId.Invalid;
+            world.ForEach((EntityId id, ref ShipInstance ship) => { if (ship.RaceEntityId == humans) target = id; });
+            var attacker = world.CreateEntity();
+            attacker.Set(new ShipInstance { RaceEntityId = zorgons });
+            CombatDiplomacyEscalationService.ApplyCombatDamagePenalty(world, attacker.Id, target, 10, 0, 0, 1, server.Services.GetRequiredService<IEventBus>());
+        });
+        await player.SendCommandAsync("test.combat_hit");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_event_log");
+        var rows = await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("collapsed into hostility"), since);
+        Assert.Matches("\"type\":\\s*\"Diplomatic Status Change\"", rows.GetRawText());
     }
 }
