@@ -167,6 +167,11 @@ namespace Torlavan4X.Core.Features.Leaders
             Ui?.ReloadLeaders(context, connectionId, NavMode.Replace, ReloadFlags.Details);
         }
 
+        // Toast actions ("core.open_commander:cmdr_id:N") send the leader as cmdr_id.
+        [ModCommand("core.open_commander", PlayerRole.Player)]
+        private void OpenCommander(IFeatureContext context, CommandContext ctx, object payload)
+            => OpenLeaderAtEntity(context, ctx.ConnectionId, UiPayloadParser.TryGetEntityIdProperty(payload, "cmdr_id") ?? EntityId.Invalid);
+
         [ModCommand("core.leaders_rename_open", PlayerRole.Player)]
         private void OpenRenameModal(IFeatureContext context, CommandContext ctx, object payload)
         {

@@ -6,6 +6,7 @@ using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Module.Ships;
 using Torlavan.Tests.Server;
+using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Combat.Systems;
 using Torlavan4X.Core.Features.Ship.Components;
 
@@ -72,5 +73,20 @@ public sealed class SweepEmpireTests
         await player.SendCommandAsync("core.toggle_event_log");
         var rows = await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("collapsed into hostility"), since);
         Assert.Matches("\"type\":\\s*\"Diplomatic Status Change\"", rows.GetRawText());
+    }
+
+    [Fact]
+    public async Task TheCommanderDiedToastsActionOpensTheCommandersScreenAtThatCommander()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        // The races' first leaders are seeded once the clock runs.
+        await server.RunTimeAsync(3600);
+        var leader = 0L;
+        server.Services.GetRequiredService<IWorld>().ForEach((EntityId id, ref LeaderComponent _) => leader = id.Id);
+
+        // The toast's action "core.open_commander:cmdr_id:N" comes back as that command with {cmdr_id: N}.
+        var view = await player.SendAndWaitForViewAsync("core.open_commander", new { cmdr_id = leader }, "leaders");
+        Assert.Matches($"\"id\":\\s*\"leader_{leader}v0\"[^{{}}]*\"isSelected\":\\s*true", view.GetRawText());
     }
 }
