@@ -79,6 +79,8 @@ namespace Torlavan4X.Core.Features.Shared.UI
             SetModalVisibility(root, "modal_sm_edit_msp", state.SmMspEditModalVisible);
             SetModalVisibility(root, "modal_sm_terraform_set_atm", state.SmTerraformAtmModalVisible);
             SetModalVisibility(root, "modal_sm_terraform_set_hydro", state.SmTerraformHydroModalVisible);
+            SetInputValue(root, "input_sm_terraform_atm", state.SmTerraformAtmInput.ToString());
+            SetInputValue(root, "input_sm_terraform_hydro", state.SmTerraformHydroInput.ToString());
             SetModalVisibility(root, "modal_sm_scrap_installation_confirm", state.SmCivilianScrapConfirmVisible);
             SetModalVisibility(root, "modal_sm_add_installation", state.SmCivilianAddInstallModalVisible);
 

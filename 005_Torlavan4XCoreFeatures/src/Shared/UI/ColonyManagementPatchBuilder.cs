@@ -307,6 +307,10 @@ internal static partial class ColonyManagementPatchBuilder
         AddInputValuePatch(layout, candidates, "input_colony_terraform_hydro_extent");
         AddCheckboxStatePatch(layout, candidates, "checkbox_colony_terraform_auto");
         AddCheckboxStatePatch(layout, candidates, "checkbox_colony_terraform_mode");
+        AddVisibilityPatch<ModalDefinition>(layout, candidates, "modal_sm_terraform_set_atm");
+        AddVisibilityPatch<ModalDefinition>(layout, candidates, "modal_sm_terraform_set_hydro");
+        AddInputValuePatch(layout, candidates, "input_sm_terraform_atm");
+        AddInputValuePatch(layout, candidates, "input_sm_terraform_hydro");
 
         AddRadioGroupStatePatch(layout, candidates, "radio_colonist_destination");
         AddCheckboxStatePatch(layout, candidates, "checkbox_military_restricted");
