@@ -29,4 +29,20 @@ public sealed class SweepSmColonyTests
                 && Regex.IsMatch(p.GetRawText(), $$"""{{input}}",\s*"property":\s*"Value",\s*"value":\s*"[0-9.]+"""), since);
         }
     }
+
+    [Fact]
+    public async Task TheSystemViewersMoonChoiceHidesTheMoons()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var filter = QuickStartSession.Widget(view, "sv_moon_filter");
+
+        var since = player.Count;
+        await player.SendCommandAsync(filter.GetProperty("command").GetString()!,
+            new { id = "sv_moon_filter", value = QuickStartSession.OptionValue(filter, "Hide moons") });
+        await player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "system_viewer"
+            && QuickStartSession.Widget(u, "sv_body_table_grid").GetProperty("rows").EnumerateArray()
+                .All(row => row.GetProperty("name").GetString() != "Luna"), since);
+    }
 }
