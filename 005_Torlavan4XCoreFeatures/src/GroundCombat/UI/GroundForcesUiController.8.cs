@@ -43,6 +43,9 @@ internal sealed partial class GroundForcesUiController
                 Value = c.Id.Id.ToString(CultureInfo.InvariantCulture),
                 Label = c.Name
             }).ToList();
+            // The first colony shown is the one construct and instant build use until another is picked.
+            if (state.SelectedOrgColonyId == EntityId.Invalid && colonies.Count > 0)
+                state.SelectedOrgColonyId = colonies[0].Id;
             colonySelect.Value = (state.SelectedOrgColonyId != EntityId.Invalid || colonies.Count <= 0
                 ? state.SelectedOrgColonyId
                 : colonies[0].Id).Id.ToString(CultureInfo.InvariantCulture);
