@@ -226,6 +226,9 @@ public sealed class GroundFormationTemplateSystem : ISystem
 			return GroundUnitDesignResult.Invalid(resolution.FailureReason);
 		}
 
+		// A template given its first element here joins the organization tree, as one created
+		// with elements does.
+		UI.GroundOrganizationSupport.EnsureTemplateRootNode(world, templateEntity!.Get<GroundFormationTemplate>().RaceEntityId, templateEntity.Id, templateEntity.Get<MetadataComponent>().Name.ToString());
 		return GroundUnitDesignResult.Valid(templateEntity!.Id, resolution.TotalBp);
 	}
 
