@@ -1,0 +1,44 @@
+using Torlavan.Tests.Engine;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.GroundCombat.Components;
+using static Torlavan.Tests.Module.Ships.QuickStartSession;
+
+namespace Torlavan.Tests.Module.Ships;
+
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepDesignTests
+{
+    [Fact]
+    public async Task ATemplateFilledOnTheScreenAndDroppedIntoAnOrganisationIsConstructedAtTheColonyShown()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("ground.forces.toggle", "ground_forces");
+        await session.ClickAsync(session.View("ground_forces"), "gf_open_create_template_btn");
+        await session.InputAsync(session.View("ground_forces"), "gf_new_template_name", "Rifle Company");
+        await session.InputAsync(session.View("ground_forces"), "gf_new_template_abbr", "RC");
+        await session.ClickAsync(session.View("ground_forces"), "gf_create_template_confirm");
+        var (templateId, template) = Assert.Single(session.All<GroundFormationTemplate>(), t => t.Value.Abbreviation.ToString() == "RC");
+        var classId = session.All<GroundUnitClassDef>().First(c => c.Value.RaceEntityId == template.RaceEntityId).Id;
+        await session.SelectRowAsync(session.View("ground_forces"), "gf_template_element_grid", r => r.GetProperty("id").GetInt64() == templateId.Id);
+        await session.SelectRowAsync(session.View("ground_forces"), "gf_template_grid", r => r.GetProperty("id").GetInt64() == classId.Id);
+        await session.InputAsync(session.View("ground_forces"), "gf_template_units", "5");
+        await session.ClickAsync(session.View("ground_forces"), "gf_add_units_btn");
+        await session.ClickAsync(session.View("ground_forces"), "gf_open_create_org_btn");
+        await session.InputAsync(session.View("ground_forces"), "gf_create_org_name", "1st Division");
+        await session.ClickAsync(session.View("ground_forces"), "gf_create_org_confirm");
+
+        // The filled template is offered in the template tree; dropping it on the organisation sends the tree's move command.
+        var view = session.View("ground_forces");
+        var templateNode = Widget(view, "gf_org_template_tree").GetProperty("nodes").EnumerateArray()
+            .Single(n => n.GetProperty("text").GetString()!.Contains("Rifle Company")).GetProperty("id").GetString();
+        var orgNode = Widget(view, "gf_org_tree").GetProperty("nodes").EnumerateArray()
+            .Single(n => n.GetProperty("text").GetString() == "1st Division").GetProperty("id").GetString();
+        await session.SendAsync(Widget(view, "gf_org_tree").GetProperty("onNodeMoved").GetString()!, new { nodeId = templateNode, targetId = orgNode });
+        await session.ClickAsync(session.View("ground_forces"), "gf_construct_org_btn");
+
+        // Construction goes to the colony the select shows, which the player did not have to pick again.
+        var shown = Widget(session.View("ground_forces"), "gf_org_colony_select").GetProperty("value").GetString();
+        var task = Assert.Single(session.All<GroundTrainingTask>(), t => t.Value.FormationTemplateEntityId == templateId).Value;
+        Assert.Equal(shown, task.PopulationId.ToString());
+    }
+}
