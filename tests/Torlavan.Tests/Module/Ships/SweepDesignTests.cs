@@ -1,5 +1,6 @@
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
@@ -8,6 +9,19 @@ namespace Torlavan.Tests.Module.Ships;
 [Collection(WorkingDirectoryCollection.Name)]
 public sealed class SweepDesignTests
 {
+    [Fact]
+    public async Task TheClassDesignScreensNewClassButtonMakesAClassAndSelectsIt()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_class_design", "class_design");
+        var before = session.All<ShipClass>().Select(c => c.Id).ToHashSet();
+
+        await session.ClickAsync(session.View("class_design"), "btn_new_class");
+
+        var classId = Assert.Single(session.All<ShipClass>(), c => !before.Contains(c.Id)).Id;
+        Assert.True(Widget(session.View("class_design"), $"cd_class_{classId.Id}").GetProperty("isSelected").GetBoolean());
+    }
+
     [Fact]
     public async Task ATemplateFilledOnTheScreenAndDroppedIntoAnOrganisationIsConstructedAtTheColonyShown()
     {
