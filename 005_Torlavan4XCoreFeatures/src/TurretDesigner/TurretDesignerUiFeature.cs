@@ -177,7 +177,8 @@ public sealed partial class TurretDesignerUiFeature : IFeature
             return;
         }
 
-        var rawVal = value.ValueKind == JsonValueKind.Number ? value.GetDouble() : 0;
+        // The grid sends the text typed in the cell; a number is read as it is.
+        var rawVal = value.ValueKind == JsonValueKind.Number ? value.GetDouble() : ParseDouble(value.ValueKind == JsonValueKind.String ? value.GetString() : null);
         var parameters = GetOrCreateParameterState(ctx.ConnectionId);
 
         switch (rowKey)

@@ -2,6 +2,7 @@ using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
+using Torlavan4X.Core.Features.TurretDesigner;
 using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
 namespace Torlavan.Tests.Module.Ships;
@@ -20,6 +21,20 @@ public sealed class SweepDesignTests
 
         var classId = Assert.Single(session.All<ShipClass>(), c => !before.Contains(c.Id)).Id;
         Assert.True(Widget(session.View("class_design"), $"cd_class_{classId.Id}").GetProperty("isSelected").GetBoolean());
+    }
+
+    [Fact]
+    public async Task ATrackingSpeedTypedInTheTurretParameterGridIsTheOneTheDesignerUses()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_turret_designer", "turret_designer");
+        var grid = Widget(session.View("turret_designer"), "turret_parameter_grid");
+        var column = grid.GetProperty("columns").EnumerateArray().Single(c => c.GetProperty("editCommand").ValueKind == System.Text.Json.JsonValueKind.String);
+
+        // The cell sends the text typed in it, as any grid edit does.
+        await session.SendAsync(column.GetProperty("editCommand").GetString()!, new { rowKey = "param_tracking_speed", field = column.GetProperty("field").GetString(), value = "5000" });
+
+        Assert.Equal(5000, TurretDesignerUiFeature.ParameterByConnection[session.Player.Connection.ConnectionId!].DesiredTrackingSpeed);
     }
 
     [Fact]
