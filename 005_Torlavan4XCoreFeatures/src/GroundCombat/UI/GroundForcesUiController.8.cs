@@ -74,7 +74,7 @@ internal sealed partial class GroundForcesUiController
     private void SelectOrgNode(IFeatureContext context, CommandContext ctx, object payload)
     {
         var state = GroundCombatFeature.GetOrCreateGroundForcesState(ctx.ConnectionId);
-        state.SelectedOrgNodeId = UiPayloadParser.TryGetEntityIdProperty(payload, "nodeId") ?? EntityId.Invalid;
+        state.SelectedOrgNodeId = UiPayloadParser.TryGetEntityIdProperty(payload, "entityId") ?? EntityId.Invalid;
         Reload(context, ctx.ConnectionId, NavMode.Clickable);
     }
 
