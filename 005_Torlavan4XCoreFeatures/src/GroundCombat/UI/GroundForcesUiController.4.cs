@@ -579,7 +579,7 @@ internal sealed partial class GroundForcesUiController
 
     private void SelectOobLocation(IFeatureContext context, CommandContext ctx, object? payload)
     {
-        EntityId locationEntityId = UiPayloadParser.TryGetEntityIdProperty(payload, "locationEntityId")
+        EntityId locationEntityId = UiPayloadParser.TryGetEntityIdProperty(payload, "rootEntityId")
             ?? EntityId.Invalid;
 
         GroundForcesSessionState state = GroundCombatFeature.GetOrCreateGroundForcesState(ctx.ConnectionId);

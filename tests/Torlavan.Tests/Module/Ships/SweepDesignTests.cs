@@ -1,3 +1,4 @@
+using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
@@ -63,11 +64,41 @@ public sealed class SweepDesignTests
         var orgNode = Widget(view, "gf_org_tree").GetProperty("nodes").EnumerateArray()
             .Single(n => n.GetProperty("text").GetString() == "1st Division").GetProperty("id").GetString();
         await session.SendAsync(Widget(view, "gf_org_tree").GetProperty("onNodeMoved").GetString()!, new { nodeId = templateNode, targetId = orgNode });
+        // The organisation is picked in its tree, as the player does before constructing it.
+        var org = Widget(session.View("ground_forces"), orgNode!);
+        await session.SendAsync(org.GetProperty("command").GetString()!, org.GetProperty("commandPayload"));
         await session.ClickAsync(session.View("ground_forces"), "gf_construct_org_btn");
 
         // Construction goes to the colony the select shows, which the player did not have to pick again.
         var shown = Widget(session.View("ground_forces"), "gf_org_colony_select").GetProperty("value").GetString();
         var task = Assert.Single(session.All<GroundTrainingTask>(), t => t.Value.FormationTemplateEntityId == templateId).Value;
         Assert.Equal(shown, task.PopulationId.ToString());
+    }
+
+    [Fact]
+    public async Task AColonyPickedInTheOrderOfBattleListsTheUnitsStationedThere()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var playerRace = session.All<RaceComponent>().Single(r => r.Value.OwnerPlayerId != EntityId.Invalid).Id;
+        var (colonyId, _) = session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId == playerRace);
+        var classId = session.All<GroundUnitClassDef>().First(c => c.Value.RaceEntityId == playerRace).Id;
+        // Two formations there, of 3 and 4 units of one class.
+        await session.OnGameLoopAsync(world =>
+        {
+            foreach (var units in new[] { 3, 4 })
+            {
+                var formation = world.CreateEntity();
+                formation.Set(new GroundFormation { RaceEntityId = playerRace, PopulationId = (int)colonyId.Id });
+                world.CreateEntity().Set(new GroundFormationElement { FormationEntityId = formation.Id, UnitClassDefEntityId = classId, UnitCount = units });
+            }
+        });
+        await session.OpenAsync("ground.forces.toggle", "ground_forces");
+        await session.SendAsync("ground.forces.toggle_oob_filter", new { id = "gf_oob_group_location", isChecked = true });
+
+        var node = Widget(session.View("ground_forces"), $"gf_oob_col_{colonyId.Id}");
+        await session.SendAsync(node.GetProperty("command").GetString()!, node.GetProperty("commandPayload"));
+
+        var rows = Widget(session.View("ground_forces"), "gf_formation_element_grid").GetProperty("rows").EnumerateArray();
+        Assert.Contains(rows, r => r.TryGetProperty("units", out var units) && units.GetString() == "7");
     }
 }
