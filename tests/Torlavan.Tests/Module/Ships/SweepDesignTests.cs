@@ -3,6 +3,7 @@ using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
+using Torlavan4X.Core.Features.Shipyard.Components;
 using Torlavan4X.Core.Features.TurretDesigner;
 using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
@@ -100,5 +101,23 @@ public sealed class SweepDesignTests
 
         var rows = Widget(session.View("ground_forces"), "gf_formation_element_grid").GetProperty("rows").EnumerateArray();
         Assert.Contains(rows, r => r.TryGetProperty("units", out var units) && units.GetString() == "7");
+    }
+
+    [Fact]
+    public async Task AClassPickedInTheShipyardsRetoolListIsTheOneChosenForRetooling()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (yardId, yard) = session.All<Shipyard>().First(y => y.Value.Type == ShipyardType.Naval);
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        await session.SendAsync("core.select_colony", new { entityId = yard.ColonyId.Id });
+        await session.SendAsync("core.select_colony_tab", new { tabIndex = 3 });
+        await session.SendAsync("core.shipyard_selection_changed", new { selectedKey = yardId.Id.ToString() });
+        await session.SendAsync("core.shipyard_select_upgrade_type", new { upgradeType = "Retool" });
+        var classId = session.All<ShipClass>().First(c => c.Value.OwnerRaceId == yard.RaceId).Id;
+
+        var grid = Widget(session.View("colony_management"), "sy_retool_class_grid");
+        await session.SendAsync(grid.GetProperty("onSelectionChanged").GetString()!, new { selectedKey = $"entity_{classId.Id}_0" });
+
+        Assert.Equal(classId.Id, session.All<ColonyManagementUiStateComponent>().Single().Value.SelectedRetoolClassId.Id);
     }
 }
