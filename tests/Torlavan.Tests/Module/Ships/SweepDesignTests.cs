@@ -1,6 +1,7 @@
 using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.ClassDesign;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.Shipyard.Components;
@@ -23,6 +24,18 @@ public sealed class SweepDesignTests
 
         var classId = Assert.Single(session.All<ShipClass>(), c => !before.Contains(c.Id)).Id;
         Assert.True(Widget(session.View("class_design"), $"cd_class_{classId.Id}").GetProperty("isSelected").GetBoolean());
+    }
+
+    [Fact]
+    public async Task TheMothershipClassChosenForAnInstantBuildIsKeptAsTheClassWhoseShipsAreOffered()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_class_design", "class_design");
+        var classId = session.All<ShipClass>().First().Id;
+
+        await session.InputAsync(session.View("class_design"), "sm_mothership_class_select", classId.Id.ToString());
+
+        Assert.Equal(classId.Id, ClassDesignUiFeature.GetOrCreateSessionState(session.Player.Connection.ConnectionId!).SmMothershipClassId);
     }
 
     [Fact]
