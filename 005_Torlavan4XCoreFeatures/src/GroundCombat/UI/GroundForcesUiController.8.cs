@@ -43,6 +43,9 @@ internal sealed partial class GroundForcesUiController
                 Value = c.Id.Id.ToString(CultureInfo.InvariantCulture),
                 Label = c.Name
             }).ToList();
+            // The first colony shown is the one construct and instant build use until another is picked.
+            if (state.SelectedOrgColonyId == EntityId.Invalid && colonies.Count > 0)
+                state.SelectedOrgColonyId = colonies[0].Id;
             colonySelect.Value = (state.SelectedOrgColonyId != EntityId.Invalid || colonies.Count <= 0
                 ? state.SelectedOrgColonyId
                 : colonies[0].Id).Id.ToString(CultureInfo.InvariantCulture);
@@ -71,7 +74,7 @@ internal sealed partial class GroundForcesUiController
     private void SelectOrgNode(IFeatureContext context, CommandContext ctx, object payload)
     {
         var state = GroundCombatFeature.GetOrCreateGroundForcesState(ctx.ConnectionId);
-        state.SelectedOrgNodeId = UiPayloadParser.TryGetEntityIdProperty(payload, "nodeId") ?? EntityId.Invalid;
+        state.SelectedOrgNodeId = UiPayloadParser.TryGetEntityIdProperty(payload, "entityId") ?? EntityId.Invalid;
         Reload(context, ctx.ConnectionId, NavMode.Clickable);
     }
 
