@@ -57,7 +57,7 @@ public sealed class ExternalToolController : ControllerBase
         if (principal is null)
             return Unauthorized(new ExternalError { Code = "auth_required", Message = "Missing or invalid pairing token." });
 
-        var scope = ExternalCapabilityCatalog.All.FirstOrDefault(c => c.Verb == verb)?.Scope;
+        var scope = ExternalCapabilityCatalog.All.FirstOrDefault(c => c.Verb == verb && !c.IsCommand)?.Scope;
         if (scope is null)
             return NotFound(new ExternalError { Code = "unknown_verb", Message = $"Unknown query verb '{verb}'." });
         if (!principal.HasScope(scope))

@@ -91,8 +91,9 @@ public sealed class ExternalToolHub : Hub<IExternalToolClient>, IExternalToolHub
         }
 
         // The required scope comes from the capability catalog entry for the verb, so a verb not
-        // listed there is rejected as unknown before any scope check.
-        var scope = ExternalCapabilityCatalog.All.FirstOrDefault(c => c.Verb == verb)?.Scope;
+        // listed there as a read verb (a command goes through Command) is rejected as unknown
+        // before any scope check.
+        var scope = ExternalCapabilityCatalog.All.FirstOrDefault(c => c.Verb == verb && !c.IsCommand)?.Scope;
         if (scope is null)
         {
             return ExternalQueryResponse.Fail("unknown_verb: " + verb);
