@@ -585,7 +585,7 @@ public sealed class SpeedConsensusFeature : IFeature
         {
             foundId ??= id;
         });
-        return foundId != null ? world.GetEntity(foundId.Value) : null;
+        return foundId != null ? world.GetEntity(foundId.Value) : GetSpeedConsensusEntityStatic(world);
     }
 
     private void InitializeSpeedConsensusEntity(IFeatureContext context)
@@ -674,7 +674,14 @@ public sealed class SpeedConsensusFeature : IFeature
         {
             foundId ??= id;
         });
-        return foundId != null ? world.GetEntity(foundId.Value) : null;
+        if (foundId != null)
+            return world.GetEntity(foundId.Value);
+
+        // A new game or a load clears the world, and with it the entity OnEnable made, so it is
+        // made again here, unlocked, for the lock and the consensus to be kept on.
+        var entity = world.CreateEntity();
+        entity.Set(new SpeedConsensusComponent());
+        return entity;
     }
 
     private static void SetSpeedLockState(

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 
@@ -24,5 +26,24 @@ public sealed class SweepChannelTests
         // A move is a command: a query of it is refused as an unknown read verb, before it runs.
         Assert.Equal(HttpStatusCode.NotFound, query.StatusCode);
         Assert.Equal("unknown_verb", (await query.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task ASpeedTheSpaceMasterForcesInAStartedGameHoldsAgainstAPlayersRequest()
+    {
+        using var server = new ServerFixture("Multiplayer", config => config["Server"]!["InitialAdmin"] = "Alice");
+        await using var alice = await server.JoinAsNameAsync("Alice");
+        await using var console = await server.OpenConsoleAsync(alice);
+        await console.ExecuteAsync("core.assign_role Alice SpaceMaster");
+        await alice.SendAndWaitForViewAsync("p4x.game.quick_start", null, "system_view");
+        alice.Watch("Time.SpeedChanged");
+
+        await alice.SendCommandAsync("core.force_speed", new { value = 5 });
+        await alice.WaitForAsync("Time.SpeedChanged", s => s.GetProperty("isSpeedLocked").GetBoolean());
+        await alice.SendCommandAsync("core.request_speed", new { value = 120 });
+        // The console line runs on the game loop after the request.
+        await alice.ConsoleAsync(server, "player.roles");
+
+        Assert.Equal(5, server.Services.GetRequiredService<IGameLoop>().TimeScale);
     }
 }
