@@ -46,4 +46,15 @@ public sealed class SweepChannelTests
 
         Assert.Equal(5, server.Services.GetRequiredService<IGameLoop>().TimeScale);
     }
+
+    [Fact]
+    public async Task ThePlayerWhoStartedTheGameIsListedInTheSocialRoster()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+
+        var roster = await player.SendAndWaitForViewAsync("social.roster.show", null, "social_roster");
+
+        Assert.Contains($"\"player_id\":\"{Torlavan.Server.Hubs.GameHub.LocalPlayerId}\"", roster.GetRawText());
+    }
 }

@@ -292,6 +292,20 @@ public sealed class SocialRosterFeature : IFeature
             return;
         }
 
+        // A new game or a load clears the world, and the roster's entries with it: players still
+        // online who have no entry are entered again before the roster is built.
+        if (featureContext.World is { } world)
+        {
+            var listed = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+            world.ForEach<PlayerConnectionInfoComponent>((id, ref info) => listed.Add(info.PlayerId.ToString()));
+            foreach (var connection in featureContext.Network.GetAllConnections())
+            {
+                var onlineId = featureContext.Network.GetPlayerId(connection);
+                if (!string.IsNullOrWhiteSpace(onlineId) && listed.Add(onlineId))
+                    ApplyPlayerConnected(world, onlineId);
+            }
+        }
+
         var rosterWidget = BuildSocialRosterUi(featureContext);
 
         // Sent only to the connection that asked, not to every connection of the player.
