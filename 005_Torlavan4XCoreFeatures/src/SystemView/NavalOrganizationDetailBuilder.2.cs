@@ -461,7 +461,7 @@ internal static partial class NavalOrganizationDetailBuilder
     {
         // The fleet commander is resolved once and passed to each ship row instead of being looked
         // up per ship.
-        var fleetCommanderId = NavalOrganizationHierarchyProjection.ResolveAssignedLeaderId(snapshot, fleetId.Id);
+        var fleetCommanderId = NavalOrganizationHierarchyProjection.ResolveFleetCommanderId(snapshot, fleetId.Id);
         var orderedShipIds = NavalOrganizationHierarchyProjection.SortShips(snapshot, visibleShipIds);
 
         return orderedShipIds

@@ -364,7 +364,7 @@ internal static partial class NavalOrganizationDetailBuilder
 
     internal static string ResolveFleetCommanderText(NavalOrganizationSnapshot snapshot, long fleetId)
     {
-        var commanderId = NavalOrganizationHierarchyProjection.ResolveAssignedLeaderId(snapshot, fleetId);
+        var commanderId = NavalOrganizationHierarchyProjection.ResolveFleetCommanderId(snapshot, fleetId);
         if (commanderId == EntityId.Invalid)
         {
             return "No Fleet Commander";

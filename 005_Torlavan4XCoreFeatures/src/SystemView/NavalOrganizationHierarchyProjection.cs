@@ -1164,6 +1164,23 @@ internal static class NavalOrganizationHierarchyProjection
         return NavalOrganizationService.NormalizeEntityId(target.CurrentLeader);
     }
 
+    /// <summary>
+    /// Nothing assigns a leader to a fleet itself; the fleet commander is the most senior (lowest
+    /// RankLevel) commander among the fleet's ships.
+    /// </summary>
+    internal static EntityId ResolveFleetCommanderId(
+        NavalOrganizationSnapshot snapshot,
+        long fleetId)
+    {
+        return EnumerateShipIdsForFleet(snapshot, fleetId)
+            .Select(shipId => ResolveAssignedLeaderId(snapshot, shipId.Id))
+            .Where(leaderId => leaderId != EntityId.Invalid)
+            .OrderBy(leaderId => snapshot.World?.GetEntity(leaderId) is { } leader && leader.Has<LeaderComponent>()
+                ? leader.Get<LeaderComponent>().RankLevel
+                : int.MaxValue)
+            .FirstOrDefault(EntityId.Invalid);
+    }
+
     internal static bool ResolveFleetHasDamagedShips(
         NavalOrganizationSnapshot snapshot,
         long fleetId)

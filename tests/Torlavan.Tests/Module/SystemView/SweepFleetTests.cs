@@ -1,0 +1,60 @@
+using System.Text.Json;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
+using Torlavan.Tests.Server;
+
+namespace Torlavan.Tests.Module.SystemView;
+
+/// <summary>
+/// Fleet jobs found broken by use, driven over the game hub as the client drives them, in a Sol
+/// game started with quick start.
+/// </summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepFleetTests
+{
+    [Fact]
+    public async Task AFleetCommanderAssignedToAShipOnTheCommandersScreenCommandsItsFleetInTheNavalWindow()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var root = (await player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders")).GetProperty("root");
+        var leader = Descendants(Find(root, "leaders_cat_naval")!.Value).First(n => n.GetProperty("id").GetString()!.StartsWith("leader_"));
+        await player.SendAndWaitForViewAsync(leader.GetProperty("command").GetString()!, leader.GetProperty("commandPayload"), "leaders");
+        root = (await player.SendAndWaitForViewAsync("core.leaders_assign_type_change", new { id = "leaders_assignment_type_select", value = "Fleet Commander" }, "leaders")).GetProperty("root");
+        var row = Find(root, "leaders_assignment_grid")!.Value.GetProperty("rows")[0];
+        await player.SendAndWaitForViewAsync("core.leaders_assignment_select", new { selectedKey = row.GetProperty("id"), row }, "leaders");
+        await player.SendAndWaitForViewAsync("core.leaders_assign", null, "leaders");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_naval_organization");
+        var ship = "naval:Ship:" + row.GetProperty("DataId").GetProperty("Id").GetInt64();
+        var fleet = Descendants((await PatchAsync(player, since, "naval_tree", "Nodes", _ => true)))
+            .First(n => n.TryGetProperty("children", out var c) && c.ValueKind == JsonValueKind.Array
+                        && c.EnumerateArray().Any(s => s.GetProperty("id").GetString() == ship));
+        since = player.Count;
+        await player.SendCommandAsync(fleet.GetProperty("command").GetString()!, fleet.GetProperty("commandPayload"));
+        var text = (await PatchAsync(player, since, "naval_fleet_commander", "Text", v => v.GetString() != "")).GetString()!;
+
+        Assert.Contains(leader.GetProperty("text").GetString()!, text);
+    }
+
+    private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
+    {
+        bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
+        var patch = await player.WaitForAsync("UI.Patch", u => u.GetProperty("patches").EnumerateArray().Any(p => p.TryGetProperty("elementId", out _) && Is(p)), since);
+        return patch.GetProperty("patches").EnumerateArray().Last(p => p.TryGetProperty("elementId", out _) && Is(p)).GetProperty("value");
+    }
+
+    private static JsonElement? Find(JsonElement node, string id)
+        => Descendants(node).Cast<JsonElement?>().FirstOrDefault(e => e!.Value.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == id);
+
+    private static IEnumerable<JsonElement> Descendants(JsonElement node)
+    {
+        if (node.ValueKind == JsonValueKind.Object)
+            yield return node;
+        if (node.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
+            foreach (var child in node.ValueKind == JsonValueKind.Object ? node.EnumerateObject().Select(p => p.Value) : node.EnumerateArray())
+                foreach (var d in Descendants(child))
+                    yield return d;
+    }
+}
