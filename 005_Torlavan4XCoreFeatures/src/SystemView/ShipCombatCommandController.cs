@@ -373,9 +373,9 @@ internal static class ShipCombatCommandController
         var session = NavalOrganizationController.GetOrCreateSession(ctx.ConnectionId);
         var (shipId, fcId) = ResolveSelectedShipAndFc(session);
         if (shipId == EntityId.Invalid || fcId == EntityId.Invalid) return;
-        // The node id string encodes both the setting kind and its value. A node id that does not
-        // parse is ignored.
-        if (!NavalOrganizationPayloadReader.TryParseShipCombatNodeId(NavalOrganizationPayloadReader.TryGetString(payload, "nodeId"), out var kind, out var valueId)) return;
+        // The item's dropPayload, its node id string, encodes both the setting kind and its value.
+        // One that does not parse is ignored.
+        if (!NavalOrganizationPayloadReader.TryParseShipCombatNodeId(NavalOrganizationPayloadReader.TryGetString(payload, "dropPayload"), out var kind, out var valueId)) return;
         // The chosen setting is carried in the numeric part of the node id and cast to int.
         var setting = (int)valueId.Id;
         switch (kind)

@@ -38,6 +38,31 @@ public sealed class SweepFleetTests
         Assert.Contains(leader.GetProperty("text").GetString()!, text);
     }
 
+    [Fact]
+    public async Task APointDefenceModeClickedInTheEngagementWindowIsSetOnTheSelectedFireControl()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        // The hostile spawn brings the module's armed designs; one is built for the player at Earth.
+        await player.ConsoleAsync(server, "sm.toggle");
+        await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
+        var ship = (await server.StageAsync("spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth" }))
+            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+
+        await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        var since = player.Count;
+        await player.SendCommandAsync("core.engagement.open", new { shipId = ship });
+        var overlay = await player.WaitForAsync("UI.OverlayWindows", o => Descendants(o).Any(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString()!.StartsWith("shipcombat:BeamFC:")), since);
+        var fc = Descendants(overlay).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString()!.StartsWith("shipcombat:BeamFC:"));
+        var mode = Find(overlay, "shipcombat:PdMode:2")!.Value;
+        await player.SendCommandAsync(fc.GetProperty("command").GetString()!, fc.GetProperty("commandPayload"));
+        since = player.Count;
+        await player.SendCommandAsync(mode.GetProperty("command").GetString()!, mode.GetProperty("commandPayload"));
+
+        await player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out var changes)
+            && Descendants(changes).Any(n => n.TryGetProperty("text", out var t) && t.ValueKind == JsonValueKind.String && t.GetString()!.StartsWith("Point Defence:  Range Limited")), since);
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
