@@ -288,6 +288,9 @@ internal static class NavalOrganizationController
     internal static void SelectFleetByEntityIdWithShip(IFeatureContext context, string connectionId, EntityId fleetEntityId, EntityId preSelectShipId)
     {
         var session = GetOrCreateSession(connectionId);
+        // The race is settled first: on a new session the first publish would otherwise take the
+        // active race and drop this selection with the old race's.
+        ReconcileActiveRace(context, connectionId);
         bool hasShip = preSelectShipId != EntityId.Invalid;
         session.SelectedNode = hasShip
             ? new NavalOrganizationSelection(NavalOrganizationNodeType.Ship, preSelectShipId)

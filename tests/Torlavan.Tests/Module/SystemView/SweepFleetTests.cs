@@ -63,6 +63,20 @@ public sealed class SweepFleetTests
             && Descendants(changes).Any(n => n.TryGetProperty("text", out var t) && t.ValueKind == JsonValueKind.String && t.GetString()!.StartsWith("Point Defence:  Range Limited")), since);
     }
 
+    [Fact]
+    public async Task AFleetOpenedBeforeTheNavalWindowWasEverShownIsTheNodeSelectedThere()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var fleet = (await server.LookupAsync("Survey Squadron 1")).Single().GetProperty("id").GetProperty("id").GetInt64();
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.open_fleet", new { id = fleet });
+        var nodes = await PatchAsync(player, since, "naval_tree", "Nodes", _ => true);
+
+        Assert.Equal("naval:Fleet:" + fleet, Descendants(nodes).Single(n => n.TryGetProperty("isSelected", out var s) && s.GetBoolean()).GetProperty("id").GetString());
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
