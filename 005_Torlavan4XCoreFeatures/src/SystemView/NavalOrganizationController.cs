@@ -1939,7 +1939,7 @@ internal static class NavalOrganizationController
         if (session.SelectedNode is not { } node) return;
         var fleetEntity = context.World.GetEntity(node.EntityId);
         if (fleetEntity is null || !fleetEntity.Has<FleetComponent>()) return;
-        if (!NavalOrganizationPayloadReader.TryParseBoolean(payload, "value", out var value)) return;
+        if (!NavalOrganizationPayloadReader.TryParseBoolean(payload, "isChecked", out var value)) return;
         // FleetMovementOptions is added on first use, so fleets that never changed an option carry
         // no component.
         if (!fleetEntity.Has<FleetMovementOptions>())
@@ -1954,7 +1954,7 @@ internal static class NavalOrganizationController
         if (session.SelectedNode is not { } node) return;
         var fleetEntity = context.World.GetEntity(node.EntityId);
         if (fleetEntity is null || !fleetEntity.Has<FleetComponent>()) return;
-        if (!NavalOrganizationPayloadReader.TryParseBoolean(payload, "value", out var value)) return;
+        if (!NavalOrganizationPayloadReader.TryParseBoolean(payload, "isChecked", out var value)) return;
         if (!fleetEntity.Has<FleetMovementOptions>())
             fleetEntity.Set(new FleetMovementOptions());
         fleetEntity.Get<FleetMovementOptions>().AssumeJumpCapable = value;

@@ -77,6 +77,21 @@ public sealed class SweepFleetTests
         Assert.Equal("naval:Fleet:" + fleet, Descendants(nodes).Single(n => n.TryGetProperty("isSelected", out var s) && s.GetBoolean()).GetProperty("id").GetString());
     }
 
+    [Fact]
+    public async Task TheMaximumSpeedCheckboxOfTheNavalWindowIsCheckedForTheSelectedFleet()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var fleet = (await server.LookupAsync("Survey Squadron 1")).Single().GetProperty("id").GetProperty("id").GetInt64();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        await player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleet });
+
+        var since = player.Count;
+        await player.SendCommandAsync(Find(view, "naval_max_speed")!.Value.GetProperty("command").GetString()!, new { id = "naval_max_speed", isChecked = true });
+
+        await PatchAsync(player, since, "naval_max_speed", "IsChecked", v => v.GetBoolean());
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
