@@ -123,7 +123,11 @@ internal sealed partial class SystemViewerController
     {
         var state = SystemViewerFeature.GetOrCreateSessionState(ctx.ConnectionId);
         var raw = TryGetPayloadValue(payload)?.Trim() ?? string.Empty;
-        state.ModifyBodySelectedGasId = raw;
+        // The gas amount input sends this command too; its id tells its value from the gas chosen.
+        if (TryGetPayloadString(payload, "id", "Id") == "sv_modify_body_gas_amount")
+            state.ModifyBodyGasAmount = raw;
+        else
+            state.ModifyBodySelectedGasId = raw;
         ReloadSystemViewer(context, ctx.ConnectionId, NavMode.Browse);
     }
 

@@ -92,6 +92,25 @@ public sealed class SweepFleetTests
         await PatchAsync(player, since, "naval_max_speed", "IsChecked", v => v.GetBoolean());
     }
 
+    [Fact]
+    public async Task AGasAddedInTheSystemViewersModifyBodyWindowJoinsTheBodysAtmosphere()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var row = Find(view, "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().First(r => r.GetProperty("name").GetString() == "Mars");
+        await player.SendAndWaitForViewAsync("core.system_viewer.select_body_row", new { selectedKey = row.GetProperty("id"), row }, "system_viewer");
+        await player.SendAndWaitForViewAsync("core.system_viewer.sm_modify_body", null, "system_viewer");
+        await player.SendAndWaitForViewAsync("core.system_viewer.sm_modify_body_gas_changed", new { id = "sv_modify_body_gas_select", value = "1" }, "system_viewer");
+        await player.SendAndWaitForViewAsync("core.system_viewer.sm_modify_body_gas_changed", new { id = "sv_modify_body_gas_amount", value = "0.5" }, "system_viewer");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.sm_modify_body_set_gas");
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_modify_body_atmo_grid")!.Value.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("gas").GetString() == "Hydrogen"), since);
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
