@@ -522,10 +522,10 @@ internal sealed partial class SystemViewerController
         var state   = SystemViewerFeature.GetOrCreateSessionState(ctx.ConnectionId);
         var rowId   = ParseRowIdFromPayload(payload);
 
-        // Ids starting with "core:" are catalog entries; anything else that parses as a number is
-        // an existing system id. The two selections exclude each other, and an id that matches
-        // neither leaves the selection unchanged.
-        if (rowId.StartsWith("core:", StringComparison.Ordinal))
+        // Ids starting with "core:" in any case (the catalog's are "Core:") are catalog entries;
+        // anything else that parses as a number is an existing system id. The two selections
+        // exclude each other, and an id that matches neither leaves the selection unchanged.
+        if (rowId.StartsWith("core:", StringComparison.OrdinalIgnoreCase))
         {
             state.CreateSystemSelectedCatalogId = rowId;
             state.CreateSystemSelectedSystemId  = 0L;

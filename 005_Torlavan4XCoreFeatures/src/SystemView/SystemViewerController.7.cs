@@ -266,13 +266,13 @@ internal sealed partial class SystemViewerController
     private static string ParseRowIdFromPayload(object? payload)
     {
         // Payloads can come as a plain string, a JSON string, a number, or an object with an "id"
-        // field; anything else falls back to ToString.
+        // field or, from a grid's selection, a "selectedKey"; anything else falls back to ToString.
         if (payload is string str) return str;
         if (payload is JsonElement je)
         {
             if (je.ValueKind == JsonValueKind.String) return je.GetString() ?? string.Empty;
             if (je.ValueKind == JsonValueKind.Number) return je.ToString();
-            if (je.ValueKind == JsonValueKind.Object && je.TryGetProperty("id", out var idProp))
+            if (je.ValueKind == JsonValueKind.Object && (je.TryGetProperty("id", out var idProp) || je.TryGetProperty("selectedKey", out idProp)))
                 return idProp.ValueKind == JsonValueKind.String ? idProp.GetString() ?? string.Empty : idProp.ToString();
         }
         return payload?.ToString() ?? string.Empty;

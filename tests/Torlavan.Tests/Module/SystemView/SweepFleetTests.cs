@@ -111,6 +111,23 @@ public sealed class SweepFleetTests
             && Find(u, "sv_modify_body_atmo_grid")!.Value.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("gas").GetString() == "Hydrogen"), since);
     }
 
+    [Fact]
+    public async Task AKnownSystemChosenInTheSystemViewersCreateSystemWindowIsCreatedWithAJumpPointToIt()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var grid = Find(await player.SendAndWaitForViewAsync("core.system_viewer.sm_create_system", null, "system_viewer"), "sv_create_system_grid")!.Value;
+        var row = grid.GetProperty("rows")[0];
+        await player.SendAndWaitForViewAsync(grid.GetProperty("onSelectionChanged").GetString()!, new { selectedKey = row.GetProperty("id"), row }, "system_viewer");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.sm_create_system_confirm");
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_jump_point_grid")!.Value.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("destination").GetString() == row.GetProperty("name").GetString()), since);
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
