@@ -128,6 +128,24 @@ public sealed class SweepFleetTests
             && Find(u, "sv_jump_point_grid")!.Value.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("destination").GetString() == row.GetProperty("name").GetString()), since);
     }
 
+    [Fact]
+    public async Task AMoonTypeChosenInTheSystemViewersAddMoonsWindowAddsThatMoon()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var row = Find(view, "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().First(r => r.GetProperty("name").GetString() == "Mars");
+        await player.SendAndWaitForViewAsync("core.system_viewer.select_body_row", new { selectedKey = row.GetProperty("id"), row }, "system_viewer");
+        var type = Find(await player.SendAndWaitForViewAsync("core.system_viewer.sm_add_moons", null, "system_viewer"), "sv_add_moons_type_0")!.Value;
+        await player.SendAndWaitForViewAsync(type.GetProperty("command").GetString()!, new { id = "sv_add_moons_type_0", value = "Moon" }, "system_viewer");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.sm_add_moons_confirm");
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("name").GetString()!.StartsWith("Mars-M")), since);
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
