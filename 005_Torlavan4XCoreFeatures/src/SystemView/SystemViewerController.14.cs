@@ -115,7 +115,7 @@ internal sealed partial class SystemViewerController
 
         DataGridRowHelper.SetDoubleClickCommand(row, "core.system_viewer.center_on_body", new
         {
-            BodyId = bodyId.Id
+            entityId = bodyId.Id
         });
         DataGridRowHelper.AddContextMenuItems(row, BuildContextMenu(bodyId, viewerRaceId, colonyAction));
 
@@ -154,7 +154,7 @@ internal sealed partial class SystemViewerController
             {
                 Text = "Show on Map",
                 Command = "core.system_viewer.center_on_body",
-                CommandPayload = new { BodyId = bodyId.Id }
+                CommandPayload = new { entityId = bodyId.Id }
             },
             new()
             {

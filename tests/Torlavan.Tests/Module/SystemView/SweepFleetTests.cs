@@ -146,6 +146,23 @@ public sealed class SweepFleetTests
             && Find(u, "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("name").GetString()!.StartsWith("Mars-M")), since);
     }
 
+    [Fact]
+    public async Task ShowOnMapFromABodyRowOfTheSystemViewerCentresTheMapOnThatBody()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        player.Watch("SystemView.StartTracking");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var row = Find(view, "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().First(r => r.GetProperty("name").GetString() == "Mars");
+        var item = row.GetProperty("ContextMenuItems").EnumerateArray().First(i => i.GetProperty("Text").GetString() == "Show on Map");
+
+        var since = player.Count;
+        await player.SendCommandAsync(item.GetProperty("Command").GetString()!, item.GetProperty("CommandPayload"));
+
+        var tracked = await player.WaitForAsync("SystemView.StartTracking", null, since);
+        Assert.Equal(row.GetProperty("entityId").GetInt64(), tracked.GetProperty("entityId").GetInt64());
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
