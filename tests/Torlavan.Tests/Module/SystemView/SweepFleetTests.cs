@@ -93,6 +93,19 @@ public sealed class SweepFleetTests
     }
 
     [Fact]
+    public async Task TheAssumeJumpCapableCheckboxOfTheMovementParametersStaysChecked()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+
+        var since = player.Count;
+        await player.SendCommandAsync(Find(view, "naval_assume_jump_capable")!.Value.GetProperty("command").GetString()!, new { id = "naval_assume_jump_capable", isChecked = true });
+
+        await PatchAsync(player, since, "naval_assume_jump_capable", "IsChecked", v => v.GetBoolean());
+    }
+
+    [Fact]
     public async Task AGasAddedInTheSystemViewersModifyBodyWindowJoinsTheBodysAtmosphere()
     {
         using var server = new ServerFixture();
