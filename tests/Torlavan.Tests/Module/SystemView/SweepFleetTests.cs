@@ -176,6 +176,21 @@ public sealed class SweepFleetTests
         Assert.Equal(row.GetProperty("entityId").GetInt64(), tracked.GetProperty("entityId").GetInt64());
     }
 
+    [Fact]
+    public async Task TheMoonFilterOfTheSystemViewerOffersHideWhichLeavesTheMoonsOut()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var filter = Find(await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer"), "sv_moon_filter")!.Value;
+        var hide = filter.GetProperty("items").EnumerateArray().Single(i => i.GetProperty("label").GetString() == "Hide").GetProperty("value").GetString();
+
+        var grid = Find(await player.SendAndWaitForViewAsync(filter.GetProperty("command").GetString()!, new { id = "sv_moon_filter", value = hide }, "system_viewer"), "sv_body_table_grid")!.Value;
+
+        var names = grid.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("name").GetString()).ToList();
+        Assert.Contains("Mars", names);
+        Assert.DoesNotContain("Luna", names);
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
