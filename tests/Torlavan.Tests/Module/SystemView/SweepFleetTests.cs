@@ -191,6 +191,26 @@ public sealed class SweepFleetTests
         Assert.DoesNotContain("Luna", names);
     }
 
+    [Fact]
+    public async Task ABodyTypeChosenInTheSystemViewersAddBodyWindowIsAddedToTheSystem()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var bodies = Find(view, "sv_body_table_grid")!.Value.GetProperty("rows").GetArrayLength();
+        var star = Find(view, "sv_star_summary_grid")!.Value.GetProperty("rows")[0];
+        await player.SendAndWaitForViewAsync("core.system_viewer.select_star_row", new { selectedKey = star.GetProperty("id"), row = star }, "system_viewer");
+        var type = Find(await player.SendAndWaitForViewAsync("core.system_viewer.sm_add_body", null, "system_viewer"), "sv_add_body_type_select")!.Value;
+        var giant = type.GetProperty("options").EnumerateArray().Single(o => o.GetProperty("label").GetString() == "Gas giant").GetProperty("value").GetString();
+        await player.SendAndWaitForViewAsync(type.GetProperty("command").GetString()!, new { id = "sv_add_body_type_select", value = giant }, "system_viewer");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.sm_add_body_confirm");
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_body_table_grid")!.Value.GetProperty("rows").GetArrayLength() > bodies, since);
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
