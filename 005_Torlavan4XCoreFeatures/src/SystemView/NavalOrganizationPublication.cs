@@ -134,15 +134,24 @@ internal static class NavalOrganizationPublication
         Bind("speed_modal", "IsVisible", session.SpeedModalOpen);
         Bind("speed_input", "Value", session.PendingSpeed);
         Bind("transfer_modal", "IsVisible", session.TransferModalOpen);
+        // The modal selects get their choices while open, from the lists their openers check.
+        Bind("transfer_race_select", "Options", session.TransferModalOpen ? NavalOrganizationReadModel.GetTransferFleetRaceOptions(context.World, session.SelectedNode) : []);
         Bind("transfer_race_select", "Value", session.PendingTransferRaceValue);
         Bind("land_target_modal", "IsVisible", session.LandTargetModalOpen);
+        Bind("land_target_select", "Options", session.LandTargetModalOpen ? NavalOrganizationReadModel.GetLandTargetCarrierOptions(context.World, session.SelectedNode) : []);
         Bind("land_target_select", "Value", session.PendingLandTargetValue);
         Bind("select_name_modal", "IsVisible", session.SelectNameModalOpen);
+        Bind("ship_name_select", "Options", session.SelectNameModalOpen
+            ? NavalOrganizationReadModel.GetShipAvailableNames(context.World, context.Registry, session.SelectedNode)
+                .Concat(NavalOrganizationReadModel.GetShipRecentlyUsedNames(context.World, context.Registry, session.SelectedNode))
+                .Distinct().Select(name => new SelectOptionDefinition { Label = name, Value = name }).ToList()
+            : []);
         Bind("ship_name_select", "Value", session.PendingShipName);
         Bind("template_modal", "IsVisible", session.TemplateModalOpen);
         Bind("template_name_input", "Value", session.PendingTemplateName);
         Bind("delete_template_modal", "IsVisible", session.DeleteTemplateModalOpen);
         Bind("ship_transfer_modal", "IsVisible", session.ShipTransferModalOpen);
+        Bind("ship_transfer_select", "Options", session.ShipTransferModalOpen ? NavalOrganizationReadModel.GetShipTransferFleetOptions(context.World, session.SelectedShipIds) : []);
         Bind("ship_transfer_select", "Value", session.PendingShipTransferTargetValue);
         Bind("formation_distance_modal", "IsVisible", session.FormationDistanceModalOpen);
         Bind("formation_distance_input", "Value", session.PendingFormationDistance);

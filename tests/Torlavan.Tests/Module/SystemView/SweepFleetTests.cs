@@ -211,6 +211,27 @@ public sealed class SweepFleetTests
             && Find(u, "sv_body_table_grid")!.Value.GetProperty("rows").GetArrayLength() > bodies, since);
     }
 
+    [Fact]
+    public async Task TheShipTransferWindowOffersTheFleetsAShipCanJoin()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var fleet = (await server.LookupAsync("Survey Squadron 1")).Single().GetProperty("id").GetProperty("id").GetInt64();
+        await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleet });
+        var rows = await PatchAsync(player, since, "naval_ship_list_grid", "Rows", r => r.GetArrayLength() == 2);
+        // One ship is detached into a fleet of its own at the same place; the other may join it.
+        await player.SendCommandAsync("core.system_view.select_naval_ship_list_rows", new { selectedKey = new[] { rows[1].GetProperty("id").GetString() }, row = rows[1] });
+        await player.SendCommandAsync("core.system_view.detach_naval_selection");
+        await player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleet });
+        await player.SendCommandAsync("core.system_view.select_naval_ship_list_rows", new { selectedKey = new[] { rows[0].GetProperty("id").GetString() }, row = rows[0] });
+
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.open_ship_transfer_modal");
+        await PatchAsync(player, since, "naval_ship_transfer_select", "Options", o => o.GetArrayLength() > 0);
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
