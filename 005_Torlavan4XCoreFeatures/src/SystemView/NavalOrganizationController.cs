@@ -288,6 +288,9 @@ internal static class NavalOrganizationController
     internal static void SelectFleetByEntityIdWithShip(IFeatureContext context, string connectionId, EntityId fleetEntityId, EntityId preSelectShipId)
     {
         var session = GetOrCreateSession(connectionId);
+        // The race is settled first: on a new session the first publish would otherwise take the
+        // active race and drop this selection with the old race's.
+        ReconcileActiveRace(context, connectionId);
         bool hasShip = preSelectShipId != EntityId.Invalid;
         session.SelectedNode = hasShip
             ? new NavalOrganizationSelection(NavalOrganizationNodeType.Ship, preSelectShipId)
@@ -1936,7 +1939,7 @@ internal static class NavalOrganizationController
         if (session.SelectedNode is not { } node) return;
         var fleetEntity = context.World.GetEntity(node.EntityId);
         if (fleetEntity is null || !fleetEntity.Has<FleetComponent>()) return;
-        if (!NavalOrganizationPayloadReader.TryParseBoolean(payload, "value", out var value)) return;
+        if (!NavalOrganizationPayloadReader.TryParseBoolean(payload, "isChecked", out var value)) return;
         // FleetMovementOptions is added on first use, so fleets that never changed an option carry
         // no component.
         if (!fleetEntity.Has<FleetMovementOptions>())
@@ -1951,7 +1954,7 @@ internal static class NavalOrganizationController
         if (session.SelectedNode is not { } node) return;
         var fleetEntity = context.World.GetEntity(node.EntityId);
         if (fleetEntity is null || !fleetEntity.Has<FleetComponent>()) return;
-        if (!NavalOrganizationPayloadReader.TryParseBoolean(payload, "value", out var value)) return;
+        if (!NavalOrganizationPayloadReader.TryParseBoolean(payload, "isChecked", out var value)) return;
         if (!fleetEntity.Has<FleetMovementOptions>())
             fleetEntity.Set(new FleetMovementOptions());
         fleetEntity.Get<FleetMovementOptions>().AssumeJumpCapable = value;

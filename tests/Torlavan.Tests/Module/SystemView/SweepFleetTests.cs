@@ -1,0 +1,239 @@
+using System.Text.Json;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
+using Torlavan.Tests.Server;
+
+namespace Torlavan.Tests.Module.SystemView;
+
+/// <summary>
+/// Fleet jobs found broken by use, driven over the game hub as the client drives them, in a Sol
+/// game started with quick start.
+/// </summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepFleetTests
+{
+    [Fact]
+    public async Task AFleetCommanderAssignedToAShipOnTheCommandersScreenCommandsItsFleetInTheNavalWindow()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var root = (await player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders")).GetProperty("root");
+        var leader = Descendants(Find(root, "leaders_cat_naval")!.Value).First(n => n.GetProperty("id").GetString()!.StartsWith("leader_"));
+        await player.SendAndWaitForViewAsync(leader.GetProperty("command").GetString()!, leader.GetProperty("commandPayload"), "leaders");
+        root = (await player.SendAndWaitForViewAsync("core.leaders_assign_type_change", new { id = "leaders_assignment_type_select", value = "Fleet Commander" }, "leaders")).GetProperty("root");
+        var row = Find(root, "leaders_assignment_grid")!.Value.GetProperty("rows")[0];
+        await player.SendAndWaitForViewAsync("core.leaders_assignment_select", new { selectedKey = row.GetProperty("id"), row }, "leaders");
+        await player.SendAndWaitForViewAsync("core.leaders_assign", null, "leaders");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_naval_organization");
+        var ship = "naval:Ship:" + row.GetProperty("DataId").GetProperty("Id").GetInt64();
+        var fleet = Descendants((await PatchAsync(player, since, "naval_tree", "Nodes", _ => true)))
+            .First(n => n.TryGetProperty("children", out var c) && c.ValueKind == JsonValueKind.Array
+                        && c.EnumerateArray().Any(s => s.GetProperty("id").GetString() == ship));
+        since = player.Count;
+        await player.SendCommandAsync(fleet.GetProperty("command").GetString()!, fleet.GetProperty("commandPayload"));
+        var text = (await PatchAsync(player, since, "naval_fleet_commander", "Text", v => v.GetString() != "")).GetString()!;
+
+        Assert.Contains(leader.GetProperty("text").GetString()!, text);
+    }
+
+    [Fact]
+    public async Task APointDefenceModeClickedInTheEngagementWindowIsSetOnTheSelectedFireControl()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        // The hostile spawn brings the module's armed designs; one is built for the player at Earth.
+        await player.ConsoleAsync(server, "sm.toggle");
+        await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
+        var ship = (await server.StageAsync("spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth" }))
+            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+
+        await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        var since = player.Count;
+        await player.SendCommandAsync("core.engagement.open", new { shipId = ship });
+        var overlay = await player.WaitForAsync("UI.OverlayWindows", o => Descendants(o).Any(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString()!.StartsWith("shipcombat:BeamFC:")), since);
+        var fc = Descendants(overlay).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString()!.StartsWith("shipcombat:BeamFC:"));
+        var mode = Find(overlay, "shipcombat:PdMode:2")!.Value;
+        await player.SendCommandAsync(fc.GetProperty("command").GetString()!, fc.GetProperty("commandPayload"));
+        since = player.Count;
+        await player.SendCommandAsync(mode.GetProperty("command").GetString()!, mode.GetProperty("commandPayload"));
+
+        await player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out var changes)
+            && Descendants(changes).Any(n => n.TryGetProperty("text", out var t) && t.ValueKind == JsonValueKind.String && t.GetString()!.StartsWith("Point Defence:  Range Limited")), since);
+    }
+
+    [Fact]
+    public async Task AFleetOpenedBeforeTheNavalWindowWasEverShownIsTheNodeSelectedThere()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var fleet = (await server.LookupAsync("Survey Squadron 1")).Single().GetProperty("id").GetProperty("id").GetInt64();
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.open_fleet", new { id = fleet });
+        var nodes = await PatchAsync(player, since, "naval_tree", "Nodes", _ => true);
+
+        Assert.Equal("naval:Fleet:" + fleet, Descendants(nodes).Single(n => n.TryGetProperty("isSelected", out var s) && s.GetBoolean()).GetProperty("id").GetString());
+    }
+
+    [Fact]
+    public async Task TheMaximumSpeedCheckboxOfTheNavalWindowIsCheckedForTheSelectedFleet()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var fleet = (await server.LookupAsync("Survey Squadron 1")).Single().GetProperty("id").GetProperty("id").GetInt64();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        await player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleet });
+
+        var since = player.Count;
+        await player.SendCommandAsync(Find(view, "naval_max_speed")!.Value.GetProperty("command").GetString()!, new { id = "naval_max_speed", isChecked = true });
+
+        await PatchAsync(player, since, "naval_max_speed", "IsChecked", v => v.GetBoolean());
+    }
+
+    [Fact]
+    public async Task TheAssumeJumpCapableCheckboxOfTheMovementParametersStaysChecked()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+
+        var since = player.Count;
+        await player.SendCommandAsync(Find(view, "naval_assume_jump_capable")!.Value.GetProperty("command").GetString()!, new { id = "naval_assume_jump_capable", isChecked = true });
+
+        await PatchAsync(player, since, "naval_assume_jump_capable", "IsChecked", v => v.GetBoolean());
+    }
+
+    [Fact]
+    public async Task AGasAddedInTheSystemViewersModifyBodyWindowJoinsTheBodysAtmosphere()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var row = Find(view, "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().First(r => r.GetProperty("name").GetString() == "Mars");
+        await player.SendAndWaitForViewAsync("core.system_viewer.select_body_row", new { selectedKey = row.GetProperty("id"), row }, "system_viewer");
+        await player.SendAndWaitForViewAsync("core.system_viewer.sm_modify_body", null, "system_viewer");
+        await player.SendAndWaitForViewAsync("core.system_viewer.sm_modify_body_gas_changed", new { id = "sv_modify_body_gas_select", value = "1" }, "system_viewer");
+        await player.SendAndWaitForViewAsync("core.system_viewer.sm_modify_body_gas_changed", new { id = "sv_modify_body_gas_amount", value = "0.5" }, "system_viewer");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.sm_modify_body_set_gas");
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_modify_body_atmo_grid")!.Value.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("gas").GetString() == "Hydrogen"), since);
+    }
+
+    [Fact]
+    public async Task AKnownSystemChosenInTheSystemViewersCreateSystemWindowIsCreatedWithAJumpPointToIt()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var grid = Find(await player.SendAndWaitForViewAsync("core.system_viewer.sm_create_system", null, "system_viewer"), "sv_create_system_grid")!.Value;
+        var row = grid.GetProperty("rows")[0];
+        await player.SendAndWaitForViewAsync(grid.GetProperty("onSelectionChanged").GetString()!, new { selectedKey = row.GetProperty("id"), row }, "system_viewer");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.sm_create_system_confirm");
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_jump_point_grid")!.Value.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("destination").GetString() == row.GetProperty("name").GetString()), since);
+    }
+
+    [Fact]
+    public async Task AMoonTypeChosenInTheSystemViewersAddMoonsWindowAddsThatMoon()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var row = Find(view, "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().First(r => r.GetProperty("name").GetString() == "Mars");
+        await player.SendAndWaitForViewAsync("core.system_viewer.select_body_row", new { selectedKey = row.GetProperty("id"), row }, "system_viewer");
+        var type = Find(await player.SendAndWaitForViewAsync("core.system_viewer.sm_add_moons", null, "system_viewer"), "sv_add_moons_type_0")!.Value;
+        await player.SendAndWaitForViewAsync(type.GetProperty("command").GetString()!, new { id = "sv_add_moons_type_0", value = "Moon" }, "system_viewer");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.sm_add_moons_confirm");
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("name").GetString()!.StartsWith("Mars-M")), since);
+    }
+
+    [Fact]
+    public async Task ShowOnMapFromABodyRowOfTheSystemViewerCentresTheMapOnThatBody()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        player.Watch("SystemView.StartTracking");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var row = Find(view, "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().First(r => r.GetProperty("name").GetString() == "Mars");
+        var item = row.GetProperty("ContextMenuItems").EnumerateArray().First(i => i.GetProperty("Text").GetString() == "Show on Map");
+
+        var since = player.Count;
+        await player.SendCommandAsync(item.GetProperty("Command").GetString()!, item.GetProperty("CommandPayload"));
+
+        var tracked = await player.WaitForAsync("SystemView.StartTracking", null, since);
+        Assert.Equal(row.GetProperty("entityId").GetInt64(), tracked.GetProperty("entityId").GetInt64());
+    }
+
+    [Fact]
+    public async Task ABodyTypeChosenInTheSystemViewersAddBodyWindowIsAddedToTheSystem()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var bodies = Find(view, "sv_body_table_grid")!.Value.GetProperty("rows").GetArrayLength();
+        var star = Find(view, "sv_star_summary_grid")!.Value.GetProperty("rows")[0];
+        await player.SendAndWaitForViewAsync("core.system_viewer.select_star_row", new { selectedKey = star.GetProperty("id"), row = star }, "system_viewer");
+        var type = Find(await player.SendAndWaitForViewAsync("core.system_viewer.sm_add_body", null, "system_viewer"), "sv_add_body_type_select")!.Value;
+        var giant = type.GetProperty("options").EnumerateArray().Single(o => o.GetProperty("label").GetString() == "Gas giant").GetProperty("value").GetString();
+        await player.SendAndWaitForViewAsync(type.GetProperty("command").GetString()!, new { id = "sv_add_body_type_select", value = giant }, "system_viewer");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.sm_add_body_confirm");
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_body_table_grid")!.Value.GetProperty("rows").GetArrayLength() > bodies, since);
+    }
+
+    [Fact]
+    public async Task TheShipTransferWindowOffersTheFleetsAShipCanJoin()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var fleet = (await server.LookupAsync("Survey Squadron 1")).Single().GetProperty("id").GetProperty("id").GetInt64();
+        await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleet });
+        var rows = await PatchAsync(player, since, "naval_ship_list_grid", "Rows", r => r.GetArrayLength() == 2);
+        // One ship is detached into a fleet of its own at the same place; the other may join it.
+        await player.SendCommandAsync("core.system_view.select_naval_ship_list_rows", new { selectedKey = new[] { rows[1].GetProperty("id").GetString() }, row = rows[1] });
+        await player.SendCommandAsync("core.system_view.detach_naval_selection");
+        await player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleet });
+        await player.SendCommandAsync("core.system_view.select_naval_ship_list_rows", new { selectedKey = new[] { rows[0].GetProperty("id").GetString() }, row = rows[0] });
+
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.open_ship_transfer_modal");
+        await PatchAsync(player, since, "naval_ship_transfer_select", "Options", o => o.GetArrayLength() > 0);
+    }
+
+    private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
+    {
+        bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
+        var patch = await player.WaitForAsync("UI.Patch", u => u.GetProperty("patches").EnumerateArray().Any(p => p.TryGetProperty("elementId", out _) && Is(p)), since);
+        return patch.GetProperty("patches").EnumerateArray().Last(p => p.TryGetProperty("elementId", out _) && Is(p)).GetProperty("value");
+    }
+
+    private static JsonElement? Find(JsonElement node, string id)
+        => Descendants(node).Cast<JsonElement?>().FirstOrDefault(e => e!.Value.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == id);
+
+    private static IEnumerable<JsonElement> Descendants(JsonElement node)
+    {
+        if (node.ValueKind == JsonValueKind.Object)
+            yield return node;
+        if (node.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
+            foreach (var child in node.ValueKind == JsonValueKind.Object ? node.EnumerateObject().Select(p => p.Value) : node.EnumerateArray())
+                foreach (var d in Descendants(child))
+                    yield return d;
+    }
+}
