@@ -172,14 +172,14 @@ internal sealed partial class SystemViewerController
         var rows = new List<Dictionary<string, object?>>();
 
         // Each gas entry is matched to the selected body by its link, so every gas entity in the
-        // world is visited. A gas's share of the atmosphere is stored as a fraction.
+        // world is visited. A gas's share of the atmosphere is stored as a percentage (0 to 100).
         world.ForEach<GasEntry, AtmosphereBodyLink>((EntityId _, ref GasEntry gas, ref AtmosphereBodyLink link) =>
         {
             if (link.BodyEntityId != bodyId) return;
             rows.Add(new Dictionary<string, object?>
             {
                 ["gas"]          = GasCatalog.GetById(gas.GasId).Name,
-                ["percentage"]   = $"{gas.Percentage * 100.0:0.00}%",
+                ["percentage"]   = $"{gas.Percentage:0.00}%",
                 ["pressure"]     = $"{gas.PartialPressureAtm:0.0000} atm",
                 ["pressureSort"] = gas.PartialPressureAtm
             });
