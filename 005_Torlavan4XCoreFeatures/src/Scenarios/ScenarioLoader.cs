@@ -1456,5 +1456,7 @@ public static class ScenarioLoader
             UnitClassDefEntityId = infantryClass.Id,
             Units = 12
         });
+        // It joins the organisation template tree, as a template made on the ground forces screen does.
+        Torlavan4X.Core.Features.GroundCombat.UI.GroundOrganizationSupport.EnsureTemplateRootNode(world, race.Id, infantryTemplate.Id, "Infantry");
     }
 }

@@ -53,6 +53,15 @@ public sealed class SweepDesignTests
     }
 
     [Fact]
+    public async Task TheQuickStartsInfantryTemplateIsOfferedInTheOrganisationTemplateTree()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("ground.forces.toggle", "ground_forces");
+        Assert.Contains(Widget(session.View("ground_forces"), "gf_org_template_tree").GetProperty("nodes").EnumerateArray(),
+            n => n.GetProperty("text").GetString()!.Contains("Infantry"));
+    }
+
+    [Fact]
     public async Task ATemplateFilledOnTheScreenAndDroppedIntoAnOrganisationIsConstructedAtTheColonyShown()
     {
         await using var session = await QuickStartSession.StartAsync();
