@@ -153,7 +153,8 @@ internal sealed partial class SystemViewerController
         if (FindById(layout, "sv_add_star_spectral") is SelectDefinition spectralSelect)
         {
             spectralSelect.Options = stars.Select(c => new SelectOptionDefinition { Label = c.Name, Value = c.Id }).ToList();
-            spectralSelect.Value = state.AddStarSpectralClassId;
+            // The held id may be the short form (core.g2_v); the option values are registry ids.
+            spectralSelect.Value = starClasses.TryGet(state.AddStarSpectralClassId, out var chosen) ? chosen.Id : state.AddStarSpectralClassId;
         }
 
         if (FindById(layout, "sv_add_star_orbit") is InputDefinition orbitInput)

@@ -1,0 +1,44 @@
+using System.Text.Json;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
+using Torlavan.Tests.Server;
+
+namespace Torlavan.Tests.Module.SystemView;
+
+/// <summary>
+/// System viewer SM menu jobs found broken by use, driven over the game hub in a Sol game started with quick start.
+/// </summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepSmViewerTests
+{
+    [Fact]
+    public async Task TheAddStarWindowShowsItsSpectralClassAsOneOfTheSelectsOptions()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_viewer.sm_add_star");
+        var update = await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_add_star_spectral")?.GetProperty("options").GetArrayLength() > 0, since);
+
+        var spectral = Find(update, "sv_add_star_spectral")!.Value;
+        Assert.Equal("Core:core.g2_v", spectral.GetProperty("value").GetString());
+        Assert.Contains(spectral.GetProperty("options").EnumerateArray(), o => o.GetProperty("value").GetString() == "Core:core.g2_v");
+    }
+
+    private static JsonElement? Find(JsonElement node, string id)
+        => Descendants(node).Cast<JsonElement?>().FirstOrDefault(e => e!.Value.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == id);
+
+    private static IEnumerable<JsonElement> Descendants(JsonElement node)
+    {
+        if (node.ValueKind == JsonValueKind.Object)
+            yield return node;
+        if (node.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
+            foreach (var child in node.ValueKind == JsonValueKind.Object ? node.EnumerateObject().Select(p => p.Value) : node.EnumerateArray())
+                foreach (var d in Descendants(child))
+                    yield return d;
+    }
+}
