@@ -58,7 +58,10 @@ internal sealed partial class SystemViewerController
 
     private void HandleSmRenameSysAllConfirm(IFeatureContext context, CommandContext ctx)
     {
-        SystemViewerFeature.GetOrCreateSessionState(ctx.ConnectionId).RenameSysAllModalVisible = false;
+        var state = SystemViewerFeature.GetOrCreateSessionState(ctx.ConnectionId);
+        state.RenameSysAllModalVisible = false;
+        // The rename-all window keeps its own text; the shared confirm reads the single rename's.
+        state.RenameSystemInput = state.RenameSysAllInput;
         HandleSmRenameSystemConfirm(context, ctx);
     }
 
@@ -85,7 +88,10 @@ internal sealed partial class SystemViewerController
 
     private void HandleSmRenameBodyAllConfirm(IFeatureContext context, CommandContext ctx)
     {
-        SystemViewerFeature.GetOrCreateSessionState(ctx.ConnectionId).RenameBodyAllModalVisible = false;
+        var state = SystemViewerFeature.GetOrCreateSessionState(ctx.ConnectionId);
+        state.RenameBodyAllModalVisible = false;
+        // The rename-all window keeps its own text; the shared confirm reads the single rename's.
+        state.RenameBodyInput = state.RenameBodyAllInput;
         HandleSmRenameBodyConfirm(context, ctx);
     }
 

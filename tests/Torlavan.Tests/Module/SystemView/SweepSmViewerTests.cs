@@ -29,6 +29,22 @@ public sealed class SweepSmViewerTests
         Assert.Contains(spectral.GetProperty("options").EnumerateArray(), o => o.GetProperty("value").GetString() == "Core:core.g2_v");
     }
 
+    [Fact]
+    public async Task RenameSystemForAllRacesGivesTheSystemTheNameTypedInItsOwnWindow()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+
+        await player.SendCommandAsync("core.system_viewer.sm_rename_sys_all_open");
+        await player.SendCommandAsync("core.system_viewer.sm_rename_sys_all_set_input", new { id = "sv_rename_sys_all_input", value = "Helios" });
+        await player.SendCommandAsync("core.system_viewer.sm_rename_sys_all_confirm");
+
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_system_selector")?.GetProperty("options").EnumerateArray().Any(o => o.GetProperty("label").GetString() == "Helios") == true);
+    }
+
     private static JsonElement? Find(JsonElement node, string id)
         => Descendants(node).Cast<JsonElement?>().FirstOrDefault(e => e!.Value.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == id);
 
