@@ -82,6 +82,8 @@ internal sealed partial class SystemViewerController
             // not g/cm³. For example, diameter 12,742 km at density 1 gives radius 6,371 km, which
             // is 1 Earth radius if EarthRadiusKm is 6,371, and therefore 1 Earth mass.
             celestial.Mass = density * Math.Pow(radiusEarthRadii, 3) * EarthMassKg;
+            // The viewer reads the diameter from DimensionsComponent first, as Modify Star writes it.
+            body.Set(new DimensionsComponent { DiameterInKm = radiusKm * 2 });
         }
         if (body.Has<BodyEnvironmentComponent>())
         {

@@ -45,6 +45,25 @@ public sealed class SweepSmViewerTests
             && Find(u, "sv_system_selector")?.GetProperty("options").EnumerateArray().Any(o => o.GetProperty("label").GetString() == "Helios") == true);
     }
 
+    [Fact]
+    public async Task ModifyBodyUpdateShowsTheNewDiameterInTheBodyTable()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer");
+        var row = Find(view, "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().First(r => r.GetProperty("name").GetString() == "Mars");
+
+        await player.SendCommandAsync("core.system_viewer.select_body_row", new { selectedKey = row.GetProperty("id"), row });
+        await player.SendCommandAsync("core.system_viewer.sm_modify_body");
+        await player.SendCommandAsync("core.system_viewer.sm_modify_body_set_diameter", new { id = "sv_modify_body_diameter", value = "8000" });
+        await player.SendCommandAsync("core.system_viewer.sm_modify_body_update");
+
+        await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
+            && Find(u, "sv_body_table_grid")?.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("name").GetString() == "Mars"
+                && r.GetProperty("diameter").GetString() == "8,000 km") == true);
+    }
+
     private static JsonElement? Find(JsonElement node, string id)
         => Descendants(node).Cast<JsonElement?>().FirstOrDefault(e => e!.Value.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == id);
 
