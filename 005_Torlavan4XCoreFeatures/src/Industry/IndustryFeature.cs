@@ -1299,14 +1299,15 @@ public sealed class IndustryFeature : IFeature
     [ModCommand("core.industry_select_production_row", requiredRole: PlayerRole.Owner)]
     private void SelectIndustryProductionRow(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
-        // Payload is a JSON object like {Type:"fuel"} or {Type:"msp"}, not a plain string.
+        // Payload is the row's CommandPayload, a JSON object like {row:"fuel"} or {row:"msp"}, not
+        // a plain string.
         string? rowType = null;
-        if (payload is JsonElement el && el.ValueKind == JsonValueKind.Object && el.TryGetProperty("Type", out var typeEl))
+        if (payload is JsonElement el && el.ValueKind == JsonValueKind.Object && UiPayloadParser.TryGetProperty(el, "row", out var typeEl))
         {
             rowType = typeEl.GetString();
         }
 
-        // Only an object payload with a string Type is accepted. A plain string payload is
+        // Only an object payload with a string row is accepted. A plain string payload is
         // ignored.
         if (string.IsNullOrEmpty(rowType))
         {
