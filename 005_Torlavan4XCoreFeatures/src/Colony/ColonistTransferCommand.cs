@@ -11,10 +11,10 @@ namespace Torlavan4X.Core.Features.Colony;
 internal static class ColonistTransferCommand
 {
     /// <summary>
-    /// Population is stored in units of one million individuals, so 2.5 units means 2,500,000
-    /// colonists. Cargo loads count individuals.
+    /// Population is stored as a number of people (PopulationComponent.Count), so one unit is one
+    /// colonist, as cargo loads count them.
     /// </summary>
-    private const double IndividualsPerPopulationUnit = 1_000_000d;
+    private const double IndividualsPerPopulationUnit = 1d;
 
     public static bool FleetHasColonistCargo(IWorld world, EntityId fleetId)
     {
@@ -124,7 +124,7 @@ internal static class ColonistTransferCommand
 
         var colonyEntity = ColonyValidation.ResolveEntity(world, colonyId);
         // The individuals are turned into population units before subtracting, e.g. loading
-        // 250,000 removes 0.25 units.
+        // 250,000 removes 250,000 people.
         ApplyPopulationDelta(ref colonyEntity.Get<PopulationComponent>(), -(validation.TransferAmount / IndividualsPerPopulationUnit));
         ColonyAbandonmentState.SyncAbandonedTag(colonyEntity);
 
@@ -333,8 +333,8 @@ internal static class ColonistTransferCommand
 
     private static long ResolvePopulationIndividuals(in PopulationComponent population)
     {
-        // A negative population counts as none. Partial individuals are floored, e.g. 0.0000015
-        // units gives 1 individual.
+        // A negative population counts as none. Partial individuals are floored, e.g. 1.5 units
+        // gives 1 individual.
         var populationUnits = Math.Max(0.0, PopulationStatus.GetTotalPopulation(population));
         return (long)Math.Floor(populationUnits * IndividualsPerPopulationUnit);
     }
