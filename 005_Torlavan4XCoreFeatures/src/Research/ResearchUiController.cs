@@ -931,9 +931,10 @@ namespace Torlavan4X.Core.Features.Research
                 if (isSelected)
                     selectedProjectInGrid = true;
 
-                // isComponentDesign is true for every design kind, not only component designs. The
-                // kind-specific flags tell them apart.
-                var techPayload = new { id = row.Handle, isComponentDesign = isVirtual, isOrdnanceDesign = isOrdnance, isTurretDesign = isTurret, isGroundUnitDesign = isGroundUnit };
+                // is_design is true for every design kind, not only component designs. The
+                // kind-specific flags tell them apart. The names are the row's, which
+                // ApplyTechSelection reads.
+                var techPayload = new { id = row.Handle, is_design = isVirtual, is_ordnance = isOrdnance, is_turret = isTurret, is_ground_unit = isGroundUnit };
 
                 var gridRow = new Dictionary<string, object?>
                 {
