@@ -1,0 +1,101 @@
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
+using Torlavan.Api.UI;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
+using Torlavan.Tests.Server;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Features.Ship.Components;
+
+namespace Torlavan.Tests.Module.Colony;
+
+/// <summary>Colony screen production and research widgets driven with the payloads they send.</summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepProductionTests
+{
+    [Fact]
+    public async Task TheFuelRowOfTheIndustryQueueIsSelectedByItsOwnCommandSoPauseStopsFuel()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
+        var since = player.Count;
+        await player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 1 });
+        var rows = await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("production:fuel"), since);
+        var fuel = Value(rows, "industry_queue_grid", "Rows")!.Value.EnumerateArray().Single(r => r.GetProperty("Id").GetString() == "production:fuel");
+
+        since = player.Count;
+        await player.SendCommandAsync(fuel.GetProperty("Command").GetString()!, fuel.GetProperty("CommandPayload"));
+        await player.WaitForAsync("UI.Patch", p => Value(p, "btn_industry_queue_pause", "Text")?.GetString() == "Stop Fuel", since);
+    }
+
+    [Fact]
+    public async Task ColonistsLoadedFromEarthLeaveItAsPeopleNotMillions()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var created = (await server.StageAsync("spawn_fleet", new { player = "Humans", at = "Earth", ships = 1, @class = "Columbus" })).GetProperty("created");
+        var fleet = created[0].GetProperty("id").GetProperty("id").GetInt64();
+        var earth = new EntityId((await server.LookupAsync("Earth")).Single().GetProperty("id").GetProperty("id").GetInt64(), 0);
+        var before = await OnGameLoopAsync(server, player, world =>
+        {
+            world.GetEntity(new EntityId(created[1].GetProperty("id").GetProperty("id").GetInt64(), 0))!.Set(new ColonistCargoComponent { Capacity = 1000 });
+            return world.GetEntity(earth)!.Get<PopulationComponent>().Count;
+        });
+
+        Assert.Equal("Loaded 1000 colonists from Earth.", await player.ConsoleAsync(server, $"core.load_colonists {fleet},0 {earth.Id},0"));
+        Assert.Equal(before - 1000, await OnGameLoopAsync(server, player, world => world.GetEntity(earth)!.Get<PopulationComponent>().Count));
+    }
+
+    [Fact]
+    public async Task ADesignDoubleClickedInTheResearchTabIsDescribedAsADesign()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await OnGameLoopAsync(server, player, world =>
+        {
+            var design = world.CreateEntity();
+            design.Set(new ComponentDesign { ComponentName = "Test Laser", DevelopmentCost = 100 });
+            design.Set(new ComponentDesignStatus { State = DesignState.Researching });
+            return design.Id;
+        });
+        await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
+        var since = player.Count;
+        await player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 5 });
+        var rows = await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("Test Laser"), since);
+        var row = Value(rows, "research_available_projects_grid", "Rows")!.Value.EnumerateArray().Single(r => r.GetProperty("technology").GetString() == "Test Laser");
+
+        await player.SendCommandAsync(row.GetProperty("DoubleClickCommand").GetString()!, row.GetProperty("DoubleClickPayload"));
+        since = player.Count;
+        await player.SendCommandAsync("core.research.category_changed", new { id = "select_research_category", value = "All Fields" });
+        await player.WaitForAsync("UI.Patch", p => Value(p, "label_project_description", "Text")?.GetString() == "A custom component design awaiting research assignment.", since);
+    }
+
+    /// <summary>Runs <paramref name="action"/> on the game loop, between commands, as a command handler does.</summary>
+    private static async Task<T> OnGameLoopAsync<T>(ServerFixture server, GameClient player, Func<IWorld, T> action)
+    {
+        var dispatcher = server.Services.GetRequiredService<ICommandDispatcher>();
+        var result = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var command = $"test.on_game_loop.{Guid.NewGuid():N}";
+        dispatcher.Register(command, (_, _) => result.TrySetResult(action(server.Services.GetRequiredService<IWorld>())));
+        await player.SendCommandAsync(command);
+        try
+        {
+            return await result.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            dispatcher.Unregister(command);
+        }
+    }
+
+    private static JsonElement? Value(JsonElement patch, string target, string property)
+        => patch.TryGetProperty("patches", out var patches)
+            ? patches.EnumerateArray()
+                .Where(p => p.TryGetProperty("targetId", out var id) && id.GetString() == target && p.GetProperty("property").GetString() == property)
+                .Select(p => (JsonElement?)p.GetProperty("value"))
+                .LastOrDefault()
+            : null;
+}
