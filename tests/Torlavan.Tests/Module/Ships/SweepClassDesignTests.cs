@@ -1,0 +1,27 @@
+using Torlavan.Tests.Engine;
+using Torlavan4X.Core.Features.ClassDesign.Components;
+using static Torlavan.Tests.Module.Ships.QuickStartSession;
+
+namespace Torlavan.Tests.Module.Ships;
+
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepClassDesignTests
+{
+    [Fact]
+    public async Task ADeploymentTimeEnteredInYearsInTheDeploymentDialogIsStoredInMonths()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_class_design", "class_design");
+        var before = session.All<ShipClass>().Select(c => c.Id).ToHashSet();
+        await session.ClickAsync(session.View("class_design"), "btn_new_class");
+        var classId = Assert.Single(session.All<ShipClass>(), c => !before.Contains(c.Id)).Id;
+
+        await session.ClickAsync(session.View("class_design"), "btn_edit_deployment");
+        var view = session.View("class_design");
+        await session.InputAsync(view, "deployment_unit_select", OptionValue(Widget(view, "deployment_unit_select"), "Years"));
+        await session.InputAsync(session.View("class_design"), "deployment_value_input", "2");
+        await session.ClickAsync(session.View("class_design"), "deployment_apply_btn");
+
+        Assert.Equal(24, session.World.GetEntity(classId)!.Get<ShipClass>().PlannedDeployment);
+    }
+}
