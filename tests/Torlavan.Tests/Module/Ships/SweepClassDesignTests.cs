@@ -24,4 +24,16 @@ public sealed class SweepClassDesignTests
 
         Assert.Equal(24, session.World.GetEntity(classId)!.Get<ShipClass>().PlannedDeployment);
     }
+
+    [Fact]
+    public async Task TheClassTabAboveTheComponentTreeShowsTheClassComponents()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_class_design", "class_design");
+
+        // The tab container sends its command with the index of the tab clicked.
+        await session.SendAsync(Widget(session.View("class_design"), "cd_component_tabs").GetProperty("command").GetString()!, new { tabIndex = 1 });
+
+        Assert.Equal(1, Widget(session.View("class_design"), "cd_component_tabs").GetProperty("activeIndex").GetInt32());
+    }
 }
