@@ -149,22 +149,23 @@ internal sealed class ClassDesignShipsInClassBuilder
             ["_row_tooltip_severity"] = FleetTooltipBuilder.GetShipSeverity(snapshot, shipId.Id)
         };
 
-        // Double-click, and both menu items, carry the ship id as payload; the fleet command
-        // resolves the fleet from the ship.
-        DataGridRowHelper.SetDoubleClickCommand(row, "core.class_design.ships_in_class_double_click", shipId.Id);
+        // Double-click, and both menu items, carry the ship id under "shipId", the key their
+        // handlers read; the fleet command resolves the fleet from the ship.
+        var shipPayload = new Dictionary<string, object?> { ["shipId"] = shipId.Id };
+        DataGridRowHelper.SetDoubleClickCommand(row, "core.class_design.ships_in_class_double_click", shipPayload);
         DataGridRowHelper.AddContextMenuItems(row,
         [
             new MenuItemDefinition
             {
                 Text = "Select Ship",
                 Command = "core.class_design.ships_in_class_select_ship",
-                CommandPayload = shipId.Id
+                CommandPayload = shipPayload
             },
             new MenuItemDefinition
             {
                 Text = "Select Fleet",
                 Command = "core.class_design.ships_in_class_select_fleet",
-                CommandPayload = shipId.Id
+                CommandPayload = shipPayload
             }
         ]);
 

@@ -1,5 +1,6 @@
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Features.ClassDesign.Components;
+using Torlavan4X.Core.Features.Ship.Components;
 using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
 namespace Torlavan.Tests.Module.Ships;
@@ -35,5 +36,22 @@ public sealed class SweepClassDesignTests
         await session.SendAsync(Widget(session.View("class_design"), "cd_component_tabs").GetProperty("command").GetString()!, new { tabIndex = 1 });
 
         Assert.Equal(1, Widget(session.View("class_design"), "cd_component_tabs").GetProperty("activeIndex").GetInt32());
+    }
+
+    [Fact]
+    public async Task SelectShipOnARowOfTheShipsInClassTabOpensTheNavalOrganisationScreen()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (shipId, classRef) = session.All<ShipClassRef>().First();
+        await session.OpenAsync("core.toggle_class_design", "class_design");
+        await session.SendAsync("core.class_design.select_class", new { Id = classRef.ClassEntityId, Generation = 0 });
+        await session.SendAsync("core.class_design.select_tab", new { tabIndex = 1 });
+        var row = Widget(session.View("class_design"), "class_design_ships_in_class_grid").GetProperty("rows").EnumerateArray()
+            .Single(r => r.GetProperty("id").GetString() == shipId.Id.ToString());
+        var item = row.GetProperty("ContextMenuItems").EnumerateArray().Single(i => i.GetProperty("Text").GetString() == "Select Ship");
+
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync(item.GetProperty("Command").GetString()!, item.GetProperty("CommandPayload"));
+        await session.Player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "naval_organization", since);
     }
 }
