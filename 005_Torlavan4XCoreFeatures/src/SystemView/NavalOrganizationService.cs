@@ -2684,6 +2684,7 @@ internal static class NavalOrganizationService
             SystemEntityId = templateFleet.SystemEntityId,
             X = templateFleet.X,
             Y = templateFleet.Y,
+            OrbitBodyId = templateFleet.OrbitBodyId,
             Speed = templateFleet.Speed,
             ShipCount = 0
         });
