@@ -32,6 +32,45 @@ public sealed class SweepNavalOrdersTests
         Assert.Contains("Orbiting Earth", patches.EnumerateArray().Last(p => Is(p, "naval_fleet_location", v => v.GetString() != "")).GetProperty("value").GetString());
     }
 
+    [Fact]
+    public async Task AWeaponDraggedOntoAFireControlInTheNavalWindowsCombatTabIsAssignedToIt()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        // The hostile spawn brings the module's armed designs; one is built for the player at Earth.
+        await player.ConsoleAsync(server, "sm.toggle");
+        await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
+        var ship = (await server.StageAsync("spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth" }))
+            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Ship", entityId = ship });
+        var nodes = (await player.WaitForAsync("UI.Patch", u => Has(u, "naval_ship_combat_assignment_tree", v => Ids(v).Any(i => i.StartsWith("shipcombat:BeamWeapon:"))), since))
+            .GetProperty("patches").EnumerateArray().Last(p => Is(p, "naval_ship_combat_assignment_tree", _ => true)).GetProperty("value");
+        var fc = nodes[0].GetProperty("children")[0];
+        var weapon = Ids(nodes).First(i => i.StartsWith("shipcombat:BeamWeapon:"));
+
+        since = player.Count;
+        var tree = Descendants(view).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString() == "naval_ship_combat_assignment_tree");
+        await player.SendCommandAsync(tree.GetProperty("onNodeMoved").GetString()!, new { nodeId = weapon, targetId = fc.GetProperty("id").GetString() });
+
+        await player.WaitForAsync("UI.Patch", u => Has(u, "naval_ship_combat_assignment_tree", v => v[0].GetProperty("children").EnumerateArray()
+            .Any(f => f.GetProperty("id").GetString() == fc.GetProperty("id").GetString() && Ids(f).Contains(weapon))), since);
+    }
+
+    private static IEnumerable<string> Ids(JsonElement node)
+        => Descendants(node).Where(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String).Select(n => n.GetProperty("id").GetString()!);
+
+    private static IEnumerable<JsonElement> Descendants(JsonElement node)
+    {
+        if (node.ValueKind == JsonValueKind.Object)
+            yield return node;
+        if (node.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
+            foreach (var child in node.ValueKind == JsonValueKind.Object ? node.EnumerateObject().Select(p => p.Value) : node.EnumerateArray())
+                foreach (var d in Descendants(child))
+                    yield return d;
+    }
+
     private static bool Is(JsonElement p, string id, Func<JsonElement, bool> match)
         => p.TryGetProperty("elementId", out var e) && e.GetString() == id && match(p.GetProperty("value"));
 
