@@ -58,6 +58,23 @@ public sealed class SweepNavalOrdersTests
             .Any(f => f.GetProperty("id").GetString() == fc.GetProperty("id").GetString() && Ids(f).Contains(weapon))), since);
     }
 
+    [Fact]
+    public async Task AShipDraggedOntoAnotherFleetInTheNavalTreeJoinsThatFleet()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var ship = (await server.StageAsync("spawn_fleet", new { player = "Humans", at = "Earth", ships = 1, @class = "Columbus" })).GetProperty("created")[1].GetProperty("id").GetProperty("id").GetInt64();
+        var fleet = (await server.LookupAsync("Survey Squadron 1")).Single().GetProperty("id").GetProperty("id").GetInt64();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        var tree = Descendants(view).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString() == "naval_tree");
+
+        var since = player.Count;
+        await player.SendCommandAsync(tree.GetProperty("onNodeMoved").GetString()!, new { nodeId = "naval:Ship:" + ship, targetId = "naval:Fleet:" + fleet });
+
+        await player.WaitForAsync("UI.Patch", u => Has(u, "naval_tree", v => Descendants(v).Any(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String
+            && id.GetString() == "naval:Fleet:" + fleet && Ids(n).Contains("naval:Ship:" + ship))), since);
+    }
+
     private static IEnumerable<string> Ids(JsonElement node)
         => Descendants(node).Where(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String).Select(n => n.GetProperty("id").GetString()!);
 
