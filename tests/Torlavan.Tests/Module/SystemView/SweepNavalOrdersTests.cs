@@ -75,6 +75,29 @@ public sealed class SweepNavalOrdersTests
             && id.GetString() == "naval:Fleet:" + fleet && Ids(n).Contains("naval:Ship:" + ship))), since);
     }
 
+    [Fact]
+    public async Task AMineralPickedInTheLoadableItemsGridIsLoadedByTheAddedMovementOrder()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var fleet = (await server.LookupAsync("Survey Squadron 1")).Single().GetProperty("id").GetProperty("id").GetInt64();
+        var earth = (await server.LookupAsync("Earth")).First().GetProperty("id").GetProperty("id").GetInt64();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        await player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleet });
+        await player.SendCommandAsync("core.system_view.set_naval_movement_location", new { value = earth.ToString() });
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_view.set_naval_movement_order_type", new { value = "92" });
+        var row = (await player.WaitForAsync("UI.Patch", u => Has(u, "naval_loadable_items_grid", v => v.ValueKind == JsonValueKind.Array && v.GetArrayLength() > 0), since))
+            .GetProperty("patches").EnumerateArray().Last(p => Is(p, "naval_loadable_items_grid", v => v.ValueKind == JsonValueKind.Array)).GetProperty("value")[0];
+        var grid = Descendants(view).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString() == "naval_loadable_items_grid");
+
+        await player.SendCommandAsync(grid.GetProperty("onSelectionChanged").GetString()!, new { selectedKey = row.GetProperty("id"), row });
+        since = player.Count;
+        await player.SendCommandAsync("core.system_view.add_naval_movement_order");
+
+        await player.WaitForAsync("UI.Patch", u => Has(u, "naval_status", v => v.GetString()!.StartsWith("Queued")), since);
+    }
+
     private static IEnumerable<string> Ids(JsonElement node)
         => Descendants(node).Where(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String).Select(n => n.GetProperty("id").GetString()!);
 
