@@ -238,7 +238,7 @@ public sealed class ColonyScreenTests
     }
 
     /// <summary>Runs <paramref name="action"/> on the game loop, between commands, as a command handler does.</summary>
-    private static async Task<T> OnGameLoopAsync<T>(ServerFixture server, GameClient player, Func<IWorld, T> action)
+    internal static async Task<T> OnGameLoopAsync<T>(ServerFixture server, GameClient player, Func<IWorld, T> action)
     {
         var world = server.Services.GetRequiredService<IWorld>();
         var dispatcher = server.Services.GetRequiredService<ICommandDispatcher>();
@@ -277,7 +277,7 @@ public sealed class ColonyScreenTests
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string target, string property, Func<JsonElement, bool> match)
         => Value(await player.WaitForAsync("UI.Patch", p => Value(p, target, property) is { } value && match(value), since), target, property)!.Value;
 
-    private static JsonElement? Value(JsonElement patch, string target, string property)
+    internal static JsonElement? Value(JsonElement patch, string target, string property)
         => patch.TryGetProperty("patches", out var patches)
             ? patches.EnumerateArray()
                 // The HUD's race selector patches name their widget uiId; they are not the colony screen's.

@@ -57,17 +57,15 @@ public sealed class SweepEmpireTests
         await server.StageAsync("set_relation", new { race_a = "Humans", race_b = "Zorgons", status = "Neutral", points = -95 });
 
         // A Zorgon ship's hit of 10 shield damage on a ship of the player's takes the relations past -100.
-        var world = server.Services.GetRequiredService<IWorld>();
-        var dispatcher = server.Services.GetRequiredService<ICommandDispatcher>();
-        dispatcher.Register("test.combat_hit", (_, _) =>
+        await ColonyScreenTests.OnGameLoopAsync(server, player, world =>
         {
             var target = EntityId.Invalid;
             world.ForEach((EntityId id, ref ShipInstance ship) => { if (ship.RaceEntityId == humans) target = id; });
             var attacker = world.CreateEntity();
             attacker.Set(new ShipInstance { RaceEntityId = zorgons });
             CombatDiplomacyEscalationService.ApplyCombatDamagePenalty(world, attacker.Id, target, 10, 0, 0, 1, server.Services.GetRequiredService<IEventBus>());
+            return target;
         });
-        await player.SendCommandAsync("test.combat_hit");
 
         var since = player.Count;
         await player.SendCommandAsync("core.toggle_event_log");

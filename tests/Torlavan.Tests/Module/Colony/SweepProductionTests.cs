@@ -9,6 +9,8 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.Ship.Components;
 
+using static Torlavan.Tests.Module.Colony.ColonyScreenTests;
+
 namespace Torlavan.Tests.Module.Colony;
 
 /// <summary>Colony screen production and research widgets driven with the payloads they send.</summary>
@@ -72,30 +74,4 @@ public sealed class SweepProductionTests
         await player.SendCommandAsync("core.research.category_changed", new { id = "select_research_category", value = "All Fields" });
         await player.WaitForAsync("UI.Patch", p => Value(p, "label_project_description", "Text")?.GetString() == "A custom component design awaiting research assignment.", since);
     }
-
-    /// <summary>Runs <paramref name="action"/> on the game loop, between commands, as a command handler does.</summary>
-    private static async Task<T> OnGameLoopAsync<T>(ServerFixture server, GameClient player, Func<IWorld, T> action)
-    {
-        var dispatcher = server.Services.GetRequiredService<ICommandDispatcher>();
-        var result = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var command = $"test.on_game_loop.{Guid.NewGuid():N}";
-        dispatcher.Register(command, (_, _) => result.TrySetResult(action(server.Services.GetRequiredService<IWorld>())));
-        await player.SendCommandAsync(command);
-        try
-        {
-            return await result.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        }
-        finally
-        {
-            dispatcher.Unregister(command);
-        }
-    }
-
-    private static JsonElement? Value(JsonElement patch, string target, string property)
-        => patch.TryGetProperty("patches", out var patches)
-            ? patches.EnumerateArray()
-                .Where(p => p.TryGetProperty("targetId", out var id) && id.GetString() == target && p.GetProperty("property").GetString() == property)
-                .Select(p => (JsonElement?)p.GetProperty("value"))
-                .LastOrDefault()
-            : null;
 }

@@ -4,6 +4,8 @@ using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
 
+using static Torlavan.Tests.Module.SystemView.SweepFleetTests;
+
 namespace Torlavan.Tests.Module.SystemView;
 
 /// <summary>
@@ -36,17 +38,4 @@ public sealed class SweepAtmosphereTests
     private static string? CarbonDioxide(JsonElement update, string grid)
         => Find(update, grid)?.GetProperty("rows").EnumerateArray().Where(r => r.GetProperty("gas").GetString() == "Carbon Dioxide")
             .Select(r => r.GetProperty("percentage").GetString()).FirstOrDefault();
-
-    private static JsonElement? Find(JsonElement node, string id)
-        => Descendants(node).Cast<JsonElement?>().FirstOrDefault(e => e!.Value.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == id);
-
-    private static IEnumerable<JsonElement> Descendants(JsonElement node)
-    {
-        if (node.ValueKind == JsonValueKind.Object)
-            yield return node;
-        if (node.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
-            foreach (var child in node.ValueKind == JsonValueKind.Object ? node.EnumerateObject().Select(p => p.Value) : node.EnumerateArray())
-                foreach (var d in Descendants(child))
-                    yield return d;
-    }
 }

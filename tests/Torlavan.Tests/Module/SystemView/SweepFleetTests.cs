@@ -224,10 +224,11 @@ public sealed class SweepFleetTests
         return patch.GetProperty("patches").EnumerateArray().Last(p => p.TryGetProperty("elementId", out _) && Is(p)).GetProperty("value");
     }
 
-    private static JsonElement? Find(JsonElement node, string id)
+    /// <summary>The first object anywhere under <paramref name="node"/> whose id is <paramref name="id"/>, or null.</summary>
+    internal static JsonElement? Find(JsonElement node, string id)
         => Descendants(node).Cast<JsonElement?>().FirstOrDefault(e => e!.Value.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == id);
 
-    private static IEnumerable<JsonElement> Descendants(JsonElement node)
+    internal static IEnumerable<JsonElement> Descendants(JsonElement node)
     {
         if (node.ValueKind == JsonValueKind.Object)
             yield return node;

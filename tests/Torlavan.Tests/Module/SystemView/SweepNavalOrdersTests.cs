@@ -3,6 +3,8 @@ using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
 
+using static Torlavan.Tests.Module.SystemView.SweepFleetTests;
+
 namespace Torlavan.Tests.Module.SystemView;
 
 /// <summary>
@@ -51,7 +53,7 @@ public sealed class SweepNavalOrdersTests
         var weapon = Ids(nodes).First(i => i.StartsWith("shipcombat:BeamWeapon:"));
 
         since = player.Count;
-        var tree = Descendants(view).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString() == "naval_ship_combat_assignment_tree");
+        var tree = Find(view, "naval_ship_combat_assignment_tree")!.Value;
         await player.SendCommandAsync(tree.GetProperty("onNodeMoved").GetString()!, new { nodeId = weapon, targetId = fc.GetProperty("id").GetString() });
 
         await player.WaitForAsync("UI.Patch", u => Has(u, "naval_ship_combat_assignment_tree", v => v[0].GetProperty("children").EnumerateArray()
@@ -66,7 +68,7 @@ public sealed class SweepNavalOrdersTests
         var ship = (await server.StageAsync("spawn_fleet", new { player = "Humans", at = "Earth", ships = 1, @class = "Columbus" })).GetProperty("created")[1].GetProperty("id").GetProperty("id").GetInt64();
         var fleet = (await server.LookupAsync("Survey Squadron 1")).Single().GetProperty("id").GetProperty("id").GetInt64();
         var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
-        var tree = Descendants(view).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString() == "naval_tree");
+        var tree = Find(view, "naval_tree")!.Value;
 
         var since = player.Count;
         await player.SendCommandAsync(tree.GetProperty("onNodeMoved").GetString()!, new { nodeId = "naval:Ship:" + ship, targetId = "naval:Fleet:" + fleet });
@@ -89,7 +91,7 @@ public sealed class SweepNavalOrdersTests
         await player.SendCommandAsync("core.system_view.set_naval_movement_order_type", new { value = "92" });
         var row = (await player.WaitForAsync("UI.Patch", u => Has(u, "naval_loadable_items_grid", v => v.ValueKind == JsonValueKind.Array && v.GetArrayLength() > 0), since))
             .GetProperty("patches").EnumerateArray().Last(p => Is(p, "naval_loadable_items_grid", v => v.ValueKind == JsonValueKind.Array)).GetProperty("value")[0];
-        var grid = Descendants(view).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString() == "naval_loadable_items_grid");
+        var grid = Find(view, "naval_loadable_items_grid")!.Value;
 
         await player.SendCommandAsync(grid.GetProperty("onSelectionChanged").GetString()!, new { selectedKey = row.GetProperty("id"), row });
         since = player.Count;
@@ -100,16 +102,6 @@ public sealed class SweepNavalOrdersTests
 
     private static IEnumerable<string> Ids(JsonElement node)
         => Descendants(node).Where(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String).Select(n => n.GetProperty("id").GetString()!);
-
-    private static IEnumerable<JsonElement> Descendants(JsonElement node)
-    {
-        if (node.ValueKind == JsonValueKind.Object)
-            yield return node;
-        if (node.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
-            foreach (var child in node.ValueKind == JsonValueKind.Object ? node.EnumerateObject().Select(p => p.Value) : node.EnumerateArray())
-                foreach (var d in Descendants(child))
-                    yield return d;
-    }
 
     private static bool Is(JsonElement p, string id, Func<JsonElement, bool> match)
         => p.TryGetProperty("elementId", out var e) && e.GetString() == id && match(p.GetProperty("value"));

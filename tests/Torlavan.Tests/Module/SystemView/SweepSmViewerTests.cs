@@ -3,6 +3,8 @@ using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
 
+using static Torlavan.Tests.Module.SystemView.SweepFleetTests;
+
 namespace Torlavan.Tests.Module.SystemView;
 
 /// <summary>
@@ -62,18 +64,5 @@ public sealed class SweepSmViewerTests
         await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_viewer"
             && Find(u, "sv_body_table_grid")?.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("name").GetString() == "Mars"
                 && r.GetProperty("diameter").GetString() == "8,000 km") == true);
-    }
-
-    private static JsonElement? Find(JsonElement node, string id)
-        => Descendants(node).Cast<JsonElement?>().FirstOrDefault(e => e!.Value.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == id);
-
-    private static IEnumerable<JsonElement> Descendants(JsonElement node)
-    {
-        if (node.ValueKind == JsonValueKind.Object)
-            yield return node;
-        if (node.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
-            foreach (var child in node.ValueKind == JsonValueKind.Object ? node.EnumerateObject().Select(p => p.Value) : node.EnumerateArray())
-                foreach (var d in Descendants(child))
-                    yield return d;
     }
 }
