@@ -578,15 +578,7 @@ public sealed class SpeedConsensusFeature : IFeature
     /// <summary>
     /// Takes the first consensus entity found; any further ones are ignored.
     /// </summary>
-    private IEntityRef? GetSpeedConsensusEntity(IWorld world)
-    {
-        EntityId? foundId = null;
-        world.ForEach<SpeedConsensusComponent>((EntityId id, ref SpeedConsensusComponent _) =>
-        {
-            foundId ??= id;
-        });
-        return foundId != null ? world.GetEntity(foundId.Value) : GetSpeedConsensusEntityStatic(world);
-    }
+    private IEntityRef? GetSpeedConsensusEntity(IWorld world) => GetSpeedConsensusEntityStatic(world);
 
     private void InitializeSpeedConsensusEntity(IFeatureContext context)
     {

@@ -46,9 +46,7 @@ internal sealed partial class GroundForcesUiController
             // The first colony shown is the one construct and instant build use until another is picked.
             if (state.SelectedOrgColonyId == EntityId.Invalid && colonies.Count > 0)
                 state.SelectedOrgColonyId = colonies[0].Id;
-            colonySelect.Value = (state.SelectedOrgColonyId != EntityId.Invalid || colonies.Count <= 0
-                ? state.SelectedOrgColonyId
-                : colonies[0].Id).Id.ToString(CultureInfo.InvariantCulture);
+            colonySelect.Value = state.SelectedOrgColonyId.Id.ToString(CultureInfo.InvariantCulture);
         }
 
         // C3 — checkbox states
