@@ -57,4 +57,20 @@ public sealed class SweepChannelTests
 
         Assert.Contains($"\"player_id\":\"{Torlavan.Server.Hubs.GameHub.LocalPlayerId}\"", roster.GetRawText());
     }
+
+    [Fact]
+    public async Task TheSocialRosterListsOnlyThePlayersConnectedThroughTheGameHub()
+    {
+        using var server = new ServerFixture("Multiplayer");
+        await using var alice = await server.JoinAsNameAsync("Alice");
+        await using var bob = await server.JoinAsNameAsync("Bob");
+        await alice.SendAndWaitForViewAsync("p4x.game.quick_start", null, "system_view");
+
+        var roster = await alice.SendAndWaitForViewAsync("social.roster.show", null, "social_roster");
+
+        // Not the game loop's "server" nor the hot reload's local player: both are only mapped.
+        var listed = System.Text.RegularExpressions.Regex.Matches(roster.GetRawText(), "\"player_id\":\"([^\"]*)\"")
+            .Select(m => m.Groups[1].Value).Order(StringComparer.Ordinal);
+        Assert.Equal(["Alice", "Bob"], listed);
+    }
 }

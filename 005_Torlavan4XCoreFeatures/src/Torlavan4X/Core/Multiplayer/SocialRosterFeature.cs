@@ -293,7 +293,8 @@ public sealed class SocialRosterFeature : IFeature
         }
 
         // A new game or a load clears the world, and the roster's entries with it: players still
-        // online who have no entry are entered again before the roster is built.
+        // online who have no entry are entered again before the roster is built. Only players with
+        // game hub connections count, not the server's own pseudo connections, which are only mapped.
         if (featureContext.World is { } world)
         {
             var listed = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
@@ -301,7 +302,7 @@ public sealed class SocialRosterFeature : IFeature
             foreach (var connection in featureContext.Network.GetAllConnections())
             {
                 var onlineId = featureContext.Network.GetPlayerId(connection);
-                if (!string.IsNullOrWhiteSpace(onlineId) && listed.Add(onlineId))
+                if (!string.IsNullOrWhiteSpace(onlineId) && featureContext.Network.GetConnections(onlineId).Length > 0 && listed.Add(onlineId))
                     ApplyPlayerConnected(world, onlineId);
             }
         }
