@@ -370,7 +370,7 @@ internal static class NavalOrganizationController
     /// <summary>
     /// Switches from the side panel to the full screen. Fleet and ship selections open at the
     /// owning fleet, with the ship preselected. Any other node, or one whose fleet cannot be
-    /// resolved, just opens the screen.
+    /// resolved, opens the screen selected as a click in its tree would, on the same tab.
     /// </summary>
     private static void HandleSideMilOpenNavalOrg(IFeatureContext context, CommandContext ctx, object payload)
     {
@@ -379,7 +379,6 @@ internal static class NavalOrganizationController
 
         var session = GetOrCreateSession(ctx.ConnectionId);
         session.IsSidePanelView = false;
-        session.SelectedNode = selection;
         var fleetId = NavalOrganizationQueries.TryResolveSelectionFleetId(context.World, selection);
         // Only a ship selection carries a ship to preselect; Invalid means "fleet only".
         var shipId = selection.NodeType == NavalOrganizationNodeType.Ship ? selection.EntityId : EntityId.Invalid;
@@ -390,6 +389,7 @@ internal static class NavalOrganizationController
         }
         else
         {
+            HandleSelectNode(context, ctx, payload);
             NavalOrganizationUiFeature.OpenNavalOrganization(context, ctx.ConnectionId);
         }
     }
@@ -2569,7 +2569,7 @@ internal static class NavalOrganizationController
         // stored node no longer exists. This keeps the session in line with what is shown.
         session.SelectedRaceId = viewModel.SelectedRaceId;
         session.SidePanelSelectedNode = viewModel.SelectedNode;
-        var payload = NavalOrganizationPublication.BuildSidePanelPatches(viewModel, session.ExpansionStateToken);
+        var payload = NavalOrganizationPublication.BuildSidePanelPatches(context.World, viewModel, session.ExpansionStateToken);
         context.Network.SendToConnection(connectionId, "UI.Patch", payload);
     }
 

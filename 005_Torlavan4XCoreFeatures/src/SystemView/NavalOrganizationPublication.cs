@@ -44,31 +44,34 @@ internal static class NavalOrganizationPublication
     /// offers none of them: its tree's nodes and menus and its two node buttons send the panel's own
     /// commands with the node picked there, and its ship list and movement orders carry no row menu.
     /// Its layout holds only widgets that act on that node or show it; bindings for the window's
-    /// other widgets are skipped like any the layout lacks.
+    /// other widgets are skipped like any the layout lacks. Show on Map is offered only on a node
+    /// whose fleet the map can centre on.
     /// </summary>
-    internal static object BuildSidePanelPatches(NavalOrganizationViewModel viewModel, string expansionStateToken)
+    internal static object BuildSidePanelPatches(IWorld world, NavalOrganizationViewModel viewModel, string expansionStateToken)
     {
-        SetSidePanelMenus(viewModel.TreeNodes);
+        SetSidePanelMenus(world, viewModel.TreeNodes);
         viewModel.ShipListRows.ForEach(row => row.Remove("ContextMenuItems"));
         viewModel.MovementRows.ForEach(row => row.Remove("ContextMenuItems"));
         var bindings = BuildViewBindings(viewModel, expansionStateToken, SidePanelPrefix);
         var picked = viewModel.SelectedNode is { } node ? NavalOrganizationHierarchyProjection.BuildNodePayload(node.NodeType, node.EntityId.Id) : null;
         bindings.Add(new Binding(SidePanelPrefix + "btn_open_naval_org", "CommandPayload", picked));
         bindings.Add(new Binding(SidePanelPrefix + "btn_show_on_map", "CommandPayload", picked));
+        bindings.Add(new Binding(SidePanelPrefix + "btn_show_on_map", "IsEnabled", viewModel.ShowSelectOnMap));
         return new { patches = bindings.Select(ToPatch).ToArray() };
     }
 
-    private static void SetSidePanelMenus(List<TreeNodeDefinition> nodes)
+    private static void SetSidePanelMenus(IWorld world, List<TreeNodeDefinition> nodes)
     {
         foreach (var node in nodes)
         {
             node.Command = "core.system_view.select_side_mil_node";
             node.ContextMenuItems =
             [
-                new() { Text = "Open in Naval Organization", Command = "core.system_view.side_mil_open_naval_org", CommandPayload = node.CommandPayload },
-                new() { Text = "Show on Map", Command = "core.system_view.side_mil_show_on_map", CommandPayload = node.CommandPayload }
+                new() { Text = "Open in Naval Organization", Command = "core.system_view.side_mil_open_naval_org", CommandPayload = node.CommandPayload }
             ];
-            SetSidePanelMenus(node.Children);
+            if (NavalOrganizationPayloadReader.TryParseSelection(node.CommandPayload, out var selection) && NavalOrganizationReadModel.SupportsMapFocus(world, selection))
+                node.ContextMenuItems.Add(new() { Text = "Show on Map", Command = "core.system_view.side_mil_show_on_map", CommandPayload = node.CommandPayload });
+            SetSidePanelMenus(world, node.Children);
         }
     }
 

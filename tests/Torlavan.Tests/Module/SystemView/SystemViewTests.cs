@@ -250,6 +250,39 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
     }
 
     [Fact]
+    public async Task TheSystemMapsMilitaryPanelOffersShowOnMapOnlyWhereItActsAndOpensAnAdminCommandOnTheAdminTab()
+    {
+        await using var player = await game.Server.JoinAsync();
+        var since = player.Count;
+        await player.SendCommandAsync("system_view.switch_side_tab", new { tabId = "military" });
+        var nodes = Descendants(await WaitForNavalAsync(player, "sv_military_tree", "Nodes", n => n.GetArrayLength() > 0, since)).ToList();
+        JsonElement Node(string type) => nodes.Last(n => n.GetProperty("commandPayload").GetProperty("nodeType").GetString() == type);
+        static bool OffersShowOnMap(JsonElement n) => n.GetProperty("contextMenuItems").EnumerateArray().Any(i => i.GetProperty("text").GetString() == "Show on Map");
+        var admin = Node("AdminCommand");
+        var ship = Node("Ship");
+        Assert.False(OffersShowOnMap(admin));
+        Assert.True(OffersShowOnMap(Node("Fleet")));
+
+        since = player.Count;
+        await player.SendCommandAsync(admin.GetProperty("command").GetString()!, admin.GetProperty("commandPayload"));
+        var patch = await player.WaitForAsync("UI.Patch", p => TryGetNavalPatch(p, "sv_military_btn_open_naval_org", "CommandPayload", out var v)
+            && v.ValueKind == JsonValueKind.Object && v.GetProperty("nodeType").GetString() == "AdminCommand", since);
+        Assert.True(TryGetNavalPatch(patch, "sv_military_btn_show_on_map", "IsEnabled", out var enabled) && !enabled.GetBoolean());
+
+        // The window is first opened on a ship, so it is on the Ship tab when the admin command is opened.
+        var update = default(JsonElement);
+        foreach (var node in new[] { ship, admin })
+        {
+            since = player.Count;
+            await player.SendCommandAsync("core.system_view.side_mil_open_naval_org", node.GetProperty("commandPayload"));
+            update = await player.WaitForAsync("UI.Update", u => IsView("naval_organization")(u)
+                && Descendants(FindWidget(u, "naval_tree").GetProperty("nodes")).Any(n => n.GetProperty("isSelected").GetBoolean() && n.GetProperty("id").GetString() == node.GetProperty("id").GetString()), since);
+        }
+        var tabs = FindWidget(update, "naval_detail_tabs");
+        Assert.Equal("naval_admin_tab", tabs.GetProperty("children")[tabs.GetProperty("activeIndex").GetInt32()].GetProperty("id").GetString());
+    }
+
+    [Fact]
     public void TheGalaxyMapMarksSolAsPopulatedAndHoldingTheRacesFleet()
     {
         var sol = game.FindBody("Sol");
