@@ -101,13 +101,16 @@ internal static class ResearchUiStateMutations
     }
 
     /// <summary>
-    /// The id comes from "id", falling back to "selectedKey"; each design flag is read first as
-    /// required, then as optional, and defaults to false.
+    /// The id comes from "id", falling back to "selectedKey"; each design flag is read, from the
+    /// grid selection's "row" when there is one, first as required, then as optional, and defaults
+    /// to false.
     /// </summary>
     internal static void SelectAvailableProject(ref ColonyManagementUiStateComponent state, object payload)
     {
         var parsedId = UiPayloadParser.TryGetInt32Property(payload, "id", required: true)
             ?? UiPayloadParser.TryGetInt32Property(payload, "selectedKey", required: false);
+        if (payload is JsonElement json && UiPayloadParser.TryGetProperty(json, "row", out var row) && row.ValueKind == JsonValueKind.Object)
+            payload = row;
         var isComponentDesign = UiPayloadParser.TryGetBooleanProperty(payload, "is_design", required: true)
             ?? UiPayloadParser.TryGetBooleanProperty(payload, "is_design", required: false) ?? false;
         var isOrdnanceDesign = UiPayloadParser.TryGetBooleanProperty(payload, "is_ordnance", required: true)

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Colony;
 using Torlavan.Tests.Module.Ships;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Economy;
@@ -122,6 +123,25 @@ public sealed class ResearchTests
         Assert.Contains(session.All<CompletedTechnologyComponent>(), t => t.Value.TechnologyId.ToString() == armour && t.Value.RaceId == humans.Id);
         var log = session.World.GetEntity(humans)!.Get<WealthTransactionLog>();
         Assert.True(WealthTransactionQuery.GetExpenditureByCategory(log, 0, long.MaxValue).GetValueOrDefault(WealthUseCategory.Research) > 0);
+    }
+
+    [Fact]
+    public async Task AComponentDesignClickedOnceInTheAvailableProjectsGridIsDescribedAsADesign()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.SendAsync("core.toggle_designer");
+        await session.SendAsync("core.designer_select_category", new { value = "Core:Engines" });
+        await session.SendAsync("core.designer_create");
+        await session.SendAsync("core.toggle_colony");
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 5 });
+        var rows = await session.Player.WaitForAsync("UI.Patch", p => ColonyScreenTests.Value(p, "research_available_projects_grid", "Rows") is not null, since);
+        var row = ColonyScreenTests.Value(rows, "research_available_projects_grid", "Rows")!.Value.EnumerateArray().Single(r => r.GetProperty("is_design").GetBoolean());
+
+        // A single click sends the grid's selection, the design flags inside the row.
+        since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.research.available_selection_changed", new { selectedKey = row.GetProperty("id"), row });
+        await session.Player.WaitForAsync("UI.Patch", p => ColonyScreenTests.Value(p, "label_project_description", "Text")?.GetString() == "A custom component design awaiting research assignment.", since);
     }
 
     /// <summary>The rows the last UI patch gave the research tab's scientists grid.</summary>
