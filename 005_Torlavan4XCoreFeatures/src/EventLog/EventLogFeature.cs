@@ -4,6 +4,7 @@ using Torlavan.Api.Events;
 using Torlavan.Api.External;
 using Torlavan.Api.Network;
 using Torlavan.Api.Modding;
+using Torlavan.Api.Serialization;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.EventLog.Components;
@@ -36,6 +37,7 @@ namespace Torlavan4X.Core.Features.EventLog
         private EventLogRuntime? _runtime;
         private IEventBus? _eventBus;
         private INetworkService? _networkService;
+        private ISaveGameManager? _saveGameManager;
         private ExternalEventLogBridge? _externalBridge;
 
         // ==================== Static accessors ====================
@@ -51,6 +53,8 @@ namespace Torlavan4X.Core.Features.EventLog
         private static readonly Dictionary<int, EventTypeDefinition> CompatibilityDefinitions = new();
 
         internal static void FlushPendingEvents() => _currentRuntime?.FlushPendingEvents();
+
+        internal static void ClearLog() => _currentRuntime?.ClearLog();
 
         /// <summary>
         /// With no runtime this returns a fresh, detached state each call, so changes made to it
@@ -83,10 +87,14 @@ namespace Torlavan4X.Core.Features.EventLog
                 "core.toggle_event_log",
                 SortOrder: 1000));
 
-            // OnDisable removes exactly these two handlers, so any handler added here needs a
+            // OnDisable removes exactly these three handlers, so any handler added here needs a
             // matching removal there, or it keeps the disposed runtime alive and callable.
             context.Events.Subscribe<HotReloadEvent>(_runtime.HandleHotReload);
             context.Network.PlayerDisconnected += _runtime.OnPlayerDisconnected;
+            // Saves do not hold the log, so a loaded save starts with an empty one.
+            _saveGameManager = (context as IFeatureServiceContext)?.Services?.GetService(typeof(ISaveGameManager)) as ISaveGameManager;
+            if (_saveGameManager != null)
+                _saveGameManager.LoadCompleted += _runtime.OnLoadCompleted;
             context.RegisterSystem(new EventStreamFlushSystem());
 
             // External ingress is optional; when the service is absent no bridge is created and
@@ -114,6 +122,9 @@ namespace Torlavan4X.Core.Features.EventLog
             if (_runtime != null && _networkService != null)
                 _networkService.PlayerDisconnected -= _runtime.OnPlayerDisconnected;
 
+            if (_runtime != null && _saveGameManager != null)
+                _saveGameManager.LoadCompleted -= _runtime.OnLoadCompleted;
+
             _runtime?.Dispose();
             // Only clear the shared pointer if it still refers to this instance's runtime; another
             // enabled instance may have replaced it, and nulling it would cut that instance off.
@@ -121,6 +132,7 @@ namespace Torlavan4X.Core.Features.EventLog
                 _currentRuntime = null;
             _runtime = null;
             _networkService = null;
+            _saveGameManager = null;
             _eventBus = null;
         }
 

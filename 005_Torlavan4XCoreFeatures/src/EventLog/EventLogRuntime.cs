@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Torlavan.Api;
 using Torlavan.Api.Events;
 using Torlavan.Api.Network;
+using Torlavan.Api.Serialization;
 using Torlavan.Api.Server;
 using Torlavan.Api.UI;
 using Torlavan.Api.UI.Serialization;
@@ -667,6 +668,26 @@ internal sealed class EventLogRuntime : IDisposable
         // Only the connection's screen state is dropped; the player's cached preferences stay
         // until ClearAllState.
         RemoveConnectionState(connectionId);
+    }
+
+    /// <summary>
+    /// Empties the game-wide log and republishes open screens, as a change does.
+    /// </summary>
+    internal void ClearLog()
+    {
+        State.Clear();
+        foreach (var connectionId in GetOpenConnectionsSnapshot())
+        {
+            Publisher.RefreshConnection(connectionId);
+        }
+    }
+
+    internal void OnLoadCompleted(object? sender, LoadCompletedEventArgs args)
+    {
+        if (args.Success)
+        {
+            ClearLog();
+        }
     }
 
     internal void HandleHotReload(HotReloadEvent evt)

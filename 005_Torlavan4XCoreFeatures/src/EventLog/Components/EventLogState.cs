@@ -51,6 +51,15 @@ public class EventLogState
         return bucket;
     }
 
+    /// <summary>
+    /// Saves do not hold the log, so a new game or a loaded save starts with it empty.
+    /// </summary>
+    public void Clear()
+    {
+        Buckets.Clear();
+        _totalEntryCount = 0;
+    }
+
     private void TrimOldest()
     {
         // Drops whole buckets, so the count can stay above MaxEvents; the newest bucket is never

@@ -71,6 +71,8 @@ internal static class SessionLifecycleAuthority
         // Reset the system view cache when a concrete session starts, before
         // scenario entities are created and survey topology is generated.
         SystemViewContext.Reset();
+        // The event log is not part of the world; a new session starts it empty.
+        Torlavan4X.Core.Features.EventLog.EventLogFeature.ClearLog();
 
         // Seed the session's GameSettingsComponent before scenario runs so that
         // starting NPR counts and other NPR settings are available during scenario

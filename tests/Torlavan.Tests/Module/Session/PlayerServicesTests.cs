@@ -215,6 +215,23 @@ public sealed class PlayerServicesTests
     }
 
     [Fact]
+    public async Task ANewGameStartsWithAnEmptyEventLog()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "debug.log first game");
+        await player.SendAndWaitForViewAsync("p4x.game.quick_start", null, "main_menu");
+        await player.SendAndWaitForViewAsync("p4x.game.quick_start.confirm", null, "system_view");
+        await player.ConsoleAsync(server, "debug.log second game");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_event_log");
+
+        var rows = (await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("event_log_grid") && p.GetRawText().Contains("\"second game\""), since)).GetRawText();
+        Assert.DoesNotContain("\"first game\"", rows);
+    }
+
+    [Fact]
     public async Task TheCommandPaletteIndexesTheGameAndOffersAFleetItsDestinations()
     {
         using var server = new ServerFixture();
