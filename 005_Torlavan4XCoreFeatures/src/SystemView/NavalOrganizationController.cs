@@ -20,6 +20,8 @@ namespace Torlavan4X.Core.Features.SystemView;
 /// </summary>
 internal static class NavalOrganizationController
 {
+    // Child positions in naval_detail_tabs. Position 2 is the fleet's Ship List tab; a ship's combat
+    // settings are the Combat sub-tab of Ship Overview.
     private const int FleetTabIndex = 0;
     private const int ShipOverviewTabIndex = 1;
     private const int ShipCombatTabIndex = 2;
@@ -412,9 +414,9 @@ internal static class NavalOrganizationController
             session.PendingMovementLocationValue = string.Empty;
             if (selection.NodeType == NavalOrganizationNodeType.Ship)
             {
-                // Only force-snap on first entry from a non-ship tab.
-                // If already on Ship or Combat, stay where the player navigated.
-                if (session.SelectedDetailTabIndex is not (1 or 2))
+                // Only force-snap on first entry from a non-ship tab. If already on the Ship tab,
+                // stay where the player navigated (its Combat sub-tab included).
+                if (session.SelectedDetailTabIndex != ShipOverviewTabIndex)
                 {
                     session.SelectedDetailTabIndex = ShipOverviewTabIndex;
                     session.SelectedFleetSubTabIndex = 0;

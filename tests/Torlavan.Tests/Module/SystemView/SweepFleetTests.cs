@@ -217,6 +217,26 @@ public sealed class SweepFleetTests
         await PatchAsync(player, since, "naval_ship_transfer_select", "Options", o => o.GetArrayLength() > 0);
     }
 
+    [Fact]
+    public async Task AShipSelectedInTheNavalWindowOpensTheShipOverviewTab()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        var ship = Descendants(Find(view, "naval_tree")!.Value.GetProperty("nodes")).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString()!.StartsWith("naval:Ship:"));
+
+        var since = player.Count;
+        await player.SendCommandAsync(ship.GetProperty("command").GetString()!, ship.GetProperty("commandPayload"));
+        var patch = await player.WaitForAsync("UI.Patch", u => u.GetProperty("patches").EnumerateArray().Any(p => p.TryGetProperty("elementId", out var id) && id.GetString() == "naval_tree"
+            && Descendants(p.GetProperty("value")).Any(n => n.TryGetProperty("isSelected", out var s) && s.GetBoolean() && n.GetProperty("id").GetString() == ship.GetProperty("id").GetString())), since);
+        JsonElement Value(string id, string property) => patch.GetProperty("patches").EnumerateArray()
+            .Last(p => p.TryGetProperty("elementId", out var e) && e.GetString() == id && p.GetProperty("property").GetString() == property).GetProperty("value");
+        var tab = Find(view, "naval_detail_tabs")!.Value.GetProperty("children")[Value("naval_detail_tabs", "ActiveIndex").GetInt32()].GetProperty("id").GetString()!;
+
+        Assert.Equal("naval_ship_overview_tab", tab);
+        Assert.True(Value(tab, "IsVisible").GetBoolean());
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
