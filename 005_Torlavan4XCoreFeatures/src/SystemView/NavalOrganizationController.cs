@@ -425,8 +425,10 @@ internal static class NavalOrganizationController
             }
             else
             {
-                // Admin command nodes open the Admin tab; all other nodes reset to the Fleet tab.
-                session.SelectedDetailTabIndex = selection.NodeType == NavalOrganizationNodeType.AdminCommand ? AdminTabIndex : FleetTabIndex;
+                // Admin command nodes open the Admin tab, shipping lines the Shipping tab (the only
+                // tab they show); all other nodes reset to the Fleet tab.
+                session.SelectedDetailTabIndex = selection.NodeType == NavalOrganizationNodeType.AdminCommand ? AdminTabIndex
+                    : selection.NodeType == NavalOrganizationNodeType.ShippingLine ? ShippingTabIndex : FleetTabIndex;
                 session.SelectedFleetSubTabIndex = 0;
             }
             CloseTransientModals(session);
