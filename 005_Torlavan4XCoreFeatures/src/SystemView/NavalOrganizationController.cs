@@ -28,7 +28,7 @@ internal static class NavalOrganizationController
     private const int OobTabIndex = 3;
     private const int LogisticsTabIndex = 4;
     private const int FuelTabIndex = 5;
-    private const int AdminTabIndex = 6;
+    internal const int AdminTabIndex = 6;
     private const int ShippingTabIndex = 7;
     internal const int MaxDetailTabIndex = 7;
     private const int MaxFleetSubTabIndex = 6;

@@ -104,6 +104,10 @@ internal static class NavalOrganizationPublication
             specDisplay: session.SpecDisplay,
             selectedShipCombatFcId: session.ShipCombatSelectedFireControlId);
         session.SelectedRaceId = viewModel.SelectedRaceId;
+        // The first admin command, chosen when nothing usable is selected, opens on the Admin tab
+        // as a click on it does.
+        if (viewModel.SelectedNode is { NodeType: NavalOrganizationNodeType.AdminCommand } && session.SelectedNode != viewModel.SelectedNode)
+            session.SelectedDetailTabIndex = NavalOrganizationController.AdminTabIndex;
         session.SelectedNode = viewModel.SelectedNode;
         // The admin editor starts from the stored values of the admin it shows; its setters then
         // change this draft, which the editor shows and Update applies.

@@ -218,12 +218,14 @@ public sealed class SweepFleetTests
     }
 
     [Fact]
-    public async Task AShipSelectedInTheNavalWindowOpensTheShipOverviewTab()
+    public async Task TheNavalWindowOpensTheAdminTabOnItsFirstAdminCommandAndTheShipOverviewTabOnAShip()
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
         var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
         var ship = Descendants(Find(view, "naval_tree")!.Value.GetProperty("nodes")).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString()!.StartsWith("naval:Ship:"));
+        var tabs = Find(view, "naval_detail_tabs")!.Value;
+        Assert.Equal("naval_admin_tab", tabs.GetProperty("children")[tabs.GetProperty("activeIndex").GetInt32()].GetProperty("id").GetString());
 
         var since = player.Count;
         await player.SendCommandAsync(ship.GetProperty("command").GetString()!, ship.GetProperty("commandPayload"));
