@@ -273,8 +273,8 @@ namespace Torlavan4X.Core.Features.Multiplayer
 
             featureContext.Logger.Info("ServerConsole", $"Closing Server Console for admin: {ctx.PlayerId}");
 
-            // Navigate away from server console to the default world view.
-            StaticScreenNavigator.NavigateToDefaultWorldView(featureContext, ctx);
+            // Back to the world view while a game runs, otherwise to the main menu, as Settings does.
+            StaticScreenNavigator.ReturnToConnectionRoot(featureContext, ctx);
 
             // The flag is cleared only after navigating away, and only for callers who pass the
             // admin check.

@@ -22,4 +22,14 @@ public sealed class SweepSettingsTests
             .GetProperty("patches").EnumerateArray().Single(p => p.GetProperty("targetId").GetString() == "settings_tabs");
         Assert.Equal(4, tab.GetProperty("value").GetInt32());
     }
+
+    [Fact]
+    public async Task TheAdminConsoleClosedBeforeAnyGameLeadsBackToTheMainMenu()
+    {
+        using var server = new ServerFixture();
+        await using var admin = await server.JoinAtMainMenuAsync();
+        await admin.SendAndWaitForViewAsync("server.console.open", null, "server_console");
+
+        await admin.SendAndWaitForViewAsync("server.console.close", null, "main_menu");
+    }
 }
