@@ -88,10 +88,10 @@ internal sealed class SettingsUiController
     };
 
     /// <summary>
-    /// Input (Controls) category index, the layout's last tab after Network (4). Search never keeps this tab active;
+    /// Input category index. Search never keeps this tab active;
     /// it switches to the first tab with matching rows instead.
     /// </summary>
-    private const int InputCategory = 5;
+    private const int InputCategory = 4;
 
     public SettingsUiController(IFeatureContext featureContext)
     {
@@ -758,7 +758,7 @@ internal sealed class SettingsUiController
         new SearchableRow(3, "panel_accessibility_visual", "row_high_contrast", "high contrast mode accessibility visual"),
         new SearchableRow(3, "panel_accessibility_visual", "row_reduce_motion", "reduce motion animation accessibility"),
         new SearchableRow(3, "panel_accessibility_visual", "row_show_tooltips", "show tooltips hover help accessibility"),
-        new SearchableRow(4, "panel_network_sync", "row_network_interval", "network update interval state bandwidth ms synchronization performance"),
+        new SearchableRow(5, "panel_network_sync", "row_network_interval", "network update interval state bandwidth ms synchronization performance"),
     };
 
     private static readonly string[] AllPanels = SearchableRows.Select(r => r.PanelId).Distinct().ToArray();

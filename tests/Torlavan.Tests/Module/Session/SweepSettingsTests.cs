@@ -12,15 +12,15 @@ public sealed class SweepSettingsTests
     {
         using var server = new ServerFixture();
         await using var player = await server.JoinAtMainMenuAsync();
-        await player.SendAndWaitForViewAsync("core.settings", null, "settings");
+        var view = await player.SendAndWaitForViewAsync("core.settings", null, "settings");
         var since = player.Count;
 
         await player.SendCommandAsync("core.settings.search", new { id = "settings_search", value = "interval" });
 
-        // The layout's tabs: Audio, Display, Gameplay, Accessibility, Network (4), Controls (5).
         var tab = (await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("\"settings_tabs\""), since))
             .GetProperty("patches").EnumerateArray().Single(p => p.GetProperty("targetId").GetString() == "settings_tabs");
-        Assert.Equal(4, tab.GetProperty("value").GetInt32());
+        var tabs = Torlavan.Tests.Module.SystemView.SweepFleetTests.Find(view, "settings_tabs")!.Value.GetProperty("children");
+        Assert.Equal("tab_settings_network", tabs[tab.GetProperty("value").GetInt32()].GetProperty("id").GetString());
     }
 
     [Fact]
