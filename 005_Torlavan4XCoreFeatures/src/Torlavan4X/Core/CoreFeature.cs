@@ -335,6 +335,8 @@ public class CoreFeature : IFeature
         // Entering galaxy view from system view must not preserve the prior system/group filter.
         if (!isOnGalaxyView)
             Torlavan4X.Core.Features.SystemView.SystemViewContext.ReplicationSystemFilterId = 0;
+        // A static screen left for the map is closed, so its next toggle opens it again.
+        StaticScreenNavigator.ClearState(connectionId);
         featureContext.Navigation.NavigateTo(connectionId, target, ViewType.Static);
     }
 
