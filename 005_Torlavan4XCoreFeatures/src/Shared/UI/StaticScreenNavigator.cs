@@ -1,6 +1,7 @@
 using Torlavan.Api;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.ClassDesign;
+using Torlavan4X.Core.Features.Combat;
 using Torlavan4X.Core.Features.ComponentDesigner;
 using Torlavan4X.Core.Features.Driver;
 using Torlavan4X.Core.Features.EventLog;
@@ -49,6 +50,7 @@ internal static class StaticScreenNavigator
         InputSettingsFeature.MarkClosed(connectionId);
         ModManagerFeature.MarkClosed(connectionId);
         ServerConsoleFeature.MarkClosed(connectionId);
+        CombatFeature.MarkCombatLogClosed(connectionId);
     }
 
     /// <summary>

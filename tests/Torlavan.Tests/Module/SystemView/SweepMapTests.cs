@@ -24,4 +24,18 @@ public sealed class SweepMapTests
 
         Assert.Equal("leaders", SessionClient.ViewId(await player.WaitForAsync("UI.Update", since: since)));
     }
+
+    [Fact]
+    public async Task TheCombatLogLeftForTheNavalWindowOpensAgainOnItsNextToggle()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.SendAndWaitForViewAsync("core.toggle_combat_log", null, "combat_log");
+        await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_combat_log");
+
+        Assert.Equal("combat_log", SessionClient.ViewId(await player.WaitForAsync("UI.Update", since: since)));
+    }
 }
