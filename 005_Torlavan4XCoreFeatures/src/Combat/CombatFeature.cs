@@ -1,4 +1,5 @@
 using Torlavan.Api;
+using Torlavan.Api.Serialization;
 using Torlavan.Api.UI;
 using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.Combat.Systems;
@@ -19,8 +20,10 @@ public sealed class CombatFeature : IFeature
     private readonly EngagementOverviewController _engagementOverviewController = new();
     private CombatEventStreamService? _combatEventStreamService;
     private CombatEffectBroadcaster? _combatEffectBroadcaster;
+    private ISaveGameManager? _saveGameManager;
 
     private static CombatLogController? _activeCombatLogController;
+    private static CombatEventStreamService? _activeCombatEventStream;
 
     /// <summary>
     /// Called when the feature is enabled.
@@ -122,6 +125,11 @@ public sealed class CombatFeature : IFeature
         // events can read a snapshot.
         _combatLogController.SetEntriesProvider(_combatEventStreamService.GetEntriesSnapshot);
         _combatEventStreamService.Start();
+        _activeCombatEventStream = _combatEventStreamService;
+        // Saves do not hold the log, so a loaded save starts with an empty one.
+        _saveGameManager = (context as IFeatureServiceContext)?.Services?.GetService(typeof(ISaveGameManager)) as ISaveGameManager;
+        if (_saveGameManager != null)
+            _saveGameManager.LoadCompleted += OnLoadCompleted;
         _combatEffectBroadcaster = new CombatEffectBroadcaster(
             context.Events,
             context.Network,
@@ -152,6 +160,11 @@ public sealed class CombatFeature : IFeature
         // fresh ones.
         _combatEffectBroadcaster?.Dispose();
         _combatEffectBroadcaster = null;
+        if (_saveGameManager != null)
+            _saveGameManager.LoadCompleted -= OnLoadCompleted;
+        _saveGameManager = null;
+        if (ReferenceEquals(_activeCombatEventStream, _combatEventStreamService))
+            _activeCombatEventStream = null;
         _combatEventStreamService?.Dispose();
         _combatEventStreamService = null;
         // The static reference is cleared only if it still points at this instance, so another
@@ -167,6 +180,14 @@ public sealed class CombatFeature : IFeature
     {
         // These calls do nothing while no combat feature is enabled.
         _activeCombatLogController?.Open(context, connectionId);
+    }
+
+    internal static void ClearCombatLog() => _activeCombatEventStream?.Clear();
+
+    private void OnLoadCompleted(object? sender, LoadCompletedEventArgs args)
+    {
+        if (args.Success)
+            _combatEventStreamService?.Clear();
     }
 
     internal static void MarkCombatLogClosed(string connectionId)

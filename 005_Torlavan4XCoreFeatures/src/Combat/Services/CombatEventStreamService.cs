@@ -41,6 +41,17 @@ internal sealed class CombatEventStreamService : IDisposable
     }
 
     /// <summary>
+    /// Saves do not hold the log, so a new game or a loaded save starts with it empty; open viewers
+    /// are refreshed as after an append.
+    /// </summary>
+    internal void Clear()
+    {
+        lock (_sync)
+            _entries.Clear();
+        _refreshOpenConnections();
+    }
+
+    /// <summary>
     /// Subscribes every handler once. Repeated calls do nothing while started. The _started flag is
     /// not guarded by a lock, so Start and Stop are expected to be called from one thread.
     /// </summary>

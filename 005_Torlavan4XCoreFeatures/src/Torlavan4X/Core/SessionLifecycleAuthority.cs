@@ -71,8 +71,9 @@ internal static class SessionLifecycleAuthority
         // Reset the system view cache when a concrete session starts, before
         // scenario entities are created and survey topology is generated.
         SystemViewContext.Reset();
-        // The event log is not part of the world; a new session starts it empty.
+        // The event and combat logs are not part of the world; a new session starts them empty.
         Torlavan4X.Core.Features.EventLog.EventLogFeature.ClearLog();
+        Torlavan4X.Core.Features.Combat.CombatFeature.ClearCombatLog();
 
         // Seed the session's GameSettingsComponent before scenario runs so that
         // starting NPR counts and other NPR settings are available during scenario

@@ -8,6 +8,7 @@ using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
 using Torlavan.Tests.Module.SystemView;
 using Torlavan.Stubs.ModHub;
+using Torlavan4X.Core.Features.Combat.Events;
 using Torlavan4X.Core.Features.Programs.Components;
 
 namespace Torlavan.Tests.Module.Session;
@@ -215,11 +216,12 @@ public sealed class PlayerServicesTests
     }
 
     [Fact]
-    public async Task ANewGameStartsWithAnEmptyEventLog()
+    public async Task ANewGameStartsWithEmptyEventAndCombatLogs()
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
         await player.ConsoleAsync(server, "debug.log first game");
+        server.Services.GetRequiredService<IEventBus>().Publish(new CombatShipDestroyedEvent(new EntityId(1), "First Game Ship", "test", 0));
         await player.SendAndWaitForViewAsync("p4x.game.quick_start", null, "main_menu");
         await player.SendAndWaitForViewAsync("p4x.game.quick_start.confirm", null, "system_view");
         await player.ConsoleAsync(server, "debug.log second game");
@@ -229,6 +231,8 @@ public sealed class PlayerServicesTests
 
         var rows = (await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("event_log_grid") && p.GetRawText().Contains("\"second game\""), since)).GetRawText();
         Assert.DoesNotContain("\"first game\"", rows);
+        var combatLog = (await player.SendAndWaitForViewAsync("core.toggle_combat_log", null, "combat_log")).GetRawText();
+        Assert.DoesNotContain("First Game Ship", combatLog);
     }
 
     [Fact]
