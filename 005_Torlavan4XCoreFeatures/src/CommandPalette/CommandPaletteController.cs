@@ -582,6 +582,16 @@ namespace Torlavan4X.Core.Features.CommandPalette
             if (bodyId == EntityId.Invalid)
                 return;
 
+            // A body of another system switches the view to that system first, as
+            // SystemViewBodyNavigation.GotoBody does, so the map is not centred on empty space.
+            long targetScopeId = Torlavan4X.Core.Features.Sensors.Systems.DetectionSupport.ResolveBodySystemId(context.World, bodyId);
+            if (targetScopeId > 0 && targetScopeId != SystemViewContext.CurrentViewedSystemId)
+            {
+                SystemViewContext.CurrentViewedSystemId = targetScopeId;
+                SystemViewContext.ReplicationSystemFilterId = targetScopeId;
+                context.Network.SendToConnection(ctx.ConnectionId, "SystemView.SystemChanged", new { systemId = targetScopeId });
+            }
+
             StaticScreenNavigator.ClearState(ctx.ConnectionId);
             StaticScreenNavigator.NavigateToDefaultWorldView(context, ctx);
             SystemViewDisplayFeature.SelectBody(context, ctx.ConnectionId, bodyId);

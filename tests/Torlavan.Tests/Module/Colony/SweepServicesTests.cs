@@ -1,0 +1,34 @@
+using System.Text.Json;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
+using Torlavan.Tests.Server;
+
+namespace Torlavan.Tests.Module.Colony;
+
+/// <summary>
+/// Planning programs, the command palette, prisoners, naming policy and wealth driven as the client
+/// drives them.
+/// </summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepServicesTests
+{
+    [Fact]
+    public async Task APlanetOfAnotherSystemChosenInTheCommandPaletteSwitchesTheMapToThatSystem()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        player.Watch("CommandPalette.FullIndex", "SystemView.SystemChanged");
+        var since = player.Count;
+        await player.SendCommandAsync("core.command_palette.open");
+        var index = (await player.WaitForAsync("CommandPalette.FullIndex", null, since)).EnumerateArray().ToList();
+        string IdOf(string type, string name) => index.First(e => e.GetProperty("type").GetString() == type && e.GetProperty("name").GetString() == name).GetProperty("id").GetString()!;
+        var planet = index.First(e => e.GetProperty("type").GetString() == "Planet" && e.GetProperty("parentName").GetString() is { } parent && parent != "Sol");
+        var system = IdOf("System", planet.GetProperty("parentName").GetString()!);
+
+        // From Earth the map is on Sol; the other system's planet then switches it.
+        await player.SendCommandAsync("core.navigate.entity", new { entityId = IdOf("Planet", "Earth") });
+        since = player.Count;
+        await player.SendCommandAsync("core.navigate.entity", new { entityId = planet.GetProperty("id").GetString() });
+        await player.WaitForAsync("SystemView.SystemChanged", m => m.GetProperty("systemId").ToString() == system, since);
+    }
+}
