@@ -419,6 +419,14 @@ namespace Torlavan4X.Core.Features.CommandPalette
                         return;
                     }
 
+                    // From any other screen the map is opened, as for a body or a fleet, so the
+                    // system change and centring below are seen.
+                    if (!state.IsOpen)
+                    {
+                        StaticScreenNavigator.ClearState(ctx.ConnectionId);
+                        StaticScreenNavigator.NavigateToDefaultWorldView(context, ctx);
+                    }
+
                     context.Network.SendToConnection(
                         ctx.ConnectionId,
                         "SystemView.SystemChanged",

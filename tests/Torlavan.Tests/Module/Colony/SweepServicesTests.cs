@@ -31,4 +31,19 @@ public sealed class SweepServicesTests
         await player.SendCommandAsync("core.navigate.entity", new { entityId = planet.GetProperty("id").GetString() });
         await player.WaitForAsync("SystemView.SystemChanged", m => m.GetProperty("systemId").ToString() == system, since);
     }
+
+    [Fact]
+    public async Task ASystemChosenInTheCommandPaletteFromTheColonyScreenOpensTheMapOnIt()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        player.Watch("CommandPalette.FullIndex");
+        await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
+        var since = player.Count;
+        await player.SendCommandAsync("core.command_palette.open");
+        var sol = (await player.WaitForAsync("CommandPalette.FullIndex", null, since)).EnumerateArray()
+            .First(e => e.GetProperty("type").GetString() == "System" && e.GetProperty("name").GetString() == "Sol");
+
+        await player.SendAndWaitForViewAsync("core.navigate.entity", new { entityId = sol.GetProperty("id").GetString() }, "system_view");
+    }
 }
