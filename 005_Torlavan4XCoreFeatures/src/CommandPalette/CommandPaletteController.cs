@@ -648,6 +648,16 @@ namespace Torlavan4X.Core.Features.CommandPalette
                 return;
             }
 
+            // A fleet in another system switches the view to that system first, as
+            // SystemViewFleetNavigation.GotoFleet does.
+            long fleetSystemId = focus.SystemId.Id;
+            if (fleetSystemId > 0 && fleetSystemId != SystemViewContext.CurrentViewedSystemId)
+            {
+                SystemViewContext.CurrentViewedSystemId = fleetSystemId;
+                SystemViewContext.ReplicationSystemFilterId = fleetSystemId;
+                context.Network.SendToConnection(ctx.ConnectionId, "SystemView.SystemChanged", new { systemId = fleetSystemId });
+            }
+
             StaticScreenNavigator.ClearState(ctx.ConnectionId);
             StaticScreenNavigator.NavigateToDefaultWorldView(context, ctx);
             context.Network.SendToConnection(

@@ -1,7 +1,9 @@
 using System.Text.Json;
+using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
+using Torlavan4X.Core.Components;
 
 namespace Torlavan.Tests.Module.Colony;
 
@@ -45,5 +47,26 @@ public sealed class SweepServicesTests
             .First(e => e.GetProperty("type").GetString() == "System" && e.GetProperty("name").GetString() == "Sol");
 
         await player.SendAndWaitForViewAsync("core.navigate.entity", new { entityId = sol.GetProperty("id").GetString() }, "system_view");
+    }
+
+    [Fact]
+    public async Task AFleetInAnotherSystemChosenInTheCommandPaletteSwitchesTheMapToThatSystem()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        player.Watch("CommandPalette.FullIndex", "SystemView.SystemChanged");
+        var since = player.Count;
+        await player.SendCommandAsync("core.command_palette.open");
+        var index = (await player.WaitForAsync("CommandPalette.FullIndex", null, since)).EnumerateArray().ToList();
+        string IdOf(string type, string? name = null) => index.First(e => e.GetProperty("type").GetString() == type && (name is null || e.GetProperty("name").GetString() == name)).GetProperty("id").GetString()!;
+        var fleet = long.Parse(IdOf("Fleet"));
+        var system = long.Parse(IdOf("System", "System 2"));
+        // The fleet has jumped on to the other system.
+        await ColonyScreenTests.OnGameLoopAsync(server, player, world => world.GetEntity(new EntityId(fleet, 0))!.Get<FleetComponent>().SystemEntityId = system);
+
+        await player.SendCommandAsync("core.navigate.entity", new { entityId = IdOf("Planet", "Earth") });
+        since = player.Count;
+        await player.SendCommandAsync("core.navigate.entity", new { entityId = fleet.ToString() });
+        await player.WaitForAsync("SystemView.SystemChanged", m => m.GetProperty("systemId").GetInt64() == system, since);
     }
 }
