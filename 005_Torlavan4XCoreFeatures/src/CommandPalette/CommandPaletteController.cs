@@ -543,6 +543,8 @@ namespace Torlavan4X.Core.Features.CommandPalette
                     break;
 
                 case "galaxy_view":
+                    // The screen left is marked closed, so its toggle opens it again afterwards.
+                    StaticScreenNavigator.ClearState(ctx.ConnectionId);
                     SystemViewContext.ReplicationSystemFilterId = 0;
                     context.Navigation.NavigateTo(ctx.ConnectionId, "galaxy_view", ViewType.World);
                     break;

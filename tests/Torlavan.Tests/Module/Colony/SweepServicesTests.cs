@@ -69,4 +69,15 @@ public sealed class SweepServicesTests
         await player.SendCommandAsync("core.navigate.entity", new { entityId = fleet.ToString() });
         await player.WaitForAsync("SystemView.SystemChanged", m => m.GetProperty("systemId").GetInt64() == system, since);
     }
+
+    [Fact]
+    public async Task TheNamingPolicyOpensAgainAfterThePaletteWentFromItToTheGalaxyView()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.SendAndWaitForViewAsync("core.toggle_naming_policy", null, "naming_policy");
+        await player.SendAndWaitForViewAsync("core.navigate.entity", new { screenId = "galaxy_view" }, "galaxy_view");
+
+        await player.SendAndWaitForViewAsync("core.toggle_naming_policy", null, "naming_policy");
+    }
 }
