@@ -335,6 +335,8 @@ public class CoreFeature : IFeature
         // Entering galaxy view from system view must not preserve the prior system/group filter.
         if (!isOnGalaxyView)
             Torlavan4X.Core.Features.SystemView.SystemViewContext.ReplicationSystemFilterId = 0;
+        // The screen left is marked closed, so its toggle opens it again afterwards.
+        StaticScreenNavigator.ClearState(connectionId);
         featureContext.Navigation.NavigateTo(connectionId, target, ViewType.Static);
     }
 

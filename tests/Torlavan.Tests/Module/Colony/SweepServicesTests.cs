@@ -80,4 +80,15 @@ public sealed class SweepServicesTests
 
         await player.SendAndWaitForViewAsync("core.toggle_naming_policy", null, "naming_policy");
     }
+
+    [Fact]
+    public async Task TheNamingPolicyOpensAgainAfterTheGalaxyViewWasToggledOverIt()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.SendAndWaitForViewAsync("core.toggle_naming_policy", null, "naming_policy");
+        await player.SendAndWaitForViewAsync("core.toggle_galaxy_view", null, "galaxy_view");
+
+        await player.SendAndWaitForViewAsync("core.toggle_naming_policy", null, "naming_policy");
+    }
 }
