@@ -419,6 +419,14 @@ namespace Torlavan4X.Core.Features.CommandPalette
                         return;
                     }
 
+                    // From any other screen the map is opened, as for a body or a fleet, so the
+                    // system change and centring below are seen.
+                    if (!state.IsOpen)
+                    {
+                        StaticScreenNavigator.ClearState(ctx.ConnectionId);
+                        StaticScreenNavigator.NavigateToDefaultWorldView(context, ctx);
+                    }
+
                     context.Network.SendToConnection(
                         ctx.ConnectionId,
                         "SystemView.SystemChanged",
@@ -535,6 +543,8 @@ namespace Torlavan4X.Core.Features.CommandPalette
                     break;
 
                 case "galaxy_view":
+                    // The screen left is marked closed, so its toggle opens it again afterwards.
+                    StaticScreenNavigator.ClearState(ctx.ConnectionId);
                     SystemViewContext.ReplicationSystemFilterId = 0;
                     context.Navigation.NavigateTo(ctx.ConnectionId, "galaxy_view", ViewType.World);
                     break;
@@ -582,6 +592,16 @@ namespace Torlavan4X.Core.Features.CommandPalette
             if (bodyId == EntityId.Invalid)
                 return;
 
+            // A body of another system switches the view to that system first, as
+            // SystemViewBodyNavigation.GotoBody does, so the map is not centred on empty space.
+            long targetScopeId = Torlavan4X.Core.Features.Sensors.Systems.DetectionSupport.ResolveBodySystemId(context.World, bodyId);
+            if (targetScopeId > 0 && targetScopeId != SystemViewContext.CurrentViewedSystemId)
+            {
+                SystemViewContext.CurrentViewedSystemId = targetScopeId;
+                SystemViewContext.ReplicationSystemFilterId = targetScopeId;
+                context.Network.SendToConnection(ctx.ConnectionId, "SystemView.SystemChanged", new { systemId = targetScopeId });
+            }
+
             StaticScreenNavigator.ClearState(ctx.ConnectionId);
             StaticScreenNavigator.NavigateToDefaultWorldView(context, ctx);
             SystemViewDisplayFeature.SelectBody(context, ctx.ConnectionId, bodyId);
@@ -628,6 +648,16 @@ namespace Torlavan4X.Core.Features.CommandPalette
             {
                 StaticScreenNavigator.NavigateToDefaultWorldView(context, ctx);
                 return;
+            }
+
+            // A fleet in another system switches the view to that system first, as
+            // SystemViewFleetNavigation.GotoFleet does.
+            long fleetSystemId = focus.SystemId.Id;
+            if (fleetSystemId > 0 && fleetSystemId != SystemViewContext.CurrentViewedSystemId)
+            {
+                SystemViewContext.CurrentViewedSystemId = fleetSystemId;
+                SystemViewContext.ReplicationSystemFilterId = fleetSystemId;
+                context.Network.SendToConnection(ctx.ConnectionId, "SystemView.SystemChanged", new { systemId = fleetSystemId });
             }
 
             StaticScreenNavigator.ClearState(ctx.ConnectionId);
