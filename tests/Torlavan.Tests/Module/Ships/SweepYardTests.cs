@@ -1,0 +1,49 @@
+using System.Text.Json;
+using Torlavan.Tests.Engine;
+using Torlavan4X.Core.Features.ClassDesign.Components;
+using Torlavan4X.Core.Features.Shipyard.Components;
+
+namespace Torlavan.Tests.Module.Ships;
+
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepYardTests
+{
+    [Fact]
+    public async Task AShipyardOffersOnlyItsOwnRacesClassesToRetoolAndRefitTo()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (yardId, yard) = session.All<Shipyard>().First(y => y.Value.Type == ShipyardType.Naval);
+        var classes = session.All<ShipClass>();
+        Assert.Contains(classes, c => c.Value.OwnerRaceId.Id > 0 && c.Value.OwnerRaceId.Id != yard.RaceId.Id);
+        var ownClassId = classes.First(c => c.Value.OwnerRaceId.Id == yard.RaceId.Id).Id;
+        await session.SendAsync("core.toggle_colony");
+        await session.SendAsync("core.select_colony_tab", new { tabIndex = 3 });
+        await session.SendAsync("core.shipyard_selection_changed", new { selectedKey = yardId.Id.ToString() });
+
+        var retoolRows = await PatchedAsync(session, "core.shipyard_select_upgrade_type", new { upgradeType = "Retool" }, "sy_retool_class_grid", "Rows");
+        var retoolClassIds = retoolRows.EnumerateArray().Select(r => long.Parse(r.GetProperty("id").GetString()!.Split('_')[1])).ToList();
+        // Tooled for its own class, the yard refits a ship of its race to another class.
+        await session.SendAsync("core.shipyard.set_activity", new { shipyardId = new { id = yardId.Id, generation = 0 }, upgradeType = (int)ShipyardUpgradeType.Retool, retoolClassId = new { id = ownClassId.Id, generation = 0 } });
+        var refitOptions = await PatchedAsync(session, "core.shipyard_select_task_type", new { value = ((int)ShipyardTaskType.Refit).ToString() }, "sy_task_class_select", "Options");
+        var refitClassIds = refitOptions.EnumerateArray().Select(o => o.GetProperty("value").GetInt64()).ToList();
+
+        Assert.Equal(ownClassId.Id, session.World.GetEntity(yardId)!.Get<Shipyard>().TooledClassId.Id);
+        Assert.Contains(ownClassId.Id, retoolClassIds);
+        var owners = classes.ToDictionary(c => c.Id.Id, c => c.Value.OwnerRaceId.Id);
+        Assert.All(retoolClassIds.Concat(refitClassIds), id => Assert.Contains(owners[id], new[] { 0L, yard.RaceId.Id }));
+    }
+
+    /// <summary>Sends a command and waits for the patch of that widget's property it answers with.</summary>
+    private static async Task<JsonElement> PatchedAsync(QuickStartSession session, string type, object payload, string widgetId, string property)
+    {
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync(type, payload);
+        var patch = await session.Player.WaitForAsync("UI.Patch", p => Find(p, widgetId, property).HasValue, since, TimeSpan.FromSeconds(30));
+        return Find(patch, widgetId, property)!.Value;
+
+        static JsonElement? Find(JsonElement patch, string widgetId, string property)
+            => patch.GetProperty("patches").EnumerateArray()
+                .Where(p => p.TryGetProperty("targetId", out var id) && id.GetString() == widgetId && p.GetProperty("property").GetString() == property)
+                .Select(p => (JsonElement?)p.GetProperty("value")).LastOrDefault();
+    }
+}
