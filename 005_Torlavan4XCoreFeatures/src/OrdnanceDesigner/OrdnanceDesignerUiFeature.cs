@@ -277,8 +277,9 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
         if (rowKey.StartsWith("msp_"))
         {
             var state = GetOrCreateMspState(ctx.ConnectionId);
-            // Non-numeric values set the field to 0 rather than leaving it unchanged.
-            var d = value.ValueKind == JsonValueKind.Number ? value.GetDouble() : 0;
+            // The grid sends the text typed in the cell; a number is read as it is. Unparsable
+            // text sets the field to 0 rather than leaving it unchanged.
+            var d = value.ValueKind == JsonValueKind.Number ? value.GetDouble() : ParseDouble(value.ValueKind == JsonValueKind.String ? value.GetString() : null);
             switch (rowKey)
             {
                 case "msp_warhead": state.WarheadMsp = d; break;
@@ -337,7 +338,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
         }
         else if (rowKey.StartsWith("count_"))
         {
-            var i = value.ValueKind == JsonValueKind.Number ? value.GetInt32() : 0;
+            var i = value.ValueKind == JsonValueKind.Number ? value.GetInt32() : ParseInt(value.ValueKind == JsonValueKind.String ? value.GetString() : null);
             var state = GetOrCreateCountState(ctx.ConnectionId);
             switch (rowKey)
             {

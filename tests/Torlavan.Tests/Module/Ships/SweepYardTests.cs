@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Features.ClassDesign.Components;
+using Torlavan4X.Core.Features.OrdnanceDesigner;
 using Torlavan4X.Core.Features.Shipyard.Components;
 
 namespace Torlavan.Tests.Module.Ships;
@@ -31,6 +32,20 @@ public sealed class SweepYardTests
         Assert.Contains(ownClassId.Id, retoolClassIds);
         var owners = classes.ToDictionary(c => c.Id.Id, c => c.Value.OwnerRaceId.Id);
         Assert.All(retoolClassIds.Concat(refitClassIds), id => Assert.Contains(owners[id], new[] { 0L, yard.RaceId.Id }));
+    }
+
+    [Fact]
+    public async Task AWarheadSizeTypedInTheMissileDesignersGridIsTheOneTheDesignerUses()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_ordnance_designer", "ordnance_designer");
+        var grid = QuickStartSession.Widget(session.View("ordnance_designer"), "ordnance_msp_grid");
+        var column = grid.GetProperty("columns").EnumerateArray().Single(c => c.GetProperty("editCommand").ValueKind == JsonValueKind.String);
+
+        // The cell sends the text typed in it, as any grid edit does.
+        await session.SendAsync(column.GetProperty("editCommand").GetString()!, new { rowKey = "msp_warhead", field = column.GetProperty("field").GetString(), value = "2.5" });
+
+        Assert.Equal(2.5, OrdnanceDesignerUiFeature.MspAllocationsByConnection[session.Player.Connection.ConnectionId!].WarheadMsp);
     }
 
     /// <summary>Sends a command and waits for the patch of that widget's property it answers with.</summary>
