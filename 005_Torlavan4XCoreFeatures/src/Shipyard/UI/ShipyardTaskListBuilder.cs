@@ -21,6 +21,10 @@ internal sealed class ShipyardTaskListBuilder
     /// </summary>
     public void Populate(WidgetDefinition root, IWorld world, ref ColonyManagementUiStateComponent state)
     {
+        // The sort radio shows the mode the task list is sorted by.
+        if (WidgetUtils.FindById(root, "radio_shipyard_task_sort") is RadioGroupDefinition sortRadio)
+            sortRadio.SelectedValue = state.ShipyardTaskSortMode.ToString();
+
         // A missing grid widget ends the whole method, so the task buttons below are left
         // untouched too.
         var grid = WidgetUtils.FindById(root, "datagrid_shipyard_tasks") as DataGridDefinition;

@@ -48,6 +48,21 @@ public sealed class SweepYardTests
         Assert.Equal(2.5, OrdnanceDesignerUiFeature.MspAllocationsByConnection[session.Player.Connection.ConnectionId!].WarheadMsp);
     }
 
+    [Fact]
+    public async Task TheShipyardTaskSortRadioOffersSizeAndDateAndSortsByThePickedOne()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        await session.SendAsync("core.select_colony_tab", new { tabIndex = 4 });
+        var radio = QuickStartSession.Widget(session.View("colony_management"), "radio_shipyard_task_sort");
+        var date = QuickStartSession.OptionValue(radio, "Date");
+
+        var shown = await PatchedAsync(session, radio.GetProperty("command").GetString()!, new { id = "radio_shipyard_task_sort", value = date }, "radio_shipyard_task_sort", "SelectedValue");
+
+        Assert.Equal(date, shown.GetString());
+        Assert.False(session.All<Torlavan4X.Core.Components.ColonyManagementUiStateComponent>().Single().Value.ShipyardTaskSortBySize);
+    }
+
     /// <summary>Sends a command and waits for the patch of that widget's property it answers with.</summary>
     private static async Task<JsonElement> PatchedAsync(QuickStartSession session, string type, object payload, string widgetId, string property)
     {
