@@ -153,9 +153,6 @@ public sealed class ShipyardUiController
 
             if (classId == shipyard.TooledClassId)
                 continue;
-            // Another race's class is not the yard race's to build; unowned classes stay offered.
-            if (shipClass.OwnerRaceId.Id > 0 && shipClass.OwnerRaceId.Id != shipyard.RaceId.Id)
-                continue;
             if (!ShipyardClassEligibility.FitsCapacity(in shipyard, shipClass.TotalSize))
                 continue;
 
@@ -272,9 +269,8 @@ public sealed class ShipyardUiController
                     return options.Build();
                 }
 
-                // For refits, any buildable, non-obsolete class of the yard's race (or of no race)
-                // that fits is offered except the ship's current class. This still needs a valid
-                // tooled class, checked above.
+                // For refits, any buildable, non-obsolete class that fits is offered except the
+                // ship's current class. This still needs a valid tooled class, checked above.
                 var excludedClassId = EntityId.Invalid;
                 if (TryResolveShipClass(world, selectedShipId, out var shipClassId, out _, out _))
                     excludedClassId = shipClassId;
@@ -286,8 +282,6 @@ public sealed class ShipyardUiController
                     if (candidateClass.Obsolete || !ClassComponentRegistry.IsClassBuildable(world, classId))
                         continue;
                     if (classId == excludedClassId)
-                        continue;
-                    if (candidateClass.OwnerRaceId.Id > 0 && candidateClass.OwnerRaceId.Id != shipyard.RaceId.Id)
                         continue;
                     if (!ShipyardClassEligibility.FitsCapacity(in shipyard, candidateClass.TotalSize))
                         continue;

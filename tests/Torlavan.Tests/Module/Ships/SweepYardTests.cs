@@ -10,31 +10,6 @@ namespace Torlavan.Tests.Module.Ships;
 public sealed class SweepYardTests
 {
     [Fact]
-    public async Task AShipyardOffersOnlyItsOwnRacesClassesToRetoolAndRefitTo()
-    {
-        await using var session = await QuickStartSession.StartAsync();
-        var (yardId, yard) = session.All<Shipyard>().First(y => y.Value.Type == ShipyardType.Naval);
-        var classes = session.All<ShipClass>();
-        Assert.Contains(classes, c => c.Value.OwnerRaceId.Id > 0 && c.Value.OwnerRaceId.Id != yard.RaceId.Id);
-        var ownClassId = classes.First(c => c.Value.OwnerRaceId.Id == yard.RaceId.Id).Id;
-        await session.SendAsync("core.toggle_colony");
-        await session.SendAsync("core.select_colony_tab", new { tabIndex = 3 });
-        await session.SendAsync("core.shipyard_selection_changed", new { selectedKey = yardId.Id.ToString() });
-
-        var retoolRows = await PatchedAsync(session, "core.shipyard_select_upgrade_type", new { upgradeType = "Retool" }, "sy_retool_class_grid", "Rows");
-        var retoolClassIds = retoolRows.EnumerateArray().Select(r => long.Parse(r.GetProperty("id").GetString()!.Split('_')[1])).ToList();
-        // Tooled for its own class, the yard refits a ship of its race to another class.
-        await session.SendAsync("core.shipyard.set_activity", new { shipyardId = new { id = yardId.Id, generation = 0 }, upgradeType = (int)ShipyardUpgradeType.Retool, retoolClassId = new { id = ownClassId.Id, generation = 0 } });
-        var refitOptions = await PatchedAsync(session, "core.shipyard_select_task_type", new { value = ((int)ShipyardTaskType.Refit).ToString() }, "sy_task_class_select", "Options");
-        var refitClassIds = refitOptions.EnumerateArray().Select(o => o.GetProperty("value").GetInt64()).ToList();
-
-        Assert.Equal(ownClassId.Id, session.World.GetEntity(yardId)!.Get<Shipyard>().TooledClassId.Id);
-        Assert.Contains(ownClassId.Id, retoolClassIds);
-        var owners = classes.ToDictionary(c => c.Id.Id, c => c.Value.OwnerRaceId.Id);
-        Assert.All(retoolClassIds.Concat(refitClassIds), id => Assert.Contains(owners[id], new[] { 0L, yard.RaceId.Id }));
-    }
-
-    [Fact]
     public async Task AWarheadSizeTypedInTheMissileDesignersGridIsTheOneTheDesignerUses()
     {
         await using var session = await QuickStartSession.StartAsync();
