@@ -1696,7 +1696,7 @@ namespace Torlavan4X.Core.Features.Leaders
 
             if (!colonyEntity.Has<ColonyGovernorPreferencesComponent>())
             {
-                colonyEntity.Set(new ColonyGovernorPreferencesComponent { Importance = importance, AutoAssign = 0 });
+                colonyEntity.Set(new ColonyGovernorPreferencesComponent { Importance = importance, AutoAssign = 0, WarningConstant = 1 });
             }
             else
             {
@@ -1756,7 +1756,7 @@ namespace Torlavan4X.Core.Features.Leaders
 
             if (!colonyEntity.Has<ColonyGovernorPreferencesComponent>())
             {
-                colonyEntity.Set(new ColonyGovernorPreferencesComponent { Importance = 5, AutoAssign = autoAssign });
+                colonyEntity.Set(new ColonyGovernorPreferencesComponent { Importance = 5, AutoAssign = autoAssign, WarningConstant = 1 });
             }
             else
             {
@@ -1788,7 +1788,7 @@ namespace Torlavan4X.Core.Features.Leaders
 
             if (!colonyEntity.Has<ColonyGovernorPreferencesComponent>())
             {
-                var prefs = new ColonyGovernorPreferencesComponent { Importance = 5, AutoAssign = 0 };
+                var prefs = new ColonyGovernorPreferencesComponent { Importance = 5, AutoAssign = 0, WarningConstant = 1 };
                 SetBonusSlot(ref prefs, bonusSlot, bonus);
                 colonyEntity.Set(prefs);
                 return;
@@ -1943,11 +1943,13 @@ namespace Torlavan4X.Core.Features.Leaders
             ColonyManagementSessionCoordinator.Refresh(context, ctx.ConnectionId);
         }
 
+        // New preferences start with constant warnings, the mode the governor tab shows for a colony
+        // that has none yet; the other places that create them above do the same.
         private static ref ColonyGovernorPreferencesComponent EnsurePrefs(IEntityRef colony)
         {
             if (!colony.Has<ColonyGovernorPreferencesComponent>())
             {
-                colony.Set(new ColonyGovernorPreferencesComponent { Importance = 5, AutoAssign = 0 });
+                colony.Set(new ColonyGovernorPreferencesComponent { Importance = 5, AutoAssign = 0, WarningConstant = 1 });
             }
 
             return ref colony.Get<ColonyGovernorPreferencesComponent>();

@@ -1,0 +1,33 @@
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
+using Torlavan.Tests.Module.Ships;
+using Torlavan.Tests.Server;
+
+using static Torlavan.Tests.Module.Colony.ColonyScreenTests;
+
+namespace Torlavan.Tests.Module.Colony;
+
+/// <summary>The colony manager's tabs driven with the payloads their widgets send.</summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepColonyTests
+{
+    [Fact]
+    public async Task SettingAFuelWarningKeepsTheConstantWarningModeTheGovernorTabShows()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
+        var since = player.Count;
+        await player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 11 });
+        await player.WaitForAsync("UI.Patch", p => Value(p, "radio_warning_mode", "SelectedValue")?.GetString() == "constant", since);
+
+        since = player.Count;
+        await player.SendCommandAsync("core.colony_set_fuel_warning", new { id = "input_fuel_warning", value = "500" });
+        await player.WaitForAsync("UI.Patch", p => Value(p, "input_fuel_warning", "Value")?.GetString() == "500", since);
+
+        // Patches carry only what changed, so the screen is opened again to read the mode it shows.
+        await player.SendAndWaitForViewAsync("core.toggle_colony", null, "system_view");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
+        Assert.Equal("constant", QuickStartSession.Widget(view, "radio_warning_mode").GetProperty("selectedValue").GetString());
+    }
+}
