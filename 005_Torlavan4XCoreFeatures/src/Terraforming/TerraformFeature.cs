@@ -51,7 +51,9 @@ public sealed class TerraformFeature : IFeature
     [ModCommand("core.terraform_select_gas", PlayerRole.Player)]
     void SelectGas(IFeatureContext context, CommandContext ctx, object payload)
     {
-        if (!TryParseIntValue(payload, out var selectedGasId) || selectedGasId <= 0)
+        // The "None" option sends an empty value, which clears the target gas (id 0).
+        if ((!TryParseIntValue(payload, out var selectedGasId) && UiPayloadParser.TryParseSelectValue(payload) != string.Empty)
+            || selectedGasId < 0)
         {
             return;
         }

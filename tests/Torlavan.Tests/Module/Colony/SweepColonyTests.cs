@@ -30,4 +30,25 @@ public sealed class SweepColonyTests
         var view = await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
         Assert.Equal("constant", QuickStartSession.Widget(view, "radio_warning_mode").GetProperty("selectedValue").GetString());
     }
+
+    [Fact]
+    public async Task ChoosingNoneInTheTerraformGasSelectClearsTheGasChosenBefore()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
+        var since = player.Count;
+        await player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 10 });
+        var tab = await player.WaitForAsync("UI.Patch", p => Value(p, "select_colony_terraform_gas", "Options") is not null, since);
+        var options = Value(tab, "select_colony_terraform_gas", "Options")!.Value.EnumerateArray().ToList();
+        var gas = options.First(o => o.GetProperty("value").GetString() != "").GetProperty("value").GetString();
+        var none = options.Single(o => o.GetProperty("label").GetString() == "None").GetProperty("value").GetString();
+
+        since = player.Count;
+        await player.SendCommandAsync("core.terraform_select_gas", new { id = "select_colony_terraform_gas", value = gas });
+        await player.WaitForAsync("UI.Patch", p => Value(p, "select_colony_terraform_gas", "Value")?.GetString() == gas, since);
+        since = player.Count;
+        await player.SendCommandAsync("core.terraform_select_gas", new { id = "select_colony_terraform_gas", value = none });
+        await player.WaitForAsync("UI.Patch", p => Value(p, "select_colony_terraform_gas", "Value")?.GetString() == none, since);
+    }
 }
