@@ -98,7 +98,7 @@ internal sealed partial class GroundForcesUiController
         SetSelectOptions(layout, "gf_rank_select", BuildGroundRankOptions(world, registry, viewerRaceId), state.DraftRankLevel);
 
         if (WidgetUtils.FindById(layout, "gf_template_text_modal") is ModalDefinition txmod) txmod.IsVisible = state.TemplateTextModalOpen;
-        if (WidgetUtils.FindById(layout, "gf_template_text_content") is TextAreaDefinition txarea) txarea.Value = state.TemplateTextContent;
+        SetInputValue(layout, "gf_template_text_content", state.TemplateTextContent);
 
         PopulateSelectedUnitTypeStats(layout, world, state);
         SetGridRows(layout, "gf_template_detail_grid", BuildTemplateDetailRows(world, state.SelectedTemplateId));
