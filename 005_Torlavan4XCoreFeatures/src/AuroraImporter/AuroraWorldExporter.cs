@@ -45,7 +45,7 @@ public static class AuroraWorldExporter
         var syntheticIdByBodyEntity = new Dictionary<long, int>();
         ExportBodies(world, model, nameById, systemByStarEntity, syntheticIdByBodyEntity);
 
-        ExportJumpPoints(world, model);
+        ExportJumpPoints(world, model, systemByStarEntity);
 
         // Races must be exported before populations and techs so owner references can be rewritten
         // to synthetic ids.
@@ -165,12 +165,13 @@ public static class AuroraWorldExporter
         return 0;
     }
 
-    private static void ExportJumpPoints(IWorld world, AuroraGameModel model)
+    /// <summary>A jump point's system is its star entity, written as that star's synthetic system id.</summary>
+    private static void ExportJumpPoints(IWorld world, AuroraGameModel model, Dictionary<long, int> systemByStarEntity)
     {
         world.ForEach<JumpPointComponent>((EntityId _, ref JumpPointComponent jp) =>
             model.JumpPoints.Add(new AuroraJumpPoint
             {
-                SystemId = (int)jp.SystemEntityId,
+                SystemId = systemByStarEntity.GetValueOrDefault(jp.SystemEntityId),
                 WpLink = 0,
                 JumpGateStrength = jp.JumpGateStrength,
                 JumpGateRaceId = (int)jp.JumpGateBuilderFactionId,

@@ -1,0 +1,32 @@
+using System.Text.Json;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Server;
+
+namespace Torlavan.Tests.Module.Session;
+
+/// <summary>
+/// Stagecraft verbs and Space Master console tools, driven as a tool or a Space Master would.
+/// </summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepStageTests
+{
+    private static JsonElement Data(JsonElement result)
+    {
+        Assert.True(result.GetProperty("ok").GetBoolean(), result.GetRawText());
+        return result.GetProperty("data");
+    }
+
+    [Fact]
+    public async Task ExportedJumpPointsNameTheExportedSystemTheyAreIn()
+    {
+        using var server = new ServerFixture();
+        Data(await server.StageAsync("start_game", new { npr_count = 0 }));
+
+        var ir = Data(await server.StageAsync("export_aurora_ir", new { })).GetProperty("ir");
+
+        var systems = ir.GetProperty("systems").EnumerateArray().Select(s => s.GetProperty("systemId").GetInt32()).ToList();
+        var jumpPoints = ir.GetProperty("jumpPoints").EnumerateArray().ToList();
+        Assert.NotEmpty(jumpPoints);
+        Assert.All(jumpPoints, jp => Assert.Contains(jp.GetProperty("systemId").GetInt32(), systems));
+    }
+}
