@@ -1,6 +1,9 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
+using Torlavan4X.Core.Components;
 
 namespace Torlavan.Tests.Module.Session;
 
@@ -28,5 +31,22 @@ public sealed class SweepStageTests
         var jumpPoints = ir.GetProperty("jumpPoints").EnumerateArray().ToList();
         Assert.NotEmpty(jumpPoints);
         Assert.All(jumpPoints, jp => Assert.Contains(jp.GetProperty("systemId").GetInt32(), systems));
+    }
+
+    [Fact]
+    public async Task BuildPointsSetInSpaceMasterModeGoToTheRaceBeingPlayed()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var npr = Data(await server.StageAsync("spawn_npr", new { })).GetProperty("raceId").GetInt64();
+        player.Watch("Player.ActiveRaceChanged");
+        Assert.StartsWith("Space Master mode is now ACTIVE.", await player.ConsoleAsync(server, "sm.toggle"));
+        await player.SendCommandAsync("core.set_active_race", new { value = npr.ToString() });
+        await player.WaitForAsync("Player.ActiveRaceChanged");
+
+        Assert.Contains($"race entity {npr},0", await player.ConsoleAsync(server, "dev.set_build_points 150"));
+
+        var world = server.Services.GetRequiredService<IWorld>();
+        Assert.Equal(150, world.GetComponents<RaceStartingResourcesComponent>().Single(r => r.Id.Id == npr).Component.ShipBuildPoints);
     }
 }
