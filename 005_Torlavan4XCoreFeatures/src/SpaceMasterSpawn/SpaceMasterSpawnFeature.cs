@@ -270,6 +270,10 @@ public sealed class SpaceMasterSpawnFeature : IFeature
                 targetCatalogEntry = shuffled;
                 break;
             }
+
+            // No planet to settle - delete and retry, as the NPR home system allocator does, so a
+            // failed attempt leaves no unreachable system behind.
+            NprHomeSystemAllocator.DeleteSystem(_world, candidateSystem.Id);
         }
 
         if (targetSystem == null || !habitableBody.HasValue)

@@ -49,4 +49,19 @@ public sealed class SweepStageTests
         var world = server.Services.GetRequiredService<IWorld>();
         Assert.Equal(150, world.GetComponents<RaceStartingResourcesComponent>().Single(r => r.Id.Id == npr).Component.ShipBuildPoints);
     }
+
+    [Fact]
+    public async Task DebugNprSpawnsLeaveNoSystemWithoutAJumpPoint()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+
+        // A catalog system drawn without a planet is retried; each retry used to stay behind, unlinked.
+        for (var i = 0; i < 40; i++)
+            Assert.StartsWith("DEBUG: Created system", await player.ConsoleAsync(server, "core.sm_debug_spawn_npr"));
+
+        var systems = Data(await server.StageAsync("inspect_survey", new { race = "Humans" })).GetProperty("systems").EnumerateArray().ToList();
+        Assert.True(systems.Count > 40);
+        Assert.DoesNotContain(systems, s => s.GetProperty("jumpPoints").GetInt32() == 0);
+    }
 }
