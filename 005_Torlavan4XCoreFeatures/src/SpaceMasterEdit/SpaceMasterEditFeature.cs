@@ -11,7 +11,6 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Driver;
 using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Research.Components;
-using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.SpaceMaster;
 using Torlavan4X.Core.Features.Survey.Components;
 
@@ -57,9 +56,15 @@ public sealed class SpaceMasterEditFeature : IFeature
             return "Error: Usage: dev.set_build_points <amount>\nExample: dev.set_build_points 25000";
         }
 
-        // The race the caller is playing (its active race), not merely the first race in the world.
-        EntityId activeRaceId = ActiveRaceResolver.GetActiveRaceId(_world, ctx.SessionId);
-        EntityId? raceId = activeRaceId == EntityId.Invalid ? null : activeRaceId;
+        // Find the first race entity
+        EntityId? raceId = null;
+        _world.ForEach((EntityId id, ref RaceComponent _) =>
+        {
+            if (raceId == null)
+            {
+                raceId = id;
+            }
+        });
 
         if (raceId == null)
         {

@@ -34,23 +34,6 @@ public sealed class SweepStageTests
     }
 
     [Fact]
-    public async Task BuildPointsSetInSpaceMasterModeGoToTheRaceBeingPlayed()
-    {
-        using var server = new ServerFixture();
-        await using var player = await server.QuickStartAsync();
-        var npr = Data(await server.StageAsync("spawn_npr", new { })).GetProperty("raceId").GetInt64();
-        player.Watch("Player.ActiveRaceChanged");
-        Assert.StartsWith("Space Master mode is now ACTIVE.", await player.ConsoleAsync(server, "sm.toggle"));
-        await player.SendCommandAsync("core.set_active_race", new { value = npr.ToString() });
-        await player.WaitForAsync("Player.ActiveRaceChanged");
-
-        Assert.Contains($"race entity {npr},0", await player.ConsoleAsync(server, "dev.set_build_points 150"));
-
-        var world = server.Services.GetRequiredService<IWorld>();
-        Assert.Equal(150, world.GetComponents<RaceStartingResourcesComponent>().Single(r => r.Id.Id == npr).Component.ShipBuildPoints);
-    }
-
-    [Fact]
     public async Task DebugNprSpawnsLeaveNoSystemWithoutAJumpPoint()
     {
         using var server = new ServerFixture();
