@@ -1,0 +1,35 @@
+using System.Text.Json;
+using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
+using Torlavan.Tests.Module.Ships;
+using Torlavan.Tests.Server;
+
+namespace Torlavan.Tests.Module.Colony;
+
+/// <summary>The Commanders screen driven as the client drives it, with what its widgets send.</summary>
+[Collection(WorkingDirectoryCollection.Name)]
+public sealed class SweepLeadersTests
+{
+    [Fact]
+    public async Task ACommanderDraggedOntoARankInTheTreeTakesThatRank()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders");
+        var tree = QuickStartSession.Widget(view, "leaders_tree");
+        var naval = tree.GetProperty("nodes").EnumerateArray().First(n => n.GetProperty("id").GetString() == "leaders_cat_naval");
+        var ranks = naval.GetProperty("children").EnumerateArray().ToList();
+        var from = ranks.First(r => r.GetProperty("children").GetArrayLength() > 0);
+        var to = ranks.First(r => r.GetProperty("children").GetArrayLength() == 0);
+        var leader = from.GetProperty("children")[0].GetProperty("id").GetString()!;
+
+        var since = player.Count;
+        await player.SendCommandAsync(tree.GetProperty("onNodeMoved").GetString()!,
+            new { nodeId = leader, newParentId = to.GetProperty("id").GetString() });
+        await player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "leaders"
+            && QuickStartSession.Widget(u, "leaders_tree").GetProperty("nodes").EnumerateArray()
+                .SelectMany(c => c.GetProperty("children").EnumerateArray())
+                .Single(r => r.GetProperty("id").GetString() == to.GetProperty("id").GetString())
+                .GetProperty("children").EnumerateArray().Any(n => n.GetProperty("id").GetString() == leader), since);
+    }
+}
