@@ -235,7 +235,8 @@ namespace Torlavan4X.Core.Features.Leaders
 
             targetEntity.Set(new CustomNameComponent { CustomName = fixedName });
             RenameModalOpenByConnection[ctx.ConnectionId] = false;
-            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.Tree | ReloadFlags.Details);
+            // The search grid lists names too, so it is rebuilt with the tree.
+            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.All);
         }
 
         [ModCommand("core.leaders_rename_open_btn", PlayerRole.Player)]
@@ -281,7 +282,7 @@ namespace Torlavan4X.Core.Features.Leaders
             }
 
             entity.Set(new CustomNameComponent { CustomName = fixedName });
-            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.Tree | ReloadFlags.Details);
+            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.All);
         }
 
         [ModCommand("core.leaders_retire", PlayerRole.Player)]
@@ -379,7 +380,7 @@ namespace Torlavan4X.Core.Features.Leaders
                 targetEntity?.Set(new CustomNameComponent { CustomName = fixedName });
             });
 
-            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.Tree | ReloadFlags.Details);
+            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.All);
         }
 
         [ModCommand("core.leaders_add_rank_open", PlayerRole.Player)]

@@ -32,4 +32,22 @@ public sealed class SweepLeadersTests
                 .Single(r => r.GetProperty("id").GetString() == to.GetProperty("id").GetString())
                 .GetProperty("children").EnumerateArray().Any(n => n.GetProperty("id").GetString() == leader), since);
     }
+    [Fact]
+    public async Task ACommanderRenamedFromTheScreenIsListedUnderTheNewNameInTheSearchGrid()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders");
+        var row = QuickStartSession.Widget(view, "leaders_search_grid").GetProperty("rows")[0];
+        await player.SendCommandAsync("core.leaders_select", row.GetProperty("DataId"));
+        await player.SendCommandAsync(QuickStartSession.Widget(view, "leaders_btn_rename").GetProperty("command").GetString()!);
+        await player.SendCommandAsync(QuickStartSession.Widget(view, "leaders_rename_input").GetProperty("command").GetString()!,
+            new { id = "leaders_rename_input", value = "Zed Zulu" });
+
+        var since = player.Count;
+        await player.SendCommandAsync(QuickStartSession.Widget(view, "leaders_rename_confirm").GetProperty("command").GetString()!);
+        await player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "leaders"
+            && QuickStartSession.Widget(u, "leaders_search_grid").GetProperty("rows").EnumerateArray()
+                .Any(r => r.GetProperty("id").GetString() == row.GetProperty("id").GetString() && r.GetProperty("name").GetString() == "Zed Zulu"), since);
+    }
 }
