@@ -583,14 +583,11 @@ namespace Torlavan4X.Core.Features.Leaders
                 LeaderLifecycleSystem.RetireLeaderPublic(context.World, commanderId);
             }
 
-            // Remove the rank from the custom ranks list
+            // Remove the rank from the custom ranks list. The other ranks keep their levels, which are the
+            // theme's (e.g. 5 to 11) and the ones their commanders hold, so each keeps its title.
             EnsureCustomRanks(context, raceId);
             var ranks = CustomRanksByRace[raceId];
             ranks.RemoveAll(r => r.Level == targetRankLevel);
-            for (var i = 0; i < ranks.Count; i++)
-            {
-                ranks[i] = ranks[i] with { Level = i + 1 };
-            }
 
             SelectedLeaderByConnection[ctx.ConnectionId] = EntityId.Invalid;
             SelectedRankTypeByConnection.Remove(ctx.ConnectionId);

@@ -50,4 +50,26 @@ public sealed class SweepLeadersTests
             && QuickStartSession.Widget(u, "leaders_search_grid").GetProperty("rows").EnumerateArray()
                 .Any(r => r.GetProperty("id").GetString() == row.GetProperty("id").GetString() && r.GetProperty("name").GetString() == "Zed Zulu"), since);
     }
+    [Fact]
+    public async Task DeletingARankLeavesTheOtherRanksTheirTitles()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders");
+        static Dictionary<string, string> NavalRanks(JsonElement v) => QuickStartSession.Widget(v, "leaders_tree").GetProperty("nodes")
+            .EnumerateArray().First(n => n.GetProperty("id").GetString() == "leaders_cat_naval").GetProperty("children").EnumerateArray()
+            .ToDictionary(r => r.GetProperty("commandPayload").GetString()!, r => r.GetProperty("text").GetString()!);
+        var before = NavalRanks(view);
+        var deleted = QuickStartSession.Widget(view, "leaders_tree").GetProperty("nodes")[0].GetProperty("children").EnumerateArray()
+            .First(r => r.GetProperty("children").GetArrayLength() == 0);
+        await player.SendCommandAsync(deleted.GetProperty("command").GetString()!, deleted.GetProperty("commandPayload"));
+        await player.SendCommandAsync(QuickStartSession.Widget(view, "leaders_btn_delete_rank").GetProperty("command").GetString()!);
+
+        var since = player.Count;
+        await player.SendCommandAsync(QuickStartSession.Widget(view, "leaders_delete_rank_confirm_btn").GetProperty("command").GetString()!);
+        var after = NavalRanks(await player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "leaders"
+            && !NavalRanks(u).ContainsValue(deleted.GetProperty("text").GetString()!), since));
+        before.Remove(deleted.GetProperty("commandPayload").GetString()!);
+        Assert.Equal(before.OrderBy(r => r.Key), after.OrderBy(r => r.Key));
+    }
 }
