@@ -682,7 +682,8 @@ namespace Torlavan4X.Core.Features.Leaders
                 profile.IsNaval = leader.Type == LeaderType.NavalCommander;
             }
 
-            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.Tree | ReloadFlags.Details);
+            // The search grid shows ranks too, so it is rebuilt with the tree.
+            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.All);
         }
 
         [ModCommand("core.leaders_assign_type_change", PlayerRole.Player)]

@@ -72,4 +72,25 @@ public sealed class SweepLeadersTests
         before.Remove(deleted.GetProperty("commandPayload").GetString()!);
         Assert.Equal(before.OrderBy(r => r.Key), after.OrderBy(r => r.Key));
     }
+    [Fact]
+    public async Task ACommanderDraggedOntoARankIsListedUnderThatRankInTheSearchGrid()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders");
+        var tree = QuickStartSession.Widget(view, "leaders_tree");
+        var ranks = tree.GetProperty("nodes")[0].GetProperty("children").EnumerateArray().ToList();
+        var leader = ranks.First(r => r.GetProperty("children").GetArrayLength() > 0).GetProperty("children")[0];
+        var rows = QuickStartSession.Widget(view, "leaders_search_grid").GetProperty("rows").EnumerateArray();
+        var before = rows.Single(r => r.GetProperty("DataId").GetProperty("Id").GetInt64() == leader.GetProperty("dataId").GetProperty("Id").GetInt64())
+            .GetProperty("rank").GetString();
+
+        var since = player.Count;
+        await player.SendCommandAsync(tree.GetProperty("onNodeMoved").GetString()!,
+            new { nodeId = leader.GetProperty("id").GetString(), newParentId = ranks.First(r => r.GetProperty("children").GetArrayLength() == 0).GetProperty("id").GetString() });
+        await player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "leaders"
+            && QuickStartSession.Widget(u, "leaders_search_grid").GetProperty("rows").EnumerateArray()
+                .Any(r => r.GetProperty("DataId").GetProperty("Id").GetInt64() == leader.GetProperty("dataId").GetProperty("Id").GetInt64()
+                    && r.GetProperty("rank").GetString() != before), since);
+    }
 }
