@@ -235,7 +235,8 @@ namespace Torlavan4X.Core.Features.Leaders
 
             targetEntity.Set(new CustomNameComponent { CustomName = fixedName });
             RenameModalOpenByConnection[ctx.ConnectionId] = false;
-            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.Tree | ReloadFlags.Details);
+            // The search grid lists names too, so it is rebuilt with the tree.
+            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.All);
         }
 
         [ModCommand("core.leaders_rename_open_btn", PlayerRole.Player)]
@@ -281,7 +282,7 @@ namespace Torlavan4X.Core.Features.Leaders
             }
 
             entity.Set(new CustomNameComponent { CustomName = fixedName });
-            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.Tree | ReloadFlags.Details);
+            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.All);
         }
 
         [ModCommand("core.leaders_retire", PlayerRole.Player)]
@@ -379,7 +380,7 @@ namespace Torlavan4X.Core.Features.Leaders
                 targetEntity?.Set(new CustomNameComponent { CustomName = fixedName });
             });
 
-            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.Tree | ReloadFlags.Details);
+            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.All);
         }
 
         [ModCommand("core.leaders_add_rank_open", PlayerRole.Player)]
@@ -582,14 +583,11 @@ namespace Torlavan4X.Core.Features.Leaders
                 LeaderLifecycleSystem.RetireLeaderPublic(context.World, commanderId);
             }
 
-            // Remove the rank from the custom ranks list
+            // Remove the rank from the custom ranks list. The other ranks keep their levels, which are the
+            // theme's (e.g. 5 to 11) and the ones their commanders hold, so each keeps its title.
             EnsureCustomRanks(context, raceId);
             var ranks = CustomRanksByRace[raceId];
             ranks.RemoveAll(r => r.Level == targetRankLevel);
-            for (var i = 0; i < ranks.Count; i++)
-            {
-                ranks[i] = ranks[i] with { Level = i + 1 };
-            }
 
             SelectedLeaderByConnection[ctx.ConnectionId] = EntityId.Invalid;
             SelectedRankTypeByConnection.Remove(ctx.ConnectionId);
@@ -684,7 +682,8 @@ namespace Torlavan4X.Core.Features.Leaders
                 profile.IsNaval = leader.Type == LeaderType.NavalCommander;
             }
 
-            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.Tree | ReloadFlags.Details);
+            // The search grid shows ranks too, so it is rebuilt with the tree.
+            Ui?.ReloadLeaders(context, ctx.ConnectionId, NavMode.Replace, ReloadFlags.All);
         }
 
         [ModCommand("core.leaders_assign_type_change", PlayerRole.Player)]
