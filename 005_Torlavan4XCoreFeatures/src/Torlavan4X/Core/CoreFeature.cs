@@ -456,6 +456,13 @@ public class CoreFeature : IFeature
     private void CreateGameFromGameInfo(IFeatureContext featureContext, CommandContext ctx)
     {
         var uiState = _gameInfoUi.GetPendingSettings(ctx.ConnectionId);
+        // Opened in game, the button reads "Apply": each change is already in the world, so it
+        // closes as Close does instead of setting up a new game over the running one.
+        if (uiState is { IsNewGameMode: false })
+        {
+            CloseGameInfo(featureContext, ctx);
+            return;
+        }
         var defaults = GameSettingsComponent.AuroraDefaults;
         // Each setting left empty in the UI (null) falls back to its default. When no pending
         // settings exist for the connection, uiState is null and every field takes the default.
