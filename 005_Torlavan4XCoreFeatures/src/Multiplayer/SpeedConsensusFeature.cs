@@ -94,7 +94,8 @@ public sealed class SpeedConsensusFeature : IFeature
             // With every request gone this yields 0, so the last player leaving pauses the game.
             var newMinimumSpeed = _feature.CalculateMinimumSpeed(context.World);
 
-            var gameLoop = context.World as IGameLoop;
+            // The loop is a service, as the command handlers find it; the world is not one.
+            var gameLoop = (context as IFeatureServiceContext)?.Services?.GetService(typeof(IGameLoop)) as IGameLoop;
             if (gameLoop != null)
             {
                 _feature.SetGameLoopSpeed(gameLoop, newMinimumSpeed);

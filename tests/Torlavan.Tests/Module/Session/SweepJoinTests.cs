@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
 
@@ -21,5 +23,24 @@ public sealed class SweepJoinTests
         await player.SendAndWaitForViewAsync("p4x.game.info.create", null, "system_view");
         Assert.DoesNotContain(player.Received("UI.Update"), u => SessionClient.ViewId(u) == "race_editor");
         Assert.Single(await server.LookupAsync("Humans"));
+    }
+
+    [Fact]
+    public async Task WhenAPlayerLeavesTheGameRunsAtTheSpeedTheOthersAgreeOn()
+    {
+        using var server = new ServerFixture("Multiplayer");
+        await using var alice = await server.JoinAsNameAsync("Alice");
+        var bob = await server.JoinAsNameAsync("Bob");
+        await alice.SendAndWaitForViewAsync("p4x.game.quick_start", null, "system_view");
+        alice.Watch("Time.SpeedChanged");
+        await alice.SendCommandAsync("core.request_speed", new { value = 30 });
+        await bob.SendCommandAsync("core.request_speed", new { value = 5 });
+        await alice.WaitForAsync("Time.SpeedChanged", s => s.GetProperty("currentSpeed").GetDouble() == 5);
+
+        // Bob's slower request goes with him: the game runs at Alice's speed, as the HUD says.
+        var since = alice.Count;
+        await bob.DisposeAsync();
+        await alice.WaitForAsync("Time.SpeedChanged", s => s.GetProperty("currentSpeed").GetDouble() == 30, since);
+        Assert.Equal(30, server.Services.GetRequiredService<IGameLoop>().TimeScale);
     }
 }
