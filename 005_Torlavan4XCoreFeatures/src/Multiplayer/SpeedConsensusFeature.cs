@@ -610,7 +610,9 @@ public sealed class SpeedConsensusFeature : IFeature
 
         lock (_disconnectLock)
         {
-            if (string.IsNullOrWhiteSpace(playerId))
+            // A player still connected on another connection keeps their request, as the lobby
+            // keeps their slot.
+            if (string.IsNullOrWhiteSpace(playerId) || _networkService?.GetConnections(playerId) is { Length: > 0 })
             {
                 return;
             }

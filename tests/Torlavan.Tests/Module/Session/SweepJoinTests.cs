@@ -43,4 +43,25 @@ public sealed class SweepJoinTests
         await alice.WaitForAsync("Time.SpeedChanged", s => s.GetProperty("currentSpeed").GetDouble() == 30, since);
         Assert.Equal(30, server.Services.GetRequiredService<IGameLoop>().TimeScale);
     }
+
+    [Fact]
+    public async Task APlayerClosingOneOfTwoConnectionsKeepsTheirSpeedRequest()
+    {
+        using var server = new ServerFixture("Multiplayer");
+        await using var alice = await server.JoinAsNameAsync("Alice");
+        await using var bob = await server.JoinAsNameAsync("Bob");
+        var aliceSecondTab = await server.JoinAsync("?access_token=" + alice.Token());
+        await aliceSecondTab.WaitForAsync("UI.Update");
+        await alice.SendAndWaitForViewAsync("p4x.game.quick_start", null, "system_view");
+        await alice.SendCommandAsync("core.request_speed", new { value = 5 });
+        await bob.SendCommandAsync("core.request_speed", new { value = 30 });
+        await bob.ConsoleAsync(server, "player.roles");
+        Assert.Equal(5, server.Services.GetRequiredService<IGameLoop>().TimeScale);
+
+        // Alice is still connected, so the slower speed she asked for still holds.
+        await aliceSecondTab.DisposeAsync();
+        await Task.Delay(1000);
+        await bob.ConsoleAsync(server, "player.roles");
+        Assert.Equal(5, server.Services.GetRequiredService<IGameLoop>().TimeScale);
+    }
 }
