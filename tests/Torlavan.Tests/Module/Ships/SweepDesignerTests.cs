@@ -27,4 +27,20 @@ public sealed class SweepDesignerTests
         var created = Assert.Single(session.All<ComponentDesign>(), d => !before.Contains(d.Id)).Value;
         Assert.StartsWith(company, created.ComponentName.ToString());
     }
+
+    [Fact]
+    public async Task SelectingLasersShowsTheLaserSpecsInTheSpecsPanel()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_designer", "component_designer");
+        var since = session.Player.Count;
+
+        await session.InputAsync(session.View("component_designer"), "designer_category_select", "Core:Lasers");
+
+        var view = await session.Player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "component_designer"
+            && Widget(u, "designer_specs_glass").GetRawText().Contains("Lasers"), since, TimeSpan.FromSeconds(30));
+        var specs = Widget(view, "designer_specs_glass").GetRawText();
+        Assert.Contains("Damage Output", specs);
+        Assert.Contains("30,000", specs);
+    }
 }
