@@ -594,13 +594,8 @@ namespace Torlavan4X.Core.Features.CommandPalette
 
             // A body of another system switches the view to that system first, as
             // SystemViewBodyNavigation.GotoBody does, so the map is not centred on empty space.
-            long targetScopeId = Torlavan4X.Core.Features.Sensors.Systems.DetectionSupport.ResolveBodySystemId(context.World, bodyId);
-            if (targetScopeId > 0 && targetScopeId != SystemViewContext.CurrentViewedSystemId)
-            {
-                SystemViewContext.CurrentViewedSystemId = targetScopeId;
-                SystemViewContext.ReplicationSystemFilterId = targetScopeId;
-                context.Network.SendToConnection(ctx.ConnectionId, "SystemView.SystemChanged", new { systemId = targetScopeId });
-            }
+            SystemViewContext.SwitchViewedSystem(context, ctx.ConnectionId,
+                Torlavan4X.Core.Features.Sensors.Systems.DetectionSupport.ResolveBodySystemId(context.World, bodyId));
 
             StaticScreenNavigator.ClearState(ctx.ConnectionId);
             StaticScreenNavigator.NavigateToDefaultWorldView(context, ctx);
@@ -652,13 +647,7 @@ namespace Torlavan4X.Core.Features.CommandPalette
 
             // A fleet in another system switches the view to that system first, as
             // SystemViewFleetNavigation.GotoFleet does.
-            long fleetSystemId = focus.SystemId.Id;
-            if (fleetSystemId > 0 && fleetSystemId != SystemViewContext.CurrentViewedSystemId)
-            {
-                SystemViewContext.CurrentViewedSystemId = fleetSystemId;
-                SystemViewContext.ReplicationSystemFilterId = fleetSystemId;
-                context.Network.SendToConnection(ctx.ConnectionId, "SystemView.SystemChanged", new { systemId = fleetSystemId });
-            }
+            SystemViewContext.SwitchViewedSystem(context, ctx.ConnectionId, focus.SystemId.Id);
 
             StaticScreenNavigator.ClearState(ctx.ConnectionId);
             StaticScreenNavigator.NavigateToDefaultWorldView(context, ctx);

@@ -31,12 +31,7 @@ internal sealed class EventLogNavigationWorkflow
 
         // Switches the viewed system only for a positive id that differs from the current one, and
         // tells the client before any centring happens.
-        if (systemEntityId is > 0 && systemEntityId.Value != SystemViewContext.CurrentViewedSystemId)
-        {
-            SystemViewContext.CurrentViewedSystemId = systemEntityId.Value;
-            SystemViewContext.ReplicationSystemFilterId = systemEntityId.Value;
-            context.Network.SendToConnection(ctx.ConnectionId, "SystemView.SystemChanged", new { systemId = systemEntityId.Value });
-        }
+        SystemViewContext.SwitchViewedSystem(context, ctx.ConnectionId, systemEntityId ?? 0);
 
         // Screen state is cleared and the default world view opened before centring, so the
         // CenterOn message applies to that view.

@@ -24,17 +24,7 @@ internal static class SystemViewBodyNavigation
         long targetScopeId = Torlavan4X.Core.Features.Sensors.Systems.DetectionSupport.ResolveBodySystemId(context.World, bodyId);
         // A non-positive result means no owning system was resolved, so the current view is kept;
         // re-sending for the already viewed system is skipped to avoid a needless switch.
-        if (targetScopeId > 0 && targetScopeId != SystemViewContext.CurrentViewedSystemId)
-        {
-            SystemViewContext.CurrentViewedSystemId  = targetScopeId;
-            // The replication filter must stay equal to the viewed system so cross-race
-            // replication follows the same system the client is shown.
-            SystemViewContext.ReplicationSystemFilterId = targetScopeId;
-            context.Network.SendToConnection(
-                ctx.ConnectionId,
-                "SystemView.SystemChanged",
-                new { systemId = targetScopeId });
-        }
+        SystemViewContext.SwitchViewedSystem(context, ctx.ConnectionId, targetScopeId);
 
         // Screen state is cleared before navigating so the default world view opens fresh for this
         // connection.
@@ -90,6 +80,22 @@ public static class SystemViewContext
     {
         get => global::Torlavan.Api.State.ReplicationFilter.ViewedSystemId;
         set => global::Torlavan.Api.State.ReplicationFilter.ViewedSystemId = value;
+    }
+
+    /// <summary>
+    /// Makes the given system the viewed one and tells the connection. A non-positive id (no owning
+    /// system resolved) keeps the current view, and the already viewed system is not sent again.
+    /// </summary>
+    internal static void SwitchViewedSystem(IFeatureContext context, string connectionId, long systemId)
+    {
+        if (systemId <= 0 || systemId == CurrentViewedSystemId)
+            return;
+
+        CurrentViewedSystemId = systemId;
+        // The replication filter must stay equal to the viewed system so cross-race
+        // replication follows the same system the client is shown.
+        ReplicationSystemFilterId = systemId;
+        context.Network.SendToConnection(connectionId, "SystemView.SystemChanged", new { systemId });
     }
 
     /// <summary>Resets all coupling state to defaults.</summary>

@@ -18,14 +18,8 @@ namespace Torlavan4X.Core.Features.SystemView
             if (fleet == null || !fleet.Has<FleetComponent>()) return;
             ref readonly var f = ref fleet.Get<FleetComponent>();
 
-            var fleetSystemId = f.SystemEntityId;
             // A zero or negative system id leaves the viewed system unchanged.
-            if (fleetSystemId > 0 && fleetSystemId != SystemViewContext.CurrentViewedSystemId)
-            {
-                SystemViewContext.CurrentViewedSystemId = fleetSystemId;
-                SystemViewContext.ReplicationSystemFilterId = fleetSystemId;
-                context.Network.SendToConnection(ctx.ConnectionId, "SystemView.SystemChanged", new { systemId = fleetSystemId });
-            }
+            SystemViewContext.SwitchViewedSystem(context, ctx.ConnectionId, f.SystemEntityId);
 
             // State is cleared before navigating so the default world view is not overridden by
             // saved detail state.
