@@ -82,6 +82,8 @@ public sealed class SpeedConsensusFeature : IFeature
             // recalculates from connected players only.
             foreach (var playerId in pending)
             {
+                // A player who came back before the removal ran keeps their request.
+                if (_feature._networkService?.GetConnections(playerId) is { Length: > 0 }) continue;
                 _feature.RemovePlayerSpeedRequest(context, playerId);
             }
 
@@ -603,7 +605,8 @@ public sealed class SpeedConsensusFeature : IFeature
 
     private void OnPlayerDisconnected(string playerId, string connectionId)
     {
-        if (_context == null)
+        // Single Player's speed is TimeControlFeature's, so a client leaving there changes nothing.
+        if (_context == null || !IsMultiplayerConsensusUiEnabled(_context))
         {
             return;
         }

@@ -64,4 +64,39 @@ public sealed class SweepJoinTests
         await bob.ConsoleAsync(server, "player.roles");
         Assert.Equal(5, server.Services.GetRequiredService<IGameLoop>().TimeScale);
     }
+
+    [Fact]
+    public async Task InSinglePlayerASpeedSetAfterAnotherClientLeftKeepsTheClockRunning()
+    {
+        using var server = new ServerFixture();
+        var first = await server.QuickStartAsync();
+        await first.DisposeAsync();
+        await using var player = await server.JoinAsync();
+        await player.WaitForAsync("UI.Update");
+        player.Watch("Time.SpeedChanged");
+
+        // Only the other client left; the speed this one sets holds.
+        await player.SendCommandAsync("core.set_speed", new { value = 3600 });
+        await Task.Delay(1500);
+        Assert.Equal(3600, server.Services.GetRequiredService<IGameLoop>().TimeScale);
+        Assert.DoesNotContain(player.Received("Time.SpeedChanged"), s => s.GetProperty("currentSpeed").GetDouble() == 0);
+    }
+
+    [Fact]
+    public async Task APlayerWhoReconnectsWhilePausedKeepsTheSpeedTheyAskForNext()
+    {
+        using var server = new ServerFixture("Multiplayer");
+        await using var alice = await server.JoinAsNameAsync("Alice");
+        await alice.SendAndWaitForViewAsync("p4x.game.quick_start", null, "system_view");
+        var token = alice.Token();
+
+        // Alice leaves and comes back while the game is paused, then asks for a speed.
+        await alice.DisposeAsync();
+        await Task.Delay(1000);
+        await using var back = await server.JoinAsync("?access_token=" + token);
+        await back.WaitForAsync("UI.Update");
+        await back.SendCommandAsync("core.request_speed", new { value = 30 });
+        await Task.Delay(1500);
+        Assert.Equal(30, server.Services.GetRequiredService<IGameLoop>().TimeScale);
+    }
 }
