@@ -51,6 +51,7 @@ internal static class StaticScreenNavigator
         ModManagerFeature.MarkClosed(connectionId);
         ServerConsoleFeature.MarkClosed(connectionId);
         CombatFeature.MarkCombatLogClosed(connectionId);
+        GroundCombat.GroundCombatFeature.MarkGroundForcesClosed(connectionId);
     }
 
     /// <summary>

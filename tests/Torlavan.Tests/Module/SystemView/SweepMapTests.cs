@@ -38,4 +38,18 @@ public sealed class SweepMapTests
 
         Assert.Equal("combat_log", SessionClient.ViewId(await player.WaitForAsync("UI.Update", since: since)));
     }
+
+    [Fact]
+    public async Task GroundForcesLeftForTheGalaxyMapOpensAgainOnItsNextToggle()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.SendAndWaitForViewAsync("ground.forces.toggle", null, "ground_forces");
+        await player.SendAndWaitForViewAsync("core.toggle_galaxy_view", null, "galaxy_view");
+
+        var since = player.Count;
+        await player.SendCommandAsync("ground.forces.toggle");
+
+        Assert.Equal("ground_forces", SessionClient.ViewId(await player.WaitForAsync("UI.Update", since: since)));
+    }
 }
