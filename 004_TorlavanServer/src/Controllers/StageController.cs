@@ -157,13 +157,16 @@ public sealed class StageController : ControllerBase
         return Ok(new { fixtures = list, count = list.Count });
     }
 
-    private async Task<string?> ResolveCallerAsync()
+    private Task<string?> ResolveCallerAsync() => ResolveCallerAsync(_playerPersistence, _serverConfig);
+
+    /// <summary>The local player, given every role in Local mode (the external tool dispatchers share this).</summary>
+    internal static async Task<string?> ResolveCallerAsync(IPlayerPersistence playerPersistence, ServerConfig serverConfig)
     {
         var playerId = "00000000000000000000000000000001";
 
-        if (_serverConfig.Mode == GameMode.Local)
+        if (serverConfig.Mode == GameMode.Local)
         {
-            var profile = await _playerPersistence
+            var profile = await playerPersistence
                 .GetProfile<PlayerProfile>(playerId).ConfigureAwait(false);
             if (profile.Roles != PlayerRole.All)
             {
@@ -172,7 +175,7 @@ public sealed class StageController : ControllerBase
                     string.IsNullOrWhiteSpace(profile.DisplayName) ? "Local Player" : profile.DisplayName;
                 profile.Roles = PlayerRole.All;
                 profile.UpdatedAt = DateTime.UtcNow;
-                await _playerPersistence.SaveProfile(playerId, profile).ConfigureAwait(false);
+                await playerPersistence.SaveProfile(playerId, profile).ConfigureAwait(false);
             }
         }
 

@@ -1,5 +1,7 @@
+using Torlavan.Api.Configuration;
 using Torlavan.Api.External;
 using Torlavan.Api.External.V1;
+using Torlavan.Api.Server;
 using Torlavan.Api.World;
 using Torlavan.Engine.Network;
 
@@ -18,19 +20,25 @@ public sealed class StagecraftExternalCommandDispatcher : IExternalCommandDispat
     private readonly ExternalCommandIdempotency _idempotency;
     private readonly ExternalCommandAudit _audit;
     private readonly ExternalCommandRateLimiter _rateLimiter;
+    private readonly IPlayerPersistence _players;
+    private readonly ServerConfig _serverConfig;
 
     public StagecraftExternalCommandDispatcher(
         NetworkService network,
         StageInvokeCorrelator correlator,
         ExternalCommandIdempotency idempotency,
         ExternalCommandAudit audit,
-        ExternalCommandRateLimiter rateLimiter)
+        ExternalCommandRateLimiter rateLimiter,
+        IPlayerPersistence players,
+        Microsoft.Extensions.Options.IOptions<ServerConfig> serverConfig)
     {
         _network = network;
         _correlator = correlator;
         _idempotency = idempotency;
         _audit = audit;
         _rateLimiter = rateLimiter;
+        _players = players;
+        _serverConfig = serverConfig.Value;
     }
 
     public async Task<ExternalCommandResponse> CommandAsync(ConnectionPrincipal principal, string verb, object? args, string? commandId, string? connectionId)
@@ -54,7 +62,7 @@ public sealed class StagecraftExternalCommandDispatcher : IExternalCommandDispat
         if (!_rateLimiter.TryAcquire(principal.PlayerId))
             return ExternalCommandResponse.Fail("rate_limited", "Too many commands; try again shortly.");
 
-        var result = await StagecraftExternalQueryDispatcher.InvokeStageVerbAsync(_network, _correlator, principal, verb, args);
+        var result = await StagecraftExternalQueryDispatcher.InvokeStageVerbAsync(_network, _correlator, _players, _serverConfig, principal, verb, args);
         var response = result switch
         {
             null when StagecraftRuntime.Access is null => ExternalCommandResponse.Fail("unavailable", "Stagecraft is not enabled."),

@@ -1,7 +1,9 @@
 using System.Text.Json;
+using Torlavan.Api.Configuration;
 using Torlavan.Api.External;
 using Torlavan.Api.External.V1;
 using Torlavan.Api.Network;
+using Torlavan.Api.Server;
 using Torlavan.Api.World;
 using Torlavan.Engine.Network;
 using Torlavan.Server.Controllers;
@@ -18,16 +20,21 @@ public sealed class StagecraftExternalQueryDispatcher : IExternalQueryDispatcher
 {
     private readonly NetworkService _network;
     private readonly StageInvokeCorrelator _correlator;
+    private readonly IPlayerPersistence _players;
+    private readonly ServerConfig _serverConfig;
 
-    public StagecraftExternalQueryDispatcher(NetworkService network, StageInvokeCorrelator correlator)
+    public StagecraftExternalQueryDispatcher(NetworkService network, StageInvokeCorrelator correlator,
+        IPlayerPersistence players, Microsoft.Extensions.Options.IOptions<ServerConfig> serverConfig)
     {
         _network = network;
         _correlator = correlator;
+        _players = players;
+        _serverConfig = serverConfig.Value;
     }
 
     public async Task<ExternalQueryResponse> QueryAsync(ConnectionPrincipal principal, string verb, object? args)
     {
-        var result = await InvokeStageVerbAsync(_network, _correlator, principal, verb, args);
+        var result = await InvokeStageVerbAsync(_network, _correlator, _players, _serverConfig, principal, verb, args);
         if (result is null)
             return ExternalQueryResponse.Fail(StagecraftRuntime.Access is null ? "unavailable: Stagecraft is not enabled." : "timeout");
         return result.Ok ? ExternalQueryResponse.Success(result.Data) : ExternalQueryResponse.Fail(result.Error ?? "failed");
@@ -38,10 +45,13 @@ public sealed class StagecraftExternalQueryDispatcher : IExternalQueryDispatcher
     /// player, and waits for its result; null when Stagecraft is off or no result came in time.
     /// </summary>
     internal static async Task<StageResultPayload?> InvokeStageVerbAsync(
-        NetworkService network, StageInvokeCorrelator correlator, ConnectionPrincipal principal, string verb, object? args)
+        NetworkService network, StageInvokeCorrelator correlator, IPlayerPersistence players, ServerConfig serverConfig, ConnectionPrincipal principal, string verb, object? args)
     {
         if (StagecraftRuntime.Access?.Registry is null)
             return null;
+
+        // The local player gets the roles the stage gateway gives it (Host for the stage command).
+        await StageController.ResolveCallerAsync(players, serverConfig);
 
         var requestId = $"ext-{Guid.NewGuid():N}";
         correlator.Register(requestId);

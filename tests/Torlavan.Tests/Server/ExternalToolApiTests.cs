@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 
@@ -33,5 +34,32 @@ public sealed class ExternalToolApiTests
 
         await http.DeleteAsync("api/externaltools/pairing");
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("api/external/v1/capabilities")).StatusCode);
+    }
+
+    [Fact]
+    public async Task APairedToolsQueryIsAnsweredInAGameLoadedAtBootBeforeAnyGameClientJoined()
+    {
+        byte[] save;
+        using (var first = new ServerFixture())
+        {
+            await using var player = await first.QuickStartAsync();
+            await player.ConsoleAsync(first, "save external");
+            save = File.ReadAllBytes(Path.Combine(first.DataDirectory, "Saves", "external.json"));
+        }
+
+        // A new server (no profile yet) boots with --load-save=external; no game client joins it.
+        using var server = new ServerFixture();
+        Directory.CreateDirectory(Path.Combine(server.DataDirectory, "Saves"));
+        File.WriteAllBytes(Path.Combine(server.DataDirectory, "Saves", "external.json"), save);
+        using var booted = server.WithWebHostBuilder(builder => builder.UseSetting("load-save", "external"));
+        using var http = booted.CreateClient();
+
+        var pairing = await http.GetFromJsonAsync<JsonElement>("api/externaltools/pairing");
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", pairing.GetProperty("token").GetString());
+        var query = await http.PostAsJsonAsync("api/external/v1/query/systems.query", new { });
+
+        var body = await query.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(body.GetProperty("ok").GetBoolean(), body.ToString());
+        Assert.True(body.GetProperty("data").GetArrayLength() > 1);
     }
 }
