@@ -102,8 +102,9 @@ public static class AuroraWorldBuilder
         {
             TotalTime = model.Meta.GameTimeSeconds,
             SpeedFactor = 0.0, // imported games always start paused
-            // The imported date: the game's start year plus its game time.
-            Ticks = Torlavan4X.Core.Features._Shared.GameTimeHelper.SecondsToDateTime(model.Meta.StartYear, model.Meta.GameTimeSeconds).Ticks,
+            // The imported game time counted from the game's own start year, as every other date
+            // (GameTimeHelper) is, since the imported StartYear is not mapped (see below).
+            Ticks = Torlavan4X.Core.Features._Shared.GameTimeHelper.SecondsToDateTime(world, model.Meta.GameTimeSeconds).Ticks,
         });
         // The loop's clock drives the world's, so it is set to the imported time as well.
         gameLoop?.RestoreSimulationClock(model.Meta.GameTimeSeconds, 0.0);

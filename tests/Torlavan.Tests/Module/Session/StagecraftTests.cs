@@ -189,11 +189,11 @@ public sealed class StagecraftTests
         var exported = Data(await server.StageAsync("export_aurora_ir", new { })).GetProperty("ir");
 
         Assert.True(report.GetProperty("mapped").GetInt32() > 0, report.GetRawText());
-        // The game goes on from the imported date: its start year plus its game time.
+        // The game goes on from the imported game time, counted from the game's own start year (2050).
         await Task.Delay(500);
         var ticks = 0L;
         server.Services.GetRequiredService<IWorld>().ForEach((EntityId _, ref GameTimeComponent clock) => ticks = clock.Ticks);
-        Assert.Equal(new DateTime(2026, 1, 1, 6, 0, 0), new DateTime(ticks));
+        Assert.Equal(new DateTime(2051, 1, 1, 6, 0, 0), new DateTime(ticks));
         var found = await server.LookupAsync("Earth", "Humans");
         Assert.Equal(["colony", "race"], found.Select(e => e.GetProperty("kind").GetString()));
         Assert.Equal(Id(found[1]), found[0].GetProperty("owner").GetProperty("id").GetInt64());
@@ -201,9 +201,36 @@ public sealed class StagecraftTests
         SqliteConnection.ClearAllPools();
     }
 
+    [Fact]
+    public async Task AnImportedGamesHudDateIsTheDateOfANewEventLogRow()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var db = Path.Combine(server.DataDirectory, "aurora.db");
+        // A game started in 2100 with a year of game time.
+        CreateAuroraDb(db, gameTime: 31_536_000, startYear: 2100);
+
+        var since = player.Count;
+        Data(await server.StageAsync("import_aurora", new { db_path = db }));
+        var hud = await player.WaitForAsync("UI.Patch", p => HudDate(p) is { } date && string.CompareOrdinal(date, "2051") > 0, since, TimeSpan.FromSeconds(60));
+        await player.ConsoleAsync(server, "debug.log after the import");
+        since = player.Count;
+        await player.SendCommandAsync("core.toggle_event_log");
+        var rows = await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("\"after the import\""), since, TimeSpan.FromSeconds(60));
+
+        var row = rows.GetProperty("patches").EnumerateArray().Where(p => p.TryGetProperty("on_id", out var id) && id.GetString() == "event_log_grid" && p.GetProperty("setter").GetString() == "Rows")
+            .SelectMany(p => p.GetProperty("value").EnumerateArray()).Single(r => r.GetProperty("message").GetString() == "after the import");
+        Assert.Equal(HudDate(hud), row.GetProperty("time").GetString());
+        SqliteConnection.ClearAllPools();
+    }
+
+    private static string? HudDate(JsonElement patch) => patch.GetProperty("patches").EnumerateArray()
+        .Where(x => x.TryGetProperty("targetId", out var id) && id.GetString() == "lbl_time")
+        .Select(x => x.GetProperty("value").GetString()).LastOrDefault();
+
     /// <summary>An Aurora save of one game: Sol with Earth, the human race on it, a tech and a deposit.</summary>
-    private static void CreateAuroraDb(string path) => AuroraDbReaderTests.CreateDb(path, """
-            INSERT INTO FCT_Game VALUES (7, 'Test Game', 31557600, 2025, 1.0, 100, 1000, 1);
+    private static void CreateAuroraDb(string path, long gameTime = 31557600, int startYear = 2025) => AuroraDbReaderTests.CreateDb(path, $"""
+            INSERT INTO FCT_Game VALUES (7, 'Test Game', {gameTime}, {startYear}, 1.0, 100, 1000, 1);
             INSERT INTO GovType VALUES (3, 'Democracy');
             INSERT INTO FCT_System VALUES (11, 7, 42, 1, 1.0, 1, 0);
             INSERT INTO DIM_KnownSystems VALUES (42, 0, 1.5, -2.5);
