@@ -1,5 +1,7 @@
+using System.Text.Json;
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Features.Research.Data;
 using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
 namespace Torlavan.Tests.Module.Ships;
@@ -42,5 +44,53 @@ public sealed class SweepDesignerTests
         var specs = Widget(view, "designer_specs_glass").GetRawText();
         Assert.Contains("Damage Output", specs);
         Assert.Contains("30,000", specs);
+    }
+
+    [Fact]
+    public async Task MesonCannonMicrowaveAndMagazineDesignsTakeCostRangeAndExplosionChanceFromThePickedTechs()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.SendAsync("console.execute", new { value = "sm.toggle" });
+        await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
+        await session.OpenAsync("core.toggle_designer", "component_designer");
+
+        // Picks each slot's tech by its label and creates the design; returns its stats and the picked techs' first values.
+        async Task<(ComponentDesign Design, JsonElement Stats, double[] Values)> Create(string category, params string[] techs)
+        {
+            await session.InputAsync(session.View("component_designer"), "designer_category_select", category);
+            var values = new double[techs.Length];
+            for (var slot = 0; slot < techs.Length; slot++)
+            {
+                var designer = session.View("component_designer");
+                var handle = OptionValue(Widget(designer, $"designer_dropdown_{slot}"), techs[slot]);
+                await session.InputAsync(designer, $"designer_dropdown_{slot}", handle);
+                values[slot] = TechnologyRegistry.GetAdditionalInfo(session.Registry, int.Parse(handle), 1);
+            }
+            var before = session.All<ComponentDesign>().Select(d => d.Id).ToHashSet();
+            await session.ClickAsync(session.View("component_designer"), "designer_create_button");
+            var design = Assert.Single(session.All<ComponentDesign>(), d => !before.Contains(d.Id)).Value;
+            return (design, JsonDocument.Parse(design.StatsJson.ToString()).RootElement, values);
+        }
+
+        var (meson, mesonStats, m) = await Create("Core:MesonCannons", "10cm Meson Focal Size", "Meson Focusing Technology 1", "Capacitor Recharge Rate 1");
+        // Range is power x focus / 2; cost is sqrt(power) x focus / 10,000 x recharge; research costs floor(sqrt(cost x 5000)).
+        var mesonCost = Math.Round(Math.Sqrt(m[0]) * m[1] / 10_000 * m[2], 1);
+        Assert.Equal(m[0] * m[1] / 2, mesonStats.GetProperty("max_range").GetDouble());
+        Assert.Equal(mesonCost, mesonStats.GetProperty("cost").GetDouble());
+        Assert.Equal(Math.Floor(Math.Sqrt(mesonCost * 5000)), meson.DevelopmentCost);
+        Assert.Equal((15_000d, 1.7, 92d), (mesonStats.GetProperty("max_range").GetDouble(), mesonCost, (double)meson.DevelopmentCost));
+
+        var (hpm, hpmStats, h) = await Create("Core:HighPowerMicrowaves", "10cm Microwave Focal Size", "Microwave Focusing Technology 1", "Capacitor Recharge Rate 1");
+        var hpmCost = Math.Round(h[1] / 10_000 * h[2] * Math.Sqrt(h[0]) * 2, 1);
+        Assert.Equal(h[0] * h[1] / 2, hpmStats.GetProperty("max_range").GetDouble());
+        Assert.Equal(hpmCost, hpmStats.GetProperty("cost").GetDouble());
+        Assert.Equal(Math.Floor(Math.Sqrt(hpmCost * 5000)), hpm.DevelopmentCost);
+        Assert.Equal((15_000d, 3.5, 132d), (hpmStats.GetProperty("max_range").GetDouble(), hpmCost, (double)hpm.DevelopmentCost));
+
+        var (_, magazineStats, g) = await Create("Core:Magazine", "Magazine Feed System Efficiency - 75%", "Magazine Neutralization System - 70% Chance", "Duranium Armour");
+        // A 1 HS magazine: capacity is 20 x the feed efficiency, explosion chance 100 minus the neutralization chance.
+        Assert.Equal(Math.Floor(g[0] * 20), magazineStats.GetProperty("capacity").GetDouble());
+        Assert.Equal(100 - g[1], magazineStats.GetProperty("explosion_chance").GetDouble());
+        Assert.Equal((15d, 30d), (magazineStats.GetProperty("capacity").GetDouble(), magazineStats.GetProperty("explosion_chance").GetDouble()));
     }
 }
