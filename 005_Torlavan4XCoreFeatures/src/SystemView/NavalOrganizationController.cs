@@ -105,23 +105,23 @@ internal static class NavalOrganizationController
         context.CommandDispatcher.Register("core.system_view.reassign_naval_admins", (ctx, _) => HandleReassignAllAdmins(context, ctx));
         context.CommandDispatcher.Register("core.system_view.refresh_naval_tree", (ctx, _) => PublishView(context, ctx.ConnectionId));
         context.CommandDispatcher.Register("core.system_view.collapse_all_naval_nodes", (ctx, _) => HandleCollapseAll(context, ctx));
-        context.CommandDispatcher.Register("core.system_view.open_naval_speed_modal", (ctx, _) => HandleOpenSpeedModal(context, ctx));
+        context.CommandDispatcher.Register("core.system_view.open_naval_speed_modal", (ctx, payload) => { SelectContextNode(ctx, payload); HandleOpenSpeedModal(context, ctx); });
         context.CommandDispatcher.Register("core.system_view.set_naval_speed_value", (ctx, payload) => HandleSetSpeedValue(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.cancel_naval_speed_modal", (ctx, _) => HandleCancelSpeedModal(context, ctx));
         context.CommandDispatcher.Register("core.system_view.confirm_naval_speed_modal", (ctx, _) => HandleConfirmSpeedModal(context, ctx));
-        context.CommandDispatcher.Register("core.system_view.open_naval_transfer_modal", (ctx, _) => HandleOpenTransferModal(context, ctx));
+        context.CommandDispatcher.Register("core.system_view.open_naval_transfer_modal", (ctx, payload) => { SelectContextNode(ctx, payload); HandleOpenTransferModal(context, ctx); });
         context.CommandDispatcher.Register("core.system_view.set_naval_transfer_race", (ctx, payload) => HandleSetTransferRaceValue(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.cancel_naval_transfer_modal", (ctx, _) => HandleCancelTransferModal(context, ctx));
         context.CommandDispatcher.Register("core.system_view.confirm_naval_transfer_modal", (ctx, _) => HandleConfirmTransferModal(context, ctx));
-        context.CommandDispatcher.Register("core.system_view.open_naval_land_target_modal", (ctx, _) => HandleOpenLandTargetModal(context, ctx));
+        context.CommandDispatcher.Register("core.system_view.open_naval_land_target_modal", (ctx, payload) => { SelectContextNode(ctx, payload); HandleOpenLandTargetModal(context, ctx); });
         context.CommandDispatcher.Register("core.system_view.set_naval_land_target", (ctx, payload) => HandleSetLandTargetValue(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.cancel_naval_land_target_modal", (ctx, _) => HandleCancelLandTargetModal(context, ctx));
         context.CommandDispatcher.Register("core.system_view.confirm_naval_land_target_modal", (ctx, _) => HandleConfirmLandTargetModal(context, ctx));
         context.CommandDispatcher.Register("core.system_view.naval_node_moved", (ctx, payload) => HandleNodeMoved(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.select_naval_ship_list_rows", (ctx, payload) => HandleShipListSelection(context, ctx, payload));
-        context.CommandDispatcher.Register("core.system_view.detach_naval_selection", (ctx, _) => HandleDetachSelection(context, ctx));
-        context.CommandDispatcher.Register("core.naval_org.launch_all", (ctx, _) => HandleLaunchAll(context, ctx));
-        context.CommandDispatcher.Register("core.naval_org.land_all", (ctx, _) => HandleLandAll(context, ctx));
+        context.CommandDispatcher.Register("core.system_view.detach_naval_selection", (ctx, payload) => { SelectContextNode(ctx, payload); HandleDetachSelection(context, ctx); });
+        context.CommandDispatcher.Register("core.naval_org.launch_all", (ctx, payload) => { SelectContextNode(ctx, payload); HandleLaunchAll(context, ctx); });
+        context.CommandDispatcher.Register("core.naval_org.land_all", (ctx, payload) => { SelectContextNode(ctx, payload); HandleLandAll(context, ctx); });
         context.CommandDispatcher.Register("core.system_view.toggle_naval_show_civilians", (ctx, payload) => HandleToggleShowCivilians(context, ctx, payload));
         context.CommandDispatcher.Register("core.naval_org.toggle_cycle_orders", (ctx, _) => HandleToggleCycleOrders(context, ctx));
         context.CommandDispatcher.Register("core.naval_org.set_max_speed", (ctx, payload) => HandleSetMaxSpeed(context, ctx, payload));
@@ -172,7 +172,7 @@ internal static class NavalOrganizationController
         context.CommandDispatcher.Register("core.system_view.remove_movement_waypoint", (ctx, payload) => HandleRemoveMovementWaypoint(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.create_fleet_waypoint_at", (ctx, payload) => HandleCreateFleetWaypointAt(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.open_naval_create_modal", (ctx, payload) => HandleOpenCreateModal(context, ctx, payload));
-        context.CommandDispatcher.Register("core.system_view.open_naval_rename_modal", (ctx, _) => HandleOpenRenameModal(context, ctx));
+        context.CommandDispatcher.Register("core.system_view.open_naval_rename_modal", (ctx, payload) => { SelectContextNode(ctx, payload); HandleOpenRenameModal(context, ctx); });
         context.CommandDispatcher.Register("core.system_view.set_naval_modal_name", (ctx, payload) => HandleSetModalName(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.cancel_naval_name_modal", (ctx, _) => HandleCancelNameModal(context, ctx));
         context.CommandDispatcher.Register("core.system_view.confirm_naval_name_modal", (ctx, _) => HandleConfirmNameModal(context, ctx));
@@ -180,7 +180,7 @@ internal static class NavalOrganizationController
         context.CommandDispatcher.Register("core.system_view.set_naval_ship_name_option", (ctx, payload) => HandleSetShipNameOption(context, ctx, payload));
         context.CommandDispatcher.Register("core.system_view.cancel_naval_select_name_modal", (ctx, _) => HandleCancelSelectNameModal(context, ctx));
         context.CommandDispatcher.Register("core.system_view.confirm_naval_select_name_modal", (ctx, _) => HandleConfirmSelectNameModal(context, ctx));
-        context.CommandDispatcher.Register("core.system_view.request_naval_delete", (ctx, _) => HandleRequestDelete(context, ctx));
+        context.CommandDispatcher.Register("core.system_view.request_naval_delete", (ctx, payload) => { SelectContextNode(ctx, payload); HandleRequestDelete(context, ctx); });
         context.CommandDispatcher.Register("core.system_view.cancel_naval_delete", (ctx, _) => HandleCancelDelete(context, ctx));
         context.CommandDispatcher.Register("core.system_view.confirm_naval_delete", (ctx, _) => HandleConfirmDelete(context, ctx));
         context.CommandDispatcher.Register("core.system_view.set_formation_anchor", (ctx, payload) => HandleSetFormationAnchor(context, ctx, payload));
@@ -394,6 +394,19 @@ internal static class NavalOrganizationController
             HandleSelectNode(context, ctx, payload);
             NavalOrganizationUiFeature.OpenNavalOrganization(context, ctx.ConnectionId);
         }
+    }
+
+    /// <summary>
+    /// A tree node's context item names its node (nodeId) and acts on that node, which it selects
+    /// as HandleOpenCreateModal does; the panel's buttons send no node id and act on the selection.
+    /// </summary>
+    internal static void SelectContextNode(CommandContext ctx, object? payload)
+    {
+        var session = GetOrCreateSession(ctx.ConnectionId);
+        if (!NavalOrganizationPayloadReader.TryParseSelectionFromNodeId(payload, out var selection) || session.SelectedNode == selection)
+            return;
+        session.SelectedNode = selection;
+        session.SelectedShipIds.Clear();
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ internal static class ShipCombatCommandController
     {
         context.CommandDispatcher.Register("core.naval_org.ship_combat_toggle_flag", (ctx, payload) => HandleShipCombatToggleFlag(context, ctx, payload));
         context.CommandDispatcher.Register("core.naval_org.ship_combat_toggle_sync_fire", (ctx, _) => HandleShipCombatToggleSyncFire(context, ctx));
-        context.CommandDispatcher.Register("core.naval_org.toggle_active_sensors", (ctx, _) => HandleToggleActiveSensors(context, ctx));
+        context.CommandDispatcher.Register("core.naval_org.toggle_active_sensors", (ctx, payload) => { NavalOrganizationController.SelectContextNode(ctx, payload); HandleToggleActiveSensors(context, ctx); });
         context.CommandDispatcher.Register("core.naval_org.toggle_shields", (ctx, _) => HandleToggleShields(context, ctx));
         context.CommandDispatcher.Register("core.naval_org.ship_combat_fleet_sync", (ctx, payload) => HandleShipCombatFleetSync(context, ctx, payload));
         context.CommandDispatcher.Register("core.naval_org.ship_combat_open_fire_all", (ctx, _) => HandleShipCombatOpenFireAll(context, ctx));

@@ -239,6 +239,26 @@ public sealed class SweepFleetTests
         Assert.True(Value(tab, "IsVisible").GetBoolean());
     }
 
+    [Fact]
+    public async Task RenameFromAFleetNodesContextMenuRenamesThatFleetWhileOneOfItsShipsIsSelected()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        var fleet = Descendants(Find(view, "naval_tree")!.Value.GetProperty("nodes")).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString()!.StartsWith("naval:Fleet:"));
+        var ship = Descendants(fleet.GetProperty("children")).First(n => n.GetProperty("id").GetString()!.StartsWith("naval:Ship:"));
+        var since = player.Count;
+        await player.SendCommandAsync(ship.GetProperty("command").GetString()!, ship.GetProperty("commandPayload"));
+        await PatchAsync(player, since, "naval_tree", "Nodes", v => Descendants(v).Any(n => n.TryGetProperty("isSelected", out var s) && s.GetBoolean() && n.GetProperty("id").GetString() == ship.GetProperty("id").GetString()));
+
+        var rename = fleet.GetProperty("contextMenuItems").EnumerateArray().Single(i => i.GetProperty("text").GetString() == "Rename");
+        since = player.Count;
+        await player.SendCommandAsync(rename.GetProperty("command").GetString()!, rename.GetProperty("commandPayload"));
+        var name = await PatchAsync(player, since, "naval_name_input", "Value", v => v.GetString() != "");
+
+        Assert.Equal(fleet.GetProperty("text").GetString(), name.GetString());
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
