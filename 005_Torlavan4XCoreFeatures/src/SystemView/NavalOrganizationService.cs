@@ -3122,6 +3122,9 @@ internal static class NavalOrganizationService
             entity.Get<MetadataComponent>().Name = NavalOrganizationQueries.ToMetadataName(name);
         else
             entity.Set(new MetadataComponent { Name = NavalOrganizationQueries.ToMetadataName(name) });
+        // A ship's custom name, which the shipyard lists and warnings read first, stays in step.
+        if (entity.Has<CustomNameComponent>())
+            entity.Get<CustomNameComponent>().CustomName = NavalOrganizationQueries.ToMetadataName(name);
     }
 
     /// <summary>

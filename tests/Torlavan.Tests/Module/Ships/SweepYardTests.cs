@@ -38,6 +38,28 @@ public sealed class SweepYardTests
         Assert.False(session.All<Torlavan4X.Core.Components.ColonyManagementUiStateComponent>().Single().Value.ShipyardTaskSortBySize);
     }
 
+    [Fact]
+    public async Task AShipRenamedInTheNavalWindowIsOfferedByItsNewNameForAShipyardTask()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_naval_organization", "naval_organization");
+        var tree = QuickStartSession.Widget(session.View("naval_organization"), "naval_tree");
+        var ship = Torlavan.Tests.Module.SystemView.SweepFleetTests.Descendants(tree.GetProperty("nodes"))
+            .First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString()!.StartsWith("naval:Ship:"));
+        await session.SendAsync(ship.GetProperty("command").GetString()!, ship.GetProperty("commandPayload"));
+        await session.SendAsync("core.system_view.open_naval_rename_modal");
+        await session.SendAsync("core.system_view.set_naval_modal_name", new { id = "naval_name_input", value = "Endeavour" });
+        await session.SendAsync("core.system_view.confirm_naval_name_modal");
+
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        await session.SendAsync("core.select_colony_tab", new { tabIndex = 4 });
+        var yard = session.All<Shipyard>().First(y => y.Value.Type == ShipyardType.Naval).Id;
+        await session.SendAsync("core.shipyard_selection_changed", new { selectedKey = new { id = yard.Id, generation = 0 } });
+        var ships = await PatchedAsync(session, "core.shipyard_select_task_type", new { value = 1 }, "sy_task_ship_select", "Options");
+
+        Assert.Contains("Endeavour", ships.EnumerateArray().Select(o => o.GetProperty("label").GetString()));
+    }
+
     /// <summary>Sends a command and waits for the patch of that widget's property it answers with.</summary>
     private static async Task<JsonElement> PatchedAsync(QuickStartSession session, string type, object payload, string widgetId, string property)
     {
