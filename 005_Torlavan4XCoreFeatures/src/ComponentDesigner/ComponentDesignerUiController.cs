@@ -492,6 +492,10 @@ internal sealed class ComponentDesignerUiController
             }
 
             var options = selectOptions.Build();
+            // A slot whose options are all unresearched gets no row, as one with no options at all;
+            // an empty select would be refilled with the previous screen's options of that id.
+            if (options.Count == 0)
+                continue;
 
             // Resolve selected value — restore from per-connection state, or default to
             // the researched entry, falling back to the first available one.

@@ -93,4 +93,29 @@ public sealed class SweepDesignerTests
         Assert.Equal(100 - g[1], magazineStats.GetProperty("explosion_chance").GetDouble());
         Assert.Equal((15d, 30d), (magazineStats.GetProperty("capacity").GetDouble(), magazineStats.GetProperty("explosion_chance").GetDouble()));
     }
+
+    [Fact]
+    public async Task ASlotWithNoResearchedTechShowsNoDropdownInsteadOfThePreviousCategorysOne()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_designer", "component_designer");
+        Assert.Contains("Active Sensor Strength 10", Widget(session.View("component_designer"), "designer_dropdowns_panel").GetRawText());
+
+        // A fresh game has researched no Meson focal size and no Microwave focusing technology.
+        async Task<string> Select(string category, string shownLabel)
+        {
+            var since = session.Player.Count;
+            await session.InputAsync(session.View("component_designer"), "designer_category_select", category);
+            var view = await session.Player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "component_designer"
+                && Widget(u, "designer_dropdowns_panel").GetRawText().Contains(shownLabel), since, TimeSpan.FromSeconds(30));
+            return Widget(view, "designer_dropdowns_panel").GetRawText();
+        }
+
+        var meson = await Select("Core:MesonCannons", "Meson Focusing Technology");
+        Assert.DoesNotContain("Active Sensor Strength", meson);
+        Assert.DoesNotContain("designer_dropdown_0", meson);
+        var hpm = await Select("Core:HighPowerMicrowaves", "Capacitor Recharge Rate");
+        Assert.DoesNotContain("Meson Focusing Technology", hpm);
+        Assert.DoesNotContain("designer_dropdown_1", hpm);
+    }
 }
