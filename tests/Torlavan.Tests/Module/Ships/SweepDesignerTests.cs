@@ -118,4 +118,37 @@ public sealed class SweepDesignerTests
         Assert.DoesNotContain("Meson Focusing Technology", hpm);
         Assert.DoesNotContain("designer_dropdown_1", hpm);
     }
+
+    [Fact]
+    public async Task AMagazinesSizeAndExtraHtkInputsSetItsCapacityExplosionChanceAndHtk()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
+        await session.OpenAsync("core.toggle_designer", "component_designer");
+        await session.InputAsync(session.View("component_designer"), "designer_category_select", "Core:Magazine");
+        var designer = session.View("component_designer");
+        var techs = new[] { "Magazine Feed System Efficiency - 75%", "Magazine Neutralization System - 70% Chance", "Duranium Armour" };
+        var g = new double[3];
+        for (var slot = 0; slot < 3; slot++)
+        {
+            var handle = OptionValue(Widget(designer, $"designer_dropdown_{slot}"), techs[slot]);
+            await session.InputAsync(designer, $"designer_dropdown_{slot}", handle);
+            g[slot] = TechnologyRegistry.GetAdditionalInfo(session.Registry, int.Parse(handle), 1);
+        }
+
+        await session.InputAsync(designer, "designer_dropdown_3", "4");
+        await session.InputAsync(designer, "designer_dropdown_4", "2");
+        var before = session.All<ComponentDesign>().Select(d => d.Id).ToHashSet();
+        await session.ClickAsync(session.View("component_designer"), "designer_create_button");
+        var design = Assert.Single(session.All<ComponentDesign>(), d => !before.Contains(d.Id)).Value;
+        var stats = JsonDocument.Parse(design.StatsJson.ToString()).RootElement;
+
+        // 4 HS: explosion chance is (100 - neutralization) / sqrt(4); 2 extra HTK plus 1 for the size;
+        // the internal armour (2 x a tenth of the pool's surface / armour strength) takes capacity.
+        var armour = Math.Round(2 * (4 * 3.1416 * Math.Pow(4 * 0.75 / 3.1416, 2.0 / 3.0) / 10) / g[2], 2);
+        Assert.Equal(4, stats.GetProperty("size_hs").GetDouble());
+        Assert.Equal((100 - g[1]) / 2, stats.GetProperty("explosion_chance").GetDouble());
+        Assert.Equal(3, stats.GetProperty("htk").GetDouble());
+        Assert.Equal(Math.Floor((4 - armour) * g[0] * 20), stats.GetProperty("capacity").GetDouble());
+    }
 }
