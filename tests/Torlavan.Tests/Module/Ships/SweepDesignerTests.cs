@@ -151,4 +151,26 @@ public sealed class SweepDesignerTests
         Assert.Equal(3, stats.GetProperty("htk").GetDouble());
         Assert.Equal(Math.Floor((4 - armour) * g[0] * 20), stats.GetProperty("capacity").GetDouble());
     }
+
+    [Fact]
+    public async Task BeamWeaponsOfferTheCapacitorRechargeRateTheirCalculatorReads()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
+        await session.OpenAsync("core.toggle_designer", "component_designer");
+
+        foreach (var (category, slot) in new[] { ("Core:Railgun", 2), ("Core:ParticleBeam", 2), ("Core:PlasmaCarronade", 1), ("Core:Lasers", 2) })
+        {
+            await session.InputAsync(session.View("component_designer"), "designer_category_select", category);
+            var handle = OptionValue(Widget(session.View("component_designer"), $"designer_dropdown_{slot}"), "Capacitor Recharge Rate 1");
+            await session.InputAsync(session.View("component_designer"), $"designer_dropdown_{slot}", handle);
+        }
+
+        // The laser's name carries the picked capacitor's rate: C1, not C0.
+        var rate = TechnologyRegistry.GetAdditionalInfo(session.Registry, TechnologyRegistry.GetTechsByTechTypeId(session.Registry, 299)[0], 1);
+        var before = session.All<ComponentDesign>().Select(d => d.Id).ToHashSet();
+        await session.ClickAsync(session.View("component_designer"), "designer_create_button");
+        var laser = Assert.Single(session.All<ComponentDesign>(), d => !before.Contains(d.Id)).Value;
+        Assert.Equal($"10cm C{rate:0}", laser.AutoDesignation.ToString());
+    }
 }
