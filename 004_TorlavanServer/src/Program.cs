@@ -69,7 +69,8 @@ public class Program
             app.MapOpenApi();
         app.MapHub<GameHub>(GameHubPath);
         app.MapHub<ConsoleHub>(ConsoleHubPath);
-        app.MapHub<ExternalToolHub>(ExternalToolHubPath);
+        // Its tools call from their own origins too, as the REST API's do.
+        app.MapHub<ExternalToolHub>(ExternalToolHubPath).RequireCors("ExternalApi");
 
         await StartGameAsync(app);
 

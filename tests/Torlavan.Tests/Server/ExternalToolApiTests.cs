@@ -62,4 +62,21 @@ public sealed class ExternalToolApiTests
         Assert.True(body.GetProperty("ok").GetBoolean(), body.ToString());
         Assert.True(body.GetProperty("data").GetArrayLength() > 1);
     }
+
+    [Fact]
+    public async Task ABrowserToolFromAnotherOriginMayNegotiateWithTheExternalToolHub()
+    {
+        using var server = new ServerFixture();
+        using var http = server.CreateClient();
+
+        // The browser's preflight before the hub's negotiate, as before each REST call.
+        using var preflight = new HttpRequestMessage(HttpMethod.Options, "hubs/external/negotiate?negotiateVersion=1");
+        preflight.Headers.Add("Origin", "http://localhost:3000");
+        preflight.Headers.Add("Access-Control-Request-Method", "POST");
+        preflight.Headers.Add("Access-Control-Request-Headers", "authorization,content-type");
+        var response = await http.SendAsync(preflight);
+
+        Assert.True(response.IsSuccessStatusCode, response.StatusCode.ToString());
+        Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+    }
 }
