@@ -79,4 +79,24 @@ public sealed class ExternalToolApiTests
         Assert.True(response.IsSuccessStatusCode, response.StatusCode.ToString());
         Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
     }
+
+    [Fact]
+    public async Task TheIdsResearchSetAndProductionQueueAnswerAreTheNumbersTheGameHolds()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        using var http = server.CreateClient();
+        var pairing = await http.GetFromJsonAsync<JsonElement>("api/externaltools/pairing");
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", pairing.GetProperty("token").GetString());
+
+        var research = await (await http.PostAsJsonAsync("api/external/v1/command/research.set", new { tech = "Alpha Shields" })).Content.ReadFromJsonAsync<JsonElement>();
+        var queued = await (await http.PostAsJsonAsync("api/external/v1/command/production.queue", new { colony = "Earth", template = "p4x:construction.mine" })).Content.ReadFromJsonAsync<JsonElement>();
+
+        // As raceId and colonyId beside them, the new project's and queue item's ids are plain numbers.
+        var projectId = research.GetProperty("data").GetProperty("projectId");
+        Assert.Equal(JsonValueKind.Number, projectId.ValueKind);
+        var projects = (await server.StageAsync("inspect_research", new { race = "Humans" })).GetProperty("data").GetProperty("projects");
+        Assert.Contains(projects.EnumerateArray(), p => p.GetProperty("entityId").GetInt64() == projectId.GetInt64());
+        Assert.Equal(JsonValueKind.Number, queued.GetProperty("data").GetProperty("queueItem").ValueKind);
+    }
 }

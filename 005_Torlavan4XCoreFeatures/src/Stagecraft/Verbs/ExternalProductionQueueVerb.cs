@@ -103,7 +103,7 @@ public sealed class ExternalProductionQueueVerb : IStageAction
             data: new
             {
                 colony = colonyId.Id,
-                queueItem = itemRef.Id,
+                queueItem = itemRef.Id.Id,
                 template = templateId,
                 amount,
                 category = category.ToString(),

@@ -150,7 +150,7 @@ public sealed class ExternalResearchSetVerb : IStageAction
             colonyId = colonyId.Id,
             labCount,
             paused,
-            projectId = projectEntity.Id
+            projectId = projectEntity.Id.Id
         });
     }
 
