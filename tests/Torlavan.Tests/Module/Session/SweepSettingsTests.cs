@@ -32,4 +32,19 @@ public sealed class SweepSettingsTests
 
         await admin.SendAndWaitForViewAsync("server.console.close", null, "main_menu");
     }
+
+    [Fact]
+    public async Task TheModManagersModListShowsEachModsNameAndOnOffStateInItsColumns()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.JoinAtMainMenuAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_mod_manager", null, "mod_manager");
+
+        var grid = Torlavan.Tests.Module.SystemView.SweepFleetTests.Find(view, "installed_grid")!.Value;
+        var fields = grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()).ToList();
+        var row = grid.GetProperty("rows").EnumerateArray().First(r => r.GetProperty("id").GetString() == "torlavan4x.core");
+        Assert.Contains("module", fields);
+        Assert.Contains("state", fields);
+        Assert.Equal("Torlavan 4X Core", row.GetProperty("module").GetString());
+    }
 }
