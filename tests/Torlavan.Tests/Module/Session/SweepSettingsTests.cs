@@ -1,4 +1,7 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
+using Torlavan4X.Core.Features.Combat.Events;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
 
@@ -46,5 +49,37 @@ public sealed class SweepSettingsTests
         Assert.Contains("module", fields);
         Assert.Contains("state", fields);
         Assert.Equal("Torlavan 4X Core", row.GetProperty("module").GetString());
+    }
+
+    [Fact]
+    public async Task TheEventLogShowsAnEventsMessageInOneOfItsColumns()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "debug.log shown in a column");
+        var since = player.Count;
+        var view = await player.SendAndWaitForViewAsync("core.toggle_event_log", null, "event_log");
+
+        var patch = await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("\"shown in a column\""), since);
+        var row = patch.GetProperty("patches").EnumerateArray().Single(p => p.GetProperty("setter").GetString() == "Rows")
+            .GetProperty("value").EnumerateArray().Single(r => r.GetRawText().Contains("\"shown in a column\""));
+        var field = row.EnumerateObject().Single(p => p.Value.ValueKind == JsonValueKind.String && p.Value.GetString() == "shown in a column").Name;
+        var columns = Torlavan.Tests.Module.SystemView.SweepFleetTests.Find(view, "event_log_grid")!.Value.GetProperty("columns");
+        Assert.Contains(columns.EnumerateArray(), c => c.GetProperty("field").GetString() == field);
+    }
+
+    [Fact]
+    public async Task TheCombatLogShowsACombatEventsSummaryInOneOfItsColumns()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        server.Services.GetRequiredService<IEventBus>().Publish(new CombatShipDestroyedEvent(new EntityId(1), "Column Test Ship", "test", 0));
+
+        var view = await player.SendAndWaitForViewAsync("core.toggle_combat_log", null, "combat_log");
+
+        var grid = Torlavan.Tests.Module.SystemView.SweepFleetTests.Find(view, "combat_log_grid")!.Value;
+        var row = grid.GetProperty("rows").EnumerateArray().Single(r => r.GetRawText().Contains("Column Test Ship"));
+        var field = row.EnumerateObject().First(p => p.Value.ValueKind == JsonValueKind.String && p.Value.GetString()!.Contains("Column Test Ship")).Name;
+        Assert.Contains(grid.GetProperty("columns").EnumerateArray(), c => c.GetProperty("field").GetString() == field);
     }
 }
