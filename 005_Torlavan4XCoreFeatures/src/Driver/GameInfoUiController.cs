@@ -668,7 +668,9 @@ internal sealed class GameInfoUiController
         else
         {
             // Edit mode needs no save on close, because every change was already written to the
-            // world in HandleSettingChange.
+            // world in HandleSettingChange. The static screen it was opened over is left for the
+            // world view, so it is marked closed and its toggle opens it again.
+            StaticScreenNavigator.ClearState(ctx.ConnectionId);
             StaticScreenNavigator.NavigateToDefaultWorldView(context, ctx);
         }
     }

@@ -64,4 +64,18 @@ public sealed class SweepJoinTests
         await bob.ConsoleAsync(server, "player.roles");
         Assert.Equal(5, server.Services.GetRequiredService<IGameLoop>().TimeScale);
     }
+
+    [Fact]
+    public async Task AScreenLeftByClosingTheGameInfoOpenedOverItOpensAgainOnItsToggle()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.SendAndWaitForViewAsync("core.toggle_naming_policy", null, "naming_policy");
+        var since = player.Count;
+        await player.SendCommandAsync("p4x.game.info");
+        await player.WaitForAsync("UI.OverlayWindows", o => o.GetRawText().Contains("\"Apply\""), since);
+        await player.SendAndWaitForViewAsync("p4x.game.info.close", null, "system_view");
+
+        await player.SendAndWaitForViewAsync("core.toggle_naming_policy", null, "naming_policy");
+    }
 }
