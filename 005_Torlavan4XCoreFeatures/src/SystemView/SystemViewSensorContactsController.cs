@@ -306,7 +306,7 @@ internal static class SystemViewSensorContactsController
                     icon = GetTypeIcon(contact.Contact.ContactType),
                     isSelected = contact.Contact.ContactId == selectedContactId,
                     command = "core.system_view.select_sensor_contact",
-                    commandData = new { contactId = contact.Contact.ContactId },
+                    commandPayload = new { contactId = contact.Contact.ContactId },
                     // A contact of another race offers talking to that race.
                     contextMenuItems = contact.Contact.ContactFactionId > 0
                         ? new[] { new MenuItemDefinition { Text = "Attempt Communication", Command = "diplomacy.attemptCommunication", CommandPayload = new { otherRaceId = contact.Contact.ContactFactionId } } }
