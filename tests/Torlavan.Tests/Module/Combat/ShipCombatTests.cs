@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
@@ -14,6 +15,8 @@ using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Sensors.Enums;
 using Torlavan4X.Core.Features.Ship.Components;
+
+using static Torlavan.Tests.Module.SystemView.SweepFleetTests;
 
 namespace Torlavan.Tests.Module.Combat;
 
@@ -67,6 +70,103 @@ public sealed class ShipCombatTests
 
         await RunUntilAsync(player, () => { lock (shots) return shots.Any(s => s.Attacker == defender && races.GetValueOrDefault(s.Target) == hostiles); });
     }
+
+    [Fact]
+    public async Task ASensorContactClickedInTheContactsPanelShowsItsDetails()
+    {
+        using var server = new ServerFixture();
+        var world = server.Services.GetRequiredService<IWorld>();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var survey = (await server.LookupAsync("Survey Squadron 1")).Single();
+        await player.ConsoleAsync(server, FormattableString.Invariant(
+            $"core.sm_spawn_hostile_fleet {survey.GetProperty("x").GetDouble()} {survey.GetProperty("y").GetDouble()}"));
+        await RunUntilAsync(player, () => { var any = false; world.ForEach((EntityId _, ref SensorContact c) => any = true); return any; });
+
+        var since = player.Count;
+        await player.SendCommandAsync("system_view.switch_side_tab", new { tabId = "contacts" });
+        await player.SendCommandAsync("core.system_view.set_contact_age_filter", new { selectedValue = "All" });
+        var patch = await player.WaitForAsync("UI.Patch", p => ContactsPatch(p, "sv_sensor_contacts_tree", v => Descendants(v).Any(IsContactLeaf)), since);
+        var leaf = Descendants(ContactsValue(patch, "sv_sensor_contacts_tree")).First(IsContactLeaf);
+
+        since = player.Count;
+        await player.SendCommandAsync(leaf.GetProperty("command").GetString()!, leaf.GetProperty("commandPayload"));
+        await player.WaitForAsync("UI.Patch", p => ContactsPatch(p, "sv_sensor_contact_detail_panel", v => v.ValueKind == JsonValueKind.True), since);
+
+        static bool IsContactLeaf(JsonElement n) => n.TryGetProperty("id", out var id) && id.GetString()!.StartsWith("sensor_contact_");
+    }
+
+    [Fact]
+    public async Task TheContactsAgeFilterOffersTheAgeItFiltersBy()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.WaitForAsync("UI.Update", u => SessionClient.ViewId(u) == "system_view");
+        var choices = Find(view, "sv_sensor_contact_age_group")!.Value.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("value").GetString()).ToList();
+
+        var since = player.Count;
+        await player.SendCommandAsync("system_view.switch_side_tab", new { tabId = "contacts" });
+        var patch = await player.WaitForAsync("UI.Patch", p => ContactsPatch(p, "sv_sensor_contact_age_group", _ => true), since);
+
+        Assert.Contains(ContactsValue(patch, "sv_sensor_contact_age_group").GetString(), choices);
+    }
+
+    [Fact]
+    public async Task TheCombatLogGridHasAColumnForEachFieldOfItsRows()
+    {
+        using var server = new ServerFixture();
+        var shots = 0;
+        server.Services.GetRequiredService<IEventBus>().Subscribe<CombatBeamAttackEvent>(_ => Interlocked.Increment(ref shots));
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var survey = (await server.LookupAsync("Survey Squadron 1")).Single();
+        await player.ConsoleAsync(server, FormattableString.Invariant(
+            $"core.sm_spawn_hostile_fleet {survey.GetProperty("x").GetDouble()} {survey.GetProperty("y").GetDouble()}"));
+        await RunUntilAsync(player, () => Volatile.Read(ref shots) > 0);
+
+        var view = await player.SendAndWaitForViewAsync("core.toggle_combat_log", null, "combat_log");
+        var grid = Find(view, "combat_log_grid")!.Value;
+        var fields = grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()).ToList();
+
+        var row = grid.GetProperty("rows").EnumerateArray().First();
+        Assert.All(row.EnumerateObject().Select(p => p.Name).Where(n => n is not ("id" or "isSelected")), f => Assert.Contains(f, fields));
+    }
+
+    [Fact]
+    public async Task AWeaponDraggedOntoAFireControlInTheEngagementWindowIsAssignedToIt()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
+        var ship = (await server.StageAsync("spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth" }))
+            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+
+        await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        var since = player.Count;
+        await player.SendCommandAsync("core.engagement.open", new { shipId = ship });
+        var overlay = await player.WaitForAsync("UI.OverlayWindows", o => Find(o, "engagement_assignment_tree") is { } t
+            && Descendants(t).Any(n => Id(n).StartsWith("shipcombat:BeamWeapon:")), since);
+        var tree = Find(overlay, "engagement_assignment_tree")!.Value;
+        var fc = Descendants(tree).First(n => Id(n).StartsWith("shipcombat:BeamFC:") && Descendants(n).All(c => !Id(c).StartsWith("shipcombat:BeamWeapon:")));
+        var weapon = Id(Descendants(tree).First(n => Id(n).StartsWith("shipcombat:BeamWeapon:")));
+        Assert.True(tree.TryGetProperty("onNodeMoved", out var onNodeMoved) && onNodeMoved.ValueKind == JsonValueKind.String);
+        await player.SendCommandAsync(onNodeMoved.GetString()!, new { nodeId = weapon, targetId = Id(fc) });
+
+        since = player.Count;
+        await player.SendCommandAsync("core.engagement.select_ship", new { shipId = ship });
+        await player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out var changes)
+            && Descendants(changes).Any(n => Id(n) == Id(fc) && Descendants(n).Any(c => Id(c) == weapon)), since);
+
+        static string Id(JsonElement n) => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String ? id.GetString()! : "";
+    }
+
+    private static bool ContactsPatch(JsonElement patch, string id, Func<JsonElement, bool> match)
+        => patch.TryGetProperty("patches", out var patches) && patches.EnumerateArray()
+            .Any(p => p.TryGetProperty("viewId", out var v) && v.GetString() == id && match(p.GetProperty("val")));
+
+    private static JsonElement ContactsValue(JsonElement patch, string id)
+        => patch.GetProperty("patches").EnumerateArray().Last(p => p.TryGetProperty("viewId", out var v) && v.GetString() == id).GetProperty("val");
 
     /// <summary>
     /// Lets the game run until the condition holds on the beam reports, starting the clock again
