@@ -413,6 +413,12 @@ public sealed class IndustryUiController
 
         tree.Nodes ??= new List<TreeNodeDefinition>();
         tree.Nodes.Clear();
+        // The search box and the tree show the stored filter, as the leaders tree does.
+        tree.FilterText = state.IndustryTreeFilterText.ToString();
+        if (WidgetUtils.FindById(root, "input_industry_tree_search") is InputDefinition searchInput)
+        {
+            searchInput.Value = tree.FilterText;
+        }
 
         var selectedTemplateId = state.SelectedIndustryTemplateId.ToString();
         var selectedComponentDesignId = state.SelectedIndustryComponentDesignId.Id;

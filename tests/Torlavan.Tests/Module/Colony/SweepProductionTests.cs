@@ -74,4 +74,19 @@ public sealed class SweepProductionTests
         await player.SendCommandAsync("core.research.category_changed", new { id = "select_research_category", value = "All Fields" });
         await player.WaitForAsync("UI.Patch", p => Value(p, "label_project_description", "Text")?.GetString() == "A custom component design awaiting research assignment.", since);
     }
+
+    [Fact]
+    public async Task TheIndustryTreeSearchFiltersTheProjectTree()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
+        var since = player.Count;
+        await player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 1 });
+        await player.WaitForAsync("UI.Patch", p => Value(p, "industry_tree", "Nodes") is not null, since);
+
+        since = player.Count;
+        await player.SendCommandAsync("core.industry_set_tree_filter", new { id = "input_industry_tree_search", value = "mine" });
+        await player.WaitForAsync("UI.Patch", p => Value(p, "industry_tree", "FilterText")?.GetString() == "mine", since);
+    }
 }
