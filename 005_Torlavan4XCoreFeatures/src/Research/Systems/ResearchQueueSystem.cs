@@ -76,7 +76,7 @@ public sealed class ResearchQueueSystem : ISystem
                 $"Research completed: {projectName}",
                 new EntityId(project.RaceId, 0),
                 EntityId.Invalid,
-                EntityId.Invalid,
+                project.ColonyId,
                 project.AssignedScientist,
                 0.0,
                 0.0,

@@ -7,6 +7,7 @@ using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Features.Research.Components;
 using Torlavan4X.Core.Features.Ship.Components;
 
 using static Torlavan.Tests.Module.Colony.ColonyScreenTests;
@@ -88,5 +89,31 @@ public sealed class SweepProductionTests
         since = player.Count;
         await player.SendCommandAsync("core.industry_set_tree_filter", new { id = "input_industry_tree_search", value = "mine" });
         await player.WaitForAsync("UI.Patch", p => Value(p, "industry_tree", "FilterText")?.GetString() == "mine", since);
+    }
+
+    [Fact]
+    public async Task TheResearchCompletedToastOpensTheColonyTheProjectRanAt()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var earth = (await server.LookupAsync("Earth")).Single().GetProperty("id").GetProperty("id").GetInt64();
+        var humans = (await server.LookupAsync("Humans")).Single().GetProperty("id").GetProperty("id").GetInt64();
+        // A project one research point short of its cost, as ResearchProjectFactory creates it at Earth.
+        await OnGameLoopAsync(server, player, world =>
+        {
+            var project = world.CreateEntity();
+            project.Set(new ResearchProjectAssignment
+            {
+                TechnologyId = "tech:nuclear_thermal_engine", Field = "Core:PowerAndPropulsion", TotalCostRP = 2500, ProgressRP = 2499,
+                LabCount = 10, ColonyId = new EntityId(earth, 0), RaceId = (int)humans, IsActive = true,
+            });
+            return project.Id;
+        });
+
+        var since = player.Count;
+        await server.RunTimeAsync(86400);
+        var toast = await player.WaitForAsync("Toast.Show", t => t.GetProperty("title").GetString() == "Research Completed", since);
+        Assert.Equal("core.open_colony", toast.GetProperty("actionCommand").GetString());
+        Assert.Equal(earth, toast.GetProperty("actionPayload").GetProperty("pop_id").GetInt64());
     }
 }
