@@ -179,7 +179,7 @@ internal static class CivilianTabUiController
                 ["amount"] = total.ToString(),
                 ["demand"] = demand.ToString(),
                 ["supply"] = supply.ToString(),
-                ["Id"] = ((int)type).ToString(),
+                ["id"] = ((int)type).ToString(),
             };
 
             // Build context menu items. Scrap is always available;

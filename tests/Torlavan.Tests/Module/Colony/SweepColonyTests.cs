@@ -51,4 +51,26 @@ public sealed class SweepColonyTests
         await player.SendCommandAsync("core.terraform_select_gas", new { id = "select_colony_terraform_gas", value = none });
         await player.WaitForAsync("UI.Patch", p => Value(p, "select_colony_terraform_gas", "Value")?.GetString() == none, since);
     }
+
+    [Fact]
+    public async Task ASpaceMasterSetsAnInstallationsDemandInTheCivilianTabsGrid()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
+        var demand = QuickStartSession.Widget(view, "datagrid_sm_unified_installations").GetProperty("columns").EnumerateArray()
+            .Single(c => c.GetProperty("field").GetString() == "demand");
+        var since = player.Count;
+        await player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 8 });
+        var tab = await player.WaitForAsync("UI.Patch", p => Value(p, "datagrid_sm_unified_installations", "Rows")?.GetArrayLength() > 0, since);
+        var mines = Value(tab, "datagrid_sm_unified_installations", "Rows")!.Value.EnumerateArray()
+            .Single(r => r.GetProperty("installation_type").GetString()!.StartsWith("Automated Mine"));
+
+        // A cell edit sends the column's command with the row's id, the column's field and the value typed.
+        since = player.Count;
+        await player.SendCommandAsync(demand.GetProperty("editCommand").GetString()!, new { rowKey = mines.GetProperty("id"), field = "demand", value = "50" });
+        await player.WaitForAsync("UI.Patch", p => Value(p, "datagrid_sm_unified_installations", "Rows") is { } rows
+            && rows.EnumerateArray().Any(r => r.GetProperty("installation_type").GetString()!.StartsWith("Automated Mine") && r.GetProperty("demand").GetString() == "50"), since);
+    }
 }
