@@ -77,7 +77,7 @@ public sealed class SweepJoinTests
 
         // Only the other client left; the speed this one sets holds.
         await player.SendCommandAsync("core.set_speed", new { value = 3600 });
-        await Task.Delay(1500);
+        await WaitForTheClockToRunAsync(server, 7200);
         Assert.Equal(3600, server.Services.GetRequiredService<IGameLoop>().TimeScale);
         Assert.DoesNotContain(player.Received("Time.SpeedChanged"), s => s.GetProperty("currentSpeed").GetDouble() == 0);
     }
@@ -96,7 +96,7 @@ public sealed class SweepJoinTests
         await using var back = await server.JoinAsync("?access_token=" + token);
         await back.WaitForAsync("UI.Update");
         await back.SendCommandAsync("core.request_speed", new { value = 30 });
-        await Task.Delay(1500);
+        await WaitForTheClockToRunAsync(server, 60);
         Assert.Equal(30, server.Services.GetRequiredService<IGameLoop>().TimeScale);
     }
 
@@ -112,5 +112,24 @@ public sealed class SweepJoinTests
         await player.SendAndWaitForViewAsync("p4x.game.info.close", null, "system_view");
 
         await player.SendAndWaitForViewAsync("core.toggle_naming_policy", null, "naming_policy");
+    }
+
+    /// <summary>Waits until the game clock has run on by that many game seconds; a paused clock fails.</summary>
+    private static async Task WaitForTheClockToRunAsync(ServerFixture server, double seconds)
+    {
+        double Clock()
+        {
+            double total = 0;
+            server.Services.GetRequiredService<IWorld>().ForEach((EntityId _, ref GameTimeComponent clock) => total = clock.TotalTime);
+            return total;
+        }
+
+        var start = Clock();
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (Clock() < start + seconds)
+        {
+            Assert.True(DateTime.UtcNow < until, "the game clock stood still");
+            await Task.Delay(100);
+        }
     }
 }
