@@ -52,7 +52,7 @@ public sealed class SweepSettingsTests
     }
 
     [Fact]
-    public async Task TheEventLogShowsAnEventsMessageInOneOfItsColumns()
+    public async Task TheEventLogShowsAnEventsMessageInOneOfItsColumnsAndSelectsTheRowClicked()
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
@@ -64,8 +64,14 @@ public sealed class SweepSettingsTests
         var row = patch.GetProperty("patches").EnumerateArray().Single(p => p.GetProperty("setter").GetString() == "Rows")
             .GetProperty("value").EnumerateArray().Single(r => r.GetRawText().Contains("\"shown in a column\""));
         var field = row.EnumerateObject().Single(p => p.Value.ValueKind == JsonValueKind.String && p.Value.GetString() == "shown in a column").Name;
-        var columns = Torlavan.Tests.Module.SystemView.SweepFleetTests.Find(view, "event_log_grid")!.Value.GetProperty("columns");
-        Assert.Contains(columns.EnumerateArray(), c => c.GetProperty("field").GetString() == field);
+        var grid = Torlavan.Tests.Module.SystemView.SweepFleetTests.Find(view, "event_log_grid")!.Value;
+        Assert.Contains(grid.GetProperty("columns").EnumerateArray(), c => c.GetProperty("field").GetString() == field);
+
+        // A row clicked in the grid is the one marked selected.
+        since = player.Count;
+        var key = row.GetProperty("id").GetString();
+        await player.SendCommandAsync(grid.GetProperty("onSelectionChanged").GetString()!, new { selectedKey = key, row });
+        await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("\"IsSelected\":true") && p.GetRawText().Contains(key!), since);
     }
 
     [Fact]
