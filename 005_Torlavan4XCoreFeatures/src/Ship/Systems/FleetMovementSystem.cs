@@ -50,6 +50,11 @@ namespace Torlavan4X.Core.Features.Ship.Systems
         /// moved this tick.
         /// </summary>
         private readonly List<PendingCargoTransfer> _pendingCargoTransfers = new();
+        /// <summary>
+        /// Divide and detach orders (121, 128, 131, 132) queued while fleets are iterated. They
+        /// make new fleets, so they run only after the fleet loop, as the cargo transfers do.
+        /// </summary>
+        private readonly List<(EntityId FleetId, int ActionType)> _pendingFleetDetaches = new();
 
         public FleetMovementSystem(IEventBus? eventBus = null)
         {
@@ -73,6 +78,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
             // The list is cleared at the start of the update, so transfers queued in an earlier
             // update are never replayed.
             _pendingCargoTransfers.Clear();
+            _pendingFleetDetaches.Clear();
             world.ForEach((EntityId fleetId, ref FleetComponent fleet) =>
             {
                 // Fleets that are stopped, or that are not in a system, skip the movement loop.
@@ -616,6 +622,11 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 }
 
                 PublishColonyEvent(world, transfer.FleetId, transfer.RaceId, transfer.SystemId, transfer.BodyId, transfer.TotalTime, success, message);
+            }
+
+            for (int index = 0; index < _pendingFleetDetaches.Count; index++)
+            {
+                ExecuteFleetDetachOrder(world, _pendingFleetDetaches[index].FleetId, _pendingFleetDetaches[index].ActionType);
             }
 
             // Fix up carried fleets: snap X/Y to their carrier's current position.
@@ -1208,6 +1219,13 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                     return;
                 }
 
+                // Divide and detach orders split the fleet through the naval window's detach.
+                if (action.ActionType is 121 or 128 or 131 or 132)
+                {
+                    _pendingFleetDetaches.Add((fleetId, action.ActionType));
+                    return;
+                }
+
                 string actionName = ActionDefinition.GetActionDisplayName(action.ActionType);
                 if (category == ActionCategory.FleetManagement)
                 {
@@ -1235,6 +1253,81 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                     Y = fleetY
                 });
             });
+        }
+
+        /// <summary>
+        /// Divide Fleet into Single Ships (121) leaves the fleet its first ship and makes every
+        /// other ship a fleet of its own. Detach Non-Survey Ships (128), Detach Tankers (131) and
+        /// Detach Colliers (132) move the matching ships together into one new fleet; a fleet made
+        /// up only of such ships is left as it is. The new fleets are made by the naval window's
+        /// detach, at the fleet's place.
+        /// </summary>
+        private void ExecuteFleetDetachOrder(IWorld world, EntityId fleetId, int actionType)
+        {
+            IEntityRef? fleetEntity = world.GetEntity(fleetId);
+            if (fleetEntity is null || !fleetEntity.Has<FleetComponent>())
+            {
+                return;
+            }
+
+            FleetComponent fleet = fleetEntity.Get<FleetComponent>();
+            EntityId raceId = NormalizeEntityId(fleet.RaceEntityId);
+            var snapshot = Torlavan4X.Core.Features.SystemView.NavalOrganizationReadModel.BuildSnapshot(world, null!, raceId);
+            List<EntityId> shipIds = Torlavan4X.Core.Features.SystemView.NavalOrganizationHierarchy.GetFleetShipIds(snapshot, fleetId.Id);
+            var selection = new Torlavan4X.Core.Features.SystemView.NavalOrganizationSelection(Torlavan4X.Core.Features.SystemView.NavalOrganizationNodeType.Fleet, fleetId);
+
+            var groups = new List<List<EntityId>>();
+            if (actionType == 121)
+            {
+                for (int i = 1; i < shipIds.Count; i++)
+                {
+                    groups.Add(new List<EntityId> { shipIds[i] });
+                }
+            }
+            else
+            {
+                var leaving = new List<EntityId>();
+                foreach (EntityId shipId in shipIds)
+                {
+                    snapshot.ShipClassRefs.TryGetValue(shipId.Id, out var classRef);
+                    snapshot.Classes.TryGetValue(classRef.ClassEntityId, out var shipClass);
+                    snapshot.ClassStats.TryGetValue(classRef.ClassEntityId, out var stats);
+                    bool leaves = actionType switch
+                    {
+                        128 => stats.GeoSurveyPoints <= 0 && stats.GravSurveyPoints <= 0,
+                        131 => shipClass.Tanker,
+                        _ => shipClass.Collier
+                    };
+                    if (leaves)
+                    {
+                        leaving.Add(shipId);
+                    }
+                }
+
+                if (leaving.Count > 0 && leaving.Count < shipIds.Count)
+                {
+                    groups.Add(leaving);
+                }
+            }
+
+            foreach (List<EntityId> group in groups)
+            {
+                var result = Torlavan4X.Core.Features.SystemView.NavalOrganizationService.TryDetachSelection(world, raceId, selection, group);
+                if (!result.Success)
+                {
+                    _eventBus?.Publish(new GameEventOccurred
+                    {
+                        EventTypeId = 5402,
+                        Message = result.Message,
+                        RaceId = raceId,
+                        SystemId = NormalizeEntityId(fleet.SystemEntityId),
+                        FleetId = fleetId,
+                        X = fleet.X,
+                        Y = fleet.Y
+                    });
+                    return;
+                }
+            }
         }
 
         private void PublishTractorResult(TractorOrderService.Result result, EntityId raceId, EntityId systemId, EntityId fleetId, double x, double y)

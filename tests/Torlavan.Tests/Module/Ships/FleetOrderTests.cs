@@ -138,6 +138,53 @@ public sealed class FleetOrderTests
     }
 
     [Fact]
+    public async Task DetachNonSurveyShipsAndDivideFleetOrdersSplitTheFleetWhenItReachesTheWaypoint()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        // An armed escort without survey sensors joins the two survey ships; the hostile spawn that
+        // brings its design stays far out, away from Earth.
+        await Torlavan.Tests.Module.Session.SessionClient.ConsoleAsync(session.Player, session.Server, "sm.toggle");
+        await Torlavan.Tests.Module.Session.SessionClient.ConsoleAsync(session.Player, session.Server, "core.sm_spawn_hostile_fleet 20000000000 0");
+        var escort = (await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth", fleet = "Survey Squadron 1" }))
+            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+        var surveyShips = session.All<ShipFleetRef>().Where(s => s.Value.FleetEntityId == fleetId.Id && s.Id.Id != escort).Select(s => s.Id.Id).ToList();
+        Assert.Equal(2, surveyShips.Count);
+        var earth = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Earth"))[0].GetProperty("id").GetProperty("id").GetInt64();
+        long FleetOf(long shipId) => session.World.GetEntity(new EntityId((int)shipId, 0))!.Get<ShipFleetRef>().FleetEntityId;
+
+        async Task OrderAtEarthAsync(int action, Func<bool> done)
+        {
+            await session.SendAsync("core.toggle_naval_organization");
+            await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+            await session.SendAsync("core.system_view.set_naval_movement_location", new { value = earth.ToString() });
+            await session.SendAsync("core.system_view.set_naval_movement_action", new { value = action.ToString() });
+            await session.SendAsync("core.system_view.add_naval_movement_order");
+            await session.SendAsync("core.toggle_naval_organization");
+            await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
+            for (var i = 0; i < 200 && !done(); i++)
+                await Task.Delay(100);
+            await session.SendAsync("core.speed_pause");
+        }
+
+        // Detach Non-Survey Ships: the escort leaves into a fleet of its own, the survey ships stay.
+        await OrderAtEarthAsync(FleetWaypointActionType.DetachNonSurveyShips, () => FleetOf(escort) != fleetId.Id);
+        Assert.NotEqual(fleetId.Id, FleetOf(escort));
+        Assert.All(surveyShips, s => Assert.Equal(fleetId.Id, FleetOf(s)));
+        var escortFleet = session.World.GetEntity(new EntityId((int)FleetOf(escort), 0))!.Get<FleetComponent>();
+        var surveyFleet = session.World.GetEntity(fleetId)!.Get<FleetComponent>();
+        Assert.Equal((surveyFleet.X, surveyFleet.Y, 1, 2), (escortFleet.X, escortFleet.Y, escortFleet.ShipCount, surveyFleet.ShipCount));
+
+        // Divide Fleet into Single Ships: the fleet keeps one survey ship, the other becomes a fleet of its own.
+        await OrderAtEarthAsync(FleetWaypointActionType.DivideFleet, () => FleetOf(surveyShips[0]) != FleetOf(surveyShips[1]));
+        var surveyFleets = surveyShips.Select(FleetOf).ToList();
+        Assert.Contains(fleetId.Id, surveyFleets);
+        Assert.NotEqual(surveyFleets[0], surveyFleets[1]);
+        Assert.DoesNotContain(FleetOf(escort), surveyFleets);
+        Assert.Equal(1, session.World.GetEntity(fleetId)!.Get<FleetComponent>().ShipCount);
+    }
+
+    [Fact]
     public void AConditionalOrderFiresWhenItsConditionHoldsAndNeverWithoutACondition()
     {
         var world = new World();
