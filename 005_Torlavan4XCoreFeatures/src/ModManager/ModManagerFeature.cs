@@ -245,6 +245,9 @@ public sealed class ModManagerFeature : IFeature
     {
         if (payload is not JsonElement json || json.ValueKind != JsonValueKind.Object)
             return;
+        // A grid's selection {selectedKey, row} carries the row's own commandPayload.
+        if (json.TryGetProperty("row", out var row) && row.ValueKind == JsonValueKind.Object && row.TryGetProperty("commandPayload", out var rowPayload))
+            json = rowPayload;
 
         var kind = json.TryGetProperty("kind", out var kindProp) ? kindProp.GetString() : null;
         var id = json.TryGetProperty("id", out var idProp) ? idProp.GetString() : null;

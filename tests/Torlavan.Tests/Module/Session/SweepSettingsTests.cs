@@ -37,7 +37,7 @@ public sealed class SweepSettingsTests
     }
 
     [Fact]
-    public async Task TheModManagersModListShowsEachModsNameAndOnOffStateInItsColumns()
+    public async Task TheModManagersModListShowsEachModsNameAndOnOffStateAndTheInspectorShowsTheModClicked()
     {
         using var server = new ServerFixture();
         await using var player = await server.JoinAtMainMenuAsync();
@@ -49,6 +49,10 @@ public sealed class SweepSettingsTests
         Assert.Contains("module", fields);
         Assert.Contains("state", fields);
         Assert.Equal("Torlavan 4X Core", row.GetProperty("module").GetString());
+
+        // The row clicked is the mod the inspector shows.
+        view = await player.SendAndWaitForViewAsync(grid.GetProperty("onSelectionChanged").GetString()!, new { selectedKey = "torlavan4x.core", row }, "mod_manager");
+        Assert.Equal("Torlavan 4X Core", Torlavan.Tests.Module.SystemView.SweepFleetTests.Find(view, "inspector_title")!.Value.GetProperty("text").GetString());
     }
 
     [Fact]
