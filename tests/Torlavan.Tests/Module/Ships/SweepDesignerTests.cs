@@ -173,4 +173,63 @@ public sealed class SweepDesignerTests
         var laser = Assert.Single(session.All<ComponentDesign>(), d => !before.Contains(d.Id)).Value;
         Assert.Equal($"10cm C{rate:0}", laser.AutoDesignation.ToString());
     }
+
+    /// <summary>Selects the category, types the values into its inputs and creates the design; returns its stats.</summary>
+    private static async Task<JsonElement> CreateWithInputs(QuickStartSession session, string category, params (string Id, string Value)[] inputs)
+    {
+        await session.InputAsync(session.View("component_designer"), "designer_category_select", category);
+        foreach (var (id, value) in inputs)
+            await session.InputAsync(session.View("component_designer"), id, value);
+        var before = session.All<ComponentDesign>().Select(d => d.Id).ToHashSet();
+        await session.ClickAsync(session.View("component_designer"), "designer_create_button");
+        var design = Assert.Single(session.All<ComponentDesign>(), d => !before.Contains(d.Id)).Value;
+        return JsonDocument.Parse(design.StatsJson.ToString()).RootElement;
+    }
+
+    [Fact]
+    public async Task AMissileLaunchersMaxMissileSizeInputSetsItsSize()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
+        await session.OpenAsync("core.toggle_designer", "component_designer");
+
+        var stats = await CreateWithInputs(session, "Core:MissileLaunchers", ("designer_dropdown_2", "4"));
+
+        // With no launcher size tech the launcher is as large as its missile; crew is 3 per MSP.
+        Assert.Equal((4d, 4d, 200d, 12d), (stats.GetProperty("max_missile_size").GetDouble(), stats.GetProperty("size_hs").GetDouble(),
+            stats.GetProperty("size_tons").GetDouble(), stats.GetProperty("crew").GetDouble()));
+    }
+
+    [Fact]
+    public async Task AJumpEnginesMaxShipSizeInputSetsTheShipSizeItCanJump()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
+        await session.OpenAsync("core.toggle_designer", "component_designer");
+
+        var stats = await CreateWithInputs(session, "Core:JumpEngines", ("designer_dropdown_3", "10000"));
+
+        Assert.Equal(10_000d, stats.GetProperty("max_ship_size").GetDouble());
+        Assert.True(stats.GetProperty("size_tons").GetDouble() > 250);
+    }
+
+    [Fact]
+    public async Task SensorAndFireControlSizeResolutionAndModifierInputsReachTheirCalculators()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
+        await session.OpenAsync("core.toggle_designer", "component_designer");
+
+        var active = await CreateWithInputs(session, "Core:ActiveSensors", ("designer_dropdown_2", "2"), ("designer_dropdown_3", "20"));
+        Assert.Equal((2d, 20d), (active.GetProperty("size_hs").GetDouble(), active.GetProperty("resolution").GetDouble()));
+        var mfc = await CreateWithInputs(session, "Core:MissileFireControl", ("designer_dropdown_2", "2"), ("designer_dropdown_3", "20"));
+        Assert.Equal((2d, 20d), (mfc.GetProperty("size_hs").GetDouble(), mfc.GetProperty("resolution").GetDouble()));
+        var thermal = await CreateWithInputs(session, "Core:ThermalSensors", ("designer_dropdown_1", "2"));
+        Assert.Equal(2d, thermal.GetProperty("size_hs").GetDouble());
+        var em = await CreateWithInputs(session, "Core:EMDetectionSensors", ("designer_dropdown_1", "2"));
+        Assert.Equal(2d, em.GetProperty("size_hs").GetDouble());
+        // Size is range modifier x tracking modifier / 2, halved for the default radio choice.
+        var bfc = await CreateWithInputs(session, "Core:DirectFireControl", ("designer_dropdown_2", "2"), ("designer_dropdown_3", "1.5"));
+        Assert.Equal(0.75, bfc.GetProperty("size_hs").GetDouble());
+    }
 }
