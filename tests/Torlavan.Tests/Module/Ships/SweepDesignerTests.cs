@@ -232,4 +232,19 @@ public sealed class SweepDesignerTests
         var bfc = await CreateWithInputs(session, "Core:DirectFireControl", ("designer_dropdown_2", "2"), ("designer_dropdown_3", "1.5"));
         Assert.Equal(0.75, bfc.GetProperty("size_hs").GetDouble());
     }
+
+    [Fact]
+    public async Task PowerPlantAndShieldSizeAndRailgunShotsInputsReachTheirCalculators()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
+        await session.OpenAsync("core.toggle_designer", "component_designer");
+
+        var plant = await CreateWithInputs(session, "Core:PowerPlants", ("designer_dropdown_2", "4"));
+        Assert.Equal((4d, 200d), (plant.GetProperty("size_hs").GetDouble(), plant.GetProperty("size_tons").GetDouble()));
+        var shield = await CreateWithInputs(session, "Core:ShieldGenerators", ("designer_dropdown_2", "20"));
+        Assert.Equal((20d, 1000d), (shield.GetProperty("size_hs").GetDouble(), shield.GetProperty("size_tons").GetDouble()));
+        var railgun = await CreateWithInputs(session, "Core:Railgun", ("designer_dropdown_3", "2"));
+        Assert.Equal(2d, railgun.GetProperty("shots").GetDouble());
+    }
 }
