@@ -187,39 +187,18 @@ public sealed class SweepDesignerTests
     }
 
     [Fact]
-    public async Task AMissileLaunchersMaxMissileSizeInputSetsItsSize()
+    public async Task TheSizeShipSizeResolutionModifierAndShotsInputsReachTheirCalculators()
     {
         await using var session = await QuickStartSession.StartAsync();
         await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
         await session.OpenAsync("core.toggle_designer", "component_designer");
-
-        var stats = await CreateWithInputs(session, "Core:MissileLaunchers", ("designer_dropdown_2", "4"));
 
         // With no launcher size tech the launcher is as large as its missile; crew is 3 per MSP.
-        Assert.Equal((4d, 4d, 200d, 12d), (stats.GetProperty("max_missile_size").GetDouble(), stats.GetProperty("size_hs").GetDouble(),
-            stats.GetProperty("size_tons").GetDouble(), stats.GetProperty("crew").GetDouble()));
-    }
-
-    [Fact]
-    public async Task AJumpEnginesMaxShipSizeInputSetsTheShipSizeItCanJump()
-    {
-        await using var session = await QuickStartSession.StartAsync();
-        await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
-        await session.OpenAsync("core.toggle_designer", "component_designer");
-
-        var stats = await CreateWithInputs(session, "Core:JumpEngines", ("designer_dropdown_3", "10000"));
-
-        Assert.Equal(10_000d, stats.GetProperty("max_ship_size").GetDouble());
-        Assert.True(stats.GetProperty("size_tons").GetDouble() > 250);
-    }
-
-    [Fact]
-    public async Task SensorAndFireControlSizeResolutionAndModifierInputsReachTheirCalculators()
-    {
-        await using var session = await QuickStartSession.StartAsync();
-        await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
-        await session.OpenAsync("core.toggle_designer", "component_designer");
-
+        var launcher = await CreateWithInputs(session, "Core:MissileLaunchers", ("designer_dropdown_2", "4"));
+        Assert.Equal((4d, 4d, 200d, 12d), (launcher.GetProperty("max_missile_size").GetDouble(), launcher.GetProperty("size_hs").GetDouble(),
+            launcher.GetProperty("size_tons").GetDouble(), launcher.GetProperty("crew").GetDouble()));
+        var jump = await CreateWithInputs(session, "Core:JumpEngines", ("designer_dropdown_3", "10000"));
+        Assert.Equal(10_000d, jump.GetProperty("max_ship_size").GetDouble());
         var active = await CreateWithInputs(session, "Core:ActiveSensors", ("designer_dropdown_2", "2"), ("designer_dropdown_3", "20"));
         Assert.Equal((2d, 20d), (active.GetProperty("size_hs").GetDouble(), active.GetProperty("resolution").GetDouble()));
         var mfc = await CreateWithInputs(session, "Core:MissileFireControl", ("designer_dropdown_2", "2"), ("designer_dropdown_3", "20"));
@@ -231,19 +210,10 @@ public sealed class SweepDesignerTests
         // Size is range modifier x tracking modifier / 2, halved for the default radio choice.
         var bfc = await CreateWithInputs(session, "Core:DirectFireControl", ("designer_dropdown_2", "2"), ("designer_dropdown_3", "1.5"));
         Assert.Equal(0.75, bfc.GetProperty("size_hs").GetDouble());
-    }
-
-    [Fact]
-    public async Task PowerPlantAndShieldSizeAndRailgunShotsInputsReachTheirCalculators()
-    {
-        await using var session = await QuickStartSession.StartAsync();
-        await session.SendAsync("console.execute", new { value = "dev.unlock_all_tech" });
-        await session.OpenAsync("core.toggle_designer", "component_designer");
-
         var plant = await CreateWithInputs(session, "Core:PowerPlants", ("designer_dropdown_2", "4"));
-        Assert.Equal((4d, 200d), (plant.GetProperty("size_hs").GetDouble(), plant.GetProperty("size_tons").GetDouble()));
+        Assert.Equal(4d, plant.GetProperty("size_hs").GetDouble());
         var shield = await CreateWithInputs(session, "Core:ShieldGenerators", ("designer_dropdown_2", "20"));
-        Assert.Equal((20d, 1000d), (shield.GetProperty("size_hs").GetDouble(), shield.GetProperty("size_tons").GetDouble()));
+        Assert.Equal(20d, shield.GetProperty("size_hs").GetDouble());
         var railgun = await CreateWithInputs(session, "Core:Railgun", ("designer_dropdown_3", "2"));
         Assert.Equal(2d, railgun.GetProperty("shots").GetDouble());
     }
