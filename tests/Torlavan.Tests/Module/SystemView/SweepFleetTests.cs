@@ -259,6 +259,47 @@ public sealed class SweepFleetTests
         Assert.Equal(fleet.GetProperty("text").GetString(), name.GetString());
     }
 
+    [Fact]
+    public async Task EveryNavalWindowGridGivenRowsForAFleetAndAShipShowsThemInColumns()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var map = player.Received("UI.Update").Last(u => SessionClient.ViewId(u) == "system_view");
+        var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        var fleet = Descendants(Find(view, "naval_tree")!.Value.GetProperty("nodes")).First(n => n.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString()!.StartsWith("naval:Fleet:"));
+        var ship = Descendants(fleet.GetProperty("children")).First(n => n.GetProperty("id").GetString()!.StartsWith("naval:Ship:"));
+
+        // The first row each grid is given while the fleet, then one of its ships, is selected.
+        var rows = new Dictionary<string, JsonElement>();
+        foreach (var node in new[] { fleet, ship })
+        {
+            var since = player.Count;
+            await player.SendCommandAsync(node.GetProperty("command").GetString()!, node.GetProperty("commandPayload"));
+            var patch = await player.WaitForAsync("UI.Patch", u => u.GetProperty("patches").EnumerateArray().Any(p => p.TryGetProperty("elementId", out var id) && id.GetString() == "naval_tree"
+                && Descendants(p.GetProperty("value")).Any(n => n.TryGetProperty("isSelected", out var s) && s.GetBoolean() && n.GetProperty("id").GetString() == node.GetProperty("id").GetString())), since);
+            foreach (var p in patch.GetProperty("patches").EnumerateArray().Where(p => p.TryGetProperty("elementId", out var id) && id.GetString()!.EndsWith("_grid")
+                         && p.GetProperty("property").GetString() == "Rows" && p.GetProperty("value").ValueKind == JsonValueKind.Array && p.GetProperty("value").GetArrayLength() > 0))
+                rows[p.GetProperty("elementId").GetString()!] = p.GetProperty("value")[0];
+        }
+
+        var main = new Dictionary<string, string>
+        {
+            ["naval_detail_grid"] = "value", ["naval_ship_list_grid"] = "ship_name", ["naval_history_grid"] = "event", ["naval_logistics_grid"] = "ship_name",
+            ["naval_fuel_grid"] = "fuel_state", ["naval_admin_grid"] = "value", ["naval_formation_settings_grid"] = "setting",
+            ["naval_ship_overview_crew_grid"] = "value", ["naval_ship_overview_logistics_grid"] = "value",
+        };
+        Assert.Equal(main.Keys.Order(), rows.Keys.Order());
+        foreach (var (grid, row) in rows)
+        {
+            List<string> Fields(JsonElement layout, string id) => Find(layout, id)!.Value.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+            var fields = Fields(view, grid);
+            Assert.True(fields.Contains(main[grid]), $"{grid} has no '{main[grid]}' column: [{string.Join(", ", fields)}]");
+            Assert.All(fields, f => Assert.True(row.TryGetProperty(f, out _), $"{grid}'s rows carry no '{f}'"));
+            // The system map's military panel shows the same rows in its twin of the grid.
+            Assert.Equal(fields, Fields(map, "sv_military_" + grid["naval_".Length..]));
+        }
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
