@@ -65,4 +65,32 @@ public sealed class SweepSmViewerTests
             && Find(u, "sv_body_table_grid")?.GetProperty("rows").EnumerateArray().Any(r => r.GetProperty("name").GetString() == "Mars"
                 && r.GetProperty("diameter").GetString() == "8,000 km") == true);
     }
+
+    [Fact]
+    public async Task EverySystemViewerGridGivenRowsShowsThemInColumns()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        var views = new List<JsonElement> { await player.SendAndWaitForViewAsync("core.toggle_system_viewer", null, "system_viewer") };
+        var earth = Find(views[0], "sv_body_table_grid")!.Value.GetProperty("rows").EnumerateArray().First(r => r.GetProperty("name").GetString() == "Earth");
+        views.Add(await player.SendAndWaitForViewAsync("core.system_viewer.select_body_row", new { selectedKey = earth.GetProperty("id"), row = earth }, "system_viewer"));
+        views.Add(await player.SendAndWaitForViewAsync("core.system_viewer.sm_modify_body", null, "system_viewer"));
+        await player.SendAndWaitForViewAsync("core.system_viewer.sm_modify_body_cancel", null, "system_viewer");
+        views.Add(await player.SendAndWaitForViewAsync("core.system_viewer.sm_create_system", null, "system_viewer"));
+
+        var main = new Dictionary<string, string>
+        {
+            ["sv_star_summary_grid"] = "name", ["sv_jump_point_grid"] = "destination", ["sv_mineral_detail_grid"] = "mineral", ["sv_atmosphere_grid"] = "gas",
+            ["sv_cc_projection_grid"] = "period", ["sv_modify_body_atmo_grid"] = "gas", ["sv_create_system_grid"] = "name",
+        };
+        foreach (var (grid, field) in main)
+        {
+            var shown = views.Select(v => Find(v, grid)!.Value).First(g => g.GetProperty("rows").GetArrayLength() > 0);
+            var fields = shown.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+            var row = shown.GetProperty("rows")[0];
+            Assert.True(fields.Contains(field), $"{grid} has no '{field}' column: [{string.Join(", ", fields)}]");
+            Assert.All(fields, f => Assert.True(row.TryGetProperty(f, out _), $"{grid}'s rows carry no '{f}'"));
+        }
+    }
 }
