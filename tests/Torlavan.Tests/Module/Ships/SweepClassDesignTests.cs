@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Ship.Components;
@@ -53,5 +54,36 @@ public sealed class SweepClassDesignTests
         var since = session.Player.Count;
         await session.Player.SendCommandAsync(item.GetProperty("Command").GetString()!, item.GetProperty("CommandPayload"));
         await session.Player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "naval_organization", since);
+    }
+
+    [Fact]
+    public async Task TheClassDesignGridsShowTheirRowsInColumns()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        // A missile design, still in research, for the ordnance catalogue once unavailable missiles are shown.
+        await session.OpenAsync("core.toggle_ordnance_designer", "ordnance_designer");
+        await session.SendAsync("core.ordnance.grid_edit", new { rowKey = "msp_warhead", field = "msp", value = "1" });
+        await session.SendAsync("core.ordnance.grid_edit", new { rowKey = "msp_fuel", field = "msp", value = "0.5" });
+        await session.ClickAsync(session.View("ordnance_designer"), "ordnance_create_button");
+        await session.OpenAsync("core.toggle_class_design", "class_design");
+        var view = session.View("class_design");
+        AssertShownInColumns(view, "class_design_ships_in_class_grid", "ship_name");
+        AssertShownInColumns(view, "class_design_ground_catalogue_grid", "name");
+
+        // A copy of the class has its size, so each is listed in the other's refit grids.
+        await session.ClickAsync(view, "btn_copy_class");
+        await session.SendAsync(Widget(session.View("class_design"), "class_design_ordnance_show_obsolete").GetProperty("command").GetString()!,
+            new { id = "class_design_ordnance_show_obsolete", isChecked = true });
+        view = session.View("class_design");
+        AssertShownInColumns(view, "refit_from_listed_grid", "class_name");
+        AssertShownInColumns(view, "refit_from_current_grid", "class_name");
+        AssertShownInColumns(view, "class_design_ordnance_catalogue_grid", "missile_name");
+    }
+
+    private static void AssertShownInColumns(JsonElement view, string gridId, string field)
+    {
+        var grid = Widget(view, gridId);
+        Assert.NotEmpty(grid.GetProperty("rows").EnumerateArray());
+        Assert.Contains(field, grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()));
     }
 }
