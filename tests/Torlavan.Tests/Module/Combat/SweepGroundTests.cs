@@ -19,4 +19,24 @@ public sealed class SweepGroundTests
         Assert.StartsWith("Infantry", text);
         Assert.Contains("12x Infantry", text);
     }
+
+    [Fact]
+    public async Task TheGroundForcesGridsShowTheirRowsInColumns()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("ground.forces.toggle", "ground_forces");
+        var view = session.View("ground_forces");
+        foreach (var grid in new[] { "gf_template_grid", "gf_template_element_grid", "gf_unit_class_grid", "gf_base_type_grid", "gf_armour_grid", "gf_capability_grid", "gf_component_type_grid" })
+            AssertShownInColumns(view, grid, "name");
+
+        await session.SelectRowAsync(view, "gf_template_element_grid", r => r.GetProperty("name").GetString() == "Infantry");
+        AssertShownInColumns(session.View("ground_forces"), "gf_template_detail_grid", "name");
+    }
+
+    private static void AssertShownInColumns(System.Text.Json.JsonElement view, string gridId, string field)
+    {
+        var grid = Widget(view, gridId);
+        Assert.NotEmpty(grid.GetProperty("rows").EnumerateArray());
+        Assert.Contains(field, grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()));
+    }
 }
