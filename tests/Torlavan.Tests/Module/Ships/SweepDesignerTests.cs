@@ -173,4 +173,22 @@ public sealed class SweepDesignerTests
         var laser = Assert.Single(session.All<ComponentDesign>(), d => !before.Contains(d.Id)).Value;
         Assert.Equal($"10cm C{rate:0}", laser.AutoDesignation.ToString());
     }
+
+    [Fact]
+    public async Task TheOrdnanceDesignersExistingDesignsGridShowsADesignsNameInAColumn()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_ordnance_designer", "ordnance_designer");
+        await session.SendAsync("core.ordnance.grid_edit", new { rowKey = "msp_warhead", field = "msp", value = "1" });
+        await session.SendAsync("core.ordnance.grid_edit", new { rowKey = "msp_fuel", field = "msp", value = "0.5" });
+        await session.ClickAsync(session.View("ordnance_designer"), "ordnance_create_button");
+
+        // The screen is opened again to read the grid whole.
+        await session.OpenAsync("core.toggle_ordnance_designer", "system_view");
+        await session.OpenAsync("core.toggle_ordnance_designer", "ordnance_designer");
+        var grid = Widget(session.View("ordnance_designer"), "ordnance_existing_designs_grid");
+        var name = Assert.Single(grid.GetProperty("rows").EnumerateArray()).GetProperty("name").GetString();
+        Assert.False(string.IsNullOrEmpty(name));
+        Assert.Contains("name", grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()));
+    }
 }
