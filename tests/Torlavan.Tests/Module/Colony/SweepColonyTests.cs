@@ -73,4 +73,25 @@ public sealed class SweepColonyTests
         await player.WaitForAsync("UI.Patch", p => Value(p, "datagrid_sm_unified_installations", "Rows") is { } rows
             && rows.EnumerateArray().Any(r => r.GetProperty("installation_type").GetString()!.StartsWith("Automated Mine") && r.GetProperty("demand").GetString() == "50"), since);
     }
+
+    [Fact]
+    public async Task TheAncientConstructsTabListsAConstructsBodyInItsColumns()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var colony = session.All<Torlavan4X.Core.Components.ColonyComponent>().First().Id;
+        await session.OnGameLoopAsync(w => w.GetEntity(colony)!.Set(
+            new Torlavan4X.Core.Features.Ruins.Components.AncientConstructComponent { ResearchField = 1, ResearchBonus = 1.1, IsActive = true }));
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        await session.SendAsync("core.select_colony_tab", new { tabIndex = 14 });
+
+        // The tab's rows come with the whole screen, which opens again on the tab last chosen.
+        await session.OpenAsync("core.toggle_colony", "system_view");
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        var grid = QuickStartSession.Widget(session.View("colony_management"), "datagrid_ancient_constructs");
+        var row = Assert.Single(grid.GetProperty("rows").EnumerateArray());
+        Assert.False(string.IsNullOrEmpty(row.GetProperty("body").GetString()));
+        var columns = grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()).ToList();
+        Assert.Contains("body", columns);
+        Assert.Contains("field", columns);
+    }
 }
