@@ -124,6 +124,21 @@ internal static class GroundCombatSupport
     }
 
     /// <summary>
+    /// True while any element of the formation has units left. Casualties lower the elements'
+    /// UnitCount and leave the formation in place, so a wiped-out formation still exists.
+    /// </summary>
+    public static bool FormationHasUnits(IWorld world, EntityId formationEntityId)
+    {
+        bool hasUnits = false;
+        world.ForEach<GroundFormationElement>((EntityId _, ref GroundFormationElement element) =>
+        {
+            if (element.FormationEntityId == formationEntityId && element.UnitCount > 0)
+                hasUnits = true;
+        });
+        return hasUnits;
+    }
+
+    /// <summary>
     /// Scans every capability record. The flag stops later matches from mattering but does not end
     /// the scan.
     /// </summary>

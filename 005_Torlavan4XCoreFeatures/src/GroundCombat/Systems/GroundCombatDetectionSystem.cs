@@ -35,6 +35,8 @@ namespace Torlavan4X.Core.Features.GroundCombat.Systems
                 // take no part in combat.
                 if (formation.PopulationId <= 0) return;
                 if (formation.ShipEntityId != EntityId.Invalid) return;
+                // A formation whose elements have all been wiped out fights no more.
+                if (!GroundCombatSupport.FormationHasUnits(world, entity)) return;
 
                 // PopulationId is used directly as the body id key, matching SystemBodyEntityId.Id
                 // on states.

@@ -157,16 +157,18 @@ public sealed class GroundCombatTelemetrySystem : ISystem
     }
 
     /// <summary>
-    /// Only formations with a positive PopulationId and no ShipEntityId are tracked, so formations
-    /// aboard ships never count as losses. The name is captured while the entity still exists,
-    /// because after destruction it can no longer be resolved.
+    /// Only formations with a positive PopulationId, no ShipEntityId and units left are tracked, so
+    /// formations aboard ships never count as losses, and a formation wiped out in combat (which
+    /// stays in the world with no units) counts as lost. The name is captured while the entity
+    /// still exists, because after destruction it can no longer be resolved.
     /// </summary>
     private void PublishFormationLosses(IWorld world, double timestamp)
     {
         Dictionary<long, (long PopulationId, string Name)> current = new();
         world.ForEach<GroundFormation>((EntityId formationId, ref GroundFormation formation) =>
         {
-            if (formation.PopulationId <= 0 || formation.ShipEntityId != EntityId.Invalid)
+            if (formation.PopulationId <= 0 || formation.ShipEntityId != EntityId.Invalid
+                || !GroundCombatSupport.FormationHasUnits(world, formationId))
                 return;
 
             current[formationId.Id] = (formation.PopulationId, ResolveEntityName(world, formationId, $"Formation {formationId.Id}"));

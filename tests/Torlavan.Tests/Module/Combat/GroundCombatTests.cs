@@ -1,6 +1,9 @@
 using Torlavan.Api;
 using Torlavan.Engine.ECS;
+using Torlavan.Engine.Events;
+using Torlavan.Engine.Logging;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Combat.Events;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
 using Torlavan4X.Core.Features.GroundCombat.Systems;
@@ -66,6 +69,55 @@ public sealed class GroundCombatTests
             Assert.Equal(1, state.ConsecutiveCombatRounds);
             Assert.Equal(0, state.AccumulatedSeconds, 6);
         });
+    }
+
+    [Fact]
+    public void AFormationWipedOutInARoundIsLoggedAsDestroyedAndTheBattleEnds()
+    {
+        var unitClass = _world.CreateEntity();
+        unitClass.Set(new GroundUnitClassDef
+        {
+            BaseType = GroundUnitBaseType.Infantry,
+            ComponentA = 1, ComponentB = -1, ComponentC = -1, ComponentD = -1,
+            HitPoints = 1f, ArmourStrengthMod = 1f, WeaponStrengthMod = 1f, ToHitMod = 1f,
+        });
+        var colony = _world.CreateEntity();
+        colony.Set(new BodyEnvironmentComponent { SurfaceGravity = 1, SurfaceTemperature = 288.15, AtmosphericPressure = 1 });
+        int colonyId = (int)colony.Id.Id;
+        AddFormation(colonyId, _world.CreateEntity().Id, GroundFieldPosition.FrontlineAttack, unitClass.Id);
+        var defender = _world.GetEntity(AddFormation(colonyId, _world.CreateEntity().Id, GroundFieldPosition.FrontlineDefence, unitClass.Id))!;
+        // 30 damage in the first round is far more than 10 one-hit-point units.
+        defender.Get<GroundFormationElement>().UnitCount = 10;
+        _world.GetEntity(defender.Get<GroundFormationElement>().FormationEntityId)!.Set(new MetadataComponent { Name = "1st Infantry" });
+
+        var events = new EventBus(new GameLogger(writeToConsole: false));
+        var destroyed = new List<string>();
+        var status = new List<bool>();
+        events.Subscribe<GroundCombatFormationDestroyedEvent>(e => destroyed.Add(e.FormationName));
+        events.Subscribe<GroundCombatStatusChangedEvent>(e => status.Add(e.IsActive));
+        // The systems in the order GroundCombatFeature registers them (all in the simulation phase).
+        var detection = new GroundCombatDetectionSystem();
+        var resolution = new GroundCombatResolutionSystem(events);
+        var telemetry = new GroundCombatTelemetrySystem(events);
+        double total = 0;
+        void Tick(double dt)
+        {
+            var time = new GameTime(total += dt, dt, 1);
+            detection.Update(_world, time);
+            resolution.Update(_world, time);
+            telemetry.Update(_world, time);
+        }
+
+        Tick(Period / 2);
+        Tick(Period / 2);
+        Assert.Equal(0, defender.Get<GroundFormationElement>().UnitCount);
+        Tick(Period / 2);
+
+        Assert.Equal(["1st Infantry"], destroyed);
+        Assert.Equal([true, false], status);
+        var states = 0;
+        _world.ForEach((EntityId _, ref GroundCombatState _) => states++);
+        Assert.Equal(0, states);
     }
 
     [Fact]
