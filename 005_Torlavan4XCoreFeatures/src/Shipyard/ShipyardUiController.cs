@@ -40,6 +40,7 @@ public sealed class ShipyardUiController
     private static readonly ShipyardTaskCreationPanelBuilder TaskCreationPanelBuilder = new();
     private static readonly ShipyardTaskListBuilder TaskListBuilder = new();
     private static readonly ShipyardDetailPanelBuilder DetailPanelBuilder = new();
+    private static readonly ShipyardMineralsGridBuilder MineralsGridBuilder = new();
 
     internal const string DuraniumResourceId = "p4x.duranium";
     internal const string NeutroniumResourceId = "p4x.neutronium";
@@ -74,6 +75,7 @@ public sealed class ShipyardUiController
 
         perfSw?.Restart();
         UpgradePanelBuilder.Populate(root, world, registry, ref state);
+        MineralsGridBuilder.Populate(root, world, registry, ref state);
         var upgradeMs = perfSw?.Elapsed.TotalMilliseconds ?? 0;
 
         perfSw?.Restart();

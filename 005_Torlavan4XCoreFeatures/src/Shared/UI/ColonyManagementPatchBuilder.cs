@@ -391,6 +391,7 @@ internal static partial class ColonyManagementPatchBuilder
         AddVisibilityPatch<ModalDefinition>(layout, candidates, "modal_sm_create_shipyard");
 
         AddRowsPatch(layout, candidates, "sy_task_cost_grid");
+        AddRowsPatch(layout, candidates, "grid_shipyard_minerals");
         AddRowsPatch(layout, candidates, "sy_activity_cost_grid");
         // Visibility for the activity cost grid goes through AddVisibilityPatch, separately from
         // its rows, so the grid can be hidden while its rows stay cached.

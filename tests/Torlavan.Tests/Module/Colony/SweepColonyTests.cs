@@ -94,4 +94,25 @@ public sealed class SweepColonyTests
         Assert.Contains("body", columns);
         Assert.Contains("field", columns);
     }
+
+    [Fact]
+    public async Task AStagedShipyardUpgradeListsItsMineralsInTheShipyardTabsMineralGrid()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (yardId, yard) = session.All<Torlavan4X.Core.Features.Shipyard.Components.Shipyard>().First();
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        await session.SendAsync("core.select_colony", new { entityId = yard.ColonyId.Id });
+        await session.SendAsync("core.select_colony_tab", new { tabIndex = 3 });
+        await session.SendAsync("core.shipyard_selection_changed", new { selectedKey = yardId.Id.ToString() });
+        var columns = QuickStartSession.Widget(session.View("colony_management"), "grid_shipyard_minerals").GetProperty("columns")
+            .EnumerateArray().Select(c => c.GetProperty("field").GetString()).ToList();
+        Assert.Equal(["mineral", "required", "available"], columns);
+
+        // The Add Slipway button's payload stages that upgrade; its cost is split between Duranium and Neutronium.
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.shipyard_select_upgrade_type", new { upgradeType = "AddSlipway" });
+        var patch = await session.Player.WaitForAsync("UI.Patch", p => Value(p, "grid_shipyard_minerals", "Rows")?.GetArrayLength() > 0, since);
+        var minerals = Value(patch, "grid_shipyard_minerals", "Rows")!.Value.EnumerateArray().Select(r => r.GetProperty("mineral").GetString()).ToList();
+        Assert.Equal(["Duranium", "Neutronium"], minerals);
+    }
 }
