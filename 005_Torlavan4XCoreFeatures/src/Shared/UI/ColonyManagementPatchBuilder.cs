@@ -368,6 +368,8 @@ internal static partial class ColonyManagementPatchBuilder
         AddSelectStatePatch(layout, candidates, "select_empire_mining_delta_range");
         AddTabStatePatch(layout, candidates, "tabitem_colony_empire_mining");
 
+        AddRowsPatch(layout, candidates, "datagrid_ancient_constructs");
+
         AddInputValuePatch(layout, candidates, "input_fuel_warning");
         AddInputValuePatch(layout, candidates, "input_msp_warning");
         AddSelectStatePatch(layout, candidates, "radio_warning_mode");

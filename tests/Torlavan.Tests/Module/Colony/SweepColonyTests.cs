@@ -82,17 +82,17 @@ public sealed class SweepColonyTests
         await session.OnGameLoopAsync(w => w.GetEntity(colony)!.Set(
             new Torlavan4X.Core.Features.Ruins.Components.AncientConstructComponent { ResearchField = 1, ResearchBonus = 1.1, IsActive = true }));
         await session.OpenAsync("core.toggle_colony", "colony_management");
-        await session.SendAsync("core.select_colony_tab", new { tabIndex = 14 });
-
-        // The tab's rows come with the whole screen, which opens again on the tab last chosen.
-        await session.OpenAsync("core.toggle_colony", "system_view");
-        await session.OpenAsync("core.toggle_colony", "colony_management");
-        var grid = QuickStartSession.Widget(session.View("colony_management"), "datagrid_ancient_constructs");
-        var row = Assert.Single(grid.GetProperty("rows").EnumerateArray());
-        Assert.False(string.IsNullOrEmpty(row.GetProperty("body").GetString()));
-        var columns = grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()).ToList();
+        var columns = QuickStartSession.Widget(session.View("colony_management"), "datagrid_ancient_constructs").GetProperty("columns")
+            .EnumerateArray().Select(c => c.GetProperty("field").GetString()).ToList();
         Assert.Contains("body", columns);
         Assert.Contains("field", columns);
+
+        // Changing to the tab sends its rows.
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 14 });
+        var patch = await session.Player.WaitForAsync("UI.Patch", p => Value(p, "datagrid_ancient_constructs", "Rows")?.GetArrayLength() > 0, since);
+        var row = Assert.Single(Value(patch, "datagrid_ancient_constructs", "Rows")!.Value.EnumerateArray());
+        Assert.False(string.IsNullOrEmpty(row.GetProperty("body").GetString()));
     }
 
     [Fact]
