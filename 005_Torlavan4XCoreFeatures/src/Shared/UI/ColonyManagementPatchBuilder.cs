@@ -368,6 +368,8 @@ internal static partial class ColonyManagementPatchBuilder
         AddSelectStatePatch(layout, candidates, "select_empire_mining_delta_range");
         AddTabStatePatch(layout, candidates, "tabitem_colony_empire_mining");
 
+        AddRowsPatch(layout, candidates, "datagrid_ancient_constructs");
+
         AddInputValuePatch(layout, candidates, "input_fuel_warning");
         AddInputValuePatch(layout, candidates, "input_msp_warning");
         AddSelectStatePatch(layout, candidates, "radio_warning_mode");
@@ -391,6 +393,7 @@ internal static partial class ColonyManagementPatchBuilder
         AddVisibilityPatch<ModalDefinition>(layout, candidates, "modal_sm_create_shipyard");
 
         AddRowsPatch(layout, candidates, "sy_task_cost_grid");
+        AddRowsPatch(layout, candidates, "grid_shipyard_minerals");
         AddRowsPatch(layout, candidates, "sy_activity_cost_grid");
         // Visibility for the activity cost grid goes through AddVisibilityPatch, separately from
         // its rows, so the grid can be hidden while its rows stay cached.
