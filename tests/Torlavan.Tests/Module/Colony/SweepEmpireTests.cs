@@ -87,4 +87,30 @@ public sealed class SweepEmpireTests
         var view = await player.SendAndWaitForViewAsync("core.open_commander", new { cmdr_id = leader }, "leaders");
         Assert.Matches($"\"id\":\\s*\"leader_{leader}v0\"[^{{}}]*\"isSelected\":\\s*true", view.GetRawText());
     }
+
+    [Fact]
+    public async Task TheWealthAndEmpireMiningTabsGridsShowTheirRowsInColumns()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
+        var tabs = new (int Tab, (string Grid, string Main)[] Grids)[]
+        {
+            (7, [("wealth_history_grid", "balance"), ("wealth_income_grid", "amount"), ("wealth_expenditure_grid", "amount")]),
+            (13, [("datagrid_empire_mining_production", "production"), ("datagrid_empire_mining_stockpiles", "stockpiles")]),
+        };
+        foreach (var (tab, grids) in tabs)
+        {
+            var since = player.Count;
+            await player.SendCommandAsync("core.select_colony_tab", new { tabIndex = tab });
+            foreach (var (grid, main) in grids)
+            {
+                var patch = await player.WaitForAsync("UI.Patch", p => ColonyScreenTests.Value(p, grid, "Rows")?.GetArrayLength() > 0, since);
+                var rows = ColonyScreenTests.Value(patch, grid, "Rows")!.Value.EnumerateArray().ToList();
+                var fields = QuickStartSession.Widget(view, grid).GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+                Assert.True(fields.Contains(main), $"{grid} has no '{main}' column: [{string.Join(", ", fields)}]");
+                Assert.All(fields, f => Assert.True(rows.All(r => r.TryGetProperty(f, out _)), $"{grid}'s rows carry no '{f}'"));
+            }
+        }
+    }
 }

@@ -116,4 +116,32 @@ public sealed class SweepProductionTests
         Assert.Equal("core.open_colony", toast.GetProperty("actionCommand").GetString());
         Assert.Equal(earth, toast.GetProperty("actionPayload").GetProperty("pop_id").GetInt64());
     }
+
+    [Fact]
+    public async Task TheIndustryMiningAndResearchTabsGridsShowTheirRowsInColumns()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_colony", null, "colony_management");
+        var tabs = new (int Tab, (string Grid, string Main)[] Grids)[]
+        {
+            (1, [("industry_queue_grid", "project")]),
+            (2, [("mining_modifiers_grid", "modifier"), ("mineral_usage_grid", "usage_mineral")]),
+            (5, [("research_available_projects_grid", "technology"), ("research_available_scientists_grid", "scientist")]),
+        };
+        foreach (var (tab, grids) in tabs)
+        {
+            var since = player.Count;
+            await player.SendCommandAsync("core.select_colony_tab", new { tabIndex = tab });
+            foreach (var (grid, main) in grids)
+            {
+                var patch = await player.WaitForAsync("UI.Patch", p => Value(p, grid, "Rows")?.GetArrayLength() > 0, since);
+                var rows = Value(patch, grid, "Rows")!.Value.EnumerateArray().ToList();
+                var fields = Torlavan.Tests.Module.SystemView.SweepFleetTests.Find(view, grid)!.Value.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+                Assert.True(fields.Contains(main), $"{grid} has no '{main}' column: [{string.Join(", ", fields)}]");
+                // ETA is carried only by queued items, not by the fuel and MSP rows a Quick Start's queue holds.
+                Assert.All(fields.Where(f => f != "eta"), f => Assert.True(rows.All(r => r.TryGetProperty(f, out _)), $"{grid}'s rows carry no '{f}'"));
+            }
+        }
+    }
 }
