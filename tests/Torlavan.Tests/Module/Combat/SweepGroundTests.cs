@@ -33,6 +33,33 @@ public sealed class SweepGroundTests
         AssertShownInColumns(session.View("ground_forces"), "gf_template_detail_grid", "name");
     }
 
+    [Fact]
+    public async Task TheColonyGroundTrainingAndStockpileGridsShowTheirRowsInColumns()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        var view = session.View("colony_management");
+        var colony = session.All<Torlavan4X.Core.Components.ColonyManagementUiStateComponent>().Single().Value.SelectedColonyId;
+        await session.OnGameLoopAsync(w =>
+        {
+            var ordnance = Torlavan4X.Core.Features.Industry.Components.ColonyOrdnanceStockpile.CreateDefault();
+            ordnance.AddOrdnance(1, 20);
+            var components = Torlavan4X.Core.Features.Industry.Components.ColonyComponentStockpile.CreateDefault();
+            components.AddComponent(1, 2.5);
+            w.GetEntity(colony)!.Set(ordnance);
+            w.GetEntity(colony)!.Set(components);
+        });
+
+        var templates = await SweepYardTests.RowsAsync(session, view, "core.select_colony_tab", new { tabIndex = 6 }, "gu_train_templates", "name");
+        await session.SendAsync(Widget(view, "gu_train_templates").GetProperty("onSelectionChanged").GetString()!, new { selectedKey = templates[0].GetProperty("id"), row = templates[0] });
+        await SweepYardTests.RowsAsync(session, view, "core.colony_ground_training_create", new { }, "gu_train_queue", "name");
+
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 9 });
+        foreach (var grid in new[] { "ground_training_queue", "ground_training_template_list", "gu_stockpile_ordnance", "gu_stockpile_components" })
+            await SweepYardTests.RowsAsync(session, view, since, grid, "name");
+    }
+
     private static void AssertShownInColumns(System.Text.Json.JsonElement view, string gridId, string field)
     {
         var grid = Widget(view, gridId);

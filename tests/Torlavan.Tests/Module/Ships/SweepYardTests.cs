@@ -60,6 +60,49 @@ public sealed class SweepYardTests
         Assert.Contains("Endeavour", ships.EnumerateArray().Select(o => o.GetProperty("label").GetString()));
     }
 
+    [Fact]
+    public async Task EveryShipyardGridGivenRowsShowsThemInColumns()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        var view = session.View("colony_management");
+        var yards = await RowsAsync(session, view, "core.select_colony_tab", new { tabIndex = 3 }, "datagrid_shipyards", "name");
+        var naval = yards.First(r => r.GetProperty("type").GetProperty("Text").GetString() == "Naval");
+        await session.SendAsync(QuickStartSession.Widget(view, "datagrid_shipyards").GetProperty("onSelectionChanged").GetString()!, new { selectedKey = naval.GetProperty("id"), row = naval });
+        var classes = await RowsAsync(session, view, "core.shipyard_select_upgrade_type", new { upgradeType = "Retool" }, "sy_retool_class_grid", "class_name");
+        await RowsAsync(session, view, "core.shipyard_select_upgrade_type", new { upgradeType = "AddSlipway" }, "sy_activity_cost_grid", "mineral");
+
+        // The yard is tooled for a class it could retool to, so a ship of that class can be built there.
+        var yardId = naval.GetProperty("id").GetProperty("id").GetInt64();
+        var classId = long.Parse(classes[0].GetProperty("id").GetString()!.Split('_')[1]);
+        await session.OnGameLoopAsync(w => w.GetEntity(new Torlavan.Api.EntityId(yardId, 0))!.Get<Shipyard>().TooledClassId = new Torlavan.Api.EntityId(classId, 0));
+        await session.SendAsync("core.select_colony_tab", new { tabIndex = 4 });
+        await session.SendAsync("core.shipyard_select_task_type", new { value = 0 });
+        await RowsAsync(session, view, "core.shipyard_select_task_class", new { id = "sy_task_class_select", value = classId.ToString() }, "sy_task_cost_grid", "mineral");
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.shipyard.create_task", new { id = new { id = yardId, generation = 0 } });
+        await RowsAsync(session, view, since, "datagrid_shipyard_tasks", "task");
+        await RowsAsync(session, view, since, "datagrid_shipyard_detail_tasks", "task_ship");
+    }
+
+    /// <summary>Sends a command, waits for the rows it gives the grid and checks the grid shows them in its columns.</summary>
+    internal static async Task<List<JsonElement>> RowsAsync(QuickStartSession session, JsonElement view, string type, object payload, string gridId, string field)
+    {
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync(type, payload);
+        return await RowsAsync(session, view, since, gridId, field);
+    }
+
+    internal static async Task<List<JsonElement>> RowsAsync(QuickStartSession session, JsonElement view, int since, string gridId, string field)
+    {
+        var patch = await session.Player.WaitForAsync("UI.Patch", p => Torlavan.Tests.Module.Colony.ColonyScreenTests.Value(p, gridId, "Rows")?.GetArrayLength() > 0, since, TimeSpan.FromSeconds(30));
+        var rows = Torlavan.Tests.Module.Colony.ColonyScreenTests.Value(patch, gridId, "Rows")!.Value.EnumerateArray().ToList();
+        var columns = QuickStartSession.Widget(view, gridId).GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+        Assert.Contains(field, columns);
+        Assert.All(rows, r => Assert.All(columns, c => Assert.True(r.TryGetProperty(c, out _), $"{gridId} shows {c}, which its rows lack")));
+        return rows;
+    }
+
     /// <summary>Sends a command and waits for the patch of that widget's property it answers with.</summary>
     private static async Task<JsonElement> PatchedAsync(QuickStartSession session, string type, object payload, string widgetId, string property)
     {
