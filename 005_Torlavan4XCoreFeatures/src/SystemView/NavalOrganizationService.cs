@@ -646,10 +646,12 @@ internal static class NavalOrganizationService
         // waypoints with 0 and 0.
         var waypointEntityId = NavalOrganizationWaypoint.CreateWaypoint(world, selection.Value.EntityId, targetIndex, normalizedDestId, x, y, minDistance, orderDelay);
 
-        // For these two action types the waypoint also records the destination as a follow target.
-        // This only happens when a destination entity was given.
+        // For these action types the waypoint also records the destination as a follow target, so
+        // the fleet heads for where the target is now. This only happens when a destination
+        // entity was given.
         if (actionType == 122 ||
-            actionType == 167)
+            actionType == 167 ||
+            actionType is 120 or 123)
         {
             if (normalizedDestId != EntityId.Invalid)
             {

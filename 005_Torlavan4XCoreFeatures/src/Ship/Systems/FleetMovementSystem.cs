@@ -55,6 +55,11 @@ namespace Torlavan4X.Core.Features.Ship.Systems
         /// make new fleets, so they run only after the fleet loop, as the cargo transfers do.
         /// </summary>
         private readonly List<(EntityId FleetId, int ActionType)> _pendingFleetDetaches = new();
+        /// <summary>
+        /// Join Fleet (120) and Absorb Fleet (123) orders queued while fleets are iterated, with
+        /// the waypoint's target fleet. They remove a fleet, so they run after the fleet loop too.
+        /// </summary>
+        private readonly List<(EntityId FleetId, int ActionType, long TargetFleetId)> _pendingFleetMerges = new();
 
         public FleetMovementSystem(IEventBus? eventBus = null)
         {
@@ -79,6 +84,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
             // update are never replayed.
             _pendingCargoTransfers.Clear();
             _pendingFleetDetaches.Clear();
+            _pendingFleetMerges.Clear();
             world.ForEach((EntityId fleetId, ref FleetComponent fleet) =>
             {
                 // Fleets that are stopped, or that are not in a system, skip the movement loop.
@@ -627,6 +633,11 @@ namespace Torlavan4X.Core.Features.Ship.Systems
             for (int index = 0; index < _pendingFleetDetaches.Count; index++)
             {
                 ExecuteFleetDetachOrder(world, _pendingFleetDetaches[index].FleetId, _pendingFleetDetaches[index].ActionType);
+            }
+
+            for (int index = 0; index < _pendingFleetMerges.Count; index++)
+            {
+                ExecuteFleetMergeOrder(world, _pendingFleetMerges[index].FleetId, _pendingFleetMerges[index].ActionType, _pendingFleetMerges[index].TargetFleetId);
             }
 
             // Fix up carried fleets: snap X/Y to their carrier's current position.
@@ -1219,6 +1230,15 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                     return;
                 }
 
+                // Join and Absorb merge the fleets through the naval window's fleet-to-fleet move.
+                if (action.ActionType is 120 or 123)
+                {
+                    IEntityRef? waypointEntity = world.GetEntity(waypointId);
+                    long targetFleetId = waypointEntity is not null && waypointEntity.Has<FleetWaypoint>() ? waypointEntity.Get<FleetWaypoint>().TargetEntityId : 0L;
+                    _pendingFleetMerges.Add((fleetId, action.ActionType, targetFleetId));
+                    return;
+                }
+
                 // Divide and detach orders split the fleet through the naval window's detach.
                 if (action.ActionType is 121 or 128 or 131 or 132)
                 {
@@ -1327,6 +1347,41 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                     });
                     return;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Join Fleet (120) moves the ordering fleet's ships into the target fleet, and Absorb
+        /// Fleet (123) moves the target fleet's ships into the ordering fleet, as the naval
+        /// window's drag of one fleet onto another does: the fleet whose ships leave is removed.
+        /// Both fleets must be of one race at one place.
+        /// </summary>
+        private void ExecuteFleetMergeOrder(IWorld world, EntityId fleetId, int actionType, long targetFleetId)
+        {
+            IEntityRef? fleetEntity = world.GetEntity(fleetId);
+            if (fleetEntity is null || !fleetEntity.Has<FleetComponent>())
+            {
+                return;
+            }
+
+            FleetComponent fleet = fleetEntity.Get<FleetComponent>();
+            var orderingFleet = new Torlavan4X.Core.Features.SystemView.NavalOrganizationSelection(Torlavan4X.Core.Features.SystemView.NavalOrganizationNodeType.Fleet, fleetId);
+            var targetFleet = new Torlavan4X.Core.Features.SystemView.NavalOrganizationSelection(Torlavan4X.Core.Features.SystemView.NavalOrganizationNodeType.Fleet, NormalizeEntityId(new EntityId(targetFleetId, 0)));
+            var result = actionType == 120
+                ? Torlavan4X.Core.Features.SystemView.NavalOrganizationService.TryReorganizeNode(world, orderingFleet, targetFleet, false, Array.Empty<EntityId>())
+                : Torlavan4X.Core.Features.SystemView.NavalOrganizationService.TryReorganizeNode(world, targetFleet, orderingFleet, false, Array.Empty<EntityId>());
+            if (!result.Success)
+            {
+                _eventBus?.Publish(new GameEventOccurred
+                {
+                    EventTypeId = 5402,
+                    Message = result.Message,
+                    RaceId = NormalizeEntityId(fleet.RaceEntityId),
+                    SystemId = NormalizeEntityId(fleet.SystemEntityId),
+                    FleetId = fleetId,
+                    X = fleet.X,
+                    Y = fleet.Y
+                });
             }
         }
 

@@ -185,6 +185,63 @@ public sealed class FleetOrderTests
     }
 
     [Fact]
+    public async Task JoinFleetAndAbsorbFleetOrdersMoveTheShipsIntoTheOtherFleetWhenItIsReached()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var mainId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        var ships = session.All<ShipFleetRef>().Where(s => s.Value.FleetEntityId == mainId.Id).Select(s => s.Id.Id).ToList();
+        Assert.Equal(2, ships.Count);
+        long FleetOf(long shipId) => session.World.GetEntity(new EntityId((int)shipId, 0))!.Get<ShipFleetRef>().FleetEntityId;
+        await session.SendAsync("core.toggle_naval_organization");
+
+        // The naval window's detach makes a second fleet of the main fleet's last ship.
+        async Task<EntityId> DetachLastShipAsync()
+        {
+            await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = mainId.Id });
+            var shipRow = NavalRows(session, "naval_ship_list_grid").Last();
+            await session.SendAsync("core.system_view.select_naval_ship_list_rows", new { selectedKey = new[] { shipRow.GetProperty("id").GetString() }, row = shipRow });
+            var before = session.All<FleetComponent>().Select(f => f.Id).ToHashSet();
+            await session.SendAsync("core.system_view.detach_naval_selection");
+            var raceId = session.World.GetEntity(mainId)!.Get<FleetComponent>().RaceEntityId;
+            return session.All<FleetComponent>().Single(f => !before.Contains(f.Id) && f.Value.RaceEntityId == raceId).Id;
+        }
+
+        async Task OrderAsync(EntityId fleetId, long destination, int action, Func<bool> done)
+        {
+            await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+            await session.SendAsync("core.system_view.set_naval_movement_location", new { value = destination.ToString() });
+            await session.SendAsync("core.system_view.set_naval_movement_action", new { value = action.ToString() });
+            await session.SendAsync("core.system_view.add_naval_movement_order");
+            await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
+            for (var i = 0; i < 300 && !done(); i++)
+                await Task.Delay(100);
+            await session.SendAsync("core.speed_pause");
+        }
+
+        // Join Fleet: the detached fleet's ship goes back into the main fleet, and the detached fleet is gone.
+        var joinerId = await DetachLastShipAsync();
+        Assert.Equal(joinerId.Id, FleetOf(ships[1]));
+        await OrderAsync(joinerId, mainId.Id, FleetWaypointActionType.JoinFleet, () => FleetOf(ships[1]) == mainId.Id);
+        Assert.All(ships, s => Assert.Equal(mainId.Id, FleetOf(s)));
+        Assert.False(session.World.GetEntity(joinerId)?.Has<FleetComponent>() == true);
+        Assert.Equal(2, session.World.GetEntity(mainId)!.Get<FleetComponent>().ShipCount);
+
+        // Absorb Fleet: a detached fleet sent to Luna is reached there by the main fleet, which takes its ship in.
+        var absorbedId = await DetachLastShipAsync();
+        var luna = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Luna"))[0].GetProperty("id").GetProperty("id").GetInt64();
+        await OrderAsync(absorbedId, luna, FleetWaypointActionType.MoveToSystemBody, () => session.World.GetEntity(absorbedId)!.Get<FleetComponent>().OrbitBodyId == luna);
+        Assert.Equal(luna, session.World.GetEntity(absorbedId)!.Get<FleetComponent>().OrbitBodyId);
+        await OrderAsync(mainId, absorbedId.Id, FleetWaypointActionType.AbsorbFleet, () => FleetOf(ships[1]) == mainId.Id);
+        Assert.All(ships, s => Assert.Equal(mainId.Id, FleetOf(s)));
+        Assert.False(session.World.GetEntity(absorbedId)?.Has<FleetComponent>() == true);
+        var main = session.World.GetEntity(mainId)!.Get<FleetComponent>();
+        Assert.Equal(2, main.ShipCount);
+        // Luna, 384,000 km from Earth, may have gone on a little since.
+        var lunaAt = session.World.GetEntity(new EntityId((int)luna, 0))!.Get<PositionComponent>();
+        Assert.True(Math.Abs(main.X - lunaAt.X) + Math.Abs(main.Y - lunaAt.Y) < 50_000, $"the main fleet is at {main.X:0},{main.Y:0}, Luna at {lunaAt.X:0},{lunaAt.Y:0}");
+    }
+
+    [Fact]
     public void AConditionalOrderFiresWhenItsConditionHoldsAndNeverWithoutACondition()
     {
         var world = new World();
