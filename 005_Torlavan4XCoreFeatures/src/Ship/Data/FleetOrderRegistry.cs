@@ -118,7 +118,7 @@ public static class FleetOrderRegistry
     /// lists must be kept in step by hand.
     /// </summary>
     public static bool IsFuelOrderAction(int actionType) =>
-        actionType is 32 or 33 or 55 or 43 or 53 or 100 or 104 or 102 or 143 or 144 or 106;
+        actionType is 32 or 33 or 55 or 43 or 53 or 100 or 104 or 102 or 105 or 143 or 144 or 106;
 
     /// <summary>
     /// Every order listed here is also in LoadAndUnloadOrders, but the automated-mine orders are

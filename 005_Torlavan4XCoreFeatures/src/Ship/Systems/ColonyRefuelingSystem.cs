@@ -592,7 +592,7 @@ public sealed class ColonyRefuelingSystem : ISystem
         actionType == 144;
 
     private static bool IsTransferFuelAction(int actionType) =>
-        actionType == 32;
+        actionType == 105;
 
     /// <summary>
     /// Resolves a colony at the given fleet waypoint (position and optional system body).

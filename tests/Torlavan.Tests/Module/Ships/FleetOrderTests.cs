@@ -6,6 +6,7 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.CivilianShipping.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Combat.Components;
+using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Ship.Systems;
@@ -239,6 +240,49 @@ public sealed class FleetOrderTests
         // Luna, 384,000 km from Earth, may have gone on a little since.
         var lunaAt = session.World.GetEntity(new EntityId((int)luna, 0))!.Get<PositionComponent>();
         Assert.True(Math.Abs(main.X - lunaAt.X) + Math.Abs(main.Y - lunaAt.Y) < 50_000, $"the main fleet is at {main.X:0},{main.Y:0}, Luna at {lunaAt.X:0},{lunaAt.Y:0}");
+    }
+
+    [Fact]
+    public async Task ATransferFuelToColonyOrderPutsTheTankersFuelIntoTheColony()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        var ships = session.All<ShipFleetRef>().Where(s => s.Value.FleetEntityId == fleetId.Id).Select(s => s.Id).ToList();
+        // The survey ships' class is marked as a tanker in the class design window.
+        var classId = session.World.GetEntity(ships[0])!.Get<ShipClassRef>().ClassEntityId;
+        await session.OpenAsync("core.toggle_class_design", "class_design");
+        await session.SendAsync("core.class_design.select_class", new { Id = classId, Generation = 0 });
+        await session.SendAsync("core.class_design.toggle_flag", new { flagId = "tanker" });
+        Assert.True(session.World.GetEntity(new EntityId((int)classId, 0))!.Get<ShipClass>().Tanker);
+        // The fuel systems keep what they read of a ship's class for ten game days; a month passes first.
+        await session.RunAsync(864_000, 3000);
+        // A moment at normal speed leaves the fleet in orbit on Earth's current place.
+        await session.RunAsync(1, 1000);
+        double Fuel() => ships.Sum(s => session.World.GetEntity(s)!.Get<ShipResources>().Fuel);
+        double Reserves() => session.All<ColonyFuelReserves>().Sum(r => r.Value.FuelAmount);
+        var fuelBefore = Fuel();
+        var reservesBefore = Reserves();
+        Assert.True(fuelBefore > 0, $"fuel {fuelBefore}");
+
+        // Transfer Fuel to Colony at Earth, then on to Luna (so the fleet does not stay on at Earth and refuel).
+        var earth = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Earth"))[0].GetProperty("id").GetProperty("id").GetInt64();
+        var luna = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Luna"))[0].GetProperty("id").GetProperty("id").GetInt64();
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = earth.ToString() });
+        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.TransferFuelToColony.ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = luna.ToString() });
+        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.MoveToSystemBody.ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
+        for (var i = 0; i < 300 && Fuel() > 0; i++)
+            await Task.Delay(100);
+        await session.SendAsync("core.speed_pause");
+
+        // A tanker keeps no fuel above its class minimum (0 here); the rest is in the colony's reserves.
+        Assert.Equal(0, Fuel());
+        Assert.True(Reserves() >= reservesBefore + fuelBefore * 0.9, $"reserves {reservesBefore:0} -> {Reserves():0}, fleet fuel was {fuelBefore:0}");
     }
 
     [Fact]
