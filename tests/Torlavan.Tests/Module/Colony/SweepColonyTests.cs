@@ -115,4 +115,29 @@ public sealed class SweepColonyTests
         var minerals = Value(patch, "grid_shipyard_minerals", "Rows")!.Value.EnumerateArray().Select(r => r.GetProperty("mineral").GetString()).ToList();
         Assert.Equal(["Duranium", "Neutronium"], minerals);
     }
+
+    [Fact]
+    public async Task EveryTerraformingTabGridShowsEarthsRowsInItsColumns()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        var view = session.View("colony_management");
+        var grids = new Dictionary<string, string>
+        {
+            ["terraform_atmosphere_grid"] = "gas", ["terraform_atmosphere_summary_grid"] = "property",
+            ["terraform_temperature_summary_grid"] = "property", ["terraform_colony_cost_grid"] = "factor",
+            ["terraform_species_requirements_grid"] = "requirement", ["terraform_hydrographic_grid"] = "property",
+            ["terraform_radiation_grid"] = "property", ["terraform_body_rate_grid"] = "property",
+        };
+
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 10 });
+        var patch = await session.Player.WaitForAsync("UI.Patch", p => grids.Keys.All(g => Value(p, g, "Rows")?.GetArrayLength() > 0), since);
+        foreach (var (grid, main) in grids)
+        {
+            var columns = QuickStartSession.Widget(view, grid).GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+            Assert.Contains(main, columns);
+            Assert.All(Value(patch, grid, "Rows")!.Value.EnumerateArray(), r => Assert.All(columns, c => Assert.True(r.TryGetProperty(c, out _), $"{grid}.{c}")));
+        }
+    }
 }
