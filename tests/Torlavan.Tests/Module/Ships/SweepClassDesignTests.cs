@@ -80,6 +80,21 @@ public sealed class SweepClassDesignTests
         AssertShownInColumns(view, "class_design_ordnance_catalogue_grid", "missile_name");
     }
 
+    [Fact]
+    public async Task TheComponentsTabsGridsShowTheSelectedClassesRowsInTheirColumns()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_class_design", "class_design");
+        var view = session.View("class_design");
+        foreach (var (grid, main) in new[] { ("class_design_components_grid", "component_name"),
+                     ("class_design_components_summary_grid", "component_name"), ("class_design_components_resources_grid", "label") })
+        {
+            AssertShownInColumns(view, grid, main);
+            var columns = Widget(view, grid).GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+            Assert.All(Widget(view, grid).GetProperty("rows").EnumerateArray(), r => Assert.All(columns, c => Assert.True(r.TryGetProperty(c, out _), $"{grid}.{c}")));
+        }
+    }
+
     private static void AssertShownInColumns(JsonElement view, string gridId, string field)
     {
         var grid = Widget(view, gridId);
