@@ -93,4 +93,21 @@ public sealed class SweepLeadersTests
                 .Any(r => r.GetProperty("DataId").GetProperty("Id").GetInt64() == leader.GetProperty("dataId").GetProperty("Id").GetInt64()
                     && r.GetProperty("rank").GetString() != before), since);
     }
+
+    [Fact]
+    public async Task ASelectedCommandersHistoryShowsItsDateAndEventInColumns()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var view = await player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders");
+        var row = QuickStartSession.Widget(view, "leaders_search_grid").GetProperty("rows")[0];
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.leaders_select", row.GetProperty("DataId"));
+        var grid = QuickStartSession.Widget(await player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "leaders"
+            && QuickStartSession.Widget(u, "leaders_history_grid").GetProperty("rows").GetArrayLength() > 0, since), "leaders_history_grid");
+        var columns = grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+        Assert.Contains("event", columns);
+        Assert.All(grid.GetProperty("rows").EnumerateArray(), r => Assert.All(columns, c => Assert.True(r.TryGetProperty(c, out _), c)));
+    }
 }
