@@ -115,4 +115,59 @@ public sealed class SweepColonyTests
         var minerals = Value(patch, "grid_shipyard_minerals", "Rows")!.Value.EnumerateArray().Select(r => r.GetProperty("mineral").GetString()).ToList();
         Assert.Equal(["Duranium", "Neutronium"], minerals);
     }
+
+    [Fact]
+    public async Task EveryTerraformingTabGridShowsEarthsRowsInItsColumns()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        var view = session.View("colony_management");
+        var grids = new Dictionary<string, string>
+        {
+            ["terraform_atmosphere_grid"] = "gas", ["terraform_atmosphere_summary_grid"] = "property",
+            ["terraform_temperature_summary_grid"] = "property", ["terraform_colony_cost_grid"] = "factor",
+            ["terraform_species_requirements_grid"] = "requirement", ["terraform_hydrographic_grid"] = "property",
+            ["terraform_radiation_grid"] = "property", ["terraform_body_rate_grid"] = "property",
+        };
+
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 10 });
+        var patch = await session.Player.WaitForAsync("UI.Patch", p => grids.Keys.All(g => Value(p, g, "Rows")?.GetArrayLength() > 0), since);
+        foreach (var (grid, main) in grids)
+        {
+            var columns = QuickStartSession.Widget(view, grid).GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+            Assert.Contains(main, columns);
+            Assert.All(Value(patch, grid, "Rows")!.Value.EnumerateArray(), r => Assert.All(columns, c => Assert.True(r.TryGetProperty(c, out _), $"{grid}.{c}")));
+        }
+    }
+
+    [Fact]
+    public async Task TheGroundForcesTabsStockpileGridsShowTheStockedItemsInTheirColumns()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var colony = session.All<Torlavan4X.Core.Components.ColonyComponent>().First().Id;
+        await session.OnGameLoopAsync(w =>
+        {
+            var entity = w.GetEntity(colony)!;
+            var ordnance = Torlavan4X.Core.Features.Industry.Components.ColonyOrdnanceStockpile.CreateDefault();
+            ordnance.AddOrdnance(7, 20);
+            var components = Torlavan4X.Core.Features.Industry.Components.ColonyComponentStockpile.CreateDefault();
+            components.AddComponent(8, 3);
+            entity.Set(ordnance);
+            entity.Set(components);
+        });
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        var view = session.View("colony_management");
+
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 9 });
+        string[] grids = ["gu_stockpile_ordnance", "gu_stockpile_components"];
+        var patch = await session.Player.WaitForAsync("UI.Patch", p => grids.All(g => Value(p, g, "Rows")?.GetArrayLength() > 0), since);
+        foreach (var grid in grids)
+        {
+            var columns = QuickStartSession.Widget(view, grid).GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
+            Assert.Contains("name", columns);
+            Assert.All(Value(patch, grid, "Rows")!.Value.EnumerateArray(), r => Assert.All(columns, c => Assert.True(r.TryGetProperty(c, out _), $"{grid}.{c}")));
+        }
+    }
 }
