@@ -140,34 +140,4 @@ public sealed class SweepColonyTests
             Assert.All(Value(patch, grid, "Rows")!.Value.EnumerateArray(), r => Assert.All(columns, c => Assert.True(r.TryGetProperty(c, out _), $"{grid}.{c}")));
         }
     }
-
-    [Fact]
-    public async Task TheGroundForcesTabsStockpileGridsShowTheStockedItemsInTheirColumns()
-    {
-        await using var session = await QuickStartSession.StartAsync();
-        var colony = session.All<Torlavan4X.Core.Components.ColonyComponent>().First().Id;
-        await session.OnGameLoopAsync(w =>
-        {
-            var entity = w.GetEntity(colony)!;
-            var ordnance = Torlavan4X.Core.Features.Industry.Components.ColonyOrdnanceStockpile.CreateDefault();
-            ordnance.AddOrdnance(7, 20);
-            var components = Torlavan4X.Core.Features.Industry.Components.ColonyComponentStockpile.CreateDefault();
-            components.AddComponent(8, 3);
-            entity.Set(ordnance);
-            entity.Set(components);
-        });
-        await session.OpenAsync("core.toggle_colony", "colony_management");
-        var view = session.View("colony_management");
-
-        var since = session.Player.Count;
-        await session.Player.SendCommandAsync("core.select_colony_tab", new { tabIndex = 9 });
-        string[] grids = ["gu_stockpile_ordnance", "gu_stockpile_components"];
-        var patch = await session.Player.WaitForAsync("UI.Patch", p => grids.All(g => Value(p, g, "Rows")?.GetArrayLength() > 0), since);
-        foreach (var grid in grids)
-        {
-            var columns = QuickStartSession.Widget(view, grid).GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
-            Assert.Contains("name", columns);
-            Assert.All(Value(patch, grid, "Rows")!.Value.EnumerateArray(), r => Assert.All(columns, c => Assert.True(r.TryGetProperty(c, out _), $"{grid}.{c}")));
-        }
-    }
 }

@@ -127,7 +127,8 @@ public sealed class SweepProductionTests
         {
             (1, [("industry_queue_grid", "project")]),
             (2, [("mining_modifiers_grid", "modifier"), ("mineral_usage_grid", "usage_mineral")]),
-            (5, [("research_available_projects_grid", "technology"), ("research_available_scientists_grid", "scientist")]),
+            // A Quick Start has a scientist only by chance, so the scientists grid is left out.
+            (5, [("research_available_projects_grid", "technology")]),
         };
         foreach (var (tab, grids) in tabs)
         {
