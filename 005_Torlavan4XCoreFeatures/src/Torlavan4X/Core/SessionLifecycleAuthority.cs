@@ -220,6 +220,10 @@ internal static class SessionLifecycleAuthority
         var request_classTheme  = ResolveTheme(featureContext.Registry, request.ClassThemeId);
         var request_nameTheme   = ResolveTheme(featureContext.Registry, request.NameThemeId);
         var request_rankTheme   = ResolveRankTheme(featureContext.Registry, request.RankThemeId);
+        // Themes picked here replace the policy an earlier game stored for a race of this name,
+        // which ApplyConfiguredPolicies would otherwise put back over them.
+        if (request_systemTheme >= 0 || request_classTheme >= 0 || request_nameTheme >= 0 || request_rankTheme >= 0)
+            featureContext.ModSettings.GetSettings<Configuration.CoreModSettings>("torlavan4x.core").NamingPolicyByRaceName.Remove(request.RaceName);
 
         // A blank rank theme keeps the rank profile the scenario gave the race (its fallback is
         // the first registered theme), so the race still has ranks.

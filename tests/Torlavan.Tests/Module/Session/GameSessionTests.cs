@@ -1,4 +1,9 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
+using Torlavan.Api.Data;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Naming;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Server;
 
@@ -55,6 +60,38 @@ public sealed class GameSessionTests
         var since = player.Count;
         await player.SendCommandAsync("core.toggle_event_log");
         await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("\"time\":\"2100-01-01 00:00\""), since);
+    }
+
+    [Fact]
+    public async Task TheRankThemePickedInTheRaceEditorIsTheRacesWhenAnEarlierGamesRaceHadItsName()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.JoinAtMainMenuAsync();
+        var registry = server.Services.GetRequiredService<IGameRegistry>();
+
+        string? rankTheme = null;
+        foreach (var (open, theme) in new[] { ("p4x.game.new", "Core:Royal_Navy"), ("p4x.game.new.confirm", "Core:United_States") })
+        {
+            await player.SendAndWaitForViewAsync(open, null, "scenario_select");
+            await player.SendAndWaitForViewAsync("p4x.scenario.confirm", null, "game_info");
+            await player.SendAndWaitForViewAsync("p4x.game.info.create", null, "race_editor");
+            await player.SendAndWaitForViewAsync("core.race_editor.set", new { id = "inp_race_name", value = "Navy" }, "race_editor");
+            await player.SendAndWaitForViewAsync("core.race_editor.set", new { id = "sel_rank_theme", value = theme }, "race_editor");
+            await player.SendAndWaitForViewAsync("core.race_editor.confirm", null, "system_view");
+            rankTheme = await Colony.ColonyScreenTests.OnGameLoopAsync(server, player, world =>
+            {
+                var handle = -1;
+                world.ForEach((EntityId id, ref RaceComponent race) =>
+                {
+                    if (race.Name.ToString() == "Navy")
+                        handle = world.GetEntity(id)!.Get<FactionRankProfileComponent>().RankThemeHandle;
+                });
+                return NamingThemeRegistry.GetRankThemeId(registry, handle);
+            });
+        }
+
+        // The second game's race holds the theme picked for it, not the one the first game's race of that name had.
+        Assert.Equal("Core:United_States", rankTheme);
     }
 
     [Fact]
