@@ -77,6 +77,7 @@ public sealed class RaceCreationRequest
     public int GroundForceConstructionComplexes { get; set; }
     public int DeepSpaceTrackingStations { get; set; }
     public int MilitaryAcademies { get; set; }
+    public int Infrastructure { get; set; }
 
     public string SystemThemeId { get; set; } = string.Empty;
     public string ClassThemeId { get; set; } = string.Empty;

@@ -229,6 +229,7 @@ public sealed class RaceEditorFeature : IFeature
             GroundForceConstructionComplexes = installations.Get(InstallationInstallType.GroundForceConstructionComplex),
             DeepSpaceTrackingStations = installations.Get(InstallationInstallType.DeepSpaceTrackingStation),
             MilitaryAcademies = installations.Get(InstallationInstallType.MilitaryAcademy),
+            Infrastructure = installations.Get(InstallationInstallType.Infrastructure),
             SystemThemeId = state.SystemThemeId,
             ClassThemeId = state.ClassThemeId,
             RankThemeId = state.RankThemeId,

@@ -315,6 +315,7 @@ internal static class SessionLifecycleAuthority
             cap.AcademyCount = request.MilitaryAcademies;
             cap.ResearchLabCount = request.ResearchFacilities;
             cap.ConventionalIndustryCount = request.ConventionalIndustry;
+            cap.InfrastructureCount = request.Infrastructure;
             homeworld.Set(cap);
         }
 

@@ -95,6 +95,35 @@ public sealed class GameSessionTests
     }
 
     [Fact]
+    public async Task TheInfrastructureTheRaceEditorShowsIsTheStartedHomeworlds()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.JoinAtMainMenuAsync();
+
+        await player.SendAndWaitForViewAsync("p4x.game.new", null, "scenario_select");
+        await player.SendAndWaitForViewAsync("p4x.scenario.confirm", null, "game_info");
+        await player.SendAndWaitForViewAsync("p4x.game.info.create", null, "race_editor");
+        await player.SendAndWaitForViewAsync("core.race_editor.set", new { id = "inp_race_name", value = "Builders" }, "race_editor");
+        var editor = await player.SendAndWaitForViewAsync("core.race_editor.set", new { id = "inp_population", value = "320" }, "race_editor");
+        Assert.Contains("Infrastructure 200", editor.GetRawText());
+        await player.SendAndWaitForViewAsync("core.race_editor.confirm", null, "system_view");
+
+        var infrastructure = await Colony.ColonyScreenTests.OnGameLoopAsync(server, player, world =>
+        {
+            var count = -1;
+            world.ForEach((EntityId id, ref ColonyComponent colony) =>
+            {
+                var owner = world.GetEntity(colony.OwnerRaceId);
+                if (owner is not null && owner.Get<RaceComponent>().Name.ToString() == "Builders")
+                    count = world.GetEntity(id)!.Get<Torlavan4X.Core.Features.Industry.Components.ColonyIndustryCapacityComponent>().InfrastructureCount;
+            });
+            return count;
+        });
+
+        Assert.Equal(200, infrastructure);
+    }
+
+    [Fact]
     public async Task AGameSavedAndLoadedAtTheConsoleComesBackAsItWasSaved()
     {
         using var server = new ServerFixture();
