@@ -32,7 +32,7 @@ public sealed class SurveyOrderExecutionSystem : ISystem
         var surveyWaypointIds = new HashSet<long>();
         world.ForEach((EntityId _, ref FleetWaypointAction action) =>
         {
-            if (action.ActionType == FleetWaypointActionType.GeologicalSurvey)
+            if (action.ActionType is FleetWaypointActionType.GeologicalSurvey or FleetWaypointActionType.GravitationalSurvey)
                 surveyWaypointIds.Add(action.WaypointEntityId);
         });
         if (surveyWaypointIds.Count == 0)

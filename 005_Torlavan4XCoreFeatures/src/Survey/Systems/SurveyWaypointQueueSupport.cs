@@ -221,7 +221,7 @@ internal static class SurveyWaypointQueueSupport
         var surveyWaypointIds = new HashSet<long>();
         world.ForEach((EntityId _, ref FleetWaypointAction action) =>
         {
-            if (action.ActionType == FleetWaypointActionType.GeologicalSurvey)
+            if (action.ActionType is FleetWaypointActionType.GeologicalSurvey or FleetWaypointActionType.GravitationalSurvey)
                 surveyWaypointIds.Add(action.WaypointEntityId);
         });
         return surveyWaypointIds;

@@ -122,6 +122,25 @@ public sealed class FleetOrderTests
     }
 
     [Fact]
+    public async Task AGravitationalSurveyOrderGivenInTheNavalWindowSurveysTheLocation()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (fleetId, fleet) = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1");
+        var location = session.All<SurveyLocationComponent>().First(l => l.Value.SystemEntityId == fleet.SystemEntityId).Id;
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = location.Id.ToString() });
+        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.GravitationalSurvey.ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+
+        // The location lies about 1.5 billion km out; the fleet flies there and surveys it.
+        for (var i = 0; i < 20 && !session.All<GravSurveyProgressComponent>().Any(p => p.Value.LocationEntityId == location.Id && p.Value.Completed); i++)
+            await session.RunAsync(200_000, 1000);
+
+        Assert.Contains(session.All<GravSurveyProgressComponent>(), p => p.Value.LocationEntityId == location.Id && p.Value.Completed);
+    }
+
+    [Fact]
     public async Task ASurveyStandingOrderSendsTheSurveyFleetToSurveyTheSystemsBodies()
     {
         await using var session = await QuickStartSession.StartAsync();
