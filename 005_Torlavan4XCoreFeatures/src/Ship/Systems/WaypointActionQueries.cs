@@ -35,8 +35,7 @@ internal static class WaypointActionQueries
     }
 
     /// <summary>
-    /// True when the waypoint carries action type 80. Other survey types such as 81 are not
-    /// matched.
+    /// True when the waypoint carries a survey action: 80 (geological) or 81 (gravitational).
     /// </summary>
     internal static bool HasSurveyStopAction(IWorld world, EntityId waypointId)
     {
@@ -46,7 +45,7 @@ internal static class WaypointActionQueries
         {
             if (!hasSurveyStopAction
                 && action.WaypointEntityId == waypointId.Id
-                && action.ActionType == 80) // Geological Survey
+                && action.ActionType is 80 or 81) // Geological or Gravitational Survey
             {
                 hasSurveyStopAction = true;
             }

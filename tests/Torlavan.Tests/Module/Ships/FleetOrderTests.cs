@@ -141,6 +141,29 @@ public sealed class FleetOrderTests
     }
 
     [Fact]
+    public async Task TwoGravitationalSurveyOrdersInARowSurveyBothLocations()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (fleetId, fleet) = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1");
+        var locations = session.All<SurveyLocationComponent>().Where(l => l.Value.SystemEntityId == fleet.SystemEntityId).Take(2).Select(l => l.Id.Id).ToList();
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        foreach (var location in locations.AsEnumerable().Reverse())
+        {
+            await session.SendAsync("core.system_view.set_naval_movement_location", new { value = location.ToString() });
+            await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.GravitationalSurvey.ToString() });
+            await session.SendAsync("core.system_view.add_naval_movement_order");
+        }
+
+        // The fleet stops at the first location to survey it before flying on to the second.
+        bool BothSurveyed() => locations.All(l => session.All<GravSurveyProgressComponent>().Any(p => p.Value.LocationEntityId == l && p.Value.Completed));
+        for (var i = 0; i < 30 && !BothSurveyed(); i++)
+            await session.RunAsync(200_000, 1000);
+
+        Assert.True(BothSurveyed(), string.Join(", ", session.All<GravSurveyProgressComponent>().Select(p => $"{p.Value.LocationEntityId}:{p.Value.Completed}")));
+    }
+
+    [Fact]
     public async Task ASurveyStandingOrderSendsTheSurveyFleetToSurveyTheSystemsBodies()
     {
         await using var session = await QuickStartSession.StartAsync();
