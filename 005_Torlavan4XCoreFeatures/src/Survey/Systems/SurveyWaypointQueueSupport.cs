@@ -40,7 +40,7 @@ internal static class SurveyWaypointQueueSupport
         world.CreateEntity().Set(new FleetWaypointAction
         {
             WaypointEntityId = waypoint.Id.Id,
-            ActionType = FleetWaypointActionType.GeologicalSurvey,
+            ActionType = world.GetEntity(targetId)?.Has<SurveyLocationComponent>() == true ? FleetWaypointActionType.GravitationalSurvey : FleetWaypointActionType.GeologicalSurvey,
         });
     }
 

@@ -164,6 +164,23 @@ public sealed class FleetOrderTests
     }
 
     [Fact]
+    public async Task AStarMenuGravitationalSurveyOrderIsListedAsAGravitationalSurvey()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (fleetId, fleet) = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1");
+        var location = session.All<SurveyLocationComponent>().First(l => l.Value.SystemEntityId == fleet.SystemEntityId).Id;
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        // The system viewer's star menu: Gravitational Survey > Survey Location #n.
+        await session.SendAsync("torlavan4x.core.survey.order_grav", new { locationEntityId = location.Id });
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+
+        var patches = session.Player.Received("UI.Patch").Select(p => p.GetRawText()).ToList();
+        Assert.Contains(patches, p => p.Contains(": Gravitational Survey"));
+        Assert.DoesNotContain(patches, p => p.Contains(": Geological Survey"));
+    }
+
+    [Fact]
     public async Task ASurveyStandingOrderSendsTheSurveyFleetToSurveyTheSystemsBodies()
     {
         await using var session = await QuickStartSession.StartAsync();
