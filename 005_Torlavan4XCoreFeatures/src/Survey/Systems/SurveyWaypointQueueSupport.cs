@@ -40,7 +40,7 @@ internal static class SurveyWaypointQueueSupport
         world.CreateEntity().Set(new FleetWaypointAction
         {
             WaypointEntityId = waypoint.Id.Id,
-            ActionType = FleetWaypointActionType.GeologicalSurvey,
+            ActionType = world.GetEntity(targetId)?.Has<SurveyLocationComponent>() == true ? FleetWaypointActionType.GravitationalSurvey : FleetWaypointActionType.GeologicalSurvey,
         });
     }
 
@@ -221,7 +221,7 @@ internal static class SurveyWaypointQueueSupport
         var surveyWaypointIds = new HashSet<long>();
         world.ForEach((EntityId _, ref FleetWaypointAction action) =>
         {
-            if (action.ActionType == FleetWaypointActionType.GeologicalSurvey)
+            if (action.ActionType is FleetWaypointActionType.GeologicalSurvey or FleetWaypointActionType.GravitationalSurvey)
                 surveyWaypointIds.Add(action.WaypointEntityId);
         });
         return surveyWaypointIds;

@@ -122,6 +122,65 @@ public sealed class FleetOrderTests
     }
 
     [Fact]
+    public async Task AGravitationalSurveyOrderGivenInTheNavalWindowSurveysTheLocation()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (fleetId, fleet) = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1");
+        var location = session.All<SurveyLocationComponent>().First(l => l.Value.SystemEntityId == fleet.SystemEntityId).Id;
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = location.Id.ToString() });
+        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.GravitationalSurvey.ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+
+        // The location lies about 1.5 billion km out; the fleet flies there and surveys it.
+        for (var i = 0; i < 20 && !session.All<GravSurveyProgressComponent>().Any(p => p.Value.LocationEntityId == location.Id && p.Value.Completed); i++)
+            await session.RunAsync(200_000, 1000);
+
+        Assert.Contains(session.All<GravSurveyProgressComponent>(), p => p.Value.LocationEntityId == location.Id && p.Value.Completed);
+    }
+
+    [Fact]
+    public async Task TwoGravitationalSurveyOrdersInARowSurveyBothLocations()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (fleetId, fleet) = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1");
+        var locations = session.All<SurveyLocationComponent>().Where(l => l.Value.SystemEntityId == fleet.SystemEntityId).Take(2).Select(l => l.Id.Id).ToList();
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        foreach (var location in locations.AsEnumerable().Reverse())
+        {
+            await session.SendAsync("core.system_view.set_naval_movement_location", new { value = location.ToString() });
+            await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.GravitationalSurvey.ToString() });
+            await session.SendAsync("core.system_view.add_naval_movement_order");
+        }
+
+        // The fleet stops at the first location to survey it before flying on to the second.
+        bool BothSurveyed() => locations.All(l => session.All<GravSurveyProgressComponent>().Any(p => p.Value.LocationEntityId == l && p.Value.Completed));
+        for (var i = 0; i < 30 && !BothSurveyed(); i++)
+            await session.RunAsync(200_000, 1000);
+
+        Assert.True(BothSurveyed(), string.Join(", ", session.All<GravSurveyProgressComponent>().Select(p => $"{p.Value.LocationEntityId}:{p.Value.Completed}")));
+    }
+
+    [Fact]
+    public async Task AStarMenuGravitationalSurveyOrderIsListedAsAGravitationalSurvey()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (fleetId, fleet) = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1");
+        var location = session.All<SurveyLocationComponent>().First(l => l.Value.SystemEntityId == fleet.SystemEntityId).Id;
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        // The system viewer's star menu: Gravitational Survey > Survey Location #n.
+        await session.SendAsync("torlavan4x.core.survey.order_grav", new { locationEntityId = location.Id });
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+
+        var patches = session.Player.Received("UI.Patch").Select(p => p.GetRawText()).ToList();
+        Assert.Contains(patches, p => p.Contains(": Gravitational Survey"));
+        Assert.DoesNotContain(patches, p => p.Contains(": Geological Survey"));
+    }
+
+    [Fact]
     public async Task ASurveyStandingOrderSendsTheSurveyFleetToSurveyTheSystemsBodies()
     {
         await using var session = await QuickStartSession.StartAsync();
