@@ -51,15 +51,11 @@ namespace Torlavan4X.Core.Features.Ship.Systems
         /// </summary>
         private readonly List<PendingCargoTransfer> _pendingCargoTransfers = new();
         /// <summary>
-        /// Divide and detach orders (121, 128, 131, 132) queued while fleets are iterated. They
-        /// make new fleets, so they run only after the fleet loop, as the cargo transfers do.
+        /// Join/Absorb (120, 123) and divide/detach (121, 128, 131, 132) orders queued while fleets
+        /// are iterated, with the waypoint's target fleet. They make or remove fleets, so they run
+        /// only after the fleet loop, as the cargo transfers do.
         /// </summary>
-        private readonly List<(EntityId FleetId, int ActionType)> _pendingFleetDetaches = new();
-        /// <summary>
-        /// Join Fleet (120) and Absorb Fleet (123) orders queued while fleets are iterated, with
-        /// the waypoint's target fleet. They remove a fleet, so they run after the fleet loop too.
-        /// </summary>
-        private readonly List<(EntityId FleetId, int ActionType, long TargetFleetId)> _pendingFleetMerges = new();
+        private readonly List<(EntityId FleetId, int ActionType, long TargetFleetId)> _pendingFleetReorganizations = new();
 
         public FleetMovementSystem(IEventBus? eventBus = null)
         {
@@ -83,8 +79,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
             // The list is cleared at the start of the update, so transfers queued in an earlier
             // update are never replayed.
             _pendingCargoTransfers.Clear();
-            _pendingFleetDetaches.Clear();
-            _pendingFleetMerges.Clear();
+            _pendingFleetReorganizations.Clear();
             world.ForEach((EntityId fleetId, ref FleetComponent fleet) =>
             {
                 // Fleets that are stopped, or that are not in a system, skip the movement loop.
@@ -630,14 +625,12 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 PublishColonyEvent(world, transfer.FleetId, transfer.RaceId, transfer.SystemId, transfer.BodyId, transfer.TotalTime, success, message);
             }
 
-            for (int index = 0; index < _pendingFleetDetaches.Count; index++)
+            foreach (var (pendingFleetId, actionType, targetFleetId) in _pendingFleetReorganizations)
             {
-                ExecuteFleetDetachOrder(world, _pendingFleetDetaches[index].FleetId, _pendingFleetDetaches[index].ActionType);
-            }
-
-            for (int index = 0; index < _pendingFleetMerges.Count; index++)
-            {
-                ExecuteFleetMergeOrder(world, _pendingFleetMerges[index].FleetId, _pendingFleetMerges[index].ActionType, _pendingFleetMerges[index].TargetFleetId);
+                if (actionType is 120 or 123)
+                    ExecuteFleetMergeOrder(world, pendingFleetId, actionType, targetFleetId);
+                else
+                    ExecuteFleetDetachOrder(world, pendingFleetId, actionType);
             }
 
             // Fix up carried fleets: snap X/Y to their carrier's current position.
@@ -1230,19 +1223,13 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                     return;
                 }
 
-                // Join and Absorb merge the fleets through the naval window's fleet-to-fleet move.
-                if (action.ActionType is 120 or 123)
+                // Join and Absorb merge the fleets through the naval window's fleet-to-fleet move;
+                // divide and detach orders split the fleet through its detach.
+                if (action.ActionType is 120 or 123 or 121 or 128 or 131 or 132)
                 {
                     IEntityRef? waypointEntity = world.GetEntity(waypointId);
                     long targetFleetId = waypointEntity is not null && waypointEntity.Has<FleetWaypoint>() ? waypointEntity.Get<FleetWaypoint>().TargetEntityId : 0L;
-                    _pendingFleetMerges.Add((fleetId, action.ActionType, targetFleetId));
-                    return;
-                }
-
-                // Divide and detach orders split the fleet through the naval window's detach.
-                if (action.ActionType is 121 or 128 or 131 or 132)
-                {
-                    _pendingFleetDetaches.Add((fleetId, action.ActionType));
+                    _pendingFleetReorganizations.Add((fleetId, action.ActionType, targetFleetId));
                     return;
                 }
 
@@ -1335,16 +1322,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 var result = Torlavan4X.Core.Features.SystemView.NavalOrganizationService.TryDetachSelection(world, raceId, selection, group);
                 if (!result.Success)
                 {
-                    _eventBus?.Publish(new GameEventOccurred
-                    {
-                        EventTypeId = 5402,
-                        Message = result.Message,
-                        RaceId = raceId,
-                        SystemId = NormalizeEntityId(fleet.SystemEntityId),
-                        FleetId = fleetId,
-                        X = fleet.X,
-                        Y = fleet.Y
-                    });
+                    PublishFleetOrderFailure(result.Message, raceId, NormalizeEntityId(fleet.SystemEntityId), fleetId, fleet.X, fleet.Y);
                     return;
                 }
             }
@@ -1372,16 +1350,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 : Torlavan4X.Core.Features.SystemView.NavalOrganizationService.TryReorganizeNode(world, targetFleet, orderingFleet, false, Array.Empty<EntityId>());
             if (!result.Success)
             {
-                _eventBus?.Publish(new GameEventOccurred
-                {
-                    EventTypeId = 5402,
-                    Message = result.Message,
-                    RaceId = NormalizeEntityId(fleet.RaceEntityId),
-                    SystemId = NormalizeEntityId(fleet.SystemEntityId),
-                    FleetId = fleetId,
-                    X = fleet.X,
-                    Y = fleet.Y
-                });
+                PublishFleetOrderFailure(result.Message, NormalizeEntityId(fleet.RaceEntityId), NormalizeEntityId(fleet.SystemEntityId), fleetId, fleet.X, fleet.Y);
             }
         }
 
@@ -1393,10 +1362,18 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 return;
             }
 
+            PublishFleetOrderFailure(result.Message, raceId, systemId, fleetId, x, y);
+        }
+
+        /// <summary>
+        /// A fleet order that could not be carried out is reported with its reason (event 5402).
+        /// </summary>
+        private void PublishFleetOrderFailure(string message, EntityId raceId, EntityId systemId, EntityId fleetId, double x, double y)
+        {
             _eventBus?.Publish(new GameEventOccurred
             {
                 EventTypeId = 5402,
-                Message = result.Message,
+                Message = message,
                 RaceId = raceId,
                 SystemId = systemId,
                 FleetId = fleetId,

@@ -116,10 +116,7 @@ public sealed class ShipCombatTests
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
-        await player.ConsoleAsync(server, "sm.toggle");
-        await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
-        var ship = (await server.StageAsync("spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth" }))
-            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+        var ship = await Torlavan.Tests.Module.SystemView.SweepFleetTests.ArmedShipAtEarthAsync(server, player);
 
         await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
         var since = player.Count;

@@ -43,11 +43,7 @@ public sealed class SweepFleetTests
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
-        // The hostile spawn brings the module's armed designs; one is built for the player at Earth.
-        await player.ConsoleAsync(server, "sm.toggle");
-        await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
-        var ship = (await server.StageAsync("spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth" }))
-            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+        var ship = await ArmedShipAtEarthAsync(server, player);
 
         await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
         var since = player.Count;
@@ -308,6 +304,18 @@ public sealed class SweepFleetTests
     }
 
     /// <summary>The first object anywhere under <paramref name="node"/> whose id is <paramref name="id"/>, or null.</summary>
+    /// <summary>
+    /// SM mode on and a hostile spawn, which brings the module's armed designs; one of them is
+    /// built for the player at Earth. Returns the ship's id.
+    /// </summary>
+    internal static async Task<long> ArmedShipAtEarthAsync(ServerFixture server, GameClient player)
+    {
+        await player.ConsoleAsync(server, "sm.toggle");
+        await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
+        return (await server.StageAsync("spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth" }))
+            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+    }
+
     internal static JsonElement? Find(JsonElement node, string id)
         => Descendants(node).Cast<JsonElement?>().FirstOrDefault(e => e!.Value.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == id);
 

@@ -39,11 +39,7 @@ public sealed class SweepNavalOrdersTests
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
-        // The hostile spawn brings the module's armed designs; one is built for the player at Earth.
-        await player.ConsoleAsync(server, "sm.toggle");
-        await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
-        var ship = (await server.StageAsync("spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth" }))
-            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+        var ship = await SweepFleetTests.ArmedShipAtEarthAsync(server, player);
         var view = await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
         var since = player.Count;
         await player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Ship", entityId = ship });
