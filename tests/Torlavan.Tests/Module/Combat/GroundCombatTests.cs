@@ -17,10 +17,13 @@ public sealed class GroundCombatTests
 
     private readonly World _world = new();
 
-    [Fact]
-    public void TwoHostileFormationsFightARoundOnceAPeriodHasPassed()
+    /// <summary>
+    /// Infantry with personal weapons (component 1: 3 shots, penetration 1) against armour 1, and a
+    /// colony on a body the default species finds comfortable, with no oxygen: barren terrain, no
+    /// environmental penalty.
+    /// </summary>
+    private (IEntityRef UnitClass, int ColonyId) AddInfantryClassAndColony()
     {
-        // Infantry with personal weapons (component 1: 3 shots, penetration 1) against armour 1.
         var unitClass = _world.CreateEntity();
         unitClass.Set(new GroundUnitClassDef
         {
@@ -28,11 +31,15 @@ public sealed class GroundCombatTests
             ComponentA = 1, ComponentB = -1, ComponentC = -1, ComponentD = -1,
             HitPoints = 1f, ArmourStrengthMod = 1f, WeaponStrengthMod = 1f, ToHitMod = 1f,
         });
-        // The colony sits on a body the default species finds comfortable, with no oxygen: barren
-        // terrain, no environmental penalty.
         var colony = _world.CreateEntity();
         colony.Set(new BodyEnvironmentComponent { SurfaceGravity = 1, SurfaceTemperature = 288.15, AtmosphericPressure = 1 });
-        int colonyId = (int)colony.Id.Id;
+        return (unitClass, (int)colony.Id.Id);
+    }
+
+    [Fact]
+    public void TwoHostileFormationsFightARoundOnceAPeriodHasPassed()
+    {
+        var (unitClass, colonyId) = AddInfantryClassAndColony();
         var attacker = AddFormation(colonyId, _world.CreateEntity().Id, GroundFieldPosition.FrontlineAttack, unitClass.Id);
         var defender = AddFormation(colonyId, _world.CreateEntity().Id, GroundFieldPosition.FrontlineDefence, unitClass.Id);
 
@@ -74,16 +81,7 @@ public sealed class GroundCombatTests
     [Fact]
     public void AFormationWipedOutInARoundIsLoggedAsDestroyedAndTheBattleEnds()
     {
-        var unitClass = _world.CreateEntity();
-        unitClass.Set(new GroundUnitClassDef
-        {
-            BaseType = GroundUnitBaseType.Infantry,
-            ComponentA = 1, ComponentB = -1, ComponentC = -1, ComponentD = -1,
-            HitPoints = 1f, ArmourStrengthMod = 1f, WeaponStrengthMod = 1f, ToHitMod = 1f,
-        });
-        var colony = _world.CreateEntity();
-        colony.Set(new BodyEnvironmentComponent { SurfaceGravity = 1, SurfaceTemperature = 288.15, AtmosphericPressure = 1 });
-        int colonyId = (int)colony.Id.Id;
+        var (unitClass, colonyId) = AddInfantryClassAndColony();
         AddFormation(colonyId, _world.CreateEntity().Id, GroundFieldPosition.FrontlineAttack, unitClass.Id);
         var defender = _world.GetEntity(AddFormation(colonyId, _world.CreateEntity().Id, GroundFieldPosition.FrontlineDefence, unitClass.Id))!;
         // 30 damage in the first round is far more than 10 one-hit-point units.
