@@ -19,10 +19,13 @@ namespace Torlavan4X.Core.Features.Ship.Systems;
 /// This system then transfers fuel from colony reserves at the max-refuelling-rate
 /// per hour, capped by the colony's reserves and each ship's remaining tank room.
 /// Orders complete once every ship in the fleet is full.
+/// It runs in the same sub-steps as FleetMovementSystem, after it, so a fleet that reaches the
+/// colony in a sub-step is served in orbit there at any game speed.
 /// </summary>
 [ModSystem(SystemGroup.Gameplay)]
 [RunPhase(SystemRunPhase.SimulationUpdate)]
 [RunOrder(OrderRefuelingRun)]
+[MaxStepDt(3600.0)]
 public sealed class ColonyRefuelingSystem : ISystem
 {
     private const double SecondsPerHour = 3600.0;

@@ -56,6 +56,8 @@ namespace Torlavan4X.Core.Features.Ship.Systems
         /// only after the fleet loop, as the cargo transfers do.
         /// </summary>
         private readonly List<(EntityId FleetId, int ActionType, long TargetFleetId)> _pendingFleetReorganizations = new();
+        /// <summary>The game time of the current update, which dates the order events it reports.</summary>
+        private double _updateTotalTime;
 
         public FleetMovementSystem(IEventBus? eventBus = null)
         {
@@ -80,6 +82,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
             // update are never replayed.
             _pendingCargoTransfers.Clear();
             _pendingFleetReorganizations.Clear();
+            _updateTotalTime = time.TotalTime;
             world.ForEach((EntityId fleetId, ref FleetComponent fleet) =>
             {
                 // Fleets that are stopped, or that are not in a system, skip the movement loop.
@@ -1239,6 +1242,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                     _eventBus.Publish(new GameEventOccurred
                     {
                         EventTypeId = 5402,
+                        Timestamp = _updateTotalTime,
                         Message = actionName + " — not yet implemented.",
                         RaceId = raceId,
                         SystemId = systemId,
@@ -1252,6 +1256,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 _eventBus.Publish(new GameEventOccurred
                 {
                     EventTypeId = 5401,
+                    Timestamp = _updateTotalTime,
                     Message = fleetName + " executed " + actionName + ".",
                     RaceId = raceId,
                     SystemId = systemId,
@@ -1373,6 +1378,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
             _eventBus?.Publish(new GameEventOccurred
             {
                 EventTypeId = 5402,
+                Timestamp = _updateTotalTime,
                 Message = message,
                 RaceId = raceId,
                 SystemId = systemId,

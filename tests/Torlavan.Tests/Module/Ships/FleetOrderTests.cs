@@ -299,10 +299,57 @@ public sealed class FleetOrderTests
         // Luna, 384,000 km from Earth, may have gone on a little since.
         var lunaAt = session.World.GetEntity(new EntityId((int)luna, 0))!.Get<PositionComponent>();
         Assert.True(Math.Abs(main.X - lunaAt.X) + Math.Abs(main.Y - lunaAt.Y) < 50_000, $"the main fleet is at {main.X:0},{main.Y:0}, Luna at {lunaAt.X:0},{lunaAt.Y:0}");
+
+        // A day on, two fleets at Luna are each ordered to join the other: once one has merged, the
+        // other's Join fails, and the event log dates that failure on the game date it happened.
+        await session.RunAsync(86_400, 1000);
+        var otherId = await DetachLastShipAsync();
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = mainId.Id });
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = otherId.Id.ToString() });
+        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.JoinFleet.ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+        string Now() => new DateTime(Torlavan4X.Core.Features._Shared.GameTimeHelper.GetCurrentTicks(session.World)).ToString("yyyy-MM-dd HH:mm");
+        var ordered = Now();
+        await OrderAsync(otherId, mainId.Id, FleetWaypointActionType.JoinFleet, () => FleetOf(ships[0]) == FleetOf(ships[1]));
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.toggle_event_log");
+        var rows = await session.Player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("Fleet Order Failed"), since, TimeSpan.FromSeconds(60));
+        var failed = rows.GetProperty("patches").EnumerateArray().Where(p => p.TryGetProperty("on_id", out var id) && id.GetString() == "event_log_grid" && p.GetProperty("setter").GetString() == "Rows")
+            .SelectMany(p => p.GetProperty("value").EnumerateArray()).Single(r => r.GetProperty("type").GetString() == "Fleet Order Failed");
+        var failedOn = failed.GetProperty("time").GetString()!;
+        Assert.True(string.CompareOrdinal(failedOn, ordered) >= 0 && string.CompareOrdinal(failedOn, Now()) <= 0, $"failed on {failedOn}, ordered on {ordered}, now {Now()}");
     }
 
     [Fact]
-    public async Task ATransferFuelToColonyOrderPutsTheTankersFuelIntoTheColony()
+    public async Task ARefuelFromColonyOrderGivenAtLunaFillsTheTanksFromEarthsReservesAt3600x()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        var ships = session.All<ShipFleetRef>().Where(s => s.Value.FleetEntityId == fleetId.Id).Select(s => s.Id).ToList();
+        double Fuel() => ships.Sum(s => session.World.GetEntity(s)!.Get<ShipResources>().Fuel);
+        double Reserves() => session.All<ColonyFuelReserves>().Sum(r => r.Value.FuelAmount);
+        // The squadron starts with full tanks; at Luna half its fuel is gone.
+        var fullTanks = Fuel();
+        var earth = await MoveToLunaAsync(session, fleetId);
+        await session.OnGameLoopAsync(w => ships.ForEach(s => w.GetEntity(s)!.Get<ShipResources>().Fuel /= 2));
+        var fuelAtOrder = Fuel();
+        var reservesBefore = Reserves();
+
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = earth.ToString() });
+        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.RefuelFromColony.ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
+        for (var i = 0; i < 300 && session.All<FleetWaypoint>().Any(w => w.Value.FleetEntityId == fleetId.Id); i++)
+            await Task.Delay(100);
+        await session.SendAsync("core.speed_pause");
+
+        Assert.True(Fuel() >= fullTanks - 1, $"fuel {fuelAtOrder:0} -> {Fuel():0} of {fullTanks:0}");
+        // What the tanks took came out of the colony's reserves (which Earth's refineries add a little to meanwhile).
+        Assert.True(reservesBefore - Reserves() >= (Fuel() - fuelAtOrder) * 0.9, $"reserves {reservesBefore:0} -> {Reserves():0}, fuel {fuelAtOrder:0} -> {Fuel():0}");
+    }
+
+    [Fact]
+    public async Task ATransferFuelToColonyOrderGivenAtLunaPutsTheTankersFuelIntoEarthAt3600x()
     {
         await using var session = await QuickStartSession.StartAsync();
         var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
@@ -315,19 +362,15 @@ public sealed class FleetOrderTests
         Assert.True(session.World.GetEntity(new EntityId((int)classId, 0))!.Get<ShipClass>().Tanker);
         // The fuel systems keep what they read of a ship's class for ten game days; a month passes first.
         await session.RunAsync(864_000, 3000);
-        // A moment at normal speed leaves the fleet in orbit on Earth's current place.
-        await session.RunAsync(1, 1000);
+        var earth = await MoveToLunaAsync(session, fleetId);
         double Fuel() => ships.Sum(s => session.World.GetEntity(s)!.Get<ShipResources>().Fuel);
         double Reserves() => session.All<ColonyFuelReserves>().Sum(r => r.Value.FuelAmount);
         var fuelBefore = Fuel();
         var reservesBefore = Reserves();
         Assert.True(fuelBefore > 0, $"fuel {fuelBefore}");
 
-        // Transfer Fuel to Colony at Earth, then on to Luna (so the fleet does not stay on at Earth and refuel).
-        var earth = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Earth"))[0].GetProperty("id").GetProperty("id").GetInt64();
-        var luna = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Luna"))[0].GetProperty("id").GetProperty("id").GetInt64();
-        await session.SendAsync("core.toggle_naval_organization");
-        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        // Transfer Fuel to Colony at Earth, then back to Luna (so the fleet does not stay on at Earth and refuel).
+        var luna = session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId;
         await session.SendAsync("core.system_view.set_naval_movement_location", new { value = earth.ToString() });
         await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.TransferFuelToColony.ToString() });
         await session.SendAsync("core.system_view.add_naval_movement_order");
@@ -379,6 +422,24 @@ public sealed class FleetOrderTests
         Assert.True(world.GetEntity(shipId)!.Get<ShipShieldState>().ShieldsRaised);
         // Only the instant order fired and marked the fleet's position.
         Assert.Single(FleetWaypointMarkers(world));
+    }
+
+    /// <summary>Sends the fleet from Earth to Luna at 3600x and leaves it selected in the naval window, orbiting Luna; returns Earth's id.</summary>
+    private static async Task<long> MoveToLunaAsync(QuickStartSession session, EntityId fleetId)
+    {
+        var earth = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Earth"))[0].GetProperty("id").GetProperty("id").GetInt64();
+        var luna = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Luna"))[0].GetProperty("id").GetProperty("id").GetInt64();
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = luna.ToString() });
+        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.MoveToSystemBody.ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
+        for (var i = 0; i < 300 && session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId != luna; i++)
+            await Task.Delay(100);
+        await session.SendAsync("core.speed_pause");
+        Assert.Equal(luna, session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId);
+        return earth;
     }
 
     /// <summary>A fleet with one ship of a class holding 1000 fuel, its shields down.</summary>
