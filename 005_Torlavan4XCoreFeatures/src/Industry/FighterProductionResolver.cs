@@ -498,6 +498,11 @@ internal static class FighterProductionResolver
             return false;
 
         var fleet = fleetEntity.Get<FleetComponent>();
+        // A fleet in orbit of the colony's body is there: production runs after OrbitSystem has moved
+        // the body on this step and before FleetMovementSystem carries the fleet along.
+        if (NormalizeEntityId(new EntityId(fleet.OrbitBodyId, 0)) == NormalizeEntityId(colonyEntity.Id))
+            return true;
+
         var fleetX = fleet.X;
         var fleetY = fleet.Y;
 

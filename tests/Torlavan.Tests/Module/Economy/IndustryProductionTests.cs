@@ -5,6 +5,8 @@ using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Industry.Systems;
 using Torlavan4X.Core.Features.Mining.Components;
+using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan.Tests.Module.Ships;
 
 namespace Torlavan.Tests.Module.Economy;
 
@@ -107,5 +109,48 @@ public sealed class IndustryProductionTests
         Assert.Equal(20, _sim.Entity(scarceItem).Get<IndustryQueueItemComponent>().ProgressBp, 6);
         Assert.Equal(0, Stock(scarce, _corundium), 6);
         Assert.Equal(990, Stock(scarce, _duranium), 6);
+    }
+
+    [Fact]
+    public async Task AFighterBuiltAtEarthJoinsTheFleetTheFighterBuiltBeforeItFormedInOrbitThere()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var colony = session.All<ColonyComponent>().First(c => c.Value.IsCapital).Id;
+        var surveyFleet = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        var classId = session.World.GetEntity(session.All<ShipFleetRef>().First(s => s.Value.FleetEntityId == surveyFleet.Id).Id)!.Get<ShipClassRef>().ClassEntityId;
+        // The survey ship's class is made a fighter class and Earth given fighter factories; a moment
+        // at normal speed works out their capacity, and a fighter costs what they make in a day.
+        // Earth goes round the Sun in a day, so in every 1/60 s step of the game loop it moves on by
+        // more than a float's step (4-16 km out there) before a fleet in its orbit is carried along.
+        await session.OnGameLoopAsync(w =>
+        {
+            w.GetEntity(new EntityId((int)classId, 0))!.Get<Torlavan4X.Core.Features.ClassDesign.Components.ShipClass>().FighterClass = true;
+            w.GetEntity(colony)!.Get<ColonyIndustryCapacityComponent>().FighterFactoryCount = 100;
+            w.GetEntity(colony)!.Get<OrbitComponent>().OrbitalPeriod = 86_400;
+        });
+        await session.RunAsync(1, 300);
+        var perDay = session.World.GetEntity(colony)!.Get<ColonyIndustryCapacityComponent>().FighterCapacity / 365;
+        await session.OnGameLoopAsync(w => w.GetEntity(new EntityId((int)classId, 0))!.Get<Torlavan4X.Core.Features.ClassDesign.Components.ShipClassStats>().TotalBuildCost = perDay);
+        await session.OpenAsync("core.toggle_colony", "colony_management");
+        var fleetsBefore = session.All<FleetComponent>().Select(f => f.Id.Id).ToHashSet();
+        List<long> FighterFleets() => session.All<ShipClassRef>().Where(s => s.Value.ClassEntityId == classId)
+            .Select(s => session.World.GetEntity(s.Id)!.Get<ShipFleetRef>().FleetEntityId).Where(f => !fleetsBefore.Contains((int)f)).ToList();
+
+        // One fighter is queued and built, then another.
+        for (var built = 1; built <= 2; built++)
+        {
+            await session.SendAsync("core.industry_queue_fighter", new { value = classId.ToString() });
+            var item = Assert.Single(session.All<IndustryQueueItemComponent>(), q => q.Value.ShipClassId.Id == classId);
+            Assert.Equal(colony, item.Value.ColonyId);
+            await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 86400 });
+            for (var i = 0; i < 300 && FighterFleets().Count < built; i++)
+                await Task.Delay(100);
+            await session.SendAsync("core.speed_pause");
+            Assert.Equal(built, FighterFleets().Count);
+        }
+
+        // The second is in the fleet the first formed, which is in orbit of Earth.
+        var fleet = Assert.Single(FighterFleets().Distinct());
+        Assert.Equal(colony.Id, session.World.GetEntity(new EntityId((int)fleet, 0))!.Get<FleetComponent>().OrbitBodyId);
     }
 }
