@@ -127,6 +127,9 @@ public sealed class MoveToOrderExecutionSystem : ISystem
 
         // Targets come back sorted nearest first, so index 0 is the closest match.
         var target = targets[0];
+        // A fleet in orbit of that body is where the order sends it. A move there would take it out
+        // of orbit to catch up with the body, for whole frames at 3600x and faster.
+        if (dispatch.Fleet.OrbitBodyId > 0 && target.TargetBodyId == dispatch.Fleet.OrbitBodyId) return;
         // The new waypoint takes the next free order index for the fleet.
         var nextOrderIndex = WaypointCreationSupport.ResolveNextWaypointOrderIndex(world, dispatch.FleetId);
         var waypointId = WaypointCreationSupport.CreateWaypoint(world, dispatch.FleetId, nextOrderIndex, target.TargetBodyId, target.X, target.Y);

@@ -2,7 +2,10 @@ using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Ships;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Industry.Components;
+using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Terraforming.Components;
 
 namespace Torlavan.Tests.Module.Economy;
@@ -36,6 +39,41 @@ public sealed class TerraformingTests
         Assert.Equal(0.21, gases[10], 6);
         Assert.Equal(gases.Values.Sum(), earth.Get<AtmosphereComponent>().TotalPressureAtm, 9);
         Assert.InRange(earth.Get<BodyEnvironmentComponent>().SurfaceTemperature, 280, 300);
+    }
+
+    [Fact]
+    public async Task AFleetWithTheTerraformColonyStandingOrderStaysInOrbitOfEarthWithItsModulesCountedAt3600x()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var earthId = session.All<ColonyComponent>().Select(c => c.Id).Single(id => session.World.GetEntity(id)!.Get<MetadataComponent>().Name.ToString() == "Earth");
+        var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        var classId = session.World.GetEntity(session.All<ShipFleetRef>().First(s => s.Value.FleetEntityId == fleetId.Id).Id)!.Get<ShipClassRef>().ClassEntityId;
+        // The squadron's class carries terraforming modules; Earth is terraformed.
+        await session.OnGameLoopAsync(world => world.GetEntity(new EntityId((int)classId, 0))!.Get<ShipClassStats>().TerraformingRate = 0.01);
+        await session.SendAsync("core.toggle_colony");
+        await session.SendAsync("core.select_colony_tab", new { tabIndex = 10 });
+        await session.SendAsync("core.terraform_toggle_mode", new { isChecked = true });
+        await session.SendAsync("core.terraform_select_gas", new { value = "13" });
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await session.SendAsync("core.system_view.select_naval_standing_catalog_order", new { value = ((int)AuroraStandingOrder.TerraformColony).ToString() });
+        await session.SendAsync("core.system_view.add_naval_standing_order");
+        Assert.Equal(earthId.Id, session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId);
+
+        // Earth, the nearest colony being terraformed, is where the order sends the squadron: it
+        // stays in orbit there, and its modules add to Earth's terraforming all the while.
+        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
+        var outOfOrbit = 0;
+        for (var i = 0; i < 60; i++)
+        {
+            await Task.Delay(50);
+            var earth = session.World.GetEntity(earthId)!;
+            if (session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId != earthId.Id
+                || !earth.Has<TerraformRateComponent>() || earth.Get<TerraformRateComponent>().ModuleRate <= 0)
+                outOfOrbit++;
+        }
+        await session.SendAsync("core.speed_pause");
+        Assert.Equal(0, outOfOrbit);
     }
 
     private static double GameSeconds(QuickStartSession session) => session.All<GameTimeComponent>().Single().Value.TotalTime;
