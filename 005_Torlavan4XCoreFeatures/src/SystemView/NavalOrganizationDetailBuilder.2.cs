@@ -377,7 +377,7 @@ internal static partial class NavalOrganizationDetailBuilder
                 ? $": MD {firstWaypoint.MinDistance:N0}km"
                 : string.Empty;
             var delayText = firstWaypoint.OrderDelayRemaining > 0
-                ? ": " + FormatOrderDelay(firstWaypoint.OrderDelayRemaining)
+                ? ": " + FormatOrderDelay((int)firstWaypoint.OrderDelayRemaining)
                 : string.Empty;
             var totalDistance = NavalOrganizationWaypoint.CalculateTotalWaypointDistance(fleet, orderedWaypoints);
             var distanceText = FormatDistanceText(totalDistance);

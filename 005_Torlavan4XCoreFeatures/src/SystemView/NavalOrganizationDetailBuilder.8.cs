@@ -72,7 +72,7 @@ internal static partial class NavalOrganizationDetailBuilder
                 // The delay suffix only appears while some delay remains, so a zero or negative
                 // remainder prints nothing.
                 string delayText = entry.Waypoint.OrderDelayRemaining > 0
-                    ? ": " + FormatOrderDelay(entry.Waypoint.OrderDelayRemaining)
+                    ? ": " + FormatOrderDelay((int)entry.Waypoint.OrderDelayRemaining)
                     : string.Empty;
 
                 // The sequence cell is one-based for display, so OrderIndex 0 shows as "1".

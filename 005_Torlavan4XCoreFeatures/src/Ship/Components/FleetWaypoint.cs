@@ -31,7 +31,7 @@ public struct FleetWaypoint : IComponent
     /// Starts at OrderDelay and counts down. For example, an OrderDelay of 3600 waits one hour
     /// before executing.
     /// </summary>
-    public int OrderDelayRemaining; // Countdown remaining; 0 = ready to execute
+    public double OrderDelayRemaining; // Countdown remaining in seconds, fractions included, so steps under a second count; 0 = ready to execute
 
     /// <summary>
     /// Queued orders (OrderIndex 0 and up) move the fleet in turn; a free waypoint (negative

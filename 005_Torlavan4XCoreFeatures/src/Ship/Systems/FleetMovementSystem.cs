@@ -130,9 +130,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                                 }
                                 else
                                 {
-                                    // The order delay is kept as an integer, so the step is cast
-                                    // before it is subtracted.
-                                    wpRef.OrderDelayRemaining -= (int)time.DeltaTime;
+                                    wpRef.OrderDelayRemaining -= time.DeltaTime;
                                 }
                             }
                         }
@@ -290,7 +288,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                                 // Speed is zeroed so that the stationary branch counts down the
                                 // rest of the wait on later ticks.
                                 fleet.Speed = 0;
-                                wp.Get<FleetWaypoint>().OrderDelayRemaining -= (int)time_remaining;
+                                wp.Get<FleetWaypoint>().OrderDelayRemaining -= time_remaining;
                                 time_remaining = 0;
                                 posChanged = true;
                                 break;

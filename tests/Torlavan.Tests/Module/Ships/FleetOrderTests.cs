@@ -321,6 +321,29 @@ public sealed class FleetOrderTests
     }
 
     [Fact]
+    public async Task AnOrderDelayRunsOutAtNormalSpeedAndTheFleetSetsOff()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        var earth = session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId;
+        var luna = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Luna"))[0].GetProperty("id").GetProperty("id").GetInt64();
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await session.SendAsync("core.naval_org.set_order_delay", new { value = "3" });
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = luna.ToString() });
+        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.MoveToSystemBody.ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+        Assert.Equal(3, session.All<FleetWaypoint>().Single(w => w.Value.FleetEntityId == fleetId.Id).Value.OrderDelayRemaining);
+
+        // At 1x the game loop steps 1/60 s at a time; the 3 s wait is over in about 3 s, and the squadron leaves Earth.
+        await session.Player.SendCommandAsync("core.set_speed", new { factor = 1 });
+        for (var i = 0; i < 300 && session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId == earth; i++)
+            await Task.Delay(100);
+        await session.SendAsync("core.speed_pause");
+        Assert.NotEqual(earth, session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId);
+    }
+
+    [Fact]
     public async Task ARefuelFromColonyOrderGivenAtLunaFillsTheTanksFromEarthsReservesAt3600x()
     {
         await using var session = await QuickStartSession.StartAsync();

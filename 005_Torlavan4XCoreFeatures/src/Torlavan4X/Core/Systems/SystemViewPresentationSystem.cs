@@ -556,7 +556,7 @@ public sealed class SystemViewPresentationSystem : ISystem
                 // Zero speed gives an ETA of 0 rather than dividing by zero.
                 visuals.FleetEtaSeconds = effectiveSpeed > 0 ? (float)(distanceKm / effectiveSpeed) : 0f;
                 visuals.FleetMinDistanceKm = (float)firstWaypoint.MinDistance;
-                visuals.FleetOrderDelayRemaining = firstWaypoint.OrderDelayRemaining;
+                visuals.FleetOrderDelayRemaining = (int)firstWaypoint.OrderDelayRemaining;
             }
             else if (isOrbiting)
             {
@@ -573,7 +573,7 @@ public sealed class SystemViewPresentationSystem : ISystem
                 visuals.FleetDestination = new FixedString128(destinationName);
                 visuals.FleetSpeed = new FixedString32("0 km/s");
                 visuals.FleetMinDistanceKm = (float)waypoint.MinDistance;
-                visuals.FleetOrderDelayRemaining = waypoint.OrderDelayRemaining;
+                visuals.FleetOrderDelayRemaining = (int)waypoint.OrderDelayRemaining;
                 visuals.TailStartXAu = NormalizeDistanceToAu((float)destinationX);
                 visuals.TailStartYAu = NormalizeDistanceToAu((float)destinationY);
             }
