@@ -19,7 +19,7 @@ public struct GroundTrainingTask : IComponent
     public FixedString128 FormationName;
     public int QueueIndex;                  // queue order
     public float TotalBP;
-    public float CompletedBP;
+    public double CompletedBP;
     /// <summary>
     /// For example, 50 completed out of 200 total BP gives 25; keep this value updated together
     /// with CompletedBP.

@@ -125,7 +125,7 @@ public sealed class GroundTrainingSystem : ISystem
 
                 if (progress > 0.0)
                 {
-                    task.CompletedBP += (float)progress;
+                    task.CompletedBP += progress;
                     if (stockByColony.TryGetValue(colonyId, out var currentStock))
                         stockByColony[colonyId] = (currentStock.StockpileId, Math.Max(0.0, currentStock.Amount - progress));
                     _reportedMineralShortageTaskIds.Remove(entry.TaskId.Id);

@@ -2,8 +2,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
 using Torlavan.Api.Events;
 using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Ships;
 using Torlavan.Tests.Server;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.GroundCombat;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 
@@ -87,5 +89,40 @@ public sealed class GroundTrainingJobTests
         Assert.Equal(12, All<GroundFormationElement>().Where(e => e.Value.FormationEntityId == formation.Id).Sum(e => e.Value.UnitCount));
         var left = Assert.Single(All<GroundTrainingTask>(), t => t.Value.PopulationId == (int)colonyId.Id);
         Assert.False(left.Value.Queued);
+    }
+
+    [Fact]
+    public async Task ALargeTaskGainsTheColonysCapacityByGameTimeAtFiveTimesSpeed()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var playerRace = session.All<RaceComponent>().Single(r => r.Value.OwnerPlayerId != EntityId.Invalid).Id;
+        var (templateId, template) = session.All<GroundFormationTemplate>().Single(t => t.Value.RaceEntityId == playerRace);
+        var (colonyId, _) = session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId == template.RaceEntityId
+            && session.World.GetEntity(c.Id)!.Get<ColonyIndustryCapacityComponent>().GroundForceConstructionComplexCount > 0);
+        await session.SendAsync("core.select_colony", new { entityId = colonyId.Id });
+        await session.Player.SendCommandAsync("core.colony_ground_training_select_template", new { value = templateId.Id.ToString() });
+        await session.Player.SendCommandAsync("core.colony_ground_training_set_percentage", new { value = "100" });
+        await session.Player.SendCommandAsync("core.colony_ground_training_create");
+        for (var i = 0; i < 300 && session.All<GroundTrainingTask>().Count == 0; i++)
+            await Task.Delay(100);
+
+        // A task far larger than the quick start's template, 4000 of its 10000 BP done. Each 1/60 s
+        // step of 5x adds a few hundred-thousandths of a BP, which a float at 4000 (0.00024 apart)
+        // rounded away.
+        double rate = 0, start = 0;
+        await session.OnGameLoopAsync(w =>
+        {
+            w.ForEach((EntityId _, ref GroundTrainingTask t) => { t.TotalBP = 10000f; t.CompletedBP = 4000; });
+            var colony = w.GetEntity(colonyId)!;
+            rate = colony.Get<ColonyIndustryCapacityComponent>().GroundTrainingCapacity
+                * Math.Max(0.5, GroundCombatSupport.ResolveLeaderBonus(w, colonyId, 12)) / (365.0 * 86400.0);
+            w.ForEach((EntityId _, ref GameTimeComponent g) => start = g.TotalTime);
+        });
+        await session.RunAsync(5, 4000);
+
+        var elapsed = session.All<GameTimeComponent>().Single().Value.TotalTime - start;
+        var gained = session.All<GroundTrainingTask>().Single().Value.CompletedBP - 4000;
+        Assert.True(elapsed > 5 && rate > 0, $"{elapsed} game s, {rate} BP/s");
+        Assert.InRange(gained, 0.9 * rate * elapsed, 1.1 * rate * elapsed);
     }
 }
