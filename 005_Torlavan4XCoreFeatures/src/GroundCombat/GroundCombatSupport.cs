@@ -118,7 +118,7 @@ internal static class GroundCombatSupport
                     fieldPosition,
                     element.UnitCount,
                     element.Morale,
-                    element.FortificationLevel));
+                    (float)element.FortificationLevel));
             });
         });
     }

@@ -22,9 +22,10 @@ public struct GroundFormationElement : IComponent
     // Per-element runtime state.
     public int Morale;                          // 0-100 (SPEC.md 21.17)
     /// <summary>
-    /// Fortification and damage are floats, while morale and supply are ints.
+    /// Fortification is a double, so the tiny gain of each 1/60 s step is kept; damage is a float,
+    /// while morale and supply are ints.
     /// </summary>
-    public float FortificationLevel;            // (SPEC.md Section 15.7)
+    public double FortificationLevel;           // (SPEC.md Section 15.7)
     public int CurrentSupply;                   // (SPEC.md 21.10/21.15)
     public float DamageAccumulation;            // (SPEC.md 21.18/21.19)
 

@@ -11,7 +11,7 @@ namespace Torlavan4X.Core.Features.GroundCombat.Systems;
 /// resets the fortification of attacking formations.
 /// </summary>
 [ModSystem(SystemGroup.CoreGameplay)]
-[RunPhase(SystemRunPhase.OnPlayerInput)]
+[RunPhase(SystemRunPhase.Simulation)]
 [RunOrder(-77)]
 public sealed class GroundFortificationSystem : ISystem
 {

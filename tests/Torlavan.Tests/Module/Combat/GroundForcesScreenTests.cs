@@ -3,6 +3,8 @@ using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Ships;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.GroundCombat;
+using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
@@ -76,5 +78,48 @@ public sealed class GroundForcesScreenTests
         await session.ClickAsync(session.View("ground_forces"), "gf_apply_parent_btn");
 
         Assert.Equal((int)parent.Id, session.World.GetEntity(child)!.Get<GroundFormation>().ParentFormationId);
+    }
+
+    [Fact]
+    public async Task AFormationInFrontlineDefenceFortifiesByGameTimeAtFiveTimesSpeed()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var playerRace = session.All<RaceComponent>().Single(r => r.Value.OwnerPlayerId != EntityId.Invalid).Id;
+        var (templateId, template) = session.All<GroundFormationTemplate>().Single(t => t.Value.RaceEntityId == playerRace);
+        var (colonyId, _) = session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId == template.RaceEntityId
+            && session.World.GetEntity(c.Id)!.Get<ColonyIndustryCapacityComponent>().GroundForceConstructionComplexCount > 0);
+        await session.SendAsync("core.select_colony", new { entityId = colonyId.Id });
+        await session.Player.SendCommandAsync("core.colony_ground_training_select_template", new { value = templateId.Id.ToString() });
+        await session.Player.SendCommandAsync("core.colony_ground_training_create");
+        for (var i = 0; i < 300 && session.All<GroundTrainingTask>().Count == 0; i++)
+            await Task.Delay(100);
+        await session.Player.SendCommandAsync("core.set_speed", new { factor = 36000 });
+        for (var i = 0; i < 300 && session.All<GroundFormation>().Count(f => f.Value.FormationTemplateId == (int)templateId.Id) == 0; i++)
+            await Task.Delay(100);
+        await session.SendAsync("core.speed_pause");
+        var (formationId, _) = session.All<GroundFormation>().First(f => f.Value.FormationTemplateId == (int)templateId.Id);
+        await session.Player.SendCommandAsync("ground.formation.set_field_position", new { formationEntityId = formationId.Id, fieldPosition = "FrontlineDefence" });
+        for (var i = 0; i < 300 && session.World.GetEntity(formationId)!.Get<GroundFormation>().FieldPosition != GroundFieldPosition.FrontlineDefence; i++)
+            await Task.Delay(100);
+
+        // The quick start's infantry cannot fortify (self-fortification 1); these may reach 3. A day
+        // in defence adds 0.2 times the terrain's modifier and the leader bonus: at 5x each 1/60 s
+        // step adds some 4e-8, less than half the float spacing at 1.
+        var (elementId, element) = session.All<GroundFormationElement>().First(e => e.Value.FormationEntityId == formationId);
+        double rate = 0, start = 0;
+        await session.OnGameLoopAsync(w =>
+        {
+            w.GetEntity(element.UnitClassDefEntityId)!.Get<GroundUnitClassDef>().MaxSelfFort = 3f;
+            var populationId = w.GetEntity(formationId)!.Get<GroundFormation>().PopulationId;
+            rate = 0.2 * GroundCombatSupport.ResolveTerrain(w, populationId).FortificationModifier
+                * Math.Max(0.5f, GroundCombatSupport.ResolveLeaderBonus(w, new EntityId(populationId, 0), 33)) / 86400.0;
+            w.ForEach((EntityId _, ref GameTimeComponent g) => start = g.TotalTime);
+        });
+        await session.RunAsync(5, 4000);
+
+        var elapsed = session.All<GameTimeComponent>().Single().Value.TotalTime - start;
+        var gained = session.World.GetEntity(elementId)!.Get<GroundFormationElement>().FortificationLevel - element.FortificationLevel;
+        Assert.True(elapsed > 5 && rate > 0, $"{elapsed} game s, {rate}/s");
+        Assert.InRange(gained, 0.9 * rate * elapsed, 1.1 * rate * elapsed);
     }
 }
