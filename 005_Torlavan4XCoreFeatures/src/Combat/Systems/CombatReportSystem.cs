@@ -160,9 +160,10 @@ internal sealed class CombatReportSystem : ISystem
     /// </summary>
     private static HashSet<(long FactionId, long TargetId)> BuildDetectedContacts(IWorld world)
     {
-        // The current time is read once, so every contact in the set is judged against the same
-        // moment.
-        var currentSimTime = DetectionSupport.GetCurrentSimTime(world);
+        // The reference time is read once, so every contact in the set is judged against the same
+        // moment: the last detection increment, as DetectedEntitiesIndex judges them. At 3600x and
+        // faster the game clock runs a whole frame's tail step past it, which made every contact stale.
+        var currentSimTime = DetectionSupport.GetDetectionReferenceTime(world);
         var set = new HashSet<(long, long)>();
         world.ForEach<SensorContact>((EntityId _, ref SensorContact contact) =>
         {

@@ -5,6 +5,7 @@ using Torlavan.Api;
 using Torlavan.Engine.ECS;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
+using Torlavan.Tests.Module.Ships;
 using Torlavan.Tests.Server;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
@@ -12,9 +13,11 @@ using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.Combat.Events;
 using Torlavan4X.Core.Features.Combat.Systems;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Features.EventLog.Components;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Sensors.Enums;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.SystemView;
 
 using static Torlavan.Tests.Module.SystemView.SweepFleetTests;
 
@@ -69,6 +72,46 @@ public sealed class ShipCombatTests
         }
 
         await RunUntilAsync(player, () => { lock (shots) return shots.Any(s => s.Attacker == defender && races.GetValueOrDefault(s.Target) == hostiles); });
+    }
+
+    [Fact]
+    public async Task AtHighSpeedTheBeamAttackInTheDefendersLogNamesTheDetectedAttacker()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var logged = new List<string>();
+        session.Server.Services.GetRequiredService<IEventBus>().Subscribe<GameEventOccurred>(e =>
+        {
+            lock (logged) logged.Add(e.EventDescription.ToString());
+        });
+        await session.Player.ConsoleAsync(session.Server, "sm.toggle");
+        // The hostiles' fleet, with its sensor picket, holds station two million km from Earth; one
+        // of their escorts and an armed ship of the player's orbit Earth together.
+        var survey = (await session.Server.LookupAsync("Survey Squadron 1")).Single();
+        await session.Player.ConsoleAsync(session.Server, FormattableString.Invariant(
+            $"core.sm_spawn_hostile_fleet {survey.GetProperty("x").GetDouble() + 2e6} {survey.GetProperty("y").GetDouble()}"));
+        await session.Server.StageAsync("spawn_ship", new { player = "Unknown Hostiles", @class = "Hostile Beam Escort", at = "Earth" });
+        var defender = new EntityId((await session.Server.StageAsync("spawn_ship", new { player = "Humans", @class = "Hostile Beam Escort", at = "Earth" }))
+            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64(), 0);
+        // The sensors find the hostiles; then weapons to fire controls (R1 tracking), fire at will
+        // and open fire, as the naval window's Ship Combat buttons do.
+        var firing = 0;
+        for (var waited = 0; waited < 30_000 && firing == 0; waited += 300)
+        {
+            await session.RunAsync(3600, 300);
+            await session.OnGameLoopAsync(w =>
+            {
+                ShipCombatService.AutoAssignFC(w, defender, 1250);
+                ShipCombatService.FireAtWill(w, defender, EntityId.Invalid);
+                ShipCombatService.SetOpenFireAll(w, defender, true);
+                w.ForEach((EntityId _, ref ShipFireControlInstance fc) => firing += fc.ShipEntityId == defender && fc.OpenFire ? 1 : 0);
+            });
+        }
+
+        // At 3600x the beams fire in the frame's tail step, a game minute past the last detection
+        // increment, which found the player's ship.
+        await RunUntilAsync(session.Player, () => { lock (logged) return logged.Any(d => d.StartsWith("Beam Attack (")); }, 3600);
+        lock (logged)
+            Assert.Equal("Beam Attack (Defender)", logged.First(d => d.StartsWith("Beam Attack (")));
     }
 
     [Fact]
@@ -148,12 +191,12 @@ public sealed class ShipCombatTests
     /// Lets the game run until the condition holds on the beam reports, starting the clock again
     /// each second as a player does after a new contact pauses the game.
     /// </summary>
-    private static async Task RunUntilAsync(GameClient player, Func<bool> condition)
+    private static async Task RunUntilAsync(GameClient player, Func<bool> condition, int factor = 20)
     {
         for (var waited = 0; waited < 60_000 && !condition(); waited += 100)
         {
             if (waited % 1000 == 0)
-                await player.SendCommandAsync("core.set_speed", new { factor = 20 });
+                await player.SendCommandAsync("core.set_speed", new { factor });
             await Task.Delay(100);
         }
         await player.SendCommandAsync("core.speed_pause");
