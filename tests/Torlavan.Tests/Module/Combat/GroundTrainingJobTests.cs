@@ -113,12 +113,12 @@ public sealed class GroundTrainingJobTests
         await session.OnGameLoopAsync(w =>
         {
             w.ForEach((EntityId _, ref GroundTrainingTask t) => { t.TotalBP = 10000f; t.CompletedBP = 4000; });
-            var colony = w.GetEntity(colonyId)!;
-            rate = colony.Get<ColonyIndustryCapacityComponent>().GroundTrainingCapacity
-                * Math.Max(0.5, GroundCombatSupport.ResolveLeaderBonus(w, colonyId, 12)) / (365.0 * 86400.0);
             w.ForEach((EntityId _, ref GameTimeComponent g) => start = g.TotalTime);
         });
         await session.RunAsync(5, 4000);
+        // The colony's capacity is read once the clock has run, as the training system then reads it.
+        await session.OnGameLoopAsync(w => rate = w.GetEntity(colonyId)!.Get<ColonyIndustryCapacityComponent>().GroundTrainingCapacity
+            * Math.Max(0.5, GroundCombatSupport.ResolveLeaderBonus(w, colonyId, 12)) / (365.0 * 86400.0));
 
         var elapsed = session.All<GameTimeComponent>().Single().Value.TotalTime - start;
         var gained = session.All<GroundTrainingTask>().Single().Value.CompletedBP - 4000;

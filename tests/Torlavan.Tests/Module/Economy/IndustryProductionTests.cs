@@ -128,7 +128,8 @@ public sealed class IndustryProductionTests
             w.GetEntity(colony)!.Get<ColonyIndustryCapacityComponent>().FighterFactoryCount = 100;
             w.GetEntity(colony)!.Get<OrbitComponent>().OrbitalPeriod = 86_400;
         });
-        await session.RunAsync(1, 300);
+        for (var i = 0; i < 30 && session.World.GetEntity(colony)!.Get<ColonyIndustryCapacityComponent>().FighterCapacity <= 0; i++)
+            await session.RunAsync(1, 300);
         var perDay = session.World.GetEntity(colony)!.Get<ColonyIndustryCapacityComponent>().FighterCapacity / 365;
         await session.OnGameLoopAsync(w => w.GetEntity(new EntityId((int)classId, 0))!.Get<Torlavan4X.Core.Features.ClassDesign.Components.ShipClassStats>().TotalBuildCost = perDay);
         await session.OpenAsync("core.toggle_colony", "colony_management");

@@ -63,6 +63,8 @@ public sealed class TerraformingTests
         // Earth, the nearest colony being terraformed, is where the order sends the squadron: it
         // stays in orbit there, and its modules add to Earth's terraforming all the while.
         await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
+        for (var i = 0; i < 300 && !session.World.GetEntity(earthId)!.Has<TerraformRateComponent>(); i++)
+            await Task.Delay(100);
         var outOfOrbit = 0;
         for (var i = 0; i < 60; i++)
         {
