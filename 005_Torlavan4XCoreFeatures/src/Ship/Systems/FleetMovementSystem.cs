@@ -1237,17 +1237,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 string actionName = ActionDefinition.GetActionDisplayName(action.ActionType);
                 if (category == ActionCategory.FleetManagement)
                 {
-                    _eventBus.Publish(new GameEventOccurred
-                    {
-                        EventTypeId = 5402,
-                        Timestamp = _updateTotalTime,
-                        Message = actionName + " — not yet implemented.",
-                        RaceId = raceId,
-                        SystemId = systemId,
-                        FleetId = fleetId,
-                        X = fleetX,
-                        Y = fleetY
-                    });
+                    PublishFleetOrderFailure(actionName + " — not yet implemented.", raceId, systemId, fleetId, fleetX, fleetY);
                     return;
                 }
 
