@@ -4,7 +4,6 @@ using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Ships;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat;
-using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
@@ -84,15 +83,7 @@ public sealed class GroundForcesScreenTests
     public async Task AFormationInFrontlineDefenceFortifiesByGameTimeAtFiveTimesSpeed()
     {
         await using var session = await QuickStartSession.StartAsync();
-        var playerRace = session.All<RaceComponent>().Single(r => r.Value.OwnerPlayerId != EntityId.Invalid).Id;
-        var (templateId, template) = session.All<GroundFormationTemplate>().Single(t => t.Value.RaceEntityId == playerRace);
-        var (colonyId, _) = session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId == template.RaceEntityId
-            && session.World.GetEntity(c.Id)!.Get<ColonyIndustryCapacityComponent>().GroundForceConstructionComplexCount > 0);
-        await session.SendAsync("core.select_colony", new { entityId = colonyId.Id });
-        await session.Player.SendCommandAsync("core.colony_ground_training_select_template", new { value = templateId.Id.ToString() });
-        await session.Player.SendCommandAsync("core.colony_ground_training_create");
-        for (var i = 0; i < 300 && session.All<GroundTrainingTask>().Count == 0; i++)
-            await Task.Delay(100);
+        var (templateId, _) = await GroundTrainingJobTests.QueueTrainingTaskAsync(session);
         await session.Player.SendCommandAsync("core.set_speed", new { factor = 36000 });
         for (var i = 0; i < 300 && session.All<GroundFormation>().Count(f => f.Value.FormationTemplateId == (int)templateId.Id) == 0; i++)
             await Task.Delay(100);

@@ -95,16 +95,7 @@ public sealed class GroundTrainingJobTests
     public async Task ALargeTaskGainsTheColonysCapacityByGameTimeAtFiveTimesSpeed()
     {
         await using var session = await QuickStartSession.StartAsync();
-        var playerRace = session.All<RaceComponent>().Single(r => r.Value.OwnerPlayerId != EntityId.Invalid).Id;
-        var (templateId, template) = session.All<GroundFormationTemplate>().Single(t => t.Value.RaceEntityId == playerRace);
-        var (colonyId, _) = session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId == template.RaceEntityId
-            && session.World.GetEntity(c.Id)!.Get<ColonyIndustryCapacityComponent>().GroundForceConstructionComplexCount > 0);
-        await session.SendAsync("core.select_colony", new { entityId = colonyId.Id });
-        await session.Player.SendCommandAsync("core.colony_ground_training_select_template", new { value = templateId.Id.ToString() });
-        await session.Player.SendCommandAsync("core.colony_ground_training_set_percentage", new { value = "100" });
-        await session.Player.SendCommandAsync("core.colony_ground_training_create");
-        for (var i = 0; i < 300 && session.All<GroundTrainingTask>().Count == 0; i++)
-            await Task.Delay(100);
+        var (_, colonyId) = await QueueTrainingTaskAsync(session, percentage: "100");
 
         // A task far larger than the quick start's template, 4000 of its 10000 BP done. Each 1/60 s
         // step of 5x adds a few hundred-thousandths of a BP, which a float at 4000 (0.00024 apart)
@@ -124,5 +115,25 @@ public sealed class GroundTrainingJobTests
         var gained = session.All<GroundTrainingTask>().Single().Value.CompletedBP - 4000;
         Assert.True(elapsed > 5 && rate > 0, $"{elapsed} game s, {rate} BP/s");
         Assert.InRange(gained, 0.9 * rate * elapsed, 1.1 * rate * elapsed);
+    }
+
+    /// <summary>
+    /// Queues, in the colony window, a task of the player's formation template at a colony of theirs
+    /// with ground force construction complexes (at the share given, if any), and waits until it exists.
+    /// </summary>
+    internal static async Task<(EntityId Template, EntityId Colony)> QueueTrainingTaskAsync(QuickStartSession session, string? percentage = null)
+    {
+        var playerRace = session.All<RaceComponent>().Single(r => r.Value.OwnerPlayerId != EntityId.Invalid).Id;
+        var (templateId, template) = session.All<GroundFormationTemplate>().Single(t => t.Value.RaceEntityId == playerRace);
+        var (colonyId, _) = session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId == template.RaceEntityId
+            && session.World.GetEntity(c.Id)!.Get<ColonyIndustryCapacityComponent>().GroundForceConstructionComplexCount > 0);
+        await session.SendAsync("core.select_colony", new { entityId = colonyId.Id });
+        await session.Player.SendCommandAsync("core.colony_ground_training_select_template", new { value = templateId.Id.ToString() });
+        if (percentage is not null)
+            await session.Player.SendCommandAsync("core.colony_ground_training_set_percentage", new { value = percentage });
+        await session.Player.SendCommandAsync("core.colony_ground_training_create");
+        for (var i = 0; i < 300 && session.All<GroundTrainingTask>().Count == 0; i++)
+            await Task.Delay(100);
+        return (templateId, colonyId);
     }
 }
