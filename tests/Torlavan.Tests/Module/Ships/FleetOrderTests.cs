@@ -108,9 +108,7 @@ public sealed class FleetOrderTests
         var earth = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Earth"))[0].GetProperty("id").GetProperty("id").GetInt64();
         await session.SendAsync("core.toggle_naval_organization");
         await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetRef.FleetEntityId });
-        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = earth.ToString() });
-        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.LoadAllMinerals.ToString() });
-        await session.SendAsync("core.system_view.add_naval_movement_order");
+        await AddMovementOrderAsync(session, earth, FleetWaypointActionType.LoadAllMinerals);
 
         // Loading takes days of game time.
         await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 200000 });
@@ -129,9 +127,7 @@ public sealed class FleetOrderTests
         var location = session.All<SurveyLocationComponent>().First(l => l.Value.SystemEntityId == fleet.SystemEntityId).Id;
         await session.SendAsync("core.toggle_naval_organization");
         await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
-        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = location.Id.ToString() });
-        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.GravitationalSurvey.ToString() });
-        await session.SendAsync("core.system_view.add_naval_movement_order");
+        await AddMovementOrderAsync(session, location.Id, FleetWaypointActionType.GravitationalSurvey);
 
         // The location lies about 1.5 billion km out; the fleet flies there and surveys it.
         for (var i = 0; i < 20 && !session.All<GravSurveyProgressComponent>().Any(p => p.Value.LocationEntityId == location.Id && p.Value.Completed); i++)
@@ -150,9 +146,7 @@ public sealed class FleetOrderTests
         await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
         foreach (var location in locations.AsEnumerable().Reverse())
         {
-            await session.SendAsync("core.system_view.set_naval_movement_location", new { value = location.ToString() });
-            await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.GravitationalSurvey.ToString() });
-            await session.SendAsync("core.system_view.add_naval_movement_order");
+            await AddMovementOrderAsync(session, location, FleetWaypointActionType.GravitationalSurvey);
         }
 
         // The fleet stops at the first location to survey it before flying on to the second.
@@ -217,9 +211,7 @@ public sealed class FleetOrderTests
         {
             await session.SendAsync("core.toggle_naval_organization");
             await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
-            await session.SendAsync("core.system_view.set_naval_movement_location", new { value = earth.ToString() });
-            await session.SendAsync("core.system_view.set_naval_movement_action", new { value = action.ToString() });
-            await session.SendAsync("core.system_view.add_naval_movement_order");
+            await AddMovementOrderAsync(session, earth, action);
             await session.SendAsync("core.toggle_naval_organization");
             await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
             for (var i = 0; i < 200 && !done(); i++)
@@ -269,13 +261,8 @@ public sealed class FleetOrderTests
         async Task OrderAsync(EntityId fleetId, long destination, int action, Func<bool> done)
         {
             await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
-            await session.SendAsync("core.system_view.set_naval_movement_location", new { value = destination.ToString() });
-            await session.SendAsync("core.system_view.set_naval_movement_action", new { value = action.ToString() });
-            await session.SendAsync("core.system_view.add_naval_movement_order");
-            await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
-            for (var i = 0; i < 300 && !done(); i++)
-                await Task.Delay(100);
-            await session.SendAsync("core.speed_pause");
+            await AddMovementOrderAsync(session, destination, action);
+            await RunAt3600UntilAsync(session, done);
         }
 
         // Join Fleet: the detached fleet's ship goes back into the main fleet, and the detached fleet is gone.
@@ -305,9 +292,7 @@ public sealed class FleetOrderTests
         await session.RunAsync(86_400, 1000);
         var otherId = await DetachLastShipAsync();
         await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = mainId.Id });
-        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = otherId.Id.ToString() });
-        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.JoinFleet.ToString() });
-        await session.SendAsync("core.system_view.add_naval_movement_order");
+        await AddMovementOrderAsync(session, otherId.Id, FleetWaypointActionType.JoinFleet);
         string Now() => new DateTime(Torlavan4X.Core.Features._Shared.GameTimeHelper.GetCurrentTicks(session.World)).ToString("yyyy-MM-dd HH:mm");
         var ordered = Now();
         await OrderAsync(otherId, mainId.Id, FleetWaypointActionType.JoinFleet, () => FleetOf(ships[0]) == FleetOf(ships[1]));
@@ -330,9 +315,7 @@ public sealed class FleetOrderTests
         await session.SendAsync("core.toggle_naval_organization");
         await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
         await session.SendAsync("core.naval_org.set_order_delay", new { value = "3" });
-        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = luna.ToString() });
-        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.MoveToSystemBody.ToString() });
-        await session.SendAsync("core.system_view.add_naval_movement_order");
+        await AddMovementOrderAsync(session, luna, FleetWaypointActionType.MoveToSystemBody);
         Assert.Equal(3, session.All<FleetWaypoint>().Single(w => w.Value.FleetEntityId == fleetId.Id).Value.OrderDelayRemaining);
 
         // At 1x the game loop steps 1/60 s at a time; the 3 s wait is over in about 3 s, and the squadron leaves Earth.
@@ -358,13 +341,8 @@ public sealed class FleetOrderTests
         var fuelAtOrder = Fuel();
         var reservesBefore = Reserves();
 
-        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = earth.ToString() });
-        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.RefuelFromColony.ToString() });
-        await session.SendAsync("core.system_view.add_naval_movement_order");
-        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
-        for (var i = 0; i < 300 && session.All<FleetWaypoint>().Any(w => w.Value.FleetEntityId == fleetId.Id); i++)
-            await Task.Delay(100);
-        await session.SendAsync("core.speed_pause");
+        await AddMovementOrderAsync(session, earth, FleetWaypointActionType.RefuelFromColony);
+        await RunAt3600UntilAsync(session, () => !session.All<FleetWaypoint>().Any(w => w.Value.FleetEntityId == fleetId.Id));
 
         Assert.True(Fuel() >= fullTanks - 1, $"fuel {fuelAtOrder:0} -> {Fuel():0} of {fullTanks:0}");
         // What the tanks took came out of the colony's reserves (which Earth's refineries add a little to meanwhile).
@@ -394,16 +372,9 @@ public sealed class FleetOrderTests
 
         // Transfer Fuel to Colony at Earth, then back to Luna (so the fleet does not stay on at Earth and refuel).
         var luna = session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId;
-        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = earth.ToString() });
-        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.TransferFuelToColony.ToString() });
-        await session.SendAsync("core.system_view.add_naval_movement_order");
-        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = luna.ToString() });
-        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.MoveToSystemBody.ToString() });
-        await session.SendAsync("core.system_view.add_naval_movement_order");
-        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
-        for (var i = 0; i < 300 && Fuel() > 0; i++)
-            await Task.Delay(100);
-        await session.SendAsync("core.speed_pause");
+        await AddMovementOrderAsync(session, earth, FleetWaypointActionType.TransferFuelToColony);
+        await AddMovementOrderAsync(session, luna, FleetWaypointActionType.MoveToSystemBody);
+        await RunAt3600UntilAsync(session, () => Fuel() <= 0);
 
         // A tanker keeps no fuel above its class minimum (0 here); the rest is in the colony's reserves.
         Assert.Equal(0, Fuel());
@@ -447,6 +418,23 @@ public sealed class FleetOrderTests
         Assert.Single(FleetWaypointMarkers(world));
     }
 
+    /// <summary>Gives the fleet selected in the naval window a movement order, as its movement panel does.</summary>
+    private static async Task AddMovementOrderAsync(QuickStartSession session, long destination, int action)
+    {
+        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = destination.ToString() });
+        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = action.ToString() });
+        await session.SendAsync("core.system_view.add_naval_movement_order");
+    }
+
+    /// <summary>Runs the clock at 3600x until the condition holds (for up to 30 s), then pauses.</summary>
+    private static async Task RunAt3600UntilAsync(QuickStartSession session, Func<bool> done)
+    {
+        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
+        for (var i = 0; i < 300 && !done(); i++)
+            await Task.Delay(100);
+        await session.SendAsync("core.speed_pause");
+    }
+
     /// <summary>Sends the fleet from Earth to Luna at 3600x and leaves it selected in the naval window, orbiting Luna; returns Earth's id.</summary>
     private static async Task<long> MoveToLunaAsync(QuickStartSession session, EntityId fleetId)
     {
@@ -454,13 +442,8 @@ public sealed class FleetOrderTests
         var luna = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Luna"))[0].GetProperty("id").GetProperty("id").GetInt64();
         await session.SendAsync("core.toggle_naval_organization");
         await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
-        await session.SendAsync("core.system_view.set_naval_movement_location", new { value = luna.ToString() });
-        await session.SendAsync("core.system_view.set_naval_movement_action", new { value = FleetWaypointActionType.MoveToSystemBody.ToString() });
-        await session.SendAsync("core.system_view.add_naval_movement_order");
-        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 3600 });
-        for (var i = 0; i < 300 && session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId != luna; i++)
-            await Task.Delay(100);
-        await session.SendAsync("core.speed_pause");
+        await AddMovementOrderAsync(session, luna, FleetWaypointActionType.MoveToSystemBody);
+        await RunAt3600UntilAsync(session, () => session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId == luna);
         Assert.Equal(luna, session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId);
         return earth;
     }
