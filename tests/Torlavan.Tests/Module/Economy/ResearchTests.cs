@@ -99,15 +99,16 @@ public sealed class ResearchTests
         await using var session = await QuickStartSession.StartAsync();
         var (earthId, earth) = session.All<ColonyComponent>().Single(c => session.World.GetEntity(c.Id)!.Get<MetadataComponent>().Name.ToString() == "Earth");
         var humans = earth.OwnerRaceId;
-        // The races' first leaders are seeded once the clock runs.
-        for (var i = 0; i < 10 && session.All<LeaderComponent>().Count == 0; i++)
+        // The races' first leaders are seeded once the clock runs, the NPRs' not always in the same step as Earth's.
+        List<(long Id, long Homeworld)> Scientists() => session.All<ResearchSpecializationComponent>()
+            .Select(s => (s.Id.Id, Homeworld: session.World.GetEntity(s.Id)!.Get<LeaderProfileComponent>().HomeworldId.Id)).ToList();
+        for (var i = 0; i < 30 && !Scientists().Any(s => s.Homeworld != earthId.Id); i++)
             await session.RunAsync(3600, 1000);
         await session.SendAsync("core.toggle_colony");
         await session.SendAsync("core.select_colony_tab", new { tabIndex = 5 });
 
         // The tab offers the scientists of Earth's race only (those from Earth), not the NPRs'.
-        var scientists = session.All<ResearchSpecializationComponent>()
-            .Select(s => (s.Id.Id, Homeworld: session.World.GetEntity(s.Id)!.Get<LeaderProfileComponent>().HomeworldId.Id)).ToList();
+        var scientists = Scientists();
         Assert.Contains(scientists, s => s.Homeworld != earthId.Id);
         var offered = ScientistRows(session).Select(r => r.GetProperty("id").GetProperty("id").GetInt64()).ToList();
         Assert.Equal(scientists.Where(s => s.Homeworld == earthId.Id).Select(s => s.Id).Order(), offered.Order());
