@@ -59,9 +59,8 @@ public sealed class FleetOrderTests
         await using var session = await QuickStartSession.StartAsync();
         var anchorId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
         await session.SendAsync("core.toggle_naval_organization");
-        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = anchorId.Id });
         // One ship is picked in the fleet's ship list and detached into a fleet of its own.
-        var shipRow = NavalRows(session, "naval_ship_list_grid").Last();
+        var shipRow = (await SelectFleetForItsShipRowsAsync(session, anchorId)).Last();
         await session.SendAsync("core.system_view.select_naval_ship_list_rows", new { selectedKey = new[] { shipRow.GetProperty("id").GetString() }, row = shipRow });
         // The race's civilian lines may have their starter fleets by now; the follower is the new fleet.
         var before = session.All<FleetComponent>().Select(f => f.Id).ToHashSet();
@@ -249,8 +248,7 @@ public sealed class FleetOrderTests
         // The naval window's detach makes a second fleet of the main fleet's last ship.
         async Task<EntityId> DetachLastShipAsync()
         {
-            await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = mainId.Id });
-            var shipRow = NavalRows(session, "naval_ship_list_grid").Last();
+            var shipRow = (await SelectFleetForItsShipRowsAsync(session, mainId)).Last();
             await session.SendAsync("core.system_view.select_naval_ship_list_rows", new { selectedKey = new[] { shipRow.GetProperty("id").GetString() }, row = shipRow });
             var before = session.All<FleetComponent>().Select(f => f.Id).ToHashSet();
             await session.SendAsync("core.system_view.detach_naval_selection");
@@ -278,14 +276,23 @@ public sealed class FleetOrderTests
         var luna = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Luna"))[0].GetProperty("id").GetProperty("id").GetInt64();
         await OrderAsync(absorbedId, luna, FleetWaypointActionType.MoveToSystemBody, () => session.World.GetEntity(absorbedId)!.Get<FleetComponent>().OrbitBodyId == luna);
         Assert.Equal(luna, session.World.GetEntity(absorbedId)!.Get<FleetComponent>().OrbitBodyId);
-        await OrderAsync(mainId, absorbedId.Id, FleetWaypointActionType.AbsorbFleet, () => FleetOf(ships[1]) == mainId.Id);
+        // Luna, 384,000 km from Earth, moves on with Earth at some 30 km/s: where the main fleet is beside it is
+        // read when the merge is first seen, not after the pause, which a loaded machine may be slow to serve.
+        var where = "";
+        bool Absorbed()
+        {
+            if (FleetOf(ships[1]) != mainId.Id)
+                return false;
+            var at = session.World.GetEntity(mainId)!.Get<FleetComponent>();
+            var lunaAt = session.World.GetEntity(new EntityId((int)luna, 0))!.Get<PositionComponent>();
+            where = Math.Abs(at.X - lunaAt.X) + Math.Abs(at.Y - lunaAt.Y) < 50_000 ? "" : $"the main fleet is at {at.X:0},{at.Y:0}, Luna at {lunaAt.X:0},{lunaAt.Y:0}";
+            return true;
+        }
+        await OrderAsync(mainId, absorbedId.Id, FleetWaypointActionType.AbsorbFleet, Absorbed);
         Assert.All(ships, s => Assert.Equal(mainId.Id, FleetOf(s)));
         Assert.False(session.World.GetEntity(absorbedId)?.Has<FleetComponent>() == true);
-        var main = session.World.GetEntity(mainId)!.Get<FleetComponent>();
-        Assert.Equal(2, main.ShipCount);
-        // Luna, 384,000 km from Earth, may have gone on a little since.
-        var lunaAt = session.World.GetEntity(new EntityId((int)luna, 0))!.Get<PositionComponent>();
-        Assert.True(Math.Abs(main.X - lunaAt.X) + Math.Abs(main.Y - lunaAt.Y) < 50_000, $"the main fleet is at {main.X:0},{main.Y:0}, Luna at {lunaAt.X:0},{lunaAt.Y:0}");
+        Assert.Equal(2, session.World.GetEntity(mainId)!.Get<FleetComponent>().ShipCount);
+        Assert.Equal("", where);
 
         // A day on, two fleets at Luna are each ordered to join the other: once one has merged, the
         // other's Join fails, and the event log dates that failure on the game date it happened.
@@ -491,6 +498,20 @@ public sealed class FleetOrderTests
         => session.Player.Received("UI.Patch").SelectMany(p => p.TryGetProperty("patches", out var patches) ? patches.EnumerateArray() : [])
             .Last(p => p.TryGetProperty("elementId", out var id) && id.GetString() == elementId && p.GetProperty("property").GetString() == property)
             .GetProperty("value");
+
+    /// <summary>
+    /// Selects the fleet in the naval window and waits for the patch that lists its ships: the first
+    /// answer to a command may come before it, the more so on a loaded machine or a cold server.
+    /// </summary>
+    private static async Task<List<JsonElement>> SelectFleetForItsShipRowsAsync(QuickStartSession session, EntityId fleetId)
+    {
+        static IEnumerable<JsonElement> ShipRows(JsonElement patch) => (patch.TryGetProperty("patches", out var patches) ? patches.EnumerateArray() : [])
+            .Where(p => p.TryGetProperty("elementId", out var id) && id.GetString() == "naval_ship_list_grid" && p.GetProperty("property").GetString() == "Rows")
+            .SelectMany(p => p.GetProperty("value").EnumerateArray());
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        return ShipRows(await session.Player.WaitForAsync("UI.Patch", p => ShipRows(p).Any(), since, TimeSpan.FromSeconds(60))).ToList();
+    }
 
     private static List<JsonElement> NavalRows(QuickStartSession session, string gridId) => NavalValue(session, gridId, "Rows").EnumerateArray().ToList();
 
