@@ -278,21 +278,21 @@ public sealed class FleetOrderTests
         Assert.Equal(luna, session.World.GetEntity(absorbedId)!.Get<FleetComponent>().OrbitBodyId);
         // Luna, 384,000 km from Earth, moves on with Earth at some 30 km/s: where the main fleet is beside it is
         // read when the merge is first seen, not after the pause, which a loaded machine may be slow to serve.
-        var where = "";
+        FleetComponent main = default;
+        PositionComponent lunaAt = default;
         bool Absorbed()
         {
             if (FleetOf(ships[1]) != mainId.Id)
                 return false;
-            var at = session.World.GetEntity(mainId)!.Get<FleetComponent>();
-            var lunaAt = session.World.GetEntity(new EntityId((int)luna, 0))!.Get<PositionComponent>();
-            where = Math.Abs(at.X - lunaAt.X) + Math.Abs(at.Y - lunaAt.Y) < 50_000 ? "" : $"the main fleet is at {at.X:0},{at.Y:0}, Luna at {lunaAt.X:0},{lunaAt.Y:0}";
+            main = session.World.GetEntity(mainId)!.Get<FleetComponent>();
+            lunaAt = session.World.GetEntity(new EntityId((int)luna, 0))!.Get<PositionComponent>();
             return true;
         }
         await OrderAsync(mainId, absorbedId.Id, FleetWaypointActionType.AbsorbFleet, Absorbed);
         Assert.All(ships, s => Assert.Equal(mainId.Id, FleetOf(s)));
         Assert.False(session.World.GetEntity(absorbedId)?.Has<FleetComponent>() == true);
         Assert.Equal(2, session.World.GetEntity(mainId)!.Get<FleetComponent>().ShipCount);
-        Assert.Equal("", where);
+        Assert.True(Math.Abs(main.X - lunaAt.X) + Math.Abs(main.Y - lunaAt.Y) < 50_000, $"the main fleet is at {main.X:0},{main.Y:0}, Luna at {lunaAt.X:0},{lunaAt.Y:0}");
 
         // A day on, two fleets at Luna are each ordered to join the other: once one has merged, the
         // other's Join fails, and the event log dates that failure on the game date it happened.
@@ -495,9 +495,12 @@ public sealed class FleetOrderTests
 
     /// <summary>The value the last naval organisation patch gives the widget's property.</summary>
     private static JsonElement NavalValue(QuickStartSession session, string elementId, string property)
-        => session.Player.Received("UI.Patch").SelectMany(p => p.TryGetProperty("patches", out var patches) ? patches.EnumerateArray() : [])
-            .Last(p => p.TryGetProperty("elementId", out var id) && id.GetString() == elementId && p.GetProperty("property").GetString() == property)
-            .GetProperty("value");
+        => session.Player.Received("UI.Patch").SelectMany(p => NavalPatches(p, elementId, property)).Last().GetProperty("value");
+
+    /// <summary>The patches in one UI.Patch message that set the widget's property.</summary>
+    private static IEnumerable<JsonElement> NavalPatches(JsonElement message, string elementId, string property)
+        => (message.TryGetProperty("patches", out var patches) ? patches.EnumerateArray() : [])
+            .Where(p => p.TryGetProperty("elementId", out var id) && id.GetString() == elementId && p.GetProperty("property").GetString() == property);
 
     /// <summary>
     /// Selects the fleet in the naval window and waits for the patch that lists its ships: the first
@@ -505,9 +508,8 @@ public sealed class FleetOrderTests
     /// </summary>
     private static async Task<List<JsonElement>> SelectFleetForItsShipRowsAsync(QuickStartSession session, EntityId fleetId)
     {
-        static IEnumerable<JsonElement> ShipRows(JsonElement patch) => (patch.TryGetProperty("patches", out var patches) ? patches.EnumerateArray() : [])
-            .Where(p => p.TryGetProperty("elementId", out var id) && id.GetString() == "naval_ship_list_grid" && p.GetProperty("property").GetString() == "Rows")
-            .SelectMany(p => p.GetProperty("value").EnumerateArray());
+        static IEnumerable<JsonElement> ShipRows(JsonElement message)
+            => NavalPatches(message, "naval_ship_list_grid", "Rows").SelectMany(p => p.GetProperty("value").EnumerateArray());
         var since = session.Player.Count;
         await session.Player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
         return ShipRows(await session.Player.WaitForAsync("UI.Patch", p => ShipRows(p).Any(), since, TimeSpan.FromSeconds(60))).ToList();
