@@ -42,7 +42,11 @@ internal sealed class QuickStartSession : IAsyncDisposable
             await Task.Delay(100);
         // Auto-pause off, as the settings' checkbox leaves it: the clock runs only as the test asks.
         await player.SendCommandAsync("core.toggle_autopause", new { id = "check_auto_pause", isChecked = false });
+        // The pause is answered in a frame after the one that loads the scenario, so the whole start,
+        // fleets included, is in the world by then; colonies alone may be seen while it loads.
+        var since = player.Count;
         await player.SendCommandAsync("core.speed_pause");
+        await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("{\"id\":\"hud_speed_preset\",\"prop\":\"SelectedValue\",\"val\":\"0\"}"), since, TimeSpan.FromSeconds(60));
         await Task.Delay(500);
         return session;
     }
