@@ -1771,7 +1771,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 SystemId = NormalizeEntityId(fleet.SystemEntityId),
                 FleetId = fleetId,
                 Category = EventCategory.Fleet,
-                Timestamp = 0.0,
+                Timestamp = _updateTotalTime,
                 NotificationLevel = "toast_info",
                 EventDescription = "Cycle Moves Disabled",
                 DefaultBgColor = "#1d2238",

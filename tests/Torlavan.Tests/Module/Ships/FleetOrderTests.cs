@@ -303,13 +303,27 @@ public sealed class FleetOrderTests
         string Now() => new DateTime(Torlavan4X.Core.Features._Shared.GameTimeHelper.GetCurrentTicks(session.World)).ToString("yyyy-MM-dd HH:mm");
         var ordered = Now();
         await OrderAsync(otherId, mainId.Id, FleetWaypointActionType.JoinFleet, () => FleetOf(ships[0]) == FleetOf(ships[1]));
-        var since = session.Player.Count;
-        await session.Player.SendCommandAsync("core.toggle_event_log");
-        var rows = await session.Player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("Fleet Order Failed"), since, TimeSpan.FromSeconds(60));
-        var failed = rows.GetProperty("patches").EnumerateArray().Where(p => p.TryGetProperty("on_id", out var id) && id.GetString() == "event_log_grid" && p.GetProperty("setter").GetString() == "Rows")
-            .SelectMany(p => p.GetProperty("value").EnumerateArray()).Single(r => r.GetProperty("type").GetString() == "Fleet Order Failed");
-        var failedOn = failed.GetProperty("time").GetString()!;
+        var failedOn = await EventLogDateAsync(session, "Fleet Order Failed");
         Assert.True(string.CompareOrdinal(failedOn, ordered) >= 0 && string.CompareOrdinal(failedOn, Now()) <= 0, $"failed on {failedOn}, ordered on {ordered}, now {Now()}");
+    }
+
+    [Fact]
+    public async Task CycleMovesOnAFleetWithOneMoveOrderEndsAndTheEventLogDatesItWhenItEnded()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        var luna = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Luna"))[0].GetProperty("id").GetProperty("id").GetInt64();
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await AddMovementOrderAsync(session, luna, FleetWaypointActionType.MoveToSystemBody);
+        await session.SendAsync("core.naval_org.toggle_cycle_orders");
+        string Now() => new DateTime(Torlavan4X.Core.Features._Shared.GameTimeHelper.GetCurrentTicks(session.World)).ToString("yyyy-MM-dd HH:mm");
+        var ordered = Now();
+
+        // With its one order done at Luna, an hour or more on, the fleet has no loop left and Cycle Moves ends.
+        await RunAt3600UntilAsync(session, () => !session.World.GetEntity(fleetId)!.Has<CycleOrders>());
+        var endedOn = await EventLogDateAsync(session, "Cycle Moves Disabled");
+        Assert.True(string.CompareOrdinal(endedOn, ordered) > 0 && string.CompareOrdinal(endedOn, Now()) <= 0, $"ended on {endedOn}, ordered on {ordered}, now {Now()}");
     }
 
     [Fact]
@@ -440,6 +454,16 @@ public sealed class FleetOrderTests
         for (var i = 0; i < 300 && !done(); i++)
             await Task.Delay(100);
         await session.SendAsync("core.speed_pause");
+    }
+
+    /// <summary>Opens the event log screen and waits for its rows; returns the date of the one row of that type.</summary>
+    private static async Task<string> EventLogDateAsync(QuickStartSession session, string type)
+    {
+        var since = session.Player.Count;
+        await session.Player.SendCommandAsync("core.toggle_event_log");
+        var rows = await session.Player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains(type), since, TimeSpan.FromSeconds(60));
+        return rows.GetProperty("patches").EnumerateArray().Where(p => p.TryGetProperty("on_id", out var id) && id.GetString() == "event_log_grid" && p.GetProperty("setter").GetString() == "Rows")
+            .SelectMany(p => p.GetProperty("value").EnumerateArray()).Single(r => r.GetProperty("type").GetString() == type).GetProperty("time").GetString()!;
     }
 
     /// <summary>Sends the fleet from Earth to Luna at 3600x and leaves it selected in the naval window, orbiting Luna; returns Earth's id.</summary>
