@@ -55,6 +55,21 @@ public sealed class GroundForcesScreenTests
     }
 
     [Fact]
+    public async Task AStaticUnitClassIsDesignedFromAQuickStartInItsStartingArmour()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.OpenAsync("ground.forces.toggle", "ground_forces");
+        await session.SelectRowAsync(session.View("ground_forces"), "gf_base_type_grid", r => r.GetProperty("name").GetString() == "Static");
+        await session.SelectRowAsync(session.View("ground_forces"), "gf_component_type_grid", r => r.GetProperty("name").GetString() == "Crew-Served Anti-Personnel");
+        await session.InputAsync(session.View("ground_forces"), "gf_unit_name", "Bunker");
+        await session.ClickAsync(session.View("ground_forces"), "gf_create_unit_class_btn");
+
+        // Armour 0 is the Light Static Armour of the starting research.
+        var bunker = Assert.Single(session.All<GroundUnitClassDef>(), c => Name(session, c.Id) == "Bunker").Value;
+        Assert.Equal((GroundUnitBaseType.Static, 0), (bunker.BaseType, bunker.ArmourType));
+    }
+
+    [Fact]
     public async Task AParentChosenInTheSelectIsGivenToTheSelectedFormation()
     {
         await using var session = await QuickStartSession.StartAsync();

@@ -98,7 +98,7 @@ public sealed class GroundUnitDesignTests
             Warnings(GroundUnitBaseType.Infantry, 35, false, 28));
         // A static unit has two slots; 99 is no component of the data; 41 is the STO mount.
         Assert.Equal(["Too many components", "Unknown component 99", "STO mount without weapon"],
-            Warnings(GroundUnitBaseType.Static, 1, false, 41, 99, 2));
+            Warnings(GroundUnitBaseType.Static, 0, false, 41, 99, 2));
     }
 
     [Fact]
