@@ -64,8 +64,8 @@ public sealed class NpcFleetOrderSystem : ISystem
         ref FleetComponent fleet,
         in FleetStandingOrder order)
     {
-        // Standing order codes are grouped by the kind of target they need; unlisted codes fall
-        // through to guarding home.
+        // Standing order codes are grouped by the kind of target they need; unlisted codes send an
+        // NPR fleet home to guard it, and leave a player's fleet to the systems serving that order.
         switch (order.StandingOrderType)
         {
             case 4:
@@ -95,7 +95,10 @@ public sealed class NpcFleetOrderSystem : ISystem
 
             case 0:
             default:
-                GenerateHomeGuardWaypoint(world, fleetId, ref fleet);
+                if (NprRaceHelper.IsNprRace(world, fleet.RaceEntityId))
+                {
+                    GenerateHomeGuardWaypoint(world, fleetId, ref fleet);
+                }
                 break;
         }
     }

@@ -389,6 +389,41 @@ public sealed class FleetOrderTests
     }
 
     [Fact]
+    public async Task AHarvesterWithTheMoveToGasGiantWithSoriumOrderStaysInOrbitOfJupiterPastTheNpcAisTwoDayRound()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        var ships = session.All<ShipFleetRef>().Where(s => s.Value.FleetEntityId == fleetId.Id).Select(s => s.Id).ToList();
+        double Fuel() => ships.Sum(s => session.World.GetEntity(s)!.Get<ShipResources>().Fuel);
+        double Days() => session.All<GameTimeComponent>().Single().Value.TotalTime / 86400;
+        // The squadron's class harvests Sorium, its tanks are half full, and it orbits Jupiter.
+        var classId = session.World.GetEntity(ships[0])!.Get<ShipClassRef>().ClassEntityId;
+        await session.OnGameLoopAsync(w =>
+        {
+            w.GetEntity(new EntityId((int)classId, 0))!.Get<ShipClassStats>().SoriumHarvestRate = 1_000_000;
+            ships.ForEach(s => w.GetEntity(s)!.Get<ShipResources>().Fuel /= 2);
+        });
+        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "teleport", new { id = fleetId.Id, body = "Jupiter" });
+        var jupiter = session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId;
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await session.SendAsync("core.system_view.select_naval_standing_catalog_order", new { value = ((int)AuroraStandingOrder.MovetoGasGiantwithSorium).ToString() });
+        await session.SendAsync("core.system_view.add_naval_standing_order");
+        var fuelAtOrder = Fuel();
+        var end = Days() + 3;
+
+        // Three days at a day a second: the NPC AI's fleet orders, every two days, leave it be.
+        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "advance_time", new { speed = 86400 });
+        for (var i = 0; i < 600 && Days() < end && session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId == jupiter; i++)
+            await Task.Delay(100);
+        await session.SendAsync("core.speed_pause");
+
+        Assert.Equal(jupiter, session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId);
+        Assert.True(Days() >= end, $"day {Days():0.00} of {end:0.00}");
+        Assert.True(Fuel() > fuelAtOrder, $"fuel {fuelAtOrder:0} -> {Fuel():0}");
+    }
+
+    [Fact]
     public void AConditionalOrderFiresWhenItsConditionHoldsAndNeverWithoutACondition()
     {
         var world = new World();
