@@ -15,8 +15,8 @@ namespace Torlavan.Tests.Server;
 /// The server in-process, started as its start command starts it: from a working folder with
 /// config.json and <c>Modules/Torlavan4X.Core/</c> (the module's data from
 /// 005_Torlavan4XCoreFeatures and its DLL), so the module loads, its features are enabled and its
-/// data is read. Player profiles, saves, the ban list and user settings go to a folder of their
-/// own. Stdin is left out: the test process's input is not a console.
+/// data is read. Player profiles, saves, the ban list, user settings and Stagecraft fixtures go to
+/// a folder of their own. Stdin is left out: the test process's input is not a console.
 /// </summary>
 /// <remarks>
 /// The working directory and environment are process-wide, so tests that use it belong to
@@ -59,6 +59,9 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
         SetEnvironment("TORLAVAN_USER_SETTINGS_PATH", Path.Combine(DataDirectory, "user_settings.json"));
         SetEnvironment("Core__core.save_directory", Path.Combine(DataDirectory, "Saves"));
         SetEnvironment("ASPNETCORE_TEST_CONTENTROOT_TORLAVAN_SERVER", WorkingDirectory);
+        // The fixture store is process-wide and kept when the feature is enabled: each server gets its own,
+        // so a reset restores this server's __scenario_start.
+        Torlavan4X.Core.Features.Stagecraft.StagecraftFeature.Fixtures = new(Path.Combine(DataDirectory, "fixtures"));
         Directory.SetCurrentDirectory(WorkingDirectory);
     }
 

@@ -78,10 +78,19 @@ public sealed class SweepEmpireTests
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
-        // The races' first leaders are seeded once the clock runs.
-        await server.RunTimeAsync(3600);
-        var leader = 0L;
-        server.Services.GetRequiredService<IWorld>().ForEach((EntityId id, ref LeaderComponent _) => leader = id.Id);
+        // The races' first leaders are seeded once the clock runs; it runs until one is.
+        var leader = await server.RunTimeUntilAsync(3600, async () =>
+        {
+            var found = 0L;
+            while (found == 0)
+                found = await ColonyScreenTests.OnGameLoopAsync(server, player, world =>
+                {
+                    var last = 0L;
+                    world.ForEach((EntityId id, ref LeaderComponent _) => last = id.Id);
+                    return last;
+                });
+            return found;
+        });
 
         // The toast's action "core.open_commander:cmdr_id:N" comes back as that command with {cmdr_id: N}.
         var view = await player.SendAndWaitForViewAsync("core.open_commander", new { cmdr_id = leader }, "leaders");

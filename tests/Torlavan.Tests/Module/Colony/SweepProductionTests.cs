@@ -111,8 +111,7 @@ public sealed class SweepProductionTests
         });
 
         var since = player.Count;
-        await server.RunTimeAsync(86400);
-        var toast = await player.WaitForAsync("Toast.Show", t => t.GetProperty("title").GetString() == "Research Completed", since);
+        var toast = await server.RunTimeUntilAsync(86400, () => player.WaitForAsync("Toast.Show", t => t.GetProperty("title").GetString() == "Research Completed", since));
         Assert.Equal("core.open_colony", toast.GetProperty("actionCommand").GetString());
         Assert.Equal(earth, toast.GetProperty("actionPayload").GetProperty("pop_id").GetInt64());
     }

@@ -146,9 +146,11 @@ public sealed class GameSessionTests
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
-        await server.RunTimeAsync(100_000);
+        await RunPastAsync(server, player, "2050-01-01 00:00");
         await player.ConsoleAsync(server, "save before");
-        await server.RunTimeAsync(100_000);
+        var saved = "";
+        server.Services.GetRequiredService<IWorld>().ForEach((EntityId _, ref GameTimeComponent clock) => saved = clock.FormattedDate);
+        await RunPastAsync(server, player, saved);
 
         Assert.StartsWith("Loaded 'before' successfully.", await player.ConsoleAsync(server, "load before"));
         await Task.Delay(500);
@@ -168,7 +170,7 @@ public sealed class GameSessionTests
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
-        await server.RunTimeAsync(100_000);
+        await RunPastAsync(server, player, "2050-01-02");
 
         await player.SendAndWaitForViewAsync("p4x.game.quick_start", null, "main_menu");
         await player.SendAndWaitForViewAsync("p4x.game.quick_start.confirm", null, "system_view");
@@ -177,6 +179,13 @@ public sealed class GameSessionTests
 
         // The new game's HUD clock reads the default start year's first moment, not the old game's time.
         Assert.Equal("2050-01-01 00:00", Ships.QuickStartSession.Widget(game, "lbl_time").GetProperty("text").GetString());
+    }
+
+    /// <summary>Runs the clock until the player's HUD shows a date past <paramref name="date"/>, then pauses it.</summary>
+    private static Task RunPastAsync(ServerFixture server, GameClient player, string date)
+    {
+        var since = player.Count;
+        return server.RunTimeUntilAsync(100_000, () => player.WaitForAsync("UI.Patch", p => string.CompareOrdinal(StagecraftTests.HudDate(p), date) > 0, since));
     }
 
     [Fact]

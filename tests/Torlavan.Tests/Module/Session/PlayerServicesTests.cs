@@ -127,6 +127,7 @@ public sealed class PlayerServicesTests
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
         player.Watch("AutoPause.Triggered");
+        await player.SendCommandAsync("core.toggle_autopause", new { id = "check_auto_pause", isChecked = true });
         var fleet = (await server.LookupAsync("Survey Squadron 1")).Single();
 
         // An order to where the fleet stands is carried out on the next tick.

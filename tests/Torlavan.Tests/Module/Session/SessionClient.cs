@@ -23,13 +23,12 @@ internal static class SessionClient
         return player;
     }
 
-    /// <summary>Joins and starts the Sol scenario from the main menu, as a player does.</summary>
+    /// <summary>
+    /// Joins and starts the Sol scenario from the main menu, as a player does (<see cref="Ships.QuickStartSession.StartAsync"/>):
+    /// the whole start is in the world, the clock paused and auto-pause off.
+    /// </summary>
     public static async Task<GameClient> QuickStartAsync(this ServerFixture server)
-    {
-        var player = await server.JoinAtMainMenuAsync();
-        await player.SendAndWaitForViewAsync("p4x.game.quick_start", null, "system_view");
-        return player;
-    }
+        => (await Ships.QuickStartSession.StartAsync(server)).Player;
 
     public static async Task<JsonElement> SendAndWaitForViewAsync(this GameClient player, string command, object? payload, string viewId)
     {
@@ -94,12 +93,13 @@ internal static class SessionClient
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    /// <summary>Lets the game clock run at <paramref name="speed"/> for a moment, then pauses it.</summary>
-    public static async Task RunTimeAsync(this ServerFixture server, int speed)
+    /// <summary>Runs the game clock at <paramref name="speed"/> until what <paramref name="seen"/> waits for has come, then pauses it; what came.</summary>
+    public static async Task<T> RunTimeUntilAsync<T>(this ServerFixture server, int speed, Func<Task<T>> seen)
     {
         await server.StageAsync("advance_time", new { speed });
-        await Task.Delay(1000);
+        var result = await seen().WaitAsync(TimeSpan.FromSeconds(60));
         await server.StageAsync("advance_time", new { pause = true });
+        return result;
     }
 
     /// <summary>The entities a <c>lookup</c> of the names resolves, in order; names that resolve nowhere are left out.</summary>

@@ -47,7 +47,14 @@ public sealed class StagecraftTests
         Data(await server.StageAsync("start_game", new { npr_count = 0 }));
 
         Data(await server.StageAsync("teleport", new { fleet = "Survey Squadron 1", body = "Mars" }));
-        await server.RunTimeAsync(86_400);
+        var mars = (await server.LookupAsync("Mars")).Single().GetProperty("x").GetDouble();
+        // Runs until Mars has moved on along its orbit.
+        await server.RunTimeUntilAsync(86_400, async () =>
+        {
+            while ((await server.LookupAsync("Mars")).Single().GetProperty("x").GetDouble() == mars)
+                await Task.Delay(100);
+            return mars;
+        });
 
         var found = await server.LookupAsync("Survey Squadron 1", "Mars");
         Assert.Equal(found[1].GetProperty("x").GetDouble(), found[0].GetProperty("x").GetDouble());
@@ -76,12 +83,11 @@ public sealed class StagecraftTests
         Data(await server.StageAsync("reset", new { }));
 
         var since = player.Count;
-        await server.RunTimeAsync(3600);
 
-        // The player, still on the game view, is sent a HUD date past the scenario's start.
-        await player.WaitForAsync("UI.Patch", p => p.GetProperty("patches").EnumerateArray().Any(x =>
+        // The clock runs until the player, still on the game view, is sent a HUD date past the scenario's start.
+        await server.RunTimeUntilAsync(3600, () => player.WaitForAsync("UI.Patch", p => p.GetProperty("patches").EnumerateArray().Any(x =>
             x.TryGetProperty("targetId", out var id) && id.GetString() == "lbl_time"
-            && string.CompareOrdinal(x.GetProperty("value").GetString(), "2050-01-01 00:00") > 0), since);
+            && string.CompareOrdinal(x.GetProperty("value").GetString(), "2050-01-01 00:00") > 0), since));
     }
 
     [Fact]
@@ -224,7 +230,7 @@ public sealed class StagecraftTests
         SqliteConnection.ClearAllPools();
     }
 
-    private static string? HudDate(JsonElement patch) => patch.GetProperty("patches").EnumerateArray()
+    internal static string? HudDate(JsonElement patch) => patch.GetProperty("patches").EnumerateArray()
         .Where(x => x.TryGetProperty("targetId", out var id) && id.GetString() == "lbl_time")
         .Select(x => x.GetProperty("value").GetString()).LastOrDefault();
 

@@ -29,9 +29,10 @@ internal sealed class QuickStartSession : IAsyncDisposable
 
     public IGameRegistry Registry => _server.Services.GetRequiredService<IGameRegistry>();
 
-    public static async Task<QuickStartSession> StartAsync()
+    /// <summary>Quick-starts on <paramref name="server"/> (by default a new one) and waits for the whole start.</summary>
+    public static async Task<QuickStartSession> StartAsync(ServerFixture? server = null)
     {
-        var server = new ServerFixture();
+        server ??= new ServerFixture();
         var player = await server.JoinAsync();
         var session = new QuickStartSession(server, player);
         await player.WaitForAsync("UI.Update", u => u.GetProperty("viewId").GetString() == "main_menu");
