@@ -300,11 +300,10 @@ public sealed class FleetOrderTests
         var otherId = await DetachLastShipAsync();
         await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = mainId.Id });
         await AddMovementOrderAsync(session, otherId.Id, FleetWaypointActionType.JoinFleet);
-        string Now() => new DateTime(Torlavan4X.Core.Features._Shared.GameTimeHelper.GetCurrentTicks(session.World)).ToString("yyyy-MM-dd HH:mm");
-        var ordered = Now();
+        var ordered = GameDate(session);
         await OrderAsync(otherId, mainId.Id, FleetWaypointActionType.JoinFleet, () => FleetOf(ships[0]) == FleetOf(ships[1]));
         var failedOn = await EventLogDateAsync(session, "Fleet Order Failed");
-        Assert.True(string.CompareOrdinal(failedOn, ordered) >= 0 && string.CompareOrdinal(failedOn, Now()) <= 0, $"failed on {failedOn}, ordered on {ordered}, now {Now()}");
+        Assert.True(string.CompareOrdinal(failedOn, ordered) >= 0 && string.CompareOrdinal(failedOn, GameDate(session)) <= 0, $"failed on {failedOn}, ordered on {ordered}, now {GameDate(session)}");
     }
 
     [Fact]
@@ -317,13 +316,12 @@ public sealed class FleetOrderTests
         await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
         await AddMovementOrderAsync(session, luna, FleetWaypointActionType.MoveToSystemBody);
         await session.SendAsync("core.naval_org.toggle_cycle_orders");
-        string Now() => new DateTime(Torlavan4X.Core.Features._Shared.GameTimeHelper.GetCurrentTicks(session.World)).ToString("yyyy-MM-dd HH:mm");
-        var ordered = Now();
+        var ordered = GameDate(session);
 
         // With its one order done at Luna, an hour or more on, the fleet has no loop left and Cycle Moves ends.
         await RunAt3600UntilAsync(session, () => !session.World.GetEntity(fleetId)!.Has<CycleOrders>());
         var endedOn = await EventLogDateAsync(session, "Cycle Moves Disabled");
-        Assert.True(string.CompareOrdinal(endedOn, ordered) > 0 && string.CompareOrdinal(endedOn, Now()) <= 0, $"ended on {endedOn}, ordered on {ordered}, now {Now()}");
+        Assert.True(string.CompareOrdinal(endedOn, ordered) > 0 && string.CompareOrdinal(endedOn, GameDate(session)) <= 0, $"ended on {endedOn}, ordered on {ordered}, now {GameDate(session)}");
     }
 
     [Fact]
@@ -490,6 +488,10 @@ public sealed class FleetOrderTests
             await Task.Delay(100);
         await session.SendAsync("core.speed_pause");
     }
+
+    /// <summary>The game date as the event log shows it.</summary>
+    private static string GameDate(QuickStartSession session)
+        => new DateTime(Torlavan4X.Core.Features._Shared.GameTimeHelper.GetCurrentTicks(session.World)).ToString("yyyy-MM-dd HH:mm");
 
     /// <summary>Opens the event log screen and waits for its rows; returns the date of the one row of that type.</summary>
     private static async Task<string> EventLogDateAsync(QuickStartSession session, string type)
