@@ -137,7 +137,7 @@ internal sealed class GroundNprUnitFactory
             ["sto_pd"] = new(
                 "STO PD",
                 GroundUnitBaseType.Static,
-                0,
+                1,
                 new[] { 41 },
                 Array.Empty<int>(),
                 false,
@@ -147,7 +147,7 @@ internal sealed class GroundNprUnitFactory
             ["planetary_defence_hq"] = new(
                 "PD HQ",
                 GroundUnitBaseType.Static,
-                0,
+                1,
                 new[] { 63 },
                 Array.Empty<int>(),
                 true,
