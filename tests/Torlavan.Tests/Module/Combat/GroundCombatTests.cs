@@ -18,7 +18,7 @@ public sealed class GroundCombatTests
     private readonly World _world = new();
 
     /// <summary>
-    /// Infantry with personal weapons (component 1: 3 shots, penetration 1) against armour 1, and a
+    /// Infantry with personal weapons (component 1: 1 shot, penetration 1) against armour 1, and a
     /// colony on a body the default species finds comfortable, with no oxygen: barren terrain, no
     /// environmental penalty.
     /// </summary>
@@ -59,13 +59,13 @@ public sealed class GroundCombatTests
 
         Tick(Period / 2, Period);
 
-        // 100 units x 3 shots at 20% (base chance at morale 100) give 60 hits, all penetrating;
-        // each deals 100 morale / 100 units / 2 = 0.5, so 30 one-hit-point units fall.
+        // 100 units x 1 shot at 20% (base chance at morale 100) give 20 hits, all penetrating;
+        // each deals 100 morale / 100 units / 2 = 0.5, so 10 one-hit-point units fall, 5 morale each.
         var hit = Element(defender);
-        Assert.Equal(70, hit.UnitCount);
-        Assert.Equal(0, hit.Morale);
-        // The defenders' reply at morale 0 does 0.1 damage per hit: no attacker falls.
-        Assert.Equal(100, Element(attacker).UnitCount);
+        Assert.Equal(90, hit.UnitCount);
+        Assert.Equal(50, hit.Morale);
+        // The defenders' reply at morale 50 (10%) gives 9 hits of 50 / 90 / 4 = 0.14: one attacker falls.
+        Assert.Equal(99, Element(attacker).UnitCount);
         Assert.True(Element(attacker).CurrentSupply < 100);
 
         var states = new List<GroundCombatState>();
@@ -84,8 +84,8 @@ public sealed class GroundCombatTests
         var (unitClass, colonyId) = AddInfantryClassAndColony();
         AddFormation(colonyId, _world.CreateEntity().Id, GroundFieldPosition.FrontlineAttack, unitClass.Id);
         var defender = _world.GetEntity(AddFormation(colonyId, _world.CreateEntity().Id, GroundFieldPosition.FrontlineDefence, unitClass.Id))!;
-        // 30 damage in the first round is far more than 10 one-hit-point units.
-        defender.Get<GroundFormationElement>().UnitCount = 10;
+        // 10 damage in the first round is twice 5 one-hit-point units.
+        defender.Get<GroundFormationElement>().UnitCount = 5;
         _world.GetEntity(defender.Get<GroundFormationElement>().FormationEntityId)!.Set(new MetadataComponent { Name = "1st Infantry" });
 
         var events = new EventBus(new GameLogger(writeToConsole: false));

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Torlavan.Api;
 using Torlavan.Tests.Engine;
+using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Module.Ships;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat;
@@ -67,6 +68,43 @@ public sealed class GroundForcesScreenTests
         // Armour 0 is the Light Static Armour of the starting research.
         var bunker = Assert.Single(session.All<GroundUnitClassDef>(), c => Name(session, c.Id) == "Bunker").Value;
         Assert.Equal((GroundUnitBaseType.Static, 0), (bunker.BaseType, bunker.ArmourType));
+    }
+
+    [Fact]
+    public async Task AGrantedCapabilityIsOfferedInTheDesignerUnderItsNameAtTheTablesId()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.Server.StageAsync("grant_technology", new { tech = "High Gravity Capability" });
+        await session.OpenAsync("ground.forces.toggle", "ground_forces");
+
+        // GroundCapabilityIndex.HighGravity, which ground combat checks, is id 2.
+        var row = Widget(session.View("ground_forces"), "gf_capability_grid").GetProperty("rows").EnumerateArray()
+            .Single(r => r.GetProperty("id").GetInt32() == 2);
+        Assert.Equal("High Gravity", row.GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task CopyAndUpgradeOfATemplateTakesTheNextAntiVehicleWeaponOnceItIsResearched()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.Server.StageAsync("grant_technology", new { tech = "Light Anti-Vehicle Weapon: AP 2 DAM 6 SHOT 1" });
+        await session.OpenAsync("ground.forces.toggle", "ground_forces");
+        await session.SelectRowAsync(session.View("ground_forces"), "gf_base_type_grid", r => r.GetProperty("name").GetString() == "Static");
+        await session.SelectRowAsync(session.View("ground_forces"), "gf_component_type_grid", r => r.GetProperty("id").GetInt32() == 4);
+        await session.InputAsync(session.View("ground_forces"), "gf_unit_name", "AT Bunker");
+        await session.ClickAsync(session.View("ground_forces"), "gf_create_unit_class_btn");
+        var (classId, _) = Assert.Single(session.All<GroundUnitClassDef>(), c => Name(session, c.Id) == "AT Bunker");
+        await session.ClickAsync(session.View("ground_forces"), "gf_open_create_template_btn");
+        await session.InputAsync(session.View("ground_forces"), "gf_new_template_name", "AT Line");
+        await session.ClickAsync(session.View("ground_forces"), "gf_create_template_confirm");
+        await session.SelectRowAsync(session.View("ground_forces"), "gf_template_grid", r => r.GetProperty("id").GetInt64() == classId.Id);
+        await session.ClickAsync(session.View("ground_forces"), "gf_add_units_btn");
+
+        await session.Server.StageAsync("grant_technology", new { tech = "Medium Anti-Vehicle Weapon: AP 4 DAM 4 SHOT 1" });
+        await session.ClickAsync(session.View("ground_forces"), "gf_copy_upgrade_btn");
+
+        var upgraded = Assert.Single(session.All<GroundUnitClassDef>(), c => Name(session, c.Id) == "AT Bunker (Upgraded)").Value;
+        Assert.Equal(5, upgraded.ComponentA);
     }
 
     [Fact]

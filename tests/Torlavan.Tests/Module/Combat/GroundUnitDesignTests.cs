@@ -18,7 +18,7 @@ public sealed class GroundUnitDesignTests
     {
         _race = _world.CreateEntity().Id;
         // With no technology definitions in the registry, completed technologies unlock by id.
-        foreach (var tech in new[] { "tech.aurora_65815_ground_unit_base_type_infantry", "tech.aurora_65778_light_infantry_armour_arm_1" })
+        foreach (var tech in new[] { "tech.aurora_65815_ground_unit_base_type_infantry", "tech.aurora_65778_light_infantry_armour_arm_1", "tech.aurora_65798_surface_to_orbit_weaponry" })
             _world.CreateEntity().Set(new CompletedTechnologyComponent { TechnologyId = tech, RaceId = (int)_race.Id });
     }
 
@@ -52,7 +52,7 @@ public sealed class GroundUnitDesignTests
     [InlineData("five components", "too many components")]
     [InlineData("vehicle armour", "armour is not valid for the base type")]
     [InlineData("unknown component", "components are invalid")]
-    [InlineData("vehicle-only component", "component is not valid for the base type")]
+    [InlineData("static-only component", "component is not valid for the base type")]
     [InlineData("STO weapon without mount", "requires the Surface to Orbit Weaponry component")]
     public void AnInvalidDesignIsRefusedWithItsReasonAndCreatesNothing(string change, string reason)
     {
@@ -64,8 +64,8 @@ public sealed class GroundUnitDesignTests
             "five components" => Infantry(components: [17, 17, 17, 17, 17]),
             "vehicle armour" => Infantry(armour: 35),
             "unknown component" => Infantry(components: [99]),
-            // Xenoarchaeology equipment (28) fits vehicles only.
-            "vehicle-only component" => Infantry(components: [28]),
+            // The STO mount (41) fits static units only.
+            "static-only component" => Infantry(components: [41]),
             _ => Infantry(sto: _world.CreateEntity().Id),
         };
 
@@ -95,7 +95,7 @@ public sealed class GroundUnitDesignTests
         // An unarmed supply unit is fine once it is marked non-combat (58: infantry logistics).
         Assert.Empty(Warnings(GroundUnitBaseType.Infantry, 10, true, 58));
         Assert.Equal(["Armour not valid for base type", "Xenoarchaeology Equipment not valid for base type", "No weapons"],
-            Warnings(GroundUnitBaseType.Infantry, 35, false, 28));
+            Warnings(GroundUnitBaseType.Infantry, 35, false, 64));
         // A static unit has two slots; 99 is no component of the data; 41 is the STO mount.
         Assert.Equal(["Too many components", "Unknown component 99", "STO mount without weapon"],
             Warnings(GroundUnitBaseType.Static, 0, false, 41, 99, 2));
