@@ -6,6 +6,7 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Terraforming.Components;
 using Torlavan4X.Core.Features.Survey.Components;
 using Torlavan4X.Core.Features.Mining.Components;
+using Torlavan4X.Core.Features.Industry;
 
 namespace Torlavan4X.Core.Features.Ship.Systems;
 
@@ -211,6 +212,8 @@ public sealed class MoveToOrderExecutionSystem : ISystem
     private static List<Target> FindSoriumGasGiants(IWorld world, Dispatch dispatch, long minPopulation)
     {
         var targets = new List<Target>();
+        // Sorium is found as the harvester finds it: deposits of the Sorium mineral alone.
+        var soriumHandle = IndustryFeature.Templates?.GetResourceHandle("p4x.sorium") ?? -1;
 
         world.ForEach((EntityId bodyId, ref CelestialBodyComponent body, ref PositionComponent pos) =>
         {
@@ -221,7 +224,7 @@ public sealed class MoveToOrderExecutionSystem : ISystem
             var hasSorium = false;
             world.ForEach((EntityId _, ref MineralDepositComponent deposit) =>
             {
-                if (deposit.BodyId.Id == bid.Id && deposit.CurrentAmount > 0)
+                if (deposit.BodyId.Id == bid.Id && deposit.MineralId == soriumHandle && deposit.CurrentAmount > 0)
                     hasSorium = true;
             });
 

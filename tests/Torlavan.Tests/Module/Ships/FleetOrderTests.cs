@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Torlavan.Api;
+using Torlavan.Api.Data;
 using Torlavan.Engine.ECS;
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Components;
@@ -7,6 +8,7 @@ using Torlavan4X.Core.Features.CivilianShipping.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Combat.Components;
 using Torlavan4X.Core.Features.Industry.Components;
+using Torlavan4X.Core.Features.Mining.Components;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Ship.Systems;
@@ -404,23 +406,8 @@ public sealed class FleetOrderTests
     public async Task AHarvesterWithTheMoveToGasGiantWithSoriumOrderStaysInOrbitOfJupiterPastTheNpcAisTwoDayRound()
     {
         await using var session = await QuickStartSession.StartAsync();
-        var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
-        var ships = session.All<ShipFleetRef>().Where(s => s.Value.FleetEntityId == fleetId.Id).Select(s => s.Id).ToList();
-        double Fuel() => ships.Sum(s => session.World.GetEntity(s)!.Get<ShipResources>().Fuel);
+        var (fleetId, jupiter, Fuel) = await OrderHarvesterAtAsync(session, "Jupiter");
         double Days() => session.All<GameTimeComponent>().Single().Value.TotalTime / 86400;
-        // The squadron's class harvests Sorium, its tanks are half full, and it orbits Jupiter.
-        var classId = session.World.GetEntity(ships[0])!.Get<ShipClassRef>().ClassEntityId;
-        await session.OnGameLoopAsync(w =>
-        {
-            w.GetEntity(new EntityId((int)classId, 0))!.Get<ShipClassStats>().SoriumHarvestRate = 1_000_000;
-            ships.ForEach(s => w.GetEntity(s)!.Get<ShipResources>().Fuel /= 2);
-        });
-        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "teleport", new { id = fleetId.Id, body = "Jupiter" });
-        var jupiter = session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId;
-        await session.SendAsync("core.toggle_naval_organization");
-        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
-        await session.SendAsync("core.system_view.select_naval_standing_catalog_order", new { value = ((int)AuroraStandingOrder.MovetoGasGiantwithSorium).ToString() });
-        await session.SendAsync("core.system_view.add_naval_standing_order");
         var fuelAtOrder = Fuel();
         var end = Days() + 3;
 
@@ -433,6 +420,26 @@ public sealed class FleetOrderTests
         Assert.Equal(jupiter, session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId);
         Assert.True(Days() >= end, $"day {Days():0.00} of {end:0.00}");
         Assert.True(Fuel() > fuelAtOrder, $"fuel {fuelAtOrder:0} -> {Fuel():0}");
+    }
+
+    [Fact]
+    public async Task AHarvesterWithTheMoveToGasGiantWithSoriumOrderAtAGasGiantWithNoSoriumGoesOnToOneWithSoriumAndHarvestsThere()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var (fleetId, saturn, fuel) = await OrderHarvesterAtAsync(session, "Saturn");
+        // Saturn keeps its other minerals; any Sorium a Quick Start gave it becomes Duranium.
+        var sorium = session.Registry.Get<GameResource>().GetIndex("p4x.sorium", "p4x");
+        await session.OnGameLoopAsync(w => w.ForEach((EntityId _, ref MineralDepositComponent d) => { if (d.BodyId.Id == saturn && d.MineralId == sorium) d.MineralId = 0; }));
+        var fuelAtOrder = fuel();
+        long Orbit() => session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId;
+
+        // It is seen in orbit of another body, harvesting there.
+        await Torlavan.Tests.Module.Session.SessionClient.RunTimeUntilAsync(session.Server, 86400, async () =>
+        {
+            while (Orbit() is 0 || Orbit() == saturn || fuel() <= fuelAtOrder)
+                await Task.Delay(100);
+            return true;
+        });
     }
 
     [Fact]
@@ -478,6 +485,25 @@ public sealed class FleetOrderTests
         await session.SendAsync("core.system_view.set_naval_movement_location", new { value = destination.ToString() });
         await session.SendAsync("core.system_view.set_naval_movement_action", new { value = action.ToString() });
         await session.SendAsync("core.system_view.add_naval_movement_order");
+    }
+
+    /// <summary>Makes Survey Squadron 1 a Sorium harvester with half its fuel, in orbit of the body, with Move to Gas Giant with Sorium; its id, that body and its fuel.</summary>
+    private static async Task<(EntityId Fleet, long Body, Func<double> Fuel)> OrderHarvesterAtAsync(QuickStartSession session, string body)
+    {
+        var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        var ships = session.All<ShipFleetRef>().Where(s => s.Value.FleetEntityId == fleetId.Id).Select(s => s.Id).ToList();
+        var classId = session.World.GetEntity(ships[0])!.Get<ShipClassRef>().ClassEntityId;
+        await session.OnGameLoopAsync(w =>
+        {
+            w.GetEntity(new EntityId((int)classId, 0))!.Get<ShipClassStats>().SoriumHarvestRate = 1_000_000;
+            ships.ForEach(s => w.GetEntity(s)!.Get<ShipResources>().Fuel /= 2);
+        });
+        await Torlavan.Tests.Module.Session.SessionClient.StageAsync(session.Server, "teleport", new { id = fleetId.Id, body });
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await session.SendAsync("core.system_view.select_naval_standing_catalog_order", new { value = ((int)AuroraStandingOrder.MovetoGasGiantwithSorium).ToString() });
+        await session.SendAsync("core.system_view.add_naval_standing_order");
+        return (fleetId, session.World.GetEntity(fleetId)!.Get<FleetComponent>().OrbitBodyId, () => ships.Sum(s => session.World.GetEntity(s)!.Get<ShipResources>().Fuel));
     }
 
     /// <summary>Runs the clock at 3600x until the condition holds (for up to 30 s), then pauses.</summary>
