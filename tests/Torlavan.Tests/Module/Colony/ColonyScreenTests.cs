@@ -25,16 +25,25 @@ public sealed class ColonyScreenTests
     {
         using var server = new ServerFixture();
         await using var player = await server.QuickStartAsync();
+        // On its first step the game makes Earth a governor post, which takes administrators of
+        // the rating its population asks (A5); the clock runs until it has.
+        var earth = new EntityId(Id((await server.LookupAsync("Earth")).Single()), 0);
+        await server.RunTimeUntilAsync(3600, async () =>
+        {
+            while (!await OnGameLoopAsync(server, player, world => world.GetEntity(earth)!.Has<LeaderAssignmentTargetComponent>()))
+                await Task.Delay(50);
+            return earth;
+        });
         // Leaders are seeded with random types, one in 25 an administrator and one in 25 a
         // scientist, so a game can start with no candidate for either grid. Once the game's own
         // seeds are in, the game's seeding gives the race ten more from a fixed seed, among them
-        // an administrator and a scientist.
+        // an A5 administrator and a scientist.
         var race = new EntityId(Id((await server.LookupAsync("Humans")).Single()), 0);
         await OnGameLoopAsync(server, player, world =>
         {
             new InitialLeaderSeedingSystem().Update(world, default);
             world.GetEntity(race)!.Set(new InitialLeaderSeedRequestComponent { Count = 10 });
-            new InitialLeaderSeedingSystem(new Random(5)).Update(world, default);
+            new InitialLeaderSeedingSystem(new Random(245)).Update(world, default);
             return race;
         });
         var view = await OpenColonyTabAsync(player, 11);
@@ -46,16 +55,13 @@ public sealed class ColonyScreenTests
         var name = commandant.GetProperty("name").GetString()!;
         await PatchAsync(player, since, "governor_property_grid", "Sections", sections => sections.GetRawText().Contains(name));
 
-        // A double-click assigns a governor before any time has run, or says why it cannot.
+        // A double-click assigns a governor.
         var governor = Rows(view.Patch, "datagrid_governor_candidates").First();
         name = governor.GetProperty("name").GetString()!;
         Assert.NotEmpty(name);
         since = player.Count;
         await player.SendCommandAsync(governor.GetProperty("DoubleClickCommand").GetString()!, governor.GetProperty("DoubleClickPayload"));
-        await Task.WhenAny(
-            player.WaitForAsync("Toast.Show", toast => toast.GetProperty("message").GetString()!.Contains(name), since),
-            PatchAsync(player, since, "governor_property_grid", "Sections", sections => sections.GetRawText().Contains(name)))
-            .WaitAsync(TimeSpan.FromSeconds(30)).Unwrap();
+        await PatchAsync(player, since, "governor_property_grid", "Sections", sections => sections.GetRawText().Contains(name));
     }
 
     [Fact]
