@@ -85,9 +85,7 @@ public sealed class StagecraftTests
         var since = player.Count;
 
         // The clock runs until the player, still on the game view, is sent a HUD date past the scenario's start.
-        await server.RunTimeUntilAsync(3600, () => player.WaitForAsync("UI.Patch", p => p.GetProperty("patches").EnumerateArray().Any(x =>
-            x.TryGetProperty("targetId", out var id) && id.GetString() == "lbl_time"
-            && string.CompareOrdinal(x.GetProperty("value").GetString(), "2050-01-01 00:00") > 0), since));
+        await server.RunTimeUntilAsync(3600, () => player.WaitForAsync("UI.Patch", p => string.CompareOrdinal(HudDate(p), "2050-01-01 00:00") > 0, since));
     }
 
     [Fact]
