@@ -568,9 +568,8 @@ public sealed class JsonUserSettingsService : IUserSettingsService
             return;
         }
 
-        // GetValue<int> throws on a non-integer such as 100.5; the exception reaches the parse
-        // catch only if it is thrown there, and here it is not caught inside this method.
-        state.Network.UpdateIntervalMs = net["updateIntervalMs"] is JsonValue intervalVal ? intervalVal.GetValue<int>() : 100;
+        // A value that is not an integer, such as 100.5 or a string, falls back to 100.
+        state.Network.UpdateIntervalMs = net["updateIntervalMs"] is JsonValue intervalVal && intervalVal.TryGetValue<int>(out var interval) ? interval : 100;
     }
 
     private void WriteNetworkSettingsToRoot(PlayerState state)
