@@ -374,6 +374,13 @@ namespace Torlavan.Engine.Core
             // Persistence restores the canonical scaled timeline.
             _totalTime = totalTime < 0 ? 0 : totalTime;
             _accumulator = 0;
+            foreach (var system in _runIntervals.Keys)
+            {
+                if (_lastRunSimTime.TryGetValue(system, out var lastRun) && lastRun > _totalTime)
+                {
+                    _lastRunSimTime[system] = double.MinValue;
+                }
+            }
             if (timeScale.HasValue) TimeScale = timeScale.Value;
         }
 
