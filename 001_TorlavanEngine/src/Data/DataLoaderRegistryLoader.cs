@@ -107,7 +107,15 @@ internal sealed class DataLoaderRegistryLoader
                 return null;
 
             if (reader.TokenType != JsonTokenType.StartObject)
-                return (T?)JsonSerializer.Deserialize(ref reader, typeToConvert, new JsonSerializerOptions(options));
+            {
+                var fallbackOptions = new JsonSerializerOptions(options);
+                for (var i = fallbackOptions.Converters.Count - 1; i >= 0; i--)
+                {
+                    if (fallbackOptions.Converters[i] is FlexibleNamingJsonConverterFactory)
+                        fallbackOptions.Converters.RemoveAt(i);
+                }
+                return (T?)JsonSerializer.Deserialize(ref reader, typeToConvert, fallbackOptions);
+            }
 
             // Requires a public parameterless constructor; types without one throw here.
             var value = (T?)Activator.CreateInstance(typeToConvert);
@@ -424,6 +432,7 @@ internal sealed class DataLoaderRegistryLoader
     private object? MergeRegistryItem(Type type, object existingItem, JsonElement json)
     {
         var finalItem = existingItem;
+        var pending = new List<(PropertyInfo Prop, object? Value)>();
 
         foreach (var prop in json.EnumerateObject())
         {
@@ -435,9 +444,21 @@ internal sealed class DataLoaderRegistryLoader
             if (propInfo == null || !propInfo.CanWrite) continue;
 
             // Each property is replaced whole; nested objects and lists are not merged.
-            var propValue = JsonSerializer.Deserialize(prop.Value.GetRawText(), propInfo.PropertyType, RegistryItemJsonOptions);
-            propInfo.SetValue(finalItem, propValue);
+            var propOptions = RegistryItemJsonOptions;
+            if (propInfo.GetCustomAttribute<JsonConverterAttribute>()?.ConverterType is Type converterType &&
+                typeof(JsonConverter).IsAssignableFrom(converterType) &&
+                Activator.CreateInstance(converterType) is JsonConverter converter)
+            {
+                propOptions = new JsonSerializerOptions(RegistryItemJsonOptions);
+                propOptions.Converters.Insert(0, converter);
+            }
+
+            var propValue = JsonSerializer.Deserialize(prop.Value.GetRawText(), propInfo.PropertyType, propOptions);
+            pending.Add((propInfo, propValue));
         }
+
+        foreach (var (pendingProp, pendingValue) in pending)
+            pendingProp.SetValue(finalItem, pendingValue);
 
         return finalItem;
     }
