@@ -197,9 +197,11 @@ public class GameRegistry : IGameRegistry
 
         public IEnumerable<string> GetAllIds()
         {
-            // Returns the live list itself, not a copy, so enumerating it while items are added or
-            // removed can fail.
-            return _orderedIds;
+            // Returns a copy taken under the lock, so later additions or removals are not seen.
+            lock (_orderedIds)
+            {
+                return _orderedIds.ToArray();
+            }
         }
 
         public void Add(T item)
