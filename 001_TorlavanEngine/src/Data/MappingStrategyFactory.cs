@@ -212,10 +212,26 @@ public class FixedValueStrategy : IMappingStrategy
 
        // Fields take precedence over properties of the same name; read-only properties are skipped
        // silently.
-       if (fieldInfo != null) fieldInfo.SetValue(component, Convert.ChangeType(val, fieldInfo.FieldType));
-       else if (propInfo != null && propInfo.CanWrite) propInfo.SetValue(component, Convert.ChangeType(val, propInfo.PropertyType));
+       if (fieldInfo != null) fieldInfo.SetValue(component, ConvertFixed(val, fieldInfo.FieldType));
+       else if (propInfo != null && propInfo.CanWrite) propInfo.SetValue(component, ConvertFixed(val, propInfo.PropertyType));
 
        var setMethod = typeof(IEntityRef).GetMethod("Set")?.MakeGenericMethod(type);
         setMethod?.Invoke(entity, new[] { component });
+    }
+
+    private static object? ConvertFixed(object? val, Type targetType)
+    {
+        if (val == null || targetType.IsInstanceOfType(val)) return val;
+        if (targetType.IsEnum)
+        {
+            if (val is string s) return Enum.Parse(targetType, s, true);
+            return Enum.ToObject(targetType, val);
+        }
+        if (targetType.Name == "FixedString32" && val is string str)
+        {
+            var impl = targetType.GetMethod("op_Implicit", new[] { typeof(string) });
+            if (impl != null) return impl.Invoke(null, new object[] { str });
+        }
+        return Convert.ChangeType(val, targetType);
     }
 }
