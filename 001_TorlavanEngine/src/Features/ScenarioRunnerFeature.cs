@@ -137,9 +137,12 @@ namespace Torlavan.Engine.Features
             {
                 // GetTypes throws ReflectionTypeLoadException when an assembly holds types that
                 // fail to load.
-                foreach (var t in asm.GetTypes())
+                Type?[] types;
+                try { types = asm.GetTypes(); }
+                catch (System.Reflection.ReflectionTypeLoadException ex) { types = ex.Types; }
+                foreach (var t in types)
                 {
-                    if (typeof(IScenario).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract)
+                    if (t != null && typeof(IScenario).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract)
                     {
                         if (possibleNames.Contains(t.FullName, StringComparer.OrdinalIgnoreCase) ||
                             possibleNames.Contains(t.Name, StringComparer.OrdinalIgnoreCase))
