@@ -310,9 +310,11 @@ public class FeatureManager : IFeatureManager
             _featureServices,
             replacedCapabilities ?? Array.Empty<string>());
 
+        bool onEnableSucceeded = false;
         try
         {
             instance.OnEnable(context);
+            onEnableSucceeded = true;
 
             if (!string.IsNullOrWhiteSpace(featureId))
             {
@@ -337,8 +339,14 @@ public class FeatureManager : IFeatureManager
         }
         catch
         {
-            // Any failure in OnEnable or command registration undoes the tracking and ownership
-            // entries, then rethrows so the caller sees the original exception.
+            // Any failure in OnEnable or command registration disables the feature if OnEnable
+            // completed, undoes the tracking and ownership entries, then rethrows so the caller
+            // sees the original exception.
+            if (onEnableSucceeded)
+            {
+                try { instance.OnDisable(); }
+                catch (Exception disableEx) { _logger.Warn(nameof(FeatureManager), $"OnDisable during rollback of {featureId} failed: {disableEx.Message}"); }
+            }
             RollbackFailedEnable(featureId, instance, syncProjection);
             throw;
         }
