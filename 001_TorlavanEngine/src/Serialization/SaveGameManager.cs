@@ -137,12 +137,11 @@ public class SaveGameManager : ISaveGameManager {
 
             progress?.Report(0.1f);
 
-            // The snapshot and all file I/O run on a worker thread. The header values above were
-            // captured before it started.
+            // The snapshot is taken on the calling thread; all file I/O runs on a worker thread.
+            // The header values above were captured before it started.
+            var snapshot = frifloWorld.CreateSnapshot();
             await Task.Run(() => {
                 using var fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough | FileOptions.Asynchronous);
-
-                var snapshot = frifloWorld.CreateSnapshot();
 
                 fs.WriteByte((byte)'{');
                 fs.Write(System.Text.Encoding.UTF8.GetBytes("\"header\":"));
@@ -255,7 +254,7 @@ public class SaveGameManager : ISaveGameManager {
             if (policy == ModMismatchAction.Partial) {
                 // Only the Partial policy builds a manifest. It lists components from mods that
                 // are no longer active; this method does not remove them from the world.
-                partialManifest = StripOrphanComponents(frifloWorld, savedHeader.Mods);
+                partialManifest = StripOrphanComponents(frifloWorld, savedHeader.Mods ?? []);
             }
 
             // Ensure replication caches are invalidated after load, regardless of policy applied
@@ -470,8 +469,8 @@ public class SaveGameManager : ISaveGameManager {
         foreach (var m in mods.VersionMismatches) {
             var sev = m.Compatibility switch {
                 VersionCompatibility.Compatible => CompatibilitySeverity.Info,
-                VersionCompatibility.Breaking => CompatibilitySeverity.Warning,
-                VersionCompatibility.OlderButCompatible => CompatibilitySeverity.Critical,
+                VersionCompatibility.Breaking => CompatibilitySeverity.Critical,
+                VersionCompatibility.OlderButCompatible => CompatibilitySeverity.Warning,
                 _ => CompatibilitySeverity.Info
             };
             worst = MaxSeverity(worst, sev);
@@ -493,8 +492,8 @@ public class SaveGameManager : ISaveGameManager {
 
         return dim.Verdict switch {
             VersionCompatibility.Compatible => CompatibilitySeverity.Info,
-            VersionCompatibility.Breaking => CompatibilitySeverity.Warning,
-            VersionCompatibility.OlderButCompatible => CompatibilitySeverity.Critical,
+            VersionCompatibility.Breaking => CompatibilitySeverity.Critical,
+            VersionCompatibility.OlderButCompatible => CompatibilitySeverity.Warning,
             _ => CompatibilitySeverity.Info
         };
     }
