@@ -319,7 +319,6 @@ public class ReplicationManager : IReplicationManager
 
     private bool IsVisibleToPlayer(string playerId, IEntityRef entity, ReplicationGroup group)
     {
-        var isHeartbeat = group.GroupId == 0;
         foreach (var rule in _rules)
         {
             if (!rule.IsVisible(playerId, entity, group))
@@ -327,7 +326,7 @@ public class ReplicationManager : IReplicationManager
                 return false;
             }
         }
-        return isHeartbeat;
+        return true;
     }
 
     public void ProcessUpdate(string json)
