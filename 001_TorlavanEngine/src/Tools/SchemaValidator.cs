@@ -151,6 +151,7 @@ public sealed class SchemaValidator
                 if (reader.TokenType != JsonTokenType.String)
                 {
                     AddError(errors, lineMap, reader.TokenStartIndex, "Entity 'id' must be a string.", $"$.entities[{entityIndex}].id");
+                    reader.Skip();
                 }
                 else
                 {
