@@ -292,12 +292,17 @@ public static class UiSchemaGenerator
                 continue;
             }
 
+            var mappedName = prop.GetCustomAttribute<JsonPropertyNameAttribute>()?.Name;
+            if (string.IsNullOrWhiteSpace(mappedName))
+            {
+                mappedName = prop.Name;
+            }
+
             foreach (var name in GetJsonNames(prop))
             {
-                // Only the first name starting with an uppercase letter is reported as required,
-                // so one alias satisfies the requirement. The HashSet's enumeration order decides
-                // which one, and a property with no such name is never required.
-                if (name.Length > 0 && char.IsUpper(name[0]))
+                // Only the mapped JSON name (the custom name if set, else the CLR name) is
+                // reported as required, so one name satisfies the requirement.
+                if (string.Equals(name, mappedName, StringComparison.Ordinal))
                 {
                     yield return name;
                     break;
