@@ -110,7 +110,13 @@ namespace Torlavan.Engine.UI.DataBinding
 
             if (targetType == typeof(string)) return value.ToString();
 
-            return System.Convert.ChangeType(value, targetType);
+            var underlyingType = System.Nullable.GetUnderlyingType(targetType) ?? targetType;
+            if (underlyingType.IsEnum)
+                return value is string enumText
+                    ? System.Enum.Parse(underlyingType, enumText, true)
+                    : System.Enum.ToObject(underlyingType, value);
+
+            return System.Convert.ChangeType(value, underlyingType);
         }
     }
 }
