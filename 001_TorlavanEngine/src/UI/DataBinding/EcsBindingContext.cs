@@ -137,7 +137,24 @@ public class EcsBindingContext : IBindingContext
         // and if that throws, SetValue returns false.
         if (targetType.IsInstanceOfType(value)) return value;
 
-        return Convert.ChangeType(value, targetType);
+        Type underlyingType = Nullable.GetUnderlyingType(targetType) ?? targetType;
+        if (underlyingType.IsInstanceOfType(value)) return value;
+        if (underlyingType.IsEnum)
+            return value is string s ? Enum.Parse(underlyingType, s) : Enum.ToObject(underlyingType, value);
+
+        return Convert.ChangeType(value, underlyingType);
+    }
+
+    private static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException ex)
+        {
+            return ex.Types.Where(t => t != null).Select(t => t!);
+        }
     }
 
     private bool TryResolvePath(string path, out (Type type, MemberInfo member, MethodInfo getter, MethodInfo setter) ctx)
@@ -159,7 +176,7 @@ public class EcsBindingContext : IBindingContext
 
         // Dynamically find component type by name using reflection
         Type? compType = AppDomain.CurrentDomain.GetAssemblies()
-            .SelectMany(a => a.GetTypes())
+            .SelectMany(a => GetLoadableTypes(a))
             .FirstOrDefault(t => t.Name == componentName || t.Name == componentName + "Component");
 
         if (compType == null) return false;
