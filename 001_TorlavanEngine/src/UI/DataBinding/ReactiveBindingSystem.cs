@@ -21,6 +21,7 @@ public sealed class ReactiveBindingSystem : ISystem
     private EcsChangeTracker? _lastTracker;
     private int _lastTrackerGeneration;
     private EntityId _lastRootEntityId = EntityId.Invalid;
+    private IBindingContext? _lastRootContext;
     private readonly Dictionary<Binding, Type[]> _dependencyCache = new();
 
     public ReactiveBindingSystem(UiSystem ui)
@@ -74,6 +75,7 @@ public sealed class ReactiveBindingSystem : ISystem
             _lastTreeRoot = treeRoot;
             _lastTracker = tracker;
             _lastRootEntityId = currentEntityId;
+            _lastRootContext = _ui.Root.EcsDataContext;
             _lastTrackerGeneration = tracker.Generation;
             // No changes are consumed on a rebind frame.
             return;
@@ -111,8 +113,8 @@ public sealed class ReactiveBindingSystem : ISystem
     /// </summary>
     private void RegisterWatches(UiElement element, IBindingContext? inherited, EcsChangeTracker tracker)
     {
-        // A context inherited from the previous root entity follows the root to its new entity.
-        if (element.EcsDataContext is EcsBindingContext stale && stale.EntityId == _lastRootEntityId) element.EcsDataContext = null;
+        // A context inherited from the previous root entity or root context follows the root to its new context.
+        if ((element.EcsDataContext is EcsBindingContext stale && stale.EntityId == _lastRootEntityId) || (_lastRootContext != null && ReferenceEquals(element.EcsDataContext, _lastRootContext))) element.EcsDataContext = null;
         var effectiveContext = element.EcsDataContext ?? inherited;
         
         // Propagate for traversal
@@ -152,7 +154,7 @@ public sealed class ReactiveBindingSystem : ISystem
 
     private void RegisterWatches(TreeView.Node node, IBindingContext? inherited, EcsChangeTracker tracker)
     {
-        if (node.EcsDataContext is EcsBindingContext stale && stale.EntityId == _lastRootEntityId) node.EcsDataContext = null;
+        if ((node.EcsDataContext is EcsBindingContext stale && stale.EntityId == _lastRootEntityId) || (_lastRootContext != null && ReferenceEquals(node.EcsDataContext, _lastRootContext))) node.EcsDataContext = null;
         var effectiveContext = node.EcsDataContext ?? inherited;
         
         if (effectiveContext != null && node.EcsDataContext == null)
