@@ -64,9 +64,8 @@ public class SerializationUiVisitor : IUiVisitor
                     MetaText = tabItem.MetaText
                 };
                 break;
-                // Modal is never pushed as a container, so its body elements attach to whatever
-                // container encloses the modal, and ModalDefinition.FooterChildren is not filled
-                // from this stack.
+                // Modal is pushed as a container, so its body elements attach to the modal, and
+                // footer elements are routed to ModalDefinition.FooterChildren.
                 case Modal modal:
                     definition = new ModalDefinition
                     {
@@ -165,7 +164,7 @@ public class SerializationUiVisitor : IUiVisitor
 
             // Every definition pushed here must be popped by VisitExit. TabContainer and TabItem
             // appear in both lists, so enter and exit stay balanced.
-            if (definition is PanelDefinition || definition is GridDefinition || definition is StackDefinition || definition is TabContainerDefinition || definition is TabItemDefinition)
+            if (definition is PanelDefinition || definition is GridDefinition || definition is StackDefinition || definition is TabContainerDefinition || definition is TabItemDefinition || definition is ModalDefinition)
             {
                 _containerStack.Push(definition);
             }
@@ -177,7 +176,7 @@ public class SerializationUiVisitor : IUiVisitor
         // Checked by element type rather than definition type. An element that produced no
         // definition does not push, but it still pops if its type is listed, so the list must
         // match the push list above.
-        if (element is Panel || element is Grid || element is Stack || element is UiCanvas || element is TabContainer || element is TabItem)
+        if (element is Panel || element is Grid || element is Stack || element is UiCanvas || element is TabContainer || element is TabItem || element is Modal)
         {
             if (_containerStack.Count > 0) _containerStack.Pop();
         }
@@ -217,5 +216,6 @@ public class SerializationUiVisitor : IUiVisitor
         if (parent is StackDefinition s) s.Children.Add(child);
         if (parent is TabContainerDefinition tc) tc.Children.Add(child);
         if (parent is TabItemDefinition ti) ti.Children.Add(child);
+        if (parent is ModalDefinition md) md.Children.Add(child);
     }
 }
