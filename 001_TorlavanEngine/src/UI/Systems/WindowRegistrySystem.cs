@@ -96,6 +96,7 @@ public class WindowRegistrySystem : ISystem
         // increasing and are never compacted.
         var maxZ = GetMaxZIndex();
         var newEntry = entry with { ZIndex = maxZ + 1, IsActive = true };
+        _nextZIndex = Math.Max(_nextZIndex, newEntry.ZIndex + 1);
 
         // Other windows are deactivated before the focused one is stored. Their cleared IsActive
         // flags are not raised through WindowStateChanged or broadcast, so clients must infer that
