@@ -179,7 +179,7 @@ public sealed class StageController : ControllerBase
             }
         }
 
-        return playerId;
+        return serverConfig.Mode == GameMode.Local ? playerId : null;
     }
 
     private void EnsureGatewayConnection(string playerId)
