@@ -33,11 +33,16 @@ public sealed class ConsoleHub : Hub
     {
         await base.OnConnectedAsync();
         _shutdownAbortRegistration = HubShutdownAbort.RegisterAbortOnShutdown(Context, _hostApplicationLifetime);
+        Context.Items[nameof(_shutdownAbortRegistration)] = _shutdownAbortRegistration;
     }
 
     public override async Task OnDisconnectedAsync(Exception? exception)
     {
-        _shutdownAbortRegistration.Dispose();
+        if (Context.Items.TryGetValue(nameof(_shutdownAbortRegistration), out var registration)
+            && registration is CancellationTokenRegistration shutdownAbortRegistration)
+        {
+            shutdownAbortRegistration.Dispose();
+        }
         await base.OnDisconnectedAsync(exception);
     }
 
