@@ -37,7 +37,7 @@ public sealed class StageInvokeCorrelator : IDisposable
 
     public async Task<StageResultPayload?> AwaitResultAsync(string requestId, TimeSpan? timeout = null)
     {
-        // An id that was never registered, or was already completed or timed out, yields null at
+        // An id that was never registered, or was already awaited or timed out, yields null at
         // once.
         if (!_pending.TryGetValue(requestId, out var entry))
             return null;
@@ -50,12 +50,13 @@ public sealed class StageInvokeCorrelator : IDisposable
             {
                 entry.Tcs.TrySetCanceled();
             });
-            return await entry.Tcs.Task.ConfigureAwait(false);
+            var result = await entry.Tcs.Task.ConfigureAwait(false);
+            _pending.TryRemove(requestId, out _);
+            return result;
         }
         catch (OperationCanceledException)
         {
-            // On timeout the entry is removed here. On success OnResultEmitted has already removed
-            // it.
+            // On timeout the entry is removed here. On success it is removed after the await above.
             _pending.TryRemove(requestId, out _);
             return null;
         }
@@ -69,7 +70,7 @@ public sealed class StageInvokeCorrelator : IDisposable
 
     private void OnResultEmitted(string requestId, StageResultPayload payload)
     {
-        if (_pending.TryRemove(requestId, out var entry))
+        if (_pending.TryGetValue(requestId, out var entry))
             entry.Tcs.TrySetResult(payload);
     }
 
