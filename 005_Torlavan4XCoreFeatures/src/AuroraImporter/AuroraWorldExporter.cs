@@ -45,12 +45,11 @@ public static class AuroraWorldExporter
         var syntheticIdByBodyEntity = new Dictionary<long, int>();
         ExportBodies(world, model, nameById, systemByStarEntity, syntheticIdByBodyEntity);
 
-        ExportJumpPoints(world, model, systemByStarEntity);
-
-        // Races must be exported before populations and techs so owner references can be rewritten
-        // to synthetic ids.
+        // Races must be exported before jump points, populations and techs so gate builder and
+        // owner references can be rewritten to synthetic ids.
         var syntheticIdByRaceEntity = new Dictionary<long, int>();
         ExportRaces(world, model, raceNameByEntity, syntheticIdByRaceEntity);
+        ExportJumpPoints(world, model, systemByStarEntity, syntheticIdByRaceEntity);
         ExportPopulations(world, model, nameById, raceNameByEntity, syntheticIdByBodyEntity, syntheticIdByRaceEntity);
 
         ExportMinerals(world, model, resourceByHandle, auroraMineralIdByName, syntheticIdByBodyEntity);
@@ -166,7 +165,11 @@ public static class AuroraWorldExporter
     }
 
     /// <summary>A jump point's system is its star entity, written as that star's synthetic system id.</summary>
-    private static void ExportJumpPoints(IWorld world, AuroraGameModel model, Dictionary<long, int> systemByStarEntity)
+    private static void ExportJumpPoints(
+        IWorld world,
+        AuroraGameModel model,
+        Dictionary<long, int> systemByStarEntity,
+        Dictionary<long, int> syntheticIdByRaceEntity)
     {
         world.ForEach<JumpPointComponent>((EntityId _, ref JumpPointComponent jp) =>
             model.JumpPoints.Add(new AuroraJumpPoint
@@ -174,7 +177,7 @@ public static class AuroraWorldExporter
                 SystemId = systemByStarEntity.GetValueOrDefault(jp.SystemEntityId),
                 WpLink = 0,
                 JumpGateStrength = jp.JumpGateStrength,
-                JumpGateRaceId = (int)jp.JumpGateBuilderFactionId,
+                JumpGateRaceId = syntheticIdByRaceEntity.GetValueOrDefault(jp.JumpGateBuilderFactionId),
             }));
     }
 
