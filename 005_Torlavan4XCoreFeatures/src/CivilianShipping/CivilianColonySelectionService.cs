@@ -495,10 +495,10 @@ internal sealed class CivilianColonySelectionService
                 var tradeBalance = entity.Get<ColonyTradeBalance>();
                 var totalShortfall = 0.0;
                 for (var good = 1; good <= 17; good++)
-                    totalShortfall += tradeBalance.GetBalance(good);
+                    totalShortfall -= tradeBalance.GetBalance(good);
 
-                // A partner colony qualifies only when its balances over goods 1 to 17 sum to more
-                // than 10.0. Exactly 10.0 is rejected.
+                // A partner colony qualifies only when its balances over goods 1 to 17 sum to less
+                // than -10.0. Exactly -10.0 is rejected.
                 if (totalShortfall <= 10.0)
                     return;
 
