@@ -124,9 +124,9 @@ internal static class ClassDesignFeatureSupport
             }
         }
 
-        // The ship-name handle is checked against the ShipClass category here, while the fallback
-        // search below uses ShipName.
-        if (shipNameThemeHandle < 0 || !ClassDesignUiFeature.Naming.ThemeExists(context.Registry, shipNameThemeHandle, NamingThemeCategory.ShipClass))
+        // The ship-name handle is checked against the ShipName category here, as is the fallback
+        // search below.
+        if (shipNameThemeHandle < 0 || !ClassDesignUiFeature.Naming.ThemeExists(context.Registry, shipNameThemeHandle, NamingThemeCategory.ShipName))
         {
             // The preferred theme is looked up by name first, before scanning ship-name themes for
             // one that has names.
