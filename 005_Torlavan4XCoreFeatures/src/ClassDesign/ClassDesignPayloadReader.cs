@@ -70,10 +70,8 @@ internal static class ClassDesignPayloadReader
 
                 if (value2.ValueKind == JsonValueKind.Number)
                 {
-                    // GetInt32 throws on a fraction or an out-of-range number rather than
-                    // returning false.
-                    value = value2.GetInt32();
-                    return true;
+                    // A fraction or an out-of-range number returns false.
+                    return value2.TryGetInt32(out value);
                 }
 
                 // If parsing fails, value is left at 0 and the next key is tried.
@@ -99,15 +97,13 @@ internal static class ClassDesignPayloadReader
         {
             if (element.ValueKind == JsonValueKind.Number)
             {
-                value = element.GetInt32();
-                return true;
+                return element.TryGetInt32(out value);
             }
             if (element.ValueKind == JsonValueKind.Object
                 && element.TryGetProperty(key, out JsonElement prop)
                 && prop.ValueKind == JsonValueKind.Number)
             {
-                value = prop.GetInt32();
-                return true;
+                return prop.TryGetInt32(out value);
             }
         }
 
