@@ -364,7 +364,7 @@ internal sealed class ClassDesignUiController
                 // Direct fire control falls off linearly to zero at its max range and ignores base
                 // accuracy. Example: range 40000 km, band 10000, band 2 gives 1 - 20000/40000 =
                 // 50%.
-                accuracy = rangeKm > 0 ? Math.Max(0, 1 - (requestedRange / rangeKm)) : 0;
+                accuracy = rangeKm > 0 ? Math.Max(0, 1 - (requestedRange / rangeKm)) * 100 : 0;
                 // When the target is faster than the tracking speed, accuracy is scaled by their
                 // ratio. Example: tracking 5000 km/s against a 10000 km/s target halves it, so 50%
                 // becomes 25%.
