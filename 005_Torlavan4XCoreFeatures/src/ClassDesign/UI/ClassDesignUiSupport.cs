@@ -597,7 +597,7 @@ internal static partial class ClassDesignUiSupport
             {
                 // Fire controls lose hit chance linearly with range and reach zero at max range.
                 // Beyond max range, Max keeps the value from going negative.
-                hitChance = maxRange > 0.0 ? Math.Max(0.0, 1.0 - (rangeKm / maxRange)) : 0.0;
+                hitChance = maxRange > 0.0 ? Math.Max(0.0, 1.0 - (rangeKm / maxRange)) * 100.0 : 0.0;
                 if (trackingSpeed > 0.0 && targetSpeed > trackingSpeed)
                 {
                     // Targets faster than the tracking speed scale the chance down proportionally.
