@@ -451,6 +451,12 @@ internal sealed class ClassDesignClassWorkflow
                 shipClass.ArmourThickness = shipClass.NoArmour ? 1.0 : Math.Max(shipClass.ArmourThickness, 1.0);
                 break;  
             case "station_class":
+                if (shipClass.Locked)
+                {
+                    runtime.FeatureContext.Logger.Warn("ClassDesign", "Class cannot be modified while locked");
+                    runtime.Reload(NavMode.Upsert);
+                    return;
+                }
                 shipClass.StationClass = !shipClass.StationClass;
                 // Becoming a station forces no-armour. Leaving station status does not restore
                 // armour.
