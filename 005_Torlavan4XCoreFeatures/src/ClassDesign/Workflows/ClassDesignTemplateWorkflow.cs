@@ -139,6 +139,8 @@ internal sealed class ClassDesignTemplateWorkflow
         }
 
         template.SetQuantity((int)selectedDesignId, quantity);
+        classEntity.Set(template);
+        ClassDesignUiController.RecalculateClass(runtime.FeatureContext, classId);
 
         // The field is written back with the clamped value, so the user sees the quantity that was
         // actually set.
