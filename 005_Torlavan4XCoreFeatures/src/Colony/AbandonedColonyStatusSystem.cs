@@ -24,7 +24,7 @@ public sealed class AbandonedColonyStatusSystem : ISystem
         world.ForEach((EntityId colonyId, ref ColonyComponent _, ref PopulationComponent __) =>
         {
             // Only colonies that have both a colony and a population component are synced.
-            _coloniesToSync.Add(new EntityId(colonyId.Id, 0));
+            _coloniesToSync.Add(colonyId);
         });
 
         for (int i = 0; i < _coloniesToSync.Count; i++)
