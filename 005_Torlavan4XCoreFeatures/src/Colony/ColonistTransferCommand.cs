@@ -234,6 +234,11 @@ internal static class ColonistTransferCommand
             return validation;
         }
 
+        if (maxIndividuals is <= 0)
+        {
+            return ColonistTransferResult.Fail("Requested colonist transfer amount must be greater than zero.");
+        }
+
         // An optional cap can reduce the unload below the full fleet load. A larger value unloads
         // everything carried.
         var transferAmount = maxIndividuals.HasValue && maxIndividuals.Value < validation.TransferAmount
