@@ -42,6 +42,9 @@ internal static class ColonyValidation
         if (normalizedBodyId == EntityId.Invalid || normalizedRaceId == EntityId.Invalid)
             return false;
 
+        normalizedBodyId = NormalizeEntityId(normalizedBodyId.Id);
+        normalizedRaceId = NormalizeEntityId(normalizedRaceId.Id);
+
         bool surveyed = false;
 
         world.ForEach(
