@@ -352,12 +352,12 @@ public sealed class DamageResolutionSystem : ISystem
             };
         }
 
-        // The larger of penetration and the post-shield damage is used. An electronic hit can have
+        // Only the penetrating damage is carried internally. An electronic hit can have
         // zero penetration but still carries its damage internally.
         ApplyInternalDamage(
             world,
             targetShipId,
-            Math.Max(penetratingDamage, Math.Floor(damage)),
+            penetratingDamage,
             mesonBypass: ignoresArmour && ignoresShields && !isElectronic,
             destructionCause: destructionCause,
             chainDepth: chainDepth);
