@@ -483,9 +483,9 @@ namespace Torlavan4X.Core.Features.Combat.Systems
                     return true;
             }
 
-            // A salvo aimed at the fleet entity itself only counts when fleet defence is not
+            // A salvo aimed at the fleet entity itself only counts when fleet defence is
             // required. Every caller shown passes true.
-            return !requireFleetDefense && targetEntity.Id == defenderFleetId;
+            return requireFleetDefense && targetEntity.Id == defenderFleetId;
         }
 
         private static bool MatchesPdMode(IWorld world, EntityId defenderFleetId, ShipFireControlInstance fireControl, MissileSalvo salvo, double distance)
