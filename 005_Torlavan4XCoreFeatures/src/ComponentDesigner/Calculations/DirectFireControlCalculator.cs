@@ -74,7 +74,7 @@ public sealed class DirectFireControlCalculator : CalculatorBase
 
         // ===== COST =====
         // Formula: Cost = ((Range / 20000) * (TrackingSpeed / 1000)) * HardeningCostMod
-        var processingRate = trackingSpeed / 1000;
+        var processingRate = trackingSpeed / 1000.0;
         var cost = Math.Round((range / 20000) * processingRate * hardeningCostMod * selectedCom, 1);
         // The ECCM multiplier applies after rounding. The published cost and the development cost
         // use this value, not the rounded base.
