@@ -67,11 +67,6 @@ public sealed class MiscellaneousCalculator : CalculatorBase
     /// <inheritdoc/>
     public override double CalculateDevelopmentCost(CalculationInput input, IGameRegistry registry)
     {
-        // With no techs selected this reports 0 even though Calculate would report size × 10. Both
-        // paths must keep the same formula.
-        if (input.SelectedTechHandles.Length == 0)
-            return 0;
-
         // Get user input value by ID, with default from Aurora
         double size;
         if (input.EffectiveVirtualValues.TryGetValue(0, out var sizeValue))
