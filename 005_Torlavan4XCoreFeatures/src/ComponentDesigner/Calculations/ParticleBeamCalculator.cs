@@ -86,8 +86,8 @@ public sealed class ParticleBeamCalculator : CalculatorBase
         var matBoronide = Math.Round(cost * 0.2, 1);
 
         // Mounting type flags
-        var spinalWeapon = sizeMod > 1 ? 1.0 : 0.0;
-        var lanceWeapon = (int)mountingType == 1 ? 1.0 : 0.0;
+        var spinalWeapon = (int)mountingType == 1 ? 1.0 : 0.0;
+        var lanceWeapon = sizeMod > 1 ? 1.0 : 0.0;
 
         stats.Set("beam_strength", damage);
         stats.Set("max_range", range);
