@@ -61,6 +61,11 @@ public sealed class CommunicationResolutionSystem : ISystem
             var entity = world.GetEntity(entityId);
             if (entity is not null)
             {
+                // A relation already resolved by its mirror this tick keeps that status.
+                if (updatedRelation.CommStatus == CommStatus.Attempting
+                    && entity.Has<Components.DiplomaticRelation>()
+                    && entity.Get<Components.DiplomaticRelation>().CommStatus != CommStatus.Attempting)
+                    continue;
                 entity.Set(updatedRelation);
             }
         }
