@@ -58,10 +58,8 @@ internal sealed class EventLogRowProjector
         var decorated = CloneEntry(entry);
         if (colorPreference == null)
         {
-            // Without a preference, the type's default colours are blanked too, so only player
-            // choices ever colour a row.
-            decorated.DefaultBgColor = string.Empty;
-            decorated.DefaultFgColor = string.Empty;
+            // Without a preference, the copy keeps the type's default colours, so the row shows the
+            // defaults.
             return decorated;
         }
 
