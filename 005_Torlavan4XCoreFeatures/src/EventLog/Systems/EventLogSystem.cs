@@ -116,7 +116,7 @@ public sealed class EventLogSystem : IDisposable
 
     /// <summary>
     /// Replaces placeholders with values, e.g. "{X},{Y}" with x=1.5, y=2 becomes "1.50,2.00";
-    /// coordinates use the current culture's decimal separator.
+    /// coordinates always use the invariant culture's decimal separator.
     /// </summary>
     private static string? InterpolateToastAction(string? template, double x, double y, EntityId populationId, EntityId commanderId, EntityId fleetId)
     {
@@ -127,8 +127,8 @@ public sealed class EventLogSystem : IDisposable
         }
 
         return template
-            .Replace("{X}", x.ToString("F2"))
-            .Replace("{Y}", y.ToString("F2"))
+            .Replace("{X}", x.ToString("F2", System.Globalization.CultureInfo.InvariantCulture))
+            .Replace("{Y}", y.ToString("F2", System.Globalization.CultureInfo.InvariantCulture))
             .Replace("{PopulationId}", populationId.Id.ToString())
             .Replace("{CommanderId}", commanderId.Id.ToString())
             .Replace("{FleetId}", fleetId.Id.ToString());
