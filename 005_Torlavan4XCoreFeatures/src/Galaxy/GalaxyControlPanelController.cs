@@ -155,8 +155,8 @@ internal sealed class GalaxyControlPanelController
             text = GetStringProperty(element, "text", "Text");
             x = GetDoubleProperty(element, "x", "X");
             y = GetDoubleProperty(element, "y", "Y");
-            // GetInt32 throws when the number is fractional or outside the int range, such as a
-            // colour above 2147483647.
+            // Reading throws when the number is fractional or outside the int and uint ranges; a
+            // colour above 2147483647 keeps its unsigned ARGB bits.
             color = GetIntProperty(element, "color", "Color");
         }
 
@@ -188,9 +188,9 @@ internal sealed class GalaxyControlPanelController
     private static int GetIntProperty(JsonElement element, string camel, string pascal)
     {
         if (element.TryGetProperty(camel, out JsonElement value) && value.ValueKind == JsonValueKind.Number)
-            return value.GetInt32();
+            return value.TryGetInt32(out int camelInt) ? camelInt : unchecked((int)value.GetUInt32());
         if (element.TryGetProperty(pascal, out JsonElement pascalValue) && pascalValue.ValueKind == JsonValueKind.Number)
-            return pascalValue.GetInt32();
+            return pascalValue.TryGetInt32(out int pascalInt) ? pascalInt : unchecked((int)pascalValue.GetUInt32());
         return 0;
     }
 
