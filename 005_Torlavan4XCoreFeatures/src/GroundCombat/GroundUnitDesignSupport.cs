@@ -440,6 +440,13 @@ internal static class GroundUnitDesignSupport
         var best = currentComponentId;
         foreach (var memberId in members)
         {
+            // Reaching the current member discards any weaker member chosen before it.
+            if (memberId == currentComponentId)
+            {
+                best = currentComponentId;
+                continue;
+            }
+
             if (!IsComponentUnlocked(world, registry, raceEntityId, memberId))
             {
                 continue;
