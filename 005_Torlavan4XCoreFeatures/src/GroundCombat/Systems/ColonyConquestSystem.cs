@@ -9,6 +9,7 @@ using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.SystemView;
 
 namespace Torlavan4X.Core.Features.GroundCombat.Systems;
 
@@ -432,9 +433,33 @@ public sealed class ColonyConquestSystem : ISystem
         {
             // The fleet reference stores only an id number, so an EntityId is rebuilt with a
             // second component of zero. The same pattern is used for the ship class lookup.
-            IEntityRef? fleet = world.GetEntity(new EntityId(targetShipEntity.Get<ShipFleetRef>().FleetEntityId, 0));
+            var fleetId = targetShipEntity.Get<ShipFleetRef>().FleetEntityId;
+            int shipsInFleet = 0;
+            world.ForEach<ShipFleetRef>((_, ref fleetRef) =>
+            {
+                if (fleetRef.FleetEntityId == fleetId)
+                    shipsInFleet++;
+            });
+            // The fleet changes hands only when the captured ship is its sole member; otherwise the
+            // ship is detached into a new fleet of the capturer at the same place.
+            IEntityRef? fleet = world.GetEntity(new EntityId(fleetId, 0));
             if (fleet is not null && fleet.Has<FleetComponent>())
-                fleet.Get<FleetComponent>().RaceEntityId = newRaceId.Id;
+            {
+                if (shipsInFleet <= 1)
+                {
+                    fleet.Get<FleetComponent>().RaceEntityId = newRaceId.Id;
+                }
+                else
+                {
+                    FleetComponent template = fleet.Get<FleetComponent>();
+                    template.RaceEntityId = newRaceId.Id;
+                    EntityId newFleetId = NavalOrganizationService.CreateFleetAtFleetLocation(
+                        world, template, instance.ShipName.ToString(), EntityId.Invalid);
+                    NavalOrganizationHierarchy.MoveShipsToContainer(
+                        world, new[] { targetShipEntity.Id }, newFleetId, EntityId.Invalid, EntityId.Invalid, preserveExistingSquadronRef: false);
+                    NavalOrganizationHierarchy.RecomputeFleetShipCounts(world, fleet.Id, newFleetId);
+                }
+            }
         }
     }
 
