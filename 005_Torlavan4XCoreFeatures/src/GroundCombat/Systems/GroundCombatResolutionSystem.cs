@@ -96,12 +96,12 @@ public sealed class GroundCombatResolutionSystem : ISystem
     {
         // Hit chance is kept on a 0 to 10000 scale and divided by 10000 when rolled. Morale scales
         // it linearly, so morale 50 halves it.
-        double chance = GroundCombatSupport.BaseHitChance * terrain.FortificationModifier * Math.Max(0d, morale) / 100d;
+        double chance = GroundCombatSupport.BaseHitChance * terrain.ToHitModifier * Math.Max(0d, morale) / 100d;
         // Fortification and the commander's defence bonus only reduce the chance when
         // fortification is above 1; the divisor is floored at 0.001 to avoid dividing by zero.
         if (fortificationLevel > 1d)
         {
-            chance /= Math.Max(0.001d, terrain.ToHitModifier * fortificationLevel * commanderBonus);
+            chance /= Math.Max(0.001d, terrain.FortificationModifier * fortificationLevel * commanderBonus);
         }
 
         // Penalties below 1 are treated as 1, so the environment can only lower the chance.
@@ -440,6 +440,7 @@ public sealed class GroundCombatResolutionSystem : ISystem
         int hits = ResolveDiscreteOutcome(shotAttempts, hitChance / 10000d, salt + 17);
         if (hits <= 0)
         {
+            ConsumeSupply(in attackerClass, ref attackerElement, shotAttempts, shots);
             return;
         }
 
