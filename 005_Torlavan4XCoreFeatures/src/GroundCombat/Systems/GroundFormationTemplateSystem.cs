@@ -57,6 +57,7 @@ public sealed class GroundFormationTemplateSystem : ISystem
 			ReplacementPriority = request.ReplacementPriority
 		});
 
+		List<EntityId> createdElementIds = new();
 		for (int index = 0; index < request.Elements.Count; index++)
 		{
 			GroundFormationTemplateElementRequest elementRequest = request.Elements[index];
@@ -65,7 +66,7 @@ public sealed class GroundFormationTemplateSystem : ISystem
 			// creation rather than skipping that element.
 			if (unitClassEntity == null || !unitClassEntity.Has<GroundUnitClassDef>() || elementRequest.Units <= 0)
 			{
-				world.DestroyEntity(templateEntity.Id);
+				DestroyPartialTemplate(world, templateEntity.Id, createdElementIds);
 				return GroundUnitDesignResult.Invalid("Formation template creation aborted: template elements must reference valid unit classes with positive quantities.");
 			}
 
@@ -76,11 +77,12 @@ public sealed class GroundFormationTemplateSystem : ISystem
 			    unitClass.RaceEntityId != EntityId.Invalid &&
 			    unitClass.RaceEntityId != request.RaceEntityId)
 			{
-				world.DestroyEntity(templateEntity.Id);
+				DestroyPartialTemplate(world, templateEntity.Id, createdElementIds);
 				return GroundUnitDesignResult.Invalid("Formation template creation aborted: all template elements must belong to the same race.");
 			}
 
 			IEntityRef elementEntity = world.CreateEntity();
+			createdElementIds.Add(elementEntity.Id);
 			elementEntity.Set(new GroundFormationTemplateElement
 			{
 				FormationTemplateEntityId = templateEntity.Id,
@@ -96,7 +98,7 @@ public sealed class GroundFormationTemplateSystem : ISystem
 			GroundTrainingTemplateResolution templateResolution = GroundUnitDesignSupport.ResolveTemplate(world, templateEntity.Id);
 			if (!templateResolution.IsValid)
 			{
-				world.DestroyEntity(templateEntity.Id);
+				DestroyPartialTemplate(world, templateEntity.Id, createdElementIds);
 				return GroundUnitDesignResult.Invalid(templateResolution.FailureReason);
 			}
 
@@ -277,6 +279,16 @@ public sealed class GroundFormationTemplateSystem : ISystem
 		}
 
 		return GroundUnitDesignResult.Valid(templateEntityId, resolution.TotalBp);
+	}
+
+	private static void DestroyPartialTemplate(IWorld world, EntityId templateEntityId, List<EntityId> elementEntityIds)
+	{
+		foreach (EntityId elementEntityId in elementEntityIds)
+		{
+			world.DestroyEntity(elementEntityId);
+		}
+
+		world.DestroyEntity(templateEntityId);
 	}
 
 	private static bool TryGetTemplateEntity(IWorld world, EntityId templateEntityId, out IEntityRef? templateEntity, out string failure)
