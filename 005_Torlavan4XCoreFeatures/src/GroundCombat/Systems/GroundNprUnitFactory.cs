@@ -298,7 +298,7 @@ internal sealed class GroundNprUnitFactory
         // The lookup key is the race-prefixed name, so two races using one blueprint get separate
         // classes, while a second call for the same race returns the first class.
         var builtClassName = BuildEntityName(world, raceId, blueprint.Name);
-        var existingClass = FindUnitClass(world, raceId, builtClassName);
+        var existingClass = FindUnitClass(world, raceId, ((FixedString32)builtClassName).ToString());
         if (existingClass != EntityId.Invalid)
         {
             return existingClass;
@@ -348,8 +348,8 @@ internal sealed class GroundNprUnitFactory
         var componentSlots = GroundUnitDesignSupport.NormalizeComponentSlots(blueprint.ComponentIds);
         var builderEntity = world.CreateEntity();
         // Metadata name is what FindUnitClass matches on later; the cast to a fixed 32-character
-        // string may not hold a long race name plus blueprint name, which would stop later lookups
-        // from matching.
+        // string may not hold a long race name plus blueprint name, so the lookup above matches on
+        // the same cut form.
         builderEntity.Set(new MetadataComponent
         {
             Name = (FixedString32)builtClassName
