@@ -163,11 +163,12 @@ internal sealed partial class GroundForcesUiController
     )
     {
         var atLocationById = atLocation.ToDictionary(x => x.FormationId.Id, x => x);
+        var atLocationLookup = atLocation.ToDictionary(x => x.FormationId.Id, x => (x.FormationId, x.Formation));
 
         foreach (var root in atLocation.Where(x => IsLocationRoot(world, x, atLocationById, byId, locationKey, isEmbarked)))
         {
             var node = BuildFormationNode(world, root.FormationId, root.Formation, selectedFormationId, state);
-            AppendChildren(world, node, root.FormationId.Id, byId, selectedFormationId, state);
+            AppendChildren(world, node, root.FormationId.Id, atLocationLookup, selectedFormationId, state);
             sink.Add(node);
         }
     }
@@ -204,8 +205,8 @@ internal sealed partial class GroundForcesUiController
         GroundForcesSessionState state
     )
     {
-        // This walks every formation in the lookup at each level, so a child is found even outside
-        // the current location group. A cycle in parent ids would recurse without end.
+        // This walks every formation in the lookup at each level; the location view passes a lookup
+        // holding only the current location group. A cycle in parent ids would recurse without end.
         foreach (var child in byId.Values.Where(f => f.Formation.ParentFormationId == parentId))
         {
             var childNode = BuildFormationNode(world, child.FormationId, child.Formation, selectedFormationId, state);
