@@ -182,9 +182,14 @@ internal sealed partial class GroundForcesUiController
         var position = state.DraftOrgFieldPosition;
         bool includeSubordinates = state.OrgFieldPositionSubordinates || state.OrgFieldPositionOnlySubordinates;
 
+        var selectedNode = context.World.GetEntity(nodeId);
+        GroundFieldPosition? originalPosition = selectedNode is not null && selectedNode.Has<GroundOrganizationNode>()
+            ? selectedNode.Get<GroundOrganizationNode>().FieldPosition : (GroundFieldPosition?)null;
         GroundOrganizationSupport.SetFieldPosition(context.World, nodeId, position, includeSubordinates);
         if (!state.OrgFieldPositionOnlySubordinates)
             GroundOrganizationSupport.SetFieldPosition(context.World, nodeId, position, false);
+        else if (originalPosition is not null)
+            selectedNode!.Get<GroundOrganizationNode>().FieldPosition = originalPosition.Value;
 
         if (state.OrgFieldPositionAllSameTemplate)
         {
@@ -328,7 +333,11 @@ internal sealed partial class GroundForcesUiController
     private List<TreeNodeDefinition> BuildUnassignedTree(IWorld world, EntityId viewerRaceId, GroundForcesSessionState state)
     {
         var unassigned = new List<(EntityId id, GroundUnitClassDef def)>();
-        world.ForEach<GroundUnitClassDef>((id, ref @def) => unassigned.Add((id, @def)));
+        var assigned = new HashSet<EntityId>();
+        foreach (var (seriesId, _) in _unitSeriesSystem.GetSeriesForRace(world, viewerRaceId))
+            foreach (var (_, link) in _unitSeriesSystem.GetLinksForSeries(world, seriesId))
+                assigned.Add(link.ClassDefEntityId);
+        world.ForEach<GroundUnitClassDef>((id, ref @def) => { if (@def.RaceEntityId == viewerRaceId && !assigned.Contains(id)) unassigned.Add((id, @def)); });
         var nodes = new List<TreeNodeDefinition>();
 
         foreach (var group in unassigned.GroupBy(entry => entry.def.BaseType).OrderBy(group => group.Key.ToString()))
