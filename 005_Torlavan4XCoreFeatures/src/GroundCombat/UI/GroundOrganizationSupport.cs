@@ -54,7 +54,8 @@ internal static class GroundOrganizationSupport
                 Command = "ground.forces.select_org_node",
                 CommandPayload = new { entityId = id.Id },
                 IsSelected = id == selectedNodeId,
-                IsDraggable = true
+                IsDraggable = true,
+                Children = new()
             };
 
             AppendTemplateElementChildren(world, node.FormationTemplateEntityId, templateNode);
@@ -153,8 +154,8 @@ internal static class GroundOrganizationSupport
 
     private static void AppendTemplateElementChildren(IWorld world, EntityId templateId, TreeNodeDefinition parent)
     {
-        // Root template nodes have Children null and get no rows from this path. BuildTrees gives
-        // them the rows anyway, because it calls this before their list is set.
+        // Nodes with Children null get no rows from this path. BuildTrees gives root template
+        // nodes an empty list before it calls this.
         if (templateId == EntityId.Invalid || parent.Children is null)
             return;
 
@@ -632,8 +633,13 @@ internal static class GroundOrganizationSupport
 
         var childrenByParent = BuildChildrenMap(world, raceId);
 
+        // A budget of zero or less means no limit, and is passed down as infinity.
+        var unlimited = instantBuildPoints <= 0;
+        var budget = unlimited ? double.PositiveInfinity : instantBuildPoints;
         InstantNodeRecursive(world, rootNodeId, colonyId, raceId, EntityId.Invalid, enterNames, names,
-            ref instantBuildPoints, ref created, ref consumed, childrenByParent);
+            ref budget, ref created, ref consumed, childrenByParent);
+        if (!unlimited)
+            instantBuildPoints = budget;
 
         return (created, consumed, null);
     }
@@ -668,10 +674,10 @@ internal static class GroundOrganizationSupport
             {
                 var totalBp = resolution.TotalBp;
 
-                // A budget of zero or less means no limit. When the formation costs more than what
+                // An unlimited budget arrives here as infinity. When the formation costs more than what
                 // is left, this node and its whole subtree are skipped, while later siblings are
                 // still tried.
-                if (instantBuildPoints > 0 && totalBp > instantBuildPoints)
+                if (totalBp > instantBuildPoints)
                     return;
 
                 var templateRef = world.GetEntity(templateId);
@@ -750,7 +756,7 @@ internal static class GroundOrganizationSupport
 
                 // Points are taken off only when a budget is set. With an unlimited budget,
                 // consumed stays zero.
-                if (instantBuildPoints > 0)
+                if (!double.IsPositiveInfinity(instantBuildPoints))
                 {
                     instantBuildPoints -= totalBp;
                     consumed += totalBp;
