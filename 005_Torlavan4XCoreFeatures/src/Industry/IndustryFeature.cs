@@ -122,6 +122,16 @@ public sealed class IndustryFeature : IFeature
                 continue;
             }
 
+            // A stockpile already pending creation for the same colony and resource is topped up.
+            var pending = toCreate.FindIndex(c => c.ColonyId == amt.ColonyId && c.ResourceHandle == amt.ResourceHandle);
+            if (pending >= 0)
+            {
+                var merged = toCreate[pending];
+                merged.Amount = Math.Max(0, merged.Amount + Math.Max(0, amt.Amount));
+                toCreate[pending] = merged;
+                continue;
+            }
+
             // A new stockpile starts with no reserve. A negative legacy amount becomes 0.
             toCreate.Add(new ColonyStockpileComponent
             {
@@ -1220,6 +1230,12 @@ public sealed class IndustryFeature : IFeature
 
         // Destroys by the exact id sent, generation included. The UI selection is not cleared
         // here.
+        var queueEntity = featureContext.World.GetEntity(queueItemId.Value);
+        if (queueEntity == null || !queueEntity.Has<IndustryQueueItemComponent>())
+        {
+            return;
+        }
+
         featureContext.World.DestroyEntity(queueItemId.Value);
         ColonyManagementSessionCoordinator.Refresh(featureContext, ctx.ConnectionId);
     }
