@@ -66,13 +66,6 @@ public sealed class LeaderAssignmentSystem : ISystem
             return (false, leaderName + " is already assigned to this role");
         }
 
-        // The leader's old post is cleared before any requirement is checked, so a call that fails
-        // a check below still leaves the leader relieved of it.
-        if (HasAssignedEntity(assignment.CurrentAssignment))
-        {
-            ClearCurrentAssignment(world, leaderRef, ref assignment);
-        }
-
         if (target.Requirement.RequiredType != leader.Type)
         {
             return (false, leaderName + " is not the correct commander type for this assignment");
@@ -103,6 +96,12 @@ public sealed class LeaderAssignmentSystem : ISystem
             {
                 return (false, "The Admin Rating of " + leaderName + " is too low for this assignment");
             }
+        }
+
+        // The leader's old post is cleared only once every requirement above has passed.
+        if (HasAssignedEntity(assignment.CurrentAssignment))
+        {
+            ClearCurrentAssignment(world, leaderRef, ref assignment);
         }
 
         // The target keeps only one leader, so whoever held it is relieved first. Only the old
@@ -633,6 +632,12 @@ public sealed class LeaderAssignmentSystem : ISystem
 
             if (!HasAssignedEntity(assignment.CurrentAssignment)) return;
 
+            var postRef = world.GetEntity(assignment.CurrentAssignment);
+            long postRaceId = postRef is not null && postRef.Has<ShipInstance>()
+                ? postRef.Get<ShipInstance>().RaceEntityId
+                : ResolveRaceId(world, assignment.CurrentAssignment).Id;
+            if (postRaceId != raceId) return;
+
             UnassignLeader(world, leaderId);
             count++;
         });
@@ -840,9 +845,9 @@ public sealed class LeaderAssignmentSystem : ISystem
 
         if (colonies.Count == 0) return 0;
 
-        // Colonies are sorted by ascending Importance, so less important colonies are served
+        // Colonies are sorted by descending Importance, so more important colonies are served
         // first. Importance is also the minimum admin rating used below.
-        colonies.Sort((a, b) => a.importance.CompareTo(b.importance));
+        colonies.Sort((a, b) => b.importance.CompareTo(a.importance));
 
         if (reassignAll)
         {
