@@ -652,7 +652,6 @@ internal static class LeadersUiBuilders
         var commanderRank = hasLeader ? leaderEntity!.Get<LeaderComponent>().RankLevel : 0;
         bool eligibleOnlyFilter = hasLeader && eligibleOnly;
         bool availableOnlyFilter = hasLeader && availableOnly;
-        bool hasLeaderEntity = hasLeader;
 
         // Ship-based assignment types must scan ships of the leader's race
         return assignmentType switch {
@@ -661,7 +660,7 @@ internal static class LeadersUiBuilders
             "Fighters and Small Craft" => BuildShipRows( world, leaderId, commanderRank, leaderType, commercial: false, fighter: true, armed: false, eligibleOnlyFilter, availableOnlyFilter ),
             "Commercial Ships" => BuildShipRows( world, leaderId, commanderRank, leaderType, commercial: true, fighter: false, armed: false, eligibleOnlyFilter, availableOnlyFilter ),
             "Naval Admin Commands" => BuildAdminCommandRows( world, leaderId, commanderRank, eligibleOnlyFilter, availableOnlyFilter ),
-            "Academy Commandant" => BuildAcademyRows( world, leaderId, leaderType, hasLeaderEntity, availableOnlyFilter ),
+            "Academy Commandant" => BuildAcademyRows( world, leaderId, leaderType, eligibleOnlyFilter, availableOnlyFilter ),
             "Ground Formations" => BuildGroundFormationRows( world, leaderId, commanderRank, eligibleOnlyFilter, availableOnlyFilter ),
             "Fleet Commander" => BuildShipOfficerRows( world, leaderId, commanderRank, leaderType, "Fleet Commander", commercial: false, rankOffset: -1, eligibleOnlyFilter, availableOnlyFilter ),
             "Executive Officer - Military" => BuildShipOfficerRows( world, leaderId, commanderRank, leaderType, "Executive Officer", commercial: false, rankOffset: +1, eligibleOnlyFilter, availableOnlyFilter ),
