@@ -454,12 +454,31 @@ namespace Torlavan4X.Core.Features.Leaders
             // Ensure custom ranks exist for this race
             EnsureCustomRanks(context, raceId);
 
-            // Shift all levels up by 1
+            // Shift all levels up by 1, together with the rank levels this race's commanders hold
             var ranks = CustomRanksByRace[raceId];
             for (var i = 0; i < ranks.Count; i++)
             {
                 ranks[i] = ranks[i] with { Level = ranks[i].Level + 1 };
             }
+
+            context.World.ForEach<LeaderComponent>((id, ref l) =>
+            {
+                if (l.Type != LeaderType.NavalCommander && l.Type != LeaderType.GroundForceCommander)
+                {
+                    return;
+                }
+                if (LeadersUiQueries.ResolveLeaderRaceId(context.World, id) != raceId)
+                {
+                    return;
+                }
+                l.RankLevel += 1;
+                var commanderEntity = context.World.GetEntity(id);
+                if (commanderEntity != null && commanderEntity.Has<RankProfileComponent>())
+                {
+                    ref var profile = ref commanderEntity.Get<RankProfileComponent>();
+                    profile.RankLevel = l.RankLevel;
+                }
+            });
 
             // Add new rank at level 1
             ranks.Insert(0, new CustomRank(1, customName, customName, abbreviation, abbreviation));
