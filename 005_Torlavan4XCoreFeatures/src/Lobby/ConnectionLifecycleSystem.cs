@@ -149,10 +149,9 @@ namespace Torlavan4X.Core.Features.Lobby
             // ConnectionStatus transition when the entity finally lands.
             if (!string.IsNullOrWhiteSpace(playerId) && !string.IsNullOrWhiteSpace(connectionId))
             {
-                // The pair is recorded even when the entity is found straight away. A later Update
-                // then finds that same entity and applies the connect a second time, which
-                // broadcasts Connected and marks the HUD dirty again. A repeat connect for the
-                // same player overwrites the earlier connectionId.
+                // The pair is recorded first and dropped again below when the entity is found
+                // straight away. A repeat connect for the same player overwrites the earlier
+                // connectionId.
                 _pendingConnects[playerId] = connectionId;
             }
 
@@ -163,6 +162,7 @@ namespace Torlavan4X.Core.Features.Lobby
                 return;
             }
 
+            _pendingConnects.Remove(playerId);
             ApplyConnect(playerEntityRef, playerId, connectionId);
         }
 
@@ -294,6 +294,12 @@ namespace Torlavan4X.Core.Features.Lobby
 
         private void OnPlayerDisconnected(string playerId, string connectionId)
         {
+            if (_pendingConnects.TryGetValue(playerId, out var pendingConnectionId)
+                && string.Equals(pendingConnectionId, connectionId, StringComparison.Ordinal))
+            {
+                _pendingConnects.Remove(playerId);
+            }
+
             // Resolve the PlayerComponent entity so we can update (or create)
             // its per-entity ConnectionStatusComponent.
             var playerEntityRef = FindPlayerEntity(playerId);
