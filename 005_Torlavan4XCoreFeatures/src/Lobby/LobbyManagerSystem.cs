@@ -157,7 +157,7 @@ public class LobbyManagerSystem : ISystem
     {
         IEntityRef? found = null;
         _world.ForEach(
-            (EntityId id, ref PlayerLobbyDataComponent _, ref PlayerComponent player) =>
+            (EntityId id, ref PlayerComponent player) =>
             {
                 if (player.Name == playerId)
                 {
@@ -187,7 +187,9 @@ public class LobbyManagerSystem : ISystem
     internal void AutoAssignFactions(string playerId)
     {
         int maxPlayers = _config.Get<int?>("Server", "MaxPlayers") ?? 16;
-        var playerEntity = FindPlayerEntity(playerId);
+        // Slots go only to a player with lobby data, so single-player joins, which have none, add
+        // no slot entities on every connect.
+        var playerEntity = FindPlayerLobbyData(playerId);
         if (playerEntity == null) return;
 
         int index = 0;
@@ -315,11 +317,13 @@ public class LobbyManagerSystem : ISystem
             ref PlayerLobbyDataComponent lobbyData = ref playerEntity.Get<PlayerLobbyDataComponent>(); 
             var factionId = new EntityId((int)factionIdValue, 0);
 
-            if (IsFactionAvailable(factionId))
+            if (!IsFactionAvailable(factionId))
             {
-
-                    lobbyData.AssignedFactionId = factionId;
+                _logger.Info("Lobby", $"Faction {factionIdValue} is not available for player {playerId}");
+                return;
             }
+
+            lobbyData.AssignedFactionId = factionId;
 
             UpdateFactionSlotAssignment(factionId, playerId);
 
@@ -331,10 +335,18 @@ public class LobbyManagerSystem : ISystem
 
     public bool IsFactionAvailable(EntityId factionId)
     {
+        int factionIndex = -1;
+        int index = 0;
+        _world.ForEach((EntityId raceId, ref RaceComponent _) =>
+        {
+            if (raceId == factionId) factionIndex = index;
+            index++;
+        });
+
         bool available = true;
         _world.ForEach((EntityId _, ref FactionSlotComponent slot) =>
         {
-            if (!slot.IsAvailable && slot.PlayerId != "")
+            if (slot.SlotIndex == factionIndex && !slot.IsAvailable && slot.PlayerId != "")
             {
                 available = false;
             }
