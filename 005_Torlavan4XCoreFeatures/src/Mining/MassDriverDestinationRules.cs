@@ -66,11 +66,12 @@ internal static class MassDriverDestinationRules
             return false;
         }
 
-        // Replaces the whole MassDriverConfig with one that holds only the destination.
-        sourceColonyEntity.Set(new MassDriverConfig
-        {
-            DestinationColonyId = destinationColonyId
-        });
+        // Updates only the destination and keeps the rest of any existing MassDriverConfig.
+        var config = sourceColonyEntity.Has<MassDriverConfig>()
+            ? sourceColonyEntity.Get<MassDriverConfig>()
+            : new MassDriverConfig();
+        config.DestinationColonyId = destinationColonyId;
+        sourceColonyEntity.Set(config);
         return true;
     }
 }
