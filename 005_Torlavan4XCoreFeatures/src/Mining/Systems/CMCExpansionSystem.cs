@@ -98,7 +98,7 @@ public sealed class CMCExpansionSystem : ISystem
             return;
 
         ref var hostCap = ref hostEntity.Get<ColonyIndustryCapacityComponent>();
-        if (hostCap.CivilianMiningComplexCount + totalCMCs >= ExpansionCap)
+        if (totalCMCs >= ExpansionCap)
             return;
 
         hostCap.CivilianMiningComplexCount++;
