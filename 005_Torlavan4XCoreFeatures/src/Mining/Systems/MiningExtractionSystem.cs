@@ -123,6 +123,10 @@ public sealed class MiningExtractionSystem : ISystem
             if (cmcCount <= 0)
                 return;
 
+            var colonyKey = new EntityId(colonyId.Id, 0);
+            if (colonies.Exists(c => c.BodyId == colonyKey))
+                return;
+
             IEntityRef? colonyEntity = world.GetEntity(colonyId);
             if (colonyEntity == null)
                 return;
