@@ -851,6 +851,26 @@ public sealed class SpeedConsensusFeature : IFeature
             return;
         }
 
+        // Every client first receives the classes of a player without a request, replacing any
+        // lock marks; players with a request get their own highlight below.
+        var baseMode = new List<object>();
+        foreach (var (speed, itemId) in HudSpeedItems)
+        {
+            var classes = new List<string>();
+            if (NearlyEquals(speed, effectiveSpeed))
+            {
+                classes.Add("ps-option--consensus-active");
+            }
+            else if (requestingPlayersByItemId.TryGetValue(itemId, out var requesting) && requesting.Count > 0)
+            {
+                classes.Add("ps-option--request-ghost");
+            }
+
+            baseMode.Add(new { Id = itemId, Property = "Classes", Value = classes });
+        }
+
+        network.BroadcastEvent("UI.Patch", new { Actions = baseMode });
+
         // Highlight ticks per-player.
         foreach (var player in requestedSpeedByPlayer)
         {
