@@ -206,7 +206,7 @@ public sealed class DefaultNpcColonyBrain : INpcColonyBrain
         if (have >= targetCount)
             return false;
 
-        // Types outside the mapping, including Infrastructure, resolve to an empty template id
+        // Types outside the mapping resolve to an empty template id
         // before the mineral check.
         string templateId = shipyardType.HasValue
             ? ShipyardTemplateFor(shipyardType.Value)
@@ -291,6 +291,7 @@ public sealed class DefaultNpcColonyBrain : INpcColonyBrain
         InstallationType.MilitaryAcademy => TemplateIds.Academy,
         InstallationType.FinancialCentre => TemplateIds.FinancialCentre,
         InstallationType.Spaceport => TemplateIds.Spaceport,
+        InstallationType.Infrastructure => TemplateIds.Infrastructure,
         _ => string.Empty
     };
 
