@@ -226,6 +226,14 @@ public sealed class NpcColonyExpansionSystem : ISystem
             EstablishExpansionColony(world, raceId, targetBodyId, time, seedPopulation);
         }
 
+        // A colony held by another race takes no colonists; the fleet keeps its load and
+        // returns to the idle pool.
+        if (targetBody.Has<ColonyComponent>() && targetBody.Get<ColonyComponent>().OwnerRaceId != raceId)
+        {
+            fleetEntity.Remove<NpcColonizationMissionComponent>();
+            return;
+        }
+
         // Cargo is analysed again because founding the colony runs economy systems that could
         // change fleet state; the earlier snapshot is not reused.
         analysis = ColonistTransferCommand.AnalyzeFleetCargo(world, fleetId);
