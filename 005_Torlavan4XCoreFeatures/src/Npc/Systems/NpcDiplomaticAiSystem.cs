@@ -307,6 +307,9 @@ public sealed class NpcDiplomaticAiSystem : ISystem
     {
         foreach (var (nprRaceId, alienRaceId) in firstContacts)
         {
+            // A pair queued from both sides in the same tick is created only once.
+            if (DiplomaticRelationRegistry.GetRelation(world, nprRaceId, alienRaceId).HasValue) continue;
+
             var detecting = GetDetectingRaceProfile(world, nprRaceId);
             var alienSpecialNpr = detecting.SpecialNpr;
             var speciesA = detecting.Species;
