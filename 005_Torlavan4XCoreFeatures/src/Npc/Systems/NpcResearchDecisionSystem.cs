@@ -448,6 +448,7 @@ public sealed class NpcResearchDecisionSystem : ISystem
                             && raceEntity.Has<ResearchBonusPool>();
 
         var visited = new HashSet<int>();
+        var granted = new HashSet<int>();
         var stack = new Stack<int>();
         stack.Push(targetHandle);
 
@@ -474,6 +475,8 @@ public sealed class NpcResearchDecisionSystem : ISystem
 
                 var prereqTechId = TechnologyRegistry.GetTechId(registry, prereqHandle);
                 if (string.IsNullOrEmpty(prereqTechId))
+                    continue;
+                if (!granted.Add(prereqHandle))
                     continue;
 
                 // Remember whether this prereq was already unlocked before recording it
