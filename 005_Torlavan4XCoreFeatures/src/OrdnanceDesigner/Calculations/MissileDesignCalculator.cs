@@ -271,7 +271,7 @@ namespace Torlavan4X.Core.Features.OrdnanceDesigner.Calculations
             // sqrt(250000) = 500.
             int developmentCost = (int)(Math.Sqrt(missileCost * 25000.0) * (Math.Max(0.0, input.ResearchRatePercent) / 100.0));
 
-            OrdnanceType ordnanceType = Classify(input, totalMsp, reactorMsp, warheadStrength);
+            OrdnanceType ordnanceType = Classify(input, totalMsp, reactorMsp, warheadStrength + laserWarheadStrength);
 
             return new OrdnanceStats
             {
