@@ -574,6 +574,12 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
             return;
         }
 
+        if (!IsSpaceMasterModeActive(ctx) && !IsRaceOwnedByPlayer(context.World, raceName, GetPlayerId(ctx.ConnectionId)))
+        {
+            Ui?.ReloadDesigner(context, ctx.ConnectionId, NavMode.Patch);
+            return;
+        }
+
         SelectedRaceByConnection[ctx.ConnectionId] = raceName;
         MspAllocationsByConnection[ctx.ConnectionId] = State.OrdnanceMspState.Default;
         FlagsByConnection[ctx.ConnectionId] = State.OrdnanceFlagState.Default;
@@ -850,6 +856,34 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
             if (race.OwnerPlayerId == playerEntity.Id) resolvedRace = id;
         });
         return resolvedRace;
+    }
+
+    private static bool IsRaceOwnedByPlayer(IWorld world, string raceName, string playerId)
+    {
+        IEntityRef? playerEntity = null, fallbackPlayer = null;
+        world.ForEach((EntityId id, ref PlayerComponent player) =>
+        {
+            fallbackPlayer ??= world.GetEntity(id);
+            if (playerEntity == null && !string.IsNullOrWhiteSpace(playerId) &&
+                string.Equals(player.Name.ToString(), playerId, StringComparison.Ordinal))
+                playerEntity = world.GetEntity(id);
+        });
+        playerEntity ??= fallbackPlayer;
+        if (playerEntity == null) return false;
+
+        var ownerId = playerEntity.Id;
+        var found = false;
+        var owned = false;
+        world.ForEach((EntityId id, ref RaceComponent race) =>
+        {
+            if (found) return;
+            if (string.Equals(race.Name.ToString(), raceName, StringComparison.OrdinalIgnoreCase))
+            {
+                found = true;
+                owned = race.OwnerPlayerId == ownerId;
+            }
+        });
+        return owned;
     }
 
     internal readonly record struct OrdnanceDesignRecord(
