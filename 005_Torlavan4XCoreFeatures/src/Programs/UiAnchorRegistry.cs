@@ -13,6 +13,8 @@ public sealed class UiAnchorRegistry : IUiAnchorRegistry
     /// Registration.Dispose.
     /// </summary>
     private readonly List<AnchorWidgetDefinition> _contributions = new();
+    // Parallel to _contributions: the handle that owns the contribution at the same index.
+    private readonly List<Registration> _registrations = new();
 
     public IDisposable Register(AnchorWidgetDefinition contribution)
     {
@@ -23,14 +25,16 @@ public sealed class UiAnchorRegistry : IUiAnchorRegistry
         if (string.IsNullOrEmpty(contribution.OwnerFeatureId))
             throw new ArgumentException("Anchor contribution requires an OwnerFeatureId.", nameof(contribution));
 
+        var registration = new Registration(this, contribution);
         lock (_lock)
         {
             // Duplicates are allowed. Registering the same contribution twice adds it twice, and
             // each registration's Dispose removes one occurrence.
             _contributions.Add(contribution);
+            _registrations.Add(registration);
         }
 
-        return new Registration(this, contribution);
+        return registration;
     }
 
     /// <summary>
@@ -41,8 +45,14 @@ public sealed class UiAnchorRegistry : IUiAnchorRegistry
     {
         lock (_lock)
         {
-            _contributions.RemoveAll(c =>
-                string.Equals(c.OwnerFeatureId, ownerFeatureId, StringComparison.Ordinal));
+            for (int i = _contributions.Count - 1; i >= 0; i--)
+            {
+                if (string.Equals(_contributions[i].OwnerFeatureId, ownerFeatureId, StringComparison.Ordinal))
+                {
+                    _contributions.RemoveAt(i);
+                    _registrations.RemoveAt(i);
+                }
+            }
         }
     }
 
@@ -75,7 +85,12 @@ public sealed class UiAnchorRegistry : IUiAnchorRegistry
         {
             lock (_registry._lock)
             {
-                _registry._contributions.Remove(_contribution);
+                int index = _registry._registrations.IndexOf(this);
+                if (index >= 0)
+                {
+                    _registry._contributions.RemoveAt(index);
+                    _registry._registrations.RemoveAt(index);
+                }
             }
         }
     }
