@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Torlavan.Api.Data;
 using Torlavan4X.Core.Features.Research.Data;
 
@@ -94,7 +95,7 @@ public static class TechnologyRegistry
     {
         // The fast path runs without the lock. The Length check means an empty technology set
         // never counts as cached, so every call with an empty registry rebuilds.
-        if (ReferenceEquals(_cachedRegistry, registry) && _techIdByHandle.Length > 0)
+        if (ReferenceEquals(Volatile.Read(ref _cachedRegistry), registry) && _techIdByHandle.Length > 0)
         {
             return;
         }
@@ -108,10 +109,12 @@ public static class TechnologyRegistry
                 return;
             }
 
-            // This is set before the build, and an empty build resets it to null again through
-            // InvalidateCaches. Later calls therefore retry instead of caching an empty result.
-            _cachedRegistry = registry;
+            // This is cleared before the build and set only after every array has been swapped in.
+            // An empty build leaves the Length check failing, so later calls retry instead of
+            // caching an empty result.
+            _cachedRegistry = null;
             BuildTechnologyCache(registry);
+            Volatile.Write(ref _cachedRegistry, registry);
         }
     }
 
@@ -991,6 +994,7 @@ public static class TechnologyRegistry
                 // and C needs B, which gives "A -> B -> C -> B".
                 var cyclePath = string.Join(" -> ", path.Select(h => _techIdByHandle[h]));
                 errors.Add($"Circular dependency detected: {cyclePath}");
+                recursionStack.Clear();
             }
         }
 
