@@ -77,7 +77,7 @@ internal static class ResearchInstantResearchService
                 TechnologyUnlockState.RecordCompletedTechnology(
                     world,
                     techId,
-                    raceId: 0,
+                    raceId: ResolveColonyRaceId(world, s.SelectedColonyId),
                     gameId: 0);
             }
         }
