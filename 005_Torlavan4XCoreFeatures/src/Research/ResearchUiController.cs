@@ -761,7 +761,7 @@ namespace Torlavan4X.Core.Features.Research
 
             var assignedTechnologyIds = GetAssignedTechnologyIdsForColony(world, state.SelectedColonyId);
 
-            var availableRows = new List<(int Handle, string Name, int DevelopCost)>();
+            var availableRows = new List<(int Handle, string Name, int DevelopCost, bool IsTech)>();
             foreach (int techHandle in availableTechHandles)
             {
                 string techId = TechnologyRegistry.GetTechId(registry, techHandle);
@@ -779,7 +779,8 @@ namespace Torlavan4X.Core.Features.Research
                 availableRows.Add((
                     techHandle,
                     TechnologyRegistry.GetTechName(registry, techHandle),
-                    TechnologyRegistry.GetTechDevelopCost(registry, techHandle)));
+                    TechnologyRegistry.GetTechDevelopCost(registry, techHandle),
+                    true));
             }
 
             // Sorting is ordinal, which is case-sensitive: "Zeta" sorts before "alpha".
@@ -810,7 +811,8 @@ namespace Torlavan4X.Core.Features.Research
                 availableRows.Add((
                     designHandle,
                     designName,
-                    (int)Math.Ceiling(design.DevelopmentCost)));
+                    (int)Math.Ceiling(design.DevelopmentCost),
+                    false));
             });
 
             // Add approved ordnance designs as assignable research projects
@@ -837,7 +839,8 @@ namespace Torlavan4X.Core.Features.Research
                 availableRows.Add((
                     ordnanceHandle,
                     designName,
-                    (int)Math.Ceiling(design.DevelopmentCost)));
+                    (int)Math.Ceiling(design.DevelopmentCost),
+                    false));
             });
 
             // Add approved turret designs as assignable research projects
@@ -864,7 +867,8 @@ namespace Torlavan4X.Core.Features.Research
                 availableRows.Add((
                     turretHandle,
                     designName,
-                    (int)Math.Ceiling(design.DevelopmentCost)));
+                    (int)Math.Ceiling(design.DevelopmentCost),
+                    false));
             });
 
             // Add approved ground unit class designs as assignable research projects
@@ -889,7 +893,8 @@ namespace Torlavan4X.Core.Features.Research
                 availableRows.Add((
                     groundUnitHandle,
                     designName,
-                    (int)Math.Ceiling((double)unitClass.Cost)));
+                    (int)Math.Ceiling((double)unitClass.Cost),
+                    false));
             });
 
             // The list is sorted again because design rows were appended after the first sort.
@@ -919,14 +924,15 @@ namespace Torlavan4X.Core.Features.Research
 
             foreach (var row in availableRows)
             {
-                bool isDesign = designHandles.Contains(row.Handle);
-                bool isOrdnance = ordnanceHandles.Contains(row.Handle);
-                bool isTurret = turretHandles.Contains(row.Handle);
-                bool isGroundUnit = groundUnitHandles.Contains(row.Handle);
-                // Membership is checked in order, so a handle found in any design set is treated
-                // as a design, never as a technology.
+                bool isDesign = !row.IsTech && designHandles.Contains(row.Handle);
+                bool isOrdnance = !row.IsTech && ordnanceHandles.Contains(row.Handle);
+                bool isTurret = !row.IsTech && turretHandles.Contains(row.Handle);
+                bool isGroundUnit = !row.IsTech && groundUnitHandles.Contains(row.Handle);
+                // Only design rows are looked up in the design sets, so a technology whose handle
+                // equals a design id stays a technology.
                 bool isVirtual = isDesign || isOrdnance || isTurret || isGroundUnit;
-                bool isSelected = selectedIdStr == row.Handle;
+                bool isSelected = selectedIdStr == row.Handle
+                    && isVirtual == (state.SelectedIsComponentDesign || state.SelectedIsOrdnanceDesign);
 
                 if (isSelected)
                     selectedProjectInGrid = true;
