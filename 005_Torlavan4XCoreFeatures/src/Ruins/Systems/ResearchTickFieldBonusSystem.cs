@@ -39,6 +39,9 @@ public sealed class ResearchTickFieldBonusSystem : ISystem
             colonies.Add(colonyId);
         });
 
+        // Clear every faction's bonuses first, so factions without populated colonies drop to zero
+        world.ForEach<FactionFieldBonusComponent>((factionId, ref factionBonus) => factionBonus.Reset());
+
         foreach (KeyValuePair<long, List<EntityId>> pair in coloniesByFaction)
         {
             IEntityRef? factionEntity = world.GetEntity(
@@ -51,7 +54,7 @@ public sealed class ResearchTickFieldBonusSystem : ISystem
 
             ref FactionFieldBonusComponent bonus = ref factionEntity.Get<FactionFieldBonusComponent>();
             // Bonuses are reset before summing, so they do not build up across ticks. Factions
-            // with no populated colonies are not visited and keep their old values.
+            // with no populated colonies are not visited here but were already reset above.
             bonus.Reset();
 
             // Sum field bonuses from all colonies on bodies with active ancient constructs
