@@ -1073,7 +1073,7 @@ public static class ScenarioLoader
                     DustLevel = 0.0,
                     RadiationLevel = 0.0,
                     OxygenFraction = 0.0,
-                    AtmosphericPressure = 100.0,
+                    AtmosphericPressure = 0.0,
                     TidalLocked = false,
                     FixedBody = true
                 };
