@@ -114,7 +114,8 @@ public static class CargoDelayCalculator
                     double mspStored = classEntity.Get<ShipClassStats>().MSPStored;
                     // A ship below its class's stored supply level is slowed proportionally.
                     // Example: 1,000 stored and 500 on board doubles the delay.
-                    if (mspStored > 0 && shipResources.MaintSupplyPoints < mspStored)
+                    if (mspStored > 0 && shipResources.MaintSupplyPoints > 0
+                        && shipResources.MaintSupplyPoints < mspStored)
                         delay *= mspStored / shipResources.MaintSupplyPoints;
                 }
             }
