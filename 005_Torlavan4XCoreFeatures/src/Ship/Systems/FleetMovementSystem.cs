@@ -105,12 +105,15 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                                 if (delayState.DelayRemaining <= time.DeltaTime)
                                 {
                                     wpEntity.Remove<CargoDelayState>();
-                                    TryExecuteColonyWaypointAction(world, time.TotalTime, fleetId, ref fleet, wpId, in wp);
-                                    // The action has been carried out. The waypoint goes, and the
+                                    // The action has been carried out. Unless the action already
+                                    // consumed or kept the waypoint, the waypoint goes, and the
                                     // remaining indices are packed back to 0..n-1 before speed is
                                     // restored.
-                                    DestroyWaypointWithActions(world, wpId);
-                                    NormalizeFleetWaypointOrderIndices(world, fleetId);
+                                    if (!TryExecuteColonyWaypointAction(world, time.TotalTime, fleetId, ref fleet, wpId, in wp))
+                                    {
+                                        DestroyWaypointWithActions(world, wpId);
+                                        NormalizeFleetWaypointOrderIndices(world, fleetId);
+                                    }
                                     RestoreSpeedIfStoppedWithWaypoints(world, fleetId, ref fleet);
                                 }
                                 else
@@ -157,6 +160,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 double time_remaining = time.DeltaTime;
                 bool posChanged = false;
                 bool cargoDelayCompleted = false;
+                double distanceMoved = 0.0;
 
                 while (time_remaining > 0.0)
                 {
@@ -394,9 +398,14 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                             break;
                         }
 
-                        // Any leftover step time goes into the next waypoint in the same tick.
+                        // Any leftover step time goes into the next waypoint in the same tick,
+                        // except for a cycling fleet, which resumes on the next tick.
                         if (WaypointActionQueries.HasWaypoint(world, fleetId))
                         {
+                            if (fleetEntity.Has<CycleOrders>())
+                            {
+                                break;
+                            }
                             continue;
                         }
 
@@ -423,6 +432,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                         fleet.X = targetX;
                         fleet.Y = targetY;
                         posChanged = true;
+                        distanceMoved += dist;
                         // Only the time actually needed to cover the distance is subtracted. If
                         // speed were zero, travel would be 0 and this branch would only be reached
                         // when dist is 0 or below.
@@ -482,6 +492,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                     fleet.X += (dx * ratio);
                     fleet.Y += (dy * ratio);
                     posChanged = true;
+                    distanceMoved += travel;
                     time_remaining = 0;
                 }
 
@@ -510,8 +521,7 @@ namespace Torlavan4X.Core.Features.Ship.Systems
                 }
 
                 // Accumulate distance travelled for ships in this fleet.
-                double moveDist = Math.Sqrt((fleet.X - fleet.LastMoveX) * (fleet.X - fleet.LastMoveX)
-                                          + (fleet.Y - fleet.LastMoveY) * (fleet.Y - fleet.LastMoveY));
+                double moveDist = distanceMoved;
                 if (moveDist > 0.0)
                 {
                     AccumulateShipDistance(world, fleetId, moveDist);
