@@ -329,12 +329,12 @@ internal sealed class JumpTransitValidationService
     {
         // Order of preference: military drives in this fleet, then commercial ones, then military
         // and commercial drives in co-located fleets.
-        if (TryFindEscortCandidate(fleetShipProfiles.Where(profile => profile.FleetId == currentFleetId && !profile.CommercialJumpDrive).ToList(), fleetShipProfiles, out escortCandidate))
+        if (TryFindEscortCandidate(fleetShipProfiles.Where(profile => profile.FleetId.Id == currentFleetId.Id && !profile.CommercialJumpDrive).ToList(), fleetShipProfiles, out escortCandidate))
         {
             return true;
         }
 
-        if (TryFindEscortCandidate(fleetShipProfiles.Where(profile => profile.FleetId == currentFleetId && profile.CommercialJumpDrive).ToList(), fleetShipProfiles, out escortCandidate))
+        if (TryFindEscortCandidate(fleetShipProfiles.Where(profile => profile.FleetId.Id == currentFleetId.Id && profile.CommercialJumpDrive).ToList(), fleetShipProfiles, out escortCandidate))
         {
             return true;
         }
