@@ -136,7 +136,7 @@ public sealed class MaintenanceTickSystem : ISystem
         // Colony stock is drawn first and the ship's own supply only covers the shortfall; the
         // tolerance keeps float residue from touching ship stores when colonies nearly covered the
         // request.
-        if (totalConsumedMsp + CompletionTolerance < requestedMsp)
+        if (totalConsumedMsp + CompletionTolerance * requestedMsp < requestedMsp)
         {
             totalConsumedMsp += ConsumeShipMsp(shipEntity, requestedMsp - totalConsumedMsp);
         }
