@@ -296,12 +296,16 @@ namespace Torlavan4X.Core.Features.Ship.Systems
             long shipId,
             out ShipFuelProfile profile)
         {
-            // Cached profiles include Fuel, which can be up to one interval stale; only failed
-            // resolutions are retried each call.
-            if (_cache.TryGetValue(shipId, out profile))
-                return true;
-
+            // Cached profiles keep class data for up to one interval; per-ship state such as Fuel is
+            // read fresh on each call, and failed resolutions are retried each call.
             var shipEntity = world.GetEntity(ShipFuelSupport.NormalizeEntityId(shipId));
+            if (_cache.TryGetValue(shipId, out var cached) &&
+                shipEntity != null && shipEntity.Has<ShipResources>())
+            {
+                profile = WithCurrentShipState(cached, shipEntity);
+                return true;
+            }
+
             if (shipEntity != null && ShipFuelSupport.TryResolveFuelProfile(world, shipEntity, out profile))
             {
                 _cache[shipId] = profile;
@@ -310,6 +314,38 @@ namespace Torlavan4X.Core.Features.Ship.Systems
 
             profile = default;
             return false;
+        }
+
+        private static ShipFuelProfile WithCurrentShipState(ShipFuelProfile cached, IEntityRef shipEntity)
+        {
+            var shipPriority = shipEntity.Has<RefuelPriority>()
+                ? shipEntity.Get<RefuelPriority>().Priority
+                : 5;
+            var modeRaw = shipEntity.Has<AutoRefuelMode>()
+                ? (int)shipEntity.Get<AutoRefuelMode>().Mode
+                : 0;
+            var subFleetEntityId = shipEntity.Has<ShipSubFleetRef>()
+                ? shipEntity.Get<ShipSubFleetRef>().SubFleetEntityId
+                : 0L;
+            var inOverhaul = shipEntity.Has<ShipMaintenanceState>() &&
+                             shipEntity.Get<ShipMaintenanceState>().OverhaulFactor < 1.0;
+            return new ShipFuelProfile(
+                cached.ShipId,
+                shipEntity.Get<ShipResources>().Fuel,
+                cached.FuelCapacity,
+                cached.EnginePower,
+                cached.FuelEfficiency,
+                cached.MaxSpeed,
+                cached.RefuellingRate,
+                cached.MinimumFuel,
+                cached.TotalSize,
+                shipPriority,
+                cached.ClassRefuelPriority,
+                (AutoRefuelModeKind)modeRaw,
+                subFleetEntityId,
+                cached.Commercial,
+                cached.Tanker,
+                inOverhaul);
         }
     }
 }
