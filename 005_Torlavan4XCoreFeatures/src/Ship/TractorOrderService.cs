@@ -78,6 +78,7 @@ public static class TractorOrderService
         world.ForEach<ShipFleetRef, ShipTractorLink>((shipId, ref fr, ref link) =>
         {
             if (fr.FleetEntityId != fleetId) return;
+            if (link.TargetIsShipyard) return;
             toRelease.Add(shipId);
         });
 
