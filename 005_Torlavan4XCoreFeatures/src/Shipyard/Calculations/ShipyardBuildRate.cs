@@ -11,10 +11,10 @@ public static class ShipyardBuildRate
     {
         if (shipyard.Capacity <= 0 || colonyShipbuildingRate <= 0.0) return 0.0;
 
-        // Example: 1000 tons gives a factor of 2, and a naval yard scales that to 0.2. The result
-        // is 1 + (f-1)/2, so 0.6 times the colony rate for that naval yard.
+        // Example: 1000 tons gives a factor of 2, and a commercial yard scales that to 0.2. The result
+        // is 1 + (f-1)/2, so 0.6 times the colony rate for that commercial yard.
         double hsFactor = shipyard.Capacity / 500.0;
-        if (shipyard.Type is Components.ShipyardType.Naval)
+        if (shipyard.Type is not Components.ShipyardType.Naval)
             hsFactor *= 0.1;
 
         return (1.0 + (hsFactor - 1.0) / 2.0) * colonyShipbuildingRate;
