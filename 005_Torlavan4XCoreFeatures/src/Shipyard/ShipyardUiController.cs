@@ -530,7 +530,7 @@ public sealed class ShipyardUiController
     }
 
     // This ordering mirrors the Aurora task-list presentation rules:
-    // priority bucket first, freighters before warships inside the same
+    // priority bucket first, warships before freighters inside the same
     // priority, larger ships before smaller ones, then unit name tie-breaks.
     private static int CompareTaskRowsByPriority(ShipyardTaskRow left, ShipyardTaskRow right)
     {
@@ -873,11 +873,12 @@ public sealed class ShipyardUiController
     private static string ResolveTaskUnitName(IWorld world, IEntityRef taskEntity, ShipyardTask task)
     {
         var taskEntityName = ResolveEntityName(taskEntity);
-        if (!string.IsNullOrWhiteSpace(taskEntityName))
+        if (!string.IsNullOrWhiteSpace(taskEntityName) && taskEntityName != $"Entity {taskEntity.Id.Id}")
             return taskEntityName;
 
         var shipEntity = ResolveEntity(world, task.ShipId);
-        return ResolveShipDisplayName(shipEntity);
+        var shipName = ResolveShipDisplayName(shipEntity);
+        return string.IsNullOrWhiteSpace(shipName) ? taskEntityName : shipName;
     }
 
     private static string ResolveFleetName(IWorld world, EntityId fleetId)
