@@ -246,7 +246,7 @@ internal sealed class ShipyardUpgradeWorkflow
         state.CapacityTarget = upgradeType switch
         {
             ShipyardUpgradeType.CustomCapacity => state.Capacity + targetCapacity,
-            ShipyardUpgradeType.Continual => Math.Max(targetCapacity, state.CapacityTarget),
+            ShipyardUpgradeType.Continual => targetCapacity,
             _ => 0
         };
         ShipyardCommandNotifications.PublishShipyardState(featureContext, connectionId, "set_activity", shipyardId);
