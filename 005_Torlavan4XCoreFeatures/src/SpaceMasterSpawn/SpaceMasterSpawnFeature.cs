@@ -214,7 +214,7 @@ public sealed class SpaceMasterSpawnFeature : IFeature
         var targetCatalogEntry = nearbyEntries[new Random().Next(nearbyEntries.Count)];
 
         // Step 3: Generate catalog system and ensure habitable body exists
-        const double kmPerLightYear = 1.495978707e8;
+        const double kmPerAu = 1.495978707e8;
         IEntityRef? targetSystem = null;
         EntityId? habitableBody = null;
         const int maxCatalogAttempts = 5;
@@ -225,10 +225,10 @@ public sealed class SpaceMasterSpawnFeature : IFeature
             // only if every attempt fails, and then the method returns an error anyway, so the
             // reported entry always matches the system that was generated.
             var shuffled = nearbyEntries[new Random().Next(nearbyEntries.Count)];
-            // The distance is 300 to 599 hundredths of kmPerLightYear, so 3.00 to 5.99 times that
+            // The distance is 300 to 599 hundredths of kmPerAu, so 3.00 to 5.99 times that
             // constant. For example, a draw of 150 gives (300 + 150) * 1.495978707e8 / 100 =
             // 6.73e8 km from Sol.
-            var distKm = (300 + new Random().Next(300)) * kmPerLightYear / 100.0;
+            var distKm = (300 + new Random().Next(300)) * kmPerAu / 100.0;
             // The angle is a whole degree from 0 to 359, converted to radians for Math.Cos and
             // Math.Sin.
             var angle = new Random().Next(360) * Math.PI / 180.0;
