@@ -85,6 +85,9 @@ public sealed class ExternalResearchSetVerb : IStageAction
             : FindHomeworld(ctx.World, raceId);
         if (colonyId == EntityId.Invalid)
             return StageResult.Failure("No colony/homeworld for research (provide 'colony').");
+        var ownedColony = ctx.World.GetEntity(colonyId);
+        if (ownedColony is null || !ownedColony.Has<ColonyComponent>() || ownedColony.Get<ColonyComponent>().OwnerRaceId != raceId)
+            return StageResult.Failure("forbidden: colony is not owned by the race.");
 
         var techHandle = TechnologyRegistry.GetTechHandle(ctx.Registry, techId);
         var unlocked = TechnologyUnlockState.GetEffectiveUnlockedTechnologies(
