@@ -314,12 +314,12 @@ internal sealed class GeologicalSurveyReportController
             return 0.0;
         }
 
-        // Invariant culture is tried first, so "1,000.5" always parses the same way. The current
-        // culture is only the fallback for input such as "1.000,5". Negative values, and anything
+        // Invariant culture without group separators is tried first, so "1.5" always parses the same
+        // way. The current culture is the fallback for input such as "1.000,5". Negative values, and anything
         // that fails both parses, are treated as no threshold.
         if (double.TryParse(
                 rawValue,
-                NumberStyles.Float | NumberStyles.AllowThousands | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite,
+                NumberStyles.Float | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite,
                 CultureInfo.InvariantCulture,
                 out double parsedValue) ||
             double.TryParse(
