@@ -87,7 +87,7 @@ internal sealed class MineralSurveyController
 
         WidgetDefinition layout = WidgetUtils.CloneWidget(template);
         PopulateLayout(layout, context, connectionId);
-        context.Navigation.NavigateTo(connectionId, AssetId, ViewType.Screen, layout, NavMode.PauseAndPush);
+        context.Navigation.NavigateTo(connectionId, AssetId, ViewType.Screen, layout, mode);
     }
 
     private void PopulateLayout(WidgetDefinition layout, IFeatureContext context, string connectionId)
