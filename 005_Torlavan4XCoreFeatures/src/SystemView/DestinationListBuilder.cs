@@ -82,7 +82,7 @@ internal static class DestinationListBuilder
         if (filters.GetValueOrDefault(DestinationFilterCategory.MineralSites, defaultValue: false))
             AddMineralSites(world, systemId, results);
 
-        // Survey Locations — all survey locations
+        // Survey Locations — all survey locations in the system
         if (filters.GetValueOrDefault(DestinationFilterCategory.SurveyLocations, defaultValue: false))
             AddSurveyLocations(world, systemId, results);
 
@@ -320,7 +320,8 @@ internal static class DestinationListBuilder
     {
         world.ForEach<SurveyLocationComponent>((locId, ref loc) =>
         {
-            // systemId is not checked, so every survey location in the world is listed. The label
+            if (loc.SystemEntityId != systemId.Id) return;
+            // Only survey locations in the given system are listed. The label
             // is one-based: LocationIndex 0 becomes "Survey Location #1".
             var name = $"Survey Location #{loc.LocationIndex + 1}";
             results.Add((8, name, locId.Id));
