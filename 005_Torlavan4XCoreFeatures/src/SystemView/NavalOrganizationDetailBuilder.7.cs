@@ -395,7 +395,8 @@ internal static partial class NavalOrganizationDetailBuilder
         var fleetEntityId = NavalOrganizationService.NormalizeLongId(fleetId);
         // Ordinal comparison is used because the ids are plain numeric strings, so culture rules
         // must not affect matching.
-        var seen = new HashSet<string>(StringComparer.Ordinal);
+        var seen = new Dictionary<string, Dictionary<string, object?>>(StringComparer.Ordinal);
+        var seenResources = new Dictionary<string, Dictionary<string, object?>>(StringComparer.Ordinal);
 
         // Installations loaded as ship cargo
         foreach (var (shipId, fleetRef) in world.GetComponents<ShipFleetRef>())
@@ -416,10 +417,13 @@ internal static partial class NavalOrganizationDetailBuilder
                     continue;
 
                 var id = ((int)installationType).ToString();
-                // Rows are keyed by installation type, so only the first ship carrying a type adds
-                // a row. The quantity shown is that ship's count, not the fleet total.
-                if (!seen.Add(id))
+                // Rows are keyed by installation type, so a later ship carrying a type adds its
+                // count to the existing row. The quantity shown is the fleet total.
+                if (seen.TryGetValue(id, out var installationRow))
+                {
+                    installationRow["quantity"] = (int.Parse((string)installationRow["quantity"]!) + qty).ToString();
                     continue;
+                }
 
                 var name = InstallationCargoPointRegistry.GetDisplayName(installationType);
                 // Dividing the installation's cargo points by 25000 shows its size in cargo-hold
@@ -432,6 +436,7 @@ internal static partial class NavalOrganizationDetailBuilder
                     ["name"] = $"{name} ({points})",
                     ["quantity"] = qty.ToString()
                 });
+                seen[id] = rows[^1];
             }
         }
 
@@ -447,11 +452,14 @@ internal static partial class NavalOrganizationDetailBuilder
                     continue;
 
                 var id = entry.ResourceHandle.ToString();
-                // Resource handles and installation type numbers share the same "seen" set. This
-                // stops a second ship's cargo of the same resource from adding a duplicate row. As
-                // with installations, the quantity shown comes from the first ship found.
-                if (!seen.Add(id))
+                // Resource handles have their own "seen" map, apart from installation type numbers.
+                // A second ship's cargo of the same resource adds to the existing row, so the
+                // quantity shown is the fleet total.
+                if (seenResources.TryGetValue(id, out var resourceRow))
+                {
+                    resourceRow["quantity"] = (long.Parse((string)resourceRow["quantity"]!, NumberStyles.Number) + (long)entry.Amount).ToString("N0");
                     continue;
+                }
 
                 rows.Add(new Dictionary<string, object?>
                 {
@@ -459,6 +467,7 @@ internal static partial class NavalOrganizationDetailBuilder
                     ["name"] = NavalOrganizationQueries.ResolveResourceName(entry.ResourceHandle, registry),
                     ["quantity"] = ((long)entry.Amount).ToString("N0")
                 });
+                seenResources[id] = rows[^1];
             }
         }
 
