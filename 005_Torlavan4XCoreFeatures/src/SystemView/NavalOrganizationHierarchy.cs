@@ -700,8 +700,9 @@ internal static class NavalOrganizationHierarchy
             return new NavalOrganizationMutationResult(false, $"The carrier has insufficient free hangar capacity (capacity {hangarCapacity} HS, this ship needs {branchSpace} HS).", source);
         }
 
+        TryResolveShipFleetId(world, source.EntityId, out var currentFleetId);
         MoveShipsToContainer(world, shipBranch, targetFleetId, EntityId.Invalid, target.EntityId, preserveExistingSquadronRef: false);
-        RecomputeFleetShipCounts(world, targetFleetId);
+        RecomputeFleetShipCounts(world, currentFleetId, targetFleetId);
         return new NavalOrganizationMutationResult(true, "Moved ship into the selected squadron.", source);
     }
 
@@ -912,7 +913,7 @@ internal static class NavalOrganizationHierarchy
         if (target.NodeType != NavalOrganizationNodeType.Ship)
             return new NavalOrganizationMutationResult(false, "Squadrons can only be assigned to a carrier ship.", source);
 
-        if (!snapshot.Squadrons.TryGetValue(source.EntityId.Id, out _))
+        if (!snapshot.Squadrons.TryGetValue(source.EntityId.Id, out var sourceSquadron))
             return new NavalOrganizationMutationResult(false, "The selected squadron no longer exists.");
 
         var sourceMemberShipIds = GetSquadronMemberShipIds(snapshot, source.EntityId.Id);
@@ -935,10 +936,11 @@ internal static class NavalOrganizationHierarchy
         if (squadronEntity == null || !squadronEntity.Has<Squadron>())
             return new NavalOrganizationMutationResult(false, "The selected squadron no longer exists.");
 
+        TryResolveShipFleetId(world, NavalOrganizationService.NormalizeLongId(sourceSquadron.ParentShipEntityId), out var oldFleetId);
         squadronEntity.Get<Squadron>().ParentShipEntityId = target.EntityId.Id;
         // Squadron members adopt the fleet of their new carrier.
         UpdateShipFleetReferences(world, GetSquadronMemberShipIds(snapshot, source.EntityId.Id), fleetId);
-        RecomputeFleetShipCounts(world, fleetId);
+        RecomputeFleetShipCounts(world, oldFleetId, fleetId);
 
         return new NavalOrganizationMutationResult(true, "Moved squadron to the selected carrier ship.", source);
     }
@@ -1044,7 +1046,7 @@ internal static class NavalOrganizationHierarchy
     }
 
     /// <summary>
-    /// Only the moved sub-fleet receives the new parent sub-fleet. Its direct children keep their
+    /// Only the moved sub-fleet receives the new parent sub-fleet. All its descendants keep their
     /// sub-fleet parent and get only the new fleet and anchor ids, so their nesting under the moved
     /// node is preserved.
     /// </summary>
@@ -1066,8 +1068,12 @@ internal static class NavalOrganizationHierarchy
 
         // The child ids come from the snapshot taken before this change, so the structure being
         // iterated is not altered by the writes.
-        foreach (var childSubFleetId in NavalOrganizationQueries.EnumerateChildSubFleetIds(snapshot, subFleetId.Id))
+        var pendingParentIds = new Queue<long>();
+        pendingParentIds.Enqueue(subFleetId.Id);
+        while (pendingParentIds.Count > 0)
+        foreach (var childSubFleetId in NavalOrganizationQueries.EnumerateChildSubFleetIds(snapshot, pendingParentIds.Dequeue()))
         {
+            pendingParentIds.Enqueue(childSubFleetId.Id);
             var childEntity = NavalOrganizationQueries.ResolveEntity(world, childSubFleetId);
             if (childEntity == null || !childEntity.Has<SubFleet>())
                 continue;
@@ -1408,8 +1414,10 @@ internal static class NavalOrganizationHierarchy
         if (!snapshot.Ships.ContainsKey(shipId.Id))
             return new NavalOrganizationMutationResult(false, "The selected ship no longer exists.");
 
+        TryResolveShipFleetId(world, shipId, out var fleetId);
         NavalOrganizationService.DestroyChildSquadronsForShip(world, snapshot, shipId.Id);
         world.DestroyEntity(shipId);
+        RecomputeFleetShipCounts(world, fleetId);
         return new NavalOrganizationMutationResult(true, "Deleted ship.");
     }
 
