@@ -294,6 +294,12 @@ internal sealed partial class SystemViewerController
             if (orbit.Parent.Id == state.SelectedStarId)
                 doomedIds.Add(id.Id);
         });
+        var doomedSet = new System.Collections.Generic.HashSet<long>(doomedIds);
+        world.ForEach<OrbitComponent>((EntityId id, ref OrbitComponent orbit) =>
+        {
+            if (doomedSet.Contains(orbit.Parent.Id) && doomedSet.Add(id.Id))
+                doomedIds.Add(id.Id);
+        });
         foreach (var bodyId in doomedIds)
             world.DestroyEntity(new EntityId(bodyId));
 
