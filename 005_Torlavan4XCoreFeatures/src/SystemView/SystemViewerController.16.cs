@@ -329,7 +329,7 @@ internal sealed partial class SystemViewerController
             if (TryGetEntityByRowId(world, SystemViewerRowIdentity.WithBodyType(fleetId, (int)RowEntityType.Fleet), out var fleetEntity)
                 && fleetEntity.Has<FleetMemberComponent>())
             {
-                state.ShipMoveFleetId = rowId;
+                state.ShipMoveFleetId = fleetId;
                 // A civilian role takes the civilian target list, and any other role takes fleet
                 // targets built from the fleet's own membership.
                 state.ShipMoveCandidateRowIds = GetFleetMemberComponent(shipEntity).FleetRole == FleetRoleType.Civilian
@@ -462,7 +462,7 @@ internal sealed partial class SystemViewerController
             EntryRelativeDaySeconds = GetSummaryRelativeDaySeconds(world),
             EntryDate = GetCurrentDate(world),
             Parent = primaryId,
-            SemiMajorAxisMetres = shipHullAndCivilian.MissionEndurance,
+            SemiMajorAxisMetres = world.GetEntity(companionId).Get<OrbitComponent>().SemiMajorAxisMetres,
             ArgumentOfPeriapsisRadians = 0.0,
             LongitudeOfAscendingNodeRadians = 0.0,
             InclinationRadians = 0.0,
