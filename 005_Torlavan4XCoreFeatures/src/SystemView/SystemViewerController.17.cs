@@ -56,11 +56,11 @@ internal sealed partial class SystemViewerController
 
     private sealed class JumpPointIndexScope { public JumpPointComponent jp; public int index;
         /// <summary>
-        /// The index counts every jump point except those in the same system whose linked system id
-        /// is less than or equal to this one's, so other systems' jump points are counted too. Ties
+        /// The index counts jump points in the same system whose linked system id is less than
+        /// this one's; other systems' jump points are not counted. Ties
         /// count as not preceding.
         /// </summary>
-        internal void CountJumpPoint(EntityId _, ref JumpPointComponent other) { if (other.SystemEntityId == jp.SystemEntityId && other.LinkedSystemEntityId <= jp.LinkedSystemEntityId) { return; } index++; } }
+        internal void CountJumpPoint(EntityId _, ref JumpPointComponent other) { if (other.SystemEntityId != jp.SystemEntityId || other.LinkedSystemEntityId >= jp.LinkedSystemEntityId) { return; } index++; } }
 
     private sealed class BannedBodyLookupScope { public IEntityRef? result; public long factionId; public long bodyId; public IWorld world;
         internal void MatchBannedBody(EntityId id, ref BannedBodyRecordComponent ban) { if (result != null) { return; } if (ban.FactionEntityId == factionId && ban.BodyEntityId == bodyId) { result = world.GetEntity(id); } } }
