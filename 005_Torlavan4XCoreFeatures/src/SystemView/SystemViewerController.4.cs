@@ -390,21 +390,19 @@ internal sealed partial class SystemViewerController
 
         foreach ((string label, double orbitPeriod) in standards)
         {
-            // The standards are in ascending order, so break ends the loop at the first span
-            // longer than the orbit.
-            if (orbitPeriod > period) break;
+            // Any span longer than the orbit is skipped, and the remaining spans are still checked.
+            if (orbitPeriod > period) continue;
             Dictionary<string, object?> values = new()
             {
                 ["period"] = label
             };
             for (int i = 0; i < pointCount; i++)
             {
-                // Samples are evenly spaced in angle, at 1/8 through 8/8 of a full turn, not in
-                // time. The final sample returns to the starting angle.
+                // Samples are evenly spaced in angle, at 1/8 through 8/8 of the row's span taken
+                // as a share of a full turn, not in time.
                 double fraction = (double)(i + 1) / pointCount;
-                // Every row uses the same angles, so rows differ only in their label and repeat
-                // the same eight costs.
-                double trueAnomaly = orbit.InitialAngle + (fraction * 2.0 * Math.PI) - orbit.ArgumentOfPerihelion;
+                // Each row covers its own span, so shorter spans sample a smaller arc of the orbit.
+                double trueAnomaly = orbit.InitialAngle + (fraction * (orbitPeriod / period) * 2.0 * Math.PI) - orbit.ArgumentOfPerihelion;
 
                 // This is the conic-section radius r = a(1 − e²)/(1 + e·cos ν). Example: with a =
                 // 1 and e = 0.2, ν = 0 gives 0.8 (perihelion) and ν = π gives 1.2.
