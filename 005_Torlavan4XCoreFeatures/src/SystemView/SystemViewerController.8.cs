@@ -34,7 +34,7 @@ internal sealed partial class SystemViewerController
         var mass = (stellarClass.MassMinSolar + stellarClass.MassMaxSolar) / 2.0;
         var radiusSolar = ((stellarClass.RadiusMinKm + stellarClass.RadiusMaxKm) / 2.0) / SolarDiameterKm;
         var massKg = mass * 1.989e30;
-        var diameterKm = radiusSolar * SolarDiameterKm;
+        var diameterKm = radiusSolar * SolarDiameterKm * 2.0;
 
         // Unparseable text falls back to defaults: 10 AU distance and 0° for both bearings. A
         // negative distance is raised to zero.
