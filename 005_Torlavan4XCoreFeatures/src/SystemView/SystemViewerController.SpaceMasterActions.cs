@@ -400,29 +400,41 @@ internal sealed partial class SystemViewerController
         {
             if (loc.SystemEntityId != state.SelectedSystemId) return;
             var existing = FindGravProgressForFaction(world, factionId, locId.Id);
-            // Locations that already have a progress record for this faction are skipped entirely,
+            // Locations already completed for this faction are skipped entirely,
             // so running this twice creates no duplicates.
-            if (existing != null) return;
+            if (existing != null && existing.Get<GravSurveyProgressComponent>().Completed) return;
 
             // The points required come from the system's GeoSurveyStateComponent when it has one,
             // with a floor of 1. Otherwise 100 is used.
             double pointsRequired = ResolveGravPointsRequired(world, NormalizeEntityId(state.SelectedSystemId));
 
-            var progress = world.CreateEntity();
-            progress.Set(new GravSurveyProgressComponent
+            if (existing != null)
             {
-                FactionEntityId      = factionId,
-                LocationEntityId     = locId.Id,
-                PointsAccumulated    = pointsRequired,
-                Completed            = true,
-            });
+                ref var prog = ref existing.Get<GravSurveyProgressComponent>();
+                prog.PointsAccumulated = pointsRequired;
+                prog.Completed         = true;
+            }
+            else
+            {
+                var progress = world.CreateEntity();
+                progress.Set(new GravSurveyProgressComponent
+                {
+                    FactionEntityId      = factionId,
+                    LocationEntityId     = locId.Id,
+                    PointsAccumulated    = pointsRequired,
+                    Completed            = true,
+                });
+            }
 
-            var record = world.CreateEntity();
-            record.Set(new SurveyedLocationRecordComponent
+            if (!HasSurveyedLocationRecord(world, factionId, locId.Id))
             {
-                FactionEntityId    = factionId,
-                LocationEntityId   = locId.Id,
-            });
+                var record = world.CreateEntity();
+                record.Set(new SurveyedLocationRecordComponent
+                {
+                    FactionEntityId    = factionId,
+                    LocationEntityId   = locId.Id,
+                });
+            }
 
             affected.Add(locId);
         });
@@ -451,9 +463,8 @@ internal sealed partial class SystemViewerController
         {
             if (prog.FactionEntityId != factionId) return;
             if (!IsLocationInSelectedSystem(world, prog.LocationEntityId, state.SelectedSystemId)) return;
-            // Progress entities are reset rather than destroyed, so a later full survey sees an
-            // existing record and skips the location. The two commands therefore do not fully undo
-            // each other.
+            // Progress entities are reset rather than destroyed; a later full survey completes the
+            // existing record again.
             prog.PointsAccumulated = 0;
             prog.Completed         = false;
             affected.Add(new EntityId(prog.LocationEntityId, 0));
@@ -642,6 +653,17 @@ internal sealed partial class SystemViewerController
         world.ForEach<SurveyedBodyRecordComponent>((EntityId _, ref SurveyedBodyRecordComponent rec) =>
         {
             if (rec.FactionEntityId == factionId && rec.BodyEntityId == bodyId)
+                found = true;
+        });
+        return found;
+    }
+
+    private static bool HasSurveyedLocationRecord(IWorld world, long factionId, long locationId)
+    {
+        var found = false;
+        world.ForEach<SurveyedLocationRecordComponent>((EntityId _, ref SurveyedLocationRecordComponent rec) =>
+        {
+            if (rec.FactionEntityId == factionId && rec.LocationEntityId == locationId)
                 found = true;
         });
         return found;
