@@ -221,9 +221,9 @@ internal sealed partial class SystemViewerController
         }
 
         WidgetDefinition layout = WidgetUtils.CloneWidget(template);
-        // The system-changed message is suppressed, so selecting a system by hand sends no
-        // SystemView.SystemChanged to the client and leaves the shared viewed-system id unchanged.
-        PopulateLayout(layout, context, ctx.ConnectionId, sendSystemChanged: false);
+        // Selecting a system by hand sends SystemView.SystemChanged to the client and updates the
+        // shared viewed-system id.
+        PopulateLayout(layout, context, ctx.ConnectionId, sendSystemChanged: true);
         context.Navigation.NavigateTo(ctx.ConnectionId, AssetId, ViewType.Layout, layout, NavMode.Replace);
     }
 
