@@ -154,6 +154,11 @@ public sealed class TerraformFeature : IFeature
     [ModCommand("core.terraform_set_hydro_extent", PlayerRole.Player)]
     void SetHydroExtent(IFeatureContext context, CommandContext ctx, object payload)
     {
+        if (!IsSpaceMaster(ctx))
+        {
+            return;
+        }
+
         if (!TryParseDoubleValue(payload, out var extent))
         {
             return;
