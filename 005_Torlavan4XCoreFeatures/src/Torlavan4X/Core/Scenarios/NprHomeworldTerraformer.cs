@@ -199,15 +199,15 @@ public static class NprHomeworldTerraformer
     }
 
     /// <summary>
-    /// Each of four 1-in-25 rolls adds one, so the result is 0 to 4 and usually 0; the clamps that
-    /// follow lift it to at least 1.
+    /// Sums four rolls of 1 to 25, so the result is 4 to 100; the clamps that follow keep it
+    /// within 1 to 100.
     /// </summary>
     private static int RandomTrait(Random random)
     {
         var sum = 0;
         for (var i = 0; i < 4; i++)
         {
-            if (random.Next(25) == 0) sum++;
+            sum += random.Next(25) + 1;
         }
         return sum;
     }
