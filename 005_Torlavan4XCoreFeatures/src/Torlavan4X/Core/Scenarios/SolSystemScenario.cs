@@ -68,9 +68,8 @@ public sealed class SolSystemScenario : IScenario
                 return;
             if (!string.Equals(meta.Name.ToString(), name, StringComparison.Ordinal))
                 return;
-            // The returned id is rebuilt with a zero second argument and does not reuse the id
-            // passed in.
-            found = new EntityId(id.Id, 0);
+            // The returned id is the id passed in.
+            found = id;
         });
         return found;
     }
