@@ -117,10 +117,10 @@ internal static class ColonyPresentationPreBuilder
             if (string.IsNullOrEmpty(name) && item.OrdnanceDesignId.Id > 0)
             {
                 var ordRef = world.GetEntity(item.OrdnanceDesignId);
-                if (ordRef != null && ordRef.Has<ComponentDesign>())
+                if (ordRef != null && ordRef.Has<OrdnanceDesign>())
                 {
-                    ref readonly var design = ref ordRef.Get<ComponentDesign>();
-                    var resolvedName = design.ComponentName.ToString();
+                    ref readonly var design = ref ordRef.Get<OrdnanceDesign>();
+                    var resolvedName = design.DesignName.ToString();
                     if (string.IsNullOrWhiteSpace(resolvedName))
                         resolvedName = design.AutoDesignation.ToString();
                     if (!string.IsNullOrWhiteSpace(resolvedName))
