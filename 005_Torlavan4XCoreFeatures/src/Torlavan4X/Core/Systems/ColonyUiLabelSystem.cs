@@ -47,6 +47,12 @@ public sealed class ColonyUiLabelSystem : ISystem
             entityRef?.Set(label);
         }
 
+        // A star that already carries a label but has no colony left is recomputed to zero.
+        world.ForEach((EntityId starId, ref CelestialBodyComponent body, ref UiLabelComponent _) =>
+        {
+            if (body.Type == CelestialType.Star) totals.TryAdd(starId, 0);
+        });
+
         foreach (var kvp in totals)
         {
             var starRef = world.GetEntity(kvp.Key);
