@@ -953,6 +953,13 @@ public sealed class SystemViewPresentationSystem : ISystem
                 entity.Set(newVisual);
             }
         }
+
+        // Drop visuals for entities that are no longer shown.
+        foreach (EntityId id in _visualsToRemove)
+        {
+            if (world.GetEntity(id) is { } entity && entity.Has<SystemViewVisualsComponent>())
+                entity.Remove<SystemViewVisualsComponent>();
+        }
     }
 
     /// <summary>Walks the orbit chain to find the root star system for any entity; 0 if unresolved.</summary>
