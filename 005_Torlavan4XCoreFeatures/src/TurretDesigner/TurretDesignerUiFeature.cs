@@ -366,23 +366,6 @@ public sealed partial class TurretDesignerUiFeature : IFeature
 
     internal static EntityId ResolveOwnerRaceId(IWorld world, string playerId)
     {
-        if (PlayerIdByConnection.Count > 0)
-        {
-            foreach (var pair in PlayerIdByConnection)
-            {
-                if (pair.Value != playerId) continue;
-                if (!SelectedRaceByConnection.TryGetValue(pair.Key, out var raceName) || string.IsNullOrWhiteSpace(raceName)) continue;
-
-                var found = EntityId.Invalid;
-                world.ForEach<Core.Components.RaceComponent>((id, ref race) =>
-                {
-                    if (found == EntityId.Invalid && string.Equals(race.Name.ToString(), raceName, StringComparison.OrdinalIgnoreCase))
-                        found = id;
-                });
-                if (found != EntityId.Invalid) return found;
-            }
-        }
-
         IEntityRef? playerEntity = null;
         IEntityRef? fallbackPlayer = null;
         world.ForEach<Core.Components.PlayerComponent>((id, ref player) =>
@@ -394,6 +377,26 @@ public sealed partial class TurretDesignerUiFeature : IFeature
         });
 
         playerEntity ??= fallbackPlayer;
+
+        if (PlayerIdByConnection.Count > 0)
+        {
+            foreach (var pair in PlayerIdByConnection)
+            {
+                if (pair.Value != playerId) continue;
+                if (!SelectedRaceByConnection.TryGetValue(pair.Key, out var raceName) || string.IsNullOrWhiteSpace(raceName)) continue;
+
+                var isSpaceMaster = IsSpaceMasterMode(pair.Key);
+                var found = EntityId.Invalid;
+                world.ForEach<Core.Components.RaceComponent>((id, ref race) =>
+                {
+                    if (found == EntityId.Invalid && string.Equals(race.Name.ToString(), raceName, StringComparison.OrdinalIgnoreCase) &&
+                        (isSpaceMaster || race.OwnerPlayerId == playerEntity?.Id))
+                        found = id;
+                });
+                if (found != EntityId.Invalid) return found;
+            }
+        }
+
         if (playerEntity is null) return EntityId.Invalid;
 
         var resolvedRace = EntityId.Invalid;
