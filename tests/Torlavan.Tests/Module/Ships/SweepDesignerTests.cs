@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Torlavan.Tests.Engine;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Features.OrdnanceDesigner.Calculations;
+using Torlavan4X.Core.Features.OrdnanceDesigner.Components;
 using Torlavan4X.Core.Features.Research.Data;
 using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
@@ -234,5 +236,17 @@ public sealed class SweepDesignerTests
         var name = Assert.Single(grid.GetProperty("rows").EnumerateArray()).GetProperty("name").GetString();
         Assert.False(string.IsNullOrEmpty(name));
         Assert.Contains("name", grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()));
+    }
+
+    [Fact]
+    public void AMissileWithALaserWarheadIsClassedAsAMissileNotAStage()
+    {
+        // 1 MSP of laser warhead and 0.5 of fuel: under 4 MSP in all, an anti-missile missile.
+        var stats = new MissileDesignCalculator().Calculate(
+            new MissileDesignInput(WarheadMsp: 1, FuelMsp: 0.5, ActiveSensorMsp: 0, ThermalSensorMsp: 0, EmSensorMsp: 0, GeoSensorMsp: 0, HasLaserWarhead: true),
+            null);
+
+        Assert.True(stats.LaserWarheadStrength > 0);
+        Assert.Equal(OrdnanceType.AntiMissileMissile, stats.OrdnanceType);
     }
 }
