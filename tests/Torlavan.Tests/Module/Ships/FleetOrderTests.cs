@@ -479,6 +479,24 @@ public sealed class FleetOrderTests
         Assert.Single(FleetWaypointMarkers(world));
     }
 
+    [Fact]
+    public void AShipOutOfMaintenanceSuppliesStillFinishesUnloadingColonists()
+    {
+        var world = new World();
+        var (fleetId, shipId) = FleetOfOneShipWithFuel(world, 400);
+        var ship = world.GetEntity(shipId)!;
+        world.GetEntity(new EntityId(ship.Get<ShipClassRef>().ClassEntityId, 0))!.Get<ShipClassStats>().MSPStored = 100;
+        ship.Get<ShipResources>().MaintSupplyPoints = 0;
+        ship.Set(new ColonistCargoComponent { Capacity = 1000, CurrentLoad = 1000 });
+        var stop = world.CreateEntity();
+        stop.Set(new FleetWaypoint { FleetEntityId = fleetId.Id, OrderIndex = 0 });
+        world.CreateEntity().Set(new FleetWaypointAction { WaypointEntityId = stop.Id.Id, ActionType = FleetWaypointActionType.UnloadColonists });
+
+        var delay = CargoDelayCalculator.ComputeDelay(world, fleetId, stop.Id, 0);
+
+        Assert.True(double.IsFinite(delay) && delay > 0, $"delay {delay}");
+    }
+
     /// <summary>Gives the fleet selected in the naval window a movement order, as its movement panel does.</summary>
     private static async Task AddMovementOrderAsync(QuickStartSession session, long destination, int action)
     {
