@@ -374,9 +374,12 @@ internal sealed class DataLoaderRegistryLoader
             type = assembly.GetType(typeName);
             if (type != null) return type;
 
-            // GetTypes throws ReflectionTypeLoadException on assemblies that cannot fully load,
-            // and that exception is not caught here.
-            type = assembly.GetTypes().FirstOrDefault(t => t.Name == typeName || t.FullName == typeName);
+            // GetTypes throws ReflectionTypeLoadException on assemblies that cannot fully load;
+            // the types that did load are still searched.
+            Type?[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { types = ex.Types; }
+            type = types.FirstOrDefault(t => t != null && (t.Name == typeName || t.FullName == typeName));
             if (type != null) return type;
         }
 
