@@ -56,7 +56,7 @@ public class EcsBindingContext : IBindingContext
         // Scans every loaded assembly, ignoring namespaces. "Foo" matches a type named "Foo" or
         // "FooComponent", and the first match wins.
         componentType = AppDomain.CurrentDomain.GetAssemblies()
-            .SelectMany(a => a.GetTypes())
+            .SelectMany(a => GetLoadableTypes(a))
             .FirstOrDefault(t => t.Name == componentName || t.Name == componentName + "Component");
 
         return componentType != null;
