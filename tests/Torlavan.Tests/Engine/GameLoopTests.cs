@@ -23,6 +23,7 @@ public sealed class GameLoopTests
     [RunPhase(SystemRunPhase.Pre)] private sealed class Pre(List<string> ran) : Recorder(ran) { }
     [RunPhase(SystemRunPhase.CleanupSystems), RunOrder(5)] private sealed class CleanupLate(List<string> ran) : Recorder(ran) { }
     [RunPhase(SystemRunPhase.CleanupSystems), RunOrder(0)] private sealed class CleanupEarly(List<string> ran) : Recorder(ran) { }
+    [RunInterval(1.0)] private sealed class SimEverySecond(List<string> ran) : Recorder(ran) { }
 
     [Fact]
     public void AFrameRunsEachPhaseInRunOrderAndPollsInputAgainAtTheEnd()
@@ -67,5 +68,23 @@ public sealed class GameLoopTests
         loop.RunSingleFrame(0.1);
 
         Assert.Equal(new[] { "InputEarly", "Render", "Pre", "InputEarly" }, _ran);
+    }
+
+    [Fact]
+    public void AnIntervalSystemRunsAgainRightAfterTheClockIsRestoredToAnEarlierTime()
+    {
+        var logger = new GameLogger(writeToConsole: false);
+        var registry = new SystemRegistry();
+        registry.Register(new SimEverySecond(_ran));
+        var loop = new GameLoop(new World(), logger, new EventBus(logger), registry) { TimeScale = 1 };
+        loop.RestoreSimulationClock(100);
+        loop.RunSingleFrame(1.0 / 60.0);
+        _ran.Clear();
+
+        // Loading an earlier save puts the clock back.
+        loop.RestoreSimulationClock(0);
+        loop.RunSingleFrame(1.0 / 60.0);
+
+        Assert.Equal(new[] { "SimEverySecond" }, _ran);
     }
 }
