@@ -13,6 +13,12 @@ public sealed class TestWeapon : IRegistryItem
     public string Name { get; set; } = string.Empty;
     public int Damage { get; set; }
     public double RangeKm { get; set; }
+    public TestMount? Mount { get; set; }
+}
+
+public sealed class TestMount
+{
+    public string Kind { get; set; } = string.Empty;
 }
 
 /// <summary>
@@ -105,6 +111,20 @@ public sealed class DataLoaderTests : IDisposable
         var weapons = Load();
 
         Assert.Equal(3, weapons.Get("Arms:laser").Damage);
+    }
+
+    [Fact]
+    public void AnItemThatGivesAnObjectPropertyAsAStringLoadsWithoutIt()
+    {
+        WriteBaseModule();
+        Write("Modules/Arms/Data/weapons.json", """
+            [ { "id": "laser", "name": "Laser", "damage": 3, "mount": "turret" } ]
+            """);
+
+        var laser = Load().Get("Arms:laser");
+
+        Assert.Equal(("Laser", 3), (laser.Name, laser.Damage));
+        Assert.Null(laser.Mount);
     }
 }
 
