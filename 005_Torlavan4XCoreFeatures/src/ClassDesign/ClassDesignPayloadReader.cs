@@ -119,15 +119,13 @@ internal static class ClassDesignPayloadReader
         {
             if (element.ValueKind == JsonValueKind.Number)
             {
-                value = element.GetInt64();
-                return true;
+                return element.TryGetInt64(out value);
             }
             if (element.ValueKind == JsonValueKind.Object
                 && element.TryGetProperty("value", out JsonElement prop)
                 && prop.ValueKind == JsonValueKind.Number)
             {
-                value = prop.GetInt64();
-                return true;
+                return prop.TryGetInt64(out value);
             }
         }
 
