@@ -595,7 +595,7 @@ public sealed class TransitExecutionSystem : ISystem
             X = x,
             Y = y,
             Timestamp = totalTime,
-            ToastAction = $"core.goto_system:x:{x:F2}:y:{y:F2}",
+            ToastAction = FormattableString.Invariant($"core.goto_system:x:{x:F2}:y:{y:F2}"),
             Persistent = false,
             NotificationLevel = unexploredTransit ? "toast" : "toast_success",
             EventDescription = unexploredTransit
@@ -632,7 +632,7 @@ public sealed class TransitExecutionSystem : ISystem
             X = x,
             Y = y,
             Timestamp = totalTime,
-            ToastAction = $"core.goto_system:x:{x:F2}:y:{y:F2}",
+            ToastAction = FormattableString.Invariant($"core.goto_system:x:{x:F2}:y:{y:F2}"),
             Persistent = false,
             NotificationLevel = "toast_warning",
             EventDescription = "Jump Transit Failed",
