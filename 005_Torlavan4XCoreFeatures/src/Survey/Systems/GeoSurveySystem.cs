@@ -261,7 +261,7 @@ public sealed class GeoSurveySystem : ISystem
             X = targetX,
             Y = targetY,
             Timestamp = timestamp,
-            ToastAction = $"core.goto_system:x:{targetX:F2}:y:{targetY:F2}",
+            ToastAction = FormattableString.Invariant($"core.goto_system:x:{targetX:F2}:y:{targetY:F2}"),
             Persistent = false,
             NotificationLevel = "toast_success",
             EventDescription = "Geological Survey Complete",
