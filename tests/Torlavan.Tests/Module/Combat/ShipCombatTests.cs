@@ -245,6 +245,29 @@ public sealed class ShipCombatTests
     }
 
     [Fact]
+    public void OnlyTheDamageThatGetsThroughTheArmourReachesTheComponentsInside()
+    {
+        // Armour 4 deep on a ship of ten one-HTK components; a beam of 6 leaves 2 to go inside.
+        var shipClass = _world.CreateEntity();
+        shipClass.Set(new ShipClassStats { ArmourRating = 4 });
+        var ship = _world.CreateEntity();
+        ship.Set(new ShipInstance());
+        ship.Set(new ShipClassRef { ClassEntityId = shipClass.Id.Id });
+        ship.Set(new ShipArmourDamage { ColumnCount = 8 });
+        for (var i = 0; i < 10; i++)
+            _world.CreateEntity().Set(new ShipInternalComponentInstance { ShipEntityId = ship.Id, ComponentIndex = i, CurrentHTK = 1, MaxHTK = 1 });
+        _world.CreateEntity().Set(new PendingBeamHit { TargetEntityId = ship.Id, Damage = 6 });
+
+        // Every roll is 0: no spall, and each point inside destroys one component.
+        new DamageResolutionSystem(() => 0).Update(_world, new GameTime(5, 5, 1));
+
+        var intact = 0;
+        _world.ForEach((EntityId _, ref ShipInternalComponentInstance c) => intact += c.CurrentHTK > 0 ? 1 : 0);
+        Assert.Equal(8, intact);
+        Assert.Equal(4, ship.Get<ShipArmourDamage>().GetDamageAt(4));
+    }
+
+    [Fact]
     public void TargetCleanupDropsDestroyedTargetsAndAssignmentsToVanishedFireControls()
     {
         var wreck = _world.CreateEntity();
