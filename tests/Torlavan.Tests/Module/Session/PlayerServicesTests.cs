@@ -194,6 +194,23 @@ public sealed class PlayerServicesTests
     }
 
     [Fact]
+    public async Task AnEventRowWithNoColourChosenShowsItsTypesDefaultColour()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "debug.log in its default colour");
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.toggle_event_log");
+
+        var patch = await player.WaitForAsync("UI.Patch", p => p.GetRawText().Contains("\"in its default colour\""), since);
+        var row = patch.GetProperty("patches").EnumerateArray().Single(p => p.GetProperty("setter").GetString() == "Rows")
+            .GetProperty("value").EnumerateArray().Single(r => r.GetRawText().Contains("\"in its default colour\""));
+        Assert.True(row.TryGetProperty("bg_color", out var colour));
+        Assert.NotEmpty(colour.GetString()!);
+    }
+
+    [Fact]
     public async Task TheEventLogsLastDayFilterLeavesOutOlderEvents()
     {
         using var server = new ServerFixture();
