@@ -91,4 +91,19 @@ public sealed class MiningExtractionTests
         Assert.Equal(80, Left(deposit), 6);
         Assert.Equal(20, Stock(colony, 1), 6);
     }
+
+    [Fact]
+    public void ACivilianMiningColonyWithNoPopulationIsMinedOncePerCycle()
+    {
+        // No people, one civilian mining complex and a stored total of 730 tons a year.
+        var colony = _sim.World.CreateEntity();
+        colony.Set(new ColonyComponent());
+        colony.Set(new ColonyIndustryCapacityComponent { CivilianMiningComplexCount = 1, TotalMiningRate = 730 });
+        colony.Set(new CmcColonyTag());
+        var deposit = Deposit(colony.Id, mineral: 1, amount: 100, accessibility: 1.0);
+
+        // Ten days of 730 tons a year take 20 tons from the deposit.
+        _sim.RunDays(10.1);
+        Assert.Equal(80, Left(deposit), 6);
+    }
 }
