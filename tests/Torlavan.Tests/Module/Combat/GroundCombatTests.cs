@@ -3,10 +3,13 @@ using Torlavan.Engine.ECS;
 using Torlavan.Engine.Events;
 using Torlavan.Engine.Logging;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Combat.Events;
+using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.GroundCombat.Data;
 using Torlavan4X.Core.Features.GroundCombat.Systems;
+using Torlavan4X.Core.Features.Ship.Components;
 
 namespace Torlavan.Tests.Module.Combat;
 
@@ -141,6 +144,45 @@ public sealed class GroundCombatTests
         var held = Assert.Single(prisoners);
         Assert.Equal((colony.Id, third, species, 7), (held.HoldingColonyId, held.PrisonerRaceId, held.PrisonerSpeciesId, held.NumPrisoners));
         Assert.Null(_world.GetEntity(beaten.Id));
+    }
+
+    [Fact]
+    public void BoardersWhoCaptureOneShipOfAFleetTakeThatShipAloneIntoAFleetOfTheirOwn()
+    {
+        EntityId defender = _world.CreateEntity().Id, boarders = _world.CreateEntity().Id;
+        // The boarders ride a transport whose class has a boarding-capable component.
+        var design = _world.CreateEntity();
+        design.Set(new ComponentDesign { StatsJson = "{\"boarding_capable\": true}" });
+        var transportClass = _world.CreateEntity();
+        _world.CreateEntity().Set(new ClassComponent { ShipClassEntityId = transportClass.Id.Id, ComponentDesignEntityId = design.Id.Id, Quantity = 1 });
+        var transport = _world.CreateEntity();
+        transport.Set(new ShipClassRef { ClassEntityId = transportClass.Id.Id });
+        var marines = _world.CreateEntity();
+        marines.Set(new GroundUnitClassDef { BaseType = GroundUnitBaseType.Infantry, Size = 1f });
+        _world.CreateEntity().Set(new GroundUnitCapability { UnitClassDefEntityId = marines.Id, CapabilityType = 1 });
+        var formation = _world.CreateEntity();
+        formation.Set(new GroundFormation { RaceEntityId = boarders, ShipEntityId = transport.Id });
+        _world.CreateEntity().Set(new GroundFormationElement { FormationEntityId = formation.Id, UnitClassDefEntityId = marines.Id, UnitCount = 10, Morale = 100 });
+
+        // Two defender ships share a fleet; the target has no crew left, so it falls at once.
+        var fleet = _world.CreateEntity();
+        fleet.Set(new FleetComponent { RaceEntityId = defender.Id, ShipCount = 2 });
+        var target = _world.CreateEntity();
+        target.Set(new ShipInstance { RaceEntityId = defender.Id });
+        target.Set(new ShipCrew { CurrentCrewTotal = 0 });
+        target.Set(new ShipFleetRef { FleetEntityId = fleet.Id.Id });
+        var other = _world.CreateEntity();
+        other.Set(new ShipInstance { RaceEntityId = defender.Id });
+        other.Set(new ShipFleetRef { FleetEntityId = fleet.Id.Id });
+        _world.CreateEntity().Set(new BoardingAttempt { AttackerFormationEntityId = formation.Id, TargetShipEntityId = target.Id, RequiredSeconds = 1 });
+
+        new ColonyConquestSystem().Update(_world, new GameTime(1, 1, 1));
+
+        Assert.Equal(boarders.Id, target.Get<ShipInstance>().RaceEntityId);
+        Assert.Equal((defender.Id, 1), (fleet.Get<FleetComponent>().RaceEntityId, fleet.Get<FleetComponent>().ShipCount));
+        Assert.Equal(fleet.Id.Id, other.Get<ShipFleetRef>().FleetEntityId);
+        var capturedFleet = _world.GetEntity(new EntityId(target.Get<ShipFleetRef>().FleetEntityId, 0))!;
+        Assert.Equal((boarders.Id, 1), (capturedFleet.Get<FleetComponent>().RaceEntityId, capturedFleet.Get<FleetComponent>().ShipCount));
     }
 
     private EntityId AddFormation(int colonyId, EntityId raceId, GroundFieldPosition position, EntityId unitClassId)
