@@ -7,6 +7,9 @@ using Torlavan.Tests.Server;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Galaxy;
 using Torlavan4X.Core.Features.Ship.Components;
+using Torlavan4X.Core.Features.Ship.Data;
+using Torlavan4X.Core.Features.Survey.Components;
+using Torlavan4X.Core.Features.SystemView;
 
 namespace Torlavan.Tests.Module.SystemView;
 
@@ -290,6 +293,20 @@ public sealed class SystemViewTests(SystemViewTests.QuickStartedGame game) : ICl
         foreach (var layer in new[] { "populated", "fleet_locations" })
             Assert.NotEqual(0UL, layers.FlagsLow & (1UL << GalaxyLayerRegistry.IndexOf(layer)));
         Assert.Equal(0UL, layers.FlagsLow & (1UL << GalaxyLayerRegistry.IndexOf("alien_controlled")));
+    }
+
+    [Fact]
+    public void TheSurveyLocationDestinationsOfASystemAreThatSystemsOwn()
+    {
+        var sol = game.FindBody("Sol");
+        var filters = Enum.GetValues<DestinationFilterCategory>().ToDictionary(c => c, c => c == DestinationFilterCategory.SurveyLocations);
+
+        var listed = DestinationListBuilder.Build(game.World, sol, EntityId.Invalid, EntityId.Invalid, filters).Select(o => o.Value?.ToString()).ToList();
+
+        var solLocations = game.World.GetComponents<SurveyLocationComponent>().Where(l => l.Component.SystemEntityId == sol.Id).Select(l => l.Id.Id.ToString()).ToList();
+        Assert.NotEmpty(solLocations);
+        Assert.True(game.World.GetComponents<SurveyLocationComponent>().Count > solLocations.Count, "Only Sol has survey locations.");
+        Assert.Equal(solLocations.Order(), listed.Order());
     }
 
     private static Func<JsonElement, bool> Is(string orderText) => r => r.GetProperty("orderText").GetString() == orderText;
