@@ -1,4 +1,7 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Torlavan.Api;
+using Torlavan4X.Core.Components;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
@@ -94,6 +97,25 @@ public sealed class SweepNavalOrdersTests
         await player.SendCommandAsync("core.system_view.add_naval_movement_order");
 
         await player.WaitForAsync("UI.Patch", u => Has(u, "naval_status", v => v.GetString()!.StartsWith("Queued")), since);
+    }
+
+    [Fact]
+    public async Task AShipDeletedInTheNavalWindowIsNoLongerCountedInItsFleet()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var created = (await server.StageAsync("spawn_fleet", new { player = "Humans", at = "Earth", ships = 2, @class = "Columbus" })).GetProperty("created");
+        long Id(int i) => created[i].GetProperty("id").GetProperty("id").GetInt64();
+        var fleet = server.Services.GetRequiredService<IWorld>().GetEntity(new EntityId(Id(0)))!;
+        Assert.Equal(2, fleet.Get<FleetComponent>().ShipCount);
+        await player.SendAndWaitForViewAsync("core.toggle_naval_organization", null, "naval_organization");
+        await player.SendCommandAsync("core.system_view.select_naval_node", new { nodeType = "Ship", entityId = Id(2) });
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.system_view.confirm_naval_delete");
+        await player.WaitForAsync("UI.Patch", u => Has(u, "naval_status", v => v.GetString() == "Deleted ship."), since);
+
+        Assert.Equal(1, fleet.Get<FleetComponent>().ShipCount);
     }
 
     private static IEnumerable<string> Ids(JsonElement node)
