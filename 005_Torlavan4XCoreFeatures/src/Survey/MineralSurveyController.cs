@@ -1559,9 +1559,9 @@ internal sealed class MineralSurveyController
             return 0;
         }
 
-        // Invariant culture is tried first, so "1,000.5" works everywhere. The current culture is
-        // the fallback. Negative values clamp to 0.
-        return double.TryParse(rawValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double value)
+        // Invariant culture without group separators is tried first, so "1.5" works everywhere. The
+        // current culture is the fallback for input such as "1,5". Negative values clamp to 0.
+        return double.TryParse(rawValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double value)
             || double.TryParse(rawValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
             ? Math.Max(0, value)
             : 0;
