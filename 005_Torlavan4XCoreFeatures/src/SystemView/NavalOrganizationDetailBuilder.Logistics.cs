@@ -24,7 +24,7 @@ namespace Torlavan4X.Core.Features.SystemView;
 internal static partial class NavalOrganizationDetailBuilder
 {
     // Not built: the first commit's copies of BuildFleetTransportedRows, BuildFormationAnchorTree,
-    // BuildFormationThreatTree and BuildMovementOrderRows. NavalOrganizationDetailBuilder.7.cs holds the same
+    // BuildFormationThreatTree and BuildMovementOrderRows. NavalOrganizationDetailBuilder.FleetDetail.cs holds the same
     // methods, with the same signatures, in fuller form, and that copy is built (see the README).
 #if NAVAL_ORG_BUILDER_4_COPIES
     /// <summary>
