@@ -26,7 +26,7 @@ internal static partial class NavalOrganizationDetailBuilder
     // Not built: the first commit's copies of BuildFleetTransportedRows, BuildFormationAnchorTree,
     // BuildFormationThreatTree and BuildMovementOrderRows. NavalOrganizationDetailBuilder.FleetDetail.cs holds the same
     // methods, with the same signatures, in fuller form, and that copy is built (see the README).
-#if NAVAL_ORG_BUILDER_4_COPIES
+#if NAVAL_ORG_BUILDER_FIRST_COPIES
     /// <summary>
     /// Aggregates the combined cargo footprint of every ship in the fleet (minerals, installations,
     /// component designs, ordnance and colonists) for the Transported Cargo tab. Pure data —
@@ -262,7 +262,7 @@ internal static partial class NavalOrganizationDetailBuilder
         };
     }
 
-#if NAVAL_ORG_BUILDER_4_COPIES
+#if NAVAL_ORG_BUILDER_FIRST_COPIES
     internal static List<TreeNodeDefinition> BuildFormationThreatTree(
         IWorld world,
         EntityId fleetId,
@@ -492,7 +492,7 @@ internal static partial class NavalOrganizationDetailBuilder
         return rows;
     }
 
-#if NAVAL_ORG_BUILDER_4_COPIES
+#if NAVAL_ORG_BUILDER_FIRST_COPIES
     internal static List<Dictionary<string, object?>> BuildMovementOrderRows(IWorld world, EntityId fleetId, EntityId viewerFactionId)
     {
         var actionDetailsByWaypoint = new Dictionary<long, List<(int ActionType, string Details, int SourceId, int Quantity)>>();
