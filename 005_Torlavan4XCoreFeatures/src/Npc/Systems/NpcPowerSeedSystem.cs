@@ -1,4 +1,0 @@
-using Torlavan4X.Core.Features.Npc.Data;
-using Torlavan4X.Core.Features.Race;
-
-namespace Torlavan4X.Core.Features.Npc.Systems;
