@@ -53,11 +53,11 @@ internal sealed class ClassDesignShipsInClassAutoRefreshSystem : ISystem
                 continue;
 
             var rows = ClassDesignShipsInClassBuilder.Instance.BuildRows(
-                ((IFeatureWorldContext)_featureContext).World,
-                ((IFeatureDataContext)_featureContext).Registry,
+                _featureContext.World,
+                _featureContext.Registry,
                 state.SelectedClassId);
 
-            ((IFeatureNetworkContext)_featureContext).Network.SendToConnection(connectionId, "UI.Patch", new
+            _featureContext.Network.SendToConnection(connectionId, "UI.Patch", new
             {
                 ops = new object[]
                 {

@@ -613,7 +613,7 @@ namespace Torlavan4X.Core.Features.CommandPalette
                 {
                     x = visuals.WorldXAu,
                     y = visuals.WorldYAu,
-                    entityId = (long)bodyId.Id,
+                    entityId = bodyId.Id,
                     kind = "body",
                     reason = "body_focus",
                 });
@@ -658,7 +658,7 @@ namespace Torlavan4X.Core.Features.CommandPalette
                 {
                     x = focus.WorldX,
                     y = focus.WorldY,
-                    entityId = (long)focus.FleetId.Id,
+                    entityId = focus.FleetId.Id,
                     kind = "fleet",
                     reason = "fleet_focus",
                 });

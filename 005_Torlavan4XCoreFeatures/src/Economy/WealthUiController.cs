@@ -24,7 +24,7 @@ public sealed class WealthUiController
 {
     public void PopulateWealthTab(WidgetDefinition root, IFeatureContext context, string connectionId)
     {
-        PopulateWealthTab(root, ((IFeatureWorldContext)context).World, connectionId);
+        PopulateWealthTab(root, context.World, connectionId);
     }
 
     public void PopulateWealthTab(WidgetDefinition root, IWorld world, string connectionId)

@@ -93,7 +93,7 @@ internal sealed class SensorContactStreamService : IDisposable
         if (factionId <= 0)
             yield break;
 
-        var faction = _world.GetEntity(new EntityId((long)factionId));
+        var faction = _world.GetEntity(new EntityId(factionId));
         if (faction == null || !faction.Has<global::Torlavan4X.Core.Components.RaceComponent>())
             yield break;
 
@@ -165,7 +165,7 @@ internal sealed class SensorContactStreamService : IDisposable
 
     private string ResolveDescription(in SensorContact contact)
     {
-        var target = _world.GetEntity(new EntityId((long)contact.TargetEntityId));
+        var target = _world.GetEntity(new EntityId(contact.TargetEntityId));
         if (target != null)
         {
             if (target.Has<ShipInstance>())

@@ -25,8 +25,8 @@ public sealed class SpaceMasterEditFeature : IFeature
 
     public void OnEnable(IFeatureContext context)
     {
-        _world = ((IFeatureWorldContext)context).World;
-        _network = ((IFeatureNetworkContext)context).Network;
+        _world = context.World;
+        _network = context.Network;
     }
 
     public void OnDisable()

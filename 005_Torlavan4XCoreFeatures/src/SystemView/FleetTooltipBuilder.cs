@@ -262,7 +262,7 @@ internal static class FleetTooltipBuilder
             // shields below.
             if (fuelStats.FuelCapacity > 0)
             {
-                double fuelPct = (double)resources.Fuel / fuelStats.FuelCapacity * 100;
+                double fuelPct = resources.Fuel / fuelStats.FuelCapacity * 100;
                 rows.Add(TooltipBuilder.ProgressSection("Fuel",
                     resources.Fuel, fuelStats.FuelCapacity, GetProgressVariant(fuelPct)));
             }
@@ -270,7 +270,7 @@ internal static class FleetTooltipBuilder
             // MSP progress bar
             if (fuelStats.MSPStored > 0)
             {
-                double mspPct = (double)resources.MaintSupplyPoints / fuelStats.MSPStored * 100;
+                double mspPct = resources.MaintSupplyPoints / fuelStats.MSPStored * 100;
                 rows.Add(TooltipBuilder.ProgressSection("MSP",
                     resources.MaintSupplyPoints, fuelStats.MSPStored,
                     GetProgressVariant(mspPct)));
@@ -279,7 +279,7 @@ internal static class FleetTooltipBuilder
             // Shield progress bar
             if (snapshot.ShipShields.TryGetValue(shipId, out var shields) && shields.MaxStrength > 0)
             {
-                double shieldPct = (double)shields.CurrentStrength / shields.MaxStrength * 100;
+                double shieldPct = shields.CurrentStrength / shields.MaxStrength * 100;
                 rows.Add(TooltipBuilder.ProgressSection("Shields",
                     shields.CurrentStrength, shields.MaxStrength,
                     GetProgressVariant(shieldPct)));

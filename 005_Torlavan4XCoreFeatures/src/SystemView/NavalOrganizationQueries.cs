@@ -1410,13 +1410,13 @@ internal static class NavalOrganizationQueries
             return 0.0;
         }
 
-        var referenceTime = (double)shipInstance.ConstructedGameTime;
+        var referenceTime = shipInstance.ConstructedGameTime;
         if (snapshot.ShipTimestamps.TryGetValue(shipId, out var ts) && ts.LastOverhaulGameTime > 0)
         {
-            referenceTime = (double)ts.LastOverhaulGameTime;
+            referenceTime = ts.LastOverhaulGameTime;
         }
 
-        var elapsedSeconds = Math.Max(0.0, (double)snapshot.GameTime.TotalTime - referenceTime);
+        var elapsedSeconds = Math.Max(0.0, snapshot.GameTime.TotalTime - referenceTime);
         return elapsedSeconds / (60.0 * 60.0 * 24.0 * 365.0);
     }
 

@@ -777,7 +777,7 @@ internal sealed partial class SystemViewerController
         if (!entity.Has<OrbitComponent>())
             return "--";
 
-        var argRadians = (double)entity.Get<OrbitComponent>().ArgumentOfPerihelion;
+        var argRadians = entity.Get<OrbitComponent>().ArgumentOfPerihelion;
         if (argRadians <= 0)
             return "--";
 

@@ -236,7 +236,7 @@ public sealed class LeaderGenerationSystem : ISystem
 
         leader.Set(new ResearchSpecializationComponent
         {
-            Field = (FixedString32)RankHelper.GetResearchFieldId(researchArea),
+            Field = RankHelper.GetResearchFieldId(researchArea),
             BonusPercent = bonusPercent,
             MaxLabs = maxLabs,
             ResearchAdminBonus = researchAdminBonus,

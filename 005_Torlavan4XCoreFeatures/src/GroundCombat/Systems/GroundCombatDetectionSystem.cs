@@ -40,7 +40,7 @@ namespace Torlavan4X.Core.Features.GroundCombat.Systems
 
                 // PopulationId is used directly as the body id key, matching SystemBodyEntityId.Id
                 // on states.
-                int bodyId = (int)formation.PopulationId;
+                int bodyId = formation.PopulationId;
                 if (!zones.TryGetValue(bodyId, out BodyCombatZone? zone))
                 {
                     zone = new BodyCombatZone();

@@ -276,7 +276,7 @@ internal sealed partial class GroundForcesUiController
             if (element.FormationTemplateEntityId != state.SelectedTemplateId)
                 return;
 
-            IEntityRef? unitEntity = ((IFeatureWorldContext)context).World.GetEntity(element.UnitClassDefEntityId);
+            IEntityRef? unitEntity = context.World.GetEntity(element.UnitClassDefEntityId);
             // A unit class that no longer resolves adds nothing to size or cost, although
             // AppendLine still lists the element.
             if (unitEntity == null || !unitEntity.Has<GroundUnitClassDef>())
@@ -294,7 +294,7 @@ internal sealed partial class GroundForcesUiController
             if (element.FormationTemplateEntityId != state.SelectedTemplateId)
                 return;
 
-            string unitName = ResolveEntityName(((IFeatureWorldContext)context).World, element.UnitClassDefEntityId);
+            string unitName = ResolveEntityName(context.World, element.UnitClassDefEntityId);
             sb.AppendLine($"{element.Units}x {unitName}");
         }
     }

@@ -36,7 +36,7 @@ public sealed class ContactCleanupSystem : ISystem
                 return;
             }
 
-            var target = world.GetEntity(new EntityId((long)contact.TargetEntityId));
+            var target = world.GetEntity(new EntityId(contact.TargetEntityId));
             if (target == null ||
                 (target.Has<ShipInstance>() && target.Get<ShipInstance>().Destroyed))
             {

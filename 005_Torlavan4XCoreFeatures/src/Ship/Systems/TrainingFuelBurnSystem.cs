@@ -36,7 +36,7 @@ public sealed class TrainingFuelBurnSystem : ISystem
             if (admin.AdminTypeId != TrainingAdminTypeId)
                 return;
 
-            var adminEntityId = (long)adminId.Id;
+            var adminEntityId = adminId.Id;
             world.ForEach((EntityId fleetId, ref FleetComponent fleet) =>
             {
                 if (fleet.AdminCommandEntityId != adminEntityId)
