@@ -303,8 +303,7 @@ public static class NprSpawner
             }
         }
 
-        var result = FindBestUncolonizedPlanet(world, species);
-        return result;
+        return FindBestUncolonizedPlanet(world, species);
     }
 
     /// <summary>Find the best uncolonized planet for the given species, avoiding Sol where possible.</summary>
