@@ -46,7 +46,7 @@ using System.Text.Json;
 
 namespace Torlavan.Server;
 
-/// <summary>Service registration split from Program for maintainability (api.md §Program (Server) decomposition).</summary>
+/// <summary>Service registration split from Program for maintainability.</summary>
 internal static class ProgramServiceCollectionExtensions
 {
     /// <summary>
@@ -131,7 +131,7 @@ internal static class ProgramServiceCollectionExtensions
         {
             // 131072 = 128 × 1024 bytes; SignalR does not accept incoming messages larger than
             // this.
-            options.MaximumReceiveMessageSize = 131072; // 128 KiB cap for gateway batches / invokes (SIGNALR_BACKEND §3 M4)
+            options.MaximumReceiveMessageSize = 131072; // 128 KiB cap for gateway batches / invokes
             // At most 20 items are buffered per client upload stream.
             options.StreamBufferCapacity = 20;
         });
@@ -302,7 +302,7 @@ internal static class ProgramServiceCollectionExtensions
         services.Configure<Torlavan.Api.External.ExternalApiOptions>(builder.Configuration.GetSection("ExternalApi"));
         services.AddSingleton<ExternalToolPairingService>();
         services.AddSingleton<ExternalEventBroker>();
-        // Ingress side is backed by the broker; the pusher interface is implemented by the hub side (API §13.5).
+        // Ingress side is backed by the broker; the pusher interface is implemented by the hub side.
         services.AddSingleton<IExternalEventIngress>(sp => sp.GetRequiredService<ExternalEventBroker>());
         services.AddSingleton<IExternalEventPusher, HubContextExternalEventPusher>();
         services.AddSingleton<IExternalQueryDispatcher, StagecraftExternalQueryDispatcher>();

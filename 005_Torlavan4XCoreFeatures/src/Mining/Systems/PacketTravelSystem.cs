@@ -16,7 +16,6 @@ namespace Torlavan4X.Core.Features.Mining.Systems;
 /// window. A packet whose destination despawned mid-flight enters the delivery
 /// window where it stands and deposits nothing; its PacketMineral rows are
 /// destroyed together with the packet.
-/// Spec §22.10a.
 /// </summary>
 public sealed class PacketTravelSystem : ISystem
 {

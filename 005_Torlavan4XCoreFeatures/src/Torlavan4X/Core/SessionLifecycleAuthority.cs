@@ -29,7 +29,7 @@ using System.Collections.Generic;
 namespace Torlavan4X.Core;
 
 /// <summary>
-/// DR-016 §7.7 — session lifecycle authority. Stores the current session
+/// Session lifecycle authority. Stores the current session
 /// envelope in world state and owns session-bound instance data creation and
 /// reset.
 ///

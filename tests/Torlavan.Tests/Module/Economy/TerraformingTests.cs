@@ -66,7 +66,7 @@ public sealed class TerraformingTests
         for (var i = 0; i < 300 && !session.World.GetEntity(earthId)!.Has<TerraformRateComponent>(); i++)
             await Task.Delay(100);
         // A look from the test's thread may catch the loop in the middle of a step, so a few looks
-        // may miss; without the mend a third of them or more found the fleet chasing Earth.
+        // may miss; a fleet that chased Earth instead would miss a third of them or more.
         var outOfOrbit = 0;
         for (var i = 0; i < 60; i++)
         {
