@@ -690,8 +690,8 @@ namespace Torlavan4X.Core.Features.SystemView
             }
 
             PositionComponent pos = system.Get<PositionComponent>();
-            double cx = Math.Abs(pos.X) >= 1000f ? pos.X / 1.496e8 : (double)pos.X;
-            double cy = Math.Abs(pos.Y) >= 1000f ? pos.Y / 1.496e8 : (double)pos.Y;
+            double cx = Math.Abs(pos.X) >= 1000f ? pos.X / OrbitalMath.AU_KM : (double)pos.X;
+            double cy = Math.Abs(pos.Y) >= 1000f ? pos.Y / OrbitalMath.AU_KM : (double)pos.Y;
             context.Network.SendToConnection(
                 connectionId,
                 "SystemView.CenterOn",
