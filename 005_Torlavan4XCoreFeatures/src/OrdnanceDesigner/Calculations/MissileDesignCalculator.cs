@@ -322,7 +322,7 @@ namespace Torlavan4X.Core.Features.OrdnanceDesigner.Calculations
             double warheadMsp = Math.Max(1.0, input.WarheadMsp);
             double[] materialCosts = new double[11];
             double cost = Math.Round(warheadMsp / 5.0, 3);
-            AddMaterial(materialCosts, 6, cost);
+            AddMaterial(materialCosts, VendariteIndex, cost);
 
             OrdnanceType ordnanceType;
             double groundAp;
