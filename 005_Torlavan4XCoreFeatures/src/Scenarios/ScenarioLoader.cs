@@ -1146,7 +1146,7 @@ public static class ScenarioLoader
             // variable name. Otherwise the distance is the length of the offset; for example, X 3
             // and Y 4 give 5.
             var distanceAu = def.Distance > 0
-                ? def.Distance * 1.496e8
+                ? def.Distance * OrbitalMath.AU_KM
                 : Math.Sqrt(def.X * def.X + def.Y * def.Y);
 
             var jumpEntity = world.CreateEntity();
