@@ -853,30 +853,16 @@ public sealed class SpeedConsensusFeature : IFeature
 
         // Every client first receives the classes of a player without a request, replacing any
         // lock marks; players with a request get their own highlight below.
-        var baseMode = new List<object>();
-        foreach (var (speed, itemId) in HudSpeedItems)
-        {
-            var classes = new List<string>();
-            if (NearlyEquals(speed, effectiveSpeed))
-            {
-                classes.Add("ps-option--consensus-active");
-            }
-            else if (requestingPlayersByItemId.TryGetValue(itemId, out var requesting) && requesting.Count > 0)
-            {
-                classes.Add("ps-option--request-ghost");
-            }
-
-            baseMode.Add(new { Id = itemId, Property = "Classes", Value = classes });
-        }
-
-        network.BroadcastEvent("UI.Patch", new { Actions = baseMode });
+        network.BroadcastEvent("UI.Patch", new { Actions = HighlightActions(null, null) });
 
         // Highlight ticks per-player.
         foreach (var player in requestedSpeedByPlayer)
         {
-            var playerId = player.Key;
-            var playerSpeed = player.Value;
+            network.SendToPlayer(player.Key, "UI.Patch", new { Actions = HighlightActions(player.Key, player.Value) });
+        }
 
+        List<object> HighlightActions(string? playerId, double? playerSpeed)
+        {
             var actions = new List<object>();
             foreach (var (speed, itemId) in HudSpeedItems)
             {
@@ -888,7 +874,7 @@ public sealed class SpeedConsensusFeature : IFeature
                 }
 
                 // The player's own choice wins over the ghost mark for the same item.
-                if (NearlyEquals(speed, playerSpeed))
+                if (playerSpeed.HasValue && NearlyEquals(speed, playerSpeed.Value))
                 {
                     classes.Add("ps-option--user-choice");
                 }
@@ -910,7 +896,7 @@ public sealed class SpeedConsensusFeature : IFeature
                 actions.Add(new { Id = itemId, Property = "Classes", Value = classes });
             }
 
-            network.SendToPlayer(playerId, "UI.Patch", new { Actions = actions });
+            return actions;
         }
     }
 
