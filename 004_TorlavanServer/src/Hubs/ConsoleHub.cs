@@ -16,7 +16,6 @@ public sealed class ConsoleHub : Hub
     private readonly ServerConfig _serverConfig;
     private readonly IHostApplicationLifetime _hostApplicationLifetime;
     private readonly GameLoopDispatcher _loop;
-    private CancellationTokenRegistration _shutdownAbortRegistration;
 
     public ConsoleHub(IConsoleService console, IGameLogger logger, IServiceProvider services, IOptions<ServerConfig> serverConfig,
         IHostApplicationLifetime hostApplicationLifetime, GameLoopDispatcher loop)
@@ -32,17 +31,12 @@ public sealed class ConsoleHub : Hub
     public override async Task OnConnectedAsync()
     {
         await base.OnConnectedAsync();
-        _shutdownAbortRegistration = HubShutdownAbort.RegisterAbortOnShutdown(Context, _hostApplicationLifetime);
-        Context.Items[nameof(_shutdownAbortRegistration)] = _shutdownAbortRegistration;
+        HubShutdownAbort.RegisterAbortOnShutdown(Context, _hostApplicationLifetime);
     }
 
     public override async Task OnDisconnectedAsync(Exception? exception)
     {
-        if (Context.Items.TryGetValue(nameof(_shutdownAbortRegistration), out var registration)
-            && registration is CancellationTokenRegistration shutdownAbortRegistration)
-        {
-            shutdownAbortRegistration.Dispose();
-        }
+        HubShutdownAbort.Release(Context);
         await base.OnDisconnectedAsync(exception);
     }
 

@@ -70,7 +70,7 @@ public sealed class GameHub : Hub<IGameClient>
     public override async Task OnConnectedAsync()
     {
         await base.OnConnectedAsync();
-        Context.Items[nameof(HubShutdownAbort)] = HubShutdownAbort.RegisterAbortOnShutdown(Context, _lifetime);
+        HubShutdownAbort.RegisterAbortOnShutdown(Context, _lifetime);
         OpenConnections[Context.ConnectionId] = Context;
 
         var (playerId, refusal) = await IdentifyAsync();
@@ -92,8 +92,7 @@ public sealed class GameHub : Hub<IGameClient>
 
     public override async Task OnDisconnectedAsync(Exception? exception)
     {
-        if (Context.Items.TryGetValue(nameof(HubShutdownAbort), out var registration) && registration is CancellationTokenRegistration r)
-            r.Dispose();
+        HubShutdownAbort.Release(Context);
         OpenConnections.TryRemove(Context.ConnectionId, out _);
 
         // A refused connection was never mapped, so this raises nothing for it.

@@ -10,9 +10,15 @@ namespace Torlavan.Server.Hubs;
 internal static class HubShutdownAbort
 {
     /// <summary>
-    /// Aborts the connection once the application starts stopping. Dispose the registration when
-    /// the connection ends.
+    /// Aborts the connection once the application starts stopping. The registration is kept in the
+    /// connection's items until <see cref="Release"/>, when the connection ends.
     /// </summary>
-    public static CancellationTokenRegistration RegisterAbortOnShutdown(HubCallerContext context, IHostApplicationLifetime lifetime)
-        => lifetime.ApplicationStopping.Register(static state => ((HubCallerContext)state!).Abort(), context);
+    public static void RegisterAbortOnShutdown(HubCallerContext context, IHostApplicationLifetime lifetime)
+        => context.Items[nameof(HubShutdownAbort)] = lifetime.ApplicationStopping.Register(static state => ((HubCallerContext)state!).Abort(), context);
+
+    public static void Release(HubCallerContext context)
+    {
+        if (context.Items.TryGetValue(nameof(HubShutdownAbort), out var registration) && registration is CancellationTokenRegistration r)
+            r.Dispose();
+    }
 }
