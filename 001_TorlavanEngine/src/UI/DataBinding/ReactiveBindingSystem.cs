@@ -114,7 +114,7 @@ public sealed class ReactiveBindingSystem : ISystem
     private void RegisterWatches(UiElement element, IBindingContext? inherited, EcsChangeTracker tracker)
     {
         // A context inherited from the previous root entity or root context follows the root to its new context.
-        if ((element.EcsDataContext is EcsBindingContext stale && stale.EntityId == _lastRootEntityId) || (_lastRootContext != null && ReferenceEquals(element.EcsDataContext, _lastRootContext))) element.EcsDataContext = null;
+        if (IsInheritedFromLastRoot(element.EcsDataContext)) element.EcsDataContext = null;
         var effectiveContext = element.EcsDataContext ?? inherited;
         
         // Propagate for traversal
@@ -152,9 +152,13 @@ public sealed class ReactiveBindingSystem : ISystem
         }
     }
 
+    private bool IsInheritedFromLastRoot(IBindingContext? context)
+        => (context is EcsBindingContext stale && stale.EntityId == _lastRootEntityId)
+           || (_lastRootContext != null && ReferenceEquals(context, _lastRootContext));
+
     private void RegisterWatches(TreeView.Node node, IBindingContext? inherited, EcsChangeTracker tracker)
     {
-        if ((node.EcsDataContext is EcsBindingContext stale && stale.EntityId == _lastRootEntityId) || (_lastRootContext != null && ReferenceEquals(node.EcsDataContext, _lastRootContext))) node.EcsDataContext = null;
+        if (IsInheritedFromLastRoot(node.EcsDataContext)) node.EcsDataContext = null;
         var effectiveContext = node.EcsDataContext ?? inherited;
         
         if (effectiveContext != null && node.EcsDataContext == null)
