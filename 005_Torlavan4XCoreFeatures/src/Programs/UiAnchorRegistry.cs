@@ -12,8 +12,6 @@ public sealed class UiAnchorRegistry : IUiAnchorRegistry
     /// Every read and write of this list goes through _lock, including the removal done by
     /// Registration.Dispose.
     /// </summary>
-    private readonly List<AnchorWidgetDefinition> _contributions = new();
-    // Parallel to _contributions: the handle that owns the contribution at the same index.
     private readonly List<Registration> _registrations = new();
 
     public IDisposable Register(AnchorWidgetDefinition contribution)
@@ -30,7 +28,6 @@ public sealed class UiAnchorRegistry : IUiAnchorRegistry
         {
             // Duplicates are allowed. Registering the same contribution twice adds it twice, and
             // each registration's Dispose removes one occurrence.
-            _contributions.Add(contribution);
             _registrations.Add(registration);
         }
 
@@ -45,14 +42,8 @@ public sealed class UiAnchorRegistry : IUiAnchorRegistry
     {
         lock (_lock)
         {
-            for (int i = _contributions.Count - 1; i >= 0; i--)
-            {
-                if (string.Equals(_contributions[i].OwnerFeatureId, ownerFeatureId, StringComparison.Ordinal))
-                {
-                    _contributions.RemoveAt(i);
-                    _registrations.RemoveAt(i);
-                }
-            }
+            _registrations.RemoveAll(r =>
+                string.Equals(r.Contribution.OwnerFeatureId, ownerFeatureId, StringComparison.Ordinal));
         }
     }
 
@@ -63,7 +54,8 @@ public sealed class UiAnchorRegistry : IUiAnchorRegistry
             // OrderBy is a stable sort, so contributions with equal priority keep their
             // registration order. ToList copies the result under the lock, so callers never see
             // later changes.
-            return _contributions
+            return _registrations
+                .Select(r => r.Contribution)
                 .Where(c => string.Equals(c.AnchorId, anchorId, StringComparison.Ordinal))
                 .OrderBy(c => c.Priority)
                 .ToList();
@@ -73,24 +65,20 @@ public sealed class UiAnchorRegistry : IUiAnchorRegistry
     private sealed class Registration : IDisposable
     {
         private readonly UiAnchorRegistry _registry;
-        private readonly AnchorWidgetDefinition _contribution;
+        public AnchorWidgetDefinition Contribution { get; }
 
         public Registration(UiAnchorRegistry registry, AnchorWidgetDefinition contribution)
         {
             _registry = registry;
-            _contribution = contribution;
+            Contribution = contribution;
         }
 
         public void Dispose()
         {
             lock (_registry._lock)
             {
-                int index = _registry._registrations.IndexOf(this);
-                if (index >= 0)
-                {
-                    _registry._contributions.RemoveAt(index);
-                    _registry._registrations.RemoveAt(index);
-                }
+                // Removes this handle itself, so another handle's equal contribution stays.
+                _registry._registrations.Remove(this);
             }
         }
     }
