@@ -838,15 +838,7 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
 
         // If no player entity carries this id, the first player entity found is used instead. The
         // result is Invalid only when the world has no players or that player owns no race.
-        IEntityRef? playerEntity = null, fallbackPlayer = null;
-        world.ForEach((EntityId id, ref PlayerComponent player) =>
-        {
-            fallbackPlayer ??= world.GetEntity(id);
-            if (playerEntity == null && !string.IsNullOrWhiteSpace(playerId) &&
-                string.Equals(player.Name.ToString(), playerId, StringComparison.Ordinal))
-                playerEntity = world.GetEntity(id);
-        });
-        playerEntity ??= fallbackPlayer;
+        var playerEntity = ResolvePlayerEntity(world, playerId);
         if (playerEntity == null) return EntityId.Invalid;
 
         var resolvedRace = EntityId.Invalid;
@@ -858,7 +850,10 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
         return resolvedRace;
     }
 
-    private static bool IsRaceOwnedByPlayer(IWorld world, string raceName, string playerId)
+    /// <summary>
+    /// The player entity named by the id, or the first player entity when none carries it.
+    /// </summary>
+    private static IEntityRef? ResolvePlayerEntity(IWorld world, string playerId)
     {
         IEntityRef? playerEntity = null, fallbackPlayer = null;
         world.ForEach((EntityId id, ref PlayerComponent player) =>
@@ -869,6 +864,12 @@ public sealed partial class OrdnanceDesignerUiFeature : IFeature
                 playerEntity = world.GetEntity(id);
         });
         playerEntity ??= fallbackPlayer;
+        return playerEntity;
+    }
+
+    private static bool IsRaceOwnedByPlayer(IWorld world, string raceName, string playerId)
+    {
+        var playerEntity = ResolvePlayerEntity(world, playerId);
         if (playerEntity == null) return false;
 
         var ownerId = playerEntity.Id;
