@@ -70,15 +70,11 @@ internal sealed partial class TurretDesignerUiController
             updates.Add(new { id = "turret_calc_grid", key = "Sections", value = calcGrid.Sections });
 
         // This must pick the same mode that SetSpecsText used to build the layout. Otherwise a
-        // patch would push the card panel while the layout holds text, or the reverse. In card
-        // mode the status label is left out.
-        var specsResult = TryCalculate(
-            context,
-            TurretDesignerUiFeature.ResolveOwnerRaceId(context.World, TurretDesignerUiFeature.GetPlayerId(connectionId)),
-            TurretDesignerUiFeature.GetOrCreateWeaponSelection(connectionId),
-            TurretDesignerUiFeature.GetOrCreateParameterState(connectionId));
-        if (specsResult.Output != null && ResolveSpecDisplay(context, connectionId) == "card" &&
-            WidgetUtils.FindById(layout, "turret_specs_panel") is PanelDefinition specsPanel)
+        // patch would push the card panel while the layout holds text, or the reverse. SetSpecsText
+        // fills the (empty in the view) specs panel only in card mode with an output. In card mode
+        // the status label is left out.
+        if (ResolveSpecDisplay(context, connectionId) == "card" &&
+            WidgetUtils.FindById(layout, "turret_specs_panel") is PanelDefinition { Children.Count: > 0 } specsPanel)
         {
             updates.Add(new { id = "turret_specs_panel", key = "Children", value = specsPanel.Children });
         }
