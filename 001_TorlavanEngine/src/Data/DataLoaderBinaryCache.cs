@@ -102,8 +102,9 @@ internal sealed class DataLoaderBinaryCache
             var addInternalMethod = typedRegistry.GetType().GetMethod("Add", [type]);
             if (addInternalMethod == null) return false;
 
-            // Items are added while reading, so a failure partway through leaves the earlier items
-            // in the registry even though false is returned.
+            // Every item is read before any is added, so a file that fails partway through leaves
+            // nothing in the registry when false is returned.
+            var items = new List<object>();
             for (var i = 0; i < itemCount; i++)
             {
                 // ReadBinary is called once per item on the shared reader, so it must consume
@@ -112,8 +113,13 @@ internal sealed class DataLoaderBinaryCache
                 var item = readMethod.Invoke(null, [reader]);
                 if (item != null)
                 {
-                    addInternalMethod.Invoke(typedRegistry, [item]);
+                    items.Add(item);
                 }
+            }
+
+            foreach (var item in items)
+            {
+                addInternalMethod.Invoke(typedRegistry, [item]);
             }
 
             _logger.Debug("BinaryCache", $"Loaded {itemCount} {type.Name} items from cache");

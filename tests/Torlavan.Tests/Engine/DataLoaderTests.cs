@@ -21,6 +21,22 @@ public sealed class TestMount
     public string Kind { get; set; } = string.Empty;
 }
 
+public sealed class TestCachedWeapon : IRegistryItem, IBinaryCacheable<TestCachedWeapon>
+{
+    public string Id { get; set; } = string.Empty;
+    public string[] Aliases { get; set; } = Array.Empty<string>();
+    public int Damage { get; set; }
+
+    public static void WriteBinary(BinaryWriter writer, TestCachedWeapon item)
+    {
+        writer.Write(item.Id);
+        writer.Write(item.Damage);
+    }
+
+    public static TestCachedWeapon? ReadBinary(BinaryReader reader) =>
+        new() { Id = reader.ReadString(), Damage = reader.ReadInt32() };
+}
+
 /// <summary>
 /// The DataLoader finds <c>Modules/</c> from the working directory, so these tests run in a
 /// folder of their own, one at a time.
@@ -111,6 +127,33 @@ public sealed class DataLoaderTests : IDisposable
         var weapons = Load();
 
         Assert.Equal(3, weapons.Get("Arms:laser").Damage);
+    }
+
+    [Fact]
+    public void ACacheFileCorruptPartwayLeavesNoneOfItsItemsBehind()
+    {
+        Write("Modules/Arms/module.json", """{ "id": "Arms", "version": "1.0.0" }""");
+        Write("Modules/Arms/Data/cached.mapping.json", $$"""
+            { "id": "cached", "registryType": "{{typeof(TestCachedWeapon).AssemblyQualifiedName}}", "targetPath": "cached.json" }
+            """);
+        Write("Modules/Arms/Data/cached.json", """[ { "id": "laser", "damage": 3 }, { "id": "railgun", "damage": 5 } ]""");
+        var logger = new GameLogger(writeToConsole: false);
+        var registry = new GameRegistry();
+        var loader = new DataLoader(registry, new Catalog(logger), logger, new ComponentRegistry(), new AssetManager(logger));
+        loader.ReloadAll();
+        // The cache just written holds both items; a bad byte in the first id and a cut-off last
+        // item make a file that fails partway.
+        var cacheFile = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Assets", ".cache"), "*.bin")
+            .Single(f => File.ReadAllBytes(f).AsSpan().IndexOf("Arms:laser"u8) >= 0);
+        var bytes = File.ReadAllBytes(cacheFile);
+        bytes[bytes.AsSpan().IndexOf("Arms:laser"u8) + 9] = (byte)'x';
+        File.WriteAllBytes(cacheFile, bytes[..^2]);
+
+        registry = new GameRegistry();
+        new DataLoader(registry, new Catalog(logger), logger, new ComponentRegistry(), new AssetManager(logger)).ReloadAll();
+        File.Delete(cacheFile);
+
+        Assert.Equal(new[] { "Arms:laser", "Arms:railgun" }, registry.Get<TestCachedWeapon>().GetAllIds().OrderBy(id => id));
     }
 
     [Fact]
