@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Torlavan.Api;
 using Torlavan.Api.Modding;
 using Torlavan.Api.Network;
@@ -264,6 +265,12 @@ public sealed class CommandRegistrationService
         };
     }
 
+    private static readonly JsonSerializerOptions PayloadJsonOptions = new()
+    {
+        PropertyNameCaseInsensitive = true,
+        Converters = { new JsonStringEnumConverter() },
+    };
+
     /// <summary>
     /// Converts a raw JSON payload from the event bus to the handler's declared payload type.
     /// </summary>
@@ -329,6 +336,16 @@ public sealed class CommandRegistrationService
                 {
                     return n;
                 }
+            }
+
+            // Any other declared type (a structured payload, float, decimal, enum) is read from
+            // the element by the serializer; a failure falls through to the last resort.
+            try
+            {
+                return element.Deserialize(targetType, PayloadJsonOptions);
+            }
+            catch
+            {
             }
         }
 
