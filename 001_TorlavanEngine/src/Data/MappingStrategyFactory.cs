@@ -46,8 +46,8 @@ public class MappingStrategyFactory
 public class PropertyMappingStrategy : IMappingStrategy
 {
     /// <summary>
-    /// Builds a fresh component, sets one member, and stores it with the entity's Set, so other
-    /// members of any existing component are reset to their defaults.
+    /// Reads the entity's component (or builds a fresh one when it has none), sets one member,
+    /// and stores it with the entity's Set, so members that earlier rules mapped are kept.
     /// </summary>
     public void Apply(IEntityRef entity, JsonElement jsonRoot, MappingRule rule, ComponentRegistry registry)
     {
@@ -61,10 +61,9 @@ public class PropertyMappingStrategy : IMappingStrategy
         if (type == null) return;
 
         var entityType = typeof(IEntityRef);
-        // The result is discarded; only the Set call below writes to the entity.
-        entityType.GetMethod("Get")?.MakeGenericMethod(type);
-
-        object? component = Activator.CreateInstance(type);
+        object? component = entityType.GetMethod("Has")?.MakeGenericMethod(type).Invoke(entity, null) is true
+            ? entityType.GetMethod("Get")?.MakeGenericMethod(type).Invoke(entity, null)
+            : Activator.CreateInstance(type);
         
         // 1. Get Value from JSON
         JsonElement? valueElement = default;
@@ -115,7 +114,7 @@ public class PropertyMappingStrategy : IMappingStrategy
 
     private void SetMemberValue(object target, string memberName, object? value)
     {
-        // A null value leaves the member at the new component's default.
+        // A null value leaves the member as the component held it.
         if (value == null) return;
         var type = target.GetType();
         var field = type.GetField(memberName);
@@ -192,7 +191,10 @@ public class FixedValueStrategy : IMappingStrategy
        var type = registry.GetType(rule.ComponentId);
        if (type == null) return;
 
-       object? component = Activator.CreateInstance(type);
+       // The entity's existing component is read, so members that earlier rules mapped are kept.
+       object? component = typeof(IEntityRef).GetMethod("Has")?.MakeGenericMethod(type).Invoke(entity, null) is true
+           ? typeof(IEntityRef).GetMethod("Get")?.MakeGenericMethod(type).Invoke(entity, null)
+           : Activator.CreateInstance(type);
        
        var fieldInfo = type.GetField(rule.ComponentField);
        var propInfo = type.GetProperty(rule.ComponentField);

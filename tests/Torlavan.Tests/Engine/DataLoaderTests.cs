@@ -37,6 +37,12 @@ public sealed class TestCachedWeapon : IRegistryItem, IBinaryCacheable<TestCache
         new() { Id = reader.ReadString(), Damage = reader.ReadInt32() };
 }
 
+public struct TestHull : Torlavan.Api.IComponent
+{
+    public int Speed;
+    public int Armor;
+}
+
 /// <summary>
 /// The DataLoader finds <c>Modules/</c> from the working directory, so these tests run in a
 /// folder of their own, one at a time.
@@ -154,6 +160,27 @@ public sealed class DataLoaderTests : IDisposable
         File.Delete(cacheFile);
 
         Assert.Equal(new[] { "Arms:laser", "Arms:railgun" }, registry.Get<TestCachedWeapon>().GetAllIds().OrderBy(id => id));
+    }
+
+    [Fact]
+    public void TwoRulesMappingFieldsOfOneComponentBothReachTheBlueprint()
+    {
+        Write("Modules/Arms/module.json", """{ "id": "Arms", "version": "1.0.0" }""");
+        Write("Modules/Arms/Data/hulls.mapping.json", """
+            { "id": "hulls", "targetPath": "hulls.json", "mappings": [
+              { "json": "speed", "component": "test_hull", "field": "Speed" },
+              { "json": "armor", "component": "test_hull", "field": "Armor" } ] }
+            """);
+        Write("Modules/Arms/Data/hulls.json", """[ { "id": "scout", "speed": 5, "armor": 2 } ]""");
+        var logger = new GameLogger(writeToConsole: false);
+        var components = new ComponentRegistry();
+        components.Register<TestHull>("test_hull");
+        var catalog = new Catalog(logger, components);
+
+        new DataLoader(new GameRegistry(), catalog, logger, components, new AssetManager(logger)).ReloadAll();
+
+        var hull = catalog.GetBlueprint("scout").Get<TestHull>();
+        Assert.Equal((5, 2), (hull.Speed, hull.Armor));
     }
 
     [Fact]
