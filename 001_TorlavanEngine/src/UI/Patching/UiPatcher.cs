@@ -99,9 +99,8 @@ public static class UiPatcher
     }
 
     /// <summary>
-    /// TabContainer and TabItem definitions have no case here, so patches cannot add to or look
-    /// inside tab contents, even though the visitor creates them. Modal footers are handled
-    /// separately by the callers.
+    /// Covers every container the visitor creates, tab containers and tab items included. Modal
+    /// footers are handled separately by the callers.
     /// </summary>
     private static IList<WidgetDefinition>? GetChildren(WidgetDefinition widget)
     {
@@ -113,6 +112,8 @@ public static class UiPatcher
         if (widget is StackDefinition stack) return stack.Children;
         if (widget is GridDefinition grid) return grid.Children;
         if (widget is ScrollBoxDefinition scrollBox) return scrollBox.Children;
+        if (widget is TabContainerDefinition tabContainer) return tabContainer.Children;
+        if (widget is TabItemDefinition tabItem) return tabItem.Children;
         return null;
     }
 
