@@ -72,15 +72,9 @@ public sealed class MissileFlightSystem : ISystem
                 missile.PositionY += dy * moveFraction;
             }
 
-            // Endurance is checked after moving, so a salvo still moves on its last tick but is
-            // destroyed before it can detonate on that tick.
+            // Endurance is checked after moving and after the impact check, so a salvo still
+            // moves on its last tick and can detonate on that tick.
             missile.EnduranceRemaining = Math.Max(0.0, missile.EnduranceRemaining - time.DeltaTime);
-
-            if (missile.EnduranceRemaining <= 0.0)
-            {
-                world.DestroyEntity(entityId);
-                continue;
-            }
 
             // Distance is measured again after the move, so arrival within this tick counts as
             // impact.
@@ -91,6 +85,12 @@ public sealed class MissileFlightSystem : ISystem
             if (remainingDistance <= detonationRange)
             {
                 CreateImpactEvent(world, entityId, missile, detonationRange);
+                world.DestroyEntity(entityId);
+                continue;
+            }
+
+            if (missile.EnduranceRemaining <= 0.0)
+            {
                 world.DestroyEntity(entityId);
                 continue;
             }

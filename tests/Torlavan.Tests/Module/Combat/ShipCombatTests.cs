@@ -3,6 +3,8 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
 using Torlavan.Engine.ECS;
+using Torlavan.Engine.Events;
+using Torlavan.Engine.Logging;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Module.Ships;
@@ -292,5 +294,24 @@ public sealed class ShipCombatTests
         Assert.Equal(live.Id, onLive.Get<ShipFireControlInstance>().TargetEntityId);
         Assert.Equal(EntityId.Invalid, orphanWeapon.Get<WeaponAssignment>().AssignedFCId);
         Assert.Equal(onLive.Id, weapon.Get<WeaponAssignment>().AssignedFCId);
+    }
+
+    [Fact]
+    public void ASalvoThatReachesItsTargetOnItsLastSecondOfEnduranceStillHits()
+    {
+        var target = _world.CreateEntity();
+        target.Set(new FleetComponent { X = 1000 });
+        var salvo = _world.CreateEntity();
+        salvo.Set(new MissileSalvo
+        {
+            MissileCount = 1, MissileSpeed = 1000, EnduranceRemaining = 1,
+            TargetEntityId = target.Id, CurrentDetonationRange = 10,
+        });
+
+        new MissileFlightSystem(new EventBus(new GameLogger(writeToConsole: false))).Update(_world, new GameTime(1, 1, 1));
+
+        var impacts = new List<MissileImpactEvent>();
+        _world.ForEach((EntityId _, ref MissileImpactEvent e) => impacts.Add(e));
+        Assert.Equal(target.Id, Assert.Single(impacts).TargetEntityId);
     }
 }
