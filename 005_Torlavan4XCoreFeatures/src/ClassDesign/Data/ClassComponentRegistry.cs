@@ -38,7 +38,7 @@ public static class ClassComponentRegistry
     }
 
     /// <summary>
-    /// All buildable fighter classes (FighterClass flag, or TotalSize above 10 up to 20) for industry setup.
+    /// All buildable fighter classes (FighterClass flag, or TotalSize above 0 up to 10) for industry setup.
     /// Returns id, class instance, and build cost.
     /// </summary>
     public static System.Collections.Generic.List<(EntityId Id, ShipClass Class, ClassBuildCost BuildCost)> GetAvailableFighterClassesForIndustry(IWorld world)
@@ -47,10 +47,10 @@ public static class ClassComponentRegistry
         world.ForEach<ShipClass, ClassBuildCost>(
             (EntityId id, ref ShipClass shipClass, ref ClassBuildCost buildCost) =>
             {
-                // Fighter rule: the FighterClass flag, or a TotalSize above 10 and at most 20; &&
-                // binds tighter than ||, so a size of 15 qualifies without the flag. Obsolete
+                // Fighter rule: the FighterClass flag, or a TotalSize above 0 and at most 10; &&
+                // binds tighter than ||, so a size of 8 qualifies without the flag. Obsolete
                 // classes are always excluded, even when flagged.
-                if (!(shipClass.FighterClass || shipClass.TotalSize > 10 && shipClass.TotalSize <= 20) || shipClass.Obsolete)
+                if (!(shipClass.FighterClass || shipClass.TotalSize > 0 && shipClass.TotalSize <= 10) || shipClass.Obsolete)
                     return;
                 results.Add((id, shipClass, buildCost));
             });

@@ -1,6 +1,8 @@
 using Torlavan.Api;
 using Torlavan.Api.Data;
 using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.ClassDesign.Components;
+using Torlavan4X.Core.Features.ClassDesign.Data;
 using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Industry.Systems;
@@ -153,5 +155,20 @@ public sealed class IndustryProductionTests
         // The second is in the fleet the first formed, which is in orbit of Earth.
         var fleet = Assert.Single(FighterFleets().Distinct());
         Assert.Equal(colony.Id, session.World.GetEntity(new EntityId((int)fleet, 0))!.Get<FleetComponent>().OrbitBodyId);
+    }
+
+    [Fact]
+    public void TheFighterListOffersASmallClassAndNotAFrigate()
+    {
+        foreach (var (name, size) in new[] { ("Small", 8.0), ("Frigate", 15.0) })
+        {
+            var shipClass = _sim.World.CreateEntity();
+            shipClass.Set(new ShipClass { ClassName = name, TotalSize = size });
+            shipClass.Set(new ClassBuildCost());
+        }
+
+        var fighters = ClassComponentRegistry.GetAvailableFighterClassesForIndustry(_sim.World);
+
+        Assert.Equal(["Small"], fighters.Select(f => f.Class.ClassName.ToString()));
     }
 }
