@@ -84,8 +84,8 @@ internal sealed class ComponentDesignerUiController
         if (WidgetUtils.FindById(root, "designer_create_button") is ButtonDefinition dcb &&
             WidgetUtils.FindById(baseline, "designer_create_button") is ButtonDefinition bcb)
         {
-            if (dcb.IsEnabled != bcb.IsEnabled)
-                changes.Add(new { widgetId = "designer_create_button", property = "IsEnabled", value = (object)dcb.IsEnabled });
+            // Always sent: a state equal to the asset's may still differ from an earlier patch.
+            changes.Add(new { widgetId = "designer_create_button", property = "IsEnabled", value = (object)dcb.IsEnabled });
         }
 
         if (WidgetUtils.FindById(root, "designer_create_status_label") is LabelDefinition dcs &&

@@ -161,4 +161,26 @@ public sealed class ComponentDesignTests
         Assert.Equal(0, stats.Get("is_military"));
         Assert.Equal(242, ComponentCalculationRegistry.CalculateDevelopmentCost("engine", input, registry));
     }
+
+    [Fact]
+    public async Task TheCreateButtonIsEnabledAgainOnceAnUnresearchedTechIsReplacedByAResearchedOne()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var nuclearThermal = TechnologyRegistry.GetTechHandle(session.Registry, "tech:nuclear_thermal_engine");
+        var radioisotope = TechnologyRegistry.GetTechHandle(session.Registry, "tech:aurora_27450_nuclear_radioisotope_engine");
+        await session.SendAsync("core.toggle_designer");
+        await session.SendAsync("core.designer_select_category", new { value = "Core:Engines" });
+        var since = session.Player.Count;
+        await session.SendAsync("core.designer_select_dropdown", new { id = "designer_dropdown_0", value = nuclearThermal.ToString() });
+        Assert.False(CreateEnabled(await session.Player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out _), since)));
+
+        since = session.Player.Count;
+        await session.SendAsync("core.designer_select_dropdown", new { id = "designer_dropdown_0", value = radioisotope.ToString() });
+
+        Assert.True(CreateEnabled(await session.Player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out _), since)));
+
+        static bool? CreateEnabled(JsonElement patch) => patch.GetProperty("changes").EnumerateArray()
+            .Where(c => c.GetProperty("widgetId").GetString() == "designer_create_button" && c.GetProperty("property").GetString() == "IsEnabled")
+            .Select(c => (bool?)c.GetProperty("value").GetBoolean()).LastOrDefault();
+    }
 }
