@@ -59,7 +59,7 @@ public static class TurretCalculator
             double armourTon = 4.0 * Math.PI * Math.Pow(armourTotalBase / Math.PI, 2.0 / 3.0);
             double armourTotal = input.TurretArmourStrength * (armourTon / 4.0);
             armourSize = Math.Round(armourTotal / input.ArmourTypeStrength, 2);
-            armourCost = Math.Round(armourTotal, 2);
+            armourCost = Math.Round(armourTotal * input.ArmourTypeCost, 2);
         }
 
         // Rounded turret size in HS (TurretSize), then tons (×50).

@@ -8,6 +8,7 @@ using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.OrdnanceDesigner.Components;
 using Torlavan4X.Core.Features.Research.Data;
+using Torlavan4X.Core.Features.TurretDesigner.Calculations;
 using Torlavan4X.Core.Features.TurretDesigner.Components;
 using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
@@ -182,5 +183,19 @@ public sealed class ComponentDesignTests
         static bool? CreateEnabled(JsonElement patch) => patch.GetProperty("changes").EnumerateArray()
             .Where(c => c.GetProperty("widgetId").GetString() == "designer_create_button" && c.GetProperty("property").GetString() == "IsEnabled")
             .Select(c => (bool?)c.GetProperty("value").GetBoolean()).LastOrDefault();
+    }
+
+    [Fact]
+    public void ATurretsArmourCostsWhatItsArmourTypeCostsPerUnit()
+    {
+        TurretDesignOutput Turret(double armourTypeCost) => TurretCalculator.Calculate(new TurretDesignInput(
+            3, 10, 6, 1, 3, 1, 3, 10000, new double[11], 1, 10000, 1, 1250, 5, armourTypeCost));
+
+        var atOne = Turret(1);
+        var atHalf = Turret(0.5);
+
+        Assert.True(atOne.ArmourCost > 0);
+        Assert.Equal(atOne.ArmourCost * 0.5, atHalf.ArmourCost, 0.01);
+        Assert.Equal(atHalf.ArmourCost, atHalf.MaterialCosts[1]);
     }
 }
