@@ -73,10 +73,10 @@ public sealed class ActiveSensorCalculator : CalculatorBase
         stats.Set("development_cost", cost > 0 ? Math.Sqrt(cost * 5000d) : 0d);
         stats.Set("em_sensitivity_pct", emSensitivityValue * 10);
         stats.Set("max_range_tons", resolutionValue * 50);
-        // Range scales by (20/resolution)²; with resolution ≤ 20 the stat is 0. For example,
-        // resolution 40 gives a quarter of the range.
-        stats.Set("range_1000", resolutionValue > 20 ? range * Math.Pow(20d / resolutionValue, 2.0) : 0d);
-        stats.Set("range_250", resolutionValue > 5 ? range * Math.Pow(5d / resolutionValue, 2.0) : 0d);
+        // Range scales by (20/resolution)²; with resolution ≤ 20 the stat is the full range. For
+        // example, resolution 40 gives a quarter of the range.
+        stats.Set("range_1000", resolutionValue > 20 ? range * Math.Pow(20d / resolutionValue, 2.0) : range);
+        stats.Set("range_250", resolutionValue > 5 ? range * Math.Pow(5d / resolutionValue, 2.0) : range);
         stats.Set("mat_uridium", material);
         // The multiplier minus one; at the default multiplier of 1 no corbomite is needed.
         stats.Set("mat_corbomite", material * (industryCostMultiplier - 1));

@@ -85,10 +85,10 @@ public sealed class MissileFireControlCalculator : CalculatorBase
         stats.Set("development_cost", developmentCost);
         stats.Set("em_sensitivity_pct", emModifier * 10);
         stats.Set("max_range_tons", resolution * 50); // Max target size based on resolution in tons
-        // This scales with the square of the target-to-resolution ratio. The value is 0 once the
-        // resolution is 20 or less rather than being capped at the full range.
-        stats.Set("range_1000", resolution > 20 ? range * Math.Pow(20 / resolution, 2) : 0); // Range vs 1000 ton target
-        stats.Set("range_250", resolution > 5 ? range * Math.Pow(5 / resolution, 2) : 0); // Range vs 250 ton target
+        // This scales with the square of the target-to-resolution ratio. Once the resolution is 20
+        // or less it is capped at the full range.
+        stats.Set("range_1000", resolution > 20 ? range * Math.Pow(20 / resolution, 2) : range); // Range vs 1000 ton target
+        stats.Set("range_250", resolution > 5 ? range * Math.Pow(5 / resolution, 2) : range); // Range vs 250 ton target
         stats.Set("mat_uridium", baseCost);
         stats.Set("mat_corbomite", Math.Round(cost - baseCost, 1));
 

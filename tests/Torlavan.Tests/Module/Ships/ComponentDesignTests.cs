@@ -164,6 +164,15 @@ public sealed class ComponentDesignTests
     }
 
     [Fact]
+    public void ASensorOfFineResolutionSeesAThousandTonTargetAtItsFullRange()
+    {
+        // Resolution 10 resolves 500 tons, so a 1000-ton target is seen at the full range.
+        var input = new CalculationInput("Core:Sensors", [], 0, [], new Dictionary<int, double> { [3] = 10 });
+        foreach (var stats in new[] { new MissileFireControlCalculator().Calculate(input, new GameRegistry()), new ActiveSensorCalculator().Calculate(input, new GameRegistry()) })
+            Assert.Equal(stats.Get("range"), stats.Get("range_1000"));
+    }
+
+    [Fact]
     public async Task TheCreateButtonIsEnabledAgainOnceAnUnresearchedTechIsReplacedByAResearchedOne()
     {
         await using var session = await QuickStartSession.StartAsync();
