@@ -8,6 +8,7 @@ using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.OrdnanceDesigner.Components;
 using Torlavan4X.Core.Features.Research.Data;
+using Torlavan4X.Core.Features.TurretDesigner.Calculations;
 using Torlavan4X.Core.Features.TurretDesigner.Components;
 using static Torlavan.Tests.Module.Ships.QuickStartSession;
 
@@ -160,5 +161,50 @@ public sealed class ComponentDesignTests
         Assert.Equal(1, stats.Get("is_commercial"));
         Assert.Equal(0, stats.Get("is_military"));
         Assert.Equal(242, ComponentCalculationRegistry.CalculateDevelopmentCost("engine", input, registry));
+    }
+
+    [Fact]
+    public void ASensorOfFineResolutionSeesAThousandTonTargetAtItsFullRange()
+    {
+        // Resolution 10 resolves 500 tons, so a 1000-ton target is seen at the full range.
+        var input = new CalculationInput("Core:Sensors", [], 0, [], new Dictionary<int, double> { [3] = 10 });
+        foreach (var stats in new[] { new MissileFireControlCalculator().Calculate(input, new GameRegistry()), new ActiveSensorCalculator().Calculate(input, new GameRegistry()) })
+            Assert.Equal(stats.Get("range"), stats.Get("range_1000"));
+    }
+
+    [Fact]
+    public async Task TheCreateButtonIsEnabledAgainOnceAnUnresearchedTechIsReplacedByAResearchedOne()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var nuclearThermal = TechnologyRegistry.GetTechHandle(session.Registry, "tech:nuclear_thermal_engine");
+        var radioisotope = TechnologyRegistry.GetTechHandle(session.Registry, "tech:aurora_27450_nuclear_radioisotope_engine");
+        await session.SendAsync("core.toggle_designer");
+        await session.SendAsync("core.designer_select_category", new { value = "Core:Engines" });
+        var since = session.Player.Count;
+        await session.SendAsync("core.designer_select_dropdown", new { id = "designer_dropdown_0", value = nuclearThermal.ToString() });
+        Assert.False(CreateEnabled(await session.Player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out _), since)));
+
+        since = session.Player.Count;
+        await session.SendAsync("core.designer_select_dropdown", new { id = "designer_dropdown_0", value = radioisotope.ToString() });
+
+        Assert.True(CreateEnabled(await session.Player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out _), since)));
+
+        static bool? CreateEnabled(JsonElement patch) => patch.GetProperty("changes").EnumerateArray()
+            .Where(c => c.GetProperty("widgetId").GetString() == "designer_create_button" && c.GetProperty("property").GetString() == "IsEnabled")
+            .Select(c => (bool?)c.GetProperty("value").GetBoolean()).LastOrDefault();
+    }
+
+    [Fact]
+    public void ATurretsArmourCostsWhatItsArmourTypeCostsPerUnit()
+    {
+        TurretDesignOutput Turret(double armourTypeCost) => TurretCalculator.Calculate(new TurretDesignInput(
+            3, 10, 6, 1, 3, 1, 3, 10000, new double[11], 1, 10000, 1, 1250, 5, armourTypeCost));
+
+        var atOne = Turret(1);
+        var atHalf = Turret(0.5);
+
+        Assert.True(atOne.ArmourCost > 0);
+        Assert.Equal(atOne.ArmourCost * 0.5, atHalf.ArmourCost, 0.01);
+        Assert.Equal(atHalf.ArmourCost, atHalf.MaterialCosts[1]);
     }
 }
