@@ -5,6 +5,7 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.GroundCombat.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Ship;
+using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Shared.UI;
 
 namespace Torlavan4X.Core.Features.GroundCombat.UI;
@@ -40,17 +41,8 @@ internal static class PowColonyUiController
             viewGroup.SelectedValue = isPopulationView ? "population" : "empire";
 
         // ── Find player faction ──────────────────────────────────────────
-        var playerRaceId = default(EntityId);
-
-        // The player race is taken from the first colony visited, so the result depends on
-        // iteration order. A default race id reads as none found.
-        world.ForEach<ColonyComponent>((EntityId colonyId, ref ColonyComponent colony) =>
-        {
-            if (playerRaceId != default)
-                return;
-
-            playerRaceId = colony.OwnerRaceId;
-        });
+        // The player race is the connection's active race. A default race id reads as none found.
+        var playerRaceId = ActiveRaceResolver.GetActiveRaceId(world, connectionId);
 
         if (playerRaceId == default)
             return;

@@ -149,6 +149,49 @@ public sealed class ColonyScreenTests
     }
 
     [Fact]
+    public async Task ThePrisonersTabShowsThePlayersPrisonersWhenAnotherRacesColonyComesFirst()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        var earth = await PutAnotherRacesColonyFirstAsync(server, player);
+        await OnGameLoopAsync(server, player, world =>
+        {
+            world.CreateEntity().Set(new PrisonerGroupComponent { HoldingColonyId = earth, NumPrisoners = 40 });
+            return earth;
+        });
+
+        var view = await OpenColonyTabAsync(player, 12);
+        var since = player.Count;
+        await player.SendCommandAsync(Command(view.Root, "radio_pows_view"), new { id = "radio_pows_view", value = "empire" });
+        var patch = await player.WaitForAsync("UI.Patch", p => Value(p, "radio_pows_view", "SelectedValue")?.GetString() == "empire", since);
+        Assert.Equal("Earth", Rows(patch, "datagrid_pows").Single().GetProperty("location").GetString());
+    }
+
+    /// <summary>
+    /// Gives Mercury to another race and stores every other colony again after it, so the world
+    /// lists Mercury's colony first. Returns Earth.
+    /// </summary>
+    private static async Task<EntityId> PutAnotherRacesColonyFirstAsync(ServerFixture server, GameClient player)
+    {
+        var earth = new EntityId(Id((await server.LookupAsync("Earth")).Single()), 0);
+        var mercury = new EntityId(Id((await server.LookupAsync("Mercury")).Single()), 0);
+        return await OnGameLoopAsync(server, player, world =>
+        {
+            var other = world.CreateEntity();
+            other.Set(new RaceComponent());
+            world.GetEntity(mercury)!.Set(new ColonyComponent { OwnerRaceId = other.Id });
+            var colonies = new List<(EntityId Id, ColonyComponent Colony)>();
+            world.ForEach((EntityId id, ref ColonyComponent colony) => colonies.Add((id, colony)));
+            foreach (var (id, colony) in colonies.Where(c => c.Id != mercury))
+            {
+                world.GetEntity(id)!.Remove<ColonyComponent>();
+                world.GetEntity(id)!.Set(colony);
+            }
+            return earth;
+        });
+    }
+
+    [Fact]
     public async Task TheCommandersScreenListsTheStartingLeadersAndReachesRenamingAssignmentTypesAndTheNamingPolicy()
     {
         using var server = new ServerFixture();
