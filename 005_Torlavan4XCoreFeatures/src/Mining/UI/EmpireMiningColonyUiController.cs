@@ -12,6 +12,7 @@ using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Mining;
 using Torlavan4X.Core.Features.Mining.Components;
+using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Features.Shared.UI;
 
 namespace Torlavan4X.Core.Features.Mining.UI;
@@ -26,7 +27,7 @@ internal static class EmpireMiningColonyUiController
     private const int MineralCount = 11;
     private const double SecondsPerCycle = 28800; // 8 hours.
 
-    internal static void PopulateTab(WidgetDefinition layout, IFeatureContext featureContext)
+    internal static void PopulateTab(WidgetDefinition layout, IFeatureContext featureContext, string connectionId)
     {
         DataGridDefinition? productionGrid = WidgetUtils.FindById(layout, "datagrid_empire_mining_production") as DataGridDefinition;
         DataGridDefinition? stockpilesGrid = WidgetUtils.FindById(layout, "datagrid_empire_mining_stockpiles") as DataGridDefinition;
@@ -73,17 +74,10 @@ internal static class EmpireMiningColonyUiController
         double scale = ResolveDeltaScale(currentRange);
         PopulateDeltaRangeSelect(layout, currentRange);
 
-        // Determine the player race (owned by the first colony encountered).
-        EntityId playerRaceId = default;
-        // The first colony visited sets the race and later colonies never replace it, so with
-        // several races the chosen one depends on iteration order.
-        world.ForEach((EntityId _, ref ColonyComponent colony) =>
-        {
-            if (playerRaceId == default)
-                playerRaceId = colony.OwnerRaceId;
-        });
+        // The player race is the connection's active race.
+        EntityId playerRaceId = ActiveRaceResolver.GetActiveRaceId(world, connectionId);
 
-        // No colonies means no player race; the grids are left empty with no footer.
+        // No race found for the connection leaves the grids empty with no footer.
         if (playerRaceId == default)
         {
             return;

@@ -161,7 +161,7 @@ namespace Torlavan4X.Core.Features.Shared.UI
 
             if (ShouldHydrateTab(selectedTabIndex, 13))
             {
-                Features.Mining.UI.EmpireMiningColonyUiController.PopulateTab(layout, featureContext);
+                Features.Mining.UI.EmpireMiningColonyUiController.PopulateTab(layout, featureContext, connectionId);
             }
 
             if (ShouldHydrateTab(selectedTabIndex, 14))

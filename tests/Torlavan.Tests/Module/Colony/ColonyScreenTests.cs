@@ -167,6 +167,17 @@ public sealed class ColonyScreenTests
         Assert.Equal("Earth", Rows(patch, "datagrid_pows").Single().GetProperty("location").GetString());
     }
 
+    [Fact]
+    public async Task TheEmpireMiningTabShowsThePlayersColoniesWhenAnotherRacesColonyComesFirst()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await PutAnotherRacesColonyFirstAsync(server, player);
+
+        var view = await OpenColonyTabAsync(player, 13);
+        Assert.Equal(["Earth"], Rows(view.Patch, "datagrid_empire_mining_production").Select(row => row.GetProperty("production").GetString()));
+    }
+
     /// <summary>
     /// Gives Mercury to another race and stores every other colony again after it, so the world
     /// lists Mercury's colony first. Returns Earth.
