@@ -221,12 +221,14 @@ public sealed class CMCCreationSystem : ISystem
         int cmcCount = MinInitialCMCs + (int)(_nextDouble() * (MaxInitialCMCs - MinInitialCMCs + 1));
         cmcCount = Math.Clamp(cmcCount, MinInitialCMCs, MaxInitialCMCs);
 
-        // Copy position/orbit/geometry from the host body so the CMC entity sits alongside it.
+        // The colony is set on the body itself, as every colony sits on its body: its id is the
+        // body id that deposits and the candidate checks use, so the copies below keep the body's
+        // own position, orbit and geometry.
         IEntityRef? bodyEntity = world.GetEntity(bodyId);
         // The count is drawn first, so a missing body still uses up one roll.
         if (bodyEntity == null) return;
 
-        IEntityRef colonyEntity = world.CreateEntity();
+        IEntityRef colonyEntity = bodyEntity;
 
         // Copy position from body
         if (bodyEntity.Has<PositionComponent>())
@@ -269,8 +271,9 @@ public sealed class CMCCreationSystem : ISystem
         // Add tag marking this as an automated (CMC) colony
         colonyEntity.Set(default(CmcColonyTag));
 
-        // Add metadata
-        colonyEntity.Set(new MetadataComponent { Name = $"CMC-{colonyEntity.Id!.Id}" });
+        // Add metadata; a named body keeps its name.
+        if (!colonyEntity.Has<MetadataComponent>())
+            colonyEntity.Set(new MetadataComponent { Name = $"CMC-{colonyEntity.Id!.Id}" });
 
         // Add default ColonyProductionRates
         colonyEntity.Set(default(ColonyProductionRates));

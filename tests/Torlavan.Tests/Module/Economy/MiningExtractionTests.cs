@@ -106,4 +106,29 @@ public sealed class MiningExtractionTests
         _sim.RunDays(10.1);
         Assert.Equal(80, Left(deposit), 6);
     }
+
+    [Fact]
+    public void ACivilianMiningColonyIsCreatedOnceOnARichSurveyedBodyAndMinesIt()
+    {
+        var race = _sim.World.CreateEntity();
+        race.Set(new RaceComponent());
+        MiningColony(race.Id);
+        MiningColony(race.Id);
+        var body = _sim.World.CreateEntity();
+        body.Set(new OrbitComponent { Distance = 1 });
+        var deposit = Deposit(body.Id, mineral: 1, amount: 20_000, accessibility: 1.0);
+        _sim.World.CreateEntity().Set(new SurveyedBodyRecordComponent { FactionEntityId = race.Id.Id, BodyEntityId = body.Id.Id });
+
+        // Every roll passes, so each yearly pass places a colony on any body still a candidate.
+        var creation = new CMCCreationSystem(() => 0);
+        creation.ProcessAnnualCreation(_sim.World);
+        creation.ProcessAnnualCreation(_sim.World);
+        var colonies = 0;
+        _sim.World.ForEach((EntityId _, ref CmcColonyTag _) => colonies++);
+        Assert.Equal(1, colonies);
+        Assert.True(body.Has<CmcColonyTag>());
+
+        _sim.RunDays(10.1);
+        Assert.True(Left(deposit) < 20_000);
+    }
 }
