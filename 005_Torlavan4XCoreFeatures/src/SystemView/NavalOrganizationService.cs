@@ -1038,7 +1038,10 @@ internal static class NavalOrganizationService
                 entry.Item2.SystemBodyEntityId,
                 entry.Item2.X,
                 entry.Item2.Y,
-                NavalOrganizationWaypoint.GetWaypointActionTypes(world, entry.Item1)))
+                entry.Item2.MinDistance,
+                entry.Item2.OrderDelay,
+                entry.Item2.FollowTargetEntityId,
+                NavalOrganizationWaypoint.GetWaypointActions(world, entry.Item1)))
             .ToList();
         if (orderedEntries.Count == 0)
             return new NavalOrganizationMutationResult(false, "The selected fleet has no movement orders to repeat.", selection);
@@ -1073,11 +1076,12 @@ internal static class NavalOrganizationService
                     NormalizeLongId(orderedEntry.SystemBodyEntityId),
                     orderedEntry.X,
                     orderedEntry.Y,
-                    0.0,
-                    0);
+                    orderedEntry.MinDistance,
+                    orderedEntry.OrderDelay);
+                world.GetEntity(waypointId)!.Get<FleetWaypoint>().FollowTargetEntityId = orderedEntry.FollowTargetEntityId;
 
-                foreach (var actionType in orderedEntry.ActionTypes)
-                    NavalOrganizationWaypoint.AddWaypointAction(world, waypointId, actionType);
+                foreach (var action in orderedEntry.Actions)
+                    NavalOrganizationWaypoint.AddWaypointAction(world, waypointId, action.ActionType, action.GetItemName(), action.GetItemId(), action.Quantity, action.MinQuantity);
 
                 nextSequenceIndex++;
             }
@@ -3137,7 +3141,10 @@ internal static class NavalOrganizationService
         long SystemBodyEntityId,
         double X,
         double Y,
-        IReadOnlyList<int> ActionTypes);
+        double MinDistance,
+        int OrderDelay,
+        long FollowTargetEntityId,
+        IReadOnlyList<FleetWaypointAction> Actions);
 
     /// <summary>
     /// One parsed template token. ConditionType and CreateFleetWaypoint are only meaningful when

@@ -287,6 +287,18 @@ internal static class NavalOrganizationWaypoint
         return actionTypes;
     }
 
+    internal static List<FleetWaypointAction> GetWaypointActions(IWorld world, EntityId waypointId)
+    {
+        var normalizedWaypointId = NavalOrganizationService.NormalizeEntityId(waypointId);
+        var actions = new List<FleetWaypointAction>();
+        world.ForEach((EntityId _, ref FleetWaypointAction action) =>
+        {
+            if (action.WaypointEntityId == normalizedWaypointId.Id)
+                actions.Add(action);
+        });
+        return actions;
+    }
+
     internal static string ResolveWaypointActionLabel(NavalOrganizationSnapshot snapshot, long waypointEntityId)
     {
         // Only the first recorded action decides the label; other actions on the same waypoint are

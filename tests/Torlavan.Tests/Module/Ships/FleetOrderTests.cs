@@ -348,6 +348,24 @@ public sealed class FleetOrderTests
     }
 
     [Fact]
+    public async Task RepeatedMovementOrdersKeepTheOrderDelayOfTheOrderTheyCopy()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var fleetId = session.All<FleetComponent>().Single(f => f.Value.Name.ToString() == "Survey Squadron 1").Id;
+        var luna = (await Torlavan.Tests.Module.Session.SessionClient.LookupAsync(session.Server, "Luna"))[0].GetProperty("id").GetProperty("id").GetInt64();
+        await session.SendAsync("core.toggle_naval_organization");
+        await session.SendAsync("core.system_view.select_naval_node", new { nodeType = "Fleet", entityId = fleetId.Id });
+        await session.SendAsync("core.naval_org.set_order_delay", new { value = "3" });
+        await AddMovementOrderAsync(session, luna, FleetWaypointActionType.MoveToSystemBody);
+
+        await session.SendAsync("core.system_view.set_naval_repeat_count", new { value = "2" });
+        await session.SendAsync("core.system_view.repeat_naval_movement_orders");
+
+        var delays = session.All<FleetWaypoint>().Where(w => w.Value.FleetEntityId == fleetId.Id).Select(w => w.Value.OrderDelay).ToList();
+        Assert.Equal(new[] { 3, 3 }, delays);
+    }
+
+    [Fact]
     public async Task ARefuelFromColonyOrderGivenAtLunaFillsTheTanksFromEarthsReservesAt3600x()
     {
         await using var session = await QuickStartSession.StartAsync();
