@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Torlavan.Api;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
 
@@ -64,7 +65,7 @@ public sealed class NpcComponentSelector
     public SelectionResult SelectThermalSensor(IWorld world)
     {
         // Thermal and EM sensors share "Core:Sensors" and are told apart only by a
-        // case-insensitive match on the component type or name.
+        // case-insensitive whole-word match on the component type or name.
         return SelectBestByComponentTypeAndName(world, "Core:Sensors",
             "sensor_strength", "thermal");
     }
@@ -279,10 +280,11 @@ public sealed class NpcComponentSelector
                     string componentType = design.ComponentType.ToString();
                     string name = design.ComponentName.ToString();
                     // Matching is case-insensitive on both the component type and the display
-                    // name; either one containing the term is enough.
-                    string searchTerm = nameContains.ToLowerInvariant();
-                    if (!componentType.ToLowerInvariant().Contains(searchTerm)
-                        && !name.ToLowerInvariant().Contains(searchTerm))
+                    // name; either one holding the term as a whole word is enough, so "em" matches
+                    // "passive_em" and "EM Sensor EM1-5" but not "System".
+                    string searchTerm = $"(?<![a-z]){Regex.Escape(nameContains)}(?![a-z])";
+                    if (!Regex.IsMatch(componentType, searchTerm, RegexOptions.IgnoreCase)
+                        && !Regex.IsMatch(name, searchTerm, RegexOptions.IgnoreCase))
                     {
                         return;
                     }

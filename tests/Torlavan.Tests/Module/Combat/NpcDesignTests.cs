@@ -1,10 +1,12 @@
 using Microsoft.Extensions.DependencyInjection;
 using Torlavan.Api;
 using Torlavan.Api.Events;
+using Torlavan.Engine.ECS;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Server;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
+using Torlavan4X.Core.Features.Npc;
 
 namespace Torlavan.Tests.Module.Combat;
 
@@ -54,5 +56,24 @@ public sealed class NpcDesignTests
             return reader.ReadToEnd();
         }));
         Assert.DoesNotContain("[Error]", log);
+    }
+
+    [Fact]
+    public void AnActiveSensorNamedEarlyWarningSystemIsNotTakenForTheEmSensor()
+    {
+        var world = new World();
+        Design(world, "sensor_active", "Early Warning System", """{"sensor_strength": 50, "resolution": 100, "range_1000": 1656253.9}""");
+        var em = Design(world, "passive_em", "EM Sensor EM1-5", """{"sensor_strength": 5, "range_1000": 17.68}""");
+
+        Assert.Equal(em, new NpcComponentSelector().SelectEMSensor(world).DesignEntityId.Id);
+    }
+
+    /// <summary>An available "Core:Sensors" design; its entity id.</summary>
+    private static long Design(World world, string type, string name, string stats)
+    {
+        var design = world.CreateEntity();
+        design.Set(new ComponentDesign { CategoryId = "Core:Sensors", ComponentType = type, ComponentName = name, StatsJson = stats });
+        design.Set(new ComponentDesignStatus { State = DesignState.Available });
+        return design.Id.Id;
     }
 }
