@@ -239,9 +239,10 @@ namespace Torlavan4X.Core.Features.Ship.Systems
 
             world.ForEach<ColonyComponent, PositionComponent>((colonyId, ref colony, ref pos) =>
             {
-                // Only colonies of the fleet's own race count. Colonies in every system are
-                // considered.
+                // Only colonies of the fleet's own race in the fleet's system count, as positions
+                // are kept per system. A fleet with no system id skips the system check.
                 if (colony.OwnerRaceId.Id != raceEntityId) return;
+                if (systemEntityId != 0 && FleetFactory.ResolveSystemEntityId(world, colonyId).Id != systemEntityId) return;
 
                 double dx = pos.X - fromX;
                 double dy = pos.Y - fromY;

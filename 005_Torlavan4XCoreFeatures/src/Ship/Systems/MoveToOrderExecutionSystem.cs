@@ -219,6 +219,9 @@ public sealed class MoveToOrderExecutionSystem : ISystem
         {
             // Both gas giants and superjovians count as gas giants here.
             if (body.Type != CelestialType.GasGiant && body.Type != CelestialType.Superjovian) return;
+            // Only the fleet's system counts, as positions are kept per system; a fleet with no
+            // system id skips the check.
+            if (dispatch.Fleet.SystemEntityId != 0 && FleetFactory.ResolveSystemEntityId(world, bodyId).Id != dispatch.Fleet.SystemEntityId) return;
 
             var bid = bodyId;
             var hasSorium = false;
@@ -260,8 +263,10 @@ public sealed class MoveToOrderExecutionSystem : ISystem
 
         world.ForEach((EntityId colonyId, ref ColonyComponent colony, ref TerraformTargetComponent terraformTarget, ref PositionComponent pos) =>
         {
-            // Only colonies owned by the fleet's race are candidates.
+            // Only colonies owned by the fleet's race in the fleet's system are candidates; a
+            // fleet with no system id skips the system check.
             if (colony.OwnerRaceId.Id != fleetRaceId) return;
+            if (dispatch.Fleet.SystemEntityId != 0 && FleetFactory.ResolveSystemEntityId(world, colonyId).Id != dispatch.Fleet.SystemEntityId) return;
 
             // A colony qualifies when it either terraforms automatically or has a target gas
             // chosen.

@@ -13,6 +13,7 @@ using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Ship.Systems;
 using Torlavan4X.Core.Features.Survey.Components;
+using Torlavan4X.Core.Features.Terraforming.Components;
 
 namespace Torlavan.Tests.Module.Ships;
 
@@ -495,6 +496,94 @@ public sealed class FleetOrderTests
         var delay = CargoDelayCalculator.ComputeDelay(world, fleetId, stop.Id, 0);
 
         Assert.True(double.IsFinite(delay) && delay > 0, $"delay {delay}");
+    }
+
+    [Fact]
+    public void ARefuelConditionalOrderSendsTheFleetToItsColonyInItsOwnSystemNotToANearerPointInAnother()
+    {
+        var world = new World();
+        var (fleetId, _) = FleetOfOneShipWithFuel(world, 400);
+        var race = world.CreateEntity().Id;
+        var home = Body(world, EntityId.Invalid, CelestialType.Star, 0);
+        var ownColony = Body(world, home, CelestialType.Planet, 1000);
+        var nearerColony = Body(world, Body(world, EntityId.Invalid, CelestialType.Star, 0), CelestialType.Planet, 10);
+        foreach (var colony in new[] { ownColony, nearerColony })
+            world.GetEntity(colony)!.Set(new ColonyComponent { OwnerRaceId = race });
+        ref var fleet = ref world.GetEntity(fleetId)!.Get<FleetComponent>();
+        fleet.RaceEntityId = race.Id;
+        fleet.SystemEntityId = home.Id;
+        ConditionalOrder(world, fleetId, AuroraStandingOrder.RefuelatColony, AuroraFleetCondition.FuelLessThan50);
+
+        new ConditionalOrderEvaluatorSystem().Update(world, new GameTime(0, 1, 1));
+
+        Assert.Equal(ownColony.Id, RouteTargets(world, fleetId).Single());
+    }
+
+    [Fact]
+    public void TheGasGiantWithSoriumOrderPicksOneInTheFleetsOwnSystemNotANearerPointInAnother()
+    {
+        var world = new World();
+        var home = Body(world, EntityId.Invalid, CelestialType.Star, 0);
+        var ownGiant = Body(world, home, CelestialType.GasGiant, 1000);
+        Sorium(world, ownGiant);
+        Sorium(world, Body(world, Body(world, EntityId.Invalid, CelestialType.Star, 0), CelestialType.GasGiant, 10));
+
+        var targets = MoveToOrderExecutionSystem.SelectTargets(world, new MoveToOrderExecutionSystem.Dispatch(
+            EntityId.Invalid, new FleetComponent { SystemEntityId = home.Id }, AuroraStandingOrder.MovetoGasGiantwithSorium));
+
+        Assert.Equal(ownGiant.Id, targets.Single().TargetBodyId);
+    }
+
+    [Fact]
+    public void TheTerraformColonyOrderPicksAColonyInTheFleetsOwnSystemNotANearerPointInAnother()
+    {
+        var world = new World();
+        var race = world.CreateEntity().Id;
+        var home = Body(world, EntityId.Invalid, CelestialType.Star, 0);
+        var ownColony = Body(world, home, CelestialType.Planet, 1000);
+        var nearerColony = Body(world, Body(world, EntityId.Invalid, CelestialType.Star, 0), CelestialType.Planet, 10);
+        foreach (var colony in new[] { ownColony, nearerColony })
+        {
+            world.GetEntity(colony)!.Set(new ColonyComponent { OwnerRaceId = race });
+            world.GetEntity(colony)!.Set(new TerraformTargetComponent { AutoTerraform = true });
+        }
+
+        var targets = MoveToOrderExecutionSystem.SelectTargets(world, new MoveToOrderExecutionSystem.Dispatch(
+            EntityId.Invalid, new FleetComponent { RaceEntityId = race.Id, SystemEntityId = home.Id }, AuroraStandingOrder.TerraformColony));
+
+        Assert.Equal(ownColony.Id, targets.Single().TargetBodyId);
+    }
+
+    /// <summary>A body of that type at (x, 0), orbiting the parent when there is one; its id.</summary>
+    private static EntityId Body(World world, EntityId parent, CelestialType type, float x)
+    {
+        var body = world.CreateEntity();
+        body.Set(new CelestialBodyComponent { Type = type });
+        body.Set(new PositionComponent { X = x });
+        if (parent != EntityId.Invalid)
+            body.Set(new OrbitComponent { Parent = parent });
+        return body.Id;
+    }
+
+    /// <summary>A Sorium deposit on the body, as the harvester finds it.</summary>
+    private static void Sorium(World world, EntityId body)
+        => world.CreateEntity().Set(new MineralDepositComponent
+        {
+            BodyId = body,
+            MineralId = Torlavan4X.Core.Features.Industry.IndustryFeature.Templates?.GetResourceHandle("p4x.sorium") ?? -1,
+            CurrentAmount = 1000
+        });
+
+    /// <summary>The target bodies of the fleet's route waypoints.</summary>
+    private static List<long> RouteTargets(World world, EntityId fleetId)
+    {
+        var targets = new List<long>();
+        world.ForEach((EntityId _, ref FleetWaypoint waypoint) =>
+        {
+            if (waypoint.FleetEntityId == fleetId.Id && waypoint.OrderIndex >= 0)
+                targets.Add(waypoint.SystemBodyEntityId);
+        });
+        return targets;
     }
 
     /// <summary>Gives the fleet selected in the naval window a movement order, as its movement panel does.</summary>
