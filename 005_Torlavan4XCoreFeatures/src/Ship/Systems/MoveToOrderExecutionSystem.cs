@@ -234,13 +234,14 @@ public sealed class MoveToOrderExecutionSystem : ISystem
             if (!hasSorium)
                 return;
 
-            // A minimum of zero skips the population check entirely.
+            // A minimum of zero skips the population check entirely; otherwise the gas giant
+            // itself must hold that population.
             if (minPopulation > 0)
             {
                 var hasPop = false;
-                world.ForEach((EntityId _, ref PopulationComponent pop) =>
+                world.ForEach((EntityId popId, ref PopulationComponent pop) =>
                 {
-                    if (pop.Count >= minPopulation)
+                    if (popId.Id == bid.Id && pop.Count >= minPopulation)
                         hasPop = true;
                 });
 

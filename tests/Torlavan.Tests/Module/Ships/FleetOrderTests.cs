@@ -520,6 +520,24 @@ public sealed class FleetOrderTests
     }
 
     [Fact]
+    public void TheGasGiantWithSoriumAnd10mPopOrderPassesAGasGiantWithSoriumButNoPopulationWhileEarthHas10m()
+    {
+        var world = new World();
+        var sun = Body(world, EntityId.Invalid, CelestialType.Star, 0);
+        world.GetEntity(Body(world, sun, CelestialType.Planet, 5))!.Set(new PopulationComponent { Count = 10_000_000 });
+        var emptyGiant = Body(world, sun, CelestialType.GasGiant, 10);
+        var settledGiant = Body(world, sun, CelestialType.GasGiant, 1000);
+        world.GetEntity(settledGiant)!.Set(new PopulationComponent { Count = 10_000_000 });
+        Sorium(world, emptyGiant);
+        Sorium(world, settledGiant);
+
+        var targets = MoveToOrderExecutionSystem.SelectTargets(world, new MoveToOrderExecutionSystem.Dispatch(
+            EntityId.Invalid, new FleetComponent { SystemEntityId = sun.Id }, AuroraStandingOrder.MovetoGasGiantwithSorium10mPop));
+
+        Assert.Equal(settledGiant.Id, targets.Single().TargetBodyId);
+    }
+
+    [Fact]
     public void TheGasGiantWithSoriumOrderPicksOneInTheFleetsOwnSystemNotANearerPointInAnother()
     {
         var world = new World();
