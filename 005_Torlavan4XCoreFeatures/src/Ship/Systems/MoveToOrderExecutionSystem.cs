@@ -219,6 +219,9 @@ public sealed class MoveToOrderExecutionSystem : ISystem
         {
             // Both gas giants and superjovians count as gas giants here.
             if (body.Type != CelestialType.GasGiant && body.Type != CelestialType.Superjovian) return;
+            // Only the fleet's system counts, as positions are kept per system; a fleet with no
+            // system id skips the check.
+            if (dispatch.Fleet.SystemEntityId != 0 && FleetFactory.ResolveSystemEntityId(world, bodyId).Id != dispatch.Fleet.SystemEntityId) return;
 
             var bid = bodyId;
             var hasSorium = false;
@@ -231,13 +234,14 @@ public sealed class MoveToOrderExecutionSystem : ISystem
             if (!hasSorium)
                 return;
 
-            // A minimum of zero skips the population check entirely.
+            // A minimum of zero skips the population check entirely; otherwise the gas giant
+            // itself must hold that population.
             if (minPopulation > 0)
             {
                 var hasPop = false;
-                world.ForEach((EntityId _, ref PopulationComponent pop) =>
+                world.ForEach((EntityId popId, ref PopulationComponent pop) =>
                 {
-                    if (pop.Count >= minPopulation)
+                    if (popId.Id == bid.Id && pop.Count >= minPopulation)
                         hasPop = true;
                 });
 
@@ -260,8 +264,10 @@ public sealed class MoveToOrderExecutionSystem : ISystem
 
         world.ForEach((EntityId colonyId, ref ColonyComponent colony, ref TerraformTargetComponent terraformTarget, ref PositionComponent pos) =>
         {
-            // Only colonies owned by the fleet's race are candidates.
+            // Only colonies owned by the fleet's race in the fleet's system are candidates; a
+            // fleet with no system id skips the system check.
             if (colony.OwnerRaceId.Id != fleetRaceId) return;
+            if (dispatch.Fleet.SystemEntityId != 0 && FleetFactory.ResolveSystemEntityId(world, colonyId).Id != dispatch.Fleet.SystemEntityId) return;
 
             // A colony qualifies when it either terraforms automatically or has a target gas
             // chosen.
