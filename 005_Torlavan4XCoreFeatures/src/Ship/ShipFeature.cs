@@ -8,6 +8,7 @@ using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Systems;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Ship.Systems;
+using Torlavan4X.Core.Features.Shared;
 using Torlavan4X.Core.Components;
 
 namespace Torlavan4X.Core.Features.Ship;
@@ -291,6 +292,14 @@ public sealed class ShipFeature : IFeature
             !shipEntity.Has<ShipInstance>())
         {
             context.Logger.Warn("Maintenance", $"Connection {ctx.ConnectionId}: ship {shipId.Id} is missing maintenance data.");
+            return;
+        }
+
+        // Another race's ship is sent to overhaul only by a Space Master.
+        if (shipEntity.Get<ShipInstance>().RaceEntityId != ActiveRaceResolver.GetActiveRaceId(context.World, ctx.ConnectionId).Id
+            && !SpaceMasterModeState.IsSpaceMasterMode(ctx.ConnectionId))
+        {
+            context.Logger.Warn("Maintenance", $"Connection {ctx.ConnectionId}: ship {shipId.Id} belongs to another race.");
             return;
         }
 
