@@ -6,6 +6,8 @@ using Torlavan.Api.UI;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Sensors.Systems;
+using Torlavan4X.Core.Features.Shared;
+using Torlavan4X.Core.Features.Ship.Components;
 
 namespace Torlavan4X.Core.Features.Sensors;
 
@@ -86,6 +88,11 @@ public sealed class SensorFeature : IFeature
 
         var shipRef = world.GetEntity(entityId);
         if (shipRef == null)
+            return;
+
+        // Another race's ship is switched only by a Space Master.
+        if (shipRef.Has<ShipInstance>() && shipRef.Get<ShipInstance>().RaceEntityId != ActiveRaceResolver.GetActiveRaceId(world, ctx.ConnectionId).Id
+            && !SpaceMasterModeState.IsSpaceMasterMode(ctx.ConnectionId))
             return;
 
         if (!shipRef.Has<SensorSettings>())

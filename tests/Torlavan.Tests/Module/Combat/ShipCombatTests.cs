@@ -14,6 +14,7 @@ using Torlavan4X.Core.Features.Combat.Events;
 using Torlavan4X.Core.Features.Combat.Systems;
 using Torlavan4X.Core.Features.ComponentDesigner.Components;
 using Torlavan4X.Core.Features.EventLog.Components;
+using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Sensors.Enums;
 using Torlavan4X.Core.Features.Ship.Components;
@@ -183,6 +184,37 @@ public sealed class ShipCombatTests
     private static bool ContactsPatch(JsonElement patch, string id, Func<JsonElement, bool> match)
         => patch.TryGetProperty("patches", out var patches) && patches.EnumerateArray()
             .Any(p => p.TryGetProperty("viewId", out var v) && v.GetString() == id && match(p.GetProperty("val")));
+
+    [Fact]
+    public async Task AnotherRacesShipIsNeitherSentToOverhaulNorHasItsTransponderSwitchedUnlessBySpaceMaster()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        await session.Server.StageAsync("spawn_npr", new { race_name = "Rivals" });
+        var rivals = session.All<RaceComponent>().Single(r => r.Value.Name.ToString() == "Rivals").Id;
+        var colony = session.World.GetEntity(session.All<ColonyComponent>().First(c => c.Value.OwnerRaceId.Id == rivals.Id).Id)!;
+        var home = colony.Get<MetadataComponent>().Name.ToString();
+        var own = session.All<ShipInstance>().First(s => s.Value.ShipName.ToString() == "Columbus 001").Id;
+        var shipClass = session.World.GetEntity(new EntityId(session.World.GetEntity(own)!.Get<ShipClassRef>().ClassEntityId, 0))!.Get<ShipClass>().ClassName.ToString();
+        var rival = (await session.Server.StageAsync("spawn_ship", new { player = "Rivals", @class = shipClass, at = home }))
+            .GetProperty("created")[0].GetProperty("id").GetProperty("id").GetInt64();
+        // Ships join their maintenance groups as time runs; the Rivals' home gets the facilities an NPR's homeworld has.
+        await session.OnGameLoopAsync(_ => colony.Get<ColonyIndustryCapacityComponent>().MaintenanceFacilityCount = 25);
+        await session.RunAsync(1, 500);
+        session.Player.Watch("Sensors.SettingsChanged");
+        await session.Player.SendCommandAsync("core.ship_toggle_overhaul", new { shipEntityId = rival });
+        await session.Player.SendCommandAsync("core.ship.toggle_transponder", new { shipEntityId = rival });
+        await session.Player.SendCommandAsync("core.ship.toggle_transponder", new { shipEntityId = own.Id });
+        await session.Player.WaitForAsync("Sensors.SettingsChanged", m => m.GetProperty("shipEntityId").GetInt64() == own.Id);
+        var ship = session.World.GetEntity(new EntityId(rival, 0))!;
+        Assert.Equal(0, ship.Get<ShipMaintenanceState>().State);
+        Assert.False(ship.Get<SensorSettings>().TransponderActive);
+
+        await session.Player.ConsoleAsync(session.Server, "sm.toggle");
+        await session.Player.SendCommandAsync("core.ship_toggle_overhaul", new { shipEntityId = rival });
+        await session.Player.SendCommandAsync("core.ship.toggle_transponder", new { shipEntityId = rival });
+        await session.Player.WaitForAsync("Sensors.SettingsChanged", m => m.GetProperty("shipEntityId").GetInt64() == rival);
+        Assert.Equal(1, ship.Get<ShipMaintenanceState>().State);
+    }
 
     private static JsonElement ContactsValue(JsonElement patch, string id)
         => patch.GetProperty("patches").EnumerateArray().Last(p => p.TryGetProperty("viewId", out var v) && v.GetString() == id).GetProperty("val");
