@@ -99,6 +99,10 @@ public class ModHubService : IModHubService
         }
         try
         {
+            // Mods come from the hub only: the address must lie under the hub's API address.
+            if (_httpClient.BaseAddress is not { } hub || !hub.IsBaseOf(new Uri(hub, downloadUrl)))
+                throw new InvalidOperationException("The download address is not on the mod hub.");
+
             _logger.Info("ModHub", $"Downloading mod from {downloadUrl}...");
             var fileName = Path.GetFileName(downloadUrl);
             var tempPath = Path.Combine(Path.GetTempPath(), fileName);

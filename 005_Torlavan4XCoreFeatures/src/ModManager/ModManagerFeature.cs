@@ -300,7 +300,7 @@ public sealed class ModManagerFeature : IFeature
         Ui?.ReloadModManager(featureContext, ctx.ConnectionId);
     }
 
-    [ModCommand("core.install_mod", PlayerRole.Player)]
+    [ModCommand("core.install_mod", PlayerRole.Admin)]
     private async void InstallMod(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         var selectedModId = SelectionByConnection.TryGetValue(ctx.ConnectionId, out var selection) ? selection.Id : null;
@@ -345,7 +345,7 @@ public sealed class ModManagerFeature : IFeature
         }
     }
 
-    [ModCommand("core.uninstall_mod", PlayerRole.Player)]
+    [ModCommand("core.uninstall_mod", PlayerRole.Admin)]
     private async void UninstallMod(IFeatureContext featureContext, CommandContext ctx, object? payload)
     {
         MessageByConnection.Remove(ctx.ConnectionId);

@@ -106,6 +106,40 @@ public sealed class PlayerServicesTests
     }
 
     [Fact]
+    public async Task OnlyTheServerAdminInstallsOrUninstallsAModOfTheHub()
+    {
+        var zips = Directory.CreateTempSubdirectory("torlavan-hub-").FullName;
+        // A mod of data only: the process keeps the sample mod's assembly loaded once loaded.
+        using (var zip = ZipFile.Open(Path.Combine(zips, "DataMod.zip"), ZipArchiveMode.Create))
+        using (var module = new StreamWriter(zip.CreateEntry("DataMod/module.json").Open()))
+            module.Write("""{"id": "Data.Mod", "displayName": "Data Mod", "version": "1.0.0"}""");
+        await using var hub = ModHubServer.Build(["--urls", "http://127.0.0.1:0", "--mods", zips]);
+        await hub.StartAsync();
+        using var server = new ServerFixture("Multiplayer", config =>
+        {
+            config["Server"]!["InitialAdmin"] = "Alice";
+            config["Hub"]!["Port"] = new Uri(hub.Urls.Single()).Port;
+            config["Hub"]!["EnableModDownloads"] = true;
+        });
+        await using var alice = await server.JoinAsNameAsync("Alice");
+        await using var bob = await server.JoinAsNameAsync("Bob");
+        await alice.SendAndWaitForViewAsync("core.toggle_mod_manager", null, "mod_manager");
+        await bob.SendAndWaitForViewAsync("core.toggle_mod_manager", null, "mod_manager");
+        var install = new { downloadUrl = hub.Urls.Single() + "/api/mods/files/DataMod.zip" };
+
+        // Bob's command goes first each time; only the admin's is carried out.
+        await bob.SendCommandAsync("core.install_mod", install);
+        await alice.SendCommandAsync("core.install_mod", install);
+        await alice.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Mod installed"));
+        await bob.SendCommandAsync("core.uninstall_mod", new { modId = "Data.Mod" });
+        await alice.SendCommandAsync("core.uninstall_mod", new { modId = "Data.Mod" });
+        await alice.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Uninstalled Data.Mod"));
+        Assert.Empty(bob.Received("Toast.Show"));
+        // The hub's list is kept for the process; the next test's hub is another.
+        Torlavan4X.Core.Features.ModManager.ModManagerFeature.HubBrowseCache = null;
+    }
+
+    [Fact]
     public async Task WithDownloadsOffNothingIsInstalledAndTheCoreModuleIsNeitherUninstalledNorSwitchedOff()
     {
         using var server = new ServerFixture();
