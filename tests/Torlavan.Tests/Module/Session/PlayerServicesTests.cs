@@ -123,20 +123,26 @@ public sealed class PlayerServicesTests
         });
         await using var alice = await server.JoinAsNameAsync("Alice");
         await using var bob = await server.JoinAsNameAsync("Bob");
-        await alice.SendAndWaitForViewAsync("core.toggle_mod_manager", null, "mod_manager");
-        await bob.SendAndWaitForViewAsync("core.toggle_mod_manager", null, "mod_manager");
         var install = new { downloadUrl = hub.Urls.Single() + "/api/mods/files/DataMod.zip" };
+        try
+        {
+            await alice.SendAndWaitForViewAsync("core.toggle_mod_manager", null, "mod_manager");
+            await bob.SendAndWaitForViewAsync("core.toggle_mod_manager", null, "mod_manager");
 
-        // Bob's command goes first each time; only the admin's is carried out.
-        await bob.SendCommandAsync("core.install_mod", install);
-        await alice.SendCommandAsync("core.install_mod", install);
-        await alice.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Mod installed"));
-        await bob.SendCommandAsync("core.uninstall_mod", new { modId = "Data.Mod" });
-        await alice.SendCommandAsync("core.uninstall_mod", new { modId = "Data.Mod" });
-        await alice.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Uninstalled Data.Mod"));
-        Assert.Empty(bob.Received("Toast.Show"));
-        // The hub's list is kept for the process; the next test's hub is another.
-        Torlavan4X.Core.Features.ModManager.ModManagerFeature.HubBrowseCache = null;
+            // Bob's command goes first each time; only the admin's is carried out.
+            await bob.SendCommandAsync("core.install_mod", install);
+            await alice.SendCommandAsync("core.install_mod", install);
+            await alice.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Mod installed"));
+            await bob.SendCommandAsync("core.uninstall_mod", new { modId = "Data.Mod" });
+            await alice.SendCommandAsync("core.uninstall_mod", new { modId = "Data.Mod" });
+            await alice.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString()!.StartsWith("Uninstalled Data.Mod"));
+            Assert.Empty(bob.Received("Toast.Show"));
+        }
+        finally
+        {
+            // The hub's list is kept for the process; the next test's hub is another.
+            Torlavan4X.Core.Features.ModManager.ModManagerFeature.HubBrowseCache = null;
+        }
     }
 
     [Fact]
