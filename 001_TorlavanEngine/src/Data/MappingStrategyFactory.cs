@@ -61,9 +61,7 @@ public class PropertyMappingStrategy : IMappingStrategy
         if (type == null) return;
 
         var entityType = typeof(IEntityRef);
-        object? component = entityType.GetMethod("Has")?.MakeGenericMethod(type).Invoke(entity, null) is true
-            ? entityType.GetMethod("Get")?.MakeGenericMethod(type).Invoke(entity, null)
-            : Activator.CreateInstance(type);
+        object? component = GetOrCreateComponent(entity, type);
         
         // 1. Get Value from JSON
         JsonElement? valueElement = default;
@@ -110,6 +108,16 @@ public class PropertyMappingStrategy : IMappingStrategy
             }
         }
         return current;
+    }
+
+    /// <summary>
+    /// The entity's component of that type, or a fresh one when it has none.
+    /// </summary>
+    internal static object? GetOrCreateComponent(IEntityRef entity, Type type)
+    {
+        return typeof(IEntityRef).GetMethod("Has")?.MakeGenericMethod(type).Invoke(entity, null) is true
+            ? typeof(IEntityRef).GetMethod("Get")?.MakeGenericMethod(type).Invoke(entity, null)
+            : Activator.CreateInstance(type);
     }
 
     private void SetMemberValue(object target, string memberName, object? value)
@@ -192,9 +200,7 @@ public class FixedValueStrategy : IMappingStrategy
        if (type == null) return;
 
        // The entity's existing component is read, so members that earlier rules mapped are kept.
-       object? component = typeof(IEntityRef).GetMethod("Has")?.MakeGenericMethod(type).Invoke(entity, null) is true
-           ? typeof(IEntityRef).GetMethod("Get")?.MakeGenericMethod(type).Invoke(entity, null)
-           : Activator.CreateInstance(type);
+       object? component = PropertyMappingStrategy.GetOrCreateComponent(entity, type);
        
        var fieldInfo = type.GetField(rule.ComponentField);
        var propInfo = type.GetProperty(rule.ComponentField);
