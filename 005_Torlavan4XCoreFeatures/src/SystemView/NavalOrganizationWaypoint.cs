@@ -276,16 +276,7 @@ internal static class NavalOrganizationWaypoint
     }
 
     internal static List<int> GetWaypointActionTypes(IWorld world, EntityId waypointId)
-    {
-        var normalizedWaypointId = NavalOrganizationService.NormalizeEntityId(waypointId);
-        var actionTypes = new List<int>();
-        world.ForEach((EntityId _, ref FleetWaypointAction action) =>
-        {
-            if (action.WaypointEntityId == normalizedWaypointId.Id)
-                actionTypes.Add(action.ActionType);
-        });
-        return actionTypes;
-    }
+        => GetWaypointActions(world, waypointId).Select(action => action.ActionType).ToList();
 
     internal static List<FleetWaypointAction> GetWaypointActions(IWorld world, EntityId waypointId)
     {
