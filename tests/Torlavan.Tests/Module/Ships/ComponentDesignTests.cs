@@ -28,13 +28,18 @@ public sealed class ComponentDesignTests
         await session.SendAsync("core.designer_select_dropdown", new { id = "designer_dropdown_4", value = "20" });
         var before = session.All<ComponentDesign>().Select(d => d.Id).ToHashSet();
 
+        var since = session.Player.Count;
         await session.SendAsync("core.designer_select_dropdown", new { id = "designer_dropdown_0", value = nuclearThermal.ToString() });
+        Assert.False(CreateEnabled(await session.Player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out _), since)));
         await session.SendAsync("core.designer_create");
 
         Assert.Equal("Design Not Created", session.Player.Received("Toast.Show")[^1].GetProperty("title").GetString());
         Assert.Equal(before.Count, session.All<ComponentDesign>().Count);
 
+        // The create button is enabled again once the researched tech is chosen.
+        since = session.Player.Count;
         await session.SendAsync("core.designer_select_dropdown", new { id = "designer_dropdown_0", value = radioisotope.ToString() });
+        Assert.True(CreateEnabled(await session.Player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out _), since)));
         await session.SendAsync("core.designer_create");
 
         var (designId, design) = Assert.Single(session.All<ComponentDesign>(), d => !before.Contains(d.Id));
@@ -47,6 +52,10 @@ public sealed class ComponentDesignTests
         Assert.Equal(353, design.DevelopmentCost);
         Assert.Equal("engine", design.ComponentType.ToString());
         Assert.Equal(DesignState.Researching, session.World.GetEntity(designId)!.Get<ComponentDesignStatus>().State);
+
+        static bool? CreateEnabled(JsonElement patch) => patch.GetProperty("changes").EnumerateArray()
+            .Where(c => c.GetProperty("widgetId").GetString() == "designer_create_button" && c.GetProperty("property").GetString() == "IsEnabled")
+            .Select(c => (bool?)c.GetProperty("value").GetBoolean()).LastOrDefault();
     }
 
     [Fact]
@@ -170,28 +179,6 @@ public sealed class ComponentDesignTests
         var input = new CalculationInput("Core:Sensors", [], 0, [], new Dictionary<int, double> { [3] = 10 });
         foreach (var stats in new[] { new MissileFireControlCalculator().Calculate(input, new GameRegistry()), new ActiveSensorCalculator().Calculate(input, new GameRegistry()) })
             Assert.Equal(stats.Get("range"), stats.Get("range_1000"));
-    }
-
-    [Fact]
-    public async Task TheCreateButtonIsEnabledAgainOnceAnUnresearchedTechIsReplacedByAResearchedOne()
-    {
-        await using var session = await QuickStartSession.StartAsync();
-        var nuclearThermal = TechnologyRegistry.GetTechHandle(session.Registry, "tech:nuclear_thermal_engine");
-        var radioisotope = TechnologyRegistry.GetTechHandle(session.Registry, "tech:aurora_27450_nuclear_radioisotope_engine");
-        await session.SendAsync("core.toggle_designer");
-        await session.SendAsync("core.designer_select_category", new { value = "Core:Engines" });
-        var since = session.Player.Count;
-        await session.SendAsync("core.designer_select_dropdown", new { id = "designer_dropdown_0", value = nuclearThermal.ToString() });
-        Assert.False(CreateEnabled(await session.Player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out _), since)));
-
-        since = session.Player.Count;
-        await session.SendAsync("core.designer_select_dropdown", new { id = "designer_dropdown_0", value = radioisotope.ToString() });
-
-        Assert.True(CreateEnabled(await session.Player.WaitForAsync("UI.Patch", p => p.TryGetProperty("changes", out _), since)));
-
-        static bool? CreateEnabled(JsonElement patch) => patch.GetProperty("changes").EnumerateArray()
-            .Where(c => c.GetProperty("widgetId").GetString() == "designer_create_button" && c.GetProperty("property").GetString() == "IsEnabled")
-            .Select(c => (bool?)c.GetProperty("value").GetBoolean()).LastOrDefault();
     }
 
     [Fact]

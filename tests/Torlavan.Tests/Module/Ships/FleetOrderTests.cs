@@ -522,11 +522,7 @@ public sealed class FleetOrderTests
         var world = new World();
         var (fleetId, _) = FleetOfOneShipWithFuel(world, 400);
         var race = world.CreateEntity().Id;
-        var home = Body(world, EntityId.Invalid, CelestialType.Star, 0);
-        var ownColony = Body(world, home, CelestialType.Planet, 1000);
-        var nearerColony = Body(world, Body(world, EntityId.Invalid, CelestialType.Star, 0), CelestialType.Planet, 10);
-        foreach (var colony in new[] { ownColony, nearerColony })
-            world.GetEntity(colony)!.Set(new ColonyComponent { OwnerRaceId = race });
+        var (home, ownColony, _) = ColoniesInTwoSystems(world, race);
         ref var fleet = ref world.GetEntity(fleetId)!.Get<FleetComponent>();
         fleet.RaceEntityId = race.Id;
         fleet.SystemEntityId = home.Id;
@@ -575,14 +571,9 @@ public sealed class FleetOrderTests
     {
         var world = new World();
         var race = world.CreateEntity().Id;
-        var home = Body(world, EntityId.Invalid, CelestialType.Star, 0);
-        var ownColony = Body(world, home, CelestialType.Planet, 1000);
-        var nearerColony = Body(world, Body(world, EntityId.Invalid, CelestialType.Star, 0), CelestialType.Planet, 10);
+        var (home, ownColony, nearerColony) = ColoniesInTwoSystems(world, race);
         foreach (var colony in new[] { ownColony, nearerColony })
-        {
-            world.GetEntity(colony)!.Set(new ColonyComponent { OwnerRaceId = race });
             world.GetEntity(colony)!.Set(new TerraformTargetComponent { AutoTerraform = true });
-        }
 
         var targets = MoveToOrderExecutionSystem.SelectTargets(world, new MoveToOrderExecutionSystem.Dispatch(
             EntityId.Invalid, new FleetComponent { RaceEntityId = race.Id, SystemEntityId = home.Id }, AuroraStandingOrder.TerraformColony));
@@ -599,6 +590,20 @@ public sealed class FleetOrderTests
         if (parent != EntityId.Invalid)
             body.Set(new OrbitComponent { Parent = parent });
         return body.Id;
+    }
+
+    /// <summary>
+    /// Two colonies of the race: one far out in the home system, and one in another system whose
+    /// per-system coordinates lie nearer.
+    /// </summary>
+    private static (EntityId Home, EntityId OwnColony, EntityId NearerColony) ColoniesInTwoSystems(World world, EntityId race)
+    {
+        var home = Body(world, EntityId.Invalid, CelestialType.Star, 0);
+        var ownColony = Body(world, home, CelestialType.Planet, 1000);
+        var nearerColony = Body(world, Body(world, EntityId.Invalid, CelestialType.Star, 0), CelestialType.Planet, 10);
+        foreach (var colony in new[] { ownColony, nearerColony })
+            world.GetEntity(colony)!.Set(new ColonyComponent { OwnerRaceId = race });
+        return (home, ownColony, nearerColony);
     }
 
     /// <summary>A Sorium deposit on the body, as the harvester finds it.</summary>
