@@ -50,7 +50,7 @@ public sealed class ToastManager : IDisposable
         _logger = logger;
         _gameLoop = gameLoop;
         _world = world;
-        _batcher = new SummaryBatcher(logger, (toast, raceId, isSmOnly) => SendToRecipients(toast, raceId, isSmOnly, eventTypeId: null));
+        _batcher = new SummaryBatcher(logger, (toast, raceId, isSmOnly, eventTypeId) => SendToRecipients(toast, raceId, isSmOnly, eventTypeId));
     }
 
     public static ToastPreferences GetPreferences(string playerId)

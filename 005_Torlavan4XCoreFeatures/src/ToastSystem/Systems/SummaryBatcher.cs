@@ -10,14 +10,14 @@ namespace Torlavan4X.Core.Features.ToastSystem.Systems;
 public sealed class SummaryBatcher : IDisposable
 {
     private readonly IGameLogger _logger;
-    private readonly Action<ToastDto, long, bool> _sendToRecipients;
+    private readonly Action<ToastDto, long, bool, int?> _sendToRecipients;
     private readonly System.Collections.Concurrent.ConcurrentDictionary<BatchKey, BatchState> _batches = new();
     private System.Threading.Timer? _flushTimer;
     private bool _disposed;
 
     public int Threshold { get; set; } = 3;
 
-    public SummaryBatcher(IGameLogger logger, Action<ToastDto, long, bool> sendToRecipients)
+    public SummaryBatcher(IGameLogger logger, Action<ToastDto, long, bool, int?> sendToRecipients)
     {
         _logger = logger;
         _sendToRecipients = sendToRecipients;
@@ -72,7 +72,7 @@ public sealed class SummaryBatcher : IDisposable
 
             try
             {
-                _sendToRecipients(toast, b.RaceId, b.IsSmOnly);
+                _sendToRecipients(toast, b.RaceId, b.IsSmOnly, kvp.Key.EventTypeId);
             }
             catch (Exception ex)
             {

@@ -9,6 +9,7 @@ using Torlavan.Tests.Server;
 using Torlavan.Tests.Module.SystemView;
 using Torlavan.Stubs.ModHub;
 using Torlavan4X.Core.Features.Combat.Events;
+using Torlavan4X.Core.Features.EventLog.Components;
 using Torlavan4X.Core.Features.Programs.Components;
 
 namespace Torlavan.Tests.Module.Session;
@@ -216,6 +217,27 @@ public sealed class PlayerServicesTests
         await player.ConsoleAsync(server, "debug.toast second");
 
         Assert.Single(player.Received("Toast.Show"));
+    }
+
+    [Fact]
+    public async Task ABurstOfAnEventTypeThePlayerMutedSendsThemNoSummaryToast()
+    {
+        using var server = new ServerFixture("Multiplayer");
+        await using var player = await server.JoinAsNameAsync("Muter");
+        player.Watch("Toast.PreferencesUpdated");
+        await player.SendCommandAsync("core.toast.mute_type", new { event_type_id = 15 });
+        await player.WaitForAsync("Toast.PreferencesUpdated");
+
+        // Four of the muted type, then four of another, whose summary comes in the same flush or later.
+        var events = server.Services.GetRequiredService<IEventBus>();
+        foreach (var (type, text) in new[] { (15, "muted"), (36, "shown") })
+            for (var i = 0; i < 4; i++)
+                events.Publish(new GameEventOccurred { EventTypeId = type, Message = $"{text} {i}", NotificationLevel = "toast", EventDescription = "Burst" });
+        await player.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString() == "4 events: shown 3");
+        events.Publish(new GameEventOccurred { EventTypeId = 36, Message = "after", NotificationLevel = "toast", EventDescription = "Burst" });
+        await player.WaitForAsync("Toast.Show", t => t.GetProperty("message").GetString() == "after");
+
+        Assert.DoesNotContain(player.Received("Toast.Show"), t => t.GetProperty("message").GetString()!.Contains("muted"));
     }
 
     [Fact]
