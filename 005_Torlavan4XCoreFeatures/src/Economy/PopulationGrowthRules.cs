@@ -291,10 +291,10 @@ internal static class PopulationGrowthRules
                 if (infra.Needed > 0.0 && infra.Current < infra.Needed)
                 {
                     // A shortfall replaces the natural rate rather than adding to it. For example,
-                    // half the infrastructure at cost 2 with modifier 1 gives -(0.5*2*25)*1 = -25.
+                    // half the infrastructure at cost 2 with modifier 1 gives -(0.5*2*25)*1/100 = -0.25.
                     baseRate = -(ComputeInfrastructureDeficitRatio(infra.Current, infra.Needed)
                         * colonyCostComp.ColonyCost * DeclineRate)
-                        * Math.Max(0.0, species.GrowthModifier);
+                        * Math.Max(0.0, species.GrowthModifier) / 100.0;
                 }
             }
         }

@@ -3,10 +3,12 @@ using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Ships;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
+using Torlavan4X.Core.Features.Economy.Components;
 using Torlavan4X.Core.Features.Industry.Components;
 using Torlavan4X.Core.Features.Ship.Components;
 using Torlavan4X.Core.Features.Ship.Data;
 using Torlavan4X.Core.Features.Terraforming.Components;
+using Torlavan4X.Core.Systems;
 
 namespace Torlavan.Tests.Module.Economy;
 
@@ -78,6 +80,24 @@ public sealed class TerraformingTests
         }
         await session.SendAsync("core.speed_pause");
         Assert.True(outOfOrbit <= 5, $"{outOfOrbit} of 60 looks found the squadron out of orbit or its modules not counted");
+    }
+
+    [Fact]
+    public void AColonyWithNoneOfTheInfrastructureItsCostAsksForLosesHalfItsPopulationAYearAtCost2()
+    {
+        var sim = new ModuleSimulation();
+        sim.Register(new PopulationGrowthSystem());
+        var race = sim.World.CreateEntity();
+        race.Set(SpeciesComponent.CreateDefault());
+        var colony = sim.World.CreateEntity();
+        colony.Set(new ColonyComponent { OwnerRaceId = race.Id });
+        colony.Set(new PopulationComponent { Count = 1_000_000 });
+        colony.Set(new ColonyCostComponent { ColonyCost = 2, PopulationCapacity = 1e9 });
+        colony.Set(new InfrastructureComponent { Current = 0, Needed = 200 });
+
+        // A tenth of a year at -(1 * 2 * 25) * 1 / 100 = -0.5 a year.
+        sim.RunDays(36.525);
+        Assert.Equal(950_000, sim.Entity(colony.Id).Get<PopulationComponent>().Count, 1.0);
     }
 
     private static double GameSeconds(QuickStartSession session) => session.All<GameTimeComponent>().Single().Value.TotalTime;
