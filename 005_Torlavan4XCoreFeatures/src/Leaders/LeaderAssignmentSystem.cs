@@ -711,6 +711,7 @@ public sealed class LeaderAssignmentSystem : ISystem
             if (!leader.IsActive) return;
             if (leader.Type != LeaderType.NavalCommander) return;
             if (HasAssignedEntity(assignment.CurrentAssignment)) return;
+            if (!Npc.Systems.NpcResearchDecisionSystem.IsScientistOfRace(world, leaderId, new EntityId(raceId))) return;
 
             freeCommanders.Add((leaderId, leader.RankLevel, 0f));
         });
@@ -885,6 +886,7 @@ public sealed class LeaderAssignmentSystem : ISystem
             if (leader.Type != LeaderType.CivilianAdministrator) return;
             if (!leader.IsActive) return;
             if (HasAssignedEntity(assignment.CurrentAssignment)) return;
+            if (!Npc.Systems.NpcResearchDecisionSystem.IsScientistOfRace(world, leaderId, new EntityId(raceId))) return;
             // Sector governors are held back from colony posts.
             if (skills.IsSectorGovernor) return;
 

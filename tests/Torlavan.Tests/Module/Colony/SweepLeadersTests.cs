@@ -1,8 +1,11 @@
 using System.Text.Json;
+using Torlavan.Api;
 using Torlavan.Tests.Engine;
 using Torlavan.Tests.Module.Session;
 using Torlavan.Tests.Module.Ships;
 using Torlavan.Tests.Server;
+using Torlavan4X.Core.Components;
+using Torlavan4X.Core.Features.Ship.Components;
 
 namespace Torlavan.Tests.Module.Colony;
 
@@ -109,5 +112,28 @@ public sealed class SweepLeadersTests
         var columns = grid.GetProperty("columns").EnumerateArray().Select(c => c.GetProperty("field").GetString()!).ToList();
         Assert.Contains("event", columns);
         Assert.All(grid.GetProperty("rows").EnumerateArray(), r => Assert.All(columns, c => Assert.True(r.TryGetProperty(c, out _), c)));
+    }
+
+    [Fact]
+    public async Task ReassigningNavalCommandersGivesTheRacesShipsNoCommanderOfAnotherRace()
+    {
+        await using var session = await QuickStartSession.StartAsync();
+        var view = await session.Player.SendAndWaitForViewAsync("core.toggle_leaders", null, "leaders");
+        // With no commander selected the screen reassigns for the race of the first colony. Its own
+        // naval commanders are retired, so only the other races' are free.
+        var race = session.All<ColonyComponent>()[0].Value.OwnerRaceId.Id;
+        long RaceOf(EntityId leader) => session.World.GetEntity(session.World.GetEntity(leader)!.Get<LeaderProfileComponent>().HomeworldId)!
+            .Get<ColonyComponent>().OwnerRaceId.Id;
+        await session.OnGameLoopAsync(world =>
+        {
+            foreach (var (id, _) in session.All<LeaderComponent>().Where(l => l.Value.Type == LeaderType.NavalCommander && RaceOf(l.Id) == race))
+                world.GetEntity(id)!.Get<LeaderComponent>().IsActive = false;
+        });
+
+        await session.ClickAsync(view, "leaders_btn_reassign_naval");
+        await session.Player.SendAndWaitForViewAsync(QuickStartSession.Widget(view, "leaders_reassign_confirm_btn").GetProperty("command").GetString()!, null, "leaders");
+        var ships = session.All<LeaderAssignmentComponent>()
+            .Where(a => a.Value.CurrentAssignment != EntityId.Invalid && session.World.GetEntity(a.Value.CurrentAssignment)?.Has<ShipInstance>() == true);
+        Assert.All(ships, a => Assert.Equal(session.World.GetEntity(a.Value.CurrentAssignment)!.Get<ShipInstance>().RaceEntityId, RaceOf(a.Id)));
     }
 }
