@@ -43,10 +43,10 @@ internal sealed class SensorContactStreamService : IDisposable
     }
 
     private void OnContactCreated(SensorContactCreatedEvent evt)
-        => PublishToFactionConnections(evt.Contact.DetectingFactionId, "Sensors.ContactCreated", BuildDto(evt.Contact));
+        => PublishToFactionConnections(evt.Contact.DetectingFactionId, "Sensors.ContactCreated", BuildDto(evt.Contact, evt.IsHostile));
 
     private void OnContactUpdated(SensorContactUpdatedEvent evt)
-        => PublishToFactionConnections(evt.Contact.DetectingFactionId, "Sensors.ContactUpdated", BuildDto(evt.Contact));
+        => PublishToFactionConnections(evt.Contact.DetectingFactionId, "Sensors.ContactUpdated", BuildDto(evt.Contact, evt.IsHostile));
 
     private void OnContactLost(SensorContactLostEvent evt)
         => PublishToFactionConnections(evt.Contact.DetectingFactionId, "Sensors.ContactLost", new { contactId = evt.Contact.ContactId });
@@ -54,7 +54,7 @@ internal sealed class SensorContactStreamService : IDisposable
     private void OnContactExpired(SensorContactExpiredEvent evt)
         => PublishToFactionConnections(evt.DetectingFactionId, "Sensors.ContactExpired", new { contactId = evt.ContactId });
 
-    private SensorContactDto BuildDto(in SensorContact contact)
+    private SensorContactDto BuildDto(in SensorContact contact, bool isHostile)
     {
         var now = ResolveCurrentTime();
         return new SensorContactDto
@@ -62,7 +62,7 @@ internal sealed class SensorContactStreamService : IDisposable
             ContactId = contact.ContactId,
             ContactMethod = DescribeMethod(contact.ContactMethod),
             ContactType = contact.ContactType.ToString(),
-            ContactStatus = ResolveStatus(contact).ToString(),
+            ContactStatus = ResolveStatus(contact, isHostile).ToString(),
             Signature = contact.Signature,
             SystemId = contact.SystemId,
             PositionX = contact.PositionX,
@@ -153,10 +153,13 @@ internal sealed class SensorContactStreamService : IDisposable
         }
     }
 
-    private ContactStatus ResolveStatus(in SensorContact contact)
+    private ContactStatus ResolveStatus(in SensorContact contact, bool isHostile)
     {
         if (contact.ContactFactionId == contact.DetectingFactionId)
             return ContactStatus.Friendly;
+
+        if (isHostile)
+            return ContactStatus.Hostile;
 
         return contact.ContactType == ContactType.Population
             ? ContactStatus.Civilian

@@ -503,7 +503,7 @@ public sealed class DetectionSystem : ISystem
                     events.Publish(new SensorContactUpdatedEvent(
                         contact,
                         reestablished,
-                        reestablished && IsHostileContact(world, contact)));
+                        IsHostileContact(world, contact)));
                 }
 
                 return;

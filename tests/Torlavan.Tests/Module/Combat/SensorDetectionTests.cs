@@ -1,11 +1,14 @@
 using Torlavan.Api;
+using Torlavan.Api.Network;
 using Torlavan.Engine.ECS;
 using Torlavan.Engine.Events;
 using Torlavan.Engine.Logging;
+using Torlavan.Engine.Network;
 using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.ClassDesign.Components;
 using Torlavan4X.Core.Features.Diplomacy;
 using Torlavan4X.Core.Features.Diplomacy.Components;
+using Torlavan4X.Core.Features.Sensors;
 using Torlavan4X.Core.Features.Sensors.Components;
 using Torlavan4X.Core.Features.Sensors.Events;
 using Torlavan4X.Core.Features.Sensors.Systems;
@@ -62,6 +65,51 @@ public sealed class SensorDetectionTests
         // We hold them hostile; they hold us neutral.
         Assert.True(created.Single(e => e.Contact.DetectingFactionId == us.Id).IsHostile);
         Assert.False(created.Single(e => e.Contact.DetectingFactionId == them.Id).IsHostile);
+    }
+
+    [Fact]
+    public void AHostileContactIsStreamedAsHostileWhenCreatedAndWhenUpdated()
+    {
+        var shipClass = _world.CreateEntity();
+        shipClass.Set(new ShipClassStats
+        {
+            HasActiveSensors = true, ActiveSensorRangeKm = 1_000_000, ActiveSensorStrength = 10,
+            ActiveSensorResolution = 1, CrossSection = 1,
+        });
+        long systemId = _world.CreateEntity().Id.Id;
+        var player = _world.CreateEntity();
+        player.Set(new PlayerComponent { Name = "Alice" });
+        var usRace = _world.CreateEntity();
+        usRace.Set(new RaceComponent { OwnerPlayerId = player.Id });
+        EntityId us = usRace.Id, them = _world.CreateEntity().Id;
+        AddShip(us, systemId, 0, shipClass.Id);
+        AddShip(them, systemId, 600_000, shipClass.Id);
+        DiplomaticRelationRegistry.CreateRelation(_world, us, them, isFixed: false, currentGameTime: 0);
+        DiplomaticRelationRegistry.GetRelationEntity(_world, us, them)!.Get<DiplomaticRelation>().DiplomaticStatus =
+            DiplomaticStatus.Hostile;
+
+        var network = new NetworkService();
+        network.HandleConnect("Alice", "alice-1");
+        var sent = new List<(string Type, SensorContactDto Dto)>();
+        network.OnSendToConnection = (_, type, payload) =>
+        {
+            sent.Add((type, (SensorContactDto)payload!));
+            return Task.CompletedTask;
+        };
+        var events = new EventBus(new GameLogger(writeToConsole: false));
+        new SensorContactStreamService(_world, events, new GameLogger(writeToConsole: false), network).Start();
+        // Two five-second increments: the first creates the contact, the second updates it.
+        var detection = new DetectionSystem(events);
+        foreach (var time in new[] { new GameTime(5, 5, 1), new GameTime(10, 5, 1) })
+        {
+            new ShipSensorBootstrapSystem().Update(_world, time);
+            new SignatureCalculationSystem().Update(_world, time);
+            new SensorCapabilityAggregationSystem().Update(_world, time);
+            detection.Update(_world, time);
+        }
+
+        Assert.Equal(["Sensors.ContactCreated", "Sensors.ContactUpdated"], sent.Select(s => s.Type));
+        Assert.All(sent, s => Assert.Equal("Hostile", s.Dto.ContactStatus));
     }
 
     private EntityId AddShip(EntityId raceId, long systemId, double x, EntityId classId)
