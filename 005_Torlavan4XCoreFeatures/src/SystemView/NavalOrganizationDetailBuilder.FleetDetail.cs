@@ -6,6 +6,7 @@ using Torlavan4X.Core.Components;
 using Torlavan4X.Core.Features.CivilianShipping.Components;
 using Torlavan4X.Core.Features.CivilianShipping.Systems;
 using Torlavan4X.Core.Features.Combat.Components;
+using Torlavan4X.Core.Features.GalaxyVisibility;
 using Torlavan4X.Core.Features.Industry;
 using Torlavan4X.Core.Features.Industry.Data;
 using Torlavan4X.Core.Features.Mining.Components;
@@ -366,11 +367,14 @@ internal static partial class NavalOrganizationDetailBuilder
             });
         }
 
+        var detected = filterCurrentContacts ? DetectedEntitiesIndex.Build(world) : null;
         foreach (var (candidateId, candidate) in world.GetComponents<FleetComponent>())
         {
-            // Every fleet of another race is offered as a threat, with no check on whether it has
-            // been detected.
+            // Every fleet of another race is offered as a threat; with the contacts filter on,
+            // only the fleets the race currently detects.
             if (candidate.RaceEntityId == fleet.RaceEntityId)
+                continue;
+            if (detected != null && !detected.IsDetected(fleet.RaceEntityId, candidateId.Id))
                 continue;
             if (filterCurrentSystem && fleetSystemId > 0 && candidate.SystemEntityId != fleetSystemId)
                 continue;

@@ -296,6 +296,25 @@ public sealed class SweepFleetTests
         }
     }
 
+    [Fact]
+    public async Task TheNavalWindowsThreatListWithItsContactsFilterOnLeavesOutAFleetTheRaceHasNotDetected()
+    {
+        using var server = new ServerFixture();
+        await using var player = await server.QuickStartAsync();
+        await player.ConsoleAsync(server, "sm.toggle");
+        // The clock stays paused, so no sensor has swept the hostile fleet spawned in Sol.
+        await player.ConsoleAsync(server, "core.sm_spawn_hostile_fleet 0 0");
+        var fleet = (await server.LookupAsync("Survey Squadron 1")).Single().GetProperty("id").GetProperty("id").GetInt64();
+
+        var since = player.Count;
+        await player.SendCommandAsync("core.open_fleet", new { id = fleet });
+        var patch = await player.WaitForAsync("UI.Patch", u => u.GetProperty("patches").EnumerateArray().Any(p => p.TryGetProperty("elementId", out var id) && id.GetString() == "naval_tree"
+            && Descendants(p.GetProperty("value")).Any(n => n.TryGetProperty("isSelected", out var s) && s.GetBoolean() && n.GetProperty("id").GetString() == "naval:Fleet:" + fleet)), since);
+        var threats = patch.GetProperty("patches").EnumerateArray().Single(p => p.TryGetProperty("elementId", out var id) && id.GetString() == "naval_formation_threat_tree").GetProperty("value");
+
+        Assert.DoesNotContain(threats.EnumerateArray(), n => n.GetProperty("text").GetString() == "Fleet: Hostile Fleet");
+    }
+
     private static async Task<JsonElement> PatchAsync(GameClient player, int since, string id, string property, Func<JsonElement, bool> match)
     {
         bool Is(JsonElement p) => p.GetProperty("elementId").GetString() == id && p.GetProperty("property").GetString() == property && match(p.GetProperty("value"));
