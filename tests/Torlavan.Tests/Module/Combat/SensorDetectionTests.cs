@@ -23,34 +23,20 @@ public sealed class SensorDetectionTests
     [Fact]
     public void ActiveSensorsMakeAContactInsideTheirRangeOnlyAndFlagItHostileWhenTheRelationIs()
     {
-        // One class for every ship: an active sensor of 1,000,000 km at resolution 1, and a
-        // cross-section of 1, so the full range applies.
-        var shipClass = _world.CreateEntity();
-        shipClass.Set(new ShipClassStats
-        {
-            HasActiveSensors = true, ActiveSensorRangeKm = 1_000_000, ActiveSensorStrength = 10,
-            ActiveSensorResolution = 1, CrossSection = 1,
-        });
+        var shipClass = AddSensorClass();
         long systemId = _world.CreateEntity().Id.Id;
         EntityId us = _world.CreateEntity().Id, them = _world.CreateEntity().Id;
-        EntityId ourShip = AddShip(us, systemId, 0, shipClass.Id);
-        EntityId near = AddShip(them, systemId, 600_000, shipClass.Id);
-        EntityId far = AddShip(them, systemId, 3_000_000, shipClass.Id);
+        EntityId ourShip = AddShip(us, systemId, 0, shipClass);
+        EntityId near = AddShip(them, systemId, 600_000, shipClass);
+        EntityId far = AddShip(them, systemId, 3_000_000, shipClass);
 
-        DiplomaticRelationRegistry.CreateRelation(_world, us, them, isFixed: false, currentGameTime: 0);
-        DiplomaticRelationRegistry.GetRelationEntity(_world, us, them)!.Get<DiplomaticRelation>().DiplomaticStatus =
-            DiplomaticStatus.Hostile;
+        HoldHostile(us, them);
 
         var events = new EventBus(new GameLogger(writeToConsole: false));
         var created = new List<SensorContactCreatedEvent>();
         events.Subscribe<SensorContactCreatedEvent>(created.Add);
-        // The systems in the order SensorFeature registers them; detection runs on the first
-        // five-second increment.
-        var time = new GameTime(5, 5, 1);
-        new ShipSensorBootstrapSystem().Update(_world, time);
-        new SignatureCalculationSystem().Update(_world, time);
-        new SensorCapabilityAggregationSystem().Update(_world, time);
-        new DetectionSystem(events).Update(_world, time);
+        // Detection runs on the first five-second increment.
+        RunSensors(new DetectionSystem(events), new GameTime(5, 5, 1));
 
         var contacts = new List<SensorContact>();
         _world.ForEach((EntityId _, ref SensorContact contact) => contacts.Add(contact));
@@ -70,23 +56,16 @@ public sealed class SensorDetectionTests
     [Fact]
     public void AHostileContactIsStreamedAsHostileWhenCreatedAndWhenUpdated()
     {
-        var shipClass = _world.CreateEntity();
-        shipClass.Set(new ShipClassStats
-        {
-            HasActiveSensors = true, ActiveSensorRangeKm = 1_000_000, ActiveSensorStrength = 10,
-            ActiveSensorResolution = 1, CrossSection = 1,
-        });
+        var shipClass = AddSensorClass();
         long systemId = _world.CreateEntity().Id.Id;
         var player = _world.CreateEntity();
         player.Set(new PlayerComponent { Name = "Alice" });
         var usRace = _world.CreateEntity();
         usRace.Set(new RaceComponent { OwnerPlayerId = player.Id });
         EntityId us = usRace.Id, them = _world.CreateEntity().Id;
-        AddShip(us, systemId, 0, shipClass.Id);
-        AddShip(them, systemId, 600_000, shipClass.Id);
-        DiplomaticRelationRegistry.CreateRelation(_world, us, them, isFixed: false, currentGameTime: 0);
-        DiplomaticRelationRegistry.GetRelationEntity(_world, us, them)!.Get<DiplomaticRelation>().DiplomaticStatus =
-            DiplomaticStatus.Hostile;
+        AddShip(us, systemId, 0, shipClass);
+        AddShip(them, systemId, 600_000, shipClass);
+        HoldHostile(us, them);
 
         var network = new NetworkService();
         network.HandleConnect("Alice", "alice-1");
@@ -100,16 +79,40 @@ public sealed class SensorDetectionTests
         new SensorContactStreamService(_world, events, new GameLogger(writeToConsole: false), network).Start();
         // Two five-second increments: the first creates the contact, the second updates it.
         var detection = new DetectionSystem(events);
-        foreach (var time in new[] { new GameTime(5, 5, 1), new GameTime(10, 5, 1) })
-        {
-            new ShipSensorBootstrapSystem().Update(_world, time);
-            new SignatureCalculationSystem().Update(_world, time);
-            new SensorCapabilityAggregationSystem().Update(_world, time);
-            detection.Update(_world, time);
-        }
+        RunSensors(detection, new GameTime(5, 5, 1));
+        RunSensors(detection, new GameTime(10, 5, 1));
 
         Assert.Equal(["Sensors.ContactCreated", "Sensors.ContactUpdated"], sent.Select(s => s.Type));
         Assert.All(sent, s => Assert.Equal("Hostile", s.Dto.ContactStatus));
+    }
+
+    /// <summary>One class for every ship: an active sensor of 1,000,000 km at resolution 1, and a
+    /// cross-section of 1, so the full range applies.</summary>
+    private EntityId AddSensorClass()
+    {
+        var shipClass = _world.CreateEntity();
+        shipClass.Set(new ShipClassStats
+        {
+            HasActiveSensors = true, ActiveSensorRangeKm = 1_000_000, ActiveSensorStrength = 10,
+            ActiveSensorResolution = 1, CrossSection = 1,
+        });
+        return shipClass.Id;
+    }
+
+    private void HoldHostile(EntityId us, EntityId them)
+    {
+        DiplomaticRelationRegistry.CreateRelation(_world, us, them, isFixed: false, currentGameTime: 0);
+        DiplomaticRelationRegistry.GetRelationEntity(_world, us, them)!.Get<DiplomaticRelation>().DiplomaticStatus =
+            DiplomaticStatus.Hostile;
+    }
+
+    /// <summary>The systems in the order SensorFeature registers them.</summary>
+    private void RunSensors(DetectionSystem detection, GameTime time)
+    {
+        new ShipSensorBootstrapSystem().Update(_world, time);
+        new SignatureCalculationSystem().Update(_world, time);
+        new SensorCapabilityAggregationSystem().Update(_world, time);
+        detection.Update(_world, time);
     }
 
     private EntityId AddShip(EntityId raceId, long systemId, double x, EntityId classId)
